@@ -1,0 +1,11 @@
+namespace Elvoro.AppDomain.Corkboard;
+
+/// <summary>Kind of a background element on the corkboard.</summary>
+public enum CorkboardBackgroundElementKind
+{
+    /// <summary>A frame.</summary>
+    Frame,
+
+    /// <summary>A text label.</summary>
+    Label,
+}

@@ -1,0 +1,106 @@
+namespace Elvoro.AvaloniaUI.BetaReading.Views
+{
+    using System;
+    using Avalonia;
+    using Avalonia.Controls;
+    using Avalonia.Controls.Templates;
+    using Avalonia.Data;
+    using Avalonia.Layout;
+    using Avalonia.Media;
+    using Elvoro.AvaloniaUI.BetaReading.ViewModels;
+
+    /// <summary>
+    /// BetaReviewSurfaceView
+    /// </summary>
+    public partial class BetaReviewSurfaceView : Avalonia.Controls.UserControl
+    {
+        private partial class XamlClosure_17
+        {
+            public static object Build_6(IServiceProvider serviceProvider)
+            {
+                var groupBox = new Border
+                {
+                    Padding = new Thickness(16, 16, 16, 16),
+                    Margin = new Thickness(0, 0, 0, 4),
+                };
+                groupBox.Classes.Add("group-box");
+
+                var content = new StackPanel { Spacing = 8 };
+                groupBox.Child = content;
+
+                var headerGrid = new Grid();
+                headerGrid.ColumnDefinitions = new ColumnDefinitions
+                {
+                    new ColumnDefinition(new GridLength(1, GridUnitType.Star)),
+                    new ColumnDefinition(new GridLength(0, GridUnitType.Auto)),
+                };
+                content.Children.Add(headerGrid);
+
+                var header = new TextBlock();
+                header.Classes.Add("header-section");
+                header.Bind(TextBlock.TextProperty, new Binding("Value"));
+                headerGrid.Children.Add(header);
+
+                var meta = new TextBlock();
+                Grid.SetColumn(meta, 1);
+                meta.Classes.Add("meta");
+                meta.Bind(TextBlock.TextProperty, new Binding("Text"));
+                headerGrid.Children.Add(meta);
+
+                var rows = new ItemsControl();
+                rows.Bind(ItemsControl.ItemsSourceProperty, new Binding("ScorecardRows"));
+                rows.ItemTemplate = new FuncDataTemplate<BetaReviewScorecardRowVm>((_, _) => (Control)Build_7(serviceProvider));
+                content.Children.Add(rows);
+
+                return groupBox;
+            }
+
+            public static object Build_7(IServiceProvider serviceProvider)
+            {
+                var rowButton = new Button
+                {
+                    HorizontalAlignment = HorizontalAlignment.Stretch,
+                    HorizontalContentAlignment = HorizontalAlignment.Left,
+                };
+                rowButton.Classes.Add("nav-row");
+                rowButton.Bind(Button.CommandProperty, new Binding("SelectReviewRoundCommand"));
+                rowButton.Bind(Button.CommandParameterProperty, new Binding());
+
+                var content = new StackPanel { Spacing = 4 };
+                rowButton.Content = content;
+
+                var title = new TextBlock();
+                title.Bind(TextBlock.TextProperty, new Binding("Text.Placeholder"));
+                title.Classes.Add("body-primary");
+                title.TextTrimming = TextTrimming.CharacterEllipsis;
+                content.Children.Add(title);
+
+                var description = new TextBlock();
+                description.Bind(TextBlock.TextProperty, new Binding("Text.Description"));
+                description.Classes.Add("chrome-meta");
+                description.Bind(Visual.IsVisibleProperty, new Binding("Text.HasDescription"));
+                description.TextTrimming = TextTrimming.CharacterEllipsis;
+                content.Children.Add(description);
+
+                var processReport = new TextBlock();
+                processReport.Bind(TextBlock.TextProperty, new Binding("Text.ProcessReport"));
+                processReport.Classes.Add("meta");
+                content.Children.Add(processReport);
+
+                var metrics = new ItemsControl();
+                metrics.Bind(ItemsControl.ItemsSourceProperty, new Binding("Text.Actions"));
+                metrics.Bind(ItemsControl.ItemsPanelProperty, metrics.GetResourceObservable("HorizontalWrapItemsPanel"));
+                metrics.ItemTemplate = new FuncDataTemplate<BetaReviewMetricVm>((_, _) => (Control)Build_8(serviceProvider));
+                content.Children.Add(metrics);
+
+                var commentAdded = new TextBlock();
+                commentAdded.Classes.Add("chrome-meta");
+                commentAdded.Bind(Visual.IsVisibleProperty, new Binding("Text.HasProcessReport"));
+                commentAdded.Text = "Comment added";
+                content.Children.Add(commentAdded);
+
+                return rowButton;
+            }
+        }
+    }
+}

@@ -1,0 +1,132 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.VisualTree;
+using System.Collections.Generic;
+using System.Linq;
+using Elvoro.AppDomain.Project;
+using Elvoro.AvaloniaUI.Mvvm;
+using Elvoro.AvaloniaUI.Shell;
+using Elvoro.AvaloniaUI.Shared.Flyouts;
+using Elvoro.AvaloniaUI.Shared.Reordering;
+
+namespace Elvoro.AvaloniaUI.Books.Views;
+
+/// <summary>Story: the project's open books (workspace shells), reorderable.</summary>
+public partial class BooksControl : SectionRootControl<MainWindowViewModel>
+{
+    private Grid? _renamingRow;
+    private TextBox? _renamingBox;
+
+    public BooksControl() : base(false)
+    {
+        InitializeComponent();
+    }
+
+    private void OnBookRowDoubleTapped(object? sender, TappedEventArgs e)
+    {
+        if (sender is Grid row && row.DataContext is MainWindowViewModel.SeriesWorkspaceChoice choice)
+        {
+            BeginRename(row, choice);
+            e.Handled = true;
+        }
+    }
+
+    private void OnBookRowContextRequested(object? sender, ContextRequestedEventArgs e)
+    {
+        if (sender is not Grid row
+            || row.DataContext is not MainWindowViewModel.SeriesWorkspaceChoice choice
+            || Vm is not { } vm)
+            return;
+
+        // The right-clicked row is selected first, so "Delete book" acts on that row and not on
+        // whichever book was selected before.
+        vm.SelectedSeriesWorkspace = choice;
+        var items = new List<Control>
+        {
+            ContextFlyouts.Item("Rename", () => BeginRename(row, choice)),
+            ContextFlyouts.Item("Delete book", vm.DeleteSeriesWorkspaceCommand),
+        };
+        // The event is marked handled only when a menu is actually shown.
+        if (ContextFlyouts.Show(row, items) is not null)
+            e.Handled = true;
+    }
+
+    /// <summary>Swaps a book row's title for an in-place editor; Enter or losing focus commits.</summary>
+    private void BeginRename(Grid row, MainWindowViewModel.SeriesWorkspaceChoice choice)
+    {
+        if (Vm is not { } vm)
+            return;
+        // Closes any rename already open on another row, so only one editor is shown at a time and
+        // the saved row and box always belong together.
+        EndRename();
+        // The rename command works on the selected book, so the row being edited must become the
+        // selection before the commit.
+        vm.SelectedSeriesWorkspace = choice;
+        var title = row.GetVisualDescendants().OfType<TextBlock>().FirstOrDefault(item => item.Classes.Contains("book-title"));
+        var box = row.GetVisualDescendants().OfType<TextBox>().FirstOrDefault();
+        if (title is null || box is null)
+            return;
+        _renamingRow = row;
+        _renamingBox = box;
+        title.IsVisible = false;
+        box.Text = choice.Name;
+        box.IsVisible = true;
+        box.Focus();
+        box.SelectAll();
+    }
+
+    private void OnBookRenameKeyDown(object? sender, KeyEventArgs e)
+    {
+        if (e.Key == Key.Enter)
+        {
+            CommitRename();
+            e.Handled = true;
+        }
+        else if (e.Key == Key.Escape)
+        {
+            EndRename();
+            e.Handled = true;
+        }
+    }
+
+    private void OnBookRenameLostFocus(object? sender, Avalonia.Interactivity.RoutedEventArgs e) => CommitRename();
+
+    private void CommitRename()
+    {
+        // Reads the row and box saved by BeginRename; does nothing once EndRename has cleared
+        // them, so a LostFocus after Enter or Escape never renames twice.
+        if (_renamingRow?.DataContext is MainWindowViewModel.SeriesWorkspaceChoice choice
+            && Vm is { } vm
+            && _renamingBox is { } box)
+        {
+            var name = box.Text?.Trim();
+            // An empty or whitespace-only name is dropped: the editor closes and the old title
+            // stays.
+            if (!string.IsNullOrWhiteSpace(name))
+            {
+                // The trimmed name reaches the command through the view model, which is why the
+                // command is run with a null parameter.
+                vm.WorkspaceRenameText = name;
+                if (vm.RenameSeriesWorkspaceCommand.CanExecute(null))
+                    vm.RenameSeriesWorkspaceCommand.Execute(null);
+            }
+            EndRename();
+        }
+    }
+
+    private void EndRename()
+    {
+        if (_renamingRow is { } row)
+        {
+            var title = row.GetVisualDescendants().OfType<TextBlock>()
+                .FirstOrDefault(item => item.Classes.Contains("book-title"));
+            if (title is not null)
+                title.IsVisible = true;
+        }
+        if (_renamingBox is { } box)
+            box.IsVisible = false;
+        _renamingRow = null;
+        _renamingBox = null;
+    }
+}

@@ -1,0 +1,25 @@
+using Elvoro.AppDomain.Library.Tags.TagItems;
+using Elvoro.AvaloniaUI.Shared.Reordering;
+
+namespace Elvoro.AvaloniaUI.Library.ViewModels.Editing;
+
+public interface ITraitTreeHost : IReorderTarget
+{
+    /// <summary>The keys an item can be restored to (registry order).</summary>
+    IReadOnlyList<TraitKey> AvailableTraitKeys { get; }
+    /// <summary>The restorable catalog rendered as entries, system first.</summary>
+    IReadOnlyList<TraitPickerEntry> AvailableTraitEntries { get; }
+    /// <summary>
+    /// Adds after the anchor item so the new trait lands next to it in the tree.
+    /// </summary>
+    void AddTraitAfter(TraitKey key, Guid anchorId);
+    void AddFolderAfter(string folderName, Guid anchorId);
+    /// <summary>Removes the item and all its descendants; undoable.</summary>
+    void RemoveTraitItem(Guid itemId);
+    /// <summary>
+    /// Batch form of RemoveTraitItem for a multi-selection.
+    /// </summary>
+    void RemoveTraitItems(IReadOnlyList<Guid> itemIds);
+    /// <summary>Renames a trait folder; undoable, idempotent on the same name.</summary>
+    void RenameFolder(Guid folderId, string newName);
+}

@@ -1,0 +1,25 @@
+using System.Diagnostics.CodeAnalysis;
+using Avalonia.Controls;
+using Avalonia.Markup.Xaml;
+
+namespace Elvoro.AvaloniaUI.Library.Views.Editors;
+
+/// <summary>
+/// Code-behind for the metric editor; all editing state lives in the bound
+/// MetricKeyEditorViewModel, not here.
+/// </summary>
+public class MetricKeyEditorView : UserControl
+{
+    public MetricKeyEditorView()
+    {
+        // Without loading the XAML the view stays empty.
+        InitializeComponent(true);
+    }
+
+    [ExcludeFromCodeCoverage, System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.0.5.0")]
+    public void InitializeComponent(bool loadXaml = true)
+    {
+        if (loadXaml)
+            AvaloniaXamlLoader.Load(this);
+    }
+}

@@ -1,0 +1,19 @@
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Elvoro.AvaloniaUI.Library.ViewModels.Editors;
+
+namespace Elvoro.AvaloniaUI.Library.Views.Editors;
+
+/// <summary>
+/// Per-instance tag editor surface. The §11 Tag Library channel settings table
+/// (lib.tag.json-defined channels, configurator-driven or text-key fallback,
+/// profile-default/inherited/set) lands here: each channel's "current value"
+/// once resolved through channel -> descriptor -> profile -> compiled default,
+/// with its ChannelSource (authored override / Profile / Default).
+/// <see cref="TagEditorViewModel"/> is where the per-tag resolve+materialise logic slots in.
+/// </summary>
+public sealed partial class TagEditorView : UserControl
+{
+}

@@ -1,0 +1,228 @@
+using System;
+using Avalonia;
+using Avalonia.Automation;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.Threading;
+using Elvoro.AvaloniaUI.Library.ViewModels.Editing.Scene;
+using Elvoro.AvaloniaUI.Mvvm;
+using Elvoro.AvaloniaUI.Shared.Controls;
+using Elvoro.AvaloniaUI.ViewModels;
+
+namespace Elvoro.AvaloniaUI.Library.Views.SceneEditor.Views;
+
+public partial class SceneMetadataPanel : BoundViewControl<SceneEditorViewModel>
+{
+    public SceneMetadataPanel()
+    {
+        InitializeComponent();
+    }
+
+    /// <summary>
+    /// Each read builds a new template, and the template builds a fresh chip per item, so no
+    /// controls are shared between rows. The row view model reaches every binding below through the
+    /// inherited DataContext.
+    /// </summary>
+    public FuncDataTemplate<SceneMetricRowViewModel> MetricChipTemplate =>
+        new((_, _) => BuildMetricChip());
+
+    /// <summary>
+    /// Chip layout: the chip shows Label and ValueText, and its flyout holds a header, a slider,
+    /// steppers, a hint and a remove button.
+    /// </summary>
+    private Control BuildMetricChip()
+    {
+        var flyoutPanel = new StackPanel
+        {
+            Spacing = 6,
+            Margin = new Thickness(4),
+            MinWidth = 180,
+            HorizontalAlignment = HorizontalAlignment.Center,
+        };
+
+        var headerRow = new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            Spacing = 6,
+            HorizontalAlignment = HorizontalAlignment.Center,
+        };
+
+        var icon = new PhosphorIcon
+        {
+            FontSize = 16,
+            VerticalAlignment = VerticalAlignment.Center,
+        };
+        icon.Bind(PhosphorIcon.IconProperty, new Binding("Icon"));
+        icon.Bind(PhosphorIcon.ForegroundProperty, new Binding("IconBrush"));
+        headerRow.Children.Add(icon);
+
+        var header = new TextBlock
+        {
+            Classes = { "header-group" },
+            VerticalAlignment = VerticalAlignment.Center,
+        };
+        header.Bind(TextBlock.TextProperty, new Binding("Label"));
+        headerRow.Children.Add(header);
+        flyoutPanel.Children.Add(headerRow);
+
+        // With snapping and a tick step of 1, dragging only yields whole values between the bound
+        // Minimum and Maximum.
+        var slider = new Slider
+        {
+            TickFrequency = 1,
+            IsSnapToTickEnabled = true,
+            MinWidth = 150,
+            HorizontalAlignment = HorizontalAlignment.Center,
+        };
+        slider.Bind(RangeBase.MinimumProperty, new Binding("Minimum"));
+        slider.Bind(RangeBase.MaximumProperty, new Binding("Maximum"));
+        // TwoWay binding lets slider drags write Value straight back to the row while the popup is
+        // open.
+        slider.Bind(RangeBase.ValueProperty, new Binding("Value") { Mode = BindingMode.TwoWay });
+        flyoutPanel.Children.Add(slider);
+
+        var stepperRow = new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            Spacing = 4,
+            HorizontalAlignment = HorizontalAlignment.Center,
+        };
+
+        var decrement = new Button
+        {
+            Classes = { "tool", "compact-control", "stepper-control" },
+            Content = "−",
+        };
+        decrement.Bind(Button.CommandProperty, new Binding("DecrementCommand"));
+        stepperRow.Children.Add(decrement);
+
+        var valueBox = new TextBox();
+        // TwoWay binding lets typed text reach ValueText. It is committed on Enter, when the box
+        // loses focus, or when the flyout closes.
+        valueBox.Bind(TextBox.TextProperty, new Binding("ValueText") { Mode = BindingMode.TwoWay });
+        // Keys go to the row first. The event is marked handled only when the row consumed the
+        // key, so other keys keep their default TextBox behaviour.
+        valueBox.KeyDown += OnMetricValueBoxKeyDown;
+        valueBox.LostFocus += OnMetricValueBoxLostFocus;
+        valueBox.Classes.Add("compact-control");
+        valueBox.Classes.Add("stepper-value");
+        stepperRow.Children.Add(valueBox);
+
+        var increment = new Button
+        {
+            Classes = { "tool", "compact-control", "stepper-control" },
+            Content = "+",
+        };
+        increment.Bind(Button.CommandProperty, new Binding("IncrementCommand"));
+        stepperRow.Children.Add(increment);
+        flyoutPanel.Children.Add(stepperRow);
+
+        var hint = new TextBlock
+        {
+            Classes = { "meta" },
+            HorizontalAlignment = HorizontalAlignment.Center,
+            TextAlignment = TextAlignment.Center,
+        };
+        hint.Bind(TextBlock.TextProperty, new Binding("HintText"));
+        flyoutPanel.Children.Add(hint);
+
+        var remove = new Button { Classes = { "ghost-add" } };
+        remove.Bind(Button.CommandProperty, new Binding("RemoveCommand"));
+        // The button content is a TextBlock, so the accessible name is set explicitly for screen
+        // readers.
+        AutomationProperties.SetName(remove, "Remove metric");
+        var removeText = new TextBlock { Text = "Remove metric" };
+        // The brush comes from a resource observable, so it follows theme changes.
+        removeText.Bind(TextBlock.ForegroundProperty, removeText.GetResourceObservable("ButtonDangerBrush"));
+        remove.Content = removeText;
+        flyoutPanel.Children.Add(remove);
+
+        var flyout = new Flyout
+        {
+            Placement = PlacementMode.Bottom,
+            Content = flyoutPanel,
+        };
+        // One shared handler serves every chip. It finds its row through the flyout's content.
+        flyout.Closed += OnMetricValueFlyoutClosed;
+
+        var chip = new Button { Classes = { "chip-button", "color-chip" } };
+        // The whole chip opens the flyout on click, so the tooltip names that action.
+        ToolTip.SetTip(chip, "Set value");
+        chip.Flyout = flyout;
+
+        var chipContent = new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            Spacing = 6,
+        };
+
+        var chipLabel = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
+        chipLabel.Bind(TextBlock.TextProperty, new Binding("Label"));
+        chipLabel.Classes.Add("header-card");
+        // Like the remove text, the brush is resolved from a resource so it follows theme changes.
+        chipLabel.Bind(TextBlock.ForegroundProperty, chipLabel.GetResourceObservable("TextFillColorPrimaryBrush"));
+        chipContent.Children.Add(chipLabel);
+
+        var badgeText = new TextBlock();
+        badgeText.Bind(TextBlock.TextProperty, new Binding("ValueText"));
+        var badge = new Border
+        {
+            Classes = { "badge" },
+            IsHitTestVisible = false,
+            Child = badgeText,
+        };
+        chipContent.Children.Add(badge);
+
+        chip.Content = chipContent;
+        return chip;
+    }
+
+    public void OnMetricValueFlyoutClosed(object? sender, System.EventArgs e)
+    {
+        if (sender is not Flyout flyout)
+            return;
+        // The row's DataContext is read from the flyout content panel. The handler is attached to
+        // the flyout, not to a control in the row, so it has no DataContext of its own.
+        if (flyout.Content is not Control rowView)
+            return;
+        // A row that is no longer editing was already committed or cancelled, so closing does
+        // nothing more.
+        if (rowView.DataContext is not SceneMetricRowViewModel row || !row.IsEditing)
+            return;
+
+        // Closing a Flyout is also what "click outside" does for it. Commit
+        // once even if a button/Enter already closed it.
+        row.CommitEdit();
+    }
+
+    public void OnMetricValueBoxKeyDown(object? sender, KeyEventArgs e)
+    {
+        if (sender is not TextBox { DataContext: SceneMetricRowViewModel row })
+            return;
+
+        if (row.HandleEditorKeyDown(e.Key, e.KeyModifiers))
+            e.Handled = true;
+    }
+
+    // The value text box can lose focus without ever triggering Enter/Escape or a
+    // fresh row click. Commit unless Escape already cancelled the row.
+    public async void OnMetricValueBoxLostFocus(object? sender, RoutedEventArgs e)
+    {
+        if (sender is not TextBox { DataContext: SceneMetricRowViewModel row })
+            return;
+
+        // Same race as the Flyout.Closed handler — commit once only.
+        if (!row.IsEditing)
+            return;
+
+        // async void is required by the event signature, so exceptions thrown after the await are
+        // not observed by the caller.
+        await row.CommitEditFromUiAsync();
+    }
+}

@@ -1,0 +1,32 @@
+using Avalonia.Controls;
+using Avalonia.Markup.Xaml;
+
+namespace Elvoro.AvaloniaUI.Licensing;
+
+/// <summary>Standalone shell for installations with no valid license: shares and exports.</summary>
+public sealed class ExportOnlyWindow : Window
+{
+        public ExportOnlyWindow(ExportOnlyWindowViewModel viewModel)
+    {
+        ArgumentNullException.ThrowIfNull(viewModel);
+        InitializeComponent();
+        // Assigning here raises OnDataContextChanged, which wires the resolver.
+        DataContext = viewModel;
+    }
+
+    protected override void OnDataContextChanged(EventArgs e)
+    {
+        base.OnDataContextChanged(e);
+        if (DataContext is ExportOnlyWindowViewModel vm)
+        {
+            // Runs on every assignment of a matching view model; any other or null context leaves
+            // the previous resolver.
+            vm.Shell.WindowResolver = () => this;
+        }
+    }
+
+    private void InitializeComponent()
+    {
+        AvaloniaXamlLoader.Load(this);
+    }
+}

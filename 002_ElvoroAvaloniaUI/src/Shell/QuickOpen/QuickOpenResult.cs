@@ -1,0 +1,3 @@
+using Elvoro.Core.Ids;
+
+namespace Elvoro.AvaloniaUI.Shell.QuickOpen;

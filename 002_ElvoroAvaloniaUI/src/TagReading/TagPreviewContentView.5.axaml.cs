@@ -1,0 +1,5 @@
+namespace Elvoro.AvaloniaUI.TagReading;
+
+public partial class TagPreviewContentView : Avalonia.Controls.UserControl
+{
+}

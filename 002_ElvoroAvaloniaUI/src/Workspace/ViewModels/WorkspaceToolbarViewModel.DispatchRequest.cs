@@ -1,0 +1,17 @@
+using System;
+using Avalonia.Media;
+using CommunityToolkit.Mvvm.Input;
+using Elvoro.Commands.Requests;
+using Elvoro.AppDomain.Workspace.Support.Properties;
+using Elvoro.AppDomain.Workspace.Support.Workspace;
+
+namespace Elvoro.AvaloniaUI.Workspace.ViewModels;
+
+/// <summary>
+/// Toolbar request value; Color and ThemeName default to null, so an action that needs neither can
+/// be sent alone.
+/// </summary>
+public readonly record struct WorkspaceToolbarRequest(
+    WorkspaceToolbarAction Action,
+    ItemColor? Color = null,
+    string? ThemeName = null);

@@ -1,0 +1,18 @@
+namespace Elvoro.Core.Ids;
+
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+/// <summary>
+/// Writes ids as plain GUID strings and as property names, so these ids can serve as dictionary
+/// keys.
+/// </summary>
+public sealed class EntityIdJsonConverter<T> : JsonConverter<T>
+    where T : struct, IEntityId<T>
+{
+    public override void Write(Utf8JsonWriter writer, T value, JsonSerializerOptions options) => writer.WriteStringValue(value.Value);
+    /// <summary>
+    /// Guid.ToString() gives the same hyphenated form that WriteStringValue writes for a value.
+    /// </summary>
+    public override void WriteAsPropertyName(Utf8JsonWriter writer, T value, JsonSerializerOptions options) => writer.WritePropertyName(value.Value.ToString());
+}

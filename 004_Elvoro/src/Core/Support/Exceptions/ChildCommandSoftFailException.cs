@@ -1,0 +1,11 @@
+using Elvoro.Core.CommandCore;
+
+namespace Elvoro.Core.Support.Exceptions;
+
+/// <summary>
+/// Carries the CommandResult of a child command that failed softly.
+/// </summary>
+public sealed class ChildCommandSoftFailException : Exception
+{
+    public CommandResult Result { get; }
+}

@@ -1,0 +1,18 @@
+using System;
+using System.Collections.Generic;
+using Elvoro.Persistence.Dtos.Shared.Refs;
+using Elvoro.Persistence.Interfaces;
+
+namespace Elvoro.Persistence.Dtos.Library;
+
+// Library explorer folder for scenes; ordered membership list.
+public sealed class SceneFolderDto : IDto
+{
+	public Guid Id { get; init; }
+	public string Name { get; init; } = string.Empty;
+	public List<SceneExploreRefDto> Items { get; init; } = [];
+	public string? IconGlyph { get; init; }
+	public string? IconWeight { get; init; }
+	public string? IconColorHex { get; init; }
+	public Guid? IconAssetId { get; init; }
+}

@@ -1,0 +1,20 @@
+namespace Elvoro.Persistence.Dtos.Shared.Kinds;
+
+/// <summary>Durable recycle-bin object kind (PERSISTENCE_UNIFICATION § 3 rule 5).</summary>
+public enum RecycledPlacementKind
+{
+    TagFolder,
+    SceneFolder,
+    TraitKeyFolder,
+    Tag,
+    Marker,
+    MetricKey,
+    Outcome,
+    BackgroundNote,
+    BackgroundNoteFolder,
+    LibraryDefinitionFolder,
+    TagType,
+    ImageAsset,
+    AssetFolder,
+    SceneData
+}

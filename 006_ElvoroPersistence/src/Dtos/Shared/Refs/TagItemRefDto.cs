@@ -1,0 +1,14 @@
+namespace Elvoro.Persistence.Dtos.Shared.Refs;
+
+using System;
+
+using Elvoro.Persistence.Dtos.Shared.Kinds;
+
+/// <summary>
+/// The Kind value tells which collection Id should be looked up in.
+/// </summary>
+public sealed class TagItemRefDto
+{
+    public TagItemKind Kind { get; init; }
+    public Guid Id { get; init; }
+}

@@ -1,0 +1,8 @@
+using Elvoro.Viewer.Contracts.Shared;
+
+namespace Elvoro.Viewer.Contracts.Media;
+
+/// <summary>
+/// Equality compares the Assets array by reference, not by its elements.
+/// </summary>
+public sealed record ViewerAssetInventory(ViewerAsset[] Assets);

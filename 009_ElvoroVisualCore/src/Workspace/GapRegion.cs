@@ -1,0 +1,9 @@
+using Elvoro.Model;
+using Elvoro.VisualCore.Geometry;
+
+namespace Elvoro.VisualCore.Workspace;
+
+/// <summary>
+/// Pixel span of one gap in the workspace, with its kind.
+/// </summary>
+public readonly record struct GapRegion(int LeftPx, int RightPx, GapKind Kind);
