@@ -6,7 +6,8 @@ using Elvoro.Viewer.Contracts.Workspace;
 
 namespace Elvoro.Viewer.Contracts;
 
-[JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase, RespectRequiredConstructorParameters = true)]
+[JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase, RespectRequiredConstructorParameters = true,
+    Converters = [typeof(ViewerReaderReactionJsonConverter)])]
 [JsonSerializable(typeof(ViewerArtifactManifest))]
 [JsonSerializable(typeof(ViewerSceneDetail[]))]
 [JsonSerializable(typeof(WorkspaceViewerSnapshot))]

@@ -1,5 +1,3 @@
-using Elvoro.Viewer.Contracts.Shared;
-
 namespace Elvoro.Viewer.Contracts.Media;
 
 /// <summary>

@@ -1,5 +1,4 @@
 using System;
-using Elvoro.Viewer.Contracts.Shared;
 
 namespace Elvoro.Viewer.Contracts.Review;
 

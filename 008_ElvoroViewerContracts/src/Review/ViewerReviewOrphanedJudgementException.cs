@@ -6,7 +6,7 @@ namespace Elvoro.Viewer.Contracts.Review;
 /// <summary>Reports one judgement whose publication-time question is absent from the restored series.</summary>
 public sealed class ViewerReviewOrphanedJudgementException(
     Guid judgementId, Guid questionId, Guid sceneDesignId, Guid mainTimelineId)
-    : InvalidDataException($"Judgement {judgementId} cites question {questionId.ToString("D").ToUpperInvariant()} that is no longer present in this series.")
+    : SystemException($"Judgement {judgementId} cites question {questionId.ToString("D").ToUpperInvariant()} that is no longer present in this series.")
 {
     /// <summary>The orphaned judgement.</summary>
     public Guid JudgementId => judgementId;

@@ -193,7 +193,7 @@ internal static class DocumentsValidator
             ValidationGuards.ValidateTextAnnotations(document.Text, document.Annotations, tagIds, backgroundNoteIds);
             ValidationGuards.ValidateDraftComments(document.Text, document.Comments);
             // Viewer Scene manuscript is one complete document; a real Scene has exactly one.
-            if (document.Kind == ViewerDocumentKind.SceneManuscript && !sceneManuscriptCount.Add(document.SceneId))
+            if (document.Kind == ViewerDocumentKind.Manuscript && !sceneManuscriptCount.Add(document.SceneId))
             {
                 throw new InvalidDataException("Viewer scene manuscript coverage is incomplete.");
             }

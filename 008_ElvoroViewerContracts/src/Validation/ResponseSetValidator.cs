@@ -133,10 +133,10 @@ internal static class ResponseSetValidator
                 throw new InvalidDataException("Viewer response answers a question the review does not ask.");
             }
             // The answer's target must match the question's declared
-            // scope exactly: a review-scope question carries no target at
+            // scope exactly: a whole-story question carries no target at
             // all; a level question carries a target of that level; a
             // target question carries its one target.
-            var scopeMatches = question.ScopeKind == ViewerReviewQuestionScopeKind.Review
+            var scopeMatches = question.ScopeKind == ViewerReviewQuestionScopeKind.WholeStory
                 ? answer.Target == null
                 : answer.Target is { TargetLevelKey: { } level } target && targetKeys.Contains(target)
                     && string.Equals(level, question.ScopeLevelKey, StringComparison.Ordinal)
@@ -147,7 +147,7 @@ internal static class ResponseSetValidator
             }
         }
         // A question may be answered once per target, so a level-scope question can have one
-        // answer for each target in its level. A review-scope question, which has a null target,
+        // answer for each target in its level. A whole-story question, which has a null target,
         // can have only one.
         if (responseSet.QuestionAnswers.Select(answer => (answer.QuestionId, answer.Target)).Distinct().Count()
             != responseSet.QuestionAnswers.Length)

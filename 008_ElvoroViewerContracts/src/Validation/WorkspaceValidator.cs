@@ -37,9 +37,9 @@ internal static class WorkspaceValidator
             snapshot.Focuses,
             lanesByArea,
             interactiveIds);
-        // A root focus is optional, but when set it must name a known focus in the Track area.
+        // A root focus is optional, but when set it must name a known focus in the Story area.
         if (snapshot.RootFocusId is { } rootFocusId
-            && (!focusesById.TryGetValue(rootFocusId, out WorkspaceViewerFocus? root) || root.Area != WorkspaceViewerArea.Track))
+            && (!focusesById.TryGetValue(rootFocusId, out WorkspaceViewerFocus? root) || root.Area != WorkspaceViewerArea.Story))
         {
             throw new InvalidDataException("Viewer Workspace root Focus reference is invalid.");
         }
@@ -108,12 +108,12 @@ internal static class WorkspaceValidator
         // A second pass so a fork source may point at a focus listed later in the collection.
         foreach (WorkspaceViewerFocus focus in focuses)
         {
-            // A fork source is allowed only on a Track choice focus and must name another Track
+            // A fork source is allowed only on a Story choice focus and must name another Story
             // focus.
             if (focus.ForkSourceId is { } source
-                && (!focus.IsChoice || focus.Area != WorkspaceViewerArea.Track
+                && (!focus.IsChoice || focus.Area != WorkspaceViewerArea.Story
                     || !byId.TryGetValue(source, out WorkspaceViewerFocus? sourceFocus)
-                    || sourceFocus.Area != WorkspaceViewerArea.Track))
+                    || sourceFocus.Area != WorkspaceViewerArea.Story))
             {
                 throw new InvalidDataException("Viewer Workspace legacy fork source is invalid.");
             }
@@ -250,7 +250,7 @@ internal static class WorkspaceValidator
             // A size mismatch after building the set means a choice id was listed twice.
             if (choices.Count != entry.PickedChoiceFocusIds.Length
                 || choices.Any(id => !focusesById.TryGetValue(id, out WorkspaceViewerFocus? focus)
-                    || focus.Area != WorkspaceViewerArea.Track || !focus.IsChoice))
+                    || focus.Area != WorkspaceViewerArea.Story || !focus.IsChoice))
             {
                 throw new InvalidDataException("Viewer Workspace Timeline Choice membership is invalid.");
             }
