@@ -1310,7 +1310,7 @@ public static class WorkspaceRouteComposer
 
     private static WorkspaceConnectorTargetEntry ResolveEntryKind(RouteConnectorInput connector)
     {
-        if (connector.EntryKind != WorkspaceConnectorTargetEntry.Unknown)
+        if (connector.EntryKind != WorkspaceConnectorTargetEntry.Auto)
         {
             return connector.EntryKind;
         }

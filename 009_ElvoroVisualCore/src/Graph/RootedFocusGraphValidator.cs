@@ -71,7 +71,7 @@ public static class RootedFocusGraphValidator
             if (!fromExists)
             {
                 issues.Add(new FocusGraphValidationIssue(
-                    FocusGraphIssueCode.MissingConnectionSource,
+                    FocusGraphIssueCode.UnknownConnectionSource,
                     FromId: edge.FromId,
                     ToId: edge.ToId));
             }
@@ -79,7 +79,7 @@ public static class RootedFocusGraphValidator
             if (!toExists)
             {
                 issues.Add(new FocusGraphValidationIssue(
-                    FocusGraphIssueCode.MissingConnectionTarget,
+                    FocusGraphIssueCode.UnknownConnectionTarget,
                     FromId: edge.FromId,
                     ToId: edge.ToId));
             }
@@ -96,7 +96,7 @@ public static class RootedFocusGraphValidator
             if (toExists && (edge.MergeOffset < 0 || edge.MergeOffset >= nodeById[edge.ToId].Length))
             {
                 issues.Add(new FocusGraphValidationIssue(
-                    FocusGraphIssueCode.InvalidMergeOffset,
+                    FocusGraphIssueCode.MergePointOutsideTargetFocus,
                     FromId: edge.FromId,
                     ToId: edge.ToId));
             }
@@ -137,14 +137,14 @@ public static class RootedFocusGraphValidator
         if (graph.Nodes.IsEmpty)
         {
             if (graph.RootFocusId is { } emptyRootId)
-                issues.Add(new FocusGraphValidationIssue(FocusGraphIssueCode.MissingRootFocus, emptyRootId));
+                issues.Add(new FocusGraphValidationIssue(FocusGraphIssueCode.UnknownRoot, emptyRootId));
 
             return null;
         }
 
         if (graph.RootFocusId is not { } rootFocusId)
         {
-            issues.Add(new FocusGraphValidationIssue(FocusGraphIssueCode.EmptyRootFocusId));
+            issues.Add(new FocusGraphValidationIssue(FocusGraphIssueCode.MissingRoot));
             return null;
         }
 
@@ -153,7 +153,7 @@ public static class RootedFocusGraphValidator
         if (nodeById.TryGetValue(rootFocusId, out FocusGraphNode rootNode))
             return rootNode;
 
-        issues.Add(new FocusGraphValidationIssue(FocusGraphIssueCode.MissingRootFocus, rootFocusId));
+        issues.Add(new FocusGraphValidationIssue(FocusGraphIssueCode.UnknownRoot, rootFocusId));
         return null;
     }
 

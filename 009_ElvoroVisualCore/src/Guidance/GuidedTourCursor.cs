@@ -6,14 +6,31 @@ namespace Elvoro.VisualCore.Guidance;
 /// existing Learn section and diagnostic cue that already explain and show the capability;
 /// they never duplicate them.
 /// </summary>
-public sealed record GuidedTourStep(
-    string Id,
-    string Title,
-    string Capability,
-    string Evidence,
-    string TryThis,
-    string SectionId,
-    string CueId);
+public sealed record GuidedTourStep
+{
+    /// <summary>
+    /// The guide content names its arguments after what the card tells the learner: what the
+    /// capability does, the internals that prove it, where to try it, and the control it points at.
+    /// </summary>
+    public GuidedTourStep(string id, string title, string whatItDoes, string internals, string trySection, string sectionId, string controlId)
+    {
+        Id = id;
+        Title = title;
+        Capability = whatItDoes;
+        Evidence = internals;
+        TryThis = trySection;
+        SectionId = sectionId;
+        CueId = controlId;
+    }
+
+    public string Id { get; init; }
+    public string Title { get; init; }
+    public string Capability { get; init; }
+    public string Evidence { get; init; }
+    public string TryThis { get; init; }
+    public string SectionId { get; init; }
+    public string CueId { get; init; }
+}
 
 /// <summary>
 /// Which card of which chapter the learner is on. Pure navigation state: "watch this thing"

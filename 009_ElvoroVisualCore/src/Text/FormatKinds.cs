@@ -12,9 +12,9 @@ public static class FormatKinds
     /// Toggle kinds are on or off; valued kinds such as TextColor and Highlight also carry a value.
     /// </summary>
     public static bool IsToggleInline(FormatKind kind) => kind is
-        FormatKind.Bold or FormatKind.Italic or FormatKind.Strike or FormatKind.UnderlineFormat;
+        FormatKind.Bold or FormatKind.Italic or FormatKind.Strikethrough or FormatKind.Underline;
 
-    public static bool IsValuedInline(FormatKind kind) => kind is
+    public static bool IsValuedInline(this FormatKind kind) => kind is
         FormatKind.TextColor or FormatKind.Highlight;
 
     /// <summary>
@@ -23,30 +23,30 @@ public static class FormatKinds
     public static bool IsParagraph(FormatKind kind) => kind is
         FormatKind.Title or
         FormatKind.Heading1 or FormatKind.Heading2 or FormatKind.Heading3 or
-        FormatKind.Quote or FormatKind.ConnectorHeading or FormatKind.Action or
-        FormatKind.BulletList or FormatKind.NumberedList or
-        FormatKind.Character or FormatKind.Dialogue or FormatKind.Parenthetical or FormatKind.Parentheticals or
-        FormatKind.AlignLeft or FormatKind.AlignCenter or FormatKind.AlignRight;
+        FormatKind.SceneBreak or FormatKind.SceneHeading or FormatKind.ScreenAction or
+        FormatKind.Bullet or FormatKind.Numbered or
+        FormatKind.Character or FormatKind.Dialogue or FormatKind.Parenthetical or FormatKind.Transition or
+        FormatKind.AlignJustify or FormatKind.AlignCenter or FormatKind.AlignRight;
 
     /// <summary>
     /// Paragraph formatting that turns a paragraph into a list item.
     /// </summary>
     public static bool IsList(FormatKind kind) =>
-        kind is FormatKind.BulletList or FormatKind.NumberedList;
+        kind is FormatKind.Bullet or FormatKind.Numbered;
 
     /// <summary>
     /// Screenplay kinds are also paragraph kinds; keep both lists in step when adding one.
     /// </summary>
     public static bool IsScreenplay(FormatKind kind) => kind is
-        FormatKind.Character or FormatKind.Dialogue or FormatKind.Parenthetical or FormatKind.Parentheticals or
-        FormatKind.ConnectorHeading or FormatKind.Action;
+        FormatKind.Character or FormatKind.Dialogue or FormatKind.Parenthetical or FormatKind.Transition or
+        FormatKind.SceneHeading or FormatKind.ScreenAction;
 
     /// <summary>
     /// Paragraph formatting that repositions a paragraph horizontally but does not
     /// affect its structural purpose. Alignment is independent of paragraph semantics.
     /// </summary>
     public static bool IsAlignment(FormatKind kind) =>
-        kind is FormatKind.AlignLeft or FormatKind.AlignCenter or FormatKind.AlignRight;
+        kind is FormatKind.AlignJustify or FormatKind.AlignCenter or FormatKind.AlignRight;
 
     /// <summary>
     /// Paragraph kinds that define a paragraph's role: excludes alignment and list kinds, but

@@ -1,6 +1,6 @@
 namespace Elvoro.VisualCore.Text;
 
-public readonly record struct FormatRun(FormatKind Kind, int Start, int Length, int IndentLevel)
+public record struct FormatRun(FormatKind Kind, int Start, int Length, int IndentLevel)
 {
     /// <summary>
     /// Exclusive end: a run covers Start through End - 1.

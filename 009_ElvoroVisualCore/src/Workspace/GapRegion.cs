@@ -1,4 +1,3 @@
-using Elvoro.Model;
 using Elvoro.VisualCore.Geometry;
 
 namespace Elvoro.VisualCore.Workspace;
