@@ -159,14 +159,14 @@ public sealed class InspectorService : IAgentEndpoint
         Dictionary<string, bool> tools = BuildTools(capabilities);
 
         return new CapabilitiesDto(
-            ServerName: "XamlMcp.Avalonia",
+            Product: "XamlMcp.Avalonia",
             // Reuse the single-sourced assembly informational version rather than hardcoding it here.
-            Version: typeof(InspectorService).Assembly
+            ProductVersion: typeof(InspectorService).Assembly
                 .GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion
                 ?? "0.0.0",
             ProtocolVersion: 1,
-            Toolkit: "avalonia",
-            ToolkitVersion: capabilities.AvaloniaVersion,
+            FrameworkId: "avalonia",
+            FrameworkVersion: capabilities.AvaloniaVersion,
             Tools: tools);
     }
 
@@ -210,14 +210,14 @@ public sealed class InspectorService : IAgentEndpoint
             if (!entry.Enabled)
             {
                 throw new InspectorRpcException(
-                    InspectorErrorCode.CapabilityDisabled,
+                    InspectorErrorCode.UnsupportedCapability,
                     $"Capability '{entry.CapabilityKey}' is unavailable.");
             }
 
             return entry.Handler(request, cancellationToken);
         }
 
-        throw new InspectorRpcException(InspectorErrorCode.UnknownMethod, $"Unknown method '{request.Method}'.");
+        throw new InspectorRpcException(InspectorErrorCode.MethodNotFound, $"Unknown method '{request.Method}'.");
     }
 
     /// <summary>

@@ -38,12 +38,12 @@ public sealed record ActionRequest
 
 /// <summary>Result of <c>xaml/action</c>: the post-gesture state and what changed.</summary>
 /// <param name="Pattern">The gesture performed, echoed so a caller that left it empty sees it.</param>
-/// <param name="State">The affordance's state after the gesture.</param>
+/// <param name="State">The affordance's state after the gesture; null for gestures that leave none (invoke, scroll, command).</param>
 /// <param name="Digest">What changed (may be empty)</param>
 /// <param name="Snapshot">Present when the request asked to observe.</param>
 public sealed record ActionResult(
     string Pattern,
-    ValueDto State,
+    ValueDto? State = null,
     ChangeDigestDto? Digest = null,
     ObservedSnapshotDto? Snapshot = null);
 

@@ -16,5 +16,6 @@ public enum InspectorErrorCode
     Unauthenticated = 1009,
     InvalidQuery = 1010,
     MethodNotFound = 1011,
-    UnsupportedCapability = 1012
+    UnsupportedCapability = 1012,
+    InvalidParams = 1013
 }

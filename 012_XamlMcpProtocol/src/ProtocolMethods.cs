@@ -20,4 +20,6 @@ public static class ProtocolMethods
     public const string GetAssets = "getAssets";
     public const string OpenAsset = "openAsset";
     public const string GetCapabilities = "getCapabilities";
+    /// <summary>The first request on a connection; every other method is refused until it succeeds.</summary>
+    public const string Authenticate = "authenticate";
 }

@@ -20,5 +20,7 @@ public enum ValueKind
     ControlRef,
     Collection,
     Complex,
+    /// <summary>Reading the value threw; Summary names the exception.</summary>
+    Error,
     Unset
 }

@@ -68,26 +68,26 @@ public sealed class AssetService
         // size argument.
         if (!Uri.TryCreate(request.Uri, UriKind.Absolute, out var just))
         {
-            throw new InspectorRpcException(InspectorErrorCode.BadRequest,
+            throw new InspectorRpcException(InspectorErrorCode.InvalidParams,
                 "'" + request.Uri + "' is not a valid absolute URI.");
         }
 
         if (!string.Equals(just.Scheme, "avares", StringComparison.OrdinalIgnoreCase))
         {
-            throw new InspectorRpcException(InspectorErrorCode.BadRequest,
+            throw new InspectorRpcException(InspectorErrorCode.InvalidParams,
                 "Only avares:// assets are served (got scheme '" + just.Scheme + "').");
         }
 
         if (!AssetLoader.Exists(just, null))
         {
-            throw new InspectorRpcException(InspectorErrorCode.BadRequest,
+            throw new InspectorRpcException(InspectorErrorCode.InvalidParams,
                 "Asset '" + request.Uri + "' does not exist.");
         }
 
         // A maxBytes of zero is allowed; it succeeds only for an empty asset.
         if (request.MaxBytes < 0)
         {
-            throw new InspectorRpcException(InspectorErrorCode.BadRequest,
+            throw new InspectorRpcException(InspectorErrorCode.InvalidParams,
                 $"maxBytes must be non-negative (got {request.MaxBytes}).");
         }
 
@@ -110,7 +110,7 @@ public sealed class AssetService
 
         if (filled > effectiveMax)
         {
-            throw new InspectorRpcException(InspectorErrorCode.ExportTooLarge,
+            throw new InspectorRpcException(InspectorErrorCode.TooLarge,
                 $"Asset '{request.Uri}' exceeds the {effectiveMax}-byte cap (at least {filled} bytes).");
         }
 
@@ -118,8 +118,8 @@ public sealed class AssetService
         var bytes = buffer[..filled];
         return new OpenAssetResult(
             Uri: request.Uri,
-            MimeType: MimeTypes.ForExtension(just.AbsolutePath),
-            ByteSize: bytes.LongLength,
-            Bytes: bytes);
+            ContentType: MimeTypes.ForExtension(just.AbsolutePath),
+            Length: bytes.LongLength,
+            Data: bytes);
     }
 }

@@ -20,7 +20,7 @@ internal static class StyleDiagnosticsCompat
             "appliedStyleFrames",
             () =>
             {
-                var getDiagnostic = typeof(AvaloniaObjectExtensions).GetMethod(
+                var getDiagnostic = typeof(global::Avalonia.Diagnostics.AvaloniaObjectExtensions).GetMethod(
                     "GetValueStoreDiagnostic", new[] { typeof(AvaloniaObject) })
                     ?? throw new MissingMemberException("AvaloniaObjectExtensions.GetValueStoreDiagnostic not found.");
 

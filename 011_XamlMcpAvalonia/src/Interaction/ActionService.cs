@@ -32,9 +32,9 @@ public sealed class ActionService
     {
         var obj = _nodes.Resolve(request.Ref);
         // Only Control has an automation peer here, so any other node type is rejected as
-        // InvalidArgument before a peer is created.
+        // InvalidParams before a peer is created.
         var control = obj as Control
-            ?? throw new InspectorRpcException(InspectorErrorCode.InvalidArgument,
+            ?? throw new InspectorRpcException(InspectorErrorCode.InvalidParams,
                 $"node {obj.GetType().Name} is not a Control");
 
         if (request.Pattern == "command")
@@ -54,7 +54,7 @@ public sealed class ActionService
             "collapse" => ExpandCollapse(peer, control, expand: false),
             "select" or "addToSelection" or "removeFromSelection" => SelectionItem(peer, control, request.Pattern),
             "scroll" => Scroll(peer, control, request),
-            _ => throw new InspectorRpcException(InspectorErrorCode.InvalidArgument, $"Unknown action pattern '{request.Pattern}'."),
+            _ => throw new InspectorRpcException(InspectorErrorCode.InvalidParams, $"Unknown action pattern '{request.Pattern}'."),
         };
     }
 
@@ -78,7 +78,7 @@ public sealed class ActionService
         var provider = RequireProvider<IValueProvider>(peer, control, "value");
         if (provider.IsReadOnly)
         {
-            throw new InspectorRpcException(InspectorErrorCode.Unsupported,
+            throw new InspectorRpcException(InspectorErrorCode.NotSettable,
                 $"value is read-only on {control.GetType().Name}");
         }
 
@@ -91,18 +91,18 @@ public sealed class ActionService
     {
         var provider = RequireProvider<IRangeValueProvider>(peer, control, "rangeValue");
         // Parsing uses the invariant culture, so "2.5" means two and a half whatever the host
-        // locale, and a comma-decimal string fails as InvalidArgument.
+        // locale, and a comma-decimal string fails as InvalidParams.
         if (!double.TryParse(request.Args?.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out var number))
         {
-            throw new InspectorRpcException(InspectorErrorCode.InvalidArgument,
+            throw new InspectorRpcException(InspectorErrorCode.InvalidParams,
                 $"rangeValue requires a numeric Args.Text; got '{request.Args?.Text}'.");
         }
 
-        // The argument is checked before read-only, so a bad number reports InvalidArgument even
+        // The argument is checked before read-only, so a bad number reports InvalidParams even
         // on a read-only control.
         if (provider.IsReadOnly)
         {
-            throw new InspectorRpcException(InspectorErrorCode.Unsupported,
+            throw new InspectorRpcException(InspectorErrorCode.NotSettable,
                 $"rangeValue is read-only on {control.GetType().Name}");
         }
 
@@ -144,7 +144,7 @@ public sealed class ActionService
     private static ActionResult Scroll(AutomationPeer peer, Control control, ActionRequest request)
     {
         // Both percents are checked before any provider lookup, so an out-of-range value is
-        // InvalidArgument even where scroll is unsupported.
+        // InvalidParams even where scroll is unsupported.
         ValidateScrollPercent(request.ScrollHorizontal, "scrollHorizontal");
         ValidateScrollPercent(request.ScrollVertical, "scrollVertical");
         var provider = ActionPatterns.ResolveWorkingScrollProvider(peer);
@@ -154,11 +154,11 @@ public sealed class ActionService
             // broken on this control" with a recovery-oriented reason.
             if (peer.GetProvider<IScrollProvider>() is null)
             {
-                throw new InspectorRpcException(InspectorErrorCode.Unsupported,
+                throw new InspectorRpcException(InspectorErrorCode.UnsupportedCapability,
                     $"pattern 'scroll' is unsupported on {control.GetType().Name}");
             }
 
-            throw new InspectorRpcException(InspectorErrorCode.Unsupported,
+            throw new InspectorRpcException(InspectorErrorCode.CannotExecute,
                 $"scroll cannot execute on {control.GetType().Name}: ItemsControlAutomationPeer does not forward "
                 + "scroll to its inner ScrollViewer (upstream Avalonia gap); use input wheel instead.");
         }
@@ -173,7 +173,7 @@ public sealed class ActionService
         }
         catch (System.InvalidOperationException e)
         {
-            throw new InspectorRpcException(InspectorErrorCode.Unsupported,
+            throw new InspectorRpcException(InspectorErrorCode.CannotExecute,
                 $"scroll cannot execute on {control.GetType().Name}: {e.GetType().Name}");
         }
 
@@ -185,7 +185,7 @@ public sealed class ActionService
         // Null passes; NaN also fails here, since it is neither >= 0 nor <= 100.
         if (percent is double v && !(v is >= 0 and <= 100))
         {
-            throw new InspectorRpcException(InspectorErrorCode.InvalidArgument,
+            throw new InspectorRpcException(InspectorErrorCode.InvalidParams,
                 $"{name} must be between 0 and 100 (or omitted for no scroll); got {v}.");
         }
     }
@@ -196,7 +196,7 @@ public sealed class ActionService
         var provider = peer.GetProvider<T>();
         if (provider is null)
         {
-            throw new InspectorRpcException(InspectorErrorCode.Unsupported,
+            throw new InspectorRpcException(InspectorErrorCode.UnsupportedCapability,
                 $"pattern '{pattern}' is unsupported on {control.GetType().Name}");
         }
 
@@ -221,15 +221,15 @@ public sealed class ActionService
 
         if (slots.Count == 0)
         {
-            throw new InspectorRpcException(InspectorErrorCode.Unsupported, $"no command slot on {control.GetType().Name}");
+            throw new InspectorRpcException(InspectorErrorCode.UnsupportedCapability, $"no command slot on {control.GetType().Name}");
         }
 
-        // Several matches fail with AmbiguousTarget and list Owner.Name for each, so the caller
+        // Several matches fail with AmbiguousCommand and list Owner.Name for each, so the caller
         // can retry with CommandOwner or CommandProperty.
         if (slots.Count > 1)
         {
             var names = string.Join(", ", slots.Select(slot => $"{slot.command.OwnerType.Name}.{slot.command.Name}"));
-            throw new InspectorRpcException(InspectorErrorCode.AmbiguousTarget, $"several command slots on {control.GetType().Name}: {names}");
+            throw new InspectorRpcException(InspectorErrorCode.AmbiguousCommand, $"several command slots on {control.GetType().Name}: {names}");
         }
 
         var (property2, parameter) = slots[0];
@@ -238,7 +238,7 @@ public sealed class ActionService
         var command = (ICommand?)control.GetValue(property2);
         if (command is null)
         {
-            throw new InspectorRpcException(InspectorErrorCode.Unsupported,
+            throw new InspectorRpcException(InspectorErrorCode.CannotExecute,
                 $"{property2.OwnerType.Name}.{property2.Name} is null on {control.GetType().Name}");
         }
 
@@ -254,13 +254,13 @@ public sealed class ActionService
         }
         catch (System.Exception e)
         {
-            throw new InspectorRpcException(InspectorErrorCode.Unsupported,
+            throw new InspectorRpcException(InspectorErrorCode.CannotExecute,
                 $"CanExecute threw for {property2.OwnerType.Name}.{property2.Name}: {e.GetType().Name}");
         }
 
         if (!ok)
         {
-            throw new InspectorRpcException(InspectorErrorCode.Unsupported,
+            throw new InspectorRpcException(InspectorErrorCode.CannotExecute,
                 $"CanExecute returned false for {property2.OwnerType.Name}.{property2.Name}");
         }
 

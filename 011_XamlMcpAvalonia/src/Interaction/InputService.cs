@@ -56,7 +56,7 @@ public sealed class InputService {
         if (request.Mechanism == "raw") {
             EnsureRawInputAvailable(this._compat.Capabilities);
             if (request.Kind == "wheel") {
-                throw new InspectorRpcException(InspectorErrorCode.InputRawUnavailable,
+                throw new InspectorRpcException(InspectorErrorCode.UnsupportedCapability,
                     "input-raw does not support wheel: the M2 shim has no raw-wheel constructor. "
                     + "Use mechanism 'routed'.");
             }
@@ -77,7 +77,7 @@ public sealed class InputService {
     /// <summary>Throws when raw input cannot work.</summary>
     public static void EnsureRawInputAvailable(CompatCapabilities capabilities) {
         if (!capabilities.RawInput) {
-            throw new InspectorRpcException(InspectorErrorCode.InputRawUnavailable,
+            throw new InspectorRpcException(InspectorErrorCode.UnsupportedCapability,
                 "input-raw is unavailable: the compat shim could not resolve raw input on this Avalonia line.");
         }
 
@@ -140,9 +140,9 @@ public sealed class InputService {
                 // Press and release carry separate timestamps from the same monotonic tick
                 // counter, so they are in order and may be equal.
                 this._compat.SendRawInput.Require()(root,
-                    this._compat.CreatePointerEvent.Require()(inputRoot, pressed, point, modifiers, timestamp: (ulong)Environment.TickCount64));
+                    this._compat.CreatePointerEvent.Require()(inputRoot, pressed, point, modifiers, (ulong)Environment.TickCount64));
                 this._compat.SendRawInput.Require()(root,
-                    this._compat.CreatePointerEvent.Require()(inputRoot, released, point, modifiers, timestamp: (ulong)Environment.TickCount64));
+                    this._compat.CreatePointerEvent.Require()(inputRoot, released, point, modifiers, (ulong)Environment.TickCount64));
 
                 return Describe("raw", request.Kind, root);
             }
@@ -150,7 +150,7 @@ public sealed class InputService {
                 var (root, point, _) = this.ResolvePointerTarget(request);
                 var inputRoot = this._compat.GetInputRoot.Require()(root);
                 this._compat.SendRawInput.Require()(root,
-                    this._compat.CreatePointerEvent.Require()(inputRoot, RawPointerKind.Move, point, modifiers, timestamp: (ulong)Environment.TickCount64));
+                    this._compat.CreatePointerEvent.Require()(inputRoot, RawPointerKind.Move, point, modifiers, (ulong)Environment.TickCount64));
                 return Describe("raw", request.Kind, root);
             }
             case "key": {
@@ -165,10 +165,10 @@ public sealed class InputService {
                 DispatchKeyDirection(request.Direction,
                     down: () => this._compat.SendRawInput.Require()(root,
                         this._compat.CreateKeyEvent.Require()(inputRoot, RawKeyKind.KeyDown,
-                            key, modifiers, physicalKey, text: null, timestamp: (ulong)Environment.TickCount64)),
+                            key, modifiers, physicalKey, null, (ulong)Environment.TickCount64)),
                     up: () => this._compat.SendRawInput.Require()(root,
                         this._compat.CreateKeyEvent.Require()(inputRoot, RawKeyKind.KeyUp,
-                            key, modifiers, physicalKey, text: null, timestamp: (ulong)Environment.TickCount64)));
+                            key, modifiers, physicalKey, null, (ulong)Environment.TickCount64)));
 
                 return Describe("raw", request.Kind, root);
             }
@@ -178,7 +178,7 @@ public sealed class InputService {
                 // A null text is sent as an empty text event rather than being rejected.
                 this._compat.SendRawInput.Require()(root,
                     this._compat.CreateTextEvent.Require()(inputRoot, request.Text ?? "",
-                        timestamp: (ulong)Environment.TickCount64));
+                        (ulong)Environment.TickCount64));
                 return Describe("raw", request.Kind, root);
             }
             default:

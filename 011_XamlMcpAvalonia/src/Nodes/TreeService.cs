@@ -38,13 +38,13 @@ public sealed class TreeService
         if (request.Type is null && request.Name is null && request.StyleClass is null
             && request.PseudoClass is null && request.Text is null)
         {
-            throw new InspectorRpcException(InspectorErrorCode.InvalidRequest,
+            throw new InspectorRpcException(InspectorErrorCode.InvalidQuery,
                 "Search requires at least one criterion.");
         }
 
         if (request.MaxResults < 0 || request.Offset < 0)
         {
-            throw new InspectorRpcException(InspectorErrorCode.InvalidRequest,
+            throw new InspectorRpcException(InspectorErrorCode.InvalidQuery,
                 "MaxResults and Offset must not be negative.");
         }
 
@@ -52,13 +52,13 @@ public sealed class TreeService
         // returns a typed error instead of a silent empty result.
         if (request.StyleClass is not null && !_searchCapabilities.StyleClass)
         {
-            throw new InspectorRpcException(InspectorErrorCode.UnsupportedOperation,
+            throw new InspectorRpcException(InspectorErrorCode.UnsupportedCapability,
                 "This agent's framework does not support the styleClass search predicate (capability search.styleClass is false).");
         }
 
         if (request.PseudoClass is not null && !_searchCapabilities.PseudoClass)
         {
-            throw new InspectorRpcException(InspectorErrorCode.UnsupportedOperation,
+            throw new InspectorRpcException(InspectorErrorCode.UnsupportedCapability,
                 "This agent's framework does not support the pseudoClass search predicate (capability search.pseudoClass is false).");
         }
 
@@ -68,7 +68,7 @@ public sealed class TreeService
         {
             "exact" => new Func<string, bool>(t => string.Equals(t, request.Type, StringComparison.OrdinalIgnoreCase)),
             "substring" => t => t.Contains(request.Type!, StringComparison.OrdinalIgnoreCase),
-            _ => throw new InspectorRpcException(InspectorErrorCode.InvalidRequest,
+            _ => throw new InspectorRpcException(InspectorErrorCode.InvalidQuery,
                 $"Unknown type match '{request.TypeMatch}'."),
         };
 
@@ -184,7 +184,7 @@ public sealed class TreeService
         var ref_ = nodes.Record(node);
         var childCount = GetChildren(node, isLogical: false).Count;
 
-        return new TreeNodeDto(ref_, TypeName(node), Name(node), childCount, KeyProps(node));
+        return new TreeNodeDto(ref_, TypeName(node), Name(node), childCount, KeyProps(node), null);
     }
 
     public TreeResult GetTree(TreeRequest request)
@@ -193,13 +193,13 @@ public sealed class TreeService
         {
             "visual" => false,
             "logical" => true,
-            _ => throw new InspectorRpcException(InspectorErrorCode.InvalidRequest,
+            _ => throw new InspectorRpcException(InspectorErrorCode.InvalidQuery,
                 $"Unknown tree scope '{request.Scope}'."),
         };
 
         if (request.MaxNodes <= 0)
         {
-            throw new InspectorRpcException(InspectorErrorCode.InvalidRequest,
+            throw new InspectorRpcException(InspectorErrorCode.InvalidQuery,
                 "MaxNodes must be positive.");
         }
 
@@ -207,7 +207,7 @@ public sealed class TreeService
         // 24.
         if (request.Depth is < 0 or > 24)
         {
-            throw new InspectorRpcException(InspectorErrorCode.InvalidRequest,
+            throw new InspectorRpcException(InspectorErrorCode.InvalidQuery,
                 "Depth must be between 0 and 24.");
         }
 
@@ -223,7 +223,7 @@ public sealed class TreeService
         var tree = WalkSiblings(startSiblings, scope, request.Depth ?? 24,
             maxNodes, ref emitted, ref truncated) ?? (IReadOnlyList<TreeNodeDto>)Array.Empty<TreeNodeDto>();
 
-        return new TreeResult(snapshotId, tree, Truncated: truncated, NodesReturned: emitted);
+        return new TreeResult(snapshotId, tree, Truncated: truncated, TotalNodes: emitted);
     }
 
     /// <summary>Snapshots the visual subtree under a single object.</summary>
@@ -235,7 +235,7 @@ public sealed class TreeService
         var tree = WalkSiblings(new[] { root }, isLogical: false,
             24, Math.Min(maxNodes, MaxNodesCeiling),
             ref emitted, ref truncated) ?? (IReadOnlyList<TreeNodeDto>)Array.Empty<TreeNodeDto>();
-        return new TreeResult(snapshotId, tree, Truncated: truncated, NodesReturned: emitted);
+        return new TreeResult(snapshotId, tree, Truncated: truncated, TotalNodes: emitted);
     }
 
     private IReadOnlyList<AvaloniaObject> ResolveRoots(NodeRef? root)

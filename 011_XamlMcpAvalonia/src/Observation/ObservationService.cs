@@ -48,7 +48,7 @@ public sealed class ObservationService
         if (snapshotMode is not ("none" or "targetSubtree" or "window"))
         {
             throw new InspectorRpcException(
-                InspectorErrorCode.InvalidArguments,
+                InspectorErrorCode.InvalidParams,
                 $"Unknown observe snapshot option '{snapshotMode}'; expected none, targetSubtree or window.");
         }
 
@@ -130,7 +130,7 @@ public sealed class ObservationService
                 // Window mode, or a target subtree without a scope, falls back to the scope's top
                 // level, then to the first root.
                 snapshotRoot = scopeObject is Visual visual ? TopLevel.GetTopLevel(visual) : null;
-                snapshotRoot ??= afterRoots.FirstOrDefault() ?? throw new InspectorRpcException(InspectorErrorCode.InvalidArguments, "No roots available for the scoped snapshot.");
+                snapshotRoot ??= afterRoots.FirstOrDefault() ?? throw new InspectorRpcException(InspectorErrorCode.InvalidParams, "No roots available for the scoped snapshot.");
             }
 
             // The snapshot is capped at 500 nodes.

@@ -108,7 +108,7 @@ public sealed class PropertyService
         if (property.IsReadOnly)
         {
             throw new InspectorRpcException(
-                InspectorErrorCode.MutationFailed,
+                InspectorErrorCode.NotSettable,
                 $"property '{property.Name}' is read-only");
         }
 
@@ -156,7 +156,7 @@ public sealed class PropertyService
         var all = AvaloniaPropertyCollection.CollectAll(node)
             .Where(p => string.Equals(p.Name, name, StringComparison.Ordinal))
             .ToList();
-        if (owner is not null)
+        if (!string.IsNullOrEmpty(owner))
         {
             all = all.Where(p => string.Equals(p.OwnerType.Name, owner, StringComparison.Ordinal)).ToList();
         }

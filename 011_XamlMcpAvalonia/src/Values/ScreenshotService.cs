@@ -108,7 +108,7 @@ public sealed class ScreenshotService
         if (bytes.Length > serverMaxBytes)
         {
             throw new InspectorRpcException(
-                InspectorErrorCode.ScreenshotTooLarge,
+                InspectorErrorCode.TooLarge,
                 $"screenshot is {bytes.Length} bytes, exceeding maxBytes {serverMaxBytes}");
         }
 
@@ -124,7 +124,7 @@ public sealed class ScreenshotService
         if (pixelSize.Width > MaxSidePixels || pixelSize.Height > MaxSidePixels)
         {
             throw new InspectorRpcException(
-                InspectorErrorCode.ScreenshotTooLarge,
+                InspectorErrorCode.TooLarge,
                 $"screenshot dimension {pixelSize.Width}x{pixelSize.Height} exceeds the {MaxSidePixels}px per-side cap");
         }
 
@@ -133,7 +133,7 @@ public sealed class ScreenshotService
         if (totalPixels > MaxTotalPixels)
         {
             throw new InspectorRpcException(
-                InspectorErrorCode.ScreenshotTooLarge,
+                InspectorErrorCode.TooLarge,
                 $"screenshot is {totalPixels} pixels ({pixelSize.Width}x{pixelSize.Height}), exceeding the {MaxTotalPixels} pixel cap");
         }
     }

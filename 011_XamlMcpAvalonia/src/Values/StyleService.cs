@@ -36,7 +36,7 @@ public sealed class StyleService
         if (_appliedStyleFrames.IsResolved)
         {
             var frames = _appliedStyleFrames.Require()(node);
-            return new StylesResult(frames.Select(ToDto).ToList());
+            return new StylesResult(frames.Select(ToDto).ToList(), Degraded: false, DegradationReason: null);
         }
 
         // Documented fallback: enumerate the visible Style/Styles objects on the element's
@@ -51,7 +51,7 @@ public sealed class StyleService
 
         // The fallback result carries the reason the compat member failed, so callers can see why
         // frames are approximate.
-        return new StylesResult(fallback, fallbackUsed: true, _appliedStyleFrames.FailureReason);
+        return new StylesResult(fallback, Degraded: true, _appliedStyleFrames.FailureReason);
     }
 
     private static StyleFrameDto ToDto(StyleFrameInfo frame)
@@ -108,6 +108,6 @@ public sealed class StyleService
 
         // Fallback frames cannot know whether the selector currently matches, so every frame
         // reports inactive with priority "Unknown".
-        return new StyleFrameDto("Style", style.Selector?.ToString(), isActive: false, "Unknown", setters);
+        return new StyleFrameDto("Style", style.Selector?.ToString(), IsActive: false, "Unknown", setters);
     }
 }

@@ -35,15 +35,15 @@ public static class ValueCodec
     public static ValueDto Encode(object? value) => value switch
     {
         null => new ValueDto(ValueKind.Null),
-        bool flag => ProtocolValueRules.Bounded(ValueKind.Bool, ProtocolValueRules.SafeText(flag), nameof(Boolean), summary: null, capped: false, MaxTextLength),
+        bool flag => ProtocolValueRules.Bounded(ValueKind.Boolean, ProtocolValueRules.SafeText(flag), nameof(Boolean), summary: null, truncated: false, MaxTextLength),
         _ when ProtocolValueRules.IsNumericPrimitive(value.GetType()) => EncodeNumber(value),
-        string text => ProtocolValueRules.Bounded(ValueKind.String, text, nameof(String), summary: null, capped: false, MaxTextLength),
-        Enum enumeration => ProtocolValueRules.Bounded(ValueKind.Enum, ProtocolValueRules.SafeText(enumeration), enumeration.GetType().Name, summary: null, capped: false, MaxTextLength),
-        Color color => ProtocolValueRules.Bounded(ValueKind.Color, ProtocolValueRules.SafeText(color), nameof(Color), summary: null, capped: false, MaxTextLength),
+        string text => ProtocolValueRules.Bounded(ValueKind.String, text, nameof(String), summary: null, truncated: false, MaxTextLength),
+        Enum enumeration => ProtocolValueRules.Bounded(ValueKind.Enum, ProtocolValueRules.SafeText(enumeration), enumeration.GetType().Name, summary: null, truncated: false, MaxTextLength),
+        Color color => ProtocolValueRules.Bounded(ValueKind.Color, ProtocolValueRules.SafeText(color), nameof(Color), summary: null, truncated: false, MaxTextLength),
         IBrush brush => EncodeBrush(brush),
-        Thickness thickness => ProtocolValueRules.Bounded(ValueKind.Thickness, ProtocolValueRules.SafeText(thickness), nameof(Thickness), summary: null, capped: false, MaxTextLength),
-        Rect rect => ProtocolValueRules.Bounded(ValueKind.Rect, ProtocolValueRules.SafeText(rect), nameof(Rect), summary: null, capped: false, MaxTextLength),
-        Point point => ProtocolValueRules.Bounded(ValueKind.Point, ProtocolValueRules.SafeText(point), nameof(Point), summary: null, capped: false, MaxTextLength),
+        Thickness thickness => ProtocolValueRules.Bounded(ValueKind.Thickness, ProtocolValueRules.SafeText(thickness), nameof(Thickness), summary: null, truncated: false, MaxTextLength),
+        Rect rect => ProtocolValueRules.Bounded(ValueKind.Rect, ProtocolValueRules.SafeText(rect), nameof(Rect), summary: null, truncated: false, MaxTextLength),
+        Point point => ProtocolValueRules.Bounded(ValueKind.Point, ProtocolValueRules.SafeText(point), nameof(Point), summary: null, truncated: false, MaxTextLength),
         _ when IsBindingBase(value) => EncodeBinding(value),
         _ when value is ITemplate or IDataTemplate => EncodeTemplate(value),
         Control control => EncodeControlRef(control),
@@ -61,9 +61,9 @@ public static class ValueCodec
     {
         // These kinds are encoded without a reversible text form, so they cannot round-trip into a
         // typed value.
-        if (value.Kind is ValueKind.Complex or ValueKind.Binding or ValueKind.Template or ValueKind.Control)
+        if (value.Kind is ValueKind.Complex or ValueKind.Binding or ValueKind.Template or ValueKind.ControlRef)
         {
-            throw new InspectorRpcException(InspectorErrorCode.ValueConversionFailed, $"kind '{value.Kind}' has no mutation codec");
+            throw new InspectorRpcException(InspectorErrorCode.InvalidParams, $"kind '{value.Kind}' has no mutation codec");
         }
 
         if (value.Kind == ValueKind.Unset)
@@ -79,7 +79,7 @@ public static class ValueCodec
             // rejects it.
             if (targetType.IsValueType && Nullable.GetUnderlyingType(targetType) == null)
             {
-                throw new InspectorRpcException(InspectorErrorCode.InvalidArguments, "cannot assign null to non-nullable " + targetType.Name);
+                throw new InspectorRpcException(InspectorErrorCode.InvalidParams, "cannot assign null to non-nullable " + targetType.Name);
             }
 
             return null;
@@ -103,7 +103,7 @@ public static class ValueCodec
         // surface as a parse error.
         if (text.Length == 0 && targetType != typeof(string))
         {
-            throw new InspectorRpcException(InspectorErrorCode.InvalidArguments, $"no text form to convert for kind '{value.Kind}'");
+            throw new InspectorRpcException(InspectorErrorCode.InvalidParams, $"no text form to convert for kind '{value.Kind}'");
         }
 
         try
@@ -112,7 +112,7 @@ public static class ValueCodec
         }
         catch (Exception error) when (error is not InspectorRpcException)
         {
-            throw new InspectorRpcException(InspectorErrorCode.InvalidArguments, $"cannot convert '{text}' to {targetType.Name}: {error.Message}");
+            throw new InspectorRpcException(InspectorErrorCode.InvalidParams, $"cannot convert '{text}' to {targetType.Name}: {error.Message}");
         }
     }
 
@@ -179,7 +179,7 @@ public static class ValueCodec
     }
 
     private static ValueDto EncodeNumber(object value)
-        => ProtocolValueRules.Bounded(ValueKind.Number, ProtocolValueRules.SafeText(value), value.GetType().Name, summary: null, capped: false, MaxTextLength);
+        => ProtocolValueRules.Bounded(ValueKind.Number, ProtocolValueRules.SafeText(value), value.GetType().Name, summary: null, truncated: false, MaxTextLength);
 
     private static ValueDto EncodeBrush(IBrush brush)
     {
@@ -190,11 +190,11 @@ public static class ValueCodec
             // The color's packed 32-bit value as eight lowercase hex digits, e.g. opaque red gives
             // "#ffff0000".
             var hex = $"#{solid.Color.ToUInt32():x8}";
-            return ProtocolValueRules.Bounded(ValueKind.Brush, hex, typeName, summary, capped: false, MaxTextLength);
+            return ProtocolValueRules.Bounded(ValueKind.Brush, hex, typeName, summary, truncated: false, MaxTextLength);
         }
 
         // Non-solid brushes have no text form, so only the type name is reported.
-        return ProtocolValueRules.Bounded(ValueKind.Brush, text: null, typeName, summary: typeName, capped: false, MaxTextLength);
+        return ProtocolValueRules.Bounded(ValueKind.Brush, text: null, typeName, summary: typeName, truncated: false, MaxTextLength);
     }
 
     /// <summary>
@@ -227,13 +227,13 @@ public static class ValueCodec
     private static ValueDto EncodeBinding(object value)
     {
         var typeName = value.GetType().Name;
-        return ProtocolValueRules.Bounded(ValueKind.Binding, text: null, typeName, typeName, capped: false, MaxTextLength);
+        return ProtocolValueRules.Bounded(ValueKind.Binding, text: null, typeName, typeName, truncated: false, MaxTextLength);
     }
 
     private static ValueDto EncodeTemplate(object value)
     {
         var typeName = value.GetType().Name;
-        return ProtocolValueRules.Bounded(ValueKind.Template, text: null, typeName, typeName, capped: false, MaxTextLength);
+        return ProtocolValueRules.Bounded(ValueKind.Template, text: null, typeName, typeName, truncated: false, MaxTextLength);
     }
 
     private static ValueDto EncodeControlRef(Control control)
@@ -242,7 +242,7 @@ public static class ValueCodec
         // A named control is summarized as "Button#ok"; an unnamed one is summarized by its type
         // name alone.
         var name = string.IsNullOrEmpty(control.Name) ? typeName : typeName + "#" + control.Name;
-        return ProtocolValueRules.Bounded(ValueKind.Control, text: null, typeName, name, capped: false, MaxTextLength);
+        return ProtocolValueRules.Bounded(ValueKind.ControlRef, text: null, typeName, name, truncated: false, MaxTextLength);
     }
 
     private static ValueDto EncodeCollection(System.Collections.IEnumerable enumerable)
@@ -301,13 +301,13 @@ public static class ValueCodec
             summary = "count: " + countText + "; " + summary;
         }
 
-        return ProtocolValueRules.Bounded(ValueKind.Collection, text: null, typeName, summary, capped: false, MaxTextLength);
+        return ProtocolValueRules.Bounded(ValueKind.Collection, text: null, typeName, summary, truncated: false, MaxTextLength);
     }
 
     private static ValueDto EncodeComplex(object value)
     {
         var typeName = value.GetType().Name;
-        return ProtocolValueRules.Bounded(ValueKind.Complex, ProtocolValueRules.SafeText(value), typeName, typeName, capped: false, MaxTextLength);
+        return ProtocolValueRules.Bounded(ValueKind.Complex, ProtocolValueRules.SafeText(value), typeName, typeName, truncated: false, MaxTextLength);
     }
 
     /// <summary>One collection item summarized to at most <see cref="CollectionSampleLength"/> characters.</summary>
