@@ -1,4 +1,5 @@
 using Elvoro.VisualCore.Geometry;
+using Elvoro.VisualCore.Geometry.QuadTree;
 using Xunit;
 
 namespace Elvoro.Tests.VisualCore;
@@ -88,5 +89,25 @@ public class GeometryTests
         var visible = WorldViewport.FromScreen(800, 600, -100, -50, 2);
         Assert.Equal(new Rect(50, 25, 450, 325), visible);
         Assert.Equal(new Rect(45, 20, 455, 330), WorldViewport.FromScreen(800, 600, -100, -50, 2, 10));
+    }
+
+    [Theory]
+    [InlineData(40, 40, 49, 49)]   // inside one grid cell
+    [InlineData(49, 49, 50, 50)]   // the corner where four squares meet
+    [InlineData(-5, -5, -1, -1)]   // outside everything
+    public void QuadTreeQueryRefillsTheBufferWithEachOverlappingItemOnce(int left, int top, int right, int bottom)
+    {
+        // A 10 by 10 grid of 10-cell squares, one rect over all of it and one straddling the middle
+        // split, in a tree small enough per node that it must split.
+        var items = Enumerable.Range(0, 100).Select(i => new Rect((i % 10 * 10, i / 10 * 10), 10, 10))
+            .Append(new Rect(0, 0, 99, 99)).Append(new Rect(45, 45, 54, 54)).ToList();
+        var tree = QuadTree<Rect>.Build(items, r => r, 16, 2);
+        var query = new Rect(left, top, right, bottom);
+        var buffer = new List<Rect> { new(-100, -100, -100, -100) };
+
+        tree.Query(query, buffer);
+
+        Assert.Equal(items.Where(r => r.Overlaps(query)).OrderBy(Key), buffer.OrderBy(Key));
+        static (int, int, int, int) Key(Rect r) => (r.Left, r.Top, r.Right, r.Bottom);
     }
 }
