@@ -1,4 +1,3 @@
-using Elvoro.Domain;
 using SkiaSharp;
 
 namespace Elvoro.Rendering.Effects;

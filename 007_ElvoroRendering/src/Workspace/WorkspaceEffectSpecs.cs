@@ -12,23 +12,23 @@ public static class WorkspaceEffectSpecs
 {
     /// <summary>
     /// Builds the selection look from one accent hue, keeping its RGB and swapping in fixed alphas
-    /// for outline, fill and glow. FadeMs is 0, so the highlight appears and disappears at once.
+    /// for outline, fill and glow. FadeInMs is 0, so the highlight appears and disappears at once.
     /// </summary>
     public static ItemEffectSpec Selection(RgbaColor hue)
     {
         return new ItemEffectSpec(
             ItemOpacity: 1,
-            NestedOpacity: 1,
-            OuterGlowColor: null,
+            ScaleFromCenter: 1,
+            Overlay: null,
             BorderColor: WithAlpha(hue, WorkspaceRenderConstants.SelectionOutlineAlpha),
-            InnerFillColor: WithAlpha(hue, WorkspaceRenderConstants.SelectionFillAlpha),
+            BorderFill: WithAlpha(hue, WorkspaceRenderConstants.SelectionFillAlpha),
             BorderWidth: WorkspaceRenderConstants.SelectionOutlineWidthPx,
             CornerRadius: 4,
-            ShadowColor: WithAlpha(hue, WorkspaceRenderConstants.SelectionGlowAlpha),
+            GlowColor: WithAlpha(hue, WorkspaceRenderConstants.SelectionGlowAlpha),
             GlowBlur: WorkspaceRenderConstants.SelectionGlowBlurPx,
             GlowSpread: WorkspaceRenderConstants.SelectionGlowSpreadPx,
-            FadeMs: 0,
-            Transparent: false);
+            FadeInMs: 0,
+            Promote: false);
     }
 
     public static ItemEffectSpec Drag(RgbaColor hue)
@@ -40,23 +40,23 @@ public static class WorkspaceEffectSpecs
 
     /// <summary>
     /// Unlike selection, hover takes ready-made border and shadow colours with no alpha override
-    /// and no inner fill. It fades over 80 ms and is marked transparent.
+    /// and no inner fill. It fades in over 80 ms and is promoted above the other items.
     /// </summary>
     public static ItemEffectSpec Hover(RgbaColor border, RgbaColor shadow)
     {
         return new ItemEffectSpec(
             ItemOpacity: 1,
-            NestedOpacity: 1,
-            OuterGlowColor: null,
+            ScaleFromCenter: 1,
+            Overlay: null,
             BorderColor: border,
-            InnerFillColor: null,
+            BorderFill: null,
             BorderWidth: WorkspaceRenderConstants.HoverStyleBorderWidth,
             CornerRadius: WorkspaceRenderConstants.HoverCornerRadius,
-            ShadowColor: shadow,
+            GlowColor: shadow,
             GlowBlur: WorkspaceRenderConstants.HoverShadowBlur,
             GlowSpread: WorkspaceRenderConstants.HoverShadowSpread,
-            FadeMs: WorkspaceRenderConstants.HoverFadeDurationMs,
-            Transparent: true);
+            FadeInMs: WorkspaceRenderConstants.HoverFadeDurationMs,
+            Promote: true);
     }
 
     /// <summary>

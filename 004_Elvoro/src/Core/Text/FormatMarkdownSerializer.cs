@@ -46,7 +46,7 @@ public static class FormatMarkdownSerializer
             .ToList();
         // listNumbers, structuralKinds and listKinds are all indexed in step with paragraphs.
         var listNumbers = ListNumbering.Compute(
-            listKinds.Select(list => new ParagraphListInfo(list.Kind, list.Level)).ToList());
+            listKinds.Select(list => new ParagraphListInfo(list.ListKind, list.Depth)).ToList());
         var inlineRuns = runs
             .Where(run => FormatKinds.IsInline(run.Kind))
             .ToList();
@@ -96,15 +96,15 @@ public static class FormatMarkdownSerializer
         var indent = string.Concat(Enumerable.Repeat(IndentUnit, listKind.Level));
         var marker = listKind.Kind switch
         {
-            FormatKind.BulletedListItem => indent + BulletPrefix,
-            FormatKind.NumberedListItem => indent + number + NumberedSuffix,
+            FormatKind.Bullet => indent + BulletPrefix,
+            FormatKind.Numbered => indent + number + NumberedSuffix,
             _ => string.Empty
         };
 
         var structural = structuralKind switch
         {
-            FormatKind.BulletedListItem
-                or FormatKind.NumberedListItem
+            FormatKind.Bullet
+                or FormatKind.Numbered
                 or FormatKind.SceneBreak => string.Empty,
             FormatKind.Heading1 => Heading1Prefix,
             FormatKind.Heading2 => Heading2Prefix,
@@ -114,7 +114,7 @@ public static class FormatMarkdownSerializer
             FormatKind.SceneHeading => StartsWithSceneHeadingSlug(text, paragraph) ? string.Empty : NumberedSuffix,
             // Transitions are right-aligned; write them back as a blockquote.
             FormatKind.Transition => TransitionPrefix,
-            FormatKind.BlockQuote => Heading1Prefix,
+            FormatKind.Title => Heading1Prefix,
             _ => string.Empty
         };
 

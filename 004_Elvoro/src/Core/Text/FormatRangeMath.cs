@@ -86,7 +86,7 @@ public static class FormatRangeMath
         {
             // The new colored run is appended after the old ones have been trimmed, so the range
             // ends up with exactly one color.
-            updated.Add(new FormatRun(kind, start, end - start) { ColorHex = colorHex });
+            updated.Add(new FormatRun(kind, start, end - start, 0) { ColorHex = colorHex });
         }
 
         return Normalize(updated, textLength);
@@ -125,7 +125,7 @@ public static class FormatRangeMath
 
         if (kind is { } paragraphKind)
         {
-            updated.AddRange(paragraphs.Select(paragraph => new FormatRun(paragraphKind, paragraph.Start, paragraph.Length)));
+            updated.AddRange(paragraphs.Select(paragraph => new FormatRun(paragraphKind, paragraph.Start, paragraph.Length, 0)));
         }
 
         return Normalize(updated, text.Length);
@@ -209,7 +209,7 @@ public static class FormatRangeMath
 
         if (kind is { } alignmentKind)
         {
-            updated.AddRange(paragraphs.Select(paragraph => new FormatRun(alignmentKind, paragraph.Start, paragraph.Length)));
+            updated.AddRange(paragraphs.Select(paragraph => new FormatRun(alignmentKind, paragraph.Start, paragraph.Length, 0)));
         }
 
         return Normalize(updated, text.Length);
@@ -470,7 +470,7 @@ public static class FormatRangeMath
     private static List<FormatRun> AddInline(IReadOnlyList<FormatRun> runs, FormatKind kind, int start, int end)
     {
         var updated = runs.ToList();
-        updated.Add(new FormatRun(kind, start, end - start));
+        updated.Add(new FormatRun(kind, start, end - start, 0));
         return updated;
     }
 

@@ -166,9 +166,9 @@ public static class HtmlClipboardParser
         // "MsoHeading2" or "Heading2 List-Paragraph" both classify.
         private static readonly (string Marker, FormatKind Kind)[] WordHeadingStyleMarkers =
         {
-            ("heading1", FormatKind.HeadingOne),
-            ("heading2", FormatKind.HeadingTwo),
-            ("heading3", FormatKind.HeadingThree),
+            ("heading1", FormatKind.Heading1),
+            ("heading2", FormatKind.Heading2),
+            ("heading3", FormatKind.Heading3),
         };
 
         // Word records nested-list depth as points, indenting each level by
@@ -307,11 +307,11 @@ public static class HtmlClipboardParser
                     break;
 
                 case "h2":
-                    HandleHeadingTag(FormatKind.HeadingTwo, isClosing, tagText);
+                    HandleHeadingTag(FormatKind.Heading2, isClosing, tagText);
                     break;
 
                 case "h3":
-                    HandleHeadingTag(FormatKind.HeadingThree, isClosing, tagText);
+                    HandleHeadingTag(FormatKind.Heading3, isClosing, tagText);
                     break;
 
                 case "h4" or "h5" or "h6":
@@ -320,11 +320,11 @@ public static class HtmlClipboardParser
                     break;
 
                 case "ul":
-                    HandleListContainerTag(FormatKind.BulletedList, isClosing);
+                    HandleListContainerTag(FormatKind.Bullet, isClosing);
                     break;
 
                 case "ol":
-                    HandleListContainerTag(FormatKind.NumberedList, isClosing);
+                    HandleListContainerTag(FormatKind.Numbered, isClosing);
                     break;
 
                 case "li":
@@ -406,7 +406,7 @@ public static class HtmlClipboardParser
                 // it opened, even when inline tags crossed it in between.
                 foreach (FormatKind kind in _spanStyleStack[^1])
                 {
-                    if (kind.IsValuedInline())
+                    if (FormatKinds.IsValuedInline(kind))
                     {
                         CloseValuedInline(kind);
                     }
@@ -428,14 +428,14 @@ public static class HtmlClipboardParser
 
             if (foregroundHex is not null)
             {
-                OpenValuedInline(FormatKind.ForegroundColor, foregroundHex);
-                pushed.Add(FormatKind.ForegroundColor);
+                OpenValuedInline(FormatKind.TextColor, foregroundHex);
+                pushed.Add(FormatKind.TextColor);
             }
 
             if (backgroundHex is not null)
             {
-                OpenValuedInline(FormatKind.BackgroundColor, backgroundHex);
-                pushed.Add(FormatKind.BackgroundColor);
+                OpenValuedInline(FormatKind.Highlight, backgroundHex);
+                pushed.Add(FormatKind.Highlight);
             }
 
             _spanStyleStack.Add(pushed);
@@ -474,7 +474,7 @@ public static class HtmlClipboardParser
                 // Empty ranges are dropped, so a tag pair with no text between produces no run.
                 if (length > 0)
                 {
-                    _runs.Add(new FormatRun(kind, start, length));
+                    _runs.Add(new FormatRun(kind, start, length, 0));
                 }
 
                 return;
@@ -534,7 +534,7 @@ public static class HtmlClipboardParser
             int length = end - open.Start;
             if (length > 0)
             {
-                _runs.Add(new FormatRun(kind, open.Start, length) { ColorHex = open.Hex });
+                _runs.Add(new FormatRun(kind, open.Start, length, 0) { ColorHex = open.Hex });
             }
         }
 
@@ -564,7 +564,7 @@ public static class HtmlClipboardParser
                 "title",
                 StringComparison.OrdinalIgnoreCase)
                 ? FormatKind.Title
-                : FormatKind.HeadingOne;
+                : FormatKind.Heading1;
 
         private void HandleListContainerTag(FormatKind kind, bool isClosing)
         {
@@ -721,7 +721,7 @@ public static class HtmlClipboardParser
 
             // The item starts as bulleted; EndListMarkerCapture may switch it to numbered once the
             // marker span closes.
-            _paragraphKind = FormatKind.BulletedList;
+            _paragraphKind = FormatKind.Bullet;
             _paragraphIndentLevel = level;
             _paragraphStart = _output.Length;
             _listKindAwaitingMarker = true;
@@ -849,7 +849,7 @@ public static class HtmlClipboardParser
             }
 
             int length = _output.Length - _pendingAlignmentStart;
-            _runs.Add(new FormatRun(kind, _pendingAlignmentStart, length));
+            _runs.Add(new FormatRun(kind, _pendingAlignmentStart, length, 0));
             _pendingAlignmentKind = null;
         }
 
@@ -1016,7 +1016,7 @@ public static class HtmlClipboardParser
             // awaiting its kind; the visible marker itself is always dropped.
             if (_listKindAwaitingMarker && _listMarkerCapture.ToString().Any(char.IsAsciiDigit))
             {
-                _paragraphKind = FormatKind.NumberedList;
+                _paragraphKind = FormatKind.Numbered;
             }
 
             _listKindAwaitingMarker = false;
@@ -1047,7 +1047,7 @@ public static class HtmlClipboardParser
                 return false;
             }
 
-            _paragraphKind = FormatKind.BulletedList;
+            _paragraphKind = FormatKind.Bullet;
             _paragraphIndentLevel = 0;
             _paragraphStart = _output.Length;
             // The space before the glyph is dropped, so the item starts exactly at

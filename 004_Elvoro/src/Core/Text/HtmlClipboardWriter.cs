@@ -59,7 +59,7 @@ public static partial class HtmlClipboardWriter
         {
             // Scene breaks ignore the paragraph's own text and alignment and always emit a
             // centered marker.
-            return WrapBlock("p", FormatKind.ParagraphCenter, SceneBreakText);
+            return WrapBlock("p", FormatKind.AlignCenter, SceneBreakText);
         }
 
         var tag = BlockTag(structuralKind);
@@ -121,9 +121,9 @@ public static partial class HtmlClipboardWriter
     // consumers prefer inline styling over presentational attributes.
     private static string StyleAttribute(FormatKind? alignmentKind) => alignmentKind switch
     {
-        FormatKind.ParagraphCenter => " style=\"text-align:center\"",
-        FormatKind.ParagraphRight => " style=\"text-align:right\"",
-        FormatKind.ParagraphJustify => " style=\"text-align:justify\"",
+        FormatKind.AlignCenter => " style=\"text-align:center\"",
+        FormatKind.AlignRight => " style=\"text-align:right\"",
+        FormatKind.AlignJustify => " style=\"text-align:justify\"",
         _ => string.Empty
     };
 
@@ -236,7 +236,7 @@ public static partial class HtmlClipboardWriter
 
     private static void OpenList(System.Text.StringBuilder builder, List<ListFrame> stack, FormatKind kind)
     {
-        builder.Append(kind == FormatKind.ListNumbered ? "<ol>" : "<ul>");
+        builder.Append(kind == FormatKind.Numbered ? "<ol>" : "<ul>");
         stack.Add(new ListFrame(kind, LiOpen: false));
     }
 
@@ -256,7 +256,7 @@ public static partial class HtmlClipboardWriter
                 CloseLi(builder, stack, index);
             }
 
-            builder.Append(stack[index].Kind == FormatKind.ListNumbered ? "</ol>" : "</ul>");
+            builder.Append(stack[index].Kind == FormatKind.Numbered ? "</ol>" : "</ul>");
             stack.RemoveAt(index);
         }
     }

@@ -26,12 +26,12 @@ public static class ListInputMarker
 
         if (linePrefix is BulletStarMarker or BulletDashMarker or BulletPlusMarker)
         {
-            return new ListMarkerMatch(FormatKind.ListBullet, linePrefix.Length);
+            return new ListMarkerMatch(FormatKind.Bullet, linePrefix.Length);
         }
 
         if (IsNumberedMarker(linePrefix))
         {
-            return new ListMarkerMatch(FormatKind.ListNumbered, linePrefix.Length);
+            return new ListMarkerMatch(FormatKind.Numbered, linePrefix.Length);
         }
 
         return null;

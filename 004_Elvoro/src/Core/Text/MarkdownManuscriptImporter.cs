@@ -234,7 +234,7 @@ public static class MarkdownManuscriptImporter
                 AddShiftedRuns(formatting, headingContent.Runs, start);
                 // Heading runs cover the text after inline markers are removed; inline runs are
                 // shifted by the same start.
-                formatting.Add(new FormatRun(HeadingKind(heading.Level), start, headingContent.Text.Length));
+                formatting.Add(new FormatRun(HeadingKind(heading.Level), start, headingContent.Text.Length, 0));
                 // Skip the underline of a setext heading so it is not emitted as a line of its
                 // own.
                 if (heading.SourceLineCount == 2) index++;
@@ -291,7 +291,7 @@ public static class MarkdownManuscriptImporter
             // Exactly one whitespace character after the marker is removed; "-   x" keeps two
             // leading spaces.
             content = line[(index + 2)..];
-            return FormatKind.BulletedList;
+            return FormatKind.Bullet;
         }
 
         int digitStart = index;
@@ -301,7 +301,7 @@ public static class MarkdownManuscriptImporter
         if (index > digitStart && index + 1 < line.Length && line[index] == '.' && char.IsWhiteSpace(line[index + 1]))
         {
             content = line[(index + 2)..];
-            return FormatKind.NumberedList;
+            return FormatKind.Numbered;
         }
 
         content = line;
@@ -339,7 +339,7 @@ public static class MarkdownManuscriptImporter
                     int contentStart = text.Length;
                     text.Append(nested.Text);
                     AddShiftedRuns(runs, nested.Runs, contentStart);
-                    runs.Add(new FormatRun(kind, contentStart, nested.Text.Length));
+                    runs.Add(new FormatRun(kind, contentStart, nested.Text.Length, 0));
                     index = closingPosition + ClosingMarker(marker).Length;
                     continue;
                 }

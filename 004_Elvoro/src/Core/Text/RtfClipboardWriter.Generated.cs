@@ -194,7 +194,7 @@ public static class RtfClipboardWriter
             // Indent is one level deeper than listIndent: level 0 gives \li720 (0.5 inch), level 2
             // gives \li2160. Negative indents are clamped to 0.
             builder.Append("\\li").Append(ListLevelTwips * (Math.Max(0, listIndent) + 1)).Append(' ');
-            var bullet = list == FormatKind.Numbering
+            var bullet = list == FormatKind.Numbered
                 ? $"{listNumber}. "
                 : BulletGlyphs[Math.Max(0, listIndent) % BulletGlyphs.Length] + " ";
             // The marker is always written plain at body size, so a bold or colored first run does
@@ -207,8 +207,8 @@ public static class RtfClipboardWriter
         foreach (var segment in segments)
         {
             // A heading makes every run of its paragraph bold.
-            var bold = isHeading || segment.Kinds.Contains(FormatKind.Emphasis);
-            var italic = segment.Kinds.Contains(FormatKind.Underscore);
+            var bold = isHeading || segment.Kinds.Contains(FormatKind.Bold);
+            var italic = segment.Kinds.Contains(FormatKind.Italic);
             var underline = segment.Kinds.Contains(FormatKind.Underline);
             var strike = segment.Kinds.Contains(FormatKind.Strikethrough);
             // A heading or title size applies to every segment, so mixed emphasis inside a heading
@@ -224,9 +224,9 @@ public static class RtfClipboardWriter
     /// <summary>Maps alignment kinds to RTF paragraph justification controls (left needs no control word).</summary>
     private static string? AlignmentControlWord(FormatKind? alignmentKind) => alignmentKind switch
     {
-        FormatKind.AlignmentCenter => "\\qc",
-        FormatKind.AlignmentRight => "\\qr",
-        FormatKind.AlignmentJustified => "\\qj",
+        FormatKind.AlignCenter => "\\qc",
+        FormatKind.AlignRight => "\\qr",
+        FormatKind.AlignJustify => "\\qj",
         _ => null,
     };
 

@@ -14,7 +14,7 @@ public static class ScreenplayFlow
     private static readonly FormatKind[] CycleOrder =
     [
         FormatKind.SceneHeading,
-        FormatKind.Action,
+        FormatKind.ScreenAction,
         FormatKind.Character,
         FormatKind.Dialogue,
         FormatKind.Parenthetical,
@@ -26,11 +26,11 @@ public static class ScreenplayFlow
     /// </summary>
     public static FormatKind? NextOnEnter(FormatKind current) => current switch
     {
-        FormatKind.SceneHeading => FormatKind.Action,
+        FormatKind.SceneHeading => FormatKind.ScreenAction,
         FormatKind.Character => FormatKind.Dialogue,
         FormatKind.Dialogue => FormatKind.Character,
         FormatKind.Parenthetical => FormatKind.Dialogue,
-        FormatKind.Action or FormatKind.Transition => FormatKind.Action,
+        FormatKind.ScreenAction or FormatKind.Transition => FormatKind.ScreenAction,
         _ => null,
     };
 

@@ -269,9 +269,9 @@ public sealed class SpanSet
                 breaks.Add($"{span.Track} id={span.Id}: out of range [{span.Start},{span.End}) for text length {text!.Length}");
             }
 
-            // `and` binds tighter than `or`, so the length test applies only to InlineFormat; Link
-            // and LinkStyle spans are reported whatever their length.
-            if (span.Track is SpanTrackKind.Link or SpanTrackKind.LinkStyle or SpanTrackKind.InlineFormat && span.Length <= 0)
+            // Annotation and comment spans (link-style) and inline formats collapse when hollowed,
+            // so a zero-length one left in the set is a break.
+            if (span.Track is (SpanTrackKind.Annotation or SpanTrackKind.Comment or SpanTrackKind.InlineFormat) && span.Length <= 0)
             {
                 breaks.Add($"{span.Track} id={span.Id}: zero-length span (should have collapsed)");
             }
@@ -346,9 +346,9 @@ public sealed class SpanSet
                 }
             }
 
-            // Same precedence as in validation: every Link and LinkStyle span is dropped here, not
-            // just empty ones.
-            if (span.Track is SpanTrackKind.Link or SpanTrackKind.LinkStyle or SpanTrackKind.InlineFormat && span.Length <= 0)
+            // The same spans as in validation: a zero-length annotation, comment or inline format
+            // is dropped.
+            if (span.Track is (SpanTrackKind.Annotation or SpanTrackKind.Comment or SpanTrackKind.InlineFormat) && span.Length <= 0)
             {
                 _spans.Remove(id);
                 _rules.Remove(id);
@@ -390,7 +390,7 @@ public sealed class SpanSet
     /// </summary>
     private static SpanEdgeRule EdgeRule(LiveSpan span) => span.Track switch
     {
-        SpanTrackKind.Link or SpanTrackKind.LinkStyle => SpanEdgeRule.LinkStyle,
+        SpanTrackKind.Annotation or SpanTrackKind.Comment => SpanEdgeRule.LinkStyle,
         _ => span.FormatKind is { } kind
             ? FormatKinds.IsInline(kind) ? SpanEdgeRule.InlineFormat
               : span.Length == 0 ? SpanEdgeRule.EmptyParagraphMarker

@@ -33,14 +33,6 @@ public enum SpanTrackKind
     ParagraphFormat
 }
 
-public enum SpanEdgeRule
-{
-    LinkStyle,
-    InlineFormat,
-    EmptyParagraphMarker,
-    ParagraphFormat
-}
-
 /// <summary>
 /// Which end of a span a boundary marks.
 /// </summary>

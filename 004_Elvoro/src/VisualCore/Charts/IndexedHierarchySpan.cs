@@ -3,7 +3,7 @@ namespace Elvoro.VisualCore.Charts;
 /// <summary>
 /// StartIndex and EndIndex are positions along the axis; Depth is the hierarchy level.
 /// </summary>
-public readonly record struct IndexedHierarchySpan(
+public record struct IndexedHierarchySpan(
     string Label,
     int StartIndex,
     int EndIndex,

@@ -417,7 +417,7 @@ public sealed class MapTimelineCalculator
 			if (last.IsExit)
 			{
 				entries.Add(new MapTimelineElsewhereEntry(subjectId,
-					MapTimelineElsewhereReason.ExitedAtSceneEnd, null, string.Empty, last.SceneTitle, last.OutcomeId, last.ConnectReason));
+					MapTimelineElsewhereReason.OffTheMap, null, string.Empty, last.SceneTitle, last.OutcomeId, last.ConnectReason));
 			}
 		}
 		return entries.ToImmutable();

@@ -90,10 +90,10 @@ public static class ReasonCardGeometry
     internal static Rect ConnectorBounds(Rect from, Rect to, ConnectorSpec connector)
     {
         var path = connector.Path;
-        var left = Math.Min(path.ReasonCardWorld.Left, Math.Min(from.Left, to.Left));
-        var top = Math.Min(path.ReasonCardWorld.Top, Math.Min(from.Top, to.Top));
-        var right = Math.Max(path.ReasonCardWorld.Right, Math.Max(from.Right, to.Right));
-        var bottom = Math.Max(path.ReasonCardWorld.Bottom, Math.Max(from.Bottom, to.Bottom));
+        double left = Math.Min(path.ReasonCardWorld.Left, Math.Min(from.Left, to.Left));
+        double top = Math.Min(path.ReasonCardWorld.Top, Math.Min(from.Top, to.Top));
+        double right = Math.Max(path.ReasonCardWorld.Right, Math.Max(from.Right, to.Right));
+        double bottom = Math.Max(path.ReasonCardWorld.Bottom, Math.Max(from.Bottom, to.Bottom));
         // Bezier control points are included as well as endpoints. The curve stays inside its
         // control hull, so the box always covers it.
         IncludeSegments(path.SourceSegments, ref left, ref top, ref right, ref bottom);

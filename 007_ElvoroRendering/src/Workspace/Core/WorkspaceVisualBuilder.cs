@@ -42,10 +42,10 @@ public static class WorkspaceVisualBuilder
             fill: fill,
             title: title,
             summary: summary,
-            titleColor: palette.LabelFor(fill),
+            label: palette.LabelFor(fill),
             slices: null,
-            accent: border,
-            detail: metadata,
+            outline: border,
+            metadata: metadata,
             onScreen: onScreen,
             recycled: recycled);
         return new WorkspaceItemVisual(id, WorkspacePictureRole.Scene, geometry, contentSpec, border);
@@ -66,11 +66,11 @@ public static class WorkspaceVisualBuilder
             width: content.Right - content.Left,
             height: content.Bottom - content.Top,
             fill: fill,
-            title: concept,
-            titleColor: palette.LabelFor(fill),
+            concept: concept,
+            label: palette.LabelFor(fill),
             isChoice: isChoice,
             showTypeIcon: showTypeIcon);
-        return new WorkspaceItemVisual(id, WorkspacePictureRole.FocusHeader, geometry, contentSpec, border: null);
+        return new WorkspaceItemVisual(id, WorkspacePictureRole.FocusHeader, geometry, contentSpec, Outline: null);
     }
 
     public static TimestampBand Timestamp(
@@ -85,9 +85,9 @@ public static class WorkspaceVisualBuilder
             id,
             header,
             text,
-            fill: fill,
-            border: RgbaColor.ParseOr(authoredBodyColor, palette.TimestampHeaderBorder),
-            labelColor: palette.LabelFor(fill));
+            Fill: fill,
+            Border: RgbaColor.ParseOr(authoredBodyColor, palette.TimestampHeaderBorder),
+            Label: palette.LabelFor(fill));
     }
 
     /// <summary>
@@ -109,7 +109,7 @@ public static class WorkspaceVisualBuilder
         string? reason,
         WorkspacePaletteSnapshot palette,
         double reasonCardCenterWorldX,
-        WorkspaceConnectorTargetEntry targetEntry = WorkspaceConnectorTargetEntry.Fan)
+        WorkspaceConnectorTargetEntry targetEntry = WorkspaceConnectorTargetEntry.Auto)
     {
         var fromColor = RgbaColor.ParseOr(fromFocusColor, palette.FocusFill);
         var toColor = RgbaColor.ParseOr(toFocusColor, palette.FocusFill);
@@ -460,9 +460,9 @@ public static class WorkspaceVisualBuilder
         var label = palette.TimestampLabel;
         return new WorkspaceSectionBand(
             worldRect,
-            outline: palette.EmptySlotOutline,
-            labelColor: label,
-            text: text);
+            Divider: palette.EmptySlotOutline,
+            Label: label,
+            Text: text);
     }
 
     /// <summary>

@@ -25,7 +25,7 @@ namespace Elvoro.Rendering.Workspace.Core
 	/// event-to-action connectors. Combined with a computed path through <see cref="WithPath"/>
 	/// it becomes a drawable <see cref="ConnectorSpec"/>.
 	/// </summary>
-	public readonly record struct ConnectorRouteSpec(
+	public record struct ConnectorRouteSpec(
 		Guid ConnectionId,
 		Guid FromId,
 		Guid ToId,
@@ -41,7 +41,7 @@ namespace Elvoro.Rendering.Workspace.Core
 		int TargetCount = 1,
 		int RouteIndex = 0,
 		int RouteCount = 1,
-		WorkspaceConnectorTargetEntry TargetEntry = WorkspaceConnectorTargetEntry.DefaultOutsideBoundary,
+		WorkspaceConnectorTargetEntry TargetEntry = WorkspaceConnectorTargetEntry.Auto,
 		double TargetPortHalfSpan = 14
 	)
 	{

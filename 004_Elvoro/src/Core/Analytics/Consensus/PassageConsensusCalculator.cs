@@ -44,11 +44,9 @@ namespace Elvoro.Core.Analytics.Consensus
                 .Where(mark => mark.Length > 0 && mark.Start >= 0)
                 .Select(mark =>
                 {
-                    // This writes the trimmed key back onto the caller's mark, so the mark is
-                    // changed as well as filtered. Null and whitespace-only keys become empty and
-                    // are dropped by the next filter.
-                    mark.ReaderKey = (mark.ReaderKey ?? string.Empty).Trim();
-                    return mark;
+                    // The key is trimmed on a copy; the caller's marks are left as given. Null and
+                    // whitespace-only keys become empty and are dropped by the next filter.
+                    return mark with { ReaderKey = (mark.ReaderKey ?? string.Empty).Trim() };
                 })
                 .Where(mark => mark.ReaderKey.Length > 0)
                 .OrderBy(mark => mark.Start)

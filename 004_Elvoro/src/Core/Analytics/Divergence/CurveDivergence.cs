@@ -1,4 +1,3 @@
-using Elvoro.Core.Analytics.Curves;
 
 namespace Elvoro.Core.Analytics.Divergence;
 

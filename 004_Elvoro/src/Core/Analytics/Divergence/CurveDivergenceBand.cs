@@ -1,6 +1,5 @@
 using Elvoro.Core.Analytics.Reading;
 using Elvoro.VisualCore.Analytics.Arcs;
-using Elvoro.VisualCore.Analytics.Values;
 
 namespace Elvoro.Core.Analytics.Divergence;
 

@@ -94,20 +94,3 @@ public sealed record ReadingRetentionDrop(
     int LostReaderCount,
     ReadingRetentionBand Band);
 
-/// <summary>Pure-data curve. <see cref="Empty"/> when no readers were observed.</summary>
-public sealed record ReadingRetentionCurve(
-    IReadOnlyList<ReadingRetentionPoint> Points,
-    int DistinctReaderCount,
-    int SurvivorCount,
-    IReadOnlyList<ReadingRetentionDrop> Drops)
-{
-    /// <summary>
-    /// This single shared instance is returned for every no-reader outcome, so its lists must stay
-    /// empty.
-    /// </summary>
-    public static ReadingRetentionCurve Empty { get; } = new(
-        [],
-        DistinctReaderCount: 0,
-        SurvivorCount: 0,
-        []);
-}

@@ -127,8 +127,8 @@ public static class ReadingRetentionCalculator
 
         return new ReadingRetentionCurve(
             points,
-            DistinctReaderCount: furthestByReader.Count,
-            SurvivorCount: readerCounts[readerCounts.Length - 1],
+            TotalReaderCount: furthestByReader.Count,
+            FinishedReaderCount: readerCounts[readerCounts.Length - 1],
             FindDrops(points, readerCounts, options));
     }
 

@@ -324,7 +324,7 @@ namespace Elvoro.Core.CommandCore.Contiguous.Span
 	{
 		// Resolver-only
 		public SpanResizeCommand(Func<SpanTrack<TSpan>> resolveTrack, Guid spanId, int newLength)
-			: base(resolveTrack, spanId, newLength, spaceHolder: null)
+			: base(resolveTrack, spanId, newLength, higherSpaces: null)
 		{
 		}
 
@@ -552,7 +552,7 @@ namespace Elvoro.Core.CommandCore.Contiguous.Identity
 	{
 		// Resolver-only
 		public IdentityResizeCommand(Func<IdentityTrack<TItem>> resolveTrack, Guid itemId, int newLength)
-			: base(resolveTrack, itemId, newLength, spaceHolder: null)
+			: base(resolveTrack, itemId, newLength, higherSpaces: null)
 		{
 		}
 

@@ -3,7 +3,6 @@ using Elvoro.Core.DomainLogic.OrchestratorMutation.Segment;
 using Elvoro.Core.Geometry.Ranges;
 using Elvoro.Core.Structures.Tracks;
 using Elvoro.Core.Support.Interfaces.Composites;
-using Elvoro.VisualCore.Tracks;
 
 namespace Elvoro.Core.CommandCore.Segment;
 

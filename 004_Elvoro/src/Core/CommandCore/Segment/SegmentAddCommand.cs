@@ -24,7 +24,7 @@ public class SegmentAddCommand<TSegment> : Command where TSegment : class, ISegm
     public SegmentAddCommand(
         Func<SegmentTrack<TSegment>> resolveTrack,
         Func<IReadOnlyList<TSegment>> resolveAddItems,
-        ISpaceHolder? higherSpaces,
+        ISpaceHolder? higherSpaces = null,
         int? dropIndex = null)
     {
         _resolveTrack = resolveTrack;
@@ -38,7 +38,7 @@ public class SegmentAddCommand<TSegment> : Command where TSegment : class, ISegm
     public SegmentAddCommand(
         Func<SegmentTrack<TSegment>> resolveTrack,
         IReadOnlyList<TSegment> addItems,
-        ISpaceHolder? higherSpaces,
+        ISpaceHolder? higherSpaces = null,
         int? dropIndex = null)
         : this(resolveTrack, () => addItems, higherSpaces, dropIndex)
     {
@@ -47,7 +47,7 @@ public class SegmentAddCommand<TSegment> : Command where TSegment : class, ISegm
     public SegmentAddCommand(
         SegmentTrack<TSegment> track,
         IReadOnlyList<TSegment> addItems,
-        ISpaceHolder? higherSpaces,
+        ISpaceHolder? higherSpaces = null,
         int? dropIndex = null)
         : this(() => track, () => addItems, higherSpaces, dropIndex)
     {
@@ -56,7 +56,7 @@ public class SegmentAddCommand<TSegment> : Command where TSegment : class, ISegm
     public SegmentAddCommand(
         SegmentTrack<TSegment> track,
         Func<IReadOnlyList<TSegment>> resolveAddItems,
-        ISpaceHolder? higherSpaces,
+        ISpaceHolder? higherSpaces = null,
         int? dropIndex = null)
         : this(() => track, resolveAddItems, higherSpaces, dropIndex)
     {

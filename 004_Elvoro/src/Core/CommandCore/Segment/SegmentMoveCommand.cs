@@ -21,7 +21,7 @@ public class SegmentMoveCommand<TSegment> : Command where TSegment : class, ISeg
     public SegmentMoveCommand(Func<SegmentTrack<TSegment>> resolveSource,
         Func<SegmentTrack<TSegment>> resolveDestination,
         IReadOnlyList<Guid> segmentIds, int newStart,
-        ISpaceHolder? higherSpaces)
+        ISpaceHolder? higherSpaces = null)
     {
         _resolveSource = resolveSource;
         _resolveDestination = resolveDestination;
@@ -31,17 +31,17 @@ public class SegmentMoveCommand<TSegment> : Command where TSegment : class, ISeg
     }
 
     public SegmentMoveCommand(SegmentTrack<TSegment> source, SegmentTrack<TSegment> destination,
-        IReadOnlyList<TSegment> segments, int newStart, ISpaceHolder? higherSpaces)
+        IReadOnlyList<TSegment> segments, int newStart, ISpaceHolder? higherSpaces = null)
         : this(() => source, () => destination, segments.Select(s => s.Id).ToList(), newStart, higherSpaces)
     { }
 
     public SegmentMoveCommand(SegmentTrack<TSegment> track, IReadOnlyList<TSegment> segments,
-        int newStart, ISpaceHolder? higherSpaces)
+        int newStart, ISpaceHolder? higherSpaces = null)
         : this(() => track, () => track, segments.Select(s => s.Id).ToList(), newStart, higherSpaces)
     { }
 
     public SegmentMoveCommand(Func<SegmentTrack<TSegment>> resolveTrack, IReadOnlyList<Guid> segmentIds,
-        int newStart, ISpaceHolder? higherSpaces)
+        int newStart, ISpaceHolder? higherSpaces = null)
         : this(resolveTrack, resolveTrack, segmentIds, newStart, higherSpaces)
     { }
 

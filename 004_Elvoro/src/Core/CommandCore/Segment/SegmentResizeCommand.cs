@@ -12,11 +12,11 @@ namespace Elvoro.Core.CommandCore.Segment;
 public class SegmentResizeCommand<TSegment> : BaseResizeCommand<SegmentTrack<TSegment>, TSegment>
     where TSegment : class, ISegment<TSegment>, IResizable<TSegment>
 {
-    public SegmentResizeCommand(Func<SegmentTrack<TSegment>> resolveTrack, Guid itemId, int newLength, ISpaceHolder? higherSpaces)
+    public SegmentResizeCommand(Func<SegmentTrack<TSegment>> resolveTrack, Guid itemId, int newLength, ISpaceHolder? higherSpaces = null)
         : base(resolveTrack, itemId, newLength, higherSpaces)
     { }
 
-    public SegmentResizeCommand(SegmentTrack<TSegment> track, TSegment item, int newLength, ISpaceHolder? higherSpaces)
+    public SegmentResizeCommand(SegmentTrack<TSegment> track, TSegment item, int newLength, ISpaceHolder? higherSpaces = null)
         : this(() => track, item.Id, newLength, higherSpaces)
     { }
 }

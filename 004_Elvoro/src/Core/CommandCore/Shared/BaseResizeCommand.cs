@@ -1,11 +1,8 @@
 using Elvoro.Core.CommandCore.Invalidation;
-using Elvoro.Core.DomainLogic.OrchestratorMutation.Shared;
-using Elvoro.Core.DomainLogic.Structures.Tracks.TrackBaseOperations;
 using Elvoro.Core.Structures.Tracks;
 using Elvoro.Core.Support.Exceptions;
 using Elvoro.Core.Support.Interfaces.BaseProperties;
 using Elvoro.Core.Support.Interfaces.Collections.Contiguous;
-using Elvoro.VisualCore.Tracks;
 
 namespace Elvoro.Core.CommandCore.Shared;
 

@@ -10,7 +10,6 @@ using Elvoro.Core.Support.Exceptions;
 using Elvoro.Core.Support.Interfaces.Composites;
 using Elvoro.Core.Support.Interfaces.Policies;
 using Elvoro.Core.Support.Interfaces.Collections.Contiguous;
-using Elvoro.VisualCore.Attributes;
 
 namespace Elvoro.Core.Structures.Tracks
 {

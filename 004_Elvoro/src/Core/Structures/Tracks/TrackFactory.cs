@@ -52,7 +52,7 @@ public static class TrackFactory
         // The base item policy checks only the item's own length rules and unique-storage
         // membership. It has no span or segment overlap checks, since identity items carry no
         // position.
-        ResizableItemPolicy<IdentityTrack<TItem>, TItem> izPol = new BaseResizableItemPolicy<IdentityTrack<TItem>, TItem>();   // no overlap checking for identity
+        BaseResizableItemPolicy<IdentityTrack<TItem>, TItem> izPol = new BaseResizableItemPolicy<IdentityTrack<TItem>, TItem>();   // no overlap checking for identity
         UnboundedExtentTrackPolicy<IdentityTrack<TItem>, TItem> storePol = new UnboundedExtentTrackPolicy<IdentityTrack<TItem>, TItem>();
         
         return new IdentityTrack<TItem>(izPol, null, storePol);

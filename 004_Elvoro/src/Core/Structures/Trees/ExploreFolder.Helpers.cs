@@ -13,6 +13,14 @@ namespace Elvoro.Core.Structures.Trees;
 public abstract class ExploreFolder<TItem> : Identity<ExploreFolder<TItem>, FolderId>, IFolder<TItem>, IFolderIconSource
     where TItem : class, IExplore
 {
+    /// <summary>
+    /// A null track gives the folder a new empty one.
+    /// </summary>
+    protected ExploreFolder(FolderId id, string name, IdentityTrack<TItem>? items) : base(id)
+    {
+        Name = name;
+        Items = items ?? TrackFactory.NewIdentityStack<TItem>();
+    }
 
     public abstract ExploreFolder<TItem> CloneShallow();
     IEnumerable<IExplore> IFolder.Items => Items.Items;
@@ -127,5 +135,14 @@ public abstract class ExploreFolder<TItem, TId> : ExploreFolder<TItem>
     where TItem : class, IExplore
     where TId : struct, IEntityId
 {
-    public TId Id { get; }
+    /// <summary>
+    /// The typed id and the base folder id wrap the same Guid.
+    /// </summary>
+    protected ExploreFolder(TId id, string name, IdentityTrack<TItem>? items)
+        : base(new FolderId(id.Value), name, items)
+    {
+        Id = id;
+    }
+
+    public new TId Id { get; }
 }

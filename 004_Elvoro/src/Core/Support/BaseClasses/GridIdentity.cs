@@ -27,5 +27,10 @@ public abstract class GridIdentity : Identity<GridIdentity>
 public abstract class GridIdentity<TId> : GridIdentity
     where TId : struct, IEntityId
 {
-    public TId Id { get; }
+    protected GridIdentity(TId id) : base(id.Value)
+    {
+        Id = id;
+    }
+
+    public new TId Id { get; }
 }

@@ -38,5 +38,13 @@ public abstract class Identity<TSelf, TId> : Identity<TSelf>
     where TSelf : Identity<TSelf, TId>
     where TId : struct, IEntityId
 {
-    public TId Id { get; }
+    /// <summary>
+    /// The typed id wraps the same Guid the base class keys equality on.
+    /// </summary>
+    protected Identity(TId id) : base(id.Value)
+    {
+        Id = id;
+    }
+
+    public new TId Id { get; }
 }

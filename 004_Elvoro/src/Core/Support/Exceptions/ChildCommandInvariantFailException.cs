@@ -7,5 +7,10 @@ namespace Elvoro.Core.Support.Exceptions;
 /// </summary>
 public sealed class ChildCommandInvariantFailException : Exception
 {
+    public ChildCommandInvariantFailException(CommandResult result) : base(result.Error?.Message)
+    {
+        Result = result;
+    }
+
     public CommandResult Result { get; }
 }

@@ -7,5 +7,10 @@ namespace Elvoro.Core.Support.Exceptions;
 /// </summary>
 public sealed class ChildCommandSoftFailException : Exception
 {
+    public ChildCommandSoftFailException(CommandResult result) : base(result.Error?.Message)
+    {
+        Result = result;
+    }
+
     public CommandResult Result { get; }
 }

@@ -1,7 +1,6 @@
 using System.Collections.Frozen;
 using System.Collections.Immutable;
 using System.Runtime.InteropServices;
-using Elvoro.VisualCore.Analytics.Values;
 
 namespace Elvoro.VisualCore.Analytics.Arcs;
 
@@ -22,7 +21,7 @@ public static class FortuneCalculator
             return ImmutableArray<TagFortune>.Empty;
         }
 
-        var byTag = BuildShiftsByKey(dataset, orderedSceneIds, value => value.TagId);
+        var byTag = BuildShiftsByKey<Guid>(dataset, orderedSceneIds, value => value.TagId);
         var fortunes = ImmutableArray.CreateBuilder<TagFortune>();
 
         foreach (var (tagId, shifts) in byTag)

@@ -1,5 +1,4 @@
 using System.Collections.Immutable;
-using Elvoro.VisualCore.Analytics.Values;
 
 namespace Elvoro.VisualCore.Analytics.Arcs;
 

@@ -46,13 +46,13 @@ public static class ChekhovWarningCalculator
                 ImmutableArray<AffectedSceneRef> affected = ImmutableArray.Create(
                     new AffectedSceneRef(plantRole.SceneId, plantRole.Title, null));
                 findings.Add(new ReviewFinding(
-                    Kind: ReviewFindingKind.ChekhovPlantedNotPaidOff,
-                    Statement: $"\"{tag.Name}\": planted at scene {plantRole.Index}.",
-                    Subject1: tagId,
-                    Subject2: Guid.Empty,
-                    PositionIndex: plantRole.Index,
+                    Kind: ReviewFindingKind.UnpaidPlant,
+                    Message: $"\"{tag.Name}\": planted at scene {plantRole.Index}.",
+                    TagId: tagId,
+                    RelatedTagId: Guid.Empty,
+                    SceneIndex: plantRole.Index,
                     AffectedScenes: affected,
-                    Target: new ReviewFindingTarget(PaneTarget.Timeline, TagIds: ImmutableArray.Create(tagId))));
+                    Target: new ReviewFindingTarget(PaneTarget.Arcs, FocusTagIds: ImmutableArray.Create(tagId))));
             }
         }
 
@@ -70,13 +70,13 @@ public static class ChekhovWarningCalculator
                 ImmutableArray<AffectedSceneRef> affected = ImmutableArray.Create(
                     new AffectedSceneRef(payoffRole.SceneId, payoffRole.Title, null));
                 findings.Add(new ReviewFinding(
-                    Kind: ReviewFindingKind.ChekhovPaidOffNotPlanted,
-                    Statement: $"\"{tag.Name}\": pays off at scene {payoffRole.Index}.",
-                    Subject1: tagId,
-                    Subject2: Guid.Empty,
-                    PositionIndex: payoffRole.Index,
+                    Kind: ReviewFindingKind.PayoffWithoutPlant,
+                    Message: $"\"{tag.Name}\": pays off at scene {payoffRole.Index}.",
+                    TagId: tagId,
+                    RelatedTagId: Guid.Empty,
+                    SceneIndex: payoffRole.Index,
                     AffectedScenes: affected,
-                    Target: new ReviewFindingTarget(PaneTarget.Timeline, TagIds: ImmutableArray.Create(tagId))));
+                    Target: new ReviewFindingTarget(PaneTarget.Arcs, FocusTagIds: ImmutableArray.Create(tagId))));
             }
         }
 

@@ -38,18 +38,18 @@ public static class ChoicePathWarningCalculator
             // Any non-choice option lets the story go on without a choice, so the first one found
             // is reported as a bypass.
             var pacing = group.Options.FirstOrDefault(option => !option.IsChoice);
-            if (pacing is not null
+            if (pacing != default
                 && focusById.TryGetValue(group.SourceFocusId, out var scenePath)
                 && focusById.TryGetValue(pacing.Id, out var pacingPath))
             {
                 findings.Add(new ReviewFinding(
-                    ReviewFindingKind.ChoicePointIsBypassed,
+                    ReviewFindingKind.ChoiceBypass,
                     $"«{DisplayConcept(scenePath.Concept)}»: the story can continue through «{DisplayConcept(pacingPath.Concept)}» without choosing a Choice branch.",
                     Target: new ReviewFindingTarget(
-                        PaneTarget.ScenePath,
-                        FocusGraphId: group.SourceFocusId,
-                        OptionPathIds: [group.SourceFocusId, .. group.Options.Select(option => option.Id)],
-                        Tree: TimelineTreeScope.AllThreads)));
+                        PaneTarget.Path,
+                        DivergenceFocusId: group.SourceFocusId,
+                        GraphFocusIds: [group.SourceFocusId, .. group.Options.Select(option => option.Id)],
+                        GraphScope: TimelineTreeScope.AllThreads)));
             }
 
             // One choice leaves nothing to compare, so rejoin and redundancy checks need at least
@@ -78,18 +78,18 @@ public static class ChoicePathWarningCalculator
                 && focusById.TryGetValue(rejoinId.Value, out var rejoinFacts))
             {
                 findings.Add(new ReviewFinding(
-                    ReviewFindingKind.ChoicePointIsBypassed,
+                    ReviewFindingKind.ChoiceBypass,
                     $"«{DisplayConcept(sceneFacts.Concept)}»: the story can reach «{DisplayConcept(rejoinFacts.Concept)}» without passing through this split.",
                     Target: new ReviewFindingTarget(
-                        PaneTarget.ScenePath,
-                        FocusGraphId: group.SourceFocusId,
-                        OptionPathIds: BypassFrameFocusIds(
+                        PaneTarget.Path,
+                        DivergenceFocusId: group.SourceFocusId,
+                        GraphFocusIds: BypassFrameFocusIds(
                             group.SourceFocusId,
                             rejoinId.Value,
                             sourcePath,
                             branches,
                             graph),
-                        Tree: TimelineTreeScope.AllThreads)));
+                        GraphScope: TimelineTreeScope.AllThreads)));
             }
 
             foreach (var (option, branch) in branches)
@@ -115,12 +115,12 @@ public static class ChoicePathWarningCalculator
                     && focusById.TryGetValue(option.Id, out var optionFocus))
                 {
                     findings.Add(new ReviewFinding(
-                        ReviewFindingKind.ChoiceBranchIsRedundant,
+                        ReviewFindingKind.EmptyChoicePath,
                         $"«{DisplayConcept(optionFocus.Concept)}»: one of {group.Options.Count} options at «{DisplayConcept(decisionFocus.Concept)}».",
                         Target: new ReviewFindingTarget(
-                            PaneTarget.ScenePath,
-                            FocusGraphId: group.SourceFocusId,
-                            OptionPathIds: ForkFrameFocusIds(group.SourceFocusId, rejoinId.Value, branches))));
+                            PaneTarget.Path,
+                            DivergenceFocusId: group.SourceFocusId,
+                            GraphFocusIds: ForkFrameFocusIds(group.SourceFocusId, rejoinId.Value, branches))));
                 }
             }
         }
@@ -154,10 +154,10 @@ public static class ChoicePathWarningCalculator
                     ReviewFindingKind.ForcedChoicePath,
                     $"«{DisplayConcept(destination.Concept)}» is forced after «{DisplayConcept(source.Concept)}».",
                     Target: new ReviewFindingTarget(
-                        PaneTarget.ScenePath,
-                        FocusGraphId: edge.FromId,
-                        OptionPathIds: [edge.FromId, edge.ToId],
-                        Tree: TimelineTreeScope.AllThreads)));
+                        PaneTarget.Path,
+                        DivergenceFocusId: edge.FromId,
+                        GraphFocusIds: [edge.FromId, edge.ToId],
+                        GraphScope: TimelineTreeScope.AllThreads)));
             }
         }
     }
@@ -178,14 +178,14 @@ public static class ChoicePathWarningCalculator
                 || !focusById.TryGetValue(edge.ToId, out var destination))
                 continue;
             findings.Add(new ReviewFinding(
-                ReviewFindingKind.ConnectorHasNoReason,
+                ReviewFindingKind.ConnectorWithoutReason,
                 $"«{DisplayConcept(source.Concept)}» → «{DisplayConcept(destination.Concept)}».",
                 Target: new ReviewFindingTarget(
-                    PaneTarget.ScenePath,
-                    FocusGraphId: edge.FromId,
-                    OptionPathIds: [edge.FromId, edge.ToId],
-                    ConnectionId: edge.ConnectionId,
-                    Tree: TimelineTreeScope.AllThreads)));
+                    PaneTarget.Path,
+                    DivergenceFocusId: edge.FromId,
+                    GraphFocusIds: [edge.FromId, edge.ToId],
+                    GraphConnectorId: edge.ConnectionId,
+                    GraphScope: TimelineTreeScope.AllThreads)));
         }
     }
 

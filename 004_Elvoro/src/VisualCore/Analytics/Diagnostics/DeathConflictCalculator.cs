@@ -193,16 +193,16 @@ public static class DeathConflictCalculator
                 .DistinctBy(scene => scene.SceneId)
                 .ToImmutableArray();
             builder.Add(new ReviewFinding(
-                ReviewFindingKind.DeathThenAct,
+                ReviewFindingKind.DeathConflict,
                 $"\"{resolveName(tagId)}\" dies in {death}, then again in {conflict}.{routeDetail}",
                 tagId,
                 Guid.Empty,
                 -1,
                 scenes,
                 new ReviewFindingTarget(
-                    PaneTarget.Tags,
-                    TagTypeId: resolveTagTypeId(tagId),
-                    Facet: ExploreResultsFacet.Consequences)));
+                    PaneTarget.Path,
+                    PrimaryTagTypeId: resolveTagTypeId(tagId),
+                    ResultsFacet: ExploreResultsFacet.Consequences)));
         }
         return builder.ToImmutable();
     }

@@ -41,14 +41,14 @@ public static class DraftStatusMismatchCalculator
                 ? $"\"{scene.Title}\": marked {scene.StatusLabel}, no manuscript words."
                 : $"\"{scene.Title}\": marked {scene.StatusLabel}, {scene.WordCount:N0} manuscript words.";
 
-            // Subjects are empty and PositionIndex is -1 because this finding concerns a single
+            // TagId and RelatedTagId are empty and SceneIndex is -1 because this finding concerns a single
             // scene, not a tag or position.
             findings.Add(new ReviewFinding(
                 Kind: ReviewFindingKind.DraftStatusMismatch,
-                Statement: statement,
-                Subject1: Guid.Empty,
-                Subject2: Guid.Empty,
-                PositionIndex: -1,
+                Message: statement,
+                TagId: Guid.Empty,
+                RelatedTagId: Guid.Empty,
+                SceneIndex: -1,
                 AffectedScenes: ImmutableArray.Create(new AffectedSceneRef(scene.SceneId, scene.Title, null)),
                 Target: new ReviewFindingTarget(PaneTarget.Manuscript)));
         }

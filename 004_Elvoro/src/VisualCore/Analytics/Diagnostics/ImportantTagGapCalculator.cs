@@ -89,13 +89,13 @@ public static class ImportantTagGapCalculator
                     : "Important Tag";
                 findings.Add(new ReviewFinding(
                     Kind: ReviewFindingKind.ImportantTagGap,
-                    Statement: $"{populatedName}: {gapScenes} scenes between " +
+                    Message: $"{populatedName}: {gapScenes} scenes between " +
                                $"\"{scenes[startPosition].SceneTitle}\" and \"{scenes[endPosition].SceneTitle}\".",
-                    Subject1: tagId,
-                    Subject2: Guid.Empty,
-                    PositionIndex: startPosition,
+                    TagId: tagId,
+                    RelatedTagId: Guid.Empty,
+                    SceneIndex: startPosition,
                     AffectedScenes: affected,
-                    Target: new ReviewFindingTarget(PaneTarget.TagTree, null, null, resolveTagTypeId(tagId), TagIds: ImmutableArray.Create(tagId))));
+                    Target: new ReviewFindingTarget(PaneTarget.Presence, null, null, resolveTagTypeId(tagId), FocusTagIds: ImmutableArray.Create(tagId))));
             }
         }
 

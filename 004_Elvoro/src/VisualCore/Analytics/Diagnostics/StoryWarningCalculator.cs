@@ -153,14 +153,14 @@ public static class StoryWarningCalculator
             var count = missing.Length == 1 ? "1 scene is" : $"{missing.Length} scenes are";
             findings.Add(
                 new ReviewFinding(
-                    ReviewFindingKind.MissingMetric,
+                    ReviewFindingKind.MetricGap,
                     $"{metric.Name}: {count} missing a value.",
                     Guid.Empty,
                     Guid.Empty,
                     -1,
                     missing,
                     new ReviewFindingTarget(
-                        PaneTarget.Analytics,
+                        PaneTarget.Arcs,
                         MetricKeyId: metric.MetricKeyId
                     )
                 )

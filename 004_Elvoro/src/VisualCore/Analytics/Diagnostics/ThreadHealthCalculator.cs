@@ -2,7 +2,6 @@ using System.Collections.Immutable;
 
 using Elvoro.VisualCore.Analytics.Review;
 using Elvoro.VisualCore.Analytics.Threads;
-using Elvoro.VisualCore.Analytics.Timeline;
 using Elvoro.VisualCore.Graph;
 using Elvoro.VisualCore.Map;
 

@@ -5,12 +5,9 @@ using System.Numerics;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text.Json.Serialization;
-using Elvoro.VisualCore.Analytics.Citations;
 using Elvoro.VisualCore.Analytics.Explore;
 using Elvoro.VisualCore.Analytics.Review;
-using Elvoro.VisualCore.Analytics.Statistics;
 using Elvoro.VisualCore.Analytics.Timelines;
-using Elvoro.VisualCore.Domain;
 using Elvoro.VisualCore.Graph;
 using Elvoro.VisualCore.Map;
 
@@ -74,16 +71,16 @@ public static class ThreadRouteResolutionCalculator
                 new AffectedSceneRef(unpaidState.LastPlantSceneId, unpaidState.LastPlantSceneTitle, null));
 
             builder.Add(new ReviewFinding(
-                ReviewFindingKind.ThreadUnevenResolution,
+                ReviewFindingKind.ThreadRouteResolution,
                 $"\"{resolveName(tagId)}\": last planted in \"{unpaidState.LastPlantSceneTitle}\".{scope}",
                 tagId,
                 Guid.Empty,
                 unpaidState.LastPlantSceneIndex,
                 refs,
                 new ReviewFindingTarget(
-                    PaneTarget.ThreadTimeline,
-                    TagIds: [tagId],
-                    TimelineEntryIds: ResolveTimelineEntryIds(plant, unpaidScan, routeEntryIds, sampled))));
+                    PaneTarget.Arcs,
+                    FocusTagIds: [tagId],
+                    RouteIds: ResolveTimelineEntryIds(plant, unpaidScan, routeEntryIds, sampled))));
         }
 
         return builder.ToImmutable();
@@ -155,16 +152,16 @@ public static class ThreadRouteResolutionCalculator
                 new AffectedSceneRef(payoffState.LastPayoffSceneId, payoffState.LastPayoffSceneTitle, null));
 
             builder.Add(new ReviewFinding(
-                ReviewFindingKind.ThreadPresentOnOneBranch,
+                ReviewFindingKind.ThreadPlantPayoffExclusive,
                 $"\"{resolveName(tagId)}\"{ScopeQualifier(sampled.Count, capped)}",
                 tagId,
                 Guid.Empty,
                 plantState.LastPlantSceneIndex,
                 refs,
                 new ReviewFindingTarget(
-                    PaneTarget.ThreadTimeline,
-                    TagIds: [tagId],
-                    TimelineEntryIds: ResolveTimelineEntryIds(plant, payoff, routeEntryIds, sampled))));
+                    PaneTarget.Arcs,
+                    FocusTagIds: [tagId],
+                    RouteIds: ResolveTimelineEntryIds(plant, payoff, routeEntryIds, sampled))));
         }
 
         return builder.ToImmutable();

@@ -41,7 +41,7 @@ public static class ExploreCardCatalog
     }
 
     private static ExploreCard? RelationshipTags(ExploreCardInputs inputs) {
-        var summary = inputs.LibrarySummary;
+        var summary = inputs.LibrarySummary ?? default;
         if (summary.RelationshipCount == 0 || summary.RelationshipTagCount == 0) return null;
         var target = new ExploreCardTarget(PaneTarget.Links, LinksMode: AnalyticsLinksMode.RelationshipTags);
         return new ExploreCard(ExploreCardKind.RelationshipTags,
@@ -51,23 +51,23 @@ public static class ExploreCardCatalog
     }
 
     private static ExploreCard? TagPresence(ExploreCardInputs inputs) {
-        var summary = inputs.LibrarySummary;
+        var summary = inputs.LibrarySummary ?? default;
         if (summary.AppearingTagCount == 0 || summary.TaggedSceneCount == 0) return null;
-        var target = new ExploreCardTarget(PaneTarget.Timeline, AutoFocus: false);
+        var target = new ExploreCardTarget(PaneTarget.Presence);
         return new ExploreCard(ExploreCardKind.TagPresence,
             $"{AnalyticsDestinationResolver.ForExploreCard(target).Display} ▸ All Tags · Whole draft",
             $"{Count(summary.AppearingTagCount, "Tag")} across {Count(summary.TaggedSceneCount, "scene")}", target);
     }
 
     private static ExploreCard? TraitLinks(ExploreCardInputs inputs) {
-        var summary = inputs.LibrarySummary;
+        var summary = inputs.LibrarySummary ?? default;
         if (summary.TraitLinkCount == 0 || summary.TraitKeyCount == 0) return null;
         // An explicit lens entity wins. Otherwise the first trait key is used, and an empty array
         // means no tag filter.
         var lensIds = summary.TraitLensEntityId is { } lensId
             ? ImmutableArray.Create(lensId)
             : summary.TraitKeyIds.IsDefaultOrEmpty ? ImmutableArray<Guid>.Empty : [summary.TraitKeyIds[0]];
-        var target = new ExploreCardTarget(PaneTarget.Links, LinksMode: AnalyticsLinksMode.TagLinks, LinksTagIds: lensIds);
+        var target = new ExploreCardTarget(PaneTarget.Links, LinksMode: AnalyticsLinksMode.TagLinks, TraitLensEntityIds: lensIds);
         string lens = summary.TraitLensLabel.Length == 0 ? "Whole draft" : summary.TraitLensLabel;
         // A zero lens count falls back to the whole-draft link total, so the card never reports 0
         // links after passing the guard.
@@ -116,9 +116,9 @@ public static class ExploreCardCatalog
             : UnnamedFolderTierNoun;
         string tier = Plural(tierNoun);
         var target = new ExploreCardTarget(PaneTarget.Links,
-            TypeId: characterTypeId,
-            LocationTypeId: locationTypeId,
-            LinksLayer: AnalyticsInputLayer.Plan,
+            PrimaryTagTypeId: characterTypeId,
+            SecondaryTagTypeId: locationTypeId,
+            SourceLayer: AnalyticsInputLayer.Plan,
             LinksMode: AnalyticsLinksMode.SceneTags);
         int totalOccurrences = ranked.Sum(section => section.PairCount);
         // Sections with a FolderId count as authored groups. Any section without one adds
@@ -128,7 +128,7 @@ public static class ExploreCardCatalog
             ? $"{totalOccurrences:N0} co-occurrences, all in {NameOrFallback(densest.Label, "one group")}"
             : $"{totalOccurrences:N0} co-occurrences across {coverage} · " +
               $"most in {NameOrFallback(densest.Label, "one group")} ({densest.PairCount:N0})";
-        return new ExploreCard(ExploreCardKind.CharactersLocationsLayers,
+        return new ExploreCard(ExploreCardKind.CharactersLocationsBySection,
             $"{AnalyticsDestinationResolver.ForExploreCard(target).Display} ▸ Characters × Locations by {tierNoun.ToLowerInvariant()} · Whole draft",
             detail, target, ranked
                 .Where(section => section.FolderId is { } folderId && folderId != Guid.Empty)
@@ -165,7 +165,7 @@ public static class ExploreCardCatalog
         if (candidates.Length == 0) return null;
         var strongest = candidates[0];
         var target = ThreadTarget(strongest);
-        return new ExploreCard(ExploreCardKind.CrossRouteThread,
+        return new ExploreCard(ExploreCardKind.ThreadAcrossTwoEndings,
             $"{AnalyticsDestinationResolver.ForExploreCard(target).Display} · {NameOrFallback(strongest.Name, "Untitled thread")} · " +
             $"{NameOrFallback(strongest.ActiveRouteLabel, "Ending A")} vs {NameOrFallback(strongest.ComparedRouteLabel, "Ending B")}",
             ThreadEvidence(strongest, candidates.Length), target,
@@ -175,8 +175,8 @@ public static class ExploreCardCatalog
     }
 
     private static ExploreCardTarget ThreadTarget(ExploreThreadFact thread) => new(
-        PaneTarget.Metrics, ScopedTagIds: [thread.ThreadTagId],
-        ActiveRouteId: thread.ActiveRouteId, ComparedRouteId: thread.ComparedRouteId);
+        PaneTarget.Arcs, FocusTagIds: [thread.ThreadTagId],
+        ActiveRouteId: thread.ActiveRouteId, CompareRouteId: thread.ComparedRouteId);
 
     private static string ThreadEvidence(ExploreThreadFact thread, int candidateCount) {
         var differences = new List<string>(2);
@@ -195,7 +195,7 @@ public static class ExploreCardCatalog
     private static ExploreCard? MainCast(ExploreCardInputs inputs) {
         if (inputs.CharacterTypeId is not { } characterTypeId || !inputs.HasCharacterAppearance)
             return null;
-        var target = new ExploreCardTarget(PaneTarget.Timeline, TypeId: characterTypeId, AutoFocus: false);
+        var target = new ExploreCardTarget(PaneTarget.Presence, PrimaryTagTypeId: characterTypeId);
         return new ExploreCard(ExploreCardKind.MainCastByScene,
             $"{AnalyticsDestinationResolver.ForExploreCard(target).Display} ▸ Characters · Whole draft",
             "Ranked by scene count", target);
@@ -219,7 +219,7 @@ public static class ExploreCardCatalog
         var counts = strongest.Differences;
         string detail = $"{counts.Total:N0} differences · {counts.OutcomeDifferences:N0} outcomes, " +
             $"{counts.FortuneDifferences:N0} character totals, {counts.RelationshipDifferences:N0} relationships";
-        return new ExploreCard(ExploreCardKind.MostDifferentEndings,
+        return new ExploreCard(ExploreCardKind.CompareMostDifferentEndings,
             $"{AnalyticsDestinationResolver.ForExploreCard(target).Display} · " +
             $"{NameOrFallback(strongest.ActiveLabel, "Ending A")} vs {NameOrFallback(strongest.ComparedLabel, "Ending B")}",
             candidates.Length == 1 ? detail : $"{detail} · widest of {candidates.Length} ending pairs", target,
@@ -231,9 +231,9 @@ public static class ExploreCardCatalog
     }
 
     private static ExploreCardTarget EndingTarget(ExploreEndingDifferenceFact fact) => new(
-        PaneTarget.Results,
+        PaneTarget.Path,
         ActiveRouteId: fact.ActiveRouteId,
-        ComparedRouteId: fact.ComparedRouteId,
+        CompareRouteId: fact.ComparedRouteId,
         ResultsFacet: WinningFacet(fact.Differences));
 
     /// <summary>
@@ -278,16 +278,16 @@ public static class ExploreCardCatalog
             ? longest.LayerLabel.Trim()
             : UnnamedFolderTierNoun;
         string tier = Plural(tierNoun);
-        var target = new ExploreCardTarget(PaneTarget.Scene, AggregationDepth: depth, FocusLongest: true);
+        var target = new ExploreCardTarget(PaneTarget.Manuscript, AggregationDepth: depth, UseBarChart: true);
         string coverage = LayerCoverage(ranked.Count(value => value.FolderId.HasValue), ranked.Any(value => !value.FolderId.HasValue), tierNoun);
-        return new ExploreCard(ExploreCardKind.DraftShape,
+        return new ExploreCard(ExploreCardKind.DraftShapeByChapter,
             $"{AnalyticsDestinationResolver.ForExploreCard(target).Display} · by {tierNoun.ToLowerInvariant()} · Whole draft",
             $"{ranked.Sum(value => value.WordCount):N0} words across {coverage} · " +
             $"longest {NameOrFallback(longest.Label, "the first")} ({longest.WordCount:N0})", target,
             ranked.Where(value => value.FolderId is { } folderId && folderId != Guid.Empty)
                 .Select(value => new ExploreCardAction(
                     NameOrFallback(value.Label, "this span"),
-                    target with { ScopeFolderId = value.FolderId, AggregationDepth = -1, FocusLongest = false }))
+                    target with { ScopeFolderId = value.FolderId, AggregationDepth = -1, UseBarChart = false }))
                 .ToArray(), tier.ToLowerInvariant());
     }
 
@@ -315,11 +315,11 @@ public static class ExploreCardCatalog
             .ToArray();
         if (candidates.Length == 0) return null;
         var strongest = candidates[0];
-        var target = new ExploreCardTarget(PaneTarget.Metrics, ScopedMetricKeyId: strongest.MetricKeyId);
+        var target = new ExploreCardTarget(PaneTarget.Arcs, MetricKeyId: strongest.MetricKeyId);
         // One metric can appear more than once across scene pairs, so metrics are counted by
         // distinct key, not by candidate rows.
         int totalMetrics = candidates.Select(value => value.MetricKeyId).Distinct().Count();
-        return new ExploreCard(ExploreCardKind.MetricTurn,
+        return new ExploreCard(ExploreCardKind.StrongestMetricTurn,
             $"{AnalyticsDestinationResolver.ForExploreCard(target).Display} · {NameOrFallback(strongest.MetricName, "Untitled metric")} · " +
             $"{NameOrFallback(strongest.PreviousSceneTitle, "scene")} → {NameOrFallback(strongest.SceneTitle, "scene")}",
             totalMetrics == 1 ? $"{Signed(strongest.Change)} · its largest adjacent change"
@@ -328,7 +328,7 @@ public static class ExploreCardCatalog
             DistinctBy(candidates.Skip(1), value => value.MetricKeyId, strongest.MetricKeyId)
                 .Select(value => new ExploreCardAction(
                     NameOrFallback(value.MetricName, "this metric"),
-                    new ExploreCardTarget(PaneTarget.Metrics, ScopedMetricKeyId: value.MetricKeyId)))
+                    new ExploreCardTarget(PaneTarget.Arcs, MetricKeyId: value.MetricKeyId)))
                 .ToArray(), "metrics");
     }
 
@@ -346,9 +346,9 @@ public static class ExploreCardCatalog
             .ToArray();
         if (candidates.Length == 0) return null;
         var strongest = candidates[0];
-        var target = new ExploreCardTarget(PaneTarget.Metrics,
-            ScopedTagIds: [strongest.TagId]);
-        return new ExploreCard(ExploreCardKind.CharacterTurn,
+        var target = new ExploreCardTarget(PaneTarget.Arcs,
+            FocusTagIds: [strongest.TagId]);
+        return new ExploreCard(ExploreCardKind.StrongestCharacterTurn,
             AnalyticsDestinationResolver.ForExploreCard(target).Display + " · " +
             NameOrFallback(strongest.Name, "Untitled character") + " · " +
             NameOrFallback(strongest.SceneTitle, "one scene"),
@@ -356,8 +356,8 @@ public static class ExploreCardCatalog
                                    : $"{Signed(strongest.Change)} · largest fortune change of {candidates.Length} characters",
             target, candidates.Skip(1)
                 .Select(value => new ExploreCardAction(NameOrFallback(value.Name, "this character"),
-                    new ExploreCardTarget(PaneTarget.Metrics,
-                        ScopedTagIds: [value.TagId])))
+                    new ExploreCardTarget(PaneTarget.Arcs,
+                        FocusTagIds: [value.TagId])))
                 .ToArray(), "characters");
     }
 
@@ -385,7 +385,7 @@ public static class ExploreCardCatalog
     }
 
     private static ExploreCardTarget ReversalTarget(ExploreRelationshipReversalFact fact) => new(
-        PaneTarget.Metrics, ScopedSourceTagId: fact.SourceTagId, ScopedTargetTagId: fact.TargetTagId);
+        PaneTarget.Arcs, RelationshipFromTagId: fact.SourceTagId, RelationshipToTagId: fact.TargetTagId);
 
     /// <summary>
     /// The excluded key is pre-seeded into the seen set. The first occurrence of each other key is

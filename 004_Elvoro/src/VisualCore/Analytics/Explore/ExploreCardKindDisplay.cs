@@ -72,24 +72,24 @@ public static class ExploreCardKindDisplay
     };
 
     /// <summary>
-    /// Guid.Empty in ResultsRunIds, PrimaryResultsRunId, SecondaryResultsRunId, MetricId, LeftTagId
-    /// and RightTagId only marks which fields a kind's destination uses; these switch arms never
-    /// carry real ids. Kinds that set none of them open their pane with no preset filter.
+    /// Guid.Empty in ActiveRouteId, CompareRouteId, MetricKeyId, FocusTagIds, RelationshipFromTagId
+    /// and RelationshipToTagId only marks which fields a kind's destination uses; these switch arms
+    /// never carry real ids. Kinds that set none of them open their pane with no preset filter.
     /// </summary>
     public static ExploreCardTarget DestinationShape(ExploreCardKind kind) => kind switch
     {
         ExploreCardKind.RelationshipTags => new ExploreCardTarget(PaneTarget.Links, LinksMode: Elvoro.VisualCore.Analytics.Graph.AnalyticsLinksMode.RelationshipTags),
-        ExploreCardKind.TagPresence => new ExploreCardTarget(PaneTarget.TagPresence),
+        ExploreCardKind.TagPresence => new ExploreCardTarget(PaneTarget.Presence),
         ExploreCardKind.TraitLinks => new ExploreCardTarget(PaneTarget.Links, LinksMode: Elvoro.VisualCore.Analytics.Graph.AnalyticsLinksMode.TagLinks),
         ExploreCardKind.CharactersLocationsBySection => new ExploreCardTarget(PaneTarget.Links),
-        ExploreCardKind.ThreadAcrossTwoEndings => new ExploreCardTarget(PaneTarget.Results, ResultsRunIds: [Guid.Empty], PrimaryResultsRunId: Guid.Empty, SecondaryResultsRunId: Guid.Empty),
-        ExploreCardKind.MainCastByScene => new ExploreCardTarget(PaneTarget.TagPresence),
-        ExploreCardKind.CompareMostDifferentEndings => new ExploreCardTarget(PaneTarget.Metrics),
+        ExploreCardKind.ThreadAcrossTwoEndings => new ExploreCardTarget(PaneTarget.Arcs, FocusTagIds: [Guid.Empty], ActiveRouteId: Guid.Empty, CompareRouteId: Guid.Empty),
+        ExploreCardKind.MainCastByScene => new ExploreCardTarget(PaneTarget.Presence),
+        ExploreCardKind.CompareMostDifferentEndings => new ExploreCardTarget(PaneTarget.Path),
         ExploreCardKind.DraftShapeByChapter => new ExploreCardTarget(PaneTarget.Manuscript),
-        ExploreCardKind.StrongestMetricTurn => new ExploreCardTarget(PaneTarget.Results, MetricId: Guid.Empty),
-        ExploreCardKind.StrongestCharacterTurn => new ExploreCardTarget(PaneTarget.Results, ResultsRunIds: [Guid.Empty]),
-        ExploreCardKind.RelationshipReversal => new ExploreCardTarget(PaneTarget.Results, LeftTagId: Guid.Empty, RightTagId: Guid.Empty),
-        _ => new ExploreCardTarget(PaneTarget.ScenarioTest)
+        ExploreCardKind.StrongestMetricTurn => new ExploreCardTarget(PaneTarget.Arcs, MetricKeyId: Guid.Empty),
+        ExploreCardKind.StrongestCharacterTurn => new ExploreCardTarget(PaneTarget.Arcs, FocusTagIds: [Guid.Empty]),
+        ExploreCardKind.RelationshipReversal => new ExploreCardTarget(PaneTarget.Arcs, RelationshipFromTagId: Guid.Empty, RelationshipToTagId: Guid.Empty),
+        _ => new ExploreCardTarget(PaneTarget.Details)
     };
 
     /// <summary>

@@ -8,7 +8,7 @@ public static class AnalyticsRelationshipSourceCalculator
     public static ImmutableArray<SignedRelationship> Calculate(
         AnalyticsDataset dataset,
         IReadOnlyList<Guid> sceneIds,
-        AnalyticsInputLayer? layer)
+        AnalyticsInputLayer? layer = null)
     {
         var buckets = new Dictionary<(Guid From, Guid To), (HashSet<Guid> Scenes, int Signed, List<AnalyticsSourceReference> Sources)>();
 

@@ -74,10 +74,10 @@ public sealed record ReviewFindingTarget(
 public sealed record ReviewFinding(
    ReviewFindingKind Kind,
    string Message,
-   Guid TagId,
-   Guid RelatedTagId,
-   int SceneIndex,
-   ImmutableArray<AffectedSceneRef> AffectedScenes,
+   Guid TagId = default,
+   Guid RelatedTagId = default,
+   int SceneIndex = -1,
+   ImmutableArray<AffectedSceneRef> AffectedScenes = default,
    /// <summary>The row's accepted pane landing. Null until a producing service
    /// sets it, so the field is additive and existing callers compile unchanged.</summary>
    ReviewFindingTarget? Target = null)

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Elvoro.VisualCore.Analytics.Coverage;
-using Elvoro.VisualCore.Analytics.Logic;
 
 namespace Elvoro.VisualCore.Analytics.Review;
 

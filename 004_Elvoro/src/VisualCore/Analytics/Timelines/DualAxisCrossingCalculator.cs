@@ -151,7 +151,7 @@ public static class DualAxisCrossingCalculator
 
         return new DualAxisCrossingProjection(
             scenes.ToImmutable(),
-            SpacingApplied: true,
+            HasStoryTime: true,
             uniqueToldIds.Length,
             candidates.Count);
     }

@@ -1,4 +1,3 @@
-using Elvoro.VisualCore.Analytics.Common;
 
 namespace Elvoro.VisualCore.Analytics.Timelines;
 

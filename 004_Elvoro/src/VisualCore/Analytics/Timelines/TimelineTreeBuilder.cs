@@ -73,9 +73,9 @@ public static class TimelineTreeBuilder
         return new TimelineTreeData(
             nodes,
             edges,
-            PreservesDependencies: false,
+            AlignTerminalNodes: false,
             NodePresentation: TimelineTreeNodePresentation.FocusCard,
-            PreservesEdgeGeometry: true);
+            ShowEdgeLabels: true);
     }
 
     /// <summary>
@@ -182,9 +182,9 @@ public static class TimelineTreeBuilder
             return new TimelineTreeData(
                 ImmutableArray<TimelineTreeNode>.Empty,
                 ImmutableArray<TimelineTreeEdge>.Empty,
-                PreservesDependencies: false,
+                AlignTerminalNodes: false,
                 NodePresentation: TimelineTreeNodePresentation.FocusCard,
-                PreservesEdgeGeometry: true);
+                ShowEdgeLabels: true);
 
         // Parallel authored edges between the same pair resolve to the first one in graph order.
         var authoredEdgeByEndpoints = graph.Edges
@@ -291,9 +291,9 @@ public static class TimelineTreeBuilder
         return new TimelineTreeData(
             nodes.Select(node => node with { IsTerminal = !nonTerminalIds.Contains(node.Id) }).ToImmutableArray(),
             edges,
-            PreservesDependencies: true,
+            AlignTerminalNodes: true,
             NodePresentation: TimelineTreeNodePresentation.ConnectorChip,
-            PreservesEdgeGeometry: false);
+            ShowEdgeLabels: false);
 
         // Joins the reasons on the two authored hops through the intermediate focus, dropping the
         // "Continues" placeholder and duplicates. For example "Trust" then "Continues" gives

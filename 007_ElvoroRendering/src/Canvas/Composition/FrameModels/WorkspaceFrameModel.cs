@@ -397,7 +397,7 @@ public sealed class WorkspaceFrameModel : IDisposable
             canvas.ClipRect(new SKRect(screenLeft, screenTop,
                     screenLeft + item.Rect.Width * cameraScale,
                     screenTop + item.Rect.Height * cameraScale),
-                SKClipOperation.Intersect, doAntialias: false);
+                SKClipOperation.Intersect, antialias: false);
             canvas.DrawPicture(picture, ref matrix, paint);
             canvas.Restore();
             return;
@@ -425,7 +425,7 @@ public sealed class WorkspaceFrameModel : IDisposable
             if (right <= left) continue;
             canvas.Save();
             canvas.ClipRect(new SKRect(left, screenTop, right, screenBottom),
-                SKClipOperation.Intersect, doAntialias: false);
+                SKClipOperation.Intersect, antialias: false);
             canvas.DrawPicture(text, ref textMatrix, paint);
             canvas.Restore();
         }
@@ -476,7 +476,7 @@ public sealed class WorkspaceFrameModel : IDisposable
         float capSize = baseWidth * 3.5f;
         canvas.Save();
         _cardCapClip.SetRect(rect, radius, radius);
-        canvas.ClipRoundRect(_cardCapClip, SKClipOperation.Intersect, doAntialias: true);
+        canvas.ClipRoundRect(_cardCapClip, SKClipOperation.Intersect, antialias: true);
         _fillPaint.Color = skAccent;
         canvas.DrawRect(new SKRect(rect.Left, rect.Top, rect.Right, rect.Top + capSize), _fillPaint);
         canvas.Restore();
@@ -2764,7 +2764,7 @@ public sealed class WorkspaceFrameModel : IDisposable
             canvas.ClipRect(
                 new SKRect(screenX, screenY, right - pad, centerVertically ? b : b - pad),
                 SKClipOperation.Intersect,
-                doAntialias: true);
+                antialias: true);
             _fallbackRuns.DrawText(canvas, text, screenX + pad, baseline, font, _textPaint, family, _resolveFallbackFont);
             canvas.Restore();
         }
@@ -2791,7 +2791,7 @@ public sealed class WorkspaceFrameModel : IDisposable
         float contentHeight = lineHeight * lines.Count;
         float y = r.Top + (r.Height - contentHeight) / 2 - font.Metrics.Ascent;
         canvas.Save();
-        canvas.ClipRect(r, SKClipOperation.Intersect, doAntialias: true);
+        canvas.ClipRect(r, SKClipOperation.Intersect, antialias: true);
         for (int i = 0; i < lines.Count; i++)
         {
             _fallbackRuns.DrawText(canvas, lines[i], r.Left + pad, y, font, _textPaint, family, _resolveFallbackFont);

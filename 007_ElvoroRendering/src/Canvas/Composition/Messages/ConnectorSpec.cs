@@ -23,5 +23,5 @@ public readonly record struct ConnectorSpec(
     int TargetCount = 1,
     int RouteIndex = 0,
     int RouteCount = 1,
-    WorkspaceConnectorTargetEntry TargetEntry = WorkspaceConnectorTargetEntry.North,
+    WorkspaceConnectorTargetEntry TargetEntry = WorkspaceConnectorTargetEntry.Top,
     double TargetPortHalfSpan = 14.0);

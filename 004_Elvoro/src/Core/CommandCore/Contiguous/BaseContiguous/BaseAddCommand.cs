@@ -67,4 +67,17 @@ public class BaseAddCommand<TTrack, TItem> : Command
             _frozenAppendIndex ??= appendIndex;
         }
     }
+
+    /// <summary>
+    /// Takes the added items back out. Soft-link items removed since are skipped rather than
+    /// failing the undo.
+    /// </summary>
+    protected override void DoUndo()
+    {
+        TTrack track = _resolveTrack();
+        IReadOnlyList<TItem> items = IsSoftLinkTarget
+            ? _liveItems.Where(item => track.Contains(item.Id)).ToList()
+            : _liveItems;
+        track.RemoveRange(items);
+    }
 }

@@ -3,10 +3,8 @@ using Elvoro.Core.DomainLogic.OrchestratorMutation.Utility;
 using Elvoro.Core.DomainLogic.Validation.Orchestrators.ContiguousOrchestrators;
 using Elvoro.Core.Geometry.Ranges;
 using Elvoro.Core.Structures.Tracks;
-using Elvoro.Core.Support.Failiures;
 using Elvoro.Core.Support.Interfaces.BaseProperties;
 using Elvoro.Core.Support.Interfaces.Collections.Contiguous;
-using Elvoro.Core.Support.Interfaces.Collections.Primitives;
 
 namespace Elvoro.Core.DomainLogic.OrchestratorMutation.ContiguousOrchestrators;
 
