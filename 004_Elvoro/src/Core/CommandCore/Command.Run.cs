@@ -6,10 +6,27 @@ public abstract partial class Command
 {
     /// <summary>
     /// Set while a shadow dry run is in progress on this thread, so the commands it executes do
-    /// not start shadow runs of their own.
+    /// not start shadow runs of their own: a shadow is a single level deep.
     /// </summary>
     [ThreadStatic]
     private static int _shadowDepth;
+
+    /// <summary>
+    /// Executes a shadow as a dry run; neither it nor the children it runs make shadows of their
+    /// own.
+    /// </summary>
+    private static CommandResult ExecuteAsShadow(Command shadow)
+    {
+        _shadowDepth++;
+        try
+        {
+            return shadow.Execute();
+        }
+        finally
+        {
+            _shadowDepth--;
+        }
+    }
 
     /// <summary>
     /// The one path Execute and Undo share.
@@ -55,16 +72,7 @@ public abstract partial class Command
 
             if (IsUndoable && _shadowDepth == 0)
             {
-                CommandResult shadowResult;
-                _shadowDepth++;
-                try
-                {
-                    shadowResult = CreateShadowCommand().Execute();
-                }
-                finally
-                {
-                    _shadowDepth--;
-                }
+                CommandResult shadowResult = ExecuteAsShadow(CreateShadowCommand());
 
                 // The live state is untouched, so a failed dry run needs no rollback.
                 if (!shadowResult.Success)

@@ -97,7 +97,7 @@ public abstract partial class Command
             // The shadow works on cloned state, so its Execute marks only the shadow as executed
             // and leaves this command's live state untouched.
             var shadowCmd = CreateShadowCommand();
-            return shadowCmd.Execute();
+            return ExecuteAsShadow(shadowCmd);
         }
         catch (Exception ex)
         {
