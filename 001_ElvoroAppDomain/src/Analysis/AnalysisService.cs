@@ -7,22 +7,18 @@ using Elvoro.VisualCore.Analytics;
 using Elvoro.VisualCore.Analytics.Arcs;
 using Elvoro.VisualCore.Analytics.Diagnostics;
 using Elvoro.VisualCore.Analytics.Explore;
-using Elvoro.VisualCore.Analytics.Fortunes;
 using Elvoro.VisualCore.Analytics.Frequency;
 using Elvoro.VisualCore.Analytics.Metrics;
 using Elvoro.VisualCore.Analytics.Review;
 using Elvoro.AppDomain.Library;
 using Elvoro.AppDomain.Library.StoryPosition;
 using Elvoro.AppDomain.Library.Tags;
-using Elvoro.AppDomain.Library.NoteTypes;
 using Elvoro.VisualCore.Map;
 using Elvoro.AppDomain.Workspace;
 using Elvoro.Core.Structures.Tracks;
 using Elvoro.VisualCore.Graph;
 using Elvoro.AppDomain.Workspace.Managers;
 using Elvoro.AppDomain.Workspace.Items.Scenes.Data;
-using Elvoro.AppDomain.Workspace.Items.Notes.Data;
-using Elvoro.Core.Enums;
 using Elvoro.AppDomain.Map;
 
 namespace Elvoro.AppDomain.Analysis
@@ -188,7 +184,7 @@ namespace Elvoro.AppDomain.Analysis
             // Only top-level SceneFolder items get a section number, counted among folders alone,
             // so loose top-level items do not shift the numbering. A scene reached from more than
             // one folder keeps the last folder's index.
-            foreach ((SceneFolder folder, int index) in aij.StoryScenePosition.Items.Items.OfType<SceneFolder>().Select((folder, index) => (folder, index)))
+            foreach ((SceneFolder folder, int index) in _library.StoryScenePosition.Items.Items.OfType<SceneFolder>().Select((folder, index) => (folder, index)))
             {
                 foreach (var scene in folder.GetAllOfType<SceneData>()) result[scene.Id.Value] = index;
             }
@@ -219,7 +215,7 @@ namespace Elvoro.AppDomain.Analysis
         {
             IReadOnlyList<SceneData> scenes = OrderedScenes(filter);
             AnalyticsDataset dataset = CaptureAnalyticsDataset();
-            return TagFrequencyCalculator.Calculate(dataset, scenes.Select(scene => scene.Id.Value).ToArray(), type?.Id.Value);
+            return TagFrequencyCalculator.Calculate(dataset, scenes.Select(scene => scene.Id.Value).ToArray(), type?.Id.Value, null);
         }
 
         /// <summary>
@@ -236,7 +232,8 @@ namespace Elvoro.AppDomain.Analysis
                 dataset,
                 sceneIds,
                 filter.RestrictToType?.Id.Value,
-                filter.CharactersOnly);
+                filter.CharactersOnly,
+                null);
         }
 
         /// <summary>
@@ -262,7 +259,7 @@ namespace Elvoro.AppDomain.Analysis
             ArgumentNullException.ThrowIfNull(workspace);
             // When no tag is marked important there is nothing to check, so the method returns
             // before doing any workspace projection.
-            var importantTags = aij.Registry.Tags.Items.Where(tag => tag.IsImportant).Select(tag => tag.Id.Value).ToImmutableHashSet();
+            var importantTags = _library.Registry.Tags.Items.Where(tag => tag.IsImportant).Select(tag => tag.Id.Value).ToImmutableHashSet();
             if (importantTags.Count == 0) return Array.Empty<ReviewFinding>();
 
             // An explicit non-empty Focus selection wins; otherwise the first enumerated timeline
@@ -307,7 +304,7 @@ namespace Elvoro.AppDomain.Analysis
             // ordering, so their indexes line up.
             Dictionary<Guid, IReadOnlyList<int>> appearances = BuildAppearances(orderedScenes, importantTags);
             IReadOnlyDictionary<Guid, int> terminalPositions = FirstTerminalPositions(facts, orderedSceneIds, includedFocusIds);
-            var dictionary = aij.TagsById();
+            var dictionary = _library.TagsById();
             return ImportantTagGapCalculator.Calculate(
                 scenes,
                 appearances,

@@ -59,7 +59,7 @@ public static class XAxisSpanBuilder
 			{
 				// A timestamp becomes a group only when at least one of its scenes has a range.
 				// Otherwise it is dropped.
-				groups.Add(new XAxisSpan(timeSpan.Text, min, max));
+				groups.Add(new XAxisSpan(timeSpan.Text, min, max, 0));
 			}
 		}
 

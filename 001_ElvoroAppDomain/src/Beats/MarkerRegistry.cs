@@ -5,14 +5,6 @@ using Elvoro.VisualCore.Analytics;
 
 namespace Elvoro.AppDomain.Beats;
 
-/// <summary>Seed for <see cref="MarkerRegistry.DefaultDefinitions"/>.</summary>
-public sealed record DefaultMarkerDefinition(
-    Guid Id,
-    string Name,
-    string ColorHex,
-    string IconGlyph,
-    string IconColorHex);
-
 /// <summary>
 /// Owns the story's markers: named, colored, expressive meanings used to tag scene beats. The
 /// parameterless constructor seeds the built-in markers.

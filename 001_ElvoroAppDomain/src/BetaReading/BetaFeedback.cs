@@ -1,7 +1,6 @@
 using System.Collections.Immutable;
 using System.Text.Json;
 using Elvoro.Core;
-using Elvoro.Core.Serialization;
 
 namespace Elvoro.AppDomain.BetaReading;
 

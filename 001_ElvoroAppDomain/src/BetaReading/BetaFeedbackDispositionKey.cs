@@ -1,6 +1,5 @@
 using System;
 
-using Elvoro.Core.Stories;
 
 namespace Elvoro.AppDomain.BetaReading;
 

@@ -4,8 +4,8 @@ namespace Elvoro.AppDomain.BetaReading;
 /// warm-versus-cold split inline. This extension is the one place that decides which reaction counts as warm.</summary>
 public static class BetaFeedbackReaderVocabularyExtensions
 {
-    /// <summary>True when the reader's reaction stamp is anything but <see cref="BetaFeedbackReaction.NoReaction"/>.</summary>
-    public static bool IsStamped(this BetaFeedbackReaction reaction) => reaction != BetaFeedbackReaction.NoReaction;
+    /// <summary>True when the reader's reaction stamp is anything but <see cref="BetaFeedbackReaction.None"/>.</summary>
+    public static bool IsStamped(this BetaFeedbackReaction reaction) => reaction != BetaFeedbackReaction.None;
 
     /// <summary>True for the warm reaction, <see cref="BetaFeedbackReaction.LovedIt"/>.</summary>
     public static bool IsWarm(this BetaFeedbackReaction reaction) => reaction == BetaFeedbackReaction.LovedIt;

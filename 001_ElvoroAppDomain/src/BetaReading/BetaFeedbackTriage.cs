@@ -1,4 +1,3 @@
-using Elvoro.Core.Stories;
 
 namespace Elvoro.AppDomain.BetaReading;
 

@@ -1,4 +1,3 @@
-using Elvoro.AppDomain.TaggedLanguage;
 
 namespace Elvoro.AppDomain.BetaReading;
 

@@ -24,6 +24,7 @@ public enum CorkboardTextAlignment
    Left,
    Center,
    Right,
+   Justify,
 }
 
 /// <summary>

@@ -15,5 +15,13 @@ public abstract class CorkboardItem : GridIdentity
 /// </summary>
 public abstract class CorkboardItem<TId> : CorkboardItem where TId : struct, IEntityId
 {
-   public TId Id { get; }
+   /// <summary>
+   /// The typed id wraps the same Guid the base class keys equality on.
+   /// </summary>
+   protected CorkboardItem( TId id ) : base( id.Value )
+   {
+      Id = id;
+   }
+
+   public new TId Id { get; }
 }

@@ -1,7 +1,6 @@
 using Elvoro.AppDomain.Library;
 using Elvoro.AppDomain.Library.StoryPosition;
 using Elvoro.AppDomain.Text.Formatting;
-using Elvoro.AppDomain.Titles;
 using Elvoro.Core;
 using Elvoro.Core.Structures.Trees;
 using Elvoro.Core.Text;
@@ -111,7 +110,7 @@ public sealed class ExportService
 
         // Titles detail stops after the bold title; summary-level detail stops after the summary;
         // only Full adds the draft or beats.
-        if (options.Detail is ExportDetail.Titles)
+        if (options.Detail is ExportDetail.Outline)
             return;
 
         var summary = scene.Summary;
@@ -169,7 +168,7 @@ public sealed class ExportService
                 // scene divider rather than a line of plain text.
                 builder.AppendLine(ApplyMarkdownAlignment(
                     ManuscriptSceneBreakMarker,
-                    options.TextAlignment == ExportTextAlignment.None ? ExportTextAlignment.Center : options.TextAlignment));
+                    options.TextAlignment == ExportTextAlignment.Preserve ? ExportTextAlignment.Center : options.TextAlignment));
                 builder.AppendLine();
             }
         }
@@ -295,7 +294,7 @@ public sealed class ExportService
     {
         builder.AppendBlock(scene.Title, [new FormatRun(FormatKind.Bold, 0, scene.Title.Length, 0)]);
 
-        if (options.Detail is ExportDetail.Titles)
+        if (options.Detail is ExportDetail.Outline)
             return;
 
         if (!string.IsNullOrWhiteSpace(scene.Summary))
@@ -371,14 +370,13 @@ public sealed class ExportService
     }
 
     /// <summary>
-    /// Depth 1 maps to Heading2 and depth 0 or 3 and up map to Heading4, so Heading1 is never
-    /// produced here.
+    /// Depth 1 maps to Heading2 and every other depth to Heading3, the deepest heading kind, so
+    /// Heading1 is never produced here.
     /// </summary>
     private static FormatKind HeadingKindForDepth(int depth) => depth switch
     {
         1 => FormatKind.Heading2,
-        2 => FormatKind.Heading3,
-        _ => FormatKind.Heading4,
+        _ => FormatKind.Heading3,
     };
 
     /// <summary>
@@ -413,7 +411,7 @@ public sealed class ExportService
                 {
                     // With an export alignment set, the block's own alignment runs are dropped so
                     // they don't conflict with the alignment runs added below.
-                    if (alignment != ExportTextAlignment.None && FormatKinds.IsAlignment(run.Kind))
+                    if (alignment != ExportTextAlignment.Preserve && FormatKinds.IsAlignment(run.Kind))
                         continue;
 
                     // Offsets are shifted by blockStart; e.g. a run at 3 in a block starting at

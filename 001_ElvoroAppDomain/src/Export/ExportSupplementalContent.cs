@@ -21,9 +21,9 @@ internal static class ExportSupplementalContent
       ArgumentNullException.ThrowIfNull(library);
       ArgumentNullException.ThrowIfNull(options);
 
-      // Supplemental content applies only to the Document profile; other profiles get an empty
+      // Supplemental content applies only to the PlanningPacket profile; other profiles get an empty
       // list.
-      if (options.DocumentProfile != ExportDocumentProfile.Document) return Array.Empty<ExportSupplementalBlock>();
+      if (options.DocumentProfile != ExportDocumentProfile.PlanningPacket) return Array.Empty<ExportSupplementalBlock>();
 
       var blocks = new List<ExportSupplementalBlock>();
 

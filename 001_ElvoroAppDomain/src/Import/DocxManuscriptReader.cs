@@ -122,7 +122,7 @@ public static class DocxManuscriptReader
         {
             // The heading paragraph is a boundary only. Its text becomes the title and is never
             // part of the scene body.
-            if (paragraph.HeadingKind == FormatKind.Heading)
+            if (paragraph.HeadingKind is not null)
             {
                 AddScene(scenes, title, current);
                 // A blank heading is numbered by how many scenes are kept so far. With fallback

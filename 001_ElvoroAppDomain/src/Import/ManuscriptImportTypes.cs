@@ -62,7 +62,7 @@ public sealed class DocxImportException : ManuscriptImportException
     {
     }
 
-    public override ManuscriptImportFormat Format => ManuscriptImportFormat.Docx;
+    public override ManuscriptImportFormat Format => ManuscriptImportFormat.Word;
 }
 
 public sealed class MarkdownImportException : ManuscriptImportException

@@ -17,20 +17,15 @@ using Elvoro.AppDomain.Outcomes;
 using Elvoro.AppDomain.GlobalSupport.Structures;
 using Elvoro.AppDomain.FileExplorer.FolderInterfaces.Instances;
 using Elvoro.AppDomain.Project;
-using Elvoro.AppDomain.Project.Serialization.Errors;
-using Elvoro.AppDomain.Structures;
 using Elvoro.AppDomain.Settings;
 using Elvoro.AppDomain.Workspace.Items.Scenes;
 using Elvoro.AppDomain.Workspace.Items.Scenes.Data;
 using Elvoro.Core.CommandCore.Invalidation;
 using Elvoro.Core.Ids;
-using Elvoro.Core.Operations;
-using Elvoro.Core.Operations.Travel;
 using Elvoro.Core.Structures;
 using Elvoro.Core.Structures.Tracks;
 using Elvoro.Core.Structures.Trees;
 using Elvoro.Core.Support.Exceptions;
-using Elvoro.Core.Support.Extensions;
 using Elvoro.Core.Support.Interfaces.BaseProperties;
 
 namespace Elvoro.AppDomain.Library
@@ -295,7 +290,7 @@ namespace Elvoro.AppDomain.Library
             // The asset joins both the flat Assets track and its kind's folder root, and the
             // change is published only after both adds.
             RootFor(asset.Kind).Items.Add(asset);
-            _mutationEvents.Publish(ChangeSet.Create(EntityKinds.Assets, ChangeAspects.Structure | ChangeAspects.Membership));
+            _mutationEvents.Publish(ChangeSet.Create(EntityKinds.Asset, ChangeAspects.Structure | ChangeAspects.Lifecycle));
         }
 
         public AssetFolder RootFor(AssetKind kind)
@@ -385,7 +380,7 @@ namespace Elvoro.AppDomain.Library
             return Registry.Tags.Items.ToDictionary(tag => tag.Id.Value);
         }
 
-        public void AddTagFolder(TagFolder tagFolder, int? addIndex)
+        public void AddTagFolder(TagFolder tagFolder, int? addIndex = null)
         {
             // At most one folder per tag type; the check uses the type's Equals, while
             // SyncTagRootsWithRegistry compares type ids.

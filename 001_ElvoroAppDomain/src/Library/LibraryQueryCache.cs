@@ -2,7 +2,6 @@ using Elvoro.AppDomain.Library.Graph;
 using Elvoro.AppDomain.Analysis;
 using Elvoro.AppDomain.Settings;
 using Elvoro.AppDomain.Workspace;
-using Elvoro.AppDomain.Workspace.Items.Scenes.Design.Passages;
 using Elvoro.AppDomain.Workspace.Items.Scenes.Data;
 using Elvoro.VisualCore.Analytics;
 using Elvoro.VisualCore.Analytics.Diagnostics;

@@ -129,8 +129,8 @@ public sealed class LicenseService
         return new ProductUpdateResult(
             response.CurrentEditionMajor == ProductEdition.CurrentMajor
                 && ProductEdition.IsNewerPublishedVersion(response.CurrentVersion)
-                    ? ProductUpdateOutcome.Available
-                    : ProductUpdateOutcome.UpToDate,
+                    ? ProductUpdateOutcome.UpdateAvailable
+                    : ProductUpdateOutcome.Current,
             response.CurrentEditionMajor,
             response.CurrentVersion);
     }

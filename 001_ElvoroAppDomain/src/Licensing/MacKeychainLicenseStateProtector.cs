@@ -52,7 +52,7 @@ public sealed class MacKeychainLicenseStateProtector : ILicenseStateProtector
             try
             {
                 return MacCoreFoundationInterop.TryResolveExportedPointerConstant(
-                    MacCoreFoundationInterop.SecurityFrameworkPath,
+                    MacCoreFoundationInterop.SecurityLibrary,
                     "kSecClass",
                     out _);
             }
@@ -111,7 +111,7 @@ public sealed class MacKeychainLicenseStateProtector : ILicenseStateProtector
             // an early return.
             ownedHandles.Add(valueCf);
             if (!MacCoreFoundationInterop.TryResolveExportedPointerConstant(
-                    MacCoreFoundationInterop.SecurityFrameworkPath,
+                    MacCoreFoundationInterop.SecurityLibrary,
                     "kSecValueData",
                     out nint kSecValueData))
             {
@@ -152,14 +152,14 @@ public sealed class MacKeychainLicenseStateProtector : ILicenseStateProtector
             }
 
             if (!MacCoreFoundationInterop.TryResolveExportedPointerConstant(
-                    MacCoreFoundationInterop.SecurityFrameworkPath,
+                    MacCoreFoundationInterop.SecurityLibrary,
                     "kSecReturnData",
                     out nint returnDataConstant))
             {
                 return null;
             }
             if (!MacCoreFoundationInterop.TryResolveExportedPointerConstant(
-                    MacCoreFoundationInterop.CoreFoundationFrameworkPath,
+                    MacCoreFoundationInterop.CoreFoundationLibrary,
                     "kCFBooleanTrue",
                     out nint boolTrue))
             {
@@ -167,14 +167,14 @@ public sealed class MacKeychainLicenseStateProtector : ILicenseStateProtector
             }
             MacCoreFoundationInterop.SetDictionaryValue(query, returnDataConstant, boolTrue);
             if (!MacCoreFoundationInterop.TryResolveExportedPointerConstant(
-                    MacCoreFoundationInterop.SecurityFrameworkPath,
+                    MacCoreFoundationInterop.SecurityLibrary,
                     "kSecMatchLimit",
                     out nint matchLimit))
             {
                 return null;
             }
             if (!MacCoreFoundationInterop.TryResolveExportedPointerConstant(
-                    MacCoreFoundationInterop.SecurityFrameworkPath,
+                    MacCoreFoundationInterop.SecurityLibrary,
                     "kSecMatchLimitOne",
                     out nint matchLimitOne))
             {
@@ -248,14 +248,14 @@ public sealed class MacKeychainLicenseStateProtector : ILicenseStateProtector
         // query.
         ownedHandles.Add(mutableDictionary);
         if (!MacCoreFoundationInterop.TryResolveExportedPointerConstant(
-                MacCoreFoundationInterop.SecurityFrameworkPath,
+                MacCoreFoundationInterop.SecurityLibrary,
                 "kSecClass",
                 out nint kSecClass))
         {
             return false;
         }
         if (!MacCoreFoundationInterop.TryResolveExportedPointerConstant(
-                MacCoreFoundationInterop.SecurityFrameworkPath,
+                MacCoreFoundationInterop.SecurityLibrary,
                 "kSecClassGenericPassword",
                 out nint kSecClassGenericPassword))
         {
@@ -265,7 +265,7 @@ public sealed class MacKeychainLicenseStateProtector : ILicenseStateProtector
         // ownedHandles, because they must not be released.
         MacCoreFoundationInterop.SetDictionaryValue(mutableDictionary, kSecClass, kSecClassGenericPassword);
         if (!MacCoreFoundationInterop.TryResolveExportedPointerConstant(
-                MacCoreFoundationInterop.SecurityFrameworkPath,
+                MacCoreFoundationInterop.SecurityLibrary,
                 "kSecAttrService",
                 out nint kSecAttrService))
         {
@@ -278,7 +278,7 @@ public sealed class MacKeychainLicenseStateProtector : ILicenseStateProtector
         ownedHandles.Add(serviceCf);
         MacCoreFoundationInterop.SetDictionaryValue(mutableDictionary, kSecAttrService, serviceCf);
         if (!MacCoreFoundationInterop.TryResolveExportedPointerConstant(
-                MacCoreFoundationInterop.SecurityFrameworkPath,
+                MacCoreFoundationInterop.SecurityLibrary,
                 "kSecAttrAccount",
                 out nint kSecAttrAccount))
         {

@@ -53,7 +53,7 @@ namespace Elvoro.AppDomain.Map
                                 tag.Id.Value,
                                 tag.Type.Id.Value,
                                 tag.Name,
-                                tag is DefaultTags.LocationTag));
+                                tag is Library.Tags.Defaults.DefaultTags.LocationTag));
                             return tag.Id.Value;
                         })
                         .ToImmutableArray()))

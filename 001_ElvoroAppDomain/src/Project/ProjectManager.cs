@@ -5,7 +5,6 @@ using Elvoro.AppDomain.Library;
 using Elvoro.AppDomain.Library.Background;
 using Elvoro.AppDomain.Library.StoryPosition;
 using Elvoro.AppDomain.Library.Tags.Defaults;
-using Elvoro.AppDomain.Library.Tags.Structures;
 using Elvoro.AppDomain.Library.Tags.TagItems;
 using Elvoro.AppDomain.Map;
 using Elvoro.AppDomain.Project.Undo;

@@ -25,7 +25,7 @@ public sealed class ProjectQuarantine
         // The flag is set before the event is raised, so a handler that re-enters sees the project
         // already quarantined and returns.
         IsQuarantined = true;
-        Quarantined?.Invoke(new CommandQuarantineInfo(source, cause, CommandErrorType.Internal));
+        Quarantined?.Invoke(new CommandQuarantineInfo(source, cause, CommandErrorType.InvariantError));
     }
 
     // Command-dispatch integrity failure.

@@ -69,8 +69,8 @@ public sealed class DocxEmitter
         // lists, scene breaks, or center/right aligned paragraphs.
         var allowFirstLineIndent = structuralKind is null
                                    && listKind is null
-                                   && alignment != FormatKind.ParagraphCenter
-                                   && alignment != FormatKind.ParagraphRight;
+                                   && alignment != FormatKind.AlignCenter
+                                   && alignment != FormatKind.AlignRight;
 
         // This returns null when nothing applies, so the properties element is appended only if it
         // has children.
@@ -125,9 +125,9 @@ public sealed class DocxEmitter
         var properties = new ParagraphProperties();
         switch (structuralKind)
         {
-            case FormatKind.HeadingOne:
-            case FormatKind.HeadingTwo:
-            case FormatKind.HeadingThree:
+            case FormatKind.Heading1:
+            case FormatKind.Heading2:
+            case FormatKind.Heading3:
                 // Only three heading kinds reach this case, so the level is 1..3. HeadingLevelOf
                 // falls back to 1 for any other kind.
                 properties.ParagraphStyleId = new ParagraphStyleId { Val = HeadingStyleId(HeadingLevelOf(structuralKind.Value)) };
@@ -150,24 +150,24 @@ public sealed class DocxEmitter
                 break;
         }
 
-        if (listKind == FormatKind.ListBulleted)
+        if (listKind == FormatKind.Bullet)
         {
             properties.NumberingProperties = ListNumberingProperties(BulletNumberingId, listIndent);
         }
-        else if (listKind == FormatKind.ListNumbered)
+        else if (listKind == FormatKind.Numbered)
         {
             properties.NumberingProperties = ListNumberingProperties(NumberedNumberingId, listIndent);
         }
 
-        if (alignment == FormatKind.ParagraphCenter)
+        if (alignment == FormatKind.AlignCenter)
         {
             properties.Justification = new Justification { Val = JustificationValues.Center };
         }
-        else if (alignment == FormatKind.ParagraphRight)
+        else if (alignment == FormatKind.AlignRight)
         {
             properties.Justification = new Justification { Val = JustificationValues.Right };
         }
-        else if (alignment == FormatKind.ParagraphJustify)
+        else if (alignment == FormatKind.AlignJustify)
         {
             properties.Justification = new Justification { Val = JustificationValues.Both };
         }
@@ -224,15 +224,15 @@ public sealed class DocxEmitter
         return LineParagraph(text, blockBold: false, blockItalic: true, alignmentOverride, options, allowFirstLineIndent: false);
     }
 
-    /// <summary>Builds body paragraphs from plain text, preserving surrounding whitespace.</summary>
-    public IReadOnlyList<Paragraph> PlainParagraphs(string text, ExportTextAlignment alignmentOverride = ExportTextAlignment.Preserve, ExportOptions? options = null, bool allowFirstLineIndent = true)
+    /// <summary>Builds body paragraphs from plain text, preserving surrounding whitespace; italic sets direct italic run formatting.</summary>
+    public IReadOnlyList<Paragraph> PlainParagraphs(string text, ExportTextAlignment alignmentOverride = ExportTextAlignment.Preserve, ExportOptions? options = null, bool allowFirstLineIndent = true, bool italic = false)
     {
         ArgumentNullException.ThrowIfNull(text);
         // Text is split only on '\n' after CRLF is folded, so a lone '\r' stays inside a line.
         // Empty text yields one empty paragraph, and a trailing newline yields a trailing empty
         // paragraph.
         return text.Replace("\r\n", "\n").Split('\n')
-            .Select(line => LineParagraph(line, blockBold: false, blockItalic: false, alignmentOverride, options, allowFirstLineIndent))
+            .Select(line => LineParagraph(line, blockBold: false, blockItalic: italic, alignmentOverride, options, allowFirstLineIndent))
             .ToList();
     }
 
@@ -389,7 +389,7 @@ public sealed class DocxEmitter
 
         // Preserve keeps leading, trailing and repeated spaces, which Word would otherwise
         // collapse. PlainParagraphs relies on this to keep surrounding whitespace.
-        run.AppendChild(new Text(text) { Space = SpaceProcessingModeValues.Preserve });
+        run.AppendChild(new DocumentFormat.OpenXml.Wordprocessing.Text(text) { Space = SpaceProcessingModeValues.Preserve });
         return run;
     }
 
@@ -399,9 +399,9 @@ public sealed class DocxEmitter
 
     static int HeadingLevelOf(FormatKind kind) => kind switch
     {
-        FormatKind.HeadingOne => 1,
-        FormatKind.HeadingTwo => 2,
-        FormatKind.HeadingThree => 3,
+        FormatKind.Heading1 => 1,
+        FormatKind.Heading2 => 2,
+        FormatKind.Heading3 => 3,
         _ => 1,
     };
 
@@ -421,9 +421,9 @@ public sealed class DocxEmitter
         {
             ExportTextAlignment.Preserve => sourceAlignment,
             ExportTextAlignment.Left => null,
-            ExportTextAlignment.Center => FormatKind.ParagraphCenter,
-            ExportTextAlignment.Right => FormatKind.ParagraphRight,
-            ExportTextAlignment.Justify => FormatKind.ParagraphJustify,
+            ExportTextAlignment.Center => FormatKind.AlignCenter,
+            ExportTextAlignment.Right => FormatKind.AlignRight,
+            ExportTextAlignment.Justify => FormatKind.AlignJustify,
             _ => sourceAlignment,
         };
     }
@@ -433,15 +433,15 @@ public sealed class DocxEmitter
         // A null source alignment is passed, so Preserve and Left both resolve to null and add no
         // Justification; Word's default left alignment then applies.
         var alignment = ResolveAlignment(null, alignmentOverride);
-        if (alignment == FormatKind.ParagraphCenter)
+        if (alignment == FormatKind.AlignCenter)
         {
             properties.Justification = new Justification { Val = JustificationValues.Center };
         }
-        else if (alignment == FormatKind.ParagraphRight)
+        else if (alignment == FormatKind.AlignRight)
         {
             properties.Justification = new Justification { Val = JustificationValues.Right };
         }
-        else if (alignment == FormatKind.ParagraphJustify)
+        else if (alignment == FormatKind.AlignJustify)
         {
             properties.Justification = new Justification { Val = JustificationValues.Both };
         }

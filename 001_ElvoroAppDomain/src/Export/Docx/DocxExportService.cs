@@ -253,7 +253,7 @@ public sealed class DocxExportService
         body.AppendChild(_emitter.BoldLineParagraph(scene.Title, options.TextAlignment, options));
         // OnlyHeadings stops after the title. Any other level short of Full also shows the
         // summary, and Full adds the draft prose or the beats.
-        if (options.Detail == ExportDetail.OnlyHeadings)
+        if (options.Detail == ExportDetail.Outline)
         {
             return;
         }

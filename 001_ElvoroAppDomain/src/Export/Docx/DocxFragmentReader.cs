@@ -153,11 +153,11 @@ namespace Elvoro.AppDomain.Export.Docx
             // zero length when the paragraph is empty.
             int spanLength = output.Length - start;
             if (heading != null)
-                runs.Add(new FormatRun(heading.Value, start, spanLength));
+                runs.Add(new FormatRun(heading.Value, start, spanLength, 0));
             if (list.ListMarker != null)
                 runs.Add(new FormatRun(list.ListMarker.Value, start, spanLength, list.Level));
             if (alignment != null)
-                runs.Add(new FormatRun(alignment.Value, start, spanLength));
+                runs.Add(new FormatRun(alignment.Value, start, spanLength, 0));
             return heading;
         }
 
@@ -188,14 +188,14 @@ namespace Elvoro.AppDomain.Export.Docx
 
             RunProperties? properties = run.RunProperties;
             if (IsOn(properties?.Bold))
-                runs.Add(new FormatRun(FormatKind.Bold, start, spanLength));
+                runs.Add(new FormatRun(FormatKind.Bold, start, spanLength, 0));
             if (IsOn(properties?.Italic))
-                runs.Add(new FormatRun(FormatKind.Italic, start, spanLength));
+                runs.Add(new FormatRun(FormatKind.Italic, start, spanLength, 0));
             if (IsOn(properties?.Strike))
-                runs.Add(new FormatRun(FormatKind.Strike, start, spanLength));
+                runs.Add(new FormatRun(FormatKind.Strikethrough, start, spanLength, 0));
             UnderlineValues? underline = properties?.Underline?.Val?.Value;
             if (underline != null && underline != UnderlineValues.None)
-                runs.Add(new FormatRun(FormatKind.Underline, start, spanLength));
+                runs.Add(new FormatRun(FormatKind.Underline, start, spanLength, 0));
         }
 
         static bool IsSoftLineBreak(Break lineBreak)
@@ -287,11 +287,11 @@ namespace Elvoro.AppDomain.Export.Docx
         static FormatKind? AlignmentFromJustification(JustificationValues? justification)
         {
             if (justification == JustificationValues.Center)
-                return FormatKind.Center;
+                return FormatKind.AlignCenter;
             if (justification == JustificationValues.Right)
-                return FormatKind.Right;
+                return FormatKind.AlignRight;
             if (justification == JustificationValues.Both)
-                return FormatKind.Justify;
+                return FormatKind.AlignJustify;
             return null;
         }
 
@@ -306,7 +306,7 @@ namespace Elvoro.AppDomain.Export.Docx
             // When a paragraph has numbering properties but no numbering id, or the id cannot be
             // resolved, it is still a list item, just an unordered one.
             bool ordered = numId is int value && IsDecimalStyleNumbering(numbering, value, ilvl);
-            return (ordered ? FormatKind.NumberedListItem : FormatKind.ListItem, ilvl);
+            return (ordered ? FormatKind.Numbered : FormatKind.Bullet, ilvl);
         }
 
         static bool IsDecimalStyleNumbering(Numbering? numbering, int numId, int ilvl)

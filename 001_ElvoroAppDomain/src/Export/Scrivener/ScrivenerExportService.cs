@@ -175,12 +175,12 @@ public sealed class ScrivenerExportService
     /// tag items.
     /// </summary>
     private static void CaptureTagItems(
-        IReadOnlyList<TagManager.TagFolder> folders, string parentPath,
+        IReadOnlyList<Library.Tags.TagManager.TagFolder> folders, string parentPath,
         ICollection<string> directories, ICollection<ScrivenerResearchDocumentSnapshot> documents)
     {
         for (int index = 0; index < folders.Count; index++)
         {
-            TagManager.TagFolder folder = folders[index];
+            Library.Tags.TagManager.TagFolder folder = folders[index];
             string path = Combine(parentPath, OrderedName(index, folder.Name));
             directories.Add(path);
             CaptureTagItems(folder.Items.Items, path, directories, documents);
@@ -195,7 +195,7 @@ public sealed class ScrivenerExportService
         {
             switch (items[index])
             {
-                case TagManager.TagFolder folder:
+                case Library.Tags.TagManager.TagFolder folder:
                     string path = Combine(parentPath, OrderedName(index, folder.Name));
                     directories.Add(path);
                     CaptureTagItems(folder.Items.Items, path, directories, documents);

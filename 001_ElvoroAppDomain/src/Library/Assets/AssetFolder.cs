@@ -15,7 +15,7 @@ namespace Elvoro.AppDomain.Library.Assets;
 /// Asset folder that holds only one AssetKind, fixed at construction and shared by its nested
 /// folders.
 /// </summary>
-public class AssetFolder : ExploreFolder<IAssetExplore, AssetFolderId>, IAssetExplore
+public class AssetFolder : ExploreFolder<IAssetExplore, AssetFolderId>, IAssetExplore, IRecyclable
 {
     public AssetFolder(AssetFolderId id, string name, IdentityTrack<IAssetExplore>? items, AssetKind kind)
         : base(id, name, items)

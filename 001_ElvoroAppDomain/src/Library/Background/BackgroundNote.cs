@@ -1,3 +1,4 @@
+using Elvoro.AppDomain.GlobalSupport.Interfaces;
 using System.Collections.Generic;
 using System.Linq;
 using Elvoro.AppDomain.FileExplorer.FolderInterfaces.Instances;
@@ -18,7 +19,7 @@ namespace Elvoro.AppDomain.Library.Background;
 /// One note in the shared Background library: a title, embedded images and its own prose
 /// <see cref="BackgroundNoteDraft"/>.
 /// </summary>
-public class BackgroundNote : Identity<BackgroundNote, BackgroundNoteId>, IBackgroundNoteExplore, IDeepCloneable<BackgroundNote>, IFreelyNamed
+public class BackgroundNote : Identity<BackgroundNote, BackgroundNoteId>, IBackgroundNoteExplore, IDeepCloneable<BackgroundNote>, IFreelyNamed, IRecyclable
 {
     public BackgroundNote(BackgroundNoteId id, string title)
         : base(id)

@@ -1,3 +1,4 @@
+using Elvoro.AppDomain.GlobalSupport.Interfaces;
 using Elvoro.AppDomain.FileExplorer.FolderInterfaces.Instances;
 using Elvoro.Core.Ids;
 using Elvoro.Core.Structures.Trees;
@@ -9,7 +10,7 @@ namespace Elvoro.AppDomain.Library.Background;
 /// Folder in the Background library; unlike the definition and asset folders, it places no kind
 /// restriction on its contents.
 /// </summary>
-public class BackgroundNoteFolder : ExploreFolder<IBackgroundNoteExplore, BackgroundNoteFolderId>, IBackgroundNoteExplore
+public class BackgroundNoteFolder : ExploreFolder<IBackgroundNoteExplore, BackgroundNoteFolderId>, IBackgroundNoteExplore, IRecyclable
 {
     public BackgroundNoteFolder(BackgroundNoteFolderId id, string name, IdentityTrack<IBackgroundNoteExplore>? items)
         : base(id, name, items)

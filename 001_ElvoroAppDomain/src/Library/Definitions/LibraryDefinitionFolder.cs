@@ -19,7 +19,7 @@ namespace Elvoro.AppDomain.Library.Definitions;
 /// outcomes, fixed by Kind at construction.
 /// </summary>
 public sealed class LibraryDefinitionFolder
-    : ExploreFolder<ILibraryDefinitionExplore, LibraryDefinitionFolderId>, ILibraryDefinitionExplore
+    : ExploreFolder<ILibraryDefinitionExplore, LibraryDefinitionFolderId>, ILibraryDefinitionExplore, IRecyclable
 {
     public LibraryDefinitionFolder(
         LibraryDefinitionFolderId id,

@@ -1,7 +1,6 @@
 using Elvoro.AppDomain.FileExplorer.FolderInterfaces.Instances;
 using Elvoro.AppDomain.GlobalSupport.Interfaces;
 using Elvoro.Core.Ids;
-using Elvoro.Core.Structures.Elements.Essentials;
 using Elvoro.Core.Structures.Trees;
 using Elvoro.Core.Structures.Tracks;
 

@@ -40,7 +40,7 @@ ArgumentNullException.ThrowIfNull(root);
 return Walk(root, parent: null, depth: 0, path: EmptyPath, siblingIndex: 0, folderScope);
 }
 /// <summary>Selection-bounded reading order: scenes must pass both export toggles and any StoryPosition folder scope;
-/// folders below the root are emitted only for the Structured profile.</summary>
+/// folders below the root are emitted only for the PlanningPacket profile.</summary>
 public static IEnumerable<SceneTreeVisit> ExportSelection(SceneFolder? root, ExportOptions options)
 {
 ArgumentNullException.ThrowIfNull(options);
@@ -48,8 +48,8 @@ foreach (var visit in Traverse(root, options.FolderScope))
 {
 if (visit.IsFolder)
 {
-// The root folder visit is never emitted here, even for Structured.
-if (options.DocumentProfile == ExportDocumentProfile.Structured && visit.Depth > 0)
+// The root folder visit is never emitted here, even for PlanningPacket.
+if (options.DocumentProfile == ExportDocumentProfile.PlanningPacket && visit.Depth > 0)
 {
 yield return visit;
 }

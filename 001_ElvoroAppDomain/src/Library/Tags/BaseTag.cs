@@ -4,7 +4,6 @@ using Elvoro.AppDomain.GlobalSupport.Interfaces;
 using Elvoro.AppDomain.GlobalSupport.Structures;
 using Elvoro.AppDomain.Library.Tags.TagItems;
 using Elvoro.AppDomain.Workspace.Support.Properties;
-using Elvoro.Core.Extensions.Algorithms;
 using Elvoro.Core.Structures.Tracks;
 using Elvoro.Core.Structures.Trees;
 using Elvoro.Core.Support.Interfaces.BaseProperties;

@@ -10,7 +10,7 @@ using Elvoro.Core.Support.BaseClasses;
 
 namespace Elvoro.AppDomain.Library.Tags;
 
-public sealed class TagType : Identity<TagType, TagTypeId>, IRecyclable
+public sealed class TagType : Identity<TagType, TagTypeId>, IRecyclable, IName
 {
     /// <summary>
     /// Body color used when no caller picks one.

@@ -17,7 +17,7 @@ namespace Elvoro.AppDomain.Workspace.Managers;
 /// Represents a foundational story component that is the temporal and spatial framework where scenes exist. Every
 /// scene fits into one focus, and focus positions —Start, and Length— are absolute, never relative to a parent scene.
 /// </summary>
-public class Focus : GridIdentity<FocusId>, ISegment<Focus>
+public class Focus : GridIdentity<FocusId>, ISegment<Focus>, IResizable<Focus>
 {
     /// <summary>
     /// Fallback text returned by both ChoiceLabel overloads when no inbound connect has a non-blank

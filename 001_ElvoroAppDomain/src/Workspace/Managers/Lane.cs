@@ -1,9 +1,7 @@
 using Elvoro.Core.Ids;
 using Elvoro.Core.Support.BaseClasses;
 using Elvoro.Core.Support.Interfaces.BaseProperties;
-using Elvoro.Core.Structures.Policies.ExtentPolicies;
 using Elvoro.Core.Structures.Tracks;
-using Elvoro.Core.Support.Factories.TracksFactory;
 using Elvoro.AppDomain.Workspace.Items.Scenes.Presentation;
 using Elvoro.AppDomain.Workspace.Items.Scenes.Data;
 using Elvoro.Core.Geometry.Ranges;

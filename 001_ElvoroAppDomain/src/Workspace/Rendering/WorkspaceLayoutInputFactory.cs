@@ -4,7 +4,6 @@ using Elvoro.AppDomain.Workspace.Items.Scenes.Presentation;
 using Elvoro.AppDomain.Workspace.Managers;
 using Elvoro.AppDomain.Workspace.Support.Enums;
 using Elvoro.Core.Geometry;
-using Elvoro.Core.Geometry.Interfaces;
 using Elvoro.VisualCore.Workspace;
 
 namespace Elvoro.AppDomain.Workspace.Rendering;
@@ -273,8 +272,8 @@ public static class WorkspaceLayoutInputFactory
 				index,
 				outgoingCount,
 				connector.ConnectReason,
-				LineColor: focus.Color.BodyColor,
-				TargetColor: target.Color.BodyColor,
+				FromFocusBodyColor: focus.Color.BodyColor,
+				TargetFocusBodyColor: target.Color.BodyColor,
 				Consequences: connector.Consequences.Items));
 		}
 	}

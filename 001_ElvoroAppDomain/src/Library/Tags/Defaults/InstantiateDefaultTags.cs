@@ -42,7 +42,7 @@ public static class InstantiateDefaultTags
     continue;
    // A shallow clone is added without ownership, so the registry never holds the shared template
    // instance itself.
-   registry.TraitKeys.Add(templateKey.CloneShallow(), receiveOwnership: false);
+   registry.TraitKeys.Add(templateKey.CloneShallow(), allowDuplicateName: false);
   }
  }
 
@@ -77,7 +77,7 @@ public static class InstantiateDefaultTags
    return existing;
 
   var clone = templateKey.CloneShallow();
-  registry.TraitKeys.Add(clone, receiveOwnership: false);
+  registry.TraitKeys.Add(clone, allowDuplicateName: false);
   return clone;
  }
 

@@ -1,5 +1,4 @@
 using Elvoro.AppDomain.FileExplorer.FolderInterfaces.Instances;
-using Elvoro.Core.FileExplorer.Icons;
 using Elvoro.Core.Ids;
 using Elvoro.Core.Structures.Tracks;
 using Elvoro.Core.Structures.Trees;
@@ -152,7 +151,9 @@ public class TraitFolder :
     /// Searches the whole item sequence for traits, nested ones included, matching keys by Equals.
     /// </summary>
     internal static bool IsTraitKeyPresent(IEnumerable<ITagItem> items, TraitKey key) =>
-        items.GetAllOfType<Trait>().Any(t => t.Key.Equals(key));
+        items.Any(item => item is Trait trait
+            ? trait.Key.Equals(key)
+            : item is TraitFolder folder && folder.IsTraitKeyPresent(key));
 
     public bool IsTraitKeyPresent(TraitKey key) =>
         IsTraitKeyPresent(Items.Items, key);

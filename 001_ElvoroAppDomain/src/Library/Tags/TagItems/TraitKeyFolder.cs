@@ -1,6 +1,5 @@
 using Elvoro.AppDomain.FileExplorer.FolderInterfaces.Instances;
 using Elvoro.AppDomain.GlobalSupport.Interfaces;
-using Elvoro.Core.FileExplorer.Icons;
 using Elvoro.Core.Ids;
 using Elvoro.Core.Structures.Tracks;
 using Elvoro.Core.Structures.Trees;

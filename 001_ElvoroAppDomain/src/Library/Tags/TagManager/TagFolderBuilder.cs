@@ -1,3 +1,4 @@
+using Elvoro.AppDomain.FileExplorer.FolderInterfaces;
 using Elvoro.AppDomain.FileExplorer.FolderInterfaces.Instances;
 using Elvoro.Core.Ids;
 using Elvoro.Core.Structures.Trees;

@@ -281,9 +281,9 @@ public sealed class TagRegistry : ICloneable<TagRegistry>
     /// </summary>
     public TagRegistry CloneDeep()
     {
-        NamedIdentitySet<TagType> types = Types.Clone(type => type.CloneShallow(), assignNewId: false);
-        NamedIdentitySet<BaseTag> tags = Tags.Clone(tag => tag.CloneShallow(), assignNewId: true);
-        NamedIdentitySet<TraitKey> traitKeys = TraitKeys.Clone(key => key.CloneShallow(), assignNewId: false);
+        NamedIdentitySet<TagType> types = Types.Clone(type => type.CloneShallow(), allowDuplicateName: false);
+        NamedIdentitySet<BaseTag> tags = Tags.Clone(tag => tag.CloneShallow(), allowDuplicateName: true);
+        NamedIdentitySet<TraitKey> traitKeys = TraitKeys.Clone(key => key.CloneShallow(), allowDuplicateName: false);
         Dictionary<TraitKey, HashSet<TagType>> allowedTypes = AllowedTypes.ToDictionary(
             entry => entry.Key,
             entry => new HashSet<TagType>(entry.Value));

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using Elvoro.AppDomain.GlobalSupport.Structures;
-using Elvoro.AppDomain.Library.Stories.Tracks;
 using Elvoro.AppDomain.Library.Tags.TagItems;
 using Elvoro.Core.Ids;
 

@@ -1,6 +1,5 @@
 using Elvoro.Core.Ids;
 using Elvoro.Core.Support.BaseClasses;
-using Elvoro.Core.Support.Factories.TracksFactory.TempHelpers;
 using Elvoro.Core.Support.Interfaces.BaseProperties;
 using Elvoro.AppDomain.Text.Annotations;
 using Elvoro.AppDomain.Text.Formatting;
