@@ -35,7 +35,7 @@ public class AddSceneMarkerCommand : Command
     }
 
     public override ChangeSet DescribeChanges() =>
-        ChangeSet.Create(EntityKinds.Scene | EntityKinds.Marker, ChangeAspects.Markers | ChangeAspects.Header);
+        ChangeSet.Create(EntityKinds.Scene | EntityKinds.Marker, ChangeAspects.Structure | ChangeAspects.Metadata);
 
     protected override Command CreateShadowCommand()
     {

@@ -42,7 +42,7 @@ public class RemoveSceneMarkerCommand : Command
     }
 
     public override ChangeSet DescribeChanges() =>
-        ChangeSet.Create(EntityKinds.Scene, ChangeAspects.Properties);
+        ChangeSet.Create(EntityKinds.Scene, ChangeAspects.Metadata);
 
     protected override void ValidateAdmission()
     {

@@ -105,8 +105,8 @@ public sealed class BetaFeedbackImportCommand(
     }
 
     public override ChangeSet DescribeChanges()
-        => ChangeSet.Create(EntityKinds.RunSession,
-            ChangeAspects.Schema | ChangeAspects.VisualAttachments);
+        => ChangeSet.Create(EntityKinds.BetaFeedback,
+            ChangeAspects.Structure | ChangeAspects.Association);
 
     /// <summary>
     /// Fixed per batch at admission, so every execute reuses the same id and time.

@@ -83,6 +83,6 @@ public sealed class ClearBetaFeedbackCommand(
     }
 
     public override ChangeSet DescribeChanges()
-        => ChangeSet.Create(EntityKinds.RunSession,
-            ChangeAspects.Schema);
+        => ChangeSet.Create(EntityKinds.BetaFeedback,
+            ChangeAspects.Structure);
 }

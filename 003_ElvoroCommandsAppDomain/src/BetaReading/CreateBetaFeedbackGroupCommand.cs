@@ -69,8 +69,8 @@ public sealed class CreateBetaFeedbackGroupCommand(
         => _resolveManager().DeleteGroup(_groupId);
 
     public override ChangeSet DescribeChanges()
-        => ChangeSet.Create(EntityKinds.RunSession,
-            ChangeAspects.Schema);
+        => ChangeSet.Create(EntityKinds.BetaFeedback,
+            ChangeAspects.Structure);
 
     protected override Command CreateShadowCommand()
     {

@@ -60,6 +60,6 @@ public sealed class DeleteBetaFeedbackGroupCommand : Command
     }
 
     public override ChangeSet DescribeChanges()
-        => ChangeSet.Create(EntityKinds.RunSession,
-            ChangeAspects.Schema);
+        => ChangeSet.Create(EntityKinds.BetaFeedback,
+            ChangeAspects.Structure);
 }

@@ -148,10 +148,10 @@ public sealed class MoveBetaFeedbackImportCommand : Command
 
     public override ChangeSet DescribeChanges() =>
         ChangeSet.Create(
-            EntityKinds.BetaFeedbackResponse,
+            EntityKinds.BetaFeedback,
             _relativeReceiptId is null && !_appendToDestination
-                ? ChangeAspects.Value
-                : ChangeAspects.Value | ChangeAspects.Sequence);
+                ? ChangeAspects.Content
+                : ChangeAspects.Content | ChangeAspects.Ordering);
 
     protected override Command? CreateShadowCommand()
     {

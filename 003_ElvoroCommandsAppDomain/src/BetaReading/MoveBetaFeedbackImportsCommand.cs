@@ -169,8 +169,8 @@ public sealed class MoveBetaFeedbackImportsCommand : Command
 
     public override ChangeSet DescribeChanges() =>
         ChangeSet.Create(
-            EntityKinds.BetaFeedbackResponse,
-            ChangeAspects.Value | ChangeAspects.Sequence);
+            EntityKinds.BetaFeedback,
+            ChangeAspects.Content | ChangeAspects.Ordering);
 
     protected override Command? CreateShadowCommand()
     {

@@ -69,8 +69,8 @@ public sealed class MoveBetaFeedbackResponsesCommand : Command
 
     public override ChangeSet DescribeChanges() =>
         ChangeSet.Create(
-            EntityKinds.BetaFeedbackResponse,
-            ChangeAspects.Value);
+            EntityKinds.BetaFeedback,
+            ChangeAspects.Content);
 
     protected override Command? CreateShadowCommand()
     {

@@ -125,7 +125,7 @@ public sealed class MoveBetaFeedbackVersionCommand : Command
     }
 
     public override ChangeSet DescribeChanges() =>
-        ChangeSet.Create(EntityKinds.BetaFeedbackResponse, ChangeAspects.Value);
+        ChangeSet.Create(EntityKinds.BetaFeedback, ChangeAspects.Content);
 
     protected override Command? CreateShadowCommand()
     {

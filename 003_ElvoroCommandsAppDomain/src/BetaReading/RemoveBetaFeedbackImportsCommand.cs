@@ -90,9 +90,9 @@ public sealed class RemoveBetaFeedbackImportsCommand : Command
 
     public override Elvoro.Core.CommandCore.Invalidation.ChangeSet DescribeChanges() =>
         Elvoro.Core.CommandCore.Invalidation.ChangeSet.Create(
-            Elvoro.Core.CommandCore.Invalidation.EntityKinds.BetaReading,
+            Elvoro.Core.CommandCore.Invalidation.EntityKinds.BetaFeedback,
             Elvoro.Core.CommandCore.Invalidation.ChangeAspects.Metadata |
-            Elvoro.Core.CommandCore.Invalidation.ChangeAspects.Projection);
+            Elvoro.Core.CommandCore.Invalidation.ChangeAspects.Content);
 
     protected override Command CreateShadowCommand()
     {

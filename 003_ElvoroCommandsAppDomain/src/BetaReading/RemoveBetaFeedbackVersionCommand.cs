@@ -96,7 +96,7 @@ public sealed class RemoveBetaFeedbackVersionCommand : Command
     }
     public override Elvoro.Core.CommandCore.Invalidation.ChangeSet DescribeChanges() =>
         Elvoro.Core.CommandCore.Invalidation.ChangeSet.Create(
-            Elvoro.Core.CommandCore.Invalidation.EntityKinds.BetaReading,
+            Elvoro.Core.CommandCore.Invalidation.EntityKinds.BetaFeedback,
             Elvoro.Core.CommandCore.Invalidation.ChangeAspects.Metadata |
-            Elvoro.Core.CommandCore.Invalidation.ChangeAspects.Projection);
+            Elvoro.Core.CommandCore.Invalidation.ChangeAspects.Content);
 }

@@ -55,7 +55,7 @@ public sealed class RemoveBetaReaderQuestionCommand : Command
     }
 
     public override Elvoro.Core.CommandCore.Invalidation.ChangeSet DescribeChanges() =>
-        Elvoro.Core.CommandCore.Invalidation.ChangeSet.Create(Elvoro.Core.CommandCore.Invalidation.EntityKinds.BetaReading, Elvoro.Core.CommandCore.Invalidation.ChangeAspects.Metadata);
+        Elvoro.Core.CommandCore.Invalidation.ChangeSet.Create(Elvoro.Core.CommandCore.Invalidation.EntityKinds.BetaFeedback, Elvoro.Core.CommandCore.Invalidation.ChangeAspects.Metadata);
 
     protected override Command CreateShadowCommand()
     {

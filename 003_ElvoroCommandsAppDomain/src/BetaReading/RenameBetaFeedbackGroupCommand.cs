@@ -64,6 +64,6 @@ public sealed class RenameBetaFeedbackGroupCommand : Command
     }
     public override Elvoro.Core.CommandCore.Invalidation.ChangeSet DescribeChanges() =>
         Elvoro.Core.CommandCore.Invalidation.ChangeSet.Create(
-            Elvoro.Core.CommandCore.Invalidation.EntityKinds.BetaReading,
-            Elvoro.Core.CommandCore.Invalidation.ChangeAspects.Projection);
+            Elvoro.Core.CommandCore.Invalidation.EntityKinds.BetaFeedback,
+            Elvoro.Core.CommandCore.Invalidation.ChangeAspects.Content);
 }

@@ -94,8 +94,8 @@ public sealed class RenameBetaFeedbackVersionCommand : Command
 
     public override Elvoro.Core.CommandCore.Invalidation.ChangeSet DescribeChanges() =>
         Elvoro.Core.CommandCore.Invalidation.ChangeSet.Create(
-            Elvoro.Core.CommandCore.Invalidation.EntityKinds.BetaReading,
-            Elvoro.Core.CommandCore.Invalidation.ChangeAspects.Labels);
+            Elvoro.Core.CommandCore.Invalidation.EntityKinds.BetaFeedback,
+            Elvoro.Core.CommandCore.Invalidation.ChangeAspects.Metadata);
 
     private static string NormalizeName(string value)
     {

@@ -68,8 +68,8 @@ public sealed class ReorderBetaFeedbackGroupCommand : Command
 
     public override Elvoro.Core.CommandCore.Invalidation.ChangeSet DescribeChanges() =>
         Elvoro.Core.CommandCore.Invalidation.ChangeSet.Create(
-            Elvoro.Core.CommandCore.Invalidation.EntityKinds.BetaReading,
-            Elvoro.Core.CommandCore.Invalidation.ChangeAspects.Membership);
+            Elvoro.Core.CommandCore.Invalidation.EntityKinds.BetaFeedback,
+            Elvoro.Core.CommandCore.Invalidation.ChangeAspects.Structure);
 
     protected override Command CreateShadowCommand()
     {

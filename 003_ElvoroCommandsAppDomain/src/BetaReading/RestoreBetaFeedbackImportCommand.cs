@@ -91,5 +91,5 @@ public sealed class RestoreBetaFeedbackImportCommand : Command
     }
 
     public override ChangeSet DescribeChanges() =>
-        ChangeSet.Create(EntityKinds.BetaFeedback, ChangeAspects.Content | ChangeAspects.Existence);
+        ChangeSet.Create(EntityKinds.BetaFeedback, ChangeAspects.Content | ChangeAspects.Lifecycle);
 }

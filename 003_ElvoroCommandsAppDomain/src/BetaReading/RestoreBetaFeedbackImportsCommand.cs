@@ -67,5 +67,5 @@ public sealed class RestoreBetaFeedbackImportsCommand : Command
     }
 
     public override ChangeSet DescribeChanges() =>
-        ChangeSet.Create(EntityKinds.BetaFeedback, ChangeAspects.Content | ChangeAspects.Existence);
+        ChangeSet.Create(EntityKinds.BetaFeedback, ChangeAspects.Content | ChangeAspects.Lifecycle);
 }

@@ -1,5 +1,6 @@
 using Elvoro.Commands.AppDomain.Shared;
 using Elvoro.Core.CommandCore;
+using Invalidation = Elvoro.Core.CommandCore.Invalidation;
 using Elvoro.Core.Structures.Trees;
 using Elvoro.Core.Support.Interfaces;
 
@@ -55,7 +56,7 @@ public class AddFolderCommand<TItem> : Command
         => CommandChangeScope.Describe<TItem>(
             Invalidation.ChangeAspects.Structure
             | Invalidation.ChangeAspects.Layout
-            | Invalidation.ChangeAspects.DependentContent);
+            | Invalidation.ChangeAspects.Content);
 
     /// <summary>
     /// A command with no items has nothing to do.

@@ -98,7 +98,7 @@ public class MoveFolderCommand<TItem> : GroupCommand where TItem : class, IExplo
     /// Shifting+Layout+Structure+Composition.</summary>
     public override ChangeSet DescribeChanges() =>
         CommandChangeScope.Describe<TItem>(
-            ChangeAspects.Shifting | ChangeAspects.Layout | ChangeAspects.Structure | ChangeAspects.Composition);
+            ChangeAspects.Layout | ChangeAspects.Layout | ChangeAspects.Structure | ChangeAspects.Structure);
 
     /// <summary>
     /// Invoking each resolver surfaces a vanished root, source or destination before admission

@@ -28,7 +28,7 @@ public partial class RemoveFolderCommand<TItem> : IdentityRemoveCommand<TItem> w
 
     public override ChangeSet DescribeChanges() =>
         CommandChangeScope.Describe<TItem>(
-            ChangeAspects.Shifting | ChangeAspects.Layout | ChangeAspects.Structure | ChangeAspects.Composition);
+            ChangeAspects.Layout | ChangeAspects.Layout | ChangeAspects.Structure | ChangeAspects.Structure);
 
     /// <summary>
     /// Calling the resolver makes a missing folder fail at resolution rather than mid-removal.

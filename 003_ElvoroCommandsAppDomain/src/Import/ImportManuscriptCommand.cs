@@ -154,7 +154,7 @@ public sealed class ImportManuscriptCommand : GroupCommand
                 comment.Body ?? string.Empty,
                 comment.Author ?? string.Empty,
                 comment.CreatedAt?.ToUniversalTime() ?? DateTime.UnixEpoch,
-                isResolved: false,
+                resolved: false,
                 start,
                 length,
                 note.Draft.NextBirthSequence()

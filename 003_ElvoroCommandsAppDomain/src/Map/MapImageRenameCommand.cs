@@ -16,7 +16,7 @@ namespace Elvoro.Commands.AppDomain.Map
                image => image.Name,
                (image, value) => image.Name = value,
                image => image.CloneShallow(),
-               aspects: ChangeAspects.AffectsPropertyGrid
+               changeAspects: ChangeAspects.Metadata
                )
         {
         }

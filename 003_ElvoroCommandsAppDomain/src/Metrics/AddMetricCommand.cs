@@ -17,10 +17,10 @@ public class AddMetricCommand : AddToRegistryCoreCommand<MetricRegistry, MetricK
     /// </summary>
     public AddMetricCommand(Func<MetricRegistry> resolveRegistry, MetricKey key)
         : base(
-            resolveRegistry: resolveRegistry,
-            entity: key,
-            shadowOverRegistry: registry => registry.CloneShallow(),
-            resolveSet: registry => registry.Keys)
+            resolveRegistry,
+            key,
+            registry => registry.CloneShallow(),
+            registry => registry.Keys)
     {
     }
 

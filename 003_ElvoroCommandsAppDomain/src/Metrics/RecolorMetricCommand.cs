@@ -15,13 +15,13 @@ public class RecolorMetricCommand : PropertySetCommand<MetricKey, string>
     /// </summary>
     public RecolorMetricCommand(Func<MetricRegistry> resolveRegistry, MetricKeyId keyId, string newColorHex)
         : base(
-            get: () => resolveRegistry().Keys.Get(keyId.Value),
-            newValue: newColorHex,
-            getProperty: key => key.ColorHex,
-            setProperty: (key, value) => key.ColorHex = value,
-            shadowOver: key => key.CloneShallow(),
-            areEqual: (a, b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase),
-            changeAspects: ChangeAspects.Managers)
+            () => resolveRegistry().Keys.Get(keyId.Value),
+            newColorHex,
+            key => key.ColorHex,
+            (key, value) => key.ColorHex = value,
+            key => key.CloneShallow(),
+            (a, b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase),
+            changeAspects: ChangeAspects.Metadata)
     {
     }
 

@@ -19,12 +19,12 @@ public class RemoveMetricCommand : RemoveNamedIdentitySetEntityCommand<MetricReg
     /// </summary>
     public RemoveMetricCommand(Func<MetricRegistry> resolveRegistry, Func<RecycleBin> resolveRecycle, MetricKeyId keyId)
         : base(
-            resolveRegistry: resolveRegistry,
-            resolveRecycle: resolveRecycle,
-            entityId: keyId.Value,
-            resolveSet: registry => registry.Keys,
-            removeFromRegistry: (registry, key) => registry.UnregisterKey(key),
-            shadowOverRegistry: registry => registry.CloneShallow())
+            resolveRegistry,
+            resolveRecycle,
+            keyId.Value,
+            registry => registry.Keys,
+            (registry, key) => registry.UnregisterKey(key),
+            registry => registry.CloneShallow())
     {
     }
 

@@ -40,7 +40,7 @@ public class RemoveSceneMetricValueCommand : Command
     /// <inheritdoc />
     public override ChangeSet DescribeChanges()
     {
-        return ChangeSet.Create(entityKinds: EntityKinds.Consequences, aspects: ChangeAspects.Contents);
+        return ChangeSet.Create(entities: EntityKinds.Scene, aspects: ChangeAspects.Content);
     }
 
     protected override Command CreateShadowCommand()

@@ -16,15 +16,15 @@ public class RenameMetricCommand : RenameNamedIdentityCommand<MetricRegistry, Me
     /// </summary>
     public RenameMetricCommand(Func<MetricRegistry> resolveRegistry, MetricKeyId keyId, string newName)
         : base(
-            resolveRegistry: resolveRegistry,
-            entityId: keyId.Value,
-            newName: newName,
-            resolveEntity: (registry, id) => registry.Keys.Get(id),
-            nameGetter: key => key.Name,
-            setName: (registry, key, name) => registry.RenameKey(key, name),
-            shadowOverRegistry: registry => registry.CloneDeep(),
-            nameComparison: StringComparison.Ordinal,
-            resolveSet: registry => registry.Keys)
+            resolveRegistry,
+            keyId.Value,
+            newName,
+            (registry, id) => registry.Keys.Get(id),
+            key => key.Name,
+            (registry, key, name) => registry.RenameKey(key, name),
+            registry => registry.CloneDeep(),
+            StringComparison.Ordinal,
+            registry => registry.Keys)
     {
     }
 

@@ -26,21 +26,21 @@ namespace Elvoro.Commands.AppDomain.Metrics {
             double newMax,
             bool newExpectedComplete)
             : base(
-                resolveTarget: () => resolveRegistry().Keys.Get(keyId.Value),
-                newValue: Ordered(newMin, newMax, newExpectedComplete),
-                getValue: key => (key.Min, key.Max, key.ExpectedComplete),
-                setValue: (key, value) => {
+                () => resolveRegistry().Keys.Get(keyId.Value),
+                Ordered(newMin, newMax, newExpectedComplete),
+                key => (key.Min, key.Max, key.ExpectedComplete),
+                (key, value) => {
                     // Range and flag are written together so undo restores all three as one value;
                     // the pair reaching here is already ordered.
                     key.SetRange(value.Min, value.Max);
                     key.ExpectedComplete = value.ExpectedComplete;
                 },
-                cloneTarget: key => key.CloneShallow(),
-                sameValue: (a, b) =>
+                key => key.CloneShallow(),
+                (a, b) =>
                     Math.Abs(a.Min - b.Min) <= double.Epsilon &&
                     Math.Abs(a.Max - b.Max) <= double.Epsilon &&
                     a.ExpectedComplete == b.ExpectedComplete,
-                aspects: ChangeAspects.All) { }
+                changeAspects: ChangeAspects.Everything) { }
 
         /// <summary>
         /// Orders the min/max pair. A swapped pair is repaired here

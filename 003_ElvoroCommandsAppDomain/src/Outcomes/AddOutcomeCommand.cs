@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using Elvoro.AppDomain.Outcomes;
-using Elvoro.AppDomain.Shared;
 using Elvoro.Commands.AppDomain.Shared;
 using Elvoro.Core.CommandCore;
 using Elvoro.Core.CommandCore.Invalidation;

@@ -16,13 +16,13 @@ public class RecolorOutcomeCommand
 {
     public RecolorOutcomeCommand(Func<OutcomeRegistry> resolveRegistry, OutcomeId keyId, string newColorHex)
         : base(
-            resolve: () => resolveRegistry().Keys.Get(keyId.Value),
-            newValue: newColorHex,
-            getValue: o => o.ColorHex,
-            setValue: (o, v) => o.ColorHex = v,
-            clone: o => o.CloneShallow(),
-            comparer: (a, b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase),
-            aspects: ChangeAspects.Presentation)
+            () => resolveRegistry().Keys.Get(keyId.Value),
+            newColorHex,
+            o => o.ColorHex,
+            (o, v) => o.ColorHex = v,
+            o => o.CloneShallow(),
+            (a, b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase),
+            changeAspects: ChangeAspects.Metadata)
     {
     }
 

@@ -111,7 +111,7 @@ public class SetOutcomeArityCommand : Command
     private Outcome ResolveOutcome() => _resolveRegistry().Keys.Get(_keyId.Value);
 
     public override ChangeSet DescribeChanges()
-        => ChangeSet.Create(CommandChangeScope.ForEntity<Outcome>(), ChangeAspects.Definition);
+        => ChangeSet.Create(CommandChangeScope.ForEntity<Outcome>(), ChangeAspects.Content);
 
     public override string DisplayLabel => "Set outcome subject count";
 }

@@ -129,14 +129,14 @@ public class SetOutcomeScalePolicyCommand : Command
             if (consequence.OutcomeId != _outcomeId)
                 continue;
 
-            // NoScale clears every scale; RequiredScale fills only missing scales, keeping
+            // Disabled clears every scale; Required fills only missing scales, keeping
             // existing ones; any other policy leaves the scale as is. For example, under
-            // RequiredScale with default 1 and no override, a null scale becomes 1 while 2.5 stays
+            // Required with default 1 and no override, a null scale becomes 1 while 2.5 stays
             // 2.5.
             var scale = _scalePolicy switch
             {
-                OutcomeScalePolicy.NoScale => (double?)null,
-                OutcomeScalePolicy.RequiredScale when consequence.Scale is null =>
+                OutcomeScalePolicy.Disabled => (double?)null,
+                OutcomeScalePolicy.Required when consequence.Scale is null =>
                     _requiredScaleOverrides.TryGetValue(consequence.Id, out double specificDefault)
                         ? specificDefault
                         : _requiredScaleDefault,
@@ -158,7 +158,7 @@ public class SetOutcomeScalePolicyCommand : Command
     private Outcome ResolveOutcome() => _resolveRegistry().Keys.Get(_outcomeId.Value);
 
     public override ChangeSet DescribeChanges()
-        => ChangeSet.Create(CommandChangeScope.ForEntity<Outcome>(), ChangeAspects.Definition);
+        => ChangeSet.Create(CommandChangeScope.ForEntity<Outcome>(), ChangeAspects.Content);
 
     public override string DisplayLabel => "Set outcome numeric policy";
 

@@ -15,13 +15,13 @@ public class SetOutcomeTerminalCommand : Shared.PropertySetCommand<OutcomeAppDom
     /// </summary>
     public SetOutcomeTerminalCommand(Func<OutcomeAppDomain.OutcomeRegistry> resolveRegistry, OutcomeId outcomeId, bool newIsTerminal)
         : base(
-            get: () => resolveRegistry().Keys.Get(outcomeId.Value),
-            newValue: newIsTerminal,
-            getProperty: outcome => outcome.IsTerminal,
-            setProperty: (outcome, value) => outcome.IsTerminal = value,
-            shadowOver: outcome => outcome.CloneShallow(),
-            areEqual: (left, right) => left == right,
-            changeAspects: ChangeAspects.Managers)
+            () => resolveRegistry().Keys.Get(outcomeId.Value),
+            newIsTerminal,
+            outcome => outcome.IsTerminal,
+            (outcome, value) => outcome.IsTerminal = value,
+            outcome => outcome.CloneShallow(),
+            (left, right) => left == right,
+            changeAspects: ChangeAspects.Metadata)
     {
     }
 

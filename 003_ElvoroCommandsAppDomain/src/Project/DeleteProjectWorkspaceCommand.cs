@@ -121,9 +121,9 @@ public sealed class DeleteProjectWorkspaceCommand : Command
     {
         return ChangeSet.Create(
             [
-                new MutationClause(EntityKinds.Project, ChangeAspects.Structure | ChangeAspects.References),
-                new MutationClause(EntityKinds.TimelineEvent, ChangeAspects.References),
-                new MutationClause(EntityKinds.Character, ChangeAspects.References),
+                new MutationClause(EntityKinds.Project, ChangeAspects.Structure | ChangeAspects.Association),
+                new MutationClause(EntityKinds.Timeline, ChangeAspects.Association),
+                new MutationClause(EntityKinds.Tag, ChangeAspects.Association),
             ]);
     }
 

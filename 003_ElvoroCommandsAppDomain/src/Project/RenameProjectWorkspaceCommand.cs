@@ -95,7 +95,7 @@ public sealed class RenameProjectWorkspaceCommand : Command
 
     public override ChangeSet DescribeChanges()
     {
-        return ChangeSet.Create(EntityKinds.Project, ChangeAspects.Presentation);
+        return ChangeSet.Create(EntityKinds.Project, ChangeAspects.Metadata);
     }
 
     protected override Command CreateShadowCommand()

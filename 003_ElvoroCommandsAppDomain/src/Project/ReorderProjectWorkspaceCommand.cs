@@ -106,7 +106,7 @@ public sealed class ReorderProjectWorkspaceCommand : Command
     {
         // Only ordering changes, so a navigation-order aspect is reported rather than a structural
         // one.
-        return ChangeSet.Create(EntityKinds.Project, ChangeAspects.NavigationOrder);
+        return ChangeSet.Create(EntityKinds.Project, ChangeAspects.Ordering);
     }
 
     protected override Command CreateShadowCommand()

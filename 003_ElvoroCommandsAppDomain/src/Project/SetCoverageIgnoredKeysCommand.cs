@@ -51,7 +51,7 @@ public sealed class SetCoverageIgnoredKeysCommand : Command
     {
     }
 
-    public override ChangeSet DescribeChanges() => ChangeSet.Create(EntityKinds.Project, ChangeAspects.Presentation);
+    public override ChangeSet DescribeChanges() => ChangeSet.Create(EntityKinds.Project, ChangeAspects.Metadata);
 
     protected override void ValidateAdmission()
     {

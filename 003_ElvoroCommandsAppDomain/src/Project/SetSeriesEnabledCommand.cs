@@ -66,7 +66,7 @@ public sealed class SetSeriesEnabledCommand : Command
 
     public override ChangeSet DescribeChanges()
     {
-        return ChangeSet.Create(EntityKinds.Project, ChangeAspects.Presentation);
+        return ChangeSet.Create(EntityKinds.Project, ChangeAspects.Metadata);
     }
 
     protected override Command CreateShadowCommand()

@@ -59,7 +59,7 @@ namespace Elvoro.Commands.AppDomain.Project
         {
             // Reported as a graph selection change, since switching workspaces changes what is
             // shown rather than the content.
-            return ChangeSet.Create(EntityKinds.Graph, ChangeAspects.Selection);
+            return ChangeSet.Create(EntityKinds.Workspace, ChangeAspects.Structure);
         }
 
         protected override Command CreateShadowCommand()
@@ -147,7 +147,7 @@ namespace Elvoro.Commands.AppDomain.Project
 
         public override ChangeSet DescribeChanges()
         {
-            return ChangeSet.Create(EntityKinds.Graph, ChangeAspects.Selection);
+            return ChangeSet.Create(EntityKinds.Workspace, ChangeAspects.Structure);
         }
 
         protected override Command CreateShadowCommand()

@@ -47,7 +47,7 @@ internal sealed class CreationUndoCustodyCommand<TEntity> : Command
     public bool MovedToRecycleBin { get; private set; }
 
     public override ChangeSet DescribeChanges()
-        => CommandChangeScope.Describe<TEntity>(ChangeAspects.Mutation | ChangeAspects.Recycle);
+        => CommandChangeScope.Describe<TEntity>(ChangeAspects.Lifecycle | ChangeAspects.Lifecycle);
 
     /// <summary>
     /// Always reports work: whether undo diverts anything is only known when it runs.

@@ -47,7 +47,7 @@ namespace Elvoro.Commands.AppDomain.Shared
         protected TEntity Entity { get; }
 
         public override ChangeSet DescribeChanges()
-            => CommandChangeScope.Describe<TEntity>(ChangeAspects.Add | ChangeAspects.Name);
+            => CommandChangeScope.Describe<TEntity>(ChangeAspects.Structure | ChangeAspects.Metadata);
 
         /// <summary>
         /// Resolving the registry here surfaces a failing resolver before execution rather than

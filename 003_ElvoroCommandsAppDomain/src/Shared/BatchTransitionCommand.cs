@@ -39,7 +39,7 @@ namespace Elvoro.Commands.AppDomain.Shared
             Action<TManager, IReadOnlyList<Guid>> validateExist,
             Func<TValue, TValue, bool> valuesEqual,
             Func<TManager, TManager> cloneManager,
-            ChangeAspects aspects = ChangeAspects.All)
+            ChangeAspects aspects = ChangeAspects.Everything)
         {
             _resolveManager = resolveManager;
             _moves = moves;

@@ -36,13 +36,13 @@ namespace Elvoro.Commands.AppDomain.Shared;
 public static class CommandChangeScope
 {
     /// <summary>Name-keyed registries: rename.</summary>
-    public const ChangeAspects RenameAspects = ChangeAspects.Data;
+    public const ChangeAspects RenameAspects = ChangeAspects.Content;
 
     /// <summary>Order-keyed registries: reorder.</summary>
-    public const ChangeAspects ReorderAspects = ChangeAspects.Order | ChangeAspects.Position;
+    public const ChangeAspects ReorderAspects = ChangeAspects.Ordering | ChangeAspects.Layout;
 
     /// <summary>Every catalog over a registry that composes its keys into one namespace: register and unregister.</summary>
-    public const ChangeAspects MembershipAspects = ChangeAspects.Order | ChangeAspects.Position | ChangeAspects.Membership | ChangeAspects.Occurrence;
+    public const ChangeAspects MembershipAspects = ChangeAspects.Ordering | ChangeAspects.Layout | ChangeAspects.Structure | ChangeAspects.Lifecycle;
 
     /// <summary>
     /// Kinds are keyed by exact type and looked up by walking base classes only, so an entry for an
@@ -59,30 +59,30 @@ public static class CommandChangeScope
         [typeof(TraitKey)] = EntityKinds.Trait,
         [typeof(Trait)] = EntityKinds.Trait,
         [typeof(TagFolder)] = EntityKinds.Library | EntityKinds.Tag | EntityKinds.Trait,
-        [typeof(Marker)] = EntityKinds.MarkerDefinition,
-        [typeof(MarkerRegistry)] = EntityKinds.MarkerDefinition,
-        [typeof(MetricKey)] = EntityKinds.MetricKey,
-        [typeof(MetricRegistry)] = EntityKinds.MetricKey,
+        [typeof(Marker)] = EntityKinds.Marker,
+        [typeof(MarkerRegistry)] = EntityKinds.Marker,
+        [typeof(MetricKey)] = EntityKinds.Metric,
+        [typeof(MetricRegistry)] = EntityKinds.Metric,
         [typeof(Outcome)] = EntityKinds.Library,
         [typeof(OutcomeRegistry)] = EntityKinds.Library,
-        [typeof(ImageAsset)] = EntityKinds.ImageAsset,
+        [typeof(ImageAsset)] = EntityKinds.Asset,
         [typeof(BackgroundNote)] = EntityKinds.BackgroundNote,
         [typeof(ITagItem)] = EntityKinds.Trait,
         [typeof(ISceneExplore)] = EntityKinds.Scene,
         [typeof(IBackgroundNoteExplore)] = EntityKinds.BackgroundNote,
-        [typeof(ILibraryDefinitionExplore)] = EntityKinds.Library | EntityKinds.MetricKey | EntityKinds.MarkerDefinition,
-        [typeof(TextAnnotation)] = EntityKinds.Text,
-        [typeof(FormatSpan)] = EntityKinds.Text,
-        [typeof(DraftComment)] = EntityKinds.Text,
+        [typeof(ILibraryDefinitionExplore)] = EntityKinds.Library | EntityKinds.Metric | EntityKinds.Marker,
+        [typeof(TextAnnotation)] = EntityKinds.Annotation,
+        [typeof(FormatSpan)] = EntityKinds.Annotation,
+        [typeof(DraftComment)] = EntityKinds.Annotation,
         [typeof(WorkspaceManager)] = EntityKinds.Workspace,
         [typeof(Focus)] = EntityKinds.Focus,
-        [typeof(FocusConnect)] = EntityKinds.FocusConnection,
-        [typeof(Timestamp)] = EntityKinds.Timestamp,
+        [typeof(FocusConnect)] = EntityKinds.Connection,
+        [typeof(Timestamp)] = EntityKinds.Workspace,
         [typeof(SceneData)] = EntityKinds.Scene,
         [typeof(WorkspaceScene)] = EntityKinds.Scene,
         [typeof(PotentialScene)] = EntityKinds.Scene,
-        [typeof(BeatData)] = EntityKinds.Beat,
-        [typeof(ConsequenceData)] = EntityKinds.Scene | EntityKinds.FocusConnection,
+        [typeof(BeatData)] = EntityKinds.Scene,
+        [typeof(ConsequenceData)] = EntityKinds.Scene | EntityKinds.Connection,
         [typeof(CorkboardManager)] = EntityKinds.Corkboard,
         [typeof(Snippet)] = EntityKinds.Corkboard,
         [typeof(SnippetConnection)] = EntityKinds.Corkboard,
@@ -114,7 +114,7 @@ public static class CommandChangeScope
 
         // An unmapped type falls back to every kind, so a new entity type missing from the table
         // refreshes too much, never too little.
-        return EntityKinds.All;
+        return EntityKinds.Everything;
     }
 
     /// <summary>The kinds a command (or view) declares against for <typeparamref name="TEntity"/>.</summary>

@@ -23,7 +23,7 @@ public class PropertySetCommand<TTarget, TValue> : Command
         Action<TTarget, TValue> set,
         Func<TTarget, TTarget> cloneTarget,
         Func<TValue, TValue, bool>? valuesEqual = null,
-        ChangeAspects aspects = ChangeAspects.All)
+        ChangeAspects changeAspects = ChangeAspects.Everything)
     {
         _resolveTarget = resolveTarget;
         _newValue = newValue;
@@ -34,7 +34,7 @@ public class PropertySetCommand<TTarget, TValue> : Command
         // identity unless TValue overrides Equals, so pass a comparer whenever equal content
         // should count as no change.
         _equals = valuesEqual ?? (static (a, b) => EqualityComparer<TValue>.Default.Equals(a, b));
-        _aspects = aspects;
+        _aspects = changeAspects;
     }
 
     #endregion

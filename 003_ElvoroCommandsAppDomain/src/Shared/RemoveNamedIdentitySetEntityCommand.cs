@@ -121,8 +121,8 @@ public class RemoveNamedIdentitySetEntityCommand<TRegistry, TEntity> : Command
     protected override void DoUndo()
     {
         _resolveRecycle().Items.Remove(_key);
-        // The bin removal comes first, and throwIfExists keeps a stale duplicate from being
+        // The bin removal comes first, and refusing duplicate names keeps a stale duplicate from being
         // reinserted.
-        _keys(_resolveRegistry()).Insert(_undoInsertIndex, _key, throwIfExists: true);
+        _keys(_resolveRegistry()).Insert(_undoInsertIndex, _key, allowDuplicateName: false);
     }
 }

@@ -1,17 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Elvoro.AppDomain.Common.Commands;
 using Elvoro.AppDomain.Corkboard;
 using Elvoro.AppDomain.Workspace.Support.Properties;
 using Elvoro.Commands.AppDomain.Shared;
 using Elvoro.Core.CommandCore;
 using Elvoro.Core.CommandCore.Invalidation;
 using Elvoro.Core.Ids;
-using Elvoro.Core.Mutation;
 using Elvoro.Core.Structures;
 using Elvoro.Core.Support.Exceptions;
-using Elvoro.Core.Support.Extensions;
 using Elvoro.VisualCore.Geometry;
 
 namespace Elvoro.Commands.AppDomain.Snippets;
@@ -57,7 +54,7 @@ public sealed class CorkboardBackgroundRemoveManyCommand : Command
 
   public override ChangeSet DescribeChanges() =>
     CommandChangeScope.Describe<CorkboardBackgroundElement>(
-      ChangeAspects.Presence | ChangeAspects.Geometry | ChangeAspects.OrdinalOrdering);
+      ChangeAspects.Lifecycle | ChangeAspects.Layout | ChangeAspects.Ordering);
 
   /// <summary>
   /// An empty id list means no work. This check does not detect duplicate ids.
@@ -146,7 +143,7 @@ public sealed class CorkboardBackgroundColorCommand : Command
   public override string DisplayLabel => "Recolor background annotation";
 
   public override ChangeSet DescribeChanges() =>
-    CommandChangeScope.Describe<CorkboardBackgroundElement>(ChangeAspects.PresentationOnly);
+    CommandChangeScope.Describe<CorkboardBackgroundElement>(ChangeAspects.Metadata);
 
   /// <summary>
   /// Work is decided only from the supplied from and to colors. The element's current color is not
@@ -213,7 +210,7 @@ public sealed class CorkboardBackgroundTextStyleCommand : Command
   public override string DisplayLabel => "Format background annotation";
 
   public override ChangeSet DescribeChanges() =>
-    CommandChangeScope.Describe<CorkboardBackgroundElement>(ChangeAspects.PresentationOnly);
+    CommandChangeScope.Describe<CorkboardBackgroundElement>(ChangeAspects.Metadata);
 
   /// <summary>
   /// As with the single recolor, each call to the shadow's resolver returns a new deep clone of the
@@ -271,7 +268,7 @@ public sealed class CorkboardBackgroundColorManyCommand : Command
   public override string DisplayLabel => "Recolor background annotations";
 
   public override ChangeSet DescribeChanges() =>
-    CommandChangeScope.Describe<CorkboardBackgroundElement>(ChangeAspects.PresentationOnly);
+    CommandChangeScope.Describe<CorkboardBackgroundElement>(ChangeAspects.Metadata);
 
   protected override void ValidateResolution()
   {
@@ -391,7 +388,7 @@ public sealed class ShiftBackgroundElementCommand : Command
 
   public override ChangeSet DescribeChanges() =>
     CommandChangeScope.Describe<CorkboardBackgroundElement>(
-      ChangeAspects.Geometry | ChangeAspects.OrdinalOrdering);
+      ChangeAspects.Layout | ChangeAspects.Ordering);
 
   /// <summary>
   /// Both indexes start at -1 and are only set during admission. Before admission this reports no

@@ -27,7 +27,7 @@ public sealed class CorkboardBackgroundAddCommand : Command
 
    public override ChangeSet DescribeChanges() =>
       CommandChangeScope.Describe<CorkboardBackgroundElement>(
-         ChangeAspects.Structure | ChangeAspects.Membership | ChangeAspects.Order | ChangeAspects.Existence);
+         ChangeAspects.Structure | ChangeAspects.Structure | ChangeAspects.Ordering | ChangeAspects.Lifecycle);
 
    protected override bool HasWork() => true;
    /// <summary>
@@ -83,7 +83,7 @@ public sealed class CorkboardBackgroundRemoveCommand : Command
    public override string DisplayLabel => "Delete background annotation";
    public override ChangeSet DescribeChanges() =>
       CommandChangeScope.Describe<CorkboardBackgroundElement>(
-         ChangeAspects.Structure | ChangeAspects.Membership | ChangeAspects.Order | ChangeAspects.Existence);
+         ChangeAspects.Structure | ChangeAspects.Structure | ChangeAspects.Ordering | ChangeAspects.Lifecycle);
    protected override bool HasWork() => true;
    protected override Command? CreateShadowCommand()
    {
@@ -180,7 +180,7 @@ public sealed class CorkboardBackgroundTextCommand : Command
 
    public override string DisplayLabel => "Rename background annotation";
    public override ChangeSet DescribeChanges() =>
-      CommandChangeScope.Describe<CorkboardBackgroundElement>(ChangeAspects.State);
+      CommandChangeScope.Describe<CorkboardBackgroundElement>(ChangeAspects.Metadata);
    /// <summary>
    /// Ordinal string equality: a rename to the same text is skipped, while a change of case still
    /// counts.

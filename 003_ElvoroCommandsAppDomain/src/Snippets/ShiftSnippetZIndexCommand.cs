@@ -28,15 +28,15 @@ public sealed class ShiftSnippetZIndexCommand : Command
 
     public override string DisplayLabel => _action switch
     {
-        ZOrderAction.Front => "Bring to front",
-        ZOrderAction.Forward => "Bring forward",
-        ZOrderAction.Backward => "Send backward",
-        ZOrderAction.Back => "Send to back",
+        ZOrderAction.BringToFront => "Bring to front",
+        ZOrderAction.BringForward => "Bring forward",
+        ZOrderAction.SendBackward => "Send backward",
+        ZOrderAction.SendToBack => "Send to back",
         _ => "Reorder card"
     };
 
     public override ChangeSet DescribeChanges()
-        => CommandChangeScope.Describe<Snippet>(ChangeAspects.Z | ChangeAspects.Structure);
+        => CommandChangeScope.Describe<Snippet>(ChangeAspects.Ordering | ChangeAspects.Structure);
 
     /// <summary>
     /// Work exists only if some card's renumbered index differs from its captured one; a card

@@ -35,7 +35,7 @@ public class SnippetConnectCommand : Command
     public override string DisplayLabel => "Connect cards";
 
     public override ChangeSet DescribeChanges()
-        => CommandChangeScope.Describe<SnippetConnection>(ChangeAspects.Structure | ChangeAspects.Z | ChangeAspects.Selection | ChangeAspects.Visibility);
+        => CommandChangeScope.Describe<SnippetConnection>(ChangeAspects.Structure | ChangeAspects.Ordering | ChangeAspects.Structure | ChangeAspects.Metadata);
 
     /// <summary>
     /// Connecting a card to itself is treated as no work and skipped.

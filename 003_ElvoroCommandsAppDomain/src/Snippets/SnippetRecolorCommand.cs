@@ -30,7 +30,7 @@ public class SnippetRecolorCommand : Command
     private CorkboardManager Manager => _resolveManager();
 
     public override ChangeSet DescribeChanges()
-        => CommandChangeScope.Describe<Snippet>(ChangeAspects.Properties);
+        => CommandChangeScope.Describe<Snippet>(ChangeAspects.Metadata);
 
     protected override void ValidateResolution()
     {

@@ -40,7 +40,7 @@ namespace Elvoro.Commands.AppDomain.Snippets
         public override string DisplayLabel => "Resize card";
 
         public override ChangeSet DescribeChanges()
-            => CommandChangeScope.Describe<Snippet>(ChangeAspects.Resize);
+            => CommandChangeScope.Describe<Snippet>(ChangeAspects.Layout);
 
         // ── Shadow discipline ──
 

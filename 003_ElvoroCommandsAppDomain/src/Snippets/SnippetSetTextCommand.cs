@@ -37,7 +37,7 @@ namespace Elvoro.Commands.AppDomain.Snippets
         protected override bool HasWork() => _fromText != _toText;
 
         public override ChangeSet DescribeChanges()
-            => CommandChangeScope.Describe<Snippet>(ChangeAspects.Text);
+            => CommandChangeScope.Describe<Snippet>(ChangeAspects.Content);
 
         /// <summary>
         /// Runs the trial over a deep clone of the board so the live cards never see a shadow edit.

@@ -157,7 +157,7 @@ public sealed class AddImageAssetCommand : GroupCommand
     [
         _asset,
         new RecycledPlacementReceipt(
-            _asset.Id.Value, RecycledItemKind.Image, _originalParentId, _originalIndex, 0, 0)
+            _asset.Id.Value, RecycledItemKind.ImageAsset, _originalParentId, _originalIndex, 0, 0)
     ];
 }
 

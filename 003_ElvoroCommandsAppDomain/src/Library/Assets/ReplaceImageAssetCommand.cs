@@ -80,7 +80,7 @@ public sealed class ReplaceImageAssetCommand : Command
 
     public override ChangeSet DescribeChanges()
         => ChangeSet.Create(
-            EntityKinds.Assets,
+            EntityKinds.Asset,
             ChangeAspects.Content);
 
     protected override void ValidateResolution()

@@ -39,7 +39,7 @@ public class AddSceneAttachedNoteCommand : Command
     }
 
     public override ChangeSet DescribeChanges()
-        => ChangeSet.Create(EntityKinds.Scene | EntityKinds.LibraryTree, ChangeAspects.Content | ChangeAspects.Topology);
+        => ChangeSet.Create(EntityKinds.Scene | EntityKinds.Library, ChangeAspects.Content | ChangeAspects.Structure);
 
     protected override Command CreateShadowCommand()
     {

@@ -111,7 +111,7 @@ public class BackgroundNoteAddFolderCommand : AddFolderCommand<IBackgroundNoteEx
         CommandResult result = step();
         if (result.Success)
             return;
-        if (result.Error?.Type == CommandErrorType.Exception)
+        if (result.Error?.Type == CommandErrorType.InvariantError)
             throw new ChildCommandInvariantFailException(result);
         throw new ChildCommandSoftFailException(result);
     }
@@ -134,7 +134,7 @@ public class BackgroundNoteAddFolderCommand : AddFolderCommand<IBackgroundNoteEx
     {
         (Guid parentId, int index) = _pendingPlacements[item.Id];
         if (item is BackgroundNote note)
-            return [note, new RecycledPlacementReceipt(receiptId, note.Id.Value, RecycledItemKind.BackgroundNote, parentId, index, deletedAtUtc)];
+            return [note, new RecycledPlacementReceipt(receiptId, note.Id.Value, RecycledItemKind.BackgroundNote, parentId, index, deletedAtUtc, 0, 0)];
         BackgroundNoteFolder folder = (BackgroundNoteFolder)item;
         List<BackgroundNoteFolder> nestedFolders = folder.GetAllOfType<BackgroundNoteFolder>();
         List<BackgroundNote> nestedNotes = folder.GetAllOfType<BackgroundNote>();
@@ -144,7 +144,7 @@ public class BackgroundNoteAddFolderCommand : AddFolderCommand<IBackgroundNoteEx
         rows.AddRange(nestedNotes);
         // The receipt records how many notes the folder held, e.g. a folder with two subfolders
         // and five notes yields nine rows and a count of five.
-        rows.Add(new RecycledPlacementReceipt(receiptId, folder.Id.Value, RecycledItemKind.BackgroundNoteFolder, parentId, index, deletedAtUtc, nestedNotes.Count));
+        rows.Add(new RecycledPlacementReceipt(receiptId, folder.Id.Value, RecycledItemKind.BackgroundNoteFolder, parentId, index, deletedAtUtc, nestedNotes.Count, 0));
         return rows;
     }
     

@@ -67,7 +67,7 @@ public class DeleteBackgroundNoteSnapshotCommand : Command
         // Throws if the snapshot disappeared between the work check and execution.
         DraftSnapshot removed = _removed
             ?? throw new InvalidOperationException("Snapshot to delete was not found.");
-        _ = tracks.Remove(removed);
+        tracks.Remove(removed);
     }
 
     protected override void DoUndo()

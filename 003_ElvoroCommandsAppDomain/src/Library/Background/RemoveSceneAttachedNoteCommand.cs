@@ -35,7 +35,7 @@ public class RemoveSceneAttachedNoteCommand : Command
     }
 
     public override ChangeSet DescribeChanges()
-        => ChangeSet.Create(EntityKinds.SceneData | EntityKinds.BackgroundNote, ChangeAspects.DataAssociation | ChangeAspects.BackgroundAssociations);
+        => ChangeSet.Create(EntityKinds.Scene | EntityKinds.BackgroundNote, ChangeAspects.Association | ChangeAspects.Association);
 
     protected override Command CreateShadowCommand()
     {

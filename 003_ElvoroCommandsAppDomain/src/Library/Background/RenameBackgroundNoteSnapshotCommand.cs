@@ -39,7 +39,7 @@ public class RenameBackgroundNoteSnapshotCommand : Command
     }
 
     public override ChangeSet DescribeChanges()
-        => ChangeSet.Create(EntityKinds.BackgroundNote, ChangeAspects.Label);
+        => ChangeSet.Create(EntityKinds.BackgroundNote, ChangeAspects.Metadata);
 
     protected override void ValidateAdmission()
     {

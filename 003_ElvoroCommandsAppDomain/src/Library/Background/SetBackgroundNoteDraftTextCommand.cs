@@ -65,7 +65,7 @@ public class SetBackgroundNoteDraftTextCommand : SetAnnotatedTextCommand
         {
             clauses.Add(new MutationClause(
                 EntityKinds.BackgroundNote,
-                ChangeAspects.AnchorLayout));
+                ChangeAspects.Layout));
         }
 
         // A call that changes neither text nor layout reports no change at all.

@@ -135,7 +135,7 @@ public sealed class ConvertBackgroundNoteToSceneCommand : GroupCommand
     {
         var scene = new SceneData { Title = note.Title };
         // A note with prose becomes a started scene; an empty one becomes outlined.
-        scene.Status = note.Draft.HasProse ? SceneStatus.Started : SceneStatus.Outlined;
+        scene.Status = note.Draft.HasProse ? SceneStatus.Draft : SceneStatus.Outline;
         scene.Draft.Text = note.Draft.Text;
         // Annotations, formats, comments and snapshots are deep-cloned, so the new scene shares no
         // objects with the recycled note.

@@ -124,7 +124,7 @@ public class AddLibraryDefinitionCommand<TEntity>
             _resolveRecycle,
             _definition,
             () => _hasRestorableReferences(((IUnique)_definition).Id),
-            displayName: null,
+            buildCustodyRows: null,
             entityKind: _entityKind,
             onDivertedToRecycleBin: _onDivertedToRecycleBin);
         AddCommand(_custody);

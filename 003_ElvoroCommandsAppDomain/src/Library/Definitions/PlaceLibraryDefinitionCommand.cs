@@ -74,7 +74,7 @@ public sealed class PlaceLibraryDefinitionCommand : Command
 	}
 
 	public override ChangeSet DescribeChanges()
-		=> CommandChangeScope.Describe<ILibraryDefinitionExplore>(ChangeAspects.ChildrenAndLeaves);
+		=> CommandChangeScope.Describe<ILibraryDefinitionExplore>(ChangeAspects.Structure);
 	protected override void ValidateResolution()
 	{
 		base.ValidateResolution();

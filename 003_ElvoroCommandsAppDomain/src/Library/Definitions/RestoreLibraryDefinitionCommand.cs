@@ -79,13 +79,13 @@ public RestoreLibraryDefinitionCommand(Func<LibraryManager> resolveManager, Func
 			case LibraryDefinitionKind.Metric:
 				// The raw Guid is wrapped in the kind's own id type; the id has to match the kind
 				// or nothing is found.
-				AddCommand(new UnRecycleMetricKeyCommand(() => manager.MetricRegistry, _resolveRecycle, itemIds: [new MetricKeyId(_definitionId)]));
+				AddCommand(new UnRecycleMetricKeyCommand(() => manager.MetricRegistry, _resolveRecycle, dropIndex: null, keyIds: [new MetricKeyId(_definitionId)]));
 				break;
 			case LibraryDefinitionKind.Marker:
-				AddCommand(new UnRecycleMarkerCommand(() => manager.MarkerRegistry, _resolveRecycle, itemIds: [new MarkerId(_definitionId)]));
+				AddCommand(new UnRecycleMarkerCommand(() => manager.MarkerRegistry, _resolveRecycle, dropIndex: null, keyIds: [new MarkerId(_definitionId)]));
 				break;
 			case LibraryDefinitionKind.Outcome:
-				AddCommand(new UnRecycleOutcomeCommand(() => manager.OutcomeRegistry, _resolveRecycle, itemIds: [new OutcomeId(_definitionId)]));
+				AddCommand(new UnRecycleOutcomeCommand(() => manager.OutcomeRegistry, _resolveRecycle, dropIndex: null, keyIds: [new OutcomeId(_definitionId)]));
 				break;
 			// Unknown kinds already fail HasRecycledDefinition, so this is reached only if that
 			// check is bypassed.

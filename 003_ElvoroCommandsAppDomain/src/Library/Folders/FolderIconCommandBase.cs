@@ -47,7 +47,7 @@ public abstract class FolderIconCommandBase<TItem>
     /// <inheritdoc/>
     public override ChangeSet DescribeChanges()
         => CommandChangeScope.Describe<TItem>(
-            ChangeAspects.Properties);
+            ChangeAspects.Metadata);
 
     /// <inheritdoc/>
     protected override void ValidateResolution()

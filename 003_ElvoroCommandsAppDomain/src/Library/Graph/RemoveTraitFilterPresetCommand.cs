@@ -30,7 +30,7 @@ public sealed class RemoveTraitFilterPresetCommand : Command
     }
 
     public override ChangeSet DescribeChanges() =>
-        ChangeSet.Create(EntityKinds.Attribute, ChangeAspects.Properties);
+        ChangeSet.Create(EntityKinds.Trait, ChangeAspects.Metadata);
 
     /// <summary>
     /// A missing preset means there is nothing to remove, so the command is skipped rather than

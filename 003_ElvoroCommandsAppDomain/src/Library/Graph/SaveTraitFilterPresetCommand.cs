@@ -32,7 +32,7 @@ public sealed class SaveTraitFilterPresetCommand : Command
     }
 
     public override ChangeSet DescribeChanges() =>
-        ChangeSet.Create(EntityKinds.Attribute, ChangeAspects.Properties);
+        ChangeSet.Create(EntityKinds.Trait, ChangeAspects.Metadata);
 
     /// <summary>
     /// Empty criteria or a blank name mean nothing is saved, so the command is skipped.

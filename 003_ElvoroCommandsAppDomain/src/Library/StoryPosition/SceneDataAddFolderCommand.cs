@@ -188,7 +188,7 @@ namespace Elvoro.Commands.AppDomain.Library.StoryPosition
             if (child.Success) return;
 
             // A null Error is treated as a soft failure.
-            if (child.Error?.Type == CommandErrorType.Invariant)
+            if (child.Error?.Type == CommandErrorType.InvariantError)
             {
                 throw new ChildCommandInvariantFailException(child);
             }
@@ -258,14 +258,14 @@ namespace Elvoro.Commands.AppDomain.Library.StoryPosition
                 [
                     scene,
                         new RecycledPlacementReceipt(
-                            receiptId: receiptId,
+                            id: receiptId,
                             itemId: scene.Id.Value,
-                            kind: RecycledItemKind.Scene,
-                            sourceFolderId: folderId,
-                            sourceIndex: index,
+                            kind: RecycledItemKind.SceneData,
+                            originalParentId: folderId,
+                            originalIndex: index,
                             deletedAtUtc: deletedAtUtc,
-                            childScenes: 0,
-                            childFolders: 0)
+                            sweptItemCount: 0,
+                            scrubbedReferenceCount: 0)
                 ];
             }
 
@@ -285,14 +285,14 @@ namespace Elvoro.Commands.AppDomain.Library.StoryPosition
             rows.AddRange(descendantScenes);
             rows.Add(
                 new RecycledPlacementReceipt(
-                    receiptId: receiptId,
+                    id: receiptId,
                     itemId: folder.Id.Value,
                     kind: RecycledItemKind.SceneFolder,
-                    sourceFolderId: folderId,
-                    sourceIndex: index,
+                    originalParentId: folderId,
+                    originalIndex: index,
                     deletedAtUtc: deletedAtUtc,
-                    childScenes: descendantScenes.Count,
-                    childFolders: 0));
+                    sweptItemCount: descendantScenes.Count,
+                    scrubbedReferenceCount: 0));
 
             return rows;
         }

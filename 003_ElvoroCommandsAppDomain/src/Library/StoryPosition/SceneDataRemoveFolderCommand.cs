@@ -5,7 +5,6 @@ using Elvoro.AppDomain.Library.StoryPosition;
 using Elvoro.Commands.AppDomain.FileExplorer;
 using Elvoro.Commands.AppDomain.Recycle.Library;
 using Elvoro.Core.CommandCore;
-using Elvoro.Core.Utilities;
 
 namespace Elvoro.Commands.AppDomain.Library.StoryPosition;
 

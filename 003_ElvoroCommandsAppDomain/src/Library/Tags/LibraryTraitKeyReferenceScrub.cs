@@ -89,7 +89,7 @@ public static class LibraryTraitKeyReferenceScrub
 
             // Tags inside recycled folders are nested, so each folder is walked for every tag it
             // contains.
-            foreach (var folder in recycle.Items.Items.OfType<TagFolder>())
+            foreach (var folder in recycle.Items.Items.OfType<Elvoro.AppDomain.Library.Tags.TagManager.TagFolder>())
             {
                 foreach (var tag in folder.GetAllOfType<BaseTag>())
                 {
@@ -111,7 +111,7 @@ public static class LibraryTraitKeyReferenceScrub
 
         // Captured folders may hold tags that are not captured on their own, so their contents are
         // walked too.
-        foreach (var folder in undoHistoryRegistry.EnumerateCapturedInstances<TagFolder>())
+        foreach (var folder in undoHistoryRegistry.EnumerateCapturedInstances<Elvoro.AppDomain.Library.Tags.TagManager.TagFolder>())
         {
             foreach (var tag in folder.GetAllOfType<BaseTag>())
             {

@@ -10,6 +10,7 @@ using Elvoro.AppDomain.Library.Assets;
 using Elvoro.AppDomain.Library.Background;
 using Elvoro.AppDomain.Library.Definitions;
 using Elvoro.AppDomain.Library.Tags;
+using TagManager = Elvoro.AppDomain.Library.Tags.TagManager;
 using Elvoro.AppDomain.Library.Tags.TagItems;
 using Elvoro.AppDomain.Library.StoryPosition;
 using Elvoro.AppDomain.Map;
@@ -28,8 +29,6 @@ using Elvoro.Commands.AppDomain.Library.Tags;
 using Elvoro.Commands.AppDomain.Metrics;
 using Elvoro.Commands.AppDomain.Outcomes;
 using Elvoro.Commands.AppDomain.Project;
-using Elvoro.Commands.AppDomain.Project.Undo;
-using Elvoro.Commands.AppDomain.Recycle.Common;
 using Elvoro.Commands.AppDomain.Shared;
 using Elvoro.Commands.AppDomain.Workspace.Scenes.WorkspaceScenes.FocusLevel;
 using Elvoro.Core.CommandCore;
@@ -317,7 +316,7 @@ public class CascadePurgeRecyclablesCommand(Func<IEnumerable<WorkspaceManager>> 
         // receipts. Only receipts whose ItemId ended up in the set are included.
         var nestedIds = live.OfType<RecycledPlacementReceipt>()
             .Where(receipt => receipt.Kind is RecycledItemKind.TagFolder or RecycledItemKind.SceneFolder
-                or RecycledItemKind.BackgroundNote or RecycledItemKind.TagType or RecycledItemKind.BaseTag
+                or RecycledItemKind.BackgroundNote or RecycledItemKind.TagType or RecycledItemKind.Tag
                 or RecycledItemKind.AssetFolder or RecycledItemKind.ImageAsset)
             .Where(receipt => requestedIds.Contains(receipt.ItemId))
             .Select(receipt => receipt.Id)
@@ -405,7 +404,7 @@ public class CascadePurgeRecyclablesCommand(Func<IEnumerable<WorkspaceManager>> 
                 .ToList();
             RemovedWorkspacePlacementCount = focusRemovals.Sum(removal => removal.SceneIds.Count);
             RemovedAnnotationCount = AnnotationReferenceScrub.CountReferences(
-                workspaces, library, imageAssetIds, backgroundNoteIds, recycle, undoHistoryRegistry);
+                workspaces, library, tagIds, backgroundNoteIds, recycle, undoHistoryRegistry);
             // The structural total includes the placement and potential-link counts. Annotation
             // references are tracked separately in RemovedAnnotationCount.
             RemovedStructuralReferenceCount = RemovedWorkspacePlacementCount
@@ -426,7 +425,7 @@ public class CascadePurgeRecyclablesCommand(Func<IEnumerable<WorkspaceManager>> 
                     library, imageAssetIds, recycle, map, resolveCorkboard?.Invoke(), undoHistoryRegistry);
 
             foreach (var cascade in AnnotationReferenceScrub.BuildScrubCommands(
-                workspaces, library, imageAssetIds, backgroundNoteIds, recycle, undoHistoryRegistry))
+                workspaces, library, tagIds, backgroundNoteIds, recycle, undoHistoryRegistry))
                 AddCommand(cascade);
 
             if (tagIds.Count > 0)

@@ -11,14 +11,12 @@ using Elvoro.AppDomain.Project;
 using Elvoro.Commands.AppDomain.FileExplorer;
 using Elvoro.Core.CommandCore;
 using Elvoro.Core.CommandCore.Contiguous.Identity;
-using Elvoro.Core.CommandCore.Contiguous.List;
 using Elvoro.Core.Ids;
 using Elvoro.Core.Structures.Lists;
 using Elvoro.Core.Structures.Tracks;
 using Elvoro.Core.Structures.Trees;
 using Elvoro.Core.Support.BaseClasses;
 using Elvoro.Core.Support.Exceptions;
-using Elvoro.Core.Support.ActionResult.Interfaces;
 
 namespace Elvoro.Commands.AppDomain.Recycle.Library;
 

@@ -10,7 +10,6 @@ using Elvoro.AppDomain.Project;
 using Elvoro.Commands.AppDomain.Library.Background;
 using Elvoro.Core.CommandCore;
 using Elvoro.Core.CommandCore.Contiguous.Identity;
-using Elvoro.Core.CommandCore.Contiguous.List;
 using Elvoro.Core.Ids;
 using Elvoro.Core.Structures.Lists;
 using Elvoro.Core.Support.Exceptions;

@@ -95,7 +95,7 @@ public sealed class RecycleSceneCommand : GroupCommand
         SceneFolder parent = library.FindSceneFolder(_parentId!.Value) ?? throw new HighLevelValidateException("The scene's original folder no longer exists.");
         // Receipt carries the scene id, original folder id and index; the trailing zeros fill the
         // remaining receipt fields.
-        RecycledPlacementReceipt receipt = new(scene.Id.Value, RecycledItemKind.Scene, parent.Id.Value, _originalIndex, 0, 0);
+        RecycledPlacementReceipt receipt = new(scene.Id.Value, RecycledItemKind.SceneData, parent.Id.Value, _originalIndex, 0, 0);
 
         // The folder is resolved lazily by the id captured at resolution, so it throws if that
         // folder has gone by execution time.

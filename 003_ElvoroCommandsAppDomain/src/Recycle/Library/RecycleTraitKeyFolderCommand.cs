@@ -136,7 +136,7 @@ namespace Elvoro.Commands.AppDomain.Recycle.Library
 				AddCommand(new RemoveTraitKeyFromRegistryCommand(
 					() => _resolveLibrary().Registry,
 					traitKey.Id,
-					includeKnownTraitKey: true));
+					preserveReferences: true));
 			}
 
 			// The receipt stores the parent id, the original index and the trait-key count, which

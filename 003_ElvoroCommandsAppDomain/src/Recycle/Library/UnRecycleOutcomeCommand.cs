@@ -41,7 +41,7 @@ public class UnRecycleOutcomeCommand : UnRecycleDefinitionCommandBase<OutcomeReg
     {
     }
 
-    protected override RecycledItemKind Kind => RecycledItemKind.Output;
+    protected override RecycledItemKind Kind => RecycledItemKind.Outcome;
 
     protected override string AlreadyRegisteredMessage =>
         "Cannot unrecycle an outcome that is already registered.";

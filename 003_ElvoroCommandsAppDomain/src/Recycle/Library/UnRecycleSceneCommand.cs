@@ -36,7 +36,7 @@ public sealed class UnRecycleSceneCommand : GroupCommand
         var recycleClone = recycleProvider().CloneShallow();
         var folderIds = new HashSet<SceneFolderId>();
         if (targetFolderId is SceneFolderId destinationId) folderIds.Add(destinationId);
-        else foreach (var receipt in recycleClone.Items.Items.OfType<RecycledPlacementReceipt>().Where(receipt => receipt.Kind == RecycledItemKind.Scene && restoredSceneIds.Any(sceneId => sceneId.Value == receipt.ItemId))) folderIds.Add(new SceneFolderId(receipt.OriginalParentId));
+        else foreach (var receipt in recycleClone.Items.Items.OfType<RecycledPlacementReceipt>().Where(receipt => receipt.Kind == RecycledItemKind.SceneData && restoredSceneIds.Any(sceneId => sceneId.Value == receipt.ItemId))) folderIds.Add(new SceneFolderId(receipt.OriginalParentId));
         // Only the folders this restore writes into are isolated, which keeps the rest of the
         // shallow clone shared.
         foreach (var folderId in folderIds) RecycleShadowFolderIsolation.IsolateSceneFolder(libraryClone, folderId);
@@ -99,14 +99,14 @@ public sealed class UnRecycleSceneCommand : GroupCommand
                 AddCommand(new SceneDataAddFolderCommand(() => ResolveDestinationRoot(libraryProvider(), folderId), () => ResolveDestination(libraryProvider(), folderId), [scene], preferredIndex));
             }
         var removedIds = restoredSceneIds.Select(id => id.Value).ToList();
-        var placementIds = recycle.Items.Items.OfType<RecycledPlacementReceipt>().Where(receipt => receipt.Kind == RecycledItemKind.Scene && removedIds.Contains(receipt.ItemId)).Select(receipt => receipt.Id);
+        var placementIds = recycle.Items.Items.OfType<RecycledPlacementReceipt>().Where(receipt => receipt.Kind == RecycledItemKind.SceneData && removedIds.Contains(receipt.ItemId)).Select(receipt => receipt.Id);
         // One removal takes both the scene identities and their placement receipts out of the bin,
         // so no receipt outlives its restored scene.
         AddCommand(new IdentityRemoveCommand<Elvoro.AppDomain.GlobalSupport.Interfaces.IRecyclable>(() => recycleProvider().Items, removedIds.Concat(placementIds).ToList()));
     }
 
     private static IReadOnlyList<RecycledPlacementReceipt> ReceiptsFor(RecycleBin recycle, SceneId sceneId) =>
-        recycle.Items.Items.OfType<RecycledPlacementReceipt>().Where(receipt => receipt.Kind == RecycledItemKind.Scene && receipt.ItemId == sceneId.Value).ToList();
+        recycle.Items.Items.OfType<RecycledPlacementReceipt>().Where(receipt => receipt.Kind == RecycledItemKind.SceneData && receipt.ItemId == sceneId.Value).ToList();
     /// <summary>
     /// Exactly one receipt per scene is required here; zero or several make the restore ambiguous
     /// and throw.

@@ -55,8 +55,8 @@ namespace Elvoro.Commands.AppDomain.Recycle.Library
 
         /// <summary>
         /// The shadow works on shallow clones so that a trial run leaves the live library and bin
-        /// untouched. When a destination is given, that folder is isolated in the clone before the
-        /// command is rebuilt over it.
+        /// untouched. The folder the tags are restored into (the destination, or else each receipt's
+        /// original folder) is isolated in the clone before the command is rebuilt over it.
         /// </summary>
         protected override Command CreateShadowCommand()
         {
@@ -64,6 +64,12 @@ namespace Elvoro.Commands.AppDomain.Recycle.Library
             var recycleClone = resolveRecycle().CloneShallow();
             if (folderId is TagFolderId isolatedFolderId)
                 RecycleShadowFolderIsolation.IsolateTagFolder(libraryClone, isolatedFolderId);
+            else
+                // Without a destination each tag goes back to the folder its receipt names, so
+                // those folders are the ones isolated.
+                foreach (var receipt in recycleClone.Items.Items.OfType<RecycledPlacementReceipt>()
+                    .Where(r => r.Kind == RecycledItemKind.Tag && tagIds.Any(id => id.Value == r.ItemId)))
+                    RecycleShadowFolderIsolation.IsolateTagFolder(libraryClone, new TagFolderId(receipt.OriginalParentId));
             return new UnRecycleTagCommand(
                 () => libraryClone,
                 () => recycleClone,

@@ -15,7 +15,6 @@ using Elvoro.Core.Ids;
 using Elvoro.Core.Structures.Collections;
 using Elvoro.Core.Structures.Trees;
 using Elvoro.Core.Support.Exceptions;
-using Elvoro.Core.Support.Ranges;
 
 namespace Elvoro.Commands.AppDomain.Recycle.Library;
 

@@ -317,11 +317,11 @@ public class UnRecycleTagTypeCommand : GroupCommand
         }
 
         /// <summary>
-        /// validate is false because ValidateResolution has already rejected a type that is
+        /// Duplicate names are allowed because ValidateResolution has already rejected a type that is
         /// registered.
         /// </summary>
         protected override void DoExecute() =>
-            _resolveRegistry().Types.Insert(_index, _type, validate: false);
+            _resolveRegistry().Types.Insert(_index, _type, allowDuplicateName: true);
 
         protected override void DoUndo() => _resolveRegistry().Types.Remove(_type);
     }

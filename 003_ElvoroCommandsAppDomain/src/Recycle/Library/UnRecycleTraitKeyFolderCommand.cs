@@ -118,7 +118,7 @@ namespace Elvoro.Commands.AppDomain.Recycle.Library
                 AddCommand(new AddTraitKeyToRegistryCommand(
                     () => resolveLibrary().Registry,
                     key,
-                    allowStandalone: true));
+                    preserveReferencesOnUndo: true));
             }
 
             AddCommand(new AddFolderCommand<ITraitKeyItem>(

@@ -112,7 +112,7 @@ public sealed class AddFocusBranchCommand : GroupCommand
 		// the timeline end.
 		TimestampCoverageGuard.RequireScenesFitTimestamps(
 			workspace,
-			WorkspaceTimestampArea.Video,
+			WorkspaceTimestampArea.Story,
 			timelineEnd,
 			predecessorEnd,
 			_newSibling.Scenes.Items);

@@ -5,7 +5,6 @@ using Elvoro.AppDomain.Workspace.Managers;
 using Elvoro.AppDomain.Workspace.Timelines;
 using Elvoro.Commands.AppDomain.Workspace.Scenes.WorkspaceScenes.FocusLevel;
 using Elvoro.Commands.AppDomain.Workspace.Timelines;
-using Elvoro.Commands.VisualCore;
 using Elvoro.Core.CommandCore;
 using Elvoro.Core.CommandCore.Contiguous.Identity;
 using Elvoro.Core.Ids;

@@ -7,6 +7,7 @@ using Elvoro.AppDomain.Workspace.Managers;
 using Elvoro.Commands.AppDomain.Workspace.Focuses.Utils;
 using Elvoro.Commands.AppDomain.Workspace.Lanes.DirectLane;
 using Elvoro.Core.CommandCore;
+using Elvoro.Core.CommandCore.Contiguous.Identity;
 using Elvoro.Core.Ids;
 using Elvoro.Core.Graph;
 using Elvoro.Core.Structures.Tracks;
@@ -106,7 +107,7 @@ public sealed class DisconnectFocusCommand : GroupCommand
                         ? node with { Length = expandedSourceLength.Value }
                         : node),
             graph.Edges.Where(edge =>
-                !(edge.SourceId == _fromFocusId.Value && edge.TargetId == _toFocusId.Value))
+                !(edge.FromId == _fromFocusId.Value && edge.ToId == _toFocusId.Value))
         );
 
         ImmutableArray<FocusGraphValidationIssue> scratchIssues =
@@ -154,16 +155,16 @@ public sealed class DisconnectFocusCommand : GroupCommand
             workspace,
             0);
 
-        // Passing ignoreFocusId keeps the source from counting as an obstacle to its own suffix on
+        // Passing ignoreItemId keeps the source from counting as an obstacle to its own suffix on
         // the lane it already occupies.
         var currentLaneCanHost = FocusLanePlanner.FindPreferredLanesForSuffix(
             intervals,
             new[] { laneEntry.index },
             source.Start,
             timelineEnd,
-            parentLaneIndex: 1,
-            parentSegIdx: 16,
-            ignoreFocusId: source.Id.Value).Count > 0;
+            minimumSubsequenceLength: 1,
+            minLaneBuffer: 16,
+            ignoreItemId: source.Id.Value).Count > 0;
 
         if (currentLaneCanHost)
         {
@@ -182,9 +183,9 @@ public sealed class DisconnectFocusCommand : GroupCommand
             searchOrder,
             source.Start,
             timelineEnd,
-            parentLaneIndex: 1,
-            parentSegIdx: 16,
-            ignoreFocusId: source.Id.Value);
+            minimumSubsequenceLength: 1,
+            minLaneBuffer: 16,
+            ignoreItemId: source.Id.Value);
 
         if (preferred.Count > 0)
         {
@@ -217,5 +218,34 @@ public sealed class DisconnectFocusCommand : GroupCommand
     {
         return workspace.FindFocus(focusId)
                ?? throw new HighLevelValidateException("The focus was not found in the workspace.");
+    }
+
+    /// <summary>
+    /// The connect leaves both endpoint stacks. When it was the source's last outgoing connect,
+    /// the source then has to reach the timeline end: it stays in its lane when the suffix there
+    /// is free, or moves to a free lane first, and is then expanded into the free space after it.
+    /// </summary>
+    protected override void PopulateCommands()
+    {
+        var workspace = _resolveWorkspace();
+        var source = ResolveFocus(workspace, _fromFocusId);
+        var isLastConnect = source.Outgoing.Items.Count == 1;
+
+        AddCommand(new IdentityRemoveCommand<FocusConnect>(
+            () => ResolveFocus(_resolveWorkspace(), _fromFocusId).Outgoing,
+            [_connectId.Value]));
+        AddCommand(new IdentityRemoveCommand<FocusConnect>(
+            () => ResolveFocus(_resolveWorkspace(), _toFocusId).Incoming,
+            [_connectId.Value]));
+
+        if (!isLastConnect)
+        {
+            return;
+        }
+
+        var laneId = RelocateSourceIfLaneIsBlocked(workspace, source, workspace.TimelineEnd);
+        AddCommand(new AutoExpandFocusCommand(
+            () => _resolveWorkspace().Lanes.GetById(laneId.Value),
+            _fromFocusId));
     }
 }

@@ -1,5 +1,4 @@
 using System;
-using Elvoro.AppDomain.Consequences;
 using Elvoro.AppDomain.Outcomes;
 using Elvoro.AppDomain.Workspace;
 using Elvoro.AppDomain.Workspace.Items.Consequences;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Elvoro.AppDomain.Workspace;
+using Elvoro.AppDomain.Workspace.Items.Scenes.Presentation;
 using Elvoro.AppDomain.Workspace.Managers;
 using Elvoro.Core.CommandCore;
 using Elvoro.Core.CommandCore.Segment;
@@ -196,5 +197,40 @@ public sealed class MergeBackgroundFocusesCommand : GroupCommand
     private static Lane? FindBackgroundLane(WorkspaceManager workspace, FocusId focusId)
     {
         return workspace.BackgroundLanes.Items.FirstOrDefault(lane => lane.Focuses.Contains(focusId.Value));
+    }
+
+    /// <summary>
+    /// The dissolved focuses leave the lane first, so the survivor can then grow over their range;
+    /// their scenes are placed on the survivor at the same world positions. A dissolved focus keeps
+    /// its own scene track, so undo puts it back whole.
+    /// </summary>
+    protected override void PopulateCommands()
+    {
+        WorkspaceManager workspace = _resolveWorkspace();
+        List<Focus> chain = BuildChain(workspace);
+        Focus survivor = ResolveFocus(workspace, _survivorId);
+        LaneId laneId = ResolveBackgroundLane(workspace, survivor.Id).Id;
+        int mergedLength = chain[^1].Start + chain[^1].Length - survivor.Start;
+        List<WorkspaceScene> movedScenes = chain
+            .Where(focus => !focus.Id.Equals(survivor.Id))
+            .SelectMany(focus => focus.Scenes.Items
+                .Select(scene => scene.CloneShallow().WithStart(scene.Start + focus.Start - survivor.Start)))
+            .ToList();
+
+        AddCommand(new SegmentRemoveCommand<Focus>(
+            () => _resolveWorkspace().BackgroundLanes.GetById(laneId.Value).Focuses,
+            _dissolvedFocuses.Select(focusId => focusId.Value).ToList()));
+        AddCommand(new SegmentResizeCommand<Focus>(
+            () => _resolveWorkspace().BackgroundLanes.GetById(laneId.Value).Focuses,
+            _survivorId.Value,
+            mergedLength,
+            null));
+        if (movedScenes.Count > 0)
+        {
+            AddCommand(new SegmentAddCommand<WorkspaceScene>(
+                () => ResolveFocus(_resolveWorkspace(), _survivorId).Scenes,
+                movedScenes,
+                null));
+        }
     }
 }

@@ -2,6 +2,7 @@ using System.Linq;
 using Elvoro.AppDomain.Workspace.Items.Focuses;
 using Elvoro.AppDomain.Workspace.Managers;
 using Elvoro.Core.CommandCore;
+using Elvoro.Core.CommandCore.Contiguous.Identity;
 using Elvoro.Core.CommandCore.Segment;
 using Elvoro.Core.Ids;
 using Elvoro.Core.Support.BaseClasses;
@@ -281,5 +282,59 @@ public sealed class MergeFocusesCommand : GroupCommand
     {
         // A lane is found by membership of the raw id value; the first lane that contains it wins.
         return workspace.Lanes.Items.FirstOrDefault(lane => lane.Focuses.Contains(focusId.Value));
+    }
+
+    /// <summary>
+    /// The survivor drops its link into the run and takes over the last focus's outgoing links;
+    /// the dissolved focuses then leave the lane, the survivor grows over their range and their
+    /// scenes are placed on it at the same world positions. A dissolved focus keeps its own scene
+    /// and link stacks, so undo puts it back whole.
+    /// </summary>
+    protected override void PopulateCommands()
+    {
+        var workspace = _resolveWorkspace();
+        var chain = BuildChain(workspace);
+        var survivor = ResolveFocus(workspace, _survivorId);
+        var last = chain[chain.Count - 1];
+        var laneId = ResolveLane(workspace, survivor.Id).Id;
+        var mergedLength = last.Start + last.Length - survivor.Start;
+        var movedScenes = chain
+            .Where(focus => !focus.Id.Equals(survivor.Id))
+            .SelectMany(focus => focus.Scenes.Items
+                .Select(scene => scene.CloneShallow().WithStart(scene.Start + focus.Start - survivor.Start)))
+            .ToList();
+
+        var innerLinkIds = survivor.Outgoing.Items.Select(connection => connection.Id.Value).ToList();
+        AddCommand(new IdentityRemoveCommand<FocusConnect>(
+            () => ResolveFocus(_resolveWorkspace(), _survivorId).Outgoing,
+            innerLinkIds));
+
+        var outgoing = last.Outgoing.Items.ToList();
+        if (outgoing.Count > 0)
+        {
+            AddCommand(new IdentityAddCommand<FocusConnect>(
+                () => ResolveFocus(_resolveWorkspace(), _survivorId).Outgoing,
+                outgoing));
+            foreach (var connection in outgoing)
+            {
+                AddCommand(new SetFocusConnectSourceCommand(_resolveWorkspace, connection.Id, _survivorId));
+            }
+        }
+
+        AddCommand(new SegmentRemoveCommand<Focus>(
+            () => _resolveWorkspace().Lanes.GetById(laneId.Value).Focuses,
+            _dissolvedFocuses.Select(focusId => focusId.Value).ToList()));
+        AddCommand(new SegmentResizeCommand<Focus>(
+            () => _resolveWorkspace().Lanes.GetById(laneId.Value).Focuses,
+            _survivorId.Value,
+            mergedLength,
+            null));
+        if (movedScenes.Count > 0)
+        {
+            AddCommand(new SegmentAddCommand<WorkspaceScene>(
+                () => ResolveFocus(_resolveWorkspace(), _survivorId).Scenes,
+                movedScenes,
+                null));
+        }
     }
 }

@@ -3,7 +3,11 @@ using System.Collections.Generic;
 using System.Linq;
 using Elvoro.AppDomain.Workspace;
 using Elvoro.AppDomain.Workspace.Managers;
+using Elvoro.Commands.AppDomain.Workspace.Lanes.DirectLane;
+using Elvoro.Commands.AppDomain.Workspace.Timestamps;
 using Elvoro.Core.CommandCore;
+using Elvoro.Core.CommandCore.Contiguous.Identity;
+using Elvoro.Core.CommandCore.Segment;
 using Elvoro.Core.Ids;
 using Elvoro.Core.Support.Exceptions;
 
@@ -176,5 +180,56 @@ public sealed class MoveBackgroundFocusCommand : GroupCommand
 
         // Confirms every moved focus is now in the target lane before undo state is kept.
         _ = targetLane.Focuses.GetItems(_focusIds.Select(id => id.Value).ToList());
+    }
+
+    /// <summary>
+    /// The background timestamps grow to cover the moved block first; the target lane is then
+    /// grown or created, the block moves as one, and a source lane the move leaves empty is
+    /// removed.
+    /// </summary>
+    protected override void PopulateCommands()
+    {
+        var workspace = _resolveWorkspace();
+        var sourceLane = workspace.BackgroundLanes.GetById(_sourceLaneId.Value);
+        var focuses = sourceLane.Focuses.GetItems(_focusIds.Select(id => id.Value).ToList());
+        var requiredEnd = _newStart + GetMovedExtent(focuses);
+
+        AddCommand(new EnsureBackgroundTimestampExtentCommand(
+            workspace,
+            Math.Max(workspace.BackgroundTimelineEnd, requiredEnd)));
+
+        LaneId targetLaneId;
+        if (_targetLaneId is { } existingTargetId)
+        {
+            targetLaneId = existingTargetId;
+            var targetLane = workspace.BackgroundLanes.GetById(targetLaneId.Value);
+            // An existing lane is only grown, never shrunk, to take the block.
+            if (targetLane.Length < requiredEnd)
+            {
+                AddCommand(new IdentityResizeCommand<Lane>(
+                    () => _resolveWorkspace().BackgroundLanes,
+                    targetLaneId.Value,
+                    requiredEnd));
+            }
+        }
+        else
+        {
+            AddCommand(new AddBackgroundLaneCommand(_resolveWorkspace, [_newLane], _targetLaneInsertIndex));
+            targetLaneId = _newLane.Id;
+        }
+
+        // The target lane is looked up when the move runs, because a new lane exists only after
+        // the add above.
+        AddCommand(new SegmentMoveCommand<Focus>(
+            () => _resolveWorkspace().BackgroundLanes.GetById(_sourceLaneId.Value).Focuses,
+            () => _resolveWorkspace().BackgroundLanes.GetById(targetLaneId.Value).Focuses,
+            _focusIds.Select(id => id.Value).ToList(),
+            _newStart,
+            null));
+
+        if (targetLaneId != _sourceLaneId && sourceLane.Focuses.Items.Count == _focusIds.Count)
+        {
+            AddCommand(new RemoveBackgroundLaneCommand(_resolveWorkspace, [_sourceLaneId]));
+        }
     }
 }

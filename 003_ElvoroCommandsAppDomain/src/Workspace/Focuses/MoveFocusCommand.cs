@@ -1,7 +1,6 @@
 using Elvoro.AppDomain.Workspace;
 using Elvoro.AppDomain.Workspace.Items.Focuses;
 using Elvoro.AppDomain.Workspace.Items.Scenes;
-using Elvoro.AppDomain.Workspace.Items.Transitions;
 using Elvoro.AppDomain.Workspace.Managers;
 using Elvoro.AppDomain.Workspace.Support.Enums;
 using Elvoro.Commands.AppDomain.Workspace.Focuses.Utils;
@@ -222,8 +221,8 @@ namespace Elvoro.Commands.AppDomain.Workspace.Focuses {
 				// Background focuses must keep their scenes strictly inside a timestamp. Story
 				// focuses may also touch its boundaries.
 				var area = isBackgroundFocus
-					? WorkspaceTimestampArea.ExclusiveInterior
-					: WorkspaceTimestampArea.InclusiveBoundaries;
+					? WorkspaceTimestampArea.Background
+					: WorkspaceTimestampArea.Story;
 
 				var timestampRanges = workspace.TimestampTrack(area).Items
 					.Select(timestamp => workspace.GetTimestampIndexRange(timestamp, area))

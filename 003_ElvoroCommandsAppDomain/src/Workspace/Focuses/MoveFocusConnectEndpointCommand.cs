@@ -1,6 +1,7 @@
 using Elvoro.AppDomain.Workspace;
 using Elvoro.AppDomain.Workspace.Items.Focuses;
 using Elvoro.Core.CommandCore;
+using Elvoro.Core.CommandCore.Contiguous.Identity;
 using Elvoro.Core.Ids;
 using Elvoro.Core.Support.Exceptions;
 using Elvoro.VisualCore.Graph;
@@ -133,7 +134,7 @@ public sealed class MoveFocusConnectEndpointCommand : GroupCommand
             {
                 // Only the edge for this connector changes its ToId; every other edge passes
                 // through as it is.
-                return edge.ConnectId == connection.Id.Value ? edge with { ToId = target.Id.Value }
+                return edge.ConnectionId == connection.Id.Value ? edge with { ToId = target.Id.Value }
                     : edge;
             })
         );
@@ -166,5 +167,31 @@ public sealed class MoveFocusConnectEndpointCommand : GroupCommand
     {
         return workspace.FindFocus(focusId)
             ?? throw new HighLevelValidateException("The focus was not found in the workspace.");
+    }
+
+    /// <summary>
+    /// A connector re-pointed onto another focus leaves the old end's Incoming stack and joins the
+    /// new one's before its own target id changes; the merge index is stored as an offset local to
+    /// the target.
+    /// </summary>
+    protected override void PopulateCommands()
+    {
+        var workspace = _resolveWorkspace();
+        var connection = ResolveConnection(workspace);
+        var oldTargetId = connection.ToId;
+        var target = ResolveFocus(workspace, _targetFocusId);
+
+        if (!oldTargetId.Equals(_targetFocusId))
+        {
+            AddCommand(new IdentityRemoveCommand<FocusConnect>(
+                () => ResolveFocus(_resolveWorkspace(), oldTargetId).Incoming,
+                [_connectId.Value]));
+            AddCommand(new IdentityAddCommand<FocusConnect>(
+                () => ResolveFocus(_resolveWorkspace(), _targetFocusId).Incoming,
+                [connection]));
+            AddCommand(new SetFocusConnectTargetCommand(_resolveWorkspace, _connectId, _targetFocusId));
+        }
+
+        AddCommand(new SetFocusConnectMergeOffsetCommand(_resolveWorkspace, _connectId, _mergeIndex - target.Start));
     }
 }

@@ -141,7 +141,7 @@ public sealed partial class MoveFocusToNewLaneCommand : GroupCommand
         // The lane must exist before the move, because the move command resolves the target lane
         // by id.
         AddCommand(
-            new AddLaneCommand(_resolveWorkspace, [_newLane], insertIndex: _laneInsertIndex)
+            new AddLaneCommand(_resolveWorkspace, [_newLane], addIndex: _laneInsertIndex)
         );
         AddCommand(
             new MoveFocusCommand(
@@ -149,7 +149,7 @@ public sealed partial class MoveFocusToNewLaneCommand : GroupCommand
                 () => _resolveWorkspace().Lanes.GetById(_newLane.Id.Value),
                 _focusIds,
                 _newStart,
-                blockedMove: true,
+                allowClipping: true,
                 _resolveWorkspace
             )
         );

@@ -28,7 +28,7 @@ public class RecolorFocusCommand : PropertySetCommand<Focus, ItemColor>
 			(focus, value) => focus.Color = value,
 			focus => focus.CloneShallow(),
 			null,
-			ChangeAspects.Appearance)
+			ChangeAspects.Metadata)
 	{
 	}
 	public RecolorFocusCommand(WorkspaceManager workspace, Focus focus, ItemColor newColor)

@@ -3,7 +3,9 @@ using System.Linq;
 using Elvoro.AppDomain.Workspace;
 using Elvoro.AppDomain.Workspace.Managers;
 using Elvoro.Commands.AppDomain.Shared;
+using Elvoro.Commands.AppDomain.Workspace.Lanes.DirectLane;
 using Elvoro.Core.CommandCore;
+using Elvoro.Core.CommandCore.Segment;
 using Elvoro.Core.Ids;
 using Elvoro.Core.Support.Exceptions;
 
@@ -61,5 +63,24 @@ public sealed class RemoveBackgroundFocusCommand : GroupCommand
 
 		if (workspaceSnapshot.FindBackgroundLaneOf(_focusId) == null)
 			throw new HighLevelValidateException("The focus is not a background focus.");
+	}
+
+	/// <summary>
+	/// The focus leaves its background lane first; the lane itself goes too when this focus was
+	/// the only one it held, since an empty background lane cannot stay behind.
+	/// </summary>
+	protected override void PopulateCommands()
+	{
+		WorkspaceManager workspace = _resolveWorkspace();
+		Lane lane = workspace.FindBackgroundLaneOf(_focusId)
+			?? throw new HighLevelValidateException("The focus is not a background focus.");
+		LaneId laneId = lane.Id;
+
+		AddCommand(new SegmentRemoveCommand<Focus>(
+			() => _resolveWorkspace().BackgroundLanes.GetById(laneId.Value).Focuses,
+			[_focusId.Value]));
+
+		if (lane.Focuses.Items.Count == 1)
+			AddCommand(new RemoveBackgroundLaneCommand(_resolveWorkspace, [laneId]));
 	}
 }

@@ -1,6 +1,9 @@
 using Elvoro.AppDomain.Workspace;
 using Elvoro.AppDomain.Workspace.Managers;
 using Elvoro.Core.CommandCore;
+using Elvoro.Core.CommandCore.Contiguous.Identity;
+using Elvoro.Core.CommandCore.Segment;
+using Elvoro.Commands.AppDomain.Workspace.Timestamps;
 using Elvoro.Core.CommandCore.Invalidation;
 using Elvoro.Core.Ids;
 using Elvoro.Core.Structures.Tracks;
@@ -54,4 +57,75 @@ public sealed class ResizeBackgroundFocusCommand : GroupCommand
   private SegmentTrack<Focus> ResolveFocusesForPopulation() => ResolveLane().Focuses;
 
   private SegmentTrack<Focus> ResolveFocusesForShadow() => ResolveLane().Focuses;
+
+  /// <summary>
+  /// The shadow works on a shallow workspace clone whose copy of this lane is itself a clone, so
+  /// the trial resize never reaches the live lane; other lanes are shared untouched.
+  /// </summary>
+  protected override Command CreateShadowCommand()
+  {
+    WorkspaceManager workspaceClone = _resolveWorkspace().CloneShallow();
+    var shadow = new ResizeBackgroundFocusCommand(() => workspaceClone, _laneId, _focusId, _newStart, _newLength);
+    IdentityTrack<Lane> lanes = shadow.ResolveBackgroundLanes();
+    Lane lane = lanes.Items.First(candidate => !shadow.IsOtherLane(candidate));
+    lanes.Replace(lane, lane.CloneShallow());
+    return shadow;
+  }
+
+  protected override void ValidateResolution()
+  {
+    base.ValidateResolution();
+    // Both the lane and the focus in it must still resolve.
+    _ = ResolveFocusesForResolution().GetById(_focusId.Value);
+  }
+
+  /// <summary>
+  /// The new range must keep at least one timeline space and must not reach into another focus of
+  /// the same lane.
+  /// </summary>
+  protected override void ValidateAdmission()
+  {
+    base.ValidateAdmission();
+    SegmentTrack<Focus> focuses = ResolveFocusesForAdmission();
+    Focus focus = focuses.GetById(_focusId.Value);
+    if (_newStart < 0 || _newLength < focus.SpaceLength)
+      throw new HighLevelValidateException("A background focus needs at least one timeline space.");
+
+    int newEnd = _newStart + _newLength;
+    if (focuses.Items.Any(other => !other.Id.Equals(focus.Id) && other.Start < newEnd && _newStart < other.Start + other.Length))
+      throw new HighLevelValidateException("A background focus cannot be resized over another focus in its lane.");
+  }
+
+  protected override bool HasGroupWork()
+  {
+    Focus focus = ResolveFocusesForWorkCheck().GetById(_focusId.Value);
+    return focus.Start != _newStart || focus.Length != _newLength;
+  }
+
+  /// <summary>
+  /// The background timestamps and the lane grow first when the new end lies past them. A shrink
+  /// resizes before moving and a growth moves before resizing, so the focus never overlaps
+  /// anything outside its old and new ranges on the way.
+  /// </summary>
+  protected override void PopulateCommands()
+  {
+    WorkspaceManager workspace = _resolveWorkspace();
+    Lane lane = ResolveLane();
+    Focus focus = ResolveFocusesForPopulation().GetById(_focusId.Value);
+    int newEnd = _newStart + _newLength;
+
+    AddCommand(new EnsureBackgroundTimestampExtentCommand(workspace, Math.Max(workspace.BackgroundTimelineEnd, newEnd)));
+    if (lane.Length < newEnd)
+      AddCommand(new IdentityResizeCommand<Lane>(ResolveBackgroundLanes, lane.Id.Value, newEnd));
+
+    var resize = new SegmentResizeCommand<Focus>(ResolveFocusesForPopulation, _focusId.Value, _newLength, null);
+    var move = new SegmentMoveCommand<Focus>(ResolveFocusesForPopulation, [_focusId.Value], _newStart, null);
+    bool shrinks = _newLength < focus.Length;
+    if (shrinks)
+      AddCommand(resize);
+    if (_newStart != focus.Start)
+      AddCommand(move);
+    if (!shrinks && _newLength != focus.Length)
+      AddCommand(resize);
+  }
 }

@@ -21,7 +21,7 @@ public class SetFocusConceptCommand(
     focus => focus.Concept,
     (focus, value) => focus.Concept = value,
     focus => focus.CloneShallow(),
-    changeAspects: ChangeAspects.Visual)
+    changeAspects: ChangeAspects.Metadata)
 {
   public SetFocusConceptCommand(
     WorkspaceManager workspace,

@@ -21,7 +21,7 @@ internal sealed class SetFocusConnectMergeOffsetCommand(
     connect => connect.MergeOffset,
     (connect, value) => connect.MergeOffset = value,
     connect => connect.CloneShallow(),
-    changeAspects: ChangeAspects.All)
+    changeAspects: ChangeAspects.Everything)
 {
   /// <summary>
   /// An unknown connector id is rejected with a validation error.

@@ -21,7 +21,7 @@ public class SetFocusConnectReasonCommand(
     connect => connect.ConnectReason,
     (connect, value) => connect.ConnectReason = value,
     connect => connect.CloneShallow(),
-    changeAspects: ChangeAspects.Text)
+    changeAspects: ChangeAspects.Content)
 {
   /// <summary>
   /// Captures the id, not the instance, so the connector is looked up anew from the workspace on

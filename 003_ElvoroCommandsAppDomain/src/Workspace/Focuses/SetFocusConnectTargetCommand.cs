@@ -21,7 +21,7 @@ internal sealed class SetFocusConnectTargetCommand(
     connect => connect.ToId,
     (connect, value) => connect.ToId = value,
     connect => connect.CloneShallow(),
-    changeAspects: ChangeAspects.All)
+    changeAspects: ChangeAspects.Everything)
 {
   /// <summary>
   /// An unknown connector id is rejected; the new target id is not checked here.

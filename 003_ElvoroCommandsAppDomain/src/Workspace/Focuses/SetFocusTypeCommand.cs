@@ -10,7 +10,7 @@ using Elvoro.Commands.AppDomain.Shared;
 namespace Elvoro.Commands.AppDomain.Workspace.Focuses;
 
 /// <summary>
-/// Changes a focus's type as a group. Switching to Conversion also removes the consequences on
+/// Changes a focus's type as a group. Switching to Character also removes the consequences on
 /// every incoming connector, so undo restores them together with the old type.
 /// </summary>
 public sealed class SetFocusTypeCommand(Func<WorkspaceManager> resolveWorkspace, FocusId focusId, FocusType newType) : GroupCommand
@@ -49,7 +49,7 @@ public sealed class SetFocusTypeCommand(Func<WorkspaceManager> resolveWorkspace,
     var focus = FindFocus(resolveWorkspace(), focusId);
     // Consequence removal is added before the type change, so undo restores the type first and
     // then the consequences.
-    if (newType == FocusType.Conversion)
+    if (newType == FocusType.Character)
     {
       foreach (var connection in focus.Incoming.Items
         .Where(connection => connection.Consequences.Items.Count > 0))
@@ -108,5 +108,5 @@ public sealed class SetFocusTypeCommand(Func<WorkspaceManager> resolveWorkspace,
       focus => focus.Type,
       (focus, value) => focus.SetType(value),
       focus => focus.CloneShallow(),
-      changeAspects: ChangeAspects.Visual | ChangeAspects.Content);
+      changeAspects: ChangeAspects.Metadata | ChangeAspects.Content);
 }

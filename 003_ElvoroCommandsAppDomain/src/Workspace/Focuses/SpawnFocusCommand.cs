@@ -12,7 +12,10 @@ using Elvoro.AppDomain.Workspace.Items.Scenes.Presentation;
 using Elvoro.AppDomain.Workspace.Support.Enums;
 using Elvoro.AppDomain.Workspace.Support.Properties;
 using Elvoro.Commands.AppDomain.Workspace.Focuses.Utils;
+using Elvoro.Commands.AppDomain.Workspace.Lanes;
+using Elvoro.Commands.AppDomain.Workspace.Lanes.DirectLane;
 using Elvoro.Core.CommandCore.Contiguous.Identity;
+using Elvoro.Core.CommandCore.Segment;
 using Elvoro.Core.Ids;
 using Elvoro.Core.Structures.Tracks;
 
@@ -197,9 +200,9 @@ public sealed class SpawnFocusCommand : GroupCommand
 
     private static FocusType ResolveContinuationType(FocusType sourceType, FocusType branchType)
     {
-        // A Normal branch makes the continuation Normal; any other branch type lets the
+        // A Character branch makes the continuation Character; any other branch type lets the
         // continuation keep the source type.
-        return branchType != FocusType.Normal ? sourceType : FocusType.Normal;
+        return branchType != FocusType.Character ? sourceType : FocusType.Character;
     }
 
     private static Focus ResolveFocus(WorkspaceManager workspace, FocusId focusId)
@@ -221,5 +224,124 @@ public sealed class SpawnFocusCommand : GroupCommand
         return spawnIndex == timelineEnd
                && sourceFocus.Start + sourceFocus.Length == timelineEnd
                && sourceFocus.Outgoing.Items.Count == 0;
+    }
+
+    /// <summary>
+    /// Splits the source at the spawn index: the tail (its scenes and its outgoing links) passes to
+    /// the continuation in the source's lane, the new branch goes to a free sibling lane (or a new
+    /// lane inserted at the source's index), and the source is linked to both. A terminal spawn at
+    /// the timeline end first opens one more timeline space past the end.
+    /// </summary>
+    protected override void PopulateCommands()
+    {
+        var workspace = _resolveWorkspace();
+        var source = ResolveFocus(workspace, _sourceFocusId);
+        var terminalExtension = RequiresTerminalExtension(workspace, source, SplitIndex) ? 16 : 0;
+        var (sourceLane, sourceLaneIndex) = workspace.Lanes.Items
+            .Select((lane, index) => (Lane: lane, Index: index))
+            .FirstOrDefault(pair => pair.Lane.Focuses.Contains(source.Id.Value));
+        if (sourceLane is null)
+        {
+            throw new HighLevelValidateException("The source focus has no lane.");
+        }
+
+        var sourceLaneId = sourceLane.Id;
+        var timelineEnd = workspace.TimelineEnd;
+        var requiredLaneEnd = checked(timelineEnd + terminalExtension);
+        var localSplitIndex = SplitIndex - source.Start;
+
+        if (terminalExtension > 0)
+        {
+            AddCommand(new WorkspaceAddBlankSpaceCommand(_resolveWorkspace, timelineEnd, 1));
+        }
+
+        // The tail scenes leave the source and the source shrinks to the split. A terminal spawn
+        // splits at the old end: the new space stretched the source past it, and shrinking takes
+        // that space back for the continuation.
+        var tailScenes = source.Scenes.Items.Where(scene => scene.Start >= localSplitIndex).ToList();
+        var tailSceneIds = tailScenes.Select(scene => scene.Id.Value).ToList();
+        if (tailSceneIds.Count > 0)
+        {
+            AddCommand(new SegmentRemoveCommand<WorkspaceScene>(
+                () => ResolveFocus(_resolveWorkspace(), _sourceFocusId).Scenes,
+                tailSceneIds));
+        }
+
+        if (localSplitIndex < source.Length + terminalExtension)
+        {
+            AddCommand(new SegmentResizeCommand<Focus>(
+                () => _resolveWorkspace().Lanes.GetById(sourceLaneId.Value).Focuses,
+                _sourceFocusId.Value,
+                localSplitIndex,
+                null));
+        }
+
+        // The source's outgoing links now leave from the continuation. They are placed on the
+        // continuation before it is added, so it is not auto-expanded as a terminal focus.
+        var outgoing = source.Outgoing.Items.ToList();
+        if (outgoing.Count > 0)
+        {
+            AddCommand(new IdentityRemoveCommand<FocusConnect>(
+                () => ResolveFocus(_resolveWorkspace(), _sourceFocusId).Outgoing,
+                outgoing.Select(connection => connection.Id.Value).ToList()));
+            AddCommand(new IdentityAddCommand<FocusConnect>(() => _continuationFocus.Outgoing, outgoing));
+        }
+
+        var addContinuation = new AddFocusCommand(
+            () => _resolveWorkspace().Lanes.GetById(sourceLaneId.Value),
+            [_continuationFocus],
+            resolveLibrary: _resolveLibrary);
+        AddCommand(addContinuation);
+        foreach (var connection in outgoing)
+        {
+            AddCommand(new SetFocusConnectSourceCommand(_resolveWorkspace, connection.Id, _continuationFocus.Id));
+        }
+
+        if (tailScenes.Count > 0)
+        {
+            var movedTail = tailScenes
+                .Select(scene => scene.WithStart(scene.Start - localSplitIndex))
+                .ToList();
+            AddCommand(new SegmentAddCommand<WorkspaceScene>(
+                () => ResolveTailMoveDestination(
+                    addContinuation,
+                    ResolveFocus(_resolveWorkspace(), _continuationFocus.Id),
+                    tailSceneIds),
+                movedTail,
+                null));
+        }
+
+        // The branch goes to the nearest existing lane with a free suffix, or to a new lane.
+        LaneId branchLaneId;
+        var existingLaneId = SiblingLanePlacement.ResolveExistingSiblingLaneId(
+            workspace,
+            source,
+            _spawnedFocus.Start,
+            terminalExtension);
+        if (existingLaneId is { } laneId)
+        {
+            branchLaneId = laneId;
+            if (workspace.Lanes.GetById(branchLaneId.Value).Length < requiredLaneEnd)
+            {
+                AddCommand(new IdentityResizeCommand<Lane>(
+                    () => _resolveWorkspace().Lanes,
+                    branchLaneId.Value,
+                    requiredLaneEnd));
+            }
+        }
+        else
+        {
+            var newLane = new Lane(requiredLaneEnd);
+            branchLaneId = newLane.Id;
+            AddCommand(new AddLaneCommand(_resolveWorkspace, [newLane], sourceLaneIndex));
+        }
+
+        AddCommand(new AddFocusCommand(
+            () => _resolveWorkspace().Lanes.GetById(branchLaneId.Value),
+            [_spawnedFocus],
+            resolveLibrary: _resolveLibrary));
+
+        AddCommand(new ConnectFocusCommand(workspace, source, _continuationFocus));
+        AddCommand(new ConnectFocusCommand(workspace, source, _spawnedFocus));
     }
 }

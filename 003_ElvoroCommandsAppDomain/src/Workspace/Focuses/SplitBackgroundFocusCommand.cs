@@ -105,7 +105,7 @@ public sealed class SplitBackgroundFocusCommand : GroupCommand
         // The old loose boundary must become timestamped before physical focus start coordinates change.
         AddCommand(new TimestampSplitCommand(
             workspace,
-            WorkspaceTimestampArea.Loose,
+            WorkspaceTimestampArea.Background,
             _splitIndex,
             Math.Max(workspace.BackgroundTimelineEnd, source.Start + source.Length)));
         // Uses the same filter as CreateRightFocus, so the removed scenes are exactly those copied

@@ -18,13 +18,13 @@ public sealed class CompactFocusLanesCommand : GroupCommand
   private Func<WorkspaceManager> aqq;
   private readonly WorkspaceTimestampArea _area;
 
-  public CompactFocusLanesCommand(Func<WorkspaceManager> resolveWorkspace, WorkspaceTimestampArea area = WorkspaceTimestampArea.Foreground)
+  public CompactFocusLanesCommand(Func<WorkspaceManager> resolveWorkspace, WorkspaceTimestampArea area = WorkspaceTimestampArea.Story)
   {
     aqq = resolveWorkspace;
     _area = area;
   }
 
-  public CompactFocusLanesCommand(WorkspaceManager workspace, WorkspaceTimestampArea area = WorkspaceTimestampArea.Foreground)
+  public CompactFocusLanesCommand(WorkspaceManager workspace, WorkspaceTimestampArea area = WorkspaceTimestampArea.Story)
     : this(() => workspace, area)
   {
   }

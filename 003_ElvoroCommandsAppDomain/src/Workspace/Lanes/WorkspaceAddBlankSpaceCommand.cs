@@ -8,7 +8,6 @@ using Elvoro.Core.CommandCore;
 using Elvoro.Core.CommandCore.Segment;
 using Elvoro.Core.CommandCore.Contiguous.Identity;
 using Elvoro.Core.CommandCore.Contiguous.Span;
-using Elvoro.Core.CommandCore.Group;
 using Elvoro.Core.Geometry.Ranges;
 using Elvoro.Core.Ids;
 using Elvoro.Core.Structures.Tracks;

@@ -30,7 +30,7 @@ public class WorkspaceRemoveBlankSpaceCommand(
 	Func<WorkspaceManager> resolveWorkspace,
 	int removeIndex,
 	int spaceCount,
-	WorkspaceTimestampArea area = WorkspaceTimestampArea.Workspace)
+	WorkspaceTimestampArea area = WorkspaceTimestampArea.Story)
 	: GroupCommand
 {
 	/// <summary>
@@ -40,7 +40,7 @@ public class WorkspaceRemoveBlankSpaceCommand(
 		WorkspaceManager workspace,
 		int removeIndex,
 		int spaceCount,
-		WorkspaceTimestampArea area = WorkspaceTimestampArea.Workspace)
+		WorkspaceTimestampArea area = WorkspaceTimestampArea.Story)
 		: this(() => workspace, removeIndex, spaceCount, area) { }
 
 	/// <inheritdoc />
@@ -173,7 +173,7 @@ internal sealed class RemoveSingleWorkspaceSpaceCommand(
 					() => ResolveLane(laneId).Focuses,
 					focusId.Value,
 					straddling.Length - length,
-					spaceMode: null));
+					higherSpaces: null));
 
 				int shiftFrom = localStart + length;
 				// Merge offsets are clamped so they stay within the shrunk focus minus one space.
@@ -201,7 +201,7 @@ internal sealed class RemoveSingleWorkspaceSpaceCommand(
 						() => ResolveLane(laneId).Focuses,
 						after.Select(focus => focus.Id.Value).ToList(),
 						after[0].Start - length,
-						spaceMode: null));
+						higherSpaces: null));
 				}
 			}
 			else
@@ -217,7 +217,7 @@ internal sealed class RemoveSingleWorkspaceSpaceCommand(
 						() => ResolveLane(laneId).Focuses,
 						beyond.Select(focus => focus.Id.Value).ToList(),
 						beyond[0].Start - length,
-						spaceMode: null));
+						higherSpaces: null));
 				}
 			}
 

@@ -28,7 +28,7 @@ namespace Elvoro.Commands.AppDomain.Workspace.Timelines
         }
 
         public override ChangeSet DescribeChanges() =>
-            ChangeSet.Create(EntityKinds.Timeline, ChangeAspects.Renamed);
+            ChangeSet.Create(EntityKinds.Timeline, ChangeAspects.Metadata);
 
         protected override void ValidateResolution()
         {

@@ -77,7 +77,7 @@ public sealed class EnsureBackgroundTimestampExtentCommand : GroupCommand
             base.AddCommand(new SpanAddCommand<Timestamp>(
                 () => _resolveWorkspace().BackgroundTimestamps,
                 [initialSpace],
-                insertIndex: 0));
+                addIndex: 0));
         }
         else
         {

@@ -106,7 +106,7 @@ internal sealed class RemoveSingleTimestampCommand : GroupCommand
 
             // Only background removal may consume a whole focus. PopulateCommands deletes a focus
             // whose length equals the removed length.
-            if (focus.Length == removedLength && _area != WorkspaceTimestampArea.BackgroundState)
+            if (focus.Length == removedLength && _area != WorkspaceTimestampArea.Background)
             {
                 throw new HighLevelValidateException("Cannot remove a timestamp that would empty a focus entirely.");
             }
@@ -196,7 +196,7 @@ internal sealed class RemoveSingleTimestampCommand : GroupCommand
             int laneRemaining = lane.Length - laneRemoved;
             // An emptied background lane is removed outright. Other lanes are only resized, which
             // may leave them at length zero.
-            if (laneRemaining == 0 && _area == WorkspaceTimestampArea.BackgroundState)
+            if (laneRemaining == 0 && _area == WorkspaceTimestampArea.Background)
             {
                 AddCommand(new RemoveBackgroundLaneCommand(_resolveManager, new[] { laneId }));
             }
@@ -218,13 +218,13 @@ internal sealed class RemoveSingleTimestampCommand : GroupCommand
 
     private bool RegionHoldsScene(WorkspaceManager manager, HalfOpenRange region)
     {
-        IEnumerable<Focus> focuses = _area == WorkspaceTimestampArea.BackgroundState ? manager.GetBackgroundFocuses() : manager.GetAllFocuses();
+        IEnumerable<Focus> focuses = _area == WorkspaceTimestampArea.Background ? manager.GetBackgroundFocuses() : manager.GetAllFocuses();
         // Scene ranges are local to their focus. Shifting by focus.Start puts them in workspace
         // indices, the same space as region.
         return focuses.Any(focus => focus.Scenes.Items.Any(scene => region.Overlaps(scene.Range.Shift(focus.Start))));
     }
 
-    private IdentityTrack<Lane> Lanes(WorkspaceManager manager) => _area == WorkspaceTimestampArea.BackgroundState ? manager.BackgroundLanes : manager.Lanes;
+    private IdentityTrack<Lane> Lanes(WorkspaceManager manager) => _area == WorkspaceTimestampArea.Background ? manager.BackgroundLanes : manager.Lanes;
 
     private Lane ResolveLane(LaneId laneId) => Lanes(_resolveManager()).GetById(laneId.Value);
 

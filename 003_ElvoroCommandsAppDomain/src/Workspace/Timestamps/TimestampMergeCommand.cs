@@ -24,7 +24,7 @@ public sealed class TimestampMergeCommand : GroupCommand
         WorkspaceManager manager,
         Timestamp timestampA,
         Timestamp timestampB)
-        : this(manager, WorkspaceTimestampArea.Absolute, new[] { timestampA, timestampB })
+        : this(manager, WorkspaceTimestampArea.Story, new[] { timestampA, timestampB })
     {
     }
 

@@ -31,7 +31,7 @@ public class TimestampRemoveCommand : GroupCommand
     public TimestampRemoveCommand(
         WorkspaceManager manager,
         IReadOnlyList<Timestamp> timestamps,
-        WorkspaceTimestampArea area = WorkspaceTimestampArea.Absolute)
+        WorkspaceTimestampArea area = WorkspaceTimestampArea.Story)
     : this(() => manager, timestamps.Select(timestamp => timestamp.Id).ToList(), area)
     {
     }

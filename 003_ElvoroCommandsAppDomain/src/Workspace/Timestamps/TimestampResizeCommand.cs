@@ -8,7 +8,6 @@ using Elvoro.Core.Geometry.Ranges;
 using Elvoro.Core.Ids;
 using Elvoro.Core.Structures.Tracks;
 using Elvoro.Core.Support.Exceptions;
-using Elvoro.Core.Support.Extensions;
 
 namespace Elvoro.Commands.AppDomain.Workspace.Timestamps;
 
@@ -44,7 +43,7 @@ public class TimestampResizeCommand : GroupCommand
 		TimestampId timestampId,
 		int sizeDelta,
 		bool left,
-		WorkspaceTimestampArea area = WorkspaceTimestampArea.Static)
+		WorkspaceTimestampArea area = WorkspaceTimestampArea.Story)
 	{
 		_resolveManager = resolveManager;
 		_timestampId = timestampId;

@@ -22,7 +22,7 @@ public class TimestampShiftCommand : Core.CommandCore.GroupCommand
     private int _dropIndex;
     private WorkspaceTimestampArea _area;
 
-    public TimestampShiftCommand(Func<WorkspaceManager> resolveManager, TimestampId timestampId, int dropIndex, WorkspaceTimestampArea area = WorkspaceTimestampArea.Continuity)
+    public TimestampShiftCommand(Func<WorkspaceManager> resolveManager, TimestampId timestampId, int dropIndex, WorkspaceTimestampArea area = WorkspaceTimestampArea.Story)
     {
         _resolveManager = resolveManager;
         _timestampId = timestampId;

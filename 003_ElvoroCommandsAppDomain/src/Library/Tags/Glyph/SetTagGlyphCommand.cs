@@ -25,7 +25,7 @@ public class SetTagGlyphCommand : PropertySetCommand<BaseTag, (string, string, s
             t => (t.IconGlyph, t.IconWeight, t.IconColorHex),
             (t, v) => t.SetIconGlyph(v.Item1, v.Item2, v.Item3),
             t => t.CloneShallow(),
-            affects: ChangeAspects.Properties)
+            changeAspects: ChangeAspects.Metadata)
     { }
 
     /// <summary>

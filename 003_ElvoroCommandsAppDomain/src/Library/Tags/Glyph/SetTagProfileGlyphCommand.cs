@@ -24,7 +24,7 @@ public sealed class SetTagProfileGlyphCommand : PropertySetCommand<BaseTag, (str
             t => (t.ProfileGlyph, t.ProfileWeight, t.ProfileColorHex),
             (t, v) => t.SetProfileGlyph(v.Item1, v.Item2, v.Item3),
             t => t.CloneShallow(),
-            affects: ChangeAspects.Properties)
+            changeAspects: ChangeAspects.Metadata)
     { }
 
     public SetTagProfileGlyphCommand(

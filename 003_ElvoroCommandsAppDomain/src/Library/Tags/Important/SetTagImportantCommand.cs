@@ -9,7 +9,7 @@ namespace Elvoro.Commands.AppDomain.Library.Tags.Important;
 
 /// <summary>
 /// Undoable change of the important flag of one tag, built on <see cref="PropertySetCommand{TContainer, TValue}"/>
-/// and recorded as <see cref="ChangeAspects.TagProperty"/>.
+/// and recorded as <see cref="ChangeAspects.Metadata"/>.
 /// </summary>
 public class SetTagImportantCommand : PropertySetCommand<BaseTag, bool>
 {
@@ -23,8 +23,8 @@ public class SetTagImportantCommand : PropertySetCommand<BaseTag, bool>
             tag => tag.IsImportant,
             (tag, value) => tag.IsImportant = value,
             tag => tag.CloneShallow(),
-        commitFinalStateToOriginal: null,
-            ChangeAspects.TagProperty)
+            null,
+            ChangeAspects.Metadata)
     {
     }
 

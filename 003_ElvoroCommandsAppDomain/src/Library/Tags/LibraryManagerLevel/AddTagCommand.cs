@@ -17,6 +17,7 @@ using Elvoro.Core.Support.Exceptions;
 
 namespace Elvoro.Commands.AppDomain.Library.Tags.LibraryManagerLevel
 {
+    using TagFolder = Elvoro.AppDomain.Library.Tags.TagManager.TagFolder;
     // Adds a tag to the library: registers it and places it into a folder under the
     // root folder of its type, with recycle-bin custody on undo.
     public class AddTagCommand : AddToRegistryCommand<BaseTag>

@@ -12,6 +12,7 @@ using Elvoro.Core.Structures.Tracks;
 using Elvoro.Core.Support.Exceptions;
 
 namespace Elvoro.Commands.AppDomain.Library.Tags.LibraryManagerLevel;
+using TagFolder = Elvoro.AppDomain.Library.Tags.TagManager.TagFolder;
 
 /// <summary>
 /// Adds a tag type to the registry and its top-level folder to the tag folder track, as one group;

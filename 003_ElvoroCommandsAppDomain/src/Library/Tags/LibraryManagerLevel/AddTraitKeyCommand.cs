@@ -10,7 +10,6 @@ using Elvoro.Core.CommandCore;
 using Elvoro.Core.CommandCore.Invalidation;
 using Elvoro.Core.Ids;
 using Elvoro.Core.Structures.Trees;
-using Elvoro.Core.Support.Abstractions;
 using Elvoro.Core.Support.Exceptions;
 
 namespace Elvoro.Commands.AppDomain.Library.Tags.LibraryManagerLevel;

@@ -1,7 +1,6 @@
 using Elvoro.AppDomain.Library;
 using Elvoro.Core.CommandCore;
 using Elvoro.Core.Ids;
-using Elvoro.Core.Support.Abstractions;
 using Elvoro.Core.Support.Exceptions;
 
 namespace Elvoro.Commands.AppDomain.Library.Tags.LibraryManagerLevel;

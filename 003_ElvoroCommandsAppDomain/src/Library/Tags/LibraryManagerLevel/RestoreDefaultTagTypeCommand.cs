@@ -12,6 +12,7 @@ using Elvoro.Core.Structures.Tracks;
 using Elvoro.Core.Support.Exceptions;
 
 namespace Elvoro.Commands.AppDomain.Library.Tags.LibraryManagerLevel;
+using TagFolder = Elvoro.AppDomain.Library.Tags.TagManager.TagFolder;
 
 /// <summary>
 /// Re-adds a built-in tag type from the default catalogue, with a new top-level folder, and re-adds

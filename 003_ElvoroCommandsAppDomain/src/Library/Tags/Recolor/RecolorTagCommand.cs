@@ -20,14 +20,14 @@ namespace Elvoro.Commands.AppDomain.Library.Tags.Recolor
         /// </summary>
         public RecolorTagCommand(Func<TagId, BaseTag?> resolveTag, TagId tagId, ItemColor newColor)
             : base(
-                resolveTarget: () => resolveTag(tagId)
+                () => resolveTag(tagId)
                     ?? throw new HighLevelValidateException("The tag no longer exists."),
-                value: Mirror(newColor),
-                read: tag => tag.Color,
-                write: (tag, value) => tag.SetColor(value.BodyColor),
-                snapshot: tag => tag.CloneShallow(),
-                dependent: null,
-                ChangeAspects.Appearance)
+                Mirror(newColor),
+                tag => tag.Color,
+                (tag, value) => tag.SetColor(value.BodyColor),
+                tag => tag.CloneShallow(),
+                null,
+                ChangeAspects.Metadata)
         { }
 
         public RecolorTagCommand(Func<TagRegistry> resolveRegistry, TagId tagId, ItemColor newColor)

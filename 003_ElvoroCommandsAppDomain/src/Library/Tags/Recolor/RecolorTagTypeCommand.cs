@@ -15,13 +15,13 @@ namespace Elvoro.Commands.AppDomain.Library.Tags.Recolor
     {
         public RecolorTagTypeCommand(Func<TagRegistry> resolveRegistry, TagTypeId typeId, ItemColor newColor)
             : base(
-                resolveTarget: () => resolveRegistry().Types.Get(typeId.Value),
-                value: Mirror(newColor),
-                read: type => type.Color,
-                write: (type, value) => type.SetColor(value.BodyColor),
-                snapshot: type => type.CloneShallow(),
-                dependent: null,
-                ChangeAspects.Appearance)
+                () => resolveRegistry().Types.Get(typeId.Value),
+                Mirror(newColor),
+                type => type.Color,
+                (type, value) => type.SetColor(value.BodyColor),
+                type => type.CloneShallow(),
+                null,
+                ChangeAspects.Metadata)
         { }
 
         public RecolorTagTypeCommand(TagRegistry registry, TagType type, ItemColor newColor)

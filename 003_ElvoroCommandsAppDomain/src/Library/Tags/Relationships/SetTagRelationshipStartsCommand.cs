@@ -61,7 +61,7 @@ public sealed class SetTagRelationshipStartsCommand : Command
 
 
   public override ChangeSet DescribeChanges()
-    => ChangeSet.Create(CommandChangeScope.ForEntity<BaseTag>(), ChangeAspects.Relationships);
+    => ChangeSet.Create(CommandChangeScope.ForEntity<BaseTag>(), ChangeAspects.Association);
 
 
   /// <summary>

@@ -32,7 +32,7 @@ public sealed class SetTagStoryStartValueCommand : Command
 
 
   public override ChangeSet DescribeChanges()
-    => ChangeSet.Create(CommandChangeScope.ForEntity<BaseTag>(), ChangeAspects.Tags);
+    => ChangeSet.Create(CommandChangeScope.ForEntity<BaseTag>(), ChangeAspects.Association);
 
 
   protected override bool HasWork()

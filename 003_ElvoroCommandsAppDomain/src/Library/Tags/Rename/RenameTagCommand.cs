@@ -45,7 +45,7 @@ public sealed class RenameTagCommand : Command
     public override string DisplayLabel => "Rename tag";
 
     public override ChangeSet DescribeChanges()
-        => CommandChangeScope.Describe<BaseTag>(ChangeAspects.Name);
+        => CommandChangeScope.Describe<BaseTag>(ChangeAspects.Metadata);
 
     protected override void ValidateResolution()
     {

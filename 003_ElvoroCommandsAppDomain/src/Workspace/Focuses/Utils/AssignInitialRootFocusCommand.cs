@@ -31,7 +31,7 @@ internal sealed class AssignInitialRootFocusCommand : Command
 
     public override ChangeSet DescribeChanges()
     {
-        return ChangeSet.Create(EntityKinds.Workspace, ChangeAspects.Structure | ChangeAspects.ShapeIdentity);
+        return ChangeSet.Create(EntityKinds.Workspace, ChangeAspects.Structure | ChangeAspects.Structure);
     }
 
     protected override void ValidateAdmission()

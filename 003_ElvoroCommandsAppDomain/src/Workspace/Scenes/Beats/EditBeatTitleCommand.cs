@@ -19,7 +19,7 @@ public class EditBeatTitleCommand : PropertySetCommand<
             static (beat, value) => beat.Title = value,
             static beat => beat.CloneDeep(),
             null,
-            ChangeAspects.Title)
+            ChangeAspects.Metadata)
     {
     }
 

@@ -5,6 +5,7 @@ using Elvoro.AppDomain.Workspace.Items.Scenes.Data;
 using Elvoro.AppDomain.Workspace.Items.Scenes.Draft;
 
 namespace Elvoro.Commands.AppDomain.Workspace.Scenes.Draft;
+using SceneData = Elvoro.AppDomain.Workspace.Items.Scenes.Data.SceneData;
 
 /// <summary>
 /// Captures the scene's current draft as a new snapshot, added to the
@@ -36,7 +37,7 @@ public class CreateSnapshotCommand : Command
    public DraftSnapshot? Snapshot => _snapshot;
 
    public override ChangeSet DescribeChanges()
-      => ChangeSet.Create(EntityKinds.Scene, ChangeAspects.Document);
+      => ChangeSet.Create(EntityKinds.Scene, ChangeAspects.Content);
 
    protected override bool HasWork() => true;
 

@@ -7,6 +7,7 @@ using Elvoro.AppDomain.Workspace.Items.Scenes.Data;
 using Elvoro.AppDomain.Workspace.Items.Scenes.Draft;
 
 namespace Elvoro.Commands.AppDomain.Workspace.Scenes.Draft;
+using SceneData = Elvoro.AppDomain.Workspace.Items.Scenes.Data.SceneData;
 
 /// <summary>
 /// Removes a snapshot from the scene's snapshot history (by the snapshot's own
@@ -37,7 +38,7 @@ public class DeleteSnapshotCommand : Command
    { }
 
    public override ChangeSet DescribeChanges()
-      => ChangeSet.Create(EntityKinds.Scene, ChangeAspects.Document);
+      => ChangeSet.Create(EntityKinds.Scene, ChangeAspects.Content);
 
    /// <summary>
    /// Matching is by ID only, so a missing snapshot makes the command a no-op rather than an error.

@@ -7,6 +7,7 @@ using Elvoro.AppDomain.Workspace.Items.Scenes.Data;
 using Elvoro.AppDomain.Workspace.Items.Scenes.Draft;
 
 namespace Elvoro.Commands.AppDomain.Workspace.Scenes.Draft;
+using SceneData = Elvoro.AppDomain.Workspace.Items.Scenes.Data.SceneData;
 
 /// <summary>
 /// Renames an existing snapshot (and nothing else).
@@ -35,7 +36,7 @@ public class RenameSnapshotCommand : Command
    { }
 
    public override ChangeSet DescribeChanges()
-      => ChangeSet.Create(EntityKinds.Scene, ChangeAspects.Document);
+      => ChangeSet.Create(EntityKinds.Scene, ChangeAspects.Content);
 
    /// <summary>
    /// The old name is read here, not in execute, so a redo cannot overwrite it with the new name.

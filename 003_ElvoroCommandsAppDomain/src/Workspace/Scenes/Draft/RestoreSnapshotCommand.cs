@@ -7,6 +7,7 @@ using Elvoro.AppDomain.Workspace.Items.Scenes.Draft;
 using Elvoro.Commands.AppDomain.Shared;
 
 namespace Elvoro.Commands.AppDomain.Workspace.Scenes.Draft;
+using SceneData = Elvoro.AppDomain.Workspace.Items.Scenes.Data.SceneData;
 
 /// <summary>
 /// Restores a snapshot's annotations, formats, and comments together with its

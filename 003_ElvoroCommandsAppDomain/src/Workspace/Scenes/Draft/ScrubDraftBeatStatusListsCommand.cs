@@ -6,6 +6,7 @@ using Elvoro.Core.Ids;
 using Elvoro.AppDomain.Workspace.Items.Scenes.Data;
 
 namespace Elvoro.Commands.AppDomain.Workspace.Scenes.Draft;
+using SceneData = Elvoro.AppDomain.Workspace.Items.Scenes.Data.SceneData;
 
 /// <summary>
 /// Removes specific beat IDs from the scene's checked and dismissed beat lists.

@@ -4,6 +4,7 @@ using Elvoro.Core.Ids;
 using Elvoro.AppDomain.Workspace.Items.Scenes.Data;
 
 namespace Elvoro.Commands.AppDomain.Workspace.Scenes.Draft;
+using SceneData = Elvoro.AppDomain.Workspace.Items.Scenes.Data.SceneData;
 
 /// <summary>
 /// Adds or removes one beat ID from the scene's checked list.

@@ -4,6 +4,7 @@ using Elvoro.AppDomain.Workspace.Items.Scenes.Draft;
 using Elvoro.AppDomain.Workspace.Items.Scenes.Data;
 
 namespace Elvoro.Commands.AppDomain.Workspace.Scenes.Draft;
+using SceneData = Elvoro.AppDomain.Workspace.Items.Scenes.Data.SceneData;
 
 /// <summary>
 /// Toggles whether a beat is dismissed in a scene draft.

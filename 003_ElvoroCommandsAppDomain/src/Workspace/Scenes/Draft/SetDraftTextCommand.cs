@@ -72,7 +72,7 @@ public class SetDraftTextCommand : SetAnnotatedTextCommand
         {
             clauses.Add(new Elvoro.Core.CommandCore.Invalidation.MutationClause(
                 Elvoro.Core.CommandCore.Invalidation.EntityKinds.Scene,
-                Elvoro.Core.CommandCore.Invalidation.ChangeAspects.Text));
+                Elvoro.Core.CommandCore.Invalidation.ChangeAspects.Content));
         }
 
         if (_changesAnchorLayout)

@@ -1,6 +1,5 @@
 using Elvoro.AppDomain.FileExplorer.FolderInterfaces.Instances;
 using Elvoro.AppDomain.Library;
-using Elvoro.AppDomain.Library.MetricModel;
 using Elvoro.AppDomain.Library.StoryPosition;
 using Elvoro.AppDomain.Project;
 using Elvoro.AppDomain.Workspace.Items.Scenes.Data;
@@ -11,6 +10,7 @@ using Elvoro.Core.Support.BaseClasses;
 
 namespace Elvoro.Commands.AppDomain.Workspace.Scenes.Potentials
 {
+    using SceneData = Elvoro.AppDomain.Workspace.Items.Scenes.Data.SceneData;
     /// <summary>
     /// Finds the scenes that can own or be potentials, looking in the three library scene roots
     /// and, when a recycle resolver is given, in the recycle bin.
@@ -99,7 +99,7 @@ namespace Elvoro.Commands.AppDomain.Workspace.Scenes.Potentials
             RecycledPlacementReceipt sceneReceipt =
                 placements.FirstOrDefault(candidate => candidate.Kind == RecycledItemKind.SceneData
                     && candidate.ItemId == ownerSceneDataId.Value)
-                ?? placements.Where(candidate => candidate.Kind == RecycledItemKind.Scene)
+                ?? placements.Where(candidate => candidate.Kind == RecycledItemKind.SceneData)
                     .FirstOrDefault(candidate => recycle.Items.Items.OfType<SceneFolder>()
                         .FirstOrDefault(folder => folder.Id.Value == candidate.ItemId)
                         ?.GetAllOfType<SceneData>()

@@ -67,7 +67,7 @@ namespace Elvoro.Commands.AppDomain.Workspace.Scenes.Potentials
         protected override Command CreateShadowCommand()
         {
             var libraryClone = _resolveLibrary().CloneShallow();
-            SceneRootShadowIsolation.IsolateForShadow(libraryClone, _ownerSceneDataId);
+            SceneRootShadowIsolation.IsolateForShadow(libraryClone, [_ownerSceneDataId]);
             RecycleBin recycleClone = _resolveRecycle == null ? null : PotentialSceneResolver.CloneRecycleForShadow(_resolveRecycle(), _ownerSceneDataId);
             return new RemovePotentialCommand(() => libraryClone, _ownerSceneDataId, _potentialId, recycleClone == null ? null : () => recycleClone);
         }

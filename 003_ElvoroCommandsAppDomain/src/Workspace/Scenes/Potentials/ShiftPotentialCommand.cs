@@ -8,6 +8,7 @@ using Elvoro.Core.Support.Exceptions;
 
 namespace Elvoro.Commands.AppDomain.Workspace.Scenes.Potentials
 {
+    using SceneData = Elvoro.AppDomain.Workspace.Items.Scenes.Data.SceneData;
     /// <summary>
     /// Reorders an owner's potentials through the shared track-shift logic. The owner is resolved
     /// lazily on each access, so a scene moved to the recycle bin is still found.

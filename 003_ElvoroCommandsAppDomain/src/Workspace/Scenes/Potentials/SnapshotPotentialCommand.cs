@@ -10,6 +10,7 @@ using Elvoro.Core.Support.Exceptions;
 
 namespace Elvoro.Commands.AppDomain.Workspace.Scenes.Potentials
 {
+    using SceneData = Elvoro.AppDomain.Workspace.Items.Scenes.Data.SceneData;
     /// <summary>
     /// Saves a deep copy of a scene as a new scene in the potential root and links that copy to the
     /// source as one of its potentials, as a single undoable group.
@@ -46,7 +47,7 @@ namespace Elvoro.Commands.AppDomain.Workspace.Scenes.Potentials
         protected override Command CreateShadowCommand()
         {
             var libraryClone = _resolveLibrary().CloneShallow();
-            SceneRootShadowIsolation.IsolateForShadow(libraryClone, _sourceSceneDataId);
+            SceneRootShadowIsolation.IsolateForShadow(libraryClone, [_sourceSceneDataId]);
             RecycleBin recycleClone = _resolveRecycle == null ? null : PotentialSceneResolver.CloneRecycleForShadow(_resolveRecycle(), _sourceSceneDataId);
             return new SnapshotPotentialCommand(() => libraryClone, _sourceSceneDataId, _addIndex, recycleClone == null ? null : () => recycleClone);
         }

@@ -1,4 +1,5 @@
 namespace Elvoro.Commands.AppDomain.Workspace.Scenes.Potentials;
+using SceneData = Elvoro.AppDomain.Workspace.Items.Scenes.Data.SceneData;
 
 using Elvoro.AppDomain.Library;
 using Elvoro.AppDomain.Library.StoryPosition;
@@ -10,7 +11,6 @@ using Elvoro.Core.CommandCore;
 using Elvoro.Core.Ids;
 using Elvoro.Core.Structures.Lists;
 using Elvoro.Core.Support.Exceptions;
-using Elvoro.Core.Support.Exceptions.ErrorCore;
 
 /// <summary>
 /// Undoable swap of a scene with one of its potentials: the library positions are exchanged,

@@ -6,6 +6,7 @@ using Elvoro.Core.Support.Exceptions;
 using Elvoro.Core.Structures.Tracks;
 
 namespace Elvoro.Commands.AppDomain.Workspace.Scenes.SceneData;
+using SceneData = Elvoro.AppDomain.Workspace.Items.Scenes.Data.SceneData;
 
 using Elvoro.AppDomain.Workspace.Items.Scenes.Data;
 

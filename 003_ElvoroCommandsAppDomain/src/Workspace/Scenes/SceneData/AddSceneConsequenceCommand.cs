@@ -9,6 +9,7 @@ using Elvoro.Core.Structures.Tracks;
 using Elvoro.Core.Support.Exceptions;
 
 namespace Elvoro.Commands.AppDomain.Workspace.Scenes.SceneData;
+using SceneData = Elvoro.AppDomain.Workspace.Items.Scenes.Data.SceneData;
 
 using Elvoro.AppDomain.Workspace.Items.Scenes.Data;
 

@@ -3,6 +3,7 @@ using Elvoro.Commands.AppDomain.Shared;
 using Elvoro.Core.CommandCore.Invalidation;
 
 namespace Elvoro.Commands.AppDomain.Workspace.Scenes.SceneData;
+using SceneData = Elvoro.AppDomain.Workspace.Items.Scenes.Data.SceneData;
 
 using Elvoro.AppDomain.Workspace.Items.Scenes.Data;
 
@@ -19,12 +20,12 @@ public class EditSceneTitleCommand : PropertySetCommand<SceneData, string>
         Func<SceneData> resolveScene,
         string newTitle
     ) : base(
-        resolveScene: resolveScene,
-        newValue: newTitle,
-        read: scene => scene.Title,
-        write: (scene, value) => scene.Title = value,
-        cloneDeep: scene => scene.CloneDeep(),
-        invalidates: ChangeAspects.Content
+        resolveScene,
+        newTitle,
+        scene => scene.Title,
+        (scene, value) => scene.Title = value,
+        scene => scene.CloneDeep(),
+        changeAspects: ChangeAspects.Content
     )
     { }
 

@@ -8,6 +8,7 @@ using Elvoro.Core.Ids;
 using Elvoro.Core.Support.Exceptions;
 
 namespace Elvoro.Commands.AppDomain.Workspace.Scenes.SceneData;
+using SceneData = Elvoro.AppDomain.Workspace.Items.Scenes.Data.SceneData;
 
 using Elvoro.AppDomain.Workspace.Items.Scenes.Data;
 

@@ -24,8 +24,8 @@ public class SetDraftStatusNudgeDismissedCommand : PropertySetCommand<Items.Scen
 			scene => scene.DraftStatusNudgeDismissed,
 			(scene, value) => scene.DraftStatusNudgeDismissed = value,
 			scene => scene.CloneDeep(),
-			changeSetFactory: null,
-			ChangeAspects.All)
+			null,
+			ChangeAspects.Everything)
 	{
 	}
 

@@ -9,7 +9,7 @@ namespace Elvoro.Commands.AppDomain.Workspace.Scenes.SceneData;
 public class SetSceneNotesCommand : PropertySetCommand<Items.Scenes.Data.SceneData, string>
 {
 	/// <summary>
-	/// The base command is given ChangeAspects.All, but DescribeChanges below narrows the reported
+	/// The base command is given ChangeAspects.Everything, but DescribeChanges below narrows the reported
 	/// change to scene metadata.
 	/// </summary>
 	public SetSceneNotesCommand(Func<Items.Scenes.Data.SceneData> resolveScene, string newNotes)
@@ -17,8 +17,8 @@ public class SetSceneNotesCommand : PropertySetCommand<Items.Scenes.Data.SceneDa
 			scene => scene.Notes,
 			(scene, value) => scene.Notes = value,
 			scene => scene.CloneDeep(),
-			changeSetFactory: null,
-			ChangeAspects.All)
+			null,
+			ChangeAspects.Everything)
 	{
 	}
 

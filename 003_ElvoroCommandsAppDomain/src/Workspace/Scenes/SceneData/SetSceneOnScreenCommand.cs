@@ -15,8 +15,8 @@ sealed class SetSceneOnScreenCommand : PropertySetCommand<Items.Scenes.Data.Scen
 			scene => scene.OnScreen,
 			(scene, value) => scene.OnScreen = value,
 			scene => scene.CloneDeep(),
-			changeSetFactory: null,
-			ChangeAspects.All)
+			null,
+			ChangeAspects.Everything)
 	{
 	}
 

@@ -16,8 +16,8 @@ public class SetSceneSummaryCommand : PropertySetCommand<Items.Scenes.Data.Scene
 			scene => scene.Summary,
 			(scene, value) => scene.Summary = value,
 			scene => scene.CloneDeep(),
-			changeSetFactory: null,
-			ChangeAspects.All)
+			null,
+			ChangeAspects.Everything)
 	{
 	}
 

@@ -23,7 +23,7 @@ namespace Elvoro.Commands.AppDomain.Workspace.Scenes.WorkspaceScenes
                 scene => scene.Scene.Color,
                 (scene, value) => scene.Scene.Color = value,
                 scene => CloneScene(scene),
-                changeAspects: ChangeAspects.Recolored)
+                changeAspects: ChangeAspects.Metadata)
         {
         }
 

@@ -1,5 +1,6 @@
 using Elvoro.AppDomain.Library.Tags;
 using Elvoro.AppDomain.Library.Tags.Defaults;
+using DefaultTags = Elvoro.AppDomain.Library.Tags.Defaults.DefaultTags;
 using Elvoro.Commands.AppDomain.Shared;
 using Elvoro.AppDomain.Workspace.Items.Scenes.Data;
 using Elvoro.Core.CommandCore;
@@ -21,7 +22,7 @@ public class AddBeatTagCommand : TrackItemAddCommand<BeatData, BaseTag>
     {
     }
 
-    public override ChangeSet DescribeChanges() => ChangeSet.Create(EntityKinds.Element, ChangeAspects.Member);
+    public override ChangeSet DescribeChanges() => ChangeSet.Create(EntityKinds.Scene, ChangeAspects.Structure);
     protected override void ValidateAdmission()
     {
         base.ValidateAdmission();

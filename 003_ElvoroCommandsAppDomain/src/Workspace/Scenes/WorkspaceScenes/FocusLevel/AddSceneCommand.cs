@@ -6,7 +6,6 @@ using Elvoro.AppDomain.Library.StoryPosition;
 using Elvoro.AppDomain.Workspace;
 using Elvoro.AppDomain.Workspace.Items.Scenes.Presentation;
 using Elvoro.Commands.AppDomain.Workspace.Scenes.Potentials;
-using Elvoro.Commands.AppDomain.Workspace.Scenes.WorkspaceScenes.FocusLevel.Extensions;
 using Elvoro.Core.CommandCore;
 using Elvoro.Core.CommandCore.Segment;
 using Elvoro.Core.Ids;

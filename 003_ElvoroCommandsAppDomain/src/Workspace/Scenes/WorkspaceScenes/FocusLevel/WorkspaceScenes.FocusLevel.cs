@@ -1,34 +1,24 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Elvoro.AppDomain.Queries.Workspace.Queries.Items;
 using Elvoro.AppDomain.Workspace;
 using Elvoro.AppDomain.Workspace.Items.Scenes.Presentation;
-using Elvoro.AppDomain.Workspace.KeyframeProviders;
 using Elvoro.AppDomain.Workspace.Managers;
-using Elvoro.AppDomain.Workspace.Managers.Assets;
-using Elvoro.AppDomain.Workspace.Managers.Focuses;
-using Elvoro.AppDomain.Workspace.Payloads.Items.Scenes.Presentation;
-using Elvoro.Commands.AppDomain.Templates.SceneTemplates;
 using Elvoro.Commands.AppDomain.Workspace.Timestamps;
 using Elvoro.Core.CommandCore;
-using Elvoro.Core.CommandCore.Composite;
 using Elvoro.Core.CommandCore.Segment;
 using Elvoro.Core.DomainLogic.OrchestratorMutation.ContiguousOrchestrators;
 using Elvoro.Core.DomainLogic.OrchestratorMutation.Segment;
 using Elvoro.Core.DomainLogic.Validation.Orchestrators.Segments;
 using Elvoro.Core.Geometry.Ranges;
 using Elvoro.Core.Ids;
-using Elvoro.Core.Structures.Grids;
 using Elvoro.Core.Structures.Lists;
 using Elvoro.Core.Structures.Tracks;
 using Elvoro.Core.Support;
 using Elvoro.Core.Support.BaseClasses;
 using Elvoro.Core.Support.Exceptions;
-using Elvoro.Core.Support.Extensions.Grids;
 using Elvoro.Core.Support.Interfaces.Collections;
 using Elvoro.Core.Support.Interfaces.Collections.Contiguous;
-using Elvoro.VisualCore.ValueTypes.Size.Original;
 
 namespace Elvoro.Commands.AppDomain.Workspace.Scenes.WorkspaceScenes.FocusLevel;
 
@@ -108,11 +98,11 @@ public class MoveSceneCommand : GroupCommand
 		{
 			case SceneMoveOutcome.Move:
 				this.AddCommand(new SegmentMoveCommand<WorkspaceScene>(
-					resolveFrom: () => this.resolveFrom().Scenes,
-					resolveTo: () => this.resolveTo().Scenes,
-					ids: scenes.Select(scene => scene.Id.Value).ToList(),
-					dropIndex: this.dropIndex,
-					timestamps: this.timestamps));
+					resolveSource: () => this.resolveFrom().Scenes,
+					resolveDestination: () => this.resolveTo().Scenes,
+					segmentIds: scenes.Select(scene => scene.Id.Value).ToList(),
+					newStart: this.dropIndex,
+					higherSpaces: this.timestamps));
 				break;
 			case SceneMoveOutcome.Shift:
 				var fromRange = from.Scenes.GetRangeBetween(fromScene, toScene);
@@ -120,10 +110,10 @@ public class MoveSceneCommand : GroupCommand
 				// A caller-supplied space index overrides the one derived from the drop position.
 				var shiftSpaceDrop = this.forcedShiftSpaceDrop ?? ShiftSpaceDrop(from, fromScene, isSingleMove, this.dropIndex);
 				this.AddCommand(new ShiftSpacesCommand<WorkspaceScene>(
-					resolvers: [() => this.resolveFrom().Scenes],
-					rangeToMove: sourceSpaceRange,
-					newStartIndex: shiftSpaceDrop,
-					timestamps: this.timestamps));
+					resolveTracks: [() => this.resolveFrom().Scenes],
+					spaceRange: sourceSpaceRange,
+					toSpaceIndex: shiftSpaceDrop,
+					higherSpaces: this.timestamps));
 				break;
 			case SceneMoveOutcome.Swap:
 				// This repeats the swap check on the current state, so nothing is queued if the
@@ -188,23 +178,23 @@ public class MoveSceneCommand : GroupCommand
 		var sourceIds = sourceScenes.Select(scene => scene.Id.Value).ToList();
 		var destinationIds = destinationScenes.Select(scene => scene.Id.Value).ToList();
 		var removeSource = new SegmentRemoveCommand<WorkspaceScene>(
-			resolver: () => this.resolveFrom().Scenes,
-			ids: sourceIds);
+			resolveTrack: () => this.resolveFrom().Scenes,
+			segmentIds: sourceIds);
 		var removeDestination = new SegmentRemoveCommand<WorkspaceScene>(
-			resolver: () => this.resolveTo().Scenes,
-			ids: destinationIds);
+			resolveTrack: () => this.resolveTo().Scenes,
+			segmentIds: destinationIds);
 		// Both runs are removed before either is added back, so each add lands on an already
 		// cleared range and never collides with the scenes it replaces.
 		this.AddCommand(removeSource);
 		this.AddCommand(removeDestination);
 		this.AddCommand(new SegmentAddCommand<WorkspaceScene>(
-			resolver: () => this.resolveFrom().Scenes,
-			items: () => removeDestination.RemovedItems.Select(scene => scene.WithStart(scene.Start - destinationStart + sourceRange.Start)).ToList(),
-			timestamps: this.timestamps));
+			resolveTrack: () => this.resolveFrom().Scenes,
+			resolveAddItems: () => removeDestination.RemovedItems.Select(scene => scene.WithStart(scene.Start - destinationStart + sourceRange.Start)).ToList(),
+			higherSpaces: this.timestamps));
 		this.AddCommand(new SegmentAddCommand<WorkspaceScene>(
-			resolver: () => this.resolveTo().Scenes,
-			items: () => removeSource.RemovedItems.Select(scene => scene.WithStart(scene.Start - sourceRange.Start + destinationStart)).ToList(),
-			timestamps: this.timestamps));
+			resolveTrack: () => this.resolveTo().Scenes,
+			resolveAddItems: () => removeSource.RemovedItems.Select(scene => scene.WithStart(scene.Start - sourceRange.Start + destinationStart)).ToList(),
+			higherSpaces: this.timestamps));
 	}
 
 	public static bool TryGetExactSwapScenes(Focus from, Focus to, IReadOnlyList<WorkspaceScene> sourceScenes, int dropIndex, out IReadOnlyList<WorkspaceScene> destinationScenes, out int destinationStart)
