@@ -13,6 +13,11 @@ public sealed class AssetFileReference
     /// </summary>
     public const int Sha256ByteLength = 32;
 
+    /// <summary>
+    /// The project-relative folder every admitted asset file lives in.
+    /// </summary>
+    public const string RelativeDirectory = SqliteStoreConstants.AssetsDirectoryName;
+
     public AssetFileReference(
         AssetId assetId,
         string relativePath,

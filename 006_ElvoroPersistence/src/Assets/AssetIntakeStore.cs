@@ -101,14 +101,14 @@ public sealed class AssetIntakeStore
             var imageSize = RasterMediaAdmission.RequireAdmissible(temporaryFile, isVector);
             if (isVector)
                 SvgIconCompanion.EnsureCompanion(temporaryFile);
-            // Kind is forced to SVG for vector files regardless of the caller's kind.
+            // Kind is forced to Icon for vector files regardless of the caller's kind.
             return new ImageAsset(assetId)
             {
                 LocalPath = temporaryFile,
                 DisplayName = Path.GetFileNameWithoutExtension(originalFileName),
                 MimeType = MimeTypeFrom(extension),
                 IsVector = isVector,
-                Kind = isVector ? AssetKind.SVG : kind,
+                Kind = isVector ? AssetKind.Icon : kind,
                 Width = imageSize.Width,
                 Height = imageSize.Height,
                 CreatedAt = DateTimeOffset.UtcNow

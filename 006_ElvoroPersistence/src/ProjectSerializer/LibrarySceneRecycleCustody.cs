@@ -36,12 +36,12 @@ internal static class LibrarySceneRecycleCustody
             .OfType<RecycledPlacementReceipt>()
             .ToArray();
         RecycledPlacementReceipt[] folderReceipts = receipts
-            .Where(receipt => receipt.Kind == RecycledItemKind.Folder)
+            .Where(receipt => receipt.Kind == RecycledItemKind.SceneFolder)
             .ToArray();
         // A scene id with two direct receipts throws here, so a scene carries at most one direct
         // receipt.
         Dictionary<Guid, RecycledPlacementReceipt> directSceneReceipts = receipts
-            .Where(receipt => receipt.Kind == RecycledItemKind.Scene)
+            .Where(receipt => receipt.Kind == RecycledItemKind.SceneData)
             .ToDictionary(receipt => receipt.ItemId);
 
         // A folder receipt whose folder is no longer in the bin maps to an empty set. The indexers

@@ -39,7 +39,7 @@ public sealed class ReadableExportEntry
         // Only contained forward-slash paths; every segment must be a
         // canonical portable Windows name.
         if (Path.IsPathRooted(path)
-            || path.Contains(Path.DirectorySeparatorChar)
+            || path.Contains('\\')
             || path.StartsWith('/')
             || path.EndsWith('/'))
         {

@@ -7,6 +7,7 @@ using Elvoro.AppDomain.GlobalSupport.Structures;
 using Elvoro.AppDomain.Library;
 using Elvoro.AppDomain.Library.Reading;
 using Elvoro.AppDomain.Library.Tags;
+using TagManager = Elvoro.AppDomain.Library.Tags.TagManager;
 using Elvoro.AppDomain.Settings;
 using Elvoro.Core.Ids;
 using Elvoro.Persistence;
@@ -20,7 +21,6 @@ using Elvoro.Persistence.Dtos.Shared.Refs;
 using Elvoro.Persistence.Dtos.Text;
 using Elvoro.Persistence.Dtos.Workspace;
 using Elvoro.Persistence.Sqlite;
-using Elvoro.Persistence.Sqlite.Validation;
 using Elvoro.VisualCore.Text;
 using Elvoro.AppDomain.Library.Background;
 using Elvoro.AppDomain.Text.Formatting;
@@ -68,12 +68,12 @@ namespace Elvoro.Persistence.ReadableExport
             // The database is read a second time in strict mode and compared record by record with
             // what the loader produced. Any difference aborts the export instead of emitting a
             // mixed view.
-            StrictProjectRecordSnapshot committedSnapshot = StrictProjectRecordReader.Read(databasePath);
+            StrictProjectStoreReadResult committedSnapshot = StrictProjectRecordReader.Read(databasePath);
             if (!ProjectRecordEquivalence.Compare(committedSnapshot.Catalog.Records, snapshot.Records, new HashSet<Guid>()))
             {
                 // This only feeds the error text, which reports how many images are unavailable to
                 // help explain the mismatch.
-                ImageAsset[] allImages = ImageAssetGraphCollector.CollectAll(loaded.Project);
+                IReadOnlyList<ImageAsset> allImages = ImageAssetGraphCollector.CollectAll(loaded.Project);
                 throw new Persistence.SaveFeatures.PersistenceException(
                     ProjectRecordEquivalence.DescribeMismatch(
                         allImages.Count(static asset => !asset.IsAvailable),
@@ -206,7 +206,7 @@ namespace Elvoro.Persistence.ReadableExport
                         case BaseTag tag when tagReadFacts.TryGetValue(tag.Id, out var facts):
                             ReadableWebsiteArticleBlock[] blocks = [.. facts.ArticleBlocks.Select(block => new ReadableWebsiteArticleBlock(
                                 block.Kind, block.Text, block.Depth,
-                                block.Kind == TagReadArticleBlockKind.Item
+                                block.Kind == TagReadArticleBlockKind.Body
                                     ? FormatMarkdownSerializer.ToMarkdown(block.Text, block.Runs) : string.Empty,
                                 [.. block.Images.Select(image => CreateWebsiteImage(image, image.DisplayLabel!))
                                     .OfType<ReadableWebsiteImage>()]))];
@@ -470,7 +470,7 @@ namespace Elvoro.Persistence.ReadableExport
                     return;
                 foreach (SceneExploreRefDto item in folder.Items)
                 {
-                    if (item.Kind == SceneExploreKind.Scene)
+                    if (item.Kind == SceneExploreKind.SceneData)
                     {
                         AddOnce(result, item.Id);
                     }
@@ -996,17 +996,17 @@ namespace Elvoro.Persistence.ReadableExport
             {
                 switch (block.Kind)
                 {
-                    case TagReadArticleBlockKind.Primary:
+                    case TagReadArticleBlockKind.SectionHeading:
                         // Heading levels are clamped to at most h4, for example a primary block at
                         // depth 3 gives min(5, 4) = 4.
                         builder.AppendLine().Append('#', Math.Min(2 + block.Depth, 4)).Append(' ')
                             .AppendLine(EscapeMarkdown(block.Text)).AppendLine();
                         break;
-                    case TagReadArticleBlockKind.Section:
+                    case TagReadArticleBlockKind.FieldHeading:
                         builder.AppendLine().Append('#', Math.Min(3 + block.Depth, 4)).Append(' ')
                             .AppendLine(EscapeMarkdown(block.Text)).AppendLine();
                         break;
-                    case TagReadArticleBlockKind.Item:
+                    case TagReadArticleBlockKind.Body:
                         builder.AppendLine(Nonempty(FormatMarkdownSerializer.ToMarkdown(block.Text,
                             block.Runs), "_No written detail._"));
                         foreach (ImageAsset image in block.Images)

@@ -358,13 +358,13 @@ public static partial class ReadableStandaloneHtml
         {
             switch (block.Kind)
             {
-                case TagReadArticleBlockKind.Title:
+                case TagReadArticleBlockKind.SectionHeading:
                     builder.Append("<h2 style=\"--depth:").Append(block.Depth).Append("\">").Append(Encode(block.Text)).Append("</h2>");
                     break;
-                case TagReadArticleBlockKind.Heading:
+                case TagReadArticleBlockKind.FieldHeading:
                     builder.Append("<h3 style=\"--depth:").Append(block.Depth).Append("\">").Append(Encode(block.Text)).Append("</h3>");
                     break;
-                case TagReadArticleBlockKind.Content:
+                case TagReadArticleBlockKind.Body:
                     builder.Append("<div class=\"field-body\" style=\"--depth:").Append(block.Depth).Append("\">");
                     // Content blocks are expected to carry markdown. A null here throws, because
                     // RenderMarkdown calls Replace on it.
@@ -375,7 +375,7 @@ public static partial class ReadableStandaloneHtml
                 case TagReadArticleBlockKind.Divider:
                     builder.Append("<hr>");
                     break;
-                case TagReadArticleBlockKind.Empty:
+                case TagReadArticleBlockKind.Placeholder:
                     builder.Append("<p class=\"empty\">").Append(Encode(block.Text)).Append("</p>");
                     break;
             }

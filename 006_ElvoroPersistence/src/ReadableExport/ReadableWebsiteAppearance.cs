@@ -6,8 +6,6 @@ using System.Text.Json.Serialization;
 using Svg;
 using SkiaSharp;
 using Elvoro.Core.Structures;
-using Elvoro.Core.Structures.Corkboard;
-using Elvoro.Core.Structures.ExtractedContent;
 
 namespace Elvoro.Persistence.ReadableExport;
 

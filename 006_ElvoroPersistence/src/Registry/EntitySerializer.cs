@@ -35,6 +35,10 @@ internal abstract class EntitySerializer<TDomain, TDto> : EntitySerializerBase, 
     // AssembleAll sees each id at most once.
     private readonly Dictionary<Guid, TDto> _dtoBuffer = [];
 
+    // The domain object each buffered DTO was extracted into, keyed alike, so the wiring pass can
+    // attach children to the very instance Extract registered.
+    private readonly Dictionary<Guid, TDomain> _extractedBuffer = [];
+
     /// <summary>Which save layer this entity belongs to.</summary>
     public abstract int Layer { get; }
 
@@ -60,8 +64,15 @@ internal abstract class EntitySerializer<TDomain, TDto> : EntitySerializerBase, 
         foreach (var dto in _dtoBuffer.Values)
         {
             Assemble(dto, pool);
+            WireCore(dto, _extractedBuffer[dto.Id], new RecordDecoder(RecordKind, dto.Id), pool);
         }
     }
+
+    /// <summary>
+    /// Attaches the children a folder record lists, once the whole pool is loaded. Runs after
+    /// <see cref="Assemble"/> for the same record. Does nothing by default.
+    /// </summary>
+    protected virtual void WireCore(TDto dto, TDomain domain, RecordDecoder decoder, ObjectPool pool) { }
 
     /// <summary>
     /// Resolves the cross-entity references a buffered DTO carries against the
@@ -77,7 +88,11 @@ internal abstract class EntitySerializer<TDomain, TDto> : EntitySerializerBase, 
         var created = Extract(dto, pool);
         // Only objects that were actually created are buffered, so Assemble never runs for a DTO
         // whose Extract returned null.
-        if (created is not null) _dtoBuffer[dto.Id] = dto;
+        if (created is not null)
+        {
+            _dtoBuffer[dto.Id] = dto;
+            _extractedBuffer[dto.Id] = created;
+        }
         return created;
     }
 

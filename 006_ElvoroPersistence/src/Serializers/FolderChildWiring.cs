@@ -34,6 +34,26 @@ internal static class FolderChildWiring
         => new(Child: null, ChildKind: string.Empty, KindRecognized: false);
 
     /// <summary>
+    /// Wires a folder record's child references onto the reconstructed folder, in persisted order, through
+    /// <see cref="WireChildren{TChild, TRef}"/>; the record decoder names the folder in every diagnostic.
+    /// </summary>
+    public static void Wire<TChild, TRef>(
+        Elvoro.Core.Structures.Trees.ExploreFolder<TChild> folder,
+        IEnumerable<TRef> childRefs,
+        Func<TRef, string> kindLabelOf,
+        Func<TRef, Guid> idOf,
+        HashSet<Guid> addedChildIds,
+        Func<TRef, Resolution<TChild>> resolve,
+        Elvoro.Persistence.Registry.RecordDecoder decoder)
+        where TChild : class, Elvoro.Core.Structures.Trees.IExplore
+    {
+        ArgumentNullException.ThrowIfNull(folder);
+        ArgumentNullException.ThrowIfNull(decoder);
+        WireChildren(decoder.RecordId, decoder.RecordKind, childRefs, idOf, kindLabelOf, resolve,
+            child => folder.Items.Add(child), addedChildIds);
+    }
+
+    /// <summary>
     /// Wires a folder's child references in persisted order, applying the shared fail-closed discipline: a
     /// folder is never its own child, a duplicate child reference is rejected (a child aggregate has a single
     /// parent), an unrecognized child kind fails closed, and a recognized kind whose target cannot be located

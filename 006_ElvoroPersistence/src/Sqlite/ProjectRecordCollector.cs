@@ -3,6 +3,7 @@ using System.Text.Json;
 using Elvoro.AppDomain.GlobalSupport.Interfaces;
 using Elvoro.AppDomain.GlobalSupport.Structures;
 using Elvoro.AppDomain.Project;
+using Elvoro.AppDomain.Workspace.Items.Scenes.Data;
 using Elvoro.Core.Ids;
 using Elvoro.Persistence.Assets;
 using Elvoro.Persistence.Dtos.Library;
@@ -43,7 +44,7 @@ public sealed class ProjectRecordCollector
         {
             try
             {
-                LibrarySceneRecycleCustody custody = LibrarySceneRecycleCustody.ForWorkspace(
+                IReadOnlyList<SceneData> custody = LibrarySceneRecycleCustody.ForWorkspace(
                     workspace, project.LibraryRecycleBin);
                 workspace.ThrowIfInvalidSceneRootMembership(custody);
             }

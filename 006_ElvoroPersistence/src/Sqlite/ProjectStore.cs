@@ -72,5 +72,11 @@ public enum ProjectStoreSaveOutcome
     /// from a fresh store read; where the counter already trusted was in fact sufficient
     /// the fresh read resumes it and seeds nothing.
     /// </summary>
-    UnsafeSession
+    UnsafeSession,
+    /// <summary>
+    /// The save failed with a storage error before any <c>COMMIT</c> was attempted, or its
+    /// verified generation could not replace the canonical file; nothing from this save is
+    /// committed and the store is not known to be unavailable.
+    /// </summary>
+    StorageFailed
 }

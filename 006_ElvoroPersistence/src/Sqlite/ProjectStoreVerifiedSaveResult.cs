@@ -1,5 +1,4 @@
 using System.Diagnostics.CodeAnalysis;
-using Elvoro.Core.Documents;
 using Elvoro.Persistence.Assets;
 
 namespace Elvoro.Persistence.Sqlite;

@@ -7,8 +7,6 @@ using System.Text;
 using Microsoft.Data.Sqlite;
 using Elvoro.AppDomain.GlobalSupport;
 using Elvoro.AppDomain.Settings;
-using Elvoro.Core.AppDomain.RecordModels;
-using Elvoro.Core.Identity;
 using Elvoro.Persistence.Assets;
 
 namespace Elvoro.Persistence.Sqlite;
@@ -450,7 +448,7 @@ public static partial class SqliteProjectWriter
 
     private static ProjectStoreVerifiedSaveResult Unverified(ProjectStoreSaveResult result)
     {
-        return new ProjectStoreVerifiedSaveResult(result, assetFiles: null);
+        return new ProjectStoreVerifiedSaveResult(result, VerifiedAssets: null);
     }
 
     private static ProjectStoreSaveResult CommitCore(
@@ -695,6 +693,31 @@ public static partial class SqliteProjectWriter
         }
 
         return metadata;
+    }
+
+    /// <summary>
+    /// Reads the committed generation through a separate read-only connection after a failed
+    /// write; null when the file or its metadata cannot be read, so the caller reports the
+    /// generation as unknown rather than guessing.
+    /// </summary>
+    private static long? TryReadGeneration(string databasePath)
+    {
+        try
+        {
+            using var connection = SqliteConnectionFactory.OpenReadOnly(databasePath);
+            using var command = connection.CreateCommand();
+            command.CommandText = "SELECT SaveGeneration FROM ProjectMeta WHERE Singleton = 1;";
+            return command.ExecuteScalar() switch
+            {
+                long generation => generation,
+                null or DBNull => 0L,
+                var other => Convert.ToInt64(other, CultureInfo.InvariantCulture),
+            };
+        }
+        catch (Exception ex) when (ex is SqliteException or IOException or UnauthorizedAccessException or SqliteStoreValidationException)
+        {
+            return null;
+        }
     }
 
     private static bool IsStoreUnavailable(Exception exception) =>

@@ -51,7 +51,7 @@ internal static class LibraryViewerSnapshotProjector
         ArgumentNullException.ThrowIfNull(scope);
 
         var includesMetrics = scope.Includes(ViewerSectionKind.Metrics);
-        var includesOutcomes = scope.Includes(ViewerSectionKind.Outcomes);
+        var includesOutcomes = scope.Includes(ViewerSectionKind.Consequences);
         var includesBackgroundNotes = scope.Includes(ViewerSectionKind.BackgroundNotes);
         var nodes = new List<ViewerLibraryNode>();
         var tags = new List<BaseTag>();
@@ -113,7 +113,7 @@ internal static class LibraryViewerSnapshotProjector
 
         // Asset ids are stripped after all projection is done, so nodes, tag types and marker
         // icons written above can carry asset ids without checking the scope themselves.
-        if (!scope.Includes(ViewerSectionKind.Assets))
+        if (!scope.Includes(ViewerSectionKind.Images))
         {
             for (var index = 0; index < nodes.Count; index++)
                 nodes[index] = WithoutIconAsset(nodes[index]);
@@ -303,8 +303,8 @@ internal static class LibraryViewerSnapshotProjector
     {
         // Body text, assets and annotations are checked once per snapshot rather than once per
         // tag.
-        var includesText = scope.Includes(ViewerSectionKind.BodyText);
-        var includesAssets = scope.Includes(ViewerSectionKind.Assets);
+        var includesText = scope.Includes(ViewerSectionKind.TagArticles);
+        var includesAssets = scope.Includes(ViewerSectionKind.Images);
         var includesAnnotations = scope.Includes(ViewerSectionKind.Annotations);
         foreach (var tag in tags)
         {
@@ -348,14 +348,14 @@ internal static class LibraryViewerSnapshotProjector
                 }
             }
 
-            // Backlinks are stored as Relationship references with group 0 and no label. Their
+            // Backlinks are stored as Backlink references with group 0 and no label. Their
             // position in the backlink list is the entry order.
             for (var backlinkIndex = 0; backlinkIndex < facts.Backlinks.Count; backlinkIndex++)
             {
                 references.Add(new(
                     tag.Id.Value,
                     facts.Backlinks[backlinkIndex].TagId.Value,
-                    ViewerTagReferenceKind.Relationship,
+                    ViewerTagReferenceKind.Backlink,
                     null,
                     0,
                     backlinkIndex,
@@ -418,7 +418,8 @@ internal static class LibraryViewerSnapshotProjector
                         appearance.SceneId.Value,
                         ViewerTagSceneEntryKind.Appearance,
                         beatIndex,
-                        appearance.BeatTitles[beatIndex]));
+                        appearance.BeatTitles[beatIndex],
+                        null));
                 }
             }
 
@@ -456,7 +457,7 @@ internal static class LibraryViewerSnapshotProjector
             libraryManager.MetricRoot,
             null,
             ViewerArtifactContract.MetricsLibraryCategoryId,
-            ViewerLibraryNodeKind.MetricRoot,
+            ViewerLibraryNodeKind.MetricFolder,
             nodes);
     }
 
@@ -469,7 +470,7 @@ internal static class LibraryViewerSnapshotProjector
             libraryManager.MarkerRoot,
             null,
             ViewerArtifactContract.MarkersLibraryCategoryId,
-            ViewerLibraryNodeKind.MarkerRoot,
+            ViewerLibraryNodeKind.MarkerFolder,
             nodes,
             markerIcons);
     }
@@ -482,7 +483,7 @@ internal static class LibraryViewerSnapshotProjector
             libraryManager.OutcomeRoot,
             null,
             ViewerArtifactContract.OutcomesLibraryCategoryId,
-            ViewerLibraryNodeKind.OutcomeRoot,
+            ViewerLibraryNodeKind.OutcomeFolder,
             nodes);
     }
 
@@ -512,7 +513,8 @@ internal static class LibraryViewerSnapshotProjector
                                 parentNodeId,
                                 index,
                                 folderKind,
-                                child.Name),
+                                child.Name,
+                                string.Empty),
                             child));
                     ProjectDefinitionItems(child, child.Id.Value, categoryId, folderKind, nodes, markerIcons);
                     break;
@@ -548,7 +550,7 @@ internal static class LibraryViewerSnapshotProjector
                 categoryId,
                 parentNodeId,
                 order,
-                ViewerLibraryNodeKind.MetricKey,
+                ViewerLibraryNodeKind.Metric,
                 metric.Name,
                 metric.ColorHex),
             Marker marker => new(
@@ -567,7 +569,7 @@ internal static class LibraryViewerSnapshotProjector
                 ViewerLibraryNodeKind.Outcome,
                 outcome.Name,
                 outcome.ColorHex,
-                isTerminal: outcome.IsTerminal),
+                IsTerminal: outcome.IsTerminal),
             _ => throw new InvalidOperationException(
                 $"Unsupported Library definition item type '{definition.GetType().Name}'."),
         };
@@ -612,8 +614,9 @@ internal static class LibraryViewerSnapshotProjector
             ViewerArtifactContract.ScenesLibraryCategoryId,
             null,
             order,
-            ViewerLibraryNodeKind.ScenePosition,
-            name));
+            ViewerLibraryNodeKind.SceneFolder,
+            name,
+            string.Empty));
 
         // The traversal also yields the root itself. The root is skipped here because its node has
         // already been added with a fixed name.
@@ -631,8 +634,9 @@ internal static class LibraryViewerSnapshotProjector
                             ViewerArtifactContract.ScenesLibraryCategoryId,
                             (visit.Parent ?? root).Id.Value,
                             visit.Index,
-                            ViewerLibraryNodeKind.ScenePosition,
-                            visit.Folder.Name),
+                            ViewerLibraryNodeKind.SceneFolder,
+                            visit.Folder.Name,
+                            string.Empty),
                         visit.Folder));
                 }
 
@@ -662,7 +666,9 @@ internal static class LibraryViewerSnapshotProjector
             ViewerArtifactContract.ScenesLibraryCategoryId,
             parentNodeId,
             order,
-            ViewerLibraryNodeKind.Scene));
+            ViewerLibraryNodeKind.Scene,
+            string.Empty,
+            string.Empty));
     }
 
     /// <summary>
@@ -689,7 +695,8 @@ internal static class LibraryViewerSnapshotProjector
                                 parentNodeId,
                                 index,
                                 ViewerLibraryNodeKind.BackgroundNoteFolder,
-                                child.Name),
+                                child.Name,
+                                string.Empty),
                             child));
                     ProjectBackgroundNoteItems(child, child.Id.Value, nodes, backgroundNoteBodies, scope);
                     break;
@@ -716,7 +723,8 @@ internal static class LibraryViewerSnapshotProjector
             parentNodeId,
             order,
             ViewerLibraryNodeKind.BackgroundNote,
-            note.Title));
+            note.Title,
+            string.Empty));
 
         // The note body is always exported with its text and formatting. Annotations and comments
         // are filtered by scope through the scene projector, and image ids are exported only when
@@ -728,7 +736,7 @@ internal static class LibraryViewerSnapshotProjector
             SceneViewerSnapshotProjector.ProjectAnnotations(
                 note.Draft.Annotations.Items,
                 scope),
-            scope.Includes(ViewerSectionKind.Assets)
+            scope.Includes(ViewerSectionKind.Images)
                 ? note.Images.Items.Select(image => image.Id.Value).ToArray()
                 : Array.Empty<Guid>(),
             SceneViewerSnapshotProjector.ProjectComments(

@@ -97,7 +97,7 @@ public sealed class ReviewSnapshotProse
                 {
                     // Only scene documents are indexed; other document kinds carry no scene id
                     // worth resolving.
-                    if (document.Kind != ViewerDocumentKind.Scene) continue;
+                    if (document.Kind != ViewerDocumentKind.Manuscript) continue;
                     details.TryGetValue(document.SceneId, out var detail);
                     folderByScene.TryGetValue(document.SceneId, out var ownFolder);
                     var owningFolder = sceneFolders.FirstOrDefault(target

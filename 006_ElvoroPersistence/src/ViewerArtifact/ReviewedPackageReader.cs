@@ -243,8 +243,8 @@ namespace Elvoro.Persistence.ViewerArtifact
             reaction switch
             {
                 ViewerReaderReaction.None => BetaFeedbackReaction.None,
-                ViewerReaderReaction.Like => BetaFeedbackReaction.Like,
-                ViewerReaderReaction.Interested => BetaFeedbackReaction.Interested,
+                ViewerReaderReaction.LovedIt => BetaFeedbackReaction.LovedIt,
+                ViewerReaderReaction.FeltOff => BetaFeedbackReaction.FeltOff,
                 ViewerReaderReaction.Confused => BetaFeedbackReaction.Confused,
                 _ => throw new ArgumentOutOfRangeException(
                     nameof(reaction),

@@ -29,14 +29,14 @@ internal static class SceneViewerSnapshotProjector
         ArgumentNullException.ThrowIfNull(scope);
 
         var roots = SceneViewerRootMembership.Enumerate(projectManager.ActiveWorkspace);
-        var rootIds = roots.ToDictionary(entry => entry.Scene.Id, entry => entry.ExplicitTimelineRoot);
+        var rootIds = roots.ToDictionary(entry => entry.Scene.Id, entry => entry.OnScreen);
         // Root scenes come first and DistinctBy keeps the first occurrence, so a scene in both
         // sources keeps its root entry and appears once, in root order.
         var allScenes = roots.Select(entry => entry.Scene)
             .Concat(projectManager.WorkspaceManager.GetAllScenes().Select(scene => scene.Scene.Data))
             .DistinctBy(scene => scene.Id)
             .ToArray();
-        var includeSummaries = scope.Includes(ViewerSectionKind.Summaries);
+        var includeSummaries = scope.Includes(ViewerSectionKind.SceneSummaries);
         var scenes = allScenes.Select(scene => new ViewerSceneDetail(
             scene.Id.Value,
             scene.Title,
@@ -78,16 +78,16 @@ internal static class SceneViewerSnapshotProjector
         List<ViewerBeatTag> beatTags,
         List<ViewerBeatRelation> beatRelations)
     {
-        var includeLibrary = scope.Includes(ViewerSectionKind.LibraryReferences);
-        var includeManuscript = scope.Includes(ViewerSectionKind.Manuscript);
+        var includeLibrary = scope.Includes(ViewerSectionKind.Library);
+        var includeManuscript = scope.Includes(ViewerSectionKind.BackgroundNotes);
         var sceneId = scene.Id.Value;
         scenes.Add(new ViewerSceneReadMetadata(
             sceneId,
             includeLibrary && scene.PovCharacterId.Value != Guid.Empty ? scene.PovCharacterId.Value : null,
             onScreen,
             ToViewerStatus(scene.Status),
-            scope.Includes(ViewerSectionKind.Notes) ? scene.Notes : string.Empty,
-            scope.Includes(ViewerSectionKind.ConsequenceCandidates)
+            scope.Includes(ViewerSectionKind.SceneNotes) ? scene.Notes : string.Empty,
+            scope.Includes(ViewerSectionKind.Consequences)
                 ? scene.Consequences.Items.Select(consequence => new ViewerConsequence(
                     consequence.OutcomeId.Value,
                     consequence.SubjectTagIds.Select(subjectId => subjectId.Value).ToArray(),
@@ -101,7 +101,7 @@ internal static class SceneViewerSnapshotProjector
                 ? scene.MarkerIds.Select(markerId => markerId.Value).Distinct().ToArray()
                 : []));
 
-        if (scope.Includes(ViewerSectionKind.AttributeMetrics))
+        if (scope.Includes(ViewerSectionKind.Metrics))
         {
             metrics.AddRange(scene.Metrics.Items.Select(metric => new ViewerSceneMetric(
                 sceneId,
@@ -124,7 +124,7 @@ internal static class SceneViewerSnapshotProjector
 
         // Without the outline section, no beat documents, beat tags or beat relations are
         // produced, even if library references are in scope.
-        if (!scope.Includes(ViewerSectionKind.Outline))
+        if (!scope.Includes(ViewerSectionKind.PlanBeats))
         {
             return;
         }
@@ -138,7 +138,7 @@ internal static class SceneViewerSnapshotProjector
             documents.Add(new ViewerFormattedDocument(
                 documentId,
                 sceneId,
-                ViewerDocumentKind.BeatOutline,
+                ViewerDocumentKind.PlanBeat,
                 index,
                 beat.Title,
                 beat.Description,
@@ -187,7 +187,7 @@ internal static class SceneViewerSnapshotProjector
         // Annotations that point at a note are kept only when the manuscript section is published,
         // because attached notes are published with the manuscript; tag-only annotations stay
         // either way.
-        var includeNotes = scope.Includes(ViewerSectionKind.Manuscript);
+        var includeNotes = scope.Includes(ViewerSectionKind.BackgroundNotes);
         return annotations
             .Where(annotation => includeNotes || !annotation.NoteId.HasValue)
             .OrderBy(annotation => annotation.Start)
@@ -205,7 +205,7 @@ internal static class SceneViewerSnapshotProjector
         IEnumerable<DraftComment> comments,
         ViewerPublishScope scope)
     {
-        if (!scope.Includes(ViewerSectionKind.Comments))
+        if (!scope.Includes(ViewerSectionKind.DraftComments))
         {
             return [];
         }
@@ -223,10 +223,10 @@ internal static class SceneViewerSnapshotProjector
     /// </summary>
     private static ViewerSceneStatus ToViewerStatus(SceneStatus status) => status switch
     {
-        SceneStatus.Comment => ViewerSceneStatus.Comment,
-        SceneStatus.Rough => ViewerSceneStatus.Rough,
-        SceneStatus.Final => ViewerSceneStatus.Final,
-        SceneStatus.Locked => ViewerSceneStatus.Locked,
+        SceneStatus.Outline => ViewerSceneStatus.Outline,
+        SceneStatus.Draft => ViewerSceneStatus.Draft,
+        SceneStatus.Revised => ViewerSceneStatus.Revised,
+        SceneStatus.Done => ViewerSceneStatus.Done,
         _ => throw new ArgumentOutOfRangeException(nameof(status), status, "Scene status is undefined.")
     };
 

@@ -36,7 +36,7 @@ internal static class ViewerArtifactAssetProjector
         ArgumentNullException.ThrowIfNull(scope);
         // When assets are out of scope, an empty inventory is returned and nothing is read from
         // disk.
-        if (!scope.Includes(ViewerSectionKind.Assets))
+        if (!scope.Includes(ViewerSectionKind.Images))
         {
             return new ViewerArtifactAssetProjection(
                 new ViewerAssetInventory(Array.Empty<ViewerAsset>()),

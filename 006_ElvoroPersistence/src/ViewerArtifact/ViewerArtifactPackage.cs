@@ -94,7 +94,7 @@ public sealed class ViewerArtifactPackage
       }
 
       foreach (var payload in _assetPayloads)
-         entries.Add (new ViewerArtifactEntry (payload.EntryName, new System.ReadOnlyMemory<byte> (payload.Bytes)));
+         entries.Add (new ViewerArtifactEntry (payload.EntryName, payload.Bytes.AsMemory ()));
       return entries;
    }
 

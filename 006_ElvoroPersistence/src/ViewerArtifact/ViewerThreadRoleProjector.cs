@@ -12,10 +12,10 @@ internal static class ViewerThreadRoleProjector
    internal static ViewerThreadRole Project (ThreadRole role) =>
       role switch
       {
-         ThreadRole.Action => ViewerThreadRole.Action,
-         ThreadRole.Emotion => ViewerThreadRole.Emotion,
-         ThreadRole.Plot => ViewerThreadRole.Plot,
-         ThreadRole.Transition => ViewerThreadRole.Transition,
+         ThreadRole.Plant => ViewerThreadRole.Plant,
+         ThreadRole.Reveal => ViewerThreadRole.Reveal,
+         ThreadRole.Misdirect => ViewerThreadRole.Misdirect,
+         ThreadRole.Payoff => ViewerThreadRole.Payoff,
          _ => throw new ArgumentOutOfRangeException (nameof (role), role, "Unknown thread role.")
       };
 }

@@ -25,7 +25,7 @@ internal static class WorkspaceViewerSnapshotProjector
         ArgumentNullException.ThrowIfNull(timelineEntries);
         ArgumentNullException.ThrowIfNull(scope);
 
-        bool includeWorkspaceVisual = scope.Includes(ViewerSectionKind.WorkspaceVisual);
+        bool includeWorkspaceVisual = scope.Includes(ViewerSectionKind.Workspace);
         bool includeConsequences = scope.Includes(ViewerSectionKind.Consequences);
 
         WorkspaceManager workspaceManager = projectManager.WorkspaceManager;
@@ -63,7 +63,7 @@ internal static class WorkspaceViewerSnapshotProjector
             for (int lane = 0; lane < inputResult.Input.Lanes.Count; lane++)
             {
                 projectedLanes.Add(new WorkspaceViewerLane(
-                    WorkspaceViewerArea.Focus,
+                    WorkspaceViewerArea.Story,
                     lane,
                     inputResult.Input.Lanes[lane].Length));
             }
@@ -174,12 +174,12 @@ internal static class WorkspaceViewerSnapshotProjector
             string.IsNullOrEmpty(consequence.Text) ? null : consequence.Text);
 
     /// <summary>
-    /// Any area other than Background, including unknown values, maps to Focus.
+    /// Any area other than Background, including unknown values, maps to Story.
     /// </summary>
     private static WorkspaceViewerArea ToViewerArea(WorkspaceTimestampArea area) => area switch
     {
         WorkspaceTimestampArea.Background => WorkspaceViewerArea.Background,
-        _ => WorkspaceViewerArea.Focus
+        _ => WorkspaceViewerArea.Story
     };
 
     private static ViewerTimelineEntry ProjectTimelineEntry(TimelineEntry entry) => new(

@@ -2,12 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Elvoro.AppDomain.Library;
-using Elvoro.AppDomain.Library.Programs;
 using Elvoro.AppDomain.Library.Tags;
 using Elvoro.AppDomain.Library.Tags.TagItems;
 using Elvoro.AppDomain.Library.Tags.TagManager;
-using Elvoro.AppDomain.Tracking;
 using Elvoro.Core.Ids;
+using Elvoro.Core.Support.BaseClasses;
 using Elvoro.Core.Structures.Pools;
 using Elvoro.Persistence.Dtos;
 using Elvoro.Persistence.Dtos.Manifests;
@@ -27,7 +26,13 @@ internal static class LibraryLayerLoader
         ArgumentNullException.ThrowIfNull(pool);
         ArgumentNullException.ThrowIfNull(excludedEntityIds);
 
-        var registry = new TagRegistry();
+        // The four-set constructor starts empty; the parameterless one would first register the
+        // built-in keys and types, which the saved rows then repeat.
+        var registry = new TagRegistry(
+            new NamedIdentitySet<TagType>(),
+            new NamedIdentitySet<BaseTag>(),
+            new NamedIdentitySet<TraitKey>(),
+            new Dictionary<TraitKey, HashSet<TagType>>());
         // 1) Trait keys first.
         RegisterExactOrdered(libraryDto.TraitKeyIds, pool.GetAll<TraitKey>(), excludedEntityIds, static key => key.Id.Value, registry.RegisterTraitKey, "TraitKey");
         // Excluded trait keys are added here and removed after tag registration. They stay only

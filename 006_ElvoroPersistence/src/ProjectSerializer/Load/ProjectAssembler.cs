@@ -82,7 +82,7 @@ internal static class ProjectAssembler
             // load repeats the invariant, never promoting the earliest
             // survivor just because the saved root was malformed.
             if (savedRoot == null
-                || savedRoot.Type == FocusType.Unknown
+                || !Enum.IsDefined(savedRoot.Type)
                 || ws.GetAllFocuses().Any(focus => focus.Start < savedRoot.Start))
             {
                 throw new PersistenceException(
@@ -544,7 +544,7 @@ internal static class ProjectAssembler
 
         var set = new NamedIdentitySet<T>();
         foreach (var id in orderedIds)
-            set.Add(liveById[id], notifyOnMutation: false);
+            set.Add(liveById[id]);
         return set;
     }
 
@@ -616,7 +616,7 @@ internal static class ProjectAssembler
                 null);
 
         var recycledRootIds = libraryRecycleBin.Items.Items.OfType<RecycledPlacementReceipt>()
-            .Where(receipt => receipt.Kind == RecycledItemKind.TagFolderRoot)
+            .Where(receipt => receipt.Kind == RecycledItemKind.TagFolder)
             .Select(receipt => receipt.ItemId).ToHashSet();
         var recycledRoots = libraryRecycleBin.Items.Items.OfType<TagFolder>()
             .Where(folder => recycledRootIds.Contains(folder.Id.Value)).ToArray();
@@ -629,14 +629,14 @@ internal static class ProjectAssembler
                 null);
         var recycledRootEntityIds = libraryRecycleBin.Items.Items
             .OfType<RecycledPlacementReceipt>()
-            .Where(receipt => receipt.Kind == RecycledItemKind.TagGroup)
+            .Where(receipt => receipt.Kind == RecycledItemKind.TagType)
             .Select(receipt => receipt.ItemId).ToHashSet();
         var groupedRecycledRootIds = libraryRecycleBin.Items.Items.OfType<RecycledPlacementReceipt>()
-            .Where(receipt => receipt.Kind == RecycledItemKind.TagFolderRoot && receipt.OriginalParentId == Guid.Empty)
+            .Where(receipt => receipt.Kind == RecycledItemKind.TagFolder && receipt.OriginalParentId == Guid.Empty)
             .Select(receipt => receipt.ItemId).ToHashSet();
         var recycledTypes = libraryRecycleBin.Items.Items.OfType<TagType>().ToArray();
-        // Every recycled TagType needs a TagGroup receipt, and the bin must hold exactly one
-        // recycled root of that type with a parentless TagFolderRoot receipt. A type with zero or
+        // Every recycled TagType needs a TagType receipt, and the bin must hold exactly one
+        // recycled root of that type with a parentless TagFolder receipt. A type with zero or
         // two such roots fails.
         if (!recycledRootEntityIds.SetEquals(recycledTypes.Select(type => type.Id.Value)) ||
             recycledTypes.Any(type => recycledRoots.Count(root => groupedRecycledRootIds.Contains(root.Id.Value) && root.Type.Id == type.Id) != 1))

@@ -50,7 +50,7 @@ internal sealed class MarkerSerializer : EntitySerializer<Marker, MarkerDto>
             throw new Elvoro.Persistence.SaveFeatures.PersistenceException(
                 $"Marker {dto.Id:D} carries both an authored icon glyph ({dto.IconGlyph}) and an icon asset " +
                 $"id ({dto.IconAssetId:D}); the two icon shapes are mutually exclusive.",
-                context: "extract canonical Marker record");
+                layer: "extract canonical Marker record");
         }
 
         if (dto.IconAssetId is { } assetId)
@@ -59,7 +59,7 @@ internal sealed class MarkerSerializer : EntitySerializer<Marker, MarkerDto>
             {
                 throw new Elvoro.Persistence.SaveFeatures.PersistenceException(
                     $"Marker {dto.Id:D} references missing icon ImageAsset {assetId:D}.",
-                    context: "extract canonical Marker record");
+                    layer: "extract canonical Marker record");
             }
 
             icon = asset;
@@ -89,6 +89,6 @@ internal sealed class MarkerSerializer : EntitySerializer<Marker, MarkerDto>
         // A marker can be both in the registry and in the recycle bin; Distinct by id writes it
         // once.
         var items = library.MarkerRegistry.Keys.Items.Concat(project.LibraryRecycleBin.Items.Items.OfType<Marker>());
-        return ProjectSerializer.ReferenceIdentityTraversal.Distinct(items, marker => marker.Id.Value, lineage: "marker");
+        return ProjectSerializer.ReferenceIdentityTraversal.Distinct(items, marker => marker.Id.Value, entityDescription: "marker");
     }
 }

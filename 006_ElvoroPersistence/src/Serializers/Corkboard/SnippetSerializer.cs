@@ -1,6 +1,5 @@
 using Elvoro.AppDomain.Corkboard;
 using Elvoro.AppDomain.GlobalSupport.Structures;
-using Elvoro.AppDomain.GlobalSupport.Visuals;
 using Elvoro.AppDomain.Project;
 using Elvoro.Core.Ids;
 using Elvoro.Core.Structures.Pools;

@@ -59,6 +59,20 @@ internal sealed class AssetFolderSerializer : EntitySerializer<AssetFolder, Asse
         return entity;
     }
 
+    /// <summary>
+    /// Attaches image assets and subfolders, in stored order, once both kinds are in the pool.
+    /// </summary>
+    protected override void WireCore(AssetFolderDto dto, AssetFolder domain, RecordDecoder decoder, ObjectPool pool) =>
+        FolderChildWiring.Wire(domain, dto.Items, childRef => childRef.Kind.ToString(),
+            childRef => childRef.Id, _wiredChildIds, childRef => childRef.Kind switch
+            {
+                AssetExploreKind.ImageAsset => FolderChildWiring.Resolved<IAssetExplore>(
+                    pool.TryGetNullable<ImageAsset>(childRef.Id), nameof(ImageAsset)),
+                AssetExploreKind.AssetFolder => FolderChildWiring.Resolved<IAssetExplore>(
+                    pool.TryGetNullable<AssetFolder>(childRef.Id), nameof(AssetFolder)),
+                _ => FolderChildWiring.UnknownKind<IAssetExplore>(),
+            }, decoder);
+
     protected override IEnumerable<AssetFolder> CollectFrom(Elvoro.AppDomain.Project.ProjectManager project)
     {
         // Only recycled folders that have an AssetFolder placement receipt become traversal roots;

@@ -76,4 +76,18 @@ internal sealed class BackgroundNoteFolderSerializer
     }
 
     private readonly HashSet<Guid> _wiredChildIds = new();
+
+    /// <summary>
+    /// Attaches notes and subfolders, in stored order, once both kinds are in the pool.
+    /// </summary>
+    protected override void WireCore(BackgroundNoteFolderDto dto, BackgroundNoteFolder domain, RecordDecoder decoder, ObjectPool pool) =>
+        FolderChildWiring.Wire(domain, dto.Items, childRef => childRef.Kind.ToString(),
+            childRef => childRef.Id, _wiredChildIds, childRef => childRef.Kind switch
+            {
+                BackgroundNoteExploreKind.BackgroundNote => FolderChildWiring.Resolved<IBackgroundNoteExplore>(
+                    pool.TryGetNullable<BackgroundNote>(childRef.Id), nameof(BackgroundNote)),
+                BackgroundNoteExploreKind.BackgroundNoteFolder => FolderChildWiring.Resolved<IBackgroundNoteExplore>(
+                    pool.TryGetNullable<BackgroundNoteFolder>(childRef.Id), nameof(BackgroundNoteFolder)),
+                _ => FolderChildWiring.UnknownKind<IBackgroundNoteExplore>(),
+            }, decoder);
 }

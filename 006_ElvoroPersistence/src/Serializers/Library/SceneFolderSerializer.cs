@@ -81,4 +81,18 @@ internal sealed class SceneFolderSerializer
     }
 
     private readonly HashSet<Guid> _wiredChildIds = new();
+
+    /// <summary>
+    /// Attaches scene data and subfolders, in stored order, once both kinds are in the pool.
+    /// </summary>
+    protected override void WireCore(SceneFolderDto dto, SceneFolder domain, RecordDecoder decoder, ObjectPool pool) =>
+        FolderChildWiring.Wire(domain, dto.Items, childRef => childRef.Kind.ToString(),
+            childRef => childRef.Id, _wiredChildIds, childRef => childRef.Kind switch
+            {
+                SceneExploreKind.SceneData => FolderChildWiring.Resolved<ISceneExplore>(
+                    pool.TryGetNullable<SceneData>(childRef.Id), nameof(SceneData)),
+                SceneExploreKind.SceneFolder => FolderChildWiring.Resolved<ISceneExplore>(
+                    pool.TryGetNullable<SceneFolder>(childRef.Id), nameof(SceneFolder)),
+                _ => FolderChildWiring.UnknownKind<ISceneExplore>(),
+            }, decoder);
 }

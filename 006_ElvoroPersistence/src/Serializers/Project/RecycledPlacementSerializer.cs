@@ -1,7 +1,6 @@
 using Elvoro.AppDomain.GlobalSupport.Interfaces;
 using Elvoro.AppDomain.Project;
 using Elvoro.Core.Ids;
-using Elvoro.Core.Interfaces.Ids;
 using Elvoro.Core.Structures.Pools;
 using Elvoro.Persistence.Dtos.Project;
 using Elvoro.Persistence.Registry;

@@ -3,7 +3,6 @@ using Elvoro.AppDomain.Project;
 using Elvoro.AppDomain.Workspace.Items.Scenes.Data;
 using Elvoro.AppDomain.Workspace.Items.Scenes.Presentation;
 using Elvoro.Core.Ids;
-using Elvoro.Core.Interfaces.Ids;
 using Elvoro.Core.Structures.Pools;
 using Elvoro.Core.Structures.Tracks;
 using Elvoro.Persistence.Dtos.Scenes;

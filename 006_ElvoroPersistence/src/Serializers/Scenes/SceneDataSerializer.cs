@@ -1,5 +1,6 @@
 using System.Linq;
 using Elvoro.AppDomain.Library.Tags.Defaults;
+using DefaultTags = Elvoro.AppDomain.Library.Tags.Defaults.DefaultTags;
 using Elvoro.AppDomain.Project;
 using Elvoro.AppDomain.Workspace.Items.Scenes.Data;
 using Elvoro.AppDomain.Workspace.Items.Scenes.Draft;

@@ -2,7 +2,6 @@ using Elvoro.AppDomain.Project;
 using Elvoro.AppDomain.Workspace.Items.Scenes.Data;
 using Elvoro.AppDomain.Workspace.Items.Scenes.Presentation;
 using Elvoro.Core.Ids;
-using Elvoro.Core.Interfaces.Ids;
 using Elvoro.Core.Structures.Pools;
 using Elvoro.Persistence.Dtos.Scenes;
 using Elvoro.Persistence.Registry;

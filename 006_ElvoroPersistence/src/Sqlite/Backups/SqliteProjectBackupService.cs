@@ -92,7 +92,7 @@ public sealed class SqliteProjectBackupService
             string databaseTarget = Path.Combine(temporaryRoot, "project.elvoro");
             // The target connection is disposed before hashing, so the file fact is taken over the
             // completed backup file.
-            using (var backupConnection = SqliteConnectionFactory.OpenWritable(databaseTarget, readOnlySource: true))
+            using (var backupConnection = SqliteConnectionFactory.OpenWritable(databaseTarget, createIfMissing: true))
                 session.Connection.BackupDatabase(backupConnection);
 
             SqliteBackupFileFact databaseFact = await CreateFileFactAsync(databaseTarget, "project.elvoro", cancellationToken).ConfigureAwait(false);

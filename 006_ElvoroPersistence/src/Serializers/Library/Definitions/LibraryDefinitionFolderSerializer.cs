@@ -89,8 +89,22 @@ internal sealed class LibraryDefinitionFolderSerializer : EntitySerializer<Libra
         return ProjectSerializer.ReferenceIdentityTraversal.BreadthFirst(topLevel,
                                                                          folder => folder.Items.Items.OfType<LibraryDefinitionFolder>(),
                                                                          folder => folder.Id.Value,
-                                                                         lineage: "Library definition folder");
+                                                                         entityDescription: "Library definition folder");
     }
+
+    /// <summary>
+    /// Attaches the folder's children once every definition and folder is in the pool: a folder
+    /// reference resolves to a definition folder, a definition reference by this folder's kind.
+    /// </summary>
+    protected override void WireCore(LibraryDefinitionFolderDto dto, LibraryDefinitionFolder domain, RecordDecoder decoder, ObjectPool pool) =>
+        FolderChildWiring.Wire(domain, dto.Items, childRef => childRef.Kind.ToString(),
+            childRef => childRef.Id, _wiredChildIds, childRef => childRef.Kind switch
+            {
+                LibraryDefinitionExploreKind.Folder => FolderChildWiring.Resolved<ILibraryDefinitionExplore>(
+                    pool.TryGetNullable<LibraryDefinitionFolder>(childRef.Id), nameof(LibraryDefinitionFolder)),
+                LibraryDefinitionExploreKind.Definition => ResolveDefinition(domain.Kind, childRef.Id, pool),
+                _ => FolderChildWiring.UnknownKind<ILibraryDefinitionExplore>(),
+            }, decoder);
 
     /// <summary>
     /// Routes a folder child's reference to its shared instance by the folder's definition kind and the

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using Elvoro.AppDomain.Library.Tags;
 using Elvoro.AppDomain.Library.Tags.Defaults;
+using DefaultTags = Elvoro.AppDomain.Library.Tags.Defaults.DefaultTags;
 using Elvoro.AppDomain.Library.Tags.TagItems;
 using Elvoro.Persistence.Dtos.Library.Tags;
 using Elvoro.Persistence.SaveFeatures;

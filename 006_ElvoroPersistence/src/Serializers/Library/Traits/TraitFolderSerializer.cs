@@ -64,6 +64,20 @@ internal sealed class TraitFolderSerializer : EntitySerializer<TraitFolder, Trai
 
     private readonly HashSet<Guid> _wiredChildIds = [];
 
+    /// <summary>
+    /// Attaches traits and subfolders, in stored order, once both kinds are in the pool.
+    /// </summary>
+    protected override void WireCore(TraitFolderDto dto, TraitFolder domain, RecordDecoder decoder, ObjectPool pool) =>
+        FolderChildWiring.Wire(domain, dto.Items, childRef => childRef.Kind.ToString(),
+            childRef => childRef.Id, _wiredChildIds, childRef => childRef.Kind switch
+            {
+                TagItemKind.Trait => FolderChildWiring.Resolved<ITagItem>(
+                    pool.TryGetNullable<Trait>(childRef.Id), nameof(Trait)),
+                TagItemKind.TraitFolder => FolderChildWiring.Resolved<ITagItem>(
+                    pool.TryGetNullable<TraitFolder>(childRef.Id), nameof(TraitFolder)),
+                _ => FolderChildWiring.UnknownKind<ITagItem>(),
+            }, decoder);
+
     protected override IEnumerable<TraitFolder> CollectFrom(ProjectManager project)
     {
         var registry = project.LibraryManager.Registry;
@@ -72,14 +86,14 @@ internal sealed class TraitFolderSerializer : EntitySerializer<TraitFolder, Trai
         var roots = registry.Types.Items
             .Select(tagType => tagType.DefaultFolder)
             .Concat(registry.Tags.Items.Select(tag => tag.TraitFolder))
-            .Concat(project.LibraryRecycleBin.Items.OfType<TagType>().Select(tagType => tagType.DefaultFolder))
-            .Concat(project.LibraryRecycleBin.Items.OfType<BaseTag>().Select(tag => tag.TraitFolder));
+            .Concat(project.LibraryRecycleBin.Items.Items.OfType<TagType>().Select(tagType => tagType.DefaultFolder))
+            .Concat(project.LibraryRecycleBin.Items.Items.OfType<BaseTag>().Select(tag => tag.TraitFolder));
         // Folders are collected by walking breadth-first from each root through child folders,
         // keyed by id, so a folder reachable from several roots is gathered for saving once.
         return ReferenceIdentityTraversal.BreadthFirst(
             roots,
             folder => folder.Items.Items.OfType<TraitFolder>(),
             folder => folder.Id.Value,
-            label: "trait folder");
+            entityDescription: "trait folder");
     }
 }

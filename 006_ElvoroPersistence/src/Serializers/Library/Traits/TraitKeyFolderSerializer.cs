@@ -59,6 +59,20 @@ internal sealed class TraitKeyFolderSerializer : EntitySerializer<TraitKeyFolder
     private readonly HashSet<Guid> _wiredChildIds = [];
 
     /// <summary>
+    /// Attaches trait keys and subfolders, in stored order, once both kinds are in the pool.
+    /// </summary>
+    protected override void WireCore(TraitKeyFolderDto dto, TraitKeyFolder domain, RecordDecoder decoder, ObjectPool pool) =>
+        FolderChildWiring.Wire(domain, dto.Items, childRef => childRef.Kind.ToString(),
+            childRef => childRef.Id, _wiredChildIds, childRef => childRef.Kind switch
+            {
+                TraitKeyItemKind.TraitKey => FolderChildWiring.Resolved<ITraitKeyItem>(
+                    pool.TryGetNullable<TraitKey>(childRef.Id), nameof(TraitKey)),
+                TraitKeyItemKind.TraitKeyFolder => FolderChildWiring.Resolved<ITraitKeyItem>(
+                    pool.TryGetNullable<TraitKeyFolder>(childRef.Id), nameof(TraitKeyFolder)),
+                _ => FolderChildWiring.UnknownKind<ITraitKeyItem>(),
+            }, decoder);
+
+    /// <summary>
     /// Only folders reachable from the trait root are saved, breadth-first and deduplicated by id,
     /// so a folder detached from that tree is left out.
     /// </summary>
@@ -67,5 +81,5 @@ internal sealed class TraitKeyFolderSerializer : EntitySerializer<TraitKeyFolder
             new[] { project.LibraryManager.TraitRoot },
             folder => folder.Items.Items.OfType<TraitKeyFolder>(),
             folder => folder.Id.Value,
-            label: "trait-key folder");
+            entityDescription: "trait-key folder");
 }

@@ -166,9 +166,9 @@ internal sealed class TraitSerializer : EntitySerializer<Trait, TraitDto>
                         .Concat(project.LibraryRecycleBin.Items.Items.OfType<BaseTag>().Select(static tag => tag.TraitFolder)),
                     static subFolder => subFolder.Items.Items.OfType<TraitFolder>(),
                     static subFolder => subFolder.Id.Value,
-                    subject: "trait folder")
+                    entityDescription: "trait folder")
                 .SelectMany(static folder => folder.Items.Items.OfType<Trait>()),
             static trait => trait.Id.Value,
-            subject: "trait");
+            entityDescription: "trait");
     }
 }
