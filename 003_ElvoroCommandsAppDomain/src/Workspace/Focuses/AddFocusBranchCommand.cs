@@ -59,6 +59,16 @@ public sealed class AddFocusBranchCommand : GroupCommand
 	[Pure]
 	public FocusId AddedFocusId => _newSibling.Id;
 
+	/// <summary>
+	/// The scene data the new branch references, for callers that must
+	/// populate their rendering cache after execution.
+	/// </summary>
+	public IReadOnlyList<Elvoro.AppDomain.Workspace.Items.Scenes.Data.SceneData> CreatedSceneData =>
+		_newSibling.Scenes.Items
+			.Select(scene => scene.Scene.Data)
+			.DistinctBy(sceneData => sceneData.Id)
+			.ToList();
+
 	protected override Command CreateShadowCommand()
 	{
 		// The shadow works on a shallow workspace copy with only the source focus isolated, so the
