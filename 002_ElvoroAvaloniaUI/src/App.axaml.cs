@@ -58,11 +58,9 @@ public class App : Application
             // forfeited, wait for the asynchronous evaluation before a window is chosen; other
             // states use the synchronous result.
             var needsAuthoritativeCheck =
-                startupStatus == LicenseStartupStatus.NeverActivated
+                startupStatus == LicenseStartupStatus.NeedsActivation
                 || startupStatus == LicenseStartupStatus.TrialActive
-                || startupStatus == LicenseStartupStatus.TrialExpired
-                || startupStatus == LicenseStartupStatus.TrialForfeited
-                || (startupStatus == LicenseStartupStatus.Activated && hasRecordedTrial);
+                || (startupStatus == LicenseStartupStatus.Licensed && hasRecordedTrial);
 
             if (needsAuthoritativeCheck)
             {
@@ -118,7 +116,7 @@ public class App : Application
         string? startupProjectPath,
         LicenseStartupStatus startupStatus)
     {
-        if (LicenseLaunchModeResolver.Resolve(startupStatus) == AppLaunchMode.EditableCreator)
+        if (LicenseLaunchModeResolver.Resolve(startupStatus) == AppLaunchMode.Full)
         {
             ShowMainWindow(desktop, services, licenseService, startupProjectPath);
             return;

@@ -30,7 +30,7 @@ internal sealed class Program
         }
         catch (Exception ex)
         {
-            CrashHandler.HandleFatal(ex, origin: "Program.Main");
+            CrashHandler.HandleFatal(ex, source: "Program.Main", uiThreadAlive: false);
         }
     }
 

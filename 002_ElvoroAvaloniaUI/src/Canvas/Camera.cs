@@ -3,6 +3,7 @@ using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Elvoro.VisualCore.Geometry;
+using Rect = Avalonia.Rect;
 
 namespace Elvoro.AvaloniaUI.Canvas;
 

@@ -28,7 +28,7 @@ public static class AppServices
             () => PipelineStats.Enabled,
             (elapsedMilliseconds, itemCount, effectType, cadenceMilliseconds) =>
             {
-                PipelineStats.Ambient.RecordRender(elapsedMilliseconds, itemCount);
+                PipelineStats.Ambient.RecordRender(elapsedMilliseconds, itemCount, 0, 0);
                 PipelineStats.Ambient.RecordAmbient(effectType, cadenceMilliseconds);
             });
 
@@ -66,7 +66,7 @@ public static class AppServices
             provider.GetRequiredService<ILicenseStateStore>(),
             provider.GetRequiredService<IInstallationIdProvider>(),
             ResolveLicenseSigningPublicKeyPem(),
-            trialLedger: provider.GetRequiredService<ITrialLedgerClient>()));
+            trialLedgerClient: provider.GetRequiredService<ITrialLedgerClient>()));
         services.AddSingleton<IStatusNotificationService, StatusNotificationService>();
         services.AddSingleton<DockedEditorSlot>();
         services.AddSingleton<ProjectPathService>();

@@ -9,7 +9,6 @@ using Elvoro.AppDomain.Settings;
 using Elvoro.Persistence.Assets;
 using Elvoro.Persistence.ReadableExport;
 using Elvoro.Persistence.Sqlite;
-using Elvoro.AvaloniaUI.Services;
 
 namespace Elvoro.AvaloniaUI.Composition;
 

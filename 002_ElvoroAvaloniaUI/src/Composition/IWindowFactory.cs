@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Controls;
 using Elvoro.AvaloniaUI.Analytics.ViewModels.TagPeek;
 using Elvoro.AvaloniaUI.Analytics.Views.Floating;

@@ -1,8 +1,7 @@
-using Elvoro.AppDomain.GlobalSupport.Enums;
 
 namespace Elvoro.AvaloniaUI.Composition;
 
-/// <summary>What <see cref="ProjectComposition.TryEmergencyFlush"/> was able to do.</summary>
+/// <summary>What <see cref="ProjectLifecycleService.TryEmergencyFlush"/> was able to do.</summary>
 public enum ProjectEmergencyFlushOutcome
 {
     /// <summary>No unsaved project change existed, or the composition has no session.</summary>

@@ -12,14 +12,6 @@ using Elvoro.Persistence.Sqlite.Backups;
 
 namespace Elvoro.AvaloniaUI.Composition;
 
-public enum ProjectLifecycleTransitionStatus
-{
-	Applied,
-	Cancelled,
-	Superseded,
-	Rejected
-}
-
 /// <summary>Coordinates switches between complete, inert project scopes.</summary>
 public sealed class ProjectLifecycleService : IAsyncDisposable
 {
@@ -746,13 +738,12 @@ public sealed class ProjectLifecycleService : IAsyncDisposable
 	public bool CanCloseImmediately =>
 		_projectTransition.Kind == ProjectTransitionKind.Close &&
 		(_projectTransition.State == ProjectTransitionState.Saved ||
-		 _projectTransition.State == ProjectTransitionState.Discarded);
+		 _projectTransition.State == ProjectTransitionState.DiscardApproved);
 
 	internal static ProjectLifecycleService CreateProduction(
 		ProjectScopeFactory projectScopeFactory,
 		SqliteProjectStoreCoordinator sqliteStoreCoordinator,
-		ILogger<ProjectLifecycleService> log,
-		bool useBlankInitialProject)
+		ILogger<ProjectLifecycleService> log)
 	{
 		ArgumentNullException.ThrowIfNull(projectScopeFactory);
 		ArgumentNullException.ThrowIfNull(sqliteStoreCoordinator);
@@ -1061,7 +1052,7 @@ public sealed class ProjectLifecycleService : IAsyncDisposable
 					_productionLog,
 					canonicalDestination,
 					stagePresentation,
-					presentationApplied: () => SetSaveHealth(ProjectSaveHealth.Healthy),
+					onInstalled: () => SetSaveHealth(ProjectSaveHealth.Healthy),
 					candidateAdmissionBarrier: candidateAdmissionBarrier,
 					rootlessRetirementFault: rootlessRetirementFault);
 				await transaction.ExecuteAsync(scope, operationToken);
@@ -1143,7 +1134,7 @@ public sealed class ProjectLifecycleService : IAsyncDisposable
 				context,
 				scope.Project,
 				scope.HasMutatedSinceAttach);
-			if (result is not null && result.Outcome == ProjectStoreSaveOutcome.Unsafe)
+			if (result is not null && result.Outcome == ProjectStoreSaveOutcome.UnsafeSession)
 			{
 				// A publishing commit was interrupted after SQL intent: the connection is gone but
 				// the snapshot's durability is verified. Enter quarantine so the end-of-tick health
@@ -1153,9 +1144,9 @@ public sealed class ProjectLifecycleService : IAsyncDisposable
 			}
 			SetSaveHealth(result?.Outcome switch
 			{
-				ProjectStoreSaveOutcome.Committed => ProjectSaveHealth.Healthy,
+				ProjectStoreSaveOutcome.Success => ProjectSaveHealth.Healthy,
 				ProjectStoreSaveOutcome.Conflict => ProjectSaveHealth.Conflict,
-				ProjectStoreSaveOutcome.Unsafe => ProjectSaveHealth.Unsafe,
+				ProjectStoreSaveOutcome.UnsafeSession => ProjectSaveHealth.Unsafe,
 				_ => ProjectSaveHealth.Failed
 			});
 			if (result?.IsSuccess == true)
@@ -1259,9 +1250,9 @@ public sealed class ProjectLifecycleService : IAsyncDisposable
 				cancellationToken: cancellationToken);
 			SetSaveHealth(result?.Outcome switch
 			{
-				ProjectStoreSaveOutcome.Committed => ProjectSaveHealth.Healthy,
+				ProjectStoreSaveOutcome.Success => ProjectSaveHealth.Healthy,
 				ProjectStoreSaveOutcome.Conflict => ProjectSaveHealth.Conflict,
-				ProjectStoreSaveOutcome.Unsafe => ProjectSaveHealth.Unsafe,
+				ProjectStoreSaveOutcome.UnsafeSession => ProjectSaveHealth.Unsafe,
 				_ => ProjectSaveHealth.Failed
 			});
 			if (result?.IsSuccess == true)
@@ -1277,7 +1268,7 @@ public sealed class ProjectLifecycleService : IAsyncDisposable
 					DescribeStoreSession(context),
 					result.TechnicalFailure ?? "(no technical detail)");
 			}
-			if (result is not null && result.Outcome == ProjectStoreSaveOutcome.Unsafe)
+			if (result is not null && result.Outcome == ProjectStoreSaveOutcome.UnsafeSession)
 			{
 				// Unlike the autosave path, an explicit save marks the session unsafe as well as
 				// entering quarantine.
@@ -1412,7 +1403,7 @@ public sealed class ProjectLifecycleService : IAsyncDisposable
 				}
 				// An interrupted SQLite commit is structurally unsafe rather than a generic save
 				// failure; report it as the Unsafe saturation it truly is.
-				if (result?.Outcome == ProjectStoreSaveOutcome.Unsafe)
+				if (result?.Outcome == ProjectStoreSaveOutcome.UnsafeSession)
 				{
 					SetSaveHealth(ProjectSaveHealth.Unsafe);
 					scope.Project.Quarantine.EnterExternal("SQLiteSnapshotValidation", result.Cause);
@@ -1444,7 +1435,7 @@ public sealed class ProjectLifecycleService : IAsyncDisposable
 			// switch; every other exit puts them back.
 			if (!finished)
 			{
-				if (_projectTransition.State is ProjectTransitionState.Saved or ProjectTransitionState.Discarded)
+				if (_projectTransition.State is ProjectTransitionState.Saved or ProjectTransitionState.DiscardApproved)
 					CompletePreparedSwitch();
 				else if (_projectTransition.State != ProjectTransitionState.Idle)
 					_projectTransition.Cancel();
@@ -1527,7 +1518,7 @@ public sealed class ProjectLifecycleService : IAsyncDisposable
 
 	private void ResetCompletedSwitchIfNeeded()
 	{
-		if (_projectTransition.State is ProjectTransitionState.Saved or ProjectTransitionState.Discarded)
+		if (_projectTransition.State is ProjectTransitionState.Saved or ProjectTransitionState.DiscardApproved)
 			CompletePreparedSwitch();
 	}
 
@@ -1617,12 +1608,12 @@ public sealed class ProjectLifecycleService : IAsyncDisposable
 					operationToken);
 				SetSaveHealth(preparation.SaveResult.Outcome switch
 				{
-					ProjectStoreSaveOutcome.Committed => ProjectSaveHealth.Healthy,
+					ProjectStoreSaveOutcome.Success => ProjectSaveHealth.Healthy,
 					ProjectStoreSaveOutcome.Conflict => ProjectSaveHealth.Conflict,
-					ProjectStoreSaveOutcome.Unsafe => ProjectSaveHealth.Unsafe,
+					ProjectStoreSaveOutcome.UnsafeSession => ProjectSaveHealth.Unsafe,
 					_ => ProjectSaveHealth.Failed
 				});
-				if (preparation.SaveResult.Outcome == ProjectStoreSaveOutcome.Unsafe)
+				if (preparation.SaveResult.Outcome == ProjectStoreSaveOutcome.UnsafeSession)
 				{
 					context.Session?.MarkUnsafe();
 					scope.Project.Quarantine.EnterExternal(

@@ -217,8 +217,8 @@ internal sealed class ProjectSaveAsTransaction
                     UnfiledStoreRetirementOutcome outcome
                         = _storeCoordinator
                             .RetireInstalledRootlessSource(sourceContext).Outcome;
-                    if (outcome is not UnfiledStoreRetirementOutcome.Retired
-                        and not UnfiledStoreRetirementOutcome.AlreadyRetired)
+                    if (outcome is not UnfiledStoreRetirementOutcome.Removed
+                        and not UnfiledStoreRetirementOutcome.AlreadyAbsent)
                         _logger.LogWarning(
                             "Installed Save As destination, but source "
                             + "retirement was incomplete");

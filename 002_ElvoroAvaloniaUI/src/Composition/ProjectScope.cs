@@ -302,6 +302,47 @@ public sealed partial class ProjectScope
         DisposeCore(callerRequested: true);
     }
 
+    /// <summary>
+    /// Tears the scope down once: detaches from the project as Deactivate does, stops autosave,
+    /// then runs every owned cleanup in reverse order of registration (panels before the services
+    /// they were built on). Each step runs even when an earlier one throws. A caller's Dispose
+    /// reports the failures together; the constructor's teardown of a partly built scope swallows
+    /// them so its own failure is the one rethrown. The store context is not owned here and stays
+    /// open.
+    /// </summary>
+    private void DisposeCore(bool callerRequested)
+    {
+        if (_disposed)
+            return;
+
+        if (callerRequested)
+            AssertUiThread();
+        _disposed = true;
+
+        List<Exception> failures = [];
+        if (_activated)
+        {
+            _activated = false;
+            TryCleanup(() =>
+            {
+                _autoSaveMutationSubscription?.Dispose();
+                _autoSaveMutationSubscription = null;
+                Project.Quarantine.Quarantined -= OnCommandQuarantined;
+            }, failures);
+        }
+
+        // AutoSave is null when construction failed before the scheduler existed.
+        if (AutoSave is { } autoSave)
+            TryCleanup(autoSave.Dispose, failures);
+
+        for (var i = _ownedCleanup.Count - 1; i >= 0; i--)
+            TryCleanup(_ownedCleanup[i], failures);
+        _ownedCleanup.Clear();
+
+        if (callerRequested && failures.Count > 0)
+            throw new AggregateException("Project scope cleanup failed.", failures);
+    }
+
     private static void TryCleanup(
         Action cleanup,
         ICollection<Exception> failures)

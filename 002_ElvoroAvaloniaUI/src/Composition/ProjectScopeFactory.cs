@@ -68,7 +68,7 @@ public sealed class ProjectScopeFactory
         SqliteProjectStoreCoordinator storeCoordinator,
         Func<Task> autoSaveTick,
         Func<Task<bool>>? periodicBackupTick = null,
-        ProjectTemplate template = ProjectTemplate.FramesForScreenwriters)
+        ProjectTemplate template = ProjectTemplate.Screenplay)
     {
         ArgumentNullException.ThrowIfNull(storeCoordinator);
         return CreateNewProductionCandidate(

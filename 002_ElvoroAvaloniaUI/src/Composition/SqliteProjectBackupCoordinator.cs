@@ -150,7 +150,7 @@ internal sealed class SqliteProjectBackupCoordinator
                 return false;
             }
 
-            await CreateBackupAsync(session, verifiedAssets, ProjectBackupReason.CleanClose, cancellationToken)
+            await CreateBackupAsync(session, verifiedAssets, ProjectBackupReason.Close, cancellationToken)
                 .ConfigureAwait(false);
             return true;
         }

@@ -106,8 +106,7 @@ public sealed class WindowFactory : IWindowFactory
             host,
             primary ? (() => session.AdoptHistory(host.ExportHistory())) : null,
             primary ? (side => session.Slot.MoveTo(DockedEditorPanel.TagPeek, side)) : null,
-            primary ? session.Slot : null,
-            emptyHistoryPlaceholder: false);
+            primary ? session.Slot : null);
 
         // Width and height are applied only with an explicit position; without one the window
         // keeps its default size and startup location.

@@ -222,8 +222,9 @@ internal sealed class WriterService : IWriterService, IDisposable
         // service-specific wiring.
         window.AttachSceneSwitch(_switchService);
         window.AttachTimelineScope(Workspace, TimelineManager, Library?.SelectedTimeline);
-        // The redock target takes the opposite of the current fullscreen mode.
-        window.AttachRedock(EditSession, dockFullscreen: !fullscreen);
+        // Dragging to a screen edge docks the scene only for a windowed writer; a fullscreen one
+        // has no edge to drag to.
+        window.AttachRedock(EditSession, edgeDocking: !fullscreen);
 
         // Claim comes last so a throw during attachment leaves no entry for a half-built window.
         Claim(sceneId, window);

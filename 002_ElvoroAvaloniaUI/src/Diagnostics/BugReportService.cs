@@ -71,9 +71,9 @@ public sealed class BugReportService
         // or transport exceptions propagate to the caller.
         var result = await _licenseService.SubmitBugReportAsync(request, cancellationToken).ConfigureAwait(false);
 
-        // Delivered with a null response counts as failure, so Succeeded always implies a ReportId
+        // A delivered report with a null response counts as failure, so Succeeded always implies a ReportId
         // from the server.
-        return result.TransportStatus == LicenseTransportStatus.Delivered && result.Response != null
+        return result.TransportStatus == LicenseTransportStatus.Ok && result.Response != null
             ? new BugReportSubmitResult(true, result.Response.ReportId)
             : new BugReportSubmitResult(false, null);
     }
@@ -94,7 +94,7 @@ public sealed class BugReportService
 
 /// <summary>Result of a <see cref="BugReportService.SubmitAsync"/> call, for a thin UI caller.</summary>
 /// <param name="Succeeded">
-/// <c>true</c> only for <c>LicenseTransportStatus.Delivered</c> with a
+/// <c>true</c> only for <c>LicenseTransportStatus.Ok</c> with a
 /// non-null parsed response.
 /// </param>
 /// <param name="ReportId">The server's assigned report identifier; <c>null</c>

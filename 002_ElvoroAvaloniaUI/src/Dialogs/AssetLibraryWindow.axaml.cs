@@ -17,6 +17,7 @@ using Elvoro.AvaloniaUI.Shared.Controls;
 using Elvoro.AvaloniaUI.Shared.Media;
 using Elvoro.AvaloniaUI.Shared.Media.Phosphor;
 using Elvoro.Rendering.Media.Phosphor;
+using PhosphorGlyphs = Elvoro.AvaloniaUI.Shared.Media.Phosphor.PhosphorGlyphs;
 
 namespace Elvoro.AvaloniaUI.Dialogs;
 

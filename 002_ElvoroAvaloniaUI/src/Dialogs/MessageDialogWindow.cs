@@ -15,7 +15,7 @@ namespace Elvoro.AvaloniaUI.Dialogs;
 /// Modal message box; callers call Initialize before showing it, then read the returned
 /// MessageResult and PromptText.
 /// </summary>
-public class MessageDialogWindow : Window
+public partial class MessageDialogWindow : Window
 {
     private readonly Button? _cancelButton;
     private readonly SelectableTextBlock _bodyText;
@@ -112,8 +112,4 @@ public class MessageDialogWindow : Window
         return this.FindControl<T>(name) ?? throw new InvalidOperationException($"{name} was not found in MessageDialogWindow.");
     }
 
-    private void InitializeComponent()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
 }

@@ -81,6 +81,9 @@ internal sealed partial record NewProjectChoice(
         ? string.Join('\n', ManuscriptImportRules.RulesFor(format).Select(rule => "•  " + rule))
         : string.Empty;
 
+    /// <summary>Whether the choice imports a manuscript or a Scrivener project rather than starting fresh.</summary>
+    public bool IsImport => Selection.IsManuscriptImport || Selection.IsScrivenerImport;
+
     /// <summary>Says where an imported manuscript will land.</summary>
     public string ImportDestination => IsImport ? ManuscriptImportRules.Destination : string.Empty;
 

@@ -270,11 +270,11 @@ public sealed class AtmosphereController : IDisposable
         var pointerOverChrome = _pointerOverFadeTarget[0];
         var pointerOverRestOfSurface = _pointerOverFadeTarget.Skip(1).Any(over => over);
         var chromeOpen = FullscreenChromeAutoHide.ShouldShowChrome(
-            chromeAutoHides: true,
-            hostForcesVisible: _focusModeActive,
+            isFullscreen: true,
+            focusModeActive: _focusModeActive,
             openPopupCount: _openPopupCount,
             pointerOverChrome: pointerOverChrome,
-            pointerOverRestOfSurface: pointerOverRestOfSurface);
+            pointerOverToolsRow: pointerOverRestOfSurface);
         var opacity = chromeOpen ? 1.0 : 0.0;
         // Comparing against the chrome's opacity alone works because every target is always set to
         // the same value together.
@@ -382,8 +382,8 @@ public sealed class AtmosphereController : IDisposable
             return;
 
         var intensity = (float)value;
-        _surface.BackgroundEffect.SetIntensity(intensity);
-        _surface.ForegroundEffect.SetIntensity(intensity);
+        ((IAmbientPlacement)_surface.BackgroundEffect).SetIntensity(intensity);
+        ((IAmbientPlacement)_surface.ForegroundEffect).SetIntensity(intensity);
     }
 
     /// <summary>

@@ -25,9 +25,6 @@ namespace Elvoro.AvaloniaUI.Formatting;
 public partial class FormattingToolbar : UserControl
 {
     private static readonly Microsoft.Extensions.Logging.ILogger<FormattingToolbar> Log = AppLogging.CreateLoggerSafe<FormattingToolbar>();
-    // The editor this toolbar drives. DI-free seam: the embedder sets it (overridable per §6.21.2).
-    public static readonly StyledProperty<TextEditor?> TargetProperty =
-        AvaloniaProperty.Register<FormattingToolbar, TextEditor?>(nameof(Target));
 
     // Screenplay blocks — one handler per kind (like Scene Break), each routed through the style menu.
     private void OnSceneBreakClick(object? sender, RoutedEventArgs e) =>
@@ -85,7 +82,7 @@ public partial class FormattingToolbar : UserControl
     private void OnAlignRightClick(object? sender, RoutedEventArgs e) =>
         ApplyAlign(editor => editor.SetAlignment(FormatKind.AlignRight));
     private void OnAlignJustifyClick(object? sender, RoutedEventArgs e) =>
-        ApplyAlign(editor => editor.SetAlignment(FormatKind.Justify));
+        ApplyAlign(editor => editor.SetAlignment(FormatKind.AlignJustify));
 
     // Paragraph-style kinds collapse to label+chevron, so their commands close the style menu
     // flyout after routing.

@@ -94,7 +94,7 @@ public partial class FormattingToolbar : UserControl
             () => _colorMemory.Changed -= OnColorMemoryChanged);
     }
 
-    private VisualCore.Text.FormatKind _lastListKind = VisualCore.Text.FormatKind.BulletList;
+    private VisualCore.Text.FormatKind _lastListKind = VisualCore.Text.FormatKind.Bullet;
 
     private void OnColorMemoryChanged()
     {
@@ -257,9 +257,9 @@ public partial class FormattingToolbar : UserControl
     private static string StyleLabelFor(VisualCore.Text.FormatKind? kind) => kind switch
     {
         VisualCore.Text.FormatKind.Title => "Title",
-        VisualCore.Text.FormatKind.Header1 => "Heading 1",
-        VisualCore.Text.FormatKind.Header2 => "Heading 2",
-        VisualCore.Text.FormatKind.Header3 => "Heading 3",
+        VisualCore.Text.FormatKind.Heading1 => "Heading 1",
+        VisualCore.Text.FormatKind.Heading2 => "Heading 2",
+        VisualCore.Text.FormatKind.Heading3 => "Heading 3",
         VisualCore.Text.FormatKind.SceneBreak => "Scene break",
         VisualCore.Text.FormatKind.SceneHeading => "Scene Heading",
         VisualCore.Text.FormatKind.ScreenAction => "Action",
@@ -314,9 +314,9 @@ public partial class FormattingToolbar : UserControl
         // StyleLabelFor.
         SetActive(BodyButton, kind is null);
         SetActive(TitleButton, kind == VisualCore.Text.FormatKind.Title);
-        SetActive(Header1Button, kind == VisualCore.Text.FormatKind.Header1);
-        SetActive(Header2Button, kind == VisualCore.Text.FormatKind.Header2);
-        SetActive(Header3Button, kind == VisualCore.Text.FormatKind.Header3);
+        SetActive(Header1Button, kind == VisualCore.Text.FormatKind.Heading1);
+        SetActive(Header2Button, kind == VisualCore.Text.FormatKind.Heading2);
+        SetActive(Header3Button, kind == VisualCore.Text.FormatKind.Heading3);
         SetActive(SceneBreakButton, kind == VisualCore.Text.FormatKind.SceneBreak);
         SetActive(SceneHeadingButton, kind == VisualCore.Text.FormatKind.SceneHeading);
         SetActive(ScreenActionButton, kind == VisualCore.Text.FormatKind.ScreenAction);
@@ -326,8 +326,8 @@ public partial class FormattingToolbar : UserControl
         SetActive(TransitionButton, kind == VisualCore.Text.FormatKind.Transition);
 
         var listKind = state.ListKind;
-        var bulletActive = listKind == VisualCore.Text.FormatKind.BulletList;
-        var numberedActive = listKind == VisualCore.Text.FormatKind.NumberedList;
+        var bulletActive = listKind == VisualCore.Text.FormatKind.Bullet;
+        var numberedActive = listKind == VisualCore.Text.FormatKind.Numbered;
         SetActive(BulletButton, bulletActive);
         SetActive(NumberedButton, numberedActive);
         // The list flyout button lights for either list kind, mirroring the alignment flyout.
@@ -462,16 +462,16 @@ public partial class FormattingToolbar : UserControl
 
     private void OnHeader1Click(object? sender, RoutedEventArgs e)
     {
-        ApplyStyle(editor => editor.SetParagraphFormat(VisualCore.Text.FormatKind.Header1));
+        ApplyStyle(editor => editor.SetParagraphFormat(VisualCore.Text.FormatKind.Heading1));
     }
 
     private void OnHeader2Click(object? sender, RoutedEventArgs e)
     {
-        ApplyStyle(editor => editor.SetParagraphFormat(VisualCore.Text.FormatKind.Header2));
+        ApplyStyle(editor => editor.SetParagraphFormat(VisualCore.Text.FormatKind.Heading2));
     }
 
     private void OnHeader3Click(object? sender, RoutedEventArgs e)
     {
-        ApplyStyle(editor => editor.SetParagraphFormat(VisualCore.Text.FormatKind.Header3));
+        ApplyStyle(editor => editor.SetParagraphFormat(VisualCore.Text.FormatKind.Heading3));
     }
 }

@@ -1,6 +1,4 @@
 using Avalonia.Controls;
-using Elvoro.AppDomain.Guidance;
-using Elvoro.AppDomain.Guidance.Models;
 
 namespace Elvoro.AvaloniaUI.Guidance;
 

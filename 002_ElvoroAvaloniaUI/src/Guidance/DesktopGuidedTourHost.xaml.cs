@@ -7,8 +7,6 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
-using Elvoro.AppDomain.Tours;
-using Elvoro.AvaloniaUI.Models;
 
 namespace Elvoro.AvaloniaUI.Guidance
 {
@@ -32,11 +30,6 @@ namespace Elvoro.AvaloniaUI.Guidance
         public DesktopGuidedTourHost()
         {
             InitializeComponent();
-            // The event may be raised off the UI thread, so the handler is queued onto the UI
-            // thread before it touches any controls.
-            FlowsViewModel.TourStateChanged += (_, _) => Dispatcher.UIThread.Post(OnTourStateChanged);
-            // Refreshing on Loaded covers state that changed before the control was shown.
-            Loaded += (_, _) => Refresh();
         }
 
         /// <summary>Builds the selection marker: a dot followed by the step

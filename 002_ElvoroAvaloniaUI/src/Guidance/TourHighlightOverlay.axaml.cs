@@ -15,6 +15,8 @@ using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace Elvoro.AvaloniaUI.Guidance;
 
+using Canvas = Avalonia.Controls.Canvas;
+
 /// <summary>
 /// An advisory overlay above the main area. It draws only the "you are here"
 /// highlight for the guided tour, which stays inside the canvas.

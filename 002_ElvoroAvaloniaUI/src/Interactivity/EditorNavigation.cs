@@ -99,6 +99,31 @@ public sealed partial class EditorNavigation : AvaloniaObject
         }
     }
 
+    /// <summary>
+    /// Raises the navigation for the clicked button's id: the tag first, then the scene, then the
+    /// note. A button under a container that switched <see cref="IsEnabledProperty"/> off raises nothing.
+    /// </summary>
+    private static void OnNavigationButtonClick(object? sender, RoutedEventArgs e)
+    {
+        if (sender is not Button button || !GetIsEnabled(button))
+        {
+            return;
+        }
+
+        if (GetTagId(button) is { } tagId)
+        {
+            RaiseTag(button, tagId);
+        }
+        else if (GetSceneId(button) is { } sceneId)
+        {
+            RaiseScene(button, sceneId);
+        }
+        else if (GetNoteId(button) is { } noteId)
+        {
+            RaiseNote(button, noteId);
+        }
+    }
+
     public static void RaiseTag(Interactive source, Guid tagId)
     {
         ArgumentNullException.ThrowIfNull(source);

@@ -98,7 +98,7 @@ public sealed partial class ActivationViewModel : ViewModelBase
 
             // A transport failure and a missing response body get the same text as
             // ServerUnavailable during activation.
-            if (result.TransportStatus != LicenseTransportStatus.Success || result.Response is null)
+            if (result.TransportStatus != LicenseTransportStatus.Ok || result.Response is null)
             {
                 UpgradeStatusMessage = "Can't reach the license server. Check your connection and try again.";
                 return;
@@ -158,7 +158,7 @@ public sealed partial class ActivationViewModel : ViewModelBase
     {
         switch (result.Outcome)
         {
-            case ActivationOutcome.Success:
+            case ActivationOutcome.Active:
                 StatusIsError = false;
                 StatusMessage = "Activated.";
                 // This runs while IsBusy is still true. A handler that throws lands in the catch
@@ -166,7 +166,7 @@ public sealed partial class ActivationViewModel : ViewModelBase
                 Activated?.Invoke();
                 break;
 
-            case ActivationOutcome.InvalidKey:
+            case ActivationOutcome.Invalid:
                 StatusIsError = true;
                 StatusMessage = "That license key isn't recognized. Double-check it and try again.";
                 break;
@@ -176,7 +176,7 @@ public sealed partial class ActivationViewModel : ViewModelBase
                 StatusMessage = "This license has been revoked. Reset your activations at the website's /license page.";
                 break;
 
-            case ActivationOutcome.SlotLimitReached:
+            case ActivationOutcome.SlotsExhausted:
                 StatusIsError = true;
                 // With ActiveSlots 3 and MaxSlots 3 this reads "already has 3 of 3 machines
                 // activated."
@@ -185,24 +185,24 @@ public sealed partial class ActivationViewModel : ViewModelBase
                     "Reset your activations at the website's /license page.";
                 break;
 
-            case ActivationOutcome.ServerUnavailable:
+            case ActivationOutcome.Offline:
                 StatusIsError = true;
                 StatusMessage = "Can't reach the license server. Check your connection and try again.";
                 break;
 
-            case ActivationOutcome.InvalidResponse:
+            case ActivationOutcome.Untrusted:
                 StatusIsError = true;
                 StatusMessage = "The license server's response couldn't be verified. Please try again.";
                 break;
 
-            case ActivationOutcome.PersistenceFailed:
+            case ActivationOutcome.NotPersisted:
                 StatusIsError = true;
                 StatusMessage =
                     "Activated on the server, but this device couldn't save the license locally. " +
                     "Elvoro will ask you to activate again the next time it starts.";
                 break;
 
-            case ActivationOutcome.MajorVersionNotCovered:
+            case ActivationOutcome.EditionUpgradeRequired:
                 StatusIsError = true;
                 // IssuedMajor 2 gives "major edition 2"; null gives "major edition an older
                 // edition".

@@ -4,9 +4,9 @@ using Avalonia.Markup.Xaml;
 namespace Elvoro.AvaloniaUI.Licensing;
 
 /// <summary>Standalone shell for installations with no valid license: shares and exports.</summary>
-public sealed class ExportOnlyWindow : Window
+public sealed partial class ExportOnlyWindow : Window
 {
-        public ExportOnlyWindow(ExportOnlyWindowViewModel viewModel)
+    public ExportOnlyWindow(ExportOnlyWindowViewModel viewModel)
     {
         ArgumentNullException.ThrowIfNull(viewModel);
         InitializeComponent();
@@ -25,8 +25,4 @@ public sealed class ExportOnlyWindow : Window
         }
     }
 
-    private void InitializeComponent()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
 }

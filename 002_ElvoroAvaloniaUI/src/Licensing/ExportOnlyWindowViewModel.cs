@@ -26,26 +26,26 @@ public sealed partial class ExportOnlyWindowViewModel : Shell.ViewModelBase
     public ExportOnlyWindowViewModel(
         Shell.MainWindowViewModel shell,
         LicenseService licenseService,
-        LicenseStartupStatus startupStatus = LicenseStartupStatus.ExportOnlyUnactivated)
+        LicenseStartupStatus startupStatus = LicenseStartupStatus.NeedsActivation)
     {
         Shell = shell ?? throw new ArgumentNullException(nameof(shell));
         _licenseService = licenseService ?? throw new ArgumentNullException(nameof(licenseService));
-        Shell.ShowStartupLanding(startWelcome: false);
+        Shell.ShowStartupLanding(showTutorial: false);
         Activation = new ActivationViewModel(licenseService);
 
-        IsEditionUpgradeRequired = startupStatus == LicenseStartupStatus.ExportOnlyEditionUpgradeRequired;
+        IsEditionUpgradeRequired = startupStatus == LicenseStartupStatus.EditionUpgradeRequired;
         SupportedEditionMajor = IsEditionUpgradeRequired
             ? licenseService.CurrentState.IssuedMajor
             : null;
         // Verification is also required whenever an edition upgrade is required, so the upgrade
         // message takes priority in the wording below.
-        IsVerificationRequired = startupStatus == LicenseStartupStatus.ExportOnlyVerificationPending
+        IsVerificationRequired = startupStatus == LicenseStartupStatus.RequiresConnection
             || IsEditionUpgradeRequired
             || licenseService.IsReconciliationPending;
         // A trial is offered only from the plain unactivated state, and never after a trial has
         // been recorded or forfeited by revocation.
         CanStartTrial = licenseService.FreeTrialsEnabled &&
-            startupStatus == LicenseStartupStatus.ExportOnlyUnactivated &&
+            startupStatus == LicenseStartupStatus.NeedsActivation &&
             !licenseService.HasRecordedTrial() &&
             !licenseService.CurrentState.TrialForfeitedByRevocation;
         FloorIdentityMessage = IsEditionUpgradeRequired
@@ -114,9 +114,9 @@ public sealed partial class ExportOnlyWindowViewModel : Shell.ViewModelBase
     private async Task RetryVerificationAsync()
     {
         LicenseStartupStatus status = await _licenseService.EvaluateStartupAsync();
-        // A trial that has ended still counts as a settled startup outcome, so it dismisses this
-        // screen just as a full license does.
-        if (status is LicenseStartupStatus.FullMajor or LicenseStartupStatus.ExportOnlyTrialEnded)
+        // Only a status that opens the full app (a license or a running trial) dismisses this
+        // screen.
+        if (status is LicenseStartupStatus.Licensed or LicenseStartupStatus.TrialActive)
         {
             CompleteHandoff();
             return;
@@ -125,8 +125,8 @@ public sealed partial class ExportOnlyWindowViewModel : Shell.ViewModelBase
         // Exhausted handoff slots are checked first, so a slot limit is reported even when the
         // status is an edition upgrade.
         VerificationStatusMessage = _licenseService.HandoffSlotsExhausted is { } slots
-            ? $"This upgrade key already has {slots.Current} of {slots.Max} machines activated. Reset your activations at the website's /license page."
-            : status == LicenseStartupStatus.ExportOnlyEditionUpgradeRequired
+            ? $"This upgrade key already has {slots.ActiveSlots} of {slots.MaxSlots} machines activated. Reset your activations at the website's /license page."
+            : status == LicenseStartupStatus.EditionUpgradeRequired
                 ? $"This key needs a major-version upgrade before Elvoro {ProductEdition.CurrentMajor} can unlock writing."
             : "Elvoro still couldn't verify this license. Check your connection and try again.";
     }
@@ -140,7 +140,7 @@ public sealed partial class ExportOnlyWindowViewModel : Shell.ViewModelBase
         CanStartTrial = _licenseService.FreeTrialsEnabled &&
             !_licenseService.HasRecordedTrial() &&
             !_licenseService.CurrentState.TrialForfeitedByRevocation;
-        if (status == LicenseStartupStatus.FullMajor)
+        if (status is LicenseStartupStatus.Licensed or LicenseStartupStatus.TrialActive)
         {
             CompleteHandoff();
             return;
@@ -175,7 +175,7 @@ public sealed partial class ExportOnlyWindowViewModel : Shell.ViewModelBase
             // at once.
             await Task.Delay(LicenseService.PendingNetworkRetryInterval);
             LicenseStartupStatus status = await _licenseService.EvaluateStartupAsync();
-            if (status is LicenseStartupStatus.FullMajor or LicenseStartupStatus.ExportOnlyTrialEnded)
+            if (status is LicenseStartupStatus.Licensed or LicenseStartupStatus.TrialActive)
             {
                 CompleteHandoff();
                 return;

@@ -67,11 +67,11 @@ public sealed partial class LicenseSettingsSectionViewModel : ViewModelBase
     public void Refresh()
     {
         LicenseStartupStatus status = _licenseService.EvaluateStartup();
-        // Any status other than Ok or UpgradeRequired displays as not activated.
+        // Any status other than Licensed or EditionUpgradeRequired displays as not activated.
         StatusText = status switch
         {
-            LicenseStartupStatus.Ok => "Active",
-            LicenseStartupStatus.UpgradeRequired => "Upgrade required",
+            LicenseStartupStatus.Licensed => "Active",
+            LicenseStartupStatus.EditionUpgradeRequired => "Upgrade required",
             _ => "Not activated",
         };
 
@@ -93,13 +93,13 @@ public sealed partial class LicenseSettingsSectionViewModel : ViewModelBase
             // properties.
             ProductUpdateResult result = await _licenseService.CheckForProductUpdateAsync().ConfigureAwait(true);
             // At most one of these flags is true; up to date and failed checks clear both.
-            IsCurrentEditionUpdateAvailable = result.Outcome == ProductUpdateOutcome.CurrentEditionUpdate;
+            IsCurrentEditionUpdateAvailable = result.Outcome == ProductUpdateOutcome.UpdateAvailable;
             IsMajorUpgradeAvailable = result.Outcome == ProductUpdateOutcome.MajorUpgradeAvailable;
             UpdateStatusText = result.Outcome switch
             {
-                ProductUpdateOutcome.UpToDate =>
+                ProductUpdateOutcome.Current =>
                     $"You're up to date. Elvoro {ProductEdition.CurrentVersion} is current.",
-                ProductUpdateOutcome.CurrentEditionUpdate =>
+                ProductUpdateOutcome.UpdateAvailable =>
                     $"Elvoro {result.CurrentVersion} is available for your current major edition.",
                 ProductUpdateOutcome.MajorUpgradeAvailable =>
                     $"Elvoro {result.CurrentVersion} is a new major edition. Upgrade this license, or keep using major {ProductEdition.CurrentMajor}.",

@@ -12,7 +12,7 @@ namespace Elvoro.AvaloniaUI.Mvvm
         /// Keys must be unique among the view models; a duplicate key leaves only the last one in
         /// the lookup and the others are removed from the end.
         /// </summary>
-        public static void ReconcileById<TModel, TVm, TKey>(ObservableCollection<TVm> vms, IReadOnlyList<TModel> models, Func<TModel, TKey> modelKey, Func<TVm, TKey> vmKey, Func<TModel, TVm> create, Func<TModel, TVm, TVm>? update = null)
+        public static void ReconcileById<TModel, TVm, TKey>(this ObservableCollection<TVm> vms, IReadOnlyList<TModel> models, Func<TModel, TKey> modelKey, Func<TVm, TKey> vmKey, Func<TModel, TVm> create, Func<TModel, TVm, TVm>? update = null)
             where TKey : notnull
         {
             var existingByKey = new Dictionary<TKey, TVm>(vms.Count);
@@ -62,7 +62,7 @@ namespace Elvoro.AvaloniaUI.Mvvm
         /// Items are matched by Equals; a target holding the same item twice gets a second copy
         /// inserted.
         /// </summary>
-        public static void SyncInPlace<T>(ObservableCollection<T> collection, IReadOnlyList<T> target)
+        public static void SyncInPlace<T>(this ObservableCollection<T> collection, IReadOnlyList<T> target)
         {
             var wanted = new HashSet<T>(target);
             // Walks backwards so removals do not shift indices still to be visited.

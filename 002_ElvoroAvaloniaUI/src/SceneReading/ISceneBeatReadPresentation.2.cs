@@ -2,7 +2,7 @@ using Elvoro.VisualCore.Text;
 
 namespace Elvoro.AvaloniaUI.SceneReading;
 
-public interface ISceneBeatReadPresentation
+public partial interface ISceneBeatReadPresentation
 {
     string Title { get; }
     /// <summary>
@@ -16,9 +16,4 @@ public interface ISceneBeatReadPresentation
     IReadOnlyList<FormatRun> DescriptionRuns { get; }
     IReadOnlyList<AnnotationHoverSpan> DescriptionAnnotations { get; }
     IEnumerable<ISceneTagGroupReadPresentation> TagGroups { get; }
-    /// <summary>
-    /// Lets the view hide the relations list when empty.
-    /// </summary>
-    bool HasRelations { get; }
-    IEnumerable<ISceneRelationReadPresentation> Relations { get; }
 }

@@ -4,7 +4,7 @@ namespace Elvoro.AvaloniaUI.SceneReading;
 
 /// <summary>One consequence of a scene read as the consequence card binds it: kind name / colour,
 /// its subjects (first and second of a pair, or the full list), its scale and its text.</summary>
-public interface ISceneConsequenceReadPresentation
+public partial interface ISceneConsequenceReadPresentation
 {
     string? KindColorHex { get; }
 

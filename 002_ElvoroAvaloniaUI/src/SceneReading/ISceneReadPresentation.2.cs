@@ -6,10 +6,9 @@ using Elvoro.Rendering.Media.Phosphor;
 
 namespace Elvoro.AvaloniaUI.SceneReading;
 
-public interface ISceneReadPresentation
+public partial interface ISceneReadPresentation
 {
     string Title { get; }
-    ISettingsService Settings { get; }
     /// <summary>
     /// False hides the POV, on-screen and status overview block.
     /// </summary>
@@ -35,12 +34,6 @@ public interface ISceneReadPresentation
     IEnumerable<ISceneMarkerReadPresentation> Markers { get; }
     bool HasAttachedNotes { get; }
     IEnumerable<ISceneAttachedNoteReadPresentation> AttachedNotes { get; }
-    string ManuscriptText { get; }
-    /// <summary>
-    /// Runs and annotation spans index into ManuscriptText.
-    /// </summary>
-    IReadOnlyList<FormatRun> ManuscriptRuns { get; }
-    IReadOnlyList<AnnotationHoverSpan> ManuscriptAnnotations { get; }
     /// <summary>Resolves a hovered inline-annotation anchor's entity to a display
     /// preview, keyed by its inline-annotation kind's own id and entity id: a
     /// comment's card or a write flag's note. Resolution needs the full project
@@ -51,6 +44,4 @@ public interface ISceneReadPresentation
     /// Beats in outline order.
     /// </summary>
     IEnumerable<ISceneBeatReadPresentation> Beats { get; }
-    bool HasConsequences { get; }
-    IEnumerable<ISceneConsequenceReadPresentation> Consequences { get; }
 }

@@ -6,7 +6,7 @@ namespace Elvoro.AvaloniaUI.SceneReading;
 
 /// <summary>A scene read as the scene panel binds it: its consequences and its manuscript — the
 /// prose as plain text plus its formatting runs and hover annotations.</summary>
-public interface ISceneReadPresentation
+public partial interface ISceneReadPresentation
 {
     bool HasConsequences { get; }
 

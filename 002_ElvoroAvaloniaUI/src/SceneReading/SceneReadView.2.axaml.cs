@@ -14,8 +14,6 @@ using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using global::Elvoro.AppDomain.GlobalSupport;
 using global::Elvoro.AvaloniaUI.Library.Converters;
-using global::Elvoro.AvaloniaUI.Native.Services;
-using global::Elvoro.AvaloniaUI.Sessions;
 using global::Elvoro.AvaloniaUI.Shared.Controls;
 using global::Elvoro.Core;
 using global::Elvoro.Rendering.Media.Phosphor;
@@ -46,10 +44,10 @@ public partial class SceneReadView : UserControl
     /// </summary>
     private static Control CreateTagReference() => new TagReference
     {
-        [!TagReference.TagNameProperty] = new Binding(nameof(ISceneTagReadPresentation.DisplayName)),
+        [!TagReference.TagNameProperty] = new Binding(nameof(ISceneTagReadPresentation.Name)),
         [!TagReference.ColorHexProperty] = new Binding(nameof(ISceneTagReadPresentation.ColorHex)),
         [!TagReference.IconImageProperty] = new Binding(nameof(ISceneTagReadPresentation.IconImage)),
-        [!TagReference.IconGlyphProperty] = new Binding(nameof(ISceneTagReadPresentation.Icon)),
+        [!TagReference.IconGlyphProperty] = new Binding(nameof(ISceneTagReadPresentation.IconGlyph)),
         [!TagReference.IconWeightProperty] = new Binding(nameof(ISceneTagReadPresentation.IconWeight)),
     };
 

@@ -19,27 +19,28 @@ public partial class SceneReadView : UserControl
     private Control BuildSceneHeader()
     {
         var heading = new TextBlock();
-        heading.Bind(TextBlock.TextProperty, new Binding("Heading"));
+        heading.Bind(TextBlock.TextProperty, new Binding("Title"));
         heading.Classes.Add("header-page");
         heading.TextWrapping = TextWrapping.Wrap;
-        // The heading and the placeholder bind to opposite values of IsUntitled, so exactly one of
+        // The heading and the placeholder bind to opposite values of TitleIsBlank, so exactly one of
         // them shows inside the shared Panel.
-        heading.Bind(Visual.IsVisibleProperty, new Binding("!IsUntitled"));
+        heading.Bind(Visual.IsVisibleProperty, new Binding("!TitleIsBlank"));
 
         var untitled = new TextBlock { Text = "Untitled beat" };
         untitled.Classes.Add("empty-state");
         untitled.FontStyle = FontStyle.Italic;
-        untitled.Bind(Visual.IsVisibleProperty, new Binding("IsUntitled"));
+        untitled.Bind(Visual.IsVisibleProperty, new Binding("TitleIsBlank"));
 
         var headingPanel = new Panel();
         headingPanel.Children.Add(heading);
         headingPanel.Children.Add(untitled);
 
-        // The title is annotated text: the formatted view carries the runs and the annotation spans.
+        // The description is annotated text: the formatted view carries the runs and the annotation
+        // spans.
         var titleView = new FormattedTextView();
-        titleView.Bind(FormattedTextView.TextProperty, new Binding("Title"));
-        titleView.Bind(FormattedTextView.RunsProperty, new Binding("TitleRuns"));
-        titleView.Bind(FormattedTextView.AnnotationsProperty, new Binding("TitleAnnotations"));
+        titleView.Bind(FormattedTextView.TextProperty, new Binding("DescriptionText"));
+        titleView.Bind(FormattedTextView.RunsProperty, new Binding("DescriptionRuns"));
+        titleView.Bind(FormattedTextView.AnnotationsProperty, new Binding("DescriptionAnnotations"));
 
         var tagsLabel = new TextBlock();
         tagsLabel.Classes.Add("micro-label");
@@ -55,7 +56,7 @@ public partial class SceneReadView : UserControl
         var relationships = new StackPanel { Spacing = 3 };
         // The whole block, label included, collapses when HasRelationships is false, so no bare
         // "RELATIONSHIPS" heading appears on its own.
-        relationships.Bind(Visual.IsVisibleProperty, new Binding("HasRelationships"));
+        relationships.Bind(Visual.IsVisibleProperty, new Binding("HasRelations"));
 
         var relationshipsLabel = new TextBlock();
         relationshipsLabel.Classes.Add("micro-label");
@@ -63,7 +64,7 @@ public partial class SceneReadView : UserControl
         relationships.Children.Add(relationshipsLabel);
 
         var relationItems = new ItemsControl();
-        relationItems.Bind(ItemsControl.ItemsSourceProperty, new Binding("Relationships"));
+        relationItems.Bind(ItemsControl.ItemsSourceProperty, new Binding("Relations"));
         // The wrap panel has to be set before items arrive to avoid a relayout from the default
         // panel.
         UseWrapItemsPanel(relationItems);

@@ -17,25 +17,11 @@ using AvaloniaEdit.Highlighting.Xshd;
 using AvaloniaEdit.Rendering;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using Elvoro.AppDomain.Files;
 using Elvoro.AppDomain.GlobalSupport;
-using Elvoro.AppDomain.Interactivity;
-using Elvoro.AppDomain.Localization;
-using Elvoro.AppDomain.Services;
-using Elvoro.AppDomain.Timeline;
-using Elvoro.AppDomain.Timeline.Specializations;
-using Elvoro.AppDomain.Timeline.Structures;
-using Elvoro.AppDomain.Timeline.Structures.Collections;
-using Elvoro.AppDomain.Timeline.Structures.Expressions;
 using Elvoro.AvaloniaUI.Interactivity;
-using Elvoro.AvaloniaUI.Shared.Commands;
 using Elvoro.AvaloniaUI.Shared.Controls;
-using Elvoro.AvaloniaUI.Shared.Controls.Overlays;
-using Elvoro.AvaloniaUI.Shared.Rendering;
 using AssetKindS = Elvoro.AppDomain.GlobalSupport.Structures.AssetKind;
 using System.Threading.Tasks;
-using Elvoro.Commands.Lifecycle;
-using Elvoro.Persistence.Serialization;
 
 namespace Elvoro.AvaloniaUI.SceneReading;
 

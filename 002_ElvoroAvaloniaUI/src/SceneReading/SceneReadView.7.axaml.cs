@@ -1,7 +1,5 @@
 using Avalonia.Controls;
 using CommunityToolkit.Mvvm.ComponentModel;
-using Elvoro.AvaloniaUI.Scenes;
-using Elvoro.AvaloniaUI.SceneReading.SessionTagReads;
 
 namespace Elvoro.AvaloniaUI.SceneReading
 {

@@ -11,13 +11,8 @@ using Avalonia.Media;
 using Elvoro.AppDomain.Settings;
 using Elvoro.AvaloniaUI.Guidance;
 using Elvoro.AvaloniaUI.Interactivity;
-using Elvoro.AvaloniaUI.Reading;
 using Elvoro.AvaloniaUI.Shared.Controls;
 using Elvoro.AvaloniaUI.Text.Rendering;
-using Elvoro.AvaloniaUI.ViewBuilding.Manuscripts;
-using Elvoro.AvaloniaUI.ViewBuilding.Scenes;
-using Elvoro.Presentation.Manuscripts;
-using Elvoro.Presentation.Scenes;
 using Elvoro.VisualCore.Text;
 
 namespace Elvoro.AvaloniaUI.SceneReading;
@@ -33,7 +28,7 @@ public partial class SceneReadView : Avalonia.Controls.UserControl {
         var nameScope = new NameScope();
         Name = "SceneReadRoot";
         nameScope.Register("SceneReadRoot", this);
-        ((ResourceDictionary)Resources).AddDeferred("ConsequenceSubjectChip", _ => CreateConsequenceSubjectChip());
+        ((ResourceDictionary)Resources).AddDeferred("ConsequenceSubjectChip", _ => CreateTagTemplate());
 
         var host = new ReadSurfaceScrollHost
         {
@@ -79,9 +74,9 @@ public partial class SceneReadView : Avalonia.Controls.UserControl {
         header.Children.Add(title);
 
         // Exactly one of these two icons is visible, because the second binds to the negation of
-        // IsOnScreen. Both share one tooltip label.
-        header.Children.Add(CreateHeaderScreenIcon("IconOnScreen", "IsOnScreen"));
-        header.Children.Add(CreateHeaderScreenIcon("IconOffScreen", "!IsOnScreen"));
+        // OnScreen. Both share one tooltip label.
+        header.Children.Add(CreateHeaderScreenIcon("IconOnScreen", "OnScreen"));
+        header.Children.Add(CreateHeaderScreenIcon("IconOffScreen", "!OnScreen"));
         return header;
     }
 
@@ -98,7 +93,7 @@ public partial class SceneReadView : Avalonia.Controls.UserControl {
         BindResource(icon, PhosphorIcon.IconProperty, iconKey);
         BindResource(icon, PhosphorIcon.ForegroundProperty, "TextFillColorSecondaryBrush");
         icon.Bind(IsVisibleProperty, new Binding(visibilityPath));
-        icon.Bind(ToolTip.TipProperty, new Binding("OnScreenLabel"));
+        icon.Bind(ToolTip.TipProperty, new Binding("OnScreenText"));
         return icon;
     }
 
@@ -175,11 +170,11 @@ public partial class SceneReadView : Avalonia.Controls.UserControl {
         section.Children.Add(CreateLabel("header-section", "OVERVIEW"));
 
         var overview = new StackPanel { Spacing = 8 };
-        // HasOverview hides the whole overview block. Each field inside also hides itself when its
+        // HasOverviewMetadata hides the whole overview block. Each field inside also hides itself when its
         // text is null or empty.
-        overview.Bind(IsVisibleProperty, new Binding("HasOverview"));
-        overview.Children.Add(CreateTextField("SUMMARY", "Summary", "lede"));
-        overview.Children.Add(CreateTextField("SCENE NOTES", "Notes", "caption"));
+        overview.Bind(IsVisibleProperty, new Binding("HasOverviewMetadata"));
+        overview.Children.Add(CreateTextField("SUMMARY", "SummaryText", "lede"));
+        overview.Children.Add(CreateTextField("SCENE NOTES", "NotesText", "caption"));
         section.Children.Add(overview);
         return section;
     }
@@ -209,7 +204,7 @@ public partial class SceneReadView : Avalonia.Controls.UserControl {
         section.Classes.Add("editor-section-stack");
         section.Children.Add(CreateLabel("header-section", "DATA"));
         section.Children.Add(BuildChips(nameScope));
-        section.Children.Add(CreateItemList("HasMarkers", "MARKERS", "IconMapPin", "Markers",
+        section.Children.Add(CreateItemList("HasAssignedMarkers", "MARKERS", "IconMapPin", "Markers",
             new FuncDataTemplate<ISceneMarkerReadPresentation>((_, _) => CreateMarkerItem())));
         section.Children.Add(CreateItemList("HasMetrics", "METRICS", "IconMetric", "Metrics",
             new FuncDataTemplate<ISceneMetricReadPresentation>((_, _) => CreateMetricItem())));
@@ -243,7 +238,7 @@ public partial class SceneReadView : Avalonia.Controls.UserControl {
         nameScope.Register("PovTagButton", button);
         button.Classes.Add("chip-button");
         button.Classes.Add("pov-color-chip");
-        button.Bind(EditorNavigation.TagIdProperty, new Binding("PovTag.Id"));
+        button.Bind(EditorNavigation.TagIdProperty, new Binding("PovTagId.Value"));
         button.Bind(IsVisibleProperty, new Binding("PovName") { Converter = StringConverters.IsNotNullOrEmpty });
 
         var content = new StackPanel
@@ -272,11 +267,11 @@ public partial class SceneReadView : Avalonia.Controls.UserControl {
             Orientation = Orientation.Horizontal,
             Spacing = 5,
         };
-        content.Children.Add(CreateChipScreenIcon("IconOnScreen", "IsOnScreen"));
-        content.Children.Add(CreateChipScreenIcon("IconOffScreen", "!IsOnScreen"));
+        content.Children.Add(CreateChipScreenIcon("IconOnScreen", "OnScreen"));
+        content.Children.Add(CreateChipScreenIcon("IconOffScreen", "!OnScreen"));
 
         var label = new TextBlock();
-        label.Bind(TextBlock.TextProperty, new Binding("OnScreenLabel"));
+        label.Bind(TextBlock.TextProperty, new Binding("OnScreenText"));
         label.Classes.Add("header-card");
         content.Children.Add(label);
 
@@ -304,7 +299,7 @@ public partial class SceneReadView : Avalonia.Controls.UserControl {
         content.Children.Add(CreateMicroLabel("STATUS"));
 
         var status = new TextBlock();
-        status.Bind(TextBlock.TextProperty, new Binding("StatusLabel"));
+        status.Bind(TextBlock.TextProperty, new Binding("StatusText"));
         status.Classes.Add("header-card");
         status.VerticalAlignment = VerticalAlignment.Center;
         content.Children.Add(status);
@@ -327,7 +322,7 @@ public partial class SceneReadView : Avalonia.Controls.UserControl {
         var beats = new StackPanel { Spacing = 10 };
         beats.Children.Add(CreateLabel("header-section", "BEATS"));
         beats.Children.Add(CreateItems("Beats",
-            new FuncTemplate<Panel?>(() => CreateBeatsPanel()),
+            new FuncTemplate<Panel?>(() => BuildItemsPanel()),
             new FuncDataTemplate<ISceneBeatReadPresentation>((_, _) => CreateBeatItem())));
         section.Children.Add(beats);
 

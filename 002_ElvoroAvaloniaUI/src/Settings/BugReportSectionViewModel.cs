@@ -63,7 +63,8 @@ public sealed partial class BugReportSectionViewModel : ViewModelBase
             BugReportSubmitResult result = await _bugReportService.SubmitAsync(
                 Summary,
                 Action,
-                Section);
+                Section,
+                CancellationToken.None);
 
             if (result.Succeeded)
             {

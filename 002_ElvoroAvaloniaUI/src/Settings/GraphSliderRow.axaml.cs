@@ -7,9 +7,7 @@ using Avalonia.Media;
 
 namespace Elvoro.AvaloniaUI.Settings;
 
-public class GraphSliderRow : UserControl {
-	[GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.0.5.0")]
-	internal global::Avalonia.Controls.UserControl Root;
+public partial class GraphSliderRow : UserControl {
 
 	public static readonly StyledProperty<string> HeadingProperty =
 		AvaloniaProperty.Register<GraphSliderRow, string>(nameof(Heading));
@@ -78,14 +76,5 @@ public class GraphSliderRow : UserControl {
 	public Thickness HeadingMargin {
 		get => GetValue(HeadingMarginProperty);
 		set => SetValue(HeadingMarginProperty, value);
-	}
-	[GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.0.5.0")]
-	[ExcludeFromCodeCoverage]
-	public void InitializeComponent(bool loadXaml = true) {
-		if (loadXaml) {
-			AvaloniaXamlLoader.Load(this);
-		}
-		var nameScope = this.FindNameScope();
-		Root = nameScope?.Find<global::Avalonia.Controls.UserControl>("Root");
 	}
 }

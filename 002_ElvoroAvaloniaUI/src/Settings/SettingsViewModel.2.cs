@@ -5,10 +5,7 @@ using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Elvoro.AppDomain.Settings;
-using Elvoro.AvaloniaUI.Views;
-using Elvoro.AvaloniaUI.Backdrops;
 using Elvoro.AvaloniaUI.Themes;
-using Elvoro.AvaloniaUI.Localization;
 
 namespace Elvoro.AvaloniaUI.Settings;
 

@@ -545,14 +545,14 @@ public partial class SettingsViewModel : ViewModelBase
         // When nothing new was found, nothing is saved. Success stays true even when every line
         // was blank, invalid or a duplicate.
         if (imported == 0)
-            return new DictionaryImportResult(Success: true, Imported: 0, Duplicates: duplicates, Blank: blank, Invalid: invalid);
+            return new DictionaryImportResult(Succeeded: true, ImportedCount: 0, SkippedDuplicateCount: duplicates, SkippedBlankCount: blank, SkippedInvalidCount: invalid);
         // On a failed save, Imported is reported as 0 because no word was stored, while the other
         // counts are kept. The displayed list is not reloaded.
         if (!_settings.Apply(draft))
-            return new DictionaryImportResult(Success: false, Imported: 0, Duplicates: duplicates, Blank: blank, Invalid: invalid);
+            return new DictionaryImportResult(Succeeded: false, ImportedCount: 0, SkippedDuplicateCount: duplicates, SkippedBlankCount: blank, SkippedInvalidCount: invalid);
 
         LoadDictionaryWords();
-        return new DictionaryImportResult(Success: true, Imported: imported, Duplicates: duplicates, Blank: blank, Invalid: invalid);
+        return new DictionaryImportResult(Succeeded: true, ImportedCount: imported, SkippedDuplicateCount: duplicates, SkippedBlankCount: blank, SkippedInvalidCount: invalid);
     }
 
     [RelayCommand]

@@ -3,7 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
-using Elvoro.AvaloniaUI.Shortcuts;
 
 namespace Elvoro.AvaloniaUI.Settings;
 

@@ -24,6 +24,12 @@ internal sealed class BooksWorkspaceReorderTarget : IReorderTarget
         _executeCommand = executeCommand ?? throw new ArgumentNullException(nameof(executeCommand));
     }
 
+    /// <summary>
+    /// Allowed exactly when <see cref="Reorder"/> would build a command.
+    /// </summary>
+    public bool CanReorder(IReadOnlyList<Guid> draggedIds, Guid targetId, ReorderPlacement placement)
+        => ResolveMove(draggedIds, targetId, placement) is not null;
+
     public bool Reorder(IReadOnlyList<Guid> draggedIds, Guid targetId, ReorderPlacement placement)
         => ResolveMove(draggedIds, targetId, placement) is var (dragged, newIndex)
             && _executeCommand(new ReorderProjectWorkspaceCommand(_resolveProject(), dragged, newIndex));

@@ -14,39 +14,26 @@ using Avalonia.Platform;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Elvoro.AvaloniaUI.Interactivity;
-using Elvoro.AvaloniaUI.Interactivity.Automation;
 using Elvoro.AvaloniaUI.Library.ViewModels;
 using Elvoro.AvaloniaUI.Library.Views;
 using Elvoro.AvaloniaUI.Library.Views.SceneEditor.Docking;
 using Elvoro.AvaloniaUI.Corkboard.Canvas;
 using Elvoro.AvaloniaUI.Map.Canvas;
 using Elvoro.AvaloniaUI.Analytics.Views;
-using Elvoro.AvaloniaUI.Analytics.Services;
 using Elvoro.AvaloniaUI.Analytics.Views.Goals;
 using Elvoro.AvaloniaUI.Analytics.Views.TagPeek;
 using Elvoro.AvaloniaUI.BetaReading.Views;
 using Elvoro.AvaloniaUI.Books.Views;
 using Elvoro.AvaloniaUI.Effects;
 using Elvoro.AvaloniaUI.Guidance;
-using Elvoro.AvaloniaUI.Properties;
 using Elvoro.AvaloniaUI.Shell.Files;
-using Elvoro.AvaloniaUI.Shell.Files.Welcome;
-using Elvoro.AvaloniaUI.Shell.License;
-using Elvoro.AvaloniaUI.Shell.Navigation;
-using Elvoro.AvaloniaUI.Shell.Navigation.Chrome;
 using Elvoro.AvaloniaUI.Shell.QuickOpen;
 using Elvoro.AvaloniaUI.Shell.Ribbon;
 using Elvoro.AvaloniaUI.Shell.Notifications;
-using Elvoro.AvaloniaUI.Shell.Search;
-using Elvoro.AvaloniaUI.Shell.Settings;
-using Elvoro.AvaloniaUI.Shell.StatusBar;
-using Elvoro.AvaloniaUI.Shell.Windowing;
 using Elvoro.AvaloniaUI.Analytics;
-using Elvoro.AvaloniaUI.Workspace.Diagnostics;
 using Elvoro.AvaloniaUI.Workspace.ViewModels;
 using Elvoro.AvaloniaUI.Workspace.Views;
 using Elvoro.Rendering.Effects;
-using WorkspaceDocumentTab = Elvoro.AvaloniaUI.Workspace.ViewModels.DocumentTab;
 
 namespace Elvoro.AvaloniaUI.Shell;
 
@@ -333,9 +320,9 @@ public partial class MainWindow : Window, IDockEdgeHintHost
         // Each section hides itself through its own flag, so an empty list leaves no header
         // behind.
         layout.Children.Add(CreateRootlessSection(
-            "HasUnsavedProjects",
+            "HasUnfiledProjects",
             "Unsaved",
-            "UnsavedProjects",
+            "UnfiledProjects",
             new FuncDataTemplate<RootlessProjectItemViewModel>(BuildUnsavedProjectItem)));
         layout.Children.Add(CreateRootlessSection(
             "HasRecoveredProjects",
@@ -542,6 +529,70 @@ public partial class MainWindow : Window, IDockEdgeHintHost
         // pixels.
         RenderOptions.SetBitmapInterpolationMode(image, BitmapInterpolationMode.HighQuality);
         return image;
+    }
+
+    /// <summary>
+    /// One unsaved project on the start page: its name and when it was last edited, with Open,
+    /// Save to Folder and Discard.
+    /// </summary>
+    private static Control BuildUnsavedProjectItem(RootlessProjectItemViewModel item, INameScope nameScope)
+        => BuildRootlessProjectItem(
+            nameof(RootlessProjectItemViewModel.Details),
+            "Save to Folder…",
+            "Save this unsaved project into a folder of its own");
+
+    /// <summary>
+    /// One recovered copy on the start page: its name and when it was last edited, with Open,
+    /// Save to Folder and Discard.
+    /// </summary>
+    private static Control BuildRecoveredProjectItem(RootlessProjectItemViewModel item, INameScope nameScope)
+        => BuildRootlessProjectItem(
+            nameof(RootlessProjectItemViewModel.RecoveryDetails),
+            "Save to Folder…",
+            "Save this recovered copy into a folder of its own");
+
+    private static Control BuildRootlessProjectItem(string detailsPath, string moveLabel, string moveTip)
+    {
+        var row = new Grid
+        {
+            ColumnDefinitions = new ColumnDefinitions("*,Auto"),
+            ColumnSpacing = 12,
+            Margin = new Thickness(0, 2, 0, 2),
+            MinWidth = 420
+        };
+
+        var text = new StackPanel { Spacing = 2, VerticalAlignment = VerticalAlignment.Center };
+        var title = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
+        title.Bind(TextBlock.TextProperty, new Binding(nameof(RootlessProjectItemViewModel.Title)));
+        text.Children.Add(title);
+        var details = new TextBlock { FontSize = 12, TextTrimming = TextTrimming.CharacterEllipsis };
+        details.Bind(TextBlock.TextProperty, new Binding(detailsPath));
+        BindResource(details, TextBlock.ForegroundProperty, SecondaryTextKey);
+        text.Children.Add(details);
+        row.Children.Add(text);
+
+        var actions = new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            Spacing = 6,
+            VerticalAlignment = VerticalAlignment.Center
+        };
+        Grid.SetColumn(actions, 1);
+        actions.Children.Add(CreateRowButton(nameof(RootlessProjectItemViewModel.OpenCommand), "Open", "Open this project"));
+        actions.Children.Add(CreateRowButton(nameof(RootlessProjectItemViewModel.MoveToFolderCommand), moveLabel, moveTip));
+        actions.Children.Add(CreateRowButton(nameof(RootlessProjectItemViewModel.DiscardCommand), "Discard", "Discard this project"));
+        row.Children.Add(actions);
+
+        return row;
+    }
+
+    private static Button CreateRowButton(string commandPath, string label, string tip)
+    {
+        var button = new Button { Content = label };
+        button.Bind(Button.CommandProperty, new Binding(commandPath));
+        ToolTip.SetTip(button, tip);
+        AutomationProperties.SetName(button, tip);
+        return button;
     }
 
     private static Button CreateIconButton(string commandPath, string iconKey, string label)

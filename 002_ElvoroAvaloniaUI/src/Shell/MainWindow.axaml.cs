@@ -17,6 +17,7 @@ using Elvoro.AvaloniaUI.Dialogs;
 using Elvoro.AvaloniaUI.Interactivity;
 using Elvoro.AvaloniaUI.Library.ViewModels;
 using Elvoro.AvaloniaUI.Library.ViewModels.Editing.Tag;
+using Elvoro.AvaloniaUI.Shell.Files;
 using Elvoro.AvaloniaUI.Shell.QuickOpen;
 using Elvoro.AvaloniaUI.Themes;
 using Elvoro.AvaloniaUI.Writer;
@@ -221,46 +222,6 @@ public partial class MainWindow : Window, IDockEdgeHintHost
     }
 
     /// <summary>
-    /// async void is required by the override; awaits here resume on the UI thread, and the
-    /// sections are warmed before the splash is dismissed.
-    /// </summary>
-    protected override async void OnOpened(EventArgs e)
-    {
-        base.OnOpened(e);
-
-        if (DataContext is MainWindowViewModel vm)
-        {
-            vm.WindowResolver = () => this;
-
-            await WarmSectionsAsync(vm);
-            vm.BeginSmallStartup(StartupLogo.LogoPath);
-
-            // ScheduleIdleStuff must run on the UI thread; the awaits above normally resume there,
-            // and InvokeAsync is the fallback if they did not.
-            if (Dispatcher.UIThread.CheckAccess())
-            {
-                ScheduleIdleStuff(vm);
-            }
-            else
-            {
-                await Dispatcher.UIThread.InvokeAsync(() => ScheduleIdleStuff(vm));
-            }
-
-            // Keeps the splash up at least 400 ms after warming so a fast start does not flicker
-            // it away.
-            await Task.Delay(MinimumSplashDuration);
-
-            // The data context is re-read after the delay because it may have been replaced while
-            // awaiting; the captured vm is not reused here.
-            if (DataContext is MainWindowViewModel currentVm)
-            {
-                currentVm.BeginLargeStartupIfHeavy(StartupLogo.LogoPath);
-                currentVm.DismissStartup();
-            }
-        }
-    }
-
-    /// <summary>
     /// Prewarms the views of every section in the shell catalog so their first
     /// real visit does not pay a cold template, layout and paint cost, then
     /// returns to the workspace and frames it.
@@ -323,6 +284,51 @@ public partial class MainWindow : Window, IDockEdgeHintHost
         {
             vm.Library.ActiveCategory = originalCategory;
             await YieldForStartupLayoutAsync();
+        }
+    }
+
+    /// <summary>
+    /// Shows every Analytics pane once (each section with each of its inner tabs, as the guide
+    /// addresses them) so their views are built before the writer first opens them; the section
+    /// and tabs the writer had are restored afterwards.
+    /// </summary>
+    private static async Task WarmAnalyticsAsync(MainWindowViewModel vm)
+    {
+        var analytics = vm.Analytics;
+        var original = (
+            Section: analytics.ActiveSectionIndex,
+            Arcs: analytics.ActiveArcsTabIndex,
+            Presence: analytics.ActivePresenceTabIndex,
+            Timelines: analytics.ActiveTimelinesTabIndex,
+            Outcomes: analytics.ActiveOutcomesTabIndex,
+            Manuscript: analytics.ActiveManuscriptTabIndex);
+        vm.ActiveSection = "Analytics";
+
+        try
+        {
+            await ShowAnalyticsPaneAsync(analytics, 0);
+            for (var tab = 0; tab < 4; tab++)
+                await ShowAnalyticsPaneAsync(analytics, 1, arcs: tab);
+            for (var tab = 0; tab < 2; tab++)
+                await ShowAnalyticsPaneAsync(analytics, 2, presence: tab);
+            for (var tab = 0; tab < 3; tab++)
+                await ShowAnalyticsPaneAsync(analytics, 3, timelines: tab);
+            for (var tab = 0; tab < 3; tab++)
+                await ShowAnalyticsPaneAsync(analytics, 3, timelines: 1, outcomes: tab);
+            await ShowAnalyticsPaneAsync(analytics, 4);
+            for (var tab = 0; tab < 2; tab++)
+                await ShowAnalyticsPaneAsync(analytics, 5, manuscript: tab);
+        }
+        finally
+        {
+            await ShowAnalyticsPaneAsync(
+                analytics,
+                original.Section,
+                original.Arcs,
+                original.Presence,
+                original.Timelines,
+                original.Outcomes,
+                original.Manuscript);
         }
     }
 
@@ -460,7 +466,7 @@ public partial class MainWindow : Window, IDockEdgeHintHost
             var result = await vm.RequestCloseAsync(this);
             // A cancelled close clears the overlay and leaves the window open; any other result
             // proceeds to close.
-            if (result == MainWindowViewModel.ProjectCloseResult.Cancelled)
+            if (result == ProjectTransitionResult.KeepOpen)
             {
                 vm.IsBackingUp = false;
                 return;

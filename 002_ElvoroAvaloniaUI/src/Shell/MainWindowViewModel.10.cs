@@ -9,57 +9,27 @@ using Avalonia.Input.Platform;
 using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Logging;
 using Elvoro.Viewer.Contracts;
 using Elvoro.AppDomain.Workspace;
-using Elvoro.AppDomain.Workspace.Nodes;
 using Elvoro.Commands;
-using Elvoro.AppDomain.ProjectCanonicalState;
-using Elvoro.AppDomain.Snapshots;
 using Elvoro.VisualCore.Guidance;
-using Elvoro.Core.Common;
-using Elvoro.Core.Identity;
-using Elvoro.Core.Paths;
-using Elvoro.Core.Persistence;
 using Elvoro.Core.Support.BaseClasses;
 using Elvoro.Rendering;
-using Elvoro.Persistence.Features.ProjectLibrary;
 using Elvoro.Persistence;
 using Elvoro.Persistence.Sqlite;
 using Elvoro.VisualCore.Geometry;
-using Elvoro.VisualCore.Icons;
-using Elvoro.VisualCore.Layout;
-using Elvoro.VisualCore.Visitors;
-using Elvoro.AvaloniaUI.Analytics.ViewModels.Corkboard;
-using Elvoro.AvaloniaUI.Analytics.ViewModels.Beats;
 using Elvoro.AvaloniaUI.Analytics.ViewModels.Docking;
-using Elvoro.AvaloniaUI.Analytics.ViewModels.Settings;
-using Elvoro.AvaloniaUI.Analytics.ViewModels.Telemetry;
-using Elvoro.AvaloniaUI.Analytics.ViewModels.Wordcount;
 using Elvoro.AvaloniaUI.Analytics.ViewModels.Usage;
-using Elvoro.AvaloniaUI.Analytics.ViewModels.MapView;
-using Elvoro.AvaloniaUI.Analytics.Views.MapView;
 using Elvoro.AvaloniaUI.Canvas;
 using Elvoro.AvaloniaUI.Composition;
 using Elvoro.AvaloniaUI.Dialogs;
 using Elvoro.AvaloniaUI.Effects;
 using Elvoro.AvaloniaUI.Library;
 using Elvoro.AvaloniaUI.Licensing;
-using Elvoro.AvaloniaUI.Narrative;
-using Elvoro.AvaloniaUI.Plugins;
 using Elvoro.AvaloniaUI.Settings;
-using Elvoro.AvaloniaUI.Nodes;
-using Elvoro.AvaloniaUI.Shell.Commands;
 using Elvoro.AvaloniaUI.Shell.Files;
-using Elvoro.AvaloniaUI.Shell.Guidance;
-using Elvoro.AvaloniaUI.Shell.MenuBar;
-using Elvoro.AvaloniaUI.Canvas.Typing;
-using Elvoro.AvaloniaUI.Shared.MagneticSnap;
 using Elvoro.AvaloniaUI.Shared.Reordering;
-using Elvoro.AvaloniaUI.Voice;
-using Elvoro.AvaloniaUI.Vst;
-using Elvoro.Rendering.Ambient;
 namespace Elvoro.AvaloniaUI.Shell
 {
     public partial class MainWindowViewModel : ViewModelBase, IAmbientRendererSource
@@ -104,33 +74,33 @@ namespace Elvoro.AvaloniaUI.Shell
                     // Otherwise the outgoing state was never replaced.
                     if (_applyAttempted)
                     {
-                        ebj.ApplyScopePresentation(ebk);
+                        _owner.ApplyScopePresentation(_outgoing);
                     }
                 }, failures);
-                CaptureRollback(ebm.Rollback, failures);
+                CaptureRollback(_pathInstallation.Rollback, failures);
                 CaptureRollback(() =>
                 {
-                    ebj.Library.ProjectRoot = _outgoingProjectRoot;
-                    ebj.Map.ProjectRoot = _outgoingProjectRoot;
-                    ebj.Corkboard.ProjectRoot = _outgoingProjectRoot;
-                    ebj.BetaReading.ProjectRoot = _outgoingProjectRoot;
-                    ebj.WindowTitle = _outgoingWindowTitle;
+                    _owner.Library.ProjectRoot = _outgoingProjectRoot;
+                    _owner.Map.ProjectRoot = _outgoingProjectRoot;
+                    _owner.Corkboard.ProjectRoot = _outgoingProjectRoot;
+                    _owner.BetaReading.ProjectRoot = _outgoingProjectRoot;
+                    _owner.WindowTitle = _outgoingWindowTitle;
                     // Recent files are cleared and refilled from the saved copy, so the list keeps
                     // its original order. The settings are then re-applied and the menu items
                     // rebuilt to match.
-                    ebj._settings.Current.LastProjectPath = _outgoingLastProjectPath;
-                    ebj._settings.Current.RecentFiles.Clear();
+                    _owner._settings.Current.LastProjectPath = _outgoingLastProjectPath;
+                    _owner._settings.Current.RecentFiles.Clear();
                     foreach (var recent in _outgoingRecentFiles)
                     {
-                        ebj._settings.Current.RecentFiles.Add(recent);
+                        _owner._settings.Current.RecentFiles.Add(recent);
                     }
-                    ebj._settings.Apply(ebj._settings.Current);
-                    ebj.RebuildRecentProjectItems();
+                    _owner._settings.Apply(_owner._settings.Current);
+                    _owner.RebuildRecentProjectItems();
                 }, failures);
-                CaptureRollback(() => ebj._dockedEditorSlot.RestoreSnapshot(_dockSnapshot), failures);
+                CaptureRollback(() => _owner._dockedEditorSlot.RestoreSnapshot(_dockSnapshot), failures);
                 // The unsafe flag is reset outside CaptureRollback and after every other step, so
                 // it always returns to its outgoing value even when earlier steps fail.
-                ebj.IsProjectUnsafe = _outgoingUnsafe;
+                _owner.IsProjectUnsafe = _outgoingUnsafe;
                 if (failures.Count > 0)
                 {
                     throw new AggregateException("Shell project installation rollback was incomplete.", failures);
@@ -151,7 +121,7 @@ namespace Elvoro.AvaloniaUI.Shell
 
             public void Dispose()
             {
-                ebm.Dispose();
+                _pathInstallation.Dispose();
             }
         }
 
@@ -317,7 +287,7 @@ namespace Elvoro.AvaloniaUI.Shell
 
                 // A stale generation means another writer committed since this session loaded.
                 // Nothing is written. Save As is offered as the way to keep this session.
-                if (result is not null && result.Outcome == ProjectStoreSaveOutcome.StaleGeneration)
+                if (result is not null && result.Outcome == ProjectStoreSaveOutcome.Conflict)
                 {
                     // When a failure reporter is set it replaces the dialog, so no modal box is
                     // shown in that case.
@@ -340,7 +310,7 @@ namespace Elvoro.AvaloniaUI.Shell
                     return false;
                 }
 
-                if (result is not null && result.Outcome == ProjectStoreSaveOutcome.InternalFailure)
+                if (result is not null && result.Outcome == ProjectStoreSaveOutcome.StorageFailed)
                 {
                     if (SqliteFailureReporter is not null)
                     {

@@ -427,7 +427,7 @@ namespace Elvoro.AvaloniaUI.Shell
                 });
             // A close that is not committed still ends the mutation subscription, so refreshes
             // stop for a project the user chose to leave.
-            if (result != ProjectTransitionResult.Committed)
+            if (result is not (ProjectTransitionResult.ProceedAfterSave or ProjectTransitionResult.ProceedAfterExplicitDiscard))
             {
                 _mutationSubscription?.Dispose();
                 _mutationSubscription = null;
@@ -449,13 +449,15 @@ namespace Elvoro.AvaloniaUI.Shell
             ProjectManager project) => RunScopeSwitchAsync(
             (_, _) => Task.FromResult(true),
             _ => Task.FromResult(_projectLifecycle.CreateRootlessCandidate(project)),
-            _pathService.StageRootlessActivation);
+            _pathService.StageRootlessActivation,
+            projectRoot: null);
 
         internal Task<ProjectLifecycleTransitionStatus> CancelScopeSwitchForCompositionTestAsync()
             => RunScopeSwitchAsync(
                 (_, _) => Task.FromResult(false),
                 _ => throw new InvalidOperationException("A cancelled switch cannot create a candidate."),
-                _pathService.StageRootlessActivation);
+                _pathService.StageRootlessActivation,
+                projectRoot: null);
 
         internal async ValueTask DisposeCompositionForTestAsync()
         {

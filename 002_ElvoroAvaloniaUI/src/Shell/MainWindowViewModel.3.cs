@@ -25,13 +25,11 @@ using Elvoro.AvaloniaUI.Guidance;
 using Elvoro.AvaloniaUI.Library.ViewModels;
 using Elvoro.AvaloniaUI.Library.ViewModels.Editing.Scene;
 using Elvoro.AvaloniaUI.Map.ViewModels;
-using Elvoro.AvaloniaUI.Quick;
 using Elvoro.AvaloniaUI.Settings;
 using Elvoro.AvaloniaUI.Shell.Files;
 using Elvoro.AvaloniaUI.Text.Spelling;
 using Elvoro.AvaloniaUI.Themes;
 using Elvoro.AvaloniaUI.Workspace.ViewModels;
-using Elvoro.Core.CommandCore.Constants;
 using Elvoro.Core.CommandCore.Invalidation;
 using Elvoro.Core.Ids;
 using Elvoro.VisualCore.Guidance;
@@ -64,11 +62,11 @@ namespace Elvoro.AvaloniaUI.Shell
                         candidate,
                         stagePathInstallation(),
                         projectRoot,
-                        applyStartupProjectSetting: true));
-                // Only an activated switch leaves the new scope in charge of tracking; any other
+                        recordAsStartupProject: true));
+                // Only an applied switch leaves the new scope in charge of tracking; any other
                 // status means the outgoing project stays open, so its tracker resumes if it was
                 // active before.
-                if (status != ProjectLifecycleTransitionStatus.Activated)
+                if (status != ProjectLifecycleTransitionStatus.Applied)
                     resumeSession();
                 return status;
             }
@@ -88,13 +86,13 @@ namespace Elvoro.AvaloniaUI.Shell
                 template,
                 async (_, _) =>
                 {
-                    // The outgoing project decides whether the switch may go ahead; only Continue
-                    // or SaveComplete let the new project be created.
+                    // The outgoing project decides whether the switch may go ahead; only a save or
+                    // an explicit discard lets the new project be created.
                     outgoingResult = await RunOutgoingProjectTransactionAsync(
                         ProjectTransitionKind.Switch,
                         owner);
-                    return outgoingResult is ProjectTransitionResult.Continue
-                        or ProjectTransitionResult.SaveComplete;
+                    return outgoingResult is ProjectTransitionResult.ProceedAfterSave
+                        or ProjectTransitionResult.ProceedAfterExplicitDiscard;
                 },
                 candidate => new ShellScopeInstallation(
                     this,
@@ -102,28 +100,28 @@ namespace Elvoro.AvaloniaUI.Shell
                     candidate,
                     _pathService.StageRootlessActivation(),
                     projectRoot: null,
-                    applyStartupProjectSetting: true),
+                    recordAsStartupProject: true),
                 resumeSession);
             // A save-as request means the new project was not activated; the save-as flow runs
             // instead and its result becomes this method's result.
             if (outgoingResult == ProjectTransitionResult.SaveAsRequested)
                 return await SaveAsSqliteAsync(owner);
-            return status == ProjectLifecycleTransitionStatus.Activated;
+            return status == ProjectLifecycleTransitionStatus.Applied;
         }
 
         private async Task<ProjectTransitionResult> RunOutgoingProjectTransactionAsync(
             ProjectTransitionKind kind,
             Window owner)
         {
-            // Saving suspends the tracker through onSaving; resumeSession restores it only if the
+            // Saving suspends the tracker through suspendSession; resumeSession restores it only if the
             // outgoing transaction fails and the tracker was active beforehand.
             var resumeSession = CaptureSessionResume();
             return await _projectLifecycle.PrepareOutgoingAsync(
                 kind,
-                onSaving: _scope.SessionTracker.Suspend,
-                onFailureResumed: resumeSession,
-                showWriteConflict: () => _writeConflictDialog.ShowAsync(owner),
-                showCloseFailure: () => _closeFailureDialog.ShowAsync(owner));
+                suspendSession: _scope.SessionTracker.Suspend,
+                resumeSession: resumeSession,
+                chooseConflict: () => _writeConflictDialog.ShowAsync(owner),
+                chooseFailure: () => _closeFailureDialog.ShowAsync(owner));
         }
 
         /// <summary>
@@ -199,11 +197,12 @@ namespace Elvoro.AvaloniaUI.Shell
 
         private void OnMutationRefreshLibraryEditor(ChangeSet changes)
         {
-            // The series presentation is rebuilt only when a clause touches scene data together
-            // with tags, metrics, markers or events; other scene edits skip that work.
+            // The series presentation is rebuilt only when a clause touches scenes in their
+            // metadata, structure or associations, which is where tags, metric values, markers
+            // and events live; prose, layout and ordering edits skip that work.
             if (changes.Clauses.Any(clause =>
-                    (clause.Entities & ChangeEntity.SceneData) != 0 &&
-                    (clause.Aspects & (ChangeAspect.Tag | ChangeAspect.Metric | ChangeAspect.Marker | ChangeAspect.Event)) != 0))
+                    (clause.Entities & EntityKinds.Scene) != 0 &&
+                    (clause.Aspects & (ChangeAspects.Metadata | ChangeAspects.Structure | ChangeAspects.Association)) != 0))
             {
                 RefreshSeriesPresentation();
             }
@@ -698,7 +697,7 @@ namespace Elvoro.AvaloniaUI.Shell
         private bool OpenFirstLocationTagForGuideBreadcrumbs()
         {
             var location = Library.Manager.Tags.Items
-                .SelectMany(static folder => folder.GetAllOfType<LocationTag>())
+                .SelectMany(static folder => folder.GetAllOfType<Elvoro.AppDomain.Library.Tags.Defaults.DefaultTags.LocationTag>())
                 .FirstOrDefault();
 
             if (location != null)
@@ -850,6 +849,19 @@ namespace Elvoro.AvaloniaUI.Shell
                 "corkboard-connect" => snippetCount > 1,
                 "corkboard-overview" or "corkboard-search" => snippetCount > 0,
                 _ => snippetCount > 0
+            };
+        }
+
+        /// <summary>
+        /// Every Workspace step points at the canvas stage, which is there as soon as the section
+        /// shows; the consequences step also needs a choice connector to add an outcome to.
+        /// </summary>
+        private bool PrepareGuideWorkspaceTarget(GuidedTourStep step)
+        {
+            return step.Id switch
+            {
+                "workspace-consequences" => _scope.Project.WorkspaceManager.HasChoiceFocuses(),
+                _ => true
             };
         }
 

@@ -14,20 +14,11 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using SkiaSharp;
 using Elvoro.AppDomain;
-using Elvoro.AppDomain.Account;
-using Elvoro.AppDomain.Account.Contracts;
-using Elvoro.Core.Contracts;
 using Elvoro.Core.Ids;
 using Elvoro.Core.Support.BaseClasses;
 using Elvoro.AppDomain.Import;
-using Elvoro.AppDomain.Import.Contracts;
-using Elvoro.AppDomain.License;
-using Elvoro.AppDomain.License.Contracts;
 using Elvoro.AppDomain.Project;
-using Elvoro.AppDomain.Rendering.Contracts;
 using Elvoro.AppDomain.Settings;
-using Elvoro.AppDomain.Settings.TrackItems;
-using Elvoro.AppDomain.Subscription;
 using Elvoro.AppDomain.Workspace;
 using Elvoro.AppDomain.Workspace.Items.Consequences;
 using Elvoro.AppDomain.Workspace.Items.Focuses;
@@ -37,30 +28,15 @@ using Elvoro.AvaloniaUI.Dialogs;
 using Elvoro.AppDomain.Export.Scrivener;
 using Elvoro.AvaloniaUI.Effects;
 using Elvoro.AvaloniaUI.Export.ViewModels;
-using Elvoro.AvaloniaUI.Rendering;
-using Elvoro.AvaloniaUI.Views;
 using Elvoro.AvaloniaUI.Workspace.ViewModels;
-using Elvoro.Commands.Abstractions;
 using Elvoro.Core.Structures;
 using Elvoro.Viewer.Contracts;
-using Elvoro.Persistence.Password;
 using Elvoro.Persistence.ReadableExport;
 using Elvoro.Persistence.Sqlite;
-using Elvoro.Persistence.Sqlite.Concurrency;
-using Elvoro.Persistence.Sqlite.Migration;
-using Elvoro.Persistence.Sqlite.Project;
-using Elvoro.Persistence.StoryText;
-using Elvoro.AppDomain.Publication;
-using Elvoro.Persistence.Viewer.Support;
 using Elvoro.VisualCore;
 using Elvoro.VisualCore.Geometry;
-using Elvoro.VisualCore.Theming;
 using Microsoft.Extensions.Logging;
-using Elvoro.AppDomain.ActionInstruction;
-using Elvoro.AppDomain.Workspace.Items.Actions;
-using Elvoro.AppDomain.Workspace.Support.Actions;
 using Elvoro.AvaloniaUI.Shell.Files;
-using PathMath = Elvoro.VisualCore.Geometry.PathMath;
 using Rect = Elvoro.VisualCore.Geometry.Rect;
 using System.Linq;
 using System.Collections.Generic;
@@ -239,7 +215,8 @@ public partial class MainWindowViewModel : ViewModelBase, IAmbientRendererSource
 		{
 			// The atomic writer is used so a failed write leaves no half-written file. The failure
 			// message depends on that when it says no incomplete file was saved.
-			await AtomicTextFile.WriteAllTextAsync(file.TryGetLocalPath(), content);
+			var path = file.TryGetLocalPath();
+			await Task.Run(() => Elvoro.AppDomain.GlobalSupport.AtomicFileWriter.WriteAllText(path!, content));
 			NotifyExportSucceeded(file.Name, file.TryGetLocalPath());
 		}
 		catch (Exception)
@@ -272,7 +249,8 @@ public partial class MainWindowViewModel : ViewModelBase, IAmbientRendererSource
 		}
 		try
 		{
-			await AtomicFile.WriteAllBytesAsync(file.TryGetLocalPath(), bytes);
+			var path = file.TryGetLocalPath();
+			await Task.Run(() => Elvoro.AppDomain.GlobalSupport.AtomicFileWriter.WriteAllBytes(path!, bytes));
 			NotifyExportSucceeded(file.Name, file.TryGetLocalPath());
 		}
 		catch (Exception)
@@ -305,11 +283,10 @@ public partial class MainWindowViewModel : ViewModelBase, IAmbientRendererSource
 		}
 		try
 		{
-			// The content is normalized just before the write, so callers can pass raw Fountain
-			// text.
-			await AtomicTextFile.WriteAllTextAsync(
-				file.TryGetLocalPath(),
-				Elvoro.AppDomain.Export.Fountain.FountainSanitizer.NormalizeForWrite(content));
+			// The Fountain export service already produces the finished screenplay text, so it is
+			// written as given.
+			var path = file.TryGetLocalPath();
+			await Task.Run(() => Elvoro.AppDomain.GlobalSupport.AtomicFileWriter.WriteAllText(path!, content));
 			NotifyExportSucceeded(file.Name, file.TryGetLocalPath());
 		}
 		catch (Exception)
@@ -531,7 +508,7 @@ public partial class MainWindowViewModel : ViewModelBase, IAmbientRendererSource
 		if (selection.IsManuscriptImport)
 		{
 			var imported = await ImportManuscriptDocument(
-				ManuscriptImportDestination.NewProject,
+				ManuscriptImportDestination.WorkspaceScenes,
 				"Import manuscript as new project",
 				CancellationToken.None,
 				selection.ImportFormat);
@@ -545,7 +522,7 @@ public partial class MainWindowViewModel : ViewModelBase, IAmbientRendererSource
 		if (selection.IsScrivenerImport)
 		{
 			var imported = await ImportScrivenerProject(
-				ManuscriptImportDestination.NewProject,
+				ManuscriptImportDestination.WorkspaceScenes,
 				"Import Scrivener project as new project",
 				CancellationToken.None);
 			if (imported)
@@ -622,12 +599,9 @@ public partial class MainWindowViewModel : ViewModelBase, IAmbientRendererSource
 
 			opened = await OpenSqliteProjectAsync(
 				root,
-				convertFromPackage: false,
+				isRootless: false,
 				window,
-				cancellationToken,
-				null,
-				allowAutomaticLegacyPackageMigration: true,
-				closeCurrent: !IsWarmingUp);
+				cancellationToken);
 
 			if (opened)
 			{
@@ -838,6 +812,39 @@ public partial class MainWindowViewModel : ViewModelBase, IAmbientRendererSource
 				MessageTone.Danger);
 			return false;
 		}
+	}
+
+	/// <summary>
+	/// The sections a beta reader package carries, from the reading sheet's two switches: the
+	/// manuscript always; the Library tab with what hangs off it (articles, notes, prose links,
+	/// metrics, outcomes, images); the Workspace. The writer's own planning (beats, summaries,
+	/// scene notes, draft comments) never travels in a reader package.
+	/// </summary>
+	private static IReadOnlyCollection<ViewerSectionKind> ResolveReaderPackageSections(
+		bool includeLibrary,
+		bool includeWorkspace)
+	{
+		var kinds = new List<ViewerSectionKind>();
+		if (includeLibrary)
+		{
+			kinds.AddRange(
+			[
+				ViewerSectionKind.Library,
+				ViewerSectionKind.TagArticles,
+				ViewerSectionKind.BackgroundNotes,
+				ViewerSectionKind.Annotations,
+				ViewerSectionKind.Metrics,
+				ViewerSectionKind.Consequences,
+				ViewerSectionKind.Images,
+			]);
+		}
+
+		if (includeWorkspace)
+		{
+			kinds.Add(ViewerSectionKind.Workspace);
+		}
+
+		return ViewerArtifactContract.Normalize(kinds);
 	}
 
 	private ViewerPublishChoice CreateSheetViewerPublishChoice()

@@ -15,7 +15,6 @@ using Elvoro.AvaloniaUI.Composition;
 using Elvoro.AvaloniaUI.Library.ViewModels;
 using Elvoro.AvaloniaUI.Mvvm;
 using Elvoro.AvaloniaUI.Shell.Files;
-using Elvoro.AvaloniaUI.Utilities;
 using Elvoro.Commands.AppDomain.Import;
 using Elvoro.Commands.AppDomain.Library.Background;
 using Elvoro.Core.Ids;
@@ -360,10 +359,8 @@ namespace Elvoro.AvaloniaUI.Shell
 
             if (await OpenSqliteProjectAsync(
                 requestedPath,
-                adoptAsCurrent: false,
-                window,
-                openCompatibilityFolder: requestedPath,
-                selectRequestedExplorerItem: true))
+                isRootless: false,
+                window))
             {
                 HideStartupPresentation();
                 return;
@@ -400,9 +397,8 @@ namespace Elvoro.AvaloniaUI.Shell
             // retargeting, never the compatibility chart).
             if (!await OpenSqliteProjectAsync(
                     requestedPath,
-                    adoptAsCurrent: true,
-                    window,
-                    openCompatibilityFolder: null))
+                    isRootless: true,
+                    window))
             {
                 ShowStartupLanding(showTutorial: false);
                 return;
@@ -707,8 +703,8 @@ namespace Elvoro.AvaloniaUI.Shell
             // counts as no choice.
             return choice switch
             {
-                MessageResult.Primary => ScrivenerImportScope.ManuscriptOnly,
-                MessageResult.Secondary => ScrivenerImportScope.EntireBinder,
+                MessageResult.Primary => ScrivenerImportScope.Manuscript,
+                MessageResult.Secondary => ScrivenerImportScope.All,
                 _ => null,
             };
         }

@@ -50,9 +50,9 @@ public partial class MainWindowViewModel : ViewModelBase, IAmbientRendererSource
                 // The result is recorded outside the callback because the Save As branch has to
                 // run after the controller returns, not inside its transaction.
                 outgoingResult = await RunOutgoingProjectTransactionAsync(ProjectTransitionKind.Switch, owner);
-                // Only Proceed and DiscardAndProceed let the import continue; KeepOpen and
-                // SaveAsRequested both return false here, which stops the transition.
-                return outgoingResult is ProjectTransitionResult.Proceed or ProjectTransitionResult.DiscardAndProceed;
+                // Only ProceedAfterSave and ProceedAfterExplicitDiscard let the import continue;
+                // KeepOpen and SaveAsRequested both return false here, which stops the transition.
+                return outgoingResult is ProjectTransitionResult.ProceedAfterSave or ProjectTransitionResult.ProceedAfterExplicitDiscard;
             },
             // The controller passes the candidate it actually commits.
             candidate => new ShellScopeInstallation(this, _scope, candidate, _pathService.StageRootlessActivation(), null, true),
@@ -399,12 +399,9 @@ public partial class MainWindowViewModel : ViewModelBase, IAmbientRendererSource
 
         if (await OpenSqliteProjectAsync(
                 listing.Layout.RootPath,
-                true,
+                isRootless: true,
                 window,
-                CancellationToken.None,
-                null,
-                true,
-                true))
+                CancellationToken.None))
         {
             // Only a successful open hides the landing.
             HideStartupPresentation();
@@ -447,7 +444,7 @@ public partial class MainWindowViewModel : ViewModelBase, IAmbientRendererSource
         // Skips reopening when the listing is already the active rootless project; a failed open
         // aborts before Save As.
         if (!IsActiveRoot(listing.Layout.RootPath, _scope.StoreContext is { IsRootless: true } active ? active.RootPath : null)
-            && !await OpenSqliteProjectAsync(listing.Layout.RootPath, true, owner, CancellationToken.None, null, true, true))
+            && !await OpenSqliteProjectAsync(listing.Layout.RootPath, isRootless: true, owner, CancellationToken.None))
         {
             return;
         }
@@ -486,7 +483,7 @@ public partial class MainWindowViewModel : ViewModelBase, IAmbientRendererSource
         {
             UnfiledStoreRetirementOutcome outcome = await _projectLifecycle.RetireRootlessStoreAsync(listing.Layout.StoreInstanceId);
             // A store kept because it changed is reported, yet the lists are still refreshed.
-            if (outcome == UnfiledStoreRetirementOutcome.KeptStoreChanged)
+            if (outcome == UnfiledStoreRetirementOutcome.FailedUnchanged)
             {
                 _statusNotifications.Notify("The unsaved project was kept because it could not be discarded.");
             }
@@ -588,12 +585,10 @@ public partial class MainWindowViewModel : ViewModelBase, IAmbientRendererSource
 
         if (await OpenSqliteProjectAsync(
                 destinationRoot,
-                false,
+                isRootless: false,
                 window,
                 CancellationToken.None,
-                null,
-                false,
-                true))
+                recordAsStartupProject: false))
         {
             HideStartupPresentation();
         }
@@ -627,7 +622,7 @@ public partial class MainWindowViewModel : ViewModelBase, IAmbientRendererSource
         ProjectRecordSnapshot recordSnapshot = collector.Collect(
             project,
             storeInstanceId,
-            verifiedManagedAssets: null);
+            priorVerifiedAssets: null);
         using var session = ProjectStoreSession.CreateNew(
             destinationPath,
             recordSnapshot.Identity);

@@ -12,42 +12,16 @@ using Elvoro.AvaloniaUI.Dialogs;
 using Elvoro.AvaloniaUI.Library;
 using Elvoro.AvaloniaUI.Library.ViewModels.Editing;
 using Elvoro.AvaloniaUI.Library.ViewModels.Editing.Scene;
-using Elvoro.AvaloniaUI.Library.ViewModels.Tabs;
-using Elvoro.AvaloniaUI.Library.ViewModels.Tabs.Books;
 using Elvoro.AvaloniaUI.Map.ViewModels;
-using Elvoro.AvaloniaUI.Map.ViewModels.Session;
-using Elvoro.AvaloniaUI.Project.ViewModels;
-using Elvoro.AvaloniaUI.Shared.Ui;
-using Elvoro.AvaloniaUI.Shared.Ui.FileExplorer;
-using Elvoro.AvaloniaUI.Shared.Ui.Tabs;
-using Elvoro.MapApp.Map.Renderer.Skia;
-using Elvoro.Rendering.Terrain;
 using Elvoro.Viewer.Contracts;
-using Elvoro.Workspace.Presentation;
-using Elvoro.VisualCore.LayoutComputation;
-using Elvoro.VisualCore.DomainTwin;
-using Elvoro.VisualCore.FileExplorer.FolderRendering;
-using Elvoro.VisualCore.Scene;
-using Elvoro.VisualCore.WorkspaceStructure;
-using Elvoro.VisualCore.WorkspaceStructure.Folder;
-using AppThemes = Elvoro.Core.Values.DataItems.Themes;
 using Elvoro.Commands.AppDomain.Project;
-using Elvoro.Project.Presentation;
 using Elvoro.AvaloniaUI.Effects;
-using Elvoro.AvaloniaUI.Editor;
 using Elvoro.AvaloniaUI.Export;
 using Elvoro.AvaloniaUI.Export.ViewModels;
-using Elvoro.AvaloniaUI.Preview;
-using Elvoro.AvaloniaUI.Search;
-using Elvoro.AvaloniaUI.Theme;
 using AvaloniaDrawingContext = Avalonia.Media.DrawingContext;
-using Elvoro.AvaloniaUI.CommandPalette;
-using Elvoro.AvaloniaUI.Z80.ViewModels;
 using Elvoro.AvaloniaUI.Composition;
 using Elvoro.AvaloniaUI.Shared.Reordering;
 using Elvoro.AvaloniaUI.Shell.Files;
-using Elvoro.AvaloniaUI.Peek;
-using DocumentMetrics = Elvoro.Core.Support.Records.DocumentMetrics;
 namespace Elvoro.AvaloniaUI.Shell;
 /// <summary>
 /// Root shell view-model. Owns the workspace panes and coordinates navigation,
@@ -75,9 +49,9 @@ public partial class MainWindowViewModel : ViewModelBase, IAmbientRendererSource
             return false;
         }
 
-        // The generated sample is opened without a save prompt and without adding it to the recent
-        // list.
-        return await OpenSqliteProjectAsync(destinationRoot, pushOpenRecent: false, window, skipSavePrompt: true);
+        // The generated sample opens like any project (the current one goes through the outgoing
+        // save first) but does not become the project reopened at the next launch.
+        return await OpenSqliteProjectAsync(destinationRoot, isRootless: false, window, recordAsStartupProject: false);
     }
 
     /// <summary>Test hook: creates a sample by its catalogue id at the given
@@ -163,7 +137,7 @@ public partial class MainWindowViewModel : ViewModelBase, IAmbientRendererSource
         // first showing.
         Library.EnsureInitialized();
         Library.NavigateToScene(sceneId.Value);
-        ActiveSection = SidebarSectionKeys.Library;
+        ActiveSection = SectionNames.Library;
     }
 
     private void OnEditSessionChanged()
@@ -343,11 +317,11 @@ public partial class MainWindowViewModel : ViewModelBase, IAmbientRendererSource
         // Analytics is only marked dirty. It recomputes right away only when its own section or
         // Goals is showing.
         Analytics.MarkAllPanesDirty();
-        if (ActiveSection == SidebarSectionKeys.Analytics)
+        if (ActiveSection == SectionNames.Analytics)
         {
             Analytics.OnActivated();
         }
-        else if (ActiveSection == SidebarSectionKeys.Goals)
+        else if (ActiveSection == SectionNames.Goals)
         {
             Analytics.OnGoalsActivated();
         }
@@ -386,14 +360,14 @@ public partial class MainWindowViewModel : ViewModelBase, IAmbientRendererSource
             // Any section key not listed falls back to the canvas ribbon.
             var context = ActiveSection switch
             {
-                SidebarSectionKeys.Workspace => (object)Canvas,
-                SidebarSectionKeys.Corkboard => Corkboard,
-                SidebarSectionKeys.Map => Map,
-                SidebarSectionKeys.Library => null,
-                SidebarSectionKeys.Analytics => Analytics,
-                SidebarSectionKeys.Goals => null,
-                SidebarSectionKeys.BetaReading => null,
-                SidebarSectionKeys.Books => null,
+                SectionNames.Workspace => (object)Canvas,
+                SectionNames.Corkboard => Corkboard,
+                SectionNames.Map => Map,
+                SectionNames.Library => null,
+                SectionNames.Analytics => Analytics,
+                SectionNames.Goals => null,
+                SectionNames.BetaReading => null,
+                SectionNames.Books => null,
                 _ => Canvas
             };
             return context;
@@ -405,41 +379,41 @@ public partial class MainWindowViewModel : ViewModelBase, IAmbientRendererSource
     public bool HasActiveRibbonBody => ActiveRibbonContext is not null;
 
     // ── Active sub-tab helpers for button highlights ───
-    public bool IsWorkspaceActive => ActiveSection == SidebarSectionKeys.Workspace;
-    public bool IsCorkboardActive => ActiveSection == SidebarSectionKeys.Corkboard;
-    public bool IsMapActive => ActiveSection == SidebarSectionKeys.Map;
-    public bool IsLibraryActive => ActiveSection == SidebarSectionKeys.Library;
-    public bool IsAnalyticsActive => ActiveSection == SidebarSectionKeys.Analytics;
-    public bool IsGoalsActive => ActiveSection == SidebarSectionKeys.Goals;
+    public bool IsWorkspaceActive => ActiveSection == SectionNames.Workspace;
+    public bool IsCorkboardActive => ActiveSection == SectionNames.Corkboard;
+    public bool IsMapActive => ActiveSection == SectionNames.Map;
+    public bool IsLibraryActive => ActiveSection == SectionNames.Library;
+    public bool IsAnalyticsActive => ActiveSection == SectionNames.Analytics;
+    public bool IsGoalsActive => ActiveSection == SectionNames.Goals;
     /// <summary>Workspace, Corkboard, Map and Analytics own their ambient
     /// previews; every other section uses a cheap shell fallback.</summary>
-    public bool IsShellFallbackAmbientActive => ActiveSection is not (SidebarSectionKeys.Workspace or SidebarSectionKeys.Corkboard or SidebarSectionKeys.Map or SidebarSectionKeys.Analytics);
-    public bool IsBetaReadingActive => ActiveSection == SidebarSectionKeys.BetaReading;
-    public bool IsBooksActive => ActiveSection == SidebarSectionKeys.Books;
+    public bool IsShellFallbackAmbientActive => ActiveSection is not (SectionNames.Workspace or SectionNames.Corkboard or SectionNames.Map or SectionNames.Analytics);
+    public bool IsBetaReadingActive => ActiveSection == SectionNames.BetaReading;
+    public bool IsBooksActive => ActiveSection == SectionNames.Books;
 
     /// <summary>True for the sections that host the docked scene editor.</summary>
-    public bool IsDockedPeekSectionActive => ActiveSection is SidebarSectionKeys.Workspace or SidebarSectionKeys.Corkboard or SidebarSectionKeys.Map or SidebarSectionKeys.Analytics or SidebarSectionKeys.BetaReading;
+    public bool IsDockedPeekSectionActive => ActiveSection is SectionNames.Workspace or SectionNames.Corkboard or SectionNames.Map or SectionNames.Analytics or SectionNames.BetaReading;
 
     // ── Context-aware undo/redo bar buttons ───────────────────
 
     /// <summary>The undo command for whatever section is currently active.</summary>
     public IRelayCommand? ActiveUndoCommand => ActiveSection switch
     {
-        SidebarSectionKeys.Workspace => WorkspaceUndoCommand,
-        SidebarSectionKeys.Library => LibraryUndoCommand,
-        SidebarSectionKeys.Map => MapUndoCommand,
-        SidebarSectionKeys.Corkboard => CorkboardUndoCommand,
-        SidebarSectionKeys.BetaReading => BetaReadingUndoCommand,
+        SectionNames.Workspace => WorkspaceUndoCommand,
+        SectionNames.Library => LibraryUndoCommand,
+        SectionNames.Map => MapUndoCommand,
+        SectionNames.Corkboard => CorkboardUndoCommand,
+        SectionNames.BetaReading => BetaReadingUndoCommand,
         _ => null,
     };
     /// <summary>The redo command for whatever section is currently active.</summary>
     public IRelayCommand? ActiveRedoCommand => ActiveSection switch
     {
-        SidebarSectionKeys.Workspace => WorkspaceRedoCommand,
-        SidebarSectionKeys.Library => LibraryRedoCommand,
-        SidebarSectionKeys.Map => MapRedoCommand,
-        SidebarSectionKeys.Corkboard => CorkboardRedoCommand,
-        SidebarSectionKeys.BetaReading => BetaReadingRedoCommand,
+        SectionNames.Workspace => WorkspaceRedoCommand,
+        SectionNames.Library => LibraryRedoCommand,
+        SectionNames.Map => MapRedoCommand,
+        SectionNames.Corkboard => CorkboardRedoCommand,
+        SectionNames.BetaReading => BetaReadingRedoCommand,
         _ => null,
     };
 
@@ -603,20 +577,20 @@ public partial class MainWindowViewModel : ViewModelBase, IAmbientRendererSource
     /// <summary>Descriptive label for the active section's top undo stack target.</summary>
     private string? ActiveUndoLabel => ActiveSection switch
     {
-        SidebarSectionKeys.Workspace => DockedSectionUndoLabel(Canvas.CommandManager),
-        SidebarSectionKeys.Library => LibraryUndoLabel(),
-        SidebarSectionKeys.Map => DockedSectionUndoLabel(Map.CommandManager),
-        SidebarSectionKeys.Corkboard => DockedSectionUndoLabel(Corkboard.CommandManager),
-        SidebarSectionKeys.BetaReading => DockedSectionUndoLabel(BetaReading.CommandManager),
+        SectionNames.Workspace => DockedSectionUndoLabel(Canvas.CommandManager),
+        SectionNames.Library => LibraryUndoLabel(),
+        SectionNames.Map => DockedSectionUndoLabel(Map.CommandManager),
+        SectionNames.Corkboard => DockedSectionUndoLabel(Corkboard.CommandManager),
+        SectionNames.BetaReading => DockedSectionUndoLabel(BetaReading.CommandManager),
         _ => null,
     };
     private string? ActiveRedoLabel => ActiveSection switch
     {
-        SidebarSectionKeys.Workspace => DockedSectionRedoLabel(Canvas.CommandManager),
-        SidebarSectionKeys.Library => LibraryRedoLabel(),
-        SidebarSectionKeys.Map => DockedSectionRedoLabel(Map.CommandManager),
-        SidebarSectionKeys.Corkboard => DockedSectionRedoLabel(Corkboard.CommandManager),
-        SidebarSectionKeys.BetaReading => DockedSectionRedoLabel(BetaReading.CommandManager),
+        SectionNames.Workspace => DockedSectionRedoLabel(Canvas.CommandManager),
+        SectionNames.Library => LibraryRedoLabel(),
+        SectionNames.Map => DockedSectionRedoLabel(Map.CommandManager),
+        SectionNames.Corkboard => DockedSectionRedoLabel(Corkboard.CommandManager),
+        SectionNames.BetaReading => DockedSectionRedoLabel(BetaReading.CommandManager),
         _ => null,
     };
 

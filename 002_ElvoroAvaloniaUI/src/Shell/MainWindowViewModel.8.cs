@@ -10,19 +10,9 @@ using Avalonia.Input;
 using Avalonia.Platform.Storage;
 using Microsoft.Extensions.Logging;
 using Elvoro.AppDomain;
-using Elvoro.AppDomain.Agent;
-using Elvoro.AppDomain.Agent.Ai;
-using Elvoro.AppDomain.Agent.Ai.Events;
-using Elvoro.AppDomain.AuxiliaryText;
-using Elvoro.AppDomain.AuxiliaryText.OrderedText;
-using Elvoro.AppDomain.License;
 using Elvoro.AppDomain.Map;
-using Elvoro.AppDomain.Models;
-using Elvoro.AppDomain.Map.RailSnapshot;
 using Elvoro.AppDomain.Project;
-using Elvoro.AppDomain.Timelines;
 using Elvoro.AppDomain.Workspace;
-using Elvoro.AppDomain.Workspace.Traits;
 using Elvoro.Commands;
 using Elvoro.Core.Ids;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -31,25 +21,13 @@ using Elvoro.AvaloniaUI.Analytics.ViewModels;
 using Elvoro.AvaloniaUI.BetaReading.ViewModels;
 using Elvoro.AvaloniaUI.Composition;
 using Elvoro.AvaloniaUI.Dialogs;
-using Elvoro.AvaloniaUI.Export.Assets;
 using Elvoro.AvaloniaUI.Export.ViewModels;
 using Elvoro.AvaloniaUI.Library.ViewModels;
-using Elvoro.AvaloniaUI.Workspace.Inspector;
-using Elvoro.AvaloniaUI.Workspace.Models;
-using Elvoro.AvaloniaUI.Workspace.Popovers;
-using Elvoro.AvaloniaUI.Workspace.Shortcuts;
-using Elvoro.AvaloniaUI.Workspace.Thread;
-using Elvoro.AvaloniaUI.Workspace.TraitEditing;
 using Elvoro.AvaloniaUI.Workspace.ViewModels;
-using Elvoro.Store.Abstractions;
-using ColorPickerPopover = Elvoro.AvaloniaUI.Workspace.TraitEditing.ColorPickerPopover;
-using IntegerPickerPopover = Elvoro.AvaloniaUI.Workspace.TraitEditing.IntegerPickerPopover;
-using UnitPickerPopover = Elvoro.AvaloniaUI.Workspace.TraitEditing.UnitPickerPopover;
 using Elvoro.AvaloniaUI.Effects;
 using Elvoro.AvaloniaUI.Settings;
 using Elvoro.AvaloniaUI.Shell.Files;
 using Elvoro.Persistence;
-using Elvoro.Store.Concrete.SqliteStore;
 
 namespace Elvoro.AvaloniaUI.Shell;
 
@@ -130,61 +108,26 @@ public partial class MainWindowViewModel : ViewModelBase, IAmbientRendererSource
     {
         try
         {
-            // Without the conflict-canonical path, a quarantined scope or an unsafe session ends
-            // the save at once with false. No lifecycle call is made and no failure dialog is
-            // shown, so the caller alone decides what the user sees.
-            if (!UseConflictCanonicalSave
-                && (_scope.IsQuarantined || _scope.StoreContext?.Session?.IsUnsafe == true))
+            // A quarantined scope or an unsafe session ends the save at once with false. No
+            // lifecycle call is made and no failure dialog is shown, so the caller alone decides
+            // what the user sees.
+            if (_scope.IsQuarantined || _scope.StoreContext?.Session?.IsUnsafe == true)
                 return false;
-            // The pending state is read before the commit, so the warning logs reflect the state
-            // at the moment the save was attempted.
-            bool operationPending = HasPendingCommittedState();
-            bool saved;
-            if (UseConflictCanonicalSave)
-            {
-                var result = SqliteConflictCanonicalSave.Commit(
-                    _scope.Project,
-                    requireBootstrapSnapshot: _scope.StoreContext is not null);
-                saved = result.Outcome == SqliteConflictCanonicalSaveOutcome.Saved;
-                if (!saved)
-                {
-                    _log.LogWarning(
-                        "Canonical SQLite save did not commit (outcome={Outcome}, status={Status}, generation={Generation}, cursor={Cursor}, operationPending={OperationPending})",
-                        result.Outcome,
-                        result.Status,
-                        result.NewGeneration,
-                        result.NewEventCursor,
-                        operationPending);
-                    // Canonical save failures use the generic body, and lifecycle failures pass it
-                    // explicitly. Both paths therefore currently show the same text.
-                    await ReportSaveFailureAsync(owner);
-                }
-                return saved;
-            }
 
-            var status = await _projectLifecycle.ProcessTransitionRequestAsync(
-                ConflictTransition.PersistCurrentWorkspace,
-                new ConflictRequestContext(Selection: TextWorkspaceSelectionSnapshot()),
-                BaseTextSelectionHints());
-            saved = status is ProjectLifecycleTransitionStatus.Applied;
+            var result = await _projectLifecycle.SaveCurrentAsync();
+            bool saved = result?.IsSuccess == true;
             if (!saved)
             {
                 _log.LogWarning(
-                    "Lifecycle persistence did not commit (status={Status}, operationPending={OperationPending})",
-                    status,
-                    operationPending);
+                    "Lifecycle persistence did not commit (outcome={Outcome})",
+                    result?.Outcome.ToString() ?? "null");
                 await ReportSaveFailureAsync(owner, ComposeSaveFailureBody());
             }
             return saved;
         }
         catch (Exception exception)
         {
-            _log.LogWarning(
-                exception,
-                "Attempted lifecycle persistence failed (projectReadOnly={ProjectReadOnly}, stateSaveQuiesced={StateSaveQuiesced}, operationPending={OperationPending})",
-                UseConflictCanonicalSave ? false : _projectLifecycle.IsProjectReadOnly,
-                UseConflictCanonicalSave ? false : _projectLifecycle.IsStateSaveQuiesced,
-                UseConflictCanonicalSave && HasPendingCommittedState());
+            _log.LogWarning(exception, "Attempted lifecycle persistence failed");
             await ReportSaveFailureAsync(owner);
             return false;
         }
@@ -217,7 +160,7 @@ public partial class MainWindowViewModel : ViewModelBase, IAmbientRendererSource
         // and the method returns false.
         var destinationRoot = SaveAsRootChooserOverride is { } chooseSaveAsRoot
             ? await chooseSaveAsRoot(owner!)
-            : await _pathService.ChooseSaveAsRootAsync(owner, suggestedFilename: null);
+            : await _pathService.ChooseSaveAsRootAsync(owner!, suggestedName: null);
         if (destinationRoot is null)
             return false;
 

@@ -12,59 +12,23 @@ using Avalonia.Platform.Storage;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
-using Elvoro.AppDomain.Documents;
-using Elvoro.AppDomain.Documents.Read;
 using Elvoro.AppDomain.Project;
-using Elvoro.AvaloniaUI.Analytics.Shell;
-using Elvoro.AvaloniaUI.Analytics.Sparkline.Parsing.Parsers;
 using Elvoro.AvaloniaUI.Analytics.ViewModels;
 using Elvoro.AvaloniaUI.Analytics.ViewModels.Docking;
 using Elvoro.AvaloniaUI.Analytics.ViewModels.Goals;
 using Elvoro.AvaloniaUI.BetaReading.ViewModels;
 using Elvoro.AvaloniaUI.Composition;
 using Elvoro.AvaloniaUI.Corkboard.ViewModels;
-using Elvoro.AvaloniaUI.Desktop.Accessibility;
 using Elvoro.AvaloniaUI.Effects;
-using Elvoro.AvaloniaUI.Editor;
-using Elvoro.AvaloniaUI.Editor.Spellcheck;
 using Elvoro.AvaloniaUI.Library.ViewModels;
 using Elvoro.AvaloniaUI.Library.ViewModels.Editing;
-using Elvoro.AvaloniaUI.Library.ViewModels.Services;
-using Elvoro.AvaloniaUI.Localization;
 using Elvoro.AvaloniaUI.Map.ViewModels;
-using Elvoro.AvaloniaUI.Project.ProjectWindow;
-using Elvoro.AvaloniaUI.Search;
 using Elvoro.AvaloniaUI.Settings;
-using Elvoro.AvaloniaUI.Settings.AppearanceEditor;
-using Elvoro.AvaloniaUI.Shell.ActivityBar;
 using Elvoro.AvaloniaUI.Shell.Files;
-using Elvoro.AvaloniaUI.Shell.Interop;
-using Elvoro.AvaloniaUI.Shell.Logging;
-using Elvoro.AvaloniaUI.Shell.Menus;
-using Elvoro.AvaloniaUI.Shell.PanelStack;
-using Elvoro.AvaloniaUI.Shell.SectionNav;
-using Elvoro.AvaloniaUI.Shell.Views;
-using Elvoro.AvaloniaUI.Shell.ViewerInterop;
-using Elvoro.AvaloniaUI.Shell.Welcome;
-using Elvoro.AvaloniaUI.Shell.Work;
-using Elvoro.AvaloniaUI.Shell.Workspace;
 using Elvoro.AvaloniaUI.Shared.Controls;
-using Elvoro.AvaloniaUI.Shared.Confirmation;
-using Elvoro.AvaloniaUI.Shared.Selection;
 using Elvoro.AvaloniaUI.Shared.Reordering;
-using Elvoro.AvaloniaUI.StatusBar;
-using Elvoro.AvaloniaUI.StatusNotifications;
-using Elvoro.AvaloniaUI.Runtime;
-using Elvoro.AvaloniaUI.UpdateCheck;
-using Elvoro.AvaloniaUI.Visuals;
 using Elvoro.AvaloniaUI.Writer;
 using Elvoro.AvaloniaUI.Workspace.ViewModels;
-using Elvoro.ManuscriptAdjustment;
-using Elvoro.AvaloniaUI.Theming.Models;
-using Elvoro.AvaloniaUI.Theming.Store;
-using Elvoro.AvaloniaUI.Theming.Views;
-using Elvoro.AvaloniaUI.Theming.Loader;
-using Elvoro.AvaloniaUI.Diagnostics.BugReport;
 using File = System.IO.File;
 
 namespace Elvoro.AvaloniaUI.Shell;
@@ -219,9 +183,6 @@ public partial class MainWindowViewModel : ViewModelBase, IAmbientRendererSource
         Patterns = new[] { "*.fountain" }
     };
 
-    [ObservableProperty] private CorkboardViewModel _corkboard;
-    [ObservableProperty] private LibraryViewModel _library;
-    [ObservableProperty] private MapViewModel _map;
 
     partial void OnCorkboardChanged(CorkboardViewModel? oldValue, CorkboardViewModel newValue)
     {
@@ -294,171 +255,7 @@ public partial class MainWindowViewModel : ViewModelBase, IAmbientRendererSource
     }
 
     [RelayCommand]
-    private async Task RetryLicenseVerificationAsync() => await RetryVerificationAsync();
-
-    [RelayCommand]
-    private void OpenSettings() => _ = Elvoro.AvaloniaUI.Settings.SettingsWindow.OpenAsync();
-
-    [RelayCommand]
-    private void OpenDesktopGuide() => DesktopGuide.OpenTopics();
-
-    [RelayCommand]
-    private Task NewProject() => NewProjectAsync();
-
-    [RelayCommand]
-    private Task OpenProject(CancellationToken cancellationToken) => OpenProjectAsync();
-
-    [RelayCommand]
-    private Task Save() => SaveAsync();
-
-    [RelayCommand]
-    private Task SaveAs() => SaveAsAsync();
-
-    [RelayCommand]
-    private Task ExportViewer(CancellationToken cancellationToken) => ExportViewerAsync();
-
-    [RelayCommand]
-    private Task ReloadKnownGood() => ReloadKnownGoodAsync();
-
-    [RelayCommand]
-    private Task OpenRecentProject(string? path) => LoadProjectAsync(path);
-
-    [RelayCommand]
-    private Task ImportManuscriptDocumentToWorkspaceScenes(CancellationToken cancellationToken) =>
-        RunOptionalTransferAsync(
-            TransferOperation.ImportManuscriptToWorkspace,
-            ct => ImportManuscriptDocumentToWorkspaceScenesAsync(cancellationToken: ct));
-
-    [RelayCommand]
-    private Task ImportManuscriptDocumentToNotes(CancellationToken cancellationToken) =>
-        RunOptionalTransferAsync(
-            TransferOperation.ImportManuscriptToLibrary,
-            ct => ImportManuscriptDocumentToNotesAsync(cancellationToken: ct));
-
-    [RelayCommand]
-    private Task ImportScrivenerProjectToWorkspaceScenes(CancellationToken cancellationToken) =>
-        RunOptionalTransferAsync(
-            TransferOperation.ImportScrivenerToWorkspace,
-            ct => ImportScrivenerProjectToWorkspaceScenesAsync(cancellationToken: ct));
-
-    [RelayCommand]
-    private Task ImportScrivenerProjectToNotes(CancellationToken cancellationToken) =>
-        RunOptionalTransferAsync(
-            TransferOperation.ImportScrivenerToLibrary,
-            ct => ImportScrivenerProjectToNotesAsync(cancellationToken: ct));
-
-    private async Task RunOptionalTransferAsync(
-        TransferOperation operation,
-        Func<CancellationToken, Task<bool>> action)
-    {
-        _ = await _scopeCoordinator.RunInteractiveTransferAsync(_startupupCts.Token, async transferToken =>
-        {
-            TransferInstallation installation;
-            try
-            {
-                // If the transfer cannot be prepared, the exception message becomes the status
-                // text and nothing is rolled back, because no installation exists yet.
-                installation = _scopeCoordinator.PrepareTransfer(operation);
-            }
-            catch (InvalidOperationException ex)
-            {
-                StatusMessage = ex.Message;
-                return false;
-            }
-
-            try
-            {
-                // The installation is committed only after the import action finishes. Any
-                // exception from the action or from the commit falls into a rollback below.
-                await action(transferToken).ConfigureAwait(true);
-                await installation.CommitAsync(transferToken);
-                return true;
-            }
-            catch (OperationCanceledException) when (transferToken.IsCancellationRequested)
-            {
-                installation.Rollback();
-                StatusMessage = "Import canceled.";
-                return false;
-            }
-            catch (OperationCanceledException)
-            {
-                installation.Rollback();
-                return false;
-            }
-            catch (Exception ex)
-            {
-                // Rollback runs before logging and reporting, so the transfer is undone even if
-                // writing the report fails.
-                installation.Rollback();
-                _log.LogError(
-                    ex,
-                    "An unexpected transfer failure reached the shell action boundary");
-                await _localFiles.LogUnexpectedActionFailureAsync(
-                    "Import",
-                    GetUnexpectedFailureReportDirectory(),
-                    ex);
-                StatusMessage = "Import failed.";
-                return false;
-            }
-        });
-    }
-
-    [RelayCommand]
-    private async void SelectSeriesWorkspace(SeriesWorkspaceChoice? choice)
-    {
-        // When choice is null or names the workspace already selected, nothing is saved and the
-        // method goes straight to opening the navigator.
-        if (choice is { Workspace: var target }
-            && !ReferenceEquals(target, Analytics.SelectedSeriesWorkspace))
-        {
-            try
-            {
-                // Dirty state is saved and settings are flushed before the selection changes. If
-                // the save fails or is canceled, the method returns before the selection changes
-                // and the navigator stays closed.
-                await _saveCoordinator.SaveDirtyScopeStateAsync(_startupupCts.Token);
-                _saveCoordinator.FlushProjectRootSettings();
-                Analytics.SelectedSeriesWorkspace = target;
-                ShowWorkspace();
-            }
-            catch (OperationCanceledException)
-            {
-                return;
-            }
-            catch
-            {
-                StatusMessage = L["SaveBeforeProjectSwitchFailed"];
-                return;
-            }
-        }
-
-        // This runs after a successful switch as well as when no switch was needed.
-        Browser.IsNavigatorOpen = true;
-        _deferredOpenDialogFlow.Start(Browser.OpenInteractionAsync());
-    }
-
-    [RelayCommand]
-    private void AddSeriesWorkspace(ProjectTemplate? template)
-    {
-        if (template is not null)
-            Analytics.AddSeriesWorkspace(GetSeriesWorkspaceTemplateName(template));
-    }
-
-    [RelayCommand]
-    private void RenameSeriesWorkspace() => Analytics.RenameSelectedSeriesWorkspaceCommand.Execute(null);
-
-    [RelayCommand(CanExecute = nameof(CanDeleteSeriesWorkspace))]
-    private void DeleteSeriesWorkspace()
-    {
-        Analytics.DeleteSelectedSeriesWorkspaceCommand.Execute(null);
-        // The navigation selection is refreshed after the delete.
-        SelectedSectionNavigationItem = GetActiveSectionItem();
-    }
-
-    private bool CanDeleteSeriesWorkspace() => Analytics.CanDeleteSelectedSeriesWorkspace;
-
-    [RelayCommand]
-    private void ShowWorkspace() => TrySetActiveSection("Writer");
+    private void ShowWorkspace() => TrySetActiveSection(SectionNames.Workspace);
 
     [RelayCommand]
     private void ShowCorkboard() => TrySetActiveSection("Corkboard");

@@ -77,7 +77,7 @@ public partial class MainWindowViewModel : ViewModelBase, IAmbientRendererSource
     private bool _isProjectUnsafe;
 
     [ObservableProperty]
-    private ProjectSaveHealth _saveHealth = ProjectSaveHealth.Clean;
+    private ProjectSaveHealth _saveHealth = ProjectSaveHealth.Healthy;
 
     private ProjectManager? _project;
     private ProjectScope? _scope;
@@ -110,27 +110,17 @@ public partial class MainWindowViewModel : ViewModelBase, IAmbientRendererSource
     [ObservableProperty]
     private CorkboardViewModel? _corkboard;
 
-    private RelayCommand _corkboardRedoCmd = null!;
-    private RelayCommand _corkboardUndoCmd = null!;
 
     [ObservableProperty]
     private LibraryViewModel? _library;
 
-    private RelayCommand _libraryRedoCmd = null!;
-    private RelayCommand _libraryUndoCmd = null!;
 
     [ObservableProperty]
     private MapViewModel? _map;
 
-    private RelayCommand _mapRedoCmd = null!;
-    private RelayCommand _mapUndoCmd = null!;
 
-    private RelayCommand _betaReadingRedoCmd = null!;
-    private RelayCommand _betaReadingUndoCmd = null!;
     private ReorderableNavigationItem? _selectedSectionNavigationItem;
 
-    private RelayCommand _workspaceRedoCmd = null!;
-    private RelayCommand _workspaceUndoCmd = null!;
     private EditorHistoryViewModelBase? _wiredLibraryEditor;
 
     /// <summary>
@@ -168,12 +158,12 @@ public partial class MainWindowViewModel : ViewModelBase, IAmbientRendererSource
     }
 
     /// <summary>
-    /// Clean and Dirty both mean saving still works, so any earlier failure banner is cleared.
+    /// Healthy and Saving both mean saving still works, so any earlier failure banner is cleared.
     /// Every other state, including ones added to ProjectSaveHealth later, shows the banner.
     /// </summary>
     private void OnSaveHealthChangedForBanner(ProjectSaveHealth health)
     {
-        if (health is ProjectSaveHealth.Clean or ProjectSaveHealth.Dirty)
+        if (health is ProjectSaveHealth.Healthy or ProjectSaveHealth.Saving)
         {
             DismissBanner(SaveFailureBannerKind);
             return;
@@ -195,11 +185,11 @@ public partial class MainWindowViewModel : ViewModelBase, IAmbientRendererSource
         UpsertBanner(new ShellBanner(
             SaveFailureBannerKind,
             message,
-            actionLabel: "Retry Save",
-            action: () => SaveCommand.Execute(null),
+            primaryActionLabel: "Retry Save",
+            primaryAction: () => SaveCommand.Execute(null),
             secondaryActionLabel: "Save As…",
             secondaryAction: () => SaveAsCommand.Execute(null),
-            isPersistent: true));
+            isDismissible: false));
     }
 
     /// <summary>
@@ -217,11 +207,11 @@ public partial class MainWindowViewModel : ViewModelBase, IAmbientRendererSource
         UpsertBanner(new ShellBanner(
             BackupFailureBannerKind,
             "Project backups are failing. Your recovery copies are stale.",
-            actionLabel: "Open Backup Settings",
-            action: OpenSettings,
+            primaryActionLabel: "Open Backup Settings",
+            primaryAction: OpenSettings,
             secondaryActionLabel: "Dismiss",
             secondaryAction: () => DismissBanner(BackupFailureBannerKind),
-            isPersistent: true));
+            isDismissible: false));
     }
 
     [RelayCommand]
@@ -260,9 +250,9 @@ public partial class MainWindowViewModel : ViewModelBase, IAmbientRendererSource
         UpsertBanner(new ShellBanner(
             LicenseReverificationBannerKind,
             LicenseReverificationBannerMessage,
-            actionLabel: "Retry Now",
-            action: () => RetryLicenseVerificationCommand.Execute(null),
-            isPersistent: true));
+            primaryActionLabel: "Retry Now",
+            primaryAction: () => RetryLicenseVerificationCommand.Execute(null),
+            isDismissible: false));
     }
 
     /// <summary>Show a banner for an available product update, or dismiss it when there is none.</summary>
@@ -271,17 +261,17 @@ public partial class MainWindowViewModel : ViewModelBase, IAmbientRendererSource
         ArgumentNullException.ThrowIfNull(result);
         // A new major edition takes precedence. It points the user to license settings and offers
         // the download for the major they already hold.
-        if (result.Outcome == ProductUpdateOutcome.NewEditionAvailable)
+        if (result.Outcome == ProductUpdateOutcome.MajorUpgradeAvailable)
         {
             UpsertBanner(new ShellBanner(
                 ProductUpdateBannerKind,
                 $"Elvoro {result.CurrentVersion} is available as major {result.CurrentEditionMajor}. " +
                 $"Upgrade your license, or keep using major {ProductEdition.CurrentMajor}.",
-                actionLabel: "Review upgrade",
-                action: OpenLicenseSettings,
+                primaryActionLabel: "Review upgrade",
+                primaryAction: OpenLicenseSettings,
                 secondaryActionLabel: $"Major {ProductEdition.CurrentMajor} download",
                 secondaryAction: () => LicenseLinks.Open(LicenseLinks.DownloadMajorUrl(ProductEdition.CurrentMajor)),
-                isPersistent: true));
+                isDismissible: false));
             return;
         }
 
@@ -291,9 +281,9 @@ public partial class MainWindowViewModel : ViewModelBase, IAmbientRendererSource
             UpsertBanner(new ShellBanner(
                 ProductUpdateBannerKind,
                 $"Elvoro {result.CurrentVersion} is available for your current major edition. Updates never install automatically.",
-                actionLabel: "Download update",
-                action: () => LicenseLinks.Open("https://downloads.product.example/download"),
-                isPersistent: true));
+                primaryActionLabel: "Download update",
+                primaryAction: () => LicenseLinks.Open("https://downloads.product.example/download"),
+                isDismissible: false));
             return;
         }
 
@@ -313,14 +303,14 @@ public partial class MainWindowViewModel : ViewModelBase, IAmbientRendererSource
             return;
         }
 
-        // The banner only stays persistent while more than 7 days remain. At 8 days it is
-        // persistent, and at 7 or fewer it is not.
+        // The banner only stays persistent (no dismiss button) while more than 7 days remain. At
+        // 8 days it is persistent, and at 7 or fewer it can be dismissed.
         UpsertBanner(new ShellBanner(
             TrialBannerKind,
             $"Trial · {remaining} days left",
-            actionLabel: "Buy or enter key",
-            action: OpenLicenseSettings,
-            isPersistent: remaining > PersistentTrialBannerThresholdDays));
+            primaryActionLabel: "Buy or enter key",
+            primaryAction: OpenLicenseSettings,
+            isDismissible: remaining <= PersistentTrialBannerThresholdDays));
     }
 
     /// <summary>

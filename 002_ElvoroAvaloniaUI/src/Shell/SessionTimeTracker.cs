@@ -309,7 +309,7 @@ public sealed class SessionTimeTracker : IDisposable
         {
             _mutationEvents.Publish(ChangeSet.Create(
                 EntityKinds.Usage,
-                ChangeAspects.All));
+                ChangeAspects.Everything));
         }
         finally
         {
@@ -341,32 +341,32 @@ public sealed class SessionTimeTracker : IDisposable
             return false;
         }
 
-        var idea = 0;
-        var outlined = 0;
-        var drafted = 0;
+        var outline = 0;
+        var draft = 0;
         var revised = 0;
-        // Statuses not listed in the switch are not counted in any bucket, so the four counts can
-        // add up to fewer than the number of scenes.
+        var done = 0;
+        // Every status falls in one of the four buckets, so the counts add up to the number of
+        // scenes.
         foreach (var (_, status) in CurrentStatuses())
         {
             switch (status)
             {
-                case SceneStatus.Idea:
-                    idea++;
+                case SceneStatus.Outline:
+                    outline++;
                     break;
-                case SceneStatus.Outlined:
-                    outlined++;
-                    break;
-                case SceneStatus.Drafted:
-                    drafted++;
+                case SceneStatus.Draft:
+                    draft++;
                     break;
                 case SceneStatus.Revised:
                     revised++;
                     break;
+                case SceneStatus.Done:
+                    done++;
+                    break;
             }
         }
 
-        return _project.UsageHistory.SetStatusCounts(day, idea, outlined, drafted, revised);
+        return _project.UsageHistory.SetStatusCounts(day, outline, draft, revised, done);
     }
 
     private bool SnapshotWordCount(DateOnly day)

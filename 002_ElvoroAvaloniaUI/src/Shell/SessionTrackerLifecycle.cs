@@ -1,4 +1,3 @@
-using Elvoro.AppDomain.Library.Workspace;
 
 namespace Elvoro.AvaloniaUI.Shell;
 

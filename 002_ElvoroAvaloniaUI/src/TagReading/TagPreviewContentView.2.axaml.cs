@@ -16,10 +16,7 @@ using AvaloniaEdit;
 using AvaloniaEdit.Document;
 using AvaloniaEdit.Highlighting;
 using AvaloniaEdit.Highlighting.Xshd;
-using Elvoro.AvaloniaUI.DevEnv;
 using Elvoro.AvaloniaUI.Shared.Controls;
-using Elvoro.AvaloniaUI.Validation;
-using Elvoro.CharacterCreator;
 using Elvoro.Core;
 using Elvoro.Viewer;
 namespace Elvoro.AvaloniaUI.TagReading
@@ -33,7 +30,7 @@ namespace Elvoro.AvaloniaUI.TagReading
 
         /// <summary>
         /// Builds the section without a DataContext, so it binds to whatever DataContext it
-        /// inherits, which must expose Title, TitleFontSize and Indent.
+        /// inherits, which must expose Text, FontSize and BlockMargin (an ArticleSectionHeadingBlockVm).
         /// </summary>
         internal static Control BuildAccentBorder()
         {
@@ -42,8 +39,8 @@ namespace Elvoro.AvaloniaUI.TagReading
                 FontWeight = FontWeight.Bold,
                 TextWrapping = TextWrapping.Wrap
             };
-            heading.Bind(TextBlock.TextProperty, new Binding("Title"));
-            heading.Bind(TextBlock.FontSizeProperty, new Binding("TitleFontSize"));
+            heading.Bind(TextBlock.TextProperty, new Binding("Text"));
+            heading.Bind(TextBlock.FontSizeProperty, new Binding("FontSize"));
             // GetResourceObservable keeps the brush in step with theme changes, unlike a single
             // resource lookup.
             heading.Bind(TextBlock.ForegroundProperty, heading.GetResourceObservable("TextFillColorPrimaryBrush"));
@@ -67,7 +64,7 @@ namespace Elvoro.AvaloniaUI.TagReading
                 BorderThickness = new Thickness(2, 0, 0, 0),
                 Child = content
             };
-            border.Bind(Layoutable.MarginProperty, new Binding("Indent"));
+            border.Bind(Layoutable.MarginProperty, new Binding("BlockMargin"));
             border.Bind(Border.BorderBrushProperty, border.GetResourceObservable("AccentFillColorDefaultBrush"));
             return border;
         }

@@ -17,8 +17,6 @@ namespace Elvoro.AvaloniaUI.TagReading;
 /// </summary>
 public partial class TagPreviewContentView : UserControl
 {
-    public TagPreviewContentView() => InitializeComponent();
-
     /// <summary>
     /// Every binding here resolves against the inherited DataContext, which must expose these
     /// property names.
@@ -26,7 +24,7 @@ public partial class TagPreviewContentView : UserControl
     internal Control BuildPlainContent()
     {
         var panel = new StackPanel { Spacing = 5 };
-        panel.Bind(Layoutable.MarginProperty, new Binding("ContentMargin"));
+        panel.Bind(Layoutable.MarginProperty, new Binding("BlockMargin"));
 
         var title = new TextBlock
         {
@@ -34,7 +32,7 @@ public partial class TagPreviewContentView : UserControl
             FontWeight = FontWeight.SemiBold,
             TextWrapping = TextWrapping.Wrap,
         };
-        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        title.Bind(TextBlock.TextProperty, new Binding("Name"));
         // Resource observables follow theme changes, so the accent brush updates without
         // rebuilding the view; the same holds for the chip and caption brushes.
         title.Bind(TextBlock.ForegroundProperty, title.GetResourceObservable("AccentFillColorDefaultBrush"));
@@ -54,7 +52,7 @@ public partial class TagPreviewContentView : UserControl
         {
             ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildImageChip()),
         };
-        images.Bind(ItemsControl.ItemsSourceProperty, new Binding("ImageAssets"));
+        images.Bind(ItemsControl.ItemsSourceProperty, new Binding("Images"));
         // The items panel is applied only when the resource resolves to a panel template at build
         // time; otherwise the ItemsControl keeps its default panel, so chips stack instead of
         // wrapping.
@@ -109,7 +107,7 @@ public partial class TagPreviewContentView : UserControl
         caption.Bind(TextBlock.TextProperty, new Binding("Text"));
         caption.Bind(TextBlock.FontSizeProperty, new Binding("FontSize"));
         caption.Bind(TextBlock.ForegroundProperty, caption.GetResourceObservable("TextFillColorSecondaryBrush"));
-        caption.Bind(Layoutable.MarginProperty, new Binding("Margin"));
+        caption.Bind(Layoutable.MarginProperty, new Binding("BlockMargin"));
         return caption;
     }
 }

@@ -23,23 +23,23 @@ public partial class TagPreviewContentView : UserControl
         public static object Build_8(IServiceProvider serviceProvider)
         {
             var root = new StackPanel();
-            root.Bind(Layoutable.MarginProperty, new Binding("ContentMargin"));
+            root.Bind(Layoutable.MarginProperty, new Binding("BlockMargin"));
             root.Spacing = 8d;
 
             var formattedTextView = new FormattedTextView();
             root.Children.Add(formattedTextView);
-            formattedTextView.Bind(FormattedTextView.TextProperty, new Binding("PreviewText"));
-            formattedTextView.Bind(FormattedTextView.RunsProperty, new Binding("PreviewRuns"));
+            formattedTextView.Bind(FormattedTextView.TextProperty, new Binding("Text"));
+            formattedTextView.Bind(FormattedTextView.RunsProperty, new Binding("Runs"));
             // The text view sits inside a stack that grows with its content, so it must not scroll
             // on its own; with a scroll of its own, an unbounded height would leave its layout
             // undefined.
             formattedTextView.OwnsScroll = false;
-            formattedTextView.Bind(FormattedTextView.AnnotationsProperty, new Binding("PreviewAnnotations"));
-            formattedTextView.Bind(Visual.IsVisibleProperty, new Binding("IsPreviewVisible"));
+            formattedTextView.Bind(FormattedTextView.AnnotationsProperty, new Binding("Annotations"));
+            formattedTextView.Bind(Visual.IsVisibleProperty, new Binding("HasText"));
 
             var itemsControl = new ItemsControl();
             root.Children.Add(itemsControl);
-            itemsControl.Bind(ItemsControl.ItemsSourceProperty, new Binding("PreviewEntryRows"));
+            itemsControl.Bind(ItemsControl.ItemsSourceProperty, new Binding("Images"));
             // The wrap panel comes from a resource lookup rather than a fixed template. It follows
             // resource changes, and until the key resolves the control falls back to its default
             // panel.
@@ -98,7 +98,7 @@ public partial class TagPreviewContentView : UserControl
         public static object Build_11(IServiceProvider serviceProvider)
         {
             var textBlock = new TextBlock();
-            textBlock.Bind(TextBlock.TextProperty, new Binding("EntriesGroupLabel"));
+            textBlock.Bind(TextBlock.TextProperty, new Binding("Text"));
             textBlock.Classes.Add("meta");
             textBlock.FontStyle = FontStyle.Italic;
             return textBlock;
@@ -120,7 +120,7 @@ public partial class TagPreviewContentView : UserControl
 
             var itemsControl = new ItemsControl();
             border.Child = itemsControl;
-            itemsControl.Bind(ItemsControl.ItemsSourceProperty, new Binding("Sections"));
+            itemsControl.Bind(ItemsControl.ItemsSourceProperty, new Binding("Blocks"));
             // Builds a new panel each time, because an items panel instance cannot be reused
             // across controls.
             itemsControl.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)Build_14(serviceProvider));

@@ -42,6 +42,4 @@ public partial class TagPreviewContentView : UserControl
         get => GetValue(ShowIdentityBannerProperty);
         set => SetValue(ShowIdentityBannerProperty, value);
     }
-
-    public TagPreviewContentView() => InitializeComponent();
 }

@@ -3,6 +3,8 @@ using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
+using Avalonia.Data.Converters;
+using Avalonia.Input;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -38,12 +40,12 @@ public partial class TagPreviewContentView
             Setters = { new Setter(Visual.IsVisibleProperty, true) }
         });
 
-        DataTemplates.Add(new FuncDataTemplate<ArticleSectionHeadingBlockVm>((_, _) => BuildArticleSectionHeadingBlock()));
-        DataTemplates.Add(new FuncDataTemplate<ArticleTraitEntryBlockVm>((_, _) => BuildArticleTraitEntryBlock()));
-        DataTemplates.Add(new FuncDataTemplate<ArticleFieldHeadingBlockVm>((_, _) => BuildArticleFieldHeadingBlock()));
-        DataTemplates.Add(new FuncDataTemplate<ArticleTraitBlockVm>((_, _) => BuildArticleTraitBlock()));
-        DataTemplates.Add(new FuncDataTemplate<ArticleDividerBlockVm>((_, _) => BuildArticleDividerBlock()));
-        DataTemplates.Add(new FuncDataTemplate<ArticlePlaceholderBlockVm>((_, _) => BuildArticlePlaceholderBlock()));
+        DataTemplates.Add(new FuncDataTemplate<ArticleSectionHeadingBlockVm>((_, _) => BuildAccentBorder()));
+        DataTemplates.Add(new FuncDataTemplate<ArticleTraitEntryBlockVm>((_, _) => BuildPlainContent()));
+        DataTemplates.Add(new FuncDataTemplate<ArticleFieldHeadingBlockVm>((_, _) => BuildCaption()));
+        DataTemplates.Add(new FuncDataTemplate<ArticleTraitBlockVm>((_, _) => (Control)XamlClosure_72.Build_8(NoServices)));
+        DataTemplates.Add(new FuncDataTemplate<ArticleDividerBlockVm>((_, _) => (Control)XamlClosure_72.Build_10(NoServices)));
+        DataTemplates.Add(new FuncDataTemplate<ArticlePlaceholderBlockVm>((_, _) => (Control)XamlClosure_72.Build_11(NoServices)));
 
         var scrollHost = new ReadSurfaceScrollHost
         {
@@ -80,8 +82,8 @@ public partial class TagPreviewContentView
         var sections = new ItemsControl();
         body.Children.Add(sections);
         sections.Bind(ItemsControl.ItemsSourceProperty, new Binding("ArticleSections"));
-        sections.ItemsPanel = new FuncTemplate<Panel>(BuildSectionItemsPanel);
-        sections.ItemTemplate = new FuncDataTemplate<ArticleSectionBlockVm>((_, _) => BuildArticleSectionBlock());
+        sections.ItemsPanel = new FuncTemplate<Panel>(() => (Panel)XamlClosure_72.Build_12(NoServices));
+        sections.ItemTemplate = new FuncDataTemplate<ArticleSectionBlockVm>((_, _) => (Control)XamlClosure_72.Build_13(NoServices));
 
         // Gallery
         var gallerySection = new StackPanel { Spacing = 3 };
@@ -92,7 +94,7 @@ public partial class TagPreviewContentView
         gallerySection.Children.Add(galleryItems);
         galleryItems.Bind(ItemsControl.ItemsSourceProperty, new Binding("GalleryItems"));
         galleryItems.ItemsPanel = LookupResource("HorizontalWrapItemsPanel") as ITemplate<Panel>;
-        galleryItems.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildGalleryItem());
+        galleryItems.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)XamlClosure_72.Build_15(NoServices));
 
         // Initial relationships
         var relationshipsSection = new StackPanel { Spacing = 6 };
@@ -244,6 +246,140 @@ public partial class TagPreviewContentView
 
         NameScope.SetNameScope(this, nameScope);
         nameScope.Complete();
+    }
+
+    /// <summary>
+    /// The item builders of <see cref="XamlClosure_72"/> take a service provider but read nothing
+    /// from it, so they are handed one that offers no services.
+    /// </summary>
+    private static readonly IServiceProvider NoServices = new EmptyServiceProvider();
+
+    private sealed class EmptyServiceProvider : IServiceProvider
+    {
+        public object? GetService(Type serviceType) => null;
+    }
+
+    /// <summary>The wide "referenced in" layout: groups flow side by side and wrap.</summary>
+    private static Panel BuildReferenceItemsPanel() => new WrapPanel { Orientation = Orientation.Horizontal };
+
+    /// <summary>
+    /// The narrow "referenced in" layout stacks the same groups; each group renders as in the
+    /// wide layout.
+    /// </summary>
+    private IDataTemplate CreateRenderedReferenceGroupTemplate() =>
+        new FuncDataTemplate<StoryLinkRelationshipGroupVm>((_, _) => BuildStoryLinkRelationshipGroup());
+
+    /// <summary>
+    /// One relationship group (a <see cref="StoryLinkRelationshipGroupVm"/>): its label over the
+    /// linked tags, each of which opens its tag.
+    /// </summary>
+    private Control BuildStoryLinkRelationshipGroup()
+    {
+        var group = new StackPanel { Spacing = 2, Margin = new Thickness(0, 0, 12, 4) };
+        var label = new TextBlock { Classes = { "header-card" } };
+        label.Bind(TextBlock.TextProperty, new Binding("Label"));
+        group.Children.Add(label);
+
+        var entries = new ItemsControl();
+        entries.Bind(ItemsControl.ItemsSourceProperty, new Binding("Entries"));
+        entries.ItemTemplate = new FuncDataTemplate<StoryLinkEntryVm>((_, _) => BuildBacklinkEntry());
+        group.Children.Add(entries);
+        return group;
+    }
+
+    /// <summary>
+    /// One linked tag (a <see cref="StoryLinkEntryVm"/>): its glyph, name and type; clicking opens
+    /// the tag.
+    /// </summary>
+    private static Control BuildBacklinkEntry() => BuildTagLinkButton(string.Empty, null);
+
+    /// <summary>
+    /// One starting relationship (an <see cref="InitialRelationshipEntryVm"/>): the linked tag as in
+    /// <see cref="BuildBacklinkEntry"/>, followed by the relationship's score.
+    /// </summary>
+    private static Control BuildInitialRelationshipEntry() => BuildTagLinkButton("Target.", "Score");
+
+    /// <summary>
+    /// A nav-row button that opens the tag at <c>{prefix}TargetTagId</c>, showing the tag's glyph,
+    /// name and type, and an optional trailing value.
+    /// </summary>
+    private static Button BuildTagLinkButton(string prefix, string? trailingPath)
+    {
+        var button = new Button
+        {
+            Classes = { "nav-row" },
+            Margin = new Thickness(0, 0, 8, 2),
+            HorizontalContentAlignment = HorizontalAlignment.Left,
+        };
+        button.Bind(EditorNavigation.TagIdProperty, new Binding(prefix + "TargetTagId.Value"));
+
+        var content = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
+        var glyph = new PhosphorIcon { VerticalAlignment = VerticalAlignment.Center };
+        glyph.Bind(PhosphorIcon.IconProperty, new Binding(prefix + "IconGlyph"));
+        glyph.Bind(PhosphorIcon.WeightProperty, new Binding(prefix + "IconWeight"));
+        glyph.Bind(PhosphorIcon.ForegroundProperty, new Binding(prefix + "ColorHex"));
+        glyph.Bind(Visual.IsVisibleProperty, new Binding(prefix + "IconGlyph") { Converter = ObjectConverters.IsNotNull });
+        content.Children.Add(glyph);
+
+        var name = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center };
+        name.Bind(TextBlock.TextProperty, new Binding(prefix + "Name"));
+        content.Children.Add(name);
+
+        var type = new TextBlock { Classes = { "caption" }, VerticalAlignment = VerticalAlignment.Center };
+        type.Bind(TextBlock.TextProperty, new Binding(prefix + "TypeName"));
+        content.Children.Add(type);
+
+        if (trailingPath is not null)
+        {
+            var trailing = new TextBlock { Classes = { "meta" }, VerticalAlignment = VerticalAlignment.Center };
+            trailing.Bind(TextBlock.TextProperty, new Binding(trailingPath));
+            content.Children.Add(trailing);
+        }
+
+        button.Content = content;
+        return button;
+    }
+
+    /// <summary>
+    /// One step of the location path (a <see cref="BreadcrumbEntryVm"/>): opens that tag, except
+    /// the current tag itself, which shows but does not navigate.
+    /// </summary>
+    private static Control BuildBreadcrumbEntry()
+    {
+        var button = BuildTagLinkButton(string.Empty, null);
+        button.Bind(InputElement.IsEnabledProperty, new Binding("!IsCurrent"));
+        return button;
+    }
+
+    /// <summary>
+    /// One scene in the thread's progression (a <see cref="ThreadAppearanceEntryVm"/>): the scene
+    /// title, the roles the thread plays there and its beat count; clicking opens the scene.
+    /// </summary>
+    private static Control BuildThreadAppearanceEntry()
+    {
+        var button = new Button
+        {
+            Classes = { "nav-row" },
+            Margin = new Thickness(0, 0, 0, 2),
+            HorizontalContentAlignment = HorizontalAlignment.Left,
+        };
+        button.Bind(EditorNavigation.SceneIdProperty, new Binding("SceneId.Value"));
+
+        var content = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
+        var title = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center };
+        title.Bind(TextBlock.TextProperty, new Binding("SceneTitle"));
+        content.Children.Add(title);
+
+        var roles = new TextBlock { Classes = { "caption" }, VerticalAlignment = VerticalAlignment.Center };
+        roles.Bind(TextBlock.TextProperty, new Binding("RoleSummary"));
+        content.Children.Add(roles);
+
+        var beats = new TextBlock { Classes = { "meta" }, VerticalAlignment = VerticalAlignment.Center };
+        beats.Bind(TextBlock.TextProperty, new Binding("BeatSummary"));
+        content.Children.Add(beats);
+
+        button.Content = content;
+        return button;
     }
 
     private object? LookupResource(string key)

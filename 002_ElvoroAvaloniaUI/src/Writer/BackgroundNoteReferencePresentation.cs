@@ -63,7 +63,7 @@ public sealed partial class BackgroundNoteReferencePresentation : ObservableObje
     {
         Title = _note.Title;
         Text = _note.Draft.Text;
-        Runs = _note.Draft.Formats.Items.ToRuns();
+        Runs = Elvoro.AppDomain.Text.Formatting.FormatSpanConverter.ToRuns(_note.Draft.Formats.Items);
         // Ids are unwrapped to plain Guids for the view; ResolveAnnotationPreviewCore wraps them
         // back.
         Annotations = _note.Draft.Annotations.Items.Select(a => new AnnotationHoverSpan(

@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using System;
 using Elvoro.AppDomain.Settings;
 using Elvoro.AvaloniaUI.Interactivity;

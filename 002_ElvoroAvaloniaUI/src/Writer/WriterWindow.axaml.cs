@@ -5,7 +5,6 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Elvoro.AvaloniaUI.Composition;
 using Elvoro.AvaloniaUI.FocusReading;
-using Elvoro.AvaloniaUI.Library.Nav;
 using Elvoro.AvaloniaUI.Library.ViewModels.Editing;
 using Elvoro.AvaloniaUI.Library.ViewModels.Editing.Background;
 using Elvoro.AvaloniaUI.Library.ViewModels.Editing.Scene;
@@ -74,7 +73,7 @@ namespace Elvoro.AvaloniaUI.Writer
             _atmosphere ?? throw new System.InvalidOperationException("Writer window has no atmosphere controller.");
 
         /// <summary>The open reference windows keyed by note id, for tests.</summary>
-        internal IReadOnlyDictionary<System.Guid, Elvoro.AvaloniaUI.Library.Views.SceneEditor.Views.BackgroundNoteReferenceWindow>
+        internal IReadOnlyDictionary<System.Guid, BackgroundNoteReferenceWindow>
             ReferenceWindowsForTests => PartPanels.ReferenceWindowsForTests;
 
         public WriterWindow()
@@ -176,7 +175,7 @@ namespace Elvoro.AvaloniaUI.Writer
             // Fork-grouped, like the ribbon switchers.
             var picker = TimelineChooserVm.BuildWithForkGroups(
                 _scopeWorkspace, _scopeTimelineManager, OnSwitcherTimelinePicked,
-                "All timelines", showFocusCount: false, indentNested: true);
+                "All timelines");
             // Seed to the current timeline, then adopt whatever the picker settled on.
             picker.SyncSelection(_switcherTimeline);
             PartTimelinePicker.DataContext = picker;
@@ -494,7 +493,7 @@ namespace Elvoro.AvaloniaUI.Writer
             PartWriterSurface.Initialize(pane);
             if (PartWriterSurface.LiftedToolbar is { } liftedToolbar)
             {
-                PartPanels.AdoptToolbar(liftedToolbar.Row);
+                PartPanels.AdoptToolbar(liftedToolbar.FormatStrip);
                 PartPanels.AdoptDocChrome(liftedToolbar.DocChrome);
             }
             // Panels attach only when the pane has an owning editor; its subject kind is a scene

@@ -80,6 +80,56 @@ public abstract class ChartPaneControl<TVm> : InteractiveCanvasControl<TVm, Char
 
     private protected const string RequestedFocusSceneIdsProperty = "RequestedFocusSceneIds";
 
+    /// <summary>
+    /// Builds the pane's layers: the compositor content visual that draws the chart made by
+    /// <paramref name="chartFactory"/>, and the transparent input layer above it. The themed
+    /// brushes follow theme switches and resend the palette on every fade step; once a fade
+    /// settles, the colour-derived chart data is refreshed. An <paramref name="interactive"/>
+    /// pane routes pointer gestures (hover, click, pan, zoom) to its input layer; a display-only
+    /// pane does not.
+    /// </summary>
+    protected ChartPaneControl(Func<ChartFrameModelBase> chartFactory, bool interactive = true)
+        : base(usesInfiniteCanvas: false)
+    {
+        ArgumentNullException.ThrowIfNull(chartFactory);
+        _theme = new ThemedBrushSet(SendPalette);
+        _accentBrush = _theme.Register(AnalyticsPalette.Accent);
+        _axisBrush = _theme.Register(AnalyticsPalette.AxisColor);
+        _contentSurfaceBrush = _theme.Register(AnalyticsPalette.ContentSurface);
+        _emptyCellBrush = _theme.Register(AnalyticsPalette.EmptyCell);
+        _graphEdgeBrush = _theme.Register(AnalyticsPalette.GraphEdge);
+        _graphNodeBrush = _theme.Register(AnalyticsPalette.GraphNode);
+        _gridBrush = _theme.Register(AnalyticsPalette.GridColor);
+        _labelBrush = _theme.Register(AnalyticsPalette.LabelColor);
+        _inverseLabelBrush = _theme.Register(AnalyticsPalette.InverseLabel);
+        _negativeBrush = _theme.Register(AnalyticsPalette.Negative);
+        _neutralBrush = _theme.Register(AnalyticsPalette.Neutral);
+        _positiveBrush = _theme.Register(AnalyticsPalette.Positive);
+        _selectionRingBrush = _theme.Register(AnalyticsPalette.SelectionRing);
+        _seriesPrimaryBrush = _theme.Register(AnalyticsPalette.SeriesPrimary);
+        _seriesSecondaryBrush = _theme.Register(AnalyticsPalette.SeriesSecondary);
+        _status1Brush = _theme.Register(AnalyticsPalette.Status1);
+        _status2Brush = _theme.Register(AnalyticsPalette.Status2);
+        _status3Brush = _theme.Register(AnalyticsPalette.Status3);
+        _status4Brush = _theme.Register(AnalyticsPalette.Status4);
+        _tagFallbackBrush = _theme.Register(AnalyticsPalette.TagFallback);
+        _zeroLineBrush = _theme.Register(AnalyticsPalette.ZeroLineColor);
+        _pageBackgroundBrush = _theme.Register(ResolvePageBackground);
+        _theme.FadeCompleted = OnThemeFadeSettled;
+
+        // Every pane gets its own chart model; the factory runs when the visual builds its handler.
+        ContentVisual = new CompositorContentVisual(() => new ChartContentHandler(chartFactory()));
+        _inputLayer = new ChartInputLayer { VerticalGuidePen = new Pen(_axisBrush, 1) };
+
+        ClipToBounds = true;
+        Focusable = interactive;
+        LostFocus += OnPaneLostFocus;
+        if (interactive)
+        {
+            HookPointerRouting();
+        }
+    }
+
     /// <summary>The root anchor whose translation drives sampled ambient; default when the pane is detached.</summary>
     internal Point AmbientAnchorOffset => _ambientAnchorOffset;
 

@@ -8,8 +8,6 @@ using Avalonia.Media;
 using Elvoro.AvaloniaUI.Analytics.Canvas.Composition.Charts;
 using Elvoro.AvaloniaUI.Analytics.Canvas.Composition.Messages;
 using Elvoro.AvaloniaUI.Analytics.Canvas.Composition.Support;
-using Elvoro.AvaloniaUI.Canvas.Geometry;
-using Elvoro.AvaloniaUI.Canvas.SceneInteraction;
 using Elvoro.AvaloniaUI.Analytics.ViewModels;
 using Elvoro.AvaloniaUI.Analytics.Views.Shared;
 using Elvoro.AvaloniaUI.Shared.Media;

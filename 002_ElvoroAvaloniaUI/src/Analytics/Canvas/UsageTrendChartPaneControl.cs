@@ -9,8 +9,6 @@ using Elvoro.AvaloniaUI.Analytics.Canvas.Composition.Charts;
 using Elvoro.AvaloniaUI.Analytics.Canvas.Composition.Messages;
 using Elvoro.AvaloniaUI.Analytics.Canvas.Composition.Support;
 using Elvoro.AvaloniaUI.Canvas;
-using Elvoro.AvaloniaUI.Canvas.Geometry;
-using Elvoro.AvaloniaUI.Canvas.SceneInteraction;
 using Elvoro.Rendering.Canvas.Composition.Support;
 using GeometryRect = Elvoro.VisualCore.Geometry.Rect;
 
@@ -37,6 +35,15 @@ namespace Elvoro.AvaloniaUI.Analytics.Canvas
         private int _guideIndex;
 
         private protected LineAreaChartGeometry.Layout Layout;
+
+        /// <summary>
+        /// Every usage trend draws on its own interactive line/area chart, so the pointer guide can
+        /// follow the nearest point.
+        /// </summary>
+        protected UsageTrendChartPaneControl()
+            : base(() => new LineAreaChart(), true)
+        {
+        }
 
         protected override void OnSizeChanged(SizeChangedEventArgs e)
         {

@@ -42,7 +42,7 @@ public sealed record AnalyticsDrillInRequest(
     Guid? GraphFocusId = null,
     IReadOnlyList<Guid>? GraphFocusIds = null,
     Guid? GraphConnectorId = null,
-    TimelineTreeScope GraphScope = TimelineTreeScope.Story,
+    TimelineTreeScope GraphScope = TimelineTreeScope.Decisions,
     IReadOnlyList<Guid>? FocusSceneIds = null,
     Guid? PrimaryTagTypeId = null,
     Guid? SecondaryTagTypeId = null,

@@ -20,12 +20,12 @@ namespace Elvoro.AvaloniaUI.Analytics.ViewModels
         private void ApplyPaneSelectors(AnalyticsDrillInRequest request)
         {
             // The timeline pane is only touched when the request targets it; a request with
-            // default Filtered scope and no focus or connector keeps the pane's existing focus and
+            // default Decisions scope and no focus or connector keeps the pane's existing focus and
             // thread mode.
             if (request.GraphFocusId is not null
                 || (request.GraphFocusIds is { Count: > 0 })
                 || request.GraphConnectorId is not null
-                || request.GraphScope != TimelineTreeScope.Filtered)
+                || request.GraphScope != TimelineTreeScope.Decisions)
             {
                 TimelinePane.ShowAllThreads = request.GraphScope == TimelineTreeScope.AllThreads;
                 TimelinePane.RequestedFocusId = request.GraphFocusId;
@@ -47,10 +47,10 @@ namespace Elvoro.AvaloniaUI.Analytics.ViewModels
             // outcomes tag type; an unmatched id leaves the selection unchanged.
             if (request.PrimaryTagTypeId is { } primaryTypeId)
             {
-                var primary       = TagTypeChoices.FirstOrDefault(choice => choice.Type?.Id == primaryTypeId);
+                var primary       = TagTypeChoices.FirstOrDefault(choice => choice.Type?.Id.Value == primaryTypeId);
                 if (request.SectionIndex == 0 && primary is not null) GraphPane.SelectedGraphPrimaryType = primary;
                 else if (request.SectionIndex == 2)
-                    SelectedPresenceScope = PresenceScopeChoices.FirstOrDefault(choice => choice.Type?.Id == primaryTypeId)
+                    SelectedPresenceScope = PresenceScopeChoices.FirstOrDefault(choice => choice.Type?.Id.Value == primaryTypeId)
                                              ?? SelectedPresenceScope;
                 else if (primary is not null) SelectedOutcomesTagType = primary;
             }
@@ -58,7 +58,7 @@ namespace Elvoro.AvaloniaUI.Analytics.ViewModels
             if (request.SecondaryTagTypeId is { } secondaryTypeId)
             {
                 GraphPane.SelectedGraphSecondaryType =
-                    TagTypeChoices.FirstOrDefault(choice => choice.Type?.Id == secondaryTypeId)
+                    TagTypeChoices.FirstOrDefault(choice => choice.Type?.Id.Value == secondaryTypeId)
                     ?? GraphPane.SelectedGraphSecondaryType;
             }
 
@@ -91,7 +91,7 @@ namespace Elvoro.AvaloniaUI.Analytics.ViewModels
                 // With true this picks the by-beats sort choice, with false the first choice whose
                 // key is anything else.
                 SelectedFrequencySortKey =
-                    FrequencySortChoices.FirstOrDefault(choice => (choice.Key == FrequencySortKey.ByBeats) == sortByBeats)
+                    FrequencySortChoices.FirstOrDefault(choice => (choice.Key == FrequencySortKey.BeatCount) == sortByBeats)
                     ?? SelectedFrequencySortKey;
             }
 
@@ -109,11 +109,11 @@ namespace Elvoro.AvaloniaUI.Analytics.ViewModels
 
             if (request.ResultsFacet is { } resultsFacet)
             {
-                // Results maps to tab 1, Frequency to tab 2, every other facet to tab 0.
+                // Relationships maps to tab 1, Consequences to tab 2, every other facet to tab 0.
                 ActiveOutcomesTabIndex = resultsFacet switch
                 {
-                    ExploreResultsFacet.Results => 1,
-                    ExploreResultsFacet.Frequency => 2,
+                    ExploreResultsFacet.Relationships => 1,
+                    ExploreResultsFacet.Consequences => 2,
                     _ => 0
                 };
             }
@@ -122,12 +122,12 @@ namespace Elvoro.AvaloniaUI.Analytics.ViewModels
             // to null.
             if (request.RelationshipFromTagId is { } fromTagId)
             {
-                RelationshipPane.SelectedFrom = RelationshipPane.FromChoices.FirstOrDefault(choice => choice.Id == fromTagId);
+                RelationshipPane.SelectedFrom = RelationshipPane.FromChoices.FirstOrDefault(choice => choice.Id.Value == fromTagId);
             }
 
             if (request.RelationshipToTagId is { } toTagId)
             {
-                RelationshipPane.SelectedTo = RelationshipPane.ToChoices.FirstOrDefault(choice => choice.Id == toTagId);
+                RelationshipPane.SelectedTo = RelationshipPane.ToChoices.FirstOrDefault(choice => choice.Id.Value == toTagId);
             }
         }
 
@@ -327,9 +327,15 @@ namespace Elvoro.AvaloniaUI.Analytics.ViewModels
                 ? AvailableTimelines.FirstOrDefault(timeline => timeline.Id.Value == id)
                 : null;
 
+        /// <summary>
+        /// One pane's compare flag and compared route; the route is null while none is picked.
+        /// </summary>
+        private static CompareState CaptureCompareState(IOverlayComparePane pane) =>
+            new(pane, pane.IsCompareEnabled, pane.CompareTimelineChooser.SelectedTimeline?.Id.Value);
+
         private CompareSnapshot CaptureCompareStates() =>
             new(
-                ComparePanes().Select(pane => pane.CaptureCompareState()).ToArray(),
+                ComparePanes().Select(CaptureCompareState).ToArray(),
                 CaptureResultComparisonRouteIds());
     }
 }

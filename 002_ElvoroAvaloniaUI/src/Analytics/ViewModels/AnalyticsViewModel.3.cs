@@ -6,49 +6,24 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging.Abstractions;
 using Elvoro.AppDomain.Analysis;
-using Elvoro.AppDomain.Library.Registry;
 using Elvoro.AppDomain.Library.Tags;
-using Elvoro.AppDomain.Libraries.Assets.Storage;
-using Elvoro.AppDomain.Libraries.Assets.Storage.Managers;
-using Elvoro.AppDomain.Libraries.Management;
 using Elvoro.AppDomain.Workspace.Timelines;
 using Elvoro.Core.Ids;
 using Elvoro.Core.Support;
-using Elvoro.VisualCore.Analytics.Distribution;
-using Elvoro.VisualCore.Analytics.Filter;
 using Elvoro.VisualCore.Analytics.Frequency;
-using Elvoro.VisualCore.Analytics.OccurrenceTiming;
-using Elvoro.VisualCore.Analytics.Relationships;
-using Elvoro.VisualCore.Analytics.Rendering;
 using Elvoro.VisualCore.Analytics.Timelines;
-using Elvoro.VisualCore.Rendering.AnalyticsViewer;
 using DevelopmentShift = Elvoro.VisualCore.Analytics.Arcs.DevelopmentShift;
-using TagFortuneBeat = Elvoro.VisualCore.Analytics.Arcs.TagFortuneBeat;
-using NonlinearOccurrenceOrderingEvaluator = Elvoro.VisualCore.Analytics.Timelines.NonlinearOccurrenceOrderingEvaluator;
-using NonlinearOccurrenceOrderingError = Elvoro.VisualCore.Analytics.Timelines.NonlinearOccurrenceOrderingError;
-using NonlinearOccurrenceOrderingRow = Elvoro.VisualCore.Analytics.Timelines.NonlinearOccurrenceOrderingRow;
-using Elvoro.AvaloniaUI.Analytics.ViewModels.Chrome;
-using Elvoro.AvaloniaUI.Shared.Overlay;
 using Elvoro.AvaloniaUI.Analytics.ViewModels.Choices;
-using Elvoro.AvaloniaUI.Analytics.ViewModels.Detail;
-using Elvoro.AvaloniaUI.Analytics.ViewModels.Distribution;
 using Elvoro.AvaloniaUI.Analytics.ViewModels.Graph;
 using Elvoro.AvaloniaUI.Analytics.ViewModels.Outcomes;
-using Elvoro.AvaloniaUI.Analytics.ViewModels.Relationships;
 using Elvoro.AvaloniaUI.Analytics.ViewModels.Timelines;
 using Elvoro.AvaloniaUI.Effects;
-using Elvoro.AvaloniaUI.Infra.ViewModels;
 using System.Collections.Immutable;
-using Elvoro.AvaloniaUI.Shared.HorizontalTransitions;
 using Elvoro.AvaloniaUI.Shared.Picker;
 using Elvoro.AvaloniaUI.Mvvm;
-using Elvoro.AvaloniaUI.Shell.Overlay;
 using Elvoro.AvaloniaUI.Shell.Ribbon.Timeline;
 using Elvoro.AvaloniaUI.Shell;
-using Elvoro.AppDomain.Libraries.Management.Authoring;
-using Elvoro.VisualCore.Rendering.Diagram;
 using SkiaSharp;
-using Elvoro.Events;
 
 namespace Elvoro.AvaloniaUI.Analytics.ViewModels;
 
@@ -101,7 +76,7 @@ public partial class AnalyticsViewModel
     /// </summary>
     private string FingerprintCompareStates() =>
         string.Join(";", ComparePanes().Select(pane =>
-            $"{pane.IsCompareEnabled}:{pane.CompareTimelineChooser.SelectedRouteId?.ToString() ?? "-"}"))
+            $"{pane.IsCompareEnabled}:{pane.CompareTimelineChooser.SelectedTimeline?.Id.Value.ToString() ?? "-"}"))
         + "|results="
         + string.Join(",", CaptureResultComparisonRouteIds().OrderBy(id => id));
 
@@ -264,7 +239,7 @@ public partial class AnalyticsViewModel
         var typeIdsByTag = _project.LibraryManager.Registry.Tags.Items
             .ToDictionary(tag => tag.Id.Value, tag => tag.Type.Id.Value);
         foreach (var chain in BuildConsequenceChains())
-        foreach (var identifier in chain.Entries.SelectMany(entry => entry.SubjectTagIds))
+        foreach (var identifier in chain.Events.SelectMany(entry => entry.SubjectTagIds))
             if (typeIdsByTag.TryGetValue(identifier, out var typeId))
                 availableTypeIds.Add(typeId);
 
@@ -286,7 +261,7 @@ public partial class AnalyticsViewModel
         ReconcileTimelineChoosers();
         // Resolve up to 5000 routes so no live route drops out of the
         // available set.
-        AvailableTimelines.SyncInPlace(_project.TimelineManager.Enumerate(_project.WorkspaceManager, maxCount: 5000));
+        AvailableTimelines.SyncInPlace(_project.TimelineManager.Enumerate(_project.WorkspaceManager, maxRoutes: 5000));
     }
 
     private void ReconcileTimelineChoosers()
@@ -344,17 +319,13 @@ public partial class AnalyticsViewModel
         _project.WorkspaceManager,
         _project.TimelineManager,
         SelectTimelineFromChooser,
-        "All timelines",
-        groupInnerBranches: true,
-        flattenWhenUngrouped: true);
+        "All timelines");
 
     private TimelineChooserVm BuildPathTimelineChooser() => TimelineChooserVm.BuildWithForkGroups(
         _project.WorkspaceManager,
         _project.TimelineManager,
         SelectPathTimelineFromChooser,
-        "Create one…",
-        groupInnerBranches: true,
-        flattenWhenUngrouped: false);
+        "Create one…");
 
     internal void RefreshResultsTimelineChoices()
     {

@@ -20,27 +20,6 @@ namespace Elvoro.AvaloniaUI.Analytics.ViewModels;
 
 public partial class AnalyticsViewModel
 {
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(AxisApplies))]
-    [NotifyPropertyChangedFor(nameof(SceneScopeApplies))]
-    [NotifyPropertyChangedFor(nameof(TimelineScopeApplies))]
-    private int _activeSectionIndex;
-
-    [ObservableProperty]
-    private int _activeArcsTabIndex;
-
-    [ObservableProperty]
-    private int _activePresenceTabIndex;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(TimelineScopeApplies))]
-    [NotifyPropertyChangedFor(nameof(AxisApplies))]
-    private int _activeTimelinesTabIndex;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(AxisApplies))]
-    private int _activeOutcomesTabIndex;
-
     private void SelectPathTimeline(TimelineView timeline)
     {
         // Reselecting the same timeline by id is a no-op, which avoids retiring the drill-in and
@@ -111,7 +90,7 @@ public partial class AnalyticsViewModel
                         .SelectMany(scene => scene.Consequences.Items
                             .Select(consequence => BuildTimelineOutcome(consequence, scene.Title, definitions)))
                         .ToImmutableArray(),
-                    focus.Type == FocusType.Primary))
+                    focus.Type == FocusType.Choice))
                 .ToArray(),
             focuses
                 .SelectMany(focus => focus.Outgoing.Items)
@@ -170,7 +149,7 @@ public partial class AnalyticsViewModel
         // to start from, not shared state to change.
         AnalysisFilter narrativeFilter = AnalysisFilter.Unfiltered;
         narrativeFilter.RequiredSceneDataIds = required;
-        narrativeFilter.Axis = SceneAxis.Narrative;
+        narrativeFilter.Axis = SceneAxis.Discourse;
         IReadOnlyList<SceneData> narrativeScenes = _service.OrderedScenes(narrativeFilter);
 
         IReadOnlyList<SceneData> activeScenes;
@@ -215,10 +194,9 @@ public partial class AnalyticsViewModel
                     ? active
                     : int.MaxValue;
 
-                ConsequenceChainEntry ranked = entry;
                 // SceneIndex always carries the narrative position, even when the list is ordered
                 // by chronology, so -1 marks a scene outside this timeline's narrative order.
-                ranked.SceneIndex = narrativeIndex;
+                ConsequenceChainEntry ranked = entry with { SceneIndex = narrativeIndex };
                 return (Entry: ranked, ActiveIndex: activeIndex, Ordinal: ordinal);
             })
             .OrderBy(entry => entry.ActiveIndex)

@@ -28,13 +28,13 @@ public partial class AnalyticsViewModel : NavigableSectionViewModel, IAmbientRen
     /// Any change to tags or tag types affects the canonical selectors.
     /// </summary>
     private static readonly MutationInterest CanonicalSelectorInterest =
-        new MutationInterest([new MutationClause(EntityKinds.Tag | EntityKinds.TagType, ChangeAspects.All)]);
+        new MutationInterest([new MutationClause(EntityKinds.Tag | EntityKinds.Library, ChangeAspects.Everything)]);
 
     /// <summary>
     /// Only timeline renames matter here, not other timeline changes.
     /// </summary>
     private static readonly MutationInterest TimelineNamingInterest =
-        new MutationInterest(EntityKinds.Timeline, ChangeAspects.Name);
+        new MutationInterest(EntityKinds.Timeline, ChangeAspects.Metadata);
 
     /// <summary>
     /// Keeps the navigation item in step with the index; the reference check stops a reassignment
@@ -274,6 +274,11 @@ public partial class AnalyticsViewModel : NavigableSectionViewModel, IAmbientRen
         IReadOnlyList<CompareState> ArcStates,
         IReadOnlyList<Guid> ResultRouteIds);
 
+    /// <summary>
+    /// One surface the drill-in can change. Apply is used only when Applies accepts the
+    /// request, Capture saves the value that Restore later puts back, and only surfaces with
+    /// ParticipatesInFingerprint contribute to the fingerprint.
+    /// </summary>
     private sealed partial record DrillInSurface(
         string Name,
         Func<AnalyticsDrillInRequest, bool> Applies,

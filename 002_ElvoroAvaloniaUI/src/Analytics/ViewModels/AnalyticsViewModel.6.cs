@@ -10,20 +10,6 @@ namespace Elvoro.AvaloniaUI.Analytics.ViewModels
     public partial class AnalyticsViewModel : NavigableSectionViewModel, IAmbientRendererSource
     {
         /// <summary>
-        /// One surface the drill-in can change. Apply is used only when Applies accepts the
-        /// request, Capture saves the value that Restore later puts back, and only surfaces with
-        /// ParticipatesInFingerprint contribute to the fingerprint.
-        /// </summary>
-        private sealed record DrillInSurface(
-            string Name,
-            Func<AnalyticsDrillInRequest, bool> Applies,
-            Func<object> Capture,
-            Action<AnalyticsDrillInRequest> Apply,
-            Action<object> Restore,
-            Func<AnalyticsDrillInRequest, string> Fingerprint,
-            bool ParticipatesInFingerprint);
-
-        /// <summary>
         /// Pairs a surface with the value it held before the drill-in, so stepping back restores
         /// each surface on its own.
         /// </summary>
@@ -51,7 +37,7 @@ namespace Elvoro.AvaloniaUI.Analytics.ViewModels
         /// Chart selections of a pane; the Guid lists keep focus picks so they can be reselected
         /// after stepping back.
         /// </summary>
-        private sealed record PaneSelectorState(
+        private sealed partial record PaneSelectorState(
             TagTypeChoice? GraphPrimary,
             TagTypeChoice? GraphSecondary,
             bool IsSecondGraphTypeShown,

@@ -1,58 +1,24 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.DependencyInjection;
-using Elvoro.Api;
-using Elvoro.Api.Shared;
 using Elvoro.Core.CommandCore;
 using Elvoro.Core.CommandCore.Invalidation;
-using Elvoro.Core.CommandCore.RequestSignaling;
-using Elvoro.Core.CommandCore.Results;
-using Elvoro.Core.CommandCore.Results.Analytics.ConsequenceCone;
-using Elvoro.Core.CommandCore.Results.Analytics.Frequency;
-using Elvoro.Core.CommandCore.Results.Analytics.Geometry;
-using Elvoro.Core.CommandCore.Results.Analytics.Shape;
-using Elvoro.Core.CommandCore.Results.Analytics.Transition;
-using Elvoro.Core.CommandCore.Results.Analytics.Heatmap;
-using Elvoro.Core.CommandCore.Results.Analytics.StoryArcs.TagThreads;
-using Elvoro.Core.CommandCore.Results.Analytics.StoryArcs.TagThreads.Complex;
-using Elvoro.Core.CommandCore.Results.Analytics.StoryArcs.TagThreads.Simple;
-using Elvoro.Core.CommandCore.Results.Analytics.StoryArcs.Aggregate;
-using Elvoro.Core.CommandCore.Results.Analytics.Timelines;
 using Elvoro.Core.Support;
 using Elvoro.Core.Ids;
-using Elvoro.AppDomain.Adapters.Workspace.ValueAdapters;
 using Elvoro.AppDomain.Library.Tags;
-using Elvoro.AppDomain.Persistence.Queries;
-using Elvoro.AppDomain.Stories;
-using Elvoro.AppDomain.Stories.Analytics;
-using Elvoro.AppDomain.Workspace.Items.Branches.Data;
 using Elvoro.AppDomain.Workspace.Items.Scenes.Data;
 using Elvoro.AppDomain.Workspace.Items.Scenes.Presentation;
-using Elvoro.AppDomain.Workspace.Items.Timelines.Data;
-using Elvoro.AppDomain.Workspace.Items.Timelines.EntryTracking;
 using Elvoro.AppDomain.Workspace.Items.Focuses;
-using Elvoro.AppDomain.Workspace.Items.Timelines.Results;
-using Elvoro.AppDomain.Workspace.Items.Timelines.EntryTracking.Presentation;
 using Elvoro.AppDomain.Workspace.Managers;
-using Elvoro.AppDomain.Workspace.Sections;
-using Elvoro.AppDomain.Workspace.Sections.Analytics;
 using Elvoro.AppDomain.Workspace.Timelines;
-using Elvoro.AvaloniaUI.Analytics.Parts.Charts;
-using Elvoro.AvaloniaUI.Analytics.Parts.Timelines;
 using Elvoro.AvaloniaUI.Analytics.ViewModels.Choices;
 using Elvoro.AvaloniaUI.Analytics.ViewModels.Draft;
 using Elvoro.AvaloniaUI.Analytics.ViewModels.StoryArcs;
 using Elvoro.AvaloniaUI.Effects;
 using Elvoro.AvaloniaUI.Shared.Picker;
-using Elvoro.AvaloniaUI.Services.Adapters;
-using Elvoro.AvaloniaUI.Services.Workspace.Dialogs;
-using Elvoro.AvaloniaUI.Shared.Picker.Catalogs;
-using Elvoro.AvaloniaUI.Shared.Registry;
 using Elvoro.AvaloniaUI.Shell;
 using Elvoro.AvaloniaUI.Shell.Ribbon;
 using Elvoro.AvaloniaUI.Shell.Ribbon.Timeline;
-using Elvoro.AvaloniaUI.Shell.Workspace.StatusBar;
-using Elvoro.AvaloniaUI.Shell.Workspace.StatusBar.VisualCore;
 using Elvoro.VisualCore.Analytics.Arcs;
 using Elvoro.VisualCore.Analytics.Frequency;
 using Elvoro.VisualCore.Analytics.Timelines;
@@ -73,31 +39,31 @@ public partial class AnalyticsViewModel : NavigableSectionViewModel, IAmbientRen
         /// and restored together and compared by value. Only some properties are declared here; the
         /// others are declared in the other part of this partial record.
         /// </summary>
-        public AnalyticsMetricKeyChoice Metric { get; init; }
-        public TagTypeChoice OutcomesType { get; init; }
-        public DraftAggregationLayerChoice Aggregation { get; init; }
-        public int DraftChartStyleTab { get; init; }
-        public ArcEntityChoice Fortune { get; init; }
-        public ArcEntityChoice RelationshipFrom { get; init; }
-        public ArcEntityChoice RelationshipTo { get; init; }
-        public ArcEntityChoice DraftTag { get; init; }
+        public AnalyticsMetricKeyChoice Metric { get; init; } = Metric;
+        public TagTypeChoice OutcomesType { get; init; } = OutcomesType;
+        public DraftAggregationLayerChoice Aggregation { get; init; } = Aggregation;
+        public int DraftChartStyleTab { get; init; } = DraftChartStyleTab;
+        public ArcEntityChoice Fortune { get; init; } = Fortune;
+        public ArcEntityChoice RelationshipFrom { get; init; } = RelationshipFrom;
+        public ArcEntityChoice RelationshipTo { get; init; } = RelationshipTo;
+        public ArcEntityChoice DraftTag { get; init; } = DraftTag;
         /// <summary>
         /// Record equality compares list references, not contents, so two snapshots holding equal
         /// but separate lists are not equal.
         /// </summary>
-        public IReadOnlyList<Guid> ThreadTagIds { get; init; }
+        public IReadOnlyList<Guid> ThreadTagIds { get; init; } = ThreadTagIds;
         /// <summary>
         /// Null means no timeline focus is chosen, which is kept distinct from any Guid value.
         /// </summary>
-        public Guid? TimelineFocusId { get; init; }
-        public IReadOnlyList<Guid> TimelineFrameFocusIds { get; init; }
-        public Guid? TimelineConnectorId { get; init; }
-        public bool TimelineAllThreads { get; init; }
+        public Guid? TimelineFocusId { get; init; } = TimelineFocusId;
+        public IReadOnlyList<Guid> TimelineFrameFocusIds { get; init; } = TimelineFrameFocusIds;
+        public Guid? TimelineConnectorId { get; init; } = TimelineConnectorId;
+        public bool TimelineAllThreads { get; init; } = TimelineAllThreads;
         /// <summary>
         /// One inner list per pane, so the outer index must match the pane order the consumer uses.
         /// </summary>
-        public IReadOnlyList<IReadOnlyList<Guid>> SceneFocusByPane { get; init; }
-        public Guid? HeatmapFocusSubjectId { get; init; }
+        public IReadOnlyList<IReadOnlyList<Guid>> SceneFocusByPane { get; init; } = SceneFocusByPane;
+        public Guid? HeatmapFocusSubjectId { get; init; } = HeatmapFocusSubjectId;
 
         /// <summary>
         /// Hand-written so positional deconstruction covers the properties from both parts. The out

@@ -10,11 +10,11 @@ using Elvoro.AvaloniaUI.Analytics.ViewModels.Choices;
 using Elvoro.AvaloniaUI.Effects;
 using Elvoro.AvaloniaUI.Shell;
 using Elvoro.AvaloniaUI.Shared.Reordering;
-using Elvoro.AvaloniaUI.Timelines.Timelines;
 using Elvoro.AvaloniaUI.Workspace.ViewModels;
 using Elvoro.Core.CommandCore.Invalidation;
 using Elvoro.Core.Ids;
 using Elvoro.Core.Support.BaseClasses;
+using Elvoro.VisualCore.Analytics.Timelines;
 
 namespace Elvoro.AvaloniaUI.Analytics.ViewModels;
 
@@ -129,7 +129,7 @@ public partial class AnalyticsViewModel : NavigableSectionViewModel, IAmbientRen
         // The mask strips the Scene flag, so any other entity flag in a clause makes the result
         // nonzero and the whole change set fails the test.
         return !changeSet.IsNone
-            && changeSet.Clauses.All(clause => (clause.Entities & ~LibraryChangeEntities.Scene) == 0
+            && changeSet.Clauses.All(clause => (clause.Entities & ~EntityKinds.Scene) == 0
                 && clause.Aspects == ChangeAspects.Metadata);
     }
 
@@ -245,7 +245,7 @@ public partial class AnalyticsViewModel : NavigableSectionViewModel, IAmbientRen
     private void Recompute(bool includeFilterIndependent = false)
     {
         _recomputeDebouncer.Stop();
-        GraphPane.RequestSettleFitOnNextRebuild(clearIntent: false);
+        GraphPane.RequestSettleFitOnNextRebuild(force: false);
         if (_canonicalSelectorsDirty)
         {
             ReconcileCanonicalSelectors();
@@ -313,7 +313,7 @@ public partial class AnalyticsViewModel : NavigableSectionViewModel, IAmbientRen
             Math.Max(1, MinFrequency),
             sceneIds: sceneIds is { Count: > 0 } ? sceneIds : null,
             folderIds: FolderPicker.SelectedFolderIds,
-            axis: UseChronologyAxis ? SceneAxis.ChronologicalOrder : SceneAxis.PartitionOrder,
+            axis: UseChronologyAxis ? SceneAxis.Chronology : SceneAxis.Discourse,
             chronologyPositions: chronology,
             pathIncludedFocusIds: SelectedTimeline?.IncludedFocusIds.Select(id => id.Value).ToHashSet());
     }
@@ -469,7 +469,7 @@ public partial class AnalyticsViewModel : NavigableSectionViewModel, IAmbientRen
     {
         if (ReferenceEquals(pane, GraphPane))
         {
-            GraphPane.RequestSettleFitOnNextRebuild(clearIntent: false);
+            GraphPane.RequestSettleFitOnNextRebuild(force: false);
         }
 
         // The nonlinear order pane takes its own path filter; every other pane gets the shared
@@ -626,45 +626,45 @@ public partial class AnalyticsViewModel : NavigableSectionViewModel, IAmbientRen
     private IReadOnlyList<DrillInSurface> BuildDrillInSurfaces() =>
     [
         new("folder scope",
-            static request => request.FolderPath.Length > 0,
-            () => FolderPicker.Capture(),
+            static request => request.ScopeFolderId is not null,
+            CaptureFolderScope,
             ApplyFolderScope,
-            value => FolderPicker.Restore((FolderScopeState)value),
-            request => request.FolderPath,
+            RestoreFolderScope,
+            FingerprintFolderScope,
             true),
         new("section and sub-tab",
             static request => request.SectionIndex is >= 0 and <= 5,
             CaptureSections,
             ApplySections,
-            value => RestoreSections((SectionState)value),
-            request => DrillInSubject.FromRequest(request).Name,
+            RestoreSectionState,
+            FingerprintSections,
             false),
         new("pane selectors",
             HasPaneSelectors,
             CapturePaneSelectors,
             ApplyPaneSelectors,
-            value => RestorePaneSelectors((PaneSelectorState)value),
-            static request => $"{DrillInSubject.FromRequest(request).Name} · focused settings",
+            RestorePaneSelectorState,
+            FingerprintPaneSelectorState,
             true),
         new("active route",
-            static request => request.ContextId is not null || request.PeekFocusId is not null,
-            () => Peek.Capture(),
-            ApplyPeek,
-            value => Peek.Restore((PeekDrillInState)value),
-            request => DrillInSubject.FromRequest(request).Name,
+            static request => request.ActiveRouteId is not null,
+            CaptureActiveRoute,
+            ApplyActiveRoute,
+            RestoreActiveRoute,
+            FingerprintActiveRoute,
             true),
         new("compare route",
-            static request => request.CompareLeftScope is not null || request.CompareRightScope is not null,
+            static request => request.CompareRouteId is not null,
             CaptureCompareStates,
             ApplyCompareRoute,
-            value => RestoreCompareStates((CompareRouteMemento)value),
-            request => request.Subject.Name,
+            RestoreCompareSnapshot,
+            FingerprintCompareSnapshot,
             true),
     ];
 
     /// <summary>
     /// The pane selectors surface applies only when the request sets at least one focus, tag type,
-    /// mode or graph option, or a graph scope other than Any.
+    /// mode or graph option, or a graph scope other than Decisions.
     /// </summary>
     private static bool HasPaneSelectors(AnalyticsDrillInRequest request) =>
         request.FocusSceneIds is { Count: > 0 }
@@ -684,7 +684,7 @@ public partial class AnalyticsViewModel : NavigableSectionViewModel, IAmbientRen
         || request.GraphFocusId is not null
         || request.GraphFocusIds is { Count: > 0 }
         || request.GraphConnectorId is not null
-        || request.GraphScope is not AnalyticsGraphScope.Any;
+        || request.GraphScope is not TimelineTreeScope.Decisions;
 
     private void ApplySections(AnalyticsDrillInRequest request)
     {

@@ -636,7 +636,7 @@ public partial class AnalyticsViewModel : NavigableSectionViewModel, IAmbientRen
 				continue;
 			}
 
-			var sceneId = orderedScenes[sceneIndex];
+			var sceneId = new SceneId(orderedScenes[sceneIndex]);
 			// A scene's span grows to cover every beat index that maps to it. Beats 2, 3 and 5
 			// landing on the same scene give the span (2,5), even if beat 4 falls on another
 			// scene.
@@ -663,7 +663,7 @@ public partial class AnalyticsViewModel : NavigableSectionViewModel, IAmbientRen
 	{
 		// The nonlinear-order pane always groups on the narrative axis, whatever UseChronologyAxis
 		// says.
-		return BuildXAxisGroupsForSceneIds(sceneIds, maxLayers, SceneAxis.Narrative);
+		return BuildXAxisGroupsForSceneIds(sceneIds, maxLayers, SceneAxis.Discourse);
 	}
 
 	private IReadOnlyList<XAxisSpan>? BuildXAxisGroupsForSceneIds(IReadOnlyList<SceneId> sceneIds, int maxLayers, SceneAxis axis)

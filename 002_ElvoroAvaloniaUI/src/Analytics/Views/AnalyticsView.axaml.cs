@@ -14,7 +14,7 @@ public partial class AnalyticsView : SectionRootControl<AnalyticsViewModel>
     /// </summary>
     TimelineCreateWindow? _resultsTimelineCreateWindow;
 
-    public AnalyticsView() : base(initializeComponent: true)
+    public AnalyticsView() : base(opaqueRoot: true)
     {
         InitializeComponent();
         AddHandler(
@@ -90,7 +90,7 @@ public partial class AnalyticsView : SectionRootControl<AnalyticsViewModel>
         // keeps bubbling.
         if (e.TagId is { } tagId)
         {
-            _ = vm.Peek.OpenTagPeekForTag(new Core.Ids.TagId(tagId));
+            vm.Peek.OpenTagPeekForTag(new Core.Ids.TagId(tagId));
             e.Handled = true;
         }
         else if (e.SceneId is { } sceneId)

@@ -21,8 +21,8 @@ public sealed partial class BetaCommentsPageVm : ObservableObject, IBetaReadingP
     [
         new(null, "All"),
         new(BetaFeedbackReaction.Confused, BetaFeedbackReaderVocabularyDisplay.Label(BetaFeedbackReaction.Confused)),
-        new(BetaFeedbackReaction.Wrong, BetaFeedbackReaderVocabularyDisplay.Label(BetaFeedbackReaction.Wrong)),
-        new(BetaFeedbackReaction.Bored, BetaFeedbackReaderVocabularyDisplay.Label(BetaFeedbackReaction.Bored)),
+        new(BetaFeedbackReaction.FeltOff, BetaFeedbackReaderVocabularyDisplay.Label(BetaFeedbackReaction.FeltOff)),
+        new(BetaFeedbackReaction.LovedIt, BetaFeedbackReaderVocabularyDisplay.Label(BetaFeedbackReaction.LovedIt)),
     ];
 
     [ObservableProperty]

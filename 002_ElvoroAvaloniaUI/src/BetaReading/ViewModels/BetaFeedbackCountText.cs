@@ -25,4 +25,11 @@ public static class BetaFeedbackCountText
 
 	/// <summary>Reactions.</summary>
 	public static string Reactions(int reactionCount) => reactionCount == 1 ? "1 reaction" : $"{reactionCount:N0} reactions";
+
+	/// <summary>
+	/// How many direct-scene readings a metric mean rests on, the mean and where it was read, e.g. "3 direct-scene
+	/// readings, 4.2, in Group A on a scale of 1 to 5".
+	/// </summary>
+	public static string DirectSceneMetricReadingsMean(int readingCount, string meanText, string scopeText, string scaleText) =>
+		$"{readingCount:N0} direct-scene readings, {meanText}, in {scopeText} on a scale of {scaleText}";
 }

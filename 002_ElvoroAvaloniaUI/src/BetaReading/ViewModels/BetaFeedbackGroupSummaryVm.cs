@@ -125,6 +125,7 @@ public sealed partial class BetaFeedbackGroupSummaryVm : ObservableObject, IReor
     public int TotalCommentCount => Tally.CommentCount + Tally.AnnotationCount;
     public string FileText => Tally.ReceiptCount == 1 ? "1 file" : $"{Tally.ReceiptCount:N0} files";
     public string AverageText => Tally.AverageScore is { } average ? $"{average:0.0} average" : string.Empty;
+    public bool HasAverage => Tally.AverageScore is not null;
 
     public string FactsText
     {

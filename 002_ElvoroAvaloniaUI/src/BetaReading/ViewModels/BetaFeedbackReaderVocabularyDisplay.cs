@@ -13,18 +13,18 @@ public static class BetaFeedbackReaderVocabularyDisplay
     /// <summary>The closed word a reader picks for a reaction.</summary>
     public static string Label(BetaFeedbackReaction reaction) => reaction switch
     {
-        BetaFeedbackReaction.Love => "Loved it",
-        BetaFeedbackReaction.Confusion => "Confused",
-        BetaFeedbackReaction.Negative => "Felt off",
+        BetaFeedbackReaction.LovedIt => "Loved it",
+        BetaFeedbackReaction.Confused => "Confused",
+        BetaFeedbackReaction.FeltOff => "Felt off",
         _ => string.Empty,
     };
 
     /// <summary>The SVG file that draws a reaction, without its .svg extension.</summary>
     public static string Glyph(BetaFeedbackReaction reaction) => reaction switch
     {
-        BetaFeedbackReaction.Love => "heart",
-        BetaFeedbackReaction.Confusion => "question",
-        BetaFeedbackReaction.Negative => "smiley-meh",
+        BetaFeedbackReaction.LovedIt => "heart",
+        BetaFeedbackReaction.Confused => "question",
+        BetaFeedbackReaction.FeltOff => "smiley-meh",
         _ => string.Empty,
     };
 

@@ -168,6 +168,4 @@ namespace Elvoro.AvaloniaUI.BetaReading.ViewModels
         ];
     }
 
-    /// <summary>One label + value fact chip.</summary>
-    public sealed record BetaReceiptFactVm( string Label , string Value , string Detail = null );
 }

@@ -5,7 +5,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using Elvoro.AvaloniaUI.Analytics.Canvas.Composition.Messages;
 using Elvoro.AvaloniaUI.Analytics.Controls.Framework;
 using Elvoro.AvaloniaUI.Analytics.ViewModels.Choices;
-using Elvoro.AvaloniaUI.Analytics.ViewModels.Pages;
 using Elvoro.AvaloniaUI.Canvas;
 using Elvoro.AppDomain.Analysis;
 
@@ -88,7 +87,7 @@ public sealed class BetaMetricChartViewModel : ObservableObject, ICanvasPaneView
         AxisLayerChoiceFactory.Sync(
             AxisLayerChoices,
             layerCount,
-            SceneAxis.Home,
+            SceneAxis.Discourse,
             configuredLayerNames: configuredLayerNames,
             onCheckedChanged: OnAxisLayerCheckedChanged);
     }

@@ -10,9 +10,9 @@ public static class BetaMetricDivergenceBandDisplay
     /// <summary>The words under the chart, in the product's own bands vocabulary.</summary>
     public static string Label(CurveDivergenceBand band) => band switch
     {
-        CurveDivergenceBand.Minor => "Slight gap",
-        CurveDivergenceBand.Material => "Notable gap",
-        CurveDivergenceBand.Major => "Wide gap",
+        CurveDivergenceBand.Slight => "Slight gap",
+        CurveDivergenceBand.Notable => "Notable gap",
+        CurveDivergenceBand.Wide => "Wide gap",
         _ => "In step",
     };
 
@@ -23,22 +23,22 @@ public static class BetaMetricDivergenceBandDisplay
     /// the gap.
     /// </para>
     /// <para>
-    /// <see cref="CurveDivergenceBand.None"/> is drawn almost bare rather than omitted, so an
+    /// <see cref="CurveDivergenceBand.Aligned"/> is drawn almost bare rather than omitted, so an
     /// in-step point still reads as an observed point instead of a gap in the canvas.
     /// </para>
     /// </summary>
     public static Color MarkerColor(CurveDivergenceBand band) => WithAlpha(
-        band is CurveDivergenceBand.Minor or CurveDivergenceBand.Material ? AnalyticsPalette.Caution()
-            : band is CurveDivergenceBand.Major ? AnalyticsPalette.Negative()
+        band is CurveDivergenceBand.Slight or CurveDivergenceBand.Notable ? AnalyticsPalette.Caution()
+            : band is CurveDivergenceBand.Wide ? AnalyticsPalette.Negative()
             : AnalyticsPalette.Neutral(),
         MarkerAlpha(band));
 
     /// <summary>The wash's opacity for each band.</summary>
     public static byte MarkerAlpha(CurveDivergenceBand band) => band switch
     {
-        CurveDivergenceBand.Minor => 46,
-        CurveDivergenceBand.Material => 78,
-        CurveDivergenceBand.Major => 116,
+        CurveDivergenceBand.Slight => 46,
+        CurveDivergenceBand.Notable => 78,
+        CurveDivergenceBand.Wide => 116,
         _ => 20,
     };
 

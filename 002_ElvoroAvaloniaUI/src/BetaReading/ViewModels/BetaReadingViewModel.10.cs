@@ -2,27 +2,13 @@ using System.Text.Json;
 using Avalonia;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Elvoro.AppDomain.BetaReading;
-using Elvoro.AppDomain.BetaReading.Services;
-using Elvoro.AppDomain.Commands;
-using Elvoro.AppDomain.Instrumentation;
 using Elvoro.AppDomain.Metrics;
-using Elvoro.AppDomain.Plots;
 using Elvoro.AppDomain.Project;
-using Elvoro.AppDomain.StructureBoard.Data;
-using Elvoro.AppDomain.StructureBoard.Items;
-using Elvoro.AppDomain.TextInput;
-using Elvoro.AppDomain.Workspace.Items.Characters.Data;
-using Elvoro.AppDomain.Workspace.Items.Packages;
 using Elvoro.AppDomain.Workspace.Items.Scenes;
 using Elvoro.AppDomain.Workspace.Items.Scenes.Data;
-using Elvoro.AppDomain.Workspace.Items.StoryRoutes.Data;
 using Elvoro.AvaloniaUI.Shell;
 using Elvoro.Core.Ids;
 using Elvoro.Persistence.Interfaces;
-using Elvoro.VisualCore.BetaReading;
-using Elvoro.VisualCore.StoryRoutes;
-using Elvoro.VisualCore.Structure;
-using VisualText = Elvoro.VisualCore.Text.Text;
 
 namespace Elvoro.AvaloniaUI.BetaReading.ViewModels;
 
@@ -186,16 +172,17 @@ public partial class BetaReadingViewModel : NavigableSectionViewModel
         var rows = _project.LibraryManager.MetricRegistry.Keys.Items
             .Select(key =>
             {
-                var average = OverallMetricAverage(buckets, key.Id);
-                var scoreCount = MetricScoreCount(buckets, key.Id);
-                return (Label: key.Label, Minimum: key.Minimum, Maximum: key.Maximum, Average: average, Count: scoreCount);
+                var average = OverallMetricAverage(buckets, key.Id.Value);
+                var scoreCount = MetricScoreCount(buckets, key.Id.Value);
+                return (Label: key.Name, Minimum: key.Min, Maximum: key.Max, Average: average, Count: scoreCount);
             })
             .Where(row => row.Count > 0)
             .Select(row => new BetaMetricOverviewRowVm(
                 row.Label,
-                row.Average,
+                row.Average is null ? "No responses" : row.Average.Value.ToString("0.#"),
+                row.Count == 1 ? "1 response" : $"{row.Count:N0} responses",
                 row.Average is null ? 0d : MetricScaleFill(row.Average.Value, row.Minimum, row.Maximum),
-                row.Average is null ? "No responses" : row.Average.Value.ToString("0.#")))
+                $"{row.Minimum:0.#}–{row.Maximum:0.#}"))
             .ToList();
         return new BetaMetricOverviewSectionVm(scopeLabel, rows);
     }
@@ -275,9 +262,9 @@ public partial class BetaReadingViewModel : NavigableSectionViewModel
             return (coveredScenes, sceneTotal, "scenes");
 
         var folderUnits = unitRows
-            .Where(row => row.Kind == BetaFeedbackTargetKind.FolderUnit)
+            .Where(row => row.Kind == BetaFeedbackTargetKind.Folder)
             .Where(row => string.Equals(
-                _targetCatalog.Find(_project.ActiveWorkspaceId, row.TargetId, BetaFeedbackTargetKind.FolderUnit)?.LevelName,
+                _targetCatalog.Find(_project.ActiveWorkspaceId, row.TargetId, BetaFeedbackTargetKind.Folder)?.LevelName,
                 selectedLevel,
                 StringComparison.OrdinalIgnoreCase))
             .ToList();
@@ -287,7 +274,7 @@ public partial class BetaReadingViewModel : NavigableSectionViewModel
         if (folderUnits.Count == 0)
             return (coveredScenes, sceneTotal, "scenes");
 
-        var coveredFolders = folderUnits.Count(row => EntriesForTarget(row.TargetId, BetaFeedbackTargetKind.FolderUnit, _selectedStoryRouteId, _resultsSelectedGroupIds)
+        var coveredFolders = folderUnits.Count(row => EntriesForTarget(row.TargetId, BetaFeedbackTargetKind.Folder, _selectedStoryRouteId, _resultsSelectedGroupIds)
             .Any(entry => !_hiddenReaders.Contains(entry.ReaderName)));
         // The noun follows the layer, so a folder layer named "Act" reads "… of … act targets have
         // feedback".

@@ -2,6 +2,7 @@ using Avalonia.Media;
 using CommunityToolkit.Mvvm.Input;
 using System.Windows.Input;
 using Elvoro.AppDomain.Analysis;
+using Elvoro.AppDomain.Analysis.Results.Metrics;
 using Elvoro.AppDomain.BetaReading;
 using Elvoro.AppDomain.FileExplorer.FolderInterfaces.Instances;
 using Elvoro.AppDomain.Library.StoryPosition;
@@ -32,7 +33,7 @@ public partial class BetaReadingViewModel : NavigableSectionViewModel
     private BetaMetricsPageVm? BuildMetricsPage(IReadOnlyList<FeedbackBucket> buckets, IReadOnlyList<string> scopedReaders)
     {
         List<BetaMetricChoice> choices = _project.LibraryManager.MetricRegistry.Keys.Items
-            .Select(key => (MetricKeyId: key.Id, key.Name, Count: CountScoresForMetric(key.Id, scopedReaders)))
+            .Select(key => (MetricKeyId: key.Id, key.Name, Count: CountScoresForMetric(buckets, key.Id.Value, scopedReaders)))
             .Where(metric => metric.Count > 0)
             .Select(metric => new BetaMetricChoice(metric.MetricKeyId.Value, metric.Name,
                 metric.Count == 1 ? "1 score" : $"{metric.Count:N0} scores"))
@@ -56,16 +57,16 @@ public partial class BetaReadingViewModel : NavigableSectionViewModel
         List<FeedbackBucket> chartBuckets = buckets0.Where(bucket => bucket.Target.IsAvailable).ToList();
         // Readers without a score for this metric get no curve. The comparison ignores case, so
         // name spellings that differ only in case count as one reader.
-        HashSet<string> drawnReaders = scopedReaders.Where(reader => ReaderHasScoresForMetric(reader, selected.MetricKeyId))
+        HashSet<string> drawnReaders = scopedReaders.Where(reader => ReaderHasScoresForMetric(buckets, reader, selected.MetricKeyId))
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
 
-        // The author's own scores are the entries titled with the author response title. A bucket
-        // without such a score gives null, which leaves a gap in the line rather than a zero.
-        List<double?> yourValues = chartBuckets.Select(bucket => AverageScore(bucket.AllEntries, value => value.Title == ScrutinyVocabulary.YourResponseTitle, selected.MetricKeyId)).ToList();
+        // The readers' average in each bucket, over the drawn readers. A bucket without such a score
+        // gives null, which leaves a gap in the line rather than a zero.
+        List<double?> yourValues = chartBuckets.Select(bucket => AverageScore(bucket.AllEntries, value => drawnReaders.Contains(value.ReaderName), selected.MetricKeyId)).ToList();
 
         // Anonymised curves, one per reader with scores for this metric.
         List<BetaReaderScoreSeriesVm> readerSeries = scopedReaders.Where(reader => drawnReaders.Contains(reader))
-            .Select(reader => new BetaReaderScoreSeriesVm(AnonymousReaderName(reader),
+            .Select(reader => new BetaReaderScoreSeriesVm(AnonymousReaderName(reader), BetaReaderPalette.ColorFor(reader),
                 chartBuckets.Select(bucket => AverageScore(bucket.AllEntries, value => value.ReaderName == reader, selected.MetricKeyId)).ToList()))
             .ToList();
 
@@ -76,23 +77,14 @@ public partial class BetaReadingViewModel : NavigableSectionViewModel
         // never built.
         IReadOnlyList<BetaMetricGroupSeriesVm> groupSeries = enabledGroups.Count > 1
             ? enabledGroups.Select((choice, index) => new BetaMetricGroupSeriesVm(
-                choice.Key,
-                choice.Key is BetaResultsGroupKind.OneReader or BetaResultsGroupKind.AllReaders
-                    ? Elvoro.AvaloniaUI.Analytics.Controls.Framework.AnalyticsPalette.ResultsReaderSeries(index)
-                    : Elvoro.AvaloniaUI.Analytics.Controls.Framework.AnalyticsPalette.ResultsGroupSeries(index),
+                choice.GroupId,
                 choice.Label,
-                chartBuckets.Select(bucket => AverageScore(GroupEntries(bucket.AllEntries, choice), value => value.MetricKeyId == selected.MetricKeyId)).Select(value => (double?)value).ToList(),
-                Geometry.Parse(choice.Key switch {
-                    BetaResultsGroupKind.OneReader => "M 20 13 L31 11 L32 24 L21 26 Z M17 31 L14 42 L22 48 L30 42 L27 31 Z M29 17 L42 15 M36 23 L48 22 M30 29 L44 31",
-                    BetaResultsGroupKind.Personality => "M24 10 L38 24 L24 38 L10 24 Z M24 15 L33 24 L29 33 L19 33 L15 24 Z",
-                    BetaResultsGroupKind.Gender => "M24 10 A15 15 0 1 0 24 38 A15 15 0 1 0 24 10 M24 38 L24 49 M20 45 L28 45 M19 21 L29 33 M29 21 L19 33",
-                    BetaResultsGroupKind.AgeRange => "M24 12 L32 28 L48 28 L35 36 L40 52 L24 43 L8 52 L13 36 L 0 28 L16 28 Z",
-                    _ => "M10 24 L18 16 L26 24 L34 16 L42 24 L34 32 L26 24 L18 32 Z",
-                })))
+                BetaReaderPalette.ColorFor(index),
+                chartBuckets.Select(bucket => AverageScore(bucket.AllEntries, value => value.FeedbackGroupId == choice.GroupId, selected.MetricKeyId)).ToList()))
             .ToList() as IReadOnlyList<BetaMetricGroupSeriesVm> : (IReadOnlyList<BetaMetricGroupSeriesVm>)[];
 
         // Points are parallel to the buckets.
-        IReadOnlyList<LineDatumSpec> points = yourValues.Select((value, index) => new LineDatumSpec(index, value)).ToList();
+        IReadOnlyList<LineDatumSpec> points = yourValues.Select(value => new LineDatumSpec(value)).ToList();
 
         // The author overlay reuses yourValues, so the overlay points line up with the same chart
         // buckets.
@@ -107,12 +99,12 @@ public partial class BetaReadingViewModel : NavigableSectionViewModel
         {
             List<BetaMetricCurveLegendVm> groupLegend = new()
             {
-                new("All selected groups", AnalyticsPalette.SeriesSecondary(), IsMarker: false),
+                new("All selected groups", AnalyticsPalette.SeriesSecondary(), IsDashed: false),
             };
-            groupLegend.AddRange(groupSeries.Select(group => new BetaMetricCurveLegendVm(group.GroupName, group.Color, IsMarker: false)));
+            groupLegend.AddRange(groupSeries.Select(group => new BetaMetricCurveLegendVm(group.GroupName, group.Color, IsDashed: false)));
             if (overlay.AuthorPoints is { Count: > 0 })
             {
-                groupLegend.Add(new BetaMetricCurveLegendVm("Your scores", AnalyticsPalette.SeriesPrimary(), IsMarker: true));
+                groupLegend.Add(new BetaMetricCurveLegendVm("Your scores", AnalyticsPalette.SeriesPrimary(), IsDashed: true));
             }
             legend = groupLegend;
         }
@@ -200,12 +192,15 @@ public partial class BetaReadingViewModel : NavigableSectionViewModel
             return Array.Empty<LineXAxisSpanSpec>();
         }
 
-        // ordinalScope is the bucket count, so the span indices stay within the chart's x range.
+        // The series count is the bucket count, so the span indices stay within the chart's x range.
+        // Every layer is kept; the chart's layer choices pick which ones show.
         IReadOnlyList<XAxisSpan> spans = XAxisSpanBuilder.Build(
             placements,
             _project.LibraryManager.StoryScenePosition,
             _project.WorkspaceManager,
-            ordinalScope: buckets.Count);
+            SceneAxis.Discourse,
+            seriesCount: buckets.Count,
+            maxLayers: int.MaxValue);
         return LineXAxisSpanSpecs.From(spans) ?? Array.Empty<LineXAxisSpanSpec>();
     }
 
@@ -308,7 +303,9 @@ public partial class BetaReadingViewModel : NavigableSectionViewModel
                 "Scene",
                 snapshotScene?.StoryPath ?? string.Empty,
                 title,
-                readerCount: 1),
+                CoveredSceneCount: 1,
+                IsAvailable: false,
+                CurrentSceneIds: []),
             BuildAnnotationPeekCommand(annotation));
     }
 
@@ -342,10 +339,10 @@ public partial class BetaReadingViewModel : NavigableSectionViewModel
                     existing = new CommentNodeBuilder(
                         folderKey,
                         folder,
-                        scope: string.Empty,
-                        peekCommand: null,
-                        kind: BetaCommentNodeKind.OrphanFolder,
-                        levelWord: string.Empty);
+                        PositionText: string.Empty,
+                        OpenCommand: null,
+                        Kind: BetaCommentNodeKind.OrphanFolder,
+                        LevelName: string.Empty);
                     children.Add(existing);
                 }
                 children = existing.Children;
@@ -376,10 +373,10 @@ public partial class BetaReadingViewModel : NavigableSectionViewModel
             return new CommentNodeBuilder(
                 $"node:lost:{group.Key.TargetId:D}",
                 group.Title,
-                scope: string.Empty,
-                peekCommand: null,
-                kind: BetaCommentNodeKind.LostPlace,
-                levelWord: string.Empty)
+                PositionText: string.Empty,
+                OpenCommand: null,
+                Kind: BetaCommentNodeKind.OrphanScene,
+                LevelName: string.Empty)
             {
                 Groups = { group },
             };
@@ -392,12 +389,12 @@ public partial class BetaReadingViewModel : NavigableSectionViewModel
         return new CommentNodeBuilder(
             $"node:lost:{descriptor.TargetId:D}",
             descriptor.Title,
-            scope: position is { Length: > 0 } ? $"{position} · as reviewed" : string.Empty,
-            peekCommand: target.OpenCommand,
-            kind: retargetable ? BetaCommentNodeKind.LostFolder : BetaCommentNodeKind.LostScene,
-            levelWord: string.Empty,
-            pickerItems: retargetable ? LiveFolderChoices() : Array.Empty<IIdentifiedPickerEntity>(),
-            onChoose: retargetable ? BuildRetargetCommand(descriptor.TargetId) : null)
+            PositionText: position is { Length: > 0 } ? $"{position} · as reviewed" : string.Empty,
+            OpenCommand: target.OpenCommand,
+            Kind: retargetable ? BetaCommentNodeKind.OrphanFolder : BetaCommentNodeKind.OrphanScene,
+            LevelName: string.Empty,
+            RetargetChoices: retargetable ? LiveFolderChoices() : Array.Empty<IIdentifiedPickerEntity>(),
+            RetargetCommand: retargetable ? BuildRetargetCommand(descriptor.TargetId) : null)
         {
             Groups = { group },
         };

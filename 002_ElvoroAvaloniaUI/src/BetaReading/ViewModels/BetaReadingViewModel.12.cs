@@ -35,7 +35,7 @@ public partial class BetaReadingViewModel : NavigableSectionViewModel
         CommentNodeBuilder root = null;
 
         // The stack holds the open folder chain, with index i holding the folder at depth i.
-        foreach (var visit in SceneTreeTraversal.Traverse(_project.LibraryManager.StoryScenePosition, revealedSceneIds: null))
+        foreach (var visit in SceneTreeTraversal.Traverse(_project.LibraryManager.StoryScenePosition, folderScope: null))
         {
             if (visit.IsFolder)
             {
@@ -49,9 +49,9 @@ public partial class BetaReadingViewModel : NavigableSectionViewModel
                 // Context is the folder's path without its own last entry, joined with " · ". A
                 // path of "Book", "Part 1", "Ch 2" gives "Book · Part 1".
                 var folderBuilder = new CommentNodeBuilder(
-                            nodeKey: isRoot ? RootNodeKey : $"node:folder:{visit.Folder.Id.Value:D}",
-                            label: isRoot ? RootLeftoverTitle : visit.Folder.Name,
-                            context: isRoot
+                            NodeKey: isRoot ? RootNodeKey : $"node:folder:{visit.Folder.Id.Value:D}",
+                            Title: isRoot ? RootLeftoverTitle : visit.Folder.Name,
+                            PositionText: isRoot
                                 ? string.Empty
                                 : string.Join(" · ",
                                     visit.Path.Take(visit.Path.Count - 1)),
@@ -68,7 +68,7 @@ public partial class BetaReadingViewModel : NavigableSectionViewModel
 
                 AttachGroups(
                     folderBuilder,
-                    new BetaCommentGroupKey(visit.Folder.Id.Value, IsFolder: true),
+                    new BetaCommentGroupKey(visit.Folder.Id.Value, IsFolderTarget: true),
                     placed,
                     consumed);
                 AttachQuestions(
@@ -92,18 +92,18 @@ public partial class BetaReadingViewModel : NavigableSectionViewModel
             if (stack.Count == 0)
                 continue;
 
-            var key = new BetaCommentGroupKey(scene.Id.Value, IsFolder: false);
+            var key = new BetaCommentGroupKey(scene.Id.Value, IsFolderTarget: false);
             // A scene with neither comments nor questions is left out of the tree.
             if (!placed.Contains(key) && !questionsByTarget.ContainsKey(scene.Id.Value))
                 continue;
 
             var sceneBuilder = new CommentNodeBuilder(
-                nodeKey: $"node:scene:{scene.Id.Value:D}",
-                label: scene.Title,
-                context: string.Empty,
-                peek: ScenePeekCommand(scene.Id.Value),
-                kind: BetaCommentNodeKind.Scene,
-                levelWord: "");
+                NodeKey: $"node:scene:{scene.Id.Value:D}",
+                Title: scene.Title,
+                PositionText: string.Empty,
+                OpenCommand: ScenePeekCommand(scene.Id.Value),
+                Kind: BetaCommentNodeKind.Scene,
+                LevelName: "");
 
             AttachGroups(sceneBuilder, key, placed, consumed);
             AttachQuestions(
@@ -117,7 +117,7 @@ public partial class BetaReadingViewModel : NavigableSectionViewModel
         }
 
         // No tree at all: everything is a leftover at the root.
-        root ??= new CommentNodeBuilder(RootNodeKey, RootLeftoverTitle, string.Empty, peek: null, BetaCommentNodeKind.Root, levelWord: "");
+        root ??= new CommentNodeBuilder(RootNodeKey, RootLeftoverTitle, string.Empty, OpenCommand: null, BetaCommentNodeKind.Root, LevelName: "");
 
         // Whatever is still left is not in the manuscript now, e.g. a sheet
         // from before a restructure. It sits at the root rather than vanishing.
@@ -171,13 +171,13 @@ public partial class BetaReadingViewModel : NavigableSectionViewModel
         return new BetaCommentVm(
             ReaderName: entry.ReaderName,
             Context: context,
-            Text: entry.Comment,
-            ReaderBrush: BrushFor(brushes, entry.ReaderName),
+            Comment: entry.Comment,
+            SwatchBrush: BrushFor(brushes, entry.ReaderName),
             Disposition: triage,
             SetDispositionCommand: BuildSetDispositionCommand(key),
-            PeekCommand: ScenePeekCommand(contextSceneId),
-            Note: _project.BetaFeedback.NoteFor(key),
-            SetNoteCommand: BuildSetDispositionNoteCommand(key));
+            ContextOpenCommand: ScenePeekCommand(contextSceneId),
+            DispositionNote: _project.BetaFeedback.NoteFor(key),
+            SetDispositionNoteCommand: BuildSetDispositionNoteCommand(key));
     }
 
     private ICommand ScenePeekCommand(Guid? sceneId)
@@ -217,7 +217,7 @@ public partial class BetaReadingViewModel : NavigableSectionViewModel
         // A target that is unavailable or belongs to another workspace gets neither peek nor edit.
         if (!descriptor.IsAvailable || descriptor.WorkspaceId != _project.ActiveWorkspaceId)
         {
-            return new BetaTargetResultVm(descriptor, PeekCommand: null, EditCommand: null);
+            return new BetaTargetResultVm(descriptor, OpenCommand: null, OpenInLibraryCommand: null);
         }
 
         // Only scenes get commands. Other kinds fall through to a plain result.
@@ -239,7 +239,7 @@ public partial class BetaReadingViewModel : NavigableSectionViewModel
             return new BetaTargetResultVm(descriptor, peek, editCommand);
         }
 
-        return new BetaTargetResultVm(descriptor, PeekCommand: null, EditCommand: null);
+        return new BetaTargetResultVm(descriptor, OpenCommand: null, OpenInLibraryCommand: null);
     }
 
     private ICommand BuildSetDispositionCommand(BetaFeedbackDispositionKey key) =>
@@ -345,12 +345,12 @@ public partial class BetaReadingViewModel : NavigableSectionViewModel
         return new BetaGroupSummaryVm(
             consensus,
             ConsensusPlacementNote(consensus, metricsUsed),
-            Best: standings.Take(worstCount).ToList(),
-            Worst: standings.Skip(standings.Count - worstCount).Reverse().ToList(),
-            FavoritePlaces: favoritePlaces,
-            IncludeCutScenes: _includeCutScenes,
-            SetIncludeCutScenes: ApplyIncludeCutScenes,
-            ScopeText: BuildGroupSummaryScopeText(buckets, visibleReaderCount));
+            strongPlaces: standings.Take(worstCount).ToList(),
+            weakPlaces: standings.Skip(standings.Count - worstCount).Reverse().ToList(),
+            favoritePlaces: favoritePlaces,
+            includeCutScenes: _includeCutScenes,
+            onIncludeCutScenesChanged: ApplyIncludeCutScenes,
+            scopeText: BuildGroupSummaryScopeText(buckets, visibleReaderCount));
     }
 
     private IReadOnlyList<BetaFavoritePlaceVm> BuildFavoritePlaces(
@@ -451,10 +451,10 @@ public partial class BetaReadingViewModel : NavigableSectionViewModel
                 StoryPath: favorite.ImportedStoryPath,
                 Title: string.IsNullOrWhiteSpace(favorite.ImportedTitle)
                     ? "Favorite place" : favorite.ImportedTitle,
-                SceneCount: Math.Max(1, favorite.ImportedCoveredSceneCount),
+                CoveredSceneCount: Math.Max(1, favorite.ImportedCoveredSceneCount),
                 IsAvailable: false,
-                SceneIds: []),
-            PeekCommand: null,
-            EditCommand: null);
+                CurrentSceneIds: []),
+            OpenCommand: null,
+            OpenInLibraryCommand: null);
     }
 }

@@ -5,16 +5,9 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Elvoro.AppDomain;
 using Elvoro.AppDomain.BetaReading;
-using Elvoro.AppDomain.BetaReading.Packaging;
-using Elvoro.AppDomain.BetaReading.Summary;
-using Elvoro.AppDomain.Editing;
 using Elvoro.AppDomain.Metrics;
-using Elvoro.AppDomain.Preview;
 using Elvoro.AppDomain.Project;
 using Elvoro.Core.Analytics.Standing;
-using Elvoro.AppDomain.Viewer;
-using Elvoro.AppDomain.Navigation;
-using Elvoro.AppDomain.Reconciliation;
 using Elvoro.AppDomain.Workspace;
 using Elvoro.AvaloniaUI.Mvvm;
 using Elvoro.AvaloniaUI.Shell;
@@ -116,14 +109,14 @@ public partial class BetaReadingViewModel
             return [];
         }
 
-        // The layer is the target path shared by the most folder buckets; on a tie, the first path
-        // in input order wins because the sort is stable. Comparison ignores case, so "Part One"
-        // and "part one" form one layer.
+        // The layer is the level name shared by the most folder buckets; on a tie, the first name
+        // in input order wins because the sort is stable. Comparison ignores case, so "Part" and
+        // "part" form one layer.
         var layer = folderLevel
-            .GroupBy(static bucket => bucket.TargetPath, StringComparer.OrdinalIgnoreCase)
+            .GroupBy(static bucket => bucket.Target.LevelName, StringComparer.OrdinalIgnoreCase)
             .OrderByDescending(static group => group.Count())
             .First().Key;
-        return folderLevel.Where(bucket => string.Equals(bucket.TargetPath, layer, StringComparison.OrdinalIgnoreCase)).ToList();
+        return folderLevel.Where(bucket => string.Equals(bucket.Target.LevelName, layer, StringComparison.OrdinalIgnoreCase)).ToList();
     }
 
     private static double? ScoreShareFor(FeedbackBucket bucket, IReadOnlyList<MetricKey> metricKeys)
@@ -131,12 +124,13 @@ public partial class BetaReadingViewModel
         var shares = metricKeys
             .Select(metricKey =>
             {
+                // Each score counts as its share of the metric's scale, from 0 at the minimum to 1
+                // at the maximum; a metric without a scale contributes nothing.
                 var scored = bucket.Entries
-                    .Select(entry => entry.Score is { } score
-                        ? BetaScrollScore.Evaluate(metricKey, score, $"feedback:{entry.EntryId:N}")
-                        : null)
-                    .Where(result => result is not null && result.Contribution > 0d)
-                    .Select(result => result!.Contribution)
+                    .SelectMany(entry => entry.MetricScores)
+                    .Where(score => score.MetricKeyId == metricKey.Id.Value && metricKey.Max > metricKey.Min)
+                    .Select(score => Math.Clamp((score.Value - metricKey.Min) / (metricKey.Max - metricKey.Min), 0d, 1d))
+                    .Where(contribution => contribution > 0d)
                     .ToList();
                 // Only positive contributions count, so a zero or missing score does not pull the
                 // average down. A metric with no positive contribution yields null and drops out

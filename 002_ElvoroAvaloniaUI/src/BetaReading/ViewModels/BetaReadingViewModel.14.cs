@@ -115,11 +115,11 @@ namespace Elvoro.AvaloniaUI.BetaReading.ViewModels
                 {
                     while (builders.Count > visit.Depth) builders.RemoveAt(builders.Count - 1);
                     var isRoot = visit.Parent is null;
-                    var key = (TargetId: visit.Folder.Id.Value, TargetKind: BetaFeedbackTargetKind.Container);
+                    var key = (TargetId: visit.Folder.Id.Value, TargetKind: BetaFeedbackTargetKind.Folder);
                     var folder = new FileStructureBuilder(
                         isRoot ? _project.ActiveWorkspace.Name : visit.Folder.Name,
                         isRoot ? string.Empty : string.Join(" · ", visit.Path.Take(visit.Path.Count - 1)),
-                        isFolder: true, CountFor(byTarget, placedTargets, key));
+                        IsFolder: true, CountFor(byTarget, placedTargets, key));
                     if (isRoot) root = folder;
                     else if (builders.Count > 0) builders[^1].Children.Add(folder);
                     builders.Add(folder);
@@ -136,7 +136,7 @@ namespace Elvoro.AvaloniaUI.BetaReading.ViewModels
                 // added, even with a count of zero.
                 if (!byTarget.ContainsKey(sceneKey)) continue;
                 builders[^1].Children.Add(new FileStructureBuilder(
-                    scene.Title, string.Empty, isFolder: false, CountFor(byTarget, placedTargets, sceneKey),
+                    scene.Title, string.Empty, IsFolder: false, CountFor(byTarget, placedTargets, sceneKey),
                     BuildImportedScenePeekCommand(receipt, scene.Id.Value, scene.Title, string.Empty)));
             }
 
@@ -165,7 +165,7 @@ namespace Elvoro.AvaloniaUI.BetaReading.ViewModels
             missingTargetCount = missing.Count(item => !item.Descriptor.IsAvailable);
             if (missing.Count > 0)
             {
-                var lostRoot = new FileStructureBuilder(LostPlacesSectionTitle, string.Empty, isFolder: true, 0);
+                var lostRoot = new FileStructureBuilder(LostPlacesSectionTitle, string.Empty, IsFolder: true, 0);
                 foreach (var item in missing)
                 {
                     var parent = lostRoot;
@@ -177,7 +177,7 @@ namespace Elvoro.AvaloniaUI.BetaReading.ViewModels
                             string.Equals(child.Title, pathPart, StringComparison.OrdinalIgnoreCase));
                         if (existing is null)
                         {
-                            existing = new FileStructureBuilder(pathPart, string.Empty, isFolder: true, 0);
+                            existing = new FileStructureBuilder(pathPart, string.Empty, IsFolder: true, 0);
                             parent.Children.Add(existing);
                         }
                         parent = existing;
@@ -189,8 +189,8 @@ namespace Elvoro.AvaloniaUI.BetaReading.ViewModels
                         : null;
                     parent.Children.Add(new FileStructureBuilder(
                         item.Descriptor.Title, BetaTargetLabel.Position(item.Descriptor),
-                        item.Descriptor.TargetKind == BetaFeedbackTargetKind.Container, item.Count, peek,
-                        isDeleted: !item.Descriptor.IsAvailable));
+                        item.Descriptor.TargetKind == BetaFeedbackTargetKind.Folder, item.Count, peek,
+                        IsMissing: !item.Descriptor.IsAvailable));
                 }
                 rows.Add(lostRoot.Build());
             }
@@ -335,7 +335,7 @@ namespace Elvoro.AvaloniaUI.BetaReading.ViewModels
             if (receipt is null) return;
             var fromGroupId = _project.BetaFeedback.FindGroupForReceipt(receipt.ReceiptId);
             if (fromGroupId is null) return;
-            var targetClaim = new LocalizedString(receipt.FileName);
+            IReadOnlyList<string> targetClaim = [receipt.FileName];
             var toGroupId = await ResolveImportDestinationAsync(
                 targetClaim, fromGroupId.Value, BetaImportTargetPurpose.Move, fromGroupId.Value);
             // Cancelling, or choosing the group the file is already in, leaves the file where it

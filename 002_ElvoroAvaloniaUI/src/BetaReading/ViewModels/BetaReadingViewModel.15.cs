@@ -9,16 +9,10 @@ using CommunityToolkit.Mvvm.Input;
 using Elvoro.AppDomain.BetaReading;
 using Elvoro.AppDomain.Metrics;
 using Elvoro.AppDomain.Project;
-using Elvoro.AppDomain.Sheets;
 using Elvoro.AppDomain.Settings;
 
-using Elvoro.AppDomain.Services;
 using Elvoro.License;
-using Elvoro.AppDomain.Settings.Information;
 
-using Elvoro.AppDomain.Settings.Project;
-using Elvoro.AppDomain.WorkspaceComponents;
-using Elvoro.Core.Analytics.Metrics;
 using Elvoro.Core.Analytics.Reading;
 
 using Elvoro.AvaloniaUI.Analytics.Canvas.Composition.Messages;
@@ -28,7 +22,6 @@ using Elvoro.AvaloniaUI.Workspace;
 using Elvoro.AvaloniaUI.Writer.Panels;
 using Elvoro.Viewer.Contracts;
 using Elvoro.Viewer.Contracts.Review;
-using Elvoro.Viewer.Contracts.Scoring;
 
 namespace Elvoro.AvaloniaUI.BetaReading.ViewModels;
 
@@ -115,7 +108,7 @@ public partial class BetaReadingViewModel : NavigableSectionViewModel
     /// <summary>The reader names a group's marked targets arrived with, as
     /// <c>(target, name)</c> pairs.</summary>
     private IReadOnlySet<(Guid Target, string Reader)> MarkedTargetReaders(Guid feedbackGroupId)
-        => ScopedAnnotations(feedbackGroupId, viewerTargetOnly: true)
+        => ScopedAnnotations(feedbackGroupId, includeHidden: true)
             .Where(annotation => !string.IsNullOrWhiteSpace(annotation.ReaderName))
             .Select(annotation => (annotation.SceneId, annotation.ReaderName.Trim()))
             .ToHashSet();
@@ -125,7 +118,7 @@ public partial class BetaReadingViewModel : NavigableSectionViewModel
     /// CollectReads lookup. The set keeps each (target, reader) pair once.
     /// </summary>
     private IReadOnlySet<(Guid Target, string Reader)> QuestionAnsweredTargetReaders(Guid feedbackGroupId)
-        => ScopedQuestionAnswers(feedbackGroupId)
+        => ScopedQuestionAnswers(feedbackGroupId, _selectedStoryRouteId)
             .Where(answer => answer.TargetId != Guid.Empty)
             .Where(answer => !string.IsNullOrWhiteSpace(answer.ReaderName))
             .Select(answer => (answer.TargetId, answer.ReaderName.Trim()))
@@ -192,12 +185,11 @@ public partial class BetaReadingViewModel : NavigableSectionViewModel
                 .ToList(),
             " readers",
             axisGroups,
-            axisMaximum: groups.Max(group => group.Curve.TotalReaderCount),
-            axisMinimum: 0,
-            axisFillsArea: true,
-            locationMarkers: markers,
-            placeholder: "A reader counts through the last place they answered about or spent time reading.",
-            layerNames: _settings.Current.StoryAxisLayerNames);
+            valueCeiling: groups.Max(group => group.Curve.TotalReaderCount),
+            integerValueUnits: true,
+            markers: markers,
+            captionDetail: "A reader counts through the last place they answered about or spent time reading.",
+            configuredLayerNames: _settings.Current.StoryAxisLayerNames);
         // The saved view state is keyed by page scope, level and axis signature, so it is restored
         // only for the same set of positions.
         chart.AdoptViewState(ChartViewState(RetentionChartKey, $"{PageScopeSignature}|{levelKey}|{AxisSignature(positions)}"));

@@ -3,16 +3,9 @@ using CommunityToolkit.Mvvm.Input;
 using System.Text.Json;
 using Elvoro.AvaloniaUI.Shell;
 using Elvoro.AppDomain.BetaReading;
-using Elvoro.AppDomain.BetaReading.Spelling;
-using Elvoro.AppDomain.BetaReading.Writing;
 using Elvoro.AppDomain.Project;
 using Elvoro.AppDomain.GlobalSupport;
-using Elvoro.AppDomain.Persistence;
-using Elvoro.AppDomain.Publishing;
-using Elvoro.AppDomain.Publishing.Br;
-using Elvoro.AppDomain.Publishing.BrExport;
 using Elvoro.AvaloniaUI.Text.Rendering;
-using Elvoro.AvaloniaUI.Publishing;
 using Elvoro.Viewer.Contracts;
 using Elvoro.Viewer.Contracts.Library;
 using Elvoro.Viewer.Contracts.Review;
@@ -38,11 +31,11 @@ public partial class BetaReadingViewModel : NavigableSectionViewModel
             // Answers are grouped per target. Within one target, a duplicate QuestionId makes
             // ToDictionary throw and aborts the whole restore.
             var questionAnswersByTarget = set.QuestionAnswers
-                .Where(answer => answer.TargetKey is not null)
+                .Where(answer => answer.Target is not null)
                 .GroupBy(answer => new ReviewResponseKey(
-                    answer.TargetKey!.TimelineId,
-                    answer.TargetKey.LevelKey,
-                    answer.TargetKey.TargetId))
+                    answer.Target!.TimelineId,
+                    answer.Target.TargetLevelKey,
+                    answer.Target.TargetId))
                 .ToDictionary(
                     group => group.Key,
                     group => (IReadOnlyDictionary<Guid, string>)group.ToDictionary(
@@ -63,8 +56,8 @@ public partial class BetaReadingViewModel : NavigableSectionViewModel
                     targetResponse.Target.TargetId);
                 var response = BuildTargetResponse(target, target.SceneIds.Length, level.Key);
                 var scores = targetResponse.MetricAnswers
-                    .Where(answer => answer.Score is not null)
-                    .Select(answer => new MetricScore(answer.MetricKeyId, answer.Score!.Value))
+                    .Where(answer => answer.Value is not null)
+                    .Select(answer => new MetricScore(answer.MetricKeyId, answer.Value!.Value))
                     .ToArray();
                 response.Restore(
                     targetResponse.Comment,
@@ -81,7 +74,7 @@ public partial class BetaReadingViewModel : NavigableSectionViewModel
                     latestTimelineId ??= targetResponse.Target.TimelineId;
                 restored++;
             }
-            foreach (var answer in set.QuestionAnswers.Where(answer => answer.TargetKey is null))
+            foreach (var answer in set.QuestionAnswers.Where(answer => answer.Target is null))
             {
                 var question = ReviewOverallQuestions.FirstOrDefault(candidate => candidate.QuestionId == answer.QuestionId);
                 if (question is not null)

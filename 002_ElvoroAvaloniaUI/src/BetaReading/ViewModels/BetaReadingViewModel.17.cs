@@ -5,25 +5,15 @@ using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Elvoro.AppDomain.BetaReading;
-using Elvoro.AppDomain.Pov;
 using Elvoro.AppDomain.Project;
 using Elvoro.AppDomain.Settings;
-using Elvoro.AppDomain.Structure;
-using Elvoro.AppDomain.Structure.Hierarchy;
 using Elvoro.AppDomain.Text.Formatting;
-using Elvoro.AppDomain.Tree;
-using Elvoro.AvaloniaUI.Project;
-using Elvoro.AvaloniaUI.Timeline;
-using Elvoro.AvaloniaUI.PathBar;
-using Elvoro.AvaloniaUI.Structure.Hierarchy;
-using Elvoro.AvaloniaUI.Pov;
 using Elvoro.AvaloniaUI.Shell;
 using Elvoro.Core.CommandCore;
 using Elvoro.AvaloniaUI.Text;
 using Elvoro.AvaloniaUI.Text.Editor;
 using Elvoro.AppDomain.Text;
 using Elvoro.AvaloniaUI.Shell.Ribbon.Timeline;
-using Elvoro.AvaloniaUI.Exchange;
 
 namespace Elvoro.AvaloniaUI.BetaReading.ViewModels;
 
@@ -114,9 +104,9 @@ public partial class BetaReadingViewModel : NavigableSectionViewModel
         // if the selected unit changes later; a new selection rebuilds the editor instead.
         string manuscript = unit.Manuscript;
         var carrier = new PlainAnnotatedText(
-            getText: () => manuscript,
-            setText: _ => throw new InvalidOperationException("The review manuscript is read-only."),
-            formats: formats);
+            () => manuscript,
+            _ => throw new InvalidOperationException("The review manuscript is read-only."),
+            formats);
         _reviewManuscript = new ProseEditorViewModel(
             carrier,
             _ => throw new InvalidOperationException("The review manuscript accepts no commands."),
@@ -296,7 +286,7 @@ public partial class BetaReadingViewModel : NavigableSectionViewModel
     private string BuildCommentsFilterDiagnostic()
     {
         var parts = new List<string>();
-        if (_commentsDispositionFilter != BetaCommentDispositionFilter.All)
+        if (_commentsDispositionFilter != BetaDispositionFilter.All)
         {
             parts.Add(BetaCommentsPageVm.DispositionFilterChoices.First(choice => choice.Filter == _commentsDispositionFilter).Label);
         }

@@ -4,86 +4,13 @@ using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Elvoro.AppDomain;
-using Elvoro.AppDomain.Actions;
 using Elvoro.AvaloniaUI.Shell;
-using Elvoro.AvaloniaUI.Shell.Chart;
 using Elvoro.AvaloniaUI.Shell.Ribbon.Timeline;
 
 namespace Elvoro.AvaloniaUI.BetaReading.ViewModels;
 
 public partial class BetaReadingViewModel : NavigableSectionViewModel
 {
-    [ObservableProperty]
-    public partial BetaReadingTab SelectedTab { get; set; }
-
-    [ObservableProperty]
-    public partial bool HasExportedReaderPackage { get; set; }
-
-    [ObservableProperty]
-    public partial TimelineChooserVm ReaderSheetTimelineCreator { get; set; }
-
-    [ObservableProperty]
-    public partial BetaReviewUnitVm SelectedReviewUnit { get; set; }
-
-    [ObservableProperty]
-    public partial BetaReviewTimelineChoice SelectedReviewTimeline { get; set; }
-
-    [ObservableProperty]
-    public partial BetaReviewLevelChoice SelectedReviewLevel { get; set; }
-
-    [ObservableProperty]
-    public partial BetaReviewTargetVm SelectedReviewTarget { get; set; }
-
-    [ObservableProperty]
-    public partial string ReviewerName { get; set; }
-
-    [ObservableProperty]
-    public partial string ReviewProjectTitle { get; set; }
-
-    [ObservableProperty]
-    public partial string ReviewStatus { get; set; }
-
-    [ObservableProperty]
-    public partial bool IsReviewOverall { get; set; }
-
-    [ObservableProperty]
-    public partial bool ShowResumeReviewHint { get; set; }
-
-    [ObservableProperty]
-    public partial bool ShowAnnotateReviewHint { get; set; }
-
-    [ObservableProperty]
-    public partial string ReviewValidationSummary { get; set; }
-
-    [ObservableProperty]
-    public partial bool IsImportBinOpen { get; set; }
-
-    [ObservableProperty]
-    public partial BetaViewerBookChoice SelectedViewerBook { get; set; }
-
-    [ObservableProperty]
-    public partial bool ReaderPackageIncludeLibrary { get; set; }
-
-    [ObservableProperty]
-    public partial bool ReaderPackageIncludeWorkspace { get; set; }
-
-    [ObservableProperty]
-    public partial BetaGroupsPageTab ActiveGroupsPageTab { get; set; }
-
-    [ObservableProperty]
-    public partial BetaFeedbackReceiptVm SelectedImportedSheet { get; set; }
-
-    [ObservableProperty]
-    public partial object SelectedRailItem { get; set; }
-
-    private RelayCommand _closeSnapshotPeekCommand;
-
-    public IRelayCommand CloseSnapshotPeekCommand => _closeSnapshotPeekCommand ??= new RelayCommand(CloseSnapshotPeek);
-
-    private RelayCommand _undoCommand;
-
-    public IRelayCommand UndoCommand => _undoCommand ??= new RelayCommand(Undo, () => CanUndo);
-
     partial void OnSelectedTimelineFilterChanged(BetaFeedbackTimelineChoice value)
     {
         _selectedStoryRouteId = value?.StoryRouteId;

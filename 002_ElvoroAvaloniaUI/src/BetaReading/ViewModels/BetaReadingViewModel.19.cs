@@ -10,26 +10,11 @@ using CommunityToolkit.Mvvm.Input;
 using SkiaSharp;
 using Elvoro.AppDomain;
 using Elvoro.AppDomain.BetaReading;
-using Elvoro.AppDomain.BetaReading.GroupScore;
-using Elvoro.AppDomain.Emanation;
-using Elvoro.AppDomain.Interfaces;
-using Elvoro.AppDomain.ProjectExchange;
-using Elvoro.AppDomain.ProjectExchange.Validation;
-using Elvoro.AppDomain.Projects;
-using Elvoro.AppDomain.Reading;
-using Elvoro.AvaloniaUI.Analytics.Assembly.Logic;
-using Elvoro.AvaloniaUI.Analytics.States;
 using Elvoro.AvaloniaUI.Analytics.Canvas;
 using Elvoro.AvaloniaUI.Analytics.Canvas.Composition.Messages;
-using Elvoro.AvaloniaUI.Analytics.Canvas.Logic;
-using Elvoro.AvaloniaUI.Editing;
 using Elvoro.AvaloniaUI.Shell;
 using Elvoro.Commands;
 using Elvoro.Core.CommandCore.Invalidation;
-using Elvoro.Core.Interfaces;
-using Elvoro.Models;
-using Elvoro.Viewer.Contracts.Canvas;
-using Elvoro.Viewer.Contracts.Rendering;
 using Elvoro.Rendering;
 namespace Elvoro.AvaloniaUI.BetaReading.ViewModels
 {

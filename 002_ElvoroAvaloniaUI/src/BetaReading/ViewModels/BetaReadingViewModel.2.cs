@@ -36,7 +36,7 @@ public partial class BetaReadingViewModel : NavigableSectionViewModel
     private bool IsQuestionAnswerVisibleToActiveBook(BetaFeedbackQuestionAnswer answer)
         => answer.TargetId == Guid.Empty ||
            _targetCatalog.Find(_project.ActiveWorkspaceId, answer.TargetId, BetaFeedbackTargetKind.Scene) is not null ||
-           _targetCatalog.Find(_project.ActiveWorkspaceId, answer.TargetId, BetaFeedbackTargetKind.Document) is not null;
+           _targetCatalog.Find(_project.ActiveWorkspaceId, answer.TargetId, BetaFeedbackTargetKind.Folder) is not null;
 
     /// <summary>
     /// The count comes from the same scoping call as the per-reader counts, with the same flag, so

@@ -2,18 +2,8 @@ using Avalonia.Threading;
 using Elvoro.AppDomain.BetaReading;
 using Elvoro.AppDomain.Workspace.Items.Scenes;
 using Elvoro.AppDomain.Workspace.Items.Scenes.Data;
-using Elvoro.AppDomain.Workspace.Items.Scenes.Operators;
-using Elvoro.AppDomain.Workspace.Items.Scenes.Prompts;
-using Elvoro.AppDomain.Workspace.Items.Story;
-using Elvoro.AppDomain.Workspace.Structure;
-using Elvoro.AvaloniaUI.ProjectExplorer;
-using Elvoro.AvaloniaUI.Shared.MentionQuote;
 using Elvoro.AvaloniaUI.Shared.Picker;
 using Elvoro.AvaloniaUI.Shell;
-using Elvoro.AvaloniaUI.Shared.Copy;
-using Elvoro.AvaloniaUI.Workspace.Project;
-using Elvoro.AvaloniaUI.Story.Config;
-using Elvoro.Core.DomainTray.Abstractions;
 using System.ComponentModel;
 using System.Windows.Input;
 

@@ -12,7 +12,6 @@ using Elvoro.AppDomain.Workspace.Items.Scenes.Data;
 using Elvoro.AvaloniaUI.Analytics.Canvas.Composition;
 using Elvoro.AvaloniaUI.Analytics.Canvas.Composition.Messages;
 using Elvoro.AvaloniaUI.Analytics.Controls.Framework;
-using Elvoro.AvaloniaUI.BetaReading.Analytics;
 using Elvoro.AvaloniaUI.Shared.Picker;
 using Elvoro.AvaloniaUI.Shell;
 using Elvoro.AvaloniaUI.Themes;
@@ -169,10 +168,10 @@ public partial class BetaReadingViewModel : NavigableSectionViewModel
     /// <see cref="LevelScopeText"/> for a place the catalog can no longer resolve.</summary>
     private string TargetScopeText(Guid targetId, BetaFeedbackQuestionAnswer answer)
     {
-        // A target is looked for as a scene first and then as a story; the first match wins.
+        // A target is looked for as a scene first and then as a folder; the first match wins.
         BetaFeedbackTargetDescriptor? resolved = _targetCatalog.Find(_project.ActiveWorkspaceId, targetId,
                 BetaFeedbackTargetKind.Scene)
-            ?? _targetCatalog.Find(_project.ActiveWorkspaceId, targetId, BetaFeedbackTargetKind.Story);
+            ?? _targetCatalog.Find(_project.ActiveWorkspaceId, targetId, BetaFeedbackTargetKind.Folder);
         return resolved is not null ? BetaTargetLabel.Full(resolved) : LevelScopeText(answer);
     }
 
@@ -245,7 +244,7 @@ public partial class BetaReadingViewModel : NavigableSectionViewModel
             // With the curve hidden, the toggle still shows together with the scale note, but no
             // series, legend or widest gap is built.
             var toggle = new BetaMetricAuthorOverlayVm(
-                HasAuthorScores: true,
+                IsOffered: true,
                 IsShown: false,
                 ScaleNote: ScaleNote(metricKey),
                 OutOfRangeNote: string.Empty,
@@ -260,12 +259,12 @@ public partial class BetaReadingViewModel : NavigableSectionViewModel
 
         var legend = new List<BetaMetricCurveLegendVm>
         {
-            new("Readers", AnalyticsPalette.SeriesSecondary(), IsAuthor: false),
-            new("Your own scores", AnalyticsPalette.SeriesPrimary(), IsAuthor: true),
+            new("Readers", AnalyticsPalette.SeriesSecondary(), IsDashed: false),
+            new("Your own scores", AnalyticsPalette.SeriesPrimary(), IsDashed: true),
         };
 
         var overlay = new BetaMetricAuthorOverlayVm(
-            HasAuthorScores: true,
+            IsOffered: true,
             IsShown: true,
             ScaleNote: ScaleNote(metricKey),
             OutOfRangeNote: OutOfRangeNote(metricKey, authorValues),

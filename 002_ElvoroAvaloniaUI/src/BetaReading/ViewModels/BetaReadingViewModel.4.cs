@@ -7,22 +7,13 @@ using Avalonia.Controls;
 using Avalonia.Media;
 using Elvoro.AppDomain.BetaReading;
 using Elvoro.AppDomain.Project;
-using Elvoro.AvaloniaUI.BetaReading.Services;
-using Elvoro.AvaloniaUI.Library.Services;
 using Elvoro.AvaloniaUI.Mvvm;
-using Elvoro.AvaloniaUI.MenuSystem;
 using Elvoro.AvaloniaUI.Shell;
-using Elvoro.Core.Models;
-using Elvoro.Core.Models.Metadata;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using FluentAvalonia.UI.Windowing;
-using Elvoro.AvaloniaUI.Controls;
-using Elvoro.Core.Models.Enums;
-using Elvoro.Rendering.Processing;
 using Elvoro.AvaloniaUI.Export;
-using Elvoro.AppDomain.Editor;
 
 namespace Elvoro.AvaloniaUI.BetaReading.ViewModels;
 
@@ -202,49 +193,28 @@ public partial class BetaReadingViewModel
 
     private IReadOnlyList<BetaCompareCoverageVm> BuildCompareCoverage(IReadOnlyList<(string Name, IReadOnlyList<FeedbackBucket> bucketsForGroup)> columns, IReadOnlyList<FeedbackBucket> axisSource)
     {
-        var metricKeyIds = _project.LibraryManager.MetricRegistry.Keys.Items.Select(key => key.Id).ToList();
-        // Only card, choice and free-text buckets are places; other scopes are ignored when
-        // counting coverage.
-        var currentPlaceCount = axisSource.Count(bucket => bucket.Scope is FeedbackScope.Card or FeedbackScope.Choice or FeedbackScope.FreeText);
-        return columns.Select((column, index) => new BetaCompareCoverageVm
+        // The places are the scenes of the compared timelines that are still in the story; a group
+        // covers a place once it scored it. Places no longer in the story are counted apart.
+        int currentPlaceCount = axisSource.Count(bucket => bucket.FolderTargetId is null && bucket.Target.IsAvailable);
+        return columns.Select((column, index) =>
         {
-            ColumnIndex = index,
-            GroupName = column.Name,
-            MetricCoverages = metricKeyIds.Select(metricKeyId =>
-            {
-                // A metric tag can be counted more than once per place, so the tagged total is
-                // capped at the place count; 14 tags over 10 places shows as 10 of 10.
-                int tagged = column.bucketsForGroup.Sum(bucket => bucket.MetricTaggedSignals.GetValueOrDefault(metricKeyId));
-                return new BetaMetricCoverageVm
-                {
-                    MetricKeyId = metricKeyId,
-                    MetricLabel = _project.LibraryManager.MetricRegistry.GetById(metricKeyId)?.Name ?? "Metric",
-                    TaggedPlaces = Math.Min(tagged, currentPlaceCount),
-                    TotalPlaces = currentPlaceCount,
-                };
-            }).Where(coverage => coverage.TotalPlaces > 0).ToList(),
-            TimelineCoverages = axisSource
-                .GroupBy(bucket => bucket.StoryRouteId)
-                .Select(timeline =>
-                {
-                    int timelinePlaces = timeline.Count(bucket => bucket.Scope is FeedbackScope.Card or FeedbackScope.Choice or FeedbackScope.FreeText);
-                    // A place counts as voted when this group has a non-empty bucket with the same
-                    // scope and card; choices must also match on position, since one card can hold
-                    // several choices.
-                    int votedPlaces = timeline.Count(bucket => bucket.Scope is FeedbackScope.Card or FeedbackScope.Choice or FeedbackScope.FreeText
-                        && column.bucketsForGroup.Any(other => other.Scope == bucket.Scope && other.CardId == bucket.CardId
-                            && (other.Scope != FeedbackScope.Choice || other.ChoicePosition == bucket.ChoicePosition)
-                            && other.AggregateEntries.Count > 0));
-                    return new BetaTimelineCoverageVm
-                    {
-                        StoryRouteId = timeline.Key,
-                        TimelineLabel = TimelineLabelFor(timeline.Key, timeline.ToList()),
-                        VotedPlaces = Math.Min(votedPlaces, timelinePlaces),
-                        TotalPlaces = timelinePlaces,
-                    };
-                })
-                .Where(coverage => coverage.TotalPlaces > 0)
-                .ToList(),
+            var entries = column.bucketsForGroup.SelectMany(bucket => bucket.AggregateEntries).ToList();
+            int scored = column.bucketsForGroup.Count(bucket => bucket.FolderTargetId is null && bucket.Target.IsAvailable
+                && bucket.AggregateEntries.Any(entry => entry.MetricScores.Count > 0));
+            int orphans = column.bucketsForGroup.Count(bucket => !bucket.Target.IsAvailable && bucket.AggregateEntries.Count > 0);
+            string timelineText = string.Join(" · ", entries
+                .Select(entry => entry.StoryRouteId)
+                .Distinct()
+                .Select(routeId => TimelineLabelFor(routeId, entries))
+                .OrderBy(label => label, StringComparer.CurrentCultureIgnoreCase));
+            return new BetaCompareCoverageVm(
+                column.Name,
+                new SolidColorBrush(BetaReaderPalette.ColorFor(index)),
+                Math.Min(scored, currentPlaceCount),
+                currentPlaceCount,
+                orphans,
+                timelineText,
+                VersionTextFor(entries));
         }).ToList();
     }
 

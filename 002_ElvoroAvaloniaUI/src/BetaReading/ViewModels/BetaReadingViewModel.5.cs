@@ -141,7 +141,7 @@ public partial class BetaReadingViewModel : NavigableSectionViewModel
     {
         // Scopes are not refreshed here, since only answers changed and not the folder or scene
         // structure.
-        RebuildSheetQuestions(_settings.Current, refreshScopes: false);
+        RebuildSheetQuestions(_settings.Current, forceScopeRebuild: false);
         RestoreGenerationPreferences();
         RefreshReaderSheetTimelineSelection();
     }
@@ -231,7 +231,7 @@ public partial class BetaReadingViewModel : NavigableSectionViewModel
         RebuildChoiceLists();
         // Scopes are refreshed on activation because folders or scenes may have changed while this
         // section was hidden.
-        RebuildSheetQuestions(_settings.Current, refreshScopes: true);
+        RebuildSheetQuestions(_settings.Current, forceScopeRebuild: true);
         RebuildSummary();
         ClearImportedFeedbackCommand.NotifyCanExecuteChanged();
     }
@@ -286,7 +286,7 @@ public partial class BetaReadingViewModel : NavigableSectionViewModel
             var unit = Enum.TryParse<BetaFeedbackSheetUnitKind>(s.BetaReaderSheetUnitKind, out var parsedKind)
                 ? parsedKind switch
                 {
-                    BetaFeedbackSheetUnitKind.FolderDepth => BetaFeedbackSheetUnit.AtDepth(Math.Max(0, s.BetaReaderSheetFolderDepth)),
+                    BetaFeedbackSheetUnitKind.FoldersAtDepth => BetaFeedbackSheetUnit.AtDepth(Math.Max(0, s.BetaReaderSheetFolderDepth)),
                     BetaFeedbackSheetUnitKind.EveryFolder => BetaFeedbackSheetUnit.EveryFolder,
                     _ => BetaFeedbackSheetUnit.EveryScene
                 }
@@ -370,7 +370,7 @@ public partial class BetaReadingViewModel : NavigableSectionViewModel
         OnPropertyChanged(nameof(ReaderSheetUnitSummary));
         OnPropertyChanged(nameof(ReaderSheetRecapText));
         OnPropertyChanged(nameof(ReaderBurdenText));
-        RebuildSheetQuestionScopes(_settings.Current, refreshCounts: true);
+        RebuildSheetQuestionScopes(_settings.Current, forceRebuild: true);
         PersistReaderSheetSelections();
     }
 

@@ -5,60 +5,23 @@ using Avalonia.Platform.Storage;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
-using Elvoro.AppDomain.Interface;
 using Elvoro.AppDomain.Library.StoryPosition;
 using Elvoro.AppDomain.BetaReading;
 using Elvoro.AppDomain.Project;
-using Elvoro.AppDomain.Storage;
 using Elvoro.AppDomain.Workspace.Items.Scenes.Data;
 using Elvoro.AppDomain.Workspace.Items.Scenes.Presentation;
 using Elvoro.Commands.AppDomain.BetaReading;
 using Elvoro.Commands.AppDomain.Library;
 using Elvoro.Commands.AppDomain.Library.StoryPosition;
-using Elvoro.Commands.AppDomain.Workspace.Items.Scenes;
 using Elvoro.AvaloniaUI.Dialogs;
 using Elvoro.AvaloniaUI.Shell.Files;
-using Elvoro.AvaloniaUI.Workspace.ScenePreview;
-using Elvoro.Commands.Infrastructure;
-using Elvoro.AppDomain.Navigation;
-using Elvoro.Diagnostics;
-using Elvoro.Inspection.Providers;
-using Elvoro.Inspection.Retrievals;
-using Elvoro.AppDomain.Agents;
-using Elvoro.AppDomain.Workspace.Agents;
-using Elvoro.AvaloniaUI.Agents;
-using Elvoro.Persistence.Agents;
 using Elvoro.AvaloniaUI.Shell;
 using Elvoro.AvaloniaUI.Composition;
-using Elvoro.Inspection.Validations;
-using Elvoro.Persistence.Performance;
 using Elvoro.Persistence.ViewerArtifact;
-using Elvoro.Commands.History;
 using Elvoro.Core.CommandCore;
 using Elvoro.AppDomain.GlobalSupport.Naming;
-using Elvoro.AppDomain.Workspace.Interfaces;
-using WorkspaceChangeStamp = Elvoro.AppDomain.Workspace.Interfaces.WorkspaceChangeStamp;
 using Elvoro.Commands.AppDomain.Project;
 using Elvoro.AppDomain.Workspace;
-using Elvoro.AppDomain.Authors;
-using Elvoro.AppDomain.Agents.Registry.Service;
-using Elvoro.AppDomain.Agents.Registry.Local;
-using Elvoro.AppDomain.Library.GraphLayout;
-using Elvoro.AppDomain.Workspace.Items.Dialogs.Data;
-using Elvoro.Commands.AppDomain.Workspace.Items.Dialogs;
-using Elvoro.AppDomain.Authors.SceneContract;
-using Elvoro.AppDomain.Limits;
-using Elvoro.Convergence.Snapshots;
-using Elvoro.AppDomain.Language.WorldGeneration;
-using Elvoro.Inspection.Lexicon;
-using Elvoro.Inspection.Preparations;
-using Elvoro.AppDomain.Workspace.Items.ItemReferences;
-using Elvoro.AvaloniaUI.Intellisense;
-using Elvoro.AppDomain.Sql.Support;
-using Elvoro.AppDomain.Sql.Snapshot;
-using Elvoro.AppDomain.Embedded.Navigation.DebugOverride;
-using Elvoro.Persistence.History;
-using Elvoro.AvaloniaUI.Composition.CrossWorkspace;
 
 namespace Elvoro.AvaloniaUI.BetaReading.ViewModels;
 
@@ -149,7 +112,7 @@ public partial class BetaReadingViewModel : NavigableSectionViewModel
         // keep the source group out of its own list.
         var options = FeedbackGroupSummaries
             .Where(group => group.GroupId is { } id && id != Guid.Empty && id != excludedGroupId)
-            .Select(group => new BetaImportTargetOption(group.GroupId!.Value, group.Name, group.IsEmptyGroup, group.ResponseCount))
+            .Select(group => new BetaImportTargetOption(group.GroupId!.Value, group.Label, group.ResponseText))
             .ToList();
         var delegateRef = ImportTargetDelegate;
 

@@ -297,7 +297,7 @@ public partial class BetaReadingViewModel : NavigableSectionViewModel
 
     private void RebuildResultsGroupChoices()
     {
-        HashSet<Guid> activeFavoriteGroupIds = ActiveFavoriteGroupIds();
+        IReadOnlySet<Guid> activeFavoriteGroupIds = ActiveFavoriteGroupIds();
         // A group takes part in results when it has responses or holds an active favorite; GroupId
         // is non-null on every row except the all-feedback one, which is filtered out first.
         HashSet<Guid> currentIds = FeedbackGroupSummaries
@@ -318,8 +318,8 @@ public partial class BetaReadingViewModel : NavigableSectionViewModel
         // The picker lists only groups with responses, so a favorites-only group stays selected
         // without a checkbox.
         ResultsGroupChoices = FeedbackGroupSummaries.Where(row => !row.IsAll && row.Tally.ResponseCount > 0).Select(row => new BetaResultsGroupChoice(
-            row.GroupId!.Value, row.Label, _resultsSelectedGroupIds.Contains(row.GroupId.Value),
-            isSelected => SetResultsGroupSelected(row.GroupId.Value, isSelected))).ToList();
+            row.GroupId!.Value, row.Label, row.ResponseText, isEnabled: true, _resultsSelectedGroupIds.Contains(row.GroupId.Value),
+            SetResultsGroupSelected)).ToList();
         OnPropertyChanged(nameof(ResultsGroupChoices));
         OnPropertyChanged(nameof(HasResultsGroupChoice));
         OnPropertyChanged(nameof(ResultsGroupPickerSummary));

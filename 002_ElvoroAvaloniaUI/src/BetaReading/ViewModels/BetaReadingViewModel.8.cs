@@ -144,8 +144,8 @@ public partial class BetaReadingViewModel
                 row.Scenes.Count,
                 true,
                 row.Scenes.Select(scene => scene.Id.Value).ToList());
-            var entries = EntriesForScenes(row.Scenes, includeHidden: true);
-            var scope = EntriesForScenes(row.Scenes, includeHidden: false);
+            var entries = EntriesForScenes(row.Scenes, storyRouteId: null, feedbackGroupId: null, includeHidden: true);
+            var scope = EntriesForScenes(row.Scenes, storyRouteId: null, feedbackGroupId: null, includeHidden: false);
             // Scene and folder buckets take their sort key from the shared sequence, so they
             // interleave in manuscript order. A target id absent from the sequence throws here.
             return (sequence[row.TargetId], new FeedbackBucket(
@@ -154,8 +154,9 @@ public partial class BetaReadingViewModel
                 scope,
                 scope,
                 entries,
-                targetId: row.TargetId,
-                target: target));
+                FolderTargetId: null,
+                TargetId: row.TargetId,
+                Target: target));
         }).ToList();
 
         var folderBuckets = CollectUnitRows(BetaFeedbackSheetUnit.EveryFolder)
@@ -173,17 +174,17 @@ public partial class BetaReadingViewModel
                     folderRow.Scenes.Count,
                     true,
                     folderRow.Scenes.Select(scene => scene.Id.Value).ToList());
-                var entries = EntriesForFolderTarget(folderRow.TargetId, includeHidden: true);
-                var scope = EntriesForFolderTarget(folderRow.TargetId, includeHidden: false);
+                var entries = EntriesForFolderTarget(folderRow.TargetId, storyRouteId: null, feedbackGroupId: null, includeHidden: true);
+                var scope = EntriesForFolderTarget(folderRow.TargetId, storyRouteId: null, feedbackGroupId: null, includeHidden: false);
                 return (sequence[folderRow.TargetId], new FeedbackBucket(
                     string.Join(" > ", [.. folderRow.FolderPath, folderRow.Title]),
                     folderRow.Scenes,
                     scope,
                     scope,
                     entries,
-                    folderId: folderRow.TargetId,
-                    targetId: folderRow.TargetId,
-                    target: target));
+                    FolderTargetId: folderRow.TargetId,
+                    TargetId: folderRow.TargetId,
+                    Target: target));
             }).Where(entry => entry.Item2.Entries.Count > 0).ToList();
 
         // Only entries whose target no longer resolves, yet still belong to the active book, land
@@ -201,7 +202,7 @@ public partial class BetaReadingViewModel
                 // entry's list index to a large base, so they keep import order among themselves.
                 // The orphans' hidden-reader filter compares reader names with the set's own
                 // comparer.
-                return (2147383647 + group.Min(item => item.Index), new FeedbackBucket(target.Title, [], entries.Where(entry => !_hiddenReaders.Contains(entry.ReaderName)).ToList(), [], entries, targetId: target.TargetId, target: target));
+                return (2147383647 + group.Min(item => item.Index), new FeedbackBucket(target.Title, [], entries.Where(entry => !_hiddenReaders.Contains(entry.ReaderName)).ToList(), [], entries, FolderTargetId: null, TargetId: target.TargetId, Target: target));
             }).ToList();
 
         return sceneBuckets.Concat(folderBuckets).Concat(otherBuckets).OrderBy(entry => entry.Item1).Select(entry => entry.Item2).ToList();

@@ -4,18 +4,11 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Input;
 using Elvoro.AvaloniaUI.Shell;
-using Elvoro.AppDomain.Artifacts;
 using Elvoro.AppDomain.BetaReading;
-using Elvoro.AppDomain.Commands;
-using Elvoro.AppDomain.Community;
-using Elvoro.AppDomain.Editor;
-using Elvoro.AppDomain.Locations;
 using Elvoro.AppDomain.Metrics;
 using Elvoro.AppDomain.Project;
 using Elvoro.Core.Analytics.Consensus;
-using Elvoro.Core.Metrics;
 using Elvoro.Core.Text;
-using Elvoro.Core.Validation;
 using Elvoro.License.Contracts;
 
 public partial class BetaReadingViewModel : NavigableSectionViewModel
@@ -58,10 +51,10 @@ public partial class BetaReadingViewModel : NavigableSectionViewModel
             List<BetaCompareMetricBarVm> bars = checkedGroups.SelectMany(groupChoice => drawnTimelines.Select(timeline =>
             {
                 (double? value, int count) = pairStats[(groupChoice.GroupId, timeline.StoryRouteId)];
-                string valueText = value is { } number ? BetaMetricMeanFormatter.Format(number) : "none tagged";
+                string valueText = value is { } number ? Format(number) : "none tagged";
                 // With several routes drawn, each bar is labelled by route; with one route, by
                 // group.
-                string annotation = showsTimeline ? timeline.DisplayName : groupChoice.Name;
+                string annotation = showsTimeline ? timeline.Name : groupChoice.Name;
                 string meanText = (count == 1
                     ? $"Based on 1 direct-scene reading, {valueText} in {annotation} on a scale of {scaleText}."
                     : "Based on " + BetaFeedbackCountText.DirectSceneMetricReadingsMean(count, valueText, annotation, scaleText) + ".").Replace(", in ", " in ", StringComparison.Ordinal);
@@ -70,7 +63,19 @@ public partial class BetaReadingViewModel : NavigableSectionViewModel
                 bool isExtreme = hasSpread && (count == 0 || (value.HasValue && (Math.Abs(value.Value - highest) < double.Epsilon || Math.Abs(value.Value - lowest) < double.Epsilon)));
                 // Values equal to the highest read "highest"; anything else called out, including
                 // count-zero bars, reads "lowest".
-                return new BetaCompareMetricBarVm(groupChoice.Name, annotation, value, meanText, isExtreme, count, isExtreme ? (value.HasValue && Math.Abs(value.Value - highest) < double.Epsilon ? "highest" : "lowest") : string.Empty);
+                bool isHighest = isExtreme && value.HasValue && Math.Abs(value.Value - highest) < double.Epsilon;
+                return new BetaCompareMetricBarVm(
+                    groupChoice.Name,
+                    timeline.Name,
+                    showsTimeline,
+                    value,
+                    valueText,
+                    count == 1 ? "1 direct-scene reading" : $"{count:N0} direct-scene readings",
+                    value is { } mean && metricKey.Max > metricKey.Min ? Math.Clamp((mean - metricKey.Min) / (metricKey.Max - metricKey.Min), 0, 1) : 0,
+                    scaleText,
+                    HasData: count > 0 && value.HasValue,
+                    IsHighest: isHighest,
+                    IsLowest: isExtreme && !isHighest);
             })).ToList();
             metrics.Add(new BetaCompareMetricVm(metricKey.Name, scaleText, bars));
         }
@@ -129,7 +134,7 @@ public partial class BetaReadingViewModel : NavigableSectionViewModel
 
     private (IReadOnlyList<BetaConsensusHotspotVm> Hotspots, int OrphanedMarkCount) BuildConsensusHotspots(IReadOnlyList<FeedbackBucket> buckets, IReadOnlySet<Guid> feedbackGroupIds)
     {
-        IReadOnlyList<BetaFeedbackReaderAnnotation> marks = ScopedAnnotations(feedbackGroupIds, includeCommentsPage: false);
+        IReadOnlyList<BetaFeedbackReaderAnnotation> marks = ScopedAnnotations(feedbackGroupIds, includeHidden: false);
         if (marks.Count == 0)
         {
             return (Array.Empty<BetaConsensusHotspotVm>(), 0);
@@ -210,7 +215,7 @@ public partial class BetaReadingViewModel : NavigableSectionViewModel
             }
             // Only the repaired tier is flagged approximate; other placed tiers count as exact for
             // the caveat text.
-            placed.Add(ToPassageMark(annotation, anchor.Start, anchor.Length, anchor.Tier == ProseAnchorTier.ProseRepaired));
+            placed.Add(ToPassageMark(annotation, anchor.Start, anchor.Length, anchor.Tier == ProseAnchorTier.Approximate));
         }
         return (placed, orphaned);
     }
@@ -228,10 +233,10 @@ public partial class BetaReadingViewModel : NavigableSectionViewModel
     private static PassageMark ToPassageMark(BetaFeedbackReaderAnnotation annotation, int start, int length, bool isApproximate)
         => new(
             MarkId: annotation.AnnotationId,
-            ReaderId: annotation.ReaderName,
+            ReaderKey: annotation.ReaderName,
             Start: start,
             Length: length,
-            Reaction: annotation.Reaction.IsStamped() ? (int)annotation.Reaction : null,
+            ReactionCode: annotation.Reaction.IsStamped() ? (int)annotation.Reaction : null,
             HasComment: annotation.HasComment,
             IsApproximate: isApproximate);
 

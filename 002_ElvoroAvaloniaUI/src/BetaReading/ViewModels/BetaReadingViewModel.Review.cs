@@ -149,7 +149,7 @@ public partial class BetaReadingViewModel
             .ToArray();
         var response = new BetaReviewTargetVm(
             target.TargetId,
-            target.Kind == ViewerReviewTargetKind.Scene ? BetaFeedbackTargetKind.Scene : BetaFeedbackTargetKind.Area,
+            target.Kind == ViewerReviewTargetKind.Scene ? BetaFeedbackTargetKind.Scene : BetaFeedbackTargetKind.Folder,
             target.Title,
             target.StoryPath,
             coveredSceneCount,
@@ -171,7 +171,7 @@ public partial class BetaReadingViewModel
         ReviewOverallQuestions.Clear();
         foreach (var question in _reviewSpec?.Questions ?? [])
         {
-            if (question.ScopeKind != ViewerReviewQuestionScopeKind.Project)
+            if (question.ScopeKind != ViewerReviewQuestionScopeKind.WholeStory)
                 continue;
             var item = new BetaReviewQuestionVm(question.QuestionId, question.Prompt);
             item.PropertyChanged += OnReviewAnswerChanged;
@@ -274,7 +274,7 @@ public partial class BetaReadingViewModel
             if (names.Length == 0)
                 names = UncappedList(optional);
             buckets[bucketIndex].Blanks.Add(new BetaReviewBlankVm(
-                row, string.Join(" · ", parts), names, isRequired: required.Length > 0));
+                row, string.Join(" · ", parts), names, IsRequired: required.Length > 0));
         }
         foreach (var bucket in buckets)
         {

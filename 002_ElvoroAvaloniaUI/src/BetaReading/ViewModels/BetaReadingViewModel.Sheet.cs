@@ -11,7 +11,6 @@ using Elvoro.AppDomain.BetaReading;
 using Elvoro.AppDomain.Project;
 using Elvoro.AppDomain.Settings;
 using Elvoro.AvaloniaUI.Composition;
-using Elvoro.AvaloniaUI.Services;
 using Elvoro.AvaloniaUI.Shell;
 using Elvoro.AvaloniaUI.Shell.Files;
 using Elvoro.AvaloniaUI.Shell.Ribbon;
@@ -441,7 +440,7 @@ public partial class BetaReadingViewModel
             _project.TimelineManager,
             OnReaderSheetTimelineCreated,
             NoTimelineLabel,
-            addMainline: false);
+            hasBaseEntry: false);
 
     private void OnReaderSheetTimelineCreated(Elvoro.AppDomain.Workspace.Timelines.TimelineView? timeline)
     {
@@ -533,10 +532,10 @@ public partial class BetaReadingViewModel
     /// </summary>
     private string? VanishedQuestionNote(Elvoro.AppDomain.BetaReading.BetaReaderQuestion question)
     {
-        // Questions scoped to Everyone are always sent, so they skip the level and place checks.
+        // Questions scoped to the whole story are always sent, so they skip the level and place checks.
         // Every other scope is tied to a feedback level, so that check comes first and names the
-        // level even for a Place question.
-        if (question.Scope == BetaReaderQuestionScope.Everyone) return null;
+        // level even for a Target question.
+        if (question.Scope == BetaReaderQuestionScope.WholeStory) return null;
         var level = FeedbackLevelChoices.FirstOrDefault(choice =>
             string.Equals(choice.Key, question.ScopeLevelKey, StringComparison.Ordinal));
         // An unknown level key is treated the same as a level that was switched off. The label
@@ -545,9 +544,9 @@ public partial class BetaReadingViewModel
         {
             return "Won't be sent · " + (level?.Label ?? "that level") + " answers are off";
         }
-        // This is only reached when the level is selected. A Place question whose target is absent
+        // This is only reached when the level is selected. A Target question whose target is absent
         // from the current scopes stays in the sheet, but no reader is asked it.
-        if (question.Scope == BetaReaderQuestionScope.Place
+        if (question.Scope == BetaReaderQuestionScope.Target
             && SheetQuestionScopes.All(scope => scope.TargetId != question.ScopeTargetId))
         {
             return "Won't be sent · that place is no longer in this story";

@@ -186,7 +186,6 @@ namespace Elvoro.AvaloniaUI.BetaReading.ViewModels
         [ObservableProperty]
         private bool _readerPackageIncludeWorkspace;
 
-        ProseEditorViewModel _reviewManuscript;
         MutationEvents _reviewSessionMutations;
         Elvoro.AppDomain.Project.CommandManager _reviewSessionHistory;
 
@@ -269,7 +268,7 @@ namespace Elvoro.AvaloniaUI.BetaReading.ViewModels
         /// </summary>
         bool IsAnnotationVisibleToActiveBook(BetaFeedbackReaderAnnotation annotation)
         {
-            var target = _targetCatalog.Find(_project.ActiveWorkspaceId, annotation.SceneId);
+            var target = _targetCatalog.Find(_project.ActiveWorkspaceId, annotation.SceneId, BetaFeedbackTargetKind.Scene);
             if (target is not null)
                 return true;
             // A null result from the snapshot lookup yields a null id, which never equals the

@@ -9,22 +9,14 @@ using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Elvoro.AppDomain.BetaReading;
-using Elvoro.AppDomain.BetaReading.Submitting;
-using Elvoro.AppDomain.DependencyInjection;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
-using Elvoro.AvaloniaUI.Coach;
 using Elvoro.AvaloniaUI.Dialogs;
-using Elvoro.AvaloniaUI.Localization;
 using Elvoro.AvaloniaUI.Shared.Controls;
 using Elvoro.AvaloniaUI.Shared.Picker;
 using Elvoro.AvaloniaUI.Shared.ViewModels;
-using Elvoro.AvaloniaUI.ViewModels;
-using Elvoro.Viewer.Contracts.BetaReading;
-using Elvoro.VisualCore.BetaReading;
-using WritingDraftReview = Elvoro.VisualCore.BetaReading.WritingDraftReview;
 
 namespace Elvoro.AvaloniaUI.BetaReading.ViewModels;
 

@@ -4,4 +4,4 @@ namespace Elvoro.AvaloniaUI.BetaReading.ViewModels;
 /// One label-value row of what a package declared about itself, authored by the
 /// publisher and never verifiable here.
 /// </summary>
-public sealed record BetaReceiptFactVm(string Label, string Value, string Tooltip);
+public sealed record BetaReceiptFactVm(string Label, string Value, string HoverDetail);

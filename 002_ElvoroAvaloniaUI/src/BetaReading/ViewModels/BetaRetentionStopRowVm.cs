@@ -68,13 +68,13 @@ public sealed record BetaRetentionStopRowVm(
 public static class BetaRetentionBandDisplay
 {
     /// <summary>
-    /// Caution and Loss share one brush and differ only in tint opacity; any other band, including
+    /// Slight and Notable share one brush and differ only in tint opacity; any other band, including
     /// Steady, gets the neutral brush.
     /// </summary>
     public static IBrush Brush(ReadingRetentionBand band) => band switch
     {
-        ReadingRetentionBand.Caution or ReadingRetentionBand.Loss => ThemeBrush.Resolve("AnalyticsCautionBrush"),
-        ReadingRetentionBand.Lost => ThemeBrush.Resolve("AnalyticsNegativeBrush"),
+        ReadingRetentionBand.Slight or ReadingRetentionBand.Notable => ThemeBrush.Resolve("AnalyticsCautionBrush"),
+        ReadingRetentionBand.Severe => ThemeBrush.Resolve("AnalyticsNegativeBrush"),
         _ => ThemeBrush.Resolve("AnalyticsNeutralBrush"),
     };
 
@@ -82,9 +82,9 @@ public static class BetaRetentionBandDisplay
     // unconditionally instead of testing the band first.
     public static double TintOpacity(ReadingRetentionBand band) => band switch
     {
-        ReadingRetentionBand.Caution => 0.07,
-        ReadingRetentionBand.Loss => 0.12,
-        ReadingRetentionBand.Lost => 0.18,
+        ReadingRetentionBand.Slight => 0.07,
+        ReadingRetentionBand.Notable => 0.12,
+        ReadingRetentionBand.Severe => 0.18,
         _ => 0,
     };
 
@@ -93,8 +93,8 @@ public static class BetaRetentionBandDisplay
     /// </summary>
     public static Color MarkerColor(ReadingRetentionBand band) => band switch
     {
-        ReadingRetentionBand.Caution or ReadingRetentionBand.Loss => AnalyticsPalette.Caution(),
-        ReadingRetentionBand.Lost => AnalyticsPalette.Negative(),
+        ReadingRetentionBand.Slight or ReadingRetentionBand.Notable => AnalyticsPalette.Caution(),
+        ReadingRetentionBand.Severe => AnalyticsPalette.Negative(),
         _ => AnalyticsPalette.Neutral(),
     };
 }

@@ -6,14 +6,14 @@ namespace Elvoro.AvaloniaUI.BetaReading.ViewModels;
 public static class BetaTargetLabel
 {
     /// <summary>
-    /// Builds "Level · Part · Scene" from the level name (act designs only) and the story path
+    /// Builds "Level · Part · Scene" from the level name (folders only) and the story path
     /// segments.
     /// </summary>
     public static string Position(BetaFeedbackTargetDescriptor descriptor)
     {
         ArgumentNullException.ThrowIfNull(descriptor);
         List<string> parts = [];
-        if (descriptor.TargetKind == BetaFeedbackTargetKind.ActDesign &&
+        if (descriptor.TargetKind == BetaFeedbackTargetKind.Folder &&
             !string.IsNullOrWhiteSpace(descriptor.LevelName))
         {
             parts.Add(descriptor.LevelName);

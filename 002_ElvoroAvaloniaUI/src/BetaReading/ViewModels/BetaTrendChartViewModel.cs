@@ -65,7 +65,7 @@ public sealed class BetaTrendChartViewModel : CommunityToolkit.Mvvm.ComponentMod
         var groupDepth = _allAxisGroups.Count == 0 ? 1 : _allAxisGroups.Max(group => group.Depth) + 1;
         // Choices are created with the change callback attached, so toggling a chip refilters
         // AxisGroups immediately.
-        AxisLayerChoiceFactory.Sync(AxisLayerChoices, groupDepth, SceneAxis.X, configuredLayerNames, OnAxisLayerCheckedChanged);
+        AxisLayerChoiceFactory.Sync(AxisLayerChoices, groupDepth, SceneAxis.Discourse, configuredLayerNames, OnAxisLayerCheckedChanged);
     }
 
     /// <summary>Outcome markers — circled flag icons over interim gap segments — on the

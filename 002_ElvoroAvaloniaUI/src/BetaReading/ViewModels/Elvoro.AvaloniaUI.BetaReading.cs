@@ -77,7 +77,7 @@ public partial class BetaReadingViewModel : NavigableSectionViewModel
     /// </summary>
     private BetaReaderQuestionScopeVm ResolveSheetQuestionScope(BetaReaderQuestion question)
     {
-        if (question.Scope == BetaReaderQuestionScope.TargetStory)
+        if (question.Scope == BetaReaderQuestionScope.Target)
         {
             // A target is matched by id alone. A level scope carries Guid.Empty, so the level
             // lookup below requires that empty id to avoid matching a target.
@@ -86,7 +86,7 @@ public partial class BetaReadingViewModel : NavigableSectionViewModel
             if (target is not null)
                 return target;
         }
-        if (question.Scope == BetaReaderQuestionScope.SpecificLevel)
+        if (question.Scope == BetaReaderQuestionScope.Level)
         {
             BetaReaderQuestionScopeVm level = SheetQuestionScopes.FirstOrDefault(scope =>
                 scope.TargetId == Guid.Empty && scope.LevelKey == question.ScopeLevelKey);
@@ -119,7 +119,7 @@ public partial class BetaReadingViewModel : NavigableSectionViewModel
         // fell back to the whole story.
         HashSet<Guid> fallbackIds = [.. set.Questions
             .Select((entry, index) => (TemplateScope: entry.Scope, questions[index].Id, Scope: scopes[index]))
-            .Where(row => row.TemplateScope == BetaQuestionTemplateScope.Chapter && ReferenceEquals(row.Scope, BetaReaderQuestionScopeVm.WholeStory))
+            .Where(row => row.TemplateScope == BetaQuestionTemplateScope.ChapterLevel && ReferenceEquals(row.Scope, BetaReaderQuestionScopeVm.WholeStory))
             .Select(row => row.Id)];
         // Notes are attached only after a successful insert, because the rows for the new question
         // ids exist only then.
@@ -137,8 +137,8 @@ public partial class BetaReadingViewModel : NavigableSectionViewModel
     private BetaReaderQuestionScopeVm ResolveTemplateScope(BetaQuestionTemplateScope scope)
         => scope switch
         {
-            BetaQuestionTemplateScope.Chapter => SheetQuestionScopes.FirstOrDefault(candidate =>
-                candidate.Kind == BetaReaderQuestionScope.SpecificLevel &&
+            BetaQuestionTemplateScope.ChapterLevel => SheetQuestionScopes.FirstOrDefault(candidate =>
+                candidate.Kind == BetaReaderQuestionScope.Level &&
                 candidate.Name.Equals(ChapterScopeName, StringComparison.OrdinalIgnoreCase))
                     ?? BetaReaderQuestionScopeVm.WholeStory,
             _ => BetaReaderQuestionScopeVm.WholeStory
@@ -362,10 +362,10 @@ public partial class BetaReadingViewModel : NavigableSectionViewModel
                     drop.IndictedPositionIndex,
                     BuildRetentionStopRow(drop, groupCurves[0].Curve, positions)))]
             : [];
-        string chartTooltip = BuildRetentionChart(groupCurves, positions, levelKey, BuildRetentionMarkers(stops));
+        BetaTrendChartViewModel chart = BuildRetentionChart(groupCurves, positions, levelKey, BuildRetentionMarkers(stops));
         return new BetaRetentionReadingVm(
             BuildRetentionFactsText(groupCurves),
-            chartTooltip,
+            chart,
             stops.Count == 0 ? null : stops[0].Row,
             [.. stops.Skip(1).Select(stop => stop.Row)]);
     }

@@ -138,3 +138,18 @@ public interface IBetaFeedbackDispositionRow
             ? DispositionNote
             : "Set feedback status";
 }
+
+/// <summary>
+/// A feedback row that can carry a reader's reaction stamp (a marked passage), read by the shared reader-marks
+/// column. Rows that carry no stamp (typed comments) answer None, false and empty strings.
+/// </summary>
+public interface IBetaFeedbackReaderMarkRow
+{
+    BetaFeedbackReaction Reaction { get; }
+
+    bool HasReaction { get; }
+
+    string ReactionLabel { get; }
+
+    string ReactionGlyph { get; }
+}

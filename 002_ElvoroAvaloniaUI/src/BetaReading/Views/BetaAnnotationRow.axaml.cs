@@ -1,9 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.Templates;
-using Elvoro.AvaloniaUI.Shared.BetaReading;
 using Elvoro.AvaloniaUI.Shared.Controls;
-using Elvoro.BetaReading;
 
 namespace Elvoro.AvaloniaUI.BetaReading.Views;
 

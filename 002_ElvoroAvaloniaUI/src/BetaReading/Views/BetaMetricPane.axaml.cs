@@ -28,9 +28,9 @@ public partial class BetaMetricPane : LineAreaChartPaneControl<BetaMetricChartVi
     private int _readerSeriesStart = 1;
     private int _readerSeriesEnd = 1;
 
-    public BetaMetricPane() : base(parallax: true)
+    public BetaMetricPane() : base(interactive: true)
     {
-        HoverSpec = new ItemEffectSpec(hoverLift: 1, hoverScale: 1, hoverStroke: RgbaColorAdapter.ToRgbaColor(Colors.White));
+        HoverSpec = new ItemEffectSpec(ScaleFromCenter: 1, BorderColor: RgbaColorAdapter.ToRgbaColor(Colors.White));
         InitializeComponent();
         // This runs after InitializeComponent because the named RootCanvas must exist before
         // layers are composed onto it.
@@ -73,14 +73,10 @@ public partial class BetaMetricPane : LineAreaChartPaneControl<BetaMetricChartVi
         {
             new(
                 Points: span,
-                Color: RgbaColorAdapter.ToRgbaColor(AnalyticsPalette.SeriesSecondary()),
-                Fill: null,
-                Pins: null,
-                IsLine: false,
-                IsScatter: true,
-                IsArea: false,
-                StrokeThickness: 0,
-                IncludeInXDomain: true),
+                StrokeColor: RgbaColorAdapter.ToRgbaColor(AnalyticsPalette.SeriesSecondary()),
+                FillColor: null,
+                ShowLine: false,
+                ShowMarkers: true),
         };
 
         foreach (var group in vm.GroupSeries)
@@ -98,13 +94,9 @@ public partial class BetaMetricPane : LineAreaChartPaneControl<BetaMetricChartVi
             authorSeries.Add(new LineSeriesSpec(
                 groupPoints,
                 RgbaColorAdapter.ToRgbaColor(group.Color),
-                Fill: null,
-                Pins: null,
-                IsLine: false,
-                IsScatter: true,
-                IsArea: false,
-                StrokeThickness: 0,
-                IncludeInXDomain: false));
+                FillColor: null,
+                ShowLine: false,
+                ShowMarkers: true));
         }
 
         // Everything added before this point is the author scatter plus one series per group. For
@@ -124,13 +116,9 @@ public partial class BetaMetricPane : LineAreaChartPaneControl<BetaMetricChartVi
             authorSeries.Add(new LineSeriesSpec(
                 readerPoints,
                 RgbaColorAdapter.ToRgbaColor(BetaReaderPalette.WithAlpha(reader.Color, 88)),
-                Fill: null,
-                Pins: null,
-                IsLine: false,
-                IsScatter: false,
-                IsArea: true,
-                StrokeThickness: 0,
-                IncludeInXDomain: false));
+                FillColor: RgbaColorAdapter.ToRgbaColor(BetaReaderPalette.WithAlpha(reader.Color, 88)),
+                ShowLine: false,
+                ShowMarkers: false));
         }
 
         // This marks the exclusive end of the reader range. With 4 readers after a start of 3 it
@@ -142,53 +130,38 @@ public partial class BetaMetricPane : LineAreaChartPaneControl<BetaMetricChartVi
             authorSeries.Add(new LineSeriesSpec(
                 vm.AuthorLinePoints,
                 RgbaColorAdapter.ToRgbaColor(AnalyticsPalette.SeriesPrimary()),
-                Fill: null,
-                Pins: null,
-                IsLine: true,
-                IsScatter: true,
-                IsArea: false,
-                StrokeThickness: 0,
-                IncludeInXDomain: false));
+                FillColor: null,
+                Dashed: true,
+                ShowLine: true,
+                ShowMarkers: true));
         }
 
         // This is set before Compute because both the geometry and HitTest read the same radius.
         MarkerRadius = 8.5;
+        var widestGapMarker = BuildWidestGapMarker(vm);
         Layout = LineAreaChartGeometry.Compute(
             authorSeries,
             LineYDomain.ZeroToMax,
             markerRadius: MarkerRadius,
-            band: null,
-            singlePointHalfWindow: null,
-            xStretch: vm.XStretch,
-            maximizePlotHeight: false,
-            bottomEdgeTies: false);
+            verticalMarkers: widestGapMarker,
+            extraYRangeValues: null,
+            xStretch: vm.XStretch);
 
         var axisLabelSpecs = BuildAllAxisLabels(vm.AxisLabels);
 
         ContentVisual.Send(new LineBatchMsg(
             Series: authorSeries,
             Mark: LineMark.None,
-            YDomain: default,
-            Annotation: LineAnnotation.None,
-            BandRadiusWorld: 4,
-            Marker: MarkerRadius,
-            HitDetectionDegenerate: false,
-            VerticalMarkers: BuildWidestGapMarker(vm),
+            YDomain: LineYDomain.ZeroToMax,
+            AnnotationStyle: LineAnnotation.None,
+            LineThickness: 2,
+            MarkerRadius: MarkerRadius,
+            MarkerStroke: false,
+            VerticalMarkers: widestGapMarker,
             CalloutChips: null,
-            CallForHelpXWorlds: null,
-            CallForHelpIllustration: null,
             XStretch: vm.XStretch,
-            AxisGroups: vm.AxisGroups.Count > 0 ? vm.AxisGroups : null,
-            AxisLabels: axisLabelSpecs,
-            ShowChrome: true,
-            Parallax: true,
-            VietnamCaption: null,
-            AccentPulsing: false,
-            PopOutChart: true,
-            null,
-            null,
-            false,
-            true));
+            XAxisGroups: vm.AxisGroups.Count > 0 ? vm.AxisGroups : null,
+            XAxisLabels: axisLabelSpecs));
 
         // The first fit runs only when author points exist and the view model has not been fitted
         // yet. Later rebuilds keep the user's zoom and pan.
@@ -214,10 +187,10 @@ public partial class BetaMetricPane : LineAreaChartPaneControl<BetaMetricChartVi
         }
 
         return [new LineVerticalMarker(
-            PointIndex: gap.PointIndex,
-            Detail: gap.Detail,
+            Index: gap.PointIndex,
+            Name: gap.Detail,
             Color: RgbaColorAdapter.ToRgbaColor(BetaMetricDivergenceBandDisplay.MarkerColor(gap.Band)),
-            Icon: null,
+            IconGlyph: null,
             PhosphorWeight.Regular,
             null,
             null)];
@@ -290,7 +263,7 @@ public partial class BetaMetricPane : LineAreaChartPaneControl<BetaMetricChartVi
         var rect = Layout.WorldPlotRect;
         Camera.AnimateToBounds(
             new Avalonia.Rect(rect.Left, rect.Top, rect.Width, rect.Height),
-            durationSeconds: 0.85);
+            fillFraction: 0.85);
     }
 
     internal LineAreaChartGeometry.Layout LayoutForTests => Layout;

@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
@@ -6,8 +7,6 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Elvoro.AvaloniaUI.BetaReading.ViewModels;
-using Elvoro.AvaloniaUI.BetaReading.Views.RichText;
-using Elvoro.AvaloniaUI.Stories.Models;
 
 namespace Elvoro.AvaloniaUI.BetaReading.Views;
 
@@ -19,12 +18,12 @@ public partial class BetaReviewSurfaceView : UserControl
         {
             var chip = new Border();
             chip.Classes.Add("chip");
-            // The class is on only when IsAvailable is false, so the blank style and the hidden
+            // The class is on only when HasScore is false, so the blank style and the hidden
             // meter and value always follow the same flag. Like the other bindings, this one has
             // no source and reads the inherited DataContext, which must be the view model.
             chip.BindClass(
                 "metric-chip-blank",
-                new Binding(nameof(BetaReviewSurfaceViewModel.IsAvailable)) { Converter = BoolConverters.Not },
+                new Binding(nameof(BetaReviewMetricVm.HasScore)) { Converter = BoolConverters.Not },
                 null!);
 
             var row = new StackPanel
@@ -39,11 +38,11 @@ public partial class BetaReviewSurfaceView : UserControl
             {
                 VerticalAlignment = VerticalAlignment.Center
             };
-            kicker.Bind(TextBlock.TextProperty, new Binding(nameof(BetaReviewSurfaceViewModel.ChromeKicker)));
+            kicker.Bind(TextBlock.TextProperty, new Binding(nameof(BetaReviewMetricVm.Name)));
             kicker.Classes.Add("chrome-meta");
             row.Children.Add(kicker);
 
-            // The 0 to 1 range treats ChromePenalty as a fraction. A penalty of 0.25 fills a
+            // The 0 to 1 range treats Fill as a fraction. A fill of 0.25 fills a
             // quarter of the 34-pixel bar, about 8.5 pixels.
             var meter = new ProgressBar
             {
@@ -53,8 +52,8 @@ public partial class BetaReviewSurfaceView : UserControl
                 VerticalAlignment = VerticalAlignment.Center
             };
             meter.Classes.Add("meter");
-            meter.Bind(Visual.IsVisibleProperty, new Binding(nameof(BetaReviewSurfaceViewModel.IsAvailable)));
-            meter.Bind(ProgressBar.ValueProperty, new Binding(nameof(BetaReviewSurfaceViewModel.ChromePenalty)));
+            meter.Bind(Visual.IsVisibleProperty, new Binding(nameof(BetaReviewMetricVm.HasScore)));
+            meter.Bind(ProgressBar.ValueProperty, new Binding(nameof(BetaReviewMetricVm.Fill)));
             row.Children.Add(meter);
 
             var insertion = new TextBlock
@@ -62,8 +61,8 @@ public partial class BetaReviewSurfaceView : UserControl
                 FontWeight = FontWeight.SemiBold,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            insertion.Bind(TextBlock.TextProperty, new Binding(nameof(BetaReviewSurfaceViewModel.ChromeInsertion)));
-            insertion.Bind(Visual.IsVisibleProperty, new Binding(nameof(BetaReviewSurfaceViewModel.IsAvailable)));
+            insertion.Bind(TextBlock.TextProperty, new Binding(nameof(BetaReviewMetricVm.ScoreText)));
+            insertion.Bind(Visual.IsVisibleProperty, new Binding(nameof(BetaReviewMetricVm.HasScore)));
             row.Children.Add(insertion);
 
             return chip;

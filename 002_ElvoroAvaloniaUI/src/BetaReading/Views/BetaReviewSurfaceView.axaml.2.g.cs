@@ -90,7 +90,7 @@ namespace Elvoro.AvaloniaUI.BetaReading.Views
                 var metrics = new ItemsControl();
                 metrics.Bind(ItemsControl.ItemsSourceProperty, new Binding("Text.Actions"));
                 metrics.Bind(ItemsControl.ItemsPanelProperty, metrics.GetResourceObservable("HorizontalWrapItemsPanel"));
-                metrics.ItemTemplate = new FuncDataTemplate<BetaReviewMetricVm>((_, _) => (Control)Build_8(serviceProvider));
+                metrics.ItemTemplate = new FuncDataTemplate<BetaReviewMetricVm>((_, _) => (Control)BetaReviewSurfaceBuilder.BuildContent(serviceProvider)!);
                 content.Children.Add(metrics);
 
                 var commentAdded = new TextBlock();

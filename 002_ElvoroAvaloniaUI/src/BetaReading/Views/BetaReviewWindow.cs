@@ -85,7 +85,7 @@ public partial class BetaReviewWindow : Window
             ambientRenderer,
             PartReviewSurface.SetFocusMode,
             null,
-            PartReviewSurface.ChromeRow);
+            [PartReviewSurface.ChromeRow]);
         // Seed the live appearance before the model loads.
         _atmosphere.SeedAppearance();
 

@@ -18,17 +18,17 @@ namespace Elvoro.AvaloniaUI.BetaReading.Views;
 /// line/area-chart compositor visual (<see cref="LineAreaChartPaneControl{TVm}"/>) inside the
 /// shared <see cref="ChartFrameView"/>, with hover tooltips, view commands and vertical run markers.
 /// </summary>
-public class BetaTrendPane : LineAreaChartPaneControl<BetaTrendChartViewModel>
+public partial class BetaTrendPane : LineAreaChartPaneControl<BetaTrendChartViewModel>
 {
     /// <summary>XAML-driven surface; code completes it.</summary>
-    public BetaTrendPane() : base(canvasSurface: true)
+    public BetaTrendPane() : base(interactive: true)
     {
         InitializeComponent();
         ComposeChartLayers(RootCanvas);
     }
 
     // Hover widens the stroke and lightens it.
-    protected override ItemEffectSpec HoverSpec { get; } = new(1, 1, strokeWidthDelta: 2, lightColor: Colors.White.ToRgbaColor());
+    protected override ItemEffectSpec HoverSpec { get; } = new(1, 1, BorderColor: Colors.White.ToRgbaColor(), BorderWidth: 2);
 
     // No pin effect; hovering still shows the tooltip.
     protected override ItemEffectSpec? PinSpec => null;
@@ -57,10 +57,9 @@ public class BetaTrendPane : LineAreaChartPaneControl<BetaTrendChartViewModel>
                 var hover = score is not { } v
                     ? null
                     : $"{line.Label} · {vm.PointLabels[i]}: {v.ToString($"F{vm.ValueDecimals}")}{vm.ValueUnit}";
-                // A new group starts wherever the score differs from the previous point.
+                // A dot shows wherever the score differs from the previous point.
                 var group = i == 0 || line.Scores[i] != line.Scores[i - 1];
-                points[i] = new LineDatumSpec(score, hover, MarkerColor: null, BorderColor: null,
-                    StartsGroup: group);
+                points[i] = new LineDatumSpec(score, hover, MarkerColor: null, ShowMarker: group);
             }
 
             series.Add(new LineSeriesSpec(points, line.Color.ToRgbaColor()));
@@ -72,7 +71,7 @@ public class BetaTrendPane : LineAreaChartPaneControl<BetaTrendChartViewModel>
         double[]? anchors = vm.ValueCeiling is { } ceiling ? [ceiling] : null;
         var markers = BuildVerticalMarkers(vm.Markers);
         Layout = LineAreaChartGeometry.Compute(series, LineYDomain.ZeroToMax, MarkerRadius,
-            verticalMarkers: markers, yAnchors: anchors, xStretch: vm.XStretch,
+            verticalMarkers: markers, extraYRangeValues: anchors, xStretch: vm.XStretch,
             integerValueUnits: vm.IntegerValueUnits);
 
         var visual = ContentVisual;
@@ -82,12 +81,12 @@ public class BetaTrendPane : LineAreaChartPaneControl<BetaTrendChartViewModel>
         // The message repeats the domain, radius, anchors, markers and stretch that went to
         // Compute, so that what is drawn matches the layout used for hit testing.
         visual.Send(new LineBatchMsg(series,
-            yDomain: LineYDomain.ZeroToMax, markRadius: MarkerRadius,
-            yAnchors: anchors, verticalMarkers: markers, xStretch: vm.XStretch,
-            xAxisGroups: groups, xAxisLabels: allLabels,
-            hasFill: false, hasBorder: false,
-            valueUnit: string.IsNullOrEmpty(vm.ValueUnit) ? null : vm.ValueUnit,
-            integerValueUnits: vm.IntegerValueUnits));
+            Mark: LineMark.None, YDomain: LineYDomain.ZeroToMax, AnnotationStyle: LineAnnotation.HoverTitle,
+            LineThickness: 2, MarkerRadius: MarkerRadius, MarkerStroke: false,
+            ExtraYRangeValues: anchors, VerticalMarkers: markers, XStretch: vm.XStretch,
+            XAxisGroups: groups, XAxisLabels: allLabels,
+            ValueAxisSuffix: string.IsNullOrEmpty(vm.ValueUnit) ? null : vm.ValueUnit,
+            IntegerValueUnits: vm.IntegerValueUnits));
         if (Layout.PointCount > 0 && !vm.HasBeenFitted)
         {
             // The fit runs only once per view model, and only when there is at least one point, so
@@ -113,7 +112,7 @@ public class BetaTrendPane : LineAreaChartPaneControl<BetaTrendChartViewModel>
         {
             var marker = markers[i];
             list[i] = new LineVerticalMarker(marker.PointIndex, marker.HoverText,
-                marker.Color.ToRgbaColor(), Icon: null, IconWeight: PhosphorWeight.Regular);
+                marker.Color.ToRgbaColor(), IconGlyph: null, IconGlyphWeight: PhosphorWeight.Regular);
         }
 
         return list;

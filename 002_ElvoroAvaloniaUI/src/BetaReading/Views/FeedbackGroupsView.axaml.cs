@@ -476,7 +476,7 @@ public partial class FeedbackGroupsView : BoundViewControl<BetaReadingViewModel>
             title,
             body,
             confirmText,
-            cancelLabel: "Cancel",
+            cancelText: "Cancel",
             tone: MessageTone.Warning);
         // Only the primary button confirms. Cancel and closing the dialog both count as declined.
         return result == MessageResult.Primary;

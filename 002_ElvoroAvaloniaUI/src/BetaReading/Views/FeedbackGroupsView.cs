@@ -156,14 +156,15 @@ public partial class FeedbackGroupsView : Elvoro.AvaloniaUI.Mvvm.BoundViewContro
 
         AddGroupTreeStyles(groupTree);
 
-        // Group and version templates supply a child selector, which forms the tree: group to
-        // Versions to Receipts. Receipts use a plain FuncDataTemplate, so they are always leaves.
+        // Group and version templates supply a child selector, which forms the tree: group to its
+        // files (versions and receipts) to receipts. Receipts use a plain FuncDataTemplate, so they
+        // are always leaves.
         groupTree.DataTemplates.Add(new FuncTreeDataTemplate<BetaFeedbackGroupSummaryVm>(
             (group, _) => BuildGroupRow(group),
-            group => group.Versions));
+            group => group.Files));
         groupTree.DataTemplates.Add(new FuncTreeDataTemplate<BetaFeedbackVersionNodeVm>(
-            (version, _) => BuildVersionRow(version),
-            version => version.Receipts));
+            (version, _) => BuildVersionRow(),
+            version => version.Files));
         groupTree.DataTemplates.Add(new FuncDataTemplate<BetaFeedbackReceiptVm>(
             (receipt, _) => BuildReceiptRow(receipt)));
 
@@ -201,12 +202,12 @@ public partial class FeedbackGroupsView : Elvoro.AvaloniaUI.Mvvm.BoundViewContro
         binMeta.Margin = new Thickness(4, 0, 4, 0);
 
         var clearBinButton = CreateBinButton(binHeader, 2, "ClearImportBinCommand", "IconDelete");
-        clearBinButton.Bind(InputElement.IsEnabledProperty, new Binding("HasRecycledImports"));
+        clearBinButton.Bind(Avalonia.Input.InputElement.IsEnabledProperty, new Binding("HasRecycledImports"));
         ToolTip.SetTip(clearBinButton, "Clear all");
         AutomationProperties.SetName(clearBinButton, "Clear all deleted files");
 
         var restoreBinButton = CreateBinButton(binHeader, 3, "RestoreAllImportsCommand", "IconUndo");
-        restoreBinButton.Bind(InputElement.IsEnabledProperty, new Binding("HasRecycledImports"));
+        restoreBinButton.Bind(Avalonia.Input.InputElement.IsEnabledProperty, new Binding("HasRecycledImports"));
         ToolTip.SetTip(restoreBinButton, "Restore all");
         AutomationProperties.SetName(restoreBinButton, "Restore all deleted files");
 

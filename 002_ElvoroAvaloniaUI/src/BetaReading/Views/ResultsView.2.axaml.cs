@@ -8,21 +8,12 @@ using Avalonia.Media;
 using Elvoro.AvaloniaUI.BetaReading.ViewModels;
 using Elvoro.AvaloniaUI.Mvvm;
 using Elvoro.AvaloniaUI.Shared.Controls;
-using ElvoroWindow = Elvoro.AvaloniaUI.Shell.ElvoroWindow;
 
 namespace Elvoro.AvaloniaUI.BetaReading.Views;
 
 public partial class ResultsView : BoundViewControl<BetaReadingViewModel>
 {
-    private void OnComplainClick(object? sender, RoutedEventArgs e)
-    {
-        // Reads the clicked row's DataContext; clicks from anything not bound to a BetaCommentVm
-        // do nothing, as does a control with no owning ElvoroWindow.
-        if (DataContext is BetaCommentVm vm)
-            ElvoroWindow.Of(this)?.GoToProblemReport(vm.ResultId, vm.Ordinal);
-    }
-
-    private Control BuildCommentGroup()
+    private static Control BuildCommentGroup()
     {
         var group = new Expander { Margin = new Thickness(0, 0, 0, 10) };
         group.Classes.Add("comment-group");

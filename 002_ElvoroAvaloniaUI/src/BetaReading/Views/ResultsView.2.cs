@@ -15,9 +15,7 @@ using Avalonia.Media.Immutable;
 using Avalonia.Styling;
 using Elvoro.AvaloniaUI.BetaReading.ViewModels;
 using Elvoro.AvaloniaUI.Mvvm;
-using Elvoro.AvaloniaUI.PreviewControls.Rendering;
 using Elvoro.AvaloniaUI.Shared.Controls;
-using Elvoro.AvaloniaUI.Shared.Theme;
 
 namespace Elvoro.AvaloniaUI.BetaReading.Views;
 

@@ -10,7 +10,6 @@ using Avalonia.Media;
 using Avalonia.VisualTree;
 using Avalonia.Threading;
 using Elvoro.AvaloniaUI.BetaReading.ViewModels;
-using Elvoro.AvaloniaUI.Controls;
 using Elvoro.AvaloniaUI.Mvvm;
 
 namespace Elvoro.AvaloniaUI.BetaReading.Views

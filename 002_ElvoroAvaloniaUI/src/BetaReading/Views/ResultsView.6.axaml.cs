@@ -53,7 +53,7 @@ namespace Elvoro.AvaloniaUI.BetaReading.Views
             viewSwitch.Bind(ItemsControl.ItemsSourceProperty, new Binding("MetricsViewChoices"));
             // AlwaysSelected keeps one choice selected, so the two-way binding never pushes a null
             // view back to SelectedMetricsView.
-            viewSwitch.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedMetricsView", BindingMode.TwoWay));
+            viewSwitch.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedMetricsView") { Mode = BindingMode.TwoWay });
             AutomationProperties.SetName(viewSwitch, "Metrics view");
             // The style is added to the switch itself and matched by its class, so compact item
             // padding and spacing apply only to these items and not to other list boxes.
@@ -106,7 +106,7 @@ namespace Elvoro.AvaloniaUI.BetaReading.Views
             // metric's label is shown as read-only text.
             metricPicker.Bind(Visual.IsVisibleProperty, new Binding("HasMetricChoices"));
             metricPicker.Bind(ItemsControl.ItemsSourceProperty, new Binding("MetricChoices"));
-            metricPicker.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedMetricChoice", BindingMode.TwoWay));
+            metricPicker.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedMetricChoice") { Mode = BindingMode.TwoWay });
             ToolTip.SetTip(metricPicker, "The metric shown in this chart.");
             header.Children.Add(metricPicker);
 
@@ -129,7 +129,7 @@ namespace Elvoro.AvaloniaUI.BetaReading.Views
             // The overlay toggle is hidden whenever the chart cannot draw a personal curve, but
             // ShowOwnCurve keeps its value and applies again once the toggle reappears.
             ownCurveToggle.Bind(Visual.IsVisibleProperty, new Binding("MetricChart.CanShowOwnCurve"));
-            ownCurveToggle.Bind(ToggleButton.IsCheckedProperty, new Binding("ShowOwnCurve", BindingMode.TwoWay));
+            ownCurveToggle.Bind(ToggleButton.IsCheckedProperty, new Binding("ShowOwnCurve") { Mode = BindingMode.TwoWay });
             ownCurveToggle.Bind(ToolTip.TipProperty, new Binding("MetricChart.OwnCurveTooltip"));
             header.Children.Add(ownCurveToggle);
 

@@ -7,7 +7,7 @@ namespace Elvoro.AvaloniaUI.BetaReading.Views
     /// <summary>
     /// Results view — summary at top, then per-group summaries and per-persona cards.
     /// </summary>
-    public class ResultsView : BoundViewControl<BetaReadingViewModel>
+    public partial class ResultsView : BoundViewControl<BetaReadingViewModel>
     {
     }
 }

@@ -17,7 +17,7 @@ namespace Elvoro.AvaloniaUI.BetaReading.Views;
 /// </summary>
 public partial class ResultsView : BoundViewControl<BetaReadingViewModel>
 {
-    public ResultsView() => AvaloniaXamlLoader.Load(this);
+    public ResultsView() => InitializeComponent();
 
     /// <summary>
     /// Builds one result row bound to a result item; every binding path resolves against the row's

@@ -120,5 +120,5 @@ public partial class ResultsView : BoundViewControl<BetaReadingViewModel>
     }
 
     private static IDataTemplate CreateCommentGroupTemplate() =>
-        new FuncDataTemplate<BetaCommentGroupVm>((_, _) => CreateCommentGroupItem());
+        new FuncDataTemplate<BetaCommentGroupVm>((_, _) => BuildCommentGroup());
 }

@@ -14,13 +14,9 @@ using Avalonia.Styling;
 using CommunityToolkit.Mvvm.Messaging;
 using XamlMcp.Avalonia;
 using Elvoro.AvaloniaUI.BetaReading.ViewModels;
-using Elvoro.AvaloniaUI.Infrastructure;
 using Elvoro.AvaloniaUI.Mvvm;
-using Elvoro.AvaloniaUI.Shared.Assets;
 using Elvoro.AvaloniaUI.Shared.Controls;
 using Elvoro.AvaloniaUI.Shared.Picker;
-using Elvoro.AvaloniaUI.Messaging;
-using Elvoro.AvaloniaUI.Terminology;
 using Elvoro.License.Contracts;
 
 namespace Elvoro.AvaloniaUI.BetaReading.Views
@@ -50,10 +46,10 @@ namespace Elvoro.AvaloniaUI.BetaReading.Views
             resources.Add("CommentsScrollerInset", new Thickness(0, 0, 14, 0));
             resources.Add("CommentsListInset", new Thickness(14, 10, 28, 10));
             resources.AddDeferred("LevelSelector", _ => CreateLevelSelector());
-            resources.AddDeferred("MetricsOverviewMeter", _ => CreateMetricsOverviewMeter());
-            resources.AddDeferred("CommentGroup", _ => CreateCommentGroup());
-            resources.AddDeferred("MarkedPassages", _ => CreateMarkedPassages());
-            resources.AddDeferred("QuestionCard", _ => CreateQuestionCard());
+            resources.AddDeferred("MetricsOverviewMeter", _ => CreateMetricOverviewRow());
+            resources.AddDeferred("CommentGroup", _ => BuildCommentGroup());
+            resources.AddDeferred("MarkedPassages", _ => ResultsTemplates.BuildMarkedPassagesPanel());
+            resources.AddDeferred("QuestionCard", _ => ResultsTemplates.BuildQuestionCard());
 
             Styles.Add(CreateSharedStyles());
             AddViewStyles();

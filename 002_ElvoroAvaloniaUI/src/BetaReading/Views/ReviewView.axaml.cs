@@ -6,7 +6,6 @@ using Avalonia.Platform.Storage;
 using Elvoro.AvaloniaUI.Composition;
 using Elvoro.AvaloniaUI.Effects;
 using Elvoro.AvaloniaUI.BetaReading.ViewModels;
-using Elvoro.AvaloniaUI.Configuration;
 using Elvoro.AvaloniaUI.Mvvm;
 using Elvoro.AvaloniaUI.Shell;
 
@@ -36,7 +35,7 @@ public partial class ReviewView : BoundViewControl<BetaReadingViewModel>
         vm.ReviewProjectPickerDelegate = PickReviewProjectAsync;
         vm.ReviewerImportDelegate = PickReviewedPackageAsync;
         vm.ReviewerExportDelegate = ExportReviewedPackageAsync;
-        PartReviewSurface.Initialize(vm, ResolveWindowFactory());
+        PartReviewSurface.Initialize(vm, ResolveWindowFactory(), offerFullscreen: true);
         WireAmbientRenderer();
     }
 

@@ -4,8 +4,6 @@ using Avalonia.Interactivity;
 using Avalonia.VisualTree;
 using Elvoro.AppDomain.BetaReading;
 using Elvoro.AvaloniaUI.BetaReading.ViewModels;
-using Elvoro.AvaloniaUI.BetaReading.ViewModels.DraftReaderLayout;
-using Elvoro.AvaloniaUI.Services;
 
 namespace Elvoro.AvaloniaUI.BetaReading.Views;
 

@@ -126,7 +126,7 @@ namespace Elvoro.AvaloniaUI.BetaReading.Views
                 // The toggle is enabled only while the question is selected. Deselecting the
                 // question leaves IsRequired as it was, so a question can stay marked required
                 // while it is not selected.
-                requiredToggle.Bind(InputElement.IsEnabledProperty, new Binding("IsSelected"));
+                requiredToggle.Bind(Avalonia.Input.InputElement.IsEnabledProperty, new Binding("IsSelected"));
                 requiredToggle.Content = "Required";
                 ToolTip.SetTip(requiredToggle, "A request to the reader. They can still skip it.");
 

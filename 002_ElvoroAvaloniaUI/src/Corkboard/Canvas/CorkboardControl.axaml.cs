@@ -135,7 +135,7 @@ public partial class CorkboardControl : InteractiveCanvasControl<CorkboardViewMo
         if (owner is null || PaneViewModel is not { } dispatchPane) return;
         var imported = await AssetImportService.ImportFromFileAsync(
             owner, dispatchPane.ProjectRoot,
-            AssetKind.Image, destinationFolder: null, existingOnly: true,
+            AssetKind.Image, onNoProjectRoot: null, referenceInPlaceWhenNoRoot: true,
             title: "Add image to corkboard",
             [PickerFileTypes.Images],
             dispatchPane.StatusNotifications);
@@ -635,7 +635,7 @@ public partial class CorkboardControl : InteractiveCanvasControl<CorkboardViewMo
             _ => global::Avalonia.Media.TextAlignment.Left,
         };
         // Marker text is vertically centred in the editor; all other kinds start at the top.
-        textBox.VerticalContentAlignment = element.Kind == CorkboardBackgroundElementKind.Marker
+        textBox.VerticalContentAlignment = element.Kind == CorkboardBackgroundElementKind.Label
             ? VerticalAlignment.Center
             : VerticalAlignment.Top;
         PositionInlineEditor();
@@ -680,7 +680,7 @@ public partial class CorkboardControl : InteractiveCanvasControl<CorkboardViewMo
         // The inline editor chrome follows the element's own palette.
         var textBox = _editor.TextBox;
         var body = BrushCache.ParseColor(element.Color.BodyColor, Colors.Gray);
-        _editor.Border.Background = element.Kind != CorkboardBackgroundElementKind.Note
+        _editor.Border.Background = element.Kind != CorkboardBackgroundElementKind.Frame
             ? Brushes.Transparent
             : BrushCache.GetSolidBrush(Color.FromArgb(20, body.R, body.G, body.B));
         textBox.Foreground = BrushCache.GetSolidBrush(
@@ -758,9 +758,9 @@ public partial class CorkboardControl : InteractiveCanvasControl<CorkboardViewMo
             var owningCommandManager = owner.CommandManager;
             var result = owningCommandManager.Execute(new SnippetSetTextCommand(
                 () => owner.Corkboard, snippet.Id, _editStartText, newSnippetText));
-            // Unauthorized failures produce no warning. Every other failure is shown as a status
+            // No-op failures produce no warning. Every other failure is shown as a status
             // warning, and the editor closes either way.
-            if (!result.Success && result.Error is { Type: not Elvoro.Core.Support.Enums.CommandErrorType.Unauthorized } typedError)
+            if (!result.Success && result.Error is { Type: not Elvoro.Core.Support.Enums.CommandErrorType.NoOp } typedError)
                 owner.StatusNotifications?.Warn(typedError.Message);
         }
         EndInlineEdit();
@@ -809,8 +809,8 @@ public partial class CorkboardControl : InteractiveCanvasControl<CorkboardViewMo
         // Camera.Scale 1.5 the radius is 12 px.
         _editor.Border.CornerRadius = _editingBackground?.Kind switch
         {
-            CorkboardBackgroundElementKind.Note => new CornerRadius(8),
-            CorkboardBackgroundElementKind.Marker => new CornerRadius(0),
+            CorkboardBackgroundElementKind.Frame => new CornerRadius(8),
+            CorkboardBackgroundElementKind.Label => new CornerRadius(0),
             _ => new CornerRadius(8 * Camera.Scale),
         };
 
@@ -820,7 +820,7 @@ public partial class CorkboardControl : InteractiveCanvasControl<CorkboardViewMo
             // the layer's helper, so the editor matches the painted text.
             _editor.TextBox.FontSize = SnippetLayer.BackgroundScreenFontSize(
                 Camera.Scale, backgroundElement.TextStyle.FontSize);
-            _editor.Border.Padding = backgroundElement.Kind == CorkboardBackgroundElementKind.Note
+            _editor.Border.Padding = backgroundElement.Kind == CorkboardBackgroundElementKind.Frame
                 ? new Thickness(10, 6, 10, 0)
                 : new Thickness(8);
         }

@@ -1,4 +1,3 @@
-using Elvoro.AppDomain.GlobalSupport.Enums;
 using Elvoro.Core.Ids;
 
 namespace Elvoro.AvaloniaUI.Corkboard.ViewModels;

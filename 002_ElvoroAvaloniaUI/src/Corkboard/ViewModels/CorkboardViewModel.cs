@@ -11,7 +11,6 @@ using Elvoro.AvaloniaUI.Analytics.ViewModels.SceneEdit;
 using Elvoro.AvaloniaUI.Analytics.ViewModels.TagPeek;
 using Elvoro.AvaloniaUI.Canvas;
 using Elvoro.AvaloniaUI.Composition;
-using Elvoro.AvaloniaUI.Corkboard.Edits;
 using Elvoro.AvaloniaUI.Effects;
 using Elvoro.AvaloniaUI.Mvvm;
 using Elvoro.AvaloniaUI.Shared.Media;
@@ -36,7 +35,7 @@ public partial class CorkboardViewModel : NavigableSectionViewModel, ICanvasPane
     /// Selection is not a mutation; the canvas reports it separately.
     /// </summary>
     internal static readonly MutationInterest ProjectionInterest =
-        new([new MutationClause(EntityKinds.Corkboard, ChangeAspects.Any)]);
+        new([new MutationClause(EntityKinds.Corkboard, ChangeAspects.Everything)]);
 
     private const int MaxCustomColors = 5;
     private static readonly CorkboardSearchTypeChoice AllSearchTypes = new(null, "All", "magnifying-glass");

@@ -29,15 +29,17 @@ namespace Elvoro.AvaloniaUI.Export.ViewModels;
 public partial class ExportViewModel : ObservableObject
 {
     /// <summary>
-    /// Folder changes to membership, presence, content or structure make both scope pickers
-    /// reconcile against the current folder roots.
+    /// Library and background-note changes to folder structure, lifecycle (add, remove, restore),
+    /// ordering or content make both scope pickers reconcile against the current folder roots.
     /// </summary>
-    private static readonly MutationInterest FolderStructureInterest = new(EntityKinds.Folders, ChangeAspects.Membership | ChangeAspects.Presence | ChangeAspects.Content | ChangeAspects.Structure);
+    private static readonly MutationInterest FolderStructureInterest = new(
+        EntityKinds.Library | EntityKinds.BackgroundNote,
+        ChangeAspects.Structure | ChangeAspects.Lifecycle | ChangeAspects.Ordering | ChangeAspects.Content);
 
     /// <summary>
     /// Content changes to timeline entries can rename timelines, so the chooser is refreshed.
     /// </summary>
-    private static readonly MutationInterest TimelineNamingInterest = new(EntityKinds.TimelineEntries, ChangeAspects.Content);
+    private static readonly MutationInterest TimelineNamingInterest = new(EntityKinds.Timeline, ChangeAspects.Content);
 
     private readonly ExportService _exportService;
     private readonly DocxExportService _docxExportService;
@@ -163,7 +165,7 @@ public partial class ExportViewModel : ObservableObject
         DetailChoices.Add(new ExportDetailChoice(ExportDetail.Synopsis, "Synopsis"));
         DetailChoices.Add(new ExportDetailChoice(ExportDetail.Full, "Full"));
 
-        ProfileChoices.Add(new ExportProfileChoice(ExportDocumentProfile.PlanOutline, "Plan Outline"));
+        ProfileChoices.Add(new ExportProfileChoice(ExportDocumentProfile.PlanningPacket, "Plan Outline"));
         ProfileChoices.Add(new ExportProfileChoice(ExportDocumentProfile.Manuscript, "Manuscript"));
 
         AlignmentChoices.Add(new ExportAlignmentChoice(ExportTextAlignment.Preserve, "Preserve"));
@@ -177,7 +179,7 @@ public partial class ExportViewModel : ObservableObject
         TimelineChooser = TimelineChooserVm.BuildWithForkGroups(project.WorkspaceManager, project.TimelineManager, tv => SelectedTimeline = tv);
         // Both pickers get no-op change callbacks; their selections are read only when options are
         // built.
-        FolderPicker = new FolderScopePickerVm(project.LibraryManager.StoryScenePosition, () => { }, includeHardFilter: false, includeAllFolders: false);
+        FolderPicker = new FolderScopePickerVm(project.LibraryManager.StoryScenePosition, () => { });
         BackgroundNoteFolderPicker = new FolderScopePickerVm(project.LibraryManager.BackgroundNoteRoot, () => { });
         // These initial selections rely on the order the choices were added above: alignment index
         // 0 is Preserve and detail index 1 is Synopsis.
@@ -197,7 +199,7 @@ public partial class ExportViewModel : ObservableObject
     public bool HasScopeControls => HasTimelines || FolderPicker.HasFolders;
     public bool IsManuscriptProfile => SelectedProfile?.Profile == ExportDocumentProfile.Manuscript;
 
-    public bool IsPlanningProfile => SelectedProfile?.Profile == ExportDocumentProfile.PlanOutline;
+    public bool IsPlanningProfile => SelectedProfile?.Profile == ExportDocumentProfile.PlanningPacket;
 
     public ExportSettingsTarget SettingsTarget { get; private set; } = ExportSettingsTarget.Markdown;
 

@@ -222,7 +222,7 @@ public sealed partial class ViewerInclusionViewModel : ObservableObject
             [
                 new ViewerInclusionRowViewModel(
                     owner,
-                    ViewerSectionKind.ScenePlans,
+                    ViewerSectionKind.PlanBeats,
                     label: "The plan beside each scene",
                     shortLabel: "scene plans",
                     description: "The beat breakdown you built the scene from, readable next to the finished prose.",
@@ -243,14 +243,14 @@ public sealed partial class ViewerInclusionViewModel : ObservableObject
                     degradeNote: string.Empty),
                 new ViewerInclusionRowViewModel(
                     owner,
-                    ViewerSectionKind.Comments,
+                    ViewerSectionKind.DraftComments,
                     label: "Draft comments",
                     shortLabel: "your draft comments",
                     description: "Your margin comments on scenes and on background notes.",
                     degradeNote: string.Empty),
                 new ViewerInclusionRowViewModel(
                     owner,
-                    ViewerSectionKind.Links,
+                    ViewerSectionKind.Annotations,
                     label: "Links in the prose",
                     shortLabel: "prose links",
                     description:
@@ -268,7 +268,7 @@ public sealed partial class ViewerInclusionViewModel : ObservableObject
             [
                 new ViewerInclusionRowViewModel(
                     owner,
-                    ViewerSectionKind.Profiles,
+                    ViewerSectionKind.TagArticles,
                     label: "Written profiles",
                     shortLabel: "written profiles",
                     description: "The page you wrote about each entry.",
@@ -282,14 +282,14 @@ public sealed partial class ViewerInclusionViewModel : ObservableObject
                     degradeNote: string.Empty),
                 new ViewerInclusionRowViewModel(
                     owner,
-                    ViewerSectionKind.Outcomes,
+                    ViewerSectionKind.Consequences,
                     label: "The Outcomes shelf",
                     shortLabel: "outcomes",
                     description: "Your outcomes and what each scene and each branch leaves changed.",
                     degradeNote: string.Empty),
                 new ViewerInclusionRowViewModel(
                     owner,
-                    ViewerSectionKind.Background,
+                    ViewerSectionKind.BackgroundNotes,
                     label: "The Notes shelf",
                     shortLabel: "background notes",
                     description: "Your worldbuilding notes, and the notes pinned to individual scenes.",

@@ -15,7 +15,7 @@ public sealed class CommandFailure
     }
 
     public CommandFailure(string message)
-        : this(new CommandError(message, CommandErrorType.UserError))
+        : this(new CommandError(message, CommandErrorType.SoftError))
     {
     }
 

@@ -6,4 +6,4 @@ namespace Elvoro.AvaloniaUI.Library.ViewModels;
 /// A creation choice in the library: its label, the command to run and an
 /// optional parameter for that command.
 /// </summary>
-public sealed record LibraryCreateChoice(string Label, ICommand Command, object? Parameter);
+public sealed record LibraryCreateChoice(string Label, ICommand Command, object? Parameter = null);

@@ -35,6 +35,17 @@ namespace Elvoro.AvaloniaUI.Library.ViewModels;
 /// </summary>
 public partial class LibraryViewModel
 {
+    /// <summary>
+    /// True when one of the sections Add Folder checks accepts the node.
+    /// </summary>
+    public bool CanAddFolder(LibraryNodeViewModel? node) =>
+        node is not null &&
+        (ResolveSceneFolderInsertTarget(node) is not null
+         || ResolveBackgroundNoteFolderInsertTarget(node) is not null
+         || ResolveDefinitionFolderInsertTarget(node) is not null
+         || ResolveAssetFolderInsertTarget(node) is not null
+         || ResolveTagFolderInsertTarget(node) is not null);
+
     [RelayCommand]
     private void AddFolder(LibraryNodeViewModel? node)
     {
@@ -166,7 +177,7 @@ public partial class LibraryViewModel
     //     target is returned.
     //   • On the Metrics/Markers/Outcomes group, target that group's root directly.
     // ------------------------------------------------------------------
-    private (LibraryDefinitionFolder root, LibraryDefinitionFolder parent, LibraryDefinitionKind kind, int? parentIndex)?
+    private (LibraryDefinitionFolder Root, LibraryDefinitionFolder Parent, LibraryDefinitionKind Kind, int? InsertIndex)?
         ResolveDefinitionFolderInsertTarget(LibraryNodeViewModel? node)
     {
         // Returning null (rather than a default target) lets AddFolder leave the selection
@@ -186,24 +197,24 @@ public partial class LibraryViewModel
             case MetricKeyNodeViewModel metricLeaf
                 when Manager.FindContainingDefinitionFolder(metricLeaf.Id) is { } metricParent:
                 // Sibling of this leaf, placed right after the selected item.
-                return (Manager.MetricRoot, metricParent, LibraryDefinitionKind.Derived,
+                return (Manager.MetricRoot, metricParent, LibraryDefinitionKind.Metric,
                     metricParent.Items.Items.IndexOfById(metricLeaf.Id, 0) + 1);
             case MarkerNodeViewModel markerLeaf
                 when Manager.FindContainingDefinitionFolder(markerLeaf.Id) is { } markerParent:
-                return (Manager.MarkerRoot, markerParent, LibraryDefinitionKind.Authored,
+                return (Manager.MarkerRoot, markerParent, LibraryDefinitionKind.Marker,
                     markerParent.Items.Items.IndexOfById(markerLeaf.Id, 0) + 1);
             case OutcomeNodeViewModel outcomeLeaf
                 when Manager.FindContainingDefinitionFolder(outcomeLeaf.Id) is { } outcomeParent:
-                return (Manager.OutcomeRoot, outcomeParent, LibraryDefinitionKind.Collected,
+                return (Manager.OutcomeRoot, outcomeParent, LibraryDefinitionKind.Outcome,
                     outcomeParent.Items.Items.IndexOfById(outcomeLeaf.Id, 0) + 1);
             // Group selections use the kind's root as both root and parent, with a null index so
             // the folder is appended at the end of the root.
             case GroupNodeViewModel group when group.Id == MetricsGroupId:
-                return (Manager.MetricRoot, Manager.MetricRoot, LibraryDefinitionKind.Derived, null);
+                return (Manager.MetricRoot, Manager.MetricRoot, LibraryDefinitionKind.Metric, null);
             case GroupNodeViewModel group when group.Id == MarkersGroupId:
-                return (Manager.MarkerRoot, Manager.MarkerRoot, LibraryDefinitionKind.Authored, null);
+                return (Manager.MarkerRoot, Manager.MarkerRoot, LibraryDefinitionKind.Marker, null);
             case GroupNodeViewModel group when group.Id == OutcomesGroupId:
-                return (Manager.OutcomeRoot, Manager.OutcomeRoot, LibraryDefinitionKind.Collected, null);
+                return (Manager.OutcomeRoot, Manager.OutcomeRoot, LibraryDefinitionKind.Outcome, null);
         }
 
         return null;
@@ -225,7 +236,7 @@ public partial class LibraryViewModel
     /// insert index of the asset folder target, or <see langword="null"/> when the
     /// selection is not an asset folder, an asset or a group, or has no asset target.
     /// </summary>
-    internal (AssetFolder folder, int? parentIndex)? ResolveAssetImportTarget(LibraryNodeViewModel? node)
+    internal (AssetFolder Folder, int? InsertIndex)? ResolveAssetImportTarget(LibraryNodeViewModel? node)
     {
         // Only asset folders, assets and groups can take an import; any other selection yields no
         // target before asset resolution is tried.

@@ -1,33 +1,23 @@
-using Elvoro.AvaloniaUI.Editor.Scenes;
 using Elvoro.AvaloniaUI.Effects;
 using Elvoro.AvaloniaUI.Library.ViewModels.Editing;
 using Elvoro.AvaloniaUI.Library.ViewModels.Editing.Nodes;
-using Elvoro.AvaloniaUI.Runtime.ViewModels;
 using Elvoro.AvaloniaUI.Shared.Reordering;
 using Elvoro.AvaloniaUI.Shared.ViewModels;
 using Elvoro.AvaloniaUI.Workspace.ViewModels;
-using Elvoro.AvaloniaUI.Workspace.ViewModels.Notes;
-using Elvoro.AvaloniaUI.Workspace.ViewModels.Tracks;
 using Elvoro.AvaloniaUI.Writer;
 using Elvoro.AvaloniaUI.Writer.Panels;
 using Elvoro.AppDomain.Library;
 using Elvoro.AppDomain.Library.Tags;
 using Elvoro.AppDomain.Library.Tags.TagManager;
-using Elvoro.AppDomain.Library.Themes;
-using Elvoro.AppDomain.Library.Notes;
-using Elvoro.AppDomain.Library.Notes.Reference;
 using System.Collections.Generic;
 using Elvoro.VisualCore;
-using Elvoro.Commands.AppDomain.Library.Notes;
 using Elvoro.Commands.AppDomain.Library.Tags;
-using Elvoro.Commands.AppDomain.Library.Themes;
 using Elvoro.Commands.AppDomain.Outcomes;
 using Elvoro.Commands.AppDomain.Workspace.Focuses;
 using Elvoro.Commands.AppDomain.Workspace.Scenes.SceneData;
 using Elvoro.Core;
 using Elvoro.Core.CommandCore;
 using Elvoro.Core.Support.BaseClasses;
-using Elvoro.Core.Support.Collections;
 using Elvoro.Core.Ids;
 using System.ComponentModel;
 using System.Linq;
@@ -186,7 +176,7 @@ public partial class LibraryViewModel
         int requiredSubjectCount,
         OutcomeArityRepairPlan plan)
     {
-        // Unlike SetOutcomeArity, the arity change comes first here and always removes invalid
+        // Unlike SetOutcomeArity, the arity change comes first here and always admits invalid
         // usages. The plan's removals and edits follow it in the same batch, so one undo reverts
         // the whole repair.
         var commands = new List<Command>
@@ -197,7 +187,7 @@ public partial class LibraryViewModel
                 () => _resolveAllWorkspaces().SelectMany(workspace => workspace.GetAllFocusesIncludingBackground().SelectMany(focus => focus.Outgoing.Items)),
                 outcome.Id,
                 requiredSubjectCount,
-                removeInvalidUsages: true)
+                allowInvalidUsages: true)
         };
 
         foreach (var change in plan.Changes)
@@ -233,14 +223,14 @@ public partial class LibraryViewModel
                 target.Consequence.Text);
             if (target.SceneId is { } sceneIdToEdit)
             {
-                // requireSubjectMatch makes the edit check the new subjects against the outcome it
-                // finds in the registry.
+                // allowInvalidArity: false makes the edit check the new subjects against the outcome
+                // it finds in the registry.
                 commands.Add(new EditSceneConsequenceCommand(
                     () => target.Workspace.GetAllSceneData().First(scene => scene.Id == sceneIdToEdit),
                     outcomeId => Manager.OutcomeRegistry.FindById(outcomeId),
                     target.Consequence.Id,
                     replacement,
-                    requireSubjectMatch: true));
+                    allowInvalidArity: false));
             }
             else if (target.ConnectorId is { } connectorIdToEdit)
             {
@@ -250,7 +240,7 @@ public partial class LibraryViewModel
                     connectorIdToEdit,
                     target.Consequence.Id,
                     replacement,
-                    requireSubjectMatch: true));
+                    allowInvalidArity: false));
             }
         }
 

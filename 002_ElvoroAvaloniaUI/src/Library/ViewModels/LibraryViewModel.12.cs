@@ -46,6 +46,7 @@ using Elvoro.Core.Structures.Trees;
 using Elvoro.VisualCore.Color;
 using Elvoro.AvaloniaUI.Writer.Panels;
 using Elvoro.AvaloniaUI.Library.ViewModels.ViewState;
+using Elvoro.AvaloniaUI.Library.Views.Shared;
 
 namespace Elvoro.AvaloniaUI.Library.ViewModels
 {

@@ -6,61 +6,31 @@ using Elvoro.AppDomain;
 using Elvoro.AppDomain.Library;
 using Elvoro.AppDomain.Library.Background;
 using Elvoro.AppDomain.Library.StoryPosition;
-using Elvoro.AppDomain.Library.StoryPosition.Templates;
 using Elvoro.AppDomain.Library.Tags;
 using Elvoro.AppDomain.Library.Tags.TagManager;
-using Elvoro.AppDomain.Panels;
-using Elvoro.AppDomain.Panels.Commands;
 using Elvoro.AppDomain.FileExplorer.FolderInterfaces.Instances;
-using Elvoro.Assets;
-using Elvoro.AvaloniaUI.Core.ViewModels;
-using Elvoro.AvaloniaUI.Library.Models;
 using Elvoro.AvaloniaUI.Library.ViewModels.Nodes;
-using Elvoro.AvaloniaUI.Library.ViewModels.Commands;
-using Elvoro.AvaloniaUI.Library.ViewModels.Nodes.Assets;
-using Elvoro.AvaloniaUI.Library.ViewModels.Nodes.Audio;
 using Elvoro.AvaloniaUI.Library.ViewModels.Nodes.Background;
 using Elvoro.AvaloniaUI.Library.ViewModels.Nodes.Definitions;
 using Elvoro.AvaloniaUI.Library.ViewModels.Nodes.Traits;
 using Elvoro.AvaloniaUI.Library.ViewModels.Editing;
-using Elvoro.AvaloniaUI.Library.ViewModels.Forms;
-using Elvoro.AvaloniaUI.Library.ViewModels.History;
 using Elvoro.AvaloniaUI.Library.ViewModels.Nodes.Scenes;
 using Elvoro.AvaloniaUI.Library.ViewModels.Nodes.Tags;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
-using Elvoro.Commands.AppDomain.Library.Assets.Create;
-using Elvoro.Commands.AppDomain.Library.Assets.Edit;
 using Elvoro.Commands.AppDomain.Library.Background;
-using Elvoro.Commands.AppDomain.Library.Background.Delete;
-using Elvoro.Commands.AppDomain.Library.Size.Change_Trait_Size;
 using Elvoro.AvaloniaUI.Writer;
-using Elvoro.AvaloniaUI.Writer.Dialogs;
 using Elvoro.AvaloniaUI.Writer.Panels;
-using Elvoro.AvaloniaUI.Writer.Stories.Notes;
 using Elvoro.AppDomain.GlobalSupport.Structures;
-using Elvoro.AppDomain.Library.StoryPosition.Templates.History;
-using Elvoro.AppDomain.Project.ValueAccess;
-using Elvoro.AppDomain.Library.Traits.Keys;
-using Elvoro.AppDomain.Library.Traits.Values;
-using Elvoro.AppDomain.Library.Traits.Keys.TraitTypes;
-using Elvoro.AppDomain.Library.Outcomes.Creation;
 using Elvoro.AppDomain.Library.Tags.TagItems;
-using Elvoro.AvaloniaUI.Shared.Text;
 using Elvoro.AvaloniaUI.Shared.Reordering;
 using Elvoro.Commands.AppDomain.FileExplorer;
-using Elvoro.Commands.AppDomain.Project.TransitionKinds.Metrics.TemplateItem;
 using Elvoro.Commands.AppDomain.Library.Tags.Reorder;
 using Elvoro.AppDomain.Library.Definitions;
-using Elvoro.Commands.AppDomain.Library.StoryPosition.Templates;
-using Elvoro.Commands.Core.CommandInterface;
-using Elvoro.Commands.Complex.Orchestrators;
 using Elvoro.Core.CommandCore;
 using Elvoro.Core.DomainLogic.OrchestratorMutation.ContiguousOrchestrators;
 using Elvoro.Core.Ids;
 using Elvoro.Core.Structures.Lists;
-using Elvoro.Writer.Core.Instances.Colors;
-using Elvoro.Writer.Core.Instances.Providers.Svg;
 
 namespace Elvoro.AvaloniaUI.Library.ViewModels;
 
@@ -124,7 +94,7 @@ public partial class LibraryViewModel : Shared.ViewModels.UndoableViewModelBase,
 		// Restore takes precedence over reordering and uses only the first dragged id, in the same
 		// way CanReorder checks it.
 		if (CanRestore(sourceIds[0], targetId))
-			return placement == ReorderPlacement.Into && Restore(sourceIds[0], targetId);
+			return placement == ReorderPlacement.Into && Restore(sourceIds[0], targetId, dropIndex: null);
 
 		if (BuildReorder(sourceIds, targetId, placement) is not { } plan)
 			return false;
@@ -169,7 +139,7 @@ public partial class LibraryViewModel : Shared.ViewModels.UndoableViewModelBase,
 				if (ResolveScenePlacement(targetId, placement) is not { } target3)
 					return null;
 
-				var command = BuildSceneReorder(sourceIds, target3.folder, target3.gap);
+				var command = BuildSceneReorder(sourceIds, target3.Folder, target3.RawIndex);
 				return command is null ? null : (command, SyncStoryPositionSection);
 			}
 
@@ -178,7 +148,7 @@ public partial class LibraryViewModel : Shared.ViewModels.UndoableViewModelBase,
 				if (ResolveBackgroundNotePlacement(targetId, placement) is not { } target4)
 					return null;
 
-				var command = BuildBackgroundNoteReorder(sourceIds, target4.folder, target4.gap);
+				var command = BuildBackgroundNoteReorder(sourceIds, target4.Folder, target4.RawIndex);
 				return command is null ? null : (command, SyncBackgroundNotesSection);
 			}
 
@@ -190,7 +160,7 @@ public partial class LibraryViewModel : Shared.ViewModels.UndoableViewModelBase,
 				if (ResolveAssetPlacement(targetId, placement, kind) is not { } target8)
 					return null;
 
-				var command = BuildAssetReorder(sourceIds, target8.folder, target8.gap, kind);
+				var command = BuildAssetReorder(sourceIds, target8.Folder, target8.RawIndex, kind);
 				return command is null
 					? null
 					: (command, kind == AssetKind.Icon ? SyncIconsSection : SyncAssetsSection);
@@ -201,7 +171,7 @@ public partial class LibraryViewModel : Shared.ViewModels.UndoableViewModelBase,
 				if (ResolveTraitKeyPlacement(targetId, placement) is not { } target5)
 					return null;
 
-				var command = BuildTraitKeyReorder(sourceIds, target5.folder, target5.gap);
+				var command = BuildTraitKeyReorder(sourceIds, target5.Destination, target5.AnchorIndex);
 				return command is null ? null : (command, SyncTraitKeysSection);
 			}
 
@@ -212,7 +182,7 @@ public partial class LibraryViewModel : Shared.ViewModels.UndoableViewModelBase,
 					|| ResolveDefinitionPlacement(targetId, placement, kind) is not { } target6)
 					return null;
 
-				var command = BuildDefinitionReorder(sourceIds, target6.folder, target6.gap, kind);
+				var command = BuildDefinitionReorder(sourceIds, target6.Parent, target6.DestinationIndex, kind);
 				// Any definition kind outside these three throws, since there would be no section
 				// to refresh.
 				return command is null

@@ -172,7 +172,7 @@ public partial class LibraryViewModel : UndoableViewModelBase, IBackgroundNoteRe
             source.Items.Items,
             source.Id.Value,
             destination.Id.Value,
-            a, b, gap, useOriginal: true);
+            a, b, gap, convertSameFolderSlot: true);
         if (newIndex == null)
             return null;
 

@@ -114,7 +114,7 @@ public partial class LibraryViewModel : UndoableViewModelBase, Elvoro.AvaloniaUI
         // the index the block lands at, or null when the drop leaves the order unchanged.
         var destinationIndex = Elvoro.AvaloniaUI.Shared.Reordering.FolderReorderResolver.ResolveDropIndex(
             sourceParent.Items.Items, sourceParent.Id.Value, destination.Id.Value,
-            firstSource, lastSource, gap, sharedRoot: true);
+            firstSource, lastSource, gap, convertSameFolderSlot: true);
         if (destinationIndex is null)
         {
             return null;
@@ -156,7 +156,7 @@ public partial class LibraryViewModel : UndoableViewModelBase, Elvoro.AvaloniaUI
         var sourceRelative = sourceParent.Items.Items;
         var destinationIndex = Elvoro.AvaloniaUI.Shared.Reordering.FolderReorderResolver.ResolveDropIndex(
             sourceRelative, sourceParent.Id.Value, destination.Id.Value,
-            firstSource, lastSource, gap, sharedRoot: true);
+            firstSource, lastSource, gap, convertSameFolderSlot: true);
         if (destinationIndex is null)
         {
             return null;
@@ -186,7 +186,7 @@ public partial class LibraryViewModel : UndoableViewModelBase, Elvoro.AvaloniaUI
 
         var destinationIndex = Elvoro.AvaloniaUI.Shared.Reordering.FolderReorderResolver.ResolveDropIndex(
             sourceParent.Items.Items, sourceParent.Id.Value, destination.Id.Value,
-            firstSource, lastSource, gap, sharedRoot: true);
+            firstSource, lastSource, gap, convertSameFolderSlot: true);
         if (destinationIndex is null)
         {
             return null;
@@ -242,7 +242,7 @@ public partial class LibraryViewModel : UndoableViewModelBase, Elvoro.AvaloniaUI
 
         var destinationIndex = Elvoro.AvaloniaUI.Shared.Reordering.FolderReorderResolver.ResolveDropIndex(
             sourceParent.Items.Items, sourceParent.Id.Value, destination.Id.Value,
-            firstSource, lastSource, gap, sharedRoot: true);
+            firstSource, lastSource, gap, convertSameFolderSlot: true);
         if (destinationIndex is null)
         {
             return null;

@@ -14,9 +14,6 @@ using Elvoro.Core.Structures.Trees;
 using Elvoro.Core.Support.Interfaces.BaseProperties;
 using Elvoro.AvaloniaUI.Effects;
 using Elvoro.AvaloniaUI.Library.ViewModels.Editing;
-using Elvoro.AvaloniaUI.Library.ViewModels.Editing.Characters;
-using Elvoro.AvaloniaUI.Library.ViewModels.Editing.Definitions;
-using Elvoro.AvaloniaUI.Library.ViewModels.Editing.Scenes;
 using Elvoro.AvaloniaUI.Library.ViewModels.Editing.Tag;
 using Elvoro.AvaloniaUI.Library.ViewModels.Nodes;
 using Elvoro.AvaloniaUI.Library.ViewModels.Nodes.Definitions;
@@ -157,7 +154,7 @@ public partial class LibraryViewModel : UndoableViewModelBase
             first,
             last,
             gap,
-            allowIntoRight: true);
+            convertSameFolderSlot: true);
 
         // A null index means the drop resolves to no move, so no command is built rather than a
         // no-op entering history.

@@ -12,34 +12,18 @@ using Elvoro.AppDomain.Library.Tags;
 using Elvoro.AppDomain.Library.Tags.TagItems;
 using Elvoro.AppDomain.Map;
 using Elvoro.AppDomain.Library.Assets;
-using Elvoro.AppDomain.Library.Metrics;
-using Elvoro.AppDomain.Library.Downloads;
-using Elvoro.AppDomain.Library.Icons;
-using Elvoro.AppDomain.Library.Markers;
-using Elvoro.AppDomain.Library.Outcomes;
 using Elvoro.AppDomain.Project;
 using Elvoro.AppDomain.Project.Undo;
 using Elvoro.AppDomain.Workspace;
 using Elvoro.AvaloniaUI.Analytics.ViewModels.TagPeek;
 using Elvoro.AvaloniaUI.Mvvm;
 using Elvoro.AvaloniaUI.Composition;
-using Elvoro.AvaloniaUI.CrossView;
 using Elvoro.AvaloniaUI.Effects;
-using Elvoro.AvaloniaUI.Library.Downloads;
-using Elvoro.AvaloniaUI.Library.Rows;
 using Elvoro.AvaloniaUI.Library.ViewModels.Editing;
-using Elvoro.AvaloniaUI.Library.ViewModels.Informational;
 using Elvoro.AvaloniaUI.Library.ViewModels.Nodes;
-using Elvoro.AvaloniaUI.Library.ViewModels.Nodes.Assets;
-using Elvoro.AvaloniaUI.Library.ViewModels.Nodes.Icons;
-using Elvoro.AvaloniaUI.Library.ViewModels.Nodes.Metrics;
-using Elvoro.AvaloniaUI.Library.ViewModels.Nodes.Markers;
-using Elvoro.AvaloniaUI.Library.ViewModels.Nodes.Outcomes;
-using Elvoro.AvaloniaUI.Library.ViewModels.Nodes.Scheme;
 using Elvoro.AvaloniaUI.Library.ViewModels.Nodes.Tags;
 using Elvoro.AvaloniaUI.Library.ViewModels.Nodes.Traits;
 using Elvoro.AvaloniaUI.Library.ViewModels.Rows;
-using Elvoro.AvaloniaUI.CrossView.Projections;
 using Elvoro.AvaloniaUI.Shared.ViewModels;
 using Elvoro.AvaloniaUI.Shared.Reordering;
 using Elvoro.AvaloniaUI.Writer;
@@ -48,29 +32,15 @@ using Elvoro.AvaloniaUI.Workspace.ViewModels;
 using Elvoro.Commands.AppDomain.Beats;
 using Elvoro.Commands.AppDomain.Library.Assets;
 using Elvoro.Commands.AppDomain.Library.Graph;
-using Elvoro.Commands.AppDomain.Library.Metrics;
-using Elvoro.Commands.AppDomain.Library.Downloads;
-using Elvoro.Commands.AppDomain.Library.Icons;
-using Elvoro.Commands.AppDomain.Library.Markers;
-using Elvoro.Commands.AppDomain.Library.Outcomes;
 using Elvoro.Commands.AppDomain.Library.Tags;
 using Elvoro.Commands.AppDomain.Metrics;
 using Elvoro.Commands.AppDomain.Outcomes;
 using Elvoro.Commands.AppDomain.Recycle;
-using Elvoro.Commands.AppDomain.Recycle.Assets;
-using Elvoro.Commands.AppDomain.Recycle.Icons;
-using Elvoro.Commands.AppDomain.Recycle.Metrics;
-using Elvoro.Commands.AppDomain.Recycle.Downloads;
 using Elvoro.Commands.AppDomain.Recycle.Library;
-using Elvoro.Commands.AppDomain.Recycle.Markers;
-using Elvoro.Commands.AppDomain.Recycle.Outcomes;
 using Elvoro.Commands.AppDomain.Shared;
 using Elvoro.VisualCore.Library.Graph;
-using Elvoro.VisualCore.Trees;
 using System.Text.Json;
 using Elvoro.Core.Ids;
-using Elvoro.Commands.AppDomain.Recycle.StoryPosition;
-using Elvoro.AppDomain.Shared;
 using FilterTag = Elvoro.AppDomain.Library.Tags.BaseTag;
 using Elvoro.Core.Structures;
 
@@ -295,14 +265,14 @@ namespace Elvoro.AvaloniaUI.Library.ViewModels
             {
                 if (item is TraitKey key)
                 {
-                    choices.Add(new TraitFilterScopeChoice(key.Id.Value, isFolder: false, key.Name, ancestorFolderNames));
+                    choices.Add(new TraitFilterScopeChoice(key.Id.Value, IsFolder: false, key.Name, ancestorFolderNames));
                     continue;
                 }
                 if (!(item is TraitKeyFolder child))
                 {
                     continue;
                 }
-                choices.Add(new TraitFilterScopeChoice(child.Id.Value, isFolder: true, child.Name, ancestorFolderNames));
+                choices.Add(new TraitFilterScopeChoice(child.Id.Value, IsFolder: true, child.Name, ancestorFolderNames));
                 // A new array is built for each child folder, so sibling branches never share or
                 // change one another's ancestor lists.
                 CollectTraitFilterScopeChoices(child, ancestorFolderNames.Concat(new string[1] { child.Name }).ToArray(), choices);
@@ -397,6 +367,7 @@ namespace Elvoro.AvaloniaUI.Library.ViewModels
                 Manager,
                 RecycleBin,
                 new TraitKeyFolderId(folderId),
+                null,
                 null);
             ExecuteTargeted(cmd, delegate
             {

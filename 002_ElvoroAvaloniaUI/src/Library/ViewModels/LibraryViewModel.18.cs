@@ -95,7 +95,7 @@ public partial class LibraryViewModel : UndoableViewModelBase, IBackgroundNoteRe
         // Scenes need both conditions: they must be outside every receipted scene folder and must
         // have their own Scene receipt. A recycled scene without one is hidden.
         itemsToShow.AddRange(items.OfType<SceneData>().Where(scene => !subtreeSceneIds.Contains(scene.Id.Value) &&
-                                                                     RecycledPlacementReceiptFor(scene.Id.Value, RecycledItemKind.Scene) is not null));
+                                                                     RecycledPlacementReceiptFor(scene.Id.Value, RecycledItemKind.SceneData) is not null));
         itemsToShow.AddRange(items.OfType<LibraryDefinitionFolder>().Where(folder => receiptedDefinitionFolderIds.Contains(folder.Id.Value)));
         itemsToShow.AddRange(items.OfType<BackgroundNoteFolder>().Where(folder => receiptedBackgroundNoteFolderIds.Contains(folder.Id.Value)));
         itemsToShow.AddRange(items.OfType<BackgroundNote>().Where(note => !subtreeBackgroundNoteIds.Contains(note.Id.Value)));

@@ -39,7 +39,7 @@ public partial class LibraryViewModel : UndoableViewModelBase, IBackgroundNoteRe
         HashSet<Guid> itemIds = new();
         foreach (RecycledPlacementReceipt receipt
             in items.OfType<RecycledPlacementReceipt>()
-                    .Where(receipt => receipt.Kind == RecycledItemKind.DefinitionFolder))
+                    .Where(receipt => receipt.Kind == RecycledItemKind.LibraryDefinitionFolder))
         {
             LibraryDefinitionFolder? folder = folders.FirstOrDefault(
                 candidate => candidate.Id.Value == receipt.ItemId);

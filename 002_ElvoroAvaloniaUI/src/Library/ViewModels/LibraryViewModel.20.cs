@@ -10,6 +10,7 @@ using Elvoro.AppDomain.Library.Definitions;
 using Elvoro.AppDomain.Library.StoryPosition;
 using Elvoro.AppDomain.Library.Tags;
 using Elvoro.AppDomain.Library.Tags.TagItems;
+using TagManager = Elvoro.AppDomain.Library.Tags.TagManager;
 using Elvoro.AppDomain.Project;
 using Elvoro.AppDomain.GlobalSupport.Structures;
 using Elvoro.AppDomain.Metrics;
@@ -36,8 +37,6 @@ namespace Elvoro.AvaloniaUI.Library.ViewModels;
 /// </summary>
 public partial class LibraryViewModel : UndoableViewModelBase, IBackgroundNoteReferenceCatalog, IHistoryViewModel, Elvoro.AvaloniaUI.Effects.IAmbientRendererSource, IEditorPanelReferenceCatalog, IReorderTarget, IFocusSceneSwitchHost
 {
-    /// <summary>The AppDomain resolver for the project's library definitions.</summary>
-    public LibraryDefinitionResolver Definitions { get; }
     /// <summary>
     /// Returns the node to show for one recycled item, reusing existing when it is already the
     /// matching node type and seeding a new one otherwise. A null return means no node: an unknown
@@ -124,7 +123,7 @@ public partial class LibraryViewModel : UndoableViewModelBase, IBackgroundNoteRe
             }
             case SceneFolder folder:
             {
-                if (RecycledPlacementReceiptFor(folder.Id.Value, RecycledItemKind.ScenesFolder) is not { } receipt)
+                if (RecycledPlacementReceiptFor(folder.Id.Value, RecycledItemKind.SceneFolder) is not { } receipt)
                     return null;
                 var folderNode = existing as RecycledSceneFolderNodeViewModel;
                 if (folderNode is not null)
@@ -148,7 +147,7 @@ public partial class LibraryViewModel : UndoableViewModelBase, IBackgroundNoteRe
             }
             case LibraryDefinitionFolder defFolder:
             {
-                if (RecycledPlacementReceiptFor(defFolder.Id.Value, RecycledItemKind.DefinitionFolder) is not { } receipt)
+                if (RecycledPlacementReceiptFor(defFolder.Id.Value, RecycledItemKind.LibraryDefinitionFolder) is not { } receipt)
                     return null;
                 var defFolderNode = existing as RecycledLibraryDefinitionFolderNodeViewModel;
                 if (defFolderNode is not null)
@@ -203,7 +202,7 @@ public partial class LibraryViewModel : UndoableViewModelBase, IBackgroundNoteRe
             }
             case ImageAsset asset:
             {
-                if (RecycledPlacementReceiptFor(asset.Id.Value, RecycledItemKind.Asset) is not { } receipt)
+                if (RecycledPlacementReceiptFor(asset.Id.Value, RecycledItemKind.ImageAsset) is not { } receipt)
                     return null;
                 if (existing is not RecycledAssetNodeViewModel assetNode)
                     return SeedNew(new RecycledAssetNodeViewModel(asset, receipt) { Tooltip = RecycledTooltip(receipt, AssetFolderOriginName) });

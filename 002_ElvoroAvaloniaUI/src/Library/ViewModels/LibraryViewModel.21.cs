@@ -6,7 +6,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Elvoro.AppDomain.GlobalSupport.Interfaces;
 using Elvoro.AppDomain.GlobalSupport.Structures;
-using Elvoro.AppDomain.GlobalSupport.Structures.Javascript;
 using Elvoro.AppDomain.Library;
 using Elvoro.AppDomain.Library.Assets;
 using Elvoro.AppDomain.Library.Background;
@@ -14,9 +13,8 @@ using Elvoro.AppDomain.Library.Definitions;
 using Elvoro.AppDomain.Library.StoryPosition;
 using Elvoro.AppDomain.Library.Tags;
 using Elvoro.AppDomain.Library.Tags.TagItems;
+using TagManager = Elvoro.AppDomain.Library.Tags.TagManager;
 using Elvoro.AppDomain.Project;
-using Elvoro.AppDomain.Scenes.Story;
-using Elvoro.AppDomain.Writer;
 using Elvoro.AppDomain.Workspace;
 using Elvoro.AppDomain.Workspace.Items.Scenes;
 using Elvoro.AppDomain.Workspace.Items.Scenes.Data;
@@ -34,11 +32,8 @@ using Elvoro.AvaloniaUI.Shared.ViewModels;
 using Elvoro.AvaloniaUI.Workspace.ViewModels;
 using Elvoro.AvaloniaUI.Writer;
 using Elvoro.AvaloniaUI.Writer.Panels;
-using Elvoro.AvaloniaUI.Writer.Tokenizer;
-using Elvoro.Commands.Execution;
 using Elvoro.Core.Ids;
 using Elvoro.Core.Support.BaseClasses;
-using Elvoro.Rendering.AmbientColor;
 
 namespace Elvoro.AvaloniaUI.Library.ViewModels;
 
@@ -89,7 +84,7 @@ public partial class LibraryViewModel : UndoableViewModelBase, IBackgroundNoteRe
 
         System.Collections.Generic.HashSet<System.Guid> receiptedDefinitionFolderIds =
             items.OfType<RecycledPlacementReceipt>()
-                .Where(r => r.Kind == RecycledItemKind.DefinitionFolder)
+                .Where(r => r.Kind == RecycledItemKind.LibraryDefinitionFolder)
                 .Select(receipt => receipt.ItemId)
                 .ToHashSet();
 
@@ -209,7 +204,7 @@ public partial class LibraryViewModel : UndoableViewModelBase, IBackgroundNoteRe
                      .Where(scene => !subtreeSceneIds.Contains(scene.Id.Value)))
         {
             // A scene without a project-scene receipt has no node in the bin.
-            RecycledPlacementReceipt? receipt = RecycledPlacementReceiptFor(scene.Id.Value, RecycledItemKind.ProjectScene);
+            RecycledPlacementReceipt? receipt = RecycledPlacementReceiptFor(scene.Id.Value, RecycledItemKind.SceneData);
             if (receipt is null)
             {
                 continue;
@@ -225,7 +220,7 @@ public partial class LibraryViewModel : UndoableViewModelBase, IBackgroundNoteRe
                      .Where(folder => receiptedDefinitionFolderIds.Contains(folder.Id.Value)))
         {
             RecycledPlacementReceipt? receipt =
-                RecycledPlacementReceiptFor(folder.Id.Value, RecycledItemKind.DefinitionFolder);
+                RecycledPlacementReceiptFor(folder.Id.Value, RecycledItemKind.LibraryDefinitionFolder);
             if (receipt is null)
             {
                 continue;
@@ -259,7 +254,7 @@ public partial class LibraryViewModel : UndoableViewModelBase, IBackgroundNoteRe
                      .Where(note => !subtreeBackgroundNoteIds.Contains(note.Id.Value)))
         {
             RecycledPlacementReceipt? receipt =
-                RecycledPlacementReceiptFor(note.Id.Value, RecycledItemKind.Note);
+                RecycledPlacementReceiptFor(note.Id.Value, RecycledItemKind.BackgroundNote);
             group.Children.Add(new RecycledBackgroundNoteNodeViewModel(note, receipt));
         }
 
@@ -308,7 +303,7 @@ public partial class LibraryViewModel : UndoableViewModelBase, IBackgroundNoteRe
         {
             // An image without a project-asset receipt is skipped, just as scenes are.
             RecycledPlacementReceipt? receipt =
-                RecycledPlacementReceiptFor(asset.Id.Value, RecycledItemKind.ProjectAsset);
+                RecycledPlacementReceiptFor(asset.Id.Value, RecycledItemKind.ImageAsset);
             if (receipt is null)
             {
                 continue;
@@ -339,7 +334,7 @@ public partial class LibraryViewModel : UndoableViewModelBase, IBackgroundNoteRe
         GroupNodeViewModel group = new(AssetsGroupId, AssetsGroupName);
         AssetFolderNodeViewModel.PopulateChildren(group.Children, Manager.ImageAssetRoot);
         // Only project images go here; icons are gathered into their own group.
-        foreach (ImageAsset asset in UnplacedAssets(Manager.ImageAssetRoot, AssetKind.ProjectImage))
+        foreach (ImageAsset asset in UnplacedAssets(Manager.ImageAssetRoot, AssetKind.Image))
         {
             group.Children.Add(new AssetNodeViewModel(asset));
         }
@@ -365,6 +360,6 @@ public partial class LibraryViewModel : UndoableViewModelBase, IBackgroundNoteRe
     internal void SyncAssetsSection()
     {
         // The assets group must already be built. If it is still null, this throws.
-        SyncAssetRootSection(_assetsGroup!.Children, Manager.ImageAssetRoot, AssetKind.ProjectImage);
+        SyncAssetRootSection(_assetsGroup!.Children, Manager.ImageAssetRoot, AssetKind.Image);
     }
 }

@@ -250,18 +250,18 @@ public partial class LibraryViewModel : UndoableViewModelBase, IBackgroundNoteRe
                 new SceneFolderNodeViewModel(
                     Manager.StoryScenePosition,
                     OnScreenGroupName,
-                    isOnScreen: true,
-                    isPotential: false),
+                    isOnScreenRoot: true,
+                    isPotentialRoot: false),
                 new SceneFolderNodeViewModel(
                     Manager.OffScreenScenePosition,
                     OffScreenGroupName,
-                    isOnScreen: false,
-                    isPotential: false),
+                    isOnScreenRoot: false,
+                    isPotentialRoot: false),
                 new SceneFolderNodeViewModel(
                     Manager.PotentialScenePosition,
                     PotentialsGroupName,
-                    isOnScreen: false,
-                    isPotential: true),
+                    isOnScreenRoot: false,
+                    isPotentialRoot: true),
             },
         };
     }
@@ -296,10 +296,10 @@ public partial class LibraryViewModel : UndoableViewModelBase, IBackgroundNoteRe
         if (built is null)
         {
             if (RecycledTag(id) is not null)
-                CommandFailed?.Invoke(new Elvoro.Core.CommandCore.CommandFailure(
+                CommandFailed?.Invoke(new CommandFailure(
                     "Cannot restore a tag into a folder of a different type."));
             else if (RecycledAsset(id) is not null)
-                CommandFailed?.Invoke(new Elvoro.Core.CommandCore.CommandFailure(
+                CommandFailed?.Invoke(new CommandFailure(
                     "Cannot restore an image or icon into a folder of a different kind."));
             return false;
         }

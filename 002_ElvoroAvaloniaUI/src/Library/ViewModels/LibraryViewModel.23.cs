@@ -5,90 +5,37 @@ using Elvoro.Core.CommandCore;
 using Elvoro.Core.Ids;
 using Elvoro.Core.Structures.Trees;
 using Elvoro.Core.Support.BaseClasses;
-using Elvoro.Core.Structures.Hierarchies;
-using Elvoro.Core.Structures.Hierarchies.Adapters;
 using Elvoro.Commands.AppDomain.Library.Assets;
-using Elvoro.Commands.AppDomain.Library.SpecimenComposite.Specimens.Attributes.Pronouns;
-using Elvoro.Commands.AppDomain.Library.SpecimenComposite.Specimens.Genders;
-using Elvoro.Commands.AppDomain.Library.SpecimenComposite.Specimens.Genders.Traits;
-using Elvoro.Commands.AppDomain.Library.SpecimenComposite.Specimens.Names.Surnames;
-using Elvoro.Commands.AppDomain.Library.Tags.TagItems;
-using Elvoro.Commands.AppDomain.Library.Tags.TagItems.Traits;
 using Elvoro.Commands.AppDomain.Recycle.Library;
 using Elvoro.Commands.AppDomain.Library.Background;
 using Elvoro.Commands.AppDomain.Library.Definitions;
 using Elvoro.Commands.AppDomain.Library.Folders;
-using Elvoro.Commands.AppDomain.Library.SpecimenComposite.Specimens.Associationships;
-using Elvoro.Commands.AppDomain.Library.SpecimenComposite.Specimens.Attributes;
-using Elvoro.Commands.AppDomain.Library.SpecimenComposite.Specimens.Identities;
-using Elvoro.Commands.AppDomain.Library.Specimens;
-using Elvoro.Commands.AppDomain.Library.StoryPosition.Scenes;
 using Elvoro.Commands.AppDomain.Library.Tags;
-using Elvoro.Commands.AppDomain.Library.Tags.TagFolders;
-using Elvoro.Commands.AppDomain.Workspace.Items.Scenes.Data;
-using Elvoro.Commands.AppDomain.Library.SpecimenComposite.Specimens;
-using Elvoro.AppDomain.FileExplorer.Utils;
 using Elvoro.AppDomain.Library.Assets;
-using Elvoro.AppDomain.Library.Assets.AssetFolders;
 using Elvoro.AppDomain.Library.Background;
 using Elvoro.AppDomain.Library.Definitions;
-using Elvoro.AppDomain.Library.Definitions.DefinitionFolders;
-using Elvoro.AppDomain.Library.Folders;
-using Elvoro.AppDomain.Library.LibraryFamilies;
-using Elvoro.AppDomain.Library.Specimens;
-using Elvoro.AppDomain.Library.SpecimenComposite;
-using Elvoro.AppDomain.Library.SpecimenComposite.Specimens.Attributes;
-using Elvoro.AppDomain.Library.SpecimenComposite.Specimens.Attributes.Pronouns;
-using Elvoro.AppDomain.Library.SpecimenComposite.Specimens.Genders;
-using Elvoro.AppDomain.Library.SpecimenComposite.Specimens.Genders.Traits;
-using Elvoro.AppDomain.Library.SpecimenComposite.Specimens.Identities;
-using Elvoro.AppDomain.Library.SpecimenComposite.Specimens.Names.Surnames;
 using Elvoro.AppDomain.Library.StoryPosition;
-using Elvoro.AppDomain.Library.StoryPosition.Scenes;
 using Elvoro.AppDomain.Library.Tags;
-using Elvoro.AppDomain.Library.Tags.TagFolders;
 using Elvoro.AppDomain.Library.Tags.TagItems;
 using Elvoro.AppDomain.Library.Tags.TagManager;
 using Elvoro.AppDomain.Metrics;
-using Elvoro.AppDomain.Metrics.MetricFolders;
 using Elvoro.AppDomain.Outcomes;
-using Elvoro.AppDomain.Outcomes.OutcomeFolders;
 using Elvoro.AppDomain.Beats;
-using Elvoro.AppDomain.Beats.MarkerFolders;
-using Elvoro.AppDomain.Library.Tags.TagItems.Traits;
-using Elvoro.AppDomain.Library.SpecimenComposite.Specimens.Associationships;
-using Elvoro.AvaloniaUI.Editor.AvalonEdit.Spelling;
 using Elvoro.AvaloniaUI.Effects;
 using Elvoro.AvaloniaUI.Library.ViewModels.Editing;
-using Elvoro.AvaloniaUI.Library.ViewModels.ExploreTree;
 using Elvoro.AvaloniaUI.Library.ViewModels.Nodes;
-using Elvoro.AvaloniaUI.Library.ViewModels.Nodes.Inspectors;
-using Elvoro.AvaloniaUI.Library.ViewModels.Nodes.Inspectors.SpecimenComposite;
 using Elvoro.AvaloniaUI.Library.ViewModels.Nodes.Tags;
 using Elvoro.AvaloniaUI.Shared.Reordering;
 using Elvoro.AvaloniaUI.Shared.ViewModels;
 using Elvoro.AvaloniaUI.Writer;
 using Elvoro.AvaloniaUI.Writer.Panels;
 using Elvoro.AvaloniaUI.Workspace.ViewModels;
-using Elvoro.AvaloniaUI.Workspace.ViewModels.Nodes;
 using Elvoro.AppDomain.Project;
-using Elvoro.Commands.AppDomain.Workspace.Background;
-using Elvoro.Commands.AppDomain.Workspace.Editors.Timeline;
-using Elvoro.Commands.AppDomain.Workspace.Items.Branches.Data.Links;
-using Elvoro.Commands.AppDomain.Workspace.Items.Branches.Data.Segments;
-using Elvoro.Commands.AppDomain.Workspace.Items.Scenes.Data.Anchors;
-using Elvoro.Commands.AppDomain.Workspace.Items.Scenes.Data.Plots;
-using Elvoro.Commands.AppDomain.Workspace.Items.Scenes.Data.Storms;
 using Elvoro.AppDomain.GlobalSupport.Structures;
 using Elvoro.AppDomain.Library;
 using Elvoro.AppDomain.Workspace;
 using Elvoro.AppDomain.Workspace.Items;
-using Elvoro.AppDomain.Workspace.Items.Branches.Data.Links;
-using Elvoro.AppDomain.Workspace.Items.Branches.Data.Segments;
 using Elvoro.AppDomain.Workspace.Items.Scenes.Data;
-using Elvoro.AppDomain.Workspace.Items.Scenes.Data.Anchors;
-using Elvoro.AppDomain.Workspace.Items.Scenes.Data.Plots;
-using Elvoro.AppDomain.Workspace.Items.Scenes.Data.Storms;
 
 namespace Elvoro.AvaloniaUI.Library.ViewModels;
 
@@ -98,7 +45,7 @@ public partial class LibraryViewModel
 
     // Resolve a single restore for one recycled item, or null when the drop is an invalid recovery
     // (kind/target mismatch).
-    private (Command Restore, Action Refresh)? BuildRestore(Guid id, Guid targetNodeId, int? dropIndex)
+    private (Command command, Action onSuccess)? BuildRestore(Guid id, Guid targetNodeId, int? dropIndex)
     {
         // The checks run in a fixed order and the first kind that recognises the id decides the
         // outcome; a later kind is never tried once an earlier branch returns, even when that
@@ -252,7 +199,7 @@ public partial class LibraryViewModel
             });
         }
 
-        RecycledPlacementReceipt? definitionFolderReceipt = RecycledPlacementReceiptFor(id, RecycledItemKind.DefinitionFolder);
+        RecycledPlacementReceipt? definitionFolderReceipt = RecycledPlacementReceiptFor(id, RecycledItemKind.LibraryDefinitionFolder);
         if (definitionFolderReceipt is not null)
         {
             LibraryDefinitionFolder? recycledFolder = RecycleBin.Items.Items.OfType<LibraryDefinitionFolder>()
@@ -337,7 +284,7 @@ public partial class LibraryViewModel
             });
         }
 
-        RecycledPlacementReceipt? backgroundFolderReceipt = RecycledPlacementReceiptFor(id, RecycledItemKind.BackgroundFolder);
+        RecycledPlacementReceipt? backgroundFolderReceipt = RecycledPlacementReceiptFor(id, RecycledItemKind.BackgroundNoteFolder);
         if (backgroundFolderReceipt is not null)
         {
             BackgroundNoteFolder? recycledFolder = RecycleBin.Items.Items.OfType<BackgroundNoteFolder>()
@@ -364,7 +311,7 @@ public partial class LibraryViewModel
         {
             // A recycled scene without a placement receipt cannot be checked against its original
             // root, so the drop declines rather than guessing.
-            RecycledPlacementReceipt? sceneReceipt = RecycledPlacementReceiptFor(id, RecycledItemKind.Scene);
+            RecycledPlacementReceipt? sceneReceipt = RecycledPlacementReceiptFor(id, RecycledItemKind.SceneData);
             if (sceneReceipt is null)
             {
                 return null;

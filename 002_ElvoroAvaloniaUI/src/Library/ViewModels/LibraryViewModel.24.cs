@@ -34,9 +34,9 @@ public partial class LibraryViewModel : UndoableViewModelBase, IBackgroundNoteRe
 {
     private void SyncAssetFamily(AssetKind kind)
     {
-        // Only AssetKind.Asset refreshes the assets section; every other kind falls through to the
+        // Only AssetKind.Image refreshes the assets section; every other kind falls through to the
         // icons section.
-        if (kind == AssetKind.Asset)
+        if (kind == AssetKind.Image)
         {
             SyncAssetsSection();
             return;
@@ -48,13 +48,13 @@ public partial class LibraryViewModel : UndoableViewModelBase, IBackgroundNoteRe
     {
         switch (kind)
         {
-            case LibraryDefinitionKind.Metrics:
+            case LibraryDefinitionKind.Metric:
                 SyncMetricsSection();
                 break;
-            case LibraryDefinitionKind.Markers:
+            case LibraryDefinitionKind.Marker:
                 SyncMarkersSection();
                 break;
-            case LibraryDefinitionKind.Outcomes:
+            case LibraryDefinitionKind.Outcome:
                 SyncOutcomesSection();
                 break;
             default:
@@ -111,7 +111,9 @@ public partial class LibraryViewModel : UndoableViewModelBase, IBackgroundNoteRe
         var command = new UnRecycleTagFolderCommand(
             Manager,
             RecycleBin,
-            new TagFolderId(folderId));
+            new TagFolderId(folderId),
+            null,
+            null);
         ExecuteTargeted(command, () =>
         {
             SyncTagsSection();
@@ -202,7 +204,7 @@ public partial class LibraryViewModel : UndoableViewModelBase, IBackgroundNoteRe
         if (asset is null || !CanRestoreAssetToOriginal(assetId)) return;
         // The receipt is non-null here because CanRestoreAssetToOriginal returned true for the
         // same id and kind.
-        RecycledPlacementReceipt receipt = RecycledPlacementReceiptFor(assetId, RecycledItemKind.Asset)!;
+        RecycledPlacementReceipt receipt = RecycledPlacementReceiptFor(assetId, RecycledItemKind.ImageAsset)!;
         var originFolderId = new AssetFolderId(receipt.OriginalParentId);
         // Clamp the recorded position to the live folder's current item count, since the folder
         // may have shrunk after the delete. For example, a receipt index of 7 in a folder that now
@@ -224,7 +226,7 @@ public partial class LibraryViewModel : UndoableViewModelBase, IBackgroundNoteRe
     {
         ImageAsset? asset = RecycledAsset(assetId);
         if (asset is null) return false;
-        RecycledPlacementReceipt? receipt = RecycledPlacementReceiptFor(assetId, RecycledItemKind.Asset);
+        RecycledPlacementReceipt? receipt = RecycledPlacementReceiptFor(assetId, RecycledItemKind.ImageAsset);
         if (receipt is null) return false;
         AssetFolder? origin = Manager.FindAssetFolder(new AssetFolderId(receipt.OriginalParentId));
         // Assets and icons share the folder type but not a tree, so a live origin of the other
@@ -259,7 +261,7 @@ public partial class LibraryViewModel : UndoableViewModelBase, IBackgroundNoteRe
     /// parent folder. False when the origin is gone (no silent relocation).</summary>
     public bool CanRestoreDefinitionFolderToOriginal(Guid folderId)
     {
-        RecycledPlacementReceipt? receipt = RecycledPlacementReceiptFor(folderId, RecycledItemKind.DefinitionFolder);
+        RecycledPlacementReceipt? receipt = RecycledPlacementReceiptFor(folderId, RecycledItemKind.LibraryDefinitionFolder);
         return receipt is not null
             && Manager.FindDefinitionFolder(new LibraryDefinitionFolderId(receipt.OriginalParentId)) is not null;
     }
@@ -273,7 +275,9 @@ public partial class LibraryViewModel : UndoableViewModelBase, IBackgroundNoteRe
         var command = new UnRecycleSceneFolderCommand(
             Manager,
             RecycleBin,
-            new SceneFolderId(folderId));
+            new SceneFolderId(folderId),
+            null,
+            null);
         ExecuteTargeted(command, () =>
         {
             SyncStoryPositionSection();
@@ -401,7 +405,7 @@ public partial class LibraryViewModel : UndoableViewModelBase, IBackgroundNoteRe
         {
             AssetFolderNodeViewModel f when f.Folder.Kind == kind => f.Folder,
             AssetNodeViewModel a when a.Asset.Kind == kind => Manager.FindContainingAssetFolder(a.Asset.Id.Value),
-            GroupNodeViewModel g when g.Id == (kind == AssetKind.Asset ? AssetsGroupId : IconsGroupId)
+            GroupNodeViewModel g when g.Id == (kind == AssetKind.Image ? AssetsGroupId : IconsGroupId)
                 => Manager.RootFor(kind),
             _ => null,
         };

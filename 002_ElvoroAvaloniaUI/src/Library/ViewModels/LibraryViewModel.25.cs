@@ -10,18 +10,12 @@ using Elvoro.AvaloniaUI.Library.ViewModels.Nodes;
 using Elvoro.AvaloniaUI.Library.ViewModels.Nodes.Scenes;
 using Elvoro.AvaloniaUI.Library.ViewModels.Nodes.Tags;
 using Elvoro.AvaloniaUI.Library.ViewModels.Nodes.Traits;
-using Elvoro.AvaloniaUI.Library.Views.Editing.Scenes;
-using Elvoro.AvaloniaUI.Shared.Models;
 using Elvoro.AvaloniaUI.Shared.Reordering;
 using Elvoro.AvaloniaUI.Shared.ViewModels;
-using Elvoro.AvaloniaUI.StudioMain;
 using Elvoro.AppDomain.Library.StoryPosition;
 using Elvoro.AppDomain.Library.Tags;
 using Elvoro.AppDomain.Workspace.Timelines;
 using Elvoro.Rendering;
-using HistoryEntry = Elvoro.AvaloniaUI.Workspace.ViewModels.HistoryEntry;
-using IScriptProvider = Elvoro.AvaloniaUI.Library.Services.IScriptProvider;
-using StubScriptProvider = Elvoro.AvaloniaUI.Library.Services.StubScriptProvider;
 
 namespace Elvoro.AvaloniaUI.Library.ViewModels;
 
@@ -137,13 +131,6 @@ public partial class LibraryViewModel : UndoableViewModelBase, Elvoro.AvaloniaUI
 
     #endregion
 
-    [ObservableProperty]
-    private GridLength _binDrawerWidth;
-    [ObservableProperty]
-    private GroupNodeViewModel _binGroup;
-    [ObservableProperty]
-    private bool _isBinOpen;
-
     /// <summary>
     /// Clamps only an open drawer with a pixel width. Star or Auto widths pass through unchanged.
     /// The clamped value equals BinMinWidth, so the re-entrant change stops after one pass.
@@ -181,86 +168,6 @@ public partial class LibraryViewModel : UndoableViewModelBase, Elvoro.AvaloniaUI
         }
     }
 
-    [RelayCommand]
-    private void ShowOnScreenScenes()
-    {
-        FilterScenesByOnScreen(true);
-    }
-
-    [RelayCommand]
-    private void ShowOffScreenScenes()
-    {
-        FilterScenesByOnScreen(false);
-    }
-
-    /// <summary>
-    /// Null selects scenes that are neither on nor off screen, i.e. potential ones.
-    /// </summary>
-    [RelayCommand]
-    private void ShowPotentialScenes()
-    {
-        FilterScenesByOnScreen(null);
-    }
-    
-    [RelayCommand]
-    private void ToggleBin()
-    {
-        IsBinOpen = !IsBinOpen;
-    }
-    
-    [RelayCommand(CanExecute = nameof(CanEmptyRecycleBin))]
-    private async Task EmptyRecycleBin()
-    {
-        // Only an explicit true confirms. False or a dismissed dialog (null) leaves the bin
-        // untouched.
-        var result = await _dialogService.ShowDialogAsync(new EmptyRecycleBinPromptViewModel(), GetPredefinedPromptOwner("recycle-bin"));
-
-        if (result == true)
-        {
-            // A validation failure throws before any change is made. A failed update throws with
-            // every problem message, one per line.
-            var stmt = Statement.Create(
-                    [
-                        Step.Create(StepType.PermanentlyDelete, nameof(Manager.Recycled))
-                    ]
-                ).Validated(Manager)
-                .Value
-                ?? throw new Exception("Failed to validate deleting all recycled items.");
-
-            var cres = Manager.Update(stmt);
-            if (!cres.IsSuccess)
-            {
-                throw new Exception(string.Join(Environment.NewLine, cres.Problems.Select(p => p.Message)));
-            }
-        }
-    }
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(HasSelectedTimeline))]
-    [NotifyCanExecuteChangedFor(nameof(ShowAllScenesCommand))]
-    private TimelineView? _selectedTimeline;
-    [ObservableProperty]
-    private bool _hasTimelines;
-    [ObservableProperty]
-    private object? _activeEditor;
-    [ObservableProperty]
-    private bool _searchInScenes;
-    [ObservableProperty]
-    private bool _searchInTags;
-    [ObservableProperty]
-    private bool _searchInTagTypes;
-    [ObservableProperty]
-    private string _searchText;
-    [ObservableProperty]
-    private bool _searchVerbose;
-    [ObservableProperty]
-    private object? _selected;
-    [ObservableProperty]
-    private bool _sortTagsByConnectedness;
-    [ObservableProperty]
-    [NotifyCanExecuteChangedFor(nameof(SaveCurrentTraitFilterAsPresetCommand))]
-    private string _traitFilterPresetName;
-
     partial void OnSelectedTimelineChanged(TimelineView? value)
     {
         // With no roots there is nothing to re-resolve or search yet.
@@ -278,9 +185,6 @@ public partial class LibraryViewModel : UndoableViewModelBase, Elvoro.AvaloniaUI
         UpdateSearchResults();
     }
 
-    private SceneEditorViewModel? _subscribedSceneEditor;
-    private TagEditorViewModel? _subscribedTagEditor;
-    private Elvoro.AvaloniaUI.Library.ViewModels.Editing.Background.BackgroundNoteEditorViewModel? _subscribedBackgroundNoteEditor;
     /// <summary>
     /// Detaches from the previous editor before attaching to the new one, so only the active editor
     /// drives history updates. At most one of the three fields is non-null.
@@ -396,54 +300,4 @@ public partial class LibraryViewModel : UndoableViewModelBase, Elvoro.AvaloniaUI
     {
         UpdateTraitFilterResults();
     }
-
-    /// <summary>
-    /// Starts as an unaccepted placeholder named "new_tag_type".
-    /// </summary>
-    [RelayCommand]
-    private void AddTagType() => Create(
-        Tag.Create("new_tag_type", accepted: false),
-        NodeTypes.TagType
-    );
-
-    [RelayCommand(CanExecute = nameof(CanRestoreDefaultTagType))]
-    private void RestoreDefaultTagType(TagType? tagType)
-    {
-        // The statement alias tag type is never merged. A null argument is ignored.
-        if (tagType is null || tagType.Alias == Manager.Language.StatementAlias) return;
-
-        var canon = Manager.DefaultCanonFor(tagType.Alias);
-        // Exactly one side is set. With no default canon the alias is the merge source (fromTag =
-        // alias, toTag = null). Otherwise it is the target (fromTag = null, toTag = alias).
-        string? fromTag = canon is null ? tagType.Alias : null;
-        string? toTag = canon is null ? null : tagType.Alias;
-        var stmt = Statement.Create(
-                        [
-                            Step.Create(
-                            StepType.Merge,
-                            nameof(Manager.TagTypes),
-                            fromTag: fromTag!,
-                            toTag: toTag!)
-                        ]
-                    ).Validated(Manager);
-        if (stmt.IsFailure)
-        {
-            var sb = new StringBuilder();
-            foreach (var problem in stmt.Problems) sb.AppendLine(problem.Message);
-            throw new Exception($"Failed to validate restore/make tag type canonical.\n{sb.ToString()}");
-        }
-        Update(stmt.Value, Manager);
-
-        // Canonical status affects the category create action.
-        NotifyCategoryCreateActionChanged();
-    }
-
-    /// <summary>
-    /// Starts with an empty unit and a maximum meaningful value of 1.
-    /// </summary>
-    [RelayCommand]
-    private void AddMetric() => Create(
-        MetricKey.Create("new_metric", unit: "", maxMeaningfulValue: 1),
-        NodeTypeNames.MetricKey
-    );
 }

@@ -33,172 +33,20 @@ namespace Elvoro.AvaloniaUI.Library.ViewModels
         [
             new MutationClause(
                 EntityKinds.Trait,
-                ChangeAspects.Create | ChangeAspects.Remove | ChangeAspects.Modify
-                | ChangeAspects.ListMembers | ChangeAspects.Names | ChangeAspects.Icon
-                | ChangeAspects.AfterPeer),
+                ChangeAspects.Lifecycle | ChangeAspects.Content
+                | ChangeAspects.Structure | ChangeAspects.Metadata
+                | ChangeAspects.Ordering),
             new MutationClause(
                 EntityKinds.Tag,
-                ChangeAspects.Create | ChangeAspects.Remove | ChangeAspects.Modify
-                | ChangeAspects.ListMembers | ChangeAspects.Names | ChangeAspects.Icon
-                | ChangeAspects.AfterPeer),
+                ChangeAspects.Lifecycle | ChangeAspects.Content
+                | ChangeAspects.Structure | ChangeAspects.Metadata
+                | ChangeAspects.Ordering),
             new MutationClause(
-                EntityKinds.TraitKeyDefinition | EntityKinds.TagDefinition | EntityKinds.CharacterDefinition
-                | EntityKinds.TraitFolder | EntityKinds.TagFolder | EntityKinds.Assets,
-                ChangeAspects.Create | ChangeAspects.Remove | ChangeAspects.Modify
-                | ChangeAspects.ListMembers | ChangeAspects.Names | ChangeAspects.Icon
-                | ChangeAspects.AfterPeer | ChangeAspects.BeforePeer),
+                EntityKinds.Trait | EntityKinds.Tag | EntityKinds.Library
+                | EntityKinds.Asset,
+                ChangeAspects.Lifecycle | ChangeAspects.Content
+                | ChangeAspects.Structure | ChangeAspects.Metadata
+                | ChangeAspects.Ordering),
         ]);
-
-        [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.RelayCommandGenerator", "8.4.0.0")]
-        [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-        public IRelayCommand<LibraryNodeViewModel> AddMetricToNodeCommand => addMetricToNodeCommand ?? (addMetricToNodeCommand = new RelayCommand<LibraryNodeViewModel>(AddMetricToNode));
-
-        [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.RelayCommandGenerator", "8.4.0.0")]
-        [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-        public IRelayCommand AddMarkerCommand => addMarkerCommand ?? (addMarkerCommand = new RelayCommand(AddMarker));
-
-        [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.RelayCommandGenerator", "8.4.0.0")]
-        [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-        public IRelayCommand<LibraryNodeViewModel> AddMarkerToNodeCommand => addMarkerToNodeCommand ?? (addMarkerToNodeCommand = new RelayCommand<LibraryNodeViewModel>(AddMarkerToNode));
-
-        [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.RelayCommandGenerator", "8.4.0.0")]
-        [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-        public IRelayCommand AddOutcomeCommand => addOutcomeCommand ?? (addOutcomeCommand = new RelayCommand(AddOutcome));
-
-        [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.RelayCommandGenerator", "8.4.0.0")]
-        [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-        public IRelayCommand<LibraryNodeViewModel> AddOutcomeToNodeCommand => addOutcomeToNodeCommand ?? (addOutcomeToNodeCommand = new RelayCommand<LibraryNodeViewModel>(AddOutcomeToNode));
-
-        [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.RelayCommandGenerator", "8.4.0.0")]
-        [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-        public IRelayCommand AddTagCommand => addTagCommand ?? (addTagCommand = new RelayCommand(AddTag, CanAddTag));
-
-        [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.RelayCommandGenerator", "8.4.0.0")]
-        [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-        public IRelayCommand<LibraryNodeViewModel> AddTagToNodeCommand => addTagToNodeCommand ?? (addTagToNodeCommand = new RelayCommand<LibraryNodeViewModel>(AddTagToNode));
-
-        [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.RelayCommandGenerator", "8.4.0.0")]
-        [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-        public IRelayCommand<LibraryNodeViewModel> AddFolderCommand => addFolderCommand ?? (addFolderCommand = new RelayCommand<LibraryNodeViewModel>(AddFolder));
-
-        [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.RelayCommandGenerator", "8.4.0.0")]
-        [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-        public IRelayCommand<LibraryNodeViewModel> AddBackgroundNoteCommand => addBackgroundNoteCommand ?? (addBackgroundNoteCommand = new RelayCommand<LibraryNodeViewModel>(AddBackgroundNote));
-
-        [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.RelayCommandGenerator", "8.4.0.0")]
-        [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-        public IRelayCommand<LibraryNodeViewModel> ConvertSceneToBackgroundNoteCommand => convertSceneToBackgroundNoteCommand ?? (convertSceneToBackgroundNoteCommand = new RelayCommand<LibraryNodeViewModel>(ConvertSceneToBackgroundNote));
-
-        [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.RelayCommandGenerator", "8.4.0.0")]
-        [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-        public IRelayCommand<IReadOnlyList<LibraryNodeViewModel>> ConvertScenesToBackgroundNotesCommand => convertScenesToBackgroundNotesCommand ?? (convertScenesToBackgroundNotesCommand = new RelayCommand<IReadOnlyList<LibraryNodeViewModel>>(ConvertScenesToBackgroundNotes));
-
-        [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.RelayCommandGenerator", "8.4.0.0")]
-        [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-        public IRelayCommand<LibraryNodeViewModel> ConvertBackgroundNoteToSceneCommand => convertBackgroundNoteToSceneCommand ?? (convertBackgroundNoteToSceneCommand = new RelayCommand<LibraryNodeViewModel>(ConvertBackgroundNoteToScene));
-
-        [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.RelayCommandGenerator", "8.4.0.0")]
-        [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-        public IRelayCommand<LibraryNodeViewModel> AddTraitKeyCommand => addTraitKeyCommand ?? (addTraitKeyCommand = new RelayCommand<LibraryNodeViewModel>(AddTraitKey));
-
-        [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.RelayCommandGenerator", "8.4.0.0")]
-        [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-        public IRelayCommand<LibraryNodeViewModel> AddTraitKeyFolderCommand => addTraitKeyFolderCommand ?? (addTraitKeyFolderCommand = new RelayCommand<LibraryNodeViewModel>(AddTraitKeyFolder));
-
-        [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.RelayCommandGenerator", "8.4.0.0")]
-        [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-        public IAsyncRelayCommand<LibraryNodeViewModel> DeleteNodeCommand => deleteNodeCommand ?? (deleteNodeCommand = new AsyncRelayCommand<LibraryNodeViewModel>(DeleteNode));
-
-        [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.RelayCommandGenerator", "8.4.0.0")]
-        [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-        public IAsyncRelayCommand<IReadOnlyList<LibraryNodeViewModel>> DeleteNodesCommand => deleteNodesCommand ?? (deleteNodesCommand = new AsyncRelayCommand<IReadOnlyList<LibraryNodeViewModel>>(DeleteNodes));
-
-        [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.RelayCommandGenerator", "8.4.0.0")]
-        [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-        public IRelayCommand<LibraryNodeViewModel> AddSceneCommand => addSceneCommand ?? (addSceneCommand = new RelayCommand<LibraryNodeViewModel>(AddScene));
-
-        [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.RelayCommandGenerator", "8.4.0.0")]
-        [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-        public IRelayCommand ShowAllScenesCommand => showAllScenesCommand ?? (showAllScenesCommand = new RelayCommand(ShowAllScenes, CanShowAllScenes));
-
-        [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.RelayCommandGenerator", "8.4.0.0")]
-        [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-        public IRelayCommand ClearSearchCommand => clearSearchCommand ?? (clearSearchCommand = new RelayCommand(ClearSearch));
-
-        [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.RelayCommandGenerator", "8.4.0.0")]
-        [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-        public IRelayCommand UndoCommand => undoCommand ?? (undoCommand = new RelayCommand(Undo, () => CanUndo));
-
-        [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.RelayCommandGenerator", "8.4.0.0")]
-        [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-        public IRelayCommand RedoCommand => redoCommand ?? (redoCommand = new RelayCommand(Redo, () => CanRedo));
-
-        [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.RelayCommandGenerator", "8.4.0.0")]
-        [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-        public IAsyncRelayCommand<LibraryNodeViewModel> SetFolderIconCommand => setFolderIconCommand ?? (setFolderIconCommand = new AsyncRelayCommand<LibraryNodeViewModel>(SetFolderIcon));
-
-        [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.RelayCommandGenerator", "8.4.0.0")]
-        [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-        public IRelayCommand<LibraryNodeViewModel> ClearFolderIconCommand => clearFolderIconCommand ?? (clearFolderIconCommand = new RelayCommand<LibraryNodeViewModel>(ClearFolderIcon));
-
-        [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.RelayCommandGenerator", "8.4.0.0")]
-        [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-        public IRelayCommand GoBackCommand => goBackCommand ?? (goBackCommand = new RelayCommand(GoBack, () => CanGoBack));
-
-        [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.RelayCommandGenerator", "8.4.0.0")]
-        [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-        public IRelayCommand GoForwardCommand => goForwardCommand ?? (goForwardCommand = new RelayCommand(GoForward, () => CanGoForward));
-
-        [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.RelayCommandGenerator", "8.4.0.0")]
-        [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-        public IRelayCommand AddTraitFilterCriterionCommand => addTraitFilterCriterionCommand ?? (addTraitFilterCriterionCommand = new RelayCommand(AddTraitFilterCriterion));
-
-        [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.RelayCommandGenerator", "8.4.0.0")]
-        [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-        public IRelayCommand ClearTraitFilterCommand => clearTraitFilterCommand ?? (clearTraitFilterCommand = new RelayCommand(ClearTraitFilter));
-
-        [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.RelayCommandGenerator", "8.4.0.0")]
-        [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-        public IRelayCommand SaveCurrentTraitFilterAsPresetCommand => saveCurrentTraitFilterAsPresetCommand ?? (saveCurrentTraitFilterAsPresetCommand = new RelayCommand(SaveCurrentTraitFilterAsPreset, CanSaveCurrentTraitFilterAsPreset));
-
-        [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.RelayCommandGenerator", "8.4.0.0")]
-        [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-        public IRelayCommand<Guid> RestoreTraitKeyToRootCommand => restoreTraitKeyToRootCommand ?? (restoreTraitKeyToRootCommand = new RelayCommand<Guid>(RestoreTraitKeyToRoot));
-
-        [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.RelayCommandGenerator", "8.4.0.0")]
-        [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-        public IRelayCommand<Guid> RestoreTraitKeyFolderToOriginalCommand => restoreTraitKeyFolderToOriginalCommand ?? (restoreTraitKeyFolderToOriginalCommand = new RelayCommand<Guid>(RestoreTraitKeyFolderToOriginal));
-
-        [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.RelayCommandGenerator", "8.4.0.0")]
-        [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-        public IRelayCommand<Guid> RestoreTagTypeToTagsCommand => restoreTagTypeToTagsCommand ?? (restoreTagTypeToTagsCommand = new RelayCommand<Guid>(RestoreTagTypeToTags));
-
-        [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.RelayCommandGenerator", "8.4.0.0")]
-        [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-        public IRelayCommand<Guid> RestoreTagFolderToOriginalCommand => restoreTagFolderToOriginalCommand ?? (restoreTagFolderToOriginalCommand = new RelayCommand<Guid>(RestoreTagFolderToOriginal));
-
-        [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.RelayCommandGenerator", "8.4.0.0")]
-        [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-        public IRelayCommand<Guid> RestoreAssetToOriginalCommand => restoreAssetToOriginalCommand ?? (restoreAssetToOriginalCommand = new RelayCommand<Guid>(RestoreAssetToOriginal));
-
-        [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.RelayCommandGenerator", "8.4.0.0")]
-        [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-        public IRelayCommand<Guid> RestoreDefinitionFolderToOriginalCommand => restoreDefinitionFolderToOriginalCommand ?? (restoreDefinitionFolderToOriginalCommand = new RelayCommand<Guid>(RestoreDefinitionFolderToOriginal));
-
-        [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.RelayCommandGenerator", "8.4.0.0")]
-        [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-        public IRelayCommand<Guid> RestoreSceneFolderToOriginalCommand => restoreSceneFolderToOriginalCommand ?? (restoreSceneFolderToOriginalCommand = new RelayCommand<Guid>(RestoreSceneFolderToOriginal));
-
-        [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.RelayCommandGenerator", "8.4.0.0")]
-        [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-        public IRelayCommand<Guid> RestoreBackgroundNoteFolderToOriginalCommand => restoreBackgroundNoteFolderToOriginalCommand ?? (restoreBackgroundNoteFolderToOriginalCommand = new RelayCommand<Guid>(RestoreBackgroundNoteFolderToOriginal));
-
-        [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.RelayCommandGenerator", "8.4.0.0")]
-        [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-        public IRelayCommand<Guid> RestoreAssetFolderToOriginalCommand => restoreAssetFolderToOriginalCommand ?? (restoreAssetFolderToOriginalCommand = new RelayCommand<Guid>(RestoreAssetFolderToOriginal));
-
-        [System.CodeDom.Compiler.GeneratedCode("CommunityToolkit.Mvvm.SourceGenerators.RelayCommandGenerator", "8.4.0.0")]
-        [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-        public IRelayCommand<Guid> RestoreTagToOriginalFolderCommand => restoreTagToOriginalFolderCommand ?? (restoreTagToOriginalFolderCommand = new RelayCommand<Guid>(RestoreTagToOriginalFolder));
     }
 }

@@ -16,7 +16,6 @@ using Elvoro.AppDomain.Outcomes;
 using Elvoro.AvaloniaUI.Effects;
 using Elvoro.AvaloniaUI.Library.ViewModels.Editing;
 using Elvoro.AvaloniaUI.Library.ViewModels.Nodes;
-using Elvoro.AvaloniaUI.Shared.Messaging;
 using Elvoro.AvaloniaUI.Shared.ViewModels;
 using Elvoro.AvaloniaUI.Workspace.ViewModels;
 using Elvoro.AvaloniaUI.Writer.Panels;
@@ -28,6 +27,8 @@ using Elvoro.Commands.AppDomain.Library.Tags;
 using Elvoro.Core.CommandCore;
 using Elvoro.Core.Ids;
 using Elvoro.Core.Structures.Lists;
+using DefaultTags = Elvoro.AppDomain.Library.Tags.Defaults.DefaultTags;
+using LibraryManagerLevel = Elvoro.Commands.AppDomain.Library.Tags.LibraryManagerLevel;
 
 namespace Elvoro.AvaloniaUI.Library.ViewModels;
 
@@ -121,7 +122,7 @@ public partial class LibraryViewModel : UndoableViewModelBase, Writer.IBackgroun
                 command = new AddMarkerDefinitionCommand(Manager, RecycleBin, targetFolder.Id, marker, HasRestorableMarkerReferences, insertAt, NotifyDivertedToRecycleBin);
                 break;
             case LibraryDefinitionKind.Outcome:
-                var outcome = new Outcome(OutcomeId.New(), name, "#7A6F63", null, false, OutcomeScalePolicy.Bipolar, false);
+                var outcome = new Outcome(OutcomeId.New(), name, "#7A6F63", null, false, OutcomeScalePolicy.Optional, false);
                 itemId = outcome.Id.Value;
                 command = new AddOutcomeDefinitionCommand(Manager, RecycleBin, targetFolder.Id, outcome, HasRestorableOutcomeReferences, insertAt, NotifyDivertedToRecycleBin);
                 break;
@@ -151,6 +152,11 @@ public partial class LibraryViewModel : UndoableViewModelBase, Writer.IBackgroun
     {
         AddTagAt(Selected as LibraryNodeViewModel);
     }
+
+    /// <summary>
+    /// A tag can be added when the selection resolves to a tag insert position.
+    /// </summary>
+    private bool CanAddTag() => ResolveTagInsertAfter(Selected as LibraryNodeViewModel) is not null;
 
     [RelayCommand]
     private void AddTagToNode(LibraryNodeViewModel node)

@@ -203,9 +203,9 @@ namespace Elvoro.AvaloniaUI.Library.ViewModels
                         traitFolderNode.Folder.GetAllTraitKeys().Count,
                         "trait", "traits");
                 case AssetFolderNodeViewModel assetFolderNode:
-                    // Window-icon folders count their assets as images and every other asset kind
-                    // as icons; the plural is the singular noun plus "s".
-                    var assetNoun = assetFolderNode.Folder.Kind == AssetKind.WindowIcon ? "image" : "icon";
+                    // Image folders count their assets as images and icon folders as icons; the
+                    // plural is the singular noun plus "s".
+                    var assetNoun = assetFolderNode.Folder.Kind == AssetKind.Image ? "image" : "icon";
                     return DescribeFolderDelete(
                         assetFolderNode.Folder.Name,
                         assetFolderNode.Folder.GetAllOfType<ImageAsset>().Count,

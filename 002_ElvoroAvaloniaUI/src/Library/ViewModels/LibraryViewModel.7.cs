@@ -6,12 +6,10 @@ using System.Linq;
 using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
-using Elvoro.AppDomain.Diagnostics;
 using Elvoro.AppDomain.FileExplorer;
 using Elvoro.AppDomain.Library;
 using Elvoro.AppDomain.Library.Background;
 using Elvoro.AppDomain.Library.Tags;
-using Elvoro.AppDomain.Library.Tags.Tag.Traits;
 using Elvoro.AppDomain.Library.Tags.TagItems;
 using Elvoro.AppDomain.Project;
 using Elvoro.AvaloniaUI.Effects;
@@ -27,20 +25,14 @@ using Elvoro.AvaloniaUI.Shared.ViewModels;
 using Elvoro.AvaloniaUI.Workspace.ViewModels;
 using Elvoro.AvaloniaUI.Writer;
 using Elvoro.AvaloniaUI.Writer.Panels;
-using Elvoro.Commands.AppDomain.Exploring;
 using Elvoro.Commands.AppDomain.Library;
-using Elvoro.Commands.AppDomain.Library.Backgrounds;
 using Elvoro.Commands.AppDomain.Library.Tags;
-using Elvoro.Commands.AppDomain.Library.Tags.Tag.Traits;
-using Elvoro.Commands.AppDomain.Library.Traits;
 using Elvoro.Commands.AppDomain.Project;
 using Elvoro.Commands.AppDomain.Recycle;
 using Elvoro.Commands.AppDomain.Recycle.Library;
 using Elvoro.Core.CommandCore;
-using Elvoro.Core.Errors;
 using Elvoro.Core.Ids;
 using Elvoro.Core.Structures.Trees;
-using Elvoro.Viewer.Contracts.Messages;
 
 namespace Elvoro.AvaloniaUI.Library.ViewModels
 {

@@ -35,12 +35,9 @@ using Elvoro.AvaloniaUI.Writer.Panels;
 using Elvoro.Commands.AppDomain.Beats;
 using Elvoro.Commands.AppDomain.Library.Background;
 using Elvoro.Commands.AppDomain.Library.Definitions;
-using Elvoro.Commands.AppDomain.Library.FolderExplore;
 using Elvoro.Commands.AppDomain.Metrics;
 using Elvoro.Commands.AppDomain.Outcomes;
 using Elvoro.Commands.AppDomain.Recycle.Library;
-using Elvoro.Commands.AppDomain.Library.Tags.Instances;
-using Elvoro.Commands.AppDomain.TagItems;
 using Elvoro.Core.CommandCore;
 using Elvoro.Core.Ids;
 

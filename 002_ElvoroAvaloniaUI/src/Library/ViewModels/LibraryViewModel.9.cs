@@ -193,7 +193,7 @@ namespace Elvoro.AvaloniaUI.Library.ViewModels
         [ObservableProperty] private string _searchText = string.Empty;
 
         // Navigation history: (node id, node type) entries and the cursor into them.
-        private readonly List<(Guid, Type)> _navHistory = new();
+        private readonly List<(Guid Id, Type Type)> _navHistory = new();
         /// <summary>
         /// -1 means the history is empty. Any other value is an index into _navHistory.
         /// </summary>
@@ -298,10 +298,9 @@ namespace Elvoro.AvaloniaUI.Library.ViewModels
             _mutationSubscriptions.Track(_mutationEvents.Subscribe(
                 new MutationInterest(
                     EntityKinds.Timeline      |
-                    EntityKinds.Choice        |
-                    EntityKinds.ForkTimelines |
-                    EntityKinds.ForkGroup,
-                    ChangeAspects.Any),
+                    EntityKinds.Focus         |
+                    EntityKinds.Connection,
+                    ChangeAspects.Everything),
                 _ => ReconcileTimelineChooser()));
         }
 
@@ -336,15 +335,15 @@ namespace Elvoro.AvaloniaUI.Library.ViewModels
             // old instance cannot be matched against the new set by reference.
             var previouslySelectedId = SelectedTimeline?.Id;
 
-            // syncSelection:false defers the reconciling sync to the explicit
+            // Building syncs no selection; the reconciling sync is the explicit
             // call below.
             var rebuilt = TimelineChooserVm.BuildWithForkGroups(
                 _workspace,
                 _timelineManager,
                 timeline => SelectedTimeline = timeline,
-                noTimelineLabel: "No timeline",
-                syncSelection: false,
-                true);
+                emptyLabel: "No timeline",
+                allowPresetDeletion: false,
+                hasBaseEntry: true);
 
             // Re-sync to the previous selection against the freshly-built set.
             // The previous TimelineView instance is replaced on every rebuild;
@@ -446,6 +445,12 @@ namespace Elvoro.AvaloniaUI.Library.ViewModels
         internal RecycleBin RecycleBin { get; }
 
         internal IEnumerable<SceneData> AllSceneData => _workspace.GetAllSceneData();
+
+        /// <summary>
+        /// True when the node resolves to a scene insert target.
+        /// </summary>
+        public bool CanAddScene(LibraryNodeViewModel? node) =>
+            node is not null && ResolveSceneFolderInsertTarget(node) is not null;
 
         /// <summary>
         /// Adds a uniquely named scene at the insert target resolved from the

@@ -124,7 +124,7 @@ public partial class LibraryViewModel : UndoableViewModelBase,
     /// These are the entity kinds whose changes concern the fork graph. Mutations of other kinds
     /// can be ignored for it.
     /// </summary>
-    private const EntityKinds ForkGraphRelevantKinds = EntityKinds.Scene | EntityKinds.Branch | EntityKinds.Decision | EntityKinds.Continuation;
+    private const EntityKinds ForkGraphRelevantKinds = EntityKinds.Scene | EntityKinds.Focus | EntityKinds.Connection;
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(HasSelectedTimeline))]

@@ -7,8 +7,6 @@ using Avalonia.Platform.Storage;
 using Avalonia.Styling;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using Elvoro.AppDomain.Grammar;
-using Elvoro.AppDomain.GlobalSupport.Enums;
 using Elvoro.AppDomain.GlobalSupport.Structures;
 using Elvoro.AvaloniaUI.Dialogs;
 using Elvoro.AvaloniaUI.Library.ViewModels;
@@ -16,9 +14,9 @@ using Elvoro.AvaloniaUI.Library.ViewModels.Editing;
 using Elvoro.AvaloniaUI.Library.ViewModels.Editing.Trait;
 using Elvoro.AvaloniaUI.Library.ViewModels.Nodes;
 using Elvoro.AvaloniaUI.Library.ViewModels.Nodes.Traits;
+using Elvoro.AvaloniaUI.Library.Views.Nav;
 using Elvoro.AvaloniaUI.Mvvm;
 using Elvoro.AvaloniaUI.Interactivity;
-using Elvoro.AvaloniaUI.Shared.Dialogs;
 using Elvoro.AvaloniaUI.Shared.Flyouts;
 using Elvoro.AvaloniaUI.Shared.Media;
 using Elvoro.AvaloniaUI.Shared.Reordering;
@@ -37,7 +35,7 @@ public sealed partial class LibraryControl : SectionRootControl<LibraryViewModel
     private async Task ReplaceMissingAssetFromFileAsync(LibraryViewModel vm, ImageAsset target)
     {
         var replacement = await AssetImportService.ImportFromFileAsync(TopLevel.GetTopLevel(this),
-            vm.ProjectRoot, target.Kind, NoProjectRootWarning, statuses: vm.StatusNotifications);
+            vm.ProjectRoot, target.Kind, NoProjectRootWarning, statusNotifications: vm.StatusNotifications);
         if (replacement is null) return;
         // The view model is compared by reference because the user can switch projects while the
         // file dialog is awaited. An import made for the old project must not be applied to the
@@ -111,7 +109,7 @@ public sealed partial class LibraryControl : SectionRootControl<LibraryViewModel
                 // before that point are retired below.
                 if (!ReferenceEquals(Vm, vm)) break;
                 var asset = await AssetImportService.ImportStorageFileAsync(
-                    file, vm.ProjectRoot, importKind, NoProjectRootWarning, false, statuses: vm.StatusNotifications);
+                    file, vm.ProjectRoot, importKind, NoProjectRootWarning, false, statusNotifications: vm.StatusNotifications);
                 // A file that fails to import yields null and is skipped, so three files with one
                 // failure register two assets.
                 if (asset is not null) staged.Add(asset);
@@ -144,7 +142,7 @@ public sealed partial class LibraryControl : SectionRootControl<LibraryViewModel
 
     /// <summary>Context-aware picker for colored-icon fields: previews are tinted with the node color.</summary>
     private Task<AssetPick?> PickIconAsync(string? initialColorHex, string? initialWeight)
-        => PickAssetAsync(AssetKind.ColoredIcon, initialColorHex, initialWeight);
+        => PickAssetAsync(AssetKind.Icon, initialColorHex, initialWeight);
 
     /// <summary>Shared picker: seeds the grid from the project's library and can import a file,
     /// registering the result.</summary>

@@ -163,7 +163,7 @@ public sealed partial class LibraryControl : SectionRootControl<LibraryViewModel
             return;
         }
 
-        if (hit.FindAncestorDataContext<LibraryCategory>() is not { } category)
+        if (VisualTreeSearch.FindAncestorDataContext<LibraryCategory>(hit) is not { } category)
         {
             return;
         }
@@ -176,7 +176,7 @@ public sealed partial class LibraryControl : SectionRootControl<LibraryViewModel
         }
     }
 
-    private static LibraryNodeViewModel? NodeFrom(object? source) => source.FindAncestorDataContext<LibraryNodeViewModel>();
+    private static LibraryNodeViewModel? NodeFrom(object? source) => VisualTreeSearch.FindAncestorDataContext<LibraryNodeViewModel>(source);
 
     private void HookSearchCollapse()
     {
@@ -264,7 +264,7 @@ public sealed partial class LibraryControl : SectionRootControl<LibraryViewModel
 
     private void OnCategoryRailContextRequested(object? sender, ContextRequestedEventArgs e)
     {
-        if (Vm is not { } vm || e.Source.FindAncestorDataContext<LibraryCategory>() is not { } category)
+        if (Vm is not { } vm || VisualTreeSearch.FindAncestorDataContext<LibraryCategory>(e.Source) is not { } category)
         {
             return;
         }

@@ -11,7 +11,6 @@ using Elvoro.AppDomain.Library.Assets;
 using Elvoro.AvaloniaUI.Library.ViewModels;
 using Elvoro.AvaloniaUI.Library.ViewModels.Editing;
 using Elvoro.AvaloniaUI.Library.ViewModels.Nodes;
-using Elvoro.AvaloniaUI.Library.ViewModels.Nodes.Assets;
 using Elvoro.AvaloniaUI.Library.ViewModels.Nodes.Background;
 using Elvoro.AvaloniaUI.Library.ViewModels.Nodes.Scenes;
 using Elvoro.AvaloniaUI.Library.ViewModels.Nodes.Tags;

@@ -7,11 +7,9 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
-using RenderingStretch = Elvoro.Rendering.Media.Stretch;
 using System;
 using Avalonia.Layout;
 using Elvoro.AvaloniaUI.Library.Converters;
-using Elvoro.AvaloniaUI.Library.Services;
 using Elvoro.AvaloniaUI.Library.ViewModels;
 using Elvoro.AvaloniaUI.Library.Views.Nav;
 using Elvoro.AvaloniaUI.Mvvm;
@@ -44,9 +42,9 @@ namespace Elvoro.AvaloniaUI.Library.Views
             NameScope.SetNameScope(row, nameScope);
 
             row.Classes.Add("nav-row");
-            row.BindClass("selected", new Binding("IsSelected"), null);
+            row.BindClass("selected", new Binding("IsSelectedInNavigator"), null);
             DragDrop.SetAllowDrop(row, true);
-            row.Bind(ToolTip.TipProperty, new Binding("ToolTip"));
+            row.Bind(ToolTip.TipProperty, new Binding("Tooltip"));
 
             // Icon column: either a Phosphor glyph or an image asset.
             var iconHost = new Panel { Margin = new Thickness(0, 0, 6, 0) };
@@ -55,11 +53,11 @@ namespace Elvoro.AvaloniaUI.Library.Views
             var icon = new PhosphorIcon();
             icon.Bind(PhosphorIcon.IconProperty, new Binding("Icon"));
             icon.Bind(PhosphorIcon.WeightProperty, new Binding("IconWeight"));
-            icon.BindClass("authored-icon", new Binding("IsAuthored"), null);
-            icon.BindClass("color-icon", new Binding("HasColorIcon"), null);
+            icon.BindClass("authored-icon", new Binding("HasAuthoredIcon"), null);
+            icon.BindClass("color-icon", new Binding("UseColorIcon"), null);
             // Icon and image are stacked in one panel with opposite visibility bindings, so
-            // exactly one of them shows for a given HasImageAsset value.
-            icon.Bind(Visual.IsVisibleProperty, new Binding("!HasImageAsset"));
+            // exactly one of them shows for a given HasIconImage value.
+            icon.Bind(Visual.IsVisibleProperty, new Binding("!HasIconImage"));
             iconHost.Children.Add(icon);
 
             var image = new Image
@@ -68,10 +66,10 @@ namespace Elvoro.AvaloniaUI.Library.Views
                 Height = 16,
                 Stretch = Stretch.Uniform,
             };
-            image.Bind(Visual.IsVisibleProperty, new Binding("HasImageAsset"));
+            image.Bind(Visual.IsVisibleProperty, new Binding("HasIconImage"));
             // The converter receives "16" as a string parameter, matching the 16 by 16 size the
             // image is fixed to.
-            image.Bind(Image.SourceProperty, new Binding("ImageAsset")
+            image.Bind(Image.SourceProperty, new Binding("IconImage")
             {
                 Converter = ImageAssetToImageSourceConverter.Instance,
                 ConverterParameter = "16",
@@ -92,8 +90,8 @@ namespace Elvoro.AvaloniaUI.Library.Views
             // registering it explicitly lets lookups by name find it within this row.
             nameScope.Register("NodeColorSwatch", swatch);
             Grid.SetColumn(swatch, 1);
-            swatch.Bind(Visual.IsVisibleProperty, new Binding("HasNodeColor"));
-            swatch.Bind(Border.BackgroundProperty, new Binding("NodeColorBrush"));
+            swatch.Bind(Visual.IsVisibleProperty, new Binding("HasColorSwatch"));
+            swatch.Bind(Border.BackgroundProperty, new Binding("ColorHex"));
             row.Children.Add(swatch);
 
             // Title and inline rename.
@@ -103,7 +101,7 @@ namespace Elvoro.AvaloniaUI.Library.Views
             // The title column is star-sized, so long titles are trimmed with an ellipsis instead
             // of widening the row.
             var title = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
-            title.Bind(TextBlock.TextProperty, new Binding("Title"));
+            title.Bind(TextBlock.TextProperty, new Binding("Name"));
             title.Classes.Add("row-title");
             titleHost.Children.Add(title);
 

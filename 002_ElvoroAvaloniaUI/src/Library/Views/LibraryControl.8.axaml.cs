@@ -4,7 +4,6 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Elvoro.AvaloniaUI.Library.ViewModels;
-using Elvoro.AvaloniaUI.Library.Views.CharacterEditor.Views;
 using Elvoro.AvaloniaUI.Library.Views.SceneEditor.Views;
 using Elvoro.AvaloniaUI.Library.Views.Editors;
 using Elvoro.AvaloniaUI.Mvvm;
@@ -13,14 +12,9 @@ namespace Elvoro.AvaloniaUI.Library.Views;
 
 public sealed partial class LibraryControl : SectionRootControl<LibraryViewModel>
 {
-    public LibraryControl()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Bindings have no explicit source, so they resolve against the DataContext this template's
-    /// root inherits, which must expose IsSceneDetached and BringSceneWindowToFrontCommand.
+    /// root inherits, which must expose IsOpenElsewhere and ActivateWindowCommand.
     /// </summary>
     private static Control BuildSceneEditorTemplate()
     {
@@ -28,8 +22,8 @@ public sealed partial class LibraryControl : SectionRootControl<LibraryViewModel
 
         var sceneEditor = new SceneEditorView();
         // The editor and the notice share one Panel and bind to opposite values of
-        // IsSceneDetached, so exactly one of them is visible at a time.
-        sceneEditor.Bind(Visual.IsVisibleProperty, new Binding("!IsSceneDetached"));
+        // IsOpenElsewhere, so exactly one of them is visible at a time.
+        sceneEditor.Bind(Visual.IsVisibleProperty, new Binding("!IsOpenElsewhere"));
         root.Children.Add(sceneEditor);
 
         var detachedNotice = new StackPanel
@@ -38,7 +32,7 @@ public sealed partial class LibraryControl : SectionRootControl<LibraryViewModel
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center
         };
-        detachedNotice.Bind(Visual.IsVisibleProperty, new Binding("IsSceneDetached"));
+        detachedNotice.Bind(Visual.IsVisibleProperty, new Binding("IsOpenElsewhere"));
 
         detachedNotice.Children.Add(new TextBlock
         {
@@ -54,7 +48,7 @@ public sealed partial class LibraryControl : SectionRootControl<LibraryViewModel
         bringToFrontButton.Classes.Add("tool");
         bringToFrontButton.Classes.Add("compact-control");
         // When the command is null or cannot execute, Avalonia disables the button.
-        bringToFrontButton.Bind(Button.CommandProperty, new Binding("BringSceneWindowToFrontCommand"));
+        bringToFrontButton.Bind(Button.CommandProperty, new Binding("ActivateWindowCommand"));
         detachedNotice.Children.Add(bringToFrontButton);
 
         root.Children.Add(detachedNotice);

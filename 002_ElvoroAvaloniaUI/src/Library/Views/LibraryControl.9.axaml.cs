@@ -6,7 +6,6 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Input;
 using Elvoro.AvaloniaUI.Shared.Controls;
-using Elvoro.AvaloniaUI.Shared.Entities;
 using Elvoro.AvaloniaUI.Library.ViewModels;
 using Elvoro.AvaloniaUI.Library.ViewModels.Nodes;
 using Elvoro.AvaloniaUI.Mvvm;

@@ -58,42 +58,64 @@ public sealed partial class LibraryControl : SectionRootControl<LibraryViewModel
         AttachedToVisualTree += (_, _) => Dispatcher.UIThread.Post(RefreshEditorWidth, DispatcherPriority.Loaded);
     }
 
+    /// <summary>
+    /// Hooks one resize grip to the editor host. Only one grip drives a drag at a time, tracked by
+    /// _activeEditorWidthGrip.
+    /// </summary>
     private void WireEditorWidthGrip(Control grip, double sign)
     {
-        grip.PointerPressed += (s, e) =>
+        grip.PointerPressed += (_, args) =>
         {
+            if (!args.GetCurrentPoint(grip).Properties.IsLeftButtonPressed)
+                return;
+
             _activeEditorWidthGrip = grip;
-            _editorWidthDragStartX = e.GetPosition(this).X;
+            // The position is taken against the top level rather than the grip, because the grip
+            // moves as the pane resizes and would skew the delta. Falls back to this control when
+            // no top level is found.
+            _editorWidthDragStartX = args.GetPosition((Visual?)TopLevel.GetTopLevel(grip) ?? this).X;
+            // The start width and the maximum are fixed at press time, so the whole drag is
+            // measured against one baseline.
             _editorWidthDragStartWidth = ActiveEditorHost.Bounds.Width;
-            // The maximum is captured at press so the drag range stays fixed for the whole
-            // gesture. If it was zero because the pane was not laid out yet, the move handler
-            // falls back to a live reading.
             _editorWidthDragMaximum = AvailableEditorWidth();
-            e.Pointer.Capture(grip);
-            e.Handled = true;
+            // Pointer capture keeps move and release events coming to this grip even when the
+            // pointer leaves it during a fast drag.
+            args.Pointer.Capture(grip);
+            args.Handled = true;
         };
-        grip.PointerMoved += (s, e) =>
+        grip.PointerMoved += (_, args) =>
         {
-            // Moves only count while this grip owns the drag. Release or capture loss clears it,
-            // so stray hover moves are ignored.
-            if (_activeEditorWidthGrip != grip) return;
-            double delta = e.GetPosition(this).X - _editorWidthDragStartX;
-            double max = _editorWidthDragMaximum > 0 ? _editorWidthDragMaximum : AvailableEditorWidth();
-            double min = Math.Min(480, max);
-            // Each pixel of pointer travel changes the width by two, and the sign makes the left
-            // grip widen when dragged left. For example, a 800 px start with the right grip
-            // dragged 50 px gives 900, clamped to between min(480, max) and max.
-            _preferredEditorWidth = Math.Clamp(_editorWidthDragStartWidth + (delta * sign * 2), min, max);
-            RefreshEditorWidth();
-            e.Handled = true;
+            // Ignores moves from a grip that is not the one pressed, and moves made while there is
+            // no room to grow (maximum of zero or less).
+            if (!ReferenceEquals(_activeEditorWidthGrip, grip) || _editorWidthDragMaximum <= 0d)
+                return;
+
+            var deltaX = args.GetPosition((Visual?)TopLevel.GetTopLevel(grip) ?? this).X - _editorWidthDragStartX;
+            // The 480 floor gives way to the maximum when less room is available, so Math.Clamp
+            // never gets a minimum above its maximum.
+            var minimum = Math.Min(480d, _editorWidthDragMaximum);
+            // Width changes by twice the pointer travel because the editor pane sits centred, so
+            // dragging one edge moves both edges. sign flips direction for the left and right
+            // grips. Example: start 600, pointer moves 50 right on a right grip (sign 1) gives
+            // 700.
+            _preferredEditorWidth = Math.Clamp(_editorWidthDragStartWidth + sign * 2d * deltaX, minimum, _editorWidthDragMaximum);
+            ActiveEditorHost.Width = _preferredEditorWidth;
         };
-        grip.PointerReleased += (s, e) =>
+        grip.PointerReleased += (_, args) =>
         {
-            if (_activeEditorWidthGrip == grip) _activeEditorWidthGrip = null;
-            e.Pointer.Capture(null);
-            e.Handled = true;
+            if (!ReferenceEquals(_activeEditorWidthGrip, grip))
+                return;
+
+            _activeEditorWidthGrip = null;
+            args.Pointer.Capture(null);
         };
-        grip.PointerCaptureLost += (_, _) => _activeEditorWidthGrip = null;
+        // Capture can be lost without a release, for example when the window loses focus; the drag
+        // state is cleared so later moves are ignored.
+        grip.PointerCaptureLost += (_, _) =>
+        {
+            if (ReferenceEquals(_activeEditorWidthGrip, grip))
+                _activeEditorWidthGrip = null;
+        };
     }
 
     private void RefreshEditorWidth()
@@ -133,7 +155,7 @@ public sealed partial class LibraryControl : SectionRootControl<LibraryViewModel
         vm.ColorPicker = async initial =>
             await ColorPickerDialog.ShowAsync("Pick Colour", initial, TopLevel.GetTopLevel(this));
         vm.ImageAssetPicker = PickImageAssetAsync;
-        vm.ImageFilesImporter = async files => await ImportImageFilesAsync(vm, files);
+        vm.ImageFilesImporter = async files => await ImportImageFilesAsync(vm, files, AssetKind.Image);
         vm.IconPicker = (kind, ownerColorHex) =>
             PickIconAsync(kind, ownerColorHex);
         vm.DestructiveConfirm = ShowDestructiveConfirmAsync;
@@ -224,14 +246,14 @@ public sealed partial class LibraryControl : SectionRootControl<LibraryViewModel
             return;
         }
 
-        // Same fail-stop posture as the rollback-failure early-return above: an InvariantFailure
+        // Same fail-stop posture as the rollback-failure early-return above: an InvariantError
         // means a domain-bug shape was caught and the undo history was cleared as a safety net.
         // The user's saved disk state is untouched and their working state is still internally
         // consistent (otherwise we wouldn't have allowed normalization to land), so the right
         // message is "internal error — history cleared, save your work," not the generic
         // blocked-action toast and not the rollback-warning copy (which would falsely imply
         // anything they did before this point is at risk of corruption).
-        if (failure.ErrorType == CommandErrorType.InvariantFailure) {
+        if (failure.ErrorType == CommandErrorType.InvariantError) {
             Log.LogError("Command invariant failure ({ExceptionType})",
                 failure.Error.Exception?.GetType().Name ?? "(none)");
             await ShowNoticeAsync("Something went wrong",
@@ -426,7 +448,7 @@ public sealed partial class LibraryControl : SectionRootControl<LibraryViewModel
     }
 
     private Task<ImageAsset?> PickImageAssetAsync(AssetKind kind, string? ownerColorHex, string? weight)
-        => PickImageAssetCoreAsync(kind, ownerColorHex, weight);
+        => PickImageAssetCoreAsync(kind, ownerColorHex, weight, null);
 
     private void OnMissingAssetContextRequested(object? sender, ContextRequestedEventArgs args)
     {

@@ -14,13 +14,7 @@ using Elvoro.AvaloniaUI.Library.ViewModels.Nodes.Scenes;
 using Elvoro.AvaloniaUI.Library.ViewModels.Nodes.Tags;
 using Elvoro.AvaloniaUI.Library.ViewModels.Nodes.Traits;
 using Elvoro.AvaloniaUI.Mvvm;
-using Elvoro.AvaloniaUI.Shared.Dialogs;
-using Elvoro.AvaloniaUI.Shared.Editors.NodeResources;
-using Elvoro.AvaloniaUI.Shared.Editors.NodeResources.Scene;
-using Elvoro.AvaloniaUI.Shared.Editors.NodeResources.Scene.Panes.SceneWorkspace;
 using Elvoro.AvaloniaUI.Shared.Flyouts;
-using Elvoro.AvaloniaUI.Shared.Layout;
-using Elvoro.AvaloniaUI.Support.Drag;
 
 namespace Elvoro.AvaloniaUI.Library.Views;
 

@@ -181,7 +181,7 @@ public partial class MapControl : InteractiveCanvasControl<MapViewModel, CanvasL
 		// + import for the OLD project would otherwise add it to the NEW project's map after a switch.
 		var dispatchPane = PaneViewModel;
 		var picked = await AssetImportService.ImportFromFileAsync(topLevel, dispatchPane.ProjectRoot,
-			Elvoro.AppDomain.GlobalSupport.Structures.AssetKind.Unknown, null, true,
+			Elvoro.AppDomain.GlobalSupport.Structures.AssetKind.Image, null, true,
 			"Add map image", [PickerFileTypes.Images], dispatchPane.StatusNotifications);
 		if (picked is null) return;
 		// A different pane after the await means the project changed while the picker was open;
@@ -213,7 +213,7 @@ public partial class MapControl : InteractiveCanvasControl<MapViewModel, CanvasL
 		if (topLevel is null || PaneViewModel?.ActiveMap is null) return;
 		var dispatchPane = PaneViewModel;
 		var picked = await AssetImportService.ImportFromFileAsync(topLevel, dispatchPane.ProjectRoot,
-			Elvoro.AppDomain.GlobalSupport.Structures.AssetKind.Unknown, null, true,
+			Elvoro.AppDomain.GlobalSupport.Structures.AssetKind.Image, null, true,
 			"Change map image", [PickerFileTypes.Images], dispatchPane.StatusNotifications);
 		if (picked is null) return;
 		if (PaneViewModel != dispatchPane)
@@ -308,7 +308,7 @@ public partial class MapControl : InteractiveCanvasControl<MapViewModel, CanvasL
 		{
 			ContextFlyouts.Item("Point", () => _surface.SetRegionShape(point, null)),
 			ContextFlyouts.Item("Circle", () => _surface.SetRegionShape(point, MapRegionShapeKind.Circle)),
-			ContextFlyouts.Item("Square", () => _surface.SetRegionShape(point, MapRegionShapeKind.Rectangle)),
+			ContextFlyouts.Item("Square", () => _surface.SetRegionShape(point, MapRegionShapeKind.Square)),
 			ContextFlyouts.Item("Draw polygon…", () => _surface.BeginPolygonDraw(point))
 		};
 		items.Add(new MenuItem { Header = "Shape", ItemsSource = shapeItems });

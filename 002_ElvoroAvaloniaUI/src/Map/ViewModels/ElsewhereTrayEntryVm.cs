@@ -37,9 +37,9 @@ public sealed class ElsewhereTrayEntryVm
         MarkerGlyph = marker.Glyph;
         MarkerGlyphWeight = marker.GlyphWeight;
 
-        // A row is placeable only when both hold: an off-the-map reason and a host delegate. A
-        // foreign-type row never gets a command even if a delegate is passed.
-        var canPlace = entry.Reason == MapTimelineElsewhereReason.OffTheMap && place is not null;
+        // A row is placeable only when both hold: an unplaced-on-this-map reason and a host
+        // delegate. An off-the-map row never gets a command even if a delegate is passed.
+        var canPlace = entry.Reason == MapTimelineElsewhereReason.UnplacedOnActiveMap && place is not null;
 
         // Scene title wins, then the connect reason, then the plain fallback; an empty string
         // counts as absent, e.g. a blank title with reason "met at the gate" gives "\"met at the
@@ -54,14 +54,14 @@ public sealed class ElsewhereTrayEntryVm
         // at construction rather than showing a blank caption.
         ReasonText = entry.Reason switch
         {
-            MapTimelineElsewhereReason.OffTheMap => $"at {entry.LocationName} (not on this map)",
-            MapTimelineElsewhereReason.ForeignType => $"Off the map · {kindName}",
+            MapTimelineElsewhereReason.UnplacedOnActiveMap => $"at {entry.LocationName} (not on this map)",
+            MapTimelineElsewhereReason.OffTheMap => $"Off the map · {kindName}",
             _ => throw new ArgumentOutOfRangeException(nameof(entry), entry.Reason, "Unhandled elsewhere reason."),
         };
         Tooltip = entry.Reason switch
         {
-            MapTimelineElsewhereReason.OffTheMap => $"Click to place \"{entry.LocationName}\" on this map",
-            MapTimelineElsewhereReason.ForeignType => $"{kindName} · {where}, and no later located beat has re-placed {Name}",
+            MapTimelineElsewhereReason.UnplacedOnActiveMap => $"Click to place \"{entry.LocationName}\" on this map",
+            MapTimelineElsewhereReason.OffTheMap => $"{kindName} · {where}, and no later located beat has re-placed {Name}",
             _ => throw new ArgumentOutOfRangeException(nameof(entry), entry.Reason, "Unhandled elsewhere reason."),
         };
         // The lambda captures the entry and reads its location id when clicked, not now; the

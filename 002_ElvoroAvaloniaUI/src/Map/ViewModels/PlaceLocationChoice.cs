@@ -13,7 +13,7 @@ namespace Elvoro.AvaloniaUI.Map.ViewModels;
 /// (<c>DefaultTags.LocationTag</c>). Wrapping the tag rather than copying it
 /// means a name edit made elsewhere shows up here on the next pick.
 /// </summary>
-public sealed record PlaceLocationChoice(DefaultTags.LocationTag Tag) : IPickerEntity
+public sealed record PlaceLocationChoice(Elvoro.AppDomain.Library.Tags.Defaults.DefaultTags.LocationTag Tag) : IPickerEntity
 {
     /// <inheritdoc />
     public string Name => Tag.Name;

@@ -4,6 +4,7 @@ using Elvoro.AppDomain.GlobalSupport.Structures;
 using Elvoro.AppDomain.Library.Tags;
 using Elvoro.AvaloniaUI.Shared.Media;
 using Elvoro.AvaloniaUI.Shared.Picker;
+using Elvoro.Core.Ids;
 using Elvoro.Rendering.Media.Phosphor;
 
 namespace Elvoro.AvaloniaUI.Map.ViewModels;
@@ -19,6 +20,9 @@ public sealed record TrackTagChoice(BaseTag? Tag) : IPickerEntity
 {
     /// <summary>Whether this row is the stop-tracking sentinel (the Track picker's first row).</summary>
     public bool IsStopSentinel => Tag is null;
+
+    /// <summary>The tracked tag's id; <see cref="TagId.None"/> on the sentinel.</summary>
+    public TagId Id => Tag?.Id ?? TagId.None;
 
     /// <inheritdoc />
     public string Name => Tag?.Name ?? "Not tracking";

@@ -52,6 +52,9 @@ public sealed partial class ConsequencesSectionVm : ObservableObject, IReorderTa
     private readonly Func<IReadOnlyList<Guid>, Guid, ReorderPlacement, bool>? _canReorder;
     private readonly Func<IReadOnlyList<Guid>, Guid, ReorderPlacement, bool>? _reorder;
     private ConsequenceId? _editingId;
+
+    /// <summary>Whether the form is editing an existing consequence rather than adding one.</summary>
+    public bool IsEditing => _editingId is not null;
     private OutcomeId? _editingOriginalOutcomeId;
     private readonly List<TagId> _pendingSubjectIds = [];
     /// <summary>Subject tags retained after an edit began, even when their type no longer applies to the selected outcome.</summary>
@@ -155,7 +158,7 @@ public sealed partial class ConsequencesSectionVm : ObservableObject, IReorderTa
     /// <summary>Whether the outcome's scale policy permits a scale.</summary>
     public bool ShowsScaleInput =>
         NewKind is { } outcome &&
-        outcome.Outcome.ScalePolicy != OutcomeScalePolicy.NotApplicable;
+        outcome.Outcome.ScalePolicy != OutcomeScalePolicy.Disabled;
 
     /// <summary>Whether the outcome's scale policy requires a scale.</summary>
     public bool ScaleIsRequired =>
@@ -225,7 +228,7 @@ public sealed partial class ConsequencesSectionVm : ObservableObject, IReorderTa
                 entry.Text,
                 BeginEdit,
                 RemoveEntry,
-                canDrag: _reorder is not null));
+                isDragSource: _reorder is not null));
         }
         OnPropertyChanged(nameof(HasEntries));
         // Kinds are rebuilt first, so the staged kind is re-resolved before scale and checkbox
@@ -406,9 +409,9 @@ public sealed partial class ConsequencesSectionVm : ObservableObject, IReorderTa
             tag => new ConsequenceSubjectChoice(
                 tag,
                 _pendingSubjectIds.Contains(tag.Id),
-                OnSubjectSelected: tagId => StageSubject(tagId, true),
-                OnSubjectCleared: tagId => StageSubject(tagId, false),
-                CanSelect: () => CanSelectSubject(tag.Id)));
+                onAdd: tagId => StageSubject(tagId, true),
+                onRemove: tagId => StageSubject(tagId, false),
+                isEnabled: () => CanSelectSubject(tag.Id)));
         var live = SubjectChoices.Select(choice => choice.Tag.Id).ToHashSet();
         // Drops a staged subject whose tag has left the registry. Subjects loaded by BeginEdit
         // stay staged while TagFor can still resolve them, for example through the definitions
@@ -467,8 +470,8 @@ public sealed partial class ConsequencesSectionVm : ObservableObject, IReorderTa
             choice.SyncChecked(_pendingSubjectIds.Contains(choice.Tag.Id));
             choice.NotifySelectableChanged();
         }
-        // A NotApplicable outcome never keeps a staged scale.
-        if (NewKind?.Outcome.ScalePolicy == OutcomeScalePolicy.NotApplicable) NewScale = null;
+        // A Disabled-scale outcome never keeps a staged scale.
+        if (NewKind?.Outcome.ScalePolicy == OutcomeScalePolicy.Disabled) NewScale = null;
     }
 
     partial void OnNewKindChanged(ConsequenceKindChoice? value)
@@ -490,6 +493,13 @@ public sealed partial class ConsequencesSectionVm : ObservableObject, IReorderTa
     /// replace mode (edit-open commit) it derives a new
     /// <see cref="ConsequenceData"/> from the form state and hands it to the host.
     /// </summary>
+    /// <summary>
+    /// The add is allowed once a kind is picked, its subject arity is met and, when the kind's
+    /// scale policy requires one, a scale is entered.
+    /// </summary>
+    private bool CanAddConsequence() =>
+        HasRequiredSubjects && (!ScaleIsRequired || NewScale is not null);
+
     [RelayCommand(CanExecute = nameof(CanAddConsequence))]
     private void AddConsequence()
     {

@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Elvoro.Rendering.Media.Phosphor;
 using Elvoro.AvaloniaUI.Shared.Controls;
 
 namespace Elvoro.AvaloniaUI.Shared.Controls;
@@ -23,8 +24,8 @@ public class TagIdentityArt : TemplatedControl
     public static readonly StyledProperty<string?> ProfileGlyphProperty =
         AvaloniaProperty.Register<TagIdentityArt, string?>(nameof(ProfileGlyph));
 
-    public static readonly StyledProperty<IconWeight> ProfileWeightProperty =
-        AvaloniaProperty.Register<TagIdentityArt, IconWeight>(nameof(ProfileWeight), IconWeight.Regular);
+    public static readonly StyledProperty<PhosphorWeight> ProfileWeightProperty =
+        AvaloniaProperty.Register<TagIdentityArt, PhosphorWeight>(nameof(ProfileWeight), PhosphorWeight.Regular);
 
     public static readonly StyledProperty<IBrush?> ProfileGlyphBrushProperty =
         AvaloniaProperty.Register<TagIdentityArt, IBrush?>(nameof(ProfileGlyphBrush));
@@ -46,8 +47,8 @@ public class TagIdentityArt : TemplatedControl
     /// Defaults to Fill, while ProfileWeight defaults to Regular, so the badge and compact glyphs
     /// render heavier than the profile glyph unless set.
     /// </summary>
-    public static readonly StyledProperty<IconWeight> IconWeightProperty =
-        AvaloniaProperty.Register<TagIdentityArt, IconWeight>(nameof(IconWeight), IconWeight.Fill);
+    public static readonly StyledProperty<PhosphorWeight> IconWeightProperty =
+        AvaloniaProperty.Register<TagIdentityArt, PhosphorWeight>(nameof(IconWeight), PhosphorWeight.Fill);
 
     public static readonly StyledProperty<object?> IconImageProperty =
         AvaloniaProperty.Register<TagIdentityArt, object?>(nameof(IconImage));
@@ -122,7 +123,7 @@ public class TagIdentityArt : TemplatedControl
         set => SetValue(ProfileGlyphProperty, value);
     }
 
-    public IconWeight ProfileWeight
+    public PhosphorWeight ProfileWeight
     {
         get => GetValue(ProfileWeightProperty);
         set => SetValue(ProfileWeightProperty, value);
@@ -152,7 +153,7 @@ public class TagIdentityArt : TemplatedControl
         set => SetValue(IconGlyphProperty, value);
     }
 
-    public IconWeight IconWeight
+    public PhosphorWeight IconWeight
     {
         get => GetValue(IconWeightProperty);
         set => SetValue(IconWeightProperty, value);

@@ -7,7 +7,6 @@ using Avalonia.Data.Converters;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
-using Elvoro.AppDomain.Primitives;
 
 namespace Elvoro.AvaloniaUI.Shared.Controls
 {
@@ -60,11 +59,11 @@ namespace Elvoro.AvaloniaUI.Shared.Controls
             BindToOwner(art, TagIdentityArt.ProfileImageProperty, ProfileImageProperty);
             BindToOwner(art, TagIdentityArt.ProfileGlyphProperty, ProfileGlyphProperty);
             BindToOwner(art, TagIdentityArt.ProfileWeightProperty, ProfileWeightProperty);
-            BindToOwner(art, TagIdentityArt.ProfileGlyphColorHexProperty, ProfileColorHexProperty);
+            BindToOwner(art, TagIdentityArt.ProfileGlyphBrushProperty, ProfileColorHexProperty, HexBrush);
             BindToOwner(art, TagIdentityArt.IconImageProperty, IconImageProperty);
             BindToOwner(art, TagIdentityArt.IconGlyphProperty, IconGlyphProperty);
             BindToOwner(art, TagIdentityArt.IconWeightProperty, IconWeightProperty);
-            BindToOwner(art, TagIdentityArt.GlyphColorHexProperty, IconColorHexProperty);
+            BindToOwner(art, TagIdentityArt.GlyphBrushProperty, IconColorHexProperty, HexBrush);
             // Hovering the picture shows the type name as a tooltip, useful when ShowTypeName
             // hides the type row.
             BindToOwner(art, ToolTip.TipProperty, TypeNameProperty);
@@ -117,7 +116,7 @@ namespace Elvoro.AvaloniaUI.Shared.Controls
             BindToOwner(art, TagIdentityArt.IconImageProperty, IconImageProperty);
             BindToOwner(art, TagIdentityArt.IconGlyphProperty, IconGlyphProperty);
             BindToOwner(art, TagIdentityArt.IconWeightProperty, IconWeightProperty);
-            BindToOwner(art, TagIdentityArt.GlyphColorHexProperty, IconColorHexProperty);
+            BindToOwner(art, TagIdentityArt.GlyphBrushProperty, IconColorHexProperty, HexBrush);
             BindToOwner(art, ToolTip.TipProperty, TypeNameProperty);
             grid.Children.Add(art);
 

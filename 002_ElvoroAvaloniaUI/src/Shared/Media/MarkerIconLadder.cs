@@ -3,6 +3,7 @@ using Elvoro.AppDomain.Beats;
 using Elvoro.AppDomain.GlobalSupport.Structures;
 using Elvoro.AvaloniaUI.Shared.Media.Phosphor;
 using Elvoro.Rendering.Media.Phosphor;
+using PhosphorGlyphs = Elvoro.AvaloniaUI.Shared.Media.Phosphor.PhosphorGlyphs;
 
 namespace Elvoro.AvaloniaUI.Shared.Media;
 

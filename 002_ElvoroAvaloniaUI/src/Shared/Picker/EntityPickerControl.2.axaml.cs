@@ -17,8 +17,6 @@ using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Elvoro.AppDomain;
-using Elvoro.Core.Services;
-using Elvoro.AvaloniaUI.Services;
 using Elvoro.AvaloniaUI.Shared.Controls;
 
 namespace Elvoro.AvaloniaUI.Shared.Picker;

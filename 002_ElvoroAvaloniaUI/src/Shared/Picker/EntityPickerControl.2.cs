@@ -310,10 +310,10 @@ public partial class EntityPickerControl : UserControl
             Height = 14d
         };
         nameScope.Register("TriggerIcon", triggerIcon);
-        triggerIcon.Bind(PhosphorIcon.IconProperty, FromRoot(SelectedItemProperty.Name + ".Icon"));
+        triggerIcon.Bind(PhosphorIcon.IconProperty, FromRoot(SelectedItemProperty.Name + ".IconGlyph"));
         triggerIcon.Bind(PhosphorIcon.WeightProperty, FromRoot(SelectedItemProperty.Name + ".IconWeight"));
         triggerIcon.Classes.Add("entity-icon");
-        triggerIcon.Bind(IsVisibleProperty, new ReflectionBinding(SelectedItemProperty.Name + ".ImageAsset") { Source = this, Converter = ObjectConverters.IsNull });
+        triggerIcon.Bind(IsVisibleProperty, new ReflectionBinding(SelectedItemProperty.Name + ".IconAsset") { Source = this, Converter = ObjectConverters.IsNull });
         triggerIconPanel.Children.Add(triggerIcon);
 
         var triggerImage = new Image
@@ -322,8 +322,8 @@ public partial class EntityPickerControl : UserControl
             Height = 14d,
             Stretch = Stretch.Uniform
         };
-        triggerImage.Bind(IsVisibleProperty, new ReflectionBinding(SelectedItemProperty.Name + ".ImageAsset") { Source = this, Converter = ObjectConverters.IsNotNull });
-        triggerImage.Bind(Image.SourceProperty, new ReflectionBinding(SelectedItemProperty.Name + ".ImageAsset")
+        triggerImage.Bind(IsVisibleProperty, new ReflectionBinding(SelectedItemProperty.Name + ".IconAsset") { Source = this, Converter = ObjectConverters.IsNotNull });
+        triggerImage.Bind(Image.SourceProperty, new ReflectionBinding(SelectedItemProperty.Name + ".IconAsset")
         {
             Source = this,
             Converter = ImageAssetToImageSourceConverter.Instance,

@@ -15,11 +15,6 @@ namespace Elvoro.AvaloniaUI.Shared.Picker;
 
 public partial class EntityPickerControl : UserControl
 {
-    public EntityPickerControl()
-    {
-        InitializeComponent();
-    }
-
     private static CheckBox BuildEntityRowTemplate()
     {
         var checkBox = new CheckBox();

@@ -10,7 +10,6 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
-using Elvoro.Character.Authoring.Abstractions.Avalonia;
 using Elvoro.AvaloniaUI.Library.Converters;
 using Elvoro.AvaloniaUI.Shared.Controls;
 

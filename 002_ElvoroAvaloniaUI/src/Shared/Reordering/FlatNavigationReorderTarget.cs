@@ -20,6 +20,15 @@ public sealed class FlatNavigationReorderTarget<TItem> : IReorderTarget
         _orderChanged = orderChanged ?? throw new ArgumentNullException(nameof(orderChanged));
     }
 
+    /// <summary>
+    /// Allowed exactly when <see cref="Reorder"/> would move an item.
+    /// </summary>
+    public bool CanReorder(
+        IReadOnlyList<Guid> draggedIds,
+        Guid targetId,
+        ReorderPlacement placement)
+        => ResolveMove(draggedIds, targetId, placement) is not null;
+
     public bool Reorder(
         IReadOnlyList<Guid> draggedIds,
         Guid targetId,

@@ -17,6 +17,8 @@ using Avalonia.VisualTree;
 
 namespace Elvoro.AvaloniaUI.Shared.Reordering;
 
+using Canvas = Avalonia.Controls.Canvas;
+
 /// <summary>Owns the pointer gesture and drop-target resolution for one tree or list.</summary>
 internal sealed class TreeReorderController : IDisposable
 {
@@ -264,7 +266,7 @@ internal sealed class TreeReorderController : IDisposable
         // TreeViewItems are never taken as its rows.
         var container = fromExternalSource
             && sender is ListBox
-            ? (e.Source as Visual).FindAncestor<Control>(control => control is ListBoxItem)
+            ? VisualTreeSearch.FindAncestor<Control>(e.Source, control => control is ListBoxItem)
             : ContainerUnder(e.Source as Visual);
         if (container?.DataContext is not IReorderNode node || !node.IsDragSource) return;
         // With a grip class set, only presses on an element carrying it start a drag; without one,
@@ -543,7 +545,7 @@ internal sealed class TreeReorderController : IDisposable
         return ids;
     }
     static Control? ParentRow(Control row)
-        => row.GetVisualParent().FindAncestor<Control>(c => c is TreeViewItem or ListBoxItem);
+        => VisualTreeSearch.FindAncestor<Control>(row.GetVisualParent(), c => c is TreeViewItem or ListBoxItem);
     IReadOnlyList<IReorderNode> SelectedNodes()
         => (_control as TreeView)?.SelectedItems?.OfType<IReorderNode>().ToList()
         ?? (_control as ListBox)?.SelectedItems?.OfType<IReorderNode>().ToList()
@@ -585,11 +587,11 @@ internal sealed class TreeReorderController : IDisposable
                 scroller.Offset.X, scroller.Offset.Y + ScrollStep * (1 - (height - y) / ScrollZone));
     }
     static Control? ContainerUnder(Visual? source)
-        => source.FindAncestor<Control>(c => c is TreeViewItem or ListBoxItem);
+        => VisualTreeSearch.FindAncestor<Control>(source, c => c is TreeViewItem or ListBoxItem);
     static bool HasAncestorClass(Visual? source, string styleClass)
-        => source.AncestorMatches(v => v is StyledElement s && s.Classes.Contains(styleClass));
+        => VisualTreeSearch.FindAncestor<Visual>(source, v => v.Classes.Contains(styleClass)) is not null;
     static bool IsInteractive(Visual? source)
-        => source.AncestorMatches(v => v is TextBox or Button or ComboBox or Slider);
+        => VisualTreeSearch.FindAncestor<Visual>(source, v => v is TextBox or Button or ComboBox or Slider) is not null;
     /// <summary>
     /// Picks among nested candidates by pointer X, so sliding left past an indent midpoint moves
     /// the drop out to a shallower level.

@@ -133,15 +133,15 @@ public sealed class ProjectPathService
         var name = await MessageDialog.PromptAsync(
             owner,
             title: "Save Project As",
-            message: $"The project will be created as a folder inside {parent}.",
-            prompt: "Project name",
-            initialValue: suggestedName
+            body: $"The project will be created as a folder inside {parent}.",
+            watermark: "Project name",
+            initialText: suggestedName
                 ?? Path.GetFileName(
                     CurrentProjectRoot?.TrimEnd(
                         '/',
                         Path.DirectorySeparatorChar))
                 ?? string.Empty,
-            acceptText: "Save");
+            primaryText: "Save");
 
         return await ValidateAbsentChildAsync(owner, parent, name);
     }
@@ -187,11 +187,11 @@ public sealed class ProjectPathService
         var entered = await MessageDialog.PromptAsync(
             owner,
             title: "Export Viewer",
-            message:
+            body:
                 "The generated artifact is read-only and can be opened by the Elvoro Web Viewer.",
-            prompt: "Viewer filename",
-            initialValue: suggestedName,
-            acceptText: "Export");
+            watermark: "Viewer filename",
+            initialText: suggestedName,
+            primaryText: "Export");
 
         cancellationToken.ThrowIfCancellationRequested();
 
@@ -278,11 +278,11 @@ public sealed class ProjectPathService
         var entered = await MessageDialog.PromptAsync(
             owner,
             title: "Restore Project Copy",
-            message:
+            body:
                 "The verified recovery will be restored into a new folder.",
-            prompt: "Recovered project name",
-            initialValue: suggestedName,
-            acceptText: "Restore");
+            watermark: "Recovered project name",
+            initialText: suggestedName,
+            primaryText: "Restore");
 
         cancellationToken.ThrowIfCancellationRequested();
 

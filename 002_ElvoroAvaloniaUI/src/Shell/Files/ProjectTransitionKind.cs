@@ -6,5 +6,8 @@ public enum ProjectTransitionKind
     /// Close ends the project; Switch opens another after closing.
     /// </summary>
     Close,
-    Switch
+    Switch,
+    OpenExisting,
+    Sample,
+    NewProject
 }

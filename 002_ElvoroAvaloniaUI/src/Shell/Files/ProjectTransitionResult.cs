@@ -1,4 +1,3 @@
-using Elvoro.AppDomain.Library.Workspace;
 
 namespace Elvoro.AvaloniaUI.Shell.Files;
 
@@ -10,5 +9,6 @@ public enum ProjectTransitionResult
     KeepOpen,
     ProceedAfterSave,
     ProceedAfterExplicitDiscard,
-    SaveAsRequested
+    SaveAsRequested,
+    Failed
 }

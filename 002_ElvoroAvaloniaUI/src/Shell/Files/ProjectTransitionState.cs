@@ -1,4 +1,3 @@
-using Elvoro.AppDomain.Library.Workspace;
 
 namespace Elvoro.AvaloniaUI.Shell.Files;
 
@@ -12,5 +11,8 @@ public enum ProjectTransitionState
     Saving,
     AwaitingFailureDecision,
     Saved,
-    DiscardApproved
+    DiscardApproved,
+    Committing,
+    Committed,
+    Failed
 }

@@ -2,34 +2,6 @@ using System;
 
 namespace Elvoro.AvaloniaUI.Shell.Files;
 
-public enum ProjectTransitionKind
-{
-    OpenExisting,
-    Sample,
-    NewProject
-}
-
-public enum ProjectTransitionState
-{
-    Idle,
-    Preparing,
-    Saving,
-    AwaitingFailureDecision,
-    Saved,
-    DiscardApproved,
-    Committing,
-    Committed,
-    Failed
-}
-
-public enum ProjectTransitionResult
-{
-    KeepOpen,
-    ProceedAfterSave,
-    ProceedAfterExplicitDiscard,
-    Failed
-}
-
 /// <summary>
 /// Gates the save-or-discard steps of switching projects so only one switch runs and each step
 /// occurs in a legal phase.

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Elvoro.AppDomain.Analytics;
 using Elvoro.AppDomain.Project;
 using Elvoro.AppDomain.Settings;
 

@@ -20,7 +20,7 @@ internal static class ViewerReviewSpecFactory
     }
 
     /// <summary>
-    /// Человеческая причина, почему обзорный пакет собрать невозможно, или <c>null</c>, если собрать можно.
+    /// A plain-language reason why the review package cannot be built, or <c>null</c> when it can.
     /// </summary>
     public static string? DescribeMissingConfiguration(
         AppDomain.Project.ProjectManager project,
@@ -37,20 +37,20 @@ internal static class ViewerReviewSpecFactory
         ArgumentNullException.ThrowIfNull(project);
         ArgumentNullException.ThrowIfNull(settings);
 
-        // Обзор собирается в активной книге — это данные её маршрутов, сцен и метрик. Если активная книга
-        // не выбрана, экспорт не выполняется молча: писателю говорится, что нужно сделать.
+        // The review is built from the active book: its routes, scenes and metrics. When the active
+        // book is not selected, the export does not fail silently; the writer is told what to do.
         if (selectedBookIds is not null && !selectedBookIds.Contains(project.ActiveWorkspaceId))
             return (null, $"The review covers the book you are working in, {project.ActiveWorkspace.Name}. " +
                           "Choose that book (or All books) in the reader package card before exporting.");
 
-        // В книге с выборами без единого отмеченного маршрута читать нечего — писатель должен их выбрать.
+        // A book with choices but no ticked route gives readers nothing to read; the writer must pick routes.
         var namedTimelines = ResolveNamedTimelines(project);
         // A book with no choice focuses and no ticked routes is not blocked. It falls through to
         // the whole-story route below.
         if (namedTimelines.Length == 0 && project.WorkspaceManager.HasChoiceFocuses())
             return (null, "Pick at least one route for readers to follow, or select all of them.");
 
-        // Маршрутов может не быть. Тогда читателю остаётся вся история целиком.
+        // There may be no routes at all; readers then get the whole story.
         var timelines = namedTimelines.Length > 0 ? namedTimelines : ResolveWholeStoryTimeline(project);
         if (timelines.Length == 0)
             return (null, "This book has no scenes to read yet. Add at least one scene before exporting a review package.");
@@ -72,7 +72,7 @@ internal static class ViewerReviewSpecFactory
                     row.TargetId,
                     row.Kind == AppDomain.BetaReading.BetaFeedbackTargetKind.Scene
                         ? Viewer.Contracts.Review.ViewerReviewTargetKind.Scene
-                        : Viewer.Contracts.Review.ViewerReviewTargetKind.Passage,
+                        : Viewer.Contracts.Review.ViewerReviewTargetKind.Folder,
                     row.Title,
                     string.Join(" / ", row.FolderPath),
                     row.Scenes.Select(scene => scene.Id.Value).Distinct().ToArray())))
@@ -101,8 +101,8 @@ internal static class ViewerReviewSpecFactory
                 requiredMetricIds.Contains(metric.Id.Value)))
             .ToArray();
 
-        // Авторские вопросы переводятся в обзорный вид здесь, у единственного, кто знает про Уровни.
-        // Вопрос Уровню или цели, которых в сборке нет, в пакет не попадает.
+        // Authored questions are translated to the review form here, the one place that knows the
+        // levels. A question for a level or target missing from the package is left out.
         var questions = ResolveQuestions(project.BetaFeedback.ReaderQuestions, levels);
 
         // The comments flag and the unanswered nudge come from user settings. Favourites come from
@@ -115,8 +115,8 @@ internal static class ViewerReviewSpecFactory
     }
 
     /// <summary>
-    /// Асортимент вопросов пакета — во владении писателя, в <c>ProjectData.BetaFeedback</c>. Эта функция
-    /// переводит его в обзорный вид: назначение вопроса читателю в ключ Уровня, который их группирует.
+    /// The package's questions are the writer's, kept in <c>ProjectData.BetaFeedback</c>. This turns
+    /// them into the review form: each question's reader scope becomes the key of the level grouping it.
     /// </summary>
     private static Viewer.Contracts.Review.ViewerReviewQuestionSpec[] ResolveQuestions(
         IReadOnlyList<AppDomain.BetaReading.BetaReaderQuestion> authored,
@@ -131,7 +131,7 @@ internal static class ViewerReviewSpecFactory
 
         foreach (var question in authored)
         {
-            // Вопрос без идентификатора, без текста или повторный не попадает в пакет.
+            // A question without an id, without text, or seen before is left out.
             if (question.Id == Guid.Empty || string.IsNullOrWhiteSpace(question.Prompt) || !added.Add(question.Id))
                 continue;
 
@@ -142,13 +142,12 @@ internal static class ViewerReviewSpecFactory
                     => Viewer.Contracts.Review.ViewerReviewQuestionScopeKind.Level,
                 AppDomain.BetaReading.BetaReaderQuestionScope.Target
                     => Viewer.Contracts.Review.ViewerReviewQuestionScopeKind.Target,
-                _ => Viewer.Contracts.Review.ViewerReviewQuestionScopeKind.Book,
+                _ => Viewer.Contracts.Review.ViewerReviewQuestionScopeKind.WholeStory,
             };
 
-            // Ко всей книге — и ключ пустой.
-            if (scope is Viewer.Contracts.Review.ViewerReviewQuestionScopeKind.Book)
+            if (scope is Viewer.Contracts.Review.ViewerReviewQuestionScopeKind.WholeStory)
             {
-                // Book questions carry an empty level key and Guid.Empty as the target, and they
+                // Whole-story questions carry an empty level key and Guid.Empty as the target, and they
                 // are added before any level lookup.
                 result.Add(new Viewer.Contracts.Review.ViewerReviewQuestionSpec(
                     question.Id, question.Prompt.Trim(), Viewer.Contracts.Review.ViewerReviewAnswerKind.FreeText,
@@ -156,12 +155,12 @@ internal static class ViewerReviewSpecFactory
                 continue;
             }
 
-            // К Уровню, которого в сборке нет, — как к ненаписанному: вопрос пропускается.
+            // A question for a level missing from the package is treated as unwritten and skipped.
             if (!levelsByKey.TryGetValue(question.ScopeLevelKey, out var levelSpec))
                 continue;
 
-            // Вопрос Уровню цели не требует. Вопрос цели, которой в Уровне нет, — осиротевшая ссылка,
-            // и он пропускается.
+            // A level question needs no target. A question for a target missing from its level is an
+            // orphaned reference and is skipped.
             if (scope is Viewer.Contracts.Review.ViewerReviewQuestionScopeKind.Level)
             {
                 // Level questions use Guid.Empty as the target id.
@@ -187,8 +186,8 @@ internal static class ViewerReviewSpecFactory
     private static Viewer.Contracts.Review.ViewerReviewTimelineSpec[] ResolveNamedTimelines(
         AppDomain.Project.ProjectManager project)
     {
-        // Берутся ровно те маршруты, что отмечены в настройках пакета; маршрут, который не
-        // разрешается, или маршрут без сцен пропускается.
+        // Exactly the routes ticked in the package settings are taken; a route that does not
+        // resolve, or has no scenes, is skipped.
         var configuredTimelineIds = project.BetaFeedback.ReaderSheetSelections.TimelineIds.ToHashSet();
         // Routes come out in CaptureEntries order, not in the order they were ticked. Ticked ids
         // that match no entry are ignored without a message.
@@ -207,7 +206,7 @@ internal static class ViewerReviewSpecFactory
     private static Viewer.Contracts.Review.ViewerReviewTimelineSpec[] ResolveWholeStoryTimeline(
         AppDomain.Project.ProjectManager project)
     {
-        // Вся история — это один маршрут с пустым идентификатором. Дубликаты сцен схлопываются.
+        // The whole story is one route with an empty id. Duplicate scenes collapse into one.
         var sceneIds = AppDomain.BetaReading.BetaFeedbackSceneWalk.Collect(project.LibraryManager, null, null, false, null)
             .Select(row => row.Scene.Id.Value)
             .Distinct()
@@ -233,13 +232,13 @@ internal static class ViewerReviewSpecFactory
             .ToArray();
     }
 
-    /// <summary>Настройки выпуска → <see cref="AppDomain.BetaReading.BetaFeedbackSheetUnitKind"/>.</summary>
+    /// <summary>Package settings → <see cref="AppDomain.BetaReading.BetaFeedbackSheetUnitKind"/>.</summary>
     private static IReadOnlyList<AppDomain.BetaReading.BetaFeedbackSheetUnit> ParseUnits(
         AppDomain.Project.ProjectManager project,
         AppDomain.Settings.UserSettings settings)
     {
-        // Книга хранит выбор отдельными ключами Уровня. Книга без выбора (пакет из прежней версии)
-        // остаётся на прежней настройке выпуска.
+        // The book keeps its choice as separate level keys. A book without a choice (a package from
+        // an earlier version) stays on the earlier package setting.
         var fromKeys = project.BetaFeedback.ReaderSheetSelections.FeedbackLevelKeys
             .Select(key => AppDomain.BetaReading.BetaFeedbackSheetUnit.TryParseLevelKey(
                 key,
@@ -262,7 +261,7 @@ internal static class ViewerReviewSpecFactory
             : AppDomain.BetaReading.BetaFeedbackSheetUnitKind.EveryScene;
         var unit = unitKind switch
         {
-            AppDomain.BetaReading.BetaFeedbackSheetUnitKind.Layer =>
+            AppDomain.BetaReading.BetaFeedbackSheetUnitKind.FoldersAtDepth =>
                 AppDomain.BetaReading.BetaFeedbackSheetUnit.AtDepth(Math.Max(0, settings.BetaReaderSheetFolderDepth)),
             AppDomain.BetaReading.BetaFeedbackSheetUnitKind.EveryFolder =>
                 AppDomain.BetaReading.BetaFeedbackSheetUnit.EveryFolder,

@@ -52,7 +52,7 @@ public static class QuickOpenSearch
                 Add(new(scene.Id.Value, scene.Title, QuickOpenResultKind.Scene, path), scene.Title);
             if (filters.HasFlag(QuickOpenFilter.Plans))
                 foreach (var beat in scene.Beats.Items)
-                    Add(new(beat.Id.Value, EmptyFallback(beat.Title, "Untitled beat"), QuickOpenResultKind.Beat, $"{scene.Title} · {path}", scene.Id.Value, QuickOpenOwnerKind.Scene), beat.Title, beat.Description, scene.Title);
+                    Add(new(beat.Id.Value, EmptyFallback(beat.Title, "Untitled beat"), QuickOpenResultKind.Plan, $"{scene.Title} · {path}", scene.Id.Value, QuickOpenOwnerKind.Scene), beat.Title, beat.Description, scene.Title);
             if (filters.HasFlag(QuickOpenFilter.Comments))
                 foreach (var comment in scene.Draft.Comments.Items)
                     Add(new(comment.Id.Value, EmptyFallback(comment.Body, "Empty comment"), QuickOpenResultKind.Comment, $"Scene · {scene.Title} · {path}", scene.Id.Value, QuickOpenOwnerKind.Scene), comment.Body, scene.Title);
@@ -80,9 +80,9 @@ public static class QuickOpenSearch
         {
             if (filters.HasFlag(QuickOpenFilter.Tags))
                 Add(new(tag.Id.Value, tag.Name, QuickOpenResultKind.Tag, tag.Type.Name,
-                    Icon: tag.Icon ?? tag.Type.IconAsset,
-                    IconGlyph: TagIconLadder.Glyph(tag),
-                    IconWeight: TagIconLadder.Weight(tag),
+                    IconAsset: tag.Icon ?? tag.Type.IconAsset,
+                    IconGlyphOverride: TagIconLadder.Glyph(tag),
+                    IconWeightOverride: TagIconLadder.Weight(tag),
                     IconColorHex: TagIconLadder.HasAuthoredGlyph(tag) ? TagIconLadder.ColorHex(tag) : null), tag.Name, tag.Type.Name);
 
             if (filters.HasFlag(QuickOpenFilter.Traits))
@@ -107,9 +107,9 @@ public static class QuickOpenSearch
                 // Add. This is why they can rank alongside fuzzy name matches, and why several can
                 // point at the same tag.
                 candidates.Add((new(sourceTag.Id.Value, sourceTag.Name, QuickOpenResultKind.Tag, relation,
-                    Icon: sourceTag.Icon ?? sourceTag.Type.IconAsset,
-                    IconGlyph: TagIconLadder.Glyph(sourceTag),
-                    IconWeight: TagIconLadder.Weight(sourceTag),
+                    IconAsset: sourceTag.Icon ?? sourceTag.Type.IconAsset,
+                    IconGlyphOverride: TagIconLadder.Glyph(sourceTag),
+                    IconWeightOverride: TagIconLadder.Weight(sourceTag),
                     IconColorHex: TagIconLadder.HasAuthoredGlyph(sourceTag) ? TagIconLadder.ColorHex(sourceTag) : null), match.Score));
             }
         }
@@ -120,7 +120,7 @@ public static class QuickOpenSearch
 
         if (filters.HasFlag(QuickOpenFilter.Commands))
             foreach (var command in Commands)
-                Add(new(StableCommandId(command.Id), command.Name, QuickOpenResultKind.Command, command.Category, CommandId: command.Id), command.Name);
+                Add(new(StableCommandId(command.Id), command.Name, QuickOpenResultKind.Command, command.Category, CommandKey: command.Id), command.Name);
 
         // Each tie-break narrows equal scores further, ending on Id. This keeps the list in the
         // same order between keystrokes, so equal matches don't jump around.

@@ -87,7 +87,7 @@ public sealed class FormatColorizer : DocumentColorizingTransformer {
             element.TextRunProperties.SetTypeface(new Typeface(original.FontFamily, style, weight, original.Stretch));
         }
 
-        bool strikethrough = kinds.Contains(FormatKind.Strike);
+        bool strikethrough = kinds.Contains(FormatKind.Strikethrough);
         bool underline = kinds.Contains(FormatKind.Underline);
         if (strikethrough || underline) {
             // Existing decorations are copied first so strike and underline add to earlier ones
@@ -115,16 +115,13 @@ public sealed class FormatColorizer : DocumentColorizingTransformer {
         // a value for every kind list.
         if (scale != 1d) {
             element.TextRunProperties.SetFontRenderingEmSize(element.TextRunProperties.FontRenderingEmSize * scale.Value);
-        } else if (kinds.Contains(FormatKind.CodeInline)) {
-            // Inline code renders at a slightly larger size.
-            element.TextRunProperties.SetFontRenderingEmSize(element.TextRunProperties.FontRenderingEmSize * 1.05d);
         }
     }
 
     private static bool IsBold(IReadOnlyList<FormatKind> kinds) =>
-        kinds.Contains(FormatKind.Bold) || kinds.Contains(FormatKind.CodeInline) ||
+        kinds.Contains(FormatKind.Bold) ||
         kinds.Contains(FormatKind.Heading1) || kinds.Contains(FormatKind.Heading2);
 
     private static bool IsItalic(IReadOnlyList<FormatKind> kinds) =>
-        kinds.Contains(FormatKind.Italic) || kinds.Contains(FormatKind.Quote);
+        kinds.Contains(FormatKind.Italic);
 }

@@ -10,14 +10,12 @@ using Elvoro.AvaloniaUI.Shared;
 
 namespace Elvoro.AvaloniaUI.Text.Controls;
 
-public class DraftTextControls : UserControl
+public partial class DraftTextControls : UserControl
 {
     private DraftPaneViewModel? Pane => DataContext as DraftPaneViewModel;
     private readonly SubscriptionBag _subs = new SubscriptionBag();
     private bool _isAttached;
 
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.0.5.0")]
-    internal ProseTypographyControl PartTypography;
 
     public DraftTextControls()
     {
@@ -101,15 +99,4 @@ public class DraftTextControls : UserControl
         }
     }
 
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.0.5.0")]
-    [ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
-        var temp17 = this.FindNameScope();
-        PartTypography = temp17?.Find<ProseTypographyControl>("PartTypography");
-    }
 }

@@ -9,7 +9,6 @@ using Avalonia.Styling;
 using Elvoro.AvaloniaUI.Composition;
 using Elvoro.AvaloniaUI.Shared;
 using Elvoro.AvaloniaUI.Text.Colorizers;
-using Elvoro.AvaloniaUI.Text.Models;
 using Elvoro.AvaloniaUI.Text.Rendering;
 using Elvoro.AvaloniaUI.Themes;
 using Elvoro.AppDomain.Settings;
@@ -25,7 +24,7 @@ using AvaloniaEdit.Document;
 using AvaloniaEdit.Editing;
 using AvaloniaEdit.Rendering;
 using TextViewPosition = AvaloniaEdit.TextViewPosition;
-using TextVisualLineLayout = AvaloniaEdit._Elvoro.VisualLineLayout;
+using TextVisualLineLayout = Elvoro.AvaloniaUI.Text.Rendering.ParagraphLineLayout;
 
 namespace Elvoro.AvaloniaUI.Text.Editor;
 
@@ -72,7 +71,7 @@ public class ProseEditor : TextRenderer
             editor._prose.FontSize = args.NewValue is double size ? size : editor._prose.FontSize);
     }
 
-    private protected readonly TextEditor _prose;
+    private protected readonly AvaloniaEdit.TextEditor _prose;
     private protected readonly Grid _editorRoot;
     private protected SpanDocument? _spanDocument;
     private static readonly TimeSpan IdleCommitDebounce = TimeSpan.FromSeconds(3);
@@ -86,7 +85,7 @@ public class ProseEditor : TextRenderer
 
     public ProseEditor()
     {
-        _prose = new TextEditor
+        _prose = new AvaloniaEdit.TextEditor
         {
             FontSize = 14,
             WordWrap = true,
@@ -109,7 +108,9 @@ public class ProseEditor : TextRenderer
         // follow.
         _prose.Options.EnableTextDragDrop = false;
         _prose.TextArea.SelectionCornerRadius = 0;
-        _prose.Options.ParagraphSpacing = 4;
+        // Paragraph spacing (TextRenderMetrics.ParagraphSpacing) and the per-paragraph alignment and
+        // first-line indent of ResolveVisualLineLayout need editor hooks the AvaloniaEdit package does
+        // not offer, so the editor lays paragraphs out flush left with no extra spacing.
 
         _editorRoot = new Grid();
         _editorRoot.Children.Add(_prose);
@@ -122,7 +123,6 @@ public class ProseEditor : TextRenderer
         _prose.TextArea.TextView.LineTransformers.Add(new FormatColorizer(CurrentFormatRuns));
         _prose.TextArea.TextView.BackgroundRenderers.Add(new HighlightBackgroundRenderer(CurrentFormatRuns));
         _prose.TextArea.TextView.ElementGenerators.Add(new ListMarkerGenerator(CurrentFormatRuns));
-        _prose.TextArea.TextView.ParagraphLayoutProvider = ResolveVisualLineLayout;
         _prose.TextArea.TextView.VisualLinesChanged += (_, _) => ProseLayoutRefreshed?.Invoke(this, EventArgs.Empty);
         _prose.TextChanged += OnProseChanged;
         _prose.AddHandler(InputElement.LostFocusEvent, (_, _) => OnProseLostFocus(), RoutingStrategies.Bubble);
@@ -176,7 +176,9 @@ public class ProseEditor : TextRenderer
             return;
 
         var twp = _prose.TextArea.Caret.Position;
-        _prose.ScrollTo(twp.Line, twp.Column, VisualYPosition.LineMiddle, viewport * viewportFraction);
+        // A minimum scroll fraction of 0 scrolls on any difference, so the caret line lands exactly
+        // at the fraction.
+        _prose.ScrollTo(twp.Line, twp.Column, VisualYPosition.LineMiddle, viewport * viewportFraction, 0);
     }
 
     /// <summary>Redraws the prose view.</summary>
@@ -281,7 +283,7 @@ public class ProseEditor : TextRenderer
 
     public bool LastChangeWasUndoRedoPlayback => _lastChangeWasUndoRedoPlayback;
 
-    internal TextEditor InnerProseEditor => _prose;
+    internal AvaloniaEdit.TextEditor InnerProseEditor => _prose;
 
     public TextEditorCapabilities Capabilities =>
         ViewModel?.Capabilities ?? TextEditorCapabilities.None;
@@ -553,7 +555,8 @@ public class ProseEditor : TextRenderer
 
         // The tick does not commit while an undo or redo is replaying, because the buffer and the
         // span tracks may be between steps at that moment.
-        if (_prose.Document.UndoStack.IsPerformingUndoRedo)
+        // AcceptChanges is false exactly while the undo stack replays an undo or redo.
+        if (!_prose.Document.UndoStack.AcceptChanges)
             return;
 
         Commit();
@@ -563,7 +566,7 @@ public class ProseEditor : TextRenderer
     {
         // This flag is overwritten on every document change, so it only describes the most recent
         // change, not whether any undo has ever happened.
-        _lastChangeWasUndoRedoPlayback = _prose.Document.UndoStack.IsPerformingUndoRedo;
+        _lastChangeWasUndoRedoPlayback = !_prose.Document.UndoStack.AcceptChanges;
     }
 
     protected virtual void OnAnnotationsChanged()
@@ -714,6 +717,7 @@ public class ProseEditor : TextRenderer
             (spans ??= []).Add(new LiveSpan(
                 annotation.Id.Value, SpanTrackKind.Annotation,
                 annotation.Start, end - annotation.Start,
+                FormatKind: null, ColorHex: string.Empty,
                 BirthSequence: annotation.BirthSequence));
         }
 
@@ -1010,7 +1014,7 @@ public class ProseEditor : TextRenderer
                 continue;
             // A block separator overrides every other run on the line. It is always centered with
             // no indent.
-            if (run.Kind == FormatKind.BlockSeparator)
+            if (run.Kind == FormatKind.SceneBreak)
                 return new TextVisualLineLayout(Avalonia.Media.TextAlignment.Center, 0);
             // When several runs of one category overlap a line, the last one in run order wins.
             if (FormatKinds.IsAlignment(run.Kind))

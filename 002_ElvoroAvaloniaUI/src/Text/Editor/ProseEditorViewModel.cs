@@ -609,7 +609,7 @@ public partial class ProseEditorViewModel : ObservableObject
             if (result.Success) return;
             // Invariant failures and other failures map to different exception types so callers
             // can treat a broken invariant more severely than a soft failure.
-            if (result.Error?.Type == CommandErrorType.InvariantFail)
+            if (result.Error?.Type == CommandErrorType.InvariantError)
                 throw new ChildCommandInvariantFailException(result);
             throw new ChildCommandSoftFailException(result);
         }

@@ -193,7 +193,8 @@ public sealed class SpanDocument
 
         // A document-history execution restores spans through the recorded snapshot operations, so
         // the text changes it replays are not fed through the first-party mutation path.
-        if (_document.UndoStack.IsPerformingUndoRedo)
+        // AcceptChanges is false exactly while the undo stack replays an undo or redo.
+        if (!_document.UndoStack.AcceptChanges)
         {
             return;
         }
@@ -208,9 +209,9 @@ public sealed class SpanDocument
         // The before snapshot must be taken ahead of absorption resolution and the offset map,
         // which both mutate the set.
         var before = _spanSet.Capture();
-        // The whole edit always counts as substantive for absorption, while the per-chunk changes
-        // below take substantiveness from each map entry.
-        var domainChange = new DocumentChange(e.Offset, e.RemovalLength, e.InsertionLength, IsSubstantive: true);
+        // The whole edit always deletes the edges it removes for absorption, while the per-chunk
+        // changes below take that from each map entry.
+        var domainChange = new DocumentChange(e.Offset, e.RemovalLength, e.InsertionLength, RemovalDeletesEdges: true);
 
         // The absorption cases are resolved against the removed text of the whole edit before the
         // offset changes are applied.
@@ -234,7 +235,7 @@ public sealed class SpanDocument
                 mapEntry.Offset,
                 mapEntry.RemovalLength,
                 mapEntry.InsertionLength,
-                IsSubstantive: !mapEntry.RemovalNeverCausesAnchorDeletion);
+                RemovalDeletesEdges: !mapEntry.RemovalNeverCausesAnchorDeletion);
             var died = _spanSet.Apply(change);
             foreach (var id in died)
             {
@@ -279,8 +280,8 @@ public sealed class SpanDocument
                 break;
             // Both format tracks share one death list because the readout reports them as one
             // FormatSpanId list.
-            case SpanTrackKind.FormatItalics:
-            case SpanTrackKind.FormatBold:
+            case SpanTrackKind.InlineFormat:
+            case SpanTrackKind.ParagraphFormat:
                 if (!_pendingDiedFormatIds.Contains(id))
                 {
                     _pendingDiedFormatIds.Add(id);
@@ -302,8 +303,8 @@ public sealed class SpanDocument
             case SpanTrackKind.Annotation:
                 _pendingDiedAnnotationIds.Remove(id);
                 break;
-            case SpanTrackKind.FormatItalics:
-            case SpanTrackKind.FormatBold:
+            case SpanTrackKind.InlineFormat:
+            case SpanTrackKind.ParagraphFormat:
                 _pendingDiedFormatIds.Remove(id);
                 break;
             case SpanTrackKind.Comment:
@@ -406,8 +407,8 @@ public sealed class SpanDocument
         // A span that has already collapsed to length 0 can never grow again, so it is purged here
         // through the same death list as a span that died during an edit.
         PurgeAlreadyCollapsedLinkStyleSpans(SpanTrackKind.Annotation, _pendingDiedAnnotationIds);
-        // FormatBold is not purged here; only the italics format track gets the zero-length purge.
-        PurgeAlreadyCollapsedLinkStyleSpans(SpanTrackKind.FormatItalics, _pendingDiedFormatIds);
+        // ParagraphFormat is not purged here; only the inline format track gets the zero-length purge.
+        PurgeAlreadyCollapsedLinkStyleSpans(SpanTrackKind.InlineFormat, _pendingDiedFormatIds);
         PurgeAlreadyCollapsedLinkStyleSpans(SpanTrackKind.Comment, _pendingDiedCommentIds);
 
         // Divergence-healing pass at commit time only: any residual wrong position is healed before
@@ -423,8 +424,8 @@ public sealed class SpanDocument
         var annotations = _spanSet.LiveOf(SpanTrackKind.Annotation)
             .Select(s => new TextAnnotationAnchor(new AnnotationId(s.Id), s.Start, s.Length))
             .ToList();
-        var formatSpans = _spanSet.LiveOf(SpanTrackKind.FormatItalics)
-            .Concat(_spanSet.LiveOf(SpanTrackKind.FormatBold))
+        var formatSpans = _spanSet.LiveOf(SpanTrackKind.InlineFormat)
+            .Concat(_spanSet.LiveOf(SpanTrackKind.ParagraphFormat))
             .Select(s => new FormatSpanAnchor(new FormatSpanId(s.Id), s.Start, Math.Max(0, s.Length)))
             .ToList();
         var draftComments = _spanSet.LiveOf(SpanTrackKind.Comment)

@@ -84,10 +84,11 @@ public class TextEditorViewModel : ProseEditorViewModel
         var annotation = new TextAnnotation(
             AnnotationId.New(),
             tagId,
-            ThreadRole: role,
-            Start: start,
-            Length: length,
-            BirthSequence: Target.NextBirthSequence());
+            targetTagId: null,
+            role: role,
+            start: start,
+            length: length,
+            birthSequence: Target.NextBirthSequence());
 
         ExecuteAnnotationCommand(new IdentityAddCommand<TextAnnotation>(
             () => Target.Annotations,

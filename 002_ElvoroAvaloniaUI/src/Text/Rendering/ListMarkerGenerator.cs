@@ -77,7 +77,7 @@ public sealed partial class ListMarkerGenerator : VisualLineElementGenerator
             run = listRun;
             // Nesting level comes from the run's indent level, not from document text.
             var indentWidth = Math.Max(0, run.IndentLevel) * 20d;
-            var glyph = run.Kind == FormatKind.OrderedListItem
+            var glyph = run.Kind == FormatKind.Numbered
                 ? NumberFor(line, runs).ToString(CultureInfo.CurrentCulture) + "."
                 : TextRenderMetrics.BulletGlyph(run.IndentLevel);
             // The marker scales with the line's structural block; ordinary items keep 1.0.
@@ -86,7 +86,7 @@ public sealed partial class ListMarkerGenerator : VisualLineElementGenerator
         }
         // A list run wins over a rule or screenplay run on the same line, because it is checked
         // first.
-        if (RunForLine(runs, line, kind => kind == FormatKind.HorizontalRule) is { })
+        if (RunForLine(runs, line, kind => kind == FormatKind.SceneBreak) is { })
         {
             return new ListMarkerElement("* * *", NoIndent, 6);
         }
@@ -99,6 +99,15 @@ public sealed partial class ListMarkerGenerator : VisualLineElementGenerator
 
         return null;
     }
+
+    /// <summary>
+    /// Whether <see cref="ConstructElement"/> places something at the line's start: a list
+    /// marker, a scene break or a screenplay block indent.
+    /// </summary>
+    private static bool HasLeadingElement(IReadOnlyList<FormatRun> runs, DocumentLine line)
+        => ListRunForLine(runs, line) is not null
+            || RunForLine(runs, line, kind => kind == FormatKind.SceneBreak) is not null
+            || ScreenplayRunForLine(runs, line) is not null;
 
     private static FormatRun? ListRunForLine(IReadOnlyList<FormatRun> runs, DocumentLine line)
         => RunForLine(runs, line, FormatKinds.IsList);
@@ -131,7 +140,7 @@ public sealed partial class ListMarkerGenerator : VisualLineElementGenerator
         {
             return 1d;
         }
-        return TextRenderMetrics.StructuralScale(structuralRun.Kind);
+        return TextRenderMetrics.StructuralScale([structuralRun.Kind]);
     }
 
     /// <summary>

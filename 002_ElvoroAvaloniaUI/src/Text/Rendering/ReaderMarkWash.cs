@@ -48,4 +48,15 @@ public static partial class ReaderMarkWash
     /// </summary>
     private static byte AlphaAt(byte tierAlpha, double scale)
         => (byte)Math.Clamp(Math.Round(tierAlpha * scale), 1, 255);
+
+    /// <summary>
+    /// The wash colour for one reader mark: <see cref="ReaderHoney"/> at the tier's alpha (exact or
+    /// approximate), a third of it for a reaction-only stamp, three times it when emphasized.
+    /// </summary>
+    public static Avalonia.Media.Color For(bool isApproximate, bool isReactionOnly, bool isEmphasized = false)
+    {
+        var tierAlpha = isApproximate ? ApproximateAlpha : ExactAlpha;
+        var scale = (isReactionOnly ? StampScale : 1d) * (isEmphasized ? EmphasisScale : 1d);
+        return Avalonia.Media.Color.FromArgb(AlphaAt(tierAlpha, scale), ReaderHoney.R, ReaderHoney.G, ReaderHoney.B);
+    }
 }

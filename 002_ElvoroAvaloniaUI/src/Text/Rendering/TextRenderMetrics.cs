@@ -101,7 +101,7 @@ public static class TextRenderMetrics
             return null;
         }
 
-        var position = new TextViewPosition(doc.GetLocation(offset));
+        var position = new AvaloniaEdit.TextViewPosition(doc.GetLocation(offset));
         return view.GetVisualPosition(position, VisualYPosition.LineMiddle);
     }
 
@@ -136,7 +136,7 @@ public static class TextRenderMetrics
         => kind switch
         {
             FormatKind.SceneHeading => SceneHeadingIndent,
-            FormatKind.Action => ScreenActionIndent,
+            FormatKind.ScreenAction => ScreenActionIndent,
             FormatKind.Dialogue => DialogueIndent,
             FormatKind.Parenthetical => ParentheticalIndent,
             FormatKind.Character => CharacterIndent,

@@ -13,8 +13,8 @@ public static class SpellCheckerFactory
     /// </summary>
     internal static ISpellChecker? OverrideForTests { get; set; }
 
-    /// <summary>Engine selection: native OS dictionaries, then the bundled Hunspell
-    /// dictionary, then a null engine.</summary>
+    /// <summary>Engine selection: the bundled Hunspell dictionary, then a null engine. (The
+    /// native Windows engine needs the PlatformSpellCheck package, which is not available here.)</summary>
     public static ISpellChecker Create(ISettingsService settings)
     {
         ArgumentNullException.ThrowIfNull(settings);
@@ -27,8 +27,7 @@ public static class SpellCheckerFactory
 
         // Each source returns null when unavailable, so the chain ends at the null engine and
         // never yields null.
-        ISpellChecker engine = WindowsNativeSpellChecker.TryCreate()
-            ?? HunspellSpellChecker.Create()
+        ISpellChecker engine = HunspellSpellChecker.Create()
             ?? (ISpellChecker)NullSpellChecker.Instance;
 
         // Cache above everything (engine plus dictionary whitelist); the whitelist sits

@@ -248,15 +248,15 @@ public partial class WorkspaceCanvasControl : InteractiveCanvasControl<Workspace
             vm.Entries.Add(new WorkspacePotentialEntryVm(
                 id: potentialId.Value,
                 title: title,
-                currentSnippet: currentSnip,
-                potentialSnippet: snip,
-                structureChangeSummary: structureSummary,
-                openEditor: () => OpenPotentialEditor(sceneId, potentialId),
+                currentSummary: currentSnip,
+                summary: snip,
+                comparisonLabel: structureSummary,
+                open: () => OpenPotentialEditor(sceneId, potentialId),
                 openInLibrary: () => OpenPotentialInLibrary(sceneId, potentialId),
                 openInWindow: () => OpenPotentialInWindow(sceneId, potentialId),
                 swap: () => SwapPotential(vm, sceneId, potentialId),
                 remove: () => RemovePotential(vm, sceneId, potentialId),
-                onComparisonOpened: opened => CloseOtherPotentialComparisons(vm, opened)));
+                comparisonOpened: opened => CloseOtherPotentialComparisons(vm, opened)));
         }
     }
 
@@ -319,7 +319,7 @@ public partial class WorkspaceCanvasControl : InteractiveCanvasControl<Workspace
 
         var editor = shell.Library.GetOrCreateSceneEditor(potential.Data, out _);
         // Unlike the library route, opening a separate window keeps the popup open.
-        shell.Library.WriterService.OpenWriter(editor.Draft, this);
+        shell.Library.WriterService.OpenWriter(editor.Draft, this, fullscreen: false);
     }
 
     private static void CloseOtherPotentialComparisons(WorkspacePotentialsVm potentials, Guid openedId)

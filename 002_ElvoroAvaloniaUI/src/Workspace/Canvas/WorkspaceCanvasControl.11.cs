@@ -416,7 +416,9 @@ namespace Elvoro.AvaloniaUI.Workspace.Canvas
                 () => target.Focus,
                 () => [scene],
                 timestampTrack,
-                target.LocalDropIndex);
+                target.LocalDropIndex,
+                resolveLibrary: null,
+                resolveWorkspace: null);
             AddSceneCommand ownedAdd = new AddSceneCommand(
                 () => target.Focus,
                 () => [scene],

@@ -274,7 +274,7 @@ namespace Elvoro.AvaloniaUI.Workspace.Canvas
         private WorkspaceTimestampArea TimestampAreaOf(Timestamp timestamp) =>
             PaneViewModel?.Workspace.BackgroundTimestamps.Contains(timestamp.Id.Value) == true
                 ? WorkspaceTimestampArea.Background
-                : WorkspaceTimestampArea.Main;
+                : WorkspaceTimestampArea.Story;
 
         private bool DeleteSelectedTimestamps()
         {
@@ -333,7 +333,7 @@ namespace Elvoro.AvaloniaUI.Workspace.Canvas
             // During a preview, the area is read from the layer's current mode, because no final
             // area has been committed yet.
             viewModel.ReplaceTimestampSelection(
-                _workspaceLayer.IsRemoveRegionBackground ? WorkspaceTimestampArea.Background : WorkspaceTimestampArea.Main,
+                _workspaceLayer.IsRemoveRegionBackground ? WorkspaceTimestampArea.Background : WorkspaceTimestampArea.Story,
                 timestampIds);
         }
 

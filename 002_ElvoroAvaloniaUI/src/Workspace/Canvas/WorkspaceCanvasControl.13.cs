@@ -456,7 +456,7 @@ public partial class WorkspaceCanvasControl : InteractiveCanvasControl<Workspace
             // A validation error from compaction is not shown in the normal
             // command-feedback area.
             if (cmd is CompactFocusLanesCommand &&
-                result.Error?.Type == CommandErrorType.ValidationError)
+                result.Error?.Type == CommandErrorType.SoftError)
                 return false;
             // Every other failure is surfaced to the user, with the error message possibly null
             // when the command gave no error.
@@ -470,8 +470,8 @@ public partial class WorkspaceCanvasControl : InteractiveCanvasControl<Workspace
         // Both geometry and semantic reconciles run after a successful local command, since the
         // command may change layout and content.
         PaneViewModel.ConsumePendingProjectionReconcile(
-            includeGeometry: true,
-            includeSemantic: true);
+            historyAlreadyRefreshed: false,
+            workspaceAlreadyRefreshed: false);
         return true;
     }
 

@@ -14,26 +14,15 @@ using Microsoft.Extensions.Logging;
 using CommunityToolkit.Mvvm.Input;
 using Elvoro.AppDomain.Workspace;
 using Elvoro.AvaloniaUI.Canvas;
-using Elvoro.AvaloniaUI.Compat;
-using Elvoro.AvaloniaUI.Controls;
 using Elvoro.AvaloniaUI.Diagnostics;
-using Elvoro.AvaloniaUI.Workspace.Canvas.Command;
 using Elvoro.AvaloniaUI.Workspace.Canvas.Layers;
 using Elvoro.AvaloniaUI.Workspace.Rendering.Core;
-using Elvoro.AvaloniaUI.Workspace.Rendering.Layout;
 using Elvoro.AvaloniaUI.Workspace.ViewModels;
-using Elvoro.AvaloniaUI.Workspace.Viewer;
-using Elvoro.VisualCore.Interfaces;
-using Elvoro.VisualCore.Interfaces.Agnostic;
 using Elvoro.Core.Structures;
-using Elvoro.Core.Structures.Extensions;
 using Elvoro.Core.Structures.Tracks;
 using Elvoro.Core.Support.BaseClasses;
-using Elvoro.Core.Support.StaticResources;
 using Elvoro.AppDomain.Workspace.Managers;
-using Elvoro.AppDomain.Workspace.Objects;
 using Elvoro.Core.Ids;
-using Elvoro.Core.Bins;
 using Elvoro.VisualCore.Geometry;
 using SkiaSharp;
 
@@ -76,7 +65,7 @@ public partial class WorkspaceCanvasControl : InteractiveCanvasControl<Workspace
             // from zero width to its current bounds.
             result[timestamp.Id.Value] = dropInTimestampId == timestamp.Id
                 ? Entrance.DropInFrom(rect)
-                : Entrance.ResizeFrom(rect, startWidth: 0);
+                : Entrance.ResizeFrom(rect with { Right = rect.Left - 1 });
         }
 
         return result;

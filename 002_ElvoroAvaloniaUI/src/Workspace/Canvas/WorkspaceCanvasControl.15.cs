@@ -103,4 +103,11 @@ public partial class WorkspaceCanvasControl : InteractiveCanvasControl<Workspace
             connect.Id,
             consequenceIds), null);
     }
+
+    /// <summary>
+    /// The workspace a consequence command targets: the caller's resolver when one is given, else
+    /// the bound pane's workspace. Null when neither yields one.
+    /// </summary>
+    private WorkspaceManager? ResolveScopedWorkspaceManager(Func<WorkspaceManager>? workspaceScopeResolver)
+        => workspaceScopeResolver is not null ? workspaceScopeResolver() : PaneViewModel?.Workspace;
 }

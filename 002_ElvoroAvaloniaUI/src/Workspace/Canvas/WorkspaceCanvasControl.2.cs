@@ -233,7 +233,7 @@ public partial class WorkspaceCanvasControl : InteractiveCanvasControl<Elvoro.Av
         // The custom color is added as its own command, then the current selection is recolored as
         // a separate undo step.
         var itemColor = MakeItemColor(color);
-        Execute(new AddWorkspaceCustomColorCommand(dispatchWorkspace, itemColor));
+        Execute(new AddWorkspaceCustomColorCommand(dispatchWorkspace, itemColor, MaxCustomColors));
         RecolorSelectedItems(itemColor);
     }
 

@@ -125,7 +125,7 @@ public partial class WorkspaceCanvasControl : InteractiveCanvasControl<Workspace
   {
     // The outcome count is taken before the type change, since the command removes the outcomes
     // and a later count would read zero. It is nonzero only for a choice that becomes a sequence.
-    int droppedOutcomes = type == FocusType.Sequence && focus.Type == FocusType.Choice
+    int droppedOutcomes = type == FocusType.Character && focus.Type == FocusType.Choice
       ? focus.Incoming.Items.Sum(connection => connection.Consequences.Items.Count)
       : 0;
     // No notice is shown when the command fails or nothing was dropped.

@@ -10,10 +10,8 @@ using Elvoro.Core.Ids;
 using Elvoro.AppDomain.Library;
 using Elvoro.AvaloniaUI.Dialogs;
 using Elvoro.AvaloniaUI.Canvas;
-using Elvoro.AvaloniaUI.Workspace.Support;
 using Elvoro.AvaloniaUI.Workspace.Canvas.Layers;
 using Elvoro.AvaloniaUI.Workspace.Rendering.Core;
-using Elvoro.AvaloniaUI.Workspace.Rendering.Defaults;
 using Elvoro.AppDomain.Workspace.Managers;
 using Elvoro.AppDomain.Workspace.Items.Focuses;
 using Elvoro.AppDomain.Workspace.Items.Scenes.Presentation;
@@ -167,7 +165,7 @@ public partial class WorkspaceCanvasControl :
             return false;
         }
 
-        var focus = new Focus(target.StartIndex, 16, FocusType.Background, PaneViewModel.Workspace.DefaultPaletteColor)
+        var focus = new Focus(target.StartIndex, 16, FocusType.Character, PaneViewModel.Workspace.DefaultPaletteColor)
         {
             Concept = "Background branch"
         };
@@ -401,7 +399,7 @@ public partial class WorkspaceCanvasControl :
         }
 
         Execute(new Elvoro.Commands.AppDomain.Workspace.Focuses.ReorderFocusConnectCommand(
-            PaneViewModel.Workspace,
+            PaneViewModel.Workspace.FindFocus,
             sourceFocusId,
             connectionId,
             dropIndex), new Dictionary<System.Guid, Entrance>

@@ -44,12 +44,12 @@ public partial class WorkspaceCanvasControl : InteractiveCanvasControl<Workspace
     {
         // With no selection, the compact area defaults to the regular focus lanes.
         if (PaneViewModel == null || PaneViewModel.SelectedFocusIds.Count == 0)
-            return WorkspaceTimestampArea.Focuses;
+            return WorkspaceTimestampArea.Story;
 
         // All on the selected ids is safe here because an empty selection already returned above.
         // Any non-background focus in the selection picks the regular focus area.
         var allBackground = PaneViewModel.SelectedFocusIds.All(PaneViewModel.Workspace.IsBackgroundFocus);
-        return allBackground ? WorkspaceTimestampArea.BackgroundFocuses : WorkspaceTimestampArea.Focuses;
+        return allBackground ? WorkspaceTimestampArea.Background : WorkspaceTimestampArea.Story;
     }
 
     private void OnFocusDragCompleted(Focus focus, Lane fromLane, Lane targetLane, int newStart, Rect originRect)

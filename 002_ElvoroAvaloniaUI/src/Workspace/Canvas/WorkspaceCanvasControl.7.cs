@@ -172,7 +172,7 @@ public partial class WorkspaceCanvasControl : InteractiveCanvasControl<Workspace
             var backgroundTargets = FocusRemovalTargets(focus);
             var backgroundItems = new List<Control>
             {
-                ContextFlyouts.Item("Rename branch…", () => OpenFocusRenameEditor(focus)),
+                ContextFlyouts.Item("Rename branch…", () => OpenFocusEditor(focus)),
                 ContextFlyouts.Item("Recolor branch", () => RunRecolorGuardedAsync(() => PickAndRecolorFocusAsync(focus))),
                 BuildRemoveFocusesItem(backgroundTargets, backgroundTargets.Count > 1
                     ? $"Delete {backgroundTargets.Count} background branches"
@@ -195,7 +195,7 @@ public partial class WorkspaceCanvasControl : InteractiveCanvasControl<Workspace
                 if (result.Success)
                 {
                     splitItem.IsEnabled = true;
-                    splitItem.Click += (_, _) => SplitBackgroundFocusAt(focus, value);
+                    splitItem.Click += (_, _) => SplitBackgroundFocus(focus, value);
                 }
                 else
                     ToolTip.SetTip(splitItem, result.Error?.Message ?? "This background focus cannot be split here.");
@@ -213,7 +213,7 @@ public partial class WorkspaceCanvasControl : InteractiveCanvasControl<Workspace
             var selectedBackgroundFocuses = PaneViewModel.SelectedFocusIds
                 .Select(PaneViewModel.Workspace.FindFocus)
                 .OfType<Focus>()
-                .Where(candidate => candidate.IsBackground == focus.IsBackground)
+                .Where(candidate => PaneViewModel.Workspace.IsBackgroundFocus(candidate.Id) == PaneViewModel.Workspace.IsBackgroundFocus(focus.Id))
                 .ToList();
             if (selectedBackgroundFocuses.Count >= 2)
                 backgroundItems.Insert(2, BuildMergeBackgroundFocusesItem(selectedBackgroundFocuses));
@@ -225,7 +225,7 @@ public partial class WorkspaceCanvasControl : InteractiveCanvasControl<Workspace
 
         var items = new List<Control>
         {
-            ContextFlyouts.Item("Rename branch…", () => OpenFocusRenameEditor(focus)),
+            ContextFlyouts.Item("Rename branch…", () => OpenFocusEditor(focus)),
             ContextFlyouts.Item("Recolor branch", () => RunRecolorGuardedAsync(() => PickAndRecolorFocusAsync(focus)))
         };
         var branchIndex = ResolveBranchIndexAfterSpace(focus, worldX);
@@ -244,7 +244,7 @@ public partial class WorkspaceCanvasControl : InteractiveCanvasControl<Workspace
             .ToList();
         if (selectedFocuses.Count >= 2)
             items.Add(BuildMergeFocusesItem(selectedFocuses));
-        items.Add(ContextFlyouts.Item("Compact lanes", () => OpenCompactFocusLanes(focus)));
+        items.Add(ContextFlyouts.Item("Compact lanes", () => CompactFocusLanes()));
         var removeTargets = FocusRemovalTargets(focus);
         items.Add(BuildRemoveFocusesItem(removeTargets, removeTargets.Count > 1
             ? $"Remove {removeTargets.Count} branches and contents"

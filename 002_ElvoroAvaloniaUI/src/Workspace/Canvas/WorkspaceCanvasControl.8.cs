@@ -14,7 +14,6 @@ using Elvoro.AvaloniaUI.Canvas;
 using Elvoro.AvaloniaUI.Interactivity;
 using Elvoro.AvaloniaUI.Shared.Input;
 using Elvoro.AvaloniaUI.Workspace.Canvas.Layers;
-using Elvoro.AvaloniaUI.Workspace.Canvas.Panels;
 using Elvoro.AvaloniaUI.Workspace.ViewModels;
 using Elvoro.Commands.AppDomain.Workspace;
 using Elvoro.Commands.AppDomain.Workspace.Focuses;
@@ -120,7 +119,7 @@ public partial class WorkspaceCanvasControl : InteractiveCanvasControl<Workspace
             CloseHoverPopups();
             PaneViewModel?.ArmPlacementTool(WorkspacePlacementTool.ConnectFocus);
             _workspaceLayer.PlacementTool = WorkspacePlacementTool.ConnectFocus;
-            if (handleHit.Kind == WorkspaceLayer.ConnectionHandlePartKind.SourceEndpoint) {
+            if (handleHit.Kind == WorkspaceLayer.ConnectionHandleKind.Source) {
                 _workspaceLayer.BeginConnectionSourceDrag(handleHit.Connection, worldX, worldY);
             } else {
                 _workspaceLayer.BeginConnectionPuckDrag(handleHit.Connection, worldX, worldY);
@@ -192,7 +191,7 @@ public partial class WorkspaceCanvasControl : InteractiveCanvasControl<Workspace
         _workspaceLayer.HandleHover(worldPoint.X, worldPoint.Y);
     }
 
-    protected override void OnWheelZoomed() {
+    protected override void OnWheelZoom() {
         _workspaceLayer.ArmCameraMotionHoverSettle();
     }
 
@@ -326,7 +325,7 @@ public partial class WorkspaceCanvasControl : InteractiveCanvasControl<Workspace
             Key.F7 => ToggleDebugChrome(),
             Key.F2 => TryOpenSceneFieldsEditorForSelection(),
             Key.Escape => HandleEscape(),
-            Key.Back or Key.Delete => DeleteSelectedWorkspaceItems(),
+            Key.Back or Key.Delete => DeleteSelectedItems(),
             Key.Insert => AddSceneAtCursor(),
             Key.N when PlatformModifiers.IsPrimary(e.KeyModifiers) => AddSceneAtCursor(),
             Key.C when PlatformModifiers.IsPrimaryOnly(e.KeyModifiers) => CopyKeyboardFocusedScenes(),

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Elvoro.Core.Ids;
 using Elvoro.Core.Support.BaseClasses;
-using Elvoro.Core.Support.Requests;
-using Elvoro.AvaloniaUI.ApplicationPane.Canvas;
 using Elvoro.AvaloniaUI.Canvas;
 using Elvoro.AvaloniaUI.Canvas.Composition.Handlers;
 using Elvoro.AvaloniaUI.Canvas.Composition.Support;
@@ -21,7 +19,6 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Elvoro.AvaloniaUI.Canvas.Input.Support;
 using Elvoro.VisualCore.Geometry;
 
 namespace Elvoro.AvaloniaUI.Workspace.Canvas;
@@ -64,10 +61,10 @@ public partial class WorkspaceCanvasControl : InteractiveCanvasControl<Workspace
     private IDisposable? _workspaceMutationSubscription;
 
     /// <summary>
-    /// Passing composeLayers: true makes the base class stack the layers given in BuildLayers. The
+    /// Passing usesInfiniteCanvas: true makes this a free canvas; BuildLayers stacks the layers. The
     /// two FindControl lookups throw if the XAML lacks the expected named controls.
     /// </summary>
-    public WorkspaceCanvasControl() : base(composeLayers: true)
+    public WorkspaceCanvasControl() : base(usesInfiniteCanvas: true)
     {
         //INITIALISES UI
         InitializeComponent();
@@ -109,9 +106,9 @@ public partial class WorkspaceCanvasControl : InteractiveCanvasControl<Workspace
 
     private void SyncPlacementCursor(WorkspacePlacementTool tool)
     {
-        // Every tool except Selection shows the placement crosshair. The cursor is set on both the
+        // Every tool except None shows the placement crosshair. The cursor is set on both the
         // control and the root canvas so that it shows over either one.
-        var cursor = tool == WorkspacePlacementTool.Selection ? Cursor.Default : PlacementCrosshairCursor;
+        var cursor = tool == WorkspacePlacementTool.None ? Cursor.Default : PlacementCrosshairCursor;
         Cursor = cursor;
         _rootCanvas.Cursor = cursor;
     }

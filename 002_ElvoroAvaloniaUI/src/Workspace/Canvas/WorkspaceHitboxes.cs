@@ -1,11 +1,8 @@
-using Elvoro.AppDomain.Anchors;
 using Elvoro.AppDomain.Workspace;
-using Elvoro.AppDomain.Workspace.Editing;
 using Elvoro.AppDomain.Workspace.Items.Scenes.Presentation;
 using Elvoro.AppDomain.Workspace.Managers;
 using Elvoro.Rendering;
 using Elvoro.VisualCore.Geometry;
-using LinearWorkspaceScene = Elvoro.AppDomain.Workspace.Items.Scenes.Linear.WorkspaceScene;
 
 namespace Elvoro.AvaloniaUI.Workspace.Canvas;
 

@@ -15,21 +15,11 @@ using Elvoro.AppDomain.Library.StoryPosition;
 using Elvoro.AppDomain.Project;
 using Elvoro.AppDomain.Project.Undo;
 using Elvoro.AppDomain.Workspace;
-using Elvoro.AppDomain.Workspace.Commands;
 using Elvoro.AppDomain.Workspace.Managers;
 using Elvoro.AppDomain.Workspace.Timelines;
-using Elvoro.AppDomain.Workspace.Items.Lanes.Data;
 using Elvoro.AppDomain.Workspace.Items.Focuses;
-using Elvoro.AppDomain.Workspace.Items.Focuses.Data;
-using Elvoro.AppDomain.Workspace.Items.Focuses.DocumentModel;
-using Elvoro.AppDomain.Workspace.Items.Focuses.Presentation;
-using Elvoro.AppDomain.Workspace.Items.FocusSnippets.Data;
-using Elvoro.AppDomain.Workspace.Items.FocusSnippets.DocumentModel;
-using Elvoro.AppDomain.Workspace.Items.FocusSnippets.Presentation;
 using Elvoro.AppDomain.Workspace.Items.Scenes.Data;
-using Elvoro.AppDomain.Workspace.Items.Scenes.DocumentModel;
 using Elvoro.AppDomain.Workspace.Items.Scenes.Presentation;
-using Elvoro.AppDomain.Workspace.Items.Timestamps.Data;
 using Elvoro.AppDomain.Workspace.Support.Properties;
 using Elvoro.AppDomain.Workspace.Support.Enums;
 using Elvoro.Commands.AppDomain.Workspace.Timestamps;
@@ -51,7 +41,6 @@ using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Linq;
 using System.Windows.Input;
-using Elvoro.VisualCore.TimelineRendering.Settings.Settings;
 using System.Runtime.CompilerServices;
 using System.CodeDom.Compiler;
 
@@ -72,14 +61,12 @@ public partial class WorkspaceCanvasViewModel : UndoableViewModelBase, ICanvasPa
     internal const double WorkspaceCameraMinimumScale = 0.02;
     private static readonly ILogger<WorkspaceCanvasViewModel> Log = AppLogging.CreateLoggerSafe<WorkspaceCanvasViewModel>();
     /// <summary>
-    /// Any workspace change triggers a projection reconcile. So does any timeline, track or segment
-    /// change, except one limited to the track identity list or curve aspects.
+    /// Any workspace change triggers a projection reconcile. So does any timeline change.
     /// </summary>
     internal static readonly MutationInterest ProjectionInterest = new(
     [
-        new MutationClause(EntityKinds.Workspace, ChangeAspects.All),
-        new MutationClause(EntityKinds.Timeline | EntityKinds.Track | EntityKinds.Segment,
-            ChangeAspects.All & ~ChangeAspects.TrackIdentityList & ~ChangeAspects.Curve)
+        new MutationClause(EntityKinds.Workspace, ChangeAspects.Everything),
+        new MutationClause(EntityKinds.Timeline, ChangeAspects.Everything)
     ]);
     private static readonly WorkspaceSearchTypeChoice AllSearchTypes = new(null, "All", "magnifying-glass");
     private static readonly Rect DefaultEmptyWorkspaceFitBounds = new(0, 0, 1024, 520);
@@ -788,7 +775,7 @@ public partial class WorkspaceCanvasViewModel : UndoableViewModelBase, ICanvasPa
     [TeardownEchoSafe]
     partial void OnSelectedSceneThemeChanged(SnippetColorTheme value)
     {
-        RequestToolbarAction(WorkspaceToolbarAction.ApplySceneTheme, themeName: value.Name);
+        RequestToolbarAction(WorkspaceToolbarAction.SetSceneTheme, themeName: value.Name);
     }
 
     // Programmatic sync records the current document value without sending a no-op
@@ -1079,7 +1066,7 @@ public partial class WorkspaceCanvasViewModel : UndoableViewModelBase, ICanvasPa
             RootedFocusGraph graph = workspace.CaptureFocusGraph();
             FocusGraphValidationResult validation = RootedFocusGraphValidator.Validate(graph);
             FocusGraphValidationIssue? endpointIssue = validation.Issues.FirstOrDefault(issue =>
-                issue.Code is FocusGraphIssueCode.ConnectionFromNotFound or FocusGraphIssueCode.ConnectionToNotFound);
+                issue.Code is FocusGraphIssueCode.UnknownConnectionSource or FocusGraphIssueCode.UnknownConnectionTarget);
 
             Log.LogInformation(
                 "Workspace undo graph {Phase} (commandType={CommandType}, workspaceInstance={WorkspaceInstance}, focusCount={FocusCount}, connectionCount={ConnectionCount}, issueCount={IssueCount}, endpointIssue={EndpointIssue}, fromId={FromId}, toId={ToId})",

@@ -1,9 +1,7 @@
 using System;
 using Avalonia.Media;
 using CommunityToolkit.Mvvm.Input;
-using Elvoro.Commands.Requests;
 using Elvoro.AppDomain.Workspace.Support.Properties;
-using Elvoro.AppDomain.Workspace.Support.Workspace;
 
 namespace Elvoro.AvaloniaUI.Workspace.ViewModels;
 

@@ -23,6 +23,7 @@ namespace Elvoro.AvaloniaUI.Writer.Panels {
         public double MaxBodyMeasure { get; set; } = 1400;
         public double PanelMinWidth { get; set; } = 200;
         public double PanelMaxWidth { get; set; } = 480;
+        private bool _panelsSuppressed;
         public event EventHandler? BodyMeasureChanged;
         public event EventHandler? PanelWidthChanged;
 
@@ -35,6 +36,18 @@ namespace Elvoro.AvaloniaUI.Writer.Panels {
             WireSplitGrip();
             // Bounds feed every size limit, so sizes are reapplied on each resize.
             SizeChanged += (_, _) => ApplySizes();
+        }
+        /// <summary>
+        /// Hides both panel gutters without touching the slots, so the body alone is shown (focus
+        /// mode, a review's overall mode) and clearing it brings back exactly what was open.
+        /// </summary>
+        public bool PanelsSuppressed {
+            get => _panelsSuppressed;
+            set {
+                if (_panelsSuppressed == value) return;
+                _panelsSuppressed = value;
+                Refresh();
+            }
         }
         public EditorPanelSlotView LeftSlot => PartLeftSlot;
         public EditorPanelSlotView RightSlot => PartRightSlot;
@@ -110,7 +123,8 @@ namespace Elvoro.AvaloniaUI.Writer.Panels {
                 ArrangeCentred();
         }
         private bool IsSplitArranged(EditorPanelSlots slots)
-            => slots.Layout == EditorPanelLayout.GridSplit && SlotOn(slots.SplitPanelSide).IsVisible;
+            => slots.Layout == EditorPanelLayout.GridSplit && IsSlotShown(slots.SplitPanelSide);
+        private bool IsSlotShown(EditorPanelSide side) => !_panelsSuppressed && SlotOn(side).IsVisible;
         private void ArrangeCentred() {
             PartArrangement.ColumnDefinitions[0].Width = new GridLength(1, GridUnitType.Star);
             PartArrangement.ColumnDefinitions[1].Width = GridLength.Auto;
@@ -122,8 +136,8 @@ namespace Elvoro.AvaloniaUI.Writer.Panels {
             Grid.SetColumn(PartCentre, 1);
             Grid.SetColumn(PartSplitGrip, 1);
             Grid.SetColumn(PartRightGutter, 2);
-            PartLeftGutter.IsVisible = true;
-            PartRightGutter.IsVisible = true;
+            PartLeftGutter.IsVisible = !_panelsSuppressed;
+            PartRightGutter.IsVisible = !_panelsSuppressed;
         }
         private void ArrangeSplit(EditorPanelSlots slots) {
             var panelSide = slots.SplitPanelSide;
@@ -156,8 +170,8 @@ namespace Elvoro.AvaloniaUI.Writer.Panels {
             PartMeasureGripLeft.IsVisible = !split;
             PartMeasureGripRight.IsVisible = !split;
             PartSplitGrip.IsVisible = split;
-            PartLeftPanelGrip.IsVisible = !split && PartLeftSlot.IsVisible;
-            PartRightPanelGrip.IsVisible = !split && PartRightSlot.IsVisible;
+            PartLeftPanelGrip.IsVisible = !split && IsSlotShown(EditorPanelSide.Left);
+            PartRightPanelGrip.IsVisible = !split && IsSlotShown(EditorPanelSide.Right);
             // In split mode the slot column stretches to fill the gutter; in centred mode it sizes
             // to the slot's explicit width.
             var gutterWidth = split ? new GridLength(1, GridUnitType.Star) : GridLength.Auto;
@@ -186,7 +200,7 @@ namespace Elvoro.AvaloniaUI.Writer.Panels {
             var slot = SlotOn(side);
             // Hidden slots keep their sizes untouched until they become visible and sizes are
             // applied again.
-            if (!slot.IsVisible) return;
+            if (!IsSlotShown(side)) return;
             // The panel's maximum is capped by the space beside the body but never drops below
             // PanelMinWidth, so the slot can overflow into the clip rather than fall under its
             // minimum.
@@ -212,7 +226,7 @@ namespace Elvoro.AvaloniaUI.Writer.Panels {
             // pair never has Min above Max.
             return (Math.Min(MinBodyMeasure, max), max);
         }
-        private double SideReserve(EditorPanelSide side) => SlotOn(side).IsVisible ? PanelMinWidth + GripWidth : 0;
+        private double SideReserve(EditorPanelSide side) => IsSlotShown(side) ? PanelMinWidth + GripWidth : 0;
         /// <summary>
         /// Space for one panel: half of what the window leaves beside the body and the 16 gap, less
         /// one grip. A 1400 window with a 760 body gives (1400 - 760 - 16) / 2 - 8 = 304.

@@ -375,7 +375,7 @@ public partial class EditorPanelControlsBar : UserControl
             return;
         }
 
-        slots.SetLayout(slots.Layout == EditorPanelLayout.GridSplit ? EditorPanelLayout.Single : EditorPanelLayout.GridSplit);
+        slots.SetLayout(slots.Layout == EditorPanelLayout.GridSplit ? EditorPanelLayout.CentredProse : EditorPanelLayout.GridSplit);
         // Checked states are refreshed right away from the new layout.
         Render();
     }

@@ -11,4 +11,7 @@ public readonly partial record struct EditorPanelSlot(EditorPanelKind? Kind, Gui
     /// kind should return false for.
     /// </summary>
     public static readonly EditorPanelSlot Empty = new(null, null);
+
+    /// <summary>Whether the slot holds a panel, that is, has a kind.</summary>
+    public bool IsOccupied => Kind is not null;
 }

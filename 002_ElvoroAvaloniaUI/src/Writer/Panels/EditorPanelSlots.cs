@@ -77,7 +77,7 @@ public sealed class EditorPanelSlots
     }
 
     /// <summary>Whether <paramref name="side" /> has a slot on this editor at all in the current layout.</summary>
-    public bool IsSlotOffered(EditorPanelSide side) => Layout == EditorPanelLayout.BesideBody || side == SplitPanelSide;
+    public bool IsSlotOffered(EditorPanelSide side) => Layout == EditorPanelLayout.CentredProse || side == SplitPanelSide;
 
     public EditorPanelSlot SlotOn(EditorPanelSide side) => side == EditorPanelSide.Left ? _left : _right;
 

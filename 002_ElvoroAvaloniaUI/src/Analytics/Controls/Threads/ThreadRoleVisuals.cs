@@ -84,7 +84,7 @@ namespace Elvoro.AvaloniaUI.Analytics.Controls.Threads
       {
         ThreadEventSource.Plan => "Plan",
         ThreadEventSource.Manuscript => "Manuscript",
-        ThreadEventSource.PlanAndManuscript => "Plan + Manuscript",
+        ThreadEventSource.Both => "Plan + Manuscript",
         _ => throw new ArgumentOutOfRangeException(nameof(source), source, "Unhandled ThreadEventSource value.")
       };
     }

@@ -68,10 +68,10 @@ public static class AxisLayerChoiceFactory
         IReadOnlyList<string> configuredLayerNames,
         Action onCheckedChanged)
     {
-        // The Y axis always has one Timestamps chip at depth 0. Other axes get one chip per
+        // The chronology axis always has one Timestamps chip at depth 0. Other axes get one chip per
         // observed depth, at least one even when observedMaxLayers is zero or negative; e.g. 3
         // gives depths 0, 1, 2.
-        var models = axis == SceneAxis.Y
+        var models = axis == SceneAxis.Chronology
             ? new[] { (Depth: 0, Display: TimestampLayerName) }
             : Enumerable.Range(0, Math.Max(1, observedMaxLayers))
                 .Select(depth => (Depth: depth, Display: StoryAxisLayerSettings.DisplayName(depth, configuredLayerNames)))

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Elvoro.AppDomain.Analysis;
-using Elvoro.AppDomain.Library.Tags.Base;
 using Elvoro.AppDomain.Project;
 using Elvoro.AppDomain.Settings;
 using Elvoro.AppDomain.Workspace.Support.Enums;
@@ -14,7 +13,6 @@ using Elvoro.Commands.AppDomain.Project;
 using Elvoro.Core.CommandCore;
 using Elvoro.Core.CommandCore.Invalidation;
 using Elvoro.Core.Ids;
-using Elvoro.Core.Structures.Enums;
 using Elvoro.VisualCore.Analytics;
 using Elvoro.VisualCore.Analytics.Coverage;
 using Elvoro.VisualCore.Analytics.Explore;
@@ -45,11 +43,11 @@ namespace Elvoro.AvaloniaUI.Analytics.ViewModels.Coverage
         private WorldCoverageAnalysis _rawWorldCoverage = new(new WorldCoverage(0, 0), ImmutableArray<UnshownEntity>.Empty);
         public MutationInterest MutationInterest { get; } = new(new[]
         {
-            new MutationClause(EntityKinds.Beat, ChangeAspects.Structure),
-            new MutationClause(EntityKinds.Structure, ~ChangeAspects.Activation),
-            new MutationClause(EntityKinds.Workspace | EntityKinds.BackgroundNote, ChangeAspects.All),
-            new MutationClause(EntityKinds.DraftState, ChangeAspects.All),
-            new MutationClause(EntityKinds.Tag | EntityKinds.TagType, ChangeAspects.All)
+            new MutationClause(EntityKinds.Scene | EntityKinds.Annotation, ChangeAspects.Structure),
+            new MutationClause(EntityKinds.Focus | EntityKinds.Connection | EntityKinds.Timeline, ChangeAspects.Everything),
+            new MutationClause(EntityKinds.Workspace | EntityKinds.BackgroundNote, ChangeAspects.Everything),
+            new MutationClause(EntityKinds.Scene, ChangeAspects.DraftText | ChangeAspects.Content | ChangeAspects.Metadata),
+            new MutationClause(EntityKinds.Tag | EntityKinds.Library, ChangeAspects.Everything)
         });
         public const int ReviewTabIndex = 0;
         public const int ExploreTabIndex = 1;
@@ -227,7 +225,7 @@ namespace Elvoro.AvaloniaUI.Analytics.ViewModels.Coverage
                 // The key is built from the tag, the kind name and the message, so two findings
                 // that differ only in affected scenes share one key, and ignoring one ignores
                 // both.
-                var key = CoverageIssueKey.Review(new TagId(finding.TagId), finding.Kind.ToString(), finding.Message);
+                var key = CoverageIssueKey.Review(finding.TagId, finding.Kind.ToString(), finding.Message);
                 if (RouteIgnored(key, "Review", finding.Message, _pendingIgnored)) continue;
                 var target = BuildWorkspaceTarget(finding);
                 var row = new ReviewFindingRowVm(
@@ -404,7 +402,7 @@ namespace Elvoro.AvaloniaUI.Analytics.ViewModels.Coverage
         private static WorkspaceSearchTarget? BuildWorkspaceTarget(ReviewFinding finding)
         {
             var target = finding.Target;
-            if (target is null || target.PaneTarget != PaneTarget.BranchComparison)
+            if (target is null || target.PaneTarget != PaneTarget.Path)
                 return null;
 
             // When there are no graph focus ids but a divergence id exists, it becomes the single
@@ -415,16 +413,16 @@ namespace Elvoro.AvaloniaUI.Analytics.ViewModels.Coverage
             // A connector target is used even when there are no focus ids. In that case it passes
             // null instead of an empty array.
             if (target.GraphConnectorId is { } connectorId)
-                return new WorkspaceSearchTarget(WorkspaceSearchTargetKind.FocusConnector, connectorId, WorkspaceTimestampArea.Start, focusIds.IsDefaultOrEmpty ? null : focusIds);
+                return new WorkspaceSearchTarget(WorkspaceSearchTargetKind.Connection, connectorId, WorkspaceTimestampArea.Story, focusIds.IsDefaultOrEmpty ? null : focusIds);
             if (focusIds.IsDefaultOrEmpty)
                 return null;
-            return new WorkspaceSearchTarget(WorkspaceSearchTargetKind.Focus, focusIds[0], WorkspaceTimestampArea.Start, focusIds);
+            return new WorkspaceSearchTarget(WorkspaceSearchTargetKind.Focus, focusIds[0], WorkspaceTimestampArea.Story, focusIds);
         }
         internal static AnalyticsDrillInRequest BuildReviewDrillIn(ReviewFinding finding)
         {
             var target = finding.Target;
-            var destination = AnalyticsDestinationResolver.ForReviewFinding(target?.PaneTarget ?? PaneTarget.Review, finding.Kind, target);
-            return new AnalyticsDrillInRequest(destination.SectionIndex, destination.SubTabIndex, target?.ScopeFolderId, "Review: " + ReviewFindingKindDisplay.Label(finding.Kind), target?.DivergenceFocusId, target?.GraphFocusIds, target?.GraphConnectorId, target?.GraphScope ?? TimelineTreeScope.Local, finding.AffectedScenes.Select(scene => scene.SceneId).ToArray(), target?.PrimaryTagTypeId, MetricKeyId: target?.MetricKeyId, FocusTagIds: target?.FocusTagIds, DomainFromId: target?.RouteIds.FirstOrDefault(), DomainToId: target?.RouteIds.Skip(1).FirstOrDefault(), ResultsFacet: target?.ResultsFacet);
+            var destination = AnalyticsDestinationResolver.ForReviewFinding(target?.PaneTarget ?? PaneTarget.Details, finding.Kind, target);
+            return new AnalyticsDrillInRequest(destination.SectionIndex, destination.SubTabIndex, target?.ScopeFolderId, "Review: " + ReviewFindingKindDisplay.Label(finding.Kind), target?.DivergenceFocusId, target?.GraphFocusIds, target?.GraphConnectorId, target?.GraphScope ?? TimelineTreeScope.Decisions, finding.AffectedScenes.Select(scene => scene.SceneId).ToArray(), target?.PrimaryTagTypeId, MetricKeyId: target?.MetricKeyId, FocusTagIds: target?.FocusTagIds, ActiveRouteId: target?.RouteIds.FirstOrDefault(), CompareRouteId: target?.RouteIds.Skip(1).FirstOrDefault(), ResultsFacet: target?.ResultsFacet);
         }
         private void ApplyExploreCard(ExploreCardTarget target)
         {
@@ -434,7 +432,7 @@ namespace Elvoro.AvaloniaUI.Analytics.ViewModels.Coverage
         {
             ArgumentNullException.ThrowIfNull(target);
             var destination = AnalyticsDestinationResolver.ForExploreCard(target);
-            return new AnalyticsDrillInRequest(destination.SectionIndex, destination.SubTabIndex, target.ScopeFolderId, "Explore: " + destination.Display, PrimaryTagTypeId: target.PrimaryTagTypeId, SecondaryTagTypeId: target.SecondaryTagTypeId, SourceLayer: target.SourceLayer, LinksMode: target.LinksMode, TraitLensEntityIds: target.TraitLensEntityIds, MetricKeyId: target.MetricKeyId, FocusTagIds: target.FocusTagIds, RelationshipFromTagId: target.RelationshipFromTagId, RelationshipToTagId: target.RelationshipToTagId, ActiveRouteId: target.ActiveRouteId, CompareRouteId: target.CompareRouteId, ResultsFacet: target.ResultsFacet, SortByBeats: target.SortByBeats, AggregationDepth: target.AggregationDepth, UseBarChart: target.UseBarChart);
+            return new AnalyticsDrillInRequest(destination.SectionIndex, destination.SubTabIndex, target.ScopeFolderId, "Explore: " + destination.Display, PrimaryTagTypeId: target.PrimaryTagTypeId, SecondaryTagTypeId: target.SecondaryTagTypeId, LinksSourceLayer: target.SourceLayer, LinksMode: target.LinksMode, TraitLensEntityIds: target.TraitLensEntityIds, MetricKeyId: target.MetricKeyId, FocusTagIds: target.FocusTagIds, RelationshipFromTagId: target.RelationshipFromTagId, RelationshipToTagId: target.RelationshipToTagId, ActiveRouteId: target.ActiveRouteId, CompareRouteId: target.CompareRouteId, ResultsFacet: target.ResultsFacet, SortByBeats: target.SortByBeats, AggregationDepth: target.AggregationDepth, UseBarChart: target.UseBarChart);
         }
     }
 }

@@ -155,9 +155,9 @@ public sealed partial class DraftOverviewPaneViewModel : ObservableObject, ICanv
     /// </summary>
     public MutationInterest MutationInterest { get; } = new MutationInterest(
     [
-        new MutationClause(EntityKinds.Scene, ChangeAspects.All & ~(ChangeAspects.Metadata | ChangeAspects.Appearance)),
-        new MutationClause(EntityKinds.Marker, ChangeAspects.All),
-        new MutationClause(EntityKinds.Folder | EntityKinds.Chapter | EntityKinds.Part, ChangeAspects.All)
+        new MutationClause(EntityKinds.Scene, ChangeAspects.Everything & ~ChangeAspects.Metadata),
+        new MutationClause(EntityKinds.Marker, ChangeAspects.Everything),
+        new MutationClause(EntityKinds.Library | EntityKinds.Project, ChangeAspects.Everything)
     ]);
 
     /// <summary>Canvas camera for the chart.</summary>
@@ -406,9 +406,9 @@ public sealed partial class DraftOverviewPaneViewModel : ObservableObject, ICanv
         int selectedDepth = SelectedAggregationLayer?.Depth ?? -1;
 
         var next = new List<(int Depth, string Display)> { (-1, "Scenes") };
-        // The timestamp axis offers a single aggregation level at depth 0, whatever
+        // The chronology (timestamp) axis offers a single aggregation level at depth 0, whatever
         // ObservedMaxLayers is.
-        if (_currentAxis == SceneAxis.Timestamps)
+        if (_currentAxis == SceneAxis.Chronology)
         {
             next.Add((0, "Timestamps"));
         }

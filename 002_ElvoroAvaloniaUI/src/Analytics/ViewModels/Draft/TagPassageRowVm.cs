@@ -3,9 +3,10 @@ using Avalonia;
 using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Elvoro.Core.Documents;
 using Elvoro.Core.Ids;
+using Elvoro.AvaloniaUI.Analytics.Controls.Threads;
 using Elvoro.VisualCore.Analytics;
+using Elvoro.VisualCore.Analytics.Threads;
 
 namespace Elvoro.AvaloniaUI.Analytics.ViewModels.Draft;
 
@@ -15,6 +16,41 @@ namespace Elvoro.AvaloniaUI.Analytics.ViewModels.Draft;
 /// </summary>
 public sealed class TagPassageRowVm : ObservableObject
 {
+    /// <summary>
+    /// Copies everything the row shows from the passage once. A passage that names a target tag is
+    /// a relationship passage; its target is shown by name and opens in the tag peek.
+    /// </summary>
+    public TagPassageRowVm(TagPassage passage, string? targetTagName, Action<TagId> openTagPeek)
+    {
+        ArgumentNullException.ThrowIfNull(passage);
+        ArgumentNullException.ThrowIfNull(openTagPeek);
+        Excerpt = passage.Excerpt;
+        Comment = passage.Comment ?? string.Empty;
+        HasComment = !string.IsNullOrWhiteSpace(Comment);
+        SourceKind = passage.SourceKind;
+        IsDraftSourced = passage.SourceKind == AnalyticsSourceKind.DraftAnnotation;
+        IsNoteSourced = passage.SourceKind == AnalyticsSourceKind.NoteAnnotation;
+        IsPlanSourced = passage.SourceKind is AnalyticsSourceKind.PlanBeat or AnalyticsSourceKind.PlanShift;
+        TargetTagId = passage.TargetTagId;
+        IsRelationship = passage.TargetTagId is not null;
+        SignedDelta = passage.SignedDelta;
+        Role = passage.Role;
+        HasRole = passage.Role is not null;
+        var role = ThreadRoleVisuals.DesktopRole(passage.Role);
+        RoleIcon = ThreadRoleVisuals.Icon(role);
+        RoleBrush = new SolidColorBrush(ThreadRoleVisuals.RoleColor(role));
+        RoleName = ThreadRoleVisuals.Label(role);
+        // A target id whose tag is gone from the registry has no name to show.
+        HasTargetTag = targetTagName is not null;
+        TargetTagName = targetTagName ?? string.Empty;
+        NavigateToTargetCommand = new RelayCommand(
+            () =>
+            {
+                if (passage.TargetTagId is { } target) openTagPeek(new TagId(target));
+            },
+            () => HasTargetTag);
+    }
+
     public string Excerpt { get; }
     public string Comment { get; }
     public bool HasComment { get; }
@@ -28,10 +64,10 @@ public sealed class TagPassageRowVm : ObservableObject
     /// </summary>
     public string SourceLabel => SourceKind switch
     {
-        AnalyticsSourceKind.Beat => "PLAN · BEAT",
-        AnalyticsSourceKind.Shift => "PLAN · SHIFT",
-        AnalyticsSourceKind.Draft => "MANUSCRIPT",
-        AnalyticsSourceKind.Note => "NOTE",
+        AnalyticsSourceKind.PlanBeat => "PLAN · BEAT",
+        AnalyticsSourceKind.PlanShift => "PLAN · SHIFT",
+        AnalyticsSourceKind.DraftAnnotation => "MANUSCRIPT",
+        AnalyticsSourceKind.NoteAnnotation => "NOTE",
         _ => throw new ArgumentOutOfRangeException(nameof(SourceKind), SourceKind, "Unknown Analytics source kind.")
     };
 

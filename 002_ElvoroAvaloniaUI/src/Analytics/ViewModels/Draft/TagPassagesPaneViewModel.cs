@@ -24,13 +24,13 @@ public sealed partial class TagPassagesPaneViewModel : ObservableObject, IAnalyt
     // The Tag itself, parameter definitions AND arc memberships -- all change which tags
     // exist / which passages match.
     public MutationInterest MutationInterest { get; } = new(
-        new ArraySequence<MutationClause>(new[]
+        new MutationClause[]
         {
-            new MutationClause(EntityKinds.Tag, ChangeAspects.All),
-            new MutationClause(EntityKinds.TagParameters, ChangeAspects.All),
-            new MutationClause(EntityKinds.ParameterDefinitions, ChangeAspects.All),
-            new MutationClause(EntityKinds.ArcMemberships, ChangeAspects.All),
-        }));
+            new MutationClause(EntityKinds.Tag, ChangeAspects.Everything),
+            new MutationClause(EntityKinds.Trait, ChangeAspects.Everything),
+            new MutationClause(EntityKinds.Library, ChangeAspects.Everything),
+            new MutationClause(EntityKinds.Scene | EntityKinds.Annotation, ChangeAspects.Everything),
+        });
 
     public Camera Camera { get; } = new();
 
@@ -239,7 +239,7 @@ public sealed partial class TagPassagesPaneViewModel : ObservableObject, IAnalyt
         // The source checkboxes are applied here, after TagPassages has already dropped passages
         // outside the task filter.
         var passages = _service.TagPassages(selected.Id, _currentFilter)
-            .Where(p => sourceFilter.Includes(p.SourceKind));
+            .Where(p => sourceFilter.Matches(p.SourceKind, p.TargetTagId is not null));
 
         var groups = new List<TagPassageSceneGroupVm>();
         List<TagPassageRowVm>? currentRows = null;
@@ -259,7 +259,7 @@ public sealed partial class TagPassagesPaneViewModel : ObservableObject, IAnalyt
                 groups.Add(new TagPassageSceneGroupVm(
                     passage.SceneIndex, passage.SceneTitle, currentRows, _openSceneInEditor,
                     sceneId,
-                    passage.SourceKind == AnalyticsSourceKind.Solo));
+                    passage.SourceKind == AnalyticsSourceKind.NoteAnnotation));
             }
             currentRows.Add(BuildRow(passage));
         }

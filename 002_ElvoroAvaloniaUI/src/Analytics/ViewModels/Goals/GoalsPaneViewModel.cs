@@ -60,7 +60,7 @@ public sealed partial class GoalsPaneViewModel : ObservableObject, IAnalyticsPan
         // Refresh runs before the week panes are created, so it must not touch WordGoalWeekPane or
         // TimeGoalWeekPane.
         Refresh();
-        WordGoalWeekPane = new GoalWeekPaneViewModel(this, GoalWeekKind.Word);
+        WordGoalWeekPane = new GoalWeekPaneViewModel(this, GoalWeekKind.Words);
         TimeGoalWeekPane = new GoalWeekPaneViewModel(this, GoalWeekKind.Time);
     }
 
@@ -73,8 +73,8 @@ public sealed partial class GoalsPaneViewModel : ObservableObject, IAnalyticsPan
     public bool RefreshOnActivation => true;
 
     public MutationInterest MutationInterest { get; } = new(
-        EntityKinds.UsageHistory,
-        ChangeAspects.All);
+        EntityKinds.Usage,
+        ChangeAspects.Everything);
 
     public void Refresh()
     {
@@ -247,7 +247,7 @@ public sealed partial class GoalsPaneViewModel : ObservableObject, IAnalyticsPan
         // Without a bus, nothing else would refresh the pane.
         if (_mutationEvents is not null)
         {
-            _mutationEvents.Publish(ChangeSet.Create(EntityKinds.UsageHistory, ChangeAspects.All));
+            _mutationEvents.Publish(ChangeSet.Create(EntityKinds.Usage, ChangeAspects.Everything));
         }
         else
         {
@@ -295,7 +295,7 @@ public sealed partial class GoalsPaneViewModel : ObservableObject, IAnalyticsPan
         _requestFlush();
         if (_mutationEvents is not null)
         {
-            _mutationEvents.Publish(ChangeSet.Create(EntityKinds.UsageHistory, ChangeAspects.All));
+            _mutationEvents.Publish(ChangeSet.Create(EntityKinds.Usage, ChangeAspects.Everything));
         }
         else
         {

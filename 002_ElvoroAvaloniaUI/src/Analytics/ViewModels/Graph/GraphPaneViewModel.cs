@@ -141,9 +141,9 @@ public partial class GraphPaneViewModel : ObservableObject, ICanvasPaneViewModel
 
     public MutationInterest MutationInterest { get; } = new(new[]
     {
-        new MutationClause(EntityKinds.Element, ChangeAspects.All & ~ChangeAspects.Created),
-        new MutationClause(EntityKinds.Tag | EntityKinds.TagType | EntityKinds.KeyType | EntityKinds.TraitType | EntityKinds.TraitKey | EntityKinds.TraitValueType | EntityKinds.TraitValue, ChangeAspects.All),
-        new MutationClause(EntityKinds.Project | EntityKinds.Setting | EntityKinds.Section, ChangeAspects.All)
+        new MutationClause(EntityKinds.Scene | EntityKinds.Annotation, ChangeAspects.Everything),
+        new MutationClause(EntityKinds.Tag | EntityKinds.Library | EntityKinds.Trait, ChangeAspects.Everything),
+        new MutationClause(EntityKinds.Project, ChangeAspects.Everything)
     });
 
     public Camera Camera { get; } = new();
@@ -151,7 +151,7 @@ public partial class GraphPaneViewModel : ObservableObject, ICanvasPaneViewModel
     [
         new(null, "Both"),
         new(AnalyticsInputLayer.Plan, "Plan"),
-        new(AnalyticsInputLayer.Manuscript, "Manuscript")
+        new(AnalyticsInputLayer.Draft, "Manuscript")
     ];
     public ObservableCollection<TraitLensChoice> TraitLensChoices { get; } = [];
     public ObservableCollection<TimelineChoice> GraphScopeTimelineChoices { get; } = [];
@@ -531,8 +531,8 @@ public partial class GraphPaneViewModel : ObservableObject, ICanvasPaneViewModel
 
         var dataset = _service.CaptureAnalyticsDataset();
         var unfiltered = useNoteLinks
-                             ? AnalyticsNoteLinkGraphCalculator.Calculate(dataset)
-                             : AnalyticsLibraryLinkGraphCalculator.Calculate(dataset);
+                             ? AnalyticsNoteLinkGraphCalculator.Calculate(dataset, null, null)
+                             : AnalyticsLibraryLinkGraphCalculator.Calculate(dataset, null, null);
 
         this.UpdateTagTypeAvailability(unfiltered.Edges.Select(edge => (edge.From.TagTypeId, edge.To.TagTypeId)));
 
@@ -669,7 +669,7 @@ public partial class GraphPaneViewModel : ObservableObject, ICanvasPaneViewModel
             var seedY = Math.Sin(angle) * _appliedSeedRadius;
             // Character tags get mass 1.5 and every other tag gets 1. Mass is part of
             // HasSameLayoutInput, so changing this rule makes every presentation look new.
-            var cohesionMass = tag is DefaultTags.CharacterTag ? 0.5 : 0;
+            var cohesionMass = tag is Elvoro.AppDomain.Library.Tags.Defaults.DefaultTags.CharacterTag ? 0.5 : 0;
 
             double positionX, positionY;
             if (_cachedPositionsByTagId.TryGetValue(tag.Id.Value, out var cached))

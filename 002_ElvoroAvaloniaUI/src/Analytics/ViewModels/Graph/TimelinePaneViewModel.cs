@@ -3,9 +3,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using Elvoro.AppDomain.Analysis;
 using Elvoro.AvaloniaUI.Canvas;
 using Elvoro.AvaloniaUI.Mvvm;
-using Elvoro.AvaloniaUI.Performance;
 using Elvoro.Core.CommandCore.Invalidation;
-using Elvoro.Core.CommandCore.Undo;
 using Elvoro.Core.Ids;
 using Elvoro.VisualCore.Analytics.Timelines;
 using Elvoro.VisualCore.Graph;
@@ -50,33 +48,33 @@ public partial class TimelinePaneViewModel : ObservableObject, ICanvasPaneViewMo
     [
         new MutationClause(EntityKinds.Scene,
             Elvoro.Core.CommandCore.Invalidation.ChangeAspects.Content
-            | Elvoro.Core.CommandCore.Invalidation.ChangeAspects.LinkSet
-            | Elvoro.Core.CommandCore.Invalidation.ChangeAspects.AppearanceTag),
+            | Elvoro.Core.CommandCore.Invalidation.ChangeAspects.Association
+            | Elvoro.Core.CommandCore.Invalidation.ChangeAspects.Metadata),
 
         new MutationClause(
-            EntityKinds.Branch
-            | EntityKinds.Choice
-            | EntityKinds.Connector
-            | EntityKinds.Event
-            | EntityKinds.TriggerGroup
-            | EntityKinds.OutcomeGroup,
+            EntityKinds.Focus
+            | EntityKinds.Connection
+            | EntityKinds.Timeline
+            | EntityKinds.StoryEvent
+            | EntityKinds.Workspace
+            | EntityKinds.Library,
             ChangeAspects.Content
-            | ChangeAspects.Name
+            | ChangeAspects.Metadata
             | ChangeAspects.Structure
-            | ChangeAspects.LinkSet
-            | ChangeAspects.AppearanceShape
-            | ChangeAspects.AppearanceColor
-            | ChangeAspects.AppearanceTag),
+            | ChangeAspects.Association
+            | ChangeAspects.Lifecycle
+            | ChangeAspects.Ordering
+            | ChangeAspects.Layout),
 
         new MutationClause(
-            EntityKinds.TypeDeclaration | EntityKinds.TypeMember,
+            EntityKinds.Tag | EntityKinds.Trait,
             ChangeAspects.Content
-            | ChangeAspects.Name
+            | ChangeAspects.Metadata
             | ChangeAspects.Structure
-            | ChangeAspects.LinkSet
-            | ChangeAspects.AppearanceShape
-            | ChangeAspects.AppearanceColor
-            | ChangeAspects.AppearanceTag),
+            | ChangeAspects.Association
+            | ChangeAspects.Lifecycle
+            | ChangeAspects.Ordering
+            | ChangeAspects.Layout),
     ]);
 
     /// <summary>
@@ -112,7 +110,7 @@ public partial class TimelinePaneViewModel : ObservableObject, ICanvasPaneViewMo
     public bool HasTimelineTreeData => TimelineTreeData?.Nodes.Length > 0;
 
     private TimelineTreeScope Scope =>
-        ShowAllThreads ? TimelineTreeScope.AllReachableRoutes : TimelineTreeScope.Decisions;
+        ShowAllThreads ? TimelineTreeScope.AllThreads : TimelineTreeScope.Decisions;
 
     /// <summary>
     /// The filter is ignored; every reconcile rebuilds the tree from the current scope.

@@ -39,9 +39,9 @@ public partial class EndingFortunePaneViewModel : ObservableObject, ICanvasPaneV
 	// Timeline changes relabel the columns; tag and character changes rebuild the rows.
 	public MutationInterest MutationInterest { get; } = new(
 	[
-		new MutationClause(EntityKinds.Timeline, ChangeAspects.Entity),
-		new MutationClause(EntityKinds.Tag | EntityKinds.TagType | EntityKinds.TagGroup, ChangeAspects.All),
-		new MutationClause(EntityKinds.Character | EntityKinds.CharacterGroup | EntityKinds.CharacterGroupOccupant, ChangeAspects.All),
+		new MutationClause(EntityKinds.Timeline, ChangeAspects.Everything),
+		new MutationClause(EntityKinds.Tag | EntityKinds.Library, ChangeAspects.Everything),
+		new MutationClause(EntityKinds.Trait | EntityKinds.Scene | EntityKinds.Annotation, ChangeAspects.Everything),
 	]);
 
 	// Rows for the view, rebuilt on load. Notify HasNoData so the empty state appears when a
@@ -164,7 +164,7 @@ public partial class EndingFortunePaneViewModel : ObservableObject, ICanvasPaneV
 		OutcomeMatrix<TagId> matrix = OutcomeMatrixCalculator.Calculate(
 			tags.Values.Select(tag => new OutcomeSeed<TagId>(tag.Id, tag.StoryStartValue)).ToArray(),
 			fortunesPerColumn,
-			anchorFirstDelta: true);
+			showNetChange: false);
 
 		ColumnTitles = timelines.Select(timeline => timeline.Title).ToArray();
 		Rows = matrix.Rows
@@ -237,7 +237,7 @@ public partial class EndingFortunePaneViewModel : ObservableObject, ICanvasPaneV
 				.Select(pair => new OutcomeSeed<(TagId From, TagId To)>(pair, seededStart.GetValueOrDefault(pair)))
 				.ToArray(),
 			fortunesPerColumn,
-			anchorFirstDelta: true);
+			showNetChange: false);
 
 		ColumnTitles = timelines.Select(timeline => timeline.Title).ToArray();
 		Rows = matrix.Rows

@@ -31,20 +31,20 @@ internal static class PresenceProjection
     internal static MutationInterest MutationInterest { get; } = new([
         new MutationClause(
             EntityKinds.Tag,
-            ChangeAspects.MasterData | ChangeAspects.Flags | ChangeAspects.Displayables | ChangeAspects.ClosedFrames
-                | ChangeAspects.Position | ChangeAspects.Endpoints | ChangeAspects.Offsets),
+            ChangeAspects.Metadata | ChangeAspects.Content | ChangeAspects.Structure
+                | ChangeAspects.Layout | ChangeAspects.Association),
         new MutationClause(
-            EntityKinds.Links,
-            ChangeAspects.MasterData | ChangeAspects.Flags | ChangeAspects.Displayables | ChangeAspects.ClosedFrames
-                | ChangeAspects.Geometry | ChangeAspects.Position | ChangeAspects.Endpoints | ChangeAspects.Offsets),
+            EntityKinds.Connection,
+            ChangeAspects.Metadata | ChangeAspects.Content | ChangeAspects.Structure
+                | ChangeAspects.Layout | ChangeAspects.Association),
         new MutationClause(
-            EntityKinds.Character,
-            ChangeAspects.MasterData | ChangeAspects.Flags | ChangeAspects.Displayables | ChangeAspects.ClosedFrames
-                | ChangeAspects.Geometry | ChangeAspects.Position | ChangeAspects.Endpoints | ChangeAspects.Offsets),
+            EntityKinds.Trait,
+            ChangeAspects.Metadata | ChangeAspects.Content | ChangeAspects.Structure
+                | ChangeAspects.Layout | ChangeAspects.Association),
         new MutationClause(
-            EntityKinds.SceneElements,
-            ChangeAspects.MasterData | ChangeAspects.Flags | ChangeAspects.Displayables | ChangeAspects.ClosedFrames
-                | ChangeAspects.Geometry | ChangeAspects.Position | ChangeAspects.Endpoints | ChangeAspects.Offsets)]);
+            EntityKinds.Scene | EntityKinds.Annotation,
+            ChangeAspects.Metadata | ChangeAspects.Content | ChangeAspects.Structure
+                | ChangeAspects.Layout | ChangeAspects.Association)]);
 
     /// <summary>
     /// Ranks the tag frequencies for the given type under a copy of the filter. The copy restricts

@@ -104,13 +104,13 @@ namespace Elvoro.AvaloniaUI.Analytics.ViewModels.SceneEdit
             // movement group, background note or scene area can alter what the open editor shows
             // or whether its scene still exists.
             var interest = new MutationInterest(
-                EntityKinds.Scene | EntityKinds.Field | EntityKinds.Tag
-                | EntityKinds.Movement | EntityKinds.MovementGroup
-                | EntityKinds.BackgroundNote | EntityKinds.SceneArea,
-                ChangeAspects.Added | ChangeAspects.Removed |
-                ChangeAspects.Renamed | ChangeAspects.Changed |
-                ChangeAspects.Moved | ChangeAspects.BodyChanged
-                | ChangeAspects.DataChanged | ChangeAspects.ScopeChanged);
+                EntityKinds.Scene | EntityKinds.Trait | EntityKinds.Tag
+                | EntityKinds.Map
+                | EntityKinds.BackgroundNote | EntityKinds.Annotation,
+                ChangeAspects.Lifecycle | ChangeAspects.Metadata |
+                ChangeAspects.Content | ChangeAspects.Structure |
+                ChangeAspects.Ordering | ChangeAspects.DraftText
+                | ChangeAspects.Association | ChangeAspects.Layout);
 
             _mutationSubscription = _mutationEvents.Subscribe(interest, _ => OnAfterMutation());
         }
@@ -156,7 +156,7 @@ namespace Elvoro.AvaloniaUI.Analytics.ViewModels.SceneEdit
             }
 
             return _peek.WindowFactory.CreateTagPeekWindow(
-                tagId, _library, _peek, owner, null, 0, 0, focus: true);
+                tagId, _library, _peek, owner, null, 0, 0, primary: true);
         }
 
         public bool IsOpen => Editor is not null;

@@ -74,15 +74,15 @@ public sealed partial class StatsOverviewPaneViewModel : ObservableObject, IAnal
     [
         // Scene added / changed / removed.
         new(EntityKinds.Scene,
-            ChangeAspects.Added | ChangeAspects.Updated | ChangeAspects.Removed),
+            ChangeAspects.Lifecycle | ChangeAspects.Content | ChangeAspects.DraftText),
 
         // Choice added / changed / removed.
         new(EntityKinds.Focus,
-            ChangeAspects.Added | ChangeAspects.Updated | ChangeAspects.Removed),
+            ChangeAspects.Lifecycle | ChangeAspects.Content | ChangeAspects.Metadata),
 
         // Timeline added / changed / removed.
-        new(EntityKinds.TimelineBranch,
-            ChangeAspects.Added | ChangeAspects.Updated | ChangeAspects.Removed),
+        new(EntityKinds.Timeline,
+            ChangeAspects.Lifecycle | ChangeAspects.Content | ChangeAspects.Metadata),
     ]);
 
     [ObservableProperty]

@@ -67,7 +67,7 @@ internal static class ArcShiftDetail
         }
 
         DevelopmentShift beat = beats[index];
-        IReadOnlyList<SceneId> ordered = service.OrderedSceneIds(filter);
+        IReadOnlyList<SceneId> ordered = service.OrderedSceneIds(filter).Select(id => new SceneId(id)).ToArray();
         // SceneIndex is a position in the filtered, ordered list, so a shift recorded under a
         // different filter can point past its end; that case yields null, not an exception.
         if (beat.SceneIndex < 0 || beat.SceneIndex >= ordered.Count)

@@ -30,9 +30,9 @@ public partial class FortunePaneViewModel : ChartPaneViewModelBase
     private static Avalonia.Media.Color FallbackMarkerColor => AnalyticsPalette.Neutral();
 
     public override MutationInterest MutationInterest { get; } = new([
-        new MutationClause(EntityKinds.Scene, ChangeAspects.AllKnown),
-        new MutationClause(EntityKinds.BeatSceneMapping | EntityKinds.Beat, ChangeAspects.AllKnown),
-        new MutationClause(EntityKinds.Marker, ChangeAspects.AllKnown),
+        new MutationClause(EntityKinds.Scene, ChangeAspects.Everything),
+        new MutationClause(EntityKinds.Annotation | EntityKinds.StoryEvent, ChangeAspects.Everything),
+        new MutationClause(EntityKinds.Marker, ChangeAspects.Everything),
     ]);
 
     private readonly System.Func<IReadOnlyList<DevelopmentShift>, int, IReadOnlyList<XAxisSpan>> _buildXAxisGroupsForBeats;

@@ -40,18 +40,16 @@ public partial class RelationshipPaneViewModel : ChartPaneViewModelBase
     [
         new Elvoro.Core.CommandCore.Invalidation.MutationClause(
             Elvoro.Core.CommandCore.Invalidation.EntityKinds.Timeline,
-            Elvoro.Core.CommandCore.Invalidation.ChangeAspects.EntityAdded
-                | Elvoro.Core.CommandCore.Invalidation.ChangeAspects.EntityRemoved
-                | Elvoro.Core.CommandCore.Invalidation.ChangeAspects.EntityRenamed
-                | Elvoro.Core.CommandCore.Invalidation.ChangeAspects.EntityRecoloured
-                | Elvoro.Core.CommandCore.Invalidation.ChangeAspects.EntityReordered
-                | Elvoro.Core.CommandCore.Invalidation.ChangeAspects.TimelineSceneMembershipChanged),
+            Elvoro.Core.CommandCore.Invalidation.ChangeAspects.Lifecycle
+                | Elvoro.Core.CommandCore.Invalidation.ChangeAspects.Metadata
+                | Elvoro.Core.CommandCore.Invalidation.ChangeAspects.Ordering
+                | Elvoro.Core.CommandCore.Invalidation.ChangeAspects.Association),
         new Elvoro.Core.CommandCore.Invalidation.MutationClause(
             Elvoro.Core.CommandCore.Invalidation.EntityKinds.Scene | Elvoro.Core.CommandCore.Invalidation.EntityKinds.Tag | Elvoro.Core.CommandCore.Invalidation.EntityKinds.Marker,
-            Elvoro.Core.CommandCore.Invalidation.ChangeAspects.Tier2All),
+            Elvoro.Core.CommandCore.Invalidation.ChangeAspects.Everything),
         new Elvoro.Core.CommandCore.Invalidation.MutationClause(
-            Elvoro.Core.CommandCore.Invalidation.EntityKinds.Setting,
-            Elvoro.Core.CommandCore.Invalidation.ChangeAspects.Tier2All)
+            Elvoro.Core.CommandCore.Invalidation.EntityKinds.Project,
+            Elvoro.Core.CommandCore.Invalidation.ChangeAspects.Everything)
     ]);
     private IReadOnlyList<RelationshipSeries> _relationshipSeries = Array.Empty<RelationshipSeries>();
     private readonly Func<IReadOnlyList<DevelopmentShift>?, int, IReadOnlyList<XAxisSpan>?> _buildXAxisGroupsForBeats;

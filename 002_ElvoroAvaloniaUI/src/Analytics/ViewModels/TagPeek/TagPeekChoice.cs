@@ -42,7 +42,7 @@ public sealed record TagPeekChoice(BaseTag Tag) : IIdentifiedPickerEntity
 
    string? IPickerEntity.IconGlyph => TagIconLadder.Glyph(Tag);
 
-   PhosphorWeight? IPickerEntity.IconWeight => TagIconLadder.Weight(Tag);
+   PhosphorWeight IPickerEntity.IconWeight => TagIconLadder.Weight(Tag);
 
    /// <summary>
    /// Only a glyph authored on the tag itself gets a colour, so a type-level fallback glyph gets

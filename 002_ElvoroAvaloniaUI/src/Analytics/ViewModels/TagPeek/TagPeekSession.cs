@@ -61,12 +61,12 @@ public sealed partial class TagPeekSession : ObservableObject, IDisposable, ISto
         // dismiss it.
         _mutationSubscription = mutationEvents.Subscribe(
             new MutationInterest(
-                EntityKinds.Tag | EntityKinds.TagCategory | EntityKinds.TagGroup
-                | EntityKinds.BackgroundNote | EntityKinds.BackgroundNoteCategory,
-                ChangeAspects.All),
+                EntityKinds.Tag | EntityKinds.Trait | EntityKinds.Library
+                | EntityKinds.BackgroundNote,
+                ChangeAspects.Everything),
             changes => OnAfterMutation(refresh: !changes.Clauses.Any(clause =>
-                (clause.Entities & (EntityKinds.TagArticle | EntityKinds.TagAttribute | EntityKinds.TagRelation
-                    | EntityKinds.BackgroundNoteText)) != 0)));
+                (clause.Entities & (EntityKinds.Tag | EntityKinds.Trait | EntityKinds.BackgroundNote)) != 0
+                    && clause.Aspects == ChangeAspects.DraftText)));
     }
 
     /// <summary>
@@ -94,6 +94,9 @@ public sealed partial class TagPeekSession : ObservableObject, IDisposable, ISto
     public bool IsTagPeekOpen => CurrentTarget is { Kind: ReferencePeekTargetKind.Tag };
 
     public bool IsNotePeekOpen => CurrentTarget is { Kind: ReferencePeekTargetKind.Note };
+
+    /// <summary>True while the peek shows any reference, tag or note.</summary>
+    public bool IsReferencePeekOpen => CurrentTarget is not null;
 
     /// <summary>The peek's displayed name -- whichever reference the target selects.</summary>
     public string ReferenceTitle => OpenTagPeek?.Name ?? OpenNotePeek?.Title ?? string.Empty;
@@ -343,8 +346,8 @@ public sealed partial class TagPeekSession : ObservableObject, IDisposable, ISto
                 DismissTagPeek();
                 return;
             }
-            // refresh is false when the change touched only article, attribute, relation or
-            // note-text data. In that case the open view is left as it is.
+            // refresh is false when the change only edited tag or note text. In that case the
+            // open view is left as it is.
             if (refresh)
             {
                 OpenNotePeek?.Refresh();

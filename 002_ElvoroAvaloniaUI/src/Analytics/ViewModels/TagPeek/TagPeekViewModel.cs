@@ -3,11 +3,8 @@ using AvaloniaEdit.Document;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Elvoro.Core.Ids;
 using Elvoro.AvaloniaUI.Library.ViewModels.Editing.Tag;
-using Elvoro.AvaloniaUI.Media.Imaging.Avalonia;
 using Elvoro.AvaloniaUI.Shared.Media;
 using Elvoro.AvaloniaUI.Shared.Media.Phosphor;
-using Elvoro.AvaloniaUI.Shared.Services;
-using Elvoro.AppDomain.Analytics.Analyzers;
 using Elvoro.AppDomain.GlobalSupport.Structures;
 using Elvoro.AppDomain.Library;
 using Elvoro.AppDomain.Library.Reading;
@@ -16,12 +13,10 @@ using Elvoro.AppDomain.Library.Tags.Defaults;
 using Elvoro.AppDomain.Map;
 using Elvoro.AppDomain.Project;
 using Elvoro.AppDomain.Workspace.Items.Scenes.Data;
-using Elvoro.AppDomain.Workspace.Items.Scenes.ValueObjects;
 using Elvoro.AvaloniaUI.Analytics.Controls.Threads;
 using Elvoro.AvaloniaUI.TagReading;
 using Elvoro.Rendering.Media.Phosphor;
 using Elvoro.VisualCore.Library;
-using Elvoro.VisualCore.Reading;
 using Elvoro.VisualCore.Text;
 using TagRegistry = Elvoro.AppDomain.Library.Tags.TagManager.TagRegistry;
 
@@ -61,7 +56,7 @@ public class TagPeekViewModel : ObservableObject, ITagReadPresentation
         ColorHex = previewColorHex ?? facts.ColorHex;
         ProfileImage = tag.Profile;
         ProfileGlyph = tag.ProfileGlyph;
-        ProfileWeight = PhosphorGlyphs.ParseWeight(tag.ProfileWeight);
+        ProfileWeight = Elvoro.AvaloniaUI.Shared.Media.Phosphor.PhosphorGlyphs.ParseWeight(tag.ProfileWeight);
         // Without its own profile colour, the profile icon takes the tag's colour, after any
         // preview colour has been applied.
         ProfileColorHex = tag.ProfileColorHex ?? ColorHex;
@@ -82,7 +77,7 @@ public class TagPeekViewModel : ObservableObject, ITagReadPresentation
         ResolveAnnotationPreview = registry is null
             ? static (_, _) => null
             : (id, _) => id is { } guid
-                ? Elvoro.AppDomain.Library.Reading.AnnotationHoverPreviewResolver.Resolve(registry, null, new TagId(guid))
+                ? Elvoro.AppDomain.Library.Reading.AnnotationHoverPreviewResolver.Resolve(registry, null, new TagId(guid), null)
                 : null;
         // Each link looks up its live tag four times for icon data; a tag missing from the
         // registry gets null images, null glyph and colour, and the Regular weight.

@@ -51,12 +51,12 @@ public partial class MetricPaneViewModel : ChartPaneViewModelBase
     public override MutationInterest MutationInterest { get; } = new(new[]
     {
         // Scene metric values and timeline spines are derived from scene presence.
-        new MutationClause(EntityKinds.Scene | EntityKinds.SceneTag | EntityKinds.Timeline
-            | EntityKinds.TimelineSpine, ChangeAspects.Data | ChangeAspects.Relations),
+        new MutationClause(EntityKinds.Scene | EntityKinds.Tag | EntityKinds.Timeline,
+            ChangeAspects.Content | ChangeAspects.Association),
         // Scene catalogue, filters, marker prominence, and metric labels can alter the chart.
-        new MutationClause(EntityKinds.Catalogue, ChangeAspects.All),
+        new MutationClause(EntityKinds.Scene | EntityKinds.Marker | EntityKinds.Metric, ChangeAspects.Everything),
         // Optional inspector projection.
-        new MutationClause(EntityKinds.Library, ChangeAspects.All),
+        new MutationClause(EntityKinds.Library, ChangeAspects.Everything),
     });
 
     [ObservableProperty] private string _metricCoverageText = string.Empty;
@@ -398,7 +398,7 @@ public partial class MetricPaneViewModel : ChartPaneViewModelBase
             .Select((point, index) => (point.SceneId, index))
             .Where(item => series[item.index].Value.HasValue)
             .ToDictionary(item => item.SceneId, item => item.index);
-        var overlays = new List<MarkerOverlay>(diagnostics.Count);
+        var overlays = new List<MarkerOverlay>(diagnostics.Length);
         foreach (var diagnostic in diagnostics)
         {
             if (!visibleMarkerIds.Contains(diagnostic.Marker.MarkerId)) continue;

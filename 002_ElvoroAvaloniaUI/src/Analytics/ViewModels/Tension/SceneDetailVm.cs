@@ -1,7 +1,6 @@
 using System;
 using Elvoro.AvaloniaUI.Analytics.ViewModels.Coverage;
 using Elvoro.Core.Ids;
-using Elvoro.Rendering.Analytics.Tension;
 
 namespace Elvoro.AvaloniaUI.Analytics.ViewModels.Tension;
 

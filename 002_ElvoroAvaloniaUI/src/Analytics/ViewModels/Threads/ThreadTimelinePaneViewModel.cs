@@ -45,9 +45,9 @@ public partial class ThreadTimelinePaneViewModel : ChartPaneViewModelBase
 	public ObservableCollection<MarkerChoice> MarkerFilterChoices { get; } = new();
 
 	public override MutationInterest MutationInterest { get; } = new([
-		new MutationClause(EntityKinds.Scene, ChangeAspects.Any),
-		new MutationClause(EntityKinds.Tag | EntityKinds.Marker, ChangeAspects.Any),
-		new MutationClause(EntityKinds.Character | EntityKinds.Location, ChangeAspects.Any)
+		new MutationClause(EntityKinds.Scene, ChangeAspects.Everything),
+		new MutationClause(EntityKinds.Tag | EntityKinds.Marker, ChangeAspects.Everything),
+		new MutationClause(EntityKinds.Trait | EntityKinds.Map, ChangeAspects.Everything)
 	]);
 	private static Color FallbackMarkerColor => AnalyticsPalette.Neutral();
 
@@ -110,7 +110,7 @@ public partial class ThreadTimelinePaneViewModel : ChartPaneViewModelBase
 			.ToList();
 		// A thread counts as available only if it has at least one reveal appearance under the
 		// current filter.
-		var revealableByTag = availableThreads.ToDictionary(tag => tag.Id, tag => Service.TagRevealCadence(tag.Id, filter).Count > 0);
+		var revealableByTag = availableThreads.ToDictionary(tag => tag.Id, tag => Service.TagRevealCadence(tag.Id, filter).Length > 0);
 		var availableThreadIds = revealableByTag.Where(pair => pair.Value).Select(pair => pair.Key).ToHashSet();
 		ThreadItemAvailability = entity => entity is ThreadGraphChoice choice && availableThreadIds.Contains(choice.Tag.Id);
 
@@ -180,7 +180,7 @@ public partial class ThreadTimelinePaneViewModel : ChartPaneViewModelBase
 		var rows = new List<ThreadLaneSpec>(selectedTags.Count);
 		var laneTagIds = new List<TagId>(selectedTags.Count);
 		var points = new List<ThreadTimelinePointVm>();
-		var sceneIds = Service.OrderedSceneIds(filter);
+		IReadOnlyList<SceneId> sceneIds = Service.OrderedSceneIds(filter).Select(id => new SceneId(id)).ToArray();
 		for (int rowIndex = 0; rowIndex < selectedTags.Count; rowIndex++)
 		{
 			var tag = selectedTags[rowIndex];
@@ -219,7 +219,7 @@ public partial class ThreadTimelinePaneViewModel : ChartPaneViewModelBase
 	/// Only the marker overlays are rebuilt here, so that their colours follow the theme without
 	/// rebuilding the lanes.
 	/// </summary>
-	internal void RefreshThemeColors() => BuildThreadMarkerOverlays(Service.OrderedSceneIds(CurrentFilter), CurrentFilter);
+	internal void RefreshThemeColors() => BuildThreadMarkerOverlays(Service.OrderedSceneIds(CurrentFilter).Select(id => new SceneId(id)).ToArray(), CurrentFilter);
 
 	private void BuildThreadMarkerOverlays(IReadOnlyList<SceneId> sceneIds, AnalysisFilter filter)
 	{
@@ -258,7 +258,7 @@ public partial class ThreadTimelinePaneViewModel : ChartPaneViewModelBase
 	private void OnMarkerFilterChanged()
 	{
 		if (Initialized)
-			BuildThreadMarkerOverlays(Service.OrderedSceneIds(CurrentFilter), CurrentFilter);
+			BuildThreadMarkerOverlays(Service.OrderedSceneIds(CurrentFilter).Select(id => new SceneId(id)).ToArray(), CurrentFilter);
 	}
 
 	private void BuildThreadOverlay(IReadOnlyList<BaseTag> selectedTags, AnalysisFilter filter)
@@ -312,13 +312,13 @@ public partial class ThreadTimelinePaneViewModel : ChartPaneViewModelBase
 	}
 
 	/// <summary>
-	/// Any input layer other than Project or Personal throws instead of mapping to a default
+	/// Any input layer other than Plan or Draft throws instead of mapping to a default
 	/// source.
 	/// </summary>
 	private static ThreadEventSource DesktopSource(AnalyticsInputLayer layer) => layer switch
 	{
-		AnalyticsInputLayer.Project => ThreadEventSource.Project,
-		AnalyticsInputLayer.Personal => ThreadEventSource.UserOverlay,
+		AnalyticsInputLayer.Plan => ThreadEventSource.Plan,
+		AnalyticsInputLayer.Draft => ThreadEventSource.Manuscript,
 		_ => throw new ArgumentOutOfRangeException(nameof(layer), layer, "Unhandled AnalyticsInputLayer value.")
 	};
 
@@ -374,7 +374,7 @@ public partial class ThreadTimelinePaneViewModel : ChartPaneViewModelBase
 		var beats = point.BeatRoles;
 		int i = 0;
 		// Consecutive beats with the same role fold into one row with a count. If their sources
-		// differ, the row's badge becomes Shared. Example: three Project beats with roles A, A, B
+		// differ, the row's badge becomes Both. Example: three Plan beats with roles A, A, B
 		// give two rows: A with count 2, then B with count 1.
 		while (i < beats.Count)
 		{
@@ -387,7 +387,7 @@ public partial class ThreadTimelinePaneViewModel : ChartPaneViewModelBase
 			while (i < beats.Count && beats[i].Role == role)
 			{
 				if (beats[i].Source != combinedSource)
-					combinedSource = ThreadEventSource.Shared;
+					combinedSource = ThreadEventSource.Both;
 				count++;
 				i++;
 			}
@@ -398,7 +398,7 @@ public partial class ThreadTimelinePaneViewModel : ChartPaneViewModelBase
 				ThreadRoleVisuals.SourceBadgeLabel(combinedSource),
 				beatTitle,
 				count,
-				source == ThreadEventSource.UserOverlay));
+				source == ThreadEventSource.Manuscript));
 		}
 		return rows;
 	}

@@ -10,12 +10,10 @@ using Elvoro.AppDomain.Library.Tags;
 using Elvoro.AppDomain.Library.Tags.TagManager;
 using Elvoro.AppDomain.Outcomes;
 using Elvoro.AppDomain.Analysis;
-using Elvoro.AppDomain.Narratives;
 using Elvoro.AvaloniaUI.Analytics.Views.Timelines;
 using Elvoro.AvaloniaUI.Analytics.Canvas;
 using Elvoro.AvaloniaUI.Canvas;
 using Elvoro.AvaloniaUI.Mvvm;
-using Elvoro.Core.Layout.DirectionalNavigation;
 using Elvoro.VisualCore.Analytics.Timelines;
 
 namespace Elvoro.AvaloniaUI.Analytics.ViewModels.Timelines;
@@ -42,8 +40,8 @@ public sealed partial class ConsequenceChainPaneViewModel : ObservableObject, IA
 
     public MutationInterest MutationInterest { get; } = new(new MutationClause[]
     {
-        new MutationClause(EntityKinds.Narrative, ChangeAspects.All),
-        new MutationClause(EntityKinds.SpatialTopology | EntityKinds.DefinitionLibrary | EntityKinds.AnalysisFilter, ChangeAspects.All)
+        new MutationClause(EntityKinds.Scene | EntityKinds.Focus | EntityKinds.Connection | EntityKinds.Timeline | EntityKinds.StoryEvent, ChangeAspects.Everything),
+        new MutationClause(EntityKinds.Map | EntityKinds.Library | EntityKinds.Tag | EntityKinds.Project, ChangeAspects.Everything)
     });
     [ObservableProperty]
     private ConsequenceChainNodeVm? _focusedNode;

@@ -6,7 +6,6 @@ using Elvoro.AppDomain.Analysis.Results.Metrics;
 using Elvoro.AppDomain.Settings;
 using Elvoro.AvaloniaUI.Analytics.Canvas.Composition.Messages;
 using Elvoro.AvaloniaUI.Analytics.ViewModels.Choices;
-using Elvoro.AvaloniaUI.Analytics.ViewModels.Scaffold;
 using Elvoro.AvaloniaUI.Canvas;
 using Elvoro.AvaloniaUI.Mvvm;
 using Elvoro.Core.CommandCore.Invalidation;
@@ -24,7 +23,7 @@ namespace Elvoro.AvaloniaUI.Analytics.ViewModels.Timelines;
 /// (second scene told first, or jump cuts) reads as a bent line; one told chronologically reads exactly
 /// straight. Scene crossings only for now.
 /// </summary>
-public sealed partial class NonlinearOrderPaneViewModel : ObservableObject, IAnalyticsPane
+public sealed partial class NonlinearOrderPaneViewModel : ObservableObject, IAnalyticsPane, ICanvasPaneViewModel
 {
     private readonly Action<SceneId> _openScene;
     private readonly AnalysisService _service;
@@ -45,8 +44,8 @@ public sealed partial class NonlinearOrderPaneViewModel : ObservableObject, IAna
     /// </summary>
     public MutationInterest MutationInterest { get; } = new(new[]
     {
-        new MutationClause(EntityKinds.Core, ChangeAspects.SceneIdentity | ChangeAspects.SceneContent),
-        new MutationClause(EntityKinds.Chronology, ChangeAspects.StoryTimePosition | ChangeAspects.ChronologicalPosition)
+        new MutationClause(EntityKinds.Scene, ChangeAspects.Metadata | ChangeAspects.Content | ChangeAspects.Lifecycle),
+        new MutationClause(EntityKinds.Timeline | EntityKinds.Workspace, ChangeAspects.Ordering | ChangeAspects.Layout)
     });
 
     /// <summary>
@@ -173,7 +172,7 @@ public sealed partial class NonlinearOrderPaneViewModel : ObservableObject, IAna
         var defaults = _settings.Current.StoryAxisLayerNames;
         // Each row gets ApplyAxisLayerSelection as its callback, so toggling a checkbox re-filters
         // the visible groups straight away.
-        AxisLayerChoiceFactory.Sync(AxisLayerChoices, maxDepth, SceneAxis.Narrative, defaults, ApplyAxisLayerSelection);
+        AxisLayerChoiceFactory.Sync(AxisLayerChoices, maxDepth, SceneAxis.Discourse, defaults, ApplyAxisLayerSelection);
         // Applied once after syncing so the visible groups match the rows even when no row's check
         // state changed.
         ApplyAxisLayerSelection();

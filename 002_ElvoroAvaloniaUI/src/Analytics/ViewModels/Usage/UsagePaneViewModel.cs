@@ -44,7 +44,7 @@ public sealed partial class UsagePaneViewModel : ObservableObject, IAnalyticsPan
     public bool RefreshOnActivation => true;
 
     /// <inheritdoc />
-    public MutationInterest MutationInterest { get; } = new MutationInterest(EntityKinds.Project, ChangeAspects.All);
+    public MutationInterest MutationInterest { get; } = new MutationInterest(EntityKinds.Project, ChangeAspects.Everything);
 
     public ObservableCollection<UsageDayCellVm> Days { get; } = new();
 
@@ -285,7 +285,7 @@ public sealed partial class UsagePaneViewModel : ObservableObject, IAnalyticsPan
                 : 0;
 
             // Future cells get a null action: un-clickable.
-            cells.Add(new UsageDayCellVm(date, entry, warningDeltas.TryGetValue(date, out int warnDelta) ? warnDelta : null, wordCountDeltas.TryGetValue(date, out int wordDelta) ? wordDelta : null, isToday: date == today, isSelected: _selectedDate == date, barFraction: fraction, pickAction: date > today ? null : SelectDay));
+            cells.Add(new UsageDayCellVm(date, entry, warningDeltas.TryGetValue(date, out int warnDelta) ? warnDelta : null, wordCountDeltas.TryGetValue(date, out int wordDelta) ? wordDelta : null, isToday: date == today, isSelected: _selectedDate == date, intensity: fraction, select: date > today ? null : SelectDay));
         }
 
         // Synced in place so the bound collection is reused across refreshes.
@@ -414,9 +414,9 @@ public sealed partial class UsagePaneViewModel : ObservableObject, IAnalyticsPan
                 _pickerYear,
                 month,
                 format.GetAbbreviatedMonthName(month),
-                IsWithinTrackedSpan: candidate >= startMonth && candidate <= currentMonth,
-                IsShownMonth: candidate.Year == _monthAnchor.Year && candidate.Month == _monthAnchor.Month,
-                pickAction: JumpToMonth));
+                isEnabled: candidate >= startMonth && candidate <= currentMonth,
+                isCurrent: candidate.Year == _monthAnchor.Year && candidate.Month == _monthAnchor.Month,
+                select: JumpToMonth));
         }
         Months.SyncInPlace(cells);
     }

@@ -20,9 +20,9 @@ namespace Elvoro.AvaloniaUI.Analytics.Views.Arcs;
 public partial class FortuneArcPane : LineAreaChartPaneControl<FortunePaneViewModel>
 {
     /// <summary>
-    /// The minimap's Y is inverted for this pane.
+    /// An interactive pane: hover and pins follow the pointer.
     /// </summary>
-    public FortuneArcPane() : base(invertMinimapY: true) { InitializeComponent(); BuildLayers(); }
+    public FortuneArcPane() : base(interactive: true) { InitializeComponent(); BuildLayers(); }
 
     /// <summary>
     /// Only these properties force a batch rebuild; marker rules, scene grouping and x-stretch all

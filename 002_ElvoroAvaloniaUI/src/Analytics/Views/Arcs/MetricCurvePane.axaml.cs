@@ -12,7 +12,6 @@ using Elvoro.AvaloniaUI.Analytics.Canvas.Composition.Messages;
 using Elvoro.AvaloniaUI.Analytics.Canvas.Composition.Support;
 using Elvoro.AvaloniaUI.Analytics.ViewModels.Tension;
 using Elvoro.AvaloniaUI.Canvas;
-using Elvoro.AvaloniaUI.Canvas.Nodes;
 using Elvoro.VisualCore.Color;
 using Elvoro.VisualCore.Geometry;
 
@@ -27,7 +26,7 @@ public partial class MetricCurvePane : LineAreaChartPaneControl<MetricPaneViewMo
     protected override IReadOnlySet<int> KeyboardSelectionSkipIndices => _keyboardSelectionSkipIndices;
     private readonly HashSet<int> _keyboardSelectionSkipIndices = new();
 
-    public MetricCurvePane() : base(designTime: true)
+    public MetricCurvePane() : base(interactive: true)
     {
         InitializeComponent();
         BuildLayers();
@@ -139,7 +138,7 @@ public partial class MetricCurvePane : LineAreaChartPaneControl<MetricPaneViewMo
         if (Camera is null) return;
         var p = Layout.WorldPlotRect;
         // Fits the whole plot rectangle in view, using a margin fraction of 0.85.
-        Camera.AnimateToBounds(new Avalonia.Rect(p.Left, p.Top, p.Width, p.Height), marginFraction: 0.85);
+        Camera.AnimateToBounds(new Avalonia.Rect(p.Left, p.Top, p.Width, p.Height), fillFraction: 0.85);
     }
 
 }

@@ -22,7 +22,7 @@ public partial class RelationshipPane : LineAreaChartPaneControl<RelationshipPan
     // InitializeComponent is emitted by the Avalonia name generator from the
     // x:Name="Frame" / x:Name="RootCanvas" declarations.
 
-    public RelationshipPane() : base(explicitComposition: true)
+    public RelationshipPane() : base(interactive: true)
     {
         InitializeComponent();
         BuildLayers();

@@ -24,7 +24,7 @@ public partial class DetailsView : UserControl
         headerRow.Classes.Add("coverage-row");
         // The header row takes its accessible name from the same Title the text shows, so screen
         // readers announce the title instead of the raw content.
-        headerRow.Bind(AutomationProperties.NameProperty, new Binding("Title"));
+        headerRow.Bind(AutomationProperties.NameProperty, new Binding("Label"));
 
         var headerGrid = new Grid();
         headerRow.Child = headerGrid;
@@ -41,7 +41,7 @@ public partial class DetailsView : UserControl
         var icon = new PhosphorIcon();
         headerGrid.Children.Add(icon);
         Grid.SetColumn(icon, 0);
-        icon.Bind(PhosphorIcon.IconProperty, new Binding("Icon"));
+        icon.Bind(PhosphorIcon.IconProperty, new Binding("IconKind"));
         icon.VerticalAlignment = VerticalAlignment.Top;
         // The icon is top-aligned with a 2-unit nudge so it stays level with the first line when
         // the title wraps.
@@ -50,7 +50,7 @@ public partial class DetailsView : UserControl
         var titleText = new TextBlock();
         headerGrid.Children.Add(titleText);
         Grid.SetColumn(titleText, 1);
-        titleText.Bind(TextBlock.TextProperty, new Binding("Title"));
+        titleText.Bind(TextBlock.TextProperty, new Binding("Label"));
         titleText.Classes.Add("header-section");
         titleText.Classes.Add("coverage-important");
         titleText.TextWrapping = TextWrapping.Wrap;
@@ -65,19 +65,19 @@ public partial class DetailsView : UserControl
 
         var metaText = new TextBlock();
         contentPanel.Children.Add(metaText);
-        metaText.Bind(TextBlock.TextProperty, new Binding("Meta"));
+        metaText.Bind(TextBlock.TextProperty, new Binding("SeverityLabel"));
         metaText.Classes.Add("meta");
         metaText.TextWrapping = TextWrapping.Wrap;
 
         var docsText = new TextBlock();
         contentPanel.Children.Add(docsText);
-        docsText.Bind(TextBlock.TextProperty, new Binding("Docs"));
+        docsText.Bind(TextBlock.TextProperty, new Binding("Trigger"));
         docsText.Classes.Add("body");
         docsText.TextWrapping = TextWrapping.Wrap;
 
         var suppressedText = new TextBlock();
         contentPanel.Children.Add(suppressedText);
-        suppressedText.Bind(TextBlock.TextProperty, new Binding("Suppressed"));
+        suppressedText.Bind(TextBlock.TextProperty, new Binding("DestinationText"));
         suppressedText.Classes.Add("meta");
         suppressedText.TextWrapping = TextWrapping.Wrap;
 

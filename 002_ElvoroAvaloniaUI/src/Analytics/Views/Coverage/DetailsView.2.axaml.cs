@@ -9,6 +9,7 @@ namespace Elvoro.AvaloniaUI.Analytics.Views.Coverage
     using global::Avalonia.Controls.Templates;
     using global::Avalonia.Data;
     using global::Avalonia.Input;
+    using global::Avalonia.Input;
     using global::Avalonia.Layout;
     using global::Avalonia.Media;
     using global::Elvoro.AvaloniaUI.Analytics.ViewModels.Coverage.Rows;
@@ -36,7 +37,7 @@ namespace Elvoro.AvaloniaUI.Analytics.Views.Coverage
                 row.Classes.Add("coverage-row");
                 // Gives the row the same Name text as its visible pill, so assistive tools
                 // announce each row by its annotation name.
-                row.Bind(AutomationProperties.NameProperty, new Binding("Name"));
+                row.Bind(AutomationProperties.NameProperty, new Binding("KindLabel"));
 
                 // The Auto column sizes to the widest tag pill; the star column takes the rest, so
                 // body text wraps instead of widening the row.
@@ -64,7 +65,7 @@ namespace Elvoro.AvaloniaUI.Analytics.Views.Coverage
                 var namePill = new Border();
                 namePill.Classes.Add("pill");
                 var nameText = new TextBlock();
-                nameText.Bind(TextBlock.TextProperty, new Binding("Name"));
+                nameText.Bind(TextBlock.TextProperty, new Binding("KindLabel"));
                 namePill.Child = nameText;
                 tags.Children.Add(namePill);
 
@@ -85,7 +86,7 @@ namespace Elvoro.AvaloniaUI.Analytics.Views.Coverage
                     TextWrapping = TextWrapping.Wrap,
                     TextTrimming = TextTrimming.CharacterEllipsis
                 };
-                bodyText.Bind(TextBlock.TextProperty, new Binding("Text"));
+                bodyText.Bind(TextBlock.TextProperty, new Binding("Body"));
                 bodyText.Classes.Add("body-primary");
                 // Both the body and the excerpt take their line limit from
                 // CoverageExcerptMaxLines; trimming with an ellipsis applies only once wrapping
@@ -98,10 +99,10 @@ namespace Elvoro.AvaloniaUI.Analytics.Views.Coverage
                     TextWrapping = TextWrapping.Wrap,
                     TextTrimming = TextTrimming.CharacterEllipsis
                 };
-                excerptText.Bind(TextBlock.TextProperty, new Binding("Excerpt"));
+                excerptText.Bind(TextBlock.TextProperty, new Binding("AnchorExcerpt"));
                 // The excerpt is hidden when HasExcerpt is false, leaving the body as the only
                 // text in the column.
-                excerptText.Bind(Visual.IsVisibleProperty, new Binding("HasExcerpt"));
+                excerptText.Bind(Visual.IsVisibleProperty, new Binding("HasAnchorExcerpt"));
                 excerptText.Classes.Add("meta");
                 excerptText.Classes.Add("prose-excerpt");
                 excerptText.Bind(TextBlock.MaxLinesProperty, excerptText.GetResourceObservable("CoverageExcerptMaxLines"));
@@ -118,9 +119,9 @@ namespace Elvoro.AvaloniaUI.Analytics.Views.Coverage
             {
                 var chip = new Button();
                 chip.Classes.Add("chip-button");
-                chip.BindClass("selected", new Binding("IsSelected"), null);
-                chip.Bind(Button.CommandProperty, new Binding("SelectCommand"));
-                chip.Bind(Visual.IsVisibleProperty, new Binding("IsAvailable"));
+                chip.BindClass("selected", new Binding("IsActive"), null);
+                chip.Bind(Button.CommandProperty, new Binding("ActivateCommand"));
+                chip.Bind(Visual.IsVisibleProperty, new Binding("IsVisible"));
 
                 var content = new StackPanel
                 {

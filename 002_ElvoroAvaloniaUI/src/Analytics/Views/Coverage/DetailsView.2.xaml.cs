@@ -37,7 +37,7 @@ namespace Elvoro.AvaloniaUI.Analytics.Views.Coverage
                 Margin = new Thickness(0, 2, 0, 0),
             };
             Grid.SetColumn(icon, 0);
-            icon.Bind(PhosphorIcon.IconProperty, new Binding("Icon"));
+            icon.Bind(PhosphorIcon.IconProperty, new Binding("Glyph"));
             icon.Bind(PhosphorIcon.ForegroundProperty, new Binding("IconBrush"));
             grid.Children.Add(icon);
 
@@ -61,7 +61,7 @@ namespace Elvoro.AvaloniaUI.Analytics.Views.Coverage
             {
                 TextWrapping = TextWrapping.Wrap,
             };
-            body.Bind(TextBlock.TextProperty, new Binding("Body"));
+            body.Bind(TextBlock.TextProperty, new Binding("Explanation"));
             body.Classes.Add("body");
             container.Children.Add(body);
 
@@ -69,7 +69,7 @@ namespace Elvoro.AvaloniaUI.Analytics.Views.Coverage
             {
                 TextWrapping = TextWrapping.Wrap,
             };
-            meta.Bind(TextBlock.TextProperty, new Binding("Meta"));
+            meta.Bind(TextBlock.TextProperty, new Binding("ShownWhenText"));
             meta.Classes.Add("meta");
             // Hidden when HasMeta is false, so an empty note takes no space and the StackPanel
             // adds no spacing gap for it.

@@ -23,8 +23,6 @@ public partial class DetailsView : UserControl
         /// </summary>
         public static object Build_4(IServiceProvider param)
         {
-            var context = CreateContext(param);
-
             var grid = new Grid
             {
                 ColumnDefinitions =
@@ -52,13 +50,13 @@ public partial class DetailsView : UserControl
 
             var icon = new PhosphorIcon();
             header.Children.Add(icon);
-            icon.Bind(PhosphorIcon.IconProperty, new Binding("Icon"));
-            icon.Bind(PhosphorIcon.ForegroundProperty, new Binding("Brush"));
+            icon.Bind(PhosphorIcon.IconProperty, new Binding("IconKind"));
+            icon.Bind(PhosphorIcon.ForegroundProperty, new Binding("IconBrush"));
             icon.VerticalAlignment = VerticalAlignment.Center;
 
             var title = new TextBlock();
             header.Children.Add(title);
-            title.Bind(TextBlock.TextProperty, new Binding("Title"));
+            title.Bind(TextBlock.TextProperty, new Binding("Label"));
             title.Classes.Add("header-section");
             title.VerticalAlignment = VerticalAlignment.Center;
 
@@ -67,7 +65,7 @@ public partial class DetailsView : UserControl
             badge.Classes.Add("badge");
             var badgeText = new TextBlock();
             badge.Child = badgeText;
-            badgeText.Bind(TextBlock.TextProperty, new Binding("Badge"));
+            badgeText.Bind(TextBlock.TextProperty, new Binding("Count"));
 
             var body = new StackPanel
             {
@@ -78,28 +76,24 @@ public partial class DetailsView : UserControl
 
             var text = new TextBlock();
             body.Children.Add(text);
-            text.Bind(TextBlock.TextProperty, new Binding("Context"));
+            text.Bind(TextBlock.TextProperty, new Binding("Explanation"));
             text.Classes.Add("body");
-            // The inset is applied only when the resource resolves to a Thickness; otherwise the
-            // text keeps its default margin instead of failing.
-            if (new StaticResourceExtension("CoverageRowTextInset").ProvideValue(context) is Thickness inset)
-            {
-                text.Margin = inset;
-            }
+            // The inset follows the resource; without it the text keeps its default margin.
+            text.Bind(Layoutable.MarginProperty, text.GetResourceObservable("CoverageRowTextInset"));
             text.TextWrapping = TextWrapping.Wrap;
 
             var rows = new ItemsControl();
             body.Children.Add(rows);
-            rows.Bind(ItemsControl.ItemsSourceProperty, new Binding("Children"));
-            // The template ignores its arguments and builds each finding row from the captured
-            // context, so rows resolve resources the same way as this item.
-            rows.ItemTemplate = new FuncDataTemplate<ReviewFindingRowVm>((_, _) => (Control)Build_5(context));
+            rows.Bind(ItemsControl.ItemsSourceProperty, new Binding("Rows"));
+            // The template ignores its arguments and builds each finding row with the same
+            // service provider, so rows resolve resources the same way as this item.
+            rows.ItemTemplate = new FuncDataTemplate<ReviewFindingRowVm>((_, _) => (Control)Build_5(param));
 
             var mute = new Button();
             grid.Children.Add(mute);
             Grid.SetColumn(mute, 1);
             mute.Classes.Add("row-action");
-            mute.Bind(Button.CommandProperty, new Binding("MuteCommand"));
+            mute.Bind(Button.CommandProperty, new Binding("IgnoreTypeCommand"));
             // Top alignment keeps the button beside the header when the section expands and the
             // row grows taller.
             mute.VerticalAlignment = VerticalAlignment.Top;

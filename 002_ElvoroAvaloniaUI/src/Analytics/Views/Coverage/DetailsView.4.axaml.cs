@@ -8,6 +8,7 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Elvoro.AvaloniaUI.Analytics.ViewModels.Coverage.Rows;
 using Elvoro.AvaloniaUI.Shared.Controls;
+using Avalonia.Input;
 
 namespace Elvoro.AvaloniaUI.Analytics.Views.Coverage;
 partial class DetailsView {
@@ -20,7 +21,7 @@ partial class DetailsView {
         public static object Build_5(IServiceProvider serviceProvider) {
             var row = new Border();
             row.Classes.Add("coverage-row");
-            row.Bind(AutomationProperties.NameProperty, new Binding("SceneName"));
+            row.Bind(AutomationProperties.NameProperty, new Binding("Label"));
 
             var grid = new Grid();
             // The content column takes the remaining width so its chips wrap. The anchor and
@@ -41,21 +42,21 @@ partial class DetailsView {
 
             var avatar = new TagMarkerAvatar();
             anchor.Children.Add(avatar);
-            avatar.Bind(Visual.IsVisibleProperty, new Binding("SceneMarkerVisible"));
+            avatar.Bind(Visual.IsVisibleProperty, new Binding("HasTagAnchor"));
             BindResource(avatar, Layoutable.WidthProperty, "CoverageAnchorSize");
             BindResource(avatar, Layoutable.HeightProperty, "CoverageAnchorSize");
             BindResource(avatar, TemplatedControl.CornerRadiusProperty, "CoverageAnchorRadius");
-            avatar.Bind(TagMarkerAvatar.MarkerBrushProperty, new Binding("SceneMarkerBrush"));
-            avatar.Bind(TagMarkerAvatar.MarkerImageProperty, new Binding("SceneMarkerImage"));
-            avatar.Bind(TagMarkerAvatar.InitialProperty, new Binding("SceneMarkerInitial"));
-            avatar.Bind(TagMarkerAvatar.GlyphProperty, new Binding("SceneMarkerPhosphorIcon"));
-            avatar.Bind(TagMarkerAvatar.GlyphWeightProperty, new Binding("SceneMarkerPhosphorWeight"));
+            avatar.Bind(TagMarkerAvatar.MarkerBrushProperty, new Binding("TagMarkerBrush"));
+            avatar.Bind(TagMarkerAvatar.MarkerImageProperty, new Binding("TagMarkerImage"));
+            avatar.Bind(TagMarkerAvatar.InitialProperty, new Binding("TagInitial"));
+            avatar.Bind(TagMarkerAvatar.GlyphProperty, new Binding("TagMarkerGlyph"));
+            avatar.Bind(TagMarkerAvatar.GlyphWeightProperty, new Binding("TagMarkerGlyphWeight"));
 
             var anchorFlag = new PhosphorIcon();
             anchor.Children.Add(anchorFlag);
-            anchorFlag.Bind(Visual.IsVisibleProperty, new Binding("SceneFlagIconVisible"));
-            anchorFlag.Bind(PhosphorIcon.IconProperty, new Binding("SceneFlagIconName"));
-            anchorFlag.Bind(PhosphorIcon.ForegroundProperty, new Binding("SceneFlagIconBrush"));
+            anchorFlag.Bind(Visual.IsVisibleProperty, new Binding("HasNoTagAnchor"));
+            anchorFlag.Bind(PhosphorIcon.IconProperty, new Binding("IconKind"));
+            anchorFlag.Bind(PhosphorIcon.ForegroundProperty, new Binding("IconBrush"));
             anchorFlag.HorizontalAlignment = HorizontalAlignment.Center;
             anchorFlag.VerticalAlignment = VerticalAlignment.Center;
 
@@ -71,26 +72,26 @@ partial class DetailsView {
 
             var chipFlag = new PhosphorIcon();
             chips.Children.Add(chipFlag);
-            chipFlag.Bind(Visual.IsVisibleProperty, new Binding("SceneMarkerVisible"));
-            chipFlag.Bind(PhosphorIcon.IconProperty, new Binding("SceneFlagIconName"));
-            chipFlag.Bind(PhosphorIcon.ForegroundProperty, new Binding("SceneFlagIconBrush"));
+            chipFlag.Bind(Visual.IsVisibleProperty, new Binding("HasTagAnchor"));
+            chipFlag.Bind(PhosphorIcon.IconProperty, new Binding("IconKind"));
+            chipFlag.Bind(PhosphorIcon.ForegroundProperty, new Binding("IconBrush"));
             chipFlag.Margin = new Thickness(0, 0, 6, 0);
             chipFlag.VerticalAlignment = VerticalAlignment.Center;
-            chipFlag.Bind(ToolTip.TipProperty, new Binding("SceneName"));
+            chipFlag.Bind(ToolTip.TipProperty, new Binding("Label"));
 
             var leafScenes = new ItemsControl();
             chips.Children.Add(leafScenes);
-            leafScenes.Bind(ItemsControl.ItemsSourceProperty, new Binding("TargetIncludedLeafScenesChips"));
+            leafScenes.Bind(ItemsControl.ItemsSourceProperty, new Binding("MessageParts"));
             BindResource(leafScenes, ItemsControl.ItemsPanelProperty, "HorizontalWrapItemsPanel");
             // The template ignores its data argument. Each built control takes its item as
-            // DataContext, so Build_6's bindings resolve against the item.
-            leafScenes.ItemTemplate = new FuncDataTemplate<ReviewMessagePartVm>((_, _) => (Control)Build_6(serviceProvider));
+            // DataContext, so the subject panel's bindings resolve against the message part.
+            leafScenes.ItemTemplate = new FuncDataTemplate<ReviewMessagePartVm>((_, _) => (Control)SubjectTemplates.BuildSubjectPanel(serviceProvider));
 
             var targetScene = new StackPanel();
             content.Children.Add(targetScene);
             targetScene.Orientation = Orientation.Horizontal;
             targetScene.Spacing = 6;
-            targetScene.Bind(Visual.IsVisibleProperty, new Binding("ShowTargetSceneChip"));
+            targetScene.Bind(Visual.IsVisibleProperty, new Binding("HasSingleAffectedScene"));
 
             var sceneLabel = new TextBlock();
             targetScene.Children.Add(sceneLabel);
@@ -102,19 +103,19 @@ partial class DetailsView {
             targetScene.Children.Add(targetLink);
             targetLink.Classes.Add("nav-row");
             targetLink.Classes.Add("title-link");
-            targetLink.Bind(ContentControl.ContentProperty, new Binding("TargetSceneChip.Label"));
-            targetLink.Bind(Button.CommandProperty, new Binding("TargetSceneChip.NavigateTargetCommand"));
+            targetLink.Bind(ContentControl.ContentProperty, new Binding("SingleAffectedScene.SceneTitle"));
+            targetLink.Bind(Button.CommandProperty, new Binding("SingleAffectedScene.NavigateCommand"));
             // Enabled state comes from a separate flag, not only from the command. The link can
             // therefore show as disabled even when the command is present.
-            targetLink.Bind(InputElement.IsEnabledProperty, new Binding("TargetSceneChip.CanNavigateTarget"));
+            targetLink.Bind(InputElement.IsEnabledProperty, new Binding("SingleAffectedScene.CanNavigate"));
 
             var affectedScenes = new Expander();
             content.Children.Add(affectedScenes);
             affectedScenes.Classes.Add("section");
             // The whole section is hidden when there are no included scenes, so an empty expander
             // never shows.
-            affectedScenes.Bind(Visual.IsVisibleProperty, new Binding("HasTargetIncludedScenes"));
-            affectedScenes.Bind(Expander.IsExpandedProperty, new Binding("TargetIncludedScenesSectionExpanded"));
+            affectedScenes.Bind(Visual.IsVisibleProperty, new Binding("HasMultipleAffectedScenes"));
+            affectedScenes.Bind(Expander.IsExpandedProperty, new Binding("IsAffectedScenesExpanded"));
 
             var header = new StackPanel();
             affectedScenes.Header = header;
@@ -134,15 +135,15 @@ partial class DetailsView {
             badge.Child = badgeText;
             // The badge shows a prepared label from the view model. The count text is not derived
             // here.
-            badgeText.Bind(TextBlock.TextProperty, new Binding("TargetIncludedScenesChipLabel"));
+            badgeText.Bind(TextBlock.TextProperty, new Binding("AffectedSceneCount"));
 
             var affectedItems = new ItemsControl();
             affectedScenes.Content = affectedItems;
-            affectedItems.Bind(ItemsControl.ItemsSourceProperty, new Binding("TargetIncludedScenesExpanderItems"));
+            affectedItems.Bind(ItemsControl.ItemsSourceProperty, new Binding("AffectedScenes"));
             affectedItems.Margin = new Thickness(0, 4, 0, 6);
             BindResource(affectedItems, ItemsControl.ItemsPanelProperty, "HorizontalWrapItemsPanel");
-            // Each affected scene renders through Build_7 with that item as its DataContext.
-            affectedItems.ItemTemplate = new FuncDataTemplate<AffectedSceneLinkVm>((_, _) => (Control)Build_7(serviceProvider));
+            // Each affected scene renders as a subject link with that item as its DataContext.
+            affectedItems.ItemTemplate = new FuncDataTemplate<AffectedSceneLinkVm>((_, _) => (Control)SubjectTemplates.BuildSubjectLinkPanel(serviceProvider));
 
             // Action column
             var actions = new StackPanel();
@@ -157,13 +158,13 @@ partial class DetailsView {
             var openView = new Button();
             actions.Children.Add(openView);
             openView.Classes.Add("row-action");
-            openView.Bind(Button.CommandProperty, new Binding("OpenViewCommand"));
-            openView.Bind(Visual.IsVisibleProperty, new Binding("OpenViewVisible"));
+            openView.Bind(Button.CommandProperty, new Binding("DrillInCommand"));
+            openView.Bind(Visual.IsVisibleProperty, new Binding("CanDrillIn"));
             openView.VerticalAlignment = VerticalAlignment.Top;
             // The button shows only an icon, so the same label serves as tooltip and as the name
             // read by assistive tools.
-            openView.Bind(ToolTip.TipProperty, new Binding("OpenViewButtonLabel"));
-            openView.Bind(AutomationProperties.NameProperty, new Binding("OpenViewButtonLabel"));
+            openView.Bind(ToolTip.TipProperty, new Binding("DrillInToolTip"));
+            openView.Bind(AutomationProperties.NameProperty, new Binding("DrillInToolTip"));
             var openViewIcon = new PhosphorIcon();
             openView.Content = openViewIcon;
             BindResource(openViewIcon, PhosphorIcon.IconProperty, "IconOpenView");
@@ -172,8 +173,8 @@ partial class DetailsView {
             actions.Children.Add(ignore);
             ignore.Classes.Add("row-action");
             ignore.Classes.Add("coverage-ignore");
-            ignore.Bind(Button.CommandProperty, new Binding("ToggleSceneIgnoreCommand"));
-            ignore.Bind(Visual.IsVisibleProperty, new Binding("IgnoreButtonVisible"));
+            ignore.Bind(Button.CommandProperty, new Binding("IgnoreCommand"));
+            ignore.Bind(Visual.IsVisibleProperty, new Binding("CanIgnore"));
             var ignoreIcon = new PhosphorIcon();
             ignore.Content = ignoreIcon;
             BindResource(ignoreIcon, PhosphorIcon.IconProperty, "IconIgnore");

@@ -2,6 +2,7 @@ using System;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 
@@ -13,7 +14,7 @@ namespace Elvoro.AvaloniaUI.Analytics.Views.Coverage
         {
             /// <summary>
             /// Builds the subject cell with both layouts stacked in one Panel; the bindings to
-            /// RollingBars and SeriesReview decide which of the two is visible, so a row can show
+            /// IsPlainText and IsLink decide which of the two is visible, so a row can show
             /// either, both or neither.
             /// </summary>
             public static object BuildSubjectPanel(IServiceProvider provider)
@@ -22,33 +23,33 @@ namespace Elvoro.AvaloniaUI.Analytics.Views.Coverage
 
                 var subjectText = new TextBlock();
                 panel.Children.Add(subjectText);
-                subjectText.Bind(Visual.IsVisibleProperty, new Binding("RollingBars"));
-                subjectText.Bind(TextBlock.TextProperty, new Binding("SubjectName"));
+                subjectText.Bind(Visual.IsVisibleProperty, new Binding("IsPlainText"));
+                subjectText.Bind(TextBlock.TextProperty, new Binding("Text"));
                 subjectText.Classes.Add("body-primary");
-                // Adds the review-subject class only while SubjectFlags converts to true; with a
+                // Adds the review-subject class only while IsDistinct converts to true; with a
                 // null converter the bound value must already be a boolean.
-                subjectText.BindClass("review-subject", new Binding("SubjectFlags"), null);
+                subjectText.BindClass("review-subject", new Binding("IsDistinct"), null);
                 subjectText.TextWrapping = TextWrapping.Wrap;
                 subjectText.VerticalAlignment = VerticalAlignment.Center;
 
                 var reviewLink = new Button();
                 panel.Children.Add(reviewLink);
-                reviewLink.Bind(Visual.IsVisibleProperty, new Binding("SeriesReview"));
+                reviewLink.Bind(Visual.IsVisibleProperty, new Binding("IsLink"));
                 reviewLink.Classes.Add("nav-row");
                 reviewLink.Classes.Add("title-link");
-                reviewLink.Bind(ContentControl.ContentProperty, new Binding("SubjectName"));
-                reviewLink.Bind(Button.CommandProperty, new Binding("NavigateToReviewCommand"));
+                reviewLink.Bind(ContentControl.ContentProperty, new Binding("Text"));
+                reviewLink.Bind(Button.CommandProperty, new Binding("NavigateCommand"));
                 // The link stays visible but disabled when no review is available, so the name
                 // still shows while the command cannot be run.
-                reviewLink.Bind(InputElement.IsEnabledProperty, new Binding("IsSeriesReviewAvailable"));
-                reviewLink.Bind(ToolTip.TipProperty, new Binding("NavigateToReviewTooltip"));
+                reviewLink.Bind(InputElement.IsEnabledProperty, new Binding("CanNavigate"));
+                reviewLink.Bind(ToolTip.TipProperty, new Binding("LinkTooltip"));
 
                 return panel;
             }
 
             /// <summary>
             /// Builds the link-only layout, with no visibility binding and no tooltip; the link is
-            /// always shown and only IsSeriesReviewAvailable disables it.
+            /// always shown and only CanNavigate disables it.
             /// </summary>
             public static object BuildSubjectLinkPanel(IServiceProvider provider)
             {
@@ -64,9 +65,9 @@ namespace Elvoro.AvaloniaUI.Analytics.Views.Coverage
                 stackPanel.Children.Add(reviewLink);
                 reviewLink.Classes.Add("nav-row");
                 reviewLink.Classes.Add("title-link");
-                reviewLink.Bind(ContentControl.ContentProperty, new Binding("SubjectName"));
-                reviewLink.Bind(Button.CommandProperty, new Binding("NavigateToReviewCommand"));
-                reviewLink.Bind(InputElement.IsEnabledProperty, new Binding("IsSeriesReviewAvailable"));
+                reviewLink.Bind(ContentControl.ContentProperty, new Binding("SceneTitle"));
+                reviewLink.Bind(Button.CommandProperty, new Binding("NavigateCommand"));
+                reviewLink.Bind(InputElement.IsEnabledProperty, new Binding("CanNavigate"));
                 reviewLink.HorizontalAlignment = HorizontalAlignment.Left;
 
                 return stackPanel;

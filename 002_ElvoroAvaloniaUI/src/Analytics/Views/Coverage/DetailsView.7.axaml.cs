@@ -22,8 +22,8 @@ public partial class DetailsView : UserControl
         {
             var expander = new Expander();
             // Two-way so that expanding or collapsing by the user writes back to
-            // IsDetailsExpanded, and the view model can also open or close the panel.
-            expander.Bind(Expander.IsExpandedProperty, new Binding("IsDetailsExpanded") { Mode = BindingMode.TwoWay });
+            // IsExpanded, and the view model can also open or close the panel.
+            expander.Bind(Expander.IsExpandedProperty, new Binding("IsExpanded") { Mode = BindingMode.TwoWay });
             expander.Margin = new Thickness(0.0, 0.0, 0.0, 4.0);
 
             var headerPanel = new StackPanel();
@@ -33,13 +33,13 @@ public partial class DetailsView : UserControl
 
             var titleButton = new Button();
             headerPanel.Children.Add(titleButton);
-            titleButton.Bind(ContentControl.ContentProperty, new Binding("DetailsTitle"));
+            titleButton.Bind(ContentControl.ContentProperty, new Binding("SceneTitle"));
             titleButton.Classes.Add("title-link");
             titleButton.Classes.Add("header-section");
-            titleButton.Bind(Button.CommandProperty, new Binding("DetailsCommand"));
-            // The title stays clickable only while an item is selected, which keeps DetailsCommand
+            titleButton.Bind(Button.CommandProperty, new Binding("OpenSceneCommand"));
+            // The title stays clickable only while the scene can be opened, which keeps OpenSceneCommand
             // from running with nothing to act on.
-            titleButton.Bind(InputElement.IsEnabledProperty, new Binding("IsDetailsSelected"));
+            titleButton.Bind(InputElement.IsEnabledProperty, new Binding("CanOpenScene"));
 
             var badge = new Border();
             headerPanel.Children.Add(badge);
@@ -47,7 +47,7 @@ public partial class DetailsView : UserControl
 
             var countText = new TextBlock();
             badge.Child = countText;
-            countText.Bind(TextBlock.TextProperty, new Binding("DetailsCountText"));
+            countText.Bind(TextBlock.TextProperty, new Binding("Count"));
 
             var contentPanel = new StackPanel();
             expander.Content = contentPanel;
@@ -56,9 +56,9 @@ public partial class DetailsView : UserControl
 
             var manuscriptPanel = new StackPanel();
             contentPanel.Children.Add(manuscriptPanel);
-            // The whole section, heading included, is hidden when HasManuscript is false, so an
+            // The whole section, heading included, is hidden when HasManuscriptRows is false, so an
             // empty list never shows a bare title.
-            manuscriptPanel.Bind(Visual.IsVisibleProperty, new Binding("HasManuscript"));
+            manuscriptPanel.Bind(Visual.IsVisibleProperty, new Binding("HasManuscriptRows"));
             manuscriptPanel.Spacing = 4.0;
 
             var manuscriptTitle = new TextBlock();
@@ -69,13 +69,13 @@ public partial class DetailsView : UserControl
             var manuscriptItems = new ItemsControl();
             manuscriptPanel.Children.Add(manuscriptItems);
             manuscriptItems.Bind(ItemsControl.ItemsSourceProperty, new Binding("ManuscriptRows"));
-            // The template is looked up from resources at build time; if no resource by that key
-            // is found, the cast yields null and rows fall back to default item rendering.
-            manuscriptItems.ItemTemplate = new StaticResourceExtension("SceneAnnotationRowTemplate").ProvideValue(serviceProvider) as IDataTemplate;
+            // The template follows the resource once the panel joins a tree that holds the key;
+            // until then rows fall back to default item rendering.
+            manuscriptItems.Bind(ItemsControl.ItemTemplateProperty, manuscriptItems.GetResourceObservable("SceneAnnotationRowTemplate"));
 
             var notesPanel = new StackPanel();
             contentPanel.Children.Add(notesPanel);
-            notesPanel.Bind(Visual.IsVisibleProperty, new Binding("HasNotes"));
+            notesPanel.Bind(Visual.IsVisibleProperty, new Binding("HasNoteGroups"));
             notesPanel.Spacing = 6.0;
 
             var notesTitle = new TextBlock();
@@ -85,10 +85,10 @@ public partial class DetailsView : UserControl
 
             var notesItems = new ItemsControl();
             notesPanel.Children.Add(notesItems);
-            notesItems.Bind(ItemsControl.ItemsSourceProperty, new Binding("NoteRows"));
-            // Each note group is built by calling Build_11 directly rather than through a resource
-            // lookup, so the same serviceProvider from this build is reused for every group row.
-            notesItems.ItemTemplate = new FuncDataTemplate<BackgroundNoteAnnotationGroupVm>((_, _) => (Control)Build_11(serviceProvider));
+            notesItems.Bind(ItemsControl.ItemsSourceProperty, new Binding("NoteGroups"));
+            // Each note group is built by the annotations section builder directly rather than
+            // through a resource lookup.
+            notesItems.ItemTemplate = new FuncDataTemplate<BackgroundNoteAnnotationGroupVm>((_, _) => BuildAnnotationsSection());
 
             return expander;
         }

@@ -20,24 +20,24 @@ namespace Elvoro.AvaloniaUI.Analytics.Views.Coverage
             var panel = new StackPanel { Spacing = 4d };
 
             var header = new Button();
-            header.Bind(ContentControl.ContentProperty, new Binding("Title"));
+            header.Bind(ContentControl.ContentProperty, new Binding("NoteTitle"));
             header.Classes.Add("title-link");
             header.Classes.Add("header-card");
             header.HorizontalAlignment = HorizontalAlignment.Left;
-            header.Bind(Button.CommandProperty, new Binding("OpenCommand"));
+            header.Bind(Button.CommandProperty, new Binding("OpenNoteCommand"));
             // IsEnabled is bound separately from the command, so CanOpen disables the header even
             // when OpenCommand could execute.
-            header.Bind(InputElement.IsEnabledProperty, new Binding("CanOpen"));
+            header.Bind(InputElement.IsEnabledProperty, new Binding("CanOpenNote"));
             panel.Children.Add(header);
 
             var emptyText = new TextBlock { Text = "No comments" };
             emptyText.Classes.Add("meta");
             // The "!" negates HasAnnotations, so the note shows only while there are none.
-            emptyText.Bind(Visual.IsVisibleProperty, new Binding("!HasAnnotations"));
+            emptyText.Bind(Visual.IsVisibleProperty, new Binding("!HasComments"));
             panel.Children.Add(emptyText);
 
             var annotations = new ItemsControl();
-            annotations.Bind(ItemsControl.ItemsSourceProperty, new Binding("Annotations"));
+            annotations.Bind(ItemsControl.ItemsSourceProperty, new Binding("Comments"));
             // The template comes from a resource lookup that resolves only once the control is
             // attached to a tree holding that key.
             annotations.Bind(ItemsControl.ItemTemplateProperty, annotations.GetResourceObservable("SceneAnnotationRowTemplate"));
@@ -68,7 +68,7 @@ namespace Elvoro.AvaloniaUI.Analytics.Views.Coverage
 
             var title = new TextBlock();
             Grid.SetColumn(title, 0);
-            title.Bind(TextBlock.TextProperty, new Binding("Title"));
+            title.Bind(TextBlock.TextProperty, new Binding("Label"));
             title.Classes.Add("row-title");
             title.TextWrapping = TextWrapping.Wrap;
             title.VerticalAlignment = VerticalAlignment.Center;
@@ -77,7 +77,7 @@ namespace Elvoro.AvaloniaUI.Analytics.Views.Coverage
             var unmuteButton = new Button();
             Grid.SetColumn(unmuteButton, 1);
             unmuteButton.Classes.Add("row-action");
-            unmuteButton.Bind(Button.CommandProperty, new Binding("UnmuteCommand"));
+            unmuteButton.Bind(Button.CommandProperty, new Binding("RestoreCommand"));
             ToolTip.SetTip(unmuteButton, "Unmute check");
             // The button shows only an icon, so the automation name supplies its accessible label.
             AutomationProperties.SetName(unmuteButton, "Unmute check");

@@ -36,12 +36,12 @@ public partial class DetailsView : UserControl
         pill.VerticalAlignment = VerticalAlignment.Center;
         var pillText = new TextBlock();
         pill.Child = pillText;
-        pillText.Bind(TextBlock.TextProperty, new Binding("KindLabel"));
+        pillText.Bind(TextBlock.TextProperty, new Binding("Category"));
 
         var parts = new ItemsControl();
         grid.Children.Add(parts);
         Grid.SetColumn(parts, 1);
-        parts.Bind(ItemsControl.ItemsSourceProperty, new Binding("Parts"));
+        parts.Bind(ItemsControl.ItemsSourceProperty, new Binding("SummaryParts"));
         // Without the resource the parts fall back to the default ItemsControl panel, which stacks
         // them vertically instead of wrapping.
         if (this.TryFindResource("HorizontalWrapItemsPanel", out var panel) && panel is ITemplate<Panel?> itemsPanel)
@@ -74,9 +74,9 @@ public partial class DetailsView : UserControl
         var text = new TextBlock();
         text.Bind(TextBlock.TextProperty, new Binding("Text"));
         text.Classes.Add("body");
-        // Toggles the review-subject class from the part's IsSubject binding, so the subject
+        // Toggles the review-subject class from the part's IsDistinct binding, so the subject
         // fragment's highlight comes from styles rather than from this code.
-        text.BindClass("review-subject", new Binding("IsSubject"), null!);
+        text.BindClass("review-subject", new Binding("IsDistinct"), null!);
         text.TextWrapping = TextWrapping.Wrap;
         text.VerticalAlignment = VerticalAlignment.Center;
         return text;
@@ -95,7 +95,7 @@ public partial class DetailsView : UserControl
 
         var title = new TextBlock();
         header.Children.Add(title);
-        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        title.Bind(TextBlock.TextProperty, new Binding("Label"));
         title.Classes.Add("header-group");
         // Clears any margin the header-group class supplies, so spacing within the header comes
         // only from its own Spacing.
@@ -103,14 +103,14 @@ public partial class DetailsView : UserControl
 
         var caption = new TextBlock();
         header.Children.Add(caption);
-        caption.Bind(TextBlock.TextProperty, new Binding("Description"));
+        caption.Bind(TextBlock.TextProperty, new Binding("Meaning"));
         caption.Classes.Add("caption");
         caption.TextWrapping = TextWrapping.Wrap;
 
         var references = new ItemsControl();
         group.Children.Add(references);
-        references.Bind(ItemsControl.ItemsSourceProperty, new Binding("References"));
-        references.ItemTemplate = new FuncDataTemplate<ReviewCheckReferenceVm>((_, _) => BuildCheckReference());
+        references.Bind(ItemsControl.ItemsSourceProperty, new Binding("Checks"));
+        references.ItemTemplate = new FuncDataTemplate<ReviewCheckReferenceVm>((_, _) => BuildCoverageSection());
 
         return group;
     }

@@ -15,6 +15,9 @@ namespace Elvoro.AvaloniaUI.Analytics.Views.Coverage;
 
 public partial class DetailsView : UserControl
 {
+    /// <summary>The page grid, named "PageGrid" in the name scope.</summary>
+    private Grid PageGrid = null!;
+
     /// <summary>
     /// Builds the panel in code. The name scope is attached and completed only after every tab has
     /// been added, so names registered during construction resolve once the tree is whole.
@@ -33,6 +36,7 @@ public partial class DetailsView : UserControl
             ColumnDefinitions = new ColumnDefinitions("*,Auto"),
         };
         Content = pageGrid;
+        PageGrid = pageGrid;
         nameScope.Register("PageGrid", pageGrid);
         BindResource(pageGrid, Layoutable.MarginProperty, "CoveragePageInset");
 
@@ -44,7 +48,7 @@ public partial class DetailsView : UserControl
         Grid.SetRow(tabs, 0);
         Grid.SetColumn(tabs, 0);
         tabs.Classes.Add("coverage-tabs");
-        tabs.Bind(SelectingItemsControl.SelectedIndexProperty, new Binding("SelectedIndex"));
+        tabs.Bind(SelectingItemsControl.SelectedIndexProperty, new Binding("ActiveDetailsTabIndex"));
         pageGrid.Children.Add(tabs);
 
         tabs.Items.Add(CreateTab("Review", "analytics-details", CreateReviewContent()));
@@ -76,7 +80,7 @@ public partial class DetailsView : UserControl
             Spacing = 8,
         };
         headerRow.Children.Add(CreateRowHeader("WORLD COVERAGE"));
-        headerRow.Children.Add(CreateStatCaption("CoverageCaption"));
+        headerRow.Children.Add(CreateStatCaption("WorldCoverageText"));
         meterBlock.Children.Add(headerRow);
 
         // The range is 0 to 1, so CoverageRatio is a fraction. For example, 0.25 fills a quarter
@@ -89,20 +93,20 @@ public partial class DetailsView : UserControl
         };
         meter.Classes.Add("meter");
         BindResource(meter, Layoutable.WidthProperty, "CoverageMeterWidth");
-        meter.Bind(RangeBase.ValueProperty, new Binding("CoverageRatio"));
+        meter.Bind(RangeBase.ValueProperty, new Binding("WorldCoverageFraction"));
         meterBlock.Children.Add(meter);
 
         stack.Children.Add(meterBlock);
 
         stack.Children.Add(CreateItems(
-            "Categories",
+            "ReviewFacets",
             new FuncDataTemplate<ReviewSeverityFacetVm>((_, _) => CreateSeverityFacetItem()),
             "HorizontalWrapItemsPanel"));
         // The empty message and the group list sit side by side. HasGroups decides which one
         // shows; the Groups list itself is not hidden.
-        stack.Children.Add(CreateEmptyState("Nothing at this level.", "!HasGroups"));
+        stack.Children.Add(CreateEmptyState("Nothing at this level.", "!HasVisibleReviewFindings"));
         stack.Children.Add(CreateItems(
-            "Groups",
+            "ReviewGroups",
             new FuncDataTemplate<ReviewKindGroupVm>((_, _) => CreateReviewKindGroupItem())));
 
         return stack;
@@ -114,7 +118,7 @@ public partial class DetailsView : UserControl
 
         stack.Children.Add(CreateEmptyState("No views available yet.", "!HasExploreCards"));
         stack.Children.Add(CreateItems(
-            "Explore.Cards",
+            "ExploreBucket.Cards",
             new FuncDataTemplate<ExploreCardVm>((_, _) => CreateExploreCardItem()),
             "CoverageCardStackPanel"));
 
@@ -133,29 +137,29 @@ public partial class DetailsView : UserControl
         };
         // The header and the empty message below bind the same flag with opposite polarity, so
         // exactly one of them shows.
-        headerRow.Bind(Visual.IsVisibleProperty, new Binding("ShowDataThruNote"));
+        headerRow.Bind(Visual.IsVisibleProperty, new Binding("HasSceneAnnotations"));
         headerRow.Children.Add(CreateRowHeader("NOTES AND COMMENTS"));
-        headerRow.Children.Add(CreateStatCaption("SelectedTierTitle"));
+        headerRow.Children.Add(CreateStatCaption("SceneAnnotationSummaryText"));
         stack.Children.Add(headerRow);
 
-        stack.Children.Add(CreateEmptyState("No notes or comments yet.", "!ShowDataThruNote"));
+        stack.Children.Add(CreateEmptyState("No notes or comments yet.", "!HasSceneAnnotations"));
         stack.Children.Add(CreateItems(
-            "AnnotationGroups",
+            "SceneAnnotations",
             new FuncDataTemplate<SceneAnnotationGroupVm>((_, _) => CreateAnnotationGroupItem())));
 
         return stack;
     }
 
-    private static Control CreateIgnoredContent()
+    private Control CreateIgnoredContent()
     {
         var stack = CreateSectionStack();
 
         // The summary message depends on HasIgnoredItems, while each block below hides on its own
         // flag. The flags are expected to agree; if they differ, the message and a block could
         // both show, or neither.
-        stack.Children.Add(CreateEmptyState("Nothing ignored.", "!HasIgnoredItems"));
+        stack.Children.Add(CreateEmptyState("Nothing ignored.", "!HasIgnoredIssues"));
 
-        var mutedBlock = CreateGroupBlock("HasDispositions");
+        var mutedBlock = CreateGroupBlock("HasMutedReviewTypes");
         mutedBlock.Children.Add(CreateGroupHeader("MUTED CHECKS"));
         mutedBlock.Children.Add(CreateItems(
             "MutedReviewTypes",
@@ -165,21 +169,21 @@ public partial class DetailsView : UserControl
         var findingsBlock = CreateGroupBlock("HasIgnoredFindings");
         findingsBlock.Children.Add(CreateGroupHeader("IGNORED FINDINGS"));
         findingsBlock.Children.Add(CreateItems(
-            "IgnoredItems",
+            "IgnoredIssues",
             new FuncDataTemplate<IgnoredIssueRowVm>((_, _) => CreateIgnoredIssueItem())));
         stack.Children.Add(findingsBlock);
 
         return stack;
     }
 
-    private static Control CreateReferenceContent()
+    private Control CreateReferenceContent()
     {
         var stack = CreateSectionStack();
 
         // A null path leaves the block always visible. Reference intros have no empty state.
         var reviewIntro = CreateGroupBlock(null);
-        reviewIntro.Children.Add(CreateSectionHeader("Reference.ReviewTitle"));
-        reviewIntro.Children.Add(CreateBodyText("Reference.ReviewDescription"));
+        reviewIntro.Children.Add(CreateSectionHeader("Reference.ReviewSectionTitle"));
+        reviewIntro.Children.Add(CreateBodyText("Reference.ReviewSectionIntro"));
         stack.Children.Add(reviewIntro);
 
         stack.Children.Add(CreateItems(
@@ -188,8 +192,8 @@ public partial class DetailsView : UserControl
             "CoverageCardStackPanel"));
 
         var exploreIntro = CreateGroupBlock(null);
-        exploreIntro.Children.Add(CreateSectionHeader("Reference.ExploreTitle"));
-        exploreIntro.Children.Add(CreateBodyText("Reference.ExploreDescription"));
+        exploreIntro.Children.Add(CreateSectionHeader("Reference.ExploreSectionTitle"));
+        exploreIntro.Children.Add(CreateBodyText("Reference.ExploreSectionIntro"));
         stack.Children.Add(exploreIntro);
 
         stack.Children.Add(CreateItems(

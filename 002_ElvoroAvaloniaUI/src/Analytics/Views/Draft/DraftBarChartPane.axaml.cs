@@ -7,7 +7,7 @@ using Elvoro.AvaloniaUI.Analytics.Canvas;
 using Elvoro.AvaloniaUI.Analytics.Canvas.Composition.Charts;
 using Elvoro.AvaloniaUI.Analytics.Canvas.Composition.Messages;
 using Elvoro.AvaloniaUI.Analytics.Canvas.Composition.Support;
-using Elvoro.AvaloniaUI.Analytics.Canvas.Composition.Support.BarChartGeometry;
+using static Elvoro.AvaloniaUI.Analytics.Canvas.Composition.Support.BarChartGeometry;
 using Elvoro.AvaloniaUI.Analytics.Controls.Arcs;
 using Elvoro.AvaloniaUI.Analytics.Controls.Framework;
 using Elvoro.AvaloniaUI.Analytics.ViewModels.Draft;
@@ -48,7 +48,7 @@ public partial class DraftBarChartPane : ChartPaneControl<DraftOverviewPaneViewM
     Elvoro.AvaloniaUI.Analytics.Canvas.Composition.Support.BarChartGeometry.Layout _layout;
 
     public DraftBarChartPane()
-        : base(() => new BarChart(), replayMarkChangesOnProducerRefresh: true)
+        : base(() => new BarChart(), interactive: true)
     {
         InitializeComponent();
 
@@ -89,7 +89,7 @@ public partial class DraftBarChartPane : ChartPaneControl<DraftOverviewPaneViewM
                 point.Label ?? string.Empty,
                 value,
                 tone,
-                Tooltip: $"{value:N0} words");
+                Detail: $"{value:N0} words");
         }
 
         var xAxisSpans = LineXAxisSpanSpecs.From(vm.DraftXAxisGroups);
@@ -141,7 +141,7 @@ public partial class DraftBarChartPane : ChartPaneControl<DraftOverviewPaneViewM
         // are cleared.
         if (keys.Count == 0)
         {
-            MarkAndFrameSceneFocus(Array.Empty<ChartDatumKey>(), default, radiusPx: 3);
+            MarkAndFrameSceneFocus(Array.Empty<ChartDatumKey>(), default, cornerRadius: 3);
             return;
         }
 
@@ -152,7 +152,7 @@ public partial class DraftBarChartPane : ChartPaneControl<DraftOverviewPaneViewM
         MarkAndFrameSceneFocus(
             keys,
             new Rect(minX - frameAround, plot.Top, maxX - minX + frameAround * 2, plot.Height),
-            radiusPx: 3);
+            cornerRadius: 3);
     }
 
     void HandleHover(double worldX, double worldY)

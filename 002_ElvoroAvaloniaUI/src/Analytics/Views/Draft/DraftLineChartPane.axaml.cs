@@ -18,7 +18,7 @@ public partial class DraftLineChartPane : Canvas.LineAreaChartPaneControl<DraftO
     /// Passes gridBackground: true to the base constructor, so this pane is always created with a
     /// grid background.
     /// </summary>
-    public DraftLineChartPane() : base(gridBackground: true)
+    public DraftLineChartPane() : base(interactive: true)
     {
         InitializeComponent();
         // The name "RootCanvas" must match x:Name in the XAML, because the null-forgiving lookup
@@ -72,7 +72,7 @@ public partial class DraftLineChartPane : Canvas.LineAreaChartPaneControl<DraftO
 
         // The initial auto-fit is requested only for the line style and only when there are
         // points.
-        if (vm.ChartStyle == DraftChartStyle.Line && points.Count > 0)
+        if (vm.ChartStyle == ChartStyle.Line && points.Count > 0)
             RequestInitialAutoFit(FitToContent);
     }
 

@@ -85,9 +85,9 @@ public partial class FloatingTagPeekWindow : FloatingEditorWindowBase
             ThemeService,
             Settings,
             ShellAmbientRenderer,
-            decorateSnapshot: null,
-            ensureFocus: () => Focus(NavigationMethod.Unspecified),
-            fullscreen: null);
+            onFocusModeChanged: null,
+            onChromeHiddenWhileFocused: () => Focus(NavigationMethod.Unspecified),
+            additionalFadeTargets: null);
         // Appearance is seeded before entering presentation so the first frame already shows the
         // chosen theme.
         _atmosphere.SeedAppearance();

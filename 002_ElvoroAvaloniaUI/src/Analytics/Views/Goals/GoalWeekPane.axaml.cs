@@ -17,7 +17,7 @@ public partial class GoalWeekPane : ChartPaneControl<GoalWeekPaneViewModel>
 {
     private BarChartGeometry.Layout? _layout;
 
-    public GoalWeekPane() : base(() => new BarChart(), shareGeometry: false)
+    public GoalWeekPane() : base(() => new BarChart(), interactive: false)
     {
         InitializeComponent();
         ComposeChartLayers(RootCanvas);
@@ -40,14 +40,14 @@ public partial class GoalWeekPane : ChartPaneControl<GoalWeekPaneViewModel>
         {
             GoalDayCellVm day = days[k];
             string? shortLabel = day.Date.ToString("ddd", System.Globalization.CultureInfo.CurrentCulture);
-            // Empty days chart at zero height and are flagged IsBlock, so they draw as muted
+            // Empty days chart at zero height and are flagged NoData, so they draw as muted
             // blocks rather than disappearing.
             double val = day.HasData ? day.Value : 0d;
             Avalonia.Media.Color fill = ResolveFill(day, goal);
             string tip = day.HasData
                 ? $"{day.Value:N0} {vm.ValueSuffix}"
                 : "No data";
-            datums[k] = new BarDatumSpec(shortLabel, val, fill.ToRgbaColor(), tip, null, IsBlock: !day.HasData);
+            datums[k] = new BarDatumSpec(shortLabel, val, fill.ToRgbaColor(), tip, null, NoData: !day.HasData);
         }
 
         var seriesSpecs = new List<BarSeriesSpec> { new BarSeriesSpec(null, datums) };
@@ -62,14 +62,14 @@ public partial class GoalWeekPane : ChartPaneControl<GoalWeekPaneViewModel>
         // The layout is computed here with the same specs and options sent to the visual below, so
         // FitToContent frames the bounds that are actually drawn; keep both calls in step.
         _layout = BarChartGeometry.Compute(
-            seriesSpecs, isStacked: false, isDual: false, flipValueAxis: false,
-            innerScale: 0.72, refLineSpecs: refLines,
-            labelMetrics: labelMetrics, labelMinHeight: 0, showCenterValueLabels: true);
+            seriesSpecs, diverging: false, horizontal: false, reserveValueAxisFrame: false,
+            barWidthRatio: 0.72, referenceLines: refLines,
+            categoryLabelMetrics: labelMetrics, xAxisGroupRowCount: 0, showCategoryLabels: true);
 
         ContentVisual.Send(new BarBatchMsg(
-            seriesSpecs, IsStacked: false, FlipValueAxis: false, refLines,
-            IsDual: false, ShowCenterValueLabels: true, InnerScale: 0.72,
-            labelMetrics: labelMetrics, labelMinHeight: 0));
+            seriesSpecs, Diverging: false, Horizontal: false, ReferenceLines: refLines,
+            ShowValueAxisLine: false, ShowValueLabels: true, BarWidthRatio: 0.72,
+            CategoryLabelMetrics: labelMetrics, XAxisGroupRowCount: 0));
         // Fitting is deferred because the camera viewport can still be zero-sized right after a
         // rebuild; FitToContent bails out until it has a real size.
         RequestDeferredFit(FitToContent);
@@ -102,7 +102,7 @@ public partial class GoalWeekPane : ChartPaneControl<GoalWeekPaneViewModel>
         }
         // _layout is set in BuildBatch before the deferred fit is requested, so it is non-null
         // here.
-        Rect b = _layout!.WorldPlotRect;
+        Rect b = _layout!.Value.WorldPlotRect;
         if (b.Width <= 0 || b.Height <= 0)
         {
             return;

@@ -8,7 +8,7 @@ namespace Elvoro.AvaloniaUI.Analytics.Views.Goals
     /// Tab index binds to SelectedTabIndex, so the shown tab follows the view model; the markup
     /// also tags the tab strip as a tour anchor.
     /// </summary>
-    public class GoalsSectionView : SectionRootControl<AnalyticsViewModel>
+    public partial class GoalsSectionView : SectionRootControl<AnalyticsViewModel>
     {
         /// <summary>
         /// Passes false to the base; its meaning lives in SectionRootControl.
@@ -16,13 +16,6 @@ namespace Elvoro.AvaloniaUI.Analytics.Views.Goals
         public GoalsSectionView() : base(false)
         {
             InitializeComponent(true);
-        }
-
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.0.5.0")]
-        public void InitializeComponent(bool loadXaml = true)
-        {
-            if(loadXaml)
-                AvaloniaXamlLoader.Load(this);
         }
     }
 }

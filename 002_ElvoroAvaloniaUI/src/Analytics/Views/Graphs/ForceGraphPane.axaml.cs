@@ -34,8 +34,8 @@ namespace Elvoro.AvaloniaUI.Analytics.Views.Graphs;
 public sealed partial class ForceGraphPane : ChartPaneControl<GraphPaneViewModel>
 {
     private static readonly ItemEffectSpec HoverSpec = new(
-        Scale: 1f, ScaleEnd: 1f, Fill: null, Ring: RgbaColorAdapter.ToRgbaColor(Avalonia.Media.Colors.White), Dim: null,
-        RingWidthPx: 2d, EndMinWidthPx: 999d);
+        ScaleFromCenter: 1f, ItemOpacity: 1f, Overlay: null, BorderColor: RgbaColorAdapter.ToRgbaColor(Avalonia.Media.Colors.White), BorderFill: null,
+        BorderWidth: 2d, CornerRadius: 999d);
 
     private static readonly GraphStepperSettings StepperSettings = AnalyticsGraphDefaults.BuildStepperSettings();
 
@@ -63,7 +63,7 @@ public sealed partial class ForceGraphPane : ChartPaneControl<GraphPaneViewModel
     // follow; otherwise a simple click performs the node's registered action.
     private bool _dragConfirmed;
 
-    public ForceGraphPane()
+    public ForceGraphPane() : base(static () => new ForceGraph(), true)
     {
         InitializeComponent();
 
@@ -576,7 +576,7 @@ public sealed partial class ForceGraphPane : ChartPaneControl<GraphPaneViewModel
 
         // Fit the geometry at 85% of the viewport; no duration is supplied, so the camera's own
         // default applies.
-        camera.AnimateToBounds(bounds, 0.85d, duration: null);
+        camera.AnimateToBounds(bounds, 0.85d);
         // A manual fit also counts as completing the settle fit, so the view model stops asking
         // for one for this body.
         if (_activePresentation is { } presentation)

@@ -28,7 +28,7 @@ public partial class TimelineTreePane : ChartPaneControl<TimelinePaneViewModel>
 {
     // A connector's selection highlight: full opacity over the stroke's own color.
     private static readonly ItemEffectSpec EdgeSelectionSpec =
-        new(Opacity: 1.0, StrokeOpacity: 1.0);
+        new(ScaleFromCenter: 1.0, ItemOpacity: 1.0);
 
     private readonly List<(int Ordinal, Guid Id, Elvoro.VisualCore.Geometry.Rect Rect, string Concept)> _nodeHits = [];
     private readonly List<(int Ordinal, Guid Id, Elvoro.VisualCore.Geometry.Rect Rect, string Label, string Tooltip)> _edgeLabelHits = [];
@@ -65,7 +65,7 @@ public partial class TimelineTreePane : ChartPaneControl<TimelinePaneViewModel>
     private Elvoro.VisualCore.Geometry.Rect _worldContentRect;
 
     public TimelineTreePane()
-        : base(() => new TimelineTree(), requestsInitialFit: true)
+        : base(() => new TimelineTree(), interactive: true)
     {
         InitializeComponent();
         BuildLayers();
@@ -73,10 +73,10 @@ public partial class TimelineTreePane : ChartPaneControl<TimelinePaneViewModel>
 
     // Node selection is a white stroke over the card.
     private ItemEffectSpec NodeSelectionSpec() => new(
-        Fill: null,
-        Stroke: RgbaColorAdapter.ToRgbaColor(Avalonia.Media.Colors.White),
-        StrokeWidth: 2.0,
-        BlurRadius: _nodePresentation == TimelineTreeNodePresentation.Dot ? 6.0 : 10.0);
+        Overlay: null,
+        BorderColor: RgbaColorAdapter.ToRgbaColor(Avalonia.Media.Colors.White),
+        BorderWidth: 2.0,
+        GlowBlur: _nodePresentation == TimelineTreeNodePresentation.ConnectorChip ? 6.0 : 10.0);
 
     internal event Action<TimelineSelectionKind, Guid>? SelectionChanged;
 
@@ -181,7 +181,7 @@ public partial class TimelineTreePane : ChartPaneControl<TimelinePaneViewModel>
             ImmutableArray<TimelineTreeNode>.Empty,
             ImmutableArray<TimelineTreeEdge>.Empty,
             false,
-            TimelineTreeNodePresentation.Card,
+            TimelineTreeNodePresentation.FocusCard,
             true);
         _nodePresentation = model.NodePresentation;
         RefreshRoutePreviewGraph(vm);

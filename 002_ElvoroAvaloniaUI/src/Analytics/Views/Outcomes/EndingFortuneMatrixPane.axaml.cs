@@ -10,7 +10,6 @@ using Avalonia.Media;
 using Elvoro.AvaloniaUI.Analytics.Canvas.Composition.Charts;
 using Elvoro.AvaloniaUI.Analytics.Canvas.Composition.Messages;
 using Elvoro.AvaloniaUI.Analytics.Canvas.Composition.Support;
-using Elvoro.AvaloniaUI.Analytics.Canvas.Support;
 using Elvoro.AvaloniaUI.Analytics.ViewModels.Outcomes;
 using Elvoro.AvaloniaUI.Canvas;
 using Elvoro.AvaloniaUI.Canvas.Composition.Support;
@@ -51,7 +50,7 @@ public partial class EndingFortuneMatrixPane : ChartPaneControl<EndingFortunePan
     private Border? _cellPopoverAnchor;
 
     public EndingFortuneMatrixPane()
-        : base(() => new GridChart(), showWatermark: true)
+        : base(() => new GridChart(), interactive: true)
     {
         InitializeComponent();
         BuildLayers();
@@ -162,8 +161,8 @@ public partial class EndingFortuneMatrixPane : ChartPaneControl<EndingFortunePan
             var available = Math.Max(0, labelRect.Right - left - connectorWidth) / 2;
             var sourceWidth = available;
             var targetWidth = available;
-            var sourcePrimary = font.MeasureText(names.Source);
-            var targetPrimary = font.MeasureText(names.Target);
+            var sourcePrimary = font.MeasureText(names.From);
+            var targetPrimary = font.MeasureText(names.To);
             // A name shorter than its half gives its spare width to the other side. Only one side
             // donates: when both names are short, only the source's slack moves to the target.
             if (sourcePrimary < available)
@@ -176,8 +175,8 @@ public partial class EndingFortuneMatrixPane : ChartPaneControl<EndingFortunePan
                 targetWidth = targetPrimary;
                 sourceWidth += available - targetPrimary;
             }
-            var sourceText = FitMeasuredText(font, names.Source, sourceWidth);
-            var targetText = FitMeasuredText(font, names.Target, targetWidth);
+            var sourceText = FitMeasuredText(font, names.From, sourceWidth);
+            var targetText = FitMeasuredText(font, names.To, targetWidth);
             var sourceFittedWidth = font.MeasureText(sourceText);
             var targetFittedWidth = font.MeasureText(targetText);
             // The connector sits after the allotted source width, not the fitted width, so the
@@ -186,12 +185,12 @@ public partial class EndingFortuneMatrixPane : ChartPaneControl<EndingFortunePan
             var targetLeft = connectorLeft + connectorWidth;
             pairs.Add(new GridRowLabelLinkPairSpec(
                 row,
-                ids.SourceId.Value,
+                ids.From.Value,
                 sourceText,
                 LinkRect(left, sourceFittedWidth, labelRect),
                 " → ",
                 LinkRect(connectorLeft, connectorWidth, labelRect),
-                ids.TargetId.Value,
+                ids.To.Value,
                 targetText,
                 LinkRect(targetLeft, targetFittedWidth, labelRect)));
         }
@@ -313,7 +312,7 @@ public partial class EndingFortuneMatrixPane : ChartPaneControl<EndingFortunePan
         if (_hoveredTagRowLabel == rowIndex) return;
         _hoveredTagRowLabel = rowIndex;
         ContentVisual.Send(rowIndex is { } row
-            ? new ChartEffectsMsg("label-hover", new ItemEffectSpec(OutlineWidth: 1, ShadowBlur: 1),
+            ? new ChartEffectsMsg("label-hover", new ItemEffectSpec(BorderWidth: 1, GlowBlur: 1),
                 [new ChartDatumKey(row, -1)])
             : new ChartEffectsMsg("label-hover", null, null));
     }
@@ -338,6 +337,53 @@ public partial class EndingFortuneMatrixPane : ChartPaneControl<EndingFortunePan
         _hoveredRelationshipRow = -1;
         _hoveredRelationshipLinkOrdinal = -1;
         ContentVisual.Send(new GridRowLabelLinkHoverMsg(-1, -1));
+    }
+
+    /// <summary>
+    /// Tracks the pointer over the matrix. A relationship link wins over its row label, and a tag
+    /// row label over the cells: the thing under the pointer is highlighted, the others are
+    /// cleared, the hand cursor marks what a click opens, and a hovered cell shows its value.
+    /// </summary>
+    private void HandleHover(EndingFortunePaneViewModel vm, double worldX, double worldY)
+    {
+        if (HitTestRelationshipLink(worldX, worldY) is { } link)
+        {
+            ClearCellHover();
+            ClearTagRowLabelHover();
+            SetRelationshipLinkHover(link.Row, link.LinkOrdinal);
+            Cursor = new Cursor(StandardCursorType.Hand);
+            ToolTip.SetTip(this, null);
+            return;
+        }
+
+        ClearRelationshipLinkHover();
+        if (HitTestRowLabel(worldX, worldY) is { } rowIndex
+            && (uint)rowIndex < (uint)vm.Rows.Length
+            && vm.Rows[rowIndex].EntityTagId is not null)
+        {
+            ClearCellHover();
+            SetTagRowLabelHover(rowIndex);
+            Cursor = new Cursor(StandardCursorType.Hand);
+            ToolTip.SetTip(this, vm.Rows[rowIndex].Label);
+            return;
+        }
+
+        ClearTagRowLabelHover();
+        var cell = HitTestCell(worldX, worldY);
+        Cursor = cell is null ? Cursor.Default : new Cursor(StandardCursorType.Hand);
+        // The same cell hovered again sends nothing.
+        if (cell == _hoveredCell) return;
+        if (cell is not { } hit)
+        {
+            ClearCellHover();
+            ToolTip.SetTip(this, null);
+            return;
+        }
+
+        _hoveredCell = hit;
+        _hoveredKeys = [new ChartDatumKey(hit.Series, hit.Index)];
+        ContentVisual.Send(new ChartEffectsMsg("hover", HoverSpec, _hoveredKeys));
+        ToolTip.SetTip(this, BuildTooltip(vm, hit.Series, hit.Index));
     }
 
     private string? BuildTooltip(EndingFortunePaneViewModel vm, int row, int col)
@@ -369,7 +415,7 @@ public partial class EndingFortuneMatrixPane : ChartPaneControl<EndingFortunePan
             _pressedTagId = new TagId(relationship.TagId);
             // The click only commits if the pointer moves less than 4 pixels before release. A
             // drag therefore does not open anything.
-            ContentLayer.ArmClick(worldX, worldY, thresholdPixels: 4);
+            ContentLayer.ArmClick(worldX, worldY, slopWorldPx: 4);
             return true;
         }
         if (HitTestRowLabel(worldX, worldY) is { } rowIndex &&
@@ -382,7 +428,7 @@ public partial class EndingFortuneMatrixPane : ChartPaneControl<EndingFortunePan
             // The screen point anchors the scenes popover. Without a camera, the world point is
             // used unchanged.
             _pressedScreenPoint = Camera?.WorldToScreen(new Point(worldX, worldY)) ?? new Point(worldX, worldY);
-            ContentLayer.ArmClick(worldX, worldY, thresholdPixels: 4);
+            ContentLayer.ArmClick(worldX, worldY, slopWorldPx: 4);
             return true;
         }
 
@@ -391,7 +437,7 @@ public partial class EndingFortuneMatrixPane : ChartPaneControl<EndingFortunePan
         _pressedRowLabelIndex = -1;
         _pressedCell = hit;
         _pressedScreenPoint = Camera?.WorldToScreen(new Point(worldX, worldY)) ?? new Point(worldX, worldY);
-        ContentLayer.ArmClick(worldX, worldY, thresholdPixels: 4);
+        ContentLayer.ArmClick(worldX, worldY, slopWorldPx: 4);
         return true;
     }
 
@@ -434,8 +480,8 @@ public partial class EndingFortuneMatrixPane : ChartPaneControl<EndingFortunePan
         if (Camera is not { } cam) return;
         var plot = _layout.WorldPlotRect;
         // The fit uses 85% of the viewport and pins the plot near the top with a small padding.
-        cam.AnimateToBounds(new Avalonia.Rect(plot.Left, plot.Top, plot.Width, plot.Height), layoutScale: 0.85,
-            topAlignPaddingWorldPx: TopAlignFitPaddingWorldPx);
+        cam.AnimateToBounds(new Avalonia.Rect(plot.Left, plot.Top, plot.Width, plot.Height), fillFraction: 0.85,
+            topAlignPaddingWorld: TopAlignFitPaddingWorldPx);
     }
 
     protected override void OnHoverExit()

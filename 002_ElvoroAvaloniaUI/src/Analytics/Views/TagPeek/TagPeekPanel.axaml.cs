@@ -38,8 +38,8 @@ public partial class TagPeekPanel : BoundViewControl<TagPeekSession>
         Shell.OpenInLibraryRequested += (_, _) => OpenInLibraryRequested?.Invoke(this, EventArgs.Empty);
         Shell.TearOffRequested += (_, e) => UndockRequested?.Invoke(this, e);
         // Both grips resize the same root; the left one grows the width toward the left edge.
-        PanelResizeGrip.Attach(ResizeGrip, PanelRoot, this);
-        PanelResizeGrip.Attach(ResizeGripLeft, PanelRoot, this, growToLeft: true);
+        PanelResizeGrip.Attach(ResizeGrip, PanelRoot, this, 260, 900);
+        PanelResizeGrip.Attach(ResizeGripLeft, PanelRoot, this, 260, 900, fromLeftEdge: true);
 
         // Route tag/note link clicks inside the panel through the CURRENT Navigator.
         // Read the live Navigator each time so re-pointing the host works.

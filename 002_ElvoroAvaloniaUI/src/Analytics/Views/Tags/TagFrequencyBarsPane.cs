@@ -20,14 +20,14 @@ namespace Elvoro.AvaloniaUI.Analytics.Views.Tags;
 public partial class TagFrequencyBarsPane : ChartPaneControl<FrequencyBarsPaneViewModel>
 {
     private static readonly ItemEffectSpec HoverSpec = new(
-        scale: 1.0, opacity: 1.0, fill: null, outline: RgbaColorAdapter.ToRgbaColor(Avalonia.Media.Colors.White),
-        highlight: null, outlineWidthPx: 2.0, shadowRadiusPx: 3.0, shadowOffsetPx: null, translateXPx: 0.0,
-        translateYPx: 0.0, stackOrder: 0, hiddenHitTest: true);
+        ScaleFromCenter: 1.0, ItemOpacity: 1.0, Overlay: null, BorderColor: RgbaColorAdapter.ToRgbaColor(Avalonia.Media.Colors.White),
+        BorderFill: null, BorderWidth: 2.0, CornerRadius: 3.0, GlowColor: null, GlowBlur: 0.0,
+        GlowSpread: 0.0, FadeInMs: 0, Promote: true);
 
     private static readonly ItemEffectSpec LabelHoverSpec = new(
-        scale: 1.0, opacity: 1.0, fill: null, outline: null,
-        highlight: null, outlineWidthPx: 0.0, shadowRadiusPx: 0.0, shadowOffsetPx: null, translateXPx: 0.0,
-        translateYPx: 0.0, stackOrder: 0, hiddenHitTest: true);
+        ScaleFromCenter: 1.0, ItemOpacity: 1.0, Overlay: null, BorderColor: null,
+        BorderFill: null, BorderWidth: 0.0, CornerRadius: 0.0, GlowColor: null, GlowBlur: 0.0,
+        GlowSpread: 0.0, FadeInMs: 0, Promote: true);
 
     private int _hoveredLabelIndex = -1;
 
@@ -36,7 +36,7 @@ public partial class TagFrequencyBarsPane : ChartPaneControl<FrequencyBarsPaneVi
     private BarChartGeometry.Layout _layout;
     private int _pressedRowIndex = -1;
 
-    public TagFrequencyBarsPane() : base(static () => new BarChart(), supportsHover: true)
+    public TagFrequencyBarsPane() : base(static () => new BarChart(), interactive: true)
     {
         InitializeComponent();
         BuildLayers();
@@ -79,7 +79,7 @@ public partial class TagFrequencyBarsPane : ChartPaneControl<FrequencyBarsPaneVi
         if (_hoveredKey is { } hovered && !ContainsKey(_layout.Bars, hovered))
         {
             _hoveredKey = null;
-            ContentVisual.Send(new ChartEffectsMsg("hover", effect: null, keys: null));
+            ContentVisual.Send(new ChartEffectsMsg("hover", Spec: null, Ids: null));
             ToolTip.SetTip(this, null);
         }
 
@@ -90,6 +90,13 @@ public partial class TagFrequencyBarsPane : ChartPaneControl<FrequencyBarsPaneVi
         // fitting again.
         if (!IsThemeResync) RequestDeferredFit(FitToContent);
     }
+
+    /// <summary>
+    /// True when <paramref name="rowIndex"/> names a row of the current list that stands for a
+    /// tag; note-reference rows and indices outside the list are not tag rows.
+    /// </summary>
+    private static bool IsTagRow(FrequencyBarsPaneViewModel vm, int rowIndex) =>
+        (uint)rowIndex < (uint)vm.Rows.Length && vm.Rows[rowIndex].TagId is not null;
 
     private static bool ContainsKey(IReadOnlyList<BarChartGeometry.BarGeometry> bars, ChartDatumKey key)
     {
@@ -114,7 +121,7 @@ public partial class TagFrequencyBarsPane : ChartPaneControl<FrequencyBarsPaneVi
             if (_hoveredKey is not null)
             {
                 _hoveredKey = null;
-                ContentVisual.Send(new ChartEffectsMsg("hover", effect: null, keys: null));
+                ContentVisual.Send(new ChartEffectsMsg("hover", Spec: null, Ids: null));
             }
 
             ToolTip.SetTip(this, tagRow < vm.Rows.Length ? vm.Rows[tagRow].Name : null);
@@ -139,7 +146,7 @@ public partial class TagFrequencyBarsPane : ChartPaneControl<FrequencyBarsPaneVi
         }
         else
         {
-            ContentVisual.Send(new ChartEffectsMsg("hover", effect: null, keys: null));
+            ContentVisual.Send(new ChartEffectsMsg("hover", Spec: null, Ids: null));
             ToolTip.SetTip(this, null);
         }
     }
@@ -180,7 +187,7 @@ public partial class TagFrequencyBarsPane : ChartPaneControl<FrequencyBarsPaneVi
         // the row index.
         ContentVisual.Send(rowIndex >= 0
             ? new ChartEffectsMsg("label-hover", LabelHoverSpec, new[] { new ChartDatumKey(-1, rowIndex) })
-            : new ChartEffectsMsg("label-hover", effect: null, keys: null));
+            : new ChartEffectsMsg("label-hover", Spec: null, Ids: null));
     }
 
     private ChartDatumKey? HitTestBar(double worldX, double worldY)
@@ -216,7 +223,7 @@ public partial class TagFrequencyBarsPane : ChartPaneControl<FrequencyBarsPaneVi
         // The row is remembered here and read once on click, so a click with no armed press opens
         // nothing.
         _pressedRowIndex = rowIndex;
-        ContentLayer.ArmClick(worldX, worldY);
+        ContentLayer.ArmClick(worldX, worldY, 4.0);
         return true;
     }
 
@@ -248,7 +255,7 @@ public partial class TagFrequencyBarsPane : ChartPaneControl<FrequencyBarsPaneVi
         }
 
         _hoveredKey = null;
-        ContentVisual.Send(new ChartEffectsMsg("hover", effect: null, keys: null));
+        ContentVisual.Send(new ChartEffectsMsg("hover", Spec: null, Ids: null));
         ToolTip.SetTip(this, null);
     }
 }

@@ -21,26 +21,26 @@ public partial class TagPresenceHeatmapPane : ChartPaneControl<HeatmapPaneViewMo
     /// opacity are both 1.0.
     /// </summary>
     private static readonly Elvoro.Rendering.Canvas.Composition.Support.ItemEffectSpec HoverSpec = new(
-        HoverLiftScale: 1.0,
-        HoverFadeOpacity: 1.0,
-        HoverFadeColor: null,
-        HoverOutlineColor: new ElvoroColor?(Elvoro.AvaloniaUI.Shared.Media.RgbaColorAdapter.ToRgbaColor(Colors.White)),
-        HoverShadowColor: null,
-        HoverLiftShadowSigmaWorld: 2.0,
-        HoverOutlineThicknessWorld: 2.0);
+        ScaleFromCenter: 1.0,
+        ItemOpacity: 1.0,
+        Overlay: null,
+        BorderColor: new ElvoroColor?(Elvoro.AvaloniaUI.Shared.Media.RgbaColorAdapter.ToRgbaColor(Colors.White)),
+        BorderFill: null,
+        BorderWidth: 2.0,
+        CornerRadius: 2.0);
 
     /// <summary>
     /// Row-label hover uses an all-neutral spec. Sending it still marks the label key (row, -1) as
     /// hovered, so the renderer can style it without any outline or shadow.
     /// </summary>
     private static readonly Elvoro.Rendering.Canvas.Composition.Support.ItemEffectSpec LabelHoverSpec = new(
-        HoverLiftScale: 1.0,
-        HoverFadeOpacity: 1.0,
-        HoverFadeColor: null,
-        HoverOutlineColor: null,
-        HoverShadowColor: null,
-        HoverLiftShadowSigmaWorld: 0.0,
-        HoverOutlineThicknessWorld: 0.0);
+        ScaleFromCenter: 1.0,
+        ItemOpacity: 1.0,
+        Overlay: null,
+        BorderColor: null,
+        BorderFill: null,
+        BorderWidth: 0.0,
+        CornerRadius: 0.0);
 
     /// <summary>
     /// Null when no cell is hovered. Hover messages and tooltip changes are sent only when this key
@@ -116,8 +116,8 @@ public partial class TagPresenceHeatmapPane : ChartPaneControl<HeatmapPaneViewMo
                 row.ColumnCounts,
                 showBeatCount ? row.TotalBeatCount : row.PresentColumnCount)).ToArray(),
             columnCount: columnCount,
-            trailingOverallLabel: showBeatCount ? "BEATS" : "SCENES",
-            maxCount: vm.MaxCount,
+            badgeLabel: showBeatCount ? "BEATS" : "SCENES",
+            maximumCount: vm.MaxCount,
             emptyCell: palette.EmptyCell);
 
         // The layout is recomputed on every rebuild because hover and click hit-testing read it,
@@ -295,6 +295,13 @@ public partial class TagPresenceHeatmapPane : ChartPaneControl<HeatmapPaneViewMo
         }
     }
 
+    /// <summary>
+    /// True when <paramref name="rowIndex"/> names a row of the current grid that stands for a
+    /// tag; note-reference rows and indices outside the grid are not tag rows.
+    /// </summary>
+    private static bool IsTagRow(HeatmapPaneViewModel vm, int rowIndex) =>
+        (uint)rowIndex < (uint)vm.Rows.Length && vm.Rows[rowIndex].TagId is not null;
+
     private static bool IsClickableCell(HeatmapPaneViewModel vm, ChartDatumKey key)
     {
         var source = vm.Rows;
@@ -420,8 +427,7 @@ public partial class TagPresenceHeatmapPane : ChartPaneControl<HeatmapPaneViewMo
         var plot = _layout.WorldPlotRect;
         camera.AnimateToBounds(
             new Avalonia.Rect(plot.Left, plot.Top, plot.Width, plot.Height),
-            paddingFraction: 0.85,
-            minViewWorldPx: 8.0);
+            fillFraction: 0.85);
     }
 
     protected override void OnHoverExit()

@@ -19,7 +19,6 @@ using Elvoro.AvaloniaUI.Shared.Media;
 using Elvoro.AvaloniaUI.Workspace.Rendering.Core;
 using Elvoro.Core.Ids;
 using Elvoro.VisualCore.Color;
-using Elvoro.VisualCore.Geometry.Spatial;
 using Avalonia.Media;
 using Elvoro.Rendering.Canvas.Composition.Support;
 using System.ComponentModel;
@@ -32,18 +31,18 @@ namespace Elvoro.AvaloniaUI.Analytics.Views.Threads;
 public partial class ThreadLaneChartPane : ChartPaneControl<ThreadTimelinePaneViewModel>
 {
     static readonly ItemEffectSpec LaneLabelHoverSpec = new(
-        opacity: 1.0,
-        opacityFocusMultiplier: 1.0,
-        faceColor: null,
-        ringColor: null,
-        ringFillColor: null,
-        ringWidthPx: 0.0,
-        ringPadPx: 0.0,
-        ringFocusColor: null,
-        ringFocusWidthPx: 0.0,
-        ringFocusPadPx: 0.0,
-        ringAlignmentMask: 0,
-        ringFillBehind: true);
+        ScaleFromCenter: 1.0,
+        ItemOpacity: 1.0,
+        Overlay: null,
+        BorderColor: null,
+        BorderFill: null,
+        BorderWidth: 0.0,
+        CornerRadius: 0.0,
+        GlowColor: null,
+        GlowBlur: 0.0,
+        GlowSpread: 0.0,
+        FadeInMs: 0,
+        Promote: true);
 
     IReadOnlyList<TagId> _laneTagIds = Array.Empty<TagId>();
     int _pressedLaneLabelIndex = -1;
@@ -76,36 +75,36 @@ public partial class ThreadLaneChartPane : ChartPaneControl<ThreadTimelinePaneVi
     {
         var contour = Colors.White;
         return new ItemEffectSpec(
-            opacity: 1.0,
-            opacityFocusMultiplier: 1.0,
-            faceColor: null,
-            ringColor: contour.ToRgbaColor(),
-            ringFillColor: contour.WithAlpha(50).ToRgbaColor(),
-            ringWidthPx: 2.0,
-            ringPadPx: ThreadFocusRingCornerRadius,
-            ringFocusColor: null,
-            ringFocusWidthPx: 0.0,
-            ringFocusPadPx: 0.0,
-            ringAlignmentMask: 0,
-            ringFillBehind: false);
+            ScaleFromCenter: 1.0,
+            ItemOpacity: 1.0,
+            Overlay: null,
+            BorderColor: contour.ToRgbaColor(),
+            BorderFill: contour.WithAlpha(50).ToRgbaColor(),
+            BorderWidth: 2.0,
+            CornerRadius: ThreadFocusRingCornerRadius,
+            GlowColor: null,
+            GlowBlur: 0.0,
+            GlowSpread: 0.0,
+            FadeInMs: 0,
+            Promote: false);
     }
 
     static ItemEffectSpec PinSpec()
     {
         var contour = Colors.White;
         return new ItemEffectSpec(
-            opacity: 1.0,
-            opacityFocusMultiplier: 1.0,
-            faceColor: null,
-            ringColor: contour.ToRgbaColor(),
-            ringFillColor: null,
-            ringWidthPx: 3.0,
-            ringPadPx: 14.0,
-            ringFocusColor: contour.WithAlpha(140).ToRgbaColor(),
-            ringFocusWidthPx: 6.0,
-            ringFocusPadPx: 2.0,
-            ringAlignmentMask: 0,
-            ringFillBehind: true);
+            ScaleFromCenter: 1.0,
+            ItemOpacity: 1.0,
+            Overlay: null,
+            BorderColor: contour.ToRgbaColor(),
+            BorderFill: null,
+            BorderWidth: 3.0,
+            CornerRadius: 14.0,
+            GlowColor: contour.WithAlpha(140).ToRgbaColor(),
+            GlowBlur: 6.0,
+            GlowSpread: 2.0,
+            FadeInMs: 0,
+            Promote: true);
     }
 
     public event Action<int>? SelectedIndexChanged;
@@ -191,7 +190,7 @@ public partial class ThreadLaneChartPane : ChartPaneControl<ThreadTimelinePaneVi
             laneSpecs, vm.ThreadTimelineSceneCount, markers, vm.VerticalMarkers,
             overlayGhosts, vm.OverlaySceneCount, vm.OverlayLabel,
             LineXAxisSpanSpecs.From(vm.ThreadTimelineXAxisGroups),
-            viewportSpanPx: viewportSpanPx,
+            viewportWidth: viewportSpanPx,
             xStretch: vm.ThreadTimelineXStretch);
         _layout = batchWork.Layout;
         ContentVisual.Send(batchWork.Batch);
@@ -602,7 +601,7 @@ public partial class ThreadLaneChartPane : ChartPaneControl<ThreadTimelinePaneVi
         _hoveredLaneLabelIndex = laneIndex;
         ContentVisual.Send(laneIndex >= 0
             ? new ChartEffectsMsg("label-hover", LaneLabelHoverSpec, new[] { new ChartDatumKey(laneIndex, -1) })
-            : new ChartEffectsMsg("label-hover", effect: null, keys: null));
+            : new ChartEffectsMsg("label-hover", Spec: null, Ids: null));
         PaneViewModel?.SetThreadLaneHealthHover(laneIndex);
     }
 
@@ -677,7 +676,7 @@ public partial class ThreadLaneChartPane : ChartPaneControl<ThreadTimelinePaneVi
         }
 
         _selectedKey = null;
-        ContentVisual.Send(new ChartEffectsMsg("selection", effect: null, keys: null));
+        ContentVisual.Send(new ChartEffectsMsg("selection", Spec: null, Ids: null));
         UpdatePinChannel();
         SelectedIndexChanged?.Invoke(-1);
     }
@@ -711,7 +710,7 @@ public partial class ThreadLaneChartPane : ChartPaneControl<ThreadTimelinePaneVi
         }
         else
         {
-            ContentVisual.Send(new ChartEffectsMsg("pin", effect: null, keys: null));
+            ContentVisual.Send(new ChartEffectsMsg("pin", Spec: null, Ids: null));
         }
     }
 
@@ -724,7 +723,7 @@ public partial class ThreadLaneChartPane : ChartPaneControl<ThreadTimelinePaneVi
             return;
         }
         var rect = _layout.WorldPlotRect;
-        camera.AnimateToBounds(new Rect(rect.Left, rect.Top, rect.Width, rect.Height), viewportFraction: 0.85);
+        camera.AnimateToBounds(new Rect(rect.Left, rect.Top, rect.Width, rect.Height), fillFraction: 0.85);
     }
 
     void FitHorizontalStretchToViewport()

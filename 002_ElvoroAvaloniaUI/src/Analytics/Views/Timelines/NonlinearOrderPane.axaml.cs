@@ -20,9 +20,9 @@ namespace Elvoro.AvaloniaUI.Analytics.Views.Timelines;
 /// </summary>
 public partial class NonlinearOrderPane : ChartPaneControl<NonlinearOrderPaneViewModel>
 {
-    private static readonly ItemEffectSpec SelectionSpec = new(Scale: 1.0);
-    private static readonly ItemEffectSpec HoverSpec = new(Scale: 1.0);
-    private static readonly ItemEffectSpec LabelHoverSpec = new(Scale: 1.0);
+    private static readonly ItemEffectSpec SelectionSpec = new(ScaleFromCenter: 1.0);
+    private static readonly ItemEffectSpec HoverSpec = new(ScaleFromCenter: 1.0);
+    private static readonly ItemEffectSpec LabelHoverSpec = new(ScaleFromCenter: 1.0);
 
     private DualAxisCrossingChartLayout _layout =
         new(default, default, [], [], "Narrative", "Chronological");

@@ -89,15 +89,15 @@ public partial class StatusStackedAreaPane
         // The same stretch goes to both the geometry and the message, so hover positions stay in
         // line with what is drawn.
         double stretch = FitXStretch(trend.Count);
-        Layout = LineAreaChartGeometry.Compute(series, LineYDomain.ZeroToMax, 0, xStretch: stretch);
+        Layout = LineAreaChartGeometry.Compute(series, LineYDomain.ZeroToMax, 0, null, null, xStretch: stretch);
         ContentVisual.Send(new LineBatchMsg(
             series, LineMark.StackedArea, LineYDomain.ZeroToMax, LineAnnotation.HoverTitle,
-            strokeThickness: 1.5, gridLines: 0, showArea: false,
-            xAxisLabels: xAxisLabels,
-            showXAxis: false, showYAxis: false,
-            summaryLabel: SummaryLabel(trend),
-            showVerticalGrid: true, centerCompactXAxisSteps: false,
-            xStretch: stretch, replayIntro: true));
+            LineThickness: 1.5, MarkerRadius: 0, MarkerStroke: false,
+            XAxisLabels: xAxisLabels,
+            ShowGridLines: false, ShowValueAxis: false,
+            SummaryLabel: SummaryLabel(trend),
+            PeakToTop: true, PrimarySeriesAboveMarkers: false,
+            XStretch: stretch, ShowXAxisLabels: true));
         FrameTrend();
     }
 

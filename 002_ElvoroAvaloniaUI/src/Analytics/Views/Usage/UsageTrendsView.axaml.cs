@@ -19,25 +19,10 @@ using Avalonia.Styling;
 using Avalonia.Utilities;
 namespace Elvoro.AvaloniaUI.Analytics.Views.Usage;
 
-public class UsageTrendsView : UserControl
+public partial class UsageTrendsView : UserControl
 {
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.0.5.0")]
-    internal UserControl Root;
-
     public UsageTrendsView()
     {
         InitializeComponent(true);
-    }
-
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.0.5.0")]
-    [ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
-        INameScope nameScope = this.FindNameScope();
-        Root = ((nameScope != null) ? nameScope.Find<UserControl>("Root") : null);
     }
 }

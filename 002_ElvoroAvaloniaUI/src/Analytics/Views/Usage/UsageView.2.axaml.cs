@@ -8,20 +8,12 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Threading;
-using Elvoro.AvaloniaUI.Analytics.Models;
 using Elvoro.AvaloniaUI.Analytics.ViewModels;
-using Elvoro.AvaloniaUI.Models;
-using Elvoro.AvaloniaUI.Services;
 
 namespace Elvoro.AvaloniaUI.Analytics.Views.Usage
 {
     public partial class UsageView : UserControl
     {
-        public UsageView()
-        {
-            InitializeComponent();
-        }
-
         /// <summary>
         /// Items fill a four-column grid row by row; with nine tools the third row holds one button
         /// in its first cell.
@@ -36,7 +28,7 @@ namespace Elvoro.AvaloniaUI.Analytics.Views.Usage
                 {
                     [!ContentControl.ContentProperty] = new Binding("Label"),
                     [!Button.CommandProperty] = new Binding("SelectCommand"),
-                    [!InputElement.IsEnabledProperty] = new Binding("IsAvailable"),
+                    [!InputElement.IsEnabledProperty] = new Binding("IsEnabled"),
                     Margin = new Thickness(2, 2, 2, 2),
                     MinWidth = 52,
                     HorizontalContentAlignment = HorizontalAlignment.Center
@@ -70,7 +62,7 @@ namespace Elvoro.AvaloniaUI.Analytics.Views.Usage
 
                 var value = new TextBlock
                 {
-                    [!TextBlock.TextProperty] = new Binding("Value"),
+                    [!TextBlock.TextProperty] = new Binding("Count"),
                     VerticalAlignment = VerticalAlignment.Center
                 };
                 value.Classes.Add("header-section");

@@ -71,13 +71,13 @@ public partial class UsageView : UserControl
         {
             FontWeight = FontWeight.SemiBold
         };
-        dayText.Bind(TextBlock.TextProperty, new Binding("DayLabel"));
+        dayText.Bind(TextBlock.TextProperty, new Binding("DayNumber"));
         dayText.Bind(TextBlock.FontSizeProperty, dayText.GetResourceObservable("BodyFontSize"));
         content.Children.Add(dayText);
 
         var usageText = new TextBlock();
-        usageText.Bind(TextBlock.TextProperty, new Binding("UsageLabel"));
-        usageText.Bind(Visual.IsVisibleProperty, new Binding("HasUsage"));
+        usageText.Bind(TextBlock.TextProperty, new Binding("TimeSpentText"));
+        usageText.Bind(Visual.IsVisibleProperty, new Binding("HasTime"));
         usageText.Classes.Add("calendar-caption");
         content.Children.Add(usageText);
 
@@ -89,20 +89,20 @@ public partial class UsageView : UserControl
         content.Children.Add(figures);
 
         var amountText = new TextBlock();
-        amountText.Bind(TextBlock.TextProperty, new Binding("AmountLabel"));
-        amountText.Bind(Visual.IsVisibleProperty, new Binding("HasAmount"));
+        amountText.Bind(TextBlock.TextProperty, new Binding("WordsText"));
+        amountText.Bind(Visual.IsVisibleProperty, new Binding("HasWords"));
         amountText.Bind(TextBlock.FontSizeProperty, amountText.GetResourceObservable("CaptionFontSize"));
         amountText.Bind(TextBlock.ForegroundProperty, amountText.GetResourceObservable("AnalyticsSeriesPrimaryBrush"));
         figures.Children.Add(amountText);
 
-        // Both indicators bind the same LimitLabel and differ only in colour; IsWithinLimit and
-        // IsOverLimit are expected to be exclusive, or both copies would show side by side.
-        figures.Children.Add(BuildLimitIndicator("IsWithinLimit", "SystemFillColorSuccessBrush"));
-        figures.Children.Add(BuildLimitIndicator("IsOverLimit", "SystemFillColorCriticalBrush"));
+        // Both indicators bind the same WarningDeltaText and differ only in colour; ShowWarningGood
+        // and ShowWarningBad are exclusive, so only one copy shows.
+        figures.Children.Add(BuildLimitIndicator("ShowWarningGood", "SystemFillColorSuccessBrush"));
+        figures.Children.Add(BuildLimitIndicator("ShowWarningBad", "SystemFillColorCriticalBrush"));
 
         var noteText = new TextBlock();
-        noteText.Bind(TextBlock.TextProperty, new Binding("NoteLabel"));
-        noteText.Bind(Visual.IsVisibleProperty, new Binding("HasNote"));
+        noteText.Bind(TextBlock.TextProperty, new Binding("PromotionsText"));
+        noteText.Bind(Visual.IsVisibleProperty, new Binding("HasPromotions"));
         noteText.Classes.Add("calendar-caption");
         content.Children.Add(noteText);
 
@@ -143,7 +143,7 @@ public partial class UsageView : UserControl
         indicator.Bind(Visual.IsVisibleProperty, new Binding(visibilityPath));
 
         var limitText = new TextBlock();
-        limitText.Bind(TextBlock.TextProperty, new Binding("LimitLabel"));
+        limitText.Bind(TextBlock.TextProperty, new Binding("WarningDeltaText"));
         limitText.Bind(TextBlock.FontSizeProperty, limitText.GetResourceObservable("CaptionFontSize"));
         limitText.Bind(TextBlock.ForegroundProperty, limitText.GetResourceObservable(brushKey));
         indicator.Children.Add(limitText);

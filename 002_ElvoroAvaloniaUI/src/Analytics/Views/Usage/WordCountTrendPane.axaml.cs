@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Globalization;
 using System.Linq;
+using Avalonia.Controls;
 using Elvoro.AvaloniaUI.Analytics.Canvas;
 using Elvoro.AvaloniaUI.Analytics.Canvas.Composition.Messages;
 using Elvoro.AvaloniaUI.Analytics.Canvas.Composition.Support;
@@ -64,8 +65,8 @@ public partial class WordCountTrendPane : UsageTrendChartPaneControl<WordCountTr
         var series = new List<LineSeriesSpec>
         {
             new(data,
-                Shared.Media.RgbaColorAdapter.ToRgbaColor(accent.WithAlpha(220)),
-                Shared.Media.RgbaColorAdapter.ToRgbaColor(accent.WithAlpha(130)),
+                RgbaColorAdapter.ToRgbaColor(accent.WithAlpha(220)),
+                RgbaColorAdapter.ToRgbaColor(accent.WithAlpha(130)),
                 null, false, true, true, 0d, true),
         };
 
@@ -74,8 +75,8 @@ public partial class WordCountTrendPane : UsageTrendChartPaneControl<WordCountTr
         // and drawing line up on the x-axis.
         var stretch = FitXStretch(trend.Count);
         Layout = LineAreaChartGeometry.Compute(
-            series, LineYDomain.ZeroToMax, extraContentHeight: 0.0, xAxisSpans: null,
-            xAxisLabels: null, xStretch: stretch, baseline: true, xAxisLabelsOnly: false);
+            series, LineYDomain.ZeroToMax, markerRadius: 0.0, verticalMarkers: null,
+            extraYRangeValues: null, xStretch: stretch, peakToTop: true, integerValueUnits: false);
 
         ContentVisual.Send(new LineBatchMsg(
             series,

@@ -486,7 +486,7 @@ public sealed class SnippetFrameModel : IDisposable
             var line = lines[i];
             // Paragraph-ending lines and single-word lines fall back to left-aligned drawing,
             // because justifying them would stretch a short last line or leave nothing to divide.
-            if (alignment == CorkboardTextAlignment.Justified &&
+            if (alignment == CorkboardTextAlignment.Justify &&
                 !line.EndsParagraph &&
                 line.Words.Length > 1)
             {

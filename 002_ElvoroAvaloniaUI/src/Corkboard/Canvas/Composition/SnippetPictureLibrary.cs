@@ -76,7 +76,7 @@ public static class SnippetPictureRecorder
 {
     private const float Radius = 8f;
 
-    private static readonly SkiaFontCache Fonts = new(capacity: 128);
+    private static readonly SkiaFontCache Fonts = new(cap: 128);
 
     /// <summary>Records the snippet's rounded-rect fill plus its image or caption into a picture.</summary>
     public static SKPicture Record(SnippetContentSpec spec)

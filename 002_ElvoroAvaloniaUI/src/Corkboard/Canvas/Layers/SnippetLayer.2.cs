@@ -5,19 +5,12 @@ using Avalonia;
 using Avalonia.Input;
 using Avalonia.Media;
 using Elvoro.AppDomain.Corkboard;
-using Elvoro.AppDomain.Support.Database;
-using Elvoro.AppDomain.Support.Database.Reference;
-using Elvoro.AppDomain.Support.Timing;
 using Elvoro.AppDomain.Workspace.Support.Properties;
 using Elvoro.AvaloniaUI;
 using Elvoro.AvaloniaUI.Canvas;
-using Elvoro.AvaloniaUI.Corkboard.Import;
-using Elvoro.AvaloniaUI.Corkboard.Rendering;
 using Elvoro.AvaloniaUI.Corkboard.ViewModels;
 using Elvoro.AvaloniaUI.Interactivity;
-using Elvoro.AvaloniaUI.Viewport;
 using Elvoro.Commands.AppDomain.Snippets;
-using Elvoro.Rendering.Corkboard.Canvas;
 using Rect = Elvoro.VisualCore.Geometry.Rect;
 
 namespace Elvoro.AvaloniaUI.Corkboard.Canvas.Layers;
@@ -51,11 +44,11 @@ internal sealed partial class SnippetLayer : CanvasLayer
             }
 
             _drag.Arm(x, y,
-                onMove: (dx, dy) => UpdateFramePlacementDrag(_drag.PressPoint, dx, dy),
-                onResume: (dx, dy) => UpdateFramePlacementDrag(_drag.PressPoint, dx, dy),
-                onEnd: (_, _) => CommitFramePlacementDrag(),
-                onCancel: CancelFramePlacementDrag,
-                onHold: EnterFramePlacementLatch);
+                dragStarted: (dx, dy) => UpdateFramePlacementDrag(_drag.PressPoint, dx, dy),
+                dragMoved: (dx, dy) => UpdateFramePlacementDrag(_drag.PressPoint, dx, dy),
+                committed: (_, _) => CommitFramePlacementDrag(),
+                canceled: CancelFramePlacementDrag,
+                clicked: EnterFramePlacementLatch);
             return true;
         }
 
@@ -218,9 +211,9 @@ internal sealed partial class SnippetLayer : CanvasLayer
         _drag.Begin(
             worldX,
             worldY,
-            onMove: ApplyBackgroundGesture,
-            onEnd: (_, _) => CommitBackgroundGesture(),
-            onCancel: CancelBackgroundGesture);
+            dragMoved: ApplyBackgroundGesture,
+            committed: (_, _) => CommitBackgroundGesture(),
+            canceled: CancelBackgroundGesture);
         InvalidateVisual();
     }
 
@@ -460,7 +453,7 @@ internal sealed partial class SnippetLayer : CanvasLayer
             var other = item.Bounds;
             foreach (var kind in MoveSnapKindValues)
             {
-                var distanceX = MoveSnapCoordinate(other, kind, useX: true) - MoveSnapCoordinate(proposed, kind, useX: true);
+                var distanceX = MoveSnapCoordinate(other, kind, horizontal: true) - MoveSnapCoordinate(proposed, kind, horizontal: true);
                 // X and Y snap independently to their nearest candidate. A strict less-than keeps
                 // the first candidate found on a tie.
                 if (Math.Abs(distanceX) < xDistance && Math.Abs(distanceX) <= threshold)
@@ -468,15 +461,15 @@ internal sealed partial class SnippetLayer : CanvasLayer
                     xDistance = Math.Abs(distanceX);
                     xDelta = distanceX;
                     xSnapTarget = other;
-                    xAnchor = MoveSnapCoordinate(other, kind, useX: true);
+                    xAnchor = MoveSnapCoordinate(other, kind, horizontal: true);
                 }
-                var distanceY = MoveSnapCoordinate(other, kind, useX: false) - MoveSnapCoordinate(proposed, kind, useX: false);
+                var distanceY = MoveSnapCoordinate(other, kind, horizontal: false) - MoveSnapCoordinate(proposed, kind, horizontal: false);
                 if (Math.Abs(distanceY) < yDistance && Math.Abs(distanceY) <= threshold)
                 {
                     yDistance = Math.Abs(distanceY);
                     yDelta = distanceY;
                     ySnapTarget = other;
-                    yAnchor = MoveSnapCoordinate(other, kind, useX: false);
+                    yAnchor = MoveSnapCoordinate(other, kind, horizontal: false);
                 }
             }
         }

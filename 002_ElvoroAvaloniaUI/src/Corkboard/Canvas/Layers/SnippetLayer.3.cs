@@ -6,7 +6,6 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Elvoro.AppDomain.Corkboard;
-using Elvoro.AppDomain.Corkboard.Snippets;
 using Elvoro.AppDomain.GlobalSupport.Structures;
 using Elvoro.AppDomain.Workspace.Support.Properties;
 using Elvoro.AvaloniaUI.Canvas;
@@ -19,7 +18,6 @@ using Elvoro.Commands.AppDomain.Snippets;
 using Elvoro.Core.CommandCore;
 using Elvoro.Core.Ids;
 using Elvoro.Core.Support.Enums;
-using Elvoro.Rendering.Canvas.Drawables;
 using Elvoro.VisualCore.Geometry;
 using Rect = Elvoro.VisualCore.Geometry.Rect;
 
@@ -53,8 +51,8 @@ internal sealed partial class SnippetLayer : CanvasLayer
         var alignsRight = _backgroundResizeHandle is ResizeHandle.Right or ResizeHandle.TopRight or ResizeHandle.BottomRight;
         var alignsTop = _backgroundResizeHandle is ResizeHandle.Top or ResizeHandle.TopLeft or ResizeHandle.TopRight;
         var alignsBottom = _backgroundResizeHandle is ResizeHandle.Bottom or ResizeHandle.BottomLeft or ResizeHandle.BottomRight;
-        var horizontalAxis = alignsLeft ? SnippetLayer.MoveSnapKind.Leading : SnippetLayer.MoveSnapKind.Trailing;
-        var verticalAxis = alignsTop ? SnippetLayer.MoveSnapKind.Leading : SnippetLayer.MoveSnapKind.Trailing;
+        var horizontalAxis = alignsLeft ? SnippetLayer.MoveSnapKind.Start : SnippetLayer.MoveSnapKind.End;
+        var verticalAxis = alignsTop ? SnippetLayer.MoveSnapKind.Start : SnippetLayer.MoveSnapKind.End;
 
         CollectCorkboardSnapCandidates(CurrentWorldViewport());
         Rect? horizontalNeighbor = null;
@@ -110,7 +108,7 @@ internal sealed partial class SnippetLayer : CanvasLayer
                 (alignsLeft || alignsRight) &&
                 TryResizeEdgeAdjustment(
                     proposed, neighbor, horizontalAxis,
-                    isHorizontal: true, tolerance, minimumSize: 80,
+                    horizontal: true, tolerance, minimumSize: 80,
                     out var adjustment) &&
                 Math.Abs(adjustment) < horizontalDistance)
             {
@@ -126,7 +124,7 @@ internal sealed partial class SnippetLayer : CanvasLayer
                 (alignsTop || alignsBottom) &&
                 TryResizeEdgeAdjustment(
                     proposed, neighbor, verticalAxis,
-                    isHorizontal: false, tolerance, minimumSize: 36,
+                    horizontal: false, tolerance, minimumSize: 36,
                     out adjustment) &&
                 Math.Abs(adjustment) < verticalDistance)
             {
@@ -420,7 +418,7 @@ internal sealed partial class SnippetLayer : CanvasLayer
         var backgroundPlacements = board.BackgroundElements.Select(element =>
             new BackgroundElementPlacement(
                 element.Id,
-                element.Kind == CorkboardBackgroundElementKind.Grid,
+                element.Kind == CorkboardBackgroundElementKind.Frame,
                 ReferenceEquals(element, _editingBackgroundElement) ? string.Empty : element.Text,
                 EffectiveBackgroundBounds(element),
                 BrushCache.ParseColor(element.Color.Highlight, Colors.Gray),

@@ -4,7 +4,6 @@ using Avalonia.Input;
 using Elvoro.AppDomain.Corkboard;
 using Elvoro.AvaloniaUI.Canvas;
 using Elvoro.AvaloniaUI.Corkboard.ViewModels;
-using Elvoro.AvaloniaUI.Spell;
 using Elvoro.Commands.AppDomain.Snippets;
 using Elvoro.Core.Ids;
 using Elvoro.VisualCore.Geometry;
@@ -215,7 +214,7 @@ internal sealed partial class SnippetLayer : CanvasLayer
 
         // Only background text is hit here; frames are hit later and only when no text and no
         // snippet is under the pointer.
-        var pressedBackground = HitBackground(worldX, worldY, kind: CorkboardBackgroundElementKind.Text);
+        var pressedBackground = HitBackground(worldX, worldY, kind: CorkboardBackgroundElementKind.Label);
 
         // While connecting, the press only finishes or drops the link and never selects, whatever
         // lies under it.
@@ -280,7 +279,7 @@ internal sealed partial class SnippetLayer : CanvasLayer
             // clearing it.
             if (mods.HasFlag(KeyModifiers.Shift))
             {
-                BeginRubberBand(worldX, worldY, accumulate: true);
+                BeginRubberBand(worldX, worldY, additive: true);
                 InvalidateVisual();
                 return true;
             }
@@ -336,7 +335,7 @@ internal sealed partial class SnippetLayer : CanvasLayer
 
     public void HandleRightPress(double worldX, double worldY)
     {
-        var pressedBackground = HitBackground(worldX, worldY, kind: CorkboardBackgroundElementKind.Text);
+        var pressedBackground = HitBackground(worldX, worldY, kind: CorkboardBackgroundElementKind.Label);
         if (pressedBackground is not null)
         {
             // Right-clicking an item already in the selection keeps the selection and only makes

@@ -11,37 +11,8 @@ namespace Elvoro.AvaloniaUI.Corkboard.Canvas.Layers;
 
 internal sealed partial class SnippetLayer : CanvasLayer
 {
-    private record struct BackgroundAlignmentSnap(
-        CorkboardBackgroundElement Background,
-        CanvasRect Active,
-        CanvasRect? HorizontalNeighbor,
-        CanvasRect? VerticalNeighbor,
-        int? GuideX,
-        int? GuideY);
-
-    private record struct BackgroundSizeSnap(
-        CorkboardBackgroundElement Background,
-        CanvasRect Active,
-        CanvasRect Neighbor,
-        bool MatchWidth,
-        bool MatchHeight);
-
     private const int MinimumSnippetWidth = 60;
     private const int MinimumSnippetHeight = 40;
-
-    private record struct ResizeSizeSnap(
-        CorkboardItem Neighbor,
-        bool MatchWidth,
-        bool MatchHeight);
-
-    private record struct ResizeSnapAxis(
-        CanvasRect ActiveBounds,
-        CanvasRect NeighborBounds,
-        MoveSnapKind NeighborKind);
-
-    private record struct ResizeAlignmentSnap(
-        ResizeSnapAxis? Horizontal,
-        ResizeSnapAxis? Vertical);
 
     private static (int left, int top, int right, int bottom) ClampToMinimum(
         bool movingLeft,
@@ -788,7 +759,7 @@ internal sealed partial class SnippetLayer : CanvasLayer
         {
             // Fill backgrounds must lie fully inside the box. Other kinds are selected on any
             // overlap, so a drag over a large fill does not grab it.
-            var matches = background.Kind == CorkboardBackgroundElementKind.Fill
+            var matches = background.Kind == CorkboardBackgroundElementKind.Frame
                 ? Contains(selectionBounds, background.Bounds)
                 : background.Bounds.Overlaps(selectionBounds);
             if (matches)

@@ -24,12 +24,12 @@ internal sealed partial class SnippetLayer : CanvasLayer
     /// Snap match on one axis while a card moves. IsFrameContentCenter defaults to false, so
     /// callers must set it when the match is against a frame's content center.
     /// </summary>
-    private readonly record struct MoveSnapAxis(Rect ActiveBounds, Rect NeighborGuidanceBounds, MoveSnapKind Kind, bool IsFrameContentCenter = false);
+    private record struct MoveSnapAxis(Rect ActiveBounds, Rect NeighborGuidanceBounds, MoveSnapKind Kind, bool IsFrameContentCenter = false);
     /// <summary>
     /// Either axis may be null when nothing matches on it, and both may be null together.
     /// </summary>
     private readonly record struct MoveAlignmentSnap(MoveSnapAxis? Horizontal, MoveSnapAxis? Vertical);
     private readonly record struct ResizeSnapAxis(Rect ActiveBounds, Rect NeighborBounds, MoveSnapKind NeighborKind);
     private readonly record struct ResizeAlignmentSnap(ResizeSnapAxis? Horizontal, ResizeSnapAxis? Vertical);
-    private readonly partial record struct ResizeSizeSnap(CorkboardItem Neighbor, bool MatchWidth, bool MatchHeight);
+    private readonly record struct ResizeSizeSnap(CorkboardItem Neighbor, bool MatchWidth, bool MatchHeight);
 }

@@ -3,6 +3,7 @@ using Avalonia.Media;
 using SkiaSharp;
 using Elvoro.Rendering.Canvas.Composition.Messages;
 using Elvoro.Rendering.Canvas.Composition.Support;
+using Elvoro.AvaloniaUI.Canvas;
 using Elvoro.AvaloniaUI.Canvas.Composition.Support;
 using Elvoro.AvaloniaUI.Corkboard.Canvas.Composition;
 using Elvoro.AvaloniaUI.Shared.Media;

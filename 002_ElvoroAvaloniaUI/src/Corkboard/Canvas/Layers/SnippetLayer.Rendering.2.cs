@@ -10,13 +10,9 @@ using SkiaSharp;
 using Elvoro.AppDomain.Corkboard;
 using Elvoro.AppDomain.Workspace.Support.Properties;
 using Elvoro.AvaloniaUI.Themes;
-using Elvoro.AvaloniaUI.Canvas.Coordinates;
 using Elvoro.AvaloniaUI.Canvas.Composition.Support;
-using Elvoro.AvaloniaUI.Corkboard.Canvas.Rendering;
 using Elvoro.AvaloniaUI.Shared.Media;
 using Elvoro.VisualCore.Geometry;
-using Elvoro.Rendering.Corkboard;
-using Elvoro.Rendering.Corkboard.Snippet;
 using Elvoro.VisualCore.Color;
 using Rect = Elvoro.VisualCore.Geometry.Rect;
 
@@ -42,6 +38,8 @@ internal sealed partial class SnippetLayer : Elvoro.AvaloniaUI.Canvas.CanvasLaye
 		SnippetTextLightBrush = _theme.Register(static () => SampleSnippetTextPair().light);
 		SnippetTextDarkBrush = _theme.Register(static () => SampleSnippetTextPair().dark);
 
+		_imageStore = new CanvasImageStore();
+		_pictureCache = new CompositorPictureCache();
 		_imageStore.ImageDecoded += OnImageDecoded;
 	}
 
@@ -116,10 +114,6 @@ internal sealed partial class SnippetLayer : Elvoro.AvaloniaUI.Canvas.CanvasLaye
 
 	public void ShiftBackgroundZOrder(CorkboardBackgroundElement element, Elvoro.Core.Structures.ZOrderAction action)
 		=> ExecuteAndRefresh(new Elvoro.Commands.AppDomain.Snippets.ShiftBackgroundElementCommand(() => Corkboard, element.Id, action));
-
-	public static readonly StyledProperty<Elvoro.AppDomain.Corkboard.CorkboardManager> CorkboardProperty =
-		AvaloniaProperty.Register<SnippetLayer, Elvoro.AppDomain.Corkboard.CorkboardManager>(
-			nameof(Corkboard));
 
 	private static readonly ItemColor FallbackSnippetColor =
 		new ItemColor("#2e5c8a", "#5b8ac0");

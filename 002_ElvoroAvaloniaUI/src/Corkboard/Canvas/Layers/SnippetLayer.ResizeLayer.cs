@@ -5,13 +5,10 @@ using Avalonia.Input;
 using Avalonia.Media;
 using Elvoro.AppDomain.Corkboard;
 using Elvoro.AvaloniaUI.Canvas;
-using Elvoro.AvaloniaUI.Corkboard.Chrome;
-using Elvoro.AvaloniaUI.Corkboard.Controls.Guide;
 using Elvoro.Commands.AppDomain.Snippets;
 using Elvoro.Core.CommandCore;
 using Elvoro.VisualCore.Color;
 using Elvoro.VisualCore.Geometry;
-using Elvoro.AvaloniaUI.Workspace.Overlays;
 using Elvoro.AvaloniaUI.Workspace.Rendering.Core;
 using Elvoro.Rendering.Workspace.Core;
 using Rect = Elvoro.VisualCore.Geometry.Rect;
@@ -63,7 +60,7 @@ namespace Elvoro.AvaloniaUI.Corkboard.Canvas.Layers
             // world units.
             double toleranceWorld = 7 / scale;
             double releaseToleranceWorld = 12 / scale;
-            Rect viewport = WorldViewport.FromScreen(Width: Bounds.Width, Height: Bounds.Height, OffsetX: CanvasVm.OffsetX, OffsetY: CanvasVm.OffsetY, Scale: scale);
+            Rect viewport = WorldViewport.FromScreen(screenWidth: Bounds.Width, screenHeight: Bounds.Height, offsetX: CanvasVm.OffsetX, offsetY: CanvasVm.OffsetY, scale: scale);
             // The whole selection is tested as one union box offset by the raw delta, so members
             // move together and stay in their relative positions.
             Rect active = OffsetRect(_moveStartBounds, deltaX, deltaY);
@@ -421,9 +418,9 @@ namespace Elvoro.AvaloniaUI.Corkboard.Canvas.Layers
             // Only snippets without an image are excluded during the resize.
             if (snippet.Image is null) SetSnippetExcluded(snippet, true);
             _drag.Begin(worldX, worldY,
-                applyDelta: ApplyResize,
-                commit: (_, _) => CommitResizeGesture(),
-                cancel: CancelResizeGesture);
+                dragMoved: ApplyResize,
+                committed: (_, _) => CommitResizeGesture(),
+                canceled: CancelResizeGesture);
         }
 
         private void CancelResizeGesture()
@@ -489,7 +486,8 @@ namespace Elvoro.AvaloniaUI.Corkboard.Canvas.Layers
             bool lockAspect = _shiftHeld && isCornerHandle;
             if (lockAspect)
                 (left, top, right, bottom) = LockAspectCorner(
-                    ResizeAspectRatio(start), start, movesLeft, movesTop, left, top, right, bottom);
+                    ResizeAspectRatio(start), start, movesLeft, movesTop, left, top, right, bottom,
+                    MinimumSnippetWidth, MinimumSnippetHeight);
             else
                 (left, top, right, bottom) = ClampToMinimum(movesLeft, movesTop, left, top, right, bottom);
 

@@ -13,28 +13,14 @@ using Elvoro.AppDomain.Corkboard;
 using Elvoro.AppDomain.Workspace.Support.Properties;
 using Elvoro.AvaloniaUI.Canvas;
 using Elvoro.AvaloniaUI.Canvas.Composition.Support;
-using Elvoro.AvaloniaUI.Corkboard.Rendering;
-using Elvoro.AvaloniaUI.Corkboard.Services;
-using Elvoro.AvaloniaUI.Corkboard.Services.Drawing;
-using Elvoro.AvaloniaUI.Forms;
-using Elvoro.AvaloniaUI.Forms.SpellCheck;
 using Elvoro.AvaloniaUI.Corkboard.ViewModels;
 using Elvoro.AvaloniaUI.Interactivity;
-using Elvoro.AvaloniaUI.Rendering;
 using Elvoro.AvaloniaUI.Shared.ViewModels;
 using Elvoro.AvaloniaUI.Themes;
-using Elvoro.Commands.AppDomain.Connections;
 using Elvoro.Commands.AppDomain.Snippets;
-using Elvoro.Commands.AppDomain.Support.Patching;
-using Elvoro.Core.Contracts.AppDomain;
-using Elvoro.Core.Drawing;
-using Elvoro.Core.Downsampling;
-using Elvoro.Core.Effects;
 using Elvoro.Core.Ids;
 using Elvoro.Core.Geometry;
-using Elvoro.Core.Media;
 using Elvoro.Rendering;
-using Elvoro.Rendering.Support;
 using VisualRect = Elvoro.VisualCore.Geometry.Rect;
 
 namespace Elvoro.AvaloniaUI.Corkboard.Canvas.Layers; 
@@ -53,7 +39,7 @@ internal sealed partial class SnippetLayer : CanvasLayer {
     private readonly Dictionary<CorkboardBackgroundElement, VisualRect> _groupMoveBackgroundStart = new();
     internal const double BackgroundTextWorldFontSize = 18;
     internal const double BackgroundTextMinimumScreenFontSize = 8;
-    private (VisualRect Backdrop, VisualRect Visible)? _frameContentCenterSnap;
+    private (VisualRect Frame, VisualRect Content)? _frameContentCenterSnap;
     private Snippet? _hoveredSnippet;
     private Snippet? _hoveredSnippetHandleTarget;
     private double _hoverWorldX, _hoverWorldY;
@@ -252,7 +238,7 @@ internal sealed partial class SnippetLayer : CanvasLayer {
     }
 
     public bool IsPlacingBackground =>
-        _placementTool is CorkboardPlacementTool.Frame or CorkboardPlacementTool.Text;
+        _placementTool is CorkboardPlacementTool.Frame or CorkboardPlacementTool.Label;
 
     public bool HasBackgroundSelection => _selectedBackgrounds.Count > 0;
 
@@ -288,7 +274,7 @@ internal sealed partial class SnippetLayer : CanvasLayer {
     public void EnterBackgroundPlaceMode(CorkboardBackgroundElementKind kind) {
         CorkboardPlacementTool tool = kind == CorkboardBackgroundElementKind.Frame
             ? CorkboardPlacementTool.Frame
-            : CorkboardPlacementTool.Text;
+            : CorkboardPlacementTool.Label;
         // Choosing the tool that is already active turns it off, so the same command acts as a
         // toggle.
         if (_placementTool == tool) {

@@ -1,3 +1,5 @@
+using Elvoro.AvaloniaUI.Library.ViewModels.Editing.Scene;
+
 namespace Elvoro.AvaloniaUI.Library.ViewModels.Editing;
 
 /// <summary>

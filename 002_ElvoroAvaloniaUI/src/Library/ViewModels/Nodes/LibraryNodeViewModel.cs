@@ -14,6 +14,7 @@ using Elvoro.AvaloniaUI.Shell;
 using Elvoro.Core.Ids;
 using Elvoro.Core.Structures.Trees;
 using Elvoro.Rendering.Media.Phosphor;
+using PhosphorGlyphs = Elvoro.AvaloniaUI.Shared.Media.Phosphor.PhosphorGlyphs;
 
 namespace Elvoro.AvaloniaUI.Library.ViewModels.Nodes;
 

@@ -1,3 +1,4 @@
+using CommunityToolkit.Mvvm.ComponentModel;
 using System.Collections.ObjectModel;
 
 namespace Elvoro.AvaloniaUI.Library.ViewModels.Rows;

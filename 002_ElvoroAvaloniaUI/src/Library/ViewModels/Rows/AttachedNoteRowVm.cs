@@ -1,3 +1,5 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using Elvoro.AppDomain.Library.Background;
 using Elvoro.AppDomain.Workspace.Items.Scenes.Data;
 using Elvoro.AppDomain.Library;
@@ -37,6 +39,7 @@ public partial class AttachedNoteRowVm : ViewModelBase, ISceneAttachedNoteReadPr
     }
 
     public BackgroundNoteId NoteId => _noteId;
+    Guid ISceneAttachedNoteReadPresentation.NoteId => _noteId.Value;
 
     /// <summary>
     /// Re-reads the title on each sync, so a renamed or deleted note is reflected without

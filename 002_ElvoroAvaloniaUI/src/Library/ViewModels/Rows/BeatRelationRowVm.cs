@@ -1,3 +1,5 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using Elvoro.AppDomain.GlobalSupport.Structures;
 using Elvoro.Core.Ids;
 using Elvoro.AvaloniaUI.SceneReading;

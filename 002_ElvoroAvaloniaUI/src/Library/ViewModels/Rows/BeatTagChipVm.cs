@@ -101,13 +101,19 @@ public partial class BeatTagChipVm : ObservableObject, IPickerEntity, ISceneTagR
     // The shift-indicator glyph for the current valence and magnitude.
     public string ValenceIcon => ShiftTier.Icon(Valence, Magnitude);
 
+    /// <summary>Whether a state shift is authored (a null valence means none).</summary>
+    public bool HasShift => Valence is not null;
+
+    /// <summary>Whether a thread role is authored (null means unset).</summary>
+    public bool HasRole => Role is not null;
+
     /// <summary>The thread-role glyph — null (unset) reads as a dashed "not authored" circle.</summary>
     public string RoleIcon => Role switch
     {
-        ThreadRole.Concerned => "flag",
-        ThreadRole.Relevant => "eye",
-        ThreadRole.Resolvable => "eye-slash",
-        ThreadRole.Resolved => "check-circle",
+        ThreadRole.Plant => "flag",
+        ThreadRole.Reveal => "eye",
+        ThreadRole.Misdirect => "eye-slash",
+        ThreadRole.Payoff => "check-circle",
         _ => "circle-dashed",
     };
 

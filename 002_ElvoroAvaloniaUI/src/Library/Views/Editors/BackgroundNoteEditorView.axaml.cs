@@ -1,7 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Platform;
 using Avalonia.Threading;
-using Elvoro.AvaloniaUI.Library.Models.LibraryTree;
 using Elvoro.AvaloniaUI.Library.ViewModels.Editing.Background;
 using Elvoro.AvaloniaUI.Library.ViewModels.Editing.Scene;
 using Elvoro.AvaloniaUI.Mvvm;
@@ -117,7 +116,7 @@ public partial class BackgroundNoteEditorView : BoundViewControl<BackgroundNoteE
         if (!vm.IsOpenElsewhere)
             PartWriterSurface.CommitDraft();
 
-        vm.Draft.WriterService.OpenWriter(vm.Draft, this, detachFromLibrary: true);
+        vm.Draft.WriterService.OpenWriter(vm.Draft, this, fullscreen: true);
     }
 
     private void ApplyDetachedLibraryState(BackgroundNoteEditorViewModel vm)

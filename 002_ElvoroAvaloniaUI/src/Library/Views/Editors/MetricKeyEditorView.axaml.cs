@@ -8,18 +8,11 @@ namespace Elvoro.AvaloniaUI.Library.Views.Editors;
 /// Code-behind for the metric editor; all editing state lives in the bound
 /// MetricKeyEditorViewModel, not here.
 /// </summary>
-public class MetricKeyEditorView : UserControl
+public partial class MetricKeyEditorView : UserControl
 {
     public MetricKeyEditorView()
     {
         // Without loading the XAML the view stays empty.
         InitializeComponent(true);
-    }
-
-    [ExcludeFromCodeCoverage, System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.0.5.0")]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-            AvaloniaXamlLoader.Load(this);
     }
 }

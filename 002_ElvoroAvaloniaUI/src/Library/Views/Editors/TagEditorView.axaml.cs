@@ -2,7 +2,6 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
-using Elvoro.AvaloniaUI.Library.ViewModels.Editors;
 
 namespace Elvoro.AvaloniaUI.Library.Views.Editors;
 
@@ -14,6 +13,6 @@ namespace Elvoro.AvaloniaUI.Library.Views.Editors;
 /// with its ChannelSource (authored override / Profile / Default).
 /// <see cref="TagEditorViewModel"/> is where the per-tag resolve+materialise logic slots in.
 /// </summary>
-public sealed partial class TagEditorView : UserControl
+public sealed partial class TagEditorView
 {
 }

@@ -1,5 +1,6 @@
 using Elvoro.AppDomain.Library.StoryPosition;
 using Elvoro.Core.Ids;
+using Elvoro.AvaloniaUI.Library.Views.SceneEditor.Draft;
 
 namespace Elvoro.AvaloniaUI.Library.Views.Shared;
 

@@ -1,6 +1,5 @@
 using Avalonia;
 using Avalonia.Controls;
-using Elvoro.AvaloniaUI.Shell.Ribbon.Navigation;
 
 namespace Elvoro.AvaloniaUI.Shell.Ribbon.Scope;
 

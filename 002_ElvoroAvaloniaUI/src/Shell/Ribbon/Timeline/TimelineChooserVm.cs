@@ -43,7 +43,7 @@ public sealed partial class TimelineChooserVm : ObservableObject, ICanvasPaneVie
 
     /// <summary>The decision tree the flyout's canvas shows.</summary>
     internal TimelineTreeData DecisionGraph { get; private set; } = new([], [],
-        ExcludesLooseUnpickedChoices: false, TimelineTreeNodePresentation.Full, true);
+        AlignTerminalNodes: false, TimelineTreeNodePresentation.FocusCard, true);
 
     private TimelineChooserVm(WorkspaceManager workspace, TimelineManager manager,
         Action<TimelineView> onChanged, string baseEntryLabel, bool hasBaseEntry,
@@ -63,7 +63,7 @@ public sealed partial class TimelineChooserVm : ObservableObject, ICanvasPaneVie
         // The canvas reads DecisionGraph through a delegate, so it always gets the current tree
         // after CaptureStory replaces it.
         CanvasViewModel = new TimelinePaneViewModel(_ => DecisionGraph, _ => { },
-            filterTagFocuses: false, emptyMessage: "This story has one path and no decisions to choose.");
+            canChangeScope: false, emptyStateText: "This story has one path and no decisions to choose.");
     }
 
     /// <summary>The canvas that shows <see cref="DecisionGraph"/> in the flyout.</summary>
@@ -214,9 +214,9 @@ public sealed partial class TimelineChooserVm : ObservableObject, ICanvasPaneVie
         var optionId = new FocusId(focusId);
         if (!_sourceIdByOptionId.ContainsKey(optionId)) return false;
         // A blocked option ignores clicks and does not refilter. An option with no verdict yet
-        // gets the default, which is not Blocked, so the click goes through.
+        // gets the default, which is not RuledOut, so the click goes through.
         if (_filter.VerdictByOptionFocusId.GetValueOrDefault(focusId)
-                is { State: FocusOptionState.Blocked }) return false;
+                is { State: FocusOptionState.RuledOut }) return false;
 
         // Clicking an option that is already picked releases it. This also drops its auto-filled
         // mark, so a later fill can add it again.
@@ -252,9 +252,9 @@ public sealed partial class TimelineChooserVm : ObservableObject, ICanvasPaneVie
         if (!_sourceIdByOptionId.ContainsKey(optionId)) return string.Empty;
         var name = OptionLabel(optionId);
         var verdict = _filter.VerdictByOptionFocusId.GetValueOrDefault(focusId);
-        if (verdict is { State: FocusOptionState.Required })
+        if (verdict is { State: FocusOptionState.Picked })
             return $"Release “{name}”";
-        if (verdict is not { State: FocusOptionState.Blocked })
+        if (verdict is not { State: FocusOptionState.RuledOut })
             return $"Require “{name}”";
 
         return verdict.BlockedByPickFocusId is Guid blocker
@@ -274,7 +274,7 @@ public sealed partial class TimelineChooserVm : ObservableObject, ICanvasPaneVie
         // This search is unbounded, unlike Refilter's 4000-state cap, so on a large graph the fill
         // can take much longer than a toggle.
         var routeResult = FocusTimelineRouteEnumerator.FindRoute(
-            _graph, [.. _picks.Select(pick => pick.Value)], maximumExploredStates: int.MaxValue);
+            _graph, [.. _picks.Select(pick => pick.Value)], maxCandidates: int.MaxValue);
         var route = routeResult.Route;
         // When no route fits the current picks, the fill does nothing and the picks stay as they
         // were.
@@ -320,14 +320,14 @@ public sealed partial class TimelineChooserVm : ObservableObject, ICanvasPaneVie
                 focus.Concept,
                 focus.Color.BodyColor,
                 default,
-                IsDecision: focus.Type == Elvoro.AppDomain.Workspace.Support.Enums.FocusType.Decision)).ToArray(),
+                IsChoice: focus.Type == Elvoro.AppDomain.Workspace.Support.Enums.FocusType.Choice)).ToArray(),
             _focusById.Values.SelectMany(focus => focus.Outgoing.Items)
                 .DistinctBy(connection => connection.Id)
                 .Select(connection => new TimelineTreeConnectionFacts(
                     connection.Id.Value,
                     connection.ConnectReason,
                     default)).ToArray(),
-            TimelineTreeScope.Choosing);
+            TimelineTreeScope.DecisionChoices);
         OnPropertyChanged(nameof(DecisionGraph));
         CanvasViewModel.RefreshTree();
     }
@@ -347,7 +347,7 @@ public sealed partial class TimelineChooserVm : ObservableObject, ICanvasPaneVie
     {
         _filter = FocusDecisionFilter.Evaluate(
             _graph, [.. _picks.Select(pick => pick.Value)],
-            maximumExploredStates: 4000);
+            probeBudget: 4000);
         // ResolvedTimeline is set before the notifications below, because CanSave and
         // CanFillTheRest read it when the commands are re-queried.
         ResolvedTimeline = ResolveTimeline();

@@ -77,14 +77,14 @@ public partial class TimelineCreatePanel : UserControl
         }
 
         IReadOnlyDictionary<System.Guid, FocusOptionVerdict> verdicts = _wiredVm.Filter.VerdictByOptionFocusId;
-        // Without any Mandatory pick, selectable is null so nothing is blocked; once one decision
-        // is chosen, only options not Contradicted stay pickable.
-        HashSet<System.Guid>? selectable = verdicts.Values.Any(verdict => verdict.State == FocusOptionState.Mandatory)
-            ? verdicts.Where(pair => pair.Value.State != FocusOptionState.Contradicted).Select(pair => pair.Key)
+        // Without any Picked option, selectable is null so nothing is blocked; once one decision
+        // is chosen, only options not RuledOut stay pickable.
+        HashSet<System.Guid>? selectable = verdicts.Values.Any(verdict => verdict.State == FocusOptionState.Picked)
+            ? verdicts.Where(pair => pair.Value.State != FocusOptionState.RuledOut).Select(pair => pair.Key)
                 .ToHashSet()
             : null;
         HashSet<System.Guid> chosen = verdicts
-            .Where(pair => pair.Value.State == FocusOptionState.Mandatory)
+            .Where(pair => pair.Value.State == FocusOptionState.Picked)
             .Select(pair => pair.Key)
             .ToHashSet();
         DecisionCanvas.ApplyNodePickerState(selectable, chosen);

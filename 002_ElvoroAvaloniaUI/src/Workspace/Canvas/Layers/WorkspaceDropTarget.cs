@@ -1,9 +1,6 @@
-using Elvoro.AppDomain.Anchors;
 using Elvoro.AppDomain.Workspace;
-using Elvoro.AppDomain.Workspace.Editing;
 using Elvoro.AppDomain.Workspace.Managers;
 using Elvoro.VisualCore.Geometry;
-using LinearWorkspaceScene = Elvoro.AppDomain.Workspace.Items.Scenes.Linear.WorkspaceScene;
 using Elvoro.Core.Ids;
 
 namespace Elvoro.AvaloniaUI.Workspace.Canvas.Layers;
@@ -38,9 +35,13 @@ internal sealed record BackgroundFocusPlacementTarget(
 /// NewLaneInsertIndex is set only when the drop creates a lane at that position.
 /// </summary>
 internal sealed record FocusDropTarget(
-    Lane ExistingLane,
-    int StartIndex,
-    Rect AnchorRect,
-    int? NewLaneInsertIndex,
-    int InsertionBarY,
-    int PreviewLength);
+    Lane? ExistingLane = null,
+    int StartIndex = 0,
+    Rect AnchorRect = default,
+    int? NewLaneInsertIndex = null,
+    int InsertionBarY = 0,
+    int PreviewLength = 0)
+{
+    /// <summary>True when the drop starts a new lane rather than landing in <see cref="ExistingLane"/>.</summary>
+    public bool IsNewLane => NewLaneInsertIndex.HasValue;
+}

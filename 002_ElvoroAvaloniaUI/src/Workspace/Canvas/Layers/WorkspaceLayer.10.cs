@@ -9,16 +9,10 @@ using Elvoro.AppDomain.Workspace.Managers;
 using Elvoro.AppDomain.Workspace.Rendering;
 using Elvoro.AppDomain.Workspace.Support.Constants;
 using Elvoro.AppDomain.Workspace.Support.Enums;
-using Elvoro.AppDomain.Workspace.Text;
 using Elvoro.AvaloniaUI.Canvas;
 using Elvoro.AvaloniaUI.Canvas.Composition.Support;
 using Elvoro.AvaloniaUI.Interactivity;
-using Elvoro.AvaloniaUI.Simulation.Support.Constants;
 
-using Elvoro.AvaloniaUI.Workspace.Nav;
-using Elvoro.AvaloniaUI.Workspace.Presentation.ItemPresenters;
-using Elvoro.AvaloniaUI.Workspace.Support;
-using Elvoro.AvaloniaUI.Workspace.Support.Mappings;
 using Elvoro.AvaloniaUI.Workspace.ViewModels;
 using Elvoro.Commands.AppDomain.Workspace.Focuses;
 using Elvoro.Core;
@@ -26,12 +20,7 @@ using Elvoro.Core.DomainLogic.Validation.SingleInstances.Tracks;
 using Elvoro.Core.Ids;
 using Elvoro.Core.Structures.Tracks;
 using Elvoro.Core.Support.BaseClasses;
-using Elvoro.Core.Support.Ids.Entity;
-using Elvoro.Rendering.Messages.Canvas;
-using Elvoro.Rendering.Support.Text;
-using Elvoro.Rendering.Canvas.Results;
 using Elvoro.Rendering.Canvas.Composition.Messages;
-using RenderFocus = Elvoro.Rendering.Canvas.ItemModels.Focus;
 using Elvoro.VisualCore;
 using Elvoro.VisualCore.Geometry;
 using Elvoro.VisualCore.Workspace;
@@ -60,7 +49,7 @@ namespace Elvoro.AvaloniaUI.Workspace.Canvas.Layers
 
             // Resolve without stickiness so the result reflects only what is under the pointer
             // now.
-            var hit = ResolveHit(_lastHoverWorldX, _lastHoverWorldY, stickToHovered: false);
+            var hit = ResolveHit(_lastHoverWorldX, _lastHoverWorldY, forHover: false);
             bool sameEngagedItem = _hoveredItem != null && hit.Item == _hoveredItem;
             bool sameEngagedConnection = _hoveredConnectionId is { } engagedConnection
                 && hit.Kind == WorkspaceHitKind.Connection
@@ -139,16 +128,16 @@ namespace Elvoro.AvaloniaUI.Workspace.Canvas.Layers
             double worldY = _lastHoverWorldY;
             // Sticky resolution keeps the current hover when the pointer is still over it, which
             // avoids flicker between overlapping hit regions.
-            var hit = ResolveHit(worldX, worldY, stickToHovered: true);
+            var hit = ResolveHit(worldX, worldY, forHover: true);
 
             bool isResizeHandle = hit.Kind is WorkspaceHitKind.SceneResizeHandle
                 or WorkspaceHitKind.TimestampResizeHandle
                 or WorkspaceHitKind.BackgroundFocusResizeHandle;
             // A source connection handle shows the resize cursor under the pointer tool, the same
             // as item resize handles.
-            bool isSourceConnectionHandle = PlacementTool == WorkspacePlacementTool.Pointer
+            bool isSourceConnectionHandle = PlacementTool == WorkspacePlacementTool.None
                 && HitConnectionHandle(worldX, worldY) is { Kind: ConnectionHandleKind.Source };
-            Cursor = PlacementTool == WorkspacePlacementTool.Pointer
+            Cursor = PlacementTool == WorkspacePlacementTool.None
                 ? isResizeHandle || isSourceConnectionHandle ? SceneResizeCursor : Avalonia.Input.Cursor.Default
                 : new Avalonia.Input.Cursor(StandardCursorType.Cross);
 
@@ -442,7 +431,7 @@ namespace Elvoro.AvaloniaUI.Workspace.Canvas.Layers
 
                 _placementTool = value;
                 _placementPreview = null;
-                Cursor = value == WorkspacePlacementTool.Pointer
+                Cursor = value == WorkspacePlacementTool.None
                     ? Avalonia.Input.Cursor.Default
                     : new Avalonia.Input.Cursor(StandardCursorType.Cross);
                 // The hover scope depends on the tool, so it is refreshed after the new tool is
@@ -484,7 +473,7 @@ namespace Elvoro.AvaloniaUI.Workspace.Canvas.Layers
                 : focusLength;
             var targetRect = FocusAnchorRect(lane, clampedStart, authoredLength);
 
-            var candidate = new Focus(clampedStart, authoredLength, FocusType.Foreground);
+            var candidate = new Focus(clampedStart, authoredLength, FocusType.Character);
             // Only a root placement is checked against the lane's track rules. For other
             // placements this flag stays false.
             bool insideStory = placingRoot

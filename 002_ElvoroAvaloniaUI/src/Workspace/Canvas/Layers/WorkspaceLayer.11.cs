@@ -4,7 +4,6 @@ using Avalonia;
 using System.Collections.Generic;
 using Avalonia.Input;
 using Avalonia.Media;
-using Elvoro.Core.Entities;
 using Elvoro.Core.Geometry;
 using Elvoro.AppDomain.Workspace.Managers;
 using Elvoro.AvaloniaUI.Canvas;
@@ -12,12 +11,7 @@ using Elvoro.AvaloniaUI.Interactivity;
 using Elvoro.AppDomain.Workspace;
 using Elvoro.AppDomain.Workspace.Items;
 using Elvoro.AppDomain.Workspace.Items.Scenes.Presentation;
-using Elvoro.AppDomain.Workspace.Rendering.Geometry.Gaps;
-using Elvoro.AppDomain.Workspace.Rendering.Strategies.Layout;
 using Elvoro.AppDomain.Workspace.Support.Enums;
-using Elvoro.AppDomain.Workspace.Support.Enums.Persistence;
-using Elvoro.AvaloniaUI.Workspace.Support.Extensions;
-using Elvoro.AppDomain.Support.Extensions;
 using Elvoro.AvaloniaUI.Workspace.Themes;
 using Elvoro.AvaloniaUI.Workspace.ViewModels;
 using Elvoro.AppDomain.Library;
@@ -25,15 +19,12 @@ using Elvoro.AppDomain.Workspace.Rendering;
 using Elvoro.Core.Ids;
 using Elvoro.Core.Support.BaseClasses;
 using Elvoro.Core.CommandCore;
-using Elvoro.Core.DomainLogic.Validation.SingleInstances.Binary.Identity;
 using Elvoro.Core.DomainLogic.Validation.SingleInstances.Tracks;
 using Elvoro.Core.DomainLogic.Validation.Utility;
 using Elvoro.Core.Geometry.Ranges;
 using Elvoro.Core.Structures.Tracks;
 using Elvoro.Core.Support.Interfaces.Collections.Contiguous;
 using Elvoro.VisualCore.Geometry;
-using HoverStyle = Elvoro.AvaloniaUI.Workspace.Support.Constants.WorkspaceVisualStyle.Hover;
-using LayoutStyle = Elvoro.AvaloniaUI.Workspace.Support.Constants.WorkspaceVisualStyle.Layout;
 using Rect = Elvoro.VisualCore.Geometry.Rect;
 using Point = Avalonia.Point;
 using Elvoro.Commands.AppDomain.Workspace.Focuses;
@@ -287,7 +278,7 @@ public sealed partial class WorkspaceLayer : CanvasLayer
             16,
             target.Focus.Color);
 
-        var scenesValidation = target.Focus.Scenes.CanAdd(candidate, Workspace.TimestampTrackForFocus(target.Focus));
+        var scenesValidation = SegmentTrackRules<WorkspaceScene>.CanAdd(target.Focus.Scenes, candidate, Workspace.TimestampTrackForFocus(target.Focus));
 
         // A drop that inserts time is judged only by whether adding one space through the gap
         // command succeeds. The plain add check supplies only the rejection message.

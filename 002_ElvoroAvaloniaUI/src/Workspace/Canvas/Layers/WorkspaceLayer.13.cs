@@ -2,34 +2,19 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Elvoro.AppDomain.Workspace.Items;
-using Elvoro.AppDomain.Workspace.Items.Scenes.Components;
 using Elvoro.AppDomain.Workspace.Items.Scenes.Presentation;
 using Elvoro.AppDomain.Workspace.Managers;
-using Elvoro.AppDomain.Workspace.Managers.Operations;
 using Elvoro.AppDomain.Workspace.Support.Enums;
 using Elvoro.AppDomain.Workspace.Items.Scenes;
 using Elvoro.AvaloniaUI.Canvas;
 using Elvoro.AvaloniaUI.Canvas.Composition.Support;
-using Elvoro.AvaloniaUI.Canvas.Interop;
-using Elvoro.AvaloniaUI.Canvas.Rendering;
 using Elvoro.AvaloniaUI.Interactivity;
 using Elvoro.Core;
 using Elvoro.Core.Ids;
-using Elvoro.Core.Support.Cleaning;
 using Elvoro.Core.Support.BaseClasses;
-using Elvoro.AppDomain.Workspace.Items.Scenes.Terminals;
 using Elvoro.AvaloniaUI.Workspace;
-using Elvoro.AvaloniaUI.Workspace.Canvas.ViewModels;
-using Elvoro.AvaloniaUI.Workspace.Items.Scenes;
-using Elvoro.AvaloniaUI.Workspace.Items.Scenes.Components;
-using Elvoro.AvaloniaUI.Workspace.Items.Scenes.States;
 using Elvoro.AvaloniaUI.Workspace.Themes;
-using Elvoro.Rendering.Canvas.Parameters;
 using Elvoro.Rendering.Canvas.Composition.Support;
-using Elvoro.Rendering.Workspace.Drawing;
-using Elvoro.Rendering.Workspace.Drawing.Iconography;
-using Elvoro.AppDomain.Workspace.Support.Data;
-using Elvoro.AppDomain.Workspace.Support.Native;
 using Elvoro.VisualCore.Geometry;
 using Elvoro.VisualCore.Geometry.QuadTree;
 using Avalonia;
@@ -48,7 +33,7 @@ public sealed partial class WorkspaceLayer : CanvasLayer
     /// Nearest scene whose full-height side borders sit under the cursor.
     /// Handles are not drawn here — <see cref="DrawSceneResizeHandles(DrawingContext, double, double, double)"/> is the only renderer.
     /// </summary>
-    private (WorkspaceScene scene, SceneResizeHandle handle)? FindNearestSceneResizeHandle(
+    private (WorkspaceScene Scene, SceneResizeHandle Handle)? FindNearestSceneResizeHandle(
         double worldX,
         double worldY,
         double margin)
@@ -113,7 +98,7 @@ public sealed partial class WorkspaceLayer : CanvasLayer
     /// Background Focus header edge under the cursor — same mechanic as scene handles,
     /// offered only where the resize would be legal.
     /// </summary>
-    private (Focus focus, bool isLeftEdge)? HitTestBackgroundFocusResizeHandle(
+    private (Focus Focus, bool IsLeftEdge)? HitTestBackgroundFocusResizeHandle(
         double worldX,
         double worldY,
         double extraMarginWorld = 0)
@@ -449,11 +434,11 @@ public sealed partial class WorkspaceLayer : CanvasLayer
         _drag.Arm(
             worldX,
             worldY,
-            onBegin: BeginTimestampSelectionContour,
-            onUpdate: UpdateTimestampSelectionContour,
-            onCommit: CommitTimestampSelectionContour,
-            onCancel: CancelTimestampSelectionContour,
-            onReleaseWithoutCommit: (_, _) => onClick());
+            dragStarted: BeginTimestampSelectionContour,
+            dragMoved: UpdateTimestampSelectionContour,
+            committed: CommitTimestampSelectionContour,
+            canceled: CancelTimestampSelectionContour,
+            clicked: (_, _) => onClick());
     }
 
     private void BeginTimestampSelectionContour(double worldX, double worldY)

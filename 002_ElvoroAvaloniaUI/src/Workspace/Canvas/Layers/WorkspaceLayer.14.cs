@@ -48,7 +48,7 @@ public sealed partial class WorkspaceLayer : CanvasLayer
     public static readonly StyledProperty<WorkspaceTimestampArea> ActiveAreaProperty =
         AvaloniaProperty.Register<WorkspaceLayer, WorkspaceTimestampArea>(
             nameof(ActiveArea),
-            WorkspaceTimestampArea.Unset);
+            WorkspaceTimestampArea.Story);
 
     private readonly Dictionary<Guid, (double X, double Y)> _interruptedVelocity = new();
 
@@ -144,7 +144,7 @@ public sealed partial class WorkspaceLayer : CanvasLayer
     // recomputes; between edits the badge tracks the compose tick at memo speed. Keyed value
     // comparison rather than string identity: an edit that restores the identical text is the
     // same scene by content, and reuses its count.
-    private readonly Dictionary<Guid, (string? Content, int Count)> _sceneWordCountCache = new();
+    private readonly Dictionary<Guid, (string? Text, int WordCount)> _sceneWordCountCache = new();
 
     // Every connector the last full publication put on the snapshot, by its stable id. The fast
     // path does not read the connector snapshot — the picture store owns what paints the wake
@@ -332,6 +332,4 @@ public sealed partial class WorkspaceLayer : CanvasLayer
     /// ConnectorSpec's own Equals.
     /// </summary>
     private sealed record ConnectorSpatialItem(Rect Bounds, ConnectorSpec Spec);
-
-    private sealed partial record ConnectionTarget(Focus Focus, int MergeIndex, bool IsValid, string Reason);
 }

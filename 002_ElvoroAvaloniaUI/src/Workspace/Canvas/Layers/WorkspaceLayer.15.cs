@@ -6,12 +6,8 @@ using Elvoro.AppDomain.Workspace.Support.Enums;
 using Elvoro.AvaloniaUI.Canvas;
 using Elvoro.Core.Ids;
 using Elvoro.Rendering;
-using Elvoro.Rendering.Models.Commands;
-using Elvoro.Rendering.Models.Drawing;
 using Elvoro.VisualCore.Geometry;
-using Elvoro.VisualCore.Primitives;
 using IoPath = System.IO.Path;
-using IDrawingImageSource = Elvoro.Rendering.Models.Drawing.IImageSource;
 
 namespace Elvoro.AvaloniaUI.Workspace.Canvas.Layers;
 

@@ -11,14 +11,13 @@ using Elvoro.AvaloniaUI.Canvas;
 using Elvoro.AvaloniaUI.Canvas.Composition;
 using Elvoro.AvaloniaUI.Canvas.Composition.Support;
 using Elvoro.AvaloniaUI.Shared.Media;
-using Elvoro.AvaloniaUI.Shared.Presentation.Ui.Themes;
-using Elvoro.AvaloniaUI.Shared.Presentation.Ui.Views;
 using Elvoro.AvaloniaUI.Workspace.Rendering.Core;
 using Elvoro.Core.Ids;
 using Elvoro.Core.Support.BaseClasses;
 using Elvoro.Rendering.Canvas.Composition;
 using Elvoro.Rendering.Canvas.Composition.Messages;
 using Elvoro.Rendering.Canvas.Composition.Support;
+using Elvoro.Rendering.Workspace;
 using Elvoro.Rendering.Workspace.Core;
 using Elvoro.VisualCore.Geometry;
 using Point = global::Avalonia.Point;
@@ -36,8 +35,8 @@ public sealed partial class WorkspaceLayer
     private Elvoro.AvaloniaUI.Canvas.Composition.Support.RecipePulse CreateCameraMotionHoverPulse()
     {
         var pulse = new RecipePulse(
-            isLive: _ => CanvasVm?.IsAnimating == true,
-            tick: CameraMotionHoverTick);
+            isActive: _ => CanvasVm?.IsAnimating == true,
+            onTick: CameraMotionHoverTick);
         pulse.AttachScheduler(
             tick =>
             {
@@ -90,8 +89,8 @@ public sealed partial class WorkspaceLayer
     private RecipePulse CreateHoverDwellPulse()
     {
         var pulse = new RecipePulse(
-            isLive: _ => _hoverQuietDeadlineArmedAtTicks.HasValue,
-            tick: HoverQuietDeadlineTick);
+            isActive: _ => _hoverQuietDeadlineArmedAtTicks.HasValue,
+            onTick: HoverQuietDeadlineTick);
         pulse.AttachScheduler(
             tick =>
             {
@@ -157,7 +156,7 @@ public sealed partial class WorkspaceLayer
     {
         foreach (var item in allItems)
         {
-            if (item is not (WorkspaceScene or Focus or Timestamp))
+            if (item is not (WorkspaceScene or Elvoro.AppDomain.Workspace.Managers.Focus or Timestamp))
             {
                 continue;
             }
@@ -369,7 +368,7 @@ public sealed partial class WorkspaceLayer
             if (!_recipeMirror.Contains(item.Id))
             { item.Bounds = item.NextBounds; }
 
-            if (item is WorkspaceScene or Focus or Timestamp)
+            if (item is WorkspaceScene or Elvoro.AppDomain.Workspace.Managers.Focus or Timestamp)
             { _knownLayoutBounds[item.Id] = item.NextBounds; }
         }
     }
@@ -527,7 +526,7 @@ public sealed partial class WorkspaceLayer
             // the overlay's alpha.
             var opaqueOutline = global::Avalonia.Media.Color.FromArgb(
                 255, traceOutlineOverlay.R, traceOutlineOverlay.G, traceOutlineOverlay.B);
-            var outline = new ItemEffectSpec(OutlineColor: RgbaColorAdapter.ToRgbaColor(opaqueOutline), OutlineWidth: 2, OutlineSpacing: 4);
+            var outline = new ItemEffectSpec(BorderColor: RgbaColorAdapter.ToRgbaColor(opaqueOutline), BorderWidth: 2, CornerRadius: 4);
             _contentVisual.Send(new ItemEffectsMsg(
                 "trace-outline",
                 outline,
@@ -540,7 +539,7 @@ public sealed partial class WorkspaceLayer
         }
         else
         {
-            var tint = new ItemEffectSpec(TintColor: RgbaColorAdapter.ToRgbaColor(traceTintOverlay));
+            var tint = new ItemEffectSpec(Overlay: RgbaColorAdapter.ToRgbaColor(traceTintOverlay));
             _contentVisual.Send(new ItemEffectsMsg(
                 "trace-tint",
                 tint,
@@ -583,15 +582,14 @@ public sealed partial class WorkspaceLayer
         if (_hoverEffectSpec is null || !ReferenceEquals(_hoverEffectSource, style))
         {
             _hoverEffectSpec = new ItemEffectSpec(
-                Opacity: 1,
-                FadeIn: true,
-                OutlineColor: RgbaColorAdapter.ToRgbaColor(style.ShowBorder ? style.BorderColor : null),
-                OutlineWidth: style.BorderWidth,
-                OutlineSpacing: style.CornerRadius,
-                ShadowColor: RgbaColorAdapter.ToRgbaColor(style.ShowShadow ? style.ShadowColor : null),
-                ShadowBlur: style.ShadowBlur,
-                ShadowSpread: style.ShadowSpread,
-                FadeDurationMs: style.FadeDurationMs);
+                ItemOpacity: 1,
+                BorderColor: RgbaColorAdapter.ToRgbaColor(style.ShowBorder ? style.BorderColor : null),
+                BorderWidth: style.BorderWidth,
+                CornerRadius: style.CornerRadius,
+                GlowColor: RgbaColorAdapter.ToRgbaColor(style.ShowShadow ? style.ShadowColor : null),
+                GlowBlur: style.ShadowBlur,
+                GlowSpread: style.ShadowSpread,
+                FadeInMs: style.FadeDurationMs);
             _hoverEffectSource = style;
         }
 

@@ -7,10 +7,6 @@ using Elvoro.AppDomain.Workspace.Items.Scenes.Presentation;
 using Elvoro.AppDomain.Workspace.Managers;
 using Elvoro.AppDomain.Workspace.Support.Enums;
 using Elvoro.AvaloniaUI.Canvas;
-using Elvoro.AvaloniaUI.Components.Core.Authoring;
-using Elvoro.AvaloniaUI.Components.Dialog;
-using Elvoro.AvaloniaUI.Components.JournalEntries.Authoring;
-using Elvoro.AvaloniaUI.Components.JournalEntries.Authoring.List;
 using Elvoro.AvaloniaUI.Support;
 using Elvoro.Core.Ids;
 using Elvoro.Core.Support.BaseClasses;
@@ -18,7 +14,6 @@ using Elvoro.Rendering.Canvas.Composition.Messages;
 using Elvoro.Rendering.Canvas.Composition.Support;
 using Elvoro.Rendering.Workspace.Components;
 using Elvoro.Rendering.Workspace.Core;
-using Elvoro.VisualCore.Drawing.Support;
 using Elvoro.VisualCore.Geometry;
 using Elvoro.VisualCore.Geometry.QuadTree;
 using Elvoro.VisualCore.Text;
@@ -44,7 +39,7 @@ public sealed partial class WorkspaceLayer
             focus.Id.Value,
             geometry,
             focus.Concept,
-            focus.Type == FocusType.Active,
+            focus.Type == FocusType.Choice,
             Workspace?.RootFocusId is not { } rootId || rootId.Value != focus.Id.Value,
             focus.Color.BodyColor,
             _snapshot), _snapshot.FontFamily);
@@ -85,7 +80,7 @@ public sealed partial class WorkspaceLayer
     {
         var timestampBands = new List<TimestampBand>();
         var frameFocuses = Workspace.GetAllFocuses();
-        if (ActiveArea == WorkspaceTimestampArea.Active)
+        if (ActiveArea == WorkspaceTimestampArea.Story)
         {
             foreach (var timestamp in Workspace.Timestamps.Items)
             {
@@ -113,7 +108,7 @@ public sealed partial class WorkspaceLayer
 
         var gapMap = _layout.GapMap;
         var connectors = new List<ConnectorRouteSpec>();
-        if (ActiveArea == WorkspaceTimestampArea.Active)
+        if (ActiveArea == WorkspaceTimestampArea.Story)
         {
             foreach (var lane in Workspace.Lanes.Items)
             foreach (var fromFocus in lane.Focuses.Items)
@@ -222,7 +217,7 @@ public sealed partial class WorkspaceLayer
         _connectorQuadTree = QuadTree<ConnectorSpatialItem>.Build(
             _connectorSpatialBuildBuffer,
             static item => item.Bounds,
-            maxItemsPerLeaf: 16,
+            maxItemsPerNode: 16,
             maxDepth: 8);
 
         return new WorkspaceFrameGeometry(timestampBands, composedConnectors, bodies);
@@ -240,7 +235,7 @@ public sealed partial class WorkspaceLayer
             // timestamp always counts background scenes.
             var sceneArea = Workspace.BackgroundTimestamps.Contains(timestamp.Id.Value)
                 ? WorkspaceTimestampArea.Background
-                : WorkspaceTimestampArea.Active;
+                : WorkspaceTimestampArea.Story;
             var wordCount = Workspace.GetScenesInTimestampSpan(timestamp, sceneArea, areaFocuses)
                 .Select(scene => scene.Scene.Data)
                 .DistinctBy(sceneData => sceneData.Id)

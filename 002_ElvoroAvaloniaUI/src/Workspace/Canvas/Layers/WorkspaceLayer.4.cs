@@ -8,16 +8,12 @@ using Elvoro.AvaloniaUI.Canvas.Composition.Support;
 using Elvoro.AvaloniaUI.Workspace.Themes;
 using Elvoro.AvaloniaUI.Workspace.ViewModels;
 using Elvoro.AppDomain.Workspace.Managers;
-using Elvoro.AppDomain.Workspace.Managers.Registries;
 using Elvoro.Core.Ids;
 using Elvoro.Core.Structures.Collections;
-using Elvoro.Core.Structures.Records;
 using Elvoro.Core.Support.BaseClasses;
-using Elvoro.Core.Support.Extensions;
 using Elvoro.AppDomain.Workspace.Rendering;
 using Elvoro.VisualCore.Geometry;
 using Elvoro.VisualCore.Text;
-using Elvoro.VisualCore.Layout;
 
 namespace Elvoro.AvaloniaUI.Workspace.Canvas.Layers;
 
@@ -343,7 +339,7 @@ public sealed partial class WorkspaceLayer : CanvasLayer
             preview.Bounds.Bottom,
             offsetX,
             offsetY,
-            scale).ScreenY;
+            scale).Y;
         context.DrawLine(
             pen,
             new Point(boundaryX, top),
@@ -411,7 +407,7 @@ public sealed partial class WorkspaceLayer : CanvasLayer
             bottom,
             offsetX,
             offsetY,
-            scale).ScreenY;
+            scale).Y;
         context.DrawLine(
             pen,
             new Point(boundaryX, ropeTopY),

@@ -11,19 +11,15 @@ using System.Collections.Immutable;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using Elvoro.AppDomain.Project;
-using Elvoro.AppDomain.Project.Folders;
 using Elvoro.AppDomain.Workspace;
 using Elvoro.AppDomain.Workspace.Items.Scenes;
 using Elvoro.AppDomain.Workspace.Items.Scenes.Presentation;
 using Elvoro.AppDomain.Workspace.Managers;
 using Elvoro.AppDomain.Workspace.Support.Enums;
-using Elvoro.AvaloniaUI.Basic;
 using Elvoro.AvaloniaUI.Canvas;
-using Elvoro.AvaloniaUI.Workspace.Layouts;
 using Elvoro.AvaloniaUI.Workspace.Themes;
 using Elvoro.Core.Ids;
 using Elvoro.Core.Support.BaseClasses;
-using Elvoro.Rendering.Workspace.Flats;
 using Elvoro.VisualCore.Geometry;
 using static System.Math;
 using Point = Avalonia.Point;
@@ -38,7 +34,7 @@ public sealed partial class WorkspaceLayer : CanvasLayer
         if (Workspace is null || CanvasVm is null) return null;
         // A scene body under the cursor wins over any port, even one that lies within the hit
         // radius.
-        if (ResolveHit(worldX, worldY, connectorTarget: false, poolOnly: false).Kind
+        if (ResolveHit(worldX, worldY, forHover: false, allowSelectedFocusInterior: false).Kind
             == WorkspaceHitKind.Scene)
             return null; // Scene bodies own the pointer in zones where their face overlaps a connector.
         // The 16 px radius is in screen pixels, so dividing by scale keeps the port's grab area
@@ -320,7 +316,7 @@ public sealed partial class WorkspaceLayer : CanvasLayer
         // The drag controller is cancelled first, then every interaction kind is cleared, even the
         // idle ones, so no stale ghost survives.
         _drag.Cancel();
-        ClearDrag(canceled: true); ClearResize(); ClearFocusDrag(); ClearBackgroundFocusResize();
+        ClearDrag(discardSceneSettle: true); ClearResize(); ClearFocusDrag(); ClearBackgroundFocusResize();
         ClearTimestampResize(); ClearTimestampShift(); ClearReasonCardReorder();
     }
 

@@ -5,34 +5,19 @@ using Avalonia.Input;
 using Avalonia.Media;
 using System.Collections.Generic;
 using Elvoro.AppDomain.Workspace.Items;
-using Elvoro.AppDomain.Workspace.Items.Connects;
 using Elvoro.AppDomain.Workspace.Items.Focuses;
-using Elvoro.AppDomain.Workspace.Items.Motif;
 using Elvoro.AppDomain.Workspace.Items.Scenes;
 using Elvoro.AppDomain.Workspace.Managers;
 using Elvoro.AvaloniaUI.Canvas;
-using Elvoro.AvaloniaUI.Workspace.Hosting;
 using Elvoro.AvaloniaUI.Workspace.Themes;
 using Elvoro.Core.Geometry;
 using Elvoro.Core.Ids;
 using Elvoro.Core.Support.BaseClasses;
-using Elvoro.Core.Support.Events;
-using Elvoro.Core.Support.Extensions;
-using Elvoro.Core.Structures.Arrays;
 using Elvoro.Core.Structures.Tracks;
 using Elvoro.Rendering.Workspace;
-using Elvoro.Rendering.Workspace.Motif;
-using Elvoro.Rendering.WorkspaceStudio;
-using Elvoro.VisualCore.Drawing;
 using Elvoro.VisualCore.Geometry;
-using Elvoro.VisualCore.Hosting;
-using Elvoro.VisualCore.Selection;
 using SkiaSharp;
-using Elvoro.VisualCore.Styling;
-using ElvoroColor = Elvoro.VisualCore.Drawing.Color;
 using Rect = Elvoro.VisualCore.Geometry.Rect;
-using CanvasDesignMode = Elvoro.AvaloniaUI.Canvas.DesignMode;
-using WorkspacePointerEventArgs = Elvoro.AvaloniaUI.Canvas.WorkspacePointerEventArgs;
 
 namespace Elvoro.AvaloniaUI.Workspace.Canvas.Layers;
 
@@ -56,7 +41,7 @@ public sealed partial class WorkspaceLayer : CanvasLayer
             // A background focus drags its whole multi-selection only when the pressed focus is
             // part of it; otherwise the resolver's group is used, and only if every member is a
             // background focus.
-            var selected = _selectedFocusIds.Select(id => _itemByIdentity.GetValueOrDefault(id)).OfType<Focus>()
+            var selected = _selectedFocusIds.Select(id => _focusesById.GetValueOrDefault(id.Value)).OfType<Focus>()
                 .Where(candidate => Workspace!.IsBackgroundFocus(candidate.Id)).ToList();
             if (selected.Count > 1 && selected.Any(candidate => candidate.Id.Equals(focus.Id)))
                 _dragFocusItems = selected.OrderBy(candidate => candidate.Start).ToList();

@@ -323,7 +323,7 @@ public sealed partial class WorkspaceLayer : CanvasLayer
                 localDropIndex = touchResolution.LandingStart;
                 commandLocalDropIndex = touchResolution.CommandLocalDropIndex;
                 isNoOpInsertion = touchResolution.IsNoOpInsertion;
-                fillsBlankSlot = touchResolution.Kind == SameFocusDropKind.Move;
+                fillsBlankSlot = touchResolution.Kind == SameFocusDropKind.Fill;
                 isCrossFocusSwap = false;
                 forcedShiftSpaceDrop = touchResolution.ForcedShiftSpaceDrop;
                 _resolvedHoverSlot = touchResolution.Slot is { } touchSlot

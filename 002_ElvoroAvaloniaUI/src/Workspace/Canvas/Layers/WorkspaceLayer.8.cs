@@ -7,23 +7,15 @@ using Elvoro.Core.Ids;
 using Elvoro.Core.Structures.Tracks;
 using Elvoro.Core.Support.BaseClasses;
 using Elvoro.AppDomain.Workspace.Managers;
-using ViewerIds = Elvoro.Viewer.Contracts.Ids;
+using Elvoro.AppDomain.Workspace.Support.Constants;
 using Elvoro.AvaloniaUI.Canvas;
-using AppDomainViewPort = Elvoro.Core.Geometry.Viewports;
-using Elvoro.AvaloniaUI.Workspace.Controls;
 using Elvoro.AvaloniaUI.Workspace.Themes;
 using Elvoro.Viewer.Contracts;
 using Elvoro.AppDomain.Workspace.Items.Scenes.Presentation;
-using Elvoro.AppDomain.Workspace.Motifs.Events.Activation;
-using Elvoro.AppDomain.Workspace.Motifs.Events.Routing;
-using Elvoro.AppDomain.Workspace.Motifs.Options;
 using Elvoro.Rendering.Canvas.Composition.Messages;
-using Elvoro.Rendering.Canvas.Composition.Messages.Scene;
 using Elvoro.Rendering.Canvas.Composition.Support;
 using Elvoro.Commands.AppDomain.Workspace.Scenes.WorkspaceScenes.FocusLevel;
-using FocusType = Elvoro.AppDomain.Workspace.Motifs.Focuses.Focus.FocusType;
 using SkiaSharp;
-using ElvoroKeyboard = Elvoro.AvaloniaUI.Platform.KeyboardShortcuts;
 using Rect = Elvoro.VisualCore.Geometry.Rect;
 using SceneMoveOutcome = Elvoro.Commands.AppDomain.Workspace.Scenes.WorkspaceScenes.FocusLevel.MoveSceneCommand.SceneMoveOutcome;
 
@@ -36,7 +28,7 @@ public sealed partial class WorkspaceLayer : CanvasLayer
     private void PrepareSceneDropSettle(SceneDropTarget target, int landingLocalDropIndex)
     {
         if (_contentVisual == null || _dragFocus == null || _layout == null || target.Focus.Id != _dragFocus.Id ||
-            _sceneDropOutcome is not (SceneMoveOutcome.Move or SceneMoveOutcome.Split))
+            _sceneDropOutcome is not (SceneMoveOutcome.Move or SceneMoveOutcome.Shift))
         {
             DiscardPreparedSceneSettle();
             return;
@@ -116,9 +108,9 @@ public sealed partial class WorkspaceLayer : CanvasLayer
         var blanks = new HashSet<int>();
         // Steps one space length at a time; a trailing partial cell is still checked as a range of
         // full space length.
-        for (int localStart = 0; localStart < focus.Length; localStart += WorkspaceTrackUnits.SpaceLength)
+        for (int localStart = 0; localStart < focus.Length; localStart += AppConst.SpaceLength)
         {
-            var localRange = new HalfOpenRange(localStart, WorkspaceTrackUnits.SpaceLength);
+            var localRange = new HalfOpenRange(localStart, AppConst.SpaceLength);
             if (!focus.Scenes.GetSegmentsOverlapping(localRange).Any())
             {
                 blanks.Add(focus.Start + localStart);
@@ -132,7 +124,7 @@ public sealed partial class WorkspaceLayer : CanvasLayer
         new(
             _layout!.GapMap.LeftPx(globalSpace),
             barTop,
-            _layout.GapMap.RightInclusivePx(globalSpace + WorkspaceTrackUnits.SpaceLength),
+            _layout.GapMap.RightInclusivePx(globalSpace + AppConst.SpaceLength),
             barBottom);
 
     internal void CompletePreparedSceneSettle(bool commandSucceeded)
@@ -208,7 +200,7 @@ public sealed partial class WorkspaceLayer : CanvasLayer
         // Snaps down in global coordinates so the result lines up with the shared grid even when
         // the focus starts off-grid; e.g. space length 4, focus start 6, raw 3 gives global 8 and
         // local 2.
-        int globalSpaceStart = (focus.Start + rawLocalDropIndex) / WorkspaceTrackUnits.SpaceLength * WorkspaceTrackUnits.SpaceLength;
+        int globalSpaceStart = (focus.Start + rawLocalDropIndex) / AppConst.SpaceLength * AppConst.SpaceLength;
         // Clamped at zero because snapping down can land before the focus start, e.g. start 6, raw
         // 1 gives global 4.
         return Math.Max(0, globalSpaceStart - focus.Start);
@@ -267,7 +259,7 @@ internal void UpdateTimestampResizeGhost(int worldX)
     }
 
     var timestamp = _timestampResizeTarget;
-    int spaceLength = WorkspaceTrackUnits.SpaceLength;
+    int spaceLength = AppConst.SpaceLength;
     int pointerIndex = _layout.GapMap.PixelToIndex(worldX);
     // Timestamp ranges are in space units; the pointer index is divided by the space length and
     // rounded to the nearest space boundary.
@@ -576,7 +568,7 @@ internal WorkspaceHit ResolveHit(
         // Negative coordinates skip the sticky check and go on to normal item resolution.
         if (hoverX >= 0 && hoverY >= 0 && TryStickToHovered(hoverX, hoverY) && _hoveredItem is { } sticky)
         {
-            return BuildItemHit(sticky, hovered: true);
+            return BuildItemHit(sticky, isExact: true);
         }
     }
 
@@ -590,7 +582,7 @@ internal WorkspaceHit ResolveHit(
     if (allowSelectedFocusInterior &&
         ResolveSelectedFocusInteriorHit(worldX, worldY) is { } selectedFocus)
     {
-        return WorkspaceHit.ForFocus(selectedFocus, selected: true);
+        return WorkspaceHit.ForFocus(selectedFocus, isExact: true);
     }
 
     if (HitTestConnection(worldX, worldY, out var connRectHit) is var connId and not null)

@@ -5,17 +5,13 @@ using Elvoro.AppDomain.Workspace.Managers;
 using Elvoro.AppDomain.Workspace.Items.Scenes.Presentation;
 using Elvoro.AppDomain.Workspace.Support.Enums;
 using Elvoro.AvaloniaUI.Canvas;
-using Elvoro.AvaloniaUI.Canvas.Hitboxes;
 using Elvoro.AvaloniaUI.Workspace.ViewModels;
 using Elvoro.Core.Ids;
 using Elvoro.Core.Support.BaseClasses;
-using Elvoro.Core.Support.Extensions;
 using Elvoro.Rendering.Canvas.Composition.Messages;
 using Elvoro.Rendering.Canvas.Composition.Support;
 using Elvoro.Rendering.Workspace.Components;
 using Elvoro.VisualCore.Geometry;
-using Elvoro.Spatial.Quad;
-using Elvoro.Spatial.Quad.Extensions;
 
 namespace Elvoro.AvaloniaUI.Workspace.Canvas.Layers;
 

@@ -27,7 +27,7 @@ public sealed partial class WorkspaceLayer
         // still held, resolves the target or cancels when nothing is hit.
         if (_connectionSource is null)
         {
-            var sourceCandidate = HitConnectionPort(worldX, worldY, requireDragHandle: true);
+            var sourceCandidate = HitConnectionPort(worldX, worldY, outputPort: true);
             if (sourceCandidate is null)
             {
                 FocusConnectionFeedbackRequested?.Invoke("Drag from a visible branch output port.");
@@ -220,7 +220,7 @@ public sealed partial class WorkspaceLayer
     private void ClearConnectionPreview()
     {
         var clearMessage = new ConnectionPreviewMsg(
-            Connector: null, DirtyRect: null, DrawColor: default);
+            Connector: null, SourceBounds: null, PreviewColor: default);
         LastConnectionPreviewForTests = clearMessage;
         _contentVisual?.Send(clearMessage);
     }
@@ -293,8 +293,8 @@ public sealed partial class WorkspaceLayer
         // Dirty rect: the source card's visual bounds.
         var previewMessage = new ConnectionPreviewMsg(
             Connector: message,
-            DirtyRect: VisualBoundsOf(source),
-            DrawColor: PreviewColor(candidate.IsValid));
+            SourceBounds: VisualBoundsOf(source),
+            PreviewColor: PreviewColor(candidate.IsValid));
         LastConnectionPreviewForTests = previewMessage;
         _contentVisual.Send(previewMessage);
     }
@@ -367,10 +367,10 @@ public sealed partial class WorkspaceLayer
             palette,
             reasonCardCenterWorldX,
             previewMergeIndex is int preview
-                ? (preview == target.Start ? WorkspaceConnectorTargetEntry.Independent : WorkspaceConnectorTargetEntry.Merge)
+                ? (preview == target.Start ? WorkspaceConnectorTargetEntry.Left : WorkspaceConnectorTargetEntry.Top)
                 : connection is not null && connection.MergeOffset != 0
-                    ? WorkspaceConnectorTargetEntry.Merge
-                    : WorkspaceConnectorTargetEntry.Independent);
+                    ? WorkspaceConnectorTargetEntry.Top
+                    : WorkspaceConnectorTargetEntry.Left);
 
     /// <summary>
     /// Begins moving the target endpoint of an existing connection from its puck handle.

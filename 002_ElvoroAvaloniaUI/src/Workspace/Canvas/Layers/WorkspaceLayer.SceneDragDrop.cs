@@ -4,18 +4,15 @@ using System.Linq;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Avalonia.Input;
-using Elvoro.AppDomain.Workspace.Context;
 using Elvoro.AppDomain.Workspace.Items.Scenes.Presentation;
 using Elvoro.AppDomain.Workspace.Managers;
 using Elvoro.Commands.AppDomain.Workspace.Scenes.WorkspaceScenes.FocusLevel;
-using Elvoro.AvaloniaUI.Workspace.Visuals.Items.Focus;
 using Elvoro.Core.DomainLogic.OrchestratorMutation.Segment;
 using Elvoro.Core.Geometry;
 using Elvoro.Core;
 using Elvoro.Core.Ids;
 using Elvoro.Core.Support.BaseClasses;
 using Elvoro.Core.Support.Enums;
-using Elvoro.Rendering.Canvas.Composition.Builders;
 using Elvoro.Rendering.Canvas.Composition.Messages;
 using Elvoro.VisualCore.Color;
 using Elvoro.VisualCore.Geometry;
@@ -366,11 +363,11 @@ public sealed partial class WorkspaceLayer
         _sceneDragGrabOffsetWorldX = 0;
         _lastSceneDragPointerWorldX = 0;
         _sceneDragDirection = null;
-        // Idle state reads as valid and unchecked, with a Rejected outcome, so stale results from
+        // Idle state reads as valid and unchecked, with a None outcome, so stale results from
         // this drag never carry into the next one.
         _sceneDropIsValid = true;
         _sceneDropValidationReason = "not checked";
-        _sceneDropOutcome = MoveSceneCommand.SceneMoveOutcome.Rejected;
+        _sceneDropOutcome = MoveSceneCommand.SceneMoveOutcome.None;
         _sceneDropCue = SceneDropCue.None.Instance;
         _resolvedHoverSlot = null;
         _dragIsFreeMoveWithinFocus = false;

@@ -9,6 +9,7 @@ using Elvoro.VisualCore.Geometry;
 using Elvoro.AvaloniaUI.Analytics.Canvas.Composition.Messages;
 using ChartFrameModelBase = Elvoro.AvaloniaUI.Analytics.Canvas.Composition.Support.ChartFrameModelBase;
 using AxisDomain = Elvoro.VisualCore.Charts.ChartRangeFold.AxisDomain;
+using Elvoro.AvaloniaUI.Analytics.Canvas.Rendering.Support;
 
 namespace Elvoro.AvaloniaUI.Analytics.Canvas.Composition.Charts;
 
@@ -380,7 +381,7 @@ public sealed class BarChart : CartesianChartBase
         {
             if (_showValueAxisLine)
             {
-                DrawAxes(canvas, VerticalAxisFrameRect(), drawPlotFloor: true);
+                DrawAxes(canvas, VerticalAxisFrameRect(), drawGridRules: true);
             }
             else
             {

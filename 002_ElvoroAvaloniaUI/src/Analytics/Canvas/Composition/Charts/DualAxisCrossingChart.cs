@@ -6,6 +6,7 @@ using Elvoro.Rendering.Canvas.Composition.Messages;
 using Elvoro.VisualCore.Charts;
 using Elvoro.VisualCore.Geometry;
 using SkiaSharp;
+using Elvoro.AvaloniaUI.Analytics.Canvas.Rendering.Support;
 
 namespace Elvoro.AvaloniaUI.Analytics.Canvas.Composition.Charts;
 
@@ -46,8 +47,8 @@ public sealed class DualAxisCrossingChart : CartesianChartBase
             case DualAxisCrossingBatchMsg batch:
                 // Each batch configures a two-tick x axis and a fixed 0–1 y domain. The chart
                 // draws its own geometry from the computed layout.
-                ConfigureContinuousXAxis(tickCount: 2);
-                ConfigureContinuousYAxis(new ChartRangeFold.AxisDomain(0, 1));
+                ConfigureContinuousXAxis(pointCount: 2);
+                ConfigureContinuousYAxis(new ChartRangeFold.AxisDomain(0, 1, null));
                 _layout = DualAxisCrossingChartGeometry.Compute(batch);
                 _lines = batch.Lines;
                 // Any new batch forces the base to be re-recorded, even at an unchanged zoom and

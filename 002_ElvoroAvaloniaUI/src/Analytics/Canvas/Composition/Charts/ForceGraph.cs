@@ -9,6 +9,7 @@ using Elvoro.Rendering.Workspace.Core;
 using Elvoro.VisualCore.Color;
 using Elvoro.VisualCore.Geometry;
 using Elvoro.VisualCore.Graph;
+using Elvoro.AvaloniaUI.Analytics.Canvas.Rendering.Support;
 
 namespace Elvoro.AvaloniaUI.Analytics.Canvas.Composition.Charts;
 
@@ -184,9 +185,12 @@ public sealed class ForceGraph : NodeLinkChartBase
                 PointD seed = i < decision.SeedPositions.Count ? decision.SeedPositions[i] : default;
                 double seedRadius = spec.Radius;
                 CachedNode node = _nodes[i];
+                // The label sits 2 units below the node and is 13 units tall (see the label rect).
                 GraphCollisionEnvelope envelope = GraphCollisionEnvelope.BelowNodeLabel(
                     seedRadius,
-                    node.LabelWidth);
+                    node.LabelWidth,
+                    13,
+                    2);
                 // A non-positive mass falls back to 1.0 so every node takes part in the force
                 // balance.
                 stepNodes[i] = new GraphNode
@@ -214,7 +218,7 @@ public sealed class ForceGraph : NodeLinkChartBase
             double temperature = decision.WarmStart ? 0.1 : 1.0;
             // This requires a GraphSettingsMsg to have been handled before the first topology that
             // changes force input.
-            Stepper = new FixedStepGraphStepper(stepNodes, stepEdges, _lastSimSettings!, _lastStepperSettings!, temperature, decision.AlreadySettled);
+            Stepper = new FixedStepGraphStepper(stepNodes, stepEdges, _lastSimSettings!.Value, _lastStepperSettings!.Value, temperature, decision.AlreadySettled);
             if (!_animateLayout && !decision.AlreadySettled && Stepper is FixedStepGraphStepper fixedStepper)
                 SettleBeforeFirstFrame(fixedStepper);
             // A fresh stepper carries no pin, and settle detection must fire again for the new

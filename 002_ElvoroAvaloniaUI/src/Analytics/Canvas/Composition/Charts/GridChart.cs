@@ -241,7 +241,7 @@ public sealed class GridChart : CartesianChartBase
             // Centres a 9 px swatch vertically in the row; the text is pushed 15 px right to leave
             // a 6 px gap.
             double sy = label.WorldRect.Top + (rowHeight - 9) / 2.0;
-            var swatchBox = new Rect(label.WorldRect.Left, (int)System.Math.Round(sy), (int)System.Math.Round(label.WorldRect.Left + 9),
+            var swatchBox = new Rect(label.WorldRect.Left, (int)System.Math.Round(sy), label.WorldRect.Left + 9,
                (int)System.Math.Round(sy + 9));
             _rowSwatchPaint.Color = swatch;
             canvas.DrawRoundRect(WorldToScreen(swatchBox), 2, 2, _rowSwatchPaint);

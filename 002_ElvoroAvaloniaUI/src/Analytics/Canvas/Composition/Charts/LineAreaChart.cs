@@ -10,6 +10,7 @@ using Layout = Elvoro.AvaloniaUI.Analytics.Canvas.Composition.Support.LineAreaCh
 using PointGeometry = Elvoro.AvaloniaUI.Analytics.Canvas.Composition.Support.LineAreaChartGeometry.PointGeometry;
 using RenderClock = Elvoro.Rendering.Canvas.Composition.Support.RenderClock;
 using static Elvoro.AvaloniaUI.Analytics.Canvas.Composition.Support.ChartFrameModelBase;
+using Elvoro.AvaloniaUI.Analytics.Canvas.Rendering.Support;
 
 namespace Elvoro.AvaloniaUI.Analytics.Canvas.Composition.Charts;
 
@@ -95,7 +96,7 @@ public sealed class LineAreaChart : CartesianChartBase
     }
 
     protected override double AxisTickLabelFontSize =>
-        _yDomain == LineYDomain.Signed ? 10.5 : 14;
+        _yDomain == LineYDomain.SymmetricWithZeroLine ? 10.5 : 14;
 
     /// <summary>
     /// A batch replaces all cached geometry and a reset clears it. Any other message is left to the
@@ -592,7 +593,7 @@ public sealed class LineAreaChart : CartesianChartBase
 
     protected override double ValueToWorldY(double value, double plotTop, double plotBottom)
     {
-        return _yDomain == LineYDomain.Signed
+        return _yDomain == LineYDomain.SymmetricWithZeroLine
             ? Geometry.SignedValueToWorldY(value, plotTop, plotBottom, _niceMin, _niceMax)
             : base.ValueToWorldY(value, plotTop, plotBottom);
     }

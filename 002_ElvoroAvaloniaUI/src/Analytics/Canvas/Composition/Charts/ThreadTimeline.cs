@@ -7,6 +7,7 @@ using Elvoro.VisualCore.Analytics.Threads;
 using Elvoro.VisualCore.Color;
 using Elvoro.VisualCore.Geometry;
 using ThreadGeom = Elvoro.AvaloniaUI.Analytics.Canvas.Composition.Support.ThreadTimelineGeometry;
+using Elvoro.AvaloniaUI.Analytics.Canvas.Rendering.Support;
 
 namespace Elvoro.AvaloniaUI.Analytics.Canvas.Composition.Charts;
 
@@ -601,7 +602,7 @@ public sealed class ThreadTimeline : CartesianChartBase
         const float radius = 5.5f;
         _momentFillPaint.Color = moment.RoleColor;
         _momentHaloPaint.Color = moment.RoleColor;
-        if (moment.Source is ThreadEventSource.Agent or ThreadEventSource.Both)
+        if (moment.Source is ThreadEventSource.Plan or ThreadEventSource.Both)
             canvas.DrawCircle(centerX, centerY, radius, _momentFillPaint);
         if (moment.Source is ThreadEventSource.Manuscript or ThreadEventSource.Both)
             canvas.DrawCircle(centerX, centerY, radius + 2f, _momentHaloPaint);

@@ -25,6 +25,7 @@ using SKShader = SkiaSharp.SKShader;
 using SKShaderTileMode = SkiaSharp.SKShaderTileMode;
 using SKStrokeCap = SkiaSharp.SKStrokeCap;
 using SKTextAlign = SkiaSharp.SKTextAlign;
+using Elvoro.AvaloniaUI.Analytics.Canvas.Rendering.Support;
 
 namespace Elvoro.AvaloniaUI.Analytics.Canvas.Composition.Charts;
 
@@ -967,7 +968,7 @@ public sealed class TimelineTree : NodeLinkChartBase
         var font = badge.UsesOutcomeGlyph
             ? GetFont(PhosphorGlyphs.SkiaTypeface(PhosphorWeight.Bold), fontSize)
             : GetFont(fontSize, false);
-        _outcomeBadgeTextPaint.Color = WithOpacity(ThemedContrastingLabelColor(badge.Color), pathOpacity);
+        _outcomeBadgeTextPaint.Color = WithOpacity(ThemedContrastingLabelColor(badge.Color, 255), pathOpacity);
         _ = font.MeasureText(badge.Label, out var bounds);
         canvas.DrawText(
             badge.Label,

@@ -1,7 +1,6 @@
 using Elvoro.AvaloniaUI.Analytics.Canvas.Composition.Messages;
 using Elvoro.VisualCore.Analytics;
 using Elvoro.VisualCore.Color;
-using Elvoro.VisualCore.Intent;
 using Elvoro.VisualCore.Presentation;
 
 namespace Elvoro.AvaloniaUI.Analytics.Canvas.Composition.Support;

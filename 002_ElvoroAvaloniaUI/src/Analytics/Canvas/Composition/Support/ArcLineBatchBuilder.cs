@@ -144,15 +144,15 @@ internal static class ArcLineBatchBuilder
             bool placeAbove = i % 2 == 0;
             List<RectD> placed = placeAbove ? upperPlaced : lowerPlaced;
             double top = placeAbove ? point.WorldY - verticalGap - boxH : point.WorldY + verticalGap;
-            // Starting 28 px away from the point, the box is pushed further from it in 20 px steps
-            // until it clears the chips already on that side. Upward steps are used for boxes
-            // above the point. At most 200 steps are tried.
+            // Starting 28 px away from the point, the box is pushed further from it until it
+            // clears the chips already on that side by 20 px. Boxes above the point move upward.
+            // At most 200 passes are tried.
             top = RectDeclutter.StackOutward(
                 new RectD(left, top, boxW, boxH),
                 placed,
-                step: 20d,
-                preferNegative: placeAbove,
-                maxSteps: 200);
+                gap: 20d,
+                above: placeAbove,
+                maxPasses: 200);
             // Records the final box so that later chips on the same side stack away from it.
             placed.Add(new RectD(left, top, boxW, boxH));
             Rect layoutRect = CalloutBoxGeometry.ToRect(left, top, boxW, boxH);

@@ -231,7 +231,7 @@ public abstract class CartesianChartBase
 		int bandWidth = (int)(plotWidth / categoryCount);
 
 		bool angleLabels = AngleCategoryLabels
-		                   && CategoryLabelLayoutMath.NeedsAngle(MaximumCategoryLabelWidth, bandWidth);
+		                   && CategoryLabelLayoutMath.NeedsAngle(MaximumCategoryLabelWidth, bandWidth, 4d);
 		
 		int stride = CategoryLabelStride(plotWidth, categoryCount, angleLabels);
 		
@@ -398,7 +398,11 @@ public abstract class CartesianChartBase
 		}
 	}
 
+/// <summary>
+/// Snaps the named effect channel onto the given chart items; a null spec or null ids clears the
+/// channel.
+/// </summary>
 public sealed record ChartEffectsMsg(
 	string Channel,
-	ItemEffectSpec Spec,
-	IReadOnlyList<ChartDatumKey> Ids);
+	ItemEffectSpec? Spec,
+	IReadOnlyList<ChartDatumKey>? Ids = null);

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using SkiaSharp;
 using Elvoro.AvaloniaUI.Analytics.Canvas.Composition.Messages;
-using Elvoro.AvaloniaUI.Analytics.Canvas.Composition.Scenes;
 using Elvoro.Rendering.Canvas.Composition.Support;
 using Elvoro.Rendering.Media.Phosphor;
 using Elvoro.VisualCore.Color;
@@ -256,8 +255,9 @@ public abstract class ChartFrameModelBase : IDisposable
     }
 
     /// <summary>Draws text. Scene-space (<paramref name="screenSpace"/> false): the point is
-    /// transformed and the font size scaled by the camera. Screen-space: point and font size are taken as-is.</summary>
-    protected void DrawLabel(SKCanvas canvas, string text, float x, float baseline, float fontSize, SKPaint paint, SKTextAlign align = SKTextAlign.Left, bool screenSpace = false)
+    /// transformed and the font size scaled by the camera. Screen-space: point and font size are taken as-is.
+    /// <paramref name="bold"/> draws with the bold face of the same family.</summary>
+    protected void DrawLabel(SKCanvas canvas, string text, float x, float baseline, float fontSize, SKPaint paint, SKTextAlign align = SKTextAlign.Left, bool screenSpace = false, bool bold = false)
     {
         if (string.IsNullOrEmpty(text))
         {
@@ -273,7 +273,7 @@ public abstract class ChartFrameModelBase : IDisposable
             return;
         }
 
-        SKFont font = GetFont(size, false);
+        SKFont font = GetFont(size, bold);
         float drawX = screen.X;
         if (align != SKTextAlign.Left)
         {

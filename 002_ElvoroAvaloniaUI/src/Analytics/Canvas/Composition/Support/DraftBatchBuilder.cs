@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Elvoro.AvaloniaUI.Analytics.Canvas.Composition.Messages;
-using Elvoro.AvaloniaUI.Analytics.Canvas.Composition.Scenes;
 using Elvoro.VisualCore.Color;
 
 namespace Elvoro.AvaloniaUI.Analytics.Canvas.Composition.Support;
@@ -36,42 +35,42 @@ internal static class DraftBatchBuilder
         // and its layout disagree.
         BarBatchMsg barBatch = new BarBatchMsg(
             series,
-            Paneled: false,
-            Stacked: false,
-            ReferenceLine: null,
-            ShowGrouping: true,
-            ShowBaseline: false,
-            BarWidth: 0.6,
+            Diverging: false,
+            Horizontal: false,
+            ReferenceLines: null,
+            ShowValueAxisLine: true,
+            ShowValueLabels: false,
+            BarWidthRatio: 0.6,
             XAxisGroups: xAxisGroups!,
             VerticalMarkers: verticalMarkers!,
             CategoryLabelMetrics: categoryMetrics,
-            XAxisGroupRows: xAxisGroupRows,
+            XAxisGroupRowCount: xAxisGroupRows,
             ShowCategoryLabels: showCategoryLabels,
             XStretch: xStretch);
         BarChartGeometry.Layout barLayout = BarChartGeometry.Compute(
             series,
-            stacked: false,
-            paneled: false,
-            showGrouping: true,
-            barWidth: 0.6,
-            vertical: null,
-            categoryMetrics,
-            xAxisGroupRows,
-            showCategoryLabels,
-            xStretch);
+            diverging: false,
+            horizontal: false,
+            reserveValueAxisFrame: true,
+            barWidthRatio: 0.6,
+            referenceLines: null,
+            categoryLabelMetrics: categoryMetrics,
+            xAxisGroupRowCount: xAxisGroupRows,
+            showCategoryLabels: showCategoryLabels,
+            xStretch: xStretch);
 
         IReadOnlyList<LineSeriesSpec> sharedSeries =
         [
             new LineSeriesSpec(
-                Points: points,
-                PrimaryColor: Alpha(palette.SeriesPrimary, 220),
+                points,
+                StrokeColor: Alpha(palette.SeriesPrimary, 220),
                 FillColor: Alpha(palette.SeriesPrimary, 120),
-                SecondaryColor: null,
-                DottedSeries: false,
+                FillToColor: null,
+                Dashed: false,
+                ShowLine: true,
                 ShowMarkers: true,
-                ShowProjection: true,
-                ProjectionX: 0,
-                ProjectionEmphasized: true)
+                XOffset: 0,
+                ShowGapMarkers: true)
         ];
         LineBatchMsg lineBatch = new LineBatchMsg(
             sharedSeries,
@@ -80,32 +79,32 @@ internal static class DraftBatchBuilder
             LineAnnotation.HoverTitle,
             4.5,
             8.5,
-            ReferenceLine: false,
-            verticalMarkers!,
+            MarkerStroke: false,
+            VerticalMarkers: verticalMarkers!,
             CalloutChips: null!,
-            ReferenceLineValues: null!,
-            ValueTitle: null,
-            xStretch,
-            xAxisGroups!,
+            ExtraYRangeValues: null!,
+            OverlayLabel: null,
+            XStretch: xStretch,
+            XAxisGroups: xAxisGroups!,
             XAxisLabels: null!,
-            DateAxis: true,
-            ShowLeadingBoundary: true,
-            CategoryTitle: null,
-            ReferenceLabels: false,
-            ReferenceTitles: false,
-            ReferenceTitle: null,
-            GapBand: null!,
-            ShowGapBandLabel: false,
-            ShowMarkerLabels: true);
+            ShowGridLines: true,
+            ShowValueAxis: true,
+            SummaryLabel: null,
+            PeakToTop: false,
+            PrimarySeriesAboveMarkers: false,
+            ValueAxisSuffix: null,
+            SeriesGapBand: null!,
+            IntegerValueUnits: false,
+            ShowXAxisLabels: true);
         LineAreaChartGeometry.Layout lineLayout = LineAreaChartGeometry.Compute(
             sharedSeries,
             LineYDomain.ZeroToMax,
             8.5,
             verticalMarkers,
-            referenceLineValues: null,
-            xStretch,
-            referenceLine: false,
-            dualValue: false);
+            extraYRangeValues: null,
+            xStretch: xStretch,
+            peakToTop: false,
+            integerValueUnits: false);
 
         return (new AnalyticsBarBatchBuild(barBatch, barLayout), new AnalyticsLineBatchBuild(lineBatch, lineLayout));
     }

@@ -1,5 +1,4 @@
 using Elvoro.AvaloniaUI.Analytics.Canvas.Composition.Messages;
-using Elvoro.AvaloniaUI.Analytics.Canvas.Composition.Scenes;
 using Elvoro.VisualCore.Geometry;
 
 namespace Elvoro.AvaloniaUI.Analytics.Canvas.Composition.Support;

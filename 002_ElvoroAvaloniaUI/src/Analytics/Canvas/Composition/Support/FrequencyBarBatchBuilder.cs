@@ -47,31 +47,31 @@ internal static class FrequencyBarBatchBuilder
         var measuredLabels = BarCategoryLabelMetrics.Measure(series, fontFamily);
         var batch = new BarBatchMsg(
             series,
-            IsStacked: false,
-            IsHorizontal: true,
+            Diverging: false,
+            Horizontal: true,
             ReferenceLines: null,
-            IsPercent: false,
-            ShowRecentWeighting: false,
-            BarWidthFraction: 0.6,
-            LineXAxisSpans: null,
-            Markers: null,
-            MeasuredLabels: measuredLabels,
-            RecentWindow: 0,
-            UsesQueueGradient: true,
-            1.0);
+            ShowValueAxisLine: false,
+            ShowValueLabels: false,
+            BarWidthRatio: 0.6,
+            XAxisGroups: null,
+            VerticalMarkers: null,
+            CategoryLabelMetrics: measuredLabels,
+            XAxisGroupRowCount: 0,
+            ShowCategoryLabels: true,
+            XStretch: 1.0);
         // These arguments must match the batch message above, or the computed layout disagrees
         // with what is drawn.
         var layout = BarChartGeometry.Compute(
             series,
-            isStacked: false,
-            isHorizontal: true,
-            showGridLines: true,
-            barWidthFraction: 0.6,
+            diverging: false,
+            horizontal: true,
+            reserveValueAxisFrame: true,
+            barWidthRatio: 0.6,
             referenceLines: null,
-            labelMetrics: measuredLabels,
-            recentCount: 0,
-            usesQueueGradient: true,
-            1.0);
+            categoryLabelMetrics: measuredLabels,
+            xAxisGroupRowCount: 0,
+            showCategoryLabels: true,
+            xStretch: 1.0);
         return new AnalyticsBarBatchBuild(batch, layout);
     }
 }

@@ -37,7 +37,11 @@ internal static class GridChartGeometry
         IReadOnlyList<CellGeometry> Cells,
         IReadOnlyList<HeaderGeometry> ColumnHeaders,
         IReadOnlyList<HeaderGeometry> RowLabels,
-        Rect? CornerCaptionRect);
+        Rect? CornerCaptionRect)
+    {
+        /// <summary>The layout of an empty grid: no cells, headers or labels.</summary>
+        public static Layout Empty { get; } = new(default, [], [], [], null);
+    }
 
     public static Layout Compute(
         IReadOnlyList<string> rowLabels,

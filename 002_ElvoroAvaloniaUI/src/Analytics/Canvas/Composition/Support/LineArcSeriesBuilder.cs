@@ -36,7 +36,7 @@ public static class LineArcSeriesBuilder
                 CompactShiftLabel(shift),
                 ActiveShiftLabel(shift),
                 ResolveValenceColor(shift.Valence, positive, negative, neutral),
-                IsBlock: true);
+                ShowMarker: true);
         }
 
         return specs;
@@ -57,7 +57,7 @@ public static class LineArcSeriesBuilder
             // Same running total as BuildCumulative, so both paths give equal values for the same
             // input.
             value += shifts[index].Weight;
-            specs[index] = new LineDatumSpec(value, null, null, null, IsBlock: true);
+            specs[index] = new LineDatumSpec(value, null, null, null, ShowMarker: true);
         }
 
         return specs;

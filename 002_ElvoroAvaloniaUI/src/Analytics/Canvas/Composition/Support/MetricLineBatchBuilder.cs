@@ -28,13 +28,13 @@ internal static class MetricLineBatchBuilder
             new(
                 points,
                 metricColor,
-                StrokeColor: Alpha(metricColor, 130),
-                Explicit: null,
-                StrokeIsOverlay: false,
-                PointMarkers: true,
-                InteractionPoints: true,
-                PointRadius: 0,
-                UseOrdinalSlots: true)
+                FillColor: Alpha(metricColor, 130),
+                FillToColor: null,
+                Dashed: false,
+                ShowLine: true,
+                ShowMarkers: true,
+                XOffset: 0,
+                ShowGapMarkers: true)
         };
         // A null or empty overlay adds no second series, so specs holds one or two entries.
         if (overlayPoints is { Count: > 0 })
@@ -42,13 +42,13 @@ internal static class MetricLineBatchBuilder
             specs.Add(new LineSeriesSpec(
                 overlayPoints,
                 metricColor,
-                StrokeColor: null,
-                Explicit: null,
-                StrokeIsOverlay: true,
-                PointMarkers: true,
-                InteractionPoints: true,
-                PointRadius: 0,
-                UseOrdinalSlots: true));
+                FillColor: null,
+                FillToColor: null,
+                Dashed: true,
+                ShowLine: true,
+                ShowMarkers: true,
+                XOffset: 0,
+                ShowGapMarkers: true));
         }
 
         // The geometry uses the same specs, y-domain, 8.5 value, markers and stretch as the
@@ -70,23 +70,23 @@ internal static class MetricLineBatchBuilder
             LineAnnotation.HoverTitle,
             4.5,
             8.5,
-            ShowYGridAndLabels: true,
+            MarkerStroke: true,
             VerticalMarkers: verticalMarkers,
-            null,
-            null,
+            CalloutChips: null,
+            ExtraYRangeValues: null,
             OverlayLabel: overlayLabel,
             XStretch: xStretch,
             XAxisGroups: xAxisGroups,
-            null,
-            true,
-            true,
-            null,
-            false,
-            false,
-            null,
-            null,
-            false,
-            true);
+            XAxisLabels: null,
+            ShowGridLines: true,
+            ShowValueAxis: true,
+            SummaryLabel: null,
+            PeakToTop: false,
+            PrimarySeriesAboveMarkers: false,
+            ValueAxisSuffix: null,
+            SeriesGapBand: null,
+            IntegerValueUnits: false,
+            ShowXAxisLabels: true);
         return new AnalyticsLineBatchBuild(message, geometry);
     }
 

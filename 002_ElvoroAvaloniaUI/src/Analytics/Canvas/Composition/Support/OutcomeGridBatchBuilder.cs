@@ -18,10 +18,10 @@ internal static class OutcomeGridBatchBuilder
         CellWidth: 184,
         CellHeight: 39,
         CellGap: 4,
-        Padding: 0,
-        LabelMaxLines: 2,
-        LabelLineHeight: 12,
-        CellFontSize: 11,
+        TrailingCellWidth: 0,
+        HeaderMaxLines: 2,
+        HeaderLineHeight: 12,
+        CornerCaptionFontSize: 11,
         HeaderFontSize: 15);
 
     internal static GridBatchMsg Build(
@@ -63,7 +63,7 @@ internal static class OutcomeGridBatchBuilder
                     value,
                     OutcomeFill(value, maximum, palette),
                     SignedValue(value),
-                    Selected: false));
+                    IsBadge: false));
             }
         }
 

@@ -112,8 +112,8 @@ internal static class PassageGraphBatchBuilder
 	private static TreeNodeMarker Marker(PassageGraphFact passage) =>
 		passage.SourceKind switch
 		{
-			AnalyticsSourceKind.Manuscript or
-			AnalyticsSourceKind.Note => TreeNodeMarker.Manuscript,
+			AnalyticsSourceKind.DraftAnnotation or
+			AnalyticsSourceKind.NoteAnnotation => TreeNodeMarker.Manuscript,
 			AnalyticsSourceKind.PlanBeat => TreeNodeMarker.PlanBeat,
 			AnalyticsSourceKind.PlanShift => TreeNodeMarker.PlanShift,
 			_ => throw new ArgumentOutOfRangeException(
@@ -125,8 +125,8 @@ internal static class PassageGraphBatchBuilder
 		{
 			AnalyticsSourceKind.PlanBeat => "Beat",
 			AnalyticsSourceKind.PlanShift => "Shift",
-			AnalyticsSourceKind.Manuscript => "Manuscript",
-			AnalyticsSourceKind.Note => "Note",
+			AnalyticsSourceKind.DraftAnnotation => "Manuscript",
+			AnalyticsSourceKind.NoteAnnotation => "Note",
 			_ => throw new ArgumentOutOfRangeException(
 				nameof(sourceKind), sourceKind, "Unknown Analytics source kind.")
 		};

@@ -7,7 +7,6 @@ using Elvoro.VisualCore.Color;
 using Elvoro.VisualCore.Analytics.Timelines;
 using Elvoro.VisualCore.Geometry;
 using Elvoro.VisualCore.Graph;
-using Elvoro.Rendering.Analytics.Composition.Support;
 using Elvoro.Rendering.Canvas.Composition.Support;
 using Elvoro.Rendering.Media.Phosphor;
 
@@ -153,10 +152,10 @@ internal static class TimelineTreeBatchBuilder
 					false));
 			}
 
-			// Only the Harkin presentation draws the skill style: an 8 corner value, no leading
+			// Only the connector-chip presentation draws the chip style: an 8 corner value, no leading
 			// glyph and no terminal flag; all other presentations get a branch or user glyph and a
 			// flag on terminal nodes.
-			var presentationSkill = model.NodePresentation == TimelineTreeNodePresentation.Harkin;
+			var presentationSkill = model.NodePresentation == TimelineTreeNodePresentation.ConnectorChip;
 			nodeSpecs[index] = new TreeNodeSpec(
 				node.Id,
 				node.Concept,
@@ -175,7 +174,7 @@ internal static class TimelineTreeBatchBuilder
 				presentationSkill ? null : PhosphorGlyphs.Glyph(node.IsChoice ? "git-branch" : "user"),
 				!presentationSkill && node.IsTerminal ? PhosphorGlyphs.Glyph("flag-checkered") : null,
 				null,
-				presentationSkill ? TreeNodePresentation.Skill : TreeNodePresentation.Default);
+				presentationSkill ? TreeNodePresentation.ConnectorChip : TreeNodePresentation.FocusCard);
 		}
 
 		var semanticPolylines = new IReadOnlyList<PointD>[semanticEdges.Length];
@@ -415,8 +414,8 @@ internal static class TimelineTreeBatchBuilder
 		SKFont edgeFont,
 		TimelineTreeNode node)
 	{
-		// Non-Harkin nodes have a fixed 184×48 size no matter what their text is.
-		if (presentation != TimelineTreeNodePresentation.Harkin)
+		// Nodes other than connector chips have a fixed 184×48 size no matter what their text is.
+		if (presentation != TimelineTreeNodePresentation.ConnectorChip)
 		{
 			return (184, 48);
 		}
@@ -430,7 +429,7 @@ internal static class TimelineTreeBatchBuilder
 		var outcomeWidth = hasOutcome ? outcomeLaneWidth : 0;
 		var outcomeHeight = hasOutcome ? outcomeLaneHeight : 0;
 
-		// Harkin nodes size to their wrapped concept text and add a 26×30 lane when outcomes
+		// Connector chips size to their wrapped concept text and add a 26×30 lane when outcomes
 		// exist; the height never drops below 44.
 		var width = labelSize.Width + outcomeWidth;
 

@@ -4,7 +4,6 @@ using Avalonia;
 using SkiaSharp;
 using Elvoro.AvaloniaUI.Analytics.Canvas.Composition.Messages;
 using Elvoro.VisualCore.Color;
-using Elvoro.VisualCore.Draw;
 using Elvoro.VisualCore.Geometry;
 using Elvoro.VisualCore.Graph;
 using Rect = Avalonia.Rect;

@@ -54,7 +54,7 @@ internal static class WrappedThreadGraphBatchBuilder
                     var route = lane.SpineRoutes[index - 1];
                     // A four-point route is drawn as a return edge, the kind that wraps back to
                     // the next row; other routes draw forward.
-                    edges.Add(new(Guid.NewGuid(), parent, current, edgeColor, edgeColor, RoutePoints: route, EdgeStyle: route.Count == 4 ? TreeEdgeStyle.Return : TreeEdgeStyle.Forward));
+                    edges.Add(new(Guid.NewGuid(), parent, current, edgeColor, edgeColor, RoutePoints: route, Style: route.Count == 4 ? TreeEdgeStyle.RightSibling : TreeEdgeStyle.Forward));
                 }
                 previous = current;
                 for (var offshootIndex = 0; offshootIndex < node.Offshoots.Count; offshootIndex++)
@@ -182,7 +182,7 @@ internal static class WrappedThreadGraphBatchBuilder
     /// <summary>
     /// RgbaColor is copied by value here, so the caller's colour is unchanged.
     /// </summary>
-    private static RgbaColor WithAlpha(RgbaColor color, byte alpha) { color.A = alpha; return color; }
+    private static RgbaColor WithAlpha(RgbaColor color, byte alpha) => color with { A = alpha };
     /// <summary>
     /// Rounds each edge to the nearest integer and passes left, top, right and bottom in that
     /// order.

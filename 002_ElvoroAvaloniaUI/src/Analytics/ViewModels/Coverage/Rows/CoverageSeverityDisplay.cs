@@ -12,21 +12,21 @@ namespace Elvoro.AvaloniaUI.Analytics.ViewModels.Coverage.Rows;
 public static class CoverageSeverityDisplay
 {
     /// <summary>
-    /// Any severity other than Risk or Warning, including one added later, falls back to the accent
+    /// Any severity other than Critical or Caution, including one added later, falls back to the accent
     /// brush.
     /// </summary>
     public static IBrush Brush(ReviewSeverity severity) => ThemeBrush.Resolve(severity switch
     {
-        ReviewSeverity.Risk => "SystemFillColorCriticalBrush",
-        ReviewSeverity.Warning => "SystemFillColorCautionBrush",
+        ReviewSeverity.Critical => "SystemFillColorCriticalBrush",
+        ReviewSeverity.Caution => "SystemFillColorCautionBrush",
         _ => "AccentTextFillColorPrimaryBrush",
     });
 
-    /// <summary>An octagon warning for Risk, a warning for Warning, an info icon otherwise.</summary>
+    /// <summary>An octagon warning for Critical, a warning for Caution, an info icon otherwise.</summary>
     public static string Icon(ReviewSeverity severity) => severity switch
     {
-        ReviewSeverity.Risk => "warning-octagon",
-        ReviewSeverity.Warning => "warning",
+        ReviewSeverity.Critical => "warning-octagon",
+        ReviewSeverity.Caution => "warning",
         _ => "info",
     };
 

@@ -309,7 +309,7 @@ public sealed class SceneAnnotationRowVm
         AnchorExcerpt = anchorExcerpt;
         IsResolved = isResolved;
         // Every kind other than Note is labeled "Comment".
-        KindLabel = kind == SceneAnnotationKind.Note ? "Note" : "Comment";
+        KindLabel = kind == SceneAnnotationKind.WorkingNote ? "Note" : "Comment";
     }
 
     public SceneAnnotationKind Kind { get; }

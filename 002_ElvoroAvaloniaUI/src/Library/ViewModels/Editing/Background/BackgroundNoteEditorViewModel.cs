@@ -21,7 +21,6 @@ using Elvoro.AvaloniaUI.Text.Editor;
 using Elvoro.AvaloniaUI.Text.Spelling;
 using Elvoro.AvaloniaUI.Themes;
 using Elvoro.Commands.AppDomain.Library.Background;
-using Elvoro.Config;
 using Elvoro.AppDomain.Project;
 using Elvoro.Core.CommandCore;
 using Elvoro.Core.Ids;

@@ -2,17 +2,12 @@ using System.ComponentModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Elvoro.AppDomain.GlobalSupport.Structures;
-using Elvoro.AvaloniaUI.Bindings;
-using Elvoro.AvaloniaUI.Commands.Base;
 using Elvoro.AvaloniaUI.Dialogs;
-using Elvoro.AvaloniaUI.ViewModels.Editing.Blocks;
 using Elvoro.Commands.AppDomain.Beats;
 using Elvoro.Commands.AppDomain.Beats.Glyph;
-using Elvoro.Commands.AppDomain.GlobalSupport;
 using Elvoro.Core.CommandCore;
 using Elvoro.Core.Ids;
 using Elvoro.VisualCore.Color;
-using Elvoro.VisualCore.Painting;
 
 namespace Elvoro.AvaloniaUI.Library.ViewModels.Editing.Nodes;
 

@@ -3,9 +3,6 @@ using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Elvoro.AppDomain.Metrics;
-using Elvoro.AvaloniaUI.Bindings;
-using Elvoro.AvaloniaUI.Commands.Base;
-using Elvoro.AvaloniaUI.ViewModels.Editing.Blocks;
 using Elvoro.Commands.AppDomain.Metrics;
 using Elvoro.Core.CommandCore;
 

@@ -151,9 +151,9 @@ public partial class OutcomeEditorViewModel : DockedEditorViewModelBase, ICommit
             IReadOnlyDictionary<ConsequenceId, double>? requiredScaleOverrides = null;
             if (rewrites > 0)
             {
-                // RequiredProvider needs a number for each affected consequence, so the user
+                // Required needs a number for each affected consequence, so the user
                 // supplies them. A null result means cancel.
-                if (ScalePolicy == OutcomeScalePolicy.RequiredProvider)
+                if (ScalePolicy == OutcomeScalePolicy.Required)
                 {
                     var targets = _library.GetOutcomeScaleRepairTargets(_key);
                     requiredScaleOverrides = EditScaleRepairs == null

@@ -418,14 +418,14 @@ public partial class TagTypeEditorViewModel : DockedEditorViewModelBase, ICommit
     private TraitTreeReorderController BuildTraitReorder()
     {
         return new TraitTreeReorderController(
-            folder: () => _type.DefaultFolder,
+            root: () => _type.DefaultFolder,
             execute: command => _library.Execute(command),
-            moveCommand: (source, destination, fromId, toId, index, sameFolder) => sameFolder
+            move: (source, destination, fromId, toId, index, sameFolder) => sameFolder
                 ? new MoveFolderCommand<ITagItem>(() => _type.DefaultFolder, () => destination, () => destination, fromId, toId, index)
                 : new MoveFolderCommand<ITagItem>(() => _type.DefaultFolder, () => source, () => destination, fromId, toId, index),
-            addFolderCommand: (folder, items, index) => new AddFolderCommand<ITagItem>(() => _type.DefaultFolder, () => folder, items, index),
-            removeCommand: (parent, ids) => new RemoveFolderCommand<ITagItem>(() => parent, ids),
-            warn: message => _library.StatusNotifications?.Warn(message));
+            add: (folder, items, index) => new AddFolderCommand<ITagItem>(() => _type.DefaultFolder, () => folder, items, index),
+            remove: (parent, ids) => new RemoveFolderCommand<ITagItem>(() => parent, ids),
+            notifyRefused: message => _library.StatusNotifications?.Warn(message));
     }
 
     /// <summary>Finds a trait editor or trait folder by Id anywhere in the tree (used to re-select after a rebuild).</summary>

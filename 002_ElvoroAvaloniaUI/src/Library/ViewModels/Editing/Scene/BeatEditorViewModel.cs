@@ -8,7 +8,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using Elvoro.AppDomain.Library.Tags;
 using Elvoro.AppDomain.Library.Tags.TagManager;
 using Elvoro.AppDomain.Text.Annotations;
-using Elvoro.AppDomain.Text.Markdown;
 using Elvoro.AppDomain.Workspace.Items.Scenes.Data;
 using Elvoro.AppDomain.GlobalSupport.Structures;
 using Elvoro.Commands.AppDomain.Workspace.Scenes.Beats;
@@ -91,7 +90,7 @@ public partial class BeatEditorViewModel : EditorViewModelBase, ICommittable, IR
             settings,
             mutationEvents,
             spellChecker,
-            inlineStyling: TextEditorCapabilities.ListsOnly,
+            capabilities: TextEditorCapabilities.ListsOnly,
             statusNotifications: statusNotifications);
 
         // Every description text change re-runs tag suggestions, because the description is part

@@ -29,7 +29,6 @@ using AvaloniaEdit.Document;
 using Elvoro.Core.CommandCore;
 using Elvoro.Core.CommandCore.Contiguous.Identity;
 using Elvoro.Core.Ids;
-using Elvoro.Core.Support.Collections;
 using Elvoro.Core.Text;
 using Elvoro.VisualCore.Text;
 
@@ -249,8 +248,8 @@ public partial class DraftPaneViewModel : TextEditorViewModel, IAmbientRendererS
 			return facts is not null
 				&& !facts.DraftStatusNudgeDismissed
 				&& DraftStatusNudgeRules.ShouldSuggestDraftPromotion(
-					isOutlined: facts.Status == SceneStatus.Outlined,
-					draftWordCount: WordCounter.Count(EditorText));
+					isOutline: facts.Status == SceneStatus.Outline,
+					wordCount: WordCounter.Count(EditorText));
 		}
 	}
 

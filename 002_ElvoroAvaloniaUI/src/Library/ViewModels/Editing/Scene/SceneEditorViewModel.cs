@@ -9,7 +9,6 @@ using Elvoro.AppDomain.Library.Tags;
 using Elvoro.AppDomain.Library.Tags.TagManager;
 using Elvoro.AppDomain.Project;
 using Elvoro.AppDomain.Project.Undo;
-using Elvoro.AppDomain.Library.Tags.Archetypes;
 using Elvoro.AppDomain.Library.Tags.Defaults;
 using Elvoro.AppDomain.Library.Tags.Defaults.DefaultTags;
 using Elvoro.AppDomain.Metrics;
@@ -34,7 +33,6 @@ using Elvoro.AvaloniaUI.Effects;
 using Elvoro.AvaloniaUI.Mvvm;
 using Elvoro.AvaloniaUI.SceneReading;
 using Elvoro.AvaloniaUI.Themes;
-using Elvoro.AvaloniaUI.Shared.Beats;
 using Elvoro.AvaloniaUI.Shared.Media;
 using Elvoro.AvaloniaUI.Shared.Reordering;
 using Elvoro.AvaloniaUI.Shared.Consequences;
@@ -271,10 +269,10 @@ public partial class SceneEditorViewModel : EditorHistoryViewModelBase, ICommitt
             (consequenceId, replacement) => ExecuteSceneCommand(new EditSceneConsequenceCommand(
                 () => _scene, resolveOutcome, consequenceId, replacement)),
             definitions: _definitions,
-            removeConsequences: consequenceIds => ExecuteSceneCommand(new RemoveSceneConsequenceCommand(
+            removeMany: consequenceIds => ExecuteSceneCommand(new RemoveSceneConsequenceCommand(
                 _scene, consequenceIds)),
-            canReorderConsequences: CanReorderConsequence,
-            reorderConsequences: ReorderConsequence);
+            canReorder: CanReorderConsequence,
+            reorder: ReorderConsequence);
         ConsequencesSection.PropertyChanged += (_, change) =>
         {
             // Feedback derives from the section's own HasEntries; rebroadcast so
@@ -1195,7 +1193,7 @@ public partial class SceneEditorViewModel : EditorHistoryViewModelBase, ICommitt
 
     private void ReportRefusal(CommandResult result)
     {
-        if (result.Error is { Type: CommandErrorType.PaletteInsufficient } error)
+        if (result.Error is { Type: CommandErrorType.SoftError } error)
             StatusNotifications?.Warn(error.Message);
     }
 

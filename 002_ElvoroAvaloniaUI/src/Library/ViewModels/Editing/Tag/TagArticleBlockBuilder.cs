@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System;
 using Elvoro.AppDomain.GlobalSupport.Structures;
 using Elvoro.VisualCore.Text;
-using Elvoro.VisualCore.Images;
 using Elvoro.AppDomain.Library.Reading;
 using Elvoro.AvaloniaUI.TagReading;
 
@@ -36,9 +35,9 @@ public static class TagArticleBlockBuilder
     internal static IReadOnlyList<object> Adapt(IEnumerable<TagReadArticleBlock> blocks)
         => blocks.Select(block => (object)(block.Kind switch
         {
-            TagReadArticleBlockKind.Heading => new ArticleSectionHeadingBlockVm(block.Text, block.Depth),
+            TagReadArticleBlockKind.SectionHeading => new ArticleSectionHeadingBlockVm(block.Text, block.Depth),
             TagReadArticleBlockKind.FieldHeading => new ArticleFieldHeadingBlockVm(block.Text, block.Depth),
-            TagReadArticleBlockKind.Trait => new ArticleTraitBlockVm(
+            TagReadArticleBlockKind.Body => new ArticleTraitBlockVm(
                 block.Text,
                 block.Runs,
                 block.Images,
@@ -61,7 +60,7 @@ public static class TagArticleBlockBuilder
             // heading, or at the end, stays a lone heading block.
             if (block.Kind == TagReadArticleBlockKind.FieldHeading &&
                 index + 1 < ordered.Count &&
-                ordered[index + 1].Kind == TagReadArticleBlockKind.Trait)
+                ordered[index + 1].Kind == TagReadArticleBlockKind.Body)
             {
                 // Pre-increment consumes the trait so it is not emitted again on its own.
                 var value = ordered[++index];
@@ -79,9 +78,9 @@ public static class TagArticleBlockBuilder
 
             result.Add(block.Kind switch
             {
-                TagReadArticleBlockKind.Heading => new ArticleSectionHeadingBlockVm(block.Text, block.Depth),
+                TagReadArticleBlockKind.SectionHeading => new ArticleSectionHeadingBlockVm(block.Text, block.Depth),
                 TagReadArticleBlockKind.FieldHeading => new ArticleFieldHeadingBlockVm(block.Text, block.Depth),
-                TagReadArticleBlockKind.Trait => new ArticleTraitBlockVm(
+                TagReadArticleBlockKind.Body => new ArticleTraitBlockVm(
                     block.Text,
                     block.Runs,
                     block.Images,

@@ -36,6 +36,7 @@ using Elvoro.Core.Support.BaseClasses;
 using Elvoro.Core.Support.Enums;
 using Elvoro.AppDomain.Workspace.Support.Properties;
 using Elvoro.Rendering.Media.Phosphor;
+using PhosphorGlyphs = Elvoro.AvaloniaUI.Shared.Media.Phosphor.PhosphorGlyphs;
 using Elvoro.VisualCore.Text;
 using System.Collections.ObjectModel;
 using System.Globalization;
@@ -339,11 +340,11 @@ public partial class TagEditorViewModel : EditorHistoryViewModelBase, ICommittab
 
     protected override void Execute(Command command)
     {
-        // On success the whole library refreshes. A cancelled command fails without a message.
+        // On success the whole library refreshes. A no-op command fails without a message.
         // History listeners are notified whether the command succeeded or not.
         CommandResult result = ActiveHistory.Execute(command);
         if (result.Success) _library.Refresh();
-        else if (result.Error is { Type: not CommandErrorType.Cancelled } error)
+        else if (result.Error is { Type: not CommandErrorType.NoOp } error)
             _library.ReportError(error.Message);
         NotifyHistoryChanged();
     }
@@ -1213,7 +1214,7 @@ public partial class TagEditorViewModel : EditorHistoryViewModelBase, ICommittab
         }
         List<ThreadWarningEntryVm> warnings = [];
         foreach (ReviewFinding finding in analysisService.ReviewFindings()
-            .Where(finding => finding.Kind == ReviewFindingKind.ThreadQuiet && finding.TagId == _tag.Id.Value))
+            .Where(finding => finding.Kind == ReviewFindingKind.ImportantTagGap && finding.TagId == _tag.Id.Value))
         {
             // A warning links to the first appearance whose scene index matches the finding. It
             // gets a null scene id when the tag has no appearance at that index. This relies on

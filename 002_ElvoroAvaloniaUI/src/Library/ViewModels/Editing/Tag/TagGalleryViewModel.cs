@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using Avalonia.Platform.Storage;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Elvoro.AvaloniaUI.Library.ViewModels.Media;
 using Elvoro.AvaloniaUI.Library.ViewModels.Rows;
 using Elvoro.AvaloniaUI.Shared.Media;
 using Elvoro.AvaloniaUI.Shared.Reordering;
@@ -23,18 +22,18 @@ public sealed class TagGalleryViewModel : ObservableObject, IImageGalleryEditor,
         Action<Command> execute)
     {
         _gallery = new ImageGalleryEditing(
-            readImages: () => tag.Images.Items,
-            imagePicker: library.ImageAssetPicker,
-            filesImporter: library.ImageFilesImporter,
-            addImageCommand: image => new AddTagImageCommand(
+            resolveItems: () => tag.Images.Items,
+            picker: library.ImageAssetPicker,
+            importer: library.ImageFilesImporter,
+            buildAdd: image => new AddTagImageCommand(
                 library.Definitions.FindTag, tag.Id, image.Id, library.Definitions.FindImageAsset),
-            removeImageCommand: imageId => new RemoveTagImageCommand(
+            buildRemove: imageId => new RemoveTagImageCommand(
                 library.Definitions.FindTag, tag.Id, imageId),
-            reorderImageCommand: (imageId, dropIndex) => new ReorderTagImageCommand(
+            buildReorder: (imageId, dropIndex) => new ReorderTagImageCommand(
                 library.Definitions.FindTag, tag.Id, imageId, dropIndex),
             execute: execute,
             notifyChanged: NotifyImagesChanged,
-            canWrite: () => library.IsLive,
+            isLive: () => library.IsLive,
             statusNotifications: library.StatusNotifications);
     }
 

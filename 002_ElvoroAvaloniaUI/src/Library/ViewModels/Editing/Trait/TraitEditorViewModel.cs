@@ -9,11 +9,9 @@ using Elvoro.AvaloniaUI.Library.ViewModels.Rows;
 using Elvoro.AvaloniaUI.Shared.Media;
 using Elvoro.AvaloniaUI.Shared.Reordering;
 using Elvoro.AvaloniaUI.Text.Editor;
-using Elvoro.Commands.AppDomain.Library.Tags.ThruTags;
 using Elvoro.Commands.AppDomain.Library.Tags.Images;
 using Elvoro.Commands.AppDomain.Library.Tags.Rename;
 using Elvoro.Commands.AppDomain.Library.Tags.TagFolder;
-using Elvoro.Core.Support.Extensions;
 using CommunityToolkit.Mvvm.Input;
 using Elvoro.Core.Ids;
 

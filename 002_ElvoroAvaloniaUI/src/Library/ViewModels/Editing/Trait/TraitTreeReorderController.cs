@@ -183,8 +183,8 @@ internal sealed class TraitTreeReorderController
 
         // Block membership check uses the first dragged item's folder; all dragged siblings must share it.
         var first = TraitFolderNavigation.FindPositionInFolder(root, draggedIds[0]);
-        if (first.Folder is null) return null;
-        var sourceFolder = first.Folder;
+        if (first.folder is null) return null;
+        var sourceFolder = first.folder;
 
         // Resolve destination for before/after/into placements.
         TraitFolder? destFolder;
@@ -202,11 +202,11 @@ internal sealed class TraitTreeReorderController
             // A target inside the dragged block cannot anchor a before/after drop.
             if (draggedIds.Contains(targetId)) return null;
             var pos = TraitFolderNavigation.FindPositionInFolder(root, targetId);
-            if (pos.Folder is null) return null;
-            destFolder = pos.Folder;
+            if (pos.folder is null) return null;
+            destFolder = pos.folder;
             // raw is a gap position in the destination as it stands now, so for a target at index
             // 4, Before gives 4 and After gives 5.
-            raw = placement == ReorderPlacement.After ? pos.Index + 1 : pos.Index;
+            raw = placement == ReorderPlacement.After ? pos.index + 1 : pos.index;
         }
 
         (Guid from, Guid to) = TraitFolderNavigation.FindRangeBoundaries(sourceFolder, draggedIds);

@@ -39,7 +39,7 @@ public sealed class TraitFolderNodeViewModel : LibraryNodeViewModel
         }
 
         int desiredIndex = 0;
-        foreach (Core.Structures.Trees.IExploreItem nestedItem in folder.Items.Items)
+        foreach (Core.Structures.Trees.IExplore nestedItem in folder.Items.Items)
         {
             object viewModel;
             if (nestedItem is AppDomain.Library.Tags.TagItems.TraitFolder nestedFolder)

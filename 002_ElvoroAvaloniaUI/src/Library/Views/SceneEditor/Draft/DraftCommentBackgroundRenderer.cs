@@ -46,7 +46,7 @@ public sealed class DraftCommentBackgroundRenderer(
 
             // No extended flag, so the wash stays within the line band.
             var geometry = TextRenderMetrics.BuildBackgroundGeometry(
-                textView, span.Start, span.End - span.Start, extendedHighlighting: false);
+                textView, span.Start, span.End - span.Start, extendToFullWidthAtLineEnd: false);
             // A null geometry means the span falls outside the visible lines, so there is nothing
             // to fill.
             if (geometry is not null) drawingContext.DrawGeometry(Wash, pen: null, geometry);

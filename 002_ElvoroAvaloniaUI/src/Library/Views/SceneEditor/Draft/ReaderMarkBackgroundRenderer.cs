@@ -43,7 +43,7 @@ public sealed class ReaderMarkBackgroundRenderer : IBackgroundRenderer
             // one.
             if (span.Length <= 0) continue;
             Avalonia.Media.Geometry? geometry = TextRenderMetrics.BuildBackgroundGeometry(
-                textView, span.Start, span.Length, extendToLineEnd: false);
+                textView, span.Start, span.Length, extendToFullWidthAtLineEnd: false);
             // A null geometry happens when the span lies outside the visible lines; such spans are
             // skipped, not drawn.
             if (geometry is null) continue;

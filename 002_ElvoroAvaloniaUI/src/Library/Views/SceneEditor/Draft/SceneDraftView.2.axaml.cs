@@ -84,7 +84,7 @@ public partial class SceneDraftView : UserControl
 
     private void OnCommentDotClicked(System.Guid commentId)
     {
-        _pane?.RequestSelectComment(new DraftCommentId(commentId), raiseReadingPane: true);
+        _pane?.RequestSelectComment(new DraftCommentId(commentId), openPanel: true);
     }
 
     private void OnCaretPositionChanged(object? sender, System.EventArgs e)
@@ -127,7 +127,7 @@ public partial class SceneDraftView : UserControl
         if (target is { } commentId)
         {
             // Caret walk: do not raise the reading-comment pane, the user is editing, not answering.
-            _pane.RequestSelectComment(commentId, raiseReadingPane: false);
+            _pane.RequestSelectComment(commentId, openPanel: false);
         }
     }
 
@@ -424,7 +424,7 @@ public partial class SceneDraftView : UserControl
                     // start and length are captured when the flyout opens. Edits made while it is
                     // open are not re-mapped onto that span.
                     CommitDraft();              // so the comment's anchor maps into the editor buffer
-                    PartEditor.AddComment(start, length, _pane.AuthorName, text);
+                    _pane.AddComment(text, start, length);
                 }
                 // Return always closes the flyout, even with empty or blank text, in which case no
                 // comment is added.

@@ -68,6 +68,7 @@ public partial class SceneDraftView : UserControl
     public SceneDraftView()
     {
         InitializeComponent();
+        PartAnnotationInboxList.ItemTemplate = AnnotationSuggestionTemplate;
 
         // The debouncer calls ClearReaderMarkFlash once the flash duration passes after the last
         // Poke. Revealing another mark restarts the window.
@@ -437,7 +438,7 @@ public partial class SceneDraftView : UserControl
             settings.DraftFontSize,
             fontFamily,
             ThemeBrush.Resolve("TextFillColorPrimaryBrush"),
-            baseLineHeight: 1.16 * settings.DraftLineSpacing);
+            lineHeightFactor: 1.16 * settings.DraftLineSpacing);
         // The comparison view receives the raw spacing rather than the 1.16-scaled height.
         PartSnapshotComparison.ApplyProseTypography(settings.DraftFontSize, fontFamily, settings.DraftLineSpacing);
     }
@@ -618,7 +619,7 @@ public partial class SceneDraftView : UserControl
             }
 
             spans.Add(new LiveSpan(comment.Id.Value, SpanTrackKind.Comment, comment.Start, end - comment.Start,
-                birthSequence: comment.BirthSequence));
+                null, string.Empty, BirthSequence: comment.BirthSequence));
         }
 
         // Removal is reported in one batch after the loop. Calling back into the pane inside the

@@ -5,12 +5,8 @@ using Microsoft.Extensions.DependencyInjection;
 using Elvoro.AvaloniaUI.Library.ViewModels.Editing;
 using Elvoro.AvaloniaUI.Library.ViewModels.Editing.Scene;
 using Elvoro.AvaloniaUI.Library.ViewModels;
-using Elvoro.AvaloniaUI.Library.ViewModels.Messages;
-using Elvoro.AvaloniaUI.Library.Editing.Focus;
-using Elvoro.AvaloniaUI.Library.Facades.Services;
-using Elvoro.AvaloniaUI.Shared.Framework.Messaging;
-using Elvoro.Core.Domain.Models;
 using Elvoro.Core.Ids;
+using Elvoro.AvaloniaUI.Library.Views.Shared;
 
 namespace Elvoro.AvaloniaUI.Library.Views.SceneEditor.Draft;
 

@@ -220,6 +220,6 @@ public partial class SceneEditorView : BoundViewControl<EditorHistoryViewModelBa
         if (editor.ShowWriteMode)
             this.PartWriterSurface.CommitDraft();
 
-        editor.WriterService.OpenWriter(editor.Draft, this);
+        editor.WriterService.OpenWriter(editor.Draft, this, fullscreen: true);
     }
 }

@@ -11,29 +11,24 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Elvoro.AvaloniaUI.Library.ViewModels.Editing.Scene;
+using Elvoro.AvaloniaUI.Library.ViewModels.Rows;
 using Elvoro.AvaloniaUI.Mvvm;
 using Elvoro.AvaloniaUI.Shared.Controls;
-using Elvoro.AvaloniaUI.ViewModels;
 
 namespace Elvoro.AvaloniaUI.Library.Views.SceneEditor.Views;
 
 public partial class SceneMetadataPanel : BoundViewControl<SceneEditorViewModel>
 {
-    public SceneMetadataPanel()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Each read builds a new template, and the template builds a fresh chip per item, so no
     /// controls are shared between rows. The row view model reaches every binding below through the
     /// inherited DataContext.
     /// </summary>
-    public FuncDataTemplate<SceneMetricRowViewModel> MetricChipTemplate =>
+    public FuncDataTemplate<SceneMetricRowVm> MetricChipTemplate =>
         new((_, _) => BuildMetricChip());
 
     /// <summary>
-    /// Chip layout: the chip shows Label and ValueText, and its flyout holds a header, a slider,
+    /// Chip layout: the chip shows KeyName and ValueText, and its flyout holds a header, a slider,
     /// steppers, a hint and a remove button.
     /// </summary>
     private Control BuildMetricChip()
@@ -58,8 +53,8 @@ public partial class SceneMetadataPanel : BoundViewControl<SceneEditorViewModel>
             FontSize = 16,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        icon.Bind(PhosphorIcon.IconProperty, new Binding("Icon"));
-        icon.Bind(PhosphorIcon.ForegroundProperty, new Binding("IconBrush"));
+        icon.Bind(PhosphorIcon.IconProperty, new Binding("IconGlyph"));
+        icon.Bind(PhosphorIcon.ForegroundProperty, new Binding("ColorHex"));
         headerRow.Children.Add(icon);
 
         var header = new TextBlock
@@ -67,12 +62,12 @@ public partial class SceneMetadataPanel : BoundViewControl<SceneEditorViewModel>
             Classes = { "header-group" },
             VerticalAlignment = VerticalAlignment.Center,
         };
-        header.Bind(TextBlock.TextProperty, new Binding("Label"));
+        header.Bind(TextBlock.TextProperty, new Binding("KeyName"));
         headerRow.Children.Add(header);
         flyoutPanel.Children.Add(headerRow);
 
         // With snapping and a tick step of 1, dragging only yields whole values between the bound
-        // Minimum and Maximum.
+        // SliderMin and SliderMax.
         var slider = new Slider
         {
             TickFrequency = 1,
@@ -80,11 +75,11 @@ public partial class SceneMetadataPanel : BoundViewControl<SceneEditorViewModel>
             MinWidth = 150,
             HorizontalAlignment = HorizontalAlignment.Center,
         };
-        slider.Bind(RangeBase.MinimumProperty, new Binding("Minimum"));
-        slider.Bind(RangeBase.MaximumProperty, new Binding("Maximum"));
-        // TwoWay binding lets slider drags write Value straight back to the row while the popup is
+        slider.Bind(RangeBase.MinimumProperty, new Binding("SliderMin"));
+        slider.Bind(RangeBase.MaximumProperty, new Binding("SliderMax"));
+        // TwoWay binding lets slider drags write SliderValue straight back to the row while the popup is
         // open.
-        slider.Bind(RangeBase.ValueProperty, new Binding("Value") { Mode = BindingMode.TwoWay });
+        slider.Bind(RangeBase.ValueProperty, new Binding("SliderValue") { Mode = BindingMode.TwoWay });
         flyoutPanel.Children.Add(slider);
 
         var stepperRow = new StackPanel
@@ -129,7 +124,7 @@ public partial class SceneMetadataPanel : BoundViewControl<SceneEditorViewModel>
             HorizontalAlignment = HorizontalAlignment.Center,
             TextAlignment = TextAlignment.Center,
         };
-        hint.Bind(TextBlock.TextProperty, new Binding("HintText"));
+        hint.Bind(TextBlock.TextProperty, new Binding("RangeHint"));
         flyoutPanel.Children.Add(hint);
 
         var remove = new Button { Classes = { "ghost-add" } };
@@ -163,7 +158,7 @@ public partial class SceneMetadataPanel : BoundViewControl<SceneEditorViewModel>
         };
 
         var chipLabel = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
-        chipLabel.Bind(TextBlock.TextProperty, new Binding("Label"));
+        chipLabel.Bind(TextBlock.TextProperty, new Binding("KeyName"));
         chipLabel.Classes.Add("header-card");
         // Like the remove text, the brush is resolved from a resource so it follows theme changes.
         chipLabel.Bind(TextBlock.ForegroundProperty, chipLabel.GetResourceObservable("TextFillColorPrimaryBrush"));
@@ -181,48 +176,5 @@ public partial class SceneMetadataPanel : BoundViewControl<SceneEditorViewModel>
 
         chip.Content = chipContent;
         return chip;
-    }
-
-    public void OnMetricValueFlyoutClosed(object? sender, System.EventArgs e)
-    {
-        if (sender is not Flyout flyout)
-            return;
-        // The row's DataContext is read from the flyout content panel. The handler is attached to
-        // the flyout, not to a control in the row, so it has no DataContext of its own.
-        if (flyout.Content is not Control rowView)
-            return;
-        // A row that is no longer editing was already committed or cancelled, so closing does
-        // nothing more.
-        if (rowView.DataContext is not SceneMetricRowViewModel row || !row.IsEditing)
-            return;
-
-        // Closing a Flyout is also what "click outside" does for it. Commit
-        // once even if a button/Enter already closed it.
-        row.CommitEdit();
-    }
-
-    public void OnMetricValueBoxKeyDown(object? sender, KeyEventArgs e)
-    {
-        if (sender is not TextBox { DataContext: SceneMetricRowViewModel row })
-            return;
-
-        if (row.HandleEditorKeyDown(e.Key, e.KeyModifiers))
-            e.Handled = true;
-    }
-
-    // The value text box can lose focus without ever triggering Enter/Escape or a
-    // fresh row click. Commit unless Escape already cancelled the row.
-    public async void OnMetricValueBoxLostFocus(object? sender, RoutedEventArgs e)
-    {
-        if (sender is not TextBox { DataContext: SceneMetricRowViewModel row })
-            return;
-
-        // Same race as the Flyout.Closed handler — commit once only.
-        if (!row.IsEditing)
-            return;
-
-        // async void is required by the event signature, so exceptions thrown after the await are
-        // not observed by the caller.
-        await row.CommitEditFromUiAsync();
     }
 }

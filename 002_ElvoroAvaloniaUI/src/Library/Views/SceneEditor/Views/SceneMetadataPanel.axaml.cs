@@ -87,7 +87,7 @@ public partial class SceneMetadataPanel : BoundViewControl<SceneEditorViewModel>
             "MetricRow",
             "METRICS",
             "Metrics",
-            new FuncDataTemplate<SceneMetricRowVm>((_, _) => this.BuildMetricRowItem()),
+            new FuncDataTemplate<SceneMetricRowVm>((_, _) => this.BuildMetricChip()),
             this.MetricFlyoutButton);
         this.PartAuthoredStrip.Children.Add(this.MetricRow);
 
@@ -214,6 +214,86 @@ public partial class SceneMetadataPanel : BoundViewControl<SceneEditorViewModel>
 
         return cluster;
     }
+
+    /// <summary>
+    /// One pinned-marker chip (a <see cref="SceneMarkerRowVm"/>): the marker's glyph, or its image
+    /// when it has one, and its name; the flyout repeats that header and offers "Unpin marker".
+    /// Bindings carry no source, so they resolve against the chip's inherited DataContext.
+    /// </summary>
+    private Control BuildMarkerRowItem()
+    {
+        var chip = new Button();
+        chip.Classes.Add("chip-button");
+        chip.Classes.Add("color-chip");
+        chip.Bind(ToolTip.TipProperty, new Binding("Name"));
+
+        var header = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
+        header.Children.Add(BuildMarkerGlyph(16));
+        header.Children.Add(BuildMarkerImage(16));
+        var headerText = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
+        headerText.Classes.Add("header-group");
+        headerText.Bind(TextBlock.TextProperty, new Binding("Name"));
+        header.Children.Add(headerText);
+
+        var unpin = new Button();
+        unpin.Classes.Add("ghost-add");
+        unpin.Bind(Button.CommandProperty, new Binding("RemoveCommand"));
+        AutomationProperties.SetName(unpin, "Unpin marker");
+        var unpinText = new TextBlock { Text = "Unpin marker" };
+        BindResource(unpinText, TextBlock.ForegroundProperty, "ButtonDangerBrush");
+        unpin.Content = unpinText;
+
+        var flyoutContent = new StackPanel { Spacing = 6, Margin = new Thickness(4), MinWidth = 150 };
+        flyoutContent.Children.Add(header);
+        flyoutContent.Children.Add(unpin);
+        chip.Flyout = new Flyout { Placement = PlacementMode.Bottom, Content = flyoutContent };
+
+        var content = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
+        content.Children.Add(BuildMarkerGlyph(14));
+        content.Children.Add(BuildMarkerImage(14));
+        var label = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
+        label.Bind(TextBlock.TextProperty, new Binding("Name"));
+        label.Classes.Add("header-card");
+        BindResource(label, TextBlock.ForegroundProperty, "TextFillColorPrimaryBrush");
+        content.Children.Add(label);
+        chip.Content = content;
+        return chip;
+    }
+
+    /// <summary>The marker's glyph, shown while it has no image asset.</summary>
+    private static PhosphorIcon BuildMarkerGlyph(double size)
+    {
+        var glyph = new PhosphorIcon { FontSize = size, VerticalAlignment = VerticalAlignment.Center };
+        glyph.Bind(PhosphorIcon.IconProperty, new Binding("IconGlyph"));
+        glyph.Bind(PhosphorIcon.WeightProperty, new Binding("IconWeight"));
+        glyph.Bind(PhosphorIcon.ForegroundProperty, new Binding("IconColorHex"));
+        glyph.Bind(Visual.IsVisibleProperty, new Binding("!HasIconAsset"));
+        return glyph;
+    }
+
+    /// <summary>
+    /// The marker's image asset; the converter parameter matches the image's width and height.
+    /// </summary>
+    private static Image BuildMarkerImage(double size)
+    {
+        var image = new Image
+        {
+            Width = size,
+            Height = size,
+            Stretch = Avalonia.Media.Stretch.Uniform,
+            VerticalAlignment = VerticalAlignment.Center,
+        };
+        image.Bind(Visual.IsVisibleProperty, new Binding("HasIconAsset"));
+        image.Bind(Image.SourceProperty, new Binding("IconAsset")
+        {
+            Converter = Elvoro.AvaloniaUI.Library.Converters.ImageAssetToImageSourceConverter.Instance,
+            ConverterParameter = size.ToString(System.Globalization.CultureInfo.InvariantCulture),
+        });
+        return image;
+    }
+
+    /// <summary>One attached-note chip; built by <see cref="XamlClosure_51.Build_3"/>.</summary>
+    private Control BuildNoteRowItem() => (Control)XamlClosure_51.Build_3(this);
 
     /// <summary>
     /// Layout is a 2x2 grid. The header sits at row 0, column 0, and the add button at row 0,

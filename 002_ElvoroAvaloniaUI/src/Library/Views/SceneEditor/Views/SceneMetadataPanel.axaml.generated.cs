@@ -16,22 +16,19 @@ namespace Elvoro.AvaloniaUI.Library.Views.SceneEditor.Views {
             /// action and a detach action. Bindings carry no source, so they resolve against the
             /// chip's inherited DataContext.
             /// </summary>
-            public static object Build_3(System.IServiceProvider serviceProvider) {
-                var rootProvider = (IRootObjectProvider)serviceProvider.GetService(typeof(IRootObjectProvider));
-                // The root object is the panel itself, so the open handler below runs on the panel
-                // instance that hosts this chip.
-                var panel = (SceneMetadataPanel)rootProvider.RootObject;
+            public static object Build_3(SceneMetadataPanel panel) {
+                // The panel is the one hosting this chip, so the open handler below runs on it.
 
                 var chip = new Button();
                 chip.Classes.Add("chip-button");
                 chip.Classes.Add("note-chip");
-                // ButtonLabel feeds three places: this tooltip, the flyout header and the chip
+                // Name feeds three places: this tooltip, the flyout header and the chip
                 // text, so all three stay in step.
-                chip.Bind(ToolTip.TipProperty, new Binding("ButtonLabel"));
+                chip.Bind(ToolTip.TipProperty, new Binding("Name"));
 
                 var header = new TextBlock();
                 header.Classes.Add("header-group");
-                header.Bind(TextBlock.TextProperty, new Binding("ButtonLabel"));
+                header.Bind(TextBlock.TextProperty, new Binding("Name"));
 
                 var openButton = new Button();
                 openButton.Classes.Add("tool");
@@ -46,7 +43,7 @@ namespace Elvoro.AvaloniaUI.Library.Views.SceneEditor.Views {
                 detachButton.Classes.Add("ghost-add");
                 // Detach goes through the bound command, so its enabled state follows the
                 // command's CanExecute; open uses a plain click handler instead.
-                detachButton.Bind(Button.CommandProperty, new Binding("DetachAttachedNoteCommand"));
+                detachButton.Bind(Button.CommandProperty, new Binding("RemoveCommand"));
                 AutomationProperties.SetName(detachButton, "Detach note");
                 var detachLabel = new TextBlock();
                 detachButton.Content = detachLabel;
@@ -71,7 +68,7 @@ namespace Elvoro.AvaloniaUI.Library.Views.SceneEditor.Views {
 
                 var chipLabel = new TextBlock();
                 chip.Content = chipLabel;
-                chipLabel.Bind(TextBlock.TextProperty, new Binding("ButtonLabel"));
+                chipLabel.Bind(TextBlock.TextProperty, new Binding("Name"));
                 chipLabel.Classes.Add("header-card");
                 chipLabel.Bind(TextBlock.ForegroundProperty, chipLabel.GetResourceObservable("TextFillColorPrimaryBrush"));
                 chipLabel.VerticalAlignment = VerticalAlignment.Center;

@@ -107,18 +107,6 @@ public partial class SceneMetadataPanel : BoundViewControl<SceneEditorViewModel>
             e.Handled = true;
     }
 
-    private void OnOpenPovPicker(object? sender, RoutedEventArgs e)
-    {
-        if (sender is Control control)
-            PovPicker.OpenFlyoutAt(control);
-    }
-
-    private void OnOpenNotePicker(object? sender, RoutedEventArgs e)
-    {
-        if (sender is Control control)
-            NotePicker.OpenFlyoutAt(control);
-    }
-
     private void OnOpenAttachedNote(object? sender, RoutedEventArgs e)
     {
         if (sender is not Control control || control.DataContext is not AttachedNoteRowVm row)

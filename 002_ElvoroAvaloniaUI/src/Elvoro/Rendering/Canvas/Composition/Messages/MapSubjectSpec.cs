@@ -5,34 +5,6 @@ using Elvoro.VisualCore.Color;
 namespace Elvoro.Rendering.Canvas.Composition.Messages;
 
 /// <summary>
-/// Where a subject's identity <c>IdentityImage</c> came from — drives the
-/// hairline a cached thumbnail wears (a full image is not chromed).
-/// </summary>
-public enum MapSubjectImageKind
-{
-    /// <summary>
-    /// None pairs with a null IdentityImage, so the painter falls back to the Fill colour and the
-    /// Initial letter instead of a bitmap.
-    /// </summary>
-    None,     // no image — the dot is the colour + initial chip
-    /// <summary>
-    /// A portrait is cropped to the full circle and wears no added chrome, unlike the logo-style
-    /// kinds below.
-    /// </summary>
-    Portrait, // a square headshot — still read as a face, so a full circle
-    /// <summary>
-    /// A logo keeps its own silhouette, so it gets a hairline to stay readable against the map
-    /// fill.
-    /// </summary>
-    Logo,     // a sourced logo — a mark, so its own shape, chromed so it reads
-    /// <summary>
-    /// Fallback stays separate from Logo so the painter can tell a generated tile from a sourced
-    /// logo while still treating it as a mark.
-    /// </summary>
-    Fallback, // generated monogram tile (P28: source=generated) — no source logo, but a real logo-treatment mark; chromed as a borderless chip
-}
-
-/// <summary>
 /// World-space projection of one paper (empathy "subject") for the paper-map
 /// surface — the subject counterpart to <c>TagShapeSpec</c>. A protocol-layer
 /// value type in RETAINED style: the constructor captures the subject's

@@ -58,7 +58,7 @@ public sealed record SceneFeedbackMarkRow(
     /// <summary>The reader vocabulary's glyph for this mark's reaction.</summary>
     public string ReactionGlyph => BetaFeedbackReaderVocabularyDisplay.Glyph(Reaction);
 
-    public bool HasDisposition => Disposition != BetaFeedbackDisposition.Unset;
+    public bool HasDisposition => Disposition != BetaFeedbackDisposition.None;
 
     /// <summary>The display word for this row's disposition.</summary>
     public string DispositionLabel => BetaFeedbackDispositionDisplay.Label(Disposition);

@@ -27,9 +27,9 @@ public sealed record SceneFeedbackCommentRow(
     public string ReactionLabel => string.Empty;
     public string ReactionGlyph => string.Empty;
     /// <summary>
-    /// Triage counts as not yet handled, so any other disposition marks the comment as dealt with.
+    /// None (not yet triaged) counts as not yet handled, so any other disposition marks the comment as dealt with.
     /// </summary>
-    public bool HasDisposition => Disposition != BetaFeedbackDisposition.Triage;
+    public bool HasDisposition => Disposition != BetaFeedbackDisposition.None;
     public string DispositionLabel => BetaFeedbackDispositionDisplay.Label(Disposition);
     public IBrush DispositionBrush => BetaFeedbackDispositionDisplay.Brush(Disposition);
 }

@@ -9,6 +9,7 @@ using CommunityToolkit.Mvvm.Input;
 using Elvoro.AppDomain.BetaReading;
 using Elvoro.AppDomain.Settings;
 using Elvoro.AvaloniaUI.Shared;
+using Elvoro.AvaloniaUI.Text.Editor;
 using Elvoro.Core.Analytics.Consensus;
 using Elvoro.Core.CommandCore.Invalidation;
 using Elvoro.Core.Text;
@@ -46,9 +47,9 @@ public sealed partial class SceneReaderFeedbackViewModel : ObservableObject
     /// Feedback being created, corrected, deleted, restored or reordered triggers a rebuild.
     /// </summary>
     private static readonly MutationInterest FeedbackInterest = new(
-        EntityKinds.Feedback,
-        ChangeAspects.Created | ChangeAspects.Attributes
-        | ChangeAspects.Deleted | ChangeAspects.Restored | ChangeAspects.Order);
+        EntityKinds.BetaFeedback,
+        ChangeAspects.Lifecycle | ChangeAspects.Metadata | ChangeAspects.Content
+        | ChangeAspects.Ordering);
 
     private readonly ISceneFeedbackSource _source;
     private readonly IMutationEvents _mutationEvents;
@@ -160,7 +161,7 @@ public sealed partial class SceneReaderFeedbackViewModel : ObservableObject
     {
         // Only DisplayText changes restart the settle timer; the rebuild then runs once, 400 ms
         // after the last change in a burst.
-        if (change.PropertyName == nameof(ISceneEditorHostCollaborators.DisplayText))
+        if (change.PropertyName == nameof(ProseEditorViewModel.DisplayText))
         {
             _proseSettled.Poke();
         }
@@ -214,7 +215,7 @@ public sealed partial class SceneReaderFeedbackViewModel : ObservableObject
                 continue;
             }
 
-            bool approximate = anchor.Tier == ProseAnchorTier.Rebased;
+            bool approximate = anchor.Tier == ProseAnchorTier.Approximate;
             placed.Add((mark, anchor, new SceneReaderMarkSpan(mark.AnnotationId, anchor.Start, anchor.Length, approximate, mark.IsReactionOnly)));
         }
 
@@ -229,7 +230,7 @@ public sealed partial class SceneReaderFeedbackViewModel : ObservableObject
                     BuildMarkRow(
                         entry.Mark,
                         entry.Anchor,
-                        entry.Anchor.Tier == ProseAnchorTier.Rebased ? ApproximateCaveat : string.Empty,
+                        entry.Anchor.Tier == ProseAnchorTier.Approximate ? ApproximateCaveat : string.Empty,
                         agreement.GetValueOrDefault(entry.Mark.AnnotationId, MarkAgreement.Alone)),
                     entry.Span))
                 .ToList(),
