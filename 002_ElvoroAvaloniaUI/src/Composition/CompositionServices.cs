@@ -49,6 +49,9 @@ public sealed class StatusToast
     public Action? Action { get; }
 
     public bool HasAction => ActionLabel is not null && Action is not null;
+
+    /// <summary>A warning carries the accent bar at its leading edge; a plain notice does not.</summary>
+    public bool HasAccent => IsWarning;
 }
 
 /// <summary>

@@ -6,10 +6,15 @@ namespace Elvoro.AvaloniaUI.Licensing;
 /// <summary>Standalone shell for installations with no valid license: shares and exports.</summary>
 public sealed partial class ExportOnlyWindow : Window
 {
-    public ExportOnlyWindow(ExportOnlyWindowViewModel viewModel)
+    /// <summary>For the XAML loader and previewer; the app opens the window with its view model.</summary>
+    public ExportOnlyWindow()
+    {
+        InitializeComponent();
+    }
+
+    public ExportOnlyWindow(ExportOnlyWindowViewModel viewModel) : this()
     {
         ArgumentNullException.ThrowIfNull(viewModel);
-        InitializeComponent();
         // Assigning here raises OnDataContextChanged, which wires the resolver.
         DataContext = viewModel;
     }

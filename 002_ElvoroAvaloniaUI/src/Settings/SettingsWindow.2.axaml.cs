@@ -9,7 +9,7 @@ namespace Elvoro.AvaloniaUI.Settings;
 public sealed partial class SettingsWindow : Window
 {
     /// <summary>
-    /// Builds one search result as a button whose three lines bind to the item's Title, Breadcrumb
+    /// Builds one search result as a button whose three lines bind to the item's Label, Destination
     /// and Description; clicks all go to OnSettingsSearchResultClicked.
     /// </summary>
     private Control CreateSettingsSearchResultItem()
@@ -23,17 +23,17 @@ public sealed partial class SettingsWindow : Window
 
         var title = new TextBlock();
         content.Children.Add(title);
-        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        title.Bind(TextBlock.TextProperty, new Binding(nameof(SettingsSearchResult.Label)));
 
         var breadcrumb = new TextBlock();
         content.Children.Add(breadcrumb);
-        breadcrumb.Bind(TextBlock.TextProperty, new Binding("Breadcrumb"));
+        breadcrumb.Bind(TextBlock.TextProperty, new Binding(nameof(SettingsSearchResult.Destination)));
         ApplyBodyFontSize(breadcrumb);
         breadcrumb.Opacity = 0.7;
 
         var description = new TextBlock();
         content.Children.Add(description);
-        description.Bind(TextBlock.TextProperty, new Binding("Description"));
+        description.Bind(TextBlock.TextProperty, new Binding(nameof(SettingsSearchResult.Description)));
         ApplyBodyFontSize(description);
         description.Opacity = 0.7;
         description.TextWrapping = TextWrapping.Wrap;
@@ -51,7 +51,7 @@ public sealed partial class SettingsWindow : Window
 
         var label = new TextBlock();
         row.Children.Add(label);
-        label.Bind(TextBlock.TextProperty, new Binding("Text"));
+        label.Bind(TextBlock.TextProperty, new Binding(nameof(DictionaryWordRowVm.Word)));
         label.VerticalAlignment = VerticalAlignment.Center;
         ApplyBodyFontSize(label);
 
@@ -70,7 +70,7 @@ public sealed partial class SettingsWindow : Window
     private static Control CreateNameItem()
     {
         var text = new TextBlock();
-        text.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+        text.Bind(TextBlock.TextProperty, new Binding(nameof(Themes.ThemeDefinition.Name)));
         return text;
     }
 
@@ -91,11 +91,11 @@ public sealed partial class SettingsWindow : Window
     private static Control CreateShortcutRow()
     {
         var row = new KeyGestureRow();
-        row.Bind(KeyGestureRow.HeadingProperty, new Binding("Title"));
-        // TwoWay so a gesture edited in the row is written back to the item's Gesture; the default
+        row.Bind(KeyGestureRow.HeadingProperty, new Binding(nameof(GestureRowItem.Heading)));
+        // TwoWay so a gesture edited in the row is written back to the item's Value; the default
         // mode would only flow the item to the row.
-        row.Bind(KeyGestureRow.GestureProperty, new Binding("Gesture") { Mode = BindingMode.TwoWay });
-        row.Bind(KeyGestureRow.HasConflictProperty, new Binding("HasConflict"));
+        row.Bind(KeyGestureRow.GestureProperty, new Binding(nameof(GestureRowItem.Value)) { Mode = BindingMode.TwoWay });
+        row.Bind(KeyGestureRow.HasConflictProperty, new Binding(nameof(GestureRowItem.HasConflict)));
         return row;
     }
 

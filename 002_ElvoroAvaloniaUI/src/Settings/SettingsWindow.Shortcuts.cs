@@ -14,12 +14,12 @@ public sealed partial class SettingsWindow : Window
     private static readonly FuncDataTemplate<object> KeyGestureRowTemplate = new((_, _) =>
     {
         // Built fresh per item with only string-path bindings, so any item exposing Heading,
-        // Gesture and HasConflict fits.
+        // Value and HasConflict (a GestureRowItem) fits.
         var row = new KeyGestureRow();
         row.Bind(KeyGestureRow.HeadingProperty, new Binding("Heading"));
         // Two-way so an edited gesture is written back to the bound item; heading and conflict
         // flag only flow from the item to the row.
-        row.Bind(KeyGestureRow.GestureProperty, new Binding("Gesture") { Mode = BindingMode.TwoWay });
+        row.Bind(KeyGestureRow.GestureProperty, new Binding(nameof(GestureRowItem.Value)) { Mode = BindingMode.TwoWay });
         row.Bind(KeyGestureRow.HasConflictProperty, new Binding("HasConflict"));
         return row;
     });
@@ -46,15 +46,15 @@ public sealed partial class SettingsWindow : Window
             Opacity = 0.75,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        label.Bind(TextBlock.TextProperty, new Binding("Label"));
+        label.Bind(TextBlock.TextProperty, new Binding(nameof(AxisLayerNameRow.Heading)));
         label.Classes.Add("body");
         grid.Children.Add(label);
 
         var field = new TextBox();
         Grid.SetColumn(field, 1);
-        // Two-way so typing updates the item's Value; Label and Placeholder are display-only.
-        field.Bind(TextBox.TextProperty, new Binding("Value") { Mode = BindingMode.TwoWay });
-        field.Bind(TextBox.PlaceholderTextProperty, new Binding("Placeholder"));
+        // Two-way so typing updates the row's Name; the heading and the default name are display-only.
+        field.Bind(TextBox.TextProperty, new Binding(nameof(AxisLayerNameRow.Name)) { Mode = BindingMode.TwoWay });
+        field.Bind(TextBox.PlaceholderTextProperty, new Binding(nameof(AxisLayerNameRow.DefaultName)));
         grid.Children.Add(field);
 
         return grid;

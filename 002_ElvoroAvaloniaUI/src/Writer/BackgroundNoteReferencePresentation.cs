@@ -23,7 +23,7 @@ public sealed partial class BackgroundNoteReferencePresentation : ObservableObje
     [ObservableProperty] private IReadOnlyList<VisualCore.Text.FormatRun> _runs = Array.Empty<VisualCore.Text.FormatRun>();
     [ObservableProperty] private IReadOnlyList<AnnotationHoverSpan> _annotations = Array.Empty<AnnotationHoverSpan>();
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(HasImages), nameof(ImageCount))]
+    [NotifyPropertyChangedFor(nameof(HasImages), nameof(ImageCount), nameof(ImageCountText))]
     private IReadOnlyList<AppDomain.GlobalSupport.Structures.ImageAsset> _images =
         Array.Empty<AppDomain.GlobalSupport.Structures.ImageAsset>();
 
@@ -44,7 +44,14 @@ public sealed partial class BackgroundNoteReferencePresentation : ObservableObje
     public bool HasImages => Images.Count > 0;
     public int ImageCount => Images.Count;
 
+    /// <summary>The image drawer's count: "1 image", "3 images".</summary>
+    public string ImageCountText => ImageCount == 1 ? "1 image" : $"{ImageCount} images";
+
     public Func<Guid?, Guid?, AnnotationHoverItem?> ResolveAnnotationPreview => ResolveAnnotationPreviewCore;
+
+    /// <summary>The hover preview for one annotated span of the note's text, as the text view asks for it.</summary>
+    public Func<AnnotationHoverSpan, object?> AnnotationPreviewResolver =>
+        span => ResolveAnnotationPreviewCore(span.TagId, span.NoteId);
 
     private AnnotationHoverItem? ResolveAnnotationPreviewCore(Guid? tagId, Guid? noteId)
     {

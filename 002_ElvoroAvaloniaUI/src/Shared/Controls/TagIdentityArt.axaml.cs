@@ -13,7 +13,7 @@ namespace Elvoro.AvaloniaUI.Shared.Controls;
 /// badge, or a compact mark. Which parts appear is controlled through derived flags and
 /// pseudo-classes rather than set directly.
 /// </summary>
-public class TagIdentityArt : TemplatedControl
+public partial class TagIdentityArt : TemplatedControl
 {
     public static readonly StyledProperty<double> ArtWidthProperty =
         AvaloniaProperty.Register<TagIdentityArt, double>(nameof(ArtWidth), 86);
@@ -265,6 +265,7 @@ public class TagIdentityArt : TemplatedControl
     protected override void OnApplyTemplate(TemplateAppliedEventArgs e)
     {
         base.OnApplyTemplate(e);
+        AttachEditParts(e.NameScope);
         // The handlers in the static constructor fire only on changes. A control whose inputs all
         // stay at their defaults would otherwise never get its pseudo-classes, and the placeholder
         // would stay hidden.

@@ -76,10 +76,11 @@ public partial class HierarchyTreeControl : UserControl
     /// <summary>Leaf-row click — fires from the row Button's Click; the payload is the button's DataContext.</summary>
     private void OnPickerEntityInvoked(object? sender, RoutedEventArgs e)
     {
-        // The row template rebinds the Button's DataContext to the entity's Source, so the payload
-        // here is that Source object, not the picker entity. A null DataContext raises nothing.
-        if (sender is Control control && control.DataContext is { } entity)
+        // A picker row wraps the caller's entity; the payload is that entity (the row's Source),
+        // not the wrapper. A null DataContext raises nothing.
+        if (sender is Control control && control.DataContext is { } item)
         {
+            var entity = item is Picker.PickerEntityRow row ? row.Source : item;
             NodeInvoked?.Invoke(this, new HierarchyNodeInvokedEventArgs(entity));
         }
     }

@@ -110,8 +110,8 @@ namespace Elvoro.AvaloniaUI.Shared.Picker
                 children.Classes.Add("hierarchy-children");
                 // Templates are tried in order, so an item that matches both types gets the group
                 // template; keep PickerGroup ahead of the checkable entry.
-                children.DataTemplates.Add(new FuncDataTemplate<PickerGroup>((_, _) => (Control)Build_8(serviceProvider)));
-                children.DataTemplates.Add(new FuncDataTemplate<ICheckablePickerEntity>((_, _) => (Control)Build_9(serviceProvider)));
+                children.DataTemplates.Add(new FuncDataTemplate<PickerGroup>((_, _) => (Control)BuildPickerView(serviceProvider)));
+                children.DataTemplates.Add(new FuncDataTemplate<ICheckablePickerEntity>((_, _) => (Control)TemplateBuilders.BuildEntityRow(serviceProvider)));
                 expander.Content = children;
 
                 return expander;

@@ -3,6 +3,7 @@ using Elvoro.AvaloniaUI.Library.Converters;
 using Elvoro.AvaloniaUI.Shared.Controls;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Input;
 using Avalonia.Controls.Presenters;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
@@ -119,7 +120,7 @@ namespace Elvoro.AvaloniaUI.Shared.Picker
         var itemsControl = new ItemsControl();
         expander.Content = itemsControl;
         itemsControl.Bind(ItemsControl.ItemsSourceProperty, new ReflectionBinding("Items"));
-        itemsControl.ItemTemplate = new FuncDataTemplate<ICheckablePickerEntity>((_, _) => (Control)Build_11(serviceProvider));
+        itemsControl.ItemTemplate = new FuncDataTemplate<ICheckablePickerEntity>((_, _) => (Control)BuildEntityRow(serviceProvider));
 
         return expander;
       }

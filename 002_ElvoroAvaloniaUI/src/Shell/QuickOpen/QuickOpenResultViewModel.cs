@@ -48,6 +48,15 @@ public sealed record QuickOpenResultViewModel(
         !HasIconImage && !string.IsNullOrWhiteSpace(IconColorHex);
 
     /// <summary>
+    /// The authored glyph's tint as a brush (the overlay's authored-icon style paints with it);
+    /// null when the row has no colour or its hex does not parse.
+    /// </summary>
+    public Avalonia.Media.IBrush? IconColor =>
+        !string.IsNullOrWhiteSpace(IconColorHex) && Avalonia.Media.Color.TryParse(IconColorHex, out var color)
+            ? new Avalonia.Media.Immutable.ImmutableSolidColorBrush(color)
+            : null;
+
+    /// <summary>
     /// The Phosphor icon key shown for this kind. The override is honoured by
     /// the row view only when <see cref="HasIconImage"/> is false.
     /// </summary>

@@ -6,8 +6,8 @@ public partial class AnalyticsRibbon : UserControl
 {
     public AnalyticsRibbon()
     {
-        // Loads the paired markup; its compiled bindings expect an AnalyticsRibbonViewModel
-        // DataContext.
+        // Loads the paired markup; its compiled bindings expect the AnalyticsViewModel the shell
+        // hands the ribbon as its context.
         InitializeComponent();
     }
 }
