@@ -11,7 +11,7 @@ public partial class SceneReadView : UserControl
 {
     /// <summary>
     /// Builds one tag row for a data template; item is unused because every binding resolves
-    /// against the row's inherited data context, which must expose TagId, TagName, ColorHex,
+    /// against the row's inherited data context, which must expose TagId, Name, ColorHex,
     /// IconImage, IconGlyph and IconWeight.
     /// </summary>
     private static Control BuildTagNameButton(object? item, INameScope nameScope)
@@ -31,7 +31,7 @@ public partial class SceneReadView : UserControl
 
         var tagReference = new TagReference();
         button.Content = tagReference;
-        tagReference.Bind(TagReference.TagNameProperty, new Binding("TagName"));
+        tagReference.Bind(TagReference.TagNameProperty, new Binding("Name"));
         tagReference.Bind(TagReference.ColorHexProperty, new Binding("ColorHex"));
         tagReference.Bind(TagReference.IconImageProperty, new Binding("IconImage"));
         tagReference.Bind(TagReference.IconGlyphProperty, new Binding("IconGlyph"));

@@ -11,7 +11,7 @@ namespace Elvoro.AvaloniaUI.SceneReading
     {
         /// <summary>
         /// The empty binding passes the whole bound item as content, so the chip template receives
-        /// the subject itself; the tag id comes from that item's Id.
+        /// the subject itself; the tag id comes from that item's TagId.
         /// </summary>
         private Button BuildSubjectChip()
         {
@@ -19,7 +19,7 @@ namespace Elvoro.AvaloniaUI.SceneReading
             chip.Classes.Add("chip-button");
             chip.Classes.Add("color-chip");
             chip.Bind(ContentControl.ContentProperty, new Binding());
-            chip.Bind(EditorNavigation.TagIdProperty, new Binding("Id"));
+            chip.Bind(EditorNavigation.TagIdProperty, new Binding("TagId"));
             chip.ContentTemplate = this.FindResource("ConsequenceSubjectChip") as IDataTemplate;
             return chip;
         }

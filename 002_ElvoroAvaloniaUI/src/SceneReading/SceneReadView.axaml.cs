@@ -49,6 +49,15 @@ public partial class SceneReadView : Avalonia.Controls.UserControl {
 
     private Binding SelfBinding(AvaloniaProperty property) => new Binding(property.Name) { Source = this };
 
+    /// <summary>
+    /// The presentation resolves a tag or note id pair; the formatted text views ask per hovered span.
+    /// </summary>
+    private static Binding AnnotationPreviewBinding() => new("ResolveAnnotationPreview")
+    {
+        Converter = new FuncValueConverter<Func<Guid?, Guid?, AnnotationHoverItem?>?, Func<AnnotationHoverSpan, object?>?>(
+            resolve => resolve is null ? null : span => resolve(span.TagId, span.NoteId)),
+    };
+
     private StackPanel BuildHeader()
     {
         var header = new StackPanel
@@ -62,7 +71,7 @@ public partial class SceneReadView : Avalonia.Controls.UserControl {
         header.Bind(DataContextProperty, SelfBinding(ModelProperty));
         // The annotation preview resolver is set on this container so formatted text views below
         // it can pick it up as an inherited value.
-        header.Bind(FormattedTextView.AnnotationPreviewResolverProperty, new Binding("AnnotationPreviewResolver"));
+        header.Bind(FormattedTextView.AnnotationPreviewResolverProperty, AnnotationPreviewBinding());
         header.Bind(IsVisibleProperty, SelfBinding(ShowTitleProperty));
 
         var title = new TextBlock { TextWrapping = TextWrapping.Wrap };
@@ -101,7 +110,7 @@ public partial class SceneReadView : Avalonia.Controls.UserControl {
     {
         var body = new Grid();
         body.Bind(DataContextProperty, SelfBinding(ModelProperty));
-        body.Bind(FormattedTextView.AnnotationPreviewResolverProperty, new Binding("AnnotationPreviewResolver"));
+        body.Bind(FormattedTextView.AnnotationPreviewResolverProperty, AnnotationPreviewBinding());
 
         var tabs = new TabControl
         {

@@ -12,6 +12,7 @@ using Avalonia.Styling;
 using Elvoro.AvaloniaUI.Interactivity;
 using Elvoro.AvaloniaUI.Shared.Controls;
 using Elvoro.AvaloniaUI.Text.Rendering;
+using Elvoro.VisualCore.Text;
 
 namespace Elvoro.AvaloniaUI.TagReading;
 
@@ -54,8 +55,13 @@ public partial class TagPreviewContentView
         };
         Content = scrollHost;
         scrollHost[!ReadSurfaceScrollHost.ScrollStateProperty] = this[!ScrollStateProperty];
-        scrollHost.Bind(ReadSurfaceScrollHost.ScrollKeyProperty, new Binding("Tag.Id"));
-        scrollHost.Bind(FormattedTextView.AnnotationPreviewResolverProperty, new Binding("AnnotationPreviewResolver"));
+        scrollHost.Bind(ReadSurfaceScrollHost.ScrollKeyProperty, new Binding("TagId.Value"));
+        // The presentation resolves a tag or note id pair; the text views ask per hovered span.
+        scrollHost.Bind(FormattedTextView.AnnotationPreviewResolverProperty, new Binding("ResolveAnnotationPreview")
+        {
+            Converter = new FuncValueConverter<Func<Guid?, Guid?, AnnotationHoverItem?>?, Func<AnnotationHoverSpan, object?>?>(
+                resolve => resolve is null ? null : span => resolve(span.TagId, span.NoteId)),
+        });
 
         var banner = new TagIdentityBanner { Margin = new Thickness(12, 10, 8, 0) };
         scrollHost.HeaderContent = banner;
@@ -70,9 +76,9 @@ public partial class TagPreviewContentView
         banner.Bind(TagIdentityBanner.ProfileWeightProperty, new Binding("ProfileWeight"));
         banner.Bind(TagIdentityBanner.ProfileColorHexProperty, new Binding("ProfileColorHex"));
         banner.Bind(TagIdentityBanner.IconImageProperty, new Binding("IconImage"));
-        banner.Bind(TagIdentityBanner.IconGlyphProperty, new Binding("IconGlyph"));
-        banner.Bind(TagIdentityBanner.IconWeightProperty, new Binding("IconWeight"));
-        banner.Bind(TagIdentityBanner.IconColorHexProperty, new Binding("IconColorHex"));
+        banner.Bind(TagIdentityBanner.IconGlyphProperty, new Binding("TypeIconGlyph"));
+        banner.Bind(TagIdentityBanner.IconWeightProperty, new Binding("TypeIconWeight"));
+        banner.Bind(TagIdentityBanner.IconColorHexProperty, new Binding("TypeIconColorHex"));
         banner.Bind(TagIdentityBanner.HasProfileImageProperty, new Binding("HasProfileImage"));
 
         var body = new StackPanel { Classes = { "editor-section-stack" } };
@@ -88,11 +94,11 @@ public partial class TagPreviewContentView
         // Gallery
         var gallerySection = new StackPanel { Spacing = 3 };
         body.Children.Add(gallerySection);
-        gallerySection.Bind(Visual.IsVisibleProperty, new Binding("HasGallery"));
+        gallerySection.Bind(Visual.IsVisibleProperty, new Binding("HasGalleryImages"));
         gallerySection.Children.Add(new TextBlock { Classes = { "header-group" }, Text = "GALLERY" });
         var galleryItems = new ItemsControl();
         gallerySection.Children.Add(galleryItems);
-        galleryItems.Bind(ItemsControl.ItemsSourceProperty, new Binding("GalleryItems"));
+        galleryItems.Bind(ItemsControl.ItemsSourceProperty, new Binding("GalleryImages"));
         galleryItems.ItemsPanel = LookupResource("HorizontalWrapItemsPanel") as ITemplate<Panel>;
         galleryItems.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)XamlClosure_72.Build_15(NoServices));
 
@@ -117,46 +123,46 @@ public partial class TagPreviewContentView
         // Navigation
         var navigationSection = new StackPanel { Spacing = 3 };
         body.Children.Add(navigationSection);
-        navigationSection.Bind(Visual.IsVisibleProperty, new Binding("HasNavigation"));
+        navigationSection.Bind(Visual.IsVisibleProperty, new Binding("HasNavigationSection"));
         navigationSection.Children.Add(new TextBlock { Classes = { "header-group" }, Text = "NAVIGATION" });
 
         var locationHeader = new TextBlock { Classes = { "header-group" }, Text = "LOCATION" };
         navigationSection.Children.Add(locationHeader);
-        locationHeader.Bind(Visual.IsVisibleProperty, new Binding("HasLocation"));
+        locationHeader.Bind(Visual.IsVisibleProperty, new Binding("ShowContainmentBreadcrumbs"));
 
         var locationText = new TextBlock { Classes = { "body-primary" } };
         navigationSection.Children.Add(locationText);
-        locationText.Bind(TextBlock.TextProperty, new Binding("LocationName"));
-        locationText.Bind(Visual.IsVisibleProperty, new Binding("HasLocation"));
+        locationText.Bind(TextBlock.TextProperty, new Binding("ContainmentRelationshipText"));
+        locationText.Bind(Visual.IsVisibleProperty, new Binding("ShowContainmentBreadcrumbs"));
 
         var breadcrumbs = new ItemsControl();
         navigationSection.Children.Add(breadcrumbs);
-        breadcrumbs.Bind(ItemsControl.ItemsSourceProperty, new Binding("LocationBreadcrumbs"));
-        breadcrumbs.Bind(Visual.IsVisibleProperty, new Binding("HasLocation"));
+        breadcrumbs.Bind(ItemsControl.ItemsSourceProperty, new Binding("ContainmentBreadcrumbs"));
+        breadcrumbs.Bind(Visual.IsVisibleProperty, new Binding("ShowContainmentBreadcrumbs"));
         breadcrumbs.ItemsPanel = LookupResource("HorizontalWrapItemsPanel") as ITemplate<Panel>;
         breadcrumbs.ItemTemplate = new FuncDataTemplate<BreadcrumbEntryVm>((_, _) => BuildBreadcrumbEntry());
 
         var containsHeader = new TextBlock { Classes = { "header-group" }, Text = "Contains" };
         navigationSection.Children.Add(containsHeader);
-        containsHeader.Bind(Visual.IsVisibleProperty, new Binding("HasContainedTags"));
+        containsHeader.Bind(Visual.IsVisibleProperty, new Binding("HasContainedEntries"));
 
         var containedItems = new ItemsControl();
         navigationSection.Children.Add(containedItems);
-        containedItems.Bind(ItemsControl.ItemsSourceProperty, new Binding("ContainedTags"));
-        containedItems.Bind(Visual.IsVisibleProperty, new Binding("HasContainedTags"));
+        containedItems.Bind(ItemsControl.ItemsSourceProperty, new Binding("ContainedEntries"));
+        containedItems.Bind(Visual.IsVisibleProperty, new Binding("HasContainedEntries"));
         containedItems.ItemTemplate = LookupResource("StoryLinkEntryTemplate") as IDataTemplate;
 
         // References
         var referencesSection = new StackPanel { Spacing = 6 };
         body.Children.Add(referencesSection);
-        referencesSection.Bind(Visual.IsVisibleProperty, new Binding("HasReferences"));
+        referencesSection.Bind(Visual.IsVisibleProperty, new Binding("HasReferenceSection"));
         referencesSection.Children.Add(new TextBlock { Classes = { "header-group" }, Text = "REFERENCED IN" });
 
         var referenceWrap = new ItemsControl { Name = "RenderedReferenceWrap" };
         referencesSection.Children.Add(referenceWrap);
         nameScope.Register("RenderedReferenceWrap", referenceWrap);
-        referenceWrap.Bind(ItemsControl.ItemsSourceProperty, new Binding("ReferenceGroups"));
-        referenceWrap.Bind(Visual.IsVisibleProperty, new Binding("HasReferenceGroups"));
+        referenceWrap.Bind(ItemsControl.ItemsSourceProperty, new Binding("ReverseRelationshipGroups"));
+        referenceWrap.Bind(Visual.IsVisibleProperty, new Binding("HasReverseRelationshipGroups"));
         referenceWrap.ItemsPanel = new FuncTemplate<Panel>(BuildReferenceItemsPanel);
         referenceWrap.ItemTemplate = new FuncDataTemplate<StoryLinkRelationshipGroupVm>((_, _) => BuildStoryLinkRelationshipGroup());
 
@@ -164,7 +170,7 @@ public partial class TagPreviewContentView
         referencesSection.Children.Add(referenceStack);
         nameScope.Register("RenderedReferenceStack", referenceStack);
         referenceStack.IsVisible = false;
-        referenceStack.Bind(ItemsControl.ItemsSourceProperty, new Binding("ReferenceGroups"));
+        referenceStack.Bind(ItemsControl.ItemsSourceProperty, new Binding("ReverseRelationshipGroups"));
         referenceStack.ItemTemplate = LookupResource("RenderedReferenceGroupTemplate") as IDataTemplate;
 
         var backlinksPanel = new StackPanel { Spacing = 2 };
@@ -173,7 +179,7 @@ public partial class TagPreviewContentView
         backlinksPanel.Children.Add(new TextBlock { Classes = { "header-card" }, Text = "Backlinks" });
         var backlinks = new ItemsControl();
         backlinksPanel.Children.Add(backlinks);
-        backlinks.Bind(ItemsControl.ItemsSourceProperty, new Binding("Backlinks"));
+        backlinks.Bind(ItemsControl.ItemsSourceProperty, new Binding("BacklinkEntries"));
         backlinks.ItemTemplate = new FuncDataTemplate<StoryLinkEntryVm>((_, _) => BuildBacklinkEntry());
 
         // Appearances
@@ -197,7 +203,7 @@ public partial class TagPreviewContentView
 
         var appearanceCount = new TextBlock { Classes = { "meta" } };
         appearancesHeader.Children.Add(appearanceCount);
-        appearanceCount.Bind(TextBlock.TextProperty, new Binding("Appearances.Count") { StringFormat = "({0})" });
+        appearanceCount.Bind(TextBlock.TextProperty, new Binding("AppearanceEntries.Count") { StringFormat = "({0})" });
         appearanceCount.VerticalAlignment = VerticalAlignment.Center;
 
         var structureToggle = new ToggleButton { Classes = { "chip-button", "compact-control" } };
@@ -205,18 +211,18 @@ public partial class TagPreviewContentView
         structureToggle.Content = "Structure";
         structureToggle.Margin = new Thickness(6, 0, 0, 0);
         structureToggle.VerticalAlignment = VerticalAlignment.Center;
-        structureToggle.Bind(Visual.IsVisibleProperty, new Binding("HasAppearanceFolders"));
-        structureToggle.Bind(ToggleButton.IsCheckedProperty, new Binding("ShowAppearanceStructure") { Mode = BindingMode.TwoWay });
+        structureToggle.Bind(Visual.IsVisibleProperty, new Binding("HasDuplicateAppearanceTitles"));
+        structureToggle.Bind(ToggleButton.IsCheckedProperty, new Binding("ShowAppearanceContext") { Mode = BindingMode.TwoWay });
         ToolTip.SetTip(structureToggle, "Show these scenes inside the folders they are filed in");
         AutomationProperties.SetName(structureToggle, "Show scene folder structure");
 
         var flatAppearances = new ItemsControl();
         appearancesSection.Children.Add(flatAppearances);
-        flatAppearances.Bind(ItemsControl.ItemsSourceProperty, new Binding("Appearances"));
+        flatAppearances.Bind(ItemsControl.ItemsSourceProperty, new Binding("AppearanceEntries"));
         flatAppearances.ItemTemplate = LookupResource("AppearanceEntryTemplate") as IDataTemplate;
         flatAppearances.ItemsPanel = LookupResource("HorizontalWrapItemsPanel") as ITemplate<Panel>;
         flatAppearances.HorizontalAlignment = HorizontalAlignment.Left;
-        flatAppearances.Bind(Visual.IsVisibleProperty, new Binding("!ShowAppearanceStructure"));
+        flatAppearances.Bind(Visual.IsVisibleProperty, new Binding("!ShowAppearanceContext"));
 
         var structuredAppearances = new ItemsControl();
         appearancesSection.Children.Add(structuredAppearances);
@@ -224,12 +230,12 @@ public partial class TagPreviewContentView
         structuredAppearances.ItemTemplate = LookupResource("AppearanceRootTemplate") as IDataTemplate;
         structuredAppearances.ItemsPanel = LookupResource("HorizontalWrapItemsPanel") as ITemplate<Panel>;
         structuredAppearances.HorizontalAlignment = HorizontalAlignment.Left;
-        structuredAppearances.Bind(Visual.IsVisibleProperty, new Binding("ShowAppearanceStructure"));
+        structuredAppearances.Bind(Visual.IsVisibleProperty, new Binding("ShowAppearanceContext"));
 
         // Progression
         var progressionSection = new StackPanel { Spacing = 3 };
         body.Children.Add(progressionSection);
-        progressionSection.Bind(Visual.IsVisibleProperty, new Binding("HasProgression"));
+        progressionSection.Bind(Visual.IsVisibleProperty, new Binding("IsThreadTag"));
         progressionSection.Children.Add(new TextBlock { Classes = { "header-group" }, Text = "PROGRESSION" });
 
         var progressionItems = new ItemsControl();

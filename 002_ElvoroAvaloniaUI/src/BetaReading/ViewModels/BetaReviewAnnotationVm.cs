@@ -8,7 +8,7 @@ namespace Elvoro.AvaloniaUI.BetaReading.ViewModels;
 /// One passage the reviewer marked in a scene's manuscript: its span and excerpt, the reviewer's note on it
 /// and the reaction stamped on it.
 /// </summary>
-public sealed partial class BetaReviewAnnotationVm : ObservableObject
+public sealed partial class BetaReviewAnnotationVm : ObservableObject, IBetaFeedbackReaderMarkRow
 {
     public BetaReviewAnnotationVm(Guid annotationId, Guid sceneId, int start, int length, string excerpt, ICommand removeCommand)
     {
@@ -42,7 +42,7 @@ public sealed partial class BetaReviewAnnotationVm : ObservableObject
     private string _comment = string.Empty;
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(HasReaction), nameof(IsReactionOnly), nameof(HoverSummary))]
+    [NotifyPropertyChangedFor(nameof(HasReaction), nameof(IsReactionOnly), nameof(HoverSummary), nameof(ReactionLabel), nameof(ReactionGlyph))]
     private BetaFeedbackReaction _reaction;
 
     /// <summary>The marked passage as quoted back to the reviewer.</summary>
@@ -51,6 +51,12 @@ public sealed partial class BetaReviewAnnotationVm : ObservableObject
     public bool HasComment => !string.IsNullOrWhiteSpace(Comment);
 
     public bool HasReaction => Reaction.IsStamped();
+
+    /// <summary>The stamp's reader-facing word; empty while no reaction is stamped.</summary>
+    public string ReactionLabel => BetaFeedbackReaderVocabularyDisplay.Label(Reaction);
+
+    /// <summary>The stamp's glyph; empty while no reaction is stamped.</summary>
+    public string ReactionGlyph => BetaFeedbackReaderVocabularyDisplay.Glyph(Reaction);
 
     /// <summary>A stamp with no note; drawn fainter over the prose.</summary>
     public bool IsReactionOnly => HasReaction && !HasComment;

@@ -1,4 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 
 namespace Elvoro.AvaloniaUI.BetaReading.ViewModels;
 
@@ -41,4 +42,8 @@ public sealed partial class BetaReviewMetricVm : ObservableObject
 
     /// <summary>The score as the chip shows it, or empty while unscored.</summary>
     public string ScoreText => Score is { } score ? score.ToString("0.#") : string.Empty;
+
+    /// <summary>Takes the score back, so the metric reads as not answered again.</summary>
+    [RelayCommand]
+    private void Clear() => Score = null;
 }

@@ -52,6 +52,8 @@ public sealed partial class BetaReviewTargetVm : ObservableObject
 
     public IReadOnlyList<BetaReviewQuestionVm> Questions { get; }
 
+    public bool HasQuestions => Questions.Count > 0;
+
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(HasAnyResponse))]
     private string _comment = string.Empty;

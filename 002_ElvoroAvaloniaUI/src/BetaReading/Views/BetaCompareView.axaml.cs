@@ -15,7 +15,7 @@ namespace Elvoro.AvaloniaUI.BetaReading.Views;
 public partial class BetaCompareView : UserControl
 {
     /// <summary>
-    /// No DataContext is set here; the XAML compiles its bindings against BetaCompareViewModel, so
+    /// No DataContext is set here; the XAML compiles its bindings against BetaReadingViewModel, so
     /// whoever hosts this view must supply one.
     /// </summary>
     public BetaCompareView()

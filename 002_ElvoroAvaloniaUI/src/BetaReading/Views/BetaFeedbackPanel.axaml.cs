@@ -10,8 +10,8 @@ public partial class BetaFeedbackPanel : UserControl
 {
     public BetaFeedbackPanel()
     {
-        // InitializeComponent loads the panel's markup; the bindings there expect a
-        // BetaReviewPanelVm as DataContext.
+        // InitializeComponent loads the panel's markup; the bindings there expect the section's
+        // BetaReadingViewModel as DataContext, inherited from the review surface.
         InitializeComponent();
     }
 }

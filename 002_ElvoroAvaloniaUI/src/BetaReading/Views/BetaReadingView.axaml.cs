@@ -10,7 +10,7 @@ namespace Elvoro.AvaloniaUI.BetaReading.Views;
 /// <summary>
 /// Loads the markup at construction; the view model comes through the BoundViewControl base.
 /// </summary>
-public class BetaReadingView : BoundViewControl<BetaReadingViewModel>
+public partial class BetaReadingView : BoundViewControl<BetaReadingViewModel>
 {
     public BetaReadingView()
     {

@@ -110,7 +110,7 @@ public partial class BetaReviewSurfaceView : UserControl
             {
                 TextWrapping = TextWrapping.Wrap,
             };
-            bodyText.Bind(TextBlock.TextProperty, new Binding("BodyText"));
+            bodyText.Bind(TextBlock.TextProperty, new Binding("Prompt"));
             bodyText.Classes.Add("body-primary");
             stackPanel.Children.Add(bodyText);
 
@@ -122,10 +122,10 @@ public partial class BetaReviewSurfaceView : UserControl
                 MinHeight = 88.0,
                 PlaceholderText = "Your answer",
             };
-            answerBox.Bind(TextBox.TextProperty, new Binding("EditedAnswer") { Mode = BindingMode.TwoWay });
+            answerBox.Bind(TextBox.TextProperty, new Binding("Answer") { Mode = BindingMode.TwoWay });
             // Screen readers announce the box by the question text, since the placeholder is the
             // same for every question.
-            answerBox.Bind(AutomationProperties.NameProperty, new Binding("BodyText"));
+            answerBox.Bind(AutomationProperties.NameProperty, new Binding("Prompt"));
             stackPanel.Children.Add(answerBox);
 
             return stackPanel;

@@ -67,7 +67,7 @@ namespace Elvoro.AvaloniaUI.BetaReading.Views
             Grid.SetColumn(closeButton, 0);
             closeButton.Classes.Add("tool");
             closeButton.Classes.Add("compact-control");
-            closeButton.Bind(Button.CommandProperty, new Binding("CloseReviewCommand"));
+            closeButton.Bind(Button.CommandProperty, new Binding("CloseReviewProjectCommand"));
             ToolTip.SetTip(closeButton, "Close this review package (your progress is saved)");
             AutomationProperties.SetName(closeButton, "Close review package");
             headerGrid.Children.Add(closeButton);
@@ -86,7 +86,7 @@ namespace Elvoro.AvaloniaUI.BetaReading.Views
 
             var progressText = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
             Grid.SetColumn(progressText, 2);
-            progressText.Bind(TextBlock.TextProperty, new Binding("ProgressSummary"));
+            progressText.Bind(TextBlock.TextProperty, new Binding("ReviewPositionText"));
             progressText.Classes.Add("meta");
             headerGrid.Children.Add(progressText);
 
@@ -98,9 +98,9 @@ namespace Elvoro.AvaloniaUI.BetaReading.Views
                 ItemTemplate = new FuncDataTemplate<BetaReviewTimelineChoice>((_, _) => BuildTimelineChoiceItem()),
             };
             Grid.SetColumn(timelinePicker, 4);
-            timelinePicker.Bind(Visual.IsVisibleProperty, new Binding("HasTimelineChoices"));
-            timelinePicker.Bind(ItemsControl.ItemsSourceProperty, new Binding("TimelineChoices"));
-            timelinePicker.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedTimelineChoice") { Mode = BindingMode.TwoWay });
+            timelinePicker.Bind(Visual.IsVisibleProperty, new Binding("HasMultipleReviewTimelines"));
+            timelinePicker.Bind(ItemsControl.ItemsSourceProperty, new Binding("ReviewTimelines"));
+            timelinePicker.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedReviewTimeline") { Mode = BindingMode.TwoWay });
             AutomationProperties.SetName(timelinePicker, "Review timeline");
             headerGrid.Children.Add(timelinePicker);
 
@@ -154,7 +154,7 @@ namespace Elvoro.AvaloniaUI.BetaReading.Views
             Grid.SetRow(reviewedPackageNotice, 1);
             reviewedPackageNotice.Classes.Add("group-box");
             ApplyRowPadding(root, reviewedPackageNotice);
-            reviewedPackageNotice.Bind(Visual.IsVisibleProperty, new Binding("ShowBetaReview"));
+            reviewedPackageNotice.Bind(Visual.IsVisibleProperty, new Binding("ShowResumeReviewHint"));
             layout.Children.Add(reviewedPackageNotice);
 
             var reviewedPackageGrid = new Grid
@@ -177,14 +177,14 @@ namespace Elvoro.AvaloniaUI.BetaReading.Views
             Grid.SetColumn(chooseReviewedPackageButton, 1);
             chooseReviewedPackageButton.Classes.Add("tool");
             chooseReviewedPackageButton.Classes.Add("compact-control");
-            chooseReviewedPackageButton.Bind(Button.CommandProperty, new Binding("ChooseReviewedPackageCommand"));
+            chooseReviewedPackageButton.Bind(Button.CommandProperty, new Binding("ImportReviewResponsesCommand"));
             reviewedPackageGrid.Children.Add(chooseReviewedPackageButton);
 
             var dismissReviewedPackageButton = new Button { Content = CreateIcon("IconClose", 11) };
             Grid.SetColumn(dismissReviewedPackageButton, 2);
             dismissReviewedPackageButton.Classes.Add("tool");
             dismissReviewedPackageButton.Classes.Add("compact-control");
-            dismissReviewedPackageButton.Bind(Button.CommandProperty, new Binding("DismissReviewedPackageMessageCommand"));
+            dismissReviewedPackageButton.Bind(Button.CommandProperty, new Binding("DismissResumeReviewHintCommand"));
             ToolTip.SetTip(dismissReviewedPackageButton, "Dismiss");
             AutomationProperties.SetName(dismissReviewedPackageButton, "Dismiss");
             reviewedPackageGrid.Children.Add(dismissReviewedPackageButton);
@@ -194,7 +194,7 @@ namespace Elvoro.AvaloniaUI.BetaReading.Views
             Grid.SetRow(localReadingNotice, 2);
             localReadingNotice.Classes.Add("group-box");
             ApplyRowPadding(root, localReadingNotice);
-            localReadingNotice.Bind(Visual.IsVisibleProperty, new Binding("ShowLocalReadingNotice"));
+            localReadingNotice.Bind(Visual.IsVisibleProperty, new Binding("ShowAnnotateReviewHint"));
             layout.Children.Add(localReadingNotice);
 
             var localReadingGrid = new Grid
@@ -217,7 +217,7 @@ namespace Elvoro.AvaloniaUI.BetaReading.Views
             Grid.SetColumn(dismissLocalReadingButton, 1);
             dismissLocalReadingButton.Classes.Add("tool");
             dismissLocalReadingButton.Classes.Add("compact-control");
-            dismissLocalReadingButton.Bind(Button.CommandProperty, new Binding("DismissLocalReadingNoticeCommand"));
+            dismissLocalReadingButton.Bind(Button.CommandProperty, new Binding("DismissAnnotateReviewHintCommand"));
             ToolTip.SetTip(dismissLocalReadingButton, "Dismiss");
             AutomationProperties.SetName(dismissLocalReadingButton, "Dismiss");
             localReadingGrid.Children.Add(dismissLocalReadingButton);
@@ -238,7 +238,7 @@ namespace Elvoro.AvaloniaUI.BetaReading.Views
             };
             nameScope.Register("PartReviewBody", reviewBody);
             reviewBody.Classes.Add("group-box");
-            reviewBody.Bind(Visual.IsVisibleProperty, new Binding("ShowReviewBody"));
+            reviewBody.Bind(Visual.IsVisibleProperty, new Binding("IsReviewReading"));
             body.Children.Add(reviewBody);
 
             var reviewGrid = new Grid
@@ -251,20 +251,20 @@ namespace Elvoro.AvaloniaUI.BetaReading.Views
             reviewBody.Child = reviewGrid;
 
             var sectionMeta = new TextBlock();
-            sectionMeta.Bind(TextBlock.TextProperty, new Binding("CurrentSection.Breadcrumb"));
+            sectionMeta.Bind(TextBlock.TextProperty, new Binding("SelectedReviewUnit.StoryPath"));
             sectionMeta.Classes.Add("chrome-meta");
             reviewGrid.Children.Add(sectionMeta);
 
             var sectionTitle = new TextBlock();
             Grid.SetRow(sectionTitle, 1);
-            sectionTitle.Bind(TextBlock.TextProperty, new Binding("CurrentSection.Title"));
+            sectionTitle.Bind(TextBlock.TextProperty, new Binding("SelectedReviewUnit.Title"));
             sectionTitle.Classes.Add("header-page");
             reviewGrid.Children.Add(sectionTitle);
 
             var manuscript = new ProseEditor { Name = "PartManuscript" };
             nameScope.Register("PartManuscript", manuscript);
             Grid.SetRow(manuscript, 2);
-            manuscript.Bind(StyledElement.DataContextProperty, new Binding("ReviewSurface"));
+            manuscript.Bind(StyledElement.DataContextProperty, new Binding("ReviewManuscript"));
             manuscript.IsReadOnly = true;
             manuscript.ProseFontSize = 16;
             reviewGrid.Children.Add(manuscript);
@@ -387,7 +387,7 @@ namespace Elvoro.AvaloniaUI.BetaReading.Views
                 AllowAutoHide = false,
             };
             nameScope.Register("PartOverallBody", overallBody);
-            overallBody.Bind(Visual.IsVisibleProperty, new Binding("ShowOverallBody"));
+            overallBody.Bind(Visual.IsVisibleProperty, new Binding("IsReviewOverall"));
             body.Children.Add(overallBody);
 
             var overallStack = new StackPanel
@@ -410,11 +410,11 @@ namespace Elvoro.AvaloniaUI.BetaReading.Views
 
             var overallExplainer = new TextBlock { TextWrapping = TextWrapping.Wrap };
             overallExplainer.Classes.Add("explainer");
-            overallExplainer.Bind(TextBlock.TextProperty, new Binding("OverallExplainerText"));
+            overallExplainer.Bind(TextBlock.TextProperty, new Binding("ReviewValidationSummary"));
             sendStack.Children.Add(overallExplainer);
 
             var readerName = new TextBox { PlaceholderText = "Your name" };
-            readerName.Bind(TextBox.TextProperty, new Binding("ReaderName") { Mode = BindingMode.TwoWay });
+            readerName.Bind(TextBox.TextProperty, new Binding("ReviewerName") { Mode = BindingMode.TwoWay });
             AutomationProperties.SetName(readerName, "Reader name");
             sendStack.Children.Add(readerName);
 
@@ -424,37 +424,32 @@ namespace Elvoro.AvaloniaUI.BetaReading.Views
                 Text = "Your name is still blank.",
             };
             readerNameWarning.Classes.Add("meta");
-            readerNameWarning.Bind(Visual.IsVisibleProperty, new Binding("ShowReaderNameWarning"));
+            readerNameWarning.Bind(Visual.IsVisibleProperty, new Binding("IsReaderNameBlank"));
             sendStack.Children.Add(readerNameWarning);
 
             var globalSendMessage = new TextBlock { TextWrapping = TextWrapping.Wrap };
             globalSendMessage.Classes.Add("meta");
-            globalSendMessage.Bind(Visual.IsVisibleProperty, new Binding("ShowGlobalSendMessage"));
-            globalSendMessage.Bind(TextBlock.TextProperty, new Binding("GlobalSendMessage"));
+            globalSendMessage.Bind(Visual.IsVisibleProperty, new Binding("ReviewStatus") { Converter = Avalonia.Data.Converters.StringConverters.IsNotNullOrEmpty });
+            globalSendMessage.Bind(TextBlock.TextProperty, new Binding("ReviewStatus"));
             sendStack.Children.Add(globalSendMessage);
 
             var sendButton = new Button { HorizontalAlignment = HorizontalAlignment.Left };
             sendButton.Classes.Add("accent");
-            sendButton.Bind(Button.CommandProperty, new Binding("SendBetaReviewMessageCommand"));
-            sendButton.Bind(ContentControl.ContentProperty, new Binding("GlobalSendButtonLabel"));
+            sendButton.Bind(Button.CommandProperty, new Binding("ExportReviewResponsesCommand"));
+            sendButton.Bind(ContentControl.ContentProperty, new Binding("ReviewExportLabel"));
             sendStack.Children.Add(sendButton);
-
-            var openPackageToSend = new TextBlock { TextWrapping = TextWrapping.Wrap };
-            openPackageToSend.Bind(TextBlock.TextProperty, new Binding("OpenPackageToSendMessage"));
-            openPackageToSend.Classes.Add("meta");
-            sendStack.Children.Add(openPackageToSend);
 
             var changedSections = new ItemsControl
             {
                 ItemTemplate = new FuncDataTemplate<BetaReviewGapGroupVm>((_, _) => BuildGapGroupItem()),
             };
-            changedSections.Bind(ItemsControl.ItemsSourceProperty, new Binding("ChangedReviewSections"));
-            changedSections.Bind(Visual.IsVisibleProperty, new Binding("ShowChangedReview"));
+            changedSections.Bind(ItemsControl.ItemsSourceProperty, new Binding("ReviewGapGroups"));
+            changedSections.Bind(Visual.IsVisibleProperty, new Binding("HasReviewGapGroups"));
             sendStack.Children.Add(changedSections);
 
             var questionsBox = new Border { Padding = new Thickness(16) };
             questionsBox.Classes.Add("group-box");
-            questionsBox.Bind(Visual.IsVisibleProperty, new Binding("ShowQuestionsSection"));
+            questionsBox.Bind(Visual.IsVisibleProperty, new Binding("HasReviewOverallQuestions"));
             overallStack.Children.Add(questionsBox);
 
             var questionsStack = new StackPanel { Spacing = 8 };
@@ -468,14 +463,14 @@ namespace Elvoro.AvaloniaUI.BetaReading.Views
             {
                 ItemTemplate = new FuncDataTemplate<BetaReviewQuestionVm>((_, _) => BuildQuestionItem()),
             };
-            questions.Bind(ItemsControl.ItemsSourceProperty, new Binding("OverallQuestions"));
+            questions.Bind(ItemsControl.ItemsSourceProperty, new Binding("ReviewOverallQuestions"));
             questionsStack.Children.Add(questions);
 
             var scorecardGroups = new ItemsControl
             {
                 ItemTemplate = new FuncDataTemplate<BetaReviewScorecardGroupVm>((_, _) => BuildScorecardGroupItem()),
             };
-            scorecardGroups.Bind(ItemsControl.ItemsSourceProperty, new Binding("ScorecardGroups"));
+            scorecardGroups.Bind(ItemsControl.ItemsSourceProperty, new Binding("ReviewScorecard"));
             overallStack.Children.Add(scorecardGroups);
 
             NameScope.SetNameScope(root, nameScope);

@@ -18,7 +18,7 @@ public partial class FeedbackGroupsView : BoundViewControl<BetaReadingViewModel>
 {
     /// <summary>
     /// Builds one version row. The bindings resolve against the row's DataContext, so the caller
-    /// must set a version item exposing Name, Summary, Description and IsRenaming.
+    /// must set a version item exposing Label, FactsText, Tooltip and IsEditing.
     /// </summary>
     private StackPanel BuildVersionRow()
     {
@@ -26,7 +26,7 @@ public partial class FeedbackGroupsView : BoundViewControl<BetaReadingViewModel>
         {
             Spacing = 1,
             Background = new ImmutableSolidColorBrush(0x00FFFFFF),
-            [!ToolTip.TipProperty] = new Binding("Description")
+            [!ToolTip.TipProperty] = new Binding("Tooltip")
         };
 
         var rowGrid = new Grid
@@ -63,7 +63,7 @@ public partial class FeedbackGroupsView : BoundViewControl<BetaReadingViewModel>
         {
             FontSize = 12,
             TextTrimming = TextTrimming.CharacterEllipsis,
-            [!TextBlock.TextProperty] = new Binding("Name")
+            [!TextBlock.TextProperty] = new Binding("Label")
         };
         textColumn.Children.Add(nameText);
 
@@ -74,8 +74,8 @@ public partial class FeedbackGroupsView : BoundViewControl<BetaReadingViewModel>
         {
             Classes = { "chrome-meta" },
             TextTrimming = TextTrimming.CharacterEllipsis,
-            [!TextBlock.TextProperty] = new Binding("Summary"),
-            [!Visual.IsVisibleProperty] = new Binding("!IsRenaming")
+            [!TextBlock.TextProperty] = new Binding("FactsText"),
+            [!Visual.IsVisibleProperty] = new Binding("!IsEditing")
         };
         metaHost.Children.Add(metaText);
 
@@ -83,7 +83,7 @@ public partial class FeedbackGroupsView : BoundViewControl<BetaReadingViewModel>
         {
             BoxName = "VersionRenameBox"
         };
-        renameSlot.Bind(InlineRenameSlot.IsEditingProperty, new Binding("IsRenaming"));
+        renameSlot.Bind(InlineRenameSlot.IsEditingProperty, new Binding("IsEditing"));
         // The inherited font size reaches the rename box inside the slot, matching the smaller
         // meta line it replaces.
         TextElement.SetFontSize(renameSlot, 11);

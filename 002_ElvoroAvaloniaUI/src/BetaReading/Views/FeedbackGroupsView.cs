@@ -112,7 +112,7 @@ public partial class FeedbackGroupsView : Elvoro.AvaloniaUI.Mvvm.BoundViewContro
         Grid.SetColumn(newGroupButton, 1);
         newGroupButton.Classes.Add("tool");
         newGroupButton.Classes.Add("chip-icon");
-        newGroupButton.Bind(Button.CommandProperty, new Binding("NewGroupCommand"));
+        newGroupButton.Bind(Button.CommandProperty, new Binding("CreateFeedbackGroupCommand"));
         ToolTip.SetTip(newGroupButton, "New group…");
         AutomationProperties.SetName(newGroupButton, "New group");
         var newGroupIcon = new PhosphorIcon();
@@ -125,7 +125,7 @@ public partial class FeedbackGroupsView : Elvoro.AvaloniaUI.Mvvm.BoundViewContro
         importButton.Classes.Add("compact-control");
         importButton.HorizontalAlignment = HorizontalAlignment.Stretch;
         importButton.HorizontalContentAlignment = HorizontalAlignment.Center;
-        importButton.Bind(Button.CommandProperty, new Binding("ImportPackagesCommand"));
+        importButton.Bind(Button.CommandProperty, new Binding("ImportCommand"));
         importButton.Content = "Import reader packages…";
         ToolTip.SetTip(importButton, "Import the reviewed packages your readers sent back. The next step suggests the current group; you can choose another.");
 
@@ -138,18 +138,18 @@ public partial class FeedbackGroupsView : Elvoro.AvaloniaUI.Mvvm.BoundViewContro
         treeScroller.Content = groupTree;
         nameScope.Register("GroupTree", groupTree);
         groupTree.Classes.Add("groups-tree");
-        groupTree.Bind(ItemsControl.ItemsSourceProperty, new Binding("FeedbackGroups"));
-        // Multiple selection is allowed, but SelectedFeedbackNode is bound to the single
+        groupTree.Bind(ItemsControl.ItemsSourceProperty, new Binding("FeedbackGroupSummaries"));
+        // Multiple selection is allowed, but SelectedRailItem is bound to the single
         // SelectedItem, so the view model only learns about one selected node.
         groupTree.SelectionMode = SelectionMode.Multiple;
-        groupTree.Bind(TreeView.SelectedItemProperty, new Binding("SelectedFeedbackNode") { Mode = BindingMode.TwoWay });
+        groupTree.Bind(TreeView.SelectedItemProperty, new Binding("SelectedRailItem") { Mode = BindingMode.TwoWay });
         groupTree.Background = Brushes.Transparent;
         groupTree.BorderThickness = new Thickness(0);
         ScrollViewer.SetHorizontalScrollBarVisibility(groupTree, ScrollBarVisibility.Disabled);
-        // Drag reordering is switched on here. Drops are handled by whatever GroupReorderHandler
+        // Drag reordering is switched on here. Drops are handled by whatever GroupReorderTarget
         // the view model exposes.
         TreeReorder.SetEnabled(groupTree, true);
-        groupTree.Bind(TreeReorder.HandlerProperty, new Binding("GroupReorderHandler"));
+        groupTree.Bind(TreeReorder.HandlerProperty, new Binding("GroupReorderTarget"));
         // Indent per tree level, in pixels. It is kept small because the rail is narrow and a tree
         // has up to three levels: group, version and receipt.
         groupTree.Resources.Add("TreeViewItemIndent", 10d);
@@ -196,7 +196,7 @@ public partial class FeedbackGroupsView : Elvoro.AvaloniaUI.Mvvm.BoundViewContro
         var binMeta = new TextBlock();
         binHeader.Children.Add(binMeta);
         Grid.SetColumn(binMeta, 1);
-        binMeta.Bind(TextBlock.TextProperty, new Binding("ImportBinSummary"));
+        binMeta.Bind(TextBlock.TextProperty, new Binding("RecycledImportCountText"));
         binMeta.Classes.Add("chrome-meta");
         binMeta.VerticalAlignment = VerticalAlignment.Center;
         binMeta.Margin = new Thickness(4, 0, 4, 0);
@@ -206,12 +206,12 @@ public partial class FeedbackGroupsView : Elvoro.AvaloniaUI.Mvvm.BoundViewContro
         ToolTip.SetTip(clearBinButton, "Clear all");
         AutomationProperties.SetName(clearBinButton, "Clear all deleted files");
 
-        var restoreBinButton = CreateBinButton(binHeader, 3, "RestoreAllImportsCommand", "IconUndo");
+        var restoreBinButton = CreateBinButton(binHeader, 3, "RestoreAllRecycledImportsCommand", "IconUndo");
         restoreBinButton.Bind(Avalonia.Input.InputElement.IsEnabledProperty, new Binding("HasRecycledImports"));
         ToolTip.SetTip(restoreBinButton, "Restore all");
         AutomationProperties.SetName(restoreBinButton, "Restore all deleted files");
 
-        var closeBinButton = CreateBinButton(binHeader, 4, "CloseImportBinCommand", "IconDismiss");
+        var closeBinButton = CreateBinButton(binHeader, 4, "ToggleImportBinCommand", "IconDismiss");
         ToolTip.SetTip(closeBinButton, "Close bin");
         AutomationProperties.SetName(closeBinButton, "Close deleted files bin");
 
@@ -244,9 +244,9 @@ public partial class FeedbackGroupsView : Elvoro.AvaloniaUI.Mvvm.BoundViewContro
         var emptyState = new StackPanel();
         layout.Children.Add(emptyState);
         Grid.SetColumn(emptyState, 4);
-        // The empty state and the detail pane share column 4 and use opposite HasFeedbackGroups
+        // The empty state and the detail pane share column 4 and use opposite HasImportedSheets
         // bindings, so exactly one of them is visible at a time.
-        emptyState.Bind(Visual.IsVisibleProperty, new Binding("!HasFeedbackGroups"));
+        emptyState.Bind(Visual.IsVisibleProperty, new Binding("!HasImportedSheets"));
         emptyState.HorizontalAlignment = HorizontalAlignment.Center;
         emptyState.VerticalAlignment = VerticalAlignment.Center;
         emptyState.Spacing = 12;
@@ -262,7 +262,7 @@ public partial class FeedbackGroupsView : Elvoro.AvaloniaUI.Mvvm.BoundViewContro
         emptyState.Children.Add(emptyImportButton);
         emptyImportButton.Classes.Add("accent");
         emptyImportButton.HorizontalAlignment = HorizontalAlignment.Center;
-        emptyImportButton.Bind(Button.CommandProperty, new Binding("ImportPackagesCommand"));
+        emptyImportButton.Bind(Button.CommandProperty, new Binding("ImportCommand"));
         emptyImportButton.Content = "Import reader packages…";
 
         var emptyExplainer = new TextBlock();
@@ -292,7 +292,7 @@ public partial class FeedbackGroupsView : Elvoro.AvaloniaUI.Mvvm.BoundViewContro
         layout.Children.Add(detail);
         Grid.SetColumn(detail, 4);
         detail.RowDefinitions = new RowDefinitions("Auto,*");
-        detail.Bind(Visual.IsVisibleProperty, new Binding("HasFeedbackGroups"));
+        detail.Bind(Visual.IsVisibleProperty, new Binding("HasImportedSheets"));
 
         var detailHeader = new Border();
         detail.Children.Add(detailHeader);
@@ -302,13 +302,13 @@ public partial class FeedbackGroupsView : Elvoro.AvaloniaUI.Mvvm.BoundViewContro
         detailHeader.BorderThickness = new Thickness(0, 0, 0, 1);
         // The header shows only while a group is selected. When a receipt is selected, row 0
         // collapses and the receipt detail fills the pane.
-        detailHeader.Bind(Visual.IsVisibleProperty, new Binding("IsGroupSelected"));
+        detailHeader.Bind(Visual.IsVisibleProperty, new Binding("IsShowingGroupDetail"));
         SetStaticResource(detailHeader, Decorator.PaddingProperty, "ChromeBandPadding");
 
         var detailTitle = new TextBlock();
         detailHeader.Child = detailTitle;
         detailTitle.Classes.Add("header-page");
-        detailTitle.Bind(TextBlock.TextProperty, new Binding("SelectedGroup.DisplayName"));
+        detailTitle.Bind(TextBlock.TextProperty, new Binding("SelectedFeedbackGroupSummary.Label"));
         detailTitle.TextTrimming = TextTrimming.CharacterEllipsis;
 
         var selectionDetail = new Grid();
@@ -316,21 +316,21 @@ public partial class FeedbackGroupsView : Elvoro.AvaloniaUI.Mvvm.BoundViewContro
         Grid.SetRow(selectionDetail, 1);
         selectionDetail.Margin = new Thickness(14, 10, 14, 14);
         // selectionDetail and groupDetail share row 1. They rely on the view model never setting
-        // HasSelectionDetail and IsGroupSelected to true together.
-        selectionDetail.Bind(Visual.IsVisibleProperty, new Binding("HasSelectionDetail"));
+        // IsShowingFileDetail and IsShowingGroupDetail to true together.
+        selectionDetail.Bind(Visual.IsVisibleProperty, new Binding("IsShowingFileDetail"));
 
         var receiptDetail = new ContentControl();
         selectionDetail.Children.Add(receiptDetail);
-        // Receipt detail and snapshot peek overlap in one cell, with opposite IsSnapshotPeekOpen
+        // Receipt detail and snapshot peek overlap in one cell, with opposite SnapshotPeekIsOpen
         // bindings. Opening a peek hides the receipt it was opened from without dropping it.
-        receiptDetail.Bind(Visual.IsVisibleProperty, new Binding("!IsSnapshotPeekOpen"));
-        receiptDetail.Bind(ContentControl.ContentProperty, new Binding("SelectedReceipt"));
+        receiptDetail.Bind(Visual.IsVisibleProperty, new Binding("!SnapshotPeekIsOpen"));
+        receiptDetail.Bind(ContentControl.ContentProperty, new Binding("SelectedImportedSheet"));
         receiptDetail.ContentTemplate = new FuncDataTemplate<BetaFeedbackReceiptVm>(
             (receipt, _) => BuildReceiptDetail(receipt));
 
         var snapshotPeek = new ContentControl();
         selectionDetail.Children.Add(snapshotPeek);
-        snapshotPeek.Bind(Visual.IsVisibleProperty, new Binding("IsSnapshotPeekOpen"));
+        snapshotPeek.Bind(Visual.IsVisibleProperty, new Binding("SnapshotPeekIsOpen"));
         snapshotPeek.Bind(ContentControl.ContentProperty, new Binding("SnapshotPeek"));
         snapshotPeek.ContentTemplate = new FuncDataTemplate<BetaSnapshotPeekVm>(
             (peek, _) => BuildSnapshotPeek(peek));
@@ -340,7 +340,7 @@ public partial class FeedbackGroupsView : Elvoro.AvaloniaUI.Mvvm.BoundViewContro
         Grid.SetRow(groupDetail, 1);
         groupDetail.Margin = new Thickness(14);
         groupDetail.Spacing = 10;
-        groupDetail.Bind(Visual.IsVisibleProperty, new Binding("IsGroupSelected"));
+        groupDetail.Bind(Visual.IsVisibleProperty, new Binding("IsShowingGroupDetail"));
         groupDetail.HorizontalAlignment = HorizontalAlignment.Left;
         groupDetail.VerticalAlignment = VerticalAlignment.Top;
         groupDetail.MaxWidth = 520;
@@ -355,7 +355,7 @@ public partial class FeedbackGroupsView : Elvoro.AvaloniaUI.Mvvm.BoundViewContro
         groupDetail.Children.Add(renameButton);
         renameButton.Classes.Add("tool");
         renameButton.HorizontalAlignment = HorizontalAlignment.Left;
-        renameButton.Bind(Visual.IsVisibleProperty, new Binding("SelectedGroup.CanRename"));
+        renameButton.Bind(Visual.IsVisibleProperty, new Binding("SelectedFeedbackGroupSummary.IsRenameable"));
         // The handler is attached for both Direct and Bubble routing, so it still runs when the
         // click is raised on the button itself.
         renameButton.AddHandler(Button.ClickEvent, OnRenameSelectedGroupClick, RoutingStrategies.Direct | RoutingStrategies.Bubble);

@@ -17,9 +17,6 @@ public partial class ResultsView : BoundViewControl<BetaReadingViewModel>
     {
         var group = new Expander { Margin = new Thickness(0, 0, 0, 10) };
         group.Classes.Add("comment-group");
-        // Whole group is hidden when IsGroupVisible is false, so a filtered-out group takes no
-        // space in the list.
-        group.Bind(Visual.IsVisibleProperty, new Binding("IsGroupVisible"));
         // TwoWay so a user's expand or collapse writes back to IsExpanded, and the view model can
         // also open or close the group.
         group.Bind(Expander.IsExpandedProperty, new Binding("IsExpanded") { Mode = BindingMode.TwoWay });
@@ -34,56 +31,56 @@ public partial class ResultsView : BoundViewControl<BetaReadingViewModel>
 
         var navButton = new Button();
         header.Children.Add(navButton);
-        // The title appears twice: inside this button when CanNavigate is true, and as plainTitle
-        // below when it is false. Both bind the same Title, so only visibility differs.
-        navButton.Bind(Visual.IsVisibleProperty, new Binding("CanNavigate"));
-        navButton.Bind(Button.CommandProperty, new Binding("NavigateCommand"));
+        // The title appears twice: inside this button when HasOpenCommand is true, and as plainTitle
+        // below when it is false. Both bind the same HeaderTitle, so only visibility differs.
+        navButton.Bind(Visual.IsVisibleProperty, new Binding("HasOpenCommand"));
+        navButton.Bind(Button.CommandProperty, new Binding("OpenCommand"));
         navButton.Classes.Add("nav-row");
         ToolTip.SetTip(navButton, "Open the place peek");
 
         var navTitle = new TextBlock();
         navButton.Content = navTitle;
-        navTitle.Bind(TextBlock.TextProperty, new Binding("Title"));
+        navTitle.Bind(TextBlock.TextProperty, new Binding("HeaderTitle"));
         navTitle.Classes.Add("header-card");
         navTitle.TextTrimming = TextTrimming.CharacterEllipsis;
 
         var plainTitle = new TextBlock();
         header.Children.Add(plainTitle);
-        // The "!" prefix negates CanNavigate, keeping exactly one of navButton and plainTitle
+        // The "!" prefix negates HasOpenCommand, keeping exactly one of navButton and plainTitle
         // visible at a time.
-        plainTitle.Bind(Visual.IsVisibleProperty, new Binding("!CanNavigate"));
-        plainTitle.Bind(TextBlock.TextProperty, new Binding("Title"));
+        plainTitle.Bind(Visual.IsVisibleProperty, new Binding("!HasOpenCommand"));
+        plainTitle.Bind(TextBlock.TextProperty, new Binding("HeaderTitle"));
         plainTitle.Classes.Add("header-card");
         plainTitle.VerticalAlignment = VerticalAlignment.Center;
         plainTitle.TextTrimming = TextTrimming.CharacterEllipsis;
-        plainTitle.Bind(ToolTip.TipProperty, new Binding("LocationTooltip"));
+        plainTitle.Bind(ToolTip.TipProperty, new Binding("AvailabilityTooltip"));
 
         var meta = new TextBlock();
         header.Children.Add(meta);
-        meta.Bind(TextBlock.TextProperty, new Binding("MetaText"));
+        meta.Bind(TextBlock.TextProperty, new Binding("PositionText"));
         meta.Classes.Add("chrome-meta");
-        meta.Bind(Visual.IsVisibleProperty, new Binding("HasMeta"));
+        meta.Bind(Visual.IsVisibleProperty, new Binding("HasPositionText"));
         meta.VerticalAlignment = VerticalAlignment.Center;
 
         var caption = new TextBlock();
         header.Children.Add(caption);
-        caption.Bind(TextBlock.TextProperty, new Binding("Caption"));
+        caption.Bind(TextBlock.TextProperty, new Binding("CoverageText"));
         caption.Classes.Add("caption");
-        caption.Bind(Visual.IsVisibleProperty, new Binding("HasCaption"));
+        caption.Bind(Visual.IsVisibleProperty, new Binding("HasCoverageText"));
         caption.VerticalAlignment = VerticalAlignment.Center;
 
         var brokenLink = new PhosphorIcon();
         header.Children.Add(brokenLink);
-        brokenLink.Bind(Visual.IsVisibleProperty, new Binding("IsLocationMissing"));
+        brokenLink.Bind(Visual.IsVisibleProperty, new Binding("IsUnavailable"));
         // Bound to the resource observable rather than set once, so the icon follows resource
         // changes such as a theme switch.
         brokenLink.Bind(PhosphorIcon.IconProperty, brokenLink.GetResourceObservable("IconBrokenLink"));
-        brokenLink.Bind(ToolTip.TipProperty, new Binding("LocationTooltip"));
+        brokenLink.Bind(ToolTip.TipProperty, new Binding("AvailabilityTooltip"));
         brokenLink.VerticalAlignment = VerticalAlignment.Center;
 
         var count = new TextBlock();
         header.Children.Add(count);
-        count.Bind(TextBlock.TextProperty, new Binding("CountText"));
+        count.Bind(TextBlock.TextProperty, new Binding("CommentCountText"));
         count.Classes.Add("caption");
         count.VerticalAlignment = VerticalAlignment.Center;
 
@@ -96,6 +93,9 @@ public partial class ResultsView : BoundViewControl<BetaReadingViewModel>
         // Rows are built in code per item; the template is typed to BetaCommentVm, so other item
         // types in Comments get no row from it.
         comments.ItemTemplate = new FuncDataTemplate<BetaCommentVm>((_, _) => BuildCommentRow());
+
+        // The passages this place's readers marked, under its typed comments.
+        body.Children.Add(ResultsTemplates.BuildMarkedPassagesPanel());
 
         return group;
     }

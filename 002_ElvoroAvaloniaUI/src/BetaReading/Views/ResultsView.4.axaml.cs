@@ -76,7 +76,7 @@ namespace Elvoro.AvaloniaUI.BetaReading.Views
                     TextWrapping = TextWrapping.Wrap,
                 };
                 Grid.SetColumn(question, 0);
-                question.Bind(TextBlock.TextProperty, new Binding("QuestionText"));
+                question.Bind(TextBlock.TextProperty, new Binding("Prompt"));
                 question.Classes.Add("body-primary");
 
                 var answerCount = new TextBlock
@@ -84,18 +84,18 @@ namespace Elvoro.AvaloniaUI.BetaReading.Views
                     VerticalAlignment = VerticalAlignment.Center,
                 };
                 Grid.SetColumn(answerCount, 1);
-                answerCount.Bind(TextBlock.TextProperty, new Binding("AnswerCountLabel"));
+                answerCount.Bind(TextBlock.TextProperty, new Binding("AnswerCountText"));
                 answerCount.Classes.Add("chrome-meta");
-                // When HasAnswerCount is false the count is hidden and its Auto column shrinks to
+                // When the count text is empty the count is hidden and its Auto column shrinks to
                 // its content, leaving only the status beside the question.
-                answerCount.Bind(Visual.IsVisibleProperty, new Binding("HasAnswerCount"));
+                answerCount.Bind(Visual.IsVisibleProperty, new Binding("AnswerCountText") { Converter = Avalonia.Data.Converters.StringConverters.IsNotNullOrEmpty });
 
                 var status = new TextBlock
                 {
                     VerticalAlignment = VerticalAlignment.Center,
                 };
                 Grid.SetColumn(status, 2);
-                status.Bind(TextBlock.TextProperty, new Binding("StatusLabel"));
+                status.Bind(TextBlock.TextProperty, new Binding("ScopeText"));
                 status.Classes.Add("chrome-meta");
 
                 // The question takes the star column and wraps, while the count and status size to

@@ -50,10 +50,10 @@ namespace Elvoro.AvaloniaUI.BetaReading.Views
             };
             Grid.SetRow(viewSwitch, 0);
             viewSwitch.Classes.Add("view-mode-switch");
-            viewSwitch.Bind(ItemsControl.ItemsSourceProperty, new Binding("MetricsViewChoices"));
+            viewSwitch.Bind(ItemsControl.ItemsSourceProperty, new Binding("ViewChoices"));
             // AlwaysSelected keeps one choice selected, so the two-way binding never pushes a null
-            // view back to SelectedMetricsView.
-            viewSwitch.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedMetricsView") { Mode = BindingMode.TwoWay });
+            // view back to SelectedView.
+            viewSwitch.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedView") { Mode = BindingMode.TwoWay });
             AutomationProperties.SetName(viewSwitch, "Metrics view");
             // The style is added to the switch itself and matched by its class, so compact item
             // padding and spacing apply only to these items and not to other list boxes.
@@ -84,7 +84,7 @@ namespace Elvoro.AvaloniaUI.BetaReading.Views
             // Registration uses the same string as Name so lookups through the scope return this
             // grid.
             nameScope.Register("PartMetricsPane", pane);
-            pane.Bind(Visual.IsVisibleProperty, new Binding("IsChartViewSelected"));
+            pane.Bind(Visual.IsVisibleProperty, new Binding("IsGraphView"));
 
             var header = new Grid
             {
@@ -102,21 +102,21 @@ namespace Elvoro.AvaloniaUI.BetaReading.Views
             Grid.SetColumn(metricPicker, 0);
             metricPicker.Classes.Add("filter-control");
             // The picker and the plain title share column 0 and are bound to opposite values of
-            // HasMetricChoices, so exactly one of them shows; with no choices the selected
+            // HasMetricChoice, so exactly one of them shows; with no choices the selected
             // metric's label is shown as read-only text.
-            metricPicker.Bind(Visual.IsVisibleProperty, new Binding("HasMetricChoices"));
+            metricPicker.Bind(Visual.IsVisibleProperty, new Binding("HasMetricChoice"));
             metricPicker.Bind(ItemsControl.ItemsSourceProperty, new Binding("MetricChoices"));
-            metricPicker.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedMetricChoice") { Mode = BindingMode.TwoWay });
+            metricPicker.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedMetric") { Mode = BindingMode.TwoWay });
             ToolTip.SetTip(metricPicker, "The metric shown in this chart.");
             header.Children.Add(metricPicker);
 
             var metricTitle = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
             Grid.SetColumn(metricTitle, 0);
             metricTitle.Classes.Add("header-page");
-            metricTitle.Bind(Visual.IsVisibleProperty, new Binding("!HasMetricChoices"));
-            // If SelectedMetricChoice is null the binding path cannot resolve and the title shows
+            metricTitle.Bind(Visual.IsVisibleProperty, new Binding("!HasMetricChoice"));
+            // If SelectedMetric is null the binding path cannot resolve and the title shows
             // no text.
-            metricTitle.Bind(TextBlock.TextProperty, new Binding("SelectedMetricChoice.Label"));
+            metricTitle.Bind(TextBlock.TextProperty, new Binding("SelectedMetric.Label"));
             header.Children.Add(metricTitle);
 
             var ownCurveToggle = new CheckBox
@@ -127,10 +127,10 @@ namespace Elvoro.AvaloniaUI.BetaReading.Views
             };
             Grid.SetColumn(ownCurveToggle, 1);
             // The overlay toggle is hidden whenever the chart cannot draw a personal curve, but
-            // ShowOwnCurve keeps its value and applies again once the toggle reappears.
-            ownCurveToggle.Bind(Visual.IsVisibleProperty, new Binding("MetricChart.CanShowOwnCurve"));
-            ownCurveToggle.Bind(ToggleButton.IsCheckedProperty, new Binding("ShowOwnCurve") { Mode = BindingMode.TwoWay });
-            ownCurveToggle.Bind(ToolTip.TipProperty, new Binding("MetricChart.OwnCurveTooltip"));
+            // ShowAuthorCurve keeps its value and applies again once the toggle reappears.
+            ownCurveToggle.Bind(Visual.IsVisibleProperty, new Binding("Overlay.IsOffered"));
+            ownCurveToggle.Bind(ToggleButton.IsCheckedProperty, new Binding("ShowAuthorCurve") { Mode = BindingMode.TwoWay });
+            ownCurveToggle.Bind(ToolTip.TipProperty, new Binding("Overlay.ToggleTooltip"));
             header.Children.Add(ownCurveToggle);
 
             pane.Children.Add(header);
@@ -147,20 +147,20 @@ namespace Elvoro.AvaloniaUI.BetaReading.Views
             // The scope caption is trimmed to one line while the sample and notice lines wrap, so
             // only the caption can cut off text.
             var scopeCaption = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
-            scopeCaption.Bind(TextBlock.TextProperty, new Binding("ScopeCaption"));
+            scopeCaption.Bind(TextBlock.TextProperty, new Binding("FactsText"));
             scopeCaption.Classes.Add("chrome-meta");
             infoStack.Children.Add(scopeCaption);
 
             var sampleSummary = new TextBlock { TextWrapping = TextWrapping.Wrap };
-            sampleSummary.Bind(TextBlock.TextProperty, new Binding("MetricChart.SampleSummary"));
+            sampleSummary.Bind(TextBlock.TextProperty, new Binding("Overlay.AgreementNote"));
             sampleSummary.Classes.Add("chrome-meta");
-            sampleSummary.Bind(Visual.IsVisibleProperty, new Binding("MetricChart.HasSampleSummary"));
+            sampleSummary.Bind(Visual.IsVisibleProperty, new Binding("Overlay.HasAgreementNote"));
             infoStack.Children.Add(sampleSummary);
 
             var chartNotice = new TextBlock { TextWrapping = TextWrapping.Wrap };
-            chartNotice.Bind(TextBlock.TextProperty, new Binding("MetricChart.Notice"));
+            chartNotice.Bind(TextBlock.TextProperty, new Binding("Overlay.OutOfRangeNote"));
             chartNotice.Classes.Add("chrome-meta");
-            chartNotice.Bind(Visual.IsVisibleProperty, new Binding("MetricChart.HasNotice"));
+            chartNotice.Bind(Visual.IsVisibleProperty, new Binding("Overlay.HasOutOfRangeNote"));
             infoStack.Children.Add(chartNotice);
 
             infoRow.Children.Add(infoStack);
@@ -168,9 +168,9 @@ namespace Elvoro.AvaloniaUI.BetaReading.Views
 
             var metricPane = new BetaMetricPane();
             Grid.SetRow(metricPane, 2);
-            // The chart control takes MetricPane as its own DataContext instead of inheriting the
+            // The chart control takes Chart as its own DataContext instead of inheriting the
             // view model.
-            metricPane.Bind(StyledElement.DataContextProperty, new Binding("MetricPane"));
+            metricPane.Bind(StyledElement.DataContextProperty, new Binding("Chart"));
             pane.Children.Add(metricPane);
 
             var footnote = new TextBlock
@@ -180,9 +180,9 @@ namespace Elvoro.AvaloniaUI.BetaReading.Views
             };
             Grid.SetRow(footnote, 3);
             footnote.Classes.Add("chrome-meta");
-            footnote.Bind(Visual.IsVisibleProperty, new Binding("HasChartFootnote"));
-            footnote.Bind(TextBlock.TextProperty, new Binding("ChartFootnote"));
-            footnote.Bind(ToolTip.TipProperty, new Binding("ChartFootnoteTooltip"));
+            footnote.Bind(Visual.IsVisibleProperty, new Binding("HasOrphanNote"));
+            footnote.Bind(TextBlock.TextProperty, new Binding("OrphanNoteText"));
+            footnote.Bind(ToolTip.TipProperty, new Binding("OrphanNoteTooltip"));
             pane.Children.Add(footnote);
 
             return pane;
@@ -202,7 +202,7 @@ namespace Elvoro.AvaloniaUI.BetaReading.Views
                 VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
             };
             Grid.SetRow(scroller, 1);
-            scroller.Bind(Visual.IsVisibleProperty, new Binding("IsSummaryViewSelected"));
+            scroller.Bind(Visual.IsVisibleProperty, new Binding("IsOverviewView"));
 
             var summary = new StackPanel
             {
@@ -215,7 +215,7 @@ namespace Elvoro.AvaloniaUI.BetaReading.Views
             summary.Children.Add(title);
 
             var caption = new TextBlock { TextWrapping = TextWrapping.Wrap };
-            caption.Bind(TextBlock.TextProperty, new Binding("MetricsOverview.Caption"));
+            caption.Bind(TextBlock.TextProperty, new Binding("Overview.FactsText"));
             caption.Classes.Add("chrome-meta");
             summary.Children.Add(caption);
 
@@ -223,15 +223,15 @@ namespace Elvoro.AvaloniaUI.BetaReading.Views
             {
                 ItemTemplate = new FuncDataTemplate<BetaMetricOverviewSectionVm>((_, _) => BuildOverviewSectionItem()),
             };
-            sections.Bind(ItemsControl.ItemsSourceProperty, new Binding("MetricsOverview.Sections"));
+            sections.Bind(ItemsControl.ItemsSourceProperty, new Binding("Overview.Sections"));
             // The section list and the empty note are bound to opposite values of HasSections, so
             // one of them shows at a time.
-            sections.Bind(Visual.IsVisibleProperty, new Binding("MetricsOverview.HasSections"));
+            sections.Bind(Visual.IsVisibleProperty, new Binding("Overview.HasSections"));
             summary.Children.Add(sections);
 
             var emptyNote = new TextBlock();
             emptyNote.Classes.Add("chrome-meta");
-            emptyNote.Bind(Visual.IsVisibleProperty, new Binding("!MetricsOverview.HasSections"));
+            emptyNote.Bind(Visual.IsVisibleProperty, new Binding("!Overview.HasSections"));
             // The empty note has fixed text; only its visibility follows the view model.
             emptyNote.Text = "No metric scores in this scope yet.";
             summary.Children.Add(emptyNote);

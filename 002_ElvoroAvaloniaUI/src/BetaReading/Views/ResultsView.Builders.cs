@@ -129,20 +129,8 @@ public partial class ResultsView : BoundViewControl<BetaReadingViewModel>
         return item;
     }
 
-    /// <summary>The retention page: its reader facts over the retention chart.</summary>
-    private static Control BuildRetentionReadingPage()
-    {
-        var page = new Grid { RowDefinitions = new RowDefinitions("Auto,*"), RowSpacing = 8 };
-        var facts = LabelText(nameof(BetaRetentionReadingVm.FactsText));
-        facts.Classes.Add("chrome-meta");
-        page.Children.Add(facts);
-
-        var chart = new BetaTrendPane();
-        chart.Bind(DataContextProperty, new Binding(nameof(BetaRetentionReadingVm.Chart)));
-        Grid.SetRow(chart, 1);
-        page.Children.Add(chart);
-        return page;
-    }
+    /// <summary>The retention page: its reader facts and legend over the retention chart, beside where readers stopped.</summary>
+    private static Control BuildRetentionReadingPage() => BuildRetentionSection();
 
     /// <summary>The metrics page: the view switch over the metric chart or the metrics overview.</summary>
     private Control BuildMetricsPage() => BuildResultsBody();
@@ -164,10 +152,12 @@ public partial class ResultsView : BoundViewControl<BetaReadingViewModel>
     {
         var page = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*"), ColumnSpacing = 12 };
 
-        var places = new ListBox
+        var places = new TreeView
         {
             MinWidth = 160,
-            ItemTemplate = new FuncDataTemplate<BetaCommentNodeVm>((_, _) => LabelText(nameof(BetaCommentNodeVm.Title))),
+            ItemTemplate = new FuncTreeDataTemplate<BetaCommentNodeVm>(
+                (_, _) => LabelText(nameof(BetaCommentNodeVm.Title)),
+                node => node.Children),
         };
         places.Classes.Add("comment-tree");
         places.Bind(ItemsControl.ItemsSourceProperty, new Binding(nameof(BetaCommentsPageVm.Nodes)));
@@ -175,9 +165,23 @@ public partial class ResultsView : BoundViewControl<BetaReadingViewModel>
             new Binding(nameof(BetaCommentsPageVm.SelectedNode)) { Mode = BindingMode.TwoWay });
         page.Children.Add(places);
 
+        var questions = new ItemsControl { ItemTemplate = ResultsTemplates.CreateQuestionCardTemplate() };
+        questions.Bind(ItemsControl.ItemsSourceProperty, new Binding(nameof(BetaCommentsPageVm.VisibleQuestions)));
+        questions.Bind(IsVisibleProperty, new Binding(nameof(BetaCommentsPageVm.HasVisibleQuestions)));
+
         var groups = new ItemsControl { ItemTemplate = new FuncDataTemplate<BetaCommentGroupVm>((_, _) => BuildCommentGroup()) };
-        groups.Bind(ItemsControl.ItemsSourceProperty, new Binding($"{nameof(BetaCommentsPageVm.SelectedNode)}.{nameof(BetaCommentNodeVm.GroupsInSubtree)}"));
-        var scroller = new ScrollViewer { Content = groups };
+        groups.Bind(ItemsControl.ItemsSourceProperty, new Binding(nameof(BetaCommentsPageVm.VisibleGroups)));
+
+        var emptyText = LabelText(nameof(BetaCommentsPageVm.ScopeEmptyText));
+        emptyText.Classes.Add("chrome-meta");
+        emptyText.Bind(IsVisibleProperty, new Binding(nameof(BetaCommentsPageVm.HasScopeEmptyText)));
+
+        var filteredEmptyText = LabelText(nameof(BetaCommentsPageVm.FilteredEmptyText));
+        filteredEmptyText.Classes.Add("chrome-meta");
+        filteredEmptyText.Bind(IsVisibleProperty, new Binding(nameof(BetaCommentsPageVm.HasFilteredEmptyText)));
+
+        var column = new StackPanel { Spacing = 8, Children = { emptyText, filteredEmptyText, questions, groups } };
+        var scroller = new ScrollViewer { Content = column };
         Grid.SetColumn(scroller, 1);
         page.Children.Add(scroller);
         return page;

@@ -24,14 +24,14 @@ public partial class ResultsView : BoundViewControl<BetaReadingViewModel>
             ItemTemplate = new FuncDataTemplate<BetaLevelChoice>((_, _) => CreateLevelChoiceItem())
         };
         comboBox.Classes.Add("filter-control");
-        // Hidden when the view model's IsVisible is false, such as when there is no layer to
+        // Hidden when the view model's HasChoice is false, such as when there is no layer to
         // choose.
-        comboBox.Bind(Visual.IsVisibleProperty, new Binding("IsVisible"));
-        comboBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("Items"));
-        // TwoWay so that a choice made in the picker is written back to SelectedItem; with the
+        comboBox.Bind(Visual.IsVisibleProperty, new Binding("HasChoice"));
+        comboBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("Choices"));
+        // TwoWay so that a choice made in the picker is written back to Selected; with the
         // default mode the picker would only mirror the view model and a user's choice would not
         // reach it.
-        comboBox.Bind(ComboBox.SelectedItemProperty, new Binding("SelectedItem") { Mode = BindingMode.TwoWay });
+        comboBox.Bind(ComboBox.SelectedItemProperty, new Binding("Selected") { Mode = BindingMode.TwoWay });
         ToolTip.SetTip(comboBox, "The story layer used for this reading.");
         return comboBox;
     }
@@ -58,7 +58,7 @@ public partial class ResultsView : BoundViewControl<BetaReadingViewModel>
         panel.Children.Add(icon);
 
         var title = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
-        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        title.Bind(TextBlock.TextProperty, new Binding("Label"));
         panel.Children.Add(title);
 
         return panel;
@@ -77,7 +77,7 @@ public partial class ResultsView : BoundViewControl<BetaReadingViewModel>
             Margin = new Thickness(0, 0, 16, 0),
             VerticalAlignment = VerticalAlignment.Center
         };
-        panel.Bind(ToolTip.TipProperty, new Binding("ToolTip"));
+        panel.Bind(ToolTip.TipProperty, new Binding("Tooltip"));
 
         // MaxWidth with ellipsis trimming caps long metric labels at 130 pixels so the meters and
         // values in other rows stay aligned.
@@ -87,7 +87,7 @@ public partial class ResultsView : BoundViewControl<BetaReadingViewModel>
             MaxWidth = 130,
             TextTrimming = TextTrimming.CharacterEllipsis
         };
-        label.Bind(TextBlock.TextProperty, new Binding("Label"));
+        label.Bind(TextBlock.TextProperty, new Binding("Title"));
         label.Classes.Add("chrome-meta");
         panel.Children.Add(label);
 
@@ -102,7 +102,7 @@ public partial class ResultsView : BoundViewControl<BetaReadingViewModel>
             VerticalAlignment = VerticalAlignment.Center
         };
         meter.Classes.Add("meter");
-        meter.Bind(ProgressBar.ValueProperty, new Binding("Score"));
+        meter.Bind(ProgressBar.ValueProperty, new Binding("Fill"));
         panel.Children.Add(meter);
 
         var value = new TextBlock
@@ -110,7 +110,7 @@ public partial class ResultsView : BoundViewControl<BetaReadingViewModel>
             FontWeight = FontWeight.SemiBold,
             VerticalAlignment = VerticalAlignment.Center
         };
-        value.Bind(TextBlock.TextProperty, new Binding("ScoreText"));
+        value.Bind(TextBlock.TextProperty, new Binding("AverageText"));
         // Bound through a resource observable so the value text follows the theme's primary text
         // brush when the theme changes, instead of fixing a colour when the row is built.
         value.Bind(TextBlock.ForegroundProperty, value.GetResourceObservable("TextFillColorPrimaryBrush"));

@@ -45,7 +45,7 @@ namespace Elvoro.AvaloniaUI.BetaReading.Views
             var resources = (ResourceDictionary)Resources;
             resources.Add("CommentsScrollerInset", new Thickness(0, 0, 14, 0));
             resources.Add("CommentsListInset", new Thickness(14, 10, 28, 10));
-            resources.AddDeferred("LevelSelector", _ => CreateLevelSelector());
+            resources.AddDeferred("LevelSelector", _ => CreateLevelSelectorTemplate());
             resources.AddDeferred("MetricsOverviewMeter", _ => CreateMetricOverviewRow());
             resources.AddDeferred("CommentGroup", _ => BuildCommentGroup());
             resources.AddDeferred("MarkedPassages", _ => ResultsTemplates.BuildMarkedPassagesPanel());
@@ -193,7 +193,7 @@ namespace Elvoro.AvaloniaUI.BetaReading.Views
                 [Grid.ColumnProperty] = 0,
                 Orientation = Orientation.Horizontal,
                 Spacing = 6,
-                [!Visual.IsVisibleProperty] = new Binding("HasStory"),
+                [!Visual.IsVisibleProperty] = new Binding("HasMultipleBooks"),
                 VerticalAlignment = VerticalAlignment.Center,
                 Children =
                 {
@@ -205,7 +205,7 @@ namespace Elvoro.AvaloniaUI.BetaReading.Views
                         MinWidth = 140,
                         Child = new TextBlock
                         {
-                            [!TextBlock.TextProperty] = new Binding("StoryTitle"),
+                            [!TextBlock.TextProperty] = new Binding("ActiveFeedbackBookLabel"),
                             TextTrimming = TextTrimming.CharacterEllipsis,
                         },
                     },
@@ -218,7 +218,7 @@ namespace Elvoro.AvaloniaUI.BetaReading.Views
                 Orientation = Orientation.Horizontal,
                 Spacing = 6,
                 VerticalAlignment = VerticalAlignment.Center,
-                [!Visual.IsVisibleProperty] = new Binding("ShowGroupPicker"),
+                [!Visual.IsVisibleProperty] = new Binding("HasResultsGroupChoice"),
                 Children =
                 {
                     new TextBlock { Text = "Group", Classes = { "chrome-meta" }, VerticalAlignment = VerticalAlignment.Center },
@@ -226,9 +226,9 @@ namespace Elvoro.AvaloniaUI.BetaReading.Views
                     {
                         Width = 240,
                         Mode = EntityPickerMode.Multiple,
-                        [!EntityPickerControl.HeaderProperty] = new Binding("GroupPickerHeader"),
-                        [!EntityPickerControl.ItemsSourceProperty] = new Binding("GroupPickerItems"),
-                        [!ToolTip.TipProperty] = new Binding("GroupPickerTooltip"),
+                        [!EntityPickerControl.HeaderProperty] = new Binding("ResultsGroupPickerSummary"),
+                        [!EntityPickerControl.ItemsSourceProperty] = new Binding("ResultsGroupChoices"),
+                        [!ToolTip.TipProperty] = new Binding("ResultsGroupPickerTooltip"),
                         VerticalAlignment = VerticalAlignment.Center,
                     },
                 },
@@ -238,8 +238,8 @@ namespace Elvoro.AvaloniaUI.BetaReading.Views
             {
                 Width = 240,
                 Classes = { "filter-control" },
-                [!ItemsControl.ItemsSourceProperty] = new Binding("TimelineChoices"),
-                [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedTimelineChoice") { Mode = BindingMode.TwoWay },
+                [!ItemsControl.ItemsSourceProperty] = new Binding("TimelineFilterChoices"),
+                [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedTimelineFilter") { Mode = BindingMode.TwoWay },
                 [ToolTip.TipProperty] = "The timeline these responses were answered for.",
                 ItemTemplate = new FuncDataTemplate<BetaFeedbackTimelineChoice>((_, _) => BuildTimelineChoiceItem()),
             };
@@ -250,7 +250,7 @@ namespace Elvoro.AvaloniaUI.BetaReading.Views
             {
                 Setters =
                 {
-                    new Setter(InputElement.IsEnabledProperty, new Binding("IsSelectable")),
+                    new Setter(InputElement.IsEnabledProperty, new Binding("IsEnabled")),
                 },
             });
 
@@ -261,7 +261,7 @@ namespace Elvoro.AvaloniaUI.BetaReading.Views
                 Spacing = 6,
                 VerticalAlignment = VerticalAlignment.Center,
                 HorizontalAlignment = HorizontalAlignment.Left,
-                [!Visual.IsVisibleProperty] = new Binding("ShowTimelineFilter"),
+                [!Visual.IsVisibleProperty] = new Binding("HasTimelineFilter"),
                 Children =
                 {
                     new TextBlock { Text = "Timeline", Classes = { "chrome-meta" }, VerticalAlignment = VerticalAlignment.Center },
@@ -275,14 +275,14 @@ namespace Elvoro.AvaloniaUI.BetaReading.Views
                 Orientation = Orientation.Horizontal,
                 Spacing = 6,
                 VerticalAlignment = VerticalAlignment.Center,
-                [!Visual.IsVisibleProperty] = new Binding("ShowLayerFilter"),
-                [!InputElement.IsEnabledProperty] = new Binding("IsLayerFilterEnabled"),
+                [!Visual.IsVisibleProperty] = new Binding("HasResultsLevels"),
+                [!InputElement.IsEnabledProperty] = new Binding("IsResultsLevelFilterEnabled"),
                 Children =
                 {
                     new TextBlock { Text = "Layer", Classes = { "chrome-meta" }, VerticalAlignment = VerticalAlignment.Center },
                     new ContentControl
                     {
-                        [!ContentControl.ContentProperty] = new Binding("LayerFilter"),
+                        [!ContentControl.ContentProperty] = new Binding("ResultsLevels"),
                         ContentTemplate = FindStaticResource("LevelSelector") as IDataTemplate,
                     },
                 },
@@ -295,10 +295,10 @@ namespace Elvoro.AvaloniaUI.BetaReading.Views
                 [Grid.ColumnProperty] = 4,
                 MinWidth = 170,
                 Mode = EntityPickerMode.Multiple,
-                [!EntityPickerControl.HeaderProperty] = new Binding("ReaderPickerHeader"),
+                [!EntityPickerControl.HeaderProperty] = new Binding("ReaderPickerSummary"),
                 VerticalAlignment = VerticalAlignment.Center,
-                [!Visual.IsVisibleProperty] = new Binding("ShowReaderPicker"),
-                [!EntityPickerControl.ItemsSourceProperty] = new Binding("ReaderPickerItems"),
+                [!Visual.IsVisibleProperty] = new Binding("HasReaderChoice"),
+                [!EntityPickerControl.ItemsSourceProperty] = new Binding("ResultsReaderChoices"),
                 [!ToolTip.TipProperty] = new Binding("ReaderPickerTooltip"),
             };
 
@@ -309,7 +309,7 @@ namespace Elvoro.AvaloniaUI.BetaReading.Views
                 Orientation = Orientation.Horizontal,
                 Spacing = 6,
                 VerticalAlignment = VerticalAlignment.Center,
-                [!Visual.IsVisibleProperty] = new Binding("ShowUnassignedWarning"),
+                [!Visual.IsVisibleProperty] = new Binding("IsViewingNoGroupFeedback"),
                 Children =
                 {
                     new PhosphorIcon
@@ -364,7 +364,7 @@ namespace Elvoro.AvaloniaUI.BetaReading.Views
         private ListBox BuildPageRail()
         {
             // AlwaysSelected keeps one page selected whenever Pages is not empty. With the two-way
-            // binding, this pushes a page back into SelectedPage, so the page host normally has
+            // binding, this pushes a page back into ActivePage, so the page host normally has
             // content to show.
             return new ListBox
             {
@@ -373,7 +373,7 @@ namespace Elvoro.AvaloniaUI.BetaReading.Views
                 [Grid.ColumnProperty] = 0,
                 Classes = { "section-rail", "results-page-rail" },
                 [!ItemsControl.ItemsSourceProperty] = new Binding("Pages"),
-                [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedPage") { Mode = BindingMode.TwoWay },
+                [!SelectingItemsControl.SelectedItemProperty] = new Binding("ActivePage") { Mode = BindingMode.TwoWay },
                 SelectionMode = SelectionMode.AlwaysSelected,
                 Padding = new Thickness(0, 8, 0, 8),
                 Background = Brushes.Transparent,
@@ -383,7 +383,7 @@ namespace Elvoro.AvaloniaUI.BetaReading.Views
         }
 
         /// <summary>
-        /// Shown only while HasResults is false; it shares the content cell with
+        /// Shown only while HasFeedbackInScope is false; it shares the content cell with
         /// PartResultsContent, which has the opposite binding.
         /// </summary>
         private StackPanel BuildNoResultsState()
@@ -392,7 +392,7 @@ namespace Elvoro.AvaloniaUI.BetaReading.Views
             {
                 [Grid.RowProperty] = 1,
                 [Grid.ColumnProperty] = 1,
-                [!Visual.IsVisibleProperty] = new Binding("!HasResults"),
+                [!Visual.IsVisibleProperty] = new Binding("!HasFeedbackInScope"),
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center,
                 Spacing = 10,
@@ -411,7 +411,7 @@ namespace Elvoro.AvaloniaUI.BetaReading.Views
                         Classes = { "chrome-meta" },
                         TextWrapping = TextWrapping.Wrap,
                         TextAlignment = TextAlignment.Center,
-                        [!TextBlock.TextProperty] = new Binding("ResultsStatusText"),
+                        [!TextBlock.TextProperty] = new Binding("ResultsScopeDiagnostic"),
                     },
                     new TextBlock
                     {
@@ -426,12 +426,12 @@ namespace Elvoro.AvaloniaUI.BetaReading.Views
 
         private Grid BuildResultsContent()
         {
-            // The no-readers panel and the page host bind to HasNoReadersSelected and
-            // HasReadersSelected. Both sit in one grid cell, so the two flags are expected to be
+            // The no-readers panel and the page host bind to AreAllReadersHidden and its
+            // negation. Both sit in one grid cell, so the two flags are expected to be
             // opposites; if both were true, the message and the page would overlap.
             var noReadersState = new StackPanel
             {
-                [!Visual.IsVisibleProperty] = new Binding("HasNoReadersSelected"),
+                [!Visual.IsVisibleProperty] = new Binding("AreAllReadersHidden"),
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center,
                 Spacing = 6,
@@ -446,7 +446,7 @@ namespace Elvoro.AvaloniaUI.BetaReading.Views
                     },
                     new TextBlock
                     {
-                        [!TextBlock.TextProperty] = new Binding("ResultsStatusText"),
+                        [!TextBlock.TextProperty] = new Binding("ResultsScopeDiagnostic"),
                         Classes = { "chrome-meta" },
                         TextWrapping = TextWrapping.Wrap,
                         TextAlignment = TextAlignment.Center,
@@ -462,12 +462,12 @@ namespace Elvoro.AvaloniaUI.BetaReading.Views
                 },
             };
 
-            // The host picks a template by the runtime type of SelectedPage. A page ViewModel type
+            // The host picks a template by the runtime type of ActivePage. A page ViewModel type
             // with no matching entry below gets no template of its own here.
             var pageHost = new ContentControl
             {
-                [!ContentControl.ContentProperty] = new Binding("SelectedPage"),
-                [!Visual.IsVisibleProperty] = new Binding("HasReadersSelected"),
+                [!ContentControl.ContentProperty] = new Binding("ActivePage"),
+                [!Visual.IsVisibleProperty] = new Binding("!AreAllReadersHidden"),
             };
             pageHost.DataTemplates.Add(new FuncDataTemplate<BetaRetentionReadingVm>((_, _) => BuildRetentionReadingPage()));
             pageHost.DataTemplates.Add(new FuncDataTemplate<BetaMetricsPageVm>((_, _) => BuildMetricsPage()));
@@ -476,14 +476,14 @@ namespace Elvoro.AvaloniaUI.BetaReading.Views
 
             var snapshotPeek = new ContentControl
             {
-                [!Visual.IsVisibleProperty] = new Binding("IsPeekingSnapshot"),
+                [!Visual.IsVisibleProperty] = new Binding("SnapshotPeekIsOpen"),
                 [!ContentControl.ContentProperty] = new Binding("SnapshotPeek"),
                 ContentTemplate = new FuncDataTemplate<BetaSnapshotPeekVm>((_, _) => BuildSnapshotPeek()),
             };
 
-            // Three layers share the cell at row 1, column 1. This grid shows only when HasResults
+            // Three layers share the cell at row 1, column 1. This grid shows only when HasFeedbackInScope
             // is true, and the no-results panel only when it is false, so exactly one of them is
-            // visible. Inside, the page area is shown when IsPeekingSnapshot is false and the
+            // visible. Inside, the page area is shown when SnapshotPeekIsOpen is false and the
             // snapshot preview when it is true, so the preview replaces the pages rather than
             // overlaying them.
             return new Grid
@@ -491,7 +491,7 @@ namespace Elvoro.AvaloniaUI.BetaReading.Views
                 Name = "PartResultsContent",
                 [Grid.RowProperty] = 1,
                 [Grid.ColumnProperty] = 1,
-                [!Visual.IsVisibleProperty] = new Binding("HasResults"),
+                [!Visual.IsVisibleProperty] = new Binding("HasFeedbackInScope"),
                 Children =
                 {
                     new Grid
@@ -499,7 +499,7 @@ namespace Elvoro.AvaloniaUI.BetaReading.Views
                         // This margin sits on the inner page grid only, so the snapshot preview, a
                         // sibling of that grid, fills the cell edge to edge.
                         Margin = new Thickness(14, 10, 14, 14),
-                        [!Visual.IsVisibleProperty] = new Binding("!IsPeekingSnapshot"),
+                        [!Visual.IsVisibleProperty] = new Binding("!SnapshotPeekIsOpen"),
                         Children =
                         {
                             noReadersState,

@@ -2,10 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using Microsoft.Data.Sqlite;
 using Elvoro.AvaloniaUI.Shell.Files;
-using Elvoro.AppDomain.Analytics;
-using Elvoro.AppDomain.Analytics.Hunter;
-using Elvoro.AppDomain.Application;
-using Elvoro.AppDomain.Persistence;
 using Elvoro.AppDomain.Project;
 using Xunit;
 

@@ -102,6 +102,24 @@ public partial class DetailsView
         return styles;
     }
 
+    /// <summary>
+    /// The panel's own spacing resources, which its builders follow by key (insets, gaps, the
+    /// meter width, the row anchor's size and the excerpt line cap) and its card list panel.
+    /// </summary>
+    private static void AddCoverageResources(ResourceDictionary resources)
+    {
+        resources["CoveragePageInset"] = new Thickness(0);
+        resources["CoverageTabContentInset"] = new Thickness(0, 12, 12, 16);
+        resources["CoverageMeterWidth"] = 240d;
+        resources["CoverageGroupHeaderGap"] = 6d;
+        resources["CoverageRowActionGap"] = 8d;
+        resources["CoverageAnchorSize"] = 28d;
+        resources["CoverageAnchorRadius"] = new CornerRadius(14);
+        resources["CoverageExcerptMaxLines"] = 3;
+        resources["CoverageRowTextInset"] = new Thickness(0, 0, 0, 4);
+        resources["CoverageCardStackPanel"] = new FuncTemplate<Panel?>(() => new StackPanel { Spacing = 10 });
+    }
+
     private partial class XamlClosure_3
     {
         /// <summary>

@@ -27,6 +27,7 @@ public partial class DetailsView : UserControl
         var nameScope = new NameScope();
 
         Styles.Add(CreateCoverageStyles());
+        AddCoverageResources((ResourceDictionary)Resources);
         ((ResourceDictionary)Resources).AddDeferred("SceneAnnotationRowTemplate", _ => CreateSceneAnnotationRowTemplate());
 
         var pageGrid = new Grid

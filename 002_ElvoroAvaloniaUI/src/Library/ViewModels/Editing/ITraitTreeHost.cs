@@ -1,4 +1,5 @@
 using Elvoro.AppDomain.Library.Tags.TagItems;
+using Elvoro.AvaloniaUI.Library.ViewModels.Editing.Trait;
 using Elvoro.AvaloniaUI.Shared.Reordering;
 
 namespace Elvoro.AvaloniaUI.Library.ViewModels.Editing;
@@ -22,4 +23,10 @@ public interface ITraitTreeHost : IReorderTarget
     void RemoveTraitItems(IReadOnlyList<Guid> itemIds);
     /// <summary>Renames a trait folder; undoable, idempotent on the same name.</summary>
     void RenameFolder(Guid folderId, string newName);
+    /// <summary>The tree's top-level items (trait folders and trait editors), bound by the traits section.</summary>
+    IReadOnlyList<object> TraitTreeItems { get; }
+    /// <summary>The selected tree item (a trait or a folder).</summary>
+    object? SelectedTraitItem { get; set; }
+    /// <summary>The selected trait; null when a folder or nothing is selected.</summary>
+    TraitEditorViewModel? SelectedTrait { get; }
 }

@@ -63,7 +63,7 @@ public partial class BeatTagChipVm : ObservableObject, IPickerEntity, ISceneTagR
     }
 
     public TagId Id => _tag.Id;
-    Guid ISceneTagReadPresentation.TagId => Id.Value;
+    public Guid TagId => Id.Value;
     public string Name => _tag.Name;
     public string TypeName => _tag.Type.Name;
     public string ColorHex => _tag.Color.BodyColor;

@@ -84,6 +84,13 @@ public partial class DraftCommentRowVm : ObservableObject
     /// </summary>
     public string CreatedAtText => CreatedAt.ToLocalTime().ToString("MMM d · HH:mm");
 
+    /// <summary>
+    /// The prose the comment is anchored to, clipped for the row's jump button; the host sets it
+    /// whenever it reconciles the rows.
+    /// </summary>
+    [ObservableProperty]
+    private string _anchorPreview = string.Empty;
+
     [RelayCommand]
     private void Locate() => _locate(CommentId);
 

@@ -75,7 +75,7 @@ public MarkerId MarkerId => _markerId;
     /// <summary>
     /// The interface reads the same IconAsset that drives HasIconAsset.
     /// </summary>
-    ImageAsset? ISceneMarkerReadPresentation.IconImage => IconAsset;
+    public ImageAsset? IconImage => IconAsset;
 
     public void SyncFromDomain()
     {

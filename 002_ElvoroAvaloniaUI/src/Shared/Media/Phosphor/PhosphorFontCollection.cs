@@ -20,8 +20,10 @@ public sealed class PhosphorFontCollection : FontCollectionBase
     public PhosphorFontCollection()
     {
         // Every enum weight must have a font; adding a weight without bundling its font makes
-        // construction fail.
-        foreach (Elvoro.Rendering.Media.Phosphor.PhosphorWeight weight in Enum.GetValues<Elvoro.Rendering.Media.Phosphor.PhosphorWeight>())
+        // construction fail. Weights that draw with another weight's font (Duotone with Regular's)
+        // share its family, which is registered once.
+        foreach (Elvoro.Rendering.Media.Phosphor.PhosphorWeight weight in Enum.GetValues<Elvoro.Rendering.Media.Phosphor.PhosphorWeight>()
+                     .DistinctBy(Elvoro.Rendering.Media.Phosphor.PhosphorGlyphs.FontFamilyName))
         {
             using Stream stream = Elvoro.Rendering.Media.Phosphor.PhosphorGlyphs.OpenFont(weight);
             // Fails loudly at registration instead of letting missing weights render as blank

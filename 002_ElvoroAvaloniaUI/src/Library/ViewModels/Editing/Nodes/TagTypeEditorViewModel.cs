@@ -221,6 +221,8 @@ public partial class TagTypeEditorViewModel : DockedEditorViewModelBase, ICommit
 
     IReadOnlyList<TraitKey> ITraitTreeHost.AvailableTraitKeys => AvailableTraitKeys;
 
+    IReadOnlyList<object> ITraitTreeHost.TraitTreeItems => DefaultFolderNodes;
+
     /// <summary>
     /// This is built again from the trait root and the allowed keys on every read.
     /// </summary>

@@ -142,11 +142,11 @@ public partial class BeatEditorViewModel : EditorViewModelBase, ICommittable, IR
 
     public TextEditorViewModel DescriptionEditor { get; }
 
-    string ISceneBeatReadPresentation.DescriptionText => DescriptionEditor.DisplayText;
+    public string DescriptionText => DescriptionEditor.DisplayText;
 
-    IReadOnlyList<FormatRun> ISceneBeatReadPresentation.DescriptionRuns => DescriptionEditor.DisplayRuns;
+    public IReadOnlyList<FormatRun> DescriptionRuns => DescriptionEditor.DisplayRuns;
 
-    IReadOnlyList<AnnotationHoverSpan> ISceneBeatReadPresentation.DescriptionAnnotations =>
+    public IReadOnlyList<AnnotationHoverSpan> DescriptionAnnotations =>
         DescriptionEditor.Annotations
             .Select(a => new AnnotationHoverSpan(a.Start, a.Length, a.TagId?.Value, a.NoteId?.Value))
             .ToArray();
@@ -155,15 +155,15 @@ public partial class BeatEditorViewModel : EditorViewModelBase, ICommittable, IR
     /// Tags are grouped by type name, case-insensitively, and the group header is shown in upper
     /// case. For example, "place" and "Place" form one group headed "PLACE".
     /// </summary>
-    IEnumerable<ISceneTagGroupReadPresentation> ISceneBeatReadPresentation.TagGroups =>
+    public IEnumerable<ISceneTagGroupReadPresentation> TagGroups =>
         BeatTags.GroupBy(chip => chip.TypeName, StringComparer.OrdinalIgnoreCase)
             .Select(group => new SceneTagGroupReadPresentation(
                 group.Key.ToUpperInvariant(),
                 group.Cast<ISceneTagReadPresentation>().ToList()));
 
-    bool ISceneBeatReadPresentation.HasRelations => RelationShifts.Count > 0;
+    public bool HasRelations => RelationShifts.Count > 0;
 
-    IEnumerable<ISceneRelationReadPresentation> ISceneBeatReadPresentation.Relations => RelationShifts;
+    public IEnumerable<ISceneRelationReadPresentation> Relations => RelationShifts;
 
     /// <summary>Registry tags whose names the description text mentions, not yet attached — the read-side add-back menu.</summary>
     public ObservableCollection<BeatTagSuggestionChipVm> SuggestedTagChips { get; } = new();

@@ -639,13 +639,29 @@ public partial class DraftPaneViewModel : TextEditorViewModel, IAmbientRendererS
 				EditCommentBody,
 				SetCommentResolved,
 				RemoveComment,
-				RequestScrollToComment),
+				RequestScrollToComment) { AnchorPreview = AnchorPreviewOf(comment) },
 			(comment, row) =>
 			{
 				row.SyncFromDomain(comment.Body, comment.CreatedAt, comment.Resolved);
+				row.AnchorPreview = AnchorPreviewOf(comment);
 				return row;
 			});
 	}
+
+	/// <summary>
+	/// The draft text under the comment's anchor on one line, clipped to
+	/// <see cref="AnchorPreviewLength"/> characters; an anchor past the text end reads empty.
+	/// </summary>
+	private string AnchorPreviewOf(DraftComment comment)
+	{
+		string text = _owner.Draft.Text ?? string.Empty;
+		int start = Math.Min(comment.Start, text.Length);
+		int length = Math.Min(comment.Length, text.Length - start);
+		string anchored = text.Substring(start, length).ReplaceLineEndings(" ").Trim();
+		return anchored.Length <= AnchorPreviewLength ? anchored : anchored[..AnchorPreviewLength].TrimEnd() + "…";
+	}
+
+	private const int AnchorPreviewLength = 60;
 
 	/// <summary>
 	/// An explicit registrar wins over the latest document registration. With neither available

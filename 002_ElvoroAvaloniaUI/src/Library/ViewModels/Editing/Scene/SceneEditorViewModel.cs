@@ -602,23 +602,25 @@ public partial class SceneEditorViewModel : EditorHistoryViewModelBase, ICommitt
 
     public ScenePotentialsViewModel PotentialList { get; }
 
+    // The read view binds these by name (the change notifications above raise them), so the
+    // ones without a public namesake are public.
     string ISceneReadPresentation.Title => Title;
-    bool ISceneReadPresentation.HasOverviewMetadata => true;
-    string ISceneReadPresentation.SummaryText => SummaryEditor.DisplayText;
-    string ISceneReadPresentation.NotesText => NotesEditor.EditorText;
-    TagId ISceneReadPresentation.PovTagId => SelectedPov?.Id ?? TagId.None;
+    public bool HasOverviewMetadata => true;
+    public string SummaryText => SummaryEditor.DisplayText;
+    public string NotesText => NotesEditor.EditorText;
+    public TagId PovTagId => SelectedPov?.Id ?? TagId.None;
     string ISceneReadPresentation.PovColorHex => PovColorHex;
     ImageAsset? ISceneReadPresentation.PovIconImage => PovIconImage;
     string? ISceneReadPresentation.PovIconGlyph => PovIconGlyph;
     PhosphorWeight ISceneReadPresentation.PovIconWeight => PovIconWeight;
-    IEnumerable<ISceneMetricReadPresentation> ISceneReadPresentation.Metrics => MetricRows;
-    bool ISceneReadPresentation.HasAssignedMarkers => MarkerRows.Count > 0;
-    IEnumerable<ISceneMarkerReadPresentation> ISceneReadPresentation.Markers => MarkerRows;
-    bool ISceneReadPresentation.HasAttachedNotes => AttachedNoteRows.Count > 0;
-    IEnumerable<ISceneAttachedNoteReadPresentation> ISceneReadPresentation.AttachedNotes => AttachedNoteRows;
-    string ISceneReadPresentation.ManuscriptText => Draft.DisplayText;
-    IReadOnlyList<FormatRun> ISceneReadPresentation.ManuscriptRuns => Draft.DisplayRuns;
-    IReadOnlyList<AnnotationHoverSpan> ISceneReadPresentation.ManuscriptAnnotations =>
+    public IEnumerable<ISceneMetricReadPresentation> Metrics => MetricRows;
+    public bool HasAssignedMarkers => MarkerRows.Count > 0;
+    public IEnumerable<ISceneMarkerReadPresentation> Markers => MarkerRows;
+    public bool HasAttachedNotes => AttachedNoteRows.Count > 0;
+    public IEnumerable<ISceneAttachedNoteReadPresentation> AttachedNotes => AttachedNoteRows;
+    public string ManuscriptText => Draft.DisplayText;
+    public IReadOnlyList<FormatRun> ManuscriptRuns => Draft.DisplayRuns;
+    public IReadOnlyList<AnnotationHoverSpan> ManuscriptAnnotations =>
         Draft.Annotations
             .Select(annotation => new AnnotationHoverSpan(
                 annotation.Start,
@@ -626,11 +628,11 @@ public partial class SceneEditorViewModel : EditorHistoryViewModelBase, ICommitt
                 annotation.TagId?.Value,
                 annotation.NoteId?.Value))
             .ToArray();
-    Func<Guid?, Guid?, AnnotationHoverItem?> ISceneReadPresentation.ResolveAnnotationPreview =>
+    public Func<Guid?, Guid?, AnnotationHoverItem?> ResolveAnnotationPreview =>
         Draft.ResolveAnnotationHoverPreview;
     IEnumerable<ISceneBeatReadPresentation> ISceneReadPresentation.Beats => EventBeats;
-    bool ISceneReadPresentation.HasConsequences => ConsequencesSection.HasEntries;
-    IEnumerable<ISceneConsequenceReadPresentation> ISceneReadPresentation.Consequences => ConsequencesSection.Entries;
+    public bool HasConsequences => ConsequencesSection.HasEntries;
+    public IEnumerable<ISceneConsequenceReadPresentation> Consequences => ConsequencesSection.Entries;
 
     /// <summary>
     /// Commits every editable surface hosted by the scene editor — the header

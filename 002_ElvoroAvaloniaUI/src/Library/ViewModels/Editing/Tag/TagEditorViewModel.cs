@@ -307,6 +307,11 @@ public partial class TagEditorViewModel : EditorHistoryViewModelBase, ICommittab
             ? _tag.Type.IconWeight
             : _tag.IconWeight;
     public bool HasProfileImage => HasProfileArt;
+    /// <summary>
+    /// Whether the identity picture takes clicks to pick a profile or icon; false while the
+    /// library has no icon picker, since both pick commands then do nothing.
+    /// </summary>
+    public bool CanEdit => _library.IconPicker is not null;
 
     /// <summary>
     /// The gallery of images attached to this tag.
@@ -883,6 +888,7 @@ public partial class TagEditorViewModel : EditorHistoryViewModelBase, ICommittab
     }
 
     IReadOnlyList<TraitKey> ITraitTreeHost.AvailableTraitKeys => AvailableTraitKeys;
+    IReadOnlyList<object> ITraitTreeHost.TraitTreeItems => Traits;
     IReadOnlyList<TraitPickerEntry> ITraitTreeHost.AvailableTraitEntries
         => TraitPickerEntries.Build(_library.Manager.TraitRoot, AvailableTraitKeys);
 

@@ -63,7 +63,7 @@ var scroller = new ScrollViewer { MaxHeight = 320 };
 scroller.Bind(Visual.IsVisibleProperty, new Binding("HasSnapshots"));
 var list = new ItemsControl();
 scroller.Content = list;
-list.Bind(ItemsControl.ItemsSourceProperty, new Binding("Snapshots"));
+list.Bind(ItemsControl.ItemsSourceProperty, new Binding("SnapshotRows"));
 list.ItemTemplate = new FuncDataTemplate<DraftSnapshotRowVm>((_, _) => CreateSnapshotRow());
 root.Children.Add(scroller);
 
@@ -82,14 +82,14 @@ card.Child = content;
 
 var label = new TextBox();
 // The label is written back to the snapshot only when the box loses focus, not on every keystroke.
-label.Bind(TextBox.TextProperty, new Binding("Label") { Mode = BindingMode.TwoWay, UpdateSourceTrigger = UpdateSourceTrigger.LostFocus });
+label.Bind(TextBox.TextProperty, new Binding("Name") { Mode = BindingMode.TwoWay, UpdateSourceTrigger = UpdateSourceTrigger.LostFocus });
 // The null-forgiving cast throws if the BodyFontSize resource is missing or is not a double.
 label.FontSize = (double)this.FindResource("BodyFontSize")!;
 content.Children.Add(label);
 
 var details = new TextBlock();
 details.Classes.Add("meta");
-details.Bind(TextBlock.TextProperty, new Binding("Details"));
+details.Bind(TextBlock.TextProperty, new Binding("CreatedAtText"));
 content.Children.Add(details);
 
 var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };

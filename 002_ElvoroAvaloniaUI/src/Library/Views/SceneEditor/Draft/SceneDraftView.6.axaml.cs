@@ -57,14 +57,14 @@ public partial class SceneDraftView : UserControl
         title.Bind(TextBlock.TextProperty, new Binding("DetectedName"));
         // The heading shows the detected name; the tooltip keeps the raw source text visible so a
         // cleaned-up name can be checked against it.
-        title.Bind(ToolTip.TipProperty, new Binding("SourceText") { StringFormat = "As detected: {0}" });
+        title.Bind(ToolTip.TipProperty, new Binding("DetectedName") { StringFormat = "As detected: {0}" });
         content.Children.Add(title);
 
         var nameBox = new TextBox();
         nameBox.Classes.Add("filter-control");
         // Two-way so edits here become the name used on create, which is how detector artifacts
         // get corrected before the tag exists.
-        nameBox.Bind(TextBox.TextProperty, new Binding("TagName") { Mode = BindingMode.TwoWay });
+        nameBox.Bind(TextBox.TextProperty, new Binding("EditableName") { Mode = BindingMode.TwoWay });
         ToolTip.SetTip(nameBox, "Tag name: edit to correct a detector artifact before creating");
         content.Children.Add(nameBox);
 
@@ -75,7 +75,7 @@ public partial class SceneDraftView : UserControl
             ShowBulkSelectionActions = false,
             Placeholder = "Tag type…",
         };
-        typePicker.Bind(EntityPickerControl.ItemsSourceProperty, new Binding("TagTypes"));
+        typePicker.Bind(EntityPickerControl.ItemsSourceProperty, new Binding("TagTypeChoices"));
         // Two-way so the type chosen here is the one the create action reads; the picker allows a
         // single type only.
         typePicker.Bind(EntityPickerControl.SelectedItemProperty, new Binding("SelectedTagType") { Mode = BindingMode.TwoWay });
@@ -94,7 +94,7 @@ public partial class SceneDraftView : UserControl
         createButton.Classes.Add("compact-control");
         // Create stays disabled until the suggestion reports CanCreate, so the click handler is
         // only reached when that flag is true.
-        createButton.Bind(InputElement.IsEnabledProperty, new Binding("CanCreate"));
+        createButton.Bind(InputElement.IsEnabledProperty, new Binding("CanCreateTag"));
         // An empty binding puts the whole suggestion item in Tag, so the shared click handler can
         // tell which card was clicked.
         createButton.Bind(Control.TagProperty, new Binding());

@@ -69,6 +69,11 @@ public partial class SceneDraftView : UserControl
     {
         InitializeComponent();
         PartAnnotationInboxList.ItemTemplate = AnnotationSuggestionTemplate;
+        // Both snapshot flyouts (the chrome button and the overflow menu) show the snapshots panel
+        // built in code.
+        foreach (Button snapshotsButton in new[] { PartSnapshotsButton, PartSnapshotsOverflowButton })
+            if (snapshotsButton.Flyout is Flyout { Content: ContentControl snapshotsBody })
+                snapshotsBody.ContentTemplate = CreateSnapshotsTemplate();
 
         // The debouncer calls ClearReaderMarkFlash once the flash duration passes after the last
         // Poke. Revealing another mark restarts the window.
@@ -472,6 +477,10 @@ public partial class SceneDraftView : UserControl
 
         parent.Children.Remove(PartFormatStrip);
         parent.Children.Remove(PartDocChrome);
+        // Hosted elsewhere, the strip and the chrome keep binding to this view's pane rather than
+        // to whatever their new host holds.
+        PartFormatStrip.Bind(DataContextProperty, this.GetObservable(DataContextProperty));
+        PartDocChrome.Bind(DataContextProperty, this.GetObservable(DataContextProperty));
 
         return new DetachedToolbar(PartFormatStrip, PartDocChrome);
     }

@@ -70,34 +70,34 @@ public partial class SceneMetadataPanel : BoundViewControl<SceneEditorViewModel>
         this.PartStrip.Children.Add(this.PartAuthoredStrip);
 
         this.MarkerFlyoutButton = this.BuildAddButton("MarkerFlyoutButton", "Add marker", "Pin a marker to this scene", "IconMapPin");
-        this.MarkerFlyoutButton.Bind(Visual.IsVisibleProperty, BothTrue("HasMarkerCatalog", "HasAvailableMarkers"));
-        this.MarkerFlyoutButton.Flyout = BuildPickerFlyout("ADD MARKER", "Choose a marker…", "AvailableMarkers", "MarkerToAdd");
+        this.MarkerFlyoutButton.Bind(Visual.IsVisibleProperty, BothTrue("HasMarkers", "HasAvailableMarkers"));
+        this.MarkerFlyoutButton.Flyout = BuildPickerFlyout("ADD MARKER", "Choose a marker…", "AvailableMarkers", "PickedMarker");
         this.MarkerRow = this.BuildSectionRow(
             "MarkerRow",
             "MARKERS",
-            "Markers",
+            "MarkerRows",
             new FuncDataTemplate<SceneMarkerRowVm>((_, _) => this.BuildMarkerRowItem()),
             this.MarkerFlyoutButton);
         this.PartAuthoredStrip.Children.Add(this.MarkerRow);
 
         this.MetricFlyoutButton = this.BuildAddButton("MetricFlyoutButton", "Add metric", "Score a metric on this scene", "IconMetric");
-        this.MetricFlyoutButton.Bind(Visual.IsVisibleProperty, BothTrue("HasMetricCatalog", "HasAvailableMetrics"));
-        this.MetricFlyoutButton.Flyout = BuildPickerFlyout("ADD METRIC", "Choose a metric…", "AvailableMetrics", "MetricToAdd");
+        this.MetricFlyoutButton.Bind(Visual.IsVisibleProperty, BothTrue("HasMetrics", "HasAvailableMetricKeys"));
+        this.MetricFlyoutButton.Flyout = BuildPickerFlyout("ADD METRIC", "Choose a metric…", "AvailableMetricKeys", "PickedMetricKey");
         this.MetricRow = this.BuildSectionRow(
             "MetricRow",
             "METRICS",
-            "Metrics",
+            "MetricRows",
             new FuncDataTemplate<SceneMetricRowVm>((_, _) => this.BuildMetricChip()),
             this.MetricFlyoutButton);
         this.PartAuthoredStrip.Children.Add(this.MetricRow);
 
         this.NoteGhost = this.BuildAddButton("NoteGhost", "Add note", "Attach a background note to this scene", "IconBackgroundNote");
         this.NoteGhost.Click += this.OnOpenNotePicker;
-        this.NoteGhost.Bind(Visual.IsVisibleProperty, new Binding("CanAttachNote"));
+        this.NoteGhost.Bind(Visual.IsVisibleProperty, new Binding("HasNotes"));
         this.NoteRow = this.BuildSectionRow(
             "NoteRow",
             "NOTES",
-            "AttachedNotes",
+            "AttachedNoteRows",
             new FuncDataTemplate<AttachedNoteRowVm>((_, _) => this.BuildNoteRowItem()),
             this.NoteGhost);
         this.PartAuthoredStrip.Children.Add(this.NoteRow);
@@ -109,7 +109,7 @@ public partial class SceneMetadataPanel : BoundViewControl<SceneEditorViewModel>
             Placeholder = "No POV",
             PreserveOrder = true,
         };
-        this.PovPicker.Bind(EntityPickerControl.ItemsSourceProperty, new Binding("PovCandidates"));
+        this.PovPicker.Bind(EntityPickerControl.ItemsSourceProperty, new Binding("PovChoices"));
         this.PovPicker.Bind(EntityPickerControl.SelectedItemProperty, new Binding("SelectedPov") { Mode = BindingMode.TwoWay });
         root.Children.Add(this.PovPicker);
 
@@ -120,8 +120,8 @@ public partial class SceneMetadataPanel : BoundViewControl<SceneEditorViewModel>
             Placeholder = "+ Note",
             Header = "+ Note",
         };
-        this.NotePicker.Bind(EntityPickerControl.ItemsSourceProperty, new Binding("AvailableNotes"));
-        this.NotePicker.Bind(EntityPickerControl.SelectedItemProperty, new Binding("NoteToAttach") { Mode = BindingMode.TwoWay });
+        this.NotePicker.Bind(EntityPickerControl.ItemsSourceProperty, new Binding("AvailableNotesToAttach"));
+        this.NotePicker.Bind(EntityPickerControl.SelectedItemProperty, new Binding("SelectedNoteToAttach") { Mode = BindingMode.TwoWay });
         root.Children.Add(this.NotePicker);
 
         var namedControls = new Control[]
@@ -144,7 +144,7 @@ public partial class SceneMetadataPanel : BoundViewControl<SceneEditorViewModel>
     {
         var toggle = new ToggleButton();
         toggle.Classes.Add("chip-button");
-        toggle.Bind(ToggleButton.IsCheckedProperty, new Binding("IsOnScreen") { Mode = BindingMode.TwoWay });
+        toggle.Bind(ToggleButton.IsCheckedProperty, new Binding("OnScreen") { Mode = BindingMode.TwoWay });
         ToolTip.SetTip(toggle, "Whether this scene happens on the page or off-screen in the story world");
 
         var content = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 5 };
@@ -154,17 +154,17 @@ public partial class SceneMetadataPanel : BoundViewControl<SceneEditorViewModel>
         onScreenGlyph.VerticalAlignment = VerticalAlignment.Center;
         // This glyph and the next are bound to IsOnScreen and its negation, so exactly one of them
         // shows.
-        onScreenGlyph.Bind(Visual.IsVisibleProperty, new Binding("IsOnScreen"));
+        onScreenGlyph.Bind(Visual.IsVisibleProperty, new Binding("OnScreen"));
         content.Children.Add(onScreenGlyph);
 
         var offScreenGlyph = this.BuildIcon("IconOffScreen");
         offScreenGlyph.Classes.Add("state-glyph");
         offScreenGlyph.VerticalAlignment = VerticalAlignment.Center;
-        offScreenGlyph.Bind(Visual.IsVisibleProperty, new Binding("!IsOnScreen"));
+        offScreenGlyph.Bind(Visual.IsVisibleProperty, new Binding("!OnScreen"));
         content.Children.Add(offScreenGlyph);
 
         var label = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
-        label.Bind(TextBlock.TextProperty, new Binding("OnScreenLabel"));
+        label.Bind(TextBlock.TextProperty, new Binding("OnScreenText"));
         label.Classes.Add("header-card");
         content.Children.Add(label);
 
@@ -177,7 +177,7 @@ public partial class SceneMetadataPanel : BoundViewControl<SceneEditorViewModel>
         var cluster = new StackPanel { Orientation = Orientation.Horizontal };
         // POV is only offered for on-screen scenes, so the whole cluster hides when the scene is
         // off-screen.
-        cluster.Bind(Visual.IsVisibleProperty, new Binding("IsOnScreen"));
+        cluster.Bind(Visual.IsVisibleProperty, new Binding("OnScreen"));
 
         this.PovChip = new Button { Name = "PovChip" };
         this.PovChip.Classes.Add("chip-button");

@@ -65,4 +65,7 @@ public sealed record SceneFeedbackMarkRow(
 
     /// <summary>The brush for this row's disposition.</summary>
     public Avalonia.Media.IBrush DispositionBrush => BetaFeedbackDispositionDisplay.Brush(Disposition);
+
+    /// <summary>Whether a disposition note is set; public so the feedback panel's bindings reach it.</summary>
+    public bool HasDispositionNote => DispositionNote.Length > 0;
 }

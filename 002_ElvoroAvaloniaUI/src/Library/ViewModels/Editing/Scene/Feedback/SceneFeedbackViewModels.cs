@@ -32,4 +32,7 @@ public sealed record SceneFeedbackCommentRow(
     public bool HasDisposition => Disposition != BetaFeedbackDisposition.None;
     public string DispositionLabel => BetaFeedbackDispositionDisplay.Label(Disposition);
     public IBrush DispositionBrush => BetaFeedbackDispositionDisplay.Brush(Disposition);
+
+    /// <summary>Whether a disposition note is set; public so the feedback panel's bindings reach it.</summary>
+    public bool HasDispositionNote => DispositionNote.Length > 0;
 }

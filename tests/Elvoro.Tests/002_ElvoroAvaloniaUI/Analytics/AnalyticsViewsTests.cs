@@ -1,0 +1,208 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Logging;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Elvoro.AvaloniaUI;
+using Elvoro.AvaloniaUI.Analytics.ViewModels;
+using Elvoro.AvaloniaUI.Analytics.ViewModels.Draft;
+using Elvoro.AvaloniaUI.Analytics.Views;
+using Elvoro.AvaloniaUI.Analytics.Views.Arcs;
+using Elvoro.AvaloniaUI.Analytics.Views.Coverage;
+using Elvoro.AvaloniaUI.Analytics.Views.Draft;
+using Elvoro.AvaloniaUI.Analytics.Views.Goals;
+using Elvoro.AvaloniaUI.Analytics.Views.Graphs;
+using Elvoro.AvaloniaUI.Analytics.Views.Outcomes;
+using Elvoro.AvaloniaUI.Analytics.Views.Stats;
+using Elvoro.AvaloniaUI.Analytics.Views.Tags;
+using Elvoro.AvaloniaUI.Analytics.Views.Threads;
+using Elvoro.AvaloniaUI.Analytics.Views.Timelines;
+using Elvoro.AvaloniaUI.Composition;
+using Elvoro.AvaloniaUI.Diagnostics;
+using Elvoro.AvaloniaUI.Shared.Media.Phosphor;
+using Elvoro.AvaloniaUI.Shell;
+using Elvoro.Core.Ids;
+using Elvoro.VisualCore.Analytics;
+using Elvoro.VisualCore.Analytics.Threads;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+
+namespace Elvoro.Tests.Analytics;
+
+/// <summary>
+/// The Analysis and Goals sections as the program builds them: the real services, the main
+/// window's view model and its Analytics view model, shown in a headless window.
+/// </summary>
+[Collection(AnalyticsHeadless.Name)]
+public sealed class AnalyticsViewsTests
+{
+    [Fact]
+    public Task EverySectionShowsItsPaneBoundToItsViewModel() => AnalyticsHeadless.Run(async () =>
+    {
+        var sink = new BindingWarnings();
+        Logger.Sink = sink;
+        var analytics = NewAnalytics();
+        var window = Show(new AnalyticsView { DataContext = analytics });
+        analytics.OnActivated();
+
+        // Section and sub-tab indices as AnalyticsViewModel.VisiblePanes maps them.
+        var shown = new (int Section, Action SelectTab, Func<Control?> Pane, object PaneVm)[]
+        {
+            (0, () => { }, () => Find<ForceGraphPane>(window), analytics.GraphPane),
+            (1, () => analytics.ActiveArcsTabIndex = 0, () => Find<MetricCurvePane>(window), analytics.MetricPane),
+            (1, () => analytics.ActiveArcsTabIndex = 1, () => Find<FortuneArcPane>(window), analytics.FortunePane),
+            (1, () => analytics.ActiveArcsTabIndex = 2, () => Find<RelationshipPane>(window), analytics.RelationshipPane),
+            (1, () => analytics.ActiveArcsTabIndex = 3, () => Find<ThreadLaneChartPane>(window), analytics.ThreadTimelinePane),
+            (2, () => analytics.ActivePresenceTabIndex = 0, () => Find<TagPresenceHeatmapPane>(window), analytics.HeatmapPane),
+            (2, () => analytics.ActivePresenceTabIndex = 1, () => Find<TagFrequencyBarsPane>(window), analytics.FrequencyBarsPane),
+            (3, () => analytics.ActiveTimelinesTabIndex = 0, () => Find<TimelineTreePane>(window), analytics.TimelinePane),
+            (3, () => { analytics.ActiveTimelinesTabIndex = 1; analytics.ActiveOutcomesTabIndex = 0; }, () => Find<EndingFortuneMatrixPane>(window), analytics.OutcomesPane),
+            (3, () => { analytics.ActiveTimelinesTabIndex = 1; analytics.ActiveOutcomesTabIndex = 2; }, () => Find<ConsequenceChainPane>(window), analytics.ConsequenceChainPane),
+            (3, () => analytics.ActiveTimelinesTabIndex = 2, () => Find<NonlinearOrderPane>(window), analytics.NonlinearOrderPane),
+            (4, () => { }, () => Find<DetailsView>(window), analytics.CoveragePane),
+            (5, () => analytics.ActiveManuscriptTabIndex = 0, () => Find<DraftChartPane>(window), analytics.DraftPane),
+            (5, () => analytics.ActiveManuscriptTabIndex = 1, () => Find<ManuscriptStatsView>(window), analytics.DraftPane),
+            (5, () => analytics.ActiveManuscriptTabIndex = 2, () => Find<TagPassagesView>(window), analytics.TagPassagesPane),
+        };
+        foreach (var (section, selectTab, pane, paneVm) in shown)
+        {
+            analytics.ActiveSectionIndex = section;
+            selectTab();
+            await Settle(window);
+            var control = pane();
+            Assert.NotNull(control);
+            Assert.Same(paneVm, control!.DataContext);
+        }
+
+        window.Close();
+        // Every path the markup binds on a pane resolves on its view model.
+        Assert.Empty(sink.MissingMembers.Where(line => line.Contains("Elvoro.AvaloniaUI.Analytics.ViewModels")
+            && (line.Contains("ViewModel'") || line.Contains("Vm'"))));
+    });
+
+    [Fact]
+    public Task ThreadReaderGraphDrawsEachSceneAndEachPassage() => AnalyticsHeadless.Run(async () =>
+    {
+        var analytics = NewAnalytics();
+        var window = Show(new AnalyticsView { DataContext = analytics });
+        analytics.ActiveSectionIndex = 5;
+        analytics.ActiveManuscriptTabIndex = 2;
+        var passages = analytics.TagPassagesPane;
+        Guid opening = Guid.NewGuid(), finale = Guid.NewGuid();
+        passages.SceneGroups =
+        [
+            new TagPassageSceneGroupVm(0, "Opening", [Row(opening, "Opening", 0, AnalyticsSourceKind.PlanBeat), Row(opening, "Opening", 0, AnalyticsSourceKind.DraftAnnotation)], _ => { }, new SceneId(opening)),
+            new TagPassageSceneGroupVm(1, "Finale", [Row(finale, "Finale", 1, AnalyticsSourceKind.PlanShift)], _ => { }, new SceneId(finale)),
+        ];
+        passages.SelectedViewModeTabIndex = 1;
+        await Settle(window);
+
+        var graph = Find<TagPassageGraphPane>(window);
+        Assert.NotNull(graph);
+        Assert.True(graph!.IsEffectivelyVisible);
+        Assert.Same(passages, graph.DataContext);
+        // Two scene nodes and three passage offshoots are hit-testable in world space.
+        var nodes = (System.Collections.ICollection)typeof(TagPassageGraphPane)
+            .GetField("_nodeHits", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+            .GetValue(graph)!;
+        Assert.Equal(5, nodes.Count);
+        window.Close();
+    });
+
+    [Fact]
+    public Task GoalsIncreaseButtonSetsTheDailyWordGoal() => AnalyticsHeadless.Run(async () =>
+    {
+        var analytics = NewAnalytics();
+        var window = Show(new GoalsSectionView { DataContext = analytics });
+        // As the main window does when the Goals section is shown.
+        typeof(AnalyticsViewModel).GetMethod("OnGoalsActivated", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+            .Invoke(analytics, null);
+        analytics.ActiveGoalsTabIndex = 2;
+        await Settle(window);
+        var goals = Find<GoalsView>(window);
+        Assert.Same(analytics.GoalsPane, goals!.DataContext);
+        var increase = goals.GetVisualDescendants().OfType<Button>()
+            .First(button => Avalonia.Automation.AutomationProperties.GetName(button) == "Increase goal");
+        var before = analytics.GoalsPane.DailyGoalTarget;
+
+        increase.Command!.Execute(increase.CommandParameter);
+        // The goal change comes back as a mutation, reconciled after the 300 ms recompute debounce.
+        await Settle(window, rounds: 40);
+
+        Assert.True(analytics.GoalsPane.HasGoal);
+        Assert.True(analytics.GoalsPane.DailyGoalTarget > before);
+        window.Close();
+    });
+
+    private static AnalyticsViewModel NewAnalytics()
+    {
+        var services = AppServices.BuildAppProvider();
+        return services.GetRequiredService<MainWindowViewModel>().Analytics!;
+    }
+
+    private static Window Show(Control content)
+    {
+        var window = new Window { Width = 1400, Height = 900, Content = content };
+        window.Show();
+        return window;
+    }
+
+    private static T? Find<T>(Window window) where T : Control =>
+        window.GetVisualDescendants().OfType<T>().FirstOrDefault(control => control.IsEffectivelyVisible);
+
+    private static async Task Settle(Window window, int rounds = 6)
+    {
+        for (var i = 0; i < rounds; i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(20);
+        }
+        window.CaptureRenderedFrame();
+    }
+
+    private static TagPassageRowVm Row(Guid sceneId, string title, int index, AnalyticsSourceKind source) =>
+        new(new TagPassage(sceneId, title, index, "The key glints.", 0, 3, AnalyticsThreadRole.Plant, null,
+            source == AnalyticsSourceKind.DraftAnnotation ? AnalyticsInputLayer.Draft : AnalyticsInputLayer.Plan,
+            source, Guid.NewGuid(), source == AnalyticsSourceKind.PlanShift ? -2 : null), null, _ => { });
+
+    private sealed class BindingWarnings : ILogSink
+    {
+        public List<string> MissingMembers { get; } = [];
+
+        public bool IsEnabled(LogEventLevel level, string area) => level >= LogEventLevel.Warning && area == LogArea.Binding;
+
+        public void Log(LogEventLevel level, string area, object? source, string messageTemplate) =>
+            Log(level, area, source, messageTemplate, []);
+
+        public void Log(LogEventLevel level, string area, object? source, string messageTemplate, params object?[] propertyValues)
+        {
+            var text = string.Join(" | ", propertyValues.Select(value => value?.ToString()));
+            if (text.Contains("Could not find a matching property accessor"))
+                lock (MissingMembers) MissingMembers.Add(text);
+        }
+    }
+}
+
+/// <summary>One headless Avalonia session running the program's own App, fonts as Program registers them.</summary>
+[CollectionDefinition(Name, DisableParallelization = true)]
+public sealed class AnalyticsHeadless
+{
+    public const string Name = "Analytics headless";
+
+    private static readonly Lazy<HeadlessUnitTestSession> Session = new(() => HeadlessUnitTestSession.StartNew(typeof(AnalyticsHeadless)));
+
+    public static AppBuilder BuildAvaloniaApp()
+    {
+        if (!AppLogging.IsInitialized)
+            AppLogging.Initialize();
+        return AppBuilder.Configure<App>()
+            .UseSkia()
+            .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false })
+            .ConfigureFonts(static fontManager => fontManager.AddFontCollection(new PhosphorFontCollection()))
+            .WithInterFont();
+    }
+
+    public static Task Run(Func<Task> body) =>
+        Session.Value.Dispatch(async () => { await body(); return true; }, CancellationToken.None);
+}
