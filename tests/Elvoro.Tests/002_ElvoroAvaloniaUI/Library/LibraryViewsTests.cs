@@ -1,0 +1,214 @@
+using System.Reflection;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Logging;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Elvoro.AppDomain.Project;
+using Elvoro.AppDomain.Settings;
+using Elvoro.AvaloniaUI.Composition;
+using Elvoro.AvaloniaUI.Library.ViewModels;
+using Elvoro.AvaloniaUI.Library.ViewModels.Editing.Background;
+using Elvoro.AvaloniaUI.Library.ViewModels.Editing.Nodes;
+using Elvoro.AvaloniaUI.Library.ViewModels.Editing.Scene;
+using Elvoro.AvaloniaUI.Library.ViewModels.Editing.Tag;
+using Elvoro.AvaloniaUI.Library.ViewModels.Editing.Trait;
+using Elvoro.AvaloniaUI.Library.ViewModels.Nodes;
+using Elvoro.AvaloniaUI.Library.Views;
+using Elvoro.AvaloniaUI.Library.Views.Editors;
+using Elvoro.AvaloniaUI.Library.Views.SceneEditor.Views;
+using Elvoro.AvaloniaUI.Text.Editor;
+using Elvoro.Tests.Analytics;
+using Xunit;
+
+namespace Elvoro.Tests.Library;
+
+/// <summary>
+/// The Library section as the program builds it: the real services and a Novel starter project,
+/// the Library view model shown in a headless window (the one headless session the 002 tests share).
+/// </summary>
+[Collection(AnalyticsHeadless.Name)]
+public sealed class LibraryViewsTests
+{
+    [Fact]
+    public Task EachNodeOpensItsEditorViewOnItsEditor() => AnalyticsHeadless.Run(async () =>
+    {
+        var sink = new BindingWarnings();
+        Logger.Sink = sink;
+        var library = NewLibrary();
+        var window = Show(new LibraryControl { DataContext = library });
+        var notes = AllNodes(library).OfType<GroupNodeViewModel>().First(group => library.AddBackgroundNoteCommand.CanExecute(group)
+            && group.Name.Contains("NOTES", StringComparison.Ordinal));
+        library.AddBackgroundNoteCommand.Execute(notes);
+        await Settle(window);
+        sink.KeepUnresolved();
+
+        var viewFor = new Dictionary<Type, Type>
+        {
+            [typeof(TagEditorViewModel)] = typeof(TagEditorView),
+            [typeof(TagTypeEditorViewModel)] = typeof(TagTypeEditorView),
+            [typeof(SceneEditorViewModel)] = typeof(SceneEditorView),
+            [typeof(BackgroundNoteEditorViewModel)] = typeof(BackgroundNoteEditorView),
+            [typeof(TraitKeyEditorViewModel)] = typeof(TraitKeyEditorView),
+            [typeof(MetricKeyEditorViewModel)] = typeof(MetricKeyEditorView),
+            [typeof(MarkerEditorViewModel)] = typeof(MarkerEditorView),
+            [typeof(OutcomeEditorViewModel)] = typeof(OutcomeEditorView),
+        };
+        var opened = new HashSet<Type>();
+        foreach (var node in AllNodes(library).DistinctBy(node => node.GetType()))
+        {
+            library.OpenEditorFor(node);
+            await Settle(window);
+            // Collapsed sections build their content only when opened.
+            foreach (var expander in window.GetVisualDescendants().OfType<Expander>().ToList())
+                expander.IsExpanded = true;
+            await Settle(window);
+            sink.KeepUnresolved();
+            if (library.ActiveEditor is not { } editor || !viewFor.TryGetValue(editor.GetType(), out var viewType))
+                continue;
+            var view = window.GetVisualDescendants().OfType<Control>()
+                .FirstOrDefault(control => control.GetType() == viewType && control.IsEffectivelyVisible);
+            Assert.True(view is not null, $"{viewType.Name} is not shown for {node.GetType().Name}");
+            Assert.Same(editor, view!.DataContext);
+            opened.Add(editor.GetType());
+            // The other bodies: a tag's article, a scene's rendered read and its writing surface.
+            Action[] modes = editor switch
+            {
+                TagEditorViewModel tag => [() => tag.ShowArticleView = true, () => tag.ShowArticleView = false],
+                SceneEditorViewModel scene => [() => scene.ShowReadView = true, () => scene.ShowWriteMode = true, () => scene.ShowWriteMode = false],
+                _ => [],
+            };
+            foreach (var mode in modes)
+            {
+                mode();
+                await Settle(window);
+                sink.KeepUnresolved();
+            }
+        }
+
+        window.Close();
+        Assert.Equal(viewFor.Keys.OrderBy(type => type.Name), opened.OrderBy(type => type.Name));
+        // Every path the shown editors' markup and code-built views bind resolves on the Library's
+        // view models once the views are bound.
+        // Left out: a trait row has no IsExpanded for the trait trees' folder style, and the shared
+        // picker reads its selected entity's icon by name (IPickerEntity members).
+        var unresolved = sink.Missing.Where(line => line.Contains("Elvoro.AvaloniaUI.Library.ViewModels")
+            && !line.StartsWith("IsExpanded | IsExpanded", StringComparison.Ordinal)
+            && !line.Contains("| SelectedItem.", StringComparison.Ordinal)).ToList();
+        Assert.True(unresolved.Count == 0, string.Join(Environment.NewLine, unresolved));
+    });
+
+    [Theory]
+    [InlineData(0, 9, "Rain fell")]
+    [InlineData(0, 90, "Rain fell on the harbour while the lamps of the old town cam…")]
+    [InlineData(400, 5, "")]
+    public Task ACommentRowPreviewsTheProseItIsAnchoredTo(int start, int length, string preview) => AnalyticsHeadless.Run(async () =>
+    {
+        var library = NewLibrary();
+        var sceneNode = AllNodes(library).First(node => node.GetType().Name == "SceneNodeViewModel");
+        library.OpenEditorFor(sceneNode);
+        var pane = ((SceneEditorViewModel)library.ActiveEditor!).Draft;
+        // As the editor commits typed prose.
+        typeof(DraftPaneViewModel).GetMethod("CommitDraft", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(pane,
+            ["Rain\nfell on the harbour while the lamps of the old town came on one by one, and the ferry was late.", Array.Empty<Elvoro.AppDomain.Text.Annotations.TextAnnotationAnchor>(),
+                Array.Empty<Elvoro.AppDomain.Workspace.Items.Scenes.Draft.DraftCommentAnchor>(), Array.Empty<Elvoro.AppDomain.Text.Formatting.FormatSpanAnchor>()]);
+        pane.AddComment("Check the tide tables.", start, length, _ => { });
+        await Task.Yield();
+
+        Assert.Equal(preview, pane.CommentRows.Single().AnchorPreview);
+    });
+
+    private static LibraryViewModel NewLibrary()
+    {
+        var services = AppServices.BuildAppProvider();
+        var factory = (ProjectScopeFactory)services.GetService(typeof(ProjectScopeFactory))!;
+        var mutationEvents = new MutationEvents();
+        var project = ProjectManager.CreateWithStarterContent(mutationEvents, ProjectTemplate.Novel);
+        var scope = factory.CreateCandidate(project, mutationEvents, () => Task.CompletedTask);
+        typeof(ProjectScope).GetMethod("Activate", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(scope, null);
+        scope.Library.EnsureInitialized();
+        return scope.Library;
+    }
+
+    private static List<LibraryNodeViewModel> AllNodes(LibraryViewModel library)
+    {
+        var nodes = new List<LibraryNodeViewModel>();
+        void Walk(IEnumerable<LibraryNodeViewModel> level)
+        {
+            foreach (var node in level)
+            {
+                nodes.Add(node);
+                Walk(node.Children);
+            }
+        }
+
+        foreach (var category in library.Categories)
+        {
+            nodes.Add(category.Group);
+            Walk(category.Children);
+        }
+        return nodes;
+    }
+
+    private static Window Show(Control content)
+    {
+        var window = new Window { Width = 1400, Height = 900, Content = content };
+        window.Show();
+        return window;
+    }
+
+    private static async Task Settle(Window window, int rounds = 4)
+    {
+        for (var i = 0; i < rounds; i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(10);
+        }
+    }
+
+    private sealed class BindingWarnings : ILogSink
+    {
+        private readonly List<(object? Source, string Path, string Text)> _pending = [];
+
+        public HashSet<string> Missing { get; } = [];
+
+        public bool IsEnabled(LogEventLevel level, string area) => level >= LogEventLevel.Warning && area == LogArea.Binding;
+
+        public void Log(LogEventLevel level, string area, object? source, string messageTemplate) =>
+            Log(level, area, source, messageTemplate, []);
+
+        public void Log(LogEventLevel level, string area, object? source, string messageTemplate, params object?[] propertyValues)
+        {
+            var text = string.Join(" | ", propertyValues.Select(value => value?.ToString()));
+            if (text.Contains("Could not find a matching property accessor") && propertyValues.Length > 1)
+                _pending.Add((source, propertyValues[1]?.ToString() ?? string.Empty, text));
+        }
+
+        /// <summary>
+        /// Keeps the warnings of shown controls whose path still does not resolve on the control's
+        /// data context (a writer surface reads its host's model until write mode binds its pane).
+        /// </summary>
+        public void KeepUnresolved()
+        {
+            foreach (var (source, path, text) in _pending)
+                if (source is Visual { IsEffectivelyVisible: true } shown && TopLevel.GetTopLevel(shown) is not null
+                    && (shown.DataContext is not { } context || !Resolves(context, path)))
+                    Missing.Add(text);
+            _pending.Clear();
+        }
+
+        private static bool Resolves(object context, string path)
+        {
+            object? current = context;
+            foreach (var segment in path.TrimStart('!').Split('.'))
+            {
+                var property = current?.GetType().GetProperty(segment, BindingFlags.Instance | BindingFlags.Public);
+                if (property is null)
+                    return false;
+                current = property.GetValue(current);
+            }
+
+            return true;
+        }
+    }
+}
