@@ -65,11 +65,6 @@ public sealed class BetaReviewSessionManager
             throw new DomainValidationException("Beta review session book identity must not be empty.");
         }
 
-        if (session.ActiveTimelineId == Guid.Empty)
-        {
-            throw new DomainValidationException("Beta review session active timeline identity must not be empty.");
-        }
-
         ArgumentNullException.ThrowIfNull(session.ReaderName);
         ArgumentNullException.ThrowIfNull(session.ActiveTargetLevelKey);
         ArgumentNullException.ThrowIfNull(session.Responses);
@@ -129,10 +124,10 @@ public sealed class BetaReviewSessionManager
         {
             var progress = session.Progress[index]
                 ?? throw new DomainValidationException("Beta review session progress must not be null.");
-            // A progress entry needs a timeline, a scene and a level key; keys differing only in
-            // surrounding spaces count as duplicates.
-            if (progress.TimelineId == Guid.Empty
-                || progress.SceneId == Guid.Empty
+            // A progress entry needs a scene and a level key (an empty timeline id is the
+            // package's whole-story route); keys differing only in surrounding spaces count as
+            // duplicates.
+            if (progress.SceneId == Guid.Empty
                 || string.IsNullOrWhiteSpace(progress.TargetLevelKey))
             {
                 throw new DomainValidationException("Beta review session progress has an incomplete identity.");
@@ -190,12 +185,12 @@ public sealed class BetaReviewSessionManager
         ArgumentNullException.ThrowIfNull(answer.TargetLevelKey);
         var levelKey = answer.TargetLevelKey.Trim();
         // An answer is either fully global (no target, no timeline, no level) or fully targeted
-        // (all three); any mix is rejected.
+        // (a target and a level, on a named route or the whole-story route's empty id); any mix
+        // is rejected.
         var global = answer.TargetId == Guid.Empty
             && answer.TimelineId == Guid.Empty
             && levelKey.Length == 0;
         var targeted = answer.TargetId != Guid.Empty
-            && answer.TimelineId != Guid.Empty
             && levelKey.Length > 0;
         if (!global && !targeted)
         {
@@ -250,8 +245,8 @@ public sealed class BetaReviewSessionManager
         BetaReviewSessionResponse response,
         ISet<(Guid, string, Guid)> knownKeys)
     {
-        if (response.TimelineId == Guid.Empty
-            || response.TargetId == Guid.Empty
+        // An empty timeline id is the package's whole-story route.
+        if (response.TargetId == Guid.Empty
             || string.IsNullOrWhiteSpace(response.TargetLevelKey))
         {
             throw new DomainValidationException("Beta review session response has an incomplete identity.");

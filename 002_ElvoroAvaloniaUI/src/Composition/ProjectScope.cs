@@ -104,7 +104,8 @@ public sealed partial class ProjectScope
                 autoSaveTick,
                 AutoSaveDebounce,
                 backupTick,
-                backupTick is null ? null : SqliteProjectBackupService.BackupInterval);
+                backupTick is null ? null : SqliteProjectBackupService.BackupInterval,
+                startSuspended: true);
             DraftDocuments = new DraftDocumentStore();
             SessionTracker = new SessionTimeTracker(
                 () => AutoSave.Poke(),

@@ -199,10 +199,13 @@ namespace Elvoro.AvaloniaUI.Shell
         {
             // The series presentation is rebuilt only when a clause touches scenes in their
             // metadata, structure or associations, which is where tags, metric values, markers
-            // and events live; prose, layout and ordering edits skip that work.
+            // and events live, or the books themselves (added, switched, renamed, deleted,
+            // reordered, and their undo); prose and layout edits skip that work.
             if (changes.Clauses.Any(clause =>
-                    (clause.Entities & EntityKinds.Scene) != 0 &&
-                    (clause.Aspects & (ChangeAspects.Metadata | ChangeAspects.Structure | ChangeAspects.Association)) != 0))
+                    ((clause.Entities & EntityKinds.Scene) != 0 &&
+                    (clause.Aspects & (ChangeAspects.Metadata | ChangeAspects.Structure | ChangeAspects.Association)) != 0) ||
+                    ((clause.Entities & (EntityKinds.Project | EntityKinds.Workspace)) != 0 &&
+                    (clause.Aspects & (ChangeAspects.Metadata | ChangeAspects.Structure | ChangeAspects.Ordering)) != 0)))
             {
                 RefreshSeriesPresentation();
             }

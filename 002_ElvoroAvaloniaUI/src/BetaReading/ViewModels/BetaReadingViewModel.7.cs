@@ -305,10 +305,10 @@ public partial class BetaReadingViewModel : NavigableSectionViewModel
             .Select(row => row.GroupId!.Value).ToHashSet();
         if (!_hasResultsGroupSelection)
         {
-            // Before any choice, every group contributes.
+            // Before any choice, every group contributes, including one whose first feedback
+            // was just imported.
             _resultsSelectedGroupIds.Clear();
             _resultsSelectedGroupIds.UnionWith(currentIds);
-            _hasResultsGroupSelection = true;
         }
         else
         {
@@ -333,6 +333,7 @@ public partial class BetaReadingViewModel : NavigableSectionViewModel
         bool changed = isSelected ? _resultsSelectedGroupIds.Add(groupId) : _resultsSelectedGroupIds.Remove(groupId);
         if (changed)
         {
+            _hasResultsGroupSelection = true;
             RebuildSummary();
         }
     }
