@@ -243,8 +243,10 @@ public partial class CorkboardControl : InteractiveCanvasControl<CorkboardViewMo
     protected override bool CanZoomOnDoubleClick(double worldX, double worldY) =>
         IsEmptyForPointerGestures(worldX, worldY);
 
+    // An armed placement tool takes the press, so placing on empty canvas does not pan.
     private bool IsEmptyForPointerGestures(double worldX, double worldY) =>
-        !_snippetLayer.IsConnecting && _snippetLayer.IsEmptyAt(worldX, worldY);
+        !_snippetLayer.IsConnecting && _snippetLayer.PlacementTool == CorkboardPlacementTool.None
+        && _snippetLayer.IsEmptyAt(worldX, worldY);
 
     private void OnHeaderPointerPressed(object? sender, PointerPressedEventArgs e)
     {
