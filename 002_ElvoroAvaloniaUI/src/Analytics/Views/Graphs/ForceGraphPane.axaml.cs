@@ -255,6 +255,8 @@ public sealed partial class ForceGraphPane : ChartPaneControl<GraphPaneViewModel
             _activePresentation = null;
             _settleFitPending = false;
             _layoutSettled = false;
+            // The graph needs its settings before any topology, the empty one included.
+            ContentVisual.Send(new GraphSettingsMsg(vm.BuildSimulationSettings(), StepperSettings, vm.CurrentSettings.AnimateLinksGraphLayout));
             ContentVisual.Send(new GraphTopologyMsg(
                 Array.Empty<PointD>(), Array.Empty<GraphNodeSpec>(), Array.Empty<GraphEdgeSpec>(), false, false, false, revision));
             // With a count of zero, any current hover is cleared.
