@@ -220,12 +220,12 @@ public partial class AnalyticsViewModel
         {
             // With no chosen path timeline the required set is empty rather than absent, so the
             // filter narrows analysis to no scenes instead of leaving it unfiltered.
-            AnalysisFilter empty = _currentFilter;
+            AnalysisFilter empty = _currentFilter with { };
             empty.RequiredSceneDataIds = new HashSet<SceneId>();
             return empty;
         }
 
-        AnalysisFilter filter = _currentFilter;
+        AnalysisFilter filter = _currentFilter with { };
         filter.RequiredSceneDataIds = _workspace.SceneDataIdsForTimeline(timeline);
         filter.IncludedFocusIds = timeline.IncludedFocusIds.Select(id => id.Value).ToHashSet();
         return filter;

@@ -303,9 +303,9 @@ public abstract partial class ChartPaneViewModelBase : ObservableObject, ICanvas
     /// </summary>
     protected AnalysisFilter CompareFilterFor(TimelineView timeline)
     {
-        // CurrentFilter is copied and only the copy is edited, assuming AnalysisFilter is a value
-        // type; the stored filter keeps the base scene data.
-        var compare = CurrentFilter;
+        // CurrentFilter is copied and only the copy is edited; the stored filter keeps the base
+        // scene data.
+        var compare = CurrentFilter with { };
         compare.RequiredSceneDataIds = Project.WorkspaceManager.SceneDataIdsForTimeline(timeline);
         return compare;
     }

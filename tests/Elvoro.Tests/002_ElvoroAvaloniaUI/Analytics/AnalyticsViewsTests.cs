@@ -4,6 +4,11 @@ using Avalonia.Headless;
 using Avalonia.Logging;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using Elvoro.AppDomain.Library.StoryPosition;
+using Elvoro.AppDomain.Library.Tags.Defaults;
+using Elvoro.AppDomain.Project;
+using Elvoro.AppDomain.Settings;
+using Elvoro.AppDomain.Workspace.Items.Scenes.Data;
 using Elvoro.AvaloniaUI;
 using Elvoro.AvaloniaUI.Analytics.ViewModels;
 using Elvoro.AvaloniaUI.Analytics.ViewModels.Draft;
@@ -132,6 +137,56 @@ public sealed class AnalyticsViewsTests
 
         Assert.True(analytics.GoalsPane.HasGoal);
         Assert.True(analytics.GoalsPane.DailyGoalTarget > before);
+        window.Close();
+    });
+
+    [Fact]
+    public Task EachAnalysisKindShowsTheStarterProjectsData() => AnalyticsHeadless.Run(async () =>
+    {
+        // An RPG starter project (its branching routes) through the real ProjectScope; its example
+        // character and a second character are put on one beat in each of two scenes, as the scene
+        // editor does.
+        var services = AppServices.BuildAppProvider();
+        var factory = (ProjectScopeFactory)services.GetService(typeof(ProjectScopeFactory))!;
+        var mutationEvents = new MutationEvents();
+        var project = ProjectManager.CreateWithStarterContent(mutationEvents, ProjectTemplate.Rpg);
+        var library = project.LibraryManager;
+        var scenes = SceneTreeTraversal.Scenes(library.StoryScenePosition).ToList();
+        var characters = library.Tags.Items.First(folder => folder.Type.Id == DefaultTagTypes.Character.Id);
+        var sister = new Elvoro.AppDomain.Library.Tags.Defaults.DefaultTags.CharacterTag(characters.Type) { Name = "Iris Ashworth" };
+        library.Registry.RegisterTag(sister);
+        characters.Items.Add(sister);
+        var tags = library.Registry.Tags.Items.ToList();
+        Assert.Equal(2, tags.Count);
+        foreach (var scene in scenes.Take(2))
+        {
+            var beat = new BeatData();
+            foreach (var tag in tags)
+                beat.Tags.Add(tag);
+            scene.Beats.Add(beat);
+        }
+        var scope = factory.CreateCandidate(project, mutationEvents, () => Task.CompletedTask);
+        typeof(ProjectScope).GetMethod("Activate", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.Invoke(scope, null);
+        var analytics = scope.Analytics;
+        var window = Show(new AnalyticsView { DataContext = analytics });
+        analytics.OnActivated();
+        // Every section in turn, the path's story-order tab among them, as a user goes through them.
+        foreach (var (section, tab) in new[] { (0, 0), (1, 0), (2, 0), (3, 0), (3, 2), (4, 0), (5, 0) })
+        {
+            analytics.ActiveSectionIndex = section;
+            if (section == 3)
+                analytics.ActiveTimelinesTabIndex = tab;
+            await Settle(window, rounds: 20);
+        }
+
+        Assert.True(analytics.GraphPane.HasGraphData);                               // links
+        Assert.Equal(scenes.Count, analytics.MetricPane.MetricPoints!.Count);         // arcs
+        Assert.False(analytics.HeatmapPane.HasNoData);                               // presence
+        Assert.Equal(tags.Count, analytics.HeatmapPane.Rows.Length);
+        Assert.True(analytics.TimelinePane.HasTimelineTreeData);                     // path
+        Assert.True(analytics.CoveragePane.ReviewFindingCount > 0);                  // details
+        Assert.False(analytics.DraftPane.HasNoScenes);                               // manuscript
+        Assert.Equal(scenes.Count, analytics.DraftPane.DraftPoints!.Count);
         window.Close();
     });
 
