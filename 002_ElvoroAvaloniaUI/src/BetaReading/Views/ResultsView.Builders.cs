@@ -17,7 +17,13 @@ public partial class ResultsView : BoundViewControl<BetaReadingViewModel>
     private static Styles CreateSharedStyles() => BetaSharedStyles.Create();
 
     /// <summary>One typed comment: the reader's swatch and name, the remark, and the author's disposition chip.</summary>
-    private static Control BuildCommentRow()
+    private static Control BuildCommentRow() => BuildReaderRemarkRow(nameof(BetaCommentVm.Comment));
+
+    /// <summary>One reader's answer to a question card: swatch, name, answer and disposition chip.</summary>
+    private static Control BuildQuestionAnswer() => BuildReaderRemarkRow(nameof(BetaQuestionAnswerVm.Text));
+
+    /// <summary>A reader's swatch and name over the remark at <paramref name="remarkPath"/>, and the disposition chip.</summary>
+    private static Control BuildReaderRemarkRow(string remarkPath)
     {
         var row = new Grid
         {
@@ -40,45 +46,10 @@ public partial class ResultsView : BoundViewControl<BetaReadingViewModel>
         reader.Bind(TextBlock.TextProperty, new Binding(nameof(BetaCommentVm.ReaderName)));
         text.Children.Add(reader);
 
-        var comment = new TextBlock { TextWrapping = TextWrapping.Wrap };
-        comment.Classes.Add("body-primary");
-        comment.Bind(TextBlock.TextProperty, new Binding(nameof(BetaCommentVm.Comment)));
-        text.Children.Add(comment);
-
-        var disposition = new DispositionChipView { VerticalAlignment = VerticalAlignment.Top };
-        Grid.SetColumn(disposition, 2);
-        row.Children.Add(disposition);
-        return row;
-    }
-
-    /// <summary>One reader's answer to a question card: swatch, name, answer and disposition chip.</summary>
-    private static Control BuildQuestionAnswer()
-    {
-        var row = new Grid
-        {
-            ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"),
-            ColumnSpacing = 6,
-            Margin = new Thickness(0, 3, 0, 3),
-        };
-
-        var swatch = new Ellipse { Width = 8, Height = 8, VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(0, 5, 0, 0) };
-        swatch.Bind(Shape.FillProperty, new Binding(nameof(BetaQuestionAnswerVm.SwatchBrush)));
-        Grid.SetColumn(swatch, 0);
-        row.Children.Add(swatch);
-
-        var text = new StackPanel { Spacing = 1 };
-        Grid.SetColumn(text, 1);
-        row.Children.Add(text);
-
-        var reader = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
-        reader.Classes.Add("chrome-meta");
-        reader.Bind(TextBlock.TextProperty, new Binding(nameof(BetaQuestionAnswerVm.ReaderName)));
-        text.Children.Add(reader);
-
-        var answer = new TextBlock { TextWrapping = TextWrapping.Wrap };
-        answer.Classes.Add("body-primary");
-        answer.Bind(TextBlock.TextProperty, new Binding(nameof(BetaQuestionAnswerVm.Text)));
-        text.Children.Add(answer);
+        var remark = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        remark.Classes.Add("body-primary");
+        remark.Bind(TextBlock.TextProperty, new Binding(remarkPath));
+        text.Children.Add(remark);
 
         var disposition = new DispositionChipView { VerticalAlignment = VerticalAlignment.Top };
         Grid.SetColumn(disposition, 2);
