@@ -1,8 +1,10 @@
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using AvaloniaEdit.Document;
+using Elvoro.AppDomain.Settings;
 using Elvoro.AppDomain.Text.Annotations;
 using Elvoro.AvaloniaUI.Formatting;
+using Elvoro.AvaloniaUI.Text.Colorizers;
 using Elvoro.Core.Ids;
 using Elvoro.VisualCore.Text;
 
@@ -18,6 +20,8 @@ namespace Elvoro.AvaloniaUI.Text.Editor;
 /// </summary>
 public partial class TextEditor : ProseEditor
 {
+    private SpellCheckColorizer? _spellCheckColorizer;
+
     public TextEditor()
     {
         CaretMoved += (_, _) => FormatStateChanged?.Invoke();
@@ -42,6 +46,36 @@ public partial class TextEditor : ProseEditor
     {
         base.OnAnnotationsChanged();
         FormatStateChanged?.Invoke();
+    }
+
+    // ---------- spelling ----------
+
+    /// <summary>Underlines misspelt words with the view model's spell checker while the settings enable spelling.</summary>
+    protected override void OnAuthoringLayerAttached(ProseEditorViewModel viewModel)
+    {
+        if (viewModel is not TextEditorViewModel { SpellChecker: { } spellChecker })
+            return;
+
+        _spellCheckColorizer = new SpellCheckColorizer(spellChecker, () => Document, () => viewModel.Settings.Current.SpellCheckEnabled);
+        AddLineTransformer(_spellCheckColorizer);
+        viewModel.Settings.Changed += OnSpellingSettingsChanged;
+    }
+
+    protected override void OnAuthoringLayerDetaching(ProseEditorViewModel viewModel)
+    {
+        if (_spellCheckColorizer is null)
+            return;
+
+        viewModel.Settings.Changed -= OnSpellingSettingsChanged;
+        _prose.TextArea.TextView.LineTransformers.Remove(_spellCheckColorizer);
+        _spellCheckColorizer = null;
+    }
+
+    /// <summary>Spelling turned on or off, or the personal dictionary changed: the cached lines are checked again.</summary>
+    private void OnSpellingSettingsChanged(UserSettings settings)
+    {
+        _spellCheckColorizer?.InvalidateCache();
+        RedrawProse();
     }
 
     // ---------- formatting ----------
