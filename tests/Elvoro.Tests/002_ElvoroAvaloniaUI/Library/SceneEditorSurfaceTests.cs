@@ -43,10 +43,13 @@ public sealed class SceneEditorSurfaceTests
     public Task TheDraftEditorUnderlinesAMisspeltWordAndNotACorrectOne() => AnalyticsHeadless.Run(async () =>
     {
         var (scene, window) = ShowScene();
-        var draft = await WriteInDraft(window, scene, "She walkd to the harbour.");
+        await WithSpelling(scene, true, async () =>
+        {
+            var draft = await WriteInDraft(window, scene, "She walkd to the harbour.");
 
-        Assert.True(IsUnderlined(draft, "walkd"));
-        Assert.False(IsUnderlined(draft, "harbour"));
+            Assert.True(IsUnderlined(draft, "walkd"));
+            Assert.False(IsUnderlined(draft, "harbour"));
+        });
         window.Close();
     });
 
@@ -54,22 +57,16 @@ public sealed class SceneEditorSurfaceTests
     public Task TurningSpellingOffInTheSettingsRemovesTheUnderline() => AnalyticsHeadless.Run(async () =>
     {
         var (scene, window) = ShowScene();
-        var draft = await WriteInDraft(window, scene, "She walkd to the harbour.");
-        var settings = scene.Draft.Settings;
-        var saved = settings.Current.Clone();
-        try
+        await WithSpelling(scene, true, async () =>
         {
-            var off = saved.Clone();
-            off.SpellCheckEnabled = false;
-            settings.Apply(off);
-            await Settle(window);
+            var draft = await WriteInDraft(window, scene, "She walkd to the harbour.");
+            await WithSpelling(scene, false, async () =>
+            {
+                await Settle(window);
 
-            Assert.False(IsUnderlined(draft, "walkd"));
-        }
-        finally
-        {
-            settings.Apply(saved);
-        }
+                Assert.False(IsUnderlined(draft, "walkd"));
+            });
+        });
         window.Close();
     });
 
@@ -100,6 +97,24 @@ public sealed class SceneEditorSurfaceTests
         window.Show();
         library.OpenEditorFor(LibraryJobsTests.AllNodes(library).First(node => node.GetType().Name == "SceneNodeViewModel"));
         return ((SceneEditorViewModel)library.ActiveEditor!, window);
+    }
+
+    /// <summary>Runs <paramref name="body"/> with spelling turned on or off in the settings, then puts them back.</summary>
+    private static async Task WithSpelling(SceneEditorViewModel scene, bool enabled, Func<Task> body)
+    {
+        var settings = scene.Draft.Settings;
+        var saved = settings.Current.Clone();
+        var changed = saved.Clone();
+        changed.SpellCheckEnabled = enabled;
+        settings.Apply(changed);
+        try
+        {
+            await body();
+        }
+        finally
+        {
+            settings.Apply(saved);
+        }
     }
 
     private static IEnumerable<AvaloniaEdit.TextEditor> VisibleEditors(Window window) =>
