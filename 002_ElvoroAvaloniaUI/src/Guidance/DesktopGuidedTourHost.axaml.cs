@@ -187,7 +187,7 @@ public sealed partial class DesktopGuidedTourHost : UserControl
     }
 
     /// <summary>
-    /// This is the modal topic picker. It is shown while IsChapterPickerOpen is true, and the step
+    /// This is the modal topic picker. It is shown while IsBrowsingTopics is true, and the step
     /// card is shown on the inverse binding, so exactly one of the two is visible at a time. The
     /// outer border fills the overlay with the scrim brush. The card inside is fixed at 840 by 570
     /// and centred.
@@ -196,7 +196,7 @@ public sealed partial class DesktopGuidedTourHost : UserControl
     {
         return new Border
         {
-            [!IsVisibleProperty] = new Binding("IsChapterPickerOpen"),
+            [!IsVisibleProperty] = new Binding("IsBrowsingTopics"),
             [!Border.BackgroundProperty] = new DynamicResourceExtension("ChromeScrimBrush"),
             Child = new Border
             {
@@ -288,7 +288,7 @@ public sealed partial class DesktopGuidedTourHost : UserControl
             InnerRightContent = new Button
             {
                 [!Button.CommandProperty] = new Binding("ClearSearchCommand"),
-                [!IsVisibleProperty] = new Binding("HasSearchText"),
+                [!IsVisibleProperty] = new Binding("IsSearching"),
                 Padding = new Thickness(4, 0, 4, 0),
                 Background = Brushes.Transparent,
                 BorderThickness = new Thickness(0),
@@ -315,7 +315,7 @@ public sealed partial class DesktopGuidedTourHost : UserControl
 
     /// <summary>
     /// The catalogue view replaces the topic browser in the same grid row. Its only way back in
-    /// this view is BackToTopicsCommand, because the footer with the tour buttons is hidden while
+    /// this view is BackToTopicBrowserCommand, because the footer with the tour buttons is hidden while
     /// the catalogue shows.
     /// </summary>
     private ScrollViewer BuildTrackedChecksView()
@@ -334,7 +334,7 @@ public sealed partial class DesktopGuidedTourHost : UserControl
                     new Button
                     {
                         Content = "‹ Back to topics",
-                        [!Button.CommandProperty] = new Binding("BackToTopicsCommand"),
+                        [!Button.CommandProperty] = new Binding("BackToTopicBrowserCommand"),
                         HorizontalAlignment = HorizontalAlignment.Left,
                         [AutomationProperties.NameProperty] = "Back to guide topics",
                     },
@@ -373,7 +373,7 @@ public sealed partial class DesktopGuidedTourHost : UserControl
                 {
                     Classes = { "guide-topic-list" },
                     [!ItemsControl.ItemsSourceProperty] = new Binding("Chapters"),
-                    [!IsVisibleProperty] = new Binding("!HasSearchText"),
+                    [!IsVisibleProperty] = new Binding("!IsSearching"),
                     [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedChapter") { Mode = BindingMode.TwoWay },
                     ItemTemplate = new FuncDataTemplate<GuidedTourChapter>((_, _) => BuildChapterItem()),
                 },
@@ -382,7 +382,7 @@ public sealed partial class DesktopGuidedTourHost : UserControl
                     Classes = { "guide-topic-list" },
                     [Grid.ColumnProperty] = 1,
                     Margin = new Thickness(12, 0, 12, 0),
-                    [!IsVisibleProperty] = new Binding("!HasSearchText"),
+                    [!IsVisibleProperty] = new Binding("!IsSearching"),
                     [!ItemsControl.ItemsSourceProperty] = new Binding("CurrentChapter.Steps"),
                     [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedStep") { Mode = BindingMode.TwoWay },
                     ItemTemplate = new FuncDataTemplate<GuidedTourStep>((_, _) => BuildStepItem()),
@@ -392,7 +392,7 @@ public sealed partial class DesktopGuidedTourHost : UserControl
                     Classes = { "guide-topic-list" },
                     [Grid.ColumnSpanProperty] = 2,
                     Margin = new Thickness(0, 0, 12, 0),
-                    [!IsVisibleProperty] = new Binding("HasSearchText"),
+                    [!IsVisibleProperty] = new Binding("IsSearching"),
                     [!ItemsControl.ItemsSourceProperty] = new Binding("SearchResults"),
                     [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedSearchResult") { Mode = BindingMode.TwoWay },
                     [AutomationProperties.NameProperty] = "Guide search results",
@@ -429,19 +429,19 @@ public sealed partial class DesktopGuidedTourHost : UserControl
                             new SelectableTextBlock
                             {
                                 Classes = { "guide-body" },
-                                [!TextBlock.TextProperty] = new Binding("CurrentStep.Body"),
+                                [!TextBlock.TextProperty] = new Binding("CurrentStep.Capability"),
                             },
                             BuildInAppCard(),
                             new SelectableTextBlock
                             {
                                 Classes = { "guide-body" },
-                                [!TextBlock.TextProperty] = new Binding("CurrentStep.Detail"),
+                                [!TextBlock.TextProperty] = new Binding("CurrentStep.Evidence"),
                             },
                             new Button
                             {
                                 Content = "See every check Elvoro tracks",
                                 [!Button.CommandProperty] = new Binding("ShowTrackedChecksCommand"),
-                                [!IsVisibleProperty] = new Binding("CanShowTrackedChecks"),
+                                [!IsVisibleProperty] = new Binding("IsTrackedChecksStep"),
                                 HorizontalAlignment = HorizontalAlignment.Left,
                                 [ToolTip.TipProperty] = "Every Review and Explore check, grouped by family. The same catalog as the Details page.",
                                 [AutomationProperties.NameProperty] = "Show every check Elvoro tracks",
@@ -475,10 +475,10 @@ public sealed partial class DesktopGuidedTourHost : UserControl
                     Inlines = new InlineCollection
                     {
                         new Run("Topic "),
-                        new Run { [!Run.TextProperty] = new Binding("CurrentStepNumber") },
+                        new Run { [!Run.TextProperty] = new Binding("ProgressPosition") },
                         " ",
                         new Run(" of "),
-                        new Run { [!Run.TextProperty] = new Binding("StepCount") },
+                        new Run { [!Run.TextProperty] = new Binding("ProgressTotal") },
                     },
                 },
                 new Button
@@ -486,7 +486,7 @@ public sealed partial class DesktopGuidedTourHost : UserControl
                     [Grid.ColumnProperty] = 2,
                     Classes = { "guide-primary" },
                     Content = "Take me there",
-                    [!Button.CommandProperty] = new Binding("TakeMeThereCommand"),
+                    [!Button.CommandProperty] = new Binding("ShowCurrentStepCommand"),
                 },
                 new Button
                 {
@@ -494,7 +494,7 @@ public sealed partial class DesktopGuidedTourHost : UserControl
                     HorizontalAlignment = HorizontalAlignment.Right,
                     Margin = new Thickness(0, 0, 10, 0),
                     Content = "Start the full tour",
-                    [!Button.CommandProperty] = new Binding("StartFullTourCommand"),
+                    [!Button.CommandProperty] = new Binding("StartTourCommand"),
                 },
             }
         };
@@ -502,7 +502,7 @@ public sealed partial class DesktopGuidedTourHost : UserControl
 
     /// <summary>
     /// This is the floating card shown while the picker is closed. Its horizontal alignment is
-    /// bound to CardHorizontalAlignment, so the view model can move it to either side, away from
+    /// bound to CardAlignment, so the view model can move it to either side, away from
     /// the feature a step points at. It is anchored to the bottom with an 18 margin, 430 wide, and
     /// capped at 560 high. The middle row is star-sized and scrolls, so long step text does not
     /// push the navigation row out of the card.
@@ -512,8 +512,8 @@ public sealed partial class DesktopGuidedTourHost : UserControl
         return new Border
         {
             Classes = { "guide-card" },
-            [!IsVisibleProperty] = new Binding("!IsChapterPickerOpen"),
-            [!HorizontalAlignmentProperty] = new Binding("CardHorizontalAlignment"),
+            [!IsVisibleProperty] = new Binding("!IsBrowsingTopics"),
+            [!HorizontalAlignmentProperty] = new Binding("CardAlignment"),
             VerticalAlignment = VerticalAlignment.Bottom,
             Width = 430,
             MaxHeight = 560,
@@ -537,10 +537,10 @@ public sealed partial class DesktopGuidedTourHost : UserControl
                                     new Run { [!Run.TextProperty] = new Binding("CurrentChapter.Title") },
                                     new Run(" · "),
                                     " ",
-                                    new Run { [!Run.TextProperty] = new Binding("CurrentStepNumber") },
+                                    new Run { [!Run.TextProperty] = new Binding("ProgressPosition") },
                                     new Run(" of "),
                                     " ",
-                                    new Run { [!Run.TextProperty] = new Binding("StepCount") },
+                                    new Run { [!Run.TextProperty] = new Binding("ProgressTotal") },
                                 },
                             },
                             new StackPanel
@@ -555,7 +555,7 @@ public sealed partial class DesktopGuidedTourHost : UserControl
                                         // This reopens the picker from within a tour instead of
                                         // closing the guide.
                                         Content = "All topics",
-                                        [!Button.CommandProperty] = new Binding("ShowAllTopicsCommand"),
+                                        [!Button.CommandProperty] = new Binding("BrowseTopicsCommand"),
                                     },
                                     new Button
                                     {
@@ -583,13 +583,13 @@ public sealed partial class DesktopGuidedTourHost : UserControl
                                 new SelectableTextBlock
                                 {
                                     Classes = { "guide-body" },
-                                    [!TextBlock.TextProperty] = new Binding("CurrentStep.Body"),
+                                    [!TextBlock.TextProperty] = new Binding("CurrentStep.Capability"),
                                 },
                                 BuildInAppCard(),
                                 new SelectableTextBlock
                                 {
                                     Classes = { "guide-body" },
-                                    [!TextBlock.TextProperty] = new Binding("CurrentStep.Detail"),
+                                    [!TextBlock.TextProperty] = new Binding("CurrentStep.Evidence"),
                                 },
                             }
                         }
@@ -604,9 +604,9 @@ public sealed partial class DesktopGuidedTourHost : UserControl
                             new Button
                             {
                                 // The leftmost button's caption and command both come from the
-                                // view model, so its action can change from step to step.
-                                [!ContentControl.ContentProperty] = new Binding("SecondaryActionText"),
-                                [!Button.CommandProperty] = new Binding("SecondaryActionCommand"),
+                                // view model: it moves the card to the other side.
+                                [!ContentControl.ContentProperty] = new Binding("MoveCardLabel"),
+                                [!Button.CommandProperty] = new Binding("MoveCardCommand"),
                             },
                             new Button
                             {
@@ -614,14 +614,14 @@ public sealed partial class DesktopGuidedTourHost : UserControl
                                 HorizontalAlignment = HorizontalAlignment.Right,
                                 Margin = new Thickness(0, 0, 8, 0),
                                 Content = "Previous",
-                                [!Button.CommandProperty] = new Binding("PreviousCommand"),
+                                [!Button.CommandProperty] = new Binding("MovePreviousCommand"),
                             },
                             new Button
                             {
                                 [Grid.ColumnProperty] = 2,
                                 Classes = { "guide-primary" },
                                 Content = "Next",
-                                [!Button.CommandProperty] = new Binding("NextCommand"),
+                                [!Button.CommandProperty] = new Binding("MoveNextCommand"),
                             },
                         }
                     },
@@ -633,7 +633,7 @@ public sealed partial class DesktopGuidedTourHost : UserControl
     /// <summary>
     /// This is static and returns a new border on each call, because one control instance cannot
     /// have two parents. The picker preview and the step card each get their own copy, both bound
-    /// to CurrentStep.InAppHint through the inherited DataContext.
+    /// to CurrentStep.TryThis through the inherited DataContext.
     /// </summary>
     private static Border BuildInAppCard()
     {
@@ -655,7 +655,7 @@ public sealed partial class DesktopGuidedTourHost : UserControl
                     new SelectableTextBlock
                     {
                         Classes = { "guide-body" },
-                        [!TextBlock.TextProperty] = new Binding("CurrentStep.InAppHint"),
+                        [!TextBlock.TextProperty] = new Binding("CurrentStep.TryThis"),
                     },
                 }
             }

@@ -71,7 +71,7 @@ public partial class MainWindow : Window, IDockEdgeHintHost
     {
         var nameScope = new NameScope();
 
-        this.Bind(TitleProperty, new Binding("Title"));
+        this.Bind(TitleProperty, new Binding("WindowTitle"));
         Width = 900;
         Height = 600;
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
@@ -93,11 +93,11 @@ public partial class MainWindow : Window, IDockEdgeHintHost
         root.Children.Add(ShellForegroundAmbient);
 
         var tourHighlight = new TourHighlightOverlay { ZIndex = 355 };
-        tourHighlight.Bind(DataContextProperty, new Binding("GuidedTour"));
+        tourHighlight.Bind(DataContextProperty, new Binding("DesktopGuide"));
         root.Children.Add(tourHighlight);
 
         var tourHost = new DesktopGuidedTourHost { ZIndex = 360 };
-        tourHost.Bind(DataContextProperty, new Binding("GuidedTour"));
+        tourHost.Bind(DataContextProperty, new Binding("DesktopGuide"));
         AutomationProperties.SetName(tourHost, "Elvoro product guide");
         root.Children.Add(tourHost);
 
@@ -119,7 +119,7 @@ public partial class MainWindow : Window, IDockEdgeHintHost
         root.Children.Add(QuickOpenOverlayControl);
 
         var toasts = new ToastStripControl { ZIndex = 400 };
-        toasts.Bind(DataContextProperty, new Binding("Notifications"));
+        toasts.Bind(DataContextProperty, new Binding("StatusNotifications"));
         root.Children.Add(toasts);
 
         NameScope.SetNameScope(this, nameScope);
@@ -133,8 +133,8 @@ public partial class MainWindow : Window, IDockEdgeHintHost
     private DockPanel BuildShell(NameScope nameScope)
     {
         var shell = new DockPanel();
-        shell.Bind(IsVisibleProperty, new Binding("!IsStartPageVisible"));
-        shell.Bind(IsEnabledProperty, new Binding("!IsShellLocked"));
+        shell.Bind(IsVisibleProperty, new Binding("!IsStartupLandingVisible"));
+        shell.Bind(IsEnabledProperty, new Binding("!IsProjectUnsafe"));
 
         var ribbon = new RibbonHeader();
         DockPanel.SetDock(ribbon, Dock.Top);
@@ -168,21 +168,21 @@ public partial class MainWindow : Window, IDockEdgeHintHost
         var views = new Grid { ZIndex = 3 };
         Grid.SetColumn(views, 1);
 
-        views.Children.Add(CreateViewHost("IsWorkspaceVisible", new WorkspaceControl()));
-        views.Children.Add(CreateViewHost("IsCorkboardVisible", WithDataContext(new CorkboardControl(), "Corkboard")));
-        views.Children.Add(CreateViewHost("IsLibraryVisible", WithDataContext(new LibraryControl(), "Library")));
-        views.Children.Add(CreateViewHost("IsMapVisible", WithDataContext(new MapControl(), "Map")));
-        views.Children.Add(CreateViewHost("IsAnalyticsVisible", WithDataContext(new AnalyticsView(), "Analytics")));
+        views.Children.Add(CreateViewHost("IsWorkspaceActive", new WorkspaceControl()));
+        views.Children.Add(CreateViewHost("IsCorkboardActive", WithDataContext(new CorkboardControl(), "Corkboard")));
+        views.Children.Add(CreateViewHost("IsLibraryActive", WithDataContext(new LibraryControl(), "Library")));
+        views.Children.Add(CreateViewHost("IsMapActive", WithDataContext(new MapControl(), "Map")));
+        views.Children.Add(CreateViewHost("IsAnalyticsActive", WithDataContext(new AnalyticsView(), "Analytics")));
         // Goals shares the Analytics view model with the analytics view rather than having its
         // own.
-        views.Children.Add(CreateViewHost("IsGoalsVisible", WithDataContext(new GoalsSectionView(), "Analytics")));
-        views.Children.Add(CreateViewHost("IsBetaReadingVisible", WithDataContext(new BetaReadingView(), "BetaReading")));
+        views.Children.Add(CreateViewHost("IsGoalsActive", WithDataContext(new GoalsSectionView(), "Analytics")));
+        views.Children.Add(CreateViewHost("IsBetaReadingActive", WithDataContext(new BetaReadingView(), "BetaReading")));
 
         var books = new BooksControl();
         // An empty binding path passes the window's own DataContext through, so BooksControl reads
         // the main view model directly.
         books.Bind(DataContextProperty, new Binding());
-        views.Children.Add(CreateViewHost("IsBooksVisible", books));
+        views.Children.Add(CreateViewHost("IsBooksActive", books));
 
         return views;
     }
@@ -195,7 +195,7 @@ public partial class MainWindow : Window, IDockEdgeHintHost
     {
         var host = new Panel { ZIndex = 1 };
         Grid.SetColumn(host, 1);
-        host.Bind(IsVisibleProperty, new Binding("IsBackgroundAmbientVisible"));
+        host.Bind(IsVisibleProperty, new Binding("IsShellFallbackAmbientActive"));
 
         ShellBackgroundAmbient = new AmbientEffectOverlay
         {
@@ -218,16 +218,16 @@ public partial class MainWindow : Window, IDockEdgeHintHost
         var host = new Panel { ZIndex = 5 };
         // Takes its column from the dock state, so moving the dock side moves the panel without
         // rebuilding the tree.
-        host.Bind(Grid.ColumnProperty, new Binding("TagPeek.Dock.Column"));
-        host.Bind(IsVisibleProperty, new Binding("AreDockedPanelsVisible"));
+        host.Bind(Grid.ColumnProperty, new Binding("Peek.Slot.TagPeekColumn"));
+        host.Bind(IsVisibleProperty, new Binding("IsDockedPeekSectionActive"));
 
         var inner = new Panel();
-        inner.Bind(IsVisibleProperty, new Binding("TagPeek.IsOpen"));
+        inner.Bind(IsVisibleProperty, new Binding("Peek.IsReferencePeekOpen"));
         host.Children.Add(inner);
 
         ShellTagPeekPanel = new TagPeekPanel();
         Register(nameScope, ShellTagPeekPanel, "ShellTagPeekPanel");
-        ShellTagPeekPanel.Bind(DataContextProperty, new Binding("TagPeek"));
+        ShellTagPeekPanel.Bind(DataContextProperty, new Binding("Peek"));
         // These handlers are attached once here and never detached, which matches the panel living
         // as long as the window.
         ShellTagPeekPanel.CloseRequested += OnShellTagPeekCloseRequested;
@@ -241,15 +241,20 @@ public partial class MainWindow : Window, IDockEdgeHintHost
     private static Panel BuildSceneEditorHost()
     {
         var host = new Panel { ZIndex = 5 };
-        host.Bind(Grid.ColumnProperty, new Binding("DockedSceneEditor.Dock.Column"));
-        host.Bind(IsVisibleProperty, new Binding("AreDockedPanelsVisible"));
+        host.Bind(Grid.ColumnProperty, new Binding("EditSession.Slot.SceneEditorColumn"));
+        host.Bind(IsVisibleProperty, new Binding("IsDockedPeekSectionActive"));
+
+        // As with the tag peek, the inner panel shows only while a scene is open in the slot.
+        var inner = new Panel();
+        inner.Bind(IsVisibleProperty, new Binding("EditSession.IsOpen"));
+        host.Children.Add(inner);
 
         var editor = new DockedSceneEditorHost();
-        editor.Bind(DataContextProperty, new Binding("DockedSceneEditor"));
+        editor.Bind(DataContextProperty, new Binding("EditSession"));
         // Inside the docked editor, a tag peek opens within the editor rather than through the
         // shell's own tag peek panel.
         editor.TagPeekOpensInline = true;
-        host.Children.Add(editor);
+        inner.Children.Add(editor);
 
         return host;
     }
@@ -261,7 +266,7 @@ public partial class MainWindow : Window, IDockEdgeHintHost
     private Border BuildStartPage()
     {
         var page = new Border { ZIndex = 180 };
-        page.Bind(IsVisibleProperty, new Binding("IsStartPageVisible"));
+        page.Bind(IsVisibleProperty, new Binding("IsStartupLandingVisible"));
         BindResource(page, Border.BackgroundProperty, PageBackgroundKey);
         AutomationProperties.SetName(page, "Elvoro start page");
 
@@ -351,7 +356,7 @@ public partial class MainWindow : Window, IDockEdgeHintHost
             Content = SampleProjectCatalog.LandingSampleDisplayName,
             CommandParameter = "great-gatsby"
         };
-        sampleButton.Bind(Button.CommandProperty, new Binding("OpenSampleProjectCommand"));
+        sampleButton.Bind(Button.CommandProperty, new Binding("OpenSampleCommand"));
         AutomationProperties.SetName(sampleButton, SampleProjectCatalog.LandingSampleDisplayName);
         sampleRow.Children.Add(sampleButton);
         layout.Children.Add(sampleRow);
@@ -361,12 +366,12 @@ public partial class MainWindow : Window, IDockEdgeHintHost
 
     /// <summary>
     /// Topmost of the full-window covers at ZIndex 300, so it hides every page and dialog below it
-    /// until IsSplashVisible turns false.
+    /// until IsWarmingUp turns false.
     /// </summary>
     private static Border BuildSplash()
     {
         var splash = new Border { ZIndex = 300 };
-        splash.Bind(IsVisibleProperty, new Binding("IsSplashVisible"));
+        splash.Bind(IsVisibleProperty, new Binding("IsWarmingUp"));
         BindResource(splash, Border.BackgroundProperty, PageBackgroundKey);
 
         var layout = new StackPanel
@@ -435,7 +440,7 @@ public partial class MainWindow : Window, IDockEdgeHintHost
     private static Border BuildIntegrityOverlay()
     {
         var overlay = new Border { ZIndex = 250 };
-        overlay.Bind(IsVisibleProperty, new Binding("IsIntegrityFaulted"));
+        overlay.Bind(IsVisibleProperty, new Binding("IsProjectUnsafe"));
         BindResource(overlay, Border.BackgroundProperty, ScrimKey);
 
         var dialog = new Border
@@ -471,7 +476,7 @@ public partial class MainWindow : Window, IDockEdgeHintHost
         saveAs.Bind(Button.CommandProperty, new Binding("SaveAsCommand"));
         buttons.Children.Add(saveAs);
         var restore = new Button { Content = "Reload / Restore Last Good Copy" };
-        restore.Bind(Button.CommandProperty, new Binding("RestoreLastGoodCopyCommand"));
+        restore.Bind(Button.CommandProperty, new Binding("ReloadKnownGoodCommand"));
         buttons.Children.Add(restore);
         layout.Children.Add(buttons);
 
