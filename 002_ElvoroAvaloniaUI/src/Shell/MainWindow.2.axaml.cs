@@ -244,17 +244,12 @@ public partial class MainWindow : Window, IDockEdgeHintHost
         host.Bind(Grid.ColumnProperty, new Binding("EditSession.Slot.SceneEditorColumn"));
         host.Bind(IsVisibleProperty, new Binding("IsDockedPeekSectionActive"));
 
-        // As with the tag peek, the inner panel shows only while a scene is open in the slot.
-        var inner = new Panel();
-        inner.Bind(IsVisibleProperty, new Binding("EditSession.IsOpen"));
-        host.Children.Add(inner);
-
         var editor = new DockedSceneEditorHost();
         editor.Bind(DataContextProperty, new Binding("EditSession"));
         // Inside the docked editor, a tag peek opens within the editor rather than through the
         // shell's own tag peek panel.
         editor.TagPeekOpensInline = true;
-        inner.Children.Add(editor);
+        host.Children.Add(editor);
 
         return host;
     }
