@@ -27,10 +27,11 @@ public sealed class ThemeService : IThemeService
         var app = Application.Current
             ?? throw new InvalidOperationException("Cannot apply a theme before the Application is created.");
 
-        // Already applied — skip rather than refire the event.
+        // Already applied — skip rather than refire the event; the palette is still built once.
         if (ReferenceEquals(Current, theme)
             && Equals(app.RequestedThemeVariant, theme.Variant))
         {
+            CurrentWorkspacePalette ??= Elvoro.AvaloniaUI.Workspace.Themes.ResourceWorkspacePalette.FromResources();
             return;
         }
 

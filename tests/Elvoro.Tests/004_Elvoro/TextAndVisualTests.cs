@@ -48,7 +48,7 @@ public class TextAndVisualTests
     public void ColoursParseInEveryWrittenForm(string text, byte r, byte g, byte b, byte a)
     {
         Assert.True(RgbaColor.TryParse(text, out var color));
-        Assert.Equal(new RgbaColor(r, g, b, a), color);
+        Assert.Equal(new RgbaColor(a, r, g, b), color);
         Assert.Equal(color, RgbaColor.ParseOr(color.ToString(), default));
     }
 

@@ -30,7 +30,7 @@ public class PhosphorGlyphTests
     [Fact]
     public void Tinted_image_keeps_the_glyph_shape_in_the_tint_colour()
     {
-        var tint = new Elvoro.VisualCore.Color.RgbaColor(0, 128, 255, 255);
+        var tint = new Elvoro.VisualCore.Color.RgbaColor(255, 0, 128, 255);
 
         Assert.True(PhosphorGlyphs.TryTintedSkiaImage("folder", PhosphorWeight.Bold, tint, out var image, 32));
         using var bitmap = SKBitmap.FromImage(image);

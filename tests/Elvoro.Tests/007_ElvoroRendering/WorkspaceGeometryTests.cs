@@ -9,7 +9,7 @@ namespace Elvoro.Tests.Rendering;
 
 public class WorkspaceGeometryTests
 {
-    private static readonly RgbaColor Grey = new(128, 128, 128, 255);
+    private static readonly RgbaColor Grey = new(255, 128, 128, 128);
 
     // A connector whose card sits at 100..251 × 200..287 and whose source leg is one straight
     // cubic from (0, 243.5) to the card's front edge.

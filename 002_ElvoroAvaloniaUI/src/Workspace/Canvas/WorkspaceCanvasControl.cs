@@ -89,6 +89,7 @@ public partial class WorkspaceCanvasControl : InteractiveCanvasControl<Workspace
         _workspaceLayer = new WorkspaceLayer
         {
             IsHitTestVisible = true,
+            Focusable = true,
         };
 
         // This is the same order that BuildLayers composes: grid at the bottom, then ambient

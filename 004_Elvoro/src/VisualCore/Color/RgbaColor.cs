@@ -6,14 +6,14 @@ namespace Elvoro.VisualCore.Color;
 /// A toolkit-neutral 8-bit colour, shared by every front end so the same authored colour renders
 /// the same everywhere. default(RgbaColor) is transparent black.
 /// </summary>
-public readonly record struct RgbaColor(byte R, byte G, byte B, byte A)
+public readonly record struct RgbaColor(byte A, byte R, byte G, byte B)
 {
-    public static RgbaColor FromArgb(byte a, byte r, byte g, byte b) => new(r, g, b, a);
+    public static RgbaColor FromArgb(byte a, byte r, byte g, byte b) => new(a, r, g, b);
 
     /// <summary>
     /// Fully opaque.
     /// </summary>
-    public static RgbaColor FromRgb(byte r, byte g, byte b) => new(r, g, b, 255);
+    public static RgbaColor FromRgb(byte r, byte g, byte b) => new(255, r, g, b);
 
     /// <summary>
     /// Reads "#RGB", "#ARGB", "#RRGGBB" or "#AARRGGBB" (the leading '#' optional; alpha first, as
