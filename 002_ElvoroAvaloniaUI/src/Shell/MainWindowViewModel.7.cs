@@ -4,6 +4,7 @@ using System.ComponentModel;
 using Microsoft.Extensions.Logging;
 using Elvoro.AppDomain.Project;
 using Elvoro.AppDomain.Workspace.Items.Scenes.Presentation;
+using Elvoro.AppDomain.Workspace.Items.Scenes.Data;
 using Elvoro.AvaloniaUI.Analytics.ViewModels;
 using Elvoro.AvaloniaUI.Analytics.ViewModels.SceneEdit;
 using Avalonia.Controls;
@@ -429,6 +430,11 @@ public partial class MainWindowViewModel : ViewModelBase, IAmbientRendererSource
     public IRelayCommand WorkspaceUndoCommand => _workspaceUndoCmd ??= new RelayCommand(() =>
     {
         var sceneEditor = EditSession.Editor;
+        // A scene renamed on the canvas holds the rename in its own history: when that is newer
+        // than the docked editor's, the scene's own editor takes the editor's place.
+        if (WorkspaceSceneHistory(redo: false) is { } renamed
+            && CommandManager.IsMoreRecent(renamed.Sequence, sceneEditor?.History.NextUndoSequence))
+            sceneEditor = Library.GetOrCreateSceneEditor(renamed.Scene, out _);
         // The scene editor and the canvas each keep their own history, so one Undo button has to
         // pick between them. The one whose next undo carries the more recent sequence wins. For
         // example, a canvas change at 7 and an editor change at 9 undo the editor first, then the
@@ -439,10 +445,13 @@ public partial class MainWindowViewModel : ViewModelBase, IAmbientRendererSource
             return;
         }
         Canvas.UndoCommand.Execute(null);
-    }, () => EditSession.Editor?.CanUndo == true || Canvas.CanUndo);
+    }, () => EditSession.Editor?.CanUndo == true || Canvas.CanUndo || WorkspaceSceneHistory(redo: false) is not null);
     public IRelayCommand WorkspaceRedoCommand => _workspaceRedoCmd ??= new RelayCommand(() =>
     {
         var sceneEditor = EditSession.Editor;
+        if (WorkspaceSceneHistory(redo: true) is { } renamed
+            && CommandManager.IsEarlier(renamed.Sequence, sceneEditor?.History.NextRedoSequence))
+            sceneEditor = Library.GetOrCreateSceneEditor(renamed.Scene, out _);
         // Redo runs in reverse of undo, so the stack whose next redo has the earlier sequence goes
         // first. For example, after undoing editor 9 and then canvas 7, Redo replays 7 on the
         // canvas before 9 in the editor. Using IsMoreRecent here would replay out of order.
@@ -452,7 +461,27 @@ public partial class MainWindowViewModel : ViewModelBase, IAmbientRendererSource
             return;
         }
         Canvas.RedoCommand.Execute(null);
-    }, () => EditSession.Editor?.CanRedo == true || Canvas.CanRedo);
+    }, () => EditSession.Editor?.CanRedo == true || Canvas.CanRedo || WorkspaceSceneHistory(redo: true) is not null);
+
+    /// <summary>
+    /// A scene renamed on the canvas keeps the rename in its own node history, which undoes inside
+    /// that scene's editor. Of the workspace's scenes, the one whose history holds the newest undo
+    /// (for redo, the earliest redo) and that sequence; null when none holds one.
+    /// </summary>
+    private (SceneData Scene, long Sequence)? WorkspaceSceneHistory(bool redo)
+    {
+        (SceneData Scene, long Sequence)? found = null;
+        foreach (var scene in Canvas.Workspace.GetAllScenes())
+        {
+            var data = scene.Scene.Data;
+            if (Library.ViewStateStore.TryGetHistory(data.Id.Value) is not { } history)
+                continue;
+            var sequence = redo ? history.NextRedoSequence : history.NextUndoSequence;
+            if (redo ? CommandManager.IsEarlier(sequence, found?.Sequence) : CommandManager.IsMoreRecent(sequence, found?.Sequence))
+                found = (data, sequence!.Value);
+        }
+        return found;
+    }
     public IRelayCommand LibraryUndoCommand => _libraryUndoCmd ??= new RelayCommand(() =>
     {
         var editor = Library.ActiveEditor as EditorHistoryViewModelBase;

@@ -61,6 +61,10 @@ public sealed class LibraryViewStateStore
         return bundle.History ??= new CommandManager(_mutationEvents, _quarantine ?? new ProjectQuarantine());
     }
 
+    /// <summary>The node's history, or null when it has none yet; looks without adding.</summary>
+    internal CommandManager? TryGetHistory(Guid nodeId) =>
+        _bundles.TryGetValue(nodeId, out var bundle) ? bundle.History : null;
+
     /// <summary>
     /// True when any node outside the retained set still holds a history; bundles without one are
     /// ignored.
