@@ -288,10 +288,12 @@ public abstract class InteractiveCanvasControl<TVm, TLayer> : UserControl
         if (!DispatchLeftPress(e, world.X, world.Y))
             return;
 
+        // The press is the layer's gesture either way: its moves and release go to the layer, which
+        // is only left uncaptured when capture is suppressed.
         e.Handled = true;
+        _gesture = Gesture.Layer;
         if (SuppressCaptureAfterLeftPress)
             return;
-        _gesture = Gesture.Layer;
         e.Pointer.Capture(ContentLayer);
     }
 

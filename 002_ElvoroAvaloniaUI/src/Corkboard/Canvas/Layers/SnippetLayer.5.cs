@@ -194,9 +194,14 @@ internal sealed partial class SnippetLayer : CanvasLayer
 
         if (IsPlacingScene)
         {
-            PlaceScene(worldX, worldY);
-            // Placing a scene starts no drag, so false is returned and no pointer capture follows.
-            return false;
+            // A click places a card of the default size; a drag places it over the dragged region.
+            _drag.Arm(worldX, worldY,
+                dragStarted: PreviewScenePlacement,
+                dragMoved: PreviewScenePlacement,
+                committed: (x, y) => PlaceScene(ScenePlacementBounds(x, y)),
+                canceled: () => { _scenePlacementLiveBounds = null; InvalidateVisual(); },
+                clicked: PlaceScene);
+            return true;
         }
 
         if (IsPlacingBackground)
@@ -672,9 +677,39 @@ internal sealed partial class SnippetLayer : CanvasLayer
 
     private void PlaceScene(double worldX, double worldY)
     {
-        // The tool is reset first so a single press places one card even when the board is
+        // A clicked card is 160 by 100 world units centered on the click point; a click at
+        // (200, 300) gives a card from (120, 250) to (280, 350).
+        const int halfWidth = 80;
+        const int halfHeight = 50;
+
+        PlaceScene(new Rect(
+            ((int)Math.Round(worldX) - halfWidth, (int)Math.Round(worldY) - halfHeight),
+            halfWidth * 2,
+            halfHeight * 2));
+    }
+
+    /// <summary>The region dragged from the press point, kept to the minimum card size.</summary>
+    private Rect ScenePlacementBounds(double worldX, double worldY)
+    {
+        var region = NormalizedRect(_drag.PressPoint, new Avalonia.Point(worldX, worldY));
+        var (left, top, right, bottom) = ClampToMinimum(
+            worldX < _drag.PressPoint.X, worldY < _drag.PressPoint.Y,
+            region.Left, region.Top, region.Right, region.Bottom);
+        return new Rect(left, top, right, bottom);
+    }
+
+    private void PreviewScenePlacement(double worldX, double worldY)
+    {
+        _scenePlacementLiveBounds = ScenePlacementBounds(worldX, worldY);
+        InvalidateVisual();
+    }
+
+    private void PlaceScene(Rect bounds)
+    {
+        // The tool is reset first so a single placement places one card even when the board is
         // missing.
         SetPlacementTool(CorkboardPlacementTool.None);
+        _scenePlacementLiveBounds = null;
 
         var board = GetValue(CorkboardProperty);
         if (board is null)
@@ -683,17 +718,9 @@ internal sealed partial class SnippetLayer : CanvasLayer
             return;
         }
 
-        // A new card is 160 by 100 world units centered on the press point; a press at (200, 300)
-        // gives a card from (120, 250) to (280, 350).
-        const int halfWidth = 80;
-        const int halfHeight = 50;
-
         var snippet = new Snippet(string.Empty, DefaultSnippetColor())
         {
-            Bounds = new Rect(
-                ((int)Math.Round(worldX) - halfWidth, (int)Math.Round(worldY) - halfHeight),
-                halfWidth * 2,
-                halfHeight * 2),
+            Bounds = bounds,
         };
 
         if (!ExecuteAndRefresh(new SnippetAddCommand(() => board, [snippet])))

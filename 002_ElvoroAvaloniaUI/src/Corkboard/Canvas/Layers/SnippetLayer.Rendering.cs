@@ -49,7 +49,12 @@ internal sealed partial class SnippetLayer
             context.DrawRectangle(RubberFillBrush, _linkPreviewPen, sel, radiusX: 0, radiusY: 0);
         }
 
-        if (IsPlacingScene)
+        if (IsPlacingScene && _scenePlacementLiveBounds is { } sceneDrag)
+        {
+            // A dragged card previews the region it will take.
+            context.DrawRectangle(PlaceGhostBrush, _ghostPen, ScreenDraw.ToScreen(sceneDrag, offsetX, offsetY, scale), cornerRadius, cornerRadius);
+        }
+        else if (IsPlacingScene)
         {
             // The scene ghost is a fixed 160×100 world-unit box centred on the cursor, so it grows
             // and shrinks with zoom.

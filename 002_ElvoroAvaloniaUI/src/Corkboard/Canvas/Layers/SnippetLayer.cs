@@ -52,6 +52,7 @@ internal sealed partial class SnippetLayer : CanvasLayer {
     private bool _shiftHeld;
     private Point? _backgroundPlacePreviewWorld;
     private VisualRect? _framePlacementLiveBounds;
+    private VisualRect? _scenePlacementLiveBounds;
     private Point? _framePlacementLatchAnchorWorld;
     private CorkboardBackgroundElement? _selectedBackground;
     private readonly HashSet<CorkboardBackgroundElement> _selectedBackgrounds = new();
