@@ -20,25 +20,30 @@ public sealed class ThemeService : IThemeService
 
     public ThemeDefinition Current { get; private set; }
 
-    public Elvoro.AvaloniaUI.Workspace.Themes.ResourceWorkspacePalette? CurrentWorkspacePalette { get; private set; }
+    private Elvoro.AvaloniaUI.Workspace.Themes.ResourceWorkspacePalette? _workspacePalette;
+
+    /// <summary>
+    /// Built from the shown theme's resources on first read when no Apply has built it yet.
+    /// </summary>
+    public Elvoro.AvaloniaUI.Workspace.Themes.ResourceWorkspacePalette CurrentWorkspacePalette =>
+        _workspacePalette ??= Elvoro.AvaloniaUI.Workspace.Themes.ResourceWorkspacePalette.FromResources();
 
     public void Apply(ThemeDefinition theme)
     {
         var app = Application.Current
             ?? throw new InvalidOperationException("Cannot apply a theme before the Application is created.");
 
-        // Already applied — skip rather than refire the event; the palette is still built once.
+        // Already applied — skip rather than refire the event.
         if (ReferenceEquals(Current, theme)
             && Equals(app.RequestedThemeVariant, theme.Variant))
         {
-            CurrentWorkspacePalette ??= Elvoro.AvaloniaUI.Workspace.Themes.ResourceWorkspacePalette.FromResources();
             return;
         }
 
         AppThemeApplication.Apply(app, theme);
         Current = theme;
         // The palette is rebuilt after the variant is applied so it reads the new resources.
-        CurrentWorkspacePalette = Elvoro.AvaloniaUI.Workspace.Themes.ResourceWorkspacePalette.FromResources();
+        _workspacePalette = Elvoro.AvaloniaUI.Workspace.Themes.ResourceWorkspacePalette.FromResources();
         ThemeEvents.RaiseAppThemeChanged();
     }
 

@@ -1,0 +1,174 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.Media;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Elvoro.AppDomain.Corkboard;
+using Elvoro.AppDomain.Project;
+using Elvoro.AppDomain.Settings;
+using Elvoro.AvaloniaUI.Composition;
+using Elvoro.AvaloniaUI.Corkboard.Canvas;
+using Elvoro.AvaloniaUI.Shell;
+using Elvoro.AvaloniaUI.Shell.Ribbon.Bodies;
+using Elvoro.AvaloniaUI.Themes;
+using Elvoro.AvaloniaUI.Workspace.Canvas;
+using Elvoro.Tests.Analytics;
+using Elvoro.Tests.Shell;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+
+namespace Elvoro.Tests.Workspace;
+
+/// <summary>
+/// The workspace canvas on the RPG starter as the main window shows it: its palette, its keys and
+/// its undo; and corkboard cards and frames placed by dragging a region.
+/// </summary>
+[Collection(AnalyticsHeadless.Name)]
+public sealed class WorkspaceCanvasJobsTests
+{
+    [Fact]
+    public Task AThemeAlreadyShownStillGivesTheWorkspaceItsPaletteInTheThemesColours() => AnalyticsHeadless.Run(() =>
+    {
+        // App applies the saved theme on its own services; a second set of services applying the
+        // same theme finds it already shown.
+        var shown = (IThemeService)AppServices.BuildAppProvider().GetRequiredService<IThemeService>();
+        shown.Apply(shown.Available[0]);
+        var themes = AppServices.BuildAppProvider().GetRequiredService<IThemeService>();
+        themes.Apply(themes.Available[0]);
+
+        var palette = themes.CurrentWorkspacePalette;
+        Assert.NotNull(palette);
+        Assert.Equal(ThemeResources.ResolveColor("WsSceneFillColor", Colors.Transparent), ((ISolidColorBrush)palette.SceneFill).Color);
+        return Task.CompletedTask;
+    });
+
+    [Fact]
+    public Task AClickedSceneIsDeletedWithTheDeleteKeyAndComesBackWithCtrlZ() => AnalyticsHeadless.Run(async () =>
+    {
+        var (window, shell, control) = await OpenWorkspace();
+        var canvas = shell.Canvas;
+        var scene = canvas.Workspace.GetAllScenes().First(scene => control.DesktopInteractionLayer.SceneBoundsOf(scene.Id) is not null);
+        var before = canvas.Workspace.GetAllScenes().Count;
+
+        PutAwayCovers(window, control, SceneCentre(control, scene.Id));
+        await Click(window, control, SceneCentre(control, scene.Id));
+        window.KeyPress(Key.Delete, RawInputModifiers.None, PhysicalKey.Delete, null);
+        await ShellHarness.Settle();
+        Assert.Equal(before - 1, canvas.Workspace.GetAllScenes().Count);
+
+        window.KeyPress(Key.Z, RawInputModifiers.Control, PhysicalKey.Z, "z");
+        await ShellHarness.Settle();
+        Assert.Equal(before, canvas.Workspace.GetAllScenes().Count);
+        window.Close();
+    });
+
+    [Fact]
+    public Task ASceneRenamedOnTheCanvasIsUndoneAndRedoneThere() => AnalyticsHeadless.Run(async () =>
+    {
+        var (window, shell, _) = await OpenWorkspace();
+        var scene = shell.Canvas.Workspace.GetAllScenes().First().Scene.Data;
+        var title = scene.Title;
+
+        shell.Canvas.RenameSceneFromSurface(scene, "The renamed gate");
+        await ShellHarness.Settle();
+        Assert.Equal("The renamed gate", scene.Title);
+
+        window.KeyPress(Key.Z, RawInputModifiers.Control, PhysicalKey.Z, "z");
+        await ShellHarness.Settle();
+        Assert.Equal(title, scene.Title);
+        window.KeyPress(Key.Y, RawInputModifiers.Control, PhysicalKey.Y, "y");
+        await ShellHarness.Settle();
+        Assert.Equal("The renamed gate", scene.Title);
+        window.Close();
+    });
+
+    [Fact]
+    public Task ACardAndAFramePlacedByDraggingTakeTheDraggedRegion() => AnalyticsHeadless.Run(async () =>
+    {
+        var services = ShellHarness.Services();
+        var factory = services.GetRequiredService<ProjectScopeFactory>();
+        var mutationEvents = new MutationEvents();
+        var project = ProjectManager.CreateWithStarterContent(mutationEvents, ProjectTemplate.Rpg);
+        var scope = factory.CreateCandidate(project, mutationEvents, () => Task.CompletedTask);
+        scope.Activate();
+        var corkboard = scope.Corkboard;
+        var control = new CorkboardControl { DataContext = corkboard };
+        var window = new Window { Width = 1400, Height = 900, Content = control };
+        window.Show();
+        await ShellHarness.Settle();
+        var board = corkboard.Corkboard;
+        var scale = corkboard.Camera.Scale;
+        var cards = board.GetAllSnippets().Count;
+
+        corkboard.AddSceneCommand.Execute(null);
+        await Drag(window, control, new Point(200, 200), new Point(500, 380));
+        var card = board.GetAllSnippets().Skip(cards).Single();
+        Assert.Equal(300 / scale, card.Bounds.Width, 2.0);
+        Assert.Equal(180 / scale, card.Bounds.Height, 2.0);
+
+        var frames = board.BackgroundElements.Count;
+        corkboard.AddFrameCommand.Execute(null);
+        await Drag(window, control, new Point(700, 200), new Point(1000, 500));
+        var frame = board.BackgroundElements.Skip(frames).Single();
+        Assert.Equal(CorkboardBackgroundElementKind.Frame, frame.Kind);
+        Assert.Equal(300 / scale, frame.Bounds.Width, 2.0);
+        window.Close();
+    });
+
+    private static async Task<(MainWindow Window, MainWindowViewModel Shell, WorkspaceCanvasControl Control)> OpenWorkspace()
+    {
+        var (window, shell) = await ShellHarness.OpenMainWindow("--new-project=3");
+        window.Width = 1600;
+        window.Height = 1000;
+        await ShellHarness.Until(() => !shell.IsWarmingUp);
+        await shell.DesktopGuide.CloseCommand.ExecuteAsync(null);
+        shell.NavigateToSection("Workspace");
+        await ShellHarness.Until(() => window.GetVisualDescendants().OfType<WorkspaceCanvasControl>().Any(c => c.IsEffectivelyVisible));
+        var control = window.GetVisualDescendants().OfType<WorkspaceCanvasControl>().First(c => c.IsEffectivelyVisible);
+        await ShellHarness.Settle();
+        return (window, shell, control);
+    }
+
+    private static Point SceneCentre(WorkspaceCanvasControl control, Elvoro.Core.Ids.WorkspaceSceneId id)
+    {
+        var bounds = control.DesktopInteractionLayer.SceneBoundsOf(id)!.Value;
+        var centre = new Point((bounds.Left + bounds.Right) / 2.0, (bounds.Top + bounds.Bottom) / 2.0);
+        return ((Elvoro.AvaloniaUI.Workspace.ViewModels.WorkspaceCanvasViewModel)control.DataContext!).Camera.WorldToScreen(centre);
+    }
+
+    /// <summary>
+    /// Hides what the main window still shows over the canvas at the point (start splash, start
+    /// page, guide host, other sections' views): their bindings in the main window are another
+    /// job's.
+    /// </summary>
+    private static void PutAwayCovers(Window window, Control canvas, Point point)
+    {
+        var at = canvas.TranslatePoint(point, window)!.Value;
+        for (var i = 0; i < 40 && window.InputHitTest(at) is Visual hit && !hit.GetSelfAndVisualAncestors().Contains(canvas); i++)
+            hit.GetSelfAndVisualAncestors().OfType<Control>()
+                .First(cover => cover.GetVisualParent() is { } parent && canvas.GetVisualAncestors().Contains(parent)).IsVisible = false;
+    }
+
+    private static async Task Click(Window window, Control control, Point point)
+    {
+        var at = control.TranslatePoint(point, window)!.Value;
+        window.MouseMove(at);
+        window.MouseDown(at, MouseButton.Left);
+        window.MouseUp(at, MouseButton.Left);
+        await ShellHarness.Settle();
+    }
+
+    private static async Task Drag(Window window, Control control, Point from, Point to)
+    {
+        var start = control.TranslatePoint(from, window)!.Value;
+        var end = control.TranslatePoint(to, window)!.Value;
+        window.MouseMove(start);
+        window.MouseDown(start, MouseButton.Left);
+        for (var step = 1; step <= 4; step++)
+            window.MouseMove(start + (end - start) * (step / 4.0), RawInputModifiers.LeftMouseButton);
+        window.MouseUp(end, MouseButton.Left);
+        await ShellHarness.Settle();
+    }
+}
