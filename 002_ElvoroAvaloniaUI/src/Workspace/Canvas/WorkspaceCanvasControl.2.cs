@@ -248,10 +248,11 @@ public partial class WorkspaceCanvasControl : InteractiveCanvasControl<Elvoro.Av
         _editorPopup = this.FindControl<Popup>("WorkspaceEditorPopup");
         _editorTextBox = this.FindControl<TextBox>("WorkspaceEditorTextBox");
         _editorSecondaryTextBox = this.FindControl<TextBox>("WorkspaceEditorSecondaryTextBox");
-        // Both editor boxes share one key handler. Closing the popup by any route goes through
+        // Both editor boxes share one key handler, on the tunnel so it sees Enter before the box
+        // (which accepts returns) takes it. Closing the popup by any route goes through
         // CloseWorkspaceEditor, so its state is always cleared.
-        if (_editorTextBox != null) _editorTextBox.KeyDown += OnWorkspaceEditorKeyDown;
-        if (_editorSecondaryTextBox != null) _editorSecondaryTextBox.KeyDown += OnWorkspaceEditorKeyDown;
+        _editorTextBox?.AddHandler(KeyDownEvent, OnWorkspaceEditorKeyDown, Avalonia.Interactivity.RoutingStrategies.Tunnel);
+        _editorSecondaryTextBox?.AddHandler(KeyDownEvent, OnWorkspaceEditorKeyDown, Avalonia.Interactivity.RoutingStrategies.Tunnel);
         if (_editorPopup != null) _editorPopup.Closed += (_, _) => CloseWorkspaceEditor();
         var editorCard = this.FindControl<Control>("WorkspaceEditorCard");
         // Keeps pointer input inside the editor card, so it does not reach the canvas underneath.
