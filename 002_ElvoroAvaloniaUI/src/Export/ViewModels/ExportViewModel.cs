@@ -274,6 +274,7 @@ public partial class ExportViewModel : ObservableObject
     {
         OnPropertyChanged(nameof(IsPlanningProfile));
         OnPropertyChanged(nameof(ShowsPlanningReferences));
+        OnPropertyChanged(nameof(ShowsManuscriptOptions));
         OnPropertyChanged(nameof(ShowsUndraftedOption));
         OnPropertyChanged(nameof(ShowsSceneBreakOption));
         OnPropertyChanged(nameof(ShowsFountainHeadingOption));
