@@ -30,4 +30,15 @@ public sealed partial class ExportOnlyWindow : Window
         }
     }
 
+    protected override async void OnOpened(EventArgs e)
+    {
+        base.OnOpened(e);
+        // A project named on the command line opens here, ready to export; without one the landing stays.
+        if (DataContext is ExportOnlyWindowViewModel { Shell.StartupProjectPathOverride: not null } vm)
+        {
+            try { await vm.Shell.TryReopenLastProjectAsync(); }
+            catch { }
+        }
+    }
+
 }

@@ -1,4 +1,7 @@
+using System.Reflection;
 using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Elvoro.AvaloniaUI;
 using Elvoro.AppDomain.Export;
 using Elvoro.AppDomain.Licensing;
 using Elvoro.AvaloniaUI.Licensing;
@@ -61,6 +64,27 @@ public sealed class ExportOnlyTests
         var text = File.ReadAllText(exported);
         Assert.Contains("Opening", text);
         Assert.Contains("Resolution", text);
+        window.Close();
+    });
+
+    [Fact]
+    public Task StartedWithAProjectFolderTheExportOnlyWindowShowsThatProject() => AnalyticsHeadless.Run(async () =>
+    {
+        var projectRoot = ShellHarness.TempFolder("Salt Road");
+        await SaveNewNovelTo(projectRoot);
+        var services = ShellHarness.Services();
+        var licence = services.GetRequiredService<LicenseService>();
+        var desktop = new ClassicDesktopStyleApplicationLifetime { ShutdownMode = ShutdownMode.OnExplicitShutdown };
+
+        // As App does with the program's first argument once the gate says export only.
+        typeof(App).GetMethod("ShowWindowForLicenseStatus", BindingFlags.NonPublic | BindingFlags.Static)!
+            .Invoke(null, [desktop, services, licence, projectRoot, await licence.EvaluateStartupAsync()]);
+        var window = Assert.IsType<ExportOnlyWindow>(desktop.MainWindow);
+        var gate = Assert.IsType<ExportOnlyWindowViewModel>(window.DataContext);
+        await ShellHarness.Until(() => !gate.Shell.IsStartupLandingVisible);
+
+        Assert.Equal(Path.GetFullPath(projectRoot), gate.Shell.CurrentProjectRoot);
+        Assert.Equal(Path.GetFileName(projectRoot), gate.ProjectDisplayName);
         window.Close();
     });
 
