@@ -163,6 +163,7 @@ public partial class BetaReadingViewModel : NavigableSectionViewModel
 
     partial void OnReviewerNameChanged(string value)
     {
+        OnPropertyChanged(nameof(IsReaderNameBlank));
         ExportReviewResponsesCommand.NotifyCanExecuteChanged();
         // The scorecard uses the reviewer name, so it is rebuilt only while it is being shown.
         if (IsReviewOverall)

@@ -71,12 +71,6 @@ public partial class BetaReviewWindow : Window
         _model = model;
         model.PropertyChanged += OnModelPropertyChanged;
 
-        // Without a renderer the data context is left as it was, and no ambient host is bound.
-        if (ambientRenderer is not null)
-        {
-            DataContext = new AmbientRendererHost(ambientRenderer);
-        }
-
         _atmosphere = new AtmosphereController(
             PartChrome,
             PartSurface,
@@ -90,6 +84,12 @@ public partial class BetaReviewWindow : Window
         _atmosphere.SeedAppearance();
 
         PartReviewSurface.Initialize(model, windowFactory, false);
+        // The host is set once the surface holds its model, so the surface never binds to the host.
+        // Without a renderer the data context is left as it was, and no ambient host is bound.
+        if (ambientRenderer is not null)
+        {
+            DataContext = new AmbientRendererHost(ambientRenderer);
+        }
 
         // Open in presentation mode, like the draft Focus window.
         _atmosphere.EnterPresentation(true);
