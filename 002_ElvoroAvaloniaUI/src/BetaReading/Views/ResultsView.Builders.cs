@@ -111,8 +111,10 @@ public partial class ResultsView : BoundViewControl<BetaReadingViewModel>
     {
         var summary = new BetaGroupSummaryView();
         summary.Bind(DataContextProperty, new Binding(nameof(BetaKeyPointsPageVm.Summary)));
-        summary.Bind(IsVisibleProperty, new Binding(nameof(BetaKeyPointsPageVm.HasSummary)));
-        return summary;
+        // The view's own DataContext is the summary, so the page's flag is read on a panel around it.
+        var page = new Panel { Children = { summary } };
+        page.Bind(IsVisibleProperty, new Binding(nameof(BetaKeyPointsPageVm.HasSummary)));
+        return page;
     }
 
     /// <summary>
