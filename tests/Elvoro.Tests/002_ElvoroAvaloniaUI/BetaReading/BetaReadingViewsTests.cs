@@ -48,9 +48,9 @@ public sealed class BetaReadingViewsTests
         }
 
         window.Close();
-        // Every path the section's markup and code-built views bind resolves on the section view model. The
-        // review's focus surface binds its renderer host, which the review view hands it only once bound.
-        Assert.DoesNotContain(sink.MissingMembers, line => line.Contains("BetaReadingViewModel'") && !line.StartsWith("Renderer | AmbientRenderer"));
+        // Every path the section's markup and code-built views bind resolves on the section view model; the
+        // review's focus surface reads the shell's renderer only from the host the review view hands it.
+        Assert.DoesNotContain(sink.MissingMembers, line => line.Contains("BetaReadingViewModel'"));
     });
 
     [Fact]
