@@ -10,6 +10,7 @@ using Elvoro.AvaloniaUI.BetaReading.ViewModels;
 using Elvoro.AvaloniaUI.BetaReading.Views;
 using Elvoro.AvaloniaUI.Composition;
 using Elvoro.AvaloniaUI.Shell;
+using Elvoro.AvaloniaUI.Writer.Panels;
 using Elvoro.Tests.Analytics;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
@@ -62,9 +63,14 @@ public sealed class ReviewScreenTests
         var surface = Visible<BetaReviewSurfaceView>(window).Single();
         Assert.Equal("She came home at dusk.", surface.ManuscriptForTests.Document.Text);
 
-        // The split switch opens the Feedback panel beside the prose; the comment is typed there.
-        Press(Visible<ToggleButton>(window).Single(toggle => toggle.Name == "PartSplitLayoutToggle"));
+        // The split switch opens the Feedback panel beside the prose (unless the reader's settings keep it
+        // open); the comment is typed there.
+        var settings = reader.Settings.Current.Clone();
+        if (beta.ReviewPanels.Layout != EditorPanelLayout.GridSplit)
+            Press(Visible<ToggleButton>(window).Single(toggle => toggle.Name == "PartSplitLayoutToggle"));
         await Settle();
+        // The switch is remembered as the reader's; their settings are put back.
+        reader.Settings.Apply(settings);
         Visible<TextBox>(window).Single(box => box.PlaceholderText == "What worked, what confused you, or what changed here?").Text = "The ending landed.";
         Press(Visible<ToggleButton>(window).Single(toggle => toggle.Name == "PartOverallModeButton"));
         await Settle();
