@@ -47,6 +47,13 @@ namespace Elvoro.AvaloniaUI.Settings
 
         private bool _recording;
 
+        public KeyGestureRow()
+        {
+            InitializeComponent();
+            LostFocus += OnFocusLost;
+            UpdateDisplay();
+        }
+
         protected override void OnPropertyChanged(AvaloniaPropertyChangedEventArgs change)
         {
             base.OnPropertyChanged(change);

@@ -958,8 +958,9 @@ public partial class SettingsViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Only FormatException counts as invalid; any other exception from KeyGesture.Parse
-    /// propagates. The text is trimmed first to match how Apply stores it.
+    /// A FormatException or an ArgumentException (Avalonia 12's answer to an unknown key name)
+    /// counts as invalid; any other exception from KeyGesture.Parse propagates. The text is
+    /// trimmed first to match how Apply stores it.
     /// </summary>
     private static bool TryParse(string text)
     {
@@ -968,7 +969,7 @@ public partial class SettingsViewModel : ViewModelBase
             KeyGesture.Parse(text.Trim());
             return true;
         }
-        catch (FormatException)
+        catch (Exception ex) when (ex is FormatException or ArgumentException)
         {
             return false;
         }

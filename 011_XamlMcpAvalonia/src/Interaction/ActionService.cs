@@ -43,8 +43,11 @@ public sealed class ActionService
         }
 
         var peer = ControlAutomationPeer.CreatePeerForElement(control);
+        // An empty pattern selects the control's default gesture (ActionRequest.Pattern): toggle
+        // for checks, select for selectors, activate otherwise.
+        var pattern = request.Pattern.Length > 0 ? request.Pattern : DefaultPattern(peer);
 
-        return request.Pattern switch
+        return pattern switch
         {
             "invoke" => Invoke(peer, control),
             "toggle" => Toggle(peer, control),
@@ -52,11 +55,16 @@ public sealed class ActionService
             "rangeValue" => SetRangeValue(peer, control, request),
             "expand" => ExpandCollapse(peer, control, expand: true),
             "collapse" => ExpandCollapse(peer, control, expand: false),
-            "select" or "addToSelection" or "removeFromSelection" => SelectionItem(peer, control, request.Pattern),
+            "select" or "addToSelection" or "removeFromSelection" => SelectionItem(peer, control, pattern),
             "scroll" => Scroll(peer, control, request),
             _ => throw new InspectorRpcException(InspectorErrorCode.InvalidParams, $"Unknown action pattern '{request.Pattern}'."),
         };
     }
+
+    private static string DefaultPattern(AutomationPeer peer) =>
+        peer.GetProvider<IToggleProvider>() is not null ? ActionPatterns.Toggle
+        : peer.GetProvider<ISelectionItemProvider>() is not null ? ActionPatterns.Select
+        : ActionPatterns.Invoke;
 
     private static ActionResult Invoke(AutomationPeer peer, Control control)
     {

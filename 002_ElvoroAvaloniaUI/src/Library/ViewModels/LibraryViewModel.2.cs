@@ -53,9 +53,9 @@ public partial class LibraryViewModel : UndoableViewModelBase, IBackgroundNoteRe
                 case OutcomesGroupName:
                     return [new LibraryCreateChoice("Add outcome", AddOutcomeCommand)];
                 case BackgroundNotesGroupName:
-                    return [new LibraryCreateChoice("Add note", AddBackgroundNoteCommand, selected)];
+                    return [new LibraryCreateChoice("Add note", AddBackgroundNoteCommand, CanAddBackgroundNote(selected) ? selected : NavigatorFallbackNode)];
                 case TraitKeysGroupName:
-                    return [new LibraryCreateChoice("Add trait", AddTraitKeyCommand, selected)];
+                    return [new LibraryCreateChoice("Add trait", AddTraitKeyCommand, CanAddTrait(selected) ? selected : NavigatorFallbackNode)];
                 case StoryPositionGroupName:
                 {
                     // A folder goes under the selected node when it accepts one; otherwise under

@@ -27,6 +27,19 @@ public partial class EntityPickerControl : UserControl
     private ReflectionBinding FromRoot(string path) => new ReflectionBinding(path) { Source = this };
 
     /// <summary>
+    /// One member of the selected entity, read through <see cref="IPickerEntity"/>: its icon
+    /// members are default or explicitly implemented interface members, which a reflection path
+    /// can't see. With no entity selected the target keeps its default.
+    /// </summary>
+    private ReflectionBinding FromSelectedEntity(Func<IPickerEntity, object?> read) =>
+        new ReflectionBinding(SelectedItemProperty.Name)
+        {
+            Source = this,
+            Converter = new FuncValueConverter<object?, object?>(item =>
+                item is IPickerEntity entity ? read(entity) : AvaloniaProperty.UnsetValue)
+        };
+
+    /// <summary>
     /// The selector helpers accept a null starting selector so each Style lambda can pass its root
     /// argument straight through.
     /// </summary>
@@ -310,10 +323,10 @@ public partial class EntityPickerControl : UserControl
             Height = 14d
         };
         nameScope.Register("TriggerIcon", triggerIcon);
-        triggerIcon.Bind(PhosphorIcon.IconProperty, FromRoot(SelectedItemProperty.Name + ".IconGlyph"));
-        triggerIcon.Bind(PhosphorIcon.WeightProperty, FromRoot(SelectedItemProperty.Name + ".IconWeight"));
+        triggerIcon.Bind(PhosphorIcon.IconProperty, FromSelectedEntity(entity => entity.IconGlyph));
+        triggerIcon.Bind(PhosphorIcon.WeightProperty, FromSelectedEntity(entity => entity.IconWeight));
         triggerIcon.Classes.Add("entity-icon");
-        triggerIcon.Bind(IsVisibleProperty, new ReflectionBinding(SelectedItemProperty.Name + ".IconAsset") { Source = this, Converter = ObjectConverters.IsNull });
+        triggerIcon.Bind(IsVisibleProperty, FromSelectedEntity(entity => entity.IconAsset is null));
         triggerIconPanel.Children.Add(triggerIcon);
 
         var triggerImage = new Image
@@ -322,13 +335,9 @@ public partial class EntityPickerControl : UserControl
             Height = 14d,
             Stretch = Stretch.Uniform
         };
-        triggerImage.Bind(IsVisibleProperty, new ReflectionBinding(SelectedItemProperty.Name + ".IconAsset") { Source = this, Converter = ObjectConverters.IsNotNull });
-        triggerImage.Bind(Image.SourceProperty, new ReflectionBinding(SelectedItemProperty.Name + ".IconAsset")
-        {
-            Source = this,
-            Converter = ImageAssetToImageSourceConverter.Instance,
-            ConverterParameter = "14"
-        });
+        triggerImage.Bind(IsVisibleProperty, FromSelectedEntity(entity => entity.IconAsset is not null));
+        triggerImage.Bind(Image.SourceProperty, FromSelectedEntity(entity =>
+            ImageAssetToImageSourceConverter.Instance.Convert(entity.IconAsset, typeof(IImage), "14", System.Globalization.CultureInfo.CurrentCulture)));
         triggerIconPanel.Children.Add(triggerImage);
 
         var caretSpacer = new PhosphorIcon

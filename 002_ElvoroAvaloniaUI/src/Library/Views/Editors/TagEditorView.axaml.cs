@@ -15,4 +15,16 @@ namespace Elvoro.AvaloniaUI.Library.Views.Editors;
 /// </summary>
 public sealed partial class TagEditorView
 {
+    public TagEditorView()
+    {
+        InitializeComponent();
+
+        // The panel surface drives its controls bar, whose fullscreen switch opens the tag window.
+        PartPanels.UseControlsBar(PartPanelControls);
+        PartPanels.FullscreenRequested += OnOpenWindowRequested;
+        DoubleTapped += OnDoubleTapped;
+        LostFocus += OnLostFocus;
+        AddHandler(Nav.InlineRenameSlot.RenameCommittedEvent, OnTraitKeyRenameCommitted);
+        AddHandler(Nav.InlineRenameSlot.RenameCanceledEvent, OnTraitKeyRenameCanceled);
+    }
 }
