@@ -63,14 +63,17 @@ public sealed partial class ForceGraphPane : ChartPaneControl<GraphPaneViewModel
     // follow; otherwise a simple click performs the node's registered action.
     private bool _dragConfirmed;
 
-    public ForceGraphPane() : base(static () => new ForceGraph(), true)
+    public ForceGraphPane() : base(CreateModelFactory(out var mirror, out var pauseSignal, out var settleSignal, out var warmStartCacheTarget), true)
     {
         InitializeComponent();
 
-        _mirror = new GraphPositionMirror();
-        _pauseSignal = new GraphPauseSignal();
-        _settleSignal = new GraphSettleSignal();
-        _warmStartCacheTarget = new WarmStartCacheTarget();
+        // The worker's publishes, pauses and settle marks reach the same mirror, signals and
+        // warm-start target the pane reads; a settle mark frames the body.
+        _mirror = mirror;
+        _pauseSignal = pauseSignal;
+        _settleSignal = settleSignal;
+        _warmStartCacheTarget = warmStartCacheTarget;
+        _settleSignal.Settled = OnLayoutSettled;
         ComposeChartLayers(RootCanvas!);
     }
 

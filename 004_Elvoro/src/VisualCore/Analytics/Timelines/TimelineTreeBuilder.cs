@@ -253,10 +253,10 @@ public static class TimelineTreeBuilder
                 var incomingAuthored = authoredIncoming
                     ? connectionById.GetValueOrDefault(authoredEdge!.ConnectionId)!
                     : default(TimelineTreeConnectionFacts)!;
-                // Choice options are labelled by the reason on their incoming edge, and non-choice
-                // options get a fixed "Character route" label.
+                // Choice options are labelled by the reason on their incoming edge ("Continues"
+                // when none is authored), and non-choice options get a fixed "Character route" label.
                 var concept = authoredIncoming
-                    ? item.option.IsChoice ? incomingAuthored.Reason ?? string.Empty : "Character route"
+                    ? item.option.IsChoice ? NormalizeReason(incomingAuthored.Reason) : "Character route"
                     : focus.Concept;
                 return new TimelineTreeNode(
                     item.option.Id,
