@@ -223,32 +223,33 @@ public sealed partial class SettingsWindow : Window
 
     /// <summary>
     /// Builds the editable shortcut rows in three groups: general, editor and camera. Each group
-    /// shows in its own section of the Shortcuts tab.
+    /// shows in its own section of the Shortcuts tab. A row is marked when its shortcut clashes with
+    /// another or does not parse.
     /// </summary>
     private void BuildGestureRows()
     {
         var vm = _viewModel;
         GeneralGestureRows =
         [
-            new(vm, "Undo", "UndoGesture", () => vm.UndoGesture, value => vm.UndoGesture = value, "UndoGestureConflict", () => vm.UndoGestureConflict),
-            new(vm, "Redo", "RedoGesture", () => vm.RedoGesture, value => vm.RedoGesture = value, "RedoGestureConflict", () => vm.RedoGestureConflict),
-            new(vm, "Quick open", "QuickOpenGesture", () => vm.QuickOpenGesture, value => vm.QuickOpenGesture = value, "QuickOpenGestureConflict", () => vm.QuickOpenGestureConflict)
+            new(vm, "Undo", "UndoGesture", () => vm.UndoGesture, value => vm.UndoGesture = value, "UndoGestureConflict", () => vm.UndoGestureConflict || !vm.UndoGestureValid),
+            new(vm, "Redo", "RedoGesture", () => vm.RedoGesture, value => vm.RedoGesture = value, "RedoGestureConflict", () => vm.RedoGestureConflict || !vm.RedoGestureValid),
+            new(vm, "Quick open", "QuickOpenGesture", () => vm.QuickOpenGesture, value => vm.QuickOpenGesture = value, "QuickOpenGestureConflict", () => vm.QuickOpenGestureConflict || !vm.QuickOpenGestureValid)
         ];
         EditorGestureRows =
         [
-            new(vm, "Link / Annotate", "LinkAnnotateGesture", () => vm.LinkAnnotateGesture, value => vm.LinkAnnotateGesture = value, "LinkAnnotateGestureConflict", () => vm.LinkAnnotateGestureConflict),
-            new(vm, "Bold", "BoldGesture", () => vm.BoldGesture, value => vm.BoldGesture = value, "BoldGestureConflict", () => vm.BoldGestureConflict),
-            new(vm, "Italic", "ItalicGesture", () => vm.ItalicGesture, value => vm.ItalicGesture = value, "ItalicGestureConflict", () => vm.ItalicGestureConflict),
-            new(vm, "Underline", "UnderlineGesture", () => vm.UnderlineGesture, value => vm.UnderlineGesture = value, "UnderlineGestureConflict", () => vm.UnderlineGestureConflict),
-            new(vm, "Strikethrough", "StrikethroughGesture", () => vm.StrikethroughGesture, value => vm.StrikethroughGesture = value, "StrikethroughGestureConflict", () => vm.StrikethroughGestureConflict),
-            new(vm, "Add comment", "AddCommentGesture", () => vm.AddCommentGesture, value => vm.AddCommentGesture = value, "AddCommentGestureConflict", () => vm.AddCommentGestureConflict)
+            new(vm, "Link / Annotate", "LinkAnnotateGesture", () => vm.LinkAnnotateGesture, value => vm.LinkAnnotateGesture = value, "LinkAnnotateGestureConflict", () => vm.LinkAnnotateGestureConflict || !vm.LinkAnnotateGestureValid),
+            new(vm, "Bold", "BoldGesture", () => vm.BoldGesture, value => vm.BoldGesture = value, "BoldGestureConflict", () => vm.BoldGestureConflict || !vm.BoldGestureValid),
+            new(vm, "Italic", "ItalicGesture", () => vm.ItalicGesture, value => vm.ItalicGesture = value, "ItalicGestureConflict", () => vm.ItalicGestureConflict || !vm.ItalicGestureValid),
+            new(vm, "Underline", "UnderlineGesture", () => vm.UnderlineGesture, value => vm.UnderlineGesture = value, "UnderlineGestureConflict", () => vm.UnderlineGestureConflict || !vm.UnderlineGestureValid),
+            new(vm, "Strikethrough", "StrikethroughGesture", () => vm.StrikethroughGesture, value => vm.StrikethroughGesture = value, "StrikethroughGestureConflict", () => vm.StrikethroughGestureConflict || !vm.StrikethroughGestureValid),
+            new(vm, "Add comment", "AddCommentGesture", () => vm.AddCommentGesture, value => vm.AddCommentGesture = value, "AddCommentGestureConflict", () => vm.AddCommentGestureConflict || !vm.AddCommentGestureValid)
         ];
         CameraGestureRows =
         [
-            new(vm, "Zoom in", "ZoomInGesture", () => vm.ZoomInGesture, value => vm.ZoomInGesture = value, "ZoomInGestureConflict", () => vm.ZoomInGestureConflict),
-            new(vm, "Zoom out", "ZoomOutGesture", () => vm.ZoomOutGesture, value => vm.ZoomOutGesture = value, "ZoomOutGestureConflict", () => vm.ZoomOutGestureConflict),
-            new(vm, "Zoom to 100%", "ResetViewGesture", () => vm.ResetViewGesture, value => vm.ResetViewGesture = value, "ResetViewGestureConflict", () => vm.ResetViewGestureConflict),
-            new(vm, "Zoom to fit", "FitGesture", () => vm.FitGesture, value => vm.FitGesture = value, "FitGestureConflict", () => vm.FitGestureConflict)
+            new(vm, "Zoom in", "ZoomInGesture", () => vm.ZoomInGesture, value => vm.ZoomInGesture = value, "ZoomInGestureConflict", () => vm.ZoomInGestureConflict || !vm.ZoomInGestureValid),
+            new(vm, "Zoom out", "ZoomOutGesture", () => vm.ZoomOutGesture, value => vm.ZoomOutGesture = value, "ZoomOutGestureConflict", () => vm.ZoomOutGestureConflict || !vm.ZoomOutGestureValid),
+            new(vm, "Zoom to 100%", "ResetViewGesture", () => vm.ResetViewGesture, value => vm.ResetViewGesture = value, "ResetViewGestureConflict", () => vm.ResetViewGestureConflict || !vm.ResetViewGestureValid),
+            new(vm, "Zoom to fit", "FitGesture", () => vm.FitGesture, value => vm.FitGesture = value, "FitGestureConflict", () => vm.FitGestureConflict || !vm.FitGestureValid)
         ];
     }
 }
