@@ -1,3 +1,4 @@
+using Avalonia.VisualTree;
 using XamlMcp.Protocol;
 using Xunit;
 
@@ -51,6 +52,23 @@ public class InspectorServerTests
         Assert.Equal("png", shot.Format);
         Assert.Equal((300, 120), (shot.PixelWidth, shot.PixelHeight));
         Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, shot.Data[..4]);
+    });
+
+    [Fact]
+    public Task AnEmptyActionPatternPerformsTheControlsDefaultGesture() => InspectorHeadless.Run(async () =>
+    {
+        await using var served = ServedWindow.Start();
+        await using var client = await served.ConnectAsync();
+        var clicks = 0;
+        served.Window.GetVisualDescendants().OfType<Avalonia.Controls.Button>().Single().Click += (_, _) => clicks++;
+        TreeResult tree = await client.ResultAsync<TreeResult>(ProtocolMethods.GetTree, new TreeRequest());
+        var save = Flatten(tree.Roots[0]).Single(n => n.Name == "Save");
+
+        ActionResult done = await client.ResultAsync<ActionResult>(ProtocolMethods.InvokeAction,
+            new ActionRequest { Ref = new NodeRef(tree.SnapshotId, save.NodeId), Pattern = "" });
+
+        Assert.Equal("invoke", done.Pattern);
+        Assert.Equal(1, clicks);
     });
 
     [Fact]

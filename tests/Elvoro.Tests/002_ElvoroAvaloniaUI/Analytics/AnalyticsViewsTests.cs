@@ -83,7 +83,7 @@ public sealed class AnalyticsViewsTests
         window.Close();
         // Every path the markup binds on a pane resolves on its view model.
         Assert.Empty(sink.MissingMembers.Where(line => line.Contains("Elvoro.AvaloniaUI.Analytics.ViewModels")
-            && (line.Contains("ViewModel'") || line.Contains("Vm'"))));
+            && (line.Contains("ViewModel'") || line.Contains("Vm'") || line.Contains("Choice'"))));
     });
 
     [Fact]
@@ -189,6 +189,76 @@ public sealed class AnalyticsViewsTests
         Assert.Equal(scenes.Count, analytics.DraftPane.DraftPoints!.Count);
         window.Close();
     });
+
+    [Fact]
+    public Task TheLinksGraphIsFramedInItsPaneOnceItsLayoutSettles() => AnalyticsHeadless.Run(async () =>
+    {
+        var analytics = RpgAnalyticsWithTwoCharactersOnABeat();
+        var window = Show(new AnalyticsView { DataContext = analytics });
+        analytics.OnActivated();
+        var graph = analytics.GraphPane;
+        var frame = 0;
+        for (; frame < 600 && (graph.GraphPresentation is not { } shown || !graph.IsPresentationSettled(shown)); frame++)
+            await Settle(window, rounds: 1);
+        await Settle(window);
+
+        var presentation = Assert.IsType<Elvoro.AvaloniaUI.Analytics.ViewModels.Graph.GraphPresentation>(graph.GraphPresentation);
+        Assert.True(graph.IsPresentationSettled(presentation), $"not settled after {frame} frames");
+        Assert.False(graph.NeedsSettleFit(presentation));
+        Assert.NotEqual(1d, graph.Camera.Scale);
+        window.Close();
+    });
+
+    [Fact]
+    public Task PathDecisionsLabelEachOptionAndTheMetricPickerShowsItsIcon() => AnalyticsHeadless.Run(async () =>
+    {
+        var analytics = RpgAnalyticsWithTwoCharactersOnABeat();
+        var window = Show(new AnalyticsView { DataContext = analytics });
+        analytics.OnActivated();
+        analytics.ActiveSectionIndex = 3;
+        analytics.ActiveTimelinesTabIndex = 0;
+        await Settle(window, rounds: 20);
+
+        // The starter's two routes leave the hook with no authored reason.
+        var options = analytics.TimelinePane.TimelineTreeData!.Nodes;
+        Assert.Equal(2, options.Length);
+        Assert.All(options, option => Assert.Equal("Continues", option.Concept));
+
+        analytics.ActiveSectionIndex = 1;
+        analytics.ActiveArcsTabIndex = 0;
+        await Settle(window, rounds: 20);
+        var picker = window.GetVisualDescendants().OfType<Elvoro.AvaloniaUI.Shared.Picker.EntityPickerControl>()
+            .Single(candidate => ReferenceEquals(candidate.ItemsSource, analytics.MetricPane.AnalyticsMetricChoices));
+        Assert.NotNull(picker.SelectedItem);
+        var icon = picker.GetVisualDescendants().OfType<Elvoro.AvaloniaUI.Shared.Controls.PhosphorIcon>().Single(candidate => candidate.Name == "TriggerIcon");
+        Assert.Equal("gauge", icon.Icon);
+        Assert.True(icon.IsEffectivelyVisible);
+        window.Close();
+    });
+
+    /// <summary>An RPG starter project with its character and a second one on one beat in each of two scenes.</summary>
+    private static AnalyticsViewModel RpgAnalyticsWithTwoCharactersOnABeat()
+    {
+        var services = AppServices.BuildAppProvider();
+        var factory = (ProjectScopeFactory)services.GetService(typeof(ProjectScopeFactory))!;
+        var mutationEvents = new MutationEvents();
+        var project = ProjectManager.CreateWithStarterContent(mutationEvents, ProjectTemplate.Rpg);
+        var library = project.LibraryManager;
+        var characters = library.Tags.Items.First(folder => folder.Type.Id == DefaultTagTypes.Character.Id);
+        var sister = new Elvoro.AppDomain.Library.Tags.Defaults.DefaultTags.CharacterTag(characters.Type) { Name = "Iris Ashworth" };
+        library.Registry.RegisterTag(sister);
+        characters.Items.Add(sister);
+        foreach (var scene in SceneTreeTraversal.Scenes(library.StoryScenePosition).Take(2))
+        {
+            var beat = new BeatData();
+            foreach (var tag in library.Registry.Tags.Items)
+                beat.Tags.Add(tag);
+            scene.Beats.Add(beat);
+        }
+        var scope = factory.CreateCandidate(project, mutationEvents, () => Task.CompletedTask);
+        typeof(ProjectScope).GetMethod("Activate", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.Invoke(scope, null);
+        return scope.Analytics;
+    }
 
     private static AnalyticsViewModel NewAnalytics()
     {

@@ -5,6 +5,7 @@ using Elvoro.AvaloniaUI.Library.ViewModels;
 using Elvoro.AvaloniaUI.Library.ViewModels.Editing.Tag;
 using Elvoro.AvaloniaUI.Library.ViewModels.Nodes;
 using Elvoro.AvaloniaUI.Library.ViewModels.Nodes.Tags;
+using Elvoro.AvaloniaUI.Library.ViewModels.Nodes.Traits;
 using Elvoro.Core.Ids;
 using Elvoro.Tests.Analytics;
 using Xunit;
@@ -54,6 +55,24 @@ public sealed class LibraryJobsTests
         var shown = AllNodes(library).Where(node => node.GetType().Name == nodeType).ToList();
         Assert.Equal(before + 1, shown.Count);
         Assert.Contains(shown, node => node.Id == created.Id && node.Name.Contains("Harbour Watch", StringComparison.OrdinalIgnoreCase));
+        return Task.CompletedTask;
+    });
+
+    [Fact]
+    public Task TraitsPlusAfterAMetricWasSelectedAddsATrait() => AnalyticsHeadless.Run(() =>
+    {
+        var library = SceneJobsTests.NewLibrary();
+        library.ActiveCategory = library.Categories.Single(category => category.ShortName == "Metrics");
+        library.Selected = AllNodes(library).OfType<MetricKeyNodeViewModel>().First();
+        library.ActiveCategory = library.Categories.Single(category => category.ShortName == "Traits");
+        var before = AllNodes(library).OfType<TraitKeyNodeViewModel>().Count();
+
+        // As the category's "+" runs its single choice.
+        var add = Assert.Single(library.CategoryCreateChoices);
+        Assert.True(add.Command.CanExecute(add.Parameter));
+        add.Command.Execute(add.Parameter);
+
+        Assert.Equal(before + 1, AllNodes(library).OfType<TraitKeyNodeViewModel>().Count());
         return Task.CompletedTask;
     });
 

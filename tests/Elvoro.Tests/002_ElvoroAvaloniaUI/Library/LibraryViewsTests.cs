@@ -90,12 +90,27 @@ public sealed class LibraryViewsTests
         Assert.Equal(viewFor.Keys.OrderBy(type => type.Name), opened.OrderBy(type => type.Name));
         // Every path the shown editors' markup and code-built views bind resolves on the Library's
         // view models once the views are bound.
-        // Left out: a trait row has no IsExpanded for the trait trees' folder style, and the shared
-        // picker reads its selected entity's icon by name (IPickerEntity members).
+        // Left out: a trait row has no IsExpanded for the trait trees' folder style.
         var unresolved = sink.Missing.Where(line => line.Contains("Elvoro.AvaloniaUI.Library.ViewModels")
-            && !line.StartsWith("IsExpanded | IsExpanded", StringComparison.Ordinal)
-            && !line.Contains("| SelectedItem.", StringComparison.Ordinal)).ToList();
+            && !line.StartsWith("IsExpanded | IsExpanded", StringComparison.Ordinal)).ToList();
         Assert.True(unresolved.Count == 0, string.Join(Environment.NewLine, unresolved));
+    });
+
+    [Fact]
+    public Task ASelectedTagShowsItsEditorWithItsTraitsAndRelations() => AnalyticsHeadless.Run(async () =>
+    {
+        var library = NewLibrary();
+        var window = Show(new LibraryControl { DataContext = library });
+        library.Selected = AllNodes(library).OfType<Elvoro.AvaloniaUI.Library.ViewModels.Nodes.Tags.TagNodeViewModel>().First();
+        await Settle(window);
+
+        var editor = window.GetVisualDescendants().OfType<TagEditorView>().Single(view => view.IsEffectivelyVisible);
+        Assert.Contains(editor.GetVisualDescendants(), control => control is Elvoro.AvaloniaUI.Library.Views.Editors.Tag.TagTraitsSection { IsEffectivelyVisible: true });
+        Assert.Contains(editor.GetVisualDescendants(), control => control is Elvoro.AvaloniaUI.Library.Views.Editors.Tag.TagRelationshipsSection { IsEffectivelyVisible: true });
+        // Leaving the tag unbinds its editor's panels.
+        library.Selected = AllNodes(library).OfType<Elvoro.AvaloniaUI.Library.ViewModels.Nodes.Traits.MetricKeyNodeViewModel>().First();
+        await Settle(window);
+        window.Close();
     });
 
     [Theory]

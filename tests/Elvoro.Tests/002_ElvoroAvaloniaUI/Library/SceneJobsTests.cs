@@ -152,6 +152,21 @@ public sealed class SceneJobsTests
         return Task.CompletedTask;
     });
 
+    [Fact]
+    public Task TheWritingSurfaceShowsTheDraftsWordCount() => AnalyticsHeadless.Run(async () =>
+    {
+        var (library, window) = ShowLibrary();
+        var scene = OpenScene(library);
+        await Settle(window);
+        // In plan mode the writing surface reads nothing of the scene editor around it.
+        Assert.DoesNotContain(window.GetVisualDescendants().OfType<WriterSurfaceView>(), surface => surface.DataContext is SceneEditorViewModel);
+
+        await Type(window, scene, "Rain fell on the harbour.");
+
+        Assert.Contains(ShownText(window), text => text == "5 words");
+        window.Close();
+    });
+
     internal static LibraryViewModel NewLibrary()
     {
         var services = AppServices.BuildAppProvider();

@@ -100,6 +100,26 @@ public sealed class SettingsWindowTests
     });
 
     [Fact]
+    public Task TheShortcutsTabListsEachShortcutAndMarksAMalformedOneInvalid() => AnalyticsHeadless.Run(async () =>
+    {
+        using var settings = new TempSettings();
+        var (window, vm) = await Open(settings, "Shortcuts");
+        var rows = window.GetVisualDescendants().OfType<KeyGestureRow>().ToList();
+        Assert.Equal(13, rows.Count);
+        var undo = rows.Single(row => row.Heading == "Undo");
+        Assert.Contains(undo.GetVisualDescendants().OfType<TextBlock>(), block => block.Text == vm.UndoGesture);
+
+        // A hand-edited settings file can hold a key Avalonia does not know.
+        vm.UndoGesture = "Ctrl+Banana";
+        await Settle();
+
+        Assert.False(vm.UndoGestureValid);
+        Assert.Contains(undo.GetVisualDescendants().OfType<Border>(), field => field.Classes.Contains("conflict"));
+        Assert.False(vm.Apply());
+        window.Close();
+    });
+
+    [Fact]
     public Task GraphTuningPreviewsLiveAndIsKeptOnlyOnApply() => AnalyticsHeadless.Run(async () =>
     {
         using var settings = new TempSettings();
