@@ -210,7 +210,7 @@ public sealed class AnalyticsViewsTests
     });
 
     [Fact]
-    public Task PathDecisionsLabelEachOptionAndTheMetricPickerShowsItsIcon() => AnalyticsHeadless.Run(async () =>
+    public Task PathDecisionsLabelEachOption() => AnalyticsHeadless.Run(async () =>
     {
         var analytics = RpgAnalyticsWithTwoCharactersOnABeat();
         var window = Show(new AnalyticsView { DataContext = analytics });
@@ -223,7 +223,16 @@ public sealed class AnalyticsViewsTests
         var options = analytics.TimelinePane.TimelineTreeData!.Nodes;
         Assert.Equal(2, options.Length);
         Assert.All(options, option => Assert.Equal("Continues", option.Concept));
+        window.Close();
+    });
 
+    [Fact]
+    public Task ThePickerShowsItsSelectedEntitysIcon() => AnalyticsHeadless.Run(async () =>
+    {
+        var analytics = RpgAnalyticsWithTwoCharactersOnABeat();
+        var window = Show(new AnalyticsView { DataContext = analytics });
+        analytics.OnActivated();
+        // Arcs: the metric picker's choices implement their icon as explicit interface members.
         analytics.ActiveSectionIndex = 1;
         analytics.ActiveArcsTabIndex = 0;
         await Settle(window, rounds: 20);
