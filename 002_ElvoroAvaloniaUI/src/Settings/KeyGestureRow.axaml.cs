@@ -50,6 +50,8 @@ namespace Elvoro.AvaloniaUI.Settings
         public KeyGestureRow()
         {
             InitializeComponent();
+            // Recording focuses the row so OnKeyDown receives the next key press.
+            Focusable = true;
             LostFocus += OnFocusLost;
             UpdateDisplay();
         }

@@ -120,6 +120,25 @@ public sealed class SettingsWindowTests
     });
 
     [Fact]
+    public Task AShortcutRowRecordsThePressedKeys() => AnalyticsHeadless.Run(async () =>
+    {
+        using var settings = new TempSettings();
+        var (window, vm) = await Open(settings, "Shortcuts");
+        var redo = window.GetVisualDescendants().OfType<KeyGestureRow>().Single(row => row.Heading == "Redo");
+        var field = redo.GetVisualDescendants().OfType<Border>().First(border => border.Name == "Field");
+        var centre = field.TranslatePoint(new Point(field.Bounds.Width / 2, field.Bounds.Height / 2), window)!.Value;
+
+        Avalonia.Headless.HeadlessWindowExtensions.MouseDown(window, centre, Avalonia.Input.MouseButton.Left);
+        Avalonia.Headless.HeadlessWindowExtensions.MouseUp(window, centre, Avalonia.Input.MouseButton.Left);
+        await Settle();
+        Avalonia.Headless.HeadlessWindowExtensions.KeyPress(window, Avalonia.Input.Key.J, Avalonia.Input.RawInputModifiers.Control | Avalonia.Input.RawInputModifiers.Shift, Avalonia.Input.PhysicalKey.J, null);
+        await Settle();
+
+        Assert.Equal("Ctrl+Shift+J", vm.RedoGesture);
+        window.Close();
+    });
+
+    [Fact]
     public Task GraphTuningPreviewsLiveAndIsKeptOnlyOnApply() => AnalyticsHeadless.Run(async () =>
     {
         using var settings = new TempSettings();
