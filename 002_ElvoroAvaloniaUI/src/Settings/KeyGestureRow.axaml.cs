@@ -47,6 +47,15 @@ namespace Elvoro.AvaloniaUI.Settings
 
         private bool _recording;
 
+        public KeyGestureRow()
+        {
+            InitializeComponent();
+            // Recording focuses the row so OnKeyDown receives the next key press.
+            Focusable = true;
+            LostFocus += OnFocusLost;
+            UpdateDisplay();
+        }
+
         protected override void OnPropertyChanged(AvaloniaPropertyChangedEventArgs change)
         {
             base.OnPropertyChanged(change);

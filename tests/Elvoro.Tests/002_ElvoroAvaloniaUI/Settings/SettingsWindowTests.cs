@@ -100,6 +100,45 @@ public sealed class SettingsWindowTests
     });
 
     [Fact]
+    public Task TheShortcutsTabListsEachShortcutAndMarksAMalformedOneInvalid() => AnalyticsHeadless.Run(async () =>
+    {
+        using var settings = new TempSettings();
+        var (window, vm) = await Open(settings, "Shortcuts");
+        var rows = window.GetVisualDescendants().OfType<KeyGestureRow>().ToList();
+        Assert.Equal(13, rows.Count);
+        var undo = rows.Single(row => row.Heading == "Undo");
+        Assert.Contains(undo.GetVisualDescendants().OfType<TextBlock>(), block => block.Text == vm.UndoGesture);
+
+        // A hand-edited settings file can hold a key Avalonia does not know.
+        vm.UndoGesture = "Ctrl+Banana";
+        await Settle();
+
+        Assert.False(vm.UndoGestureValid);
+        Assert.Contains(undo.GetVisualDescendants().OfType<Border>(), field => field.Classes.Contains("conflict"));
+        Assert.False(vm.Apply());
+        window.Close();
+    });
+
+    [Fact]
+    public Task AShortcutRowRecordsThePressedKeys() => AnalyticsHeadless.Run(async () =>
+    {
+        using var settings = new TempSettings();
+        var (window, vm) = await Open(settings, "Shortcuts");
+        var redo = window.GetVisualDescendants().OfType<KeyGestureRow>().Single(row => row.Heading == "Redo");
+        var field = redo.GetVisualDescendants().OfType<Border>().First(border => border.Name == "Field");
+        var centre = field.TranslatePoint(new Point(field.Bounds.Width / 2, field.Bounds.Height / 2), window)!.Value;
+
+        Avalonia.Headless.HeadlessWindowExtensions.MouseDown(window, centre, Avalonia.Input.MouseButton.Left);
+        Avalonia.Headless.HeadlessWindowExtensions.MouseUp(window, centre, Avalonia.Input.MouseButton.Left);
+        await Settle();
+        Avalonia.Headless.HeadlessWindowExtensions.KeyPress(window, Avalonia.Input.Key.J, Avalonia.Input.RawInputModifiers.Control | Avalonia.Input.RawInputModifiers.Shift, Avalonia.Input.PhysicalKey.J, null);
+        await Settle();
+
+        Assert.Equal("Ctrl+Shift+J", vm.RedoGesture);
+        window.Close();
+    });
+
+    [Fact]
     public Task GraphTuningPreviewsLiveAndIsKeptOnlyOnApply() => AnalyticsHeadless.Run(async () =>
     {
         using var settings = new TempSettings();
