@@ -299,23 +299,6 @@ public sealed class AnalyticsViewsTests
         new(new TagPassage(sceneId, title, index, "The key glints.", 0, 3, AnalyticsThreadRole.Plant, null,
             source == AnalyticsSourceKind.DraftAnnotation ? AnalyticsInputLayer.Draft : AnalyticsInputLayer.Plan,
             source, Guid.NewGuid(), source == AnalyticsSourceKind.PlanShift ? -2 : null), null, _ => { });
-
-    private sealed class BindingWarnings : ILogSink
-    {
-        public List<string> MissingMembers { get; } = [];
-
-        public bool IsEnabled(LogEventLevel level, string area) => level >= LogEventLevel.Warning && area == LogArea.Binding;
-
-        public void Log(LogEventLevel level, string area, object? source, string messageTemplate) =>
-            Log(level, area, source, messageTemplate, []);
-
-        public void Log(LogEventLevel level, string area, object? source, string messageTemplate, params object?[] propertyValues)
-        {
-            var text = string.Join(" | ", propertyValues.Select(value => value?.ToString()));
-            if (text.Contains("Could not find a matching property accessor"))
-                lock (MissingMembers) MissingMembers.Add(text);
-        }
-    }
 }
 
 /// <summary>One headless Avalonia session running the program's own App, fonts as Program registers them.</summary>
@@ -339,4 +322,27 @@ public sealed class AnalyticsHeadless
 
     public static Task Run(Func<Task> body) =>
         Session.Value.Dispatch(async () => { await body(); return true; }, CancellationToken.None);
+}
+
+/// <summary>
+/// Records, once each, the binding warnings of a view that reads a member its data context lacks
+/// ("Could not find a matching property accessor"), with the type of the control that bound it.
+/// </summary>
+internal sealed class BindingWarnings : ILogSink
+{
+    public List<string> MissingMembers { get; } = [];
+
+    public bool IsEnabled(LogEventLevel level, string area) => level >= LogEventLevel.Warning && area == LogArea.Binding;
+
+    public void Log(LogEventLevel level, string area, object? source, string messageTemplate) =>
+        Log(level, area, source, messageTemplate, []);
+
+    public void Log(LogEventLevel level, string area, object? source, string messageTemplate, params object?[] propertyValues)
+    {
+        var text = string.Join(" | ", propertyValues.Select(value => value?.ToString())) + " (on " + source?.GetType().Name + ")";
+        if (text.Contains("Could not find a matching property accessor"))
+            lock (MissingMembers)
+                if (!MissingMembers.Contains(text))
+                    MissingMembers.Add(text);
+    }
 }

@@ -95,21 +95,4 @@ public sealed class BetaReadingViewsTests
         }
         window.CaptureRenderedFrame();
     }
-
-    private sealed class BindingWarnings : ILogSink
-    {
-        public List<string> MissingMembers { get; } = [];
-
-        public bool IsEnabled(LogEventLevel level, string area) => level >= LogEventLevel.Warning && area == LogArea.Binding;
-
-        public void Log(LogEventLevel level, string area, object? source, string messageTemplate) =>
-            Log(level, area, source, messageTemplate, []);
-
-        public void Log(LogEventLevel level, string area, object? source, string messageTemplate, params object?[] propertyValues)
-        {
-            var text = string.Join(" | ", propertyValues.Select(value => value?.ToString()));
-            if (text.Contains("Could not find a matching property accessor"))
-                lock (MissingMembers) MissingMembers.Add(text);
-        }
-    }
 }

@@ -28,7 +28,7 @@ public sealed class ReviewScreenTests
     [Fact]
     public Task AReaderReviewsFromTheScreenAndTheAuthorReadsTheComment() => AnalyticsHeadless.Run(async () =>
     {
-        var sink = new MissingMembers();
+        var sink = new BindingWarnings();
         Logger.Sink = sink;
         var temp = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), $"elvoro-review-{Guid.NewGuid():N}")).FullName;
         var author = AppServices.BuildAppProvider().GetRequiredService<MainWindowViewModel>();
@@ -102,9 +102,8 @@ public sealed class ReviewScreenTests
         await Settle();
         authorWindow.Close();
 
-        // What these screens bind resolves (the shared picker's icon members aside).
-        Assert.DoesNotContain(sink.Lines, line => !line.Contains("IconAsset") && !line.Contains("IconWeight") && !line.Contains("IconGlyph")
-            && !line.Contains("MainWindowViewModel'"));
+        // What these screens bind resolves.
+        Assert.DoesNotContain(sink.MissingMembers, line => !line.Contains("MainWindowViewModel'"));
         try { Directory.Delete(temp, recursive: true); }
         catch (IOException) { }
     });
@@ -142,23 +141,6 @@ public sealed class ReviewScreenTests
         {
             Dispatcher.UIThread.RunJobs();
             await Task.Delay(20);
-        }
-    }
-
-    private sealed class MissingMembers : ILogSink
-    {
-        public List<string> Lines { get; } = [];
-
-        public bool IsEnabled(LogEventLevel level, string area) => level >= LogEventLevel.Warning && area == LogArea.Binding;
-
-        public void Log(LogEventLevel level, string area, object? source, string messageTemplate) =>
-            Log(level, area, source, messageTemplate, []);
-
-        public void Log(LogEventLevel level, string area, object? source, string messageTemplate, params object?[] propertyValues)
-        {
-            var text = string.Join(" | ", propertyValues.Select(value => value?.ToString()));
-            if (text.Contains("Could not find a matching property accessor"))
-                lock (Lines) Lines.Add(text);
         }
     }
 }

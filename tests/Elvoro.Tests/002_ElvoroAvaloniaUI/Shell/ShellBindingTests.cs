@@ -16,7 +16,7 @@ public sealed class ShellBindingTests
     [Fact]
     public Task EveryPathTheShellAndItsDialogsBindResolves() => AnalyticsHeadless.Run(async () =>
     {
-        var sink = new MissingMembers();
+        var sink = new BindingWarnings();
         var previous = Logger.Sink;
         Logger.Sink = sink;
         try
@@ -54,7 +54,7 @@ public sealed class ShellBindingTests
             Logger.Sink = previous;
         }
 
-        Assert.True(sink.Lines.Count == 0, string.Join(Environment.NewLine, sink.Lines));
+        Assert.True(sink.MissingMembers.Count == 0, string.Join(Environment.NewLine, sink.MissingMembers));
     });
 
     private static async Task Settle(Avalonia.Controls.Window window)
@@ -62,24 +62,5 @@ public sealed class ShellBindingTests
         await ShellHarness.Settle();
         window.CaptureRenderedFrame();
         Dispatcher.UIThread.RunJobs();
-    }
-
-    private sealed class MissingMembers : ILogSink
-    {
-        public List<string> Lines { get; } = [];
-
-        public bool IsEnabled(LogEventLevel level, string area) => level >= LogEventLevel.Warning && area == LogArea.Binding;
-
-        public void Log(LogEventLevel level, string area, object? source, string messageTemplate) =>
-            Log(level, area, source, messageTemplate, []);
-
-        public void Log(LogEventLevel level, string area, object? source, string messageTemplate, params object?[] propertyValues)
-        {
-            var text = string.Join(" | ", propertyValues.Select(value => value?.ToString())) + " (on " + source?.GetType().Name + ")";
-            if (text.Contains("Could not find a matching property accessor"))
-                lock (Lines)
-                    if (!Lines.Contains(text))
-                        Lines.Add(text);
-        }
     }
 }
