@@ -52,8 +52,7 @@ public sealed class WorkspaceCanvasJobsTests
         var scene = canvas.Workspace.GetAllScenes().First(scene => control.DesktopInteractionLayer.SceneBoundsOf(scene.Id) is not null);
         var before = canvas.Workspace.GetAllScenes().Count;
 
-        PutAwayCovers(window, control, SceneCentre(control, scene.Id));
-        await Click(window, control, SceneCentre(control, scene.Id));
+        await WorkspaceSectionsTests.Click(window, control, SceneCentre(control, scene.Id));
         window.KeyPress(Key.Delete, RawInputModifiers.None, PhysicalKey.Delete, null);
         await ShellHarness.Settle();
         Assert.Equal(before - 1, canvas.Workspace.GetAllScenes().Count);
@@ -103,14 +102,14 @@ public sealed class WorkspaceCanvasJobsTests
         var cards = board.GetAllSnippets().Count;
 
         corkboard.AddSceneCommand.Execute(null);
-        await Drag(window, control, new Point(200, 200), new Point(500, 380));
+        await WorkspaceSectionsTests.Drag(window, control, new Point(200, 200), new Point(500, 380));
         var card = board.GetAllSnippets().Skip(cards).Single();
         Assert.Equal(300 / scale, card.Bounds.Width, 2.0);
         Assert.Equal(180 / scale, card.Bounds.Height, 2.0);
 
         var frames = board.BackgroundElements.Count;
         corkboard.AddFrameCommand.Execute(null);
-        await Drag(window, control, new Point(700, 200), new Point(1000, 500));
+        await WorkspaceSectionsTests.Drag(window, control, new Point(700, 200), new Point(1000, 500));
         var frame = board.BackgroundElements.Skip(frames).Single();
         Assert.Equal(CorkboardBackgroundElementKind.Frame, frame.Kind);
         Assert.Equal(300 / scale, frame.Bounds.Width, 2.0);
@@ -136,39 +135,5 @@ public sealed class WorkspaceCanvasJobsTests
         var bounds = control.DesktopInteractionLayer.SceneBoundsOf(id)!.Value;
         var centre = new Point((bounds.Left + bounds.Right) / 2.0, (bounds.Top + bounds.Bottom) / 2.0);
         return ((Elvoro.AvaloniaUI.Workspace.ViewModels.WorkspaceCanvasViewModel)control.DataContext!).Camera.WorldToScreen(centre);
-    }
-
-    /// <summary>
-    /// Hides what the main window still shows over the canvas at the point (start splash, start
-    /// page, guide host, other sections' views): their bindings in the main window are another
-    /// job's.
-    /// </summary>
-    private static void PutAwayCovers(Window window, Control canvas, Point point)
-    {
-        var at = canvas.TranslatePoint(point, window)!.Value;
-        for (var i = 0; i < 40 && window.InputHitTest(at) is Visual hit && !hit.GetSelfAndVisualAncestors().Contains(canvas); i++)
-            hit.GetSelfAndVisualAncestors().OfType<Control>()
-                .First(cover => cover.GetVisualParent() is { } parent && canvas.GetVisualAncestors().Contains(parent)).IsVisible = false;
-    }
-
-    private static async Task Click(Window window, Control control, Point point)
-    {
-        var at = control.TranslatePoint(point, window)!.Value;
-        window.MouseMove(at);
-        window.MouseDown(at, MouseButton.Left);
-        window.MouseUp(at, MouseButton.Left);
-        await ShellHarness.Settle();
-    }
-
-    private static async Task Drag(Window window, Control control, Point from, Point to)
-    {
-        var start = control.TranslatePoint(from, window)!.Value;
-        var end = control.TranslatePoint(to, window)!.Value;
-        window.MouseMove(start);
-        window.MouseDown(start, MouseButton.Left);
-        for (var step = 1; step <= 4; step++)
-            window.MouseMove(start + (end - start) * (step / 4.0), RawInputModifiers.LeftMouseButton);
-        window.MouseUp(end, MouseButton.Left);
-        await ShellHarness.Settle();
     }
 }

@@ -219,7 +219,7 @@ public sealed class WorkspaceSectionsTests
         await Settle(window);
     }
 
-    private static async Task Click(Window window, Control control, Point point)
+    internal static async Task Click(Window window, Control control, Point point)
     {
         var at = control.TranslatePoint(point, window)!.Value;
         window.MouseMove(at);
@@ -228,7 +228,7 @@ public sealed class WorkspaceSectionsTests
         await Settle(window);
     }
 
-    private static async Task Drag(Window window, Control control, Point from, Point to)
+    internal static async Task Drag(Window window, Control control, Point from, Point to)
     {
         var start = control.TranslatePoint(from, window)!.Value;
         var end = control.TranslatePoint(to, window)!.Value;
