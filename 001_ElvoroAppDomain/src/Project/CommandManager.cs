@@ -53,11 +53,11 @@ public sealed class CommandManager
 
     public string? NextRedoLabel => _redo.Count > 0 ? _redo[^1].Label : null;
 
-    /// <summary>Labels of the undo entries, the next one to undo first.</summary>
-    public IReadOnlyList<string> UndoHistory => _undo.Select(entry => entry.Label).Reverse().ToList();
+    /// <summary>Labels of the undo entries (the command's type where it has none), the next one to undo first.</summary>
+    public IReadOnlyList<string> UndoHistory => _undo.Select(NameOf).Reverse().ToList();
 
-    /// <summary>Labels of the redo entries, the next one to redo first.</summary>
-    public IReadOnlyList<string> RedoHistory => _redo.Select(entry => entry.Label).Reverse().ToList();
+    /// <summary>Labels of the redo entries (the command's type where it has none), the next one to redo first.</summary>
+    public IReadOnlyList<string> RedoHistory => _redo.Select(NameOf).Reverse().ToList();
 
     /// <summary>
     /// Whether <paramref name="candidate"/> was executed after <paramref name="other"/>. A missing
@@ -87,7 +87,7 @@ public sealed class CommandManager
 
         if (command.IsUndoable)
         {
-            _undo.Add(new HistoryEntry(command, Interlocked.Increment(ref _lastSequence), LabelOf(command)));
+            _undo.Add(new HistoryEntry(command, Interlocked.Increment(ref _lastSequence), command.DisplayLabel));
             _redo.Clear();
         }
 
@@ -185,7 +185,7 @@ public sealed class CommandManager
         return result;
     }
 
-    private static string LabelOf(Command command) => command.DisplayLabel ?? command.GetType().Name;
+    private static string NameOf(HistoryEntry entry) => entry.Label ?? entry.Command.GetType().Name;
 
     private static void Collect<T>(object? value, HashSet<object> visited, List<T> found) where T : class
     {
@@ -233,7 +233,7 @@ public sealed class CommandManager
     private static bool IsTuple(Type type) =>
         type.IsGenericType && type.FullName is { } name && (name.StartsWith("System.ValueTuple", StringComparison.Ordinal) || name.StartsWith("System.Tuple", StringComparison.Ordinal));
 
-    private sealed record HistoryEntry(Command Command, long Sequence, string Label);
+    private sealed record HistoryEntry(Command Command, long Sequence, string? Label);
 }
 
 /// <summary>
