@@ -36,7 +36,10 @@ internal sealed class SqliteProjectStoreCoordinator
             backupCatalog,
             clock: null,
             afterRestorePublished: null,
-            openRestoredProject: root => OpenAsync(root, isRootless: false));
+            // The restore ends on a pool thread; the copy is opened on the UI thread, as every open is,
+            // so its mutation events belong to the thread that builds and uses its scope.
+            openRestoredProject: root => Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(
+                () => OpenAsync(root, isRootless: false)));
         _backups.BackupFailed += failureCategory => BackupFailed?.Invoke(failureCategory);
         _backups.BackupSucceeded += completedUtc => BackupSucceeded?.Invoke(completedUtc);
     }

@@ -1,6 +1,7 @@
 using System.Reflection;
 using Avalonia.Controls;
 using Elvoro.AppDomain.Project;
+using Elvoro.AvaloniaUI.Composition;
 using Elvoro.AvaloniaUI.Shell;
 using Elvoro.Tests.Analytics;
 using Microsoft.Extensions.DependencyInjection;
@@ -108,6 +109,40 @@ public sealed class ProjectLifecycleTests
         Assert.False(reopened.IsStartupLandingVisible);
         Assert.Equal("Harbour at dawn", SceneTitles(reopened)[0]);
         reopenedOwner.Close();
+    });
+
+    [Fact]
+    public Task ABackupRestoredAsACopyOpensAsTheProject() => AnalyticsHeadless.Run(async () =>
+    {
+        var (shell, owner) = await Start("--new-project=1");
+        var root = ShellHarness.TempFolder("Lantern Quay");
+        Assert.True(await shell.SaveAsSqliteForTestAsync(root, owner));
+        Rename(shell, "Opening", "Lanterns on the quay");
+        // The close saves and writes the verified backup.
+        await shell.RequestCloseAsync(owner);
+        await Close(shell, owner);
+
+        // What the shell does when the project fails to open and the writer chose Restore Copy,
+        // a location and a name.
+        var services = ShellHarness.Services();
+        var (restored, restoredOwner) = await Start("--new-project=1", services.GetRequiredService<MainWindowViewModel>());
+        var lifecycle = services.GetRequiredService<ProjectLifecycleService>();
+        var backup = await lifecycle.FindNewestVerifiedBackupForSourceAsync(root);
+        Assert.NotNull(backup);
+        var copy = Path.Combine(ShellHarness.TempFolder("recovery"), "Lantern Quay Recovered");
+        var stage = typeof(MainWindowViewModel).GetMethod("StageSqliteScopeInstallation", BindingFlags.Instance | BindingFlags.NonPublic)!;
+        var status = await lifecycle.RestoreBackupAsCopyAsync(
+            backup,
+            copy,
+            (_, _) => Task.FromResult(true),
+            (candidate, ownershipSource, projectRoot) =>
+                (IProjectScopeInstallation)stage.Invoke(restored, [candidate, ownershipSource, projectRoot, true])!,
+            () => { });
+
+        Assert.Equal(ProjectLifecycleTransitionStatus.Applied, status);
+        Assert.Equal(Path.GetFullPath(copy), restored.CurrentProjectRoot);
+        Assert.Equal("Lanterns on the quay", SceneTitles(restored)[0]);
+        await Close(restored, restoredOwner);
     });
 
     [Theory]
