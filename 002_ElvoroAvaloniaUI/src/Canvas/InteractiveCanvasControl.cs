@@ -278,14 +278,17 @@ public abstract class InteractiveCanvasControl<TVm, TLayer> : UserControl
             return;
         }
 
-        if (ShouldPanFromEmpty(e, world.X, world.Y))
+        // A chart pane's layer sees every press first and leaves the ones it does not take to the
+        // pan; a free canvas pans from its empty space before its layer is asked.
+        var layerTook = !UsesInfiniteCanvas && DispatchLeftPress(e, world.X, world.Y);
+        if (!layerTook && ShouldPanFromEmpty(e, world.X, world.Y))
         {
             BeginPan(e, screen, fromMiddle: false);
             e.Handled = true;
             return;
         }
 
-        if (!DispatchLeftPress(e, world.X, world.Y))
+        if (!layerTook && (!UsesInfiniteCanvas || !DispatchLeftPress(e, world.X, world.Y)))
             return;
 
         // The press is the layer's gesture either way: its moves and release go to the layer, which

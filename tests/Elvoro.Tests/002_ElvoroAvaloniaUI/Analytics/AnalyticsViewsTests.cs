@@ -10,8 +10,11 @@ using Elvoro.AppDomain.Project;
 using Elvoro.AppDomain.Settings;
 using Elvoro.AppDomain.Workspace.Items.Scenes.Data;
 using Elvoro.AvaloniaUI;
+using Elvoro.AvaloniaUI.Analytics.Canvas;
+using Elvoro.AvaloniaUI.Analytics.Canvas.Composition.Support;
 using Elvoro.AvaloniaUI.Analytics.ViewModels;
 using Elvoro.AvaloniaUI.Analytics.ViewModels.Draft;
+using Elvoro.AvaloniaUI.Analytics.ViewModels.Tension;
 using Elvoro.AvaloniaUI.Analytics.Views;
 using Elvoro.AvaloniaUI.Analytics.Views.Arcs;
 using Elvoro.AvaloniaUI.Analytics.Views.Coverage;
@@ -28,6 +31,7 @@ using Elvoro.AvaloniaUI.Diagnostics;
 using Elvoro.AvaloniaUI.Shared.Media.Phosphor;
 using Elvoro.AvaloniaUI.Shell;
 using Elvoro.Core.Ids;
+using Elvoro.Tests.Workspace;
 using Elvoro.VisualCore.Analytics;
 using Elvoro.VisualCore.Analytics.Threads;
 using Microsoft.Extensions.DependencyInjection;
@@ -242,6 +246,34 @@ public sealed class AnalyticsViewsTests
         var icon = picker.GetVisualDescendants().OfType<Elvoro.AvaloniaUI.Shared.Controls.PhosphorIcon>().Single(candidate => candidate.Name == "TriggerIcon");
         Assert.Equal("gauge", icon.Icon);
         Assert.True(icon.IsEffectivelyVisible);
+        window.Close();
+    });
+
+    [Fact]
+    public Task AClickOnAMetricPointPinsItAndADragFromEmptyChartSpacePans() => AnalyticsHeadless.Run(async () =>
+    {
+        var analytics = RpgAnalyticsWithTwoCharactersOnABeat();
+        var window = Show(new AnalyticsView { DataContext = analytics });
+        analytics.OnActivated();
+        analytics.ActiveSectionIndex = 1;
+        analytics.ActiveArcsTabIndex = 0;
+        await Settle(window, rounds: 20);
+        var pane = Find<MetricCurvePane>(window)!;
+        var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+        var layer = (Control)typeof(ChartPaneControl<MetricPaneViewModel>).GetField("_inputLayer", flags)!.GetValue(pane)!;
+        var layout = (LineAreaChartGeometry.Layout)typeof(LineAreaChartPaneControl<MetricPaneViewModel>).GetField("Layout", flags)!.GetValue(pane)!;
+        var point = layout.Series[0].Points[1];
+        var camera = analytics.MetricPane.Camera;
+
+        // The pane takes the press on a point, so the click pins it and its detail card stays.
+        await WorkspaceSectionsTests.Click(window, layer, camera.WorldToScreen(new Point(point.WorldX, point.WorldY)));
+        Assert.Equal(analytics.MetricPane.MetricPoints![1].SceneId, analytics.MetricPane.HoveredScene?.SceneId.Value);
+
+        // A press on empty chart space, which the pane leaves, pans.
+        var offset = camera.OffsetX;
+        var empty = camera.WorldToScreen(new Point(point.WorldX, layout.WorldPlotRect.Top));
+        await WorkspaceSectionsTests.Drag(window, layer, empty, empty + new Point(-120, 0));
+        Assert.Equal(offset - 120, camera.OffsetX, 1.0);
         window.Close();
     });
 
