@@ -1,4 +1,5 @@
 using Avalonia.Media;
+using Avalonia.Styling;
 using Elvoro.AvaloniaUI.Shared.Media;
 using Elvoro.AvaloniaUI.Themes;
 using Elvoro.Rendering.Canvas.Composition.Support;
@@ -46,8 +47,11 @@ public static class WorkspacePaletteResolver
     {
         var sceneFill = ThemeColor("WsSceneFillColor", "#FF232323");
         var focusFill = ThemeColor("WsFocusFillColor", "#FF2A3540");
-        var labelLight = ThemeColor("TextFillPrimaryColor", "#FFF2F2F2");
-        var labelDark = ThemeColor("TextFillInverseColor", "#FF1B1B1B");
+        // A light theme's primary text is its dark one, and its inverse text the light one.
+        var variant = Avalonia.Application.Current?.ActualThemeVariant;
+        var lightTheme = variant == ThemeVariant.Light || variant?.InheritVariant == ThemeVariant.Light;
+        var labelLight = ThemeColor(lightTheme ? "TextFillInverseColor" : "TextFillPrimaryColor", "#FFF2F2F2");
+        var labelDark = ThemeColor(lightTheme ? "TextFillPrimaryColor" : "TextFillInverseColor", "#FF1B1B1B");
         var accent = ThemeColor("CanvasSelectionAccentColor", "#FF5B9BD5");
         var canvasBackground = ThemeColor("BaseBackgroundColor", "#FF151110");
         var destructive = ThemeResources.TryBrush("SystemFillColorCriticalBrush") is ISolidColorBrush critical

@@ -45,6 +45,22 @@ public sealed class WorkspaceCanvasJobsTests
     });
 
     [Fact]
+    public Task WorkspaceCardTextIsTheDarkLabelUnderADayThemeAndTheLightOneUnderADarkTheme() => AnalyticsHeadless.Run(() =>
+    {
+        var themes = AppServices.BuildAppProvider().GetRequiredService<IThemeService>();
+        // Cozy Dark, the default theme, is applied last.
+        foreach (var (theme, cardTextIsDark) in new[] { ("Cozy Day", true), ("Cozy Dark", false) })
+        {
+            themes.Apply(themes.Available.Single(candidate => candidate.Name == theme));
+            var palette = themes.CurrentWorkspacePalette;
+            Assert.True(Luminance(palette.WorkspaceLabelDark) < Luminance(palette.WorkspaceLabelLight), theme);
+            Assert.Equal(cardTextIsDark ? palette.WorkspaceLabelDark : palette.WorkspaceLabelLight, ((ISolidColorBrush)palette.WorkspaceLabelBrush).Color);
+        }
+
+        return Task.CompletedTask;
+    });
+
+    [Fact]
     public Task AClickedSceneIsDeletedWithTheDeleteKeyAndComesBackWithCtrlZ() => AnalyticsHeadless.Run(async () =>
     {
         var (window, shell, control) = await OpenWorkspace();
@@ -129,6 +145,9 @@ public sealed class WorkspaceCanvasJobsTests
         await ShellHarness.Settle();
         return (window, shell, control);
     }
+
+    private static double Luminance(Color color) =>
+        Elvoro.VisualCore.Color.ColorContrastEngine.RelativeLuminance(color.R / 255d, color.G / 255d, color.B / 255d);
 
     private static Point SceneCentre(WorkspaceCanvasControl control, Elvoro.Core.Ids.WorkspaceSceneId id)
     {
