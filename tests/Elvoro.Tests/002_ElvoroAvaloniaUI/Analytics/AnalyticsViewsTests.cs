@@ -245,6 +245,34 @@ public sealed class AnalyticsViewsTests
         window.Close();
     });
 
+    [Fact]
+    public Task TheReferenceTabsExploreRowsColourTheirIconAndShowWhenTheyAppear() => AnalyticsHeadless.Run(async () =>
+    {
+        var sink = new BindingWarnings();
+        Logger.Sink = sink;
+        var analytics = NewAnalytics();
+        var window = Show(new AnalyticsView { DataContext = analytics });
+        analytics.OnActivated();
+        analytics.ActiveSectionIndex = 4;
+        analytics.CoveragePane.ActiveDetailsTabIndex = Elvoro.AvaloniaUI.Analytics.ViewModels.Coverage.CoveragePaneViewModel.ReferenceTabIndex;
+        await Settle(window);
+        var rows = window.GetVisualDescendants().OfType<Expander>()
+            .Where(row => row.DataContext is Elvoro.AvaloniaUI.Analytics.ViewModels.Coverage.ExploreViewReferenceVm).ToList();
+        Assert.NotEmpty(rows);
+        foreach (var row in rows)
+            row.IsExpanded = true;
+        await Settle(window);
+
+        var first = rows[0];
+        var view = (Elvoro.AvaloniaUI.Analytics.ViewModels.Coverage.ExploreViewReferenceVm)first.DataContext!;
+        var icon = first.GetVisualDescendants().OfType<Elvoro.AvaloniaUI.Shared.Controls.PhosphorIcon>().Single(candidate => candidate.Icon == view.Glyph);
+        Assert.Same(view.IconBrush, icon.Foreground);
+        var shownWhen = first.GetVisualDescendants().OfType<TextBlock>().Single(text => text.Text == view.ShownWhenText);
+        Assert.True(shownWhen.IsEffectivelyVisible);
+        window.Close();
+        Assert.Empty(sink.MissingMembers.Where(line => line.Contains("ExploreViewReferenceVm")));
+    });
+
     /// <summary>An RPG starter project with its character and a second one on one beat in each of two scenes.</summary>
     private static AnalyticsViewModel RpgAnalyticsWithTwoCharactersOnABeat()
     {

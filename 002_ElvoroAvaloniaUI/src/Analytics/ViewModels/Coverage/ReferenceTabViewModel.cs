@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Avalonia.Media;
 using Elvoro.AvaloniaUI.Analytics.ViewModels.Coverage.Rows;
+using Elvoro.AvaloniaUI.Shared.Media;
 using Elvoro.VisualCore.Analytics.Diagnostics;
 
 namespace Elvoro.AvaloniaUI.Analytics.ViewModels.Coverage;
@@ -95,6 +96,8 @@ public sealed class ExploreViewReferenceVm
         Explanation = view.Explanation;
         ShownWhenText = view.ShownWhenText;
         Glyph = view.Glyph;
+        // Explore views carry no severity, so the icon takes the accent brush.
+        IconBrush = ThemeBrush.Resolve("AccentTextFillColorPrimaryBrush");
     }
 
     public string Title { get; }
@@ -102,5 +105,7 @@ public sealed class ExploreViewReferenceVm
     public string DestinationText { get; }
     public string Explanation { get; }
     public string ShownWhenText { get; }
+    public bool HasMeta => !string.IsNullOrWhiteSpace(ShownWhenText);
     public string Glyph { get; }
+    public IBrush IconBrush { get; }
 }
