@@ -114,7 +114,8 @@ public partial class SceneReadView : UserControl
     {
         var button = new Button { Margin = new Thickness(0, 0, 6, 4) };
         button.Classes.Add("chip-button");
-        button.Bind(EditorNavigation.NoteIdProperty, new Binding(nameof(ISceneAttachedNoteReadPresentation.NoteId)));
+        // The item itself, read through the interface: a row may hide its Guid id behind a public one of another type.
+        button.Bind(EditorNavigation.NoteIdProperty, new Binding { Converter = new FuncValueConverter<ISceneAttachedNoteReadPresentation?, Guid?>(note => note?.NoteId) });
         var name = new TextBlock();
         name.Classes.Add("header-card");
         name.Bind(TextBlock.TextProperty, new Binding(nameof(ISceneAttachedNoteReadPresentation.Name)));

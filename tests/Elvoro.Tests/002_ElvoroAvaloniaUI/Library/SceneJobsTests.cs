@@ -9,6 +9,7 @@ using Elvoro.AvaloniaUI.Composition;
 using Elvoro.AvaloniaUI.Library.ViewModels;
 using Elvoro.AvaloniaUI.Library.ViewModels.Editing.Scene;
 using Elvoro.AvaloniaUI.Library.ViewModels.Nodes;
+using Elvoro.AvaloniaUI.Library.ViewModels.Rows;
 using Elvoro.AvaloniaUI.Library.Views;
 using Elvoro.AvaloniaUI.Text.Colorizers;
 using Elvoro.AvaloniaUI.Writer;
@@ -133,6 +134,27 @@ public sealed class SceneJobsTests
 
         Assert.Empty(scene.Draft.Comments);
         Assert.Empty(scene.Draft.CommentRows);
+        window.Close();
+    });
+
+    [Fact]
+    public Task ANoteAttachedToTheSceneOpensFromItsChipInReadMode() => AnalyticsHeadless.Run(async () =>
+    {
+        var (library, window) = ShowLibrary();
+        library.AddBackgroundNoteCommand.Execute(library.Categories.Single(candidate => candidate.ShortName == "Notes").Group);
+        var note = (LibraryNodeViewModel)library.Selected!;
+        var scene = OpenScene(library);
+        scene.SelectedNoteToAttach = scene.AvailableNotesToAttach.Single(choice => choice.Id.Value == note.Id);
+        scene.ShowReadView = true;
+        await Settle(window);
+
+        var read = window.GetVisualDescendants().OfType<Elvoro.AvaloniaUI.SceneReading.SceneReadView>().Single(view => view.IsEffectivelyVisible);
+        var chip = read.GetVisualDescendants().OfType<Button>().Single(button => button.DataContext is AttachedNoteRowVm);
+        chip.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        await Settle(window);
+
+        var opened = Assert.IsType<Elvoro.AvaloniaUI.Library.ViewModels.Editing.Background.BackgroundNoteEditorViewModel>(library.ActiveEditor);
+        Assert.Equal(note.Id, opened.Id);
         window.Close();
     });
 
