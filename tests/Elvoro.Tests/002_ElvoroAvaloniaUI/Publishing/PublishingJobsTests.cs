@@ -1,4 +1,8 @@
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.LogicalTree;
 using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
@@ -133,6 +137,45 @@ public sealed class PublishingJobsTests
 
         var list = window.GetVisualDescendants().OfType<ListBox>().Single();
         Assert.Equal([added.Name, first.Name], list.Items.Cast<MainWindowViewModel.SeriesWorkspaceChoice>().Select(choice => choice.Name));
+        window.Close();
+    });
+
+    [Fact]
+    public Task ABookIsRenamedOnItsRowByDoubleClickAndByItsMenu() => AnalyticsHeadless.Run(async () =>
+    {
+        using var temp = new TempFolder();
+        var (shell, window) = await OpenManuscript(temp, save: false, content: shell => new BooksControl { DataContext = shell });
+        // The rows are built anew whenever the books change.
+        Grid Row() => window.GetVisualDescendants().OfType<Grid>().Single(grid => grid.Classes.Contains("nav-row"));
+        TextBox Box() => Row().GetVisualDescendants().OfType<TextBox>().Single();
+        var row = Row();
+        // Right of the title's text, where the row shows nothing.
+        var at = row.TranslatePoint(new Point(row.Bounds.Width - 40, row.Bounds.Height / 2), window)!.Value;
+        var opened = new List<Avalonia.Controls.Primitives.Popup>();
+        using var watch = Avalonia.Controls.Primitives.Popup.IsOpenProperty.Changed.AddClassHandler<Avalonia.Controls.Primitives.Popup>((popup, _) => { if (popup.IsOpen) opened.Add(popup); });
+        void Enter() => Box().RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
+
+        for (var click = 0; click < 2; click++)
+        {
+            window.MouseDown(at, MouseButton.Left);
+            window.MouseUp(at, MouseButton.Left);
+        }
+        await Settle();
+        Assert.True(Box().IsVisible);
+        Box().Text = "The Harbour";
+        Enter();
+        Assert.Equal("The Harbour", shell.SelectedSeriesWorkspace.Name);
+
+        window.MouseDown(at, MouseButton.Right);
+        window.MouseUp(at, MouseButton.Right);
+        await Settle();
+        var rename = Assert.Single(opened).Child!.GetLogicalDescendants().OfType<MenuItem>().Single(item => item.Header as string == "Rename");
+        rename.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        Assert.True(Box().IsVisible);
+        Box().Text = "  ";
+        Enter();
+        Assert.False(Box().IsVisible);
+        Assert.Equal("The Harbour", shell.SelectedSeriesWorkspace.Name);
         window.Close();
     });
 
