@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.VisualTree;
 using System.Collections.Generic;
 using System.Linq;
@@ -21,7 +22,33 @@ public partial class BooksControl : SectionRootControl<MainWindowViewModel>
     public BooksControl() : base(false)
     {
         InitializeComponent();
+        // A press on another book switches to it, and the switch builds the rows anew under the
+        // pointer: a double-click's second press and a right-click's release then reach a new row,
+        // so no row raises DoubleTapped or ContextRequested. The row under the pointer takes them here.
+        AddHandler(PointerPressedEvent, OnBookListPointerPressed, RoutingStrategies.Tunnel);
+        AddHandler(ContextRequestedEvent, OnBookListContextRequested);
     }
+
+    private void OnBookListPointerPressed(object? sender, PointerPressedEventArgs e)
+    {
+        if (e.ClickCount == 2 && e.GetCurrentPoint(this).Properties.IsLeftButtonPressed
+            && BookRowAt(e.GetPosition(this)) is { DataContext: MainWindowViewModel.SeriesWorkspaceChoice choice } row
+            && row != _renamingRow)
+        {
+            BeginRename(row, choice);
+            e.Handled = true;
+        }
+    }
+
+    private void OnBookListContextRequested(object? sender, ContextRequestedEventArgs e)
+    {
+        if (!e.Handled && e.TryGetPosition(this, out var point) && BookRowAt(point) is { } row)
+            OnBookRowContextRequested(row, e);
+    }
+
+    private Grid? BookRowAt(Point point) =>
+        (this.InputHitTest(point) as Visual)?.GetSelfAndVisualAncestors().OfType<Grid>()
+            .FirstOrDefault(grid => grid.Classes.Contains("nav-row"));
 
     private void OnBookRowDoubleTapped(object? sender, TappedEventArgs e)
     {

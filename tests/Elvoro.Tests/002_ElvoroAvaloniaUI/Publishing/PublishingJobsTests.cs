@@ -145,37 +145,42 @@ public sealed class PublishingJobsTests
     {
         using var temp = new TempFolder();
         var (shell, window) = await OpenManuscript(temp, save: false, content: shell => new BooksControl { DataContext = shell });
-        // The rows are built anew whenever the books change.
-        Grid Row() => window.GetVisualDescendants().OfType<Grid>().Single(grid => grid.Classes.Contains("nav-row"));
-        TextBox Box() => Row().GetVisualDescendants().OfType<TextBox>().Single();
-        var row = Row();
+        shell.AddSeriesWorkspaceCommand.Execute(ProjectTemplate.Novel);
+        await Settle();
+        var other = shell.SeriesWorkspaceChoices.Last().Name;
+        // The rows are built anew whenever the current book changes, so each lookup finds the row of that moment.
+        Grid Row(int index) => window.GetVisualDescendants().OfType<Grid>().Where(grid => grid.Classes.Contains("nav-row")).ElementAt(index);
+        TextBox Box(int index) => Row(index).GetVisualDescendants().OfType<TextBox>().Single();
         // Right of the title's text, where the row shows nothing.
-        var at = row.TranslatePoint(new Point(row.Bounds.Width - 40, row.Bounds.Height / 2), window)!.Value;
+        Point At(int index) => Row(index).TranslatePoint(new Point(Row(index).Bounds.Width - 40, Row(index).Bounds.Height / 2), window)!.Value;
+        async Task Click(int index, MouseButton button)
+        {
+            window.MouseDown(At(index), button);
+            await Settle();
+            window.MouseUp(At(index), button);
+            await Settle();
+        }
         var opened = new List<Avalonia.Controls.Primitives.Popup>();
         using var watch = Avalonia.Controls.Primitives.Popup.IsOpenProperty.Changed.AddClassHandler<Avalonia.Controls.Primitives.Popup>((popup, _) => { if (popup.IsOpen) opened.Add(popup); });
-        void Enter() => Box().RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
+        void Enter(int index) => Box(index).RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
 
-        for (var click = 0; click < 2; click++)
-        {
-            window.MouseDown(at, MouseButton.Left);
-            window.MouseUp(at, MouseButton.Left);
-        }
-        await Settle();
-        Assert.True(Box().IsVisible);
-        Box().Text = "The Harbour";
-        Enter();
+        // The first book is not the current one: the double-click's first press makes it current.
+        await Click(0, MouseButton.Left);
+        await Click(0, MouseButton.Left);
+        Assert.True(Box(0).IsVisible);
+        Box(0).Text = "The Harbour";
+        Enter(0);
         Assert.Equal("The Harbour", shell.SelectedSeriesWorkspace.Name);
-
-        window.MouseDown(at, MouseButton.Right);
-        window.MouseUp(at, MouseButton.Right);
         await Settle();
+
+        await Click(1, MouseButton.Right);
         var rename = Assert.Single(opened).Child!.GetLogicalDescendants().OfType<MenuItem>().Single(item => item.Header as string == "Rename");
         rename.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
-        Assert.True(Box().IsVisible);
-        Box().Text = "  ";
-        Enter();
-        Assert.False(Box().IsVisible);
-        Assert.Equal("The Harbour", shell.SelectedSeriesWorkspace.Name);
+        Assert.True(Box(1).IsVisible);
+        Box(1).Text = "  ";
+        Enter(1);
+        Assert.False(Box(1).IsVisible);
+        Assert.Equal(other, shell.SelectedSeriesWorkspace.Name);
         window.Close();
     });
 
