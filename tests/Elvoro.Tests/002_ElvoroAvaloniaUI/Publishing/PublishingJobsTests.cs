@@ -1,4 +1,8 @@
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.LogicalTree;
 using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
@@ -133,6 +137,50 @@ public sealed class PublishingJobsTests
 
         var list = window.GetVisualDescendants().OfType<ListBox>().Single();
         Assert.Equal([added.Name, first.Name], list.Items.Cast<MainWindowViewModel.SeriesWorkspaceChoice>().Select(choice => choice.Name));
+        window.Close();
+    });
+
+    [Fact]
+    public Task ABookIsRenamedOnItsRowByDoubleClickAndByItsMenu() => AnalyticsHeadless.Run(async () =>
+    {
+        using var temp = new TempFolder();
+        var (shell, window) = await OpenManuscript(temp, save: false, content: shell => new BooksControl { DataContext = shell });
+        shell.AddSeriesWorkspaceCommand.Execute(ProjectTemplate.Novel);
+        await Settle();
+        var other = shell.SeriesWorkspaceChoices.Last().Name;
+        // The rows are built anew whenever the current book changes, so each lookup finds the row of that moment.
+        Grid Row(int index) => window.GetVisualDescendants().OfType<Grid>().Where(grid => grid.Classes.Contains("nav-row")).ElementAt(index);
+        TextBox Box(int index) => Row(index).GetVisualDescendants().OfType<TextBox>().Single();
+        // Right of the title's text, where the row shows nothing.
+        Point At(int index) => Row(index).TranslatePoint(new Point(Row(index).Bounds.Width - 40, Row(index).Bounds.Height / 2), window)!.Value;
+        async Task Click(int index, MouseButton button)
+        {
+            window.MouseDown(At(index), button);
+            await Settle();
+            window.MouseUp(At(index), button);
+            await Settle();
+        }
+        var opened = new List<Avalonia.Controls.Primitives.Popup>();
+        using var watch = Avalonia.Controls.Primitives.Popup.IsOpenProperty.Changed.AddClassHandler<Avalonia.Controls.Primitives.Popup>((popup, _) => { if (popup.IsOpen) opened.Add(popup); });
+        void Enter(int index) => Box(index).RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
+
+        // The first book is not the current one: the double-click's first press makes it current.
+        await Click(0, MouseButton.Left);
+        await Click(0, MouseButton.Left);
+        Assert.True(Box(0).IsVisible);
+        Box(0).Text = "The Harbour";
+        Enter(0);
+        Assert.Equal("The Harbour", shell.SelectedSeriesWorkspace.Name);
+        await Settle();
+
+        await Click(1, MouseButton.Right);
+        var rename = Assert.Single(opened).Child!.GetLogicalDescendants().OfType<MenuItem>().Single(item => item.Header as string == "Rename");
+        rename.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        Assert.True(Box(1).IsVisible);
+        Box(1).Text = "  ";
+        Enter(1);
+        Assert.False(Box(1).IsVisible);
+        Assert.Equal(other, shell.SelectedSeriesWorkspace.Name);
         window.Close();
     });
 
