@@ -233,13 +233,8 @@ public sealed class AnalyticsViewsTests
     [Fact]
     public Task ThePickerShowsItsSelectedEntitysIcon() => AnalyticsHeadless.Run(async () =>
     {
-        var analytics = RpgAnalyticsWithTwoCharactersOnABeat();
-        var window = Show(new AnalyticsView { DataContext = analytics });
-        analytics.OnActivated();
         // Arcs: the metric picker's choices implement their icon as explicit interface members.
-        analytics.ActiveSectionIndex = 1;
-        analytics.ActiveArcsTabIndex = 0;
-        await Settle(window, rounds: 20);
+        var (analytics, window) = await ShowRpgMetricArcs();
         var picker = window.GetVisualDescendants().OfType<Elvoro.AvaloniaUI.Shared.Picker.EntityPickerControl>()
             .Single(candidate => ReferenceEquals(candidate.ItemsSource, analytics.MetricPane.AnalyticsMetricChoices));
         Assert.NotNull(picker.SelectedItem);
@@ -252,12 +247,7 @@ public sealed class AnalyticsViewsTests
     [Fact]
     public Task AClickOnAMetricPointPinsItAndADragFromEmptyChartSpacePans() => AnalyticsHeadless.Run(async () =>
     {
-        var analytics = RpgAnalyticsWithTwoCharactersOnABeat();
-        var window = Show(new AnalyticsView { DataContext = analytics });
-        analytics.OnActivated();
-        analytics.ActiveSectionIndex = 1;
-        analytics.ActiveArcsTabIndex = 0;
-        await Settle(window, rounds: 20);
+        var (analytics, window) = await ShowRpgMetricArcs();
         var pane = Find<MetricCurvePane>(window)!;
         var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
         var layer = (Control)typeof(ChartPaneControl<MetricPaneViewModel>).GetField("_inputLayer", flags)!.GetValue(pane)!;
@@ -304,6 +294,18 @@ public sealed class AnalyticsViewsTests
         window.Close();
         Assert.Empty(sink.MissingMembers.Where(line => line.Contains("ExploreViewReferenceVm")));
     });
+
+    /// <summary>Analysis › Arcs › Metrics on the RPG starter of <see cref="RpgAnalyticsWithTwoCharactersOnABeat"/>.</summary>
+    private static async Task<(AnalyticsViewModel Analytics, Window Window)> ShowRpgMetricArcs()
+    {
+        var analytics = RpgAnalyticsWithTwoCharactersOnABeat();
+        var window = Show(new AnalyticsView { DataContext = analytics });
+        analytics.OnActivated();
+        analytics.ActiveSectionIndex = 1;
+        analytics.ActiveArcsTabIndex = 0;
+        await Settle(window, rounds: 20);
+        return (analytics, window);
+    }
 
     /// <summary>An RPG starter project with its character and a second one on one beat in each of two scenes.</summary>
     private static AnalyticsViewModel RpgAnalyticsWithTwoCharactersOnABeat()
