@@ -133,37 +133,9 @@ public sealed class LibraryViewsTests
         Assert.Equal(preview, pane.CommentRows.Single().AnchorPreview);
     });
 
-    private static LibraryViewModel NewLibrary()
-    {
-        var services = AppServices.BuildAppProvider();
-        var factory = (ProjectScopeFactory)services.GetService(typeof(ProjectScopeFactory))!;
-        var mutationEvents = new MutationEvents();
-        var project = ProjectManager.CreateWithStarterContent(mutationEvents, ProjectTemplate.Novel);
-        var scope = factory.CreateCandidate(project, mutationEvents, () => Task.CompletedTask);
-        typeof(ProjectScope).GetMethod("Activate", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(scope, null);
-        scope.Library.EnsureInitialized();
-        return scope.Library;
-    }
+    private static LibraryViewModel NewLibrary() => SceneJobsTests.NewLibrary();
 
-    private static List<LibraryNodeViewModel> AllNodes(LibraryViewModel library)
-    {
-        var nodes = new List<LibraryNodeViewModel>();
-        void Walk(IEnumerable<LibraryNodeViewModel> level)
-        {
-            foreach (var node in level)
-            {
-                nodes.Add(node);
-                Walk(node.Children);
-            }
-        }
-
-        foreach (var category in library.Categories)
-        {
-            nodes.Add(category.Group);
-            Walk(category.Children);
-        }
-        return nodes;
-    }
+    private static List<LibraryNodeViewModel> AllNodes(LibraryViewModel library) => LibraryJobsTests.AllNodes(library);
 
     private static Window Show(Control content)
     {

@@ -81,23 +81,5 @@ public sealed class UndoRedoTests
         return before;
     }
 
-    private static List<LibraryNodeViewModel> AllNodes(LibraryViewModel library)
-    {
-        var nodes = new List<LibraryNodeViewModel>();
-        void Walk(IEnumerable<LibraryNodeViewModel> level)
-        {
-            foreach (var node in level)
-            {
-                nodes.Add(node);
-                Walk(node.Children);
-            }
-        }
-
-        foreach (var category in library.Categories)
-        {
-            nodes.Add(category.Group);
-            Walk(category.Children);
-        }
-        return nodes;
-    }
+    private static List<LibraryNodeViewModel> AllNodes(LibraryViewModel library) => Library.LibraryJobsTests.AllNodes(library);
 }
