@@ -144,16 +144,19 @@ public partial class BooksControl : SectionRootControl<MainWindowViewModel>
 
     private void EndRename()
     {
-        if (_renamingRow is { } row)
+        var (row, box) = (_renamingRow, _renamingBox);
+        // Cleared before the box is hidden: hiding the focused box raises LostFocus, and
+        // CommitRename must then find nothing to commit.
+        _renamingRow = null;
+        _renamingBox = null;
+        if (row is not null)
         {
             var title = row.GetVisualDescendants().OfType<TextBlock>()
                 .FirstOrDefault(item => item.Classes.Contains("book-title"));
             if (title is not null)
                 title.IsVisible = true;
         }
-        if (_renamingBox is { } box)
+        if (box is not null)
             box.IsVisible = false;
-        _renamingRow = null;
-        _renamingBox = null;
     }
 }
