@@ -18,19 +18,25 @@ public partial class BooksControl : SectionRootControl<MainWindowViewModel>
 {
     private Grid? _renamingRow;
     private TextBox? _renamingBox;
+    private Guid? _rightPressedBook;
 
     public BooksControl() : base(false)
     {
         InitializeComponent();
         // A press on another book switches to it, and the switch builds the rows anew under the
         // pointer: a double-click's second press and a right-click's release then reach a new row,
-        // so no row raises DoubleTapped or ContextRequested. The row under the pointer takes them here.
+        // so no row raises DoubleTapped or ContextRequested. The row under the pointer takes them here;
+        // a quick right-click's release comes before the new rows take the pointer, so its menu
+        // request goes to the right-pressed book's new row.
         AddHandler(PointerPressedEvent, OnBookListPointerPressed, RoutingStrategies.Tunnel);
         AddHandler(ContextRequestedEvent, OnBookListContextRequested);
     }
 
     private void OnBookListPointerPressed(object? sender, PointerPressedEventArgs e)
     {
+        _rightPressedBook = e.GetCurrentPoint(this).Properties.IsRightButtonPressed
+            ? (BookRowAt(e.GetPosition(this))?.DataContext as MainWindowViewModel.SeriesWorkspaceChoice)?.Id
+            : null;
         if (e.ClickCount == 2 && e.GetCurrentPoint(this).Properties.IsLeftButtonPressed
             && BookRowAt(e.GetPosition(this)) is { DataContext: MainWindowViewModel.SeriesWorkspaceChoice choice } row
             && row != _renamingRow)
@@ -42,7 +48,9 @@ public partial class BooksControl : SectionRootControl<MainWindowViewModel>
 
     private void OnBookListContextRequested(object? sender, ContextRequestedEventArgs e)
     {
-        if (!e.Handled && e.TryGetPosition(this, out var point) && BookRowAt(point) is { } row)
+        if (!e.Handled && e.TryGetPosition(this, out var point)
+            && (BookRowAt(point) ?? this.GetVisualDescendants().OfType<Grid>().FirstOrDefault(grid => grid.Classes.Contains("nav-row")
+                && grid.DataContext is MainWindowViewModel.SeriesWorkspaceChoice choice && choice.Id == _rightPressedBook)) is { } row)
             OnBookRowContextRequested(row, e);
     }
 

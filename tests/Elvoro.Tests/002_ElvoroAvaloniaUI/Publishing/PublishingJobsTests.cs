@@ -163,6 +163,7 @@ public sealed class PublishingJobsTests
         var opened = new List<Avalonia.Controls.Primitives.Popup>();
         using var watch = Avalonia.Controls.Primitives.Popup.IsOpenProperty.Changed.AddClassHandler<Avalonia.Controls.Primitives.Popup>((popup, _) => { if (popup.IsOpen) opened.Add(popup); });
         void Enter(int index) => Box(index).RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
+        void Escape(int index) => Box(index).RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Escape });
 
         // The first book is not the current one: the double-click's first press makes it current.
         await Click(0, MouseButton.Left);
@@ -181,6 +182,26 @@ public sealed class PublishingJobsTests
         Enter(1);
         Assert.False(Box(1).IsVisible);
         Assert.Equal(other, shell.SelectedSeriesWorkspace.Name);
+
+        // A right-click on the first book whose release finds no row under the pointer, as a quick
+        // click's release does on the screen: the press makes the book current and builds the rows
+        // anew, and the release and the menu request come before the new rows take the pointer. The
+        // headless window draws the new rows before each input, so here the release lands on the
+        // note below the list. The first menu closes as a click on its item would close it.
+        opened.Single().Close();
+        opened.Clear();
+        var note = window.GetVisualDescendants().OfType<TextBlock>().Single(text => text.Classes.Contains("meta"));
+        window.MouseDown(At(0), MouseButton.Right);
+        window.MouseUp(note.TranslatePoint(new Point(note.Bounds.Width / 2, note.Bounds.Height / 2), window)!.Value, MouseButton.Right);
+        await Settle();
+        rename = Assert.Single(opened).Child!.GetLogicalDescendants().OfType<MenuItem>().Single(item => item.Header as string == "Rename");
+        rename.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        Assert.True(Box(0).IsVisible);
+        // Escape closes the editor and keeps the old name.
+        Box(0).Text = "Never Mind";
+        Escape(0);
+        Assert.Equal("The Harbour", shell.SelectedSeriesWorkspace.Name);
+        Assert.False(Box(0).IsVisible);
         window.Close();
     });
 
