@@ -2,18 +2,22 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Elvoro.AppDomain.Corkboard;
 using Elvoro.AppDomain.Project;
 using Elvoro.AppDomain.Settings;
+using Elvoro.AppDomain.Workspace.Support.Enums;
 using Elvoro.AvaloniaUI.Composition;
 using Elvoro.AvaloniaUI.Corkboard.Canvas;
+using Elvoro.AvaloniaUI.Dialogs;
 using Elvoro.AvaloniaUI.Shell;
 using Elvoro.AvaloniaUI.Shell.Ribbon.Bodies;
 using Elvoro.AvaloniaUI.Themes;
 using Elvoro.AvaloniaUI.Workspace.Canvas;
+using Elvoro.Commands.AppDomain.Workspace.Focuses;
 using Elvoro.Tests.Analytics;
 using Elvoro.Tests.Shell;
 using Microsoft.Extensions.DependencyInjection;
@@ -76,6 +80,51 @@ public sealed class WorkspaceCanvasJobsTests
         window.KeyPress(Key.Z, RawInputModifiers.Control, PhysicalKey.Z, "z");
         await ShellHarness.Settle();
         Assert.Equal(before, canvas.Workspace.GetAllScenes().Count);
+        window.Close();
+    });
+
+    [Fact]
+    public Task DeletingABranchThatMergesTakesTheMergeAndWhatFollowsAndTheOtherBranchIsStretchedToTheEnd() => AnalyticsHeadless.Run(async () =>
+    {
+        var (window, shell, control) = await OpenWorkspace();
+        var workspace = shell.Canvas.Workspace;
+        var a = workspace.GetAllFocuses().Single(focus => focus.Concept == "Diplomatic route").Id;
+        var b = workspace.GetAllFocuses().Single(focus => focus.Concept == "Direct route").Id;
+        // Hook -> A -> C -> D and Hook -> B -> C: A and B split at 48, B joins A's continuation C, the
+        // other branches of those splits go, and C splits at its end for D.
+        var splitA = new SpawnFocusCommand(workspace, workspace.FindFocus(a)!, 48, FocusType.Character);
+        var splitB = new SpawnFocusCommand(workspace, workspace.FindFocus(b)!, 48, FocusType.Character);
+        Assert.True(control.Execute(splitA) && control.Execute(splitB));
+        var c = splitA.ContinuationFocusId;
+        Assert.True(control.Execute(new ConnectFocusCommand(workspace, workspace.FindFocus(b)!, workspace.FindFocus(c)!)));
+        Assert.True(control.Execute(new CascadeRemoveFocusCommand(workspace, [.. splitB.CreatedFocusIds, splitA.SpawnedFocusId])));
+        var splitC = new SpawnFocusCommand(workspace, workspace.FindFocus(c)!, 64, FocusType.Character);
+        Assert.True(control.Execute(splitC) && control.Execute(new CascadeRemoveFocusCommand(workspace, [splitC.SpawnedFocusId])));
+        var d = splitC.ContinuationFocusId;
+        Assert.True(control.Execute(new SetFocusConceptCommand(workspace, workspace.FindFocus(c)!, "Council meeting"))
+            && control.Execute(new SetFocusConceptCommand(workspace, workspace.FindFocus(d)!, "Aftermath")));
+        Assert.Equal([c], workspace.FindFocus(b)!.Outgoing.Items.Select(connect => connect.ToId));
+
+        var bounds = control.DesktopInteractionLayer.FocusBoundsOf(a)!.Value;
+        await WorkspaceSectionsTests.Click(window, control, shell.Canvas.Camera.WorldToScreen(new Point(bounds.Left + 6, bounds.Top + 6)));
+        window.KeyPress(Key.Delete, RawInputModifiers.None, PhysicalKey.Delete, null);
+        await ShellHarness.Until(() => window.OwnedWindows.OfType<MessageDialogWindow>().Any());
+        var dialog = Assert.Single(window.OwnedWindows.OfType<MessageDialogWindow>());
+        var body = dialog.FindControl<SelectableTextBlock>("BodyText")!.Text;
+        Assert.Contains("• Council meeting", body);
+        Assert.Contains("• Aftermath", body);
+        dialog.FindControl<Button>("PrimaryButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await ShellHarness.Until(() => workspace.FindFocus(a) is null);
+        Assert.All(new[] { a, c, d }, id => Assert.Null(workspace.FindFocus(id)));
+        var stretched = workspace.FindFocus(b)!;
+        Assert.Equal(workspace.TimelineEnd, stretched.Start + stretched.Length);
+
+        window.KeyPress(Key.Z, RawInputModifiers.Control, PhysicalKey.Z, "z");
+        await ShellHarness.Settle();
+        Assert.All(new[] { a, c, d }, id => Assert.NotNull(workspace.FindFocus(id)));
+        var restored = workspace.FindFocus(b)!;
+        Assert.Equal(48, restored.Start + restored.Length);
+        Assert.Equal([c], restored.Outgoing.Items.Select(connect => connect.ToId));
         window.Close();
     });
 
