@@ -107,6 +107,7 @@ public sealed class WorkspaceCanvasJobsTests
 
         var bounds = control.DesktopInteractionLayer.FocusBoundsOf(a)!.Value;
         await WorkspaceSectionsTests.Click(window, control, shell.Canvas.Camera.WorldToScreen(new Point(bounds.Left + 6, bounds.Top + 6)));
+        Assert.True(control.IsHoverInfoPopupOpenForTests);
         window.KeyPress(Key.Delete, RawInputModifiers.None, PhysicalKey.Delete, null);
         await ShellHarness.Until(() => window.OwnedWindows.OfType<MessageDialogWindow>().Any());
         var dialog = Assert.Single(window.OwnedWindows.OfType<MessageDialogWindow>());
@@ -116,6 +117,7 @@ public sealed class WorkspaceCanvasJobsTests
         dialog.FindControl<Button>("PrimaryButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         await ShellHarness.Until(() => workspace.FindFocus(a) is null);
         Assert.All(new[] { a, c, d }, id => Assert.Null(workspace.FindFocus(id)));
+        Assert.False(control.IsHoverInfoPopupOpenForTests);
         var stretched = workspace.FindFocus(b)!;
         Assert.Equal(workspace.TimelineEnd, stretched.Start + stretched.Length);
 

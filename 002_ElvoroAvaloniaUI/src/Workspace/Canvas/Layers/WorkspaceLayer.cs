@@ -70,7 +70,7 @@ namespace Elvoro.AvaloniaUI.Workspace.Canvas.Layers
         {
             CancelActiveInteraction();
             NotifyWorkspaceChangedCompositor(entrances);
-            _hoveredItem = null;
+            ClearTransientHover();
             _altHoveredIds.Clear();
             ResetDragValidationMemos();
             ResetPlacementValidationMemos();
