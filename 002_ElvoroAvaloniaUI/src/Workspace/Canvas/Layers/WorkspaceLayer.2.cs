@@ -309,7 +309,9 @@ public sealed partial class WorkspaceLayer
             }
         }
 
-        return false;
+        // An item that has left since the last committed snapshot is a change too. Every synced
+        // item is in that snapshot by now, so a smaller next set means one has gone.
+        return _knownPlacementGeometry.Count != _nextPlacementGeometry.Count;
     }
 
     /// <summary>
