@@ -42,8 +42,8 @@ public partial class Camera : ObservableObject
     public double MaxScale { get; set; } = 10.0;
 
     /// <summary>
-    /// Raised when Offset or Scale changes. Changes made while syncing from the
-    /// controller are coalesced into a single notification after the sync.
+    /// Raised when Offset or Scale changes, and when an animation ends. Changes made while
+    /// syncing from the controller are coalesced into a single notification after the sync.
     /// </summary>
     public event EventHandler? SnapshotChanged;
 
@@ -393,7 +393,9 @@ public partial class Camera : ObservableObject
         SyncFromController();
         // The timer is stopped once the controller reports the animation is done, so ticks do not
         // keep running while the view is idle.
-        if (!_controller.IsAnimating) StopAnimation();
+        // It then publishes once more, so listeners learn that the animation has ended even when
+        // the last ticks moved nothing.
+        if (!_controller.IsAnimating) { StopAnimation(); PublishSnapshotChanged(); }
     }
 
     public void StopAnimation()
