@@ -26,8 +26,8 @@ using Xunit;
 namespace Elvoro.Tests.Workspace;
 
 /// <summary>
-/// The workspace canvas on the RPG starter as the main window shows it: its palette, its keys and
-/// its undo; and corkboard cards and frames placed by dragging a region.
+/// The workspace canvas on the RPG starter as the main window shows it: its palette, its keys, its
+/// undo and its camera; and corkboard cards and frames placed by dragging a region.
 /// </summary>
 [Collection(AnalyticsHeadless.Name)]
 public sealed class WorkspaceCanvasJobsTests
@@ -128,6 +128,42 @@ public sealed class WorkspaceCanvasJobsTests
         Assert.Equal(48, restored.Start + restored.Length);
         Assert.Equal([c], restored.Outgoing.Items.Select(connect => connect.ToId));
         window.Close();
+    });
+
+    [Fact]
+    public Task ABranchRemovedAgainWhileItsRestoreStillAnimatesIsGoneFromWhatTheCanvasDraws() => AnalyticsHeadless.Run(async () =>
+    {
+        var (window, shell, control) = await OpenWorkspace();
+        var workspace = shell.Canvas.Workspace;
+        var branch = workspace.GetAllFocuses().Single(focus => focus.Concept == "Direct route").Id;
+        var bounds = control.DesktopInteractionLayer.FocusBoundsOf(branch)!.Value;
+        await WorkspaceSectionsTests.Click(window, control, shell.Canvas.Camera.WorldToScreen(new Point(bounds.Left + 6, bounds.Top + 6)));
+        window.KeyPress(Key.Delete, RawInputModifiers.None, PhysicalKey.Delete, null);
+        await ShellHarness.Settle();
+        Assert.Null(workspace.FindFocus(branch));
+
+        // What Ctrl+Z and Ctrl+Y run, the second while the restore still animates (a headless key
+        // press takes longer than that animation).
+        shell.ActiveUndoCommand!.Execute(null);
+        Assert.NotNull(workspace.FindFocus(branch));
+        shell.ActiveRedoCommand!.Execute(null);
+        await ShellHarness.Settle();
+        Assert.Null(workspace.FindFocus(branch));
+        Assert.DoesNotContain(control.DesktopInteractionLayer.LastFrameGeometryForTests.FocusBodies, body => body.FocusId == branch.Value);
+        window.Close();
+    });
+
+    [Fact]
+    public Task ACameraAnimationThatEndsWhereTheCameraAlreadyWasTellsThatItHasEnded() => AnalyticsHeadless.Run(async () =>
+    {
+        var camera = new Elvoro.AvaloniaUI.Canvas.Camera();
+        var endedSeen = false;
+        camera.SnapshotChanged += (_, _) => endedSeen |= !camera.IsAnimating;
+
+        camera.AnimateTo(camera.Scale, camera.OffsetX, camera.OffsetY);
+        Assert.True(camera.IsAnimating);
+        await ShellHarness.Until(() => !camera.IsAnimating);
+        Assert.True(endedSeen);
     });
 
     [Fact]
