@@ -130,9 +130,10 @@ public sealed class LibraryQueryCache
         SyncGeneration();
 
         // A null tagIds never hits: SequenceEqual throws when its second argument is null, so a
-        // cached tag list checked against a null request faults instead of missing.
+        // null request skips the comparison and always computes again.
         if (_threadHealthForLastKey is not null
             && _lastThreadHealthFilter is { } lastFilter && lastFilter.Equals(filter)
+            && tagIds is not null
             && _lastThreadHealthTagIds is { } lastTags && lastTags.SequenceEqual(tagIds))
         {
             return _threadHealthForLastKey;
