@@ -44,6 +44,10 @@ return Walk(root, parent: null, depth: 0, path: EmptyPath, siblingIndex: 0, fold
 public static IEnumerable<SceneTreeVisit> ExportSelection(SceneFolder? root, ExportOptions options)
 {
 ArgumentNullException.ThrowIfNull(options);
+if (root is null)
+{
+yield break;
+}
 foreach (var visit in Traverse(root, options.FolderScope))
 {
 if (visit.IsFolder)
@@ -78,6 +82,10 @@ yield return visit;
 public static IReadOnlyList<SceneData> Scenes(SceneFolder? root, IReadOnlySet<Guid>? folderScope = null)
 {
 var list = new List<SceneData>();
+if (root is null)
+{
+return list;
+}
 foreach (var visit in Traverse(root, folderScope))
 {
 if (visit.Scene is { } walkedScene)
