@@ -219,6 +219,10 @@ public sealed class TagRegistry : ICloneable<TagRegistry>
         if (!Types.Exists(type))
             throw new HighLevelValidateException("TagType '" + type.Name + "' is not registered in the registry.");
 
+        if (type.DefaultFolder.IsTraitKeyPresent(key) ||
+            Tags.Items.Any(t => t.Type.Equals(type) && t.TraitFolder.IsTraitKeyPresent(key)))
+            throw new HighLevelValidateException("Cannot remove tag type from whitelist while a tag or its default folder uses the trait key.");
+
         // With no whitelist entry a key allows every type, so the entry is built from all
         // registered types before this one is taken out; otherwise removing one type would leave
         // no entry and still allow it.
