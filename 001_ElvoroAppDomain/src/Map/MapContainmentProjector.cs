@@ -30,7 +30,7 @@ public static class MapContainmentProjector
 
 		return MapContainmentIndex.Create(map.GetAllPoints().Select(point =>
 		{
-			(double width, double height) = extents[point.MapImageId];
+			(double width, double height) = extents.TryGetValue(point.MapImageId, out var extent) ? extent : (1600d, 1000d);
 			return new MapContainmentPoint(
 				point.MapImageId.Value,
 				point.LocationTagId.Value,
