@@ -56,6 +56,7 @@ public class ProjectManager : Identity<ProjectManager, ProjectId>
             libraryManager.StoryScenePosition,
             libraryManager.OffScreenScenePosition,
             libraryManager.PotentialScenePosition)];
+        _activeWorkspaceId = _workspaces[0].Id;
         LibraryRecycleBin = libraryRecycleBin;
         LibraryManager = libraryManager;
         MutationEvents = mutationEvents ?? throw new ArgumentNullException(nameof(mutationEvents));
@@ -371,7 +372,7 @@ public class ProjectManager : Identity<ProjectManager, ProjectId>
     public ProjectWorkspace ActiveWorkspace => _workspaces.First(workspace => workspace.Id == ActiveWorkspaceId);
     /// <summary>
     /// An empty stored id means no workspace was ever chosen, so the first workspace counts as
-    /// active. This is why the constructor can leave _activeWorkspaceId unset.
+    /// active. The constructor stores the first workspace's id, so reordering never changes it.
     /// </summary>
     public Guid ActiveWorkspaceId => _activeWorkspaceId == Guid.Empty ? _workspaces[0].Id : _activeWorkspaceId;
     public bool IsSeriesEnabled { get; private set; }
