@@ -516,6 +516,11 @@ public sealed class LineAreaChart : CartesianChartBase
     // Band between two series: follow upper left→right, then lower right→left, close.
     private static SKPath BuildBandPath(IReadOnlyList<PointGeometry> upper, IReadOnlyList<double> lowerWorldY)
     {
+        if (upper.Count == 0)
+        {
+            return null;
+        }
+
         var path = new SKPath();
         // The lower edge is indexed in step with the upper points.
         path.MoveTo((float)upper[0].WorldX, (float)lowerWorldY[0]);
