@@ -718,15 +718,24 @@ public sealed class TimelineTree : NodeLinkChartBase
 
     private void DrawEdgeEffectOverlay(SKCanvas canvas, ChartDatumKey key)
     {
-        // Only series 1 keys are edges. The unsigned cast rejects negative and out-of-range
-        // indices in a single test.
-        if (key.Series != 1 || (uint)key.Index >= (uint)_edges.Count)
+        // Only series 1 keys are edges. Edge keys carry the batch index, so the cached edge is
+        // found by its key rather than by its position in the list.
+        if (key.Series != 1)
         {
             return;
         }
 
-        var edge = _edges[key.Index];
-        if (!IsVisible(edge.WorldBounds))
+        CachedEdge? edge = null;
+        for (var index = 0; index < _edges.Count; index++)
+        {
+            if (_edges[index].Key.Equals(key))
+            {
+                edge = _edges[index];
+                break;
+            }
+        }
+
+        if (edge is null || !IsVisible(edge.WorldBounds))
         {
             return;
         }
