@@ -200,7 +200,7 @@ namespace Elvoro.AvaloniaUI.Analytics.Canvas
         private static Rect TrendFitRect(LineAreaChartGeometry.Layout layout)
         {
             GeometryRect plotRect = layout.WorldPlotRect;
-            double top = plotRect.Top;
+            double top = plotRect.Bottom;
             for (int s = 0; s < layout.Series.Count; s++)
             {
                 IReadOnlyList<LineAreaChartGeometry.PointGeometry> points = layout.Series[s].Points;
@@ -211,8 +211,8 @@ namespace Elvoro.AvaloniaUI.Analytics.Canvas
                     if (points[i].HasValue)
                     {
                         // Each valued point lifts the top to 4 units above the point, capped at
-                        // the plot top by starting from it.
-                        top = Math.Min(top, points[i].WorldY - 4.0);
+                        // the plot top.
+                        top = Math.Max(plotRect.Top, Math.Min(top, points[i].WorldY - 4.0));
                     }
                 }
             }
