@@ -116,7 +116,7 @@ public partial class AnalyticsViewModel
         // cleared; otherwise the current scope would hide every other scope.
         var scopeFilter = _currentFilter with { RestrictToType = null, CharactersOnly = false };
         var availableTypeIds = _service.TagFrequencies(scopeFilter, null).Select(frequency => frequency.Tag.TagTypeId).ToHashSet();
-        var hasNoteReferences = _service.NoteFrequencies(_currentFilter).Count > 0;
+        var hasNoteReferences = _service.NoteFrequencies(scopeFilter).Count > 0;
         // Entities that are not scope choices always stay enabled; the note-references scope is
         // enabled only when notes are referenced, and any other typeless scope always is.
         PresenceScopeAvailability = entity => entity is not PresenceScopeChoice scope
