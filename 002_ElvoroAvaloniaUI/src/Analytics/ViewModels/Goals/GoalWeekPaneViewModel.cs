@@ -48,11 +48,18 @@ public sealed class GoalWeekPaneViewModel : ObservableObject, ICanvasPaneViewMod
     }
 
     /// <summary>
-    /// Only the day list matching this pane's kind is forwarded, and it raises WeekDays and
+    /// Only the day list and goal matching this pane's kind are forwarded; the day list raises WeekDays and
     /// HasNoData together because HasNoData is computed from WeekDays.
     /// </summary>
     private void OnSourcePropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
+        var goalPropertyName = _kind == GoalWeekKind.Words ? nameof(GoalsPaneViewModel.DailyGoalTarget) : nameof(GoalsPaneViewModel.DailyTimeGoalTarget);
+        if (e.PropertyName == goalPropertyName)
+        {
+            OnPropertyChanged(nameof(Goal));
+            return;
+        }
+
         var targetPropertyName = _kind == GoalWeekKind.Words ? nameof(GoalsPaneViewModel.WeekDays) : nameof(GoalsPaneViewModel.TimeWeekDays);
         if (e.PropertyName != targetPropertyName)
         {
