@@ -186,11 +186,12 @@ public partial class RelationshipPaneViewModel : ChartPaneViewModelBase
             return;
         }
 
+        TagId previousFromId = SelectedFrom.Id;
         SyncSelectedFrom(FromChoices.FirstOrDefault(choice => choice.Id == SelectedTo.Id));
         // Passes resolve: false so the relationship is resolved only once, on the next lines after
         // the To end is set, rather than against a half-swapped pair.
         RebuildToChoices(resolve: false);
-        SyncSelectedTo(ToChoices.FirstOrDefault(choice => choice.Id == SelectedFrom.Id));
+        SyncSelectedTo(ToChoices.FirstOrDefault(choice => choice.Id == previousFromId));
         ResolveSelectedRelationship();
     }
 
