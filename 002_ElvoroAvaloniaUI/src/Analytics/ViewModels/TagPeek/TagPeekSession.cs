@@ -364,10 +364,13 @@ public sealed partial class TagPeekSession : ObservableObject, IDisposable, ISto
             DismissTagPeek();
             return;
         }
-        // Tags need no title notification here: ReferenceTitle is raised from Render, and the
-        // editor refreshes its own state.
+        // A refresh can rename the tag, so the bound title is raised explicitly after the editor
+        // refreshes its own state.
         if (refresh && OpenTagPeek is { } editor)
+        {
             editor.RefreshFromDomain();
+            OnPropertyChanged(nameof(ReferenceTitle));
+        }
     }
 
     /// <summary>
