@@ -1032,7 +1032,7 @@ public partial class TimelineTreePane : ChartPaneControl<TimelinePaneViewModel>
             {
                 if (edges[i].Id == edgeId)
                 {
-                    var key = NodeLinkChartBase.EdgeKey(i);
+                    var key = NodeLinkChartBase.EdgeKey(edges[i].Ordinal);
                     ContentVisual.Send(new ChartEffectsMsg("selection", EdgeSelectionSpec, [key]));
                     return;
                 }
