@@ -151,9 +151,10 @@ public sealed class BetaMetricChartViewModel : ObservableObject, ICanvasPaneView
         // lacks is unchecked.
         if (_viewState.HasAxisLayerSelection)
         {
+            HashSet<int> savedDepths = _viewState.SelectedAxisLayerDepths.ToHashSet();
             foreach (AxisLayerChoice choice in AxisLayerChoices)
             {
-                choice.IsChecked = _viewState.SelectedAxisLayerDepths.Contains(choice.Depth);
+                choice.IsChecked = savedDepths.Contains(choice.Depth);
             }
         }
 
