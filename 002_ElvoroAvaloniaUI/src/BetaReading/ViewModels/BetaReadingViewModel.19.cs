@@ -200,12 +200,6 @@ namespace Elvoro.AvaloniaUI.BetaReading.ViewModels
                 StatusMessage = count == 0
                     ? report.InvalidSheetPaths.FirstOrDefault() ?? "No importable reader sheets were found."
                     : $"Imported {report.ImportedSheetPaths.Count}, skipped {report.DuplicateSheetPaths.Count} duplicates, {report.IncompleteSheetPaths.Count} incomplete, {report.InvalidSheetPaths.Count} invalid.";
-                // Stop after the first file that brings in at least one sheet, so later picked
-                // files in the same batch are not imported.
-                if (report.ImportedSheetPaths.Count > 0)
-                {
-                    break;
-                }
             }
 
             // After the loop, copy the selected group's sheet count, phase and stranger count into
@@ -687,9 +681,9 @@ namespace Elvoro.AvaloniaUI.BetaReading.ViewModels
                 },
                 revert: () =>
                 {
-                    // Undo finds the group by its folder path. That is the first group using this
-                    // folder, so an older group on the same folder would be the one removed.
-                    var group = SelectedProject.BetaFeedbackGroups.First(candidate => string.Equals(candidate.SheetsFolderPath, folder, StringComparison.OrdinalIgnoreCase));
+                    // Undo finds the group by its folder path. That is the last group using this
+                    // folder, which is the one this command added.
+                    var group = SelectedProject.BetaFeedbackGroups.Last(candidate => string.Equals(candidate.SheetsFolderPath, folder, StringComparison.OrdinalIgnoreCase));
                     _betaGroups.Remove(group.Id);
                     _ = SelectedProject.DeleteBetaFeedbackGroup(group.Id);
                     RefreshProjectBetaFeedbackSelection();
@@ -1493,6 +1487,7 @@ namespace Elvoro.AvaloniaUI.BetaReading.ViewModels
             // still exist as body text with no row left to show it or to empty. Let the overall
             // note's removal prompt decide first.
             var onlyOverallRow = SelectedReviewTarget?.IsReplyToOverall == true
+                && string.Equals(annotation.AnswersAnchorId, ProductionText.NoteTitle, StringComparison.OrdinalIgnoreCase)
                 && ReviewAnnotations.Count(current => string.Equals(current.AnswersAnchorId, ProductionText.NoteTitle, StringComparison.OrdinalIgnoreCase)) == 1;
             if (onlyOverallRow && ReviewOverallNote.Trim().Length > 0 && !RemoveReviewOverall(finish: false, reason: "Removing this row removes its answer to the overall note."))
             {
