@@ -116,17 +116,19 @@ public partial class BetaReadingViewModel : NavigableSectionViewModel
         if (!string.IsNullOrWhiteSpace(timeline?.CustomTitle))
             return timeline.CustomTitle;
 
+        var suffix = timeline == null ? " (not in this project)" : string.Empty;
+
         // Takes the first non-blank imported name among the entries; the entries may disagree, and
         // only that first one is used.
         var importedName = entries
             .Select(entry => entry.ImportedStoryRouteName)
             .FirstOrDefault(name => !string.IsNullOrWhiteSpace(name));
         if (!string.IsNullOrWhiteSpace(importedName))
-            return importedName.Trim() + " (not in this project)";
+            return importedName.Trim() + suffix;
 
         // Falls back to the first eight hex digits of the id, e.g. "Timeline 3f2a9c1b (not in this
         // project)".
-        return "Timeline " + storyRouteId.ToString("D")[..8] + " (not in this project)";
+        return "Timeline " + storyRouteId.ToString("D")[..8] + suffix;
     }
 
     private List<BetaFeedbackEntry> EntriesForScenes(
