@@ -143,8 +143,9 @@ public sealed class BetaTrendChartViewModel : CommunityToolkit.Mvvm.ComponentMod
         {
             // Setting IsChecked may fire the per-chip callback, each pass rewriting the state from
             // partly updated chips; the final call below settles it.
+            var storedDepths = _viewState.SelectedAxisLayerDepths.ToHashSet();
             foreach (var choice in AxisLayerChoices)
-                choice.IsChecked = _viewState.SelectedAxisLayerDepths.Contains(choice.Depth);
+                choice.IsChecked = storedDepths.Contains(choice.Depth);
         }
 
         OnAxisLayerCheckedChanged();
