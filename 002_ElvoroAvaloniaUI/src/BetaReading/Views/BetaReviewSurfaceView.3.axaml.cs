@@ -24,9 +24,9 @@ public partial class BetaReviewSurfaceView : UserControl
                 HorizontalContentAlignment = HorizontalAlignment.Left,
             };
             button.Classes.Add("nav-row");
-            // The class is applied when IsOptional is false, because the binding path negates it,
-            // so required rows carry "review-blank-optional" and optional rows do not.
-            button.BindClass("review-blank-optional", new Binding("!IsOptional"), null);
+            // The class is applied when IsOptional is true,
+            // so optional rows carry "review-blank-optional" and required rows do not.
+            button.BindClass("review-blank-optional", new Binding("IsOptional"), null);
             button.Bind(ToolTip.TipProperty, new Binding("Item"));
             // The command comes from Item but the row's other bindings read the row itself, so
             // both levels of the data context must be present.
