@@ -33,14 +33,14 @@ public partial class FeedbackGroupsView : Elvoro.AvaloniaUI.Mvvm.BoundViewContro
 
         var layout = new Grid();
         root.Children.Add(layout);
-        // Five columns: bin rail (56), groups rail (420, no narrower than 300), bin panel (Auto),
+        // Five columns: bin rail (56), bin panel (Auto), groups rail (420, no narrower than 300),
         // splitter (Auto) and detail (Star, no narrower than 320). The splitter in column 3
-        // resizes its neighbours, the bin panel and the detail pane.
+        // resizes its neighbours, the groups rail and the detail pane.
         layout.ColumnDefinitions.Add(new ColumnDefinition(new GridLength(56, GridUnitType.Pixel)));
-        layout.ColumnDefinitions.Add(new ColumnDefinition(new GridLength(420, GridUnitType.Pixel)) { MinWidth = 300 });
         // An Auto column collapses to zero while the bin panel is hidden, so closing the bin gives
         // its 240 pixels back to the other columns.
         layout.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Auto));
+        layout.ColumnDefinitions.Add(new ColumnDefinition(new GridLength(420, GridUnitType.Pixel)) { MinWidth = 300 });
         layout.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Auto));
         layout.ColumnDefinitions.Add(new ColumnDefinition(new GridLength(1, GridUnitType.Star)) { MinWidth = 320 });
 
@@ -80,7 +80,7 @@ public partial class FeedbackGroupsView : Elvoro.AvaloniaUI.Mvvm.BoundViewContro
         // Groups rail
         var groupsBorder = new Border();
         layout.Children.Add(groupsBorder);
-        Grid.SetColumn(groupsBorder, 1);
+        Grid.SetColumn(groupsBorder, 2);
         BindResource(groupsBorder, Border.BackgroundProperty, "ChromeBackgroundBrush");
         BindResource(groupsBorder, Border.BorderBrushProperty, "ChromeBorderBrush");
         groupsBorder.BorderThickness = new Thickness(0, 0, 1, 0);
@@ -171,7 +171,7 @@ public partial class FeedbackGroupsView : Elvoro.AvaloniaUI.Mvvm.BoundViewContro
         // Deleted files bin
         var binPanel = new Border();
         layout.Children.Add(binPanel);
-        Grid.SetColumn(binPanel, 2);
+        Grid.SetColumn(binPanel, 1);
         binPanel.Width = 240;
         binPanel.Bind(Visual.IsVisibleProperty, new Binding("IsImportBinOpen"));
         BindResource(binPanel, Border.BackgroundProperty, "ControlFillColorDefaultBrush");
