@@ -72,6 +72,7 @@ public partial class ResultsView : BoundViewControl<BetaReadingViewModel>
         // Clear only after every disposable child has been disposed, or its bindings would outlive
         // the panel.
         ItemsPanel.Children.Clear();
+        BoundInRun.Group = null;
 
         foreach (var group in VM.SelectedGroups)
         {
