@@ -1461,7 +1461,10 @@ public sealed class ProjectLifecycleService : IAsyncDisposable
 		ArgumentNullException.ThrowIfNull(runSaveAs);
 
 		var result = ProjectTransitionResult.KeepOpen;
-		var status = await CloseAsync(async (_, token) =>
+		ProjectLifecycleTransitionStatus status;
+		try
+		{
+		status = await CloseAsync(async (_, token) =>
 		{
 			result = await PrepareOutgoingAsync(
 				ProjectTransitionKind.Close,
@@ -1482,6 +1485,19 @@ public sealed class ProjectLifecycleService : IAsyncDisposable
 				accepted = await EnsureOutgoingDurableAsync(scope, token);
 			return accepted;
 		});
+		}
+		catch
+		{
+			// A throw after preparation leaves the prepared state and the suspended session
+			// with this method, so they are cleared and resumed before the exception continues.
+			// Save As was already cancelled and resumed by PrepareOutgoingAsync.
+			if (result is not (ProjectTransitionResult.KeepOpen or ProjectTransitionResult.SaveAsRequested))
+			{
+				CompletePreparedSwitch();
+				ResumeSessionSafely(resumeSession);
+			}
+			throw;
+		}
 
 		if (status == ProjectLifecycleTransitionStatus.Applied)
 		{
