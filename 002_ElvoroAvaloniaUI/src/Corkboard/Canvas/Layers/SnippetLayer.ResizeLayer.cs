@@ -98,10 +98,10 @@ namespace Elvoro.AvaloniaUI.Corkboard.Canvas.Layers
             foreach (CorkboardItem candidate in _corkboardSnapBuffer)
             {
                 Rect guidanceBounds = candidate.Bounds;
-                if (!horizontalSnap.HasValue)
+                if (!retainedHorizontal)
                     TryChooseMoveSnapAxis(active, guidanceBounds, toleranceWorld, true, ref horizontalSnap, ref horizontalAdjustment, ref bestHorizontalScore);
 
-                if (!verticalSnap.HasValue)
+                if (!retainedVertical)
                     TryChooseMoveSnapAxis(active, guidanceBounds, toleranceWorld, false, ref verticalSnap, ref verticalAdjustment, ref bestVerticalScore);
             }
 
@@ -123,8 +123,8 @@ namespace Elvoro.AvaloniaUI.Corkboard.Canvas.Layers
             if (!horizontalSnap.HasValue && !verticalSnap.HasValue)
                 return (deltaX, deltaY);
 
-            deltaX += horizontalAdjustment;
-            deltaY += verticalAdjustment;
+            deltaX += horizontalSnap.HasValue ? horizontalAdjustment : 0;
+            deltaY += verticalSnap.HasValue ? verticalAdjustment : 0;
             // Each stored axis records the post-snap bounds, which the next call compares against
             // in TryRetainMoveSnapAxis.
             Rect snappedMoveBounds = OffsetRect(_moveStartBounds, deltaX, deltaY);
