@@ -21,9 +21,9 @@ public static class FullscreenChromeAutoHide
         bool pointerOverChrome,
         bool pointerOverToolsRow)
     {
-        // Chrome always shows outside Focus Mode. In Focus Mode it shows only while a popup is
-        // open (count above 0, so 0 or negative means none) or the pointer is over the chrome or
-        // the tools row.
-        return (!focusModeActive || openPopupCount > 0) || pointerOverChrome || pointerOverToolsRow;
+        // Chrome always shows outside fullscreen or outside Focus Mode. In fullscreen Focus Mode it
+        // shows only while a popup is open (count above 0, so 0 or negative means none) or the
+        // pointer is over the chrome or the tools row.
+        return (!isFullscreen || !focusModeActive || openPopupCount > 0) || pointerOverChrome || pointerOverToolsRow;
     }
 }
