@@ -68,8 +68,8 @@ public partial class FormattingToolbar : UserControl
     {
         RefreshScreenplayVisibility();
         // The settings service is captured when the toolbar attaches; if Target changes while the
-        // toolbar stays attached, the settings subscription stays with the earlier editor's
-        // service until the next detach.
+        // toolbar stays attached, OnPropertyChanged moves the settings subscription to the new
+        // editor's service.
         var settings = Target?.SettingsService;
         if (settings is not null)
         {
@@ -146,15 +146,24 @@ public partial class FormattingToolbar : UserControl
             // The old editor is unsubscribed here, so a replaced editor no longer drives this
             // toolbar's highlights even while the toolbar stays attached.
             previous.FormatStateChanged -= OnTargetFormatStateChanged;
+            if (previous.SettingsService is { } oldSettings)
+            {
+                oldSettings.Changed -= OnSettingsChanged;
+            }
         }
 
         if (change.NewValue is Text.Editor.TextEditor next)
         {
             next.FormatStateChanged += OnTargetFormatStateChanged;
+            if (VisualRoot is not null && next.SettingsService is { } newSettings)
+            {
+                newSettings.Changed += OnSettingsChanged;
+            }
         }
 
         RefreshActiveState();
         RefreshCapabilityVisibility();
+        RefreshScreenplayVisibility();
     }
 
     private void DetachTarget()
@@ -162,6 +171,10 @@ public partial class FormattingToolbar : UserControl
         if (Target is not null)
         {
             Target.FormatStateChanged -= OnTargetFormatStateChanged;
+            if (Target.SettingsService is { } settings)
+            {
+                settings.Changed -= OnSettingsChanged;
+            }
         }
     }
 
