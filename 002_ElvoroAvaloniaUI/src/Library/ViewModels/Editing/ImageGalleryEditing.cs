@@ -162,6 +162,7 @@ internal sealed class ImageGalleryEditing
         }
 
         _execute(command);
+        _notifyChanged();
         return true;
     }
 
