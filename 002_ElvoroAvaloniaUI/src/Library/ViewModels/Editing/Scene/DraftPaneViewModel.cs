@@ -526,6 +526,7 @@ public partial class DraftPaneViewModel : TextEditorViewModel, IAmbientRendererS
 				revived));
 			foreach (DraftComment comment in revived)
 				_diedComments.Remove(comment.Id);
+			ReconcileCommentRows();
 		}
 
 		// With no deaths reported, nothing is removed, and any revival above has already been
@@ -551,6 +552,7 @@ public partial class DraftPaneViewModel : TextEditorViewModel, IAmbientRendererS
 			ExecuteTransient(new IdentityRemoveCommand<DraftComment>(
 				() => _owner.Draft.Comments,
 				removedIds.Select(id => id.Value).ToList()));
+			ReconcileCommentRows();
 		}
 	}
 
