@@ -96,7 +96,7 @@ public sealed partial class TagRelationshipEditorRowVm : ObservableObject
             ScoreText = score.ToString(System.Globalization.CultureInfo.CurrentCulture);
             // An unchanged value returns without committing, so retyping the same number creates
             // no undo step.
-            if (score == Score)
+            if (score == decimal.ToInt32(Score))
                 return;
 
             // Setting Score also runs OnScoreChanged, which finds the text already canonical and
