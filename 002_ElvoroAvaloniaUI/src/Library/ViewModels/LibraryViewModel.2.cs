@@ -216,6 +216,8 @@ public partial class LibraryViewModel : UndoableViewModelBase, IBackgroundNoteRe
         OnPropertyChanged(nameof(IsOnScreenSceneCatalog));
         OnPropertyChanged(nameof(IsOffScreenSceneCatalog));
         OnPropertyChanged(nameof(IsPotentialSceneCatalog));
+        OnPropertyChanged(nameof(NavigatorFallbackNode));
+        NotifyCategoryCreateActionChanged();
     }
 
     public AssetKind? ActiveAssetKind => ActiveCategory?.Name switch
