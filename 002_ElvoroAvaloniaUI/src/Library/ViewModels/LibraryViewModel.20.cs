@@ -192,11 +192,10 @@ public partial class LibraryViewModel : UndoableViewModelBase, IBackgroundNoteRe
                 markerNode.Name = marker.Name;
                 return markerNode;
             }
-            // Outcome nodes carry no placement receipt.
             case Outcome outcome:
             {
                 if (existing is not RecycledOutcomeNodeViewModel outcomeNode)
-                    return SeedNew(new RecycledOutcomeNodeViewModel(outcome));
+                    return SeedNew(new RecycledOutcomeNodeViewModel(outcome, RecycledPlacementReceiptFor(outcome.Id.Value, RecycledItemKind.Outcome)));
                 outcomeNode.Name = outcome.Name;
                 return outcomeNode;
             }

@@ -278,8 +278,8 @@ public partial class LibraryViewModel : UndoableViewModelBase, IBackgroundNoteRe
         foreach (Elvoro.AppDomain.Outcomes.Outcome outcome in items.OfType<Elvoro.AppDomain.Outcomes.Outcome>()
                      .Where(key => !subtreeDefinitionIds.Contains(key.Id.Value)))
         {
-            // Outcomes are built from the item alone, with no receipt.
-            group.Children.Add(new RecycledOutcomeNodeViewModel(outcome));
+            group.Children.Add(new RecycledOutcomeNodeViewModel(outcome,
+                RecycledPlacementReceiptFor(outcome.Id.Value, RecycledItemKind.Outcome)));
         }
 
         foreach (AssetFolder folder in items.OfType<AssetFolder>()

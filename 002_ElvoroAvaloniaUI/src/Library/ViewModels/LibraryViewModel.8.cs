@@ -302,9 +302,17 @@ public partial class LibraryViewModel : UndoableViewModelBase, IBackgroundNoteRe
                 return markerMarks;
             }
             case RecycledOutcomeNodeViewModel outcome:
-                // An outcome contributes its own id only, even though metric and marker rows also
-                // carry a receipt id.
-                return [outcome.Key.Id.Value];
+            {
+                // An outcome contributes its own id plus its receipt id, if any, like metric and
+                // marker rows.
+                var outcomeMarks = new List<Guid> { outcome.Key.Id.Value };
+                var outcomeReceipt = outcome.Receipt;
+                if (outcomeReceipt is not null)
+                {
+                    outcomeMarks.Add(outcomeReceipt.Id);
+                }
+                return outcomeMarks;
+            }
             default:
                 // An empty list passed to MarkForDeferredDestruction returns false before any
                 // prompt.

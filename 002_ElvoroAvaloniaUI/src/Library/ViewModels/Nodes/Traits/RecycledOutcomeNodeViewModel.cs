@@ -1,4 +1,5 @@
 using Elvoro.AppDomain.Outcomes;
+using Elvoro.AppDomain.Project;
 
 namespace Elvoro.AvaloniaUI.Library.ViewModels.Nodes.Traits;
 
@@ -8,12 +9,15 @@ namespace Elvoro.AvaloniaUI.Library.ViewModels.Nodes.Traits;
 public sealed class RecycledOutcomeNodeViewModel : RecycledNodeViewModel
 {
     /// <summary>
-    /// Takes no receipt, unlike recycled markers and metric keys.
+    /// Receipt is optional, so callers that do not track placement can pass none.
     /// </summary>
-    public RecycledOutcomeNodeViewModel(Outcome key) : base(key.Id.Value, key.Name, key.ColorHex)
+    public RecycledOutcomeNodeViewModel(Outcome key, RecycledPlacementReceipt? receipt = null) : base(key.Id.Value, key.Name, key.ColorHex)
     {
         Key = key;
+        Receipt = receipt;
     }
 
     public Outcome Key { get; }
+
+    public RecycledPlacementReceipt? Receipt { get; }
 }
