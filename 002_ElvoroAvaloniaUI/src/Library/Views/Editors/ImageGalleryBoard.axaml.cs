@@ -205,17 +205,22 @@ namespace Elvoro.AvaloniaUI.Library.Views.Editors
 
         private void OpenSelectedLarge()
         {
-            // Only thumbnails with ImagePopout enabled are collected; the index is clamped because
-            // realized thumbnails can number fewer than the items.
+            // Only thumbnails with ImagePopout enabled are collected; the selected thumbnail is
+            // taken from its own container because realized thumbnails can number fewer than the items.
+            var selectedIndex = PartFilmstrip.SelectedIndex;
+            if (selectedIndex < 0) return;
             var images = PartFilmstrip.GetVisualDescendants()
                 .OfType<Image>()
                 .Where(ImagePopout.GetEnabled)
                 .ToList();
+            var selectedImage = PartFilmstrip.ContainerFromIndex(selectedIndex)?
+                .GetVisualDescendants()
+                .OfType<Image>()
+                .FirstOrDefault(ImagePopout.GetEnabled);
             // Nothing opens with an empty strip or no selection.
-            if (images.Count == 0 || PartFilmstrip.SelectedIndex < 0) return;
+            if (images.Count == 0 || selectedImage is null) return;
 
-            var selectedIndex = Math.Min(PartFilmstrip.SelectedIndex, images.Count - 1);
-            ImagePopoutWindow.Show(images[selectedIndex], images);
+            ImagePopoutWindow.Show(selectedImage, images);
         }
 
         private void ApplySectionHeaderPresentation()
