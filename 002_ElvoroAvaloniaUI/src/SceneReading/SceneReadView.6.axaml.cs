@@ -235,6 +235,20 @@ public partial class SceneReadView : UserControl
 	protected override void OnAttachedToVisualTree(VisualTreeEventArgs e)
 	{
 		base.OnAttachedToVisualTree(e);
+		// Handlers removed on detach are taken again here. Removing first keeps a single
+		// subscription when the constructor already added them.
+		if (_refreshHub is not null)
+		{
+			_refreshHub.RendererChanged -= OnExternalRendererChanged;
+			_refreshHub.SceneChanged -= OnExternalSceneChanged;
+			_refreshHub.RendererChanged += OnExternalRendererChanged;
+			_refreshHub.SceneChanged += OnExternalSceneChanged;
+		}
+		if (_shell is not null)
+		{
+			LocalizationService.Unsubscribe(ApplyLocalizedStrings);
+			LocalizationService.Subscribe(ApplyLocalizedStrings);
+		}
 		// Only the view for the scene named by the pending convergence focus reacts to it.
 		if (_shell?.Navigation.PendingConvergenceFocusSceneId == _sceneId)
 		{
@@ -244,8 +258,8 @@ public partial class SceneReadView : UserControl
 
 	protected override void OnDetachedFromVisualTree(VisualTreeEventArgs e)
 	{
-		// Hub handlers are removed on detach. A later reattach does not add them back, because
-		// they are only added in the constructor.
+		// Hub handlers are removed on detach. A later reattach adds them back in
+		// OnAttachedToVisualTree.
 		if (_refreshHub is not null)
 		{
 			_refreshHub.RendererChanged -= OnExternalRendererChanged;
@@ -556,7 +570,7 @@ public partial class SceneReadView : UserControl
 		{
 			return false;
 		}
-		return CanCreateRelationFromCaptured(targetWindowId, type, isOutgoing, requesterId);
+		return CanCreateRelationFromCaptured(targetWindowId, type, !isOutgoing, requesterId);
 	}
 
 	private bool CanCreateRelationFromCaptured(Guid targetWindowId, RelationType type, bool isIncoming, Guid captured)
@@ -592,6 +606,9 @@ public partial class SceneReadView : UserControl
 		{
 			return;
 		}
+		// The persistence step runs without being awaited, so cancellation returns to the UI at
+		// once.
+		_ = HandleAddRelationTargetingCanceled(window);
 		// Targeting is cleared only when some targeting state is set. The canvas is redrawn either
 		// way.
 		if (window.TargetingRelationLineId is not null || window.TargetingRelationLineIsForward is not null || window.TargetingCausalOutcome != null)
@@ -599,9 +616,6 @@ public partial class SceneReadView : UserControl
 			window.ClearRelationTargeting();
 		}
 		RelationDrawCanvas.InvalidateVisual();
-		// The persistence step runs without being awaited, so cancellation returns to the UI at
-		// once.
-		_ = HandleAddRelationTargetingCanceled(window);
 	}
 
 	private async Task<(bool Handled, string? Message)> OnAddRelationFromTargeting(RelationTargetingContext ctx)
