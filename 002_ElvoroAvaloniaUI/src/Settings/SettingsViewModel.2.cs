@@ -54,10 +54,10 @@ public sealed partial class SettingsViewModel : ObservableObject
     private double _effectIntensity = 0.5;
 
     /// <summary>
-    /// Scales the value by 20 and rounds to an integer before formatting, so 0.5 shows as "10%" and
-    /// 0.52 as "10%".
+    /// Scales the value by 100 and rounds to an integer before formatting, so 0.5 shows as "50%" and
+    /// 0.524 as "52%".
     /// </summary>
-    public string EffectIntensityDisplay => $"{(int)Math.Round(EffectIntensity * 20):F0}%";
+    public string EffectIntensityDisplay => $"{(int)Math.Round(EffectIntensity * 100):F0}%";
 
     [ObservableProperty]
     private string? _applicationFontFamily;
