@@ -247,7 +247,7 @@ public partial class TagIdentityArt : TemplatedControl
 
     /// <summary>
     /// Recomputation is driven by these change handlers and by OnApplyTemplate. HasProfileImage,
-    /// ShowIconGlyph and ShowColorDot are derived values, but they are listed here so that the
+    /// ShowIconGlyph, ShowIconPlaceholder and ShowColorDot are derived values, but they are listed here so that the
     /// re-entrant pass in UpdateDerivedState can settle the flags that depend on them. Changes to
     /// the other properties do not trigger a recompute.
     /// </summary>
@@ -256,6 +256,7 @@ public partial class TagIdentityArt : TemplatedControl
         ProfileImageProperty.Changed.AddClassHandler<TagIdentityArt>((control, _) => UpdateDerivedState(control));
         HasProfileImageProperty.Changed.AddClassHandler<TagIdentityArt>((control, _) => UpdateDerivedState(control));
         ShowIconGlyphProperty.Changed.AddClassHandler<TagIdentityArt>((control, _) => UpdateDerivedState(control));
+        ShowIconPlaceholderProperty.Changed.AddClassHandler<TagIdentityArt>((control, _) => UpdateDerivedState(control));
         ShowColorDotProperty.Changed.AddClassHandler<TagIdentityArt>((control, _) => UpdateDerivedState(control));
         ColorHexProperty.Changed.AddClassHandler<TagIdentityArt>((control, _) => UpdateDerivedState(control));
         IconGlyphProperty.Changed.AddClassHandler<TagIdentityArt>((control, _) => UpdateDerivedState(control));
