@@ -11,6 +11,7 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Elvoro.AvaloniaUI.Mvvm;
 
 namespace Elvoro.AvaloniaUI.Shared.Picker;
@@ -255,6 +256,22 @@ public partial class FontPickerControl : UserControl
         }
 
         _resultsList.SelectionChanged += OnResultsSelectionChanged;
+        // A click on the row that is already highlighted changes no selection, so taps commit too.
+        _resultsList.AddHandler(TappedEvent, OnResultsTapped, handledEventsToo: true);
+    }
+
+    private void OnResultsTapped(object? sender, TappedEventArgs e)
+    {
+        if (!_isFlyoutOpen)
+        {
+            return;
+        }
+
+        if ((e.Source as Visual)?.FindAncestorOfType<ListBoxItem>(includeSelf: true)?.DataContext
+            is FontPickerRow { IsHeader: false } row)
+        {
+            Commit(row.FamilyName ?? string.Empty);
+        }
     }
 
     protected override void OnPropertyChanged(AvaloniaPropertyChangedEventArgs change)
