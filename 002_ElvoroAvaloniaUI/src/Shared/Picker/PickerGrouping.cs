@@ -96,8 +96,8 @@ internal static class PickerGrouping
 
     /// <summary>
     /// Items that don't implement IPickerEntity are silently skipped, and a null source gives no
-    /// groups. A candidate matches the search on name, type name or any group-path part, never on
-    /// Display. The Suggested group draws from the same filtered candidates, so its entities also
+    /// groups. A candidate matches the search on name, display label, type name or any group-path
+    /// part. The Suggested group draws from the same filtered candidates, so its entities also
     /// appear again in their normal groups.
     /// </summary>
     public static List<PickerGroup> Build(IEnumerable? itemsSource, string? searchText, Func<IPickerEntity, bool>? excludeEntity, string? priorityText = null, string? priorityHeader = null, bool preserveOrder = false)
@@ -112,6 +112,7 @@ internal static class PickerGrouping
             .Where(c => excludeEntity?.Invoke(c) != true)
             .Where(c => query.Length == 0
                      || c.Name.Contains(query, StringComparison.OrdinalIgnoreCase)
+                     || c.Display.Contains(query, StringComparison.OrdinalIgnoreCase)
                      || c.TypeName.Contains(query, StringComparison.OrdinalIgnoreCase)
                      || (c.GroupPath?.Any(part => part.Contains(query, StringComparison.OrdinalIgnoreCase)) ?? false))
             .ToList();
