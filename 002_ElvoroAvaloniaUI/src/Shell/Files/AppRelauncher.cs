@@ -55,7 +55,8 @@ internal static class AppRelauncher
         selection = null;
         // Accepts only the exact prefix followed by a number within the catalog, so
         // "--new-project=2" gives the third entry and "-1" or an out-of-range index gives false.
-        if (!startupArgument!.StartsWith(NewProjectStartupPrefix, StringComparison.Ordinal) ||
+        if (startupArgument is null ||
+            !startupArgument.StartsWith(NewProjectStartupPrefix, StringComparison.Ordinal) ||
             !int.TryParse(startupArgument.AsSpan(NewProjectStartupPrefix.Length), out int index) ||
             index < 0 ||
             index >= NewProjectChoice.Catalog.Count)
@@ -90,7 +91,7 @@ internal static class AppRelauncher
         out string? value)
     {
         value = null;
-        if (!startupArgument!.StartsWith(prefix, StringComparison.Ordinal))
+        if (startupArgument is null || !startupArgument.StartsWith(prefix, StringComparison.Ordinal))
             return false;
 
         string candidate = startupArgument[prefix.Length..];
