@@ -149,18 +149,21 @@ public sealed partial class FolderScopePickerVm : ObservableObject
         // Read before reconciling, because the sync adds and drops nodes and would change the
         // result.
         var beforeSelection = SelectedFolderIds;
+        var beforeRootSceneSelection = SelectedRootSceneIds;
         ReconcileNodes(Roots, TopLevelFolders(storyScenePosition), CascadeSelection);
         ReconcileRootScenes(storyScenePosition);
         // A picker that was unfiltered before the sync stays unfiltered: new folders and scenes
         // come in ticked, so the null result holds. A narrowed choice keeps its ticks and leaves
         // new entries as the node constructor sets them.
-        if (beforeSelection is null) CheckAllWithoutRecompute();
+        if (beforeSelection is null) SetAllSelected(Roots, true);
+        if (beforeRootSceneSelection is null) CheckAllRootScenesWithoutRecompute();
         HasFolders = Roots.Count > 0;
         HasRootScenes = RootScenes.Count > 0;
         UpdateSummary();
-        // Listeners hear about a sync only when the effective folder set changed. Renames and
-        // availability changes alone stay silent.
-        if (!SelectionSetsEqual(beforeSelection, SelectedFolderIds)) _onChanged();
+        // Listeners hear about a sync only when the effective folder or root scene set changed.
+        // Renames and availability changes alone stay silent.
+        if (!SelectionSetsEqual(beforeSelection, SelectedFolderIds)
+            || !SelectionSetsEqual(beforeRootSceneSelection, SelectedRootSceneIds)) _onChanged();
     }
 
     public void ReconcileBackgroundNotes(BackgroundNoteFolder backgroundNoteRoot)
