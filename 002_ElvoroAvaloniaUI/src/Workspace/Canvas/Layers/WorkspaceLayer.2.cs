@@ -55,7 +55,7 @@ public sealed partial class WorkspaceLayer
 
     private void CameraMotionHoverTick()
     {
-        if (CanvasVm?.IsAnimating == true)
+        if (CanvasVm?.IsAnimating != true)
         {
             return;
         }
@@ -172,7 +172,7 @@ public sealed partial class WorkspaceLayer
 
             // A Timestamp with no known bounds and no entrance would plan from next to next and
             // produce no recipe; it grows in from scale zero instead so it still appears.
-            var plan = item is not Timestamp || previous != default || entrance.HasValue
+            var plan = item is not Timestamp || PreviousLayoutBoundsOf(item) != default || entrance.HasValue
                 ? TransitionPlanner.Plan(previous, next, entrance, curveKind)
                 : TransitionPlanner.Plan(previous, next, Entrance.GrowIn(0.0), curveKind);
 
