@@ -715,12 +715,12 @@ public partial class WorkspaceCanvasViewModel : UndoableViewModelBase, ICanvasPa
         // Instance hashes are taken before the assignment so the log names both workspaces.
         int fromWorkspaceInstance = RuntimeHelpers.GetHashCode(Workspace);
         int toWorkspaceInstance = RuntimeHelpers.GetHashCode(workspace);
+        ClearFocusSelection();
+        ClearSceneSelection();
+        ClearTimestampSelection();
         // The setter runs OnWorkspaceChanged, including the merge availability and search refresh,
-        // before the selection sets and search cursor below are reset.
+        // after the selection sets are cleared and before the search cursor below is reset.
         Workspace = workspace;
-        _selectedFocusIds.Clear();
-        _selectedSceneIds.Clear();
-        _selectedTimestampIds.Clear();
         _pendingRevealTarget = null;
         _pendingRevealIncludesContext = false;
         ResetSearchCursor();
