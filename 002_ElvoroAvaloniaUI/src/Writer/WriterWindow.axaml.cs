@@ -229,15 +229,15 @@ namespace Elvoro.AvaloniaUI.Writer
             {
                 return;
             }
-            // The note id is captured now, so the dock button opens the note this window showed
-            // when the redock was first wired.
+            // The note id captured now is only a fallback; the dock button opens the note this
+            // window currently shows.
             var noteId = pane.EntityId;
             _redock = new WindowRedock(this, () =>
             {
                 // Mid-typed text is committed before the Library opens the note, so it sees the
                 // latest prose.
                 PartWriterSurface.CommitDraft();
-                writerService.RequestOpenBackgroundNoteInLibrary(noteId);
+                writerService.RequestOpenBackgroundNoteInLibrary(_pane?.EntityId ?? noteId);
             });
             _redock.ShowButton(PartDockButton, null);
         }
@@ -754,6 +754,7 @@ namespace Elvoro.AvaloniaUI.Writer
             InitializeWriterSurface(_pane);
             RebindReferenceModes(_pane);
             _writerService?.NotifySceneChanged(this, oldId, sceneId);
+            NotifyIdentityStepAvailability();
             if (_mode == WriterViewMode.Write)
             {
                 Dispatcher.UIThread.Post(PartWriterSurface.FocusProse, DispatcherPriority.Background);
