@@ -75,7 +75,7 @@ public class RenameFolderCommand<TItem> : Command where TItem : class, IExplore
 
     // Same-name rename: nothing to change.
     protected override bool HasWork() =>
-        !string.Equals(_originalName, _newName, StringComparison.OrdinalIgnoreCase);
+        !string.Equals(_originalName, _newName, StringComparison.Ordinal);
 
     /// <summary>
     /// The shadow renames a shallow clone, so the live folder's name is untouched.
