@@ -84,6 +84,7 @@ public class BackgroundNoteAddFolderCommand : AddFolderCommand<IBackgroundNoteEx
             return;
         BackgroundNoteFolder resolvedFolder = _resolveFolder();
         _pendingPlacements.Clear();
+        _custodyRows = null;
         foreach (IBackgroundNoteExplore added in _addItems)
             _pendingPlacements[added.Id] = (resolvedFolder.Id.Value, resolvedFolder.Items.Items.IndexOfById(added.Id));
         // Rows are built eagerly here, while the items still sit in the tree, so folder contents
@@ -149,7 +150,7 @@ public class BackgroundNoteAddFolderCommand : AddFolderCommand<IBackgroundNoteEx
     }
     
     /// <summary>
-    /// Rows for every added item are built once, on first request, and cached; each distinct item
+    /// Rows for every added item are built once per undo, on first request, and cached; each distinct item
     /// gets its own receipt id and one shared-moment timestamp per call, and duplicates by id are
     /// collapsed so ToDictionary cannot throw.
     /// </summary>
