@@ -36,6 +36,7 @@ public class SetFolderIconAssetCommand<TItem>
         // A null value means the stored image is cleared.
         _newAssetId = newAssetId;
         _resolveAsset = resolveAsset;
+        _requestedAssetId = newAssetId is Guid id ? new AssetId(id) : null;
     }
 
     public SetFolderIconAssetCommand(
