@@ -152,9 +152,11 @@ namespace Elvoro.Commands.AppDomain.Project
 
         protected override Command CreateShadowCommand()
         {
-            // The shadow starts from an empty manager that shares only the mutation events with
-            // the live project.
-            var shadow = new ProjectManager(resolveProject().MutationEvents);
+            var project = resolveProject();
+            // The shadow gets its own manager loaded with the current workspaces, so the dry run
+            // adds to a copy and not the live project.
+            var shadow = new ProjectManager(project.MutationEvents);
+            shadow.LoadWorkspaces(project.Workspaces, project.ActiveWorkspaceId, project.IsSeriesEnabled);
             return new AddProjectWorkspaceCommand(() => shadow, name, template);
         }
     }
