@@ -73,9 +73,7 @@ public class CascadePurgeRecyclablesCommand(Func<IEnumerable<WorkspaceManager>> 
     public int PreviewImageAssetUseCount()
     {
         var recycle = resolveRecycle();
-        var selectedIds = ResolvePurgeIds(recycle).ToHashSet();
-        var imageAssets = recycle.Items.Items.OfType<ImageAsset>()
-            .Where(asset => selectedIds.Contains(asset.Id.Value))
+        var imageAssets = ResolveLogicalItems(recycle).OfType<ImageAsset>()
             .Select(asset => asset.Id)
             .ToList();
         return imageAssets.Count == 0
