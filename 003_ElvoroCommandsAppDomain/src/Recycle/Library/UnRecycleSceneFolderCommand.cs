@@ -59,8 +59,13 @@ namespace Elvoro.Commands.AppDomain.Recycle.Library
             var libraryClone = _resolveLibrary().CloneShallow();
             var recycleClone = _resolveRecycle().CloneShallow();
             // The shadow runs against shallow clones, so the drop target is isolated in the
-            // library clone before the copy is built.
-            if (_destinationFolderId is SceneFolderId destinationFolderId) RecycleShadowFolderIsolation.IsolateSceneFolder(libraryClone, destinationFolderId);
+            // library clone before the copy is built. With no explicit destination, that target is
+            // the parent recorded on the folder's receipt.
+            var shadowDestinationId = _destinationFolderId ?? (recycleClone.Items.Items.OfType<RecycledPlacementReceipt>().FirstOrDefault(candidate =>
+                candidate.Kind == RecycledItemKind.SceneFolder && candidate.ItemId == _folderId.Value) is RecycledPlacementReceipt shadowReceipt
+                ? new SceneFolderId(shadowReceipt.OriginalParentId)
+                : (SceneFolderId?)null);
+            if (shadowDestinationId is SceneFolderId destinationFolderId) RecycleShadowFolderIsolation.IsolateSceneFolder(libraryClone, destinationFolderId);
             return new UnRecycleSceneFolderCommand(() => libraryClone, () => recycleClone, _folderId, _destinationFolderId, _dropIndex);
         }
 
