@@ -50,9 +50,15 @@ namespace Elvoro.Commands.AppDomain.Recycle.Library
         {
             var libraryClone = resolveLibrary().CloneShallow();
             var recycleClone = resolveRecycle().CloneShallow();
-            // With no explicit destination the target comes from the receipt, which is unknown
-            // here, so nothing is isolated.
-            if (destinationFolderId is { } isolatedId)
+            // With no explicit destination the target comes from the receipt's original parent.
+            var shadowReceipt = destinationFolderId is null
+                ? recycleClone.Items.Items
+                    .OfType<RecycledPlacementReceipt>()
+                    .FirstOrDefault(candidate => candidate.Kind == RecycledItemKind.TraitKeyFolder && candidate.ItemId == folderId.Value)
+                : null;
+            var isolatedDestinationId = destinationFolderId
+                ?? (shadowReceipt is null ? null : new TraitKeyFolderId(shadowReceipt.OriginalParentId));
+            if (isolatedDestinationId is { } isolatedId)
                 RecycleShadowFolderIsolation.IsolateTraitKeyFolder(libraryClone, isolatedId);
 
             return new UnRecycleTraitKeyFolderCommand(() => libraryClone, () => recycleClone, folderId, destinationFolderId, dropIndex);
