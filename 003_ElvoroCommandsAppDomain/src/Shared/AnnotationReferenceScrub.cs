@@ -44,15 +44,15 @@ namespace Elvoro.Commands.AppDomain.Shared
             RecycleBin? recycle = null,
             IUndoHistoryRegistry? undoHistoryRegistry = null)
         {
-            // An empty pair of id sets means nothing can match, so the scan is skipped; both
-            // collections must be non-null here.
-            if (tagIds.Count == 0 && noteIds.Count == 0)
+            // An empty pair of id sets means nothing can match, so the scan is skipped; a null
+            // collection counts as empty.
+            if ((tagIds?.Count ?? 0) == 0 && (noteIds?.Count ?? 0) == 0)
                 return 0;
 
             // A caller's HashSet is reused as is; any other collection is copied once so each
             // lookup is constant time.
-            var tagTargets = tagIds as HashSet<TagId> ?? [.. tagIds];
-            var noteTargets = noteIds as HashSet<BackgroundNoteId> ?? [.. noteIds];
+            var tagTargets = tagIds as HashSet<TagId> ?? [.. tagIds ?? Array.Empty<TagId>()];
+            var noteTargets = noteIds as HashSet<BackgroundNoteId> ?? [.. noteIds ?? Array.Empty<BackgroundNoteId>()];
             var total = 0;
 
             foreach (var annotatedText in AllAnnotatedTexts(workspaces, library, recycle, undoHistoryRegistry))
@@ -85,11 +85,11 @@ namespace Elvoro.Commands.AppDomain.Shared
             RecycleBin? recycle = null,
             IUndoHistoryRegistry? undoHistoryRegistry = null)
         {
-            if (tagIds.Count == 0 && noteIds.Count == 0)
+            if ((tagIds?.Count ?? 0) == 0 && (noteIds?.Count ?? 0) == 0)
                 yield break;
 
-            var tagTargets = tagIds as HashSet<TagId> ?? [.. tagIds];
-            var noteTargets = noteIds as HashSet<BackgroundNoteId> ?? [.. noteIds];
+            var tagTargets = tagIds as HashSet<TagId> ?? [.. tagIds ?? Array.Empty<TagId>()];
+            var noteTargets = noteIds as HashSet<BackgroundNoteId> ?? [.. noteIds ?? Array.Empty<BackgroundNoteId>()];
 
             // Each text yields at most one scrub for its live annotations and one replace command
             // per affected snapshot.
