@@ -34,8 +34,11 @@ public sealed class CorkboardBackgroundAddCommand : Command
    /// The shadow gets a cloned element as well as a cloned manager, so the trial add never puts the
    /// real element into another collection.
    /// </summary>
-   protected override Command? CreateShadowCommand() =>
-      new CorkboardBackgroundAddCommand(() => resolve().CloneDeep(), element.Clone());
+   protected override Command? CreateShadowCommand()
+   {
+      var shadowManager = resolve().CloneDeep();
+      return new CorkboardBackgroundAddCommand(() => shadowManager, element.Clone());
+   }
 
    protected override void ValidateAdmission()
    {
