@@ -48,7 +48,8 @@ public sealed class ShiftSnippetZIndexCommand : Command
     protected override Command CreateShadowCommand()
     {
         // The rehearsal runs against a deep clone so renumbering never touches the live board.
-        return new ShiftSnippetZIndexCommand(() => _resolve().CloneDeep(), _snippetId, _action);
+        CorkboardManager? clone = null;
+        return new ShiftSnippetZIndexCommand(() => clone ??= _resolve().CloneDeep(), _snippetId, _action);
     }
 
     protected override void ValidateResolution()
