@@ -189,6 +189,10 @@ public sealed class CascadeRemoveFocusCommand : GroupCommand {
 		List<List<FocusLaneInterval>> laneIntervals = workspace.Lanes.Items
 			.Select(lane => lane.Focuses.Items.Where(focus => !doomedIds.Contains(focus.Id.Value)).Select(focus => new FocusLaneInterval(focus.Id.Value, focus.Start, focus.Length)).ToList())
 			.ToList();
+		// A lane whose every focus is doomed is removed before the repairs run, so it cannot be a destination.
+		List<bool> laneRemoved = workspace.Lanes.Items
+			.Select(lane => lane.Focuses.Items.Count > 0 && lane.Focuses.Items.All(focus => doomedIds.Contains(focus.Id.Value)))
+			.ToList();
 		var plans = new List<SurvivorRepairPlan>(survivors.Count);
 		foreach (Focus survivor in survivors) {
 			// A focus starting at or past the end cannot be stretched to reach it, so the whole
@@ -210,6 +214,7 @@ public sealed class CascadeRemoveFocusCommand : GroupCommand {
 			// Search nearer lanes first: those above in reverse order, then those below. For own
 			// lane 2 of 5 this gives 1, 0, 3, 4.
 			List<int> otherLanes = [.. Enumerable.Range(0, ownLane).Reverse(), .. Enumerable.Range(ownLane + 1, allLaneIds.Count - ownLane - 1)];
+			otherLanes.RemoveAll(lane => laneRemoved[lane]);
 			IReadOnlyList<int> chosen = FocusLanePlanner.FindPreferredLanesForSuffix(laneIntervals, otherLanes, survivor.Start, timelineEnd, minimumSubsequenceLength: 1, ignoreItemId: survivor.Id.Value);
 			// The survivor leaves its own lane in both remaining outcomes, so its old interval
 			// must no longer block others.
