@@ -111,7 +111,7 @@ namespace Elvoro.Commands.AppDomain.Workspace.Focuses {
 			}
 
 			var newSource = resolveSource().CloneShallow();
-			var newDestination = resolveDestination().CloneShallow() ;
+			var newDestination = ReferenceEquals(resolveSource(), resolveDestination()) ? newSource : resolveDestination().CloneShallow() ;
 
 			return new MoveFocusCommand(
 				() => newSource,
@@ -247,9 +247,12 @@ namespace Elvoro.Commands.AppDomain.Workspace.Focuses {
 				.OrderBy(f => f.Start)
 				.ToList()!;
 			if (allowClipping) {
-				// This offset uses newStart as given, without the snapping applied during
+				// This offset uses newStart with the same snapping applied during
 				// admission.
-				var offset = newStart - sortedFocuses[0].Start;
+				var snappedStart = sortedFocuses.Count == 1
+					? SegmentTrackOrchestrator<Focus>.GetSnapByDistanceIndex(resolveSource().Focuses, resolveDestination().Focuses, sortedFocuses[0], newStart)
+					: SegmentTrackOrchestrator<Focus>.GetSnapIndex(resolveSource().Focuses, resolveDestination().Focuses, sortedFocuses[0], newStart);
+				var offset = snappedStart - sortedFocuses[0].Start;
 				var trackExtent = resolveDestination().Focuses.Extent;
 				// Only focuses outside the selection limit how far a moved focus may extend.
 				var otherStarts = resolveDestination().Focuses.Items.Where(f => !focusIds.Contains(f.Id)).Select(f => f.Start).ToList();
