@@ -279,7 +279,7 @@ public class MoveSceneCommand : GroupCommand
 				fromSceneId: this.fromSceneId,
 				toSceneId: this.toSceneId,
 				dropIndex: this.dropIndex,
-				timestamps: workspaceClone.Timestamps,
+				timestamps: workspaceClone.TimestampTrackForFocus(workspaceClone.FindFocus(toId) ?? throw new HighLevelValidateException("Target focus no longer exists.")),
 				resolveWorkspace: () => workspaceClone,
 				forcedShiftSpaceDrop: this.forcedShiftSpaceDrop);
 		}
