@@ -21,7 +21,8 @@ public static class PayloadIdClosure
         // cycles end.
         var visited = new HashSet<object>(ReferenceEqualityComparer.Instance);
         // The root itself is tested as well, so a root that is a T comes back as the first match.
-        Walk(payload, visited, value => { if (value is T match) matches.Add(match); });
+        var matched = new HashSet<object>(ReferenceEqualityComparer.Instance);
+        Walk(payload, visited, value => { if (value is T match && matched.Add(match)) matches.Add(match); });
         return matches;
     }
 
