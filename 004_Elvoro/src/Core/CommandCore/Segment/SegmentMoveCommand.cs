@@ -47,8 +47,10 @@ public class SegmentMoveCommand<TSegment> : Command where TSegment : class, ISeg
 
     protected override Command CreateShadowCommand()
     {
-        var newSource = _resolveSource().CloneShallow();
-        var newDestination = _resolveDestination().CloneShallow();
+        var source = _resolveSource();
+        var destination = _resolveDestination();
+        var newSource = source.CloneShallow();
+        var newDestination = destination.Id == source.Id ? newSource : destination.CloneShallow();
         return new SegmentMoveCommand<TSegment>(() => newSource, () => newDestination, _segmentIds, _newStart, _higherSpaces);
     }
 
