@@ -49,9 +49,11 @@ public class ShiftSpacesCommand<TSegment> : Command where TSegment : class, ISeg
     {
         var tracks = _resolveTracks.Select(r => r()).ToList();
         // Undo shifts the range back from where execute left it, using the same index rule execute
-        // applied, and returns it to its original start.
+        // applied, and returns it to its original start. Moving back down, the drop index names the
+        // last space the range will occupy.
         var doneDropIndex = MoveUtils.GetShiftDropIndex(_spaceRange, _toSpaceIndex);
         var doneSpaceRange = new HalfOpenRange(doneDropIndex, _spaceRange.Length); 
-        SegmentTrackOrchestrator<TSegment>.ShiftSpaces(tracks, doneSpaceRange, _spaceRange.Start, _higherSpaces, _higherMoves);
+        SegmentTrackOrchestrator<TSegment>.ShiftSpaces(tracks, doneSpaceRange,
+            doneDropIndex < _spaceRange.Start ? _spaceRange.End - 1 : _spaceRange.Start, _higherSpaces, _higherMoves);
     }
 }
