@@ -77,12 +77,12 @@ internal static class BaseContiguousOrchestrator<TTrack, TItem>
 
             rb.Do(
                 @do: () => a.InsertRange(aRange.Start, itemsB),
-                undo: () => a.RemoveRange(aRange)
+                undo: () => a.RemoveRange(new HalfOpenRange(aRange.Start, itemsB.Count))
             );
 
             rb.Do(
                 @do: () => b.InsertRange(bRange.Start, itemsA),
-                undo: () => b.RemoveRange(bRange)
+                undo: () => b.RemoveRange(new HalfOpenRange(bRange.Start, itemsA.Count))
             );
         });
     }
