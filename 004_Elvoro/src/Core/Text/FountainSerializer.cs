@@ -102,6 +102,12 @@ namespace Elvoro.Core.Text
                 return true;
             }
 
+            // Scene headings and transitions must also be followed by a blank line.
+            if (previous is FormatKind.SceneHeading or FormatKind.Transition)
+            {
+                return true;
+            }
+
             // A cue, its parentheticals and its dialogue form one block joined by single newlines.
             // Examples: Character→Dialogue or Parenthetical→Dialogue gives "\n". Dialogue→action
             // (null) gives "\n\n", which ends the block. Action→action gives "\n", so consecutive
