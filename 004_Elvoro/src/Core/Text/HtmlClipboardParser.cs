@@ -971,9 +971,9 @@ public static class HtmlClipboardParser
                     return;
                 }
 
-                // Leading whitespace at the very start of output is never kept. Runs of whitespace
+                // Leading whitespace at the start of output or of a line is never kept. Runs of whitespace
                 // collapse into one deferred space.
-                if (_output.Length > 0)
+                if (_output.Length > 0 && _output[^1] != '\n')
                 {
                     _pendingSpace = true;
                 }
