@@ -398,6 +398,38 @@ public static class MarkdownManuscriptImporter
             // A backslash just before a candidate closer makes that closer literal, matching the
             // escape handling above.
             if (position > searchStart && source[position - 1] == '\\') continue;
+            // A nested span of the same delimiter character with another length, such as `**` inside `*` or
+            // `*` inside `**`, is passed over as a unit when the outer closer still follows it.
+            if (TryOpeningMarker(source, position, end, out string inner, out _) && inner != openingMarker &&
+                inner[0] == openingMarker[0] &&
+                FindFirstClosingMarker(source, position + inner.Length, end, inner, out int innerClosing) &&
+                FindFirstClosingMarker(source, innerClosing + inner.Length, end, openingMarker, out _))
+            {
+                position = innerClosing + inner.Length - 1;
+                continue;
+            }
+            if (!source.AsSpan(position, closingMarker.Length).SequenceEqual(closingMarker.AsSpan())) continue;
+            if (openingMarker.Contains('_') && IsInsideWord(source, position, closingMarker.Length)) continue;
+
+            closingPosition = position;
+            return true;
+        }
+
+        closingPosition = -1;
+        return false;
+    }
+
+    private static bool FindFirstClosingMarker(
+        string source,
+        int searchStart,
+        int end,
+        string openingMarker,
+        out int closingPosition)
+    {
+        string closingMarker = ClosingMarker(openingMarker);
+        for (int position = searchStart; position + closingMarker.Length <= end; position++)
+        {
+            if (position > searchStart && source[position - 1] == '\\') continue;
             if (!source.AsSpan(position, closingMarker.Length).SequenceEqual(closingMarker.AsSpan())) continue;
             if (openingMarker.Contains('_') && IsInsideWord(source, position, closingMarker.Length)) continue;
 
