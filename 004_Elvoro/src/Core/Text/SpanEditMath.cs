@@ -22,7 +22,7 @@ public static class SpanEditMath
         // One cut edge makes the whole span straddled, even if the other edge mapped cleanly.
         if (startStraddled || endStraddled)
             return MapResult.Straddled;
-        int length = end - start;
+        int length = Math.Max(end - start, 0);
         // A span left with zero or negative length is still returned as Moved when its rule keeps
         // hollowed spans, so callers may see Length 0.
         if (length <= 0 && collapseIfHollowed)
