@@ -100,14 +100,14 @@ public static class ChoicePathWarningCalculator
                 var otherBranchScenes = branches
                     .Where(other => other.option.Id != option.Id)
                     .SelectMany(other => other.Facts.NodeIds)
-                    .SelectMany(focusId => focusById[focusId].SceneIds.IsDefault
+                    .SelectMany(focusId => !focusById.TryGetValue(focusId, out var otherFocus) || otherFocus.SceneIds.IsDefault
                         ? ImmutableArray<Guid>.Empty
-                        : focusById[focusId].SceneIds)
+                        : otherFocus.SceneIds)
                     .ToHashSet();
                 if (branch.NodeIds
-                    .SelectMany(focusId => focusById[focusId].SceneIds.IsDefault
+                    .SelectMany(focusId => !focusById.TryGetValue(focusId, out var branchFocus) || branchFocus.SceneIds.IsDefault
                         ? ImmutableArray<Guid>.Empty
-                        : focusById[focusId].SceneIds)
+                        : branchFocus.SceneIds)
                     .ToHashSet()
                     .Count(sceneId => !otherBranchScenes.Contains(sceneId)) == 0
                     && branch.ConsequenceCount == 0
