@@ -72,9 +72,9 @@ public static class ExploreCardCatalog
         // A zero lens count falls back to the whole-draft link total, so the card never reports 0
         // links after passing the guard.
         int linkCount = summary.TraitLensLinkCount == 0 ? summary.TraitLinkCount : summary.TraitLensLinkCount;
-        // When no lens key count is given, the trait count falls back to 1. The guard above makes
-        // TraitKeyCount at least 1, so Min always gives 1 here.
-        int keyCount = summary.TraitLensKeyCount == 0 ? Math.Min(summary.TraitKeyCount, 1) : summary.TraitLensKeyCount;
+        // When no lens key count is given, the trait count falls back to the whole-draft key count.
+        // The guard above makes TraitKeyCount at least 1, so Max always gives TraitKeyCount here.
+        int keyCount = summary.TraitLensKeyCount == 0 ? Math.Max(summary.TraitKeyCount, 1) : summary.TraitLensKeyCount;
         return new ExploreCard(ExploreCardKind.TraitLinks,
             $"{AnalyticsDestinationResolver.ForExploreCard(target).Display} ▸ Trait links · {lens}",
             $"{Count(linkCount, "link")} across {Count(keyCount, "trait")}", target);
