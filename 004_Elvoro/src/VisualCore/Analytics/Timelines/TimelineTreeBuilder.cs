@@ -60,7 +60,8 @@ public static class TimelineTreeBuilder
             .ToImmutableArray();
 
         var edges = graph.Edges
-            .Where(edge => nodeIds.Contains(edge.FromId) && nodeIds.Contains(edge.ToId))
+            .Where(edge => nodeIds.Contains(edge.FromId) && nodeIds.Contains(edge.ToId)
+                && focusById.ContainsKey(edge.FromId) && focusById.ContainsKey(edge.ToId))
             .Select(edge => new TimelineTreeEdge(
                 edge.ConnectionId,
                 edge.FromId,
@@ -282,7 +283,7 @@ public static class TimelineTreeBuilder
                 var reason = string.Join(" · ", group.Select(relation => relation.Reason).Distinct(StringComparer.Ordinal));
                 var mergesContinuations = group.Any(relation => relation.MergesContinuations);
                 return new TimelineTreeEdge(connectionId, group.Key.FromId, group.Key.ToId, reason 
-                    , default(ImmutableArray<TimelineTreeOutcome>), mergesContinuations);
+                    , ImmutableArray<TimelineTreeOutcome>.Empty, mergesContinuations);
             })
             .ToImmutableArray();
         // Terminal status is recomputed from the projected edges, since the nodes were built with
