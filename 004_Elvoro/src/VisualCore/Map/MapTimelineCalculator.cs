@@ -102,7 +102,13 @@ public sealed class MapTimelineCalculator
 			{
 				// A single-scene run plays back its beats as individual world steps wherever an attached
 				// subject acquires a new location within the scene. Multi-scene runs (scene switches,
-				// stacked maps) aren't split.
+				// stacked maps) aren't split. A scene that began at an earlier index was already
+				// handled there, so it adds no step here.
+				Guid onlySceneId = ordered[0].WorkspaceSceneId;
+				if (active.First(entry => entry.Scene.WorkspaceSceneId == onlySceneId).End - ordered[0].Length != index)
+				{
+					continue;
+				}
 				AddSubdividedSteps(sequence, ordered[0], index, timestampText);
 				continue;
 			}
