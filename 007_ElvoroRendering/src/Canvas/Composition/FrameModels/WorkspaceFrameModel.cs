@@ -1160,6 +1160,8 @@ public sealed class WorkspaceFrameModel : IDisposable
                     return true;
                 case DragPositionMsg drag:
                     // A drag pin lasts until the next batch or reset, which clear all pins.
+                    if (!_dragOverrides.ContainsKey(drag.Id))
+                        _connectorCache.Invalidate();
                     _dragOverrides[drag.Id] = drag.Rect;
                     return true;
                 case WorkspaceSceneSettleMsg settle:
