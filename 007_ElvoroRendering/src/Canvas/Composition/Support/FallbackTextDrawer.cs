@@ -235,15 +235,36 @@ public static class FallbackTextDrawer
         {
             if (string.IsNullOrEmpty(text)) return 0f;
             var key = (text, familyKey, PxSize: (int)MathF.Round(baseFont.Size));
-            // Mixed-coverage text is measured with the base font alone, not by summing its runs,
-            // so the width may differ from what DrawText advances.
+            // Mixed-coverage text is measured by summing its runs, as DrawText advances.
             if (_blobs.TryGetValue(key, out var cached)) return cached.Width;
             // Only fully-covered labels are drawn via the cached blob (the fast path in DrawText), so
             // their width must be measured with the SAME rule: the _runs path measures each
             // styled run separately and sums the results, which rounds differently for
             // kerned/shaped (mixed-run) text.
-            if (!IsFullyCovered(text, baseFont.Typeface)) return baseFont.MeasureText(text);
+            if (!IsFullyCovered(text, baseFont.Typeface)) return MeasureRuns(text, key, baseFont);
             return GetOrBuildBlob(text, familyKey, baseFont).Width;
+        }
+
+        private float MeasureRuns(string text, (string Text, string Family, int PxSize) key, SKFont baseFont)
+        {
+            float width = 0f;
+            if (_runs.TryGetValue(key, out var runs))
+            {
+                foreach (var r in runs) width += r.Font.MeasureText(r.Text);
+                return width;
+            }
+            foreach (var run in Segment(text, baseFont.Typeface))
+            {
+                var runText = text.Substring(run.Start, run.Length);
+                if (ReferenceEquals(run.Typeface, baseFont.Typeface))
+                {
+                    width += baseFont.MeasureText(runText);
+                    continue;
+                }
+                using var font = new SKFont(run.Typeface, baseFont.Size, baseFont.ScaleX, baseFont.SkewX);
+                width += font.MeasureText(runText);
+            }
+            return width;
         }
 
         private readonly record struct CachedBlob(SKTextBlob Blob, float Width);
