@@ -168,8 +168,8 @@ public abstract class ReconcilingStore<TKey, TEntry> where TKey : notnull {
     private void EndReconcile() {
         // The flag is cleared first, so the store is out of the pass even if pruning throws.
         _inPass = false;
-        // Every entry reconciled means there is nothing to prune; skip the walk (once per node per capture).
-        if (_seen.Count == _entries.Count)
+        // Every entry reconciled means there is nothing to prune; skip the prune (once per node per capture).
+        if (_seen.Count == _entries.Count && _seen.IsSupersetOf(_entries.Keys))
             return;
         // The buffer is cleared each time, because the walk only ever adds to it.
         _pruneBuf.Clear();
