@@ -42,7 +42,8 @@ internal static class ReviewSpecValidator
                 || timeline.SceneIds is not { Length: > 0 }
                 || timeline.SceneIds.Distinct().Count() != timeline.SceneIds.Length
                 || timeline.SceneIds.Any(sceneId => !sceneIds.Contains(sceneId))
-                || (timeline.TimelineId != Guid.Empty
+                || ((timeline.TimelineId != Guid.Empty
+                        || !string.Equals(timeline.Name, WholeStoryTimelineName, StringComparison.Ordinal))
                     && (!namedTimelines.TryGetValue(timeline.TimelineId, out var workspaceTimeline)
                         || !string.Equals(workspaceTimeline.CustomTitle, timeline.Name, StringComparison.Ordinal))))
             || spec.Timelines.Select(timeline => timeline.TimelineId).Distinct().Count()
