@@ -149,7 +149,7 @@ public static class WorldViewport
             return minContentDrawnPx / contentWidth;
         }
 
-        if (contentWidth > 0 && viewportWidth > 0)
+        if (contentWidth > 0 && viewportWidth > 0 && minContentViewportFraction > 0)
         {
             return viewportWidth * minContentViewportFraction / contentWidth;
         }
