@@ -104,8 +104,7 @@ internal sealed partial class SnippetLayer : CanvasLayer
         {
             var neighbor = candidate.Bounds;
 
-            if (!horizontalNeighbor.HasValue &&
-                (alignsLeft || alignsRight) &&
+            if ((alignsLeft || alignsRight) &&
                 TryResizeEdgeAdjustment(
                     proposed, neighbor, horizontalAxis,
                     horizontal: true, tolerance, minimumSize: 80,
@@ -120,8 +119,7 @@ internal sealed partial class SnippetLayer : CanvasLayer
                 horizontalDistance = Math.Abs(adjustment);
             }
 
-            if (!verticalNeighbor.HasValue &&
-                (alignsTop || alignsBottom) &&
+            if ((alignsTop || alignsBottom) &&
                 TryResizeEdgeAdjustment(
                     proposed, neighbor, verticalAxis,
                     horizontal: false, tolerance, minimumSize: 36,

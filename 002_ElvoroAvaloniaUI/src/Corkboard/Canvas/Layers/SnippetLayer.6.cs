@@ -202,11 +202,11 @@ internal sealed partial class SnippetLayer : CanvasLayer
             verticalScore = 0;
         }
 
-        // Only axes with no kept snap are searched. Across candidates the smallest absolute
-        // adjustment wins, and on a tie the earlier candidate in the buffer is kept.
+        // A kept snap scores 0, so no candidate replaces it. Across candidates the smallest
+        // absolute adjustment wins, and on a tie the earlier candidate in the buffer is kept.
         foreach (var candidate in _corkboardSnapBuffer)
         {
-            if (horizontalAxis is null && reflowWidth)
+            if (reflowWidth)
             {
                 TryChooseResizeEdge(
                     proposed,
@@ -220,7 +220,7 @@ internal sealed partial class SnippetLayer : CanvasLayer
                     ref horizontalScore);
             }
 
-            if (verticalAxis is null && reflowHeight)
+            if (reflowHeight)
             {
                 TryChooseResizeEdge(
                     proposed,
