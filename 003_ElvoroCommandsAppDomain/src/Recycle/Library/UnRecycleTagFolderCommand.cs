@@ -43,15 +43,17 @@ public class UnRecycleTagFolderCommand : GroupCommand
         : this(() => library, () => recycle, folderId, destinationFolder?.Id, dropIndex) { }
 
     /// <summary>
-    /// The shadow runs against shallow clones of the library and recycle bin. When a destination
-    /// was chosen, that folder is isolated in the cloned library first, so the shadow's changes
-    /// stay off the live tree.
+    /// The shadow runs against shallow clones of the library and recycle bin. The destination
+    /// (chosen, or else the receipt's original parent) is isolated in the cloned library first, so
+    /// the shadow's changes stay off the live tree.
     /// </summary>
     protected override Command CreateShadowCommand()
     {
         var libraryClone = resolveLibrary().CloneShallow();
         var recycleClone = resolveRecycle().CloneShallow();
-        if (destinationFolderId is { } destination)
+        var receipt = recycleClone.Items.Items.OfType<RecycledPlacementReceipt>()
+            .FirstOrDefault(candidate => candidate.Kind == RecycledItemKind.TagFolder && candidate.ItemId == folderId.Value);
+        if ((destinationFolderId ?? (receipt is null ? null : new TagFolderId(receipt.OriginalParentId))) is { } destination)
         {
             RecycleShadowFolderIsolation.IsolateTagFolder(libraryClone, destination);
         }
