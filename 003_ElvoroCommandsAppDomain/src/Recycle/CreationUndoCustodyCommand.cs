@@ -97,10 +97,9 @@ internal sealed class CreationUndoCustodyCommand<TEntity> : Command
         {
             return;
         }
-        // Custody rows are built once, on the first diverting undo, and reused after that, so
-        // later undos put the same instances back into the bin. With no builder, the entity alone
-        // is the only row.
-        _custodyRows ??= _buildCustodyRows?.Invoke() ?? new[] { (IRecyclable)_entity };
+        // Custody rows are built afresh on each diverting undo, so they match the state just
+        // before this undo. With no builder, the entity alone is the only row.
+        _custodyRows = _buildCustodyRows?.Invoke() ?? new[] { (IRecyclable)_entity };
         var recycle = _resolveRecycle().Items;
         // Only the rows from this undo are tracked, so the next redo takes out exactly these.
         _divertedRows.Clear();

@@ -146,6 +146,7 @@ namespace Elvoro.Commands.AppDomain.Library.StoryPosition
 
             // Record where each added item sits in the destination before undo removes it.
             _pendingPlacements.Clear();
+            _custodyRows = null;
             foreach (var added in _addItems)
             {
                 // The index is read before base undo removes the item; a missing item yields
@@ -234,7 +235,7 @@ namespace Elvoro.Commands.AppDomain.Library.StoryPosition
 
         /// <summary>
         /// The first call builds rows for every added item at once and caches them, so all items of
-        /// one command share the same creation pass and later calls reuse the same rows. Duplicate
+        /// one command share the same creation pass and later calls of the same undo reuse them. Duplicate
         /// ids keep only the first item. It throws if the item has no placement recorded.
         /// </summary>
         private IReadOnlyList<IRecyclable> BuildCustodyRows(ISceneExplore item)
