@@ -1,9 +1,12 @@
 using Elvoro.AppDomain.BetaReading;
 using Elvoro.AppDomain.Library.Tags;
 using Elvoro.AppDomain.Library.Tags.Defaults;
+using Elvoro.AppDomain.Library.Tags.TagItems;
+using Elvoro.AppDomain.Library.Tags.TagManager;
 using Elvoro.AppDomain.Project;
 using Elvoro.AppDomain.Settings;
 using Elvoro.AppDomain.Workspace.Items.Scenes.Data;
+using Elvoro.Commands.AppDomain.Library.Tags.Registry;
 using Elvoro.Core.CommandCore;
 using Elvoro.Core.CommandCore.Invalidation;
 using Xunit;
@@ -69,6 +72,32 @@ public class ProjectRulesTests
         Assert.False(result.Success);
         Assert.True(quarantine.IsQuarantined);
         Assert.False(manager.Execute(new SetTitle(new SceneData(), "Refused")).Success);
+    }
+
+    [Fact]
+    public void MovingTheActiveFirstWorkspaceKeepsItActive()
+    {
+        ProjectManager project = ProjectManager.CreateWithStarterContent(new MutationEvents(), ProjectTemplate.Novel);
+        ProjectWorkspace first = project.ActiveWorkspace;
+        project.AddWorkspace("Book 2");
+
+        project.MoveWorkspace(first.Id, 1);
+
+        Assert.Same(first, project.ActiveWorkspace);
+        Assert.Same(first.StoryScenePosition, project.LibraryManager.StoryScenePosition);
+    }
+
+    [Fact]
+    public void AKeyATagStillUsesCannotBeDisallowedForItsType()
+    {
+        TagRegistry registry = ProjectManager.CreateWithStarterContent(new MutationEvents(), ProjectTemplate.Novel).LibraryManager.Registry;
+        BaseTag character = registry.Tags.Items.First(tag => tag.Type.Id == DefaultTagTypes.Character.Id);
+        TraitKey key = character.TraitFolder.GetAllTraitKeys().First();
+
+        Assert.False(new RemoveTypeFromTraitWhitelistCommand(registry, key, character.Type).Execute().Success);
+        // The registry still passes its own checks, so later commands can copy it.
+        Assert.True(registry.IsAllowed(key, character.Type));
+        registry.CloneShallow();
     }
 
     [Fact]
