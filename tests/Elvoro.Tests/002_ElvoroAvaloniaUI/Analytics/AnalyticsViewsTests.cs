@@ -295,6 +295,60 @@ public sealed class AnalyticsViewsTests
         Assert.Empty(sink.MissingMembers.Where(line => line.Contains("ExploreViewReferenceVm")));
     });
 
+    [Fact]
+    public Task AStatusTrendWithNoSnapshotsStillDraws() => AnalyticsHeadless.Run(async () =>
+    {
+        // A project with no status snapshot yet hands the stacked-area pane an empty trend.
+        static int Faults() => AppLogging.RecentLog.Snapshot().Count(line => line.Contains("faulted and self-suspended", StringComparison.Ordinal));
+        var faults = Faults();
+        var trend = new Elvoro.AvaloniaUI.Analytics.ViewModels.Usage.StatusStackedAreaPaneViewModel();
+        var window = Show(new Elvoro.AvaloniaUI.Analytics.Views.Usage.StatusStackedAreaPane { DataContext = trend });
+        trend.StatusTrend = new List<Elvoro.AvaloniaUI.Analytics.ViewModels.Usage.StatusTrendPoint>();
+        await Settle(window);
+
+        // The chart handler took the batch instead of faulting and suspending itself for good.
+        Assert.Equal(faults, Faults());
+        window.Close();
+    });
+
+    [Fact]
+    public Task SwappingARelationshipChartsItTheOtherWayRound() => AnalyticsHeadless.Run(async () =>
+    {
+        var analytics = RpgAnalyticsWithTwoCharactersOnABeat(related: true);
+        var window = Show(new AnalyticsView { DataContext = analytics });
+        analytics.OnActivated();
+        analytics.ActiveSectionIndex = 1;
+        analytics.ActiveArcsTabIndex = 2;
+        await Settle(window, rounds: 20);
+        var pane = analytics.RelationshipPane;
+        var (from, to) = (pane.SelectedFrom!.Id, pane.SelectedTo!.Id);
+
+        pane.SwapCommand.Execute(null);
+
+        Assert.Equal((to, from), (pane.SelectedFrom!.Id, pane.SelectedTo!.Id));
+        Assert.NotNull(pane.SelectedRelationship);
+        window.Close();
+    });
+
+    [Fact]
+    public Task ThePeekHeaderFollowsARenameOfItsTag() => AnalyticsHeadless.Run(async () =>
+    {
+        var (analytics, window) = await ShowRpgMetricArcs();
+        var peek = analytics.Peek;
+        var panel = new Elvoro.AvaloniaUI.Analytics.Views.TagPeek.TagPeekPanel { DataContext = peek };
+        window.Content = panel;
+        peek.OpenTagPeekForTag(analytics.RelationshipPane.FromChoices[0].Id);
+        await Settle(window);
+
+        // Renamed in the tag's editor, which the Library shares with the peek.
+        peek.OpenTagPeek!.TitleDraft = "Iris Vale";
+        peek.OpenTagPeek.ApplyTitleCommand.Execute(null);
+        await Settle(window);
+
+        Assert.Equal("Iris Vale", panel.GetVisualDescendants().OfType<Elvoro.AvaloniaUI.Analytics.Views.Docking.PeekShellControl>().Single().Title);
+        window.Close();
+    });
+
     /// <summary>Analysis › Arcs › Metrics on the RPG starter of <see cref="RpgAnalyticsWithTwoCharactersOnABeat"/>.</summary>
     private static async Task<(AnalyticsViewModel Analytics, Window Window)> ShowRpgMetricArcs()
     {
@@ -308,7 +362,7 @@ public sealed class AnalyticsViewsTests
     }
 
     /// <summary>An RPG starter project with its character and a second one on one beat in each of two scenes.</summary>
-    private static AnalyticsViewModel RpgAnalyticsWithTwoCharactersOnABeat()
+    private static AnalyticsViewModel RpgAnalyticsWithTwoCharactersOnABeat(bool related = false)
     {
         var services = AppServices.BuildAppProvider();
         var factory = (ProjectScopeFactory)services.GetService(typeof(ProjectScopeFactory))!;
@@ -324,6 +378,10 @@ public sealed class AnalyticsViewsTests
             var beat = new BeatData();
             foreach (var tag in library.Registry.Tags.Items)
                 beat.Tags.Add(tag);
+            // With related, each character's relationship to the other shifts on the beat.
+            if (related)
+                foreach (var tag in library.Registry.Tags.Items)
+                    beat.Shifts.Add(new TagShift(tag.Id, library.Registry.Tags.Items.First(other => other != tag).Id, 1, 1));
             scene.Beats.Add(beat);
         }
         var scope = factory.CreateCandidate(project, mutationEvents, () => Task.CompletedTask);
