@@ -73,6 +73,22 @@ public sealed class BetaReadingViewsTests
         window.Close();
     });
 
+    [Fact]
+    public void AMetricChartRebuiltKeepsTheAxisLayersTheAuthorHid()
+    {
+        // The rebuilt chart takes over the view state the page keeps for it.
+        var state = new BetaChartViewState();
+        BetaMetricChartViewModel Chart() => new("Tension", [], [], [], [], [new("Act I", 0, 3, 0), new("Chapter 1", 0, 1, 1), new("Scene 1", 0, 0, 2)]);
+        var first = Chart();
+        first.AdoptViewState(state);
+        first.AxisLayerChoices[0].IsChecked = false;
+        first.AxisLayerChoices[2].IsChecked = false;
+
+        var rebuilt = Chart();
+        rebuilt.AdoptViewState(state);
+        Assert.Equal([1], rebuilt.AxisGroups.Select(group => group.Depth));
+    }
+
     private static MainWindowViewModel NewShell() =>
         AppServices.BuildAppProvider().GetRequiredService<MainWindowViewModel>();
 
