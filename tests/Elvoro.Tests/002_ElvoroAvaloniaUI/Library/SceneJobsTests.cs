@@ -92,6 +92,27 @@ public sealed class SceneJobsTests
     });
 
     [Fact]
+    public Task TheWritersPreviousButtonTurnsOnOnceItStepsToTheNextScene() => AnalyticsHeadless.Run(async () =>
+    {
+        var (library, window) = ShowLibrary();
+        var scene = OpenScene(library);
+        await Settle(window);
+        var writer = scene.WriterService.OpenWriter(scene.Draft, window, fullscreen: false);
+        await Settle(writer);
+        var bar = writer.GetVisualDescendants().OfType<EditorTitleBar>().Single();
+        var previous = bar.GetVisualDescendants().OfType<Button>().Single(button => button.Name == "PartPreviousButton");
+        Assert.False(previous.IsEffectivelyEnabled);
+
+        // As the title bar's next button does, from the first scene to the second.
+        bar.NextCommand!.Execute(null);
+        await Settle(writer);
+
+        Assert.True(previous.IsEffectivelyEnabled);
+        writer.Close();
+        window.Close();
+    });
+
+    [Fact]
     public Task ASnapshotRestoresTheDraftItFroze() => AnalyticsHeadless.Run(async () =>
     {
         var (library, window) = ShowLibrary();
@@ -134,6 +155,35 @@ public sealed class SceneJobsTests
 
         Assert.Empty(scene.Draft.Comments);
         Assert.Empty(scene.Draft.CommentRows);
+        window.Close();
+    });
+
+    [Fact]
+    public Task DeletingACommentedPhraseInTheWriterKeepsTheOtherComment() => AnalyticsHeadless.Run(async () =>
+    {
+        var (library, window) = ShowLibrary();
+        var scene = OpenScene(library);
+        await Settle(window);
+        var writer = scene.WriterService.OpenWriter(scene.Draft, window, fullscreen: false);
+        // The Library moves on to another item while the writer stays open.
+        library.Selected = LibraryJobsTests.AllNodes(library).First(node => node.GetType().Name == "TagNodeViewModel");
+        await Settle(writer);
+        var surface = writer.GetVisualDescendants().OfType<WriterSurfaceView>().Single();
+        var editor = surface.GetVisualDescendants().OfType<TextEditor>().First(candidate => candidate.IsEffectivelyVisible);
+        editor.TextArea.PerformTextInput("Rain fell on the harbour.");
+        surface.CommitDraft();
+        scene.Draft.AddComment("Which fall?", 5, 4);
+        scene.Draft.AddComment("Which harbour?", 17, 7);
+        await Settle(writer);
+
+        // As selecting "Rain fell on " and deleting it does: one commented phrase goes, the other moves up.
+        editor.Document.Remove(0, 13);
+        surface.CommitDraft();
+        await Settle(writer);
+
+        Assert.Equal("Which harbour?", Assert.Single(scene.Draft.CommentRows).Body);
+        Assert.Equal(4, scene.Draft.Comments.Single().Start);
+        writer.Close();
         window.Close();
     });
 
