@@ -145,6 +145,19 @@ public sealed class ProjectLifecycleTests
         await Close(restored, restoredOwner);
     });
 
+    [Fact]
+    public Task ACloseThatThrowsOnceItIsPreparedLeavesTheProjectClosable() => AnalyticsHeadless.Run(async () =>
+    {
+        var (shell, owner) = await Start("--new-project=1");
+        shell.ClosePreparedBarrier = () => throw new IOException("The close was interrupted.");
+        await Assert.ThrowsAsync<IOException>(() => shell.RequestCloseAsync(owner));
+
+        // The writer closes again.
+        shell.ClosePreparedBarrier = null;
+        Assert.Equal(Elvoro.AvaloniaUI.Shell.Files.ProjectTransitionResult.ProceedAfterSave, await shell.RequestCloseAsync(owner));
+        await Close(shell, owner);
+    });
+
     [Theory]
     [InlineData(4, ".docx")]
     [InlineData(5, ".md")]
