@@ -1,12 +1,18 @@
 using Elvoro.AppDomain.Corkboard;
+using Elvoro.AppDomain.Library.Background;
+using Elvoro.AppDomain.Library.StoryPosition;
 using Elvoro.AppDomain.Library.Tags;
 using Elvoro.AppDomain.Project;
 using Elvoro.AppDomain.Settings;
+using Elvoro.AppDomain.Workspace;
+using Elvoro.AppDomain.Workspace.Items.Focuses;
 using Elvoro.AppDomain.Workspace.Items.Scenes.Presentation;
+using Elvoro.AppDomain.Workspace.Managers;
 using Elvoro.AppDomain.Workspace.Support.Enums;
 using Elvoro.AppDomain.Workspace.Support.Properties;
 using Elvoro.Commands.AppDomain.BetaReading;
 using Elvoro.Commands.AppDomain.Board;
+using Elvoro.Commands.AppDomain.Library.Background;
 using Elvoro.Commands.AppDomain.Library.Tags.Rename;
 using Elvoro.Commands.AppDomain.Metrics;
 using Elvoro.Commands.AppDomain.Project;
@@ -16,6 +22,7 @@ using Elvoro.Commands.AppDomain.Workspace.Focuses;
 using Elvoro.Commands.AppDomain.Workspace.Scenes.Draft;
 using Elvoro.Commands.AppDomain.Workspace.Scenes.WorkspaceScenes.FocusLevel;
 using Elvoro.Core.CommandCore;
+using Elvoro.Core.Ids;
 using Elvoro.VisualCore.Geometry;
 using Xunit;
 
@@ -131,5 +138,68 @@ public class CommandRoundTripTests
         Assert.Same(tag, folder.Items.Items[index]);
         Assert.Same(tag, library.Registry.FindTag(tag.Id));
         Assert.DoesNotContain(project.LibraryRecycleBin.Items.Items, item => item.Id == tag.Id.Value);
+    }
+
+    [Fact]
+    public void SceneFolderDeletedToTheRecycleBinIsRestoredIntoItsParentFolder()
+    {
+        var project = Novel();
+        var library = project.LibraryManager;
+        var parent = new SceneFolder("Act one");
+        var folder = new SceneFolder("Flashbacks");
+        library.StoryScenePosition.Items.Add(parent);
+        parent.Items.Add(folder);
+
+        AssertSucceeded(new RecycleSceneFolderCommand(library, project.LibraryRecycleBin, folder).Execute());
+        AssertSucceeded(new UnRecycleSceneFolderCommand(library, project.LibraryRecycleBin, folder.Id, null, null).Execute());
+        Assert.Same(folder, Assert.Single(parent.Items.Items));
+        Assert.DoesNotContain(project.LibraryRecycleBin.Items.Items, item => item.Id == folder.Id.Value);
+    }
+
+    [Fact]
+    public void RemovingABranchWhoseLaneEmptiesMovesTheStrandedFocusToANewLane()
+    {
+        // Hook -> A -> F and A -> C; Hook -> B -> D. Lane 0 holds Hook, A, F; lane 1 B, C; lane 2 D.
+        // Removing D strands B: C blocks its own lane, F lane 0, and lane 2 goes with D.
+        static Focus Strand(int start) => new(start, 16, FocusType.Character);
+        var (hook, a, f, b, c, d) = (Strand(0), Strand(16), Strand(32), Strand(16), Strand(32), Strand(32));
+        var workspace = new WorkspaceManager();
+        foreach (var (from, to) in new[] { (hook, a), (hook, b), (a, f), (a, c), (b, d) })
+        {
+            var link = new FocusConnect(from, to);
+            from.Outgoing.Add(link);
+            to.Incoming.Add(link);
+        }
+        foreach (var focuses in new Focus[][] { [hook, a, f], [b, c], [d] })
+        {
+            var lane = new Lane(48);
+            foreach (var focus in focuses)
+                lane.Focuses.Add(focus);
+            workspace.Lanes.Add(lane);
+        }
+        workspace.Timestamps.Add(new Timestamp(TimestampId.New(), 3, new ItemColor(), string.Empty));
+        workspace.AssignRootFocus(hook.Id);
+
+        AssertSucceeded(new CascadeRemoveFocusCommand(workspace, d).Execute());
+        var moved = workspace.FindFocus(b.Id)!;
+        Assert.Equal((16, 32), (moved.Start, moved.Length));
+        Assert.Single(workspace.Lanes.Items.Single(lane => lane.Focuses.Contains(b.Id.Value)).Focuses.Items);
+    }
+
+    [Fact]
+    public void UndoingABackgroundFolderAddAgainRecordsTheFolderAsItIsThen()
+    {
+        var project = Novel();
+        var root = project.LibraryManager.BackgroundNoteRoot;
+        var folder = new BackgroundNoteFolder("Rumours");
+        folder.Items.Add(new BackgroundNote());
+        var add = new BackgroundNoteAddFolderCommand(root, root, [folder], project.LibraryRecycleBin, _ => true);
+        AssertSucceeded(add.Execute());
+        AssertSucceeded(add.Undo());
+        AssertSucceeded(add.Execute());
+
+        folder.Items.Add(new BackgroundNote());
+        AssertSucceeded(add.Undo());
+        Assert.Equal(2, Assert.Single(project.LibraryRecycleBin.Items.Items.OfType<RecycledPlacementReceipt>()).SweptItemCount);
     }
 }
