@@ -42,6 +42,22 @@ public class TextAndVisualTests
     }
 
     [Theory]
+    [InlineData(FormatKind.SceneHeading, "INT. HOUSE")]
+    [InlineData(FormatKind.Transition, "CUT TO:")]
+    public void FountainLeavesABlankLineAfterHeadingsAndTransitions(FormatKind kind, string line) =>
+        Assert.Equal(line + "\n\nShe waits.",
+            FountainSerializer.ToFountain(line + "\nShe waits.", [new FormatRun(kind, 0, line.Length, 0)]));
+
+    [Fact]
+    public void MarkdownBoldInsideItalicLeavesNoStrayAsterisks()
+    {
+        var scene = Assert.Single(MarkdownManuscriptImporter.Import("***Run***", "Scene"));
+
+        Assert.Equal("Run", scene.Text);
+        Assert.Equal([FormatKind.Bold, FormatKind.Italic], scene.Runs.Select(run => run.Kind).Order());
+    }
+
+    [Theory]
     [InlineData("#FF8000", 255, 128, 0, 255)]
     [InlineData("80FF0000", 255, 0, 0, 128)] // alpha first, as the toolkit writes it
     [InlineData("#F80", 255, 136, 0, 255)]
