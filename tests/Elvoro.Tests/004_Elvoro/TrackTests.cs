@@ -93,6 +93,20 @@ public class TrackTests
         Assert.Equal("0,4", Starts(track));
     }
 
+    [Fact]
+    public void ShiftingTwoSpacesUpUndoesBackToTheirStart()
+    {
+        var track = TrackFactory.NewSegResize<CoreSegment>(4,
+            [new CoreSegment(0, 4), new CoreSegment(4, 4), new CoreSegment(8, 8), new CoreSegment(16, 4)]);
+
+        var shift = new ShiftSpacesCommand<CoreSegment>([track], new HalfOpenRange(2, 2), toSpaceIndex: 0);
+        Assert.True(shift.Execute().Success);
+        Assert.Equal("0,8,12,16", Starts(track));
+
+        Assert.True(shift.Undo().Success);
+        Assert.Equal("0,4,8,16", Starts(track));
+    }
+
     [Theory]
     [InlineData(20, true)]
     [InlineData(18, false)] // not a whole number of spaces
