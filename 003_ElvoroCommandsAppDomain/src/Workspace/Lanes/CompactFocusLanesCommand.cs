@@ -15,12 +15,12 @@ namespace Elvoro.Commands.AppDomain.Workspace.Lanes;
 
 public sealed class CompactFocusLanesCommand : GroupCommand
 {
-  private Func<WorkspaceManager> aqq;
+  private Func<WorkspaceManager> _resolveWorkspace;
   private readonly WorkspaceTimestampArea _area;
 
   public CompactFocusLanesCommand(Func<WorkspaceManager> resolveWorkspace, WorkspaceTimestampArea area = WorkspaceTimestampArea.Story)
   {
-    aqq = resolveWorkspace;
+    _resolveWorkspace = resolveWorkspace;
     _area = area;
   }
 
@@ -32,13 +32,13 @@ public sealed class CompactFocusLanesCommand : GroupCommand
   protected override Command CreateShadowCommand()
   {
     // The shadow runs against a deep copy, so dry runs never touch the live workspace.
-    WorkspaceManager workspaceClone = aqq().CloneDeep();
+    WorkspaceManager workspaceClone = _resolveWorkspace().CloneDeep();
     return new CompactFocusLanesCommand(() => workspaceClone, _area);
   }
 
   protected override bool HasGroupWork()
   {
-    WorkspaceManager workspace = aqq();
+    WorkspaceManager workspace = _resolveWorkspace();
     (FocusLanePackingPlan Plan, Dictionary<Guid, int> currentLaneByFocusId) info = BuildPlan(workspace);
     var plan = info.Plan;
     var currentLaneByFocusId = info.currentLaneByFocusId;
@@ -55,7 +55,7 @@ public sealed class CompactFocusLanesCommand : GroupCommand
 
   protected override void PopulateCommands()
   {
-    WorkspaceManager workspace = aqq();
+    WorkspaceManager workspace = _resolveWorkspace();
     var plan = BuildPlan(workspace).Plan;
     var lanes = ResolveLanes(workspace);
     // The plan packs into the lowest-indexed lanes, so the first LaneCount lanes are kept and the
@@ -71,7 +71,7 @@ public sealed class CompactFocusLanesCommand : GroupCommand
     {
       if (lane.Length < timelineEnd)
       {
-        AddCommand(new IdentityResizeCommand<Lane>(() => ResolveLanes(aqq()), lane.Id.Value, timelineEnd));
+        AddCommand(new IdentityResizeCommand<Lane>(() => ResolveLanes(_resolveWorkspace()), lane.Id.Value, timelineEnd));
       }
     }
 
@@ -89,7 +89,7 @@ public sealed class CompactFocusLanesCommand : GroupCommand
       // selfRemoveCommand before assignment; the null-forgiving operator relies on the lambda only
       // running after construction.
       selfRemoveCommand = new SegmentRemoveCommand<Focus>(
-        () => ResolveLanes(aqq()).GetById(lane.Id.Value).Focuses,
+        () => ResolveLanes(_resolveWorkspace()).GetById(lane.Id.Value).Focuses,
         focusIds,
         () => ResolveReAddedFocuses(focusIds, addCommandByFocusId, selfRemoveCommand!));
 
@@ -111,7 +111,7 @@ public sealed class CompactFocusLanesCommand : GroupCommand
 
       LaneId targetLaneId = retainedLanes[laneIndex].Id;
       var addCommand = new SegmentAddCommand<Focus>(
-        () => ResolveLanes(aqq()).GetById(targetLaneId.Value).Focuses,
+        () => ResolveLanes(_resolveWorkspace()).GetById(targetLaneId.Value).Focuses,
         () => ResolveMovedFocuses(focusIds, removeCommandByFocusId));
 
       AddCommand(addCommand);
@@ -127,8 +127,8 @@ public sealed class CompactFocusLanesCommand : GroupCommand
     if (removedLaneIds.Count > 0)
     {
       Command cmd = _area == WorkspaceTimestampArea.Background
-        ? new RemoveBackgroundLaneCommand(aqq, removedLaneIds)
-        : new RemoveLaneCommand(aqq, removedLaneIds);
+        ? new RemoveBackgroundLaneCommand(_resolveWorkspace, removedLaneIds)
+        : new RemoveLaneCommand(_resolveWorkspace, removedLaneIds);
       AddCommand(cmd);
     }
   }
