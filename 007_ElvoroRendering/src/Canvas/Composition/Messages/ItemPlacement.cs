@@ -1,4 +1,4 @@
-using Skia = Elvoro.VisualCore.Geometry;
+using VisualGeometry = Elvoro.VisualCore.Geometry;
 using SkiaSharp;
 using Elvoro.VisualCore.Color;
 
@@ -11,7 +11,7 @@ namespace Elvoro.Rendering.Canvas.Composition.Messages;
 public readonly record struct ItemPlacement(
     Guid Id,
     WorkspacePictureRole Kind,
-    Skia.Rect Bounds,
+    VisualGeometry.Rect Bounds,
     SKPicture? Picture,
     int Version,
     IReadOnlyList<SceneSlice>? Slices = null,

@@ -1,4 +1,4 @@
-using R = Elvoro.VisualCore.Geometry.Rect;
+using Rect = Elvoro.VisualCore.Geometry.Rect;
 
 namespace Elvoro.Rendering.Canvas.Composition.Support;
 
@@ -29,13 +29,13 @@ internal static class SpringMath {
     internal const double SettleResidualPixels = 0.5;
 
     /// <summary>Horizontal centre of <paramref name="rect"/> — the distance every spring speed and amplitude is measured on.</summary>
-    public static double CenterX(R rect) {
+    public static double CenterX(Rect rect) {
         // The midpoint is computed in double, so odd integer spans keep their half.
         return (rect.Left + rect.Right) / 2.0;
     }
 
     /// <summary>Vertical centre of <paramref name="rect"/>.</summary>
-    public static double CenterY(R rect) {
+    public static double CenterY(Rect rect) {
         return (rect.Top + rect.Bottom) / 2.0;
     }
 
@@ -43,7 +43,7 @@ internal static class SpringMath {
     /// The distance μ runs over, from <paramref name="from"/>'s centre to <paramref name="to"/>'s — the
     /// spring's amplitude, against which a chained spring's retained speed is normalised.
     /// </summary>
-    public static double CenterDistance(R from, R to) {
+    public static double CenterDistance(Rect from, Rect to) {
         double dx = CenterX(to) - CenterX(from);
         double dy = CenterY(to) - CenterY(from);
         // Euclidean distance in world units, so a (0,0) to (3,4) centre shift gives 5.
@@ -55,7 +55,7 @@ internal static class SpringMath {
     /// <c>b = (v0/A − ζ·ω₀)/ωd</c> for amplitude <c>A</c> and initial speed <c>v0</c>, which starts at
     /// <c>0</c> and settles toward <c>1</c>.
     /// </summary>
-    public static double Progress(double elapsedSeconds, double initialVelocityPxPerSecond, R from, R to) {
+    public static double Progress(double elapsedSeconds, double initialVelocityPxPerSecond, Rect from, Rect to) {
         double amplitude = CenterDistance(from, to);
         // Rects with coincident centres have no motion to spring; progress is complete at once,
         // and this also avoids dividing by zero.
@@ -83,7 +83,7 @@ internal static class SpringMath {
     /// <c>t = ln(sqrt(1 + b²) ÷ (SettleResidualPixels ÷ A)) ÷ (ζ·ω₀)</c>. At or below half a pixel of
     /// amplitude, or when the residual already starts under the threshold, the settle time is zero.
     /// </summary>
-    public static long EffectiveDurationTicks(double initialVelocityPxPerSecond, R from, R to) {
+    public static long EffectiveDurationTicks(double initialVelocityPxPerSecond, Rect from, Rect to) {
         double amplitude = CenterDistance(from, to);
         // The threshold is in centre-distance units, so a 0.4-unit move settles at once.
         if (amplitude <= SettleResidualPixels)
