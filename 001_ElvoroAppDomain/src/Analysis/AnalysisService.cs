@@ -85,7 +85,7 @@ namespace Elvoro.AppDomain.Analysis
                     fortune.Tag.Name,
                     shift.SceneIndex,
                     shift.SceneTitle,
-                    (double)shift.Weight)))
+                    shift.Weight)))
                 .ToArray();
         }
 

@@ -1542,12 +1542,12 @@ public sealed class WorkspaceFrameModel : IDisposable
 
         BuildConnectorPath(from, preview, preview.Path);
 
-        DrawConnectorLayer(canvas, _connPath, previewColor, thicknessPx, pal, (byte)255);
+        DrawConnectorLayer(canvas, _connPath, previewColor, thicknessPx, pal, 255);
 
         // The preview arrow uses the final target control and always draws at full chrome, with no
         // zoom fade.
         if (FinalTargetControl(preview.Path) is { } c)
-            DrawConnectorDirection(canvas, preview, preview.Path.Port, c, previewColor, pal, (byte)255, (byte)240, false);
+            DrawConnectorDirection(canvas, preview, preview.Path.Port, c, previewColor, pal, 255, 240, false);
     }
 
     private void DrawConnectorsLive(
