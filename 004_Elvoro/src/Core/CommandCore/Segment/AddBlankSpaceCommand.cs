@@ -46,8 +46,7 @@ public class AddBlankSpaceCommand<TSegment> : Command
     protected override Command CreateShadowCommand()
     {
         var newTrack = _resolveTrack().CloneShallow();
-        var clone = new AddBlankSpaceCommand<TSegment>(() => newTrack, _spaceRange);
-        return clone;
+        return new AddBlankSpaceCommand<TSegment>(() => newTrack, _spaceRange);
     }
 
     /// <summary>

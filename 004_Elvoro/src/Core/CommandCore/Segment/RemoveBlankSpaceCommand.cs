@@ -49,8 +49,7 @@ public class RemoveBlankSpaceCommand<TSegment> : Command
     protected override Command CreateShadowCommand()
     {
         var newTrack = _resolveTrack().CloneShallow();
-        var clone = new RemoveBlankSpaceCommand<TSegment>(() => newTrack, _spaceRange);
-        return clone;
+        return new RemoveBlankSpaceCommand<TSegment>(() => newTrack, _spaceRange);
     }
 
     /// <summary>

@@ -66,12 +66,11 @@ public class BaseResizeCommand<TTrack, TItem> : Command
         // The clone carries the same id and target length, so the shadow runs the same resize on
         // the copied track.
         var newTrack = _resolveTrack().CloneShallow();
-        var clone = new BaseResizeCommand<TTrack, TItem>(
+        return new BaseResizeCommand<TTrack, TItem>(
             () => newTrack,
             _itemId,
             _newLength,
             _higherSpaces);
-        return clone;
     }
 
     /// <summary>
