@@ -129,7 +129,7 @@ public static class ReasonCardGeometry
     }
 
     internal static double SceneAreaCenterY(Rect bounds)
-        => ((bounds.Top + 80) + bounds.Bottom) / 2.0;
+        => ((bounds.Top + WorkspaceGeometry.SceneTopPad) + bounds.Bottom) / 2.0;
 
     internal static double SceneCenterY(Rect scene) => (scene.Top + scene.Bottom) / 2.0;
 

@@ -151,8 +151,8 @@ half4 main(float2 fragCoord) {
             runtimeUniforms.Add("uScale", (float)_prelude.Camera.Scale);
             runtimeUniforms.Add("uMinorSpacing", (float)uniforms.MinorSpacing);
             runtimeUniforms.Add("uMajorSpacing", (float)uniforms.MajorSpacing);
-            runtimeUniforms.Add("uMinorRadius", 1.1f);
-            runtimeUniforms.Add("uMajorRadius", 2.0f);
+            runtimeUniforms.Add("uMinorRadius", (float)CanvasGridConstants.GridMinorDotRadius);
+            runtimeUniforms.Add("uMajorRadius", (float)CanvasGridConstants.GridMajorDotRadius);
             runtimeUniforms.Add("uMinorColor", _minorColor);
             runtimeUniforms.Add("uMajorColor", _majorColor);
             runtimeUniforms.Add("uShowMinor", uniforms.ShowMinor ? 1f : 0f);

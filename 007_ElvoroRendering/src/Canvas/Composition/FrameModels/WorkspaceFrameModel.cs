@@ -233,7 +233,7 @@ public sealed class WorkspaceFrameModel : IDisposable
             // A suspended or disposed model never requests frames.
             if (_disposed || _prelude.Suspended) return false;
             if (_effects.ShouldAnimate(nowTicks)) return true;
-            if (_emptySlotGrowActive && nowTicks < _emptySlotGrowStartTicks + RenderClock.FromMilliseconds(220))
+            if (_emptySlotGrowActive && nowTicks < _emptySlotGrowStartTicks + RenderClock.FromMilliseconds(WorkspaceRenderConstants.FocusEmptySlotGrowInDurationMs))
                 return true;
             if (_geometry.ConnectorReveal is { } reveal && reveal.ConnectionIds.Count > 0 && nowTicks < reveal.StartTicks + reveal.DurationTicks)
                 return true;
@@ -489,7 +489,7 @@ public sealed class WorkspaceFrameModel : IDisposable
         // A null cull rect disables culling, and every pass then draws everything. The viewport is
         // inflated by 80 so shapes at the edge are not cut off.
         if (width <= 0 || height <= 0 || Camera.Scale <= 0) return null;
-        return WorldViewport.FromScreen(width, height, Camera.OffsetX, Camera.OffsetY, Camera.Scale, 80);
+        return WorldViewport.FromScreen(width, height, Camera.OffsetX, Camera.OffsetY, Camera.Scale, WorkspaceRenderConstants.WorkspaceViewportCullMarginScreenPx);
     }
 
     private static bool RectVisible(Rect rect, Rect? cullViewport)
@@ -501,7 +501,7 @@ public sealed class WorkspaceFrameModel : IDisposable
         var screen = Camera.ScreenRect(section.WorldRect);
         // The header band is 48 world units tall and never extends below the section.
         double headerBottom = Math.Min(screen.Bottom, screen.Top + 48 * Camera.Scale);
-        _fillPaint.Color = WithAlpha(Sk(section.Divider), 0.08);
+        _fillPaint.Color = WithAlpha(Sk(section.Divider), WorkspaceRenderConstants.BackgroundSectionWashOpacity);
         canvas.DrawRect(new SKRect(screen.Left, screen.Top, screen.Right, (float)headerBottom), _fillPaint);
         _borderPaint.Color = Sk(section.Divider);
         _borderPaint.StrokeWidth = 1;
@@ -515,7 +515,7 @@ public sealed class WorkspaceFrameModel : IDisposable
     {
         var pal = _palette;
         if (pal == null || _geometry.Bands.Count == 0) return;
-        float fontSize = (float)(28 * Camera.Scale);
+        float fontSize = (float)(WorkspaceRenderConstants.TimestampLabelFontSize * Camera.Scale);
         bool anyEffects = _effects.HasTargets;
         IReadOnlyList<GeometrySpatialEntry<TimestampBand>> entries;
         if (cullViewport is { } cull)
@@ -555,7 +555,7 @@ public sealed class WorkspaceFrameModel : IDisposable
             // The default stripe colour rotates through the body colours by band position. An
             // explicit non-default border overrides it.
             RgbaColor stripe = customBorder || rotation.Count == 0 ? border : rotation[entry.Index % rotation.Count];
-            float stripeWidth = (float)(14 * Camera.Scale);
+            float stripeWidth = (float)(WorkspaceRenderConstants.TimestampHeaderLeftEdgeWorldWidth * Camera.Scale);
             _fillPaint.Color = WithAlpha(Sk(stripe).WithAlpha(255), opacity);
             canvas.DrawRect(new SKRect(screen.Left, screen.Top, screen.Left + stripeWidth, screen.Bottom), _fillPaint);
 
@@ -578,7 +578,7 @@ public sealed class WorkspaceFrameModel : IDisposable
         if (pal == null || _geometry.FocusBodies.Count == 0) return;
         SKColor slotFill = Sk(pal.EmptySlotFill);
         SKColor slotOutline = Sk(pal.EmptySlotOutline);
-        SKColor slotGlow = Sk(pal.EmptySlotOutline, 24);
+        SKColor slotGlow = Sk(pal.EmptySlotOutline, WorkspaceRenderConstants.FocusEmptySlotBarGlowAlpha);
         bool anyEffects = _effects.HasTargets;
         IReadOnlyList<GeometrySpatialEntry<FocusBodySpec>> entries;
         if (cullViewport is { } cull)
@@ -600,7 +600,7 @@ public sealed class WorkspaceFrameModel : IDisposable
             SKColor rail = Sk(body.RailColor ?? pal.FocusFill);
             // The 16 px rail is centred between 80 below the focus top and the focus bottom. With
             // top 0 and bottom 200 it spans 132 to 147.
-            double railTop = (focus.Top + 80 + focus.Bottom) / 2.0 - 8;
+            double railTop = (focus.Top + WorkspaceGeometry.SceneTopPad + focus.Bottom) / 2.0 - 8;
             double railBottom = railTop + 16 - 1;
             DrawSpaceGuides(canvas, body.SpaceBounds, focus, native, opacity, cullViewport);
             _fillPaint.Color = WithAlpha(rail, opacity);
@@ -664,11 +664,11 @@ public sealed class WorkspaceFrameModel : IDisposable
         if (screen.Width <= 0 || screen.Height <= 0) return;
         if (bar.GrowIn)
             screen = GrowFromCenter(screen, EmptySlotGrowProgress(nowTicks));
-        float radius = (float)(7 * Camera.Scale);
+        float radius = (float)(WorkspaceRenderConstants.FocusEmptySlotBarCornerRadius * Camera.Scale);
         if (Lod.ShouldDrawDetail(Camera.Scale))
         {
             _fillPaint.Color = WithAlpha(glow, opacity);
-            float spread = (float)(2.5 * Camera.Scale);
+            float spread = (float)(WorkspaceRenderConstants.FocusEmptySlotBarGlowSpread * Camera.Scale);
             var glowRect = screen;
             glowRect.Inflate(spread, spread);
             canvas.DrawRoundRect(glowRect, radius, radius, _fillPaint);
@@ -688,7 +688,7 @@ public sealed class WorkspaceFrameModel : IDisposable
     {
         // This is smoothstep over 220 ms, the same window ShouldAnimate keeps frames running for.
         // At 110 ms, t is 0.5 and the width is 50%.
-        double t = Math.Clamp(RenderClock.ToMilliseconds(nowTicks - _emptySlotGrowStartTicks) / 220, 0, 1);
+        double t = Math.Clamp(RenderClock.ToMilliseconds(nowTicks - _emptySlotGrowStartTicks) / WorkspaceRenderConstants.FocusEmptySlotGrowInDurationMs, 0, 1);
         return t * t * (3 - 2 * t);
     }
 
@@ -1025,7 +1025,7 @@ public sealed class WorkspaceFrameModel : IDisposable
         // given the camera animation state, pending content animation, the dirty flag, whether the
         // viewport is unchanged, and the captured and current scales, with 1.5 as its limit.
         if (!GlideSnapshotPolicy.ShouldBlit(Camera.IsAnimating, ShouldAnimate(nowTicks), _glideSnapshotContentDirty,
-                true, sameViewport, _glideSnapshotScale, Camera.Scale, 1.5))
+                true, sameViewport, _glideSnapshotScale, Camera.Scale, WorkspaceRenderConstants.GlideSnapshotRecaptureScaleRatioThreshold))
             return false;
 
         // The snapshot is rescaled by the zoom change since capture. If it was captured at scale 2
@@ -1061,8 +1061,8 @@ public sealed class WorkspaceFrameModel : IDisposable
             return;
         }
 
-        double windowWidth = viewportWidth * 1.75;
-        double windowHeight = viewportHeight * 1.75;
+        double windowWidth = viewportWidth * WorkspaceRenderConstants.GlideSnapshotOverscanFactor;
+        double windowHeight = viewportHeight * WorkspaceRenderConstants.GlideSnapshotOverscanFactor;
         int pixelWidth = (int)Math.Ceiling(windowWidth * renderScaling);
         int pixelHeight = (int)Math.Ceiling(windowHeight * renderScaling);
         if (pixelWidth <= 0 || pixelHeight <= 0)
@@ -1244,7 +1244,7 @@ public sealed class WorkspaceFrameModel : IDisposable
         // The whole cached raster is dimmed as one layer when any connector is emphasized,
         // matching the 153 that live-drawn non-emphasized connectors get.
         return EmphasizedConnectionId.HasValue
-            ? (byte)153
+            ? WorkspaceRenderConstants.FocusConnectContextOpacity
             : (byte)255;
     }
 
@@ -1293,7 +1293,7 @@ public sealed class WorkspaceFrameModel : IDisposable
 
             // The corner radius is fixed at 40 screen px, so it grows in world units as the camera
             // zooms out. At scale 0.5 it is 80 world units; at scale 2 it is 20.
-            double cornerWorldRadius = 40 / scale;
+            double cornerWorldRadius = WorkspaceRenderConstants.ConnectorCornerRadiusCapPx / scale;
             var sourceSegments = ApplyCornerRadiusCap(path.SourceSegments, cornerWorldRadius);
             var targetSegments = ApplyCornerRadiusCap(path.TargetSegments, cornerWorldRadius);
 
@@ -1547,7 +1547,7 @@ public sealed class WorkspaceFrameModel : IDisposable
         // The preview arrow uses the final target control and always draws at full chrome, with no
         // zoom fade.
         if (FinalTargetControl(preview.Path) is { } c)
-            DrawConnectorDirection(canvas, preview, preview.Path.Port, c, previewColor, pal, 255, 240, false);
+            DrawConnectorDirection(canvas, preview, preview.Path.Port, c, previewColor, pal, 255, ConnectAlpha, false);
     }
 
     private void DrawConnectorsLive(
@@ -1584,8 +1584,8 @@ public sealed class WorkspaceFrameModel : IDisposable
 
                 // 153 is 60% alpha. The preview and, while something is emphasized, every other
                 // connector are dimmed to it.
-                byte opacity = isPreview ? (byte)153 :
-                    emphasizedConnectionId.HasValue && !isEmphasized ? (byte)153 :
+                byte opacity = isPreview ? WorkspaceRenderConstants.FocusConnectContextOpacity :
+                    emphasizedConnectionId.HasValue && !isEmphasized ? WorkspaceRenderConstants.FocusConnectContextOpacity :
                     (byte)255;
 
                 if (!TryResolveFocusRect(conn.FromId, nowTicks, out var from, out _)) continue;
@@ -1670,8 +1670,8 @@ public sealed class WorkspaceFrameModel : IDisposable
                     bool isEmphasized = !isPreview && (isHover || isSelection);
                     if (isEmphasized != (pass == 1)) continue;
 
-                    byte opacity = isPreview ? (byte)153 :
-                        emphasizedConnectionId.HasValue && !isEmphasized ? (byte)153 :
+                    byte opacity = isPreview ? WorkspaceRenderConstants.FocusConnectContextOpacity :
+                        emphasizedConnectionId.HasValue && !isEmphasized ? WorkspaceRenderConstants.FocusConnectContextOpacity :
                         (byte)255;
 
                     if (!TryResolveFocusRect(conn.FromId, nowTicks, out var from, out _)) continue;
@@ -1738,7 +1738,7 @@ public sealed class WorkspaceFrameModel : IDisposable
         double scale = Camera.Scale;
         if (scale <= 0) return;
 
-        double cornerWorldRadius = 40 / scale;
+        double cornerWorldRadius = WorkspaceRenderConstants.ConnectorCornerRadiusCapPx / scale;
         var sourceSegments = ApplyCornerRadiusCap(path.SourceSegments, cornerWorldRadius);
         var targetSegments = ApplyCornerRadiusCap(path.TargetSegments, cornerWorldRadius);
         BuildWorldConnectorPaths(path, anchors, null, sourceSegments, targetSegments);
@@ -1786,7 +1786,7 @@ public sealed class WorkspaceFrameModel : IDisposable
 
         if (CaptureConnectorDrawStats) LastConnectorDrawCount++;
 
-        double cornerWorldRadius = 40 / scale;
+        double cornerWorldRadius = WorkspaceRenderConstants.ConnectorCornerRadiusCapPx / scale;
         var sourceSegments = ApplyCornerRadiusCap(path.SourceSegments, cornerWorldRadius);
         var targetSegments = ApplyCornerRadiusCap(path.TargetSegments, cornerWorldRadius);
 
@@ -1835,7 +1835,7 @@ public sealed class WorkspaceFrameModel : IDisposable
         {
             DrawConnectorCasing(canvas, path, casingColor, thicknessPx, opacity);
             _strokePaint.Shader = null;
-            _strokePaint.Color = Sk(color, (byte)(240 * opacity / 255));
+            _strokePaint.Color = Sk(color, (byte)(ConnectAlpha * opacity / 255));
             _strokePaint.StrokeWidth = thicknessPx;
             canvas.DrawPath(path, _strokePaint);
         }
@@ -1849,14 +1849,14 @@ public sealed class WorkspaceFrameModel : IDisposable
     private float[] PreviewDashIntervals(double scale)
     {
         // At scale 1 the dashes are 6 on and 4 off. At scale 0.25 both clamp to the 3 px minimum.
-        _previewDashIntervals[0] = (float)ScaledPreviewDashSegmentPx(6, scale);
-        _previewDashIntervals[1] = (float)ScaledPreviewDashSegmentPx(4, scale);
+        _previewDashIntervals[0] = (float)ScaledPreviewDashSegmentPx(WorkspaceRenderConstants.FocusConnectPreviewDashOnPx, scale);
+        _previewDashIntervals[1] = (float)ScaledPreviewDashSegmentPx(WorkspaceRenderConstants.FocusConnectPreviewDashOffPx, scale);
         return _previewDashIntervals;
     }
 
     // Dash lengths follow camera zoom only, clamped to 3–14 screen px.
     private static double ScaledPreviewDashSegmentPx(double baseWorldPx, double scale)
-        => Math.Clamp(baseWorldPx * scale, 3, 14);
+        => Math.Clamp(baseWorldPx * scale, WorkspaceRenderConstants.FocusConnectPreviewDashMinPx, WorkspaceRenderConstants.FocusConnectPreviewDashMaxPx);
 
     /// <summary>
     /// True when the path has no extent. Reveal and preview paths can start
@@ -1954,7 +1954,7 @@ public sealed class WorkspaceFrameModel : IDisposable
         // If the control sits on the target, the arrow points right rather than dividing by zero.
         double unitX = length > double.Epsilon ? dx / length : 1;
         double unitY = length > double.Epsilon ? dy / length : 0;
-        double width = 8;
+        double width = WorkspaceRenderConstants.FocusConnectArrowWidthPx;
         // A mostly horizontal arrival into a target with several connectors takes its width from
         // its fan slot. A non-positive width hides the arrow.
         if (Math.Abs(dx) >= Math.Abs(dy) && connector.TargetCount > 1)
@@ -1963,15 +1963,15 @@ public sealed class WorkspaceFrameModel : IDisposable
                 connector.TargetIndex,
                 connector.TargetCount,
                 Camera.Scale,
-                0.75,
-                8,
-                2);
+                WorkspaceRenderConstants.FocusConnectArrowCasingWidthPx,
+                WorkspaceRenderConstants.FocusConnectArrowWidthPx,
+                WorkspaceRenderConstants.FocusConnectArrowMinimumWidthPx);
             if (width <= 0) return;
         }
         width *= chromeMul;
-        double chromeExtra = 0.75 * chromeMul;
-        double length2 = 11 * chromeMul;
-        double inset = 2 * chromeMul;
+        double chromeExtra = WorkspaceRenderConstants.FocusConnectArrowCasingWidthPx * chromeMul;
+        double length2 = WorkspaceRenderConstants.FocusConnectArrowLengthPx * chromeMul;
+        double inset = WorkspaceRenderConstants.FocusConnectArrowTipInsetPx * chromeMul;
         // The casing triangle is larger by 0.75 on each side and drawn first, leaving a
         // background-coloured rim around the body.
         byte ccOpacity = ScaleOpacity(opacity, chromeMul);

@@ -17,10 +17,10 @@ public readonly record struct GridUniforms(double MinorSpacing, double MajorSpac
         // A non-positive scale would make the loops never end, so it returns fixed defaults
         // instead.
         if (scale <= 0) return new GridUniforms(20, 100, false);
-        double major = 100;
-        while (major * scale < 40) major *= 5;
-        while (major * scale > 320) major /= 5;
-        double minor = major / 5;
-        return new GridUniforms(minor, major, minor * scale >= 32);
+        double major = CanvasGridConstants.GridBaseSpacing;
+        while (major * scale < CanvasGridConstants.GridBandThresholdMedium) major *= CanvasGridConstants.GridSubdivisions;
+        while (major * scale > CanvasGridConstants.GridBandThresholdCoarse) major /= CanvasGridConstants.GridSubdivisions;
+        double minor = major / CanvasGridConstants.GridSubdivisions;
+        return new GridUniforms(minor, major, minor * scale >= CanvasGridConstants.GridMinorDotMinScreenSpacing);
     }
 }
