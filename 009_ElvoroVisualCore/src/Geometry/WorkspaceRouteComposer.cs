@@ -1156,7 +1156,7 @@ public static class WorkspaceRouteComposer
             return false;
         }
 
-        return HorizontalGapToTarget(connector) < 256d;
+        return HorizontalGapToTarget(connector) < WorkspaceGeometry.ConnectorLocalEntryReach;
     }
 
     private static double HorizontalGapToTarget(RouteConnectorInput connector)

@@ -26,7 +26,7 @@ public static class WorkspaceLayoutRealization
 
         // Rows start below a fixed 72 px header; foregroundBottom is the first pixel after the
         // last foreground row.
-        var foregroundBottom = 72;
+        var foregroundBottom = WorkspaceGeometry.TimestampHeaderHeight;
         foreach (var lane in lanes)
             foregroundBottom += RowHeight(lane);
 
@@ -35,7 +35,7 @@ public static class WorkspaceLayoutRealization
         {
             // A 120 px band separates the foreground rows from the background section, and exists
             // only when background lanes exist.
-            totalHeight += 120;
+            totalHeight += WorkspaceGeometry.BackgroundSectionGap;
             foreach (var lane in backgroundLanes)
                 totalHeight += RowHeight(lane);
         }
@@ -56,7 +56,7 @@ public static class WorkspaceLayoutRealization
 
         // Must start at the same 72 px used for foregroundBottom, or rows would not line up with
         // the full-height timestamps.
-        var y = 72;
+        var y = WorkspaceGeometry.TimestampHeaderHeight;
         foreach (var lane in lanes)
             y = LayoutLaneRow(lane, y, gapMap, itemBounds, sceneSpaceInsets);
 
@@ -64,11 +64,11 @@ public static class WorkspaceLayoutRealization
         if (backgroundLanes.Count > 0)
         {
             backgroundSectionTopPx = y;
-            y += 120;
+            y += WorkspaceGeometry.BackgroundSectionGap;
 
             // Background timestamps begin 72 px above the first background row, inside the 120 px
             // separator band, and run to the bottom of the layout.
-            var timestampTop = y - 72;
+            var timestampTop = y - WorkspaceGeometry.TimestampHeaderHeight;
             foreach (var timestamp in input.BackgroundTimestamps)
             {
                 var startBoundary = timestamp.StartIndex;
@@ -127,7 +127,7 @@ public static class WorkspaceLayoutRealization
                 sceneSpaceInsets[scene.Id] = occupiedSpace;
                 itemBounds[scene.Id] = new Rect(
                     map.LeftPx(sceneLeftGap),
-                    focusTop + 80,
+                    focusTop + WorkspaceGeometry.SceneTopPad,
                     map.RightInclusivePx(sceneRightGap),
                     focusBottom);
             }
