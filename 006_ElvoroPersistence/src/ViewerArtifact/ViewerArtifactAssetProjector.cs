@@ -203,9 +203,9 @@ internal static class ViewerArtifactAssetProjector
             // Accepts at most 16384 pixels per side and 64,000,000 pixels in total; the product is
             // taken as long so that 16384 by 16384 cannot overflow int.
             return info is { Width: > 0, Height: > 0 }
-                && info.Value.Width <= 16384
-                && info.Value.Height <= 16384
-                && (long)info.Value.Width * info.Value.Height <= 64_000_000
+                && info.Value.Width <= MediaAdmissionPolicy.MaxPixelWidth
+                && info.Value.Height <= MediaAdmissionPolicy.MaxPixelHeight
+                && (long)info.Value.Width * info.Value.Height <= MediaAdmissionPolicy.MaxPixelArea
                 ? (info.Value.Width, info.Value.Height)
                 : (null, null);
         }
@@ -221,7 +221,7 @@ internal static class ViewerArtifactAssetProjector
             ?? Path.GetExtension(asset.LocalPath).TrimStart('.').ToLowerInvariant();
         // An empty, overlong or non-alphanumeric extension falls back to bin, so entry names stay
         // to a plain form under assets/.
-        if (extension.Length is < 1 or > 15 || !extension.All(char.IsAsciiLetterOrDigit))
+        if (extension.Length is < 1 or > ViewerArtifactContract.MaximumAssetExtensionLength || !extension.All(char.IsAsciiLetterOrDigit))
         {
             extension = FallbackAssetExtension;
         }

@@ -40,9 +40,9 @@ internal static class MediaValidator
                 // Each side must be between 1 and 16384, and the area must be at most 64,000,000
                 // pixels. For example, 8000 x 8000 passes, but 16384 x 4000 (65,536,000) fails.
                 // The long cast stops the multiplication from overflowing int.
-                if (asset.PixelWidth is not (> 0 and <= 16384)
-                    || asset.PixelHeight is not (> 0 and <= 16384)
-                    || (long)asset.PixelWidth.Value * asset.PixelHeight.Value > 64000000L)
+                if (asset.PixelWidth is not (> 0 and <= MediaAdmissionPolicy.MaxPixelWidth)
+                    || asset.PixelHeight is not (> 0 and <= MediaAdmissionPolicy.MaxPixelHeight)
+                    || (long)asset.PixelWidth.Value * asset.PixelHeight.Value > MediaAdmissionPolicy.MaxPixelArea)
                 {
                     throw new InvalidDataException("Viewer media pixel dimensions are missing or exceed the supported raster ceiling.");
                 }
@@ -75,7 +75,7 @@ internal static class MediaValidator
     {
         var prefix = $"assets/{assetId:D}.";
         if (!entryName.StartsWith(prefix, StringComparison.Ordinal) ||
-            entryName.Length > prefix.Length + 15)
+            entryName.Length > prefix.Length + ViewerArtifactContract.MaximumAssetExtensionLength)
         {
             return false;
         }
