@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Elvoro.AppDomain.Project;
+using Elvoro.AppDomain.Workspace.Support.Constants;
 using Elvoro.Core.Ids;
 using Elvoro.VisualCore.Geometry;
 using Elvoro.VisualCore.Map;
@@ -25,12 +26,12 @@ public static class MapContainmentProjector
 		Dictionary<MapImageId, (double Width, double Height)> extents = map.GetAllMaps().ToDictionary(
 			image => image.Id,
 			image => (
-				Width: image.Image?.Width is > 0 and var width ? (double)width : 1600d,
-				Height: image.Image?.Height is > 0 and var height ? (double)height : 1000d));
+				Width: image.Image?.Width is > 0 and var width ? (double)width : AppConst.MapDefaultWidth,
+				Height: image.Image?.Height is > 0 and var height ? (double)height : AppConst.MapDefaultHeight));
 
 		return MapContainmentIndex.Create(map.GetAllPoints().Select(point =>
 		{
-			(double width, double height) = extents.TryGetValue(point.MapImageId, out var extent) ? extent : (1600d, 1000d);
+			(double width, double height) = extents.TryGetValue(point.MapImageId, out var extent) ? extent : (AppConst.MapDefaultWidth, AppConst.MapDefaultHeight);
 			return new MapContainmentPoint(
 				point.MapImageId.Value,
 				point.LocationTagId.Value,

@@ -52,7 +52,7 @@ public static class AnalyticsGraphDefaults
     /// AlphaDecay)^180 = AlphaMin. With AlphaMin 0.001 the per-step factor is about 0.9624, a decay
     /// of roughly 3.8% per step.
     /// </summary>
-    public static readonly double AlphaDecay = 1.0 - Math.Pow(AlphaMin, 1.0 / 180);
+    public static readonly double AlphaDecay = 1.0 - Math.Pow(AlphaMin, 1.0 / ColdStartAlphaDecaySteps);
 
     public const double RepulsionConstant = 8000;
     public const double DampingFactor = 0.6;

@@ -42,7 +42,7 @@ public static class SceneStandingCalculator
         var scoreShare = place.ScoreShare ?? 0.5;
         // The reaction pull moves standing by at most 0.25, so standing spans [-0.25, 1.25].
         // Example: share 0.6 with pull 0.2 gives 0.65.
-        var standing = scoreShare + 0.25 * reactionPull;
+        var standing = scoreShare + SceneStandingThresholds.ReactionWeight * reactionPull;
         return new SceneStanding(
             place.Key,
             scoreShare,
