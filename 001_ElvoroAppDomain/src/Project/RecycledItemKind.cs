@@ -4,8 +4,7 @@ namespace Elvoro.AppDomain.Project;
 /// The kind of thing recovered by a recycle bin restore: five folder kinds
 /// (tag/scene/trait-key/background-note/library-definition), four leaf kinds
 /// (tag/marker/outcome/note), plus tag type, image asset, asset folder, and
-/// scene-data-set-member (recycled-items-and-undo plan §2, Increment 1 &
-/// Increment 3).
+/// scene-data-set-member.
 /// </summary>
 public enum RecycledItemKind
 {
@@ -36,6 +35,6 @@ public enum RecycledItemKind
     TagType,
     ImageAsset,
     AssetFolder,
-    /// <summary>Recycled-items-and-undo plan Increment 3: one scene's member-level Place/People/Threads data set.</summary>
+    /// <summary>One scene's member-level Place/People/Threads data set.</summary>
     SceneData
 }

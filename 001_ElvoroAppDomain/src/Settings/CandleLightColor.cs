@@ -1,7 +1,7 @@
 namespace Elvoro.AppDomain.Settings;
 
 /// <summary>
-/// The five candle-light glow color families (settings-presets plan §A.10).
+/// The five candle-light glow color families.
 /// </summary>
 public enum CandleLightColor
 {

@@ -31,7 +31,7 @@ public interface IMutationEvents
     /// Monotonic mutation generation. Increments on every non-redo-capable entry-state
     /// transition (major: undo, truncation, replace, load/hydration, backup restore,
     /// bind-state/hash-revision changes) and on every tag-confirmed change-mode set
-    /// operation; resets at normal project load/close (Cannon C11 / §4 Q9).
+    /// operation; resets at normal project load/close.
     /// </summary>
     long MutationGeneration { get; }
 }

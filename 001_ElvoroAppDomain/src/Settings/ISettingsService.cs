@@ -1,7 +1,7 @@
 namespace Elvoro.AppDomain.Settings;
 
 /// <summary>
-/// Live-preview settings service (plan 2 §5). <see cref="Preview"/> applies to the running UI
+/// Live-preview settings service. <see cref="Preview"/> applies to the running UI
 /// without persisting; <see cref="Apply"/> persists and re-sets <see cref="Current"/>;
 /// revert = <c>Preview(Current)</c> — the last persisted value. <see cref="Changed"/> fires on
 /// every Preview and Apply, so subscribers are idempotent appliers.

@@ -1,8 +1,8 @@
 namespace Elvoro.AppDomain.Workspace.Support.Enums;
 
 /// <summary>
-/// How far a scene has progressed through the draft lifecycle (plan 3 §2,
-/// schema v0.8.2+). A column-one chip value.
+/// How far a scene has progressed through the draft lifecycle (schema
+/// v0.8.2+). A column-one chip value.
 /// </summary>
 public enum SceneStatus
 {

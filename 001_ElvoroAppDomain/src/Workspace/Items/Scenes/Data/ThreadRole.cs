@@ -1,6 +1,6 @@
 namespace Elvoro.AppDomain.Workspace.Items.Scenes.Data;
 
-/// <summary>The scene's role in this arc (plan 3 §2).</summary>
+/// <summary>The scene's role in this arc.</summary>
 public enum ThreadRole
 {
     /// <summary>

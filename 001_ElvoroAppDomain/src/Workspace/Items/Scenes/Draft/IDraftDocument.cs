@@ -4,7 +4,7 @@ using Elvoro.Core.Structures.Tracks;
 namespace Elvoro.AppDomain.Workspace.Items.Scenes.Draft;
 
 /// <summary>
-/// A draft document (plan 3) is annotatable content that additionally carries
+/// A draft document is annotatable content that additionally carries
 /// its reader comments and version snapshots.
 /// </summary>
 public interface IDraftDocument : IAnnotatedText
