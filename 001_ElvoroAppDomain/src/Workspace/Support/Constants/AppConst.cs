@@ -5,16 +5,16 @@ namespace Elvoro.AppDomain.Workspace.Support.Constants;
 /// </summary>
 public static class AppConst
 {
-    // Statistical depth (§12.1) — `~N scenes of history` for the scene-grid EMAs.
+    // Statistical depth — `~N scenes of history` for the scene-grid EMAs.
     /// <summary>Exponential moving average weight given to each new sample.</summary>
     public const double PipelineStatsEmaAlpha = 0.2;
 
     /// <summary>
     /// Fallback swatch tint for a newly minted tag <em>kind</em> when its direct folder has no
-    /// <c>grandparentFolderColor</c> — Step COLORS 3 replaces the child-inherits rule with
-    /// "parent folder color, else this fallback" (undefined colors-plan §3.1.6). Muted sage,
+    /// <c>grandparentFolderColor</c> — instead of the child-inherits rule, the tint is
+    /// "parent folder color, else this fallback". Muted sage,
     /// chosen through the same harmony gates as <c>DefaultItemBorderColors.SceneItemHex</c>.
-    /// Pure logic/tint prep — no colors UI in this step.
+    /// Pure logic/tint prep — no colors UI.
     /// </summary>
     public const string DefaultTagFallbackColorHex = "#6B8271";
 
@@ -61,7 +61,7 @@ public static class AppConst
     /// <summary>Default snippet rectangle height when dropping plain text.</summary>
     public const int SnippetDefaultHeight            = 100;
 
-    /// <summary>v12 deterministic fit for dropped/pasted image snippets: fit=fill, cropX/cropY=0.5, rotation=0, flipH/flipV=false. The hot drop path stores the metadata/reference immediately, aspect-faithful at the default fit — never decodes. (memory-safety-plan §2)</summary>
+    /// <summary>Deterministic fit for dropped/pasted image snippets: fit=fill, cropX/cropY=0.5, rotation=0, flipH/flipV=false. The hot drop path stores the metadata/reference immediately, aspect-faithful at the default fit — never decodes.</summary>
     public const int SnippetImageDefaultLongestSide = 240;
     
     /// <summary>Corner radius of snippet rectangles (px).</summary>
@@ -145,23 +145,23 @@ public static class AppConst
     public const int SnippetKeyboardNudgeWorldPx     = 10;
 
     /// <summary>
-    /// Memory-safety-plan §2/§3: per-workspace budget of canvas image pixels. A cap, not
+    /// Per-workspace budget of canvas image pixels. A cap, not
     /// native allocation — hitting it the working set barely moves; exceeding it is never
-    /// fatal (non-negotiable #1). D1 lowered it from the original 512 MiB to 256 MiB: the
-    /// tracker is a count, not a cap, so it still never refuses a load (non-negotiable #1).
+    /// fatal. It was lowered from the original 512 MiB to 256 MiB: the
+    /// tracker is a count, not a cap, so it still never refuses a load.
     /// </summary>
     public const long CanvasImageByteBudget = 268435456; // 256 MiB
 
     /// <summary>Tracked-bytes fraction at which an admission starts evicting.</summary>
     public const double CanvasImageEvictWatermark = 0.75;
 
-    /// <summary>Images within this many viewport-diagonals of the last center are never evicted from count-mode CPU pixels; Picture-eviction may still drop their rasters (plan §3.3).</summary>
+    /// <summary>Images within this many viewport-diagonals of the last center are never evicted from count-mode CPU pixels; Picture-eviction may still drop their rasters.</summary>
     public const double CanvasImageProtectedRingViewports = 2.0;
 
-    /// <summary>D8: the settings-preview picture-cache drop runs at Background (always Pan/Zoom mode); a coalescing scheduler collapses rapid Saturation drags.</summary>
+    /// <summary>The settings-preview picture-cache drop runs at Background (always Pan/Zoom mode); a coalescing scheduler collapses rapid Saturation drags.</summary>
     public const bool CanvasImagePictureEvictBackgroundOnly = true;
 
-    /// <summary>Below this dp-native screen diagonal nothing is LOD-qualified (§4; anti-smear floor).</summary>
+    /// <summary>Below this dp-native screen diagonal nothing is LOD-qualified (anti-smear floor).</summary>
     public const double CanvasImageLodMinScreenPx = 8.0;
 
     /// <summary>Smallest decode-bucket longest side in px (<see cref="MemorySafetyRules.ImageLodBucket"/>).</summary>
@@ -170,7 +170,7 @@ public static class AppConst
     /// <summary>Largest decode-bucket longest side in px.</summary>
     public const int CanvasImageMaxBucketPx = 4096;
 
-    /// <summary>Concurrent bucket-decode cap so rapid zooming never queues every visible LOD image (§4.6).</summary>
+    /// <summary>Concurrent bucket-decode cap so rapid zooming never queues every visible LOD image.</summary>
     public const int CanvasImageMaxConcurrentDecodes = 1;
     
     /// <summary>Drop-in animation duration for newly added snippets — fade + settle ease-out from a little above the final scale (px).</summary>
@@ -188,37 +188,37 @@ public static class AppConst
     /// <summary>Start scale for the growth-restore animation — the item grows from nothing into place after its corkboard tile scrolls back into view. Deliberately stronger than <see cref="DropInStartScale"/>: the player-requested "fancier" restore entrance.</summary>
     public const double GrowInStartScale = 0.0;
 
-    /// <summary>v8.3.1: the reverse-connection reveal duration — cross-fade from the target's seed content to the connected snippet, wrapped around the one-shot focus connect bounce.</summary>
+    /// <summary>The reverse-connection reveal duration — cross-fade from the target's seed content to the connected snippet, wrapped around the one-shot focus connect bounce.</summary>
     public const double FocusConnectRevealDurationMs = 260;
 
     /// <summary>Bounce scale for the "you connected something" effect — briefly grows, then settles onto the new snippet.</summary>
     public const double WorkspaceRevealScaleFactor = 0.85;
 
-    /// <summary>Width of the east-edge resize hot area inside the scene body on focused lane (SCENES-3 contract P6).</summary>
+    /// <summary>Width of the east-edge resize hot area inside the scene body on focused lane.</summary>
     public const double SceneResizeHandleScreenWidth = 8.0;
 
-    /// <summary>Edge length of the L-shaped SE handle cap on focused-lane content children (SSS-4 8A handle contract).</summary>
+    /// <summary>Edge length of the L-shaped SE handle cap on focused-lane content children.</summary>
     public const double SceneResizeHandleSize = 8.0;
 
-    /// <summary>Minimum on-screen size (px) before resize gives are drawn. Below this, the corner hit areas (which win against the body via topmost-first) would overlap the body's drag area and make small items effectively unmoveable — mirror of the corkboard snippet geometry (P6 contract).</summary>
+    /// <summary>Minimum on-screen size (px) before resize gives are drawn. Below this, the corner hit areas (which win against the body via topmost-first) would overlap the body's drag area and make small items effectively unmoveable — mirror of the corkboard snippet geometry.</summary>
     public const double ResizeHandleMinItemScreen = 48.0;
 
     /// <summary>Header edge grips need less height than full handles — shrinks claimable height with the bar (plus icon/padding budget) instead of vanishing before a narrow lane gives up.</summary>
     public const double HeaderResizeHandleMinScreenHeight = 15.0;
 
-    /// <summary>Half-length of the tick drawn at each edge midpoint (height on E/W, width on N/S) on focused-lane hover — the 8A handle contract's edge cues.</summary>
+    /// <summary>Half-length of the tick drawn at each edge midpoint (height on E/W, width on N/S) on focused-lane hover.</summary>
     public const double SceneResizeEdgeHandleHalfLength = 10.0;
 
     /// <summary>Half-thickness of the edge-midpoint tick cues (px).</summary>
     public const double SceneResizeEdgeHandleHalfThickness = 3.5;
 
-    /// <summary>On-screen width (px) of the E-strip that clears the resize affordance while the cursor is over a component's options-button (tools) area — the 8A exclusivity boundary's narrow terms.</summary>
+    /// <summary>On-screen width (px) of the E-strip that clears the resize affordance while the cursor is over a component's options-button (tools) area.</summary>
     public const double ResizeHandleRevealScreenWidth = 32.0;
 
-    /// <summary>Keyboard resize step for a selected focused-lane item — ⇧+arrow widens/heightens by this many world px (touchscreen plan P3.6, the Kiosk equivalent for resize).</summary>
+    /// <summary>Keyboard resize step for a selected focused-lane item — ⇧+arrow widens/heightens by this many world px (the Kiosk equivalent for resize).</summary>
     public const int SceneKeyboardResizeDelta = 4;
 
-    /// <summary>Drop-target marker stroke width — the scene line before a directive rectangle / the directive rectangle in the indeterminate no-anchor collapsed state (touchscreen plan P3.6; P6 2A contract: 2px error-stroke line and outline at ScreenDpiContext dp, no fill).</summary>
+    /// <summary>Drop-target marker stroke width — the scene line before a directive rectangle / the directive rectangle in the indeterminate no-anchor collapsed state (2px error-stroke line and outline at ScreenDpiContext dp, no fill).</summary>
     public const double SceneDropMarkerStrokeWidth = 2.0;
 
     /// <summary>Font size of the drop-target marker's label.</summary>
@@ -242,7 +242,7 @@ public static class AppConst
     /// <summary>Dash length (screen px) of the focus connection drag-preview line.</summary>
     public const double FocusConnectionPreviewDashLengthScreenPx = 6.0;
 
-    /// <summary>Gap between dashes for preview-only directive highlight (SSS-5I.1). Replaced by a real blend-band treatment in v7.2/8F (Gate 8B decision 6) — the flashing-preview plan is retired.</summary>
+    /// <summary>Gap between dashes for preview-only directive highlight. Replaced by a real blend-band treatment — the flashing preview is retired.</summary>
     public const double FocusConnectionPreviewDashGapScreenPx = 3.0;
 
     /// <summary>
@@ -253,7 +253,7 @@ public static class AppConst
     public const double DragLandingLineThickness = 3.0;
 
     /// <summary>
-    /// Height of the focus-lane insertion zone at the bottom of each non-empty scene block—the band that declares an empty-space directive before that scene (below its existing directives) and doubles as the insertion target in Add mode (v8.3.3; was the top band — the top zone still serves the blank-above-first-scene gesture only).
+    /// Height of the focus-lane insertion zone at the bottom of each non-empty scene block—the band that declares an empty-space directive before that scene (below its existing directives) and doubles as the insertion target in Add mode (formerly the top band — the top zone still serves the blank-above-first-scene gesture only).
     /// </summary>
     public const double FocusLaneInsertionZoneScreenWidth = 10.0;
 
@@ -273,7 +273,7 @@ public static class AppConst
     public const int FocusEmptySlotBarThickness = 18;
 
     /// <summary>
-    /// Bottom margin of an empty focused-lane slot bar from the slot's visual bottom boundary (v8.3.3: scene mode clears a war-grown sequel lane via <see cref="SceneResizeHandleSize"/> + <see cref="LaneGap"/> + 4; directive-gap indicators clear the deeper collision floor — the human conflict report + 8 — so a to-new marker sits below every connection line, exact-anchor strips included).
+    /// Bottom margin of an empty focused-lane slot bar from the slot's visual bottom boundary (scene mode clears a war-grown sequel lane via <see cref="SceneResizeHandleSize"/> + <see cref="LaneGap"/> + 4; directive-gap indicators clear the deeper collision floor — the human conflict report + 8 — so a to-new marker sits below every connection line, exact-anchor strips included).
     /// </summary>
     public const int FocusEmptySlotBarBottomMargin = 32;
 
@@ -286,16 +286,16 @@ public static class AppConst
     /// <summary>Maximum height of the scannable trait-key tree pane in a tag editor; the grid and editor grow downward beyond it.</summary>
     public const double TraitTreeMaxHeight = 440.0;
 
-    /// <summary>Minimum scene-editor width per flex group column inside the top-level groups Grid (SCENES-5I.2 appearance columns; rebaselined design space — design v1.3 scene-editor contract P3).</summary>
+    /// <summary>Minimum scene-editor width per flex group column inside the top-level groups Grid (appearance columns; rebaselined design space).</summary>
     public const double AppearanceGroupColumnMinWidth = 260.0;
 
-    /// <summary>Maximum scene-editor width per flex group column inside the top-level groups Grid (SCENES-5I.2 appearance columns; rebaselined design space).</summary>
+    /// <summary>Maximum scene-editor width per flex group column inside the top-level groups Grid (appearance columns; rebaselined design space).</summary>
     public const double AppearanceGroupColumnMaxWidth = 340.0;
 
-    /// <summary>Y-offset of each row within a multi-member Scenes group — a narrow per-member gutter complementing the existing per-row bottom rule (v7.15.2; reversed-out: the offset rendered group-membership chrome in every instance-position mode, the opposite of the plan §8 authority's "pure negotiation chrome")).</summary>
+    /// <summary>Y-offset of each row within a multi-member Scenes group — a narrow per-member gutter complementing the existing per-row bottom rule (reversed-out: the offset rendered group-membership chrome in every instance-position mode, the opposite of "pure negotiation chrome")).</summary>
     public const double ScenePlanRowGutterWidth = 24.0;
 
-    // --- Library editor drawer (world-unit design-space constants; panel v7.16 / §6.4) ---
+    // --- Library editor drawer (world-unit design-space constants) ---
     // The drawer's world geometry — arrives off-screen, full-bleed to the condition/guidance zones,
     // edit row 50 days above the apply row — lives at the fixed panel→world projection in
     // LibraryEditorDrawer.EditPanelInsetDays, not in shippable tuning values. Only the knobs below
@@ -310,7 +310,7 @@ public static class AppConst
     /// <summary>Width (world units) of the drawer's inward-edge resize grip.</summary>
     public const double LibraryEditorResizeGripWidth = 12.0;
 
-    // --- Map view (v7.16 Phase D) ---
+    // --- Map view ---
     // World units are the render target's effective pixels (the corkboard model). Markers are planar
     // ground disks at lowercase z — they read larger at high elevation density; none of these drive render
     // state, so changing them needs no recompute.
@@ -318,7 +318,7 @@ public static class AppConst
     /// <summary>World-radius of a marker location disk (a "where").</summary>
     public const double MapMarkerWorldRadius = 9.0;
 
-    /// <summary>World-radius of a player-character subject disk (a "who") — a tad larger, matching the v8.1 band.</summary>
+    /// <summary>World-radius of a player-character subject disk (a "who") — a tad larger.</summary>
     public const double MapSubjectWorldRadius = 13.0;
 
     /// <summary>World font size of a marker's legible label.</summary>
@@ -339,7 +339,7 @@ public static class AppConst
     /// <summary>Minimum on-screen floor (px) a marker disk may shrink to when zoomed far out.</summary>
     public const double MapMinMarkerScreenRadius = 3.0;
 
-    /// <summary>@v7.16-B5 — screen-LEGIBILITY floor for the map's world-sized marker/subject text, same discipline as the floors above: boxes, wigs, and specks stay DEEP-ZOOM visuals (measured: a wig hit 193.5px on screen near the inner device's full zoom), text never.</summary>
+    /// <summary>Screen-LEGIBILITY floor for the map's world-sized marker/subject text, same discipline as the floors above: boxes, wigs, and specks stay DEEP-ZOOM visuals (measured: a wig hit 193.5px on screen near the inner device's full zoom), text never.</summary>
     public const double MapMinFontScreen = 7.0;
 
     /// <summary>Opacity of a drag's dotted "ghost" marker — an extended dwell draws the "we'd like to create this here" animation in its growing phase.</summary>
@@ -357,22 +357,22 @@ public static class AppConst
     /// <summary>The screen margin (px) kept clear around the marker bounds when fitting the camera.</summary>
     public const double MapCameraMarginScreen = 60.0;
 
-    /// <summary>The seeded "identity-resolved here" map's logical size (Phase E) — landscape 16∶10 with roomy cell margins (v7.16-D12).</summary>
+    /// <summary>The seeded "identity-resolved here" map's logical size — landscape 16∶10 with roomy cell margins.</summary>
     public const int MapDefaultWidth = 1600;
 
-    /// <summary>The seeded "identity-resolved here" map's logical height (Phase E).</summary>
+    /// <summary>The seeded "identity-resolved here" map's logical height.</summary>
     public const int MapDefaultHeight = 1000;
 
-    /// <summary>D8.2 (§D.8.5): extra marker hit radius beyond the drawn disk, in screen px — the grab zone is looser than the silhouette but overlap-gated to the LOD window. Keeps marker-body move/tap targeting stable while carets move to the label band.</summary>
+    /// <summary>Extra marker hit radius beyond the drawn disk, in screen px — the grab zone is looser than the silhouette but overlap-gated to the LOD window. Keeps marker-body move/tap targeting stable while carets move to the label band.</summary>
     public const double MapMarkerHitSlopScreen = 5.0;
 
     /// <summary>The hover HALO is the marker's own color at reduced alpha — any lighter composite (e.g. Sage's paper-side overlay lift) trades the radius-locked wash for a flashing seam; opaque caps also read blossom not halo.</summary>
     public const byte MapMarkerHoverHaloAlpha = 150;
 
-    /// <summary>@v7.16-B7 (A2 handles & cursors): the whole glyph eases this much larger while its subject is hovered — the hover/grab appearance. Point still grows the wash ring (coverage titled); this is a size change, x/z preserved.</summary>
+    /// <summary>The whole glyph eases this much larger while its subject is hovered — the hover/grab appearance. Point still grows the wash ring (coverage titled); this is a size change, x/z preserved.</summary>
     public const double MapMarkerHoverScale = 1.28;
 
-    /// <summary>@v7.16-B7 (A2): the hover HALO eases out to this multiple of its final radius — a visible blossom/flourish that settles back down to the plan §2.14 fixed constant under stationary hover (never a runaway swell).</summary>
+    /// <summary>The hover HALO eases out to this multiple of its final radius — a visible blossom/flourish that settles back down to the fixed constant under stationary hover (never a runaway swell).</summary>
     public const double MapMarkerHoverGlowScale = 2.4;
 
     /// <summary>The glyph inset inside its fill is the radius megacircle's concentric ring, shrunk by this factor.</summary>
@@ -384,7 +384,7 @@ public static class AppConst
     /// <summary>Head-segment width — the dwell pulse's bright growing ring rides on the lift.</summary>
     public const double MapTrailHeadLineWidth = 2.75;
 
-    /// <summary>Trail alpha — the strongest-tier tint floor (8 %) is already visible; composite retention can exceed it (shotgun plan §3.6).</summary>
+    /// <summary>Trail alpha — the strongest-tier tint floor (8 %) is already visible; composite retention can exceed it.</summary>
     public const byte MapTrailAlpha = 100;
 
     /// <summary>Head-segment alpha — the first slot is the user's eye, not an island.</summary>
@@ -393,37 +393,37 @@ public static class AppConst
     /// <summary>Intermediate-sample dot radius (px) drawn at each interpolation knot.</summary>
     public const double MapTrailDotWorldRadius = 3.0;
 
-    /// <summary>@v7.16-B8 (plan §3): a selected item scales to this ring's radius — marquee squad and per-marker ring read as THE selection story. Kept modest (vs. pre-v7.0's generous halo) so the role glyph still gets the read; the ring + fill + the glyph's fixed-color backing seam together carry the selected identity.</summary>
+    /// <summary>A selected item scales to this ring's radius — marquee squad and per-marker ring read as THE selection story. Kept modest (vs. pre-v7.0's generous halo) so the role glyph still gets the read; the ring + fill + the glyph's fixed-color backing seam together carry the selected identity.</summary>
     public const double MapSelectionRingScale = 1.55;
 
-    /// <summary>@v7.16-B8 (plan §3): selection ring stroke width (world units) just outside the highlighted disk.</summary>
+    /// <summary>Selection ring stroke width (world units) just outside the highlighted disk.</summary>
     public const double MapSelectionRingWidth = 2.25;
 
-    /// <summary>@v7.16-B8 (plan §3): the modifier-marquee region's translucent fill alpha.</summary>
+    /// <summary>The modifier-marquee region's translucent fill alpha.</summary>
     public const byte MapSelectionMarqueeFillAlpha = 55;
 
-    /// <summary>@v7.16-B8 (plan §3): the modifier-marquee region's border alpha — the control carried to a sustained draw (Pan/Zoom recipe).</summary>
+    /// <summary>The modifier-marquee region's border alpha — the control carried to a sustained draw (Pan/Zoom recipe).</summary>
     public const byte MapSelectionMarqueeBorderAlpha = 230;
 
-    /// <summary>@v7.16-B8 (plan §3): the modifier-marquee border's dash always reads as "draw a region" — regionInteraction-tinted, never the subject's own color.</summary>
+    /// <summary>The modifier-marquee border's dash always reads as "draw a region" — regionInteraction-tinted, never the subject's own color.</summary>
     public const double MapSelectionMarqueeStrokeWidth = 1.5;
 
-    /// <summary>@v7.16-B8: marquee dash length (world units).</summary>
+    /// <summary>Marquee dash length (world units).</summary>
     public const double MapSelectionMarqueeDashLength = 6.0;
 
-    /// <summary>@v7.16-B8: marquee dash gap (world units) — short so the dash reads as continuous stitching.</summary>
+    /// <summary>Marquee dash gap (world units) — short so the dash reads as continuous stitching.</summary>
     public const double MapSelectionMarqueeDashGap = 3.0;
 
-    /// <summary>@v7.16-B8 (plan §3): the region handle disk's on-screen radius in px — the "MB4 silhouette drag-resize" visual primitive (the handle IS the resize aid).</summary>
+    /// <summary>The region handle disk's on-screen radius in px — the "MB4 silhouette drag-resize" visual primitive (the handle IS the resize aid).</summary>
     public const double MapRegionHandleScreenRadius = 5.0;
 
-    /// <summary>@v7.16-B8: the handle's hit radius beyond its drawn disk, in screen px — grab zones are looser than silhouettes, always overlap-gated to LOD presence.</summary>
+    /// <summary>The handle's hit radius beyond its drawn disk, in screen px — grab zones are looser than silhouettes, always overlap-gated to LOD presence.</summary>
     public const double MapRegionHandleHitSlopScreen = 6.0;
 
-    /// <summary>Minimum height (world units) of a scene blob before its label shows inside — below it the label hangs below the blob instead (v7.16-D13 root fix: rule 19's universal two-line windows made blobs die below ~50px).</summary>
+    /// <summary>Minimum height (world units) of a scene blob before its label shows inside — below it the label hangs below the blob instead (universal two-line windows made blobs die below ~50px).</summary>
     public const double TimelineBlobMinHeight = 38.0;
 
-    /// <summary>Blob width (world units) — LEGIBLE-iteration field judgment: the universal-two-line scene preview header needs roomier blobs.</summary>
+    /// <summary>Blob width (world units) — the universal-two-line scene preview header needs roomier blobs.</summary>
     public const double TimelineBlobMinWidth = 118.0;
 
     /// <summary>Blob width ceiling — the preview ladder various this width in cycles of 5, so cell centers can hold exact 540-unit strides at every punch-in; its own 20↔15 cycle keeps the day labels' 540-unit strides exact too.</summary>
@@ -444,10 +444,10 @@ public static class AppConst
     /// <summary>Vertical canvas margin (world units) around blob content.</summary>
     public const double TimelineCanvasPadV = 96.0;
 
-    /// <summary>Pitch (world units) between adjacent timeline rows — day-centric fixed pitch, so rows stay uniform regardless of manual block heights (v7.16-D13).</summary>
+    /// <summary>Pitch (world units) between adjacent timeline rows — day-centric fixed pitch, so rows stay uniform regardless of manual block heights.</summary>
     public const double TimelineColumnStride = 540.0;
 
-    /// <summary>Minimum clear gap (world units) between adjacent rows' blob heights, and the floor for manual inter-row gaps (rule 19: ≥ 120).</summary>
+    /// <summary>Minimum clear gap (world units) between adjacent rows' blob heights, and the floor for manual inter-row gaps (≥ 120).</summary>
     public const double TimelineMinRowGap = 120.0;
 
     /// <summary>Vertical tangent length factor applied to the row pitch for directive curves.</summary>
@@ -468,7 +468,7 @@ public static class AppConst
     /// <summary>Vertical padding (world units) inside each directive-label backing pill.</summary>
     public const double TimelineLabelPaddingV = 4.0;
 
-    /// <summary>@v8.5.2 shape A11: the X-axis group band height (world units) — the weakly grey-tinted 28px band above the 5 group bars reserving the standard trait-obelisk slot for the (later, OUT-OF-CLAIM) group-descriptor obelisks.</summary>
+    /// <summary>The X-axis group band height (world units) — the weakly grey-tinted 28px band above the 5 group bars reserving the standard trait-obelisk slot for the later group-descriptor obelisks.</summary>
     public const double AnalyticsTensionXAxisGroupRowHeight = 28.0;
 
     // Scene creation and editing length range
