@@ -1,7 +1,7 @@
 namespace Elvoro.Core.Text;
 
 /// <summary>
-/// Pure draft-status nudge policy from a crystallizing outline toward writing (FB-251).
+/// Pure draft-status nudge policy from a crystallizing outline toward writing.
 /// The host owns read-only bindings and in-memory dismissal state; this owns the thresholds.
 /// </summary>
 public static class DraftStatusNudgeRules
@@ -12,7 +12,7 @@ public static class DraftStatusNudgeRules
     /// <summary>
     /// True when the host should surface a read-only nudge that this idea reads as a draft —
     /// a crystallizing outline — while its status is still "outline". Never for other statuses
-    /// (already a draft, or finished; those are owned by the FB-254 status model).
+    /// (already a draft, or finished; those are owned by the status model).
     /// </summary>
     public static bool ShouldSuggestDraftPromotion(bool isOutline, int wordCount)
     {

@@ -5,7 +5,7 @@ namespace Elvoro.VisualCore.Analytics.Arcs;
 /// <summary>
 /// One recorded development beat: the scene that produced it and the shift applied there. Kept so the
 /// UI can show the development log and reconstruct the curve and relationship series without
-/// re-deriving anything (Analysis V1.15).
+/// re-deriving anything.
 /// </summary>
 public sealed record DevelopmentShift(
     int SceneIndex,
@@ -38,7 +38,7 @@ public sealed record TagFortune(
 
 /// <summary>
 /// One character's line within a charted relationship: their own cumulative value from their own
-/// start, and only the development beats that touch the pair (Analysis V1.15).
+/// start, and only the development beats that touch the pair.
 /// </summary>
 public sealed record RelationshipSeries(
     AnalyticsTagFacts From,

@@ -12,7 +12,7 @@ public sealed record WorldCoverageAnalysis(
 
 /// <summary>
 /// Calculates what fraction of defined worldbuilding entities appear in at least one
-/// moment, and which remain unplaced (Analysis V1.15).
+/// moment, and which remain unplaced.
 /// </summary>
 public static class WorldCoverageCalculator
 {

@@ -1,7 +1,7 @@
 namespace Elvoro.VisualCore.Analytics.Explore;
 
 // An Explore card in the evidence vocabulary with its evidence. The
-// vocabulary is Signpost | Runway | Rhythm | Experiment | Cohorts (ADR 0058).
+// vocabulary is Signpost | Runway | Rhythm | Experiment | Cohorts.
 public sealed record ExploreCard(
     ExploreCardKind Kind,
     string Subheading,
@@ -10,7 +10,7 @@ public sealed record ExploreCard(
     IReadOnlyList<ExploreCardAction>? FollowUps = null,
     string FollowUpNoun = "")
 {
-    // The title is the attention vocabulary's published label (ADR 0069 §3.1).
+    // The title is the attention vocabulary's published label.
     public string Title => ExploreCardKindDisplay.DescriptiveTitle(Kind);
 
     public const int MaxVisibleFollowUps = 4;

@@ -68,8 +68,7 @@ public sealed record ReviewFindingTarget(
 /// <summary>
 /// One read-only diagnostic: a verbatim message, the tags it is about and its
 /// scenes (resolved to titles so the presentation layer never reaches back into
-/// the storage layer). Immutable; never persisted, never mutates project state
-/// (spec 4.1.16).
+/// the storage layer). Immutable; never persisted, never mutates project state.
 /// </summary>
 public sealed record ReviewFinding(
    ReviewFindingKind Kind,

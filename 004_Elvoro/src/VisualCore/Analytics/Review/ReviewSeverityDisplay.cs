@@ -3,8 +3,8 @@ using System.Linq;
 namespace Elvoro.VisualCore.Analytics.Review;
 
 /// <summary>
-/// Severity label and project-state meaning of a severity, straight from
-/// spec 4.1.16. Label and Meaning are one value per class.
+/// Severity label and project-state meaning of a severity. Label and Meaning
+/// are one value per class.
 /// </summary>
 public static class ReviewSeverityDisplay
 {
