@@ -25,13 +25,13 @@ public interface IEntitySerializer
 {
     // The load-layer that guarantees every object the engine inspects to assemble already exists.
     int Layer { get; }
-    // The domain type this serializer extracts into. (Legacy naming: "RecordType" in the plan.)
+    // The domain type this serializer extracts into. (Legacy naming: "RecordType".)
     Type DomainType { get; }
     // The v=2 kind string, stored in entity_records.record_kind.
     string RecordKind { get; }
 
     // Decodes one record's payload into the domain object and stores it in the pool. Pure data.
-    // Intra-record: an object does not link to itself (How We Restructure and Persist, section 3).
+    // Intra-record: an object does not link to itself.
     object Extract(string json, ObjectPool pool);
 
     // Pointer assembly. Resolves this type's inter-object links once the whole pool is loaded.

@@ -49,7 +49,7 @@ public static class ProjectRecordKinds
     public const string MapImage = "entity.map-image";
     public const string LocationPoint = "entity.location-point";
 
-    // Singleton manifests. identity_key carries the set; identifier stays "0" (section 5).
+    // Singleton manifests. identity_key carries the set; identifier stays "0".
     public const string ProjectRootManifest = "manifest.project-root";
     /// <summary>
     /// Each manifest kind names one singleton set, so a project holds at most one record of each.

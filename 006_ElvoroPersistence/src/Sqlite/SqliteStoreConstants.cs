@@ -25,8 +25,7 @@ public static class SqliteStoreConstants
 
     /// <summary>
     /// The "application_id" PRAGMA value identifying a project database as this
-    /// product's — the decimal form of the bytes "THRL" in the plan's identity
-    /// section. The value is asserted only, never imposed: a project created by
+    /// product's — the decimal form of the bytes "THRL". The value is asserted only, never imposed: a project created by
     /// something else at the bucket path must be refused where it asserted a
     /// different value, which stamping it would make accepted.
     /// </summary>

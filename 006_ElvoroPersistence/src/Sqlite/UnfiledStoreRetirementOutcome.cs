@@ -2,7 +2,7 @@ namespace Elvoro.Persistence.Sqlite;
 
 /// <summary>
 /// What deleting a project's unfiled store amounted to at this instant, a
-/// memory fact rather than project state — the plan's retirement states have
+/// memory fact rather than project state — the retirement states have
 /// no durable representation, so this names them only in the window before
 /// they cease to exist.
 /// </summary>

@@ -1,6 +1,6 @@
 namespace Elvoro.Persistence.Dtos.Shared.Kinds;
 
-/// <summary>Durable recycle-bin object kind (PERSISTENCE_UNIFICATION § 3 rule 5).</summary>
+/// <summary>Durable recycle-bin object kind.</summary>
 public enum RecycledPlacementKind
 {
     TagFolder,
