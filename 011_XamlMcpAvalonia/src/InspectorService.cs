@@ -21,7 +21,7 @@ namespace XamlMcp.Avalonia;
 /// The Avalonia implementation: owns the method table, dispatches every request onto the UI thread,
 /// and supplies the capabilities document.
 ///
-/// Threading contract (spec §2.8): every inspection method runs on the Avalonia UI thread via
+/// Threading contract: every inspection method runs on the Avalonia UI thread via
 /// <see cref="UiDispatcher"/>, so collection mutation never races the reads. <c>getCapabilities</c> is the
 /// only method answered off the UI thread.
 /// </summary>
@@ -227,7 +227,7 @@ public sealed class InspectorService : IAgentEndpoint
     private static MethodEntry Disabled(string capabilityKey) => new(capabilityKey, false, Handler: null!);
 
     /// <summary>
-    /// The single submit point for UI-thread work (spec §2.8).
+    /// The single submit point for UI-thread work.
     /// </summary>
     private Task<T> RunOnUiThread<T>(Func<T> operation, CancellationToken cancellationToken) =>
         _dispatcher.RunAsync(operation, cancellationToken: cancellationToken);

@@ -2,7 +2,7 @@ namespace XamlMcp.Protocol;
 
 /// <summary>
 /// Parameters for the <c>xaml/action</c> method. Exactly one payload should be set; which fields
-/// are required is determined by the resolved pattern (see the R4 pattern set).
+/// are required is determined by the resolved pattern.
 /// </summary>
 public sealed record ActionRequest
 {
@@ -10,7 +10,7 @@ public sealed record ActionRequest
     public NodeRef? Ref { init; get; }
 
     /// <summary>
-    /// A <c>PATTERN_*</c> name from the R4 set. Empty selects the target's default gesture
+    /// A <c>PATTERN_*</c> name. Empty selects the target's default gesture
     /// (activate for buttons, toggle for checks, select for selectors).
     /// </summary>
     public string Pattern { init; get; } = "";

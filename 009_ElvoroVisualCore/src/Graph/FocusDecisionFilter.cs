@@ -5,7 +5,7 @@ using System.Linq;
 namespace Elvoro.VisualCore.Graph;
 
 /// <summary>
-/// Verdict side of the focus decision filter (ADR-051 §3) — what a DM sees when
+/// Verdict side of the focus decision filter — what a DM sees when
 /// choosing at a fork, over the Focus↔Focus projection. Per option the verdict is
 /// <c>Picked</c> when already taken, <c>Available</c> when some route completes under
 /// the picks taken so far plus this option (bounded probes; searching is not proving),

@@ -5,8 +5,8 @@ namespace Elvoro.Rendering.Canvas.Composition.Support;
 /// <summary>
 /// The camera/suspend/resize/fontFamily portion of canvas message handling, shared by
 /// CompositorCore's dispatch switch and ZeroPageFrame.ApplyMutation so an item's zero
-/// geometry mutation and its parent canvas's message-dispatch state move together
-/// (log item 114 AC2). Behavior is identical to the original inline cases.
+/// geometry mutation and its parent canvas's message-dispatch state move together.
+/// Behavior is identical to the original inline cases.
 /// </summary>
 public sealed class FrameMessagePrelude
 {

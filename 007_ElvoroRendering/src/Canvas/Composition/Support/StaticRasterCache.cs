@@ -33,11 +33,11 @@ internal sealed class StaticRasterCache {
     private const long MaxRasterPixels = 16_000_000;
 
     /// <summary>
-    /// The raster margin as a fraction of the visible world size per axis. Grown 1/9 → 1/4 in B11 after the
-    /// isolated A45 bench: a transition-held pan on the gate's 1000-node mixed map (radial + box + labelled
+    /// The raster margin as a fraction of the visible world size per axis. Grown 1/9 → 1/4 after an
+    /// isolated bench: a transition-held pan on a 1000-node mixed map (radial + box + labelled
     /// ring children under one settle) costs 1.1 ms/pan at 1/9 but 0.17 ms at 1/4 — re-rasterising at every
     /// 1.1 ms margin exhaust cost more than the larger region drew, so the bigger margin wins by far. The
-    /// residual 0.17 ms is the wider region's intrinsic bitmap-blit area, not a rate problem: A45 carries
+    /// residual 0.17 ms is the wider region's intrinsic bitmap-blit area, not a rate problem: the bench carries
     /// its bitmap-bound budget (1000 nodes, ≤ 1.0 ms per held-in-margin pan). The world-size cap was dropped
     /// at 1/4 — a margin larger than the world is clamped back to the world — so the map-widening bound the
     /// 1/9 cap enforced is now carried solely by the <see cref="MaxRasterPixels"/> device-pixel ceiling
