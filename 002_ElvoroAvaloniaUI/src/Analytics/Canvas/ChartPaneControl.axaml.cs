@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using CircuitMessagesChartPaletteMsg = Elvoro.AvaloniaUI.Analytics.Canvas.Composition.Messages.ChartPaletteMsg;
-using CircuitMessagesChartSurfaceMsg = Elvoro.AvaloniaUI.Analytics.Canvas.Composition.Messages.ChartSurfaceMsg;
 using Elvoro.AvaloniaUI.Analytics.Canvas.Composition.Messages;
 using Elvoro.AvaloniaUI.Analytics.Canvas.Composition.Support;
 using Elvoro.AvaloniaUI.Canvas.Composition.Support;
@@ -635,13 +633,13 @@ public abstract class ChartPaneControl<TVm> : InteractiveCanvasControl<TVm, Char
 
     private void SendPalette()
     {
-        ContentVisual.Send(new CircuitMessagesChartSurfaceMsg(
+        ContentVisual.Send(new ChartSurfaceMsg(
             RgbaColorAdapter.ToRgbaColor(_pageBackgroundBrush.Color)));
         ContentVisual.Send(CreatePaletteMessage());
     }
 
     /// <summary>The current palette message (for panes to cache and resend after a content sync).</summary>
-    protected CircuitMessagesChartPaletteMsg CreatePaletteMessage() => new(
+    protected ChartPaletteMsg CreatePaletteMessage() => new(
             RgbaColorAdapter.ToRgbaColor(_axisBrush.Color),
             RgbaColorAdapter.ToRgbaColor(_gridBrush.Color),
             RgbaColorAdapter.ToRgbaColor(_zeroLineBrush.Color),
