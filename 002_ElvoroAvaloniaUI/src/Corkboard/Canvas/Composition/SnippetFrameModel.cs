@@ -11,7 +11,6 @@ using Elvoro.Rendering.Canvas.Composition.Support;
 using Elvoro.VisualCore.Geometry;
 using Point = Avalonia.Point;
 using Rect = Elvoro.VisualCore.Geometry.Rect;
-using SnippetDragState = Elvoro.Rendering.Canvas.Composition.Messages.DragPositionMsg;
 
 namespace Elvoro.AvaloniaUI.Corkboard.Canvas.Composition;
 
@@ -152,7 +151,7 @@ public sealed class SnippetFrameModel : IDisposable
             case SnippetBatchMsg snippetBatch:
                 ApplyBatch(snippetBatch);
                 break;
-            case SnippetDragState drag:
+            case DragPositionMsg drag:
                 // Drags for unknown ids are ignored. Pinning moves the card into the second render
                 // pass, so the dragged card draws above the unpinned ones.
                 if (_items.TryGetValue(drag.Id, out var item))

@@ -11,7 +11,7 @@ using Elvoro.AppDomain.Project;
 using Elvoro.AvaloniaUI.Canvas;
 using Elvoro.AvaloniaUI.Canvas.Composition.Support;
 using AppImageAsset = Elvoro.AppDomain.GlobalSupport.Structures.ImageAsset;
-using SnippetColorSupport = Elvoro.AppDomain.Workspace.Support.Properties.ItemColor;
+using ItemColor = Elvoro.AppDomain.Workspace.Support.Properties.ItemColor;
 
 namespace Elvoro.AvaloniaUI.Corkboard.Canvas.Layers;
 
@@ -196,15 +196,15 @@ internal sealed partial class SnippetLayer : CanvasLayer
 
     // ── Edits backed by commands ─────────────────────────────────────────
 
-    public void RecolorSelected(SnippetColorSupport newColor)
+    public void RecolorSelected(ItemColor newColor)
     {
         if (_selected.Count == 0 && !HasBackgroundSelection) return;
 
-        var snippetChanges = new System.Collections.Generic.List<(System.Guid snippetId, SnippetColorSupport newColor)>();
+        var snippetChanges = new System.Collections.Generic.List<(System.Guid snippetId, ItemColor newColor)>();
         foreach (var snippet in _selected)
             snippetChanges.Add((snippet.Id.Value, newColor));
 
-        var backgroundChanges = new System.Collections.Generic.List<(System.Guid backgroundId, SnippetColorSupport newColor)>();
+        var backgroundChanges = new System.Collections.Generic.List<(System.Guid backgroundId, ItemColor newColor)>();
         foreach (var backgroundElement in _selectedBackgrounds)
             backgroundChanges.Add((backgroundElement.Id, newColor));
 
@@ -212,8 +212,8 @@ internal sealed partial class SnippetLayer : CanvasLayer
     }
 
     private Command BuildRecolorCommand(
-        System.Collections.Generic.IReadOnlyList<(System.Guid snippetId, SnippetColorSupport newColor)> snippetChanges,
-        System.Collections.Generic.IReadOnlyList<(System.Guid backgroundId, SnippetColorSupport newColor)> backgroundChanges)
+        System.Collections.Generic.IReadOnlyList<(System.Guid snippetId, ItemColor newColor)> snippetChanges,
+        System.Collections.Generic.IReadOnlyList<(System.Guid backgroundId, ItemColor newColor)> backgroundChanges)
     {
         // Each branch produces one command, so a mixed recolour undoes in a single step. Callers
         // guarantee at least one list is non-empty.
@@ -457,7 +457,7 @@ internal sealed partial class SnippetLayer : CanvasLayer
     /// Random colour pulled from the active theme's palette; the fallback colour
     /// only fires when no palette is loaded or the palette is empty.
     /// </summary>
-    private SnippetColorSupport DefaultSnippetColor()
+    private ItemColor DefaultSnippetColor()
     {
         var palette = GetValue(CorkboardProperty)?.ActiveTheme?.Palette;
         // The colour is chosen at random on each call, so consecutive image snippets can differ in

@@ -17,7 +17,7 @@ using Elvoro.Rendering.Canvas.Composition.Support;
 using Elvoro.Rendering.Workspace.Core;
 using Elvoro.VisualCore.Geometry;
 using Elvoro.VisualCore.Geometry.QuadTree;
-using RScene = Elvoro.AppDomain.Workspace.Items.Scenes.Presentation.WorkspaceScene;
+using WorkspaceScene = Elvoro.AppDomain.Workspace.Items.Scenes.Presentation.WorkspaceScene;
 using Rect = Elvoro.VisualCore.Geometry.Rect;
 
 namespace Elvoro.AvaloniaUI.Workspace.Canvas.Layers;
@@ -193,7 +193,7 @@ public sealed partial class WorkspaceLayer : CanvasLayer
     /// Reused per pass to collect the focuses and scenes currently in view.
     /// </summary>
     private readonly List<Focus> _visibleFocuses = new();
-    private readonly List<RScene> _visibleScenes = new();
+    private readonly List<WorkspaceScene> _visibleScenes = new();
 
     /// <summary>
     /// Indexed by each item's SweptBounds, not its resting bounds. Not readonly because a rebuild
@@ -239,7 +239,7 @@ public sealed partial class WorkspaceLayer : CanvasLayer
     /// Each dragged scene's starting rect, keyed by scene id.
     /// </summary>
     private readonly Dictionary<WorkspaceSceneId, Rect> _dragOriginRects = new();
-    private readonly List<RScene> _dragScenes = new();
+    private readonly List<WorkspaceScene> _dragScenes = new();
     private bool _sceneDropIsValid = true;
     private string _sceneDropValidationReason = "not checked";
     private readonly ValidationMemo<(FocusId FocusId, int SceneIndex, int? MergeIndex)> _sceneDropValidationMemo = new();
