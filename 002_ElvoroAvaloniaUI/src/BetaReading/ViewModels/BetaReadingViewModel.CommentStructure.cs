@@ -339,14 +339,14 @@ public partial class BetaReadingViewModel : NavigableSectionViewModel
         // Best and worst each take at most 3 and at most half the standings, so the two lists
         // never overlap. With 5 standings, 2 are best, 2 are worst and the middle one is in
         // neither.
-        var worstCount = Math.Min(3, standings.Count / 2);
+        var perSideCount = Math.Min(3, standings.Count / 2);
 
         // Standings are read best first. Worst is the tail reversed, so the last standing leads.
         return new BetaGroupSummaryVm(
             consensus,
             ConsensusPlacementNote(consensus, metricsUsed),
-            strongPlaces: standings.Take(worstCount).ToList(),
-            weakPlaces: standings.Skip(standings.Count - worstCount).Reverse().ToList(),
+            strongPlaces: standings.Take(perSideCount).ToList(),
+            weakPlaces: standings.Skip(standings.Count - perSideCount).Reverse().ToList(),
             favoritePlaces: favoritePlaces,
             includeCutScenes: _includeCutScenes,
             onIncludeCutScenesChanged: ApplyIncludeCutScenes,

@@ -175,10 +175,10 @@ public class ProseEditor : TextRenderer
         if (viewport <= 0)
             return;
 
-        var twp = _prose.TextArea.Caret.Position;
+        var caretPosition = _prose.TextArea.Caret.Position;
         // A minimum scroll fraction of 0 scrolls on any difference, so the caret line lands exactly
         // at the fraction.
-        _prose.ScrollTo(twp.Line, twp.Column, VisualYPosition.LineMiddle, viewport * viewportFraction, 0);
+        _prose.ScrollTo(caretPosition.Line, caretPosition.Column, VisualYPosition.LineMiddle, viewport * viewportFraction, 0);
     }
 
     /// <summary>Redraws the prose view.</summary>

@@ -58,11 +58,11 @@ internal sealed partial class SnippetLayer
         {
             // The scene ghost is a fixed 160×100 world-unit box centred on the cursor, so it grows
             // and shrinks with zoom.
-            var wi = 160 * scale;
-            var he = 100 * scale;
+            var ghostWidth = 160 * scale;
+            var ghostHeight = 100 * scale;
 
             var (cx, cy) = Elvoro.VisualCore.Geometry.WorldViewport.WorldToScreen(_placePreviewWorld.X, _placePreviewWorld.Y, offsetX, offsetY, scale);
-            var previewInSnippetScreen = new Rect(cx - wi / 2, cy - he / 2, wi, he);
+            var previewInSnippetScreen = new Rect(cx - ghostWidth / 2, cy - ghostHeight / 2, ghostWidth, ghostHeight);
 
             context.DrawRectangle(PlaceGhostBrush, _ghostPen, previewInSnippetScreen, cornerRadius, cornerRadius);
         }
