@@ -368,7 +368,7 @@ internal sealed partial class SnippetLayer : CanvasLayer
     private static Rect BackgroundPlacementBounds(double worldX, double worldY)
     {
         const int width = 160;
-        const int height = BackfillChunkSize;
+        const int height = 48;
         // The rectangle is centred on the click, and integer halving puts the left edge 80 units
         // before it.
         var left = (int)Math.Round(worldX) - width / 2;
