@@ -237,7 +237,7 @@ public partial class BetaReadingViewModel : NavigableSectionViewModel
         // Fewer than two positions where both curves have a value gives no gap worth drawing, so
         // the overlay and its toggle are both left out rather than showing a single point or an
         // empty comparison.
-        if (divergence.ComparablePositionCount < 2) return AuthorOverlayBuild.Absent;
+        if (divergence.ComparablePositionCount < AuthorCurveMinimumSharedPlaces) return AuthorOverlayBuild.Absent;
 
         if (!_showAuthorMetricCurve)
         {

@@ -205,7 +205,7 @@ public partial class BetaReadingViewModel : NavigableSectionViewModel
     private static string Format(double? value)
         => value is { } number
             ? number.ToString("0.0", System.Globalization.CultureInfo.CurrentCulture)
-            : "·";
+            : NoScoreText;
 
     protected override string GetOwnSectionName() => "BetaReading";
 
@@ -331,7 +331,7 @@ public partial class BetaReadingViewModel : NavigableSectionViewModel
             .Count(reader => !_hiddenReaders.Contains(reader));
 
         // With fewer than two visible readers, consensus is empty and no metrics count as used.
-        var (consensus, metricsUsed) = visibleReaderCount >= 2
+        var (consensus, metricsUsed) = visibleReaderCount >= ConsensusMinimumReaders
             ? BuildConsensusHotspots(availableBuckets, _resultsSelectedGroupIds)
             : ([], 0);
 
@@ -339,7 +339,7 @@ public partial class BetaReadingViewModel : NavigableSectionViewModel
         // Best and worst each take at most 3 and at most half the standings, so the two lists
         // never overlap. With 5 standings, 2 are best, 2 are worst and the middle one is in
         // neither.
-        var perSideCount = Math.Min(3, standings.Count / 2);
+        var perSideCount = Math.Min(BetaGroupSummaryVm.StandingRowCap, standings.Count / 2);
 
         // Standings are read best first. Worst is the tail reversed, so the last standing leads.
         return new BetaGroupSummaryVm(

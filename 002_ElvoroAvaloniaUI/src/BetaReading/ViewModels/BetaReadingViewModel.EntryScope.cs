@@ -128,7 +128,7 @@ public partial class BetaReadingViewModel : NavigableSectionViewModel
 
         // Falls back to the first eight hex digits of the id, e.g. "Timeline 3f2a9c1b (not in this
         // project)".
-        return "Timeline " + storyRouteId.ToString("D")[..8] + suffix;
+        return "Timeline " + storyRouteId.ToString("D")[..StaleTimelineIdentifierLength] + suffix;
     }
 
     private List<BetaFeedbackEntry> EntriesForScenes(

@@ -336,7 +336,7 @@ public partial class BetaReadingViewModel : NavigableSectionViewModel
     {
         IReadOnlyList<FeedbackBucket> positions = ReadingOrderPositions(buckets, levelKey);
         // A curve needs at least two reading positions. With fewer, no retention view is built.
-        if (positions.Count < 2)
+        if (positions.Count < RetentionMinimumPositions)
             return null;
         List<RetentionGroupCurve> groupCurves = [.. ResultsGroupChoices
             .Where(choice => choice.IsEnabled && choice.IsChecked)
@@ -357,7 +357,7 @@ public partial class BetaReadingViewModel : NavigableSectionViewModel
         // headline row and the others follow.
         List<RetentionStop> stops = groupCurves.Count == 1
             ? [.. groupCurves[0].Curve.Drops
-                .Take(3)
+                .Take(RetentionListedStopCount)
                 .Select(drop => new RetentionStop(
                     drop.IndictedPositionIndex,
                     BuildRetentionStopRow(drop, groupCurves[0].Curve, positions)))]
