@@ -91,8 +91,8 @@ internal static class ArcLineBatchBuilder
             LineMark.Arc,
             LineYDomain.SymmetricWithZeroLine,
             LineAnnotation.HoverTitle,
-            6,
-            9.5,
+            ChartSpacing.ArcLineThicknessWorldPx,
+            ChartSpacing.ArcMarkerRadiusWorldPx,
             true,
             verticalMarkers,
             callouts,
@@ -152,7 +152,7 @@ internal static class ArcLineBatchBuilder
                 placed,
                 gap: 20d,
                 above: placeAbove,
-                maxPasses: 200);
+                maxPasses: ChartSpacing.LineCalloutMaxDeclutterPasses);
             // Records the final box so that later chips on the same side stack away from it.
             placed.Add(new RectD(left, top, boxW, boxH));
             Rect layoutRect = CalloutBoxGeometry.ToRect(left, top, boxW, boxH);
@@ -161,7 +161,7 @@ internal static class ArcLineBatchBuilder
             double attachY = placeAbove ? top + boxH : top;
             // The leader starts 6 px off the point centre, toward the box, so it does not draw
             // over the dot.
-            double leaderY = placeAbove ? point.WorldY - 6d : point.WorldY + 6d;
+            double leaderY = placeAbove ? point.WorldY - NominalArcDotEdgeWorldPx : point.WorldY + NominalArcDotEdgeWorldPx;
             callouts.Add(new LineCalloutChipSpec(
                 i,
                 label,
