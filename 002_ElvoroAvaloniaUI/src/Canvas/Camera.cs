@@ -226,20 +226,20 @@ public partial class Camera : ObservableObject
     }
 
     [RelayCommand]
-    private void PanLeft() => Pan(80, 0);
+    private void PanLeft() => Pan(CanvasInteractionConstants.PanStepPixels, 0);
 
     /// <summary>
     /// Positive Y moves the offset down, so content shifts down and the view appears to move up;
     /// the signs are the reverse of the view direction.
     /// </summary>
     [RelayCommand]
-    private void PanUp() => Pan(0, 80);
+    private void PanUp() => Pan(0, CanvasInteractionConstants.PanStepPixels);
 
     [RelayCommand]
-    private void PanDown() => Pan(0, -80);
+    private void PanDown() => Pan(0, -CanvasInteractionConstants.PanStepPixels);
 
     [RelayCommand]
-    private void PanRight() => Pan(-80, 0);
+    private void PanRight() => Pan(-CanvasInteractionConstants.PanStepPixels, 0);
 
     /// <summary>
     /// Keep the Scale and Offset inside bounds derived from the content, so the

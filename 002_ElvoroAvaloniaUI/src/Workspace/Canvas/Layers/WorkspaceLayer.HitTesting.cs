@@ -250,8 +250,8 @@ public sealed partial class WorkspaceLayer : CanvasLayer
         if (Workspace == null) return null;
         int pixelX = (int)Math.Round(worldX);
         int pixelY = (int)Math.Round(worldY);
-        double deckTolerance = 3d / (CanvasVm?.Scale ?? 1);
-        double reasonTolerance = 9d / (CanvasVm?.Scale ?? 1);
+        double deckTolerance = CanvasInteractionConstants.ConnectionHitToleranceScreenPixels / (CanvasVm?.Scale ?? 1);
+        double reasonTolerance = CanvasInteractionConstants.ConnectionReasonCardHitSlopScreenPixels / (CanvasVm?.Scale ?? 1);
         int queryMargin = (int)Math.Ceiling(Math.Max(deckTolerance, reasonTolerance));
         Rect queryRect = new(pixelX - queryMargin, pixelY - queryMargin, pixelX + queryMargin, pixelY + queryMargin);
         _connectorQuadTree.Query(queryRect, _connectorHitTestBuffer);
@@ -289,8 +289,8 @@ public sealed partial class WorkspaceLayer : CanvasLayer
             return false;
         int pixelX = (int)Math.Round(worldX);
         int pixelY = (int)Math.Round(worldY);
-        double deckTolerance = 3d / (CanvasVm?.Scale ?? 1);
-        double reasonTolerance = 9d / (CanvasVm?.Scale ?? 1);
+        double deckTolerance = CanvasInteractionConstants.ConnectionHitToleranceScreenPixels / (CanvasVm?.Scale ?? 1);
+        double reasonTolerance = CanvasInteractionConstants.ConnectionReasonCardHitSlopScreenPixels / (CanvasVm?.Scale ?? 1);
         return ReasonCardGeometry.ConnectorHit(
             spec,
             VisualBoundsOf(fromFocus),
