@@ -15,6 +15,7 @@ using Elvoro.AppDomain.Settings;
 using Elvoro.AppDomain.Workspace.Items.Scenes;
 using Elvoro.AppDomain.Workspace.Items.Scenes.Data;
 using Elvoro.AvaloniaUI.Analytics.ViewModels;
+using Elvoro.AvaloniaUI.Analytics.ViewModels.Coverage;
 using Elvoro.AvaloniaUI.BetaReading.ViewModels;
 using Elvoro.AvaloniaUI.Composition;
 using Elvoro.AvaloniaUI.Corkboard.ViewModels;
@@ -415,10 +416,10 @@ namespace Elvoro.AvaloniaUI.Shell
                 4 =>
                     analytics.CoveragePane.ActiveDetailsTabIndex switch
                     {
-                        1 => "analytics-details-explore",
-                        2 => "analytics-details-notes",
-                        3 => "analytics-details-ignored",
-                        4 => "analytics-reference",
+                        CoveragePaneViewModel.ExploreTabIndex => "analytics-details-explore",
+                        CoveragePaneViewModel.NotesTabIndex => "analytics-details-notes",
+                        CoveragePaneViewModel.IgnoredTabIndex => "analytics-details-ignored",
+                        CoveragePaneViewModel.ReferenceTabIndex => "analytics-reference",
                         _ => "analytics-details"
                     },
 
@@ -812,15 +813,15 @@ namespace Elvoro.AvaloniaUI.Shell
                     analytics.ActiveSectionIndex = 4;
 
                     if (step.Id == "analytics-details-explore")
-                        analytics.CoveragePane.ActiveDetailsTabIndex = 1;
+                        analytics.CoveragePane.ActiveDetailsTabIndex = CoveragePaneViewModel.ExploreTabIndex;
                     else if (step.Id == "analytics-details-notes")
-                        analytics.CoveragePane.ActiveDetailsTabIndex = 2;
+                        analytics.CoveragePane.ActiveDetailsTabIndex = CoveragePaneViewModel.NotesTabIndex;
                     else if (step.Id == "analytics-details-ignored")
-                        analytics.CoveragePane.ActiveDetailsTabIndex = 3;
+                        analytics.CoveragePane.ActiveDetailsTabIndex = CoveragePaneViewModel.IgnoredTabIndex;
                     else if (step.Id == "analytics-reference")
-                        analytics.CoveragePane.ActiveDetailsTabIndex = 4;
+                        analytics.CoveragePane.ActiveDetailsTabIndex = CoveragePaneViewModel.ReferenceTabIndex;
                     else
-                        analytics.CoveragePane.ActiveDetailsTabIndex = 0;
+                        analytics.CoveragePane.ActiveDetailsTabIndex = CoveragePaneViewModel.ReviewTabIndex;
                     break;
 
                 case "analytics-manuscript-word-count":
