@@ -28,7 +28,7 @@ public static class AppLogging
     /// The in-memory ring buffer of recent events that crash reports embed.
     /// Receives every event that passes the pipeline's minimum level.
     /// </summary>
-    public static RingBufferSink RecentLog { get; } = new(capacity: 200);
+    public static RingBufferSink RecentLog { get; } = new(capacity: RecentLogCapacity);
 
     /// <summary>Capacity of <see cref="RecentLog"/>.</summary>
     public const int RecentLogCapacity = 200;

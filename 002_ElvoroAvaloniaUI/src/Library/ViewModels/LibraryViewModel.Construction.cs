@@ -531,7 +531,7 @@ namespace Elvoro.AvaloniaUI.Library.ViewModels
         /// value.
         /// </summary>
         private static string UniqueName(string baseName, Func<string, bool> isFree)
-            => UniqueNameGenerator.Generate(baseName, isFree, 2);
+            => UniqueNameGenerator.Generate(baseName, isFree, FirstNameSuffix);
 
         /// <summary>
         /// A null node is ignored. Selection is set before revealing, and the rename request is

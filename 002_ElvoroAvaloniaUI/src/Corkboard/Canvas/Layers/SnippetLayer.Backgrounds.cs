@@ -363,7 +363,7 @@ internal sealed partial class SnippetLayer : CanvasLayer
     /// Text never drops below 8 screen pixels, e.g. 18 at scale 0.25 gives 4.5, raised to 8.
     /// </summary>
     internal static double BackgroundScreenFontSize(double scale, int worldFontSize = 18)
-        => Math.Max(8.0, worldFontSize * scale);
+        => Math.Max(BackgroundTextMinimumScreenFontSize, worldFontSize * scale);
 
     private static Rect BackgroundPlacementBounds(double worldX, double worldY)
     {

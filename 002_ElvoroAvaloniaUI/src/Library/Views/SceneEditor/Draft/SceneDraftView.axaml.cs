@@ -20,6 +20,7 @@ using Elvoro.AvaloniaUI.Shared;
 using Elvoro.AvaloniaUI.Shared.Media;
 using Elvoro.AvaloniaUI.Shared.Picker;
 using Elvoro.AvaloniaUI.Text.Editor;
+using Elvoro.AvaloniaUI.Text.Rendering;
 using Elvoro.AvaloniaUI.Themes;
 using Elvoro.Core.Ids;
 using Elvoro.Core.Text;
@@ -443,7 +444,7 @@ public partial class SceneDraftView : UserControl
             settings.DraftFontSize,
             fontFamily,
             ThemeBrush.Resolve("TextFillColorPrimaryBrush"),
-            lineHeightFactor: 1.16 * settings.DraftLineSpacing);
+            lineHeightFactor: TextRenderMetrics.NaturalLineHeightFactor * settings.DraftLineSpacing);
         // The comparison view receives the raw spacing rather than the 1.16-scaled height.
         PartSnapshotComparison.ApplyProseTypography(settings.DraftFontSize, fontFamily, settings.DraftLineSpacing);
     }
