@@ -10,7 +10,7 @@ namespace Elvoro.AvaloniaUI.Composition;
 /// and a store's content committer fires only from <c>DeactivateAsync</c>.
 /// Without an in-band commit, a rename typed into a directly-hosted component
 /// that never left its screen is lost the moment its <c>Command</c> property is
-/// read — which, for the map componentization (ADR 0056), happens on the very
+/// read — which, for the map componentization, happens on the very
 /// selection that switched away.
 ///
 /// The shell registers an implementation and calls <see cref="CommitLiveEdits"/>

@@ -17,7 +17,7 @@ namespace Elvoro.AvaloniaUI.Composition;
 /// Constructs the floating tool windows a pane can spawn. The window project
 /// (<c>Elvoro.AvaloniaUI.Windows</c>) implements this and the concrete window
 /// classes reside there, so feature projects never reference windowing code —
-/// the dependency direction stays one-way (ADR 0019). Callers supply the
+/// the dependency direction stays one-way. Callers supply the
 /// tool-specific state and the window's owner; the factory owns the rest.
 /// </summary>
 public interface IWindowFactory

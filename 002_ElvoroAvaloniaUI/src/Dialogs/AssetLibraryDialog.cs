@@ -8,7 +8,7 @@ using Elvoro.AppDomain.GlobalSupport.Structures;
 namespace Elvoro.AvaloniaUI.Dialogs;
 
 /// <summary>
-/// Opens the in-app asset library (issue #287) as a real OS window.
+/// Opens the in-app asset library as a real OS window.
 /// </summary>
 /// <remarks>
 /// A regular <see cref="Window"/> shown beside its owner, not a modal dialog.
@@ -70,7 +70,7 @@ public static class AssetLibraryDialog
         return Avalonia.Media.Colors.Gray;
     }
 
-    // The shared themed-brush resolution (issue #301).
+    // The shared themed-brush resolution.
     private static Avalonia.Media.IBrush ResolveTextBrush()
         => Themes.ThemeResources.ResolveBrush(
             "TextFillColorPrimaryBrush",

@@ -10,7 +10,7 @@ namespace Elvoro.AvaloniaUI.Effects;
 /// Renders a <see cref="IAmbientEnvironment"/>'s ambient effect into its registered content
 /// placements. It pushes the environment's effect, intensity and appearance to every
 /// placement and decides, through <see cref="AmbientActivationPolicy"/>, which placements
-/// are live (issue #299). A <see cref="IAmbientPlacement.IgnoreGlobalSuspend"/> placement
+/// are live. A <see cref="IAmbientPlacement.IgnoreGlobalSuspend"/> placement
 /// keeps running through a suspension.
 /// </summary>
 public sealed class AmbientRenderer
@@ -29,7 +29,7 @@ public sealed class AmbientRenderer
     /// </summary>
     private readonly Dictionary<IAmbientPlacement, bool> _active = new();
 
-    // The platform-wide ambient field session (issue #299): shared field placements render
+    // The platform-wide ambient field session: shared field placements render
     // off this one session.
     internal AmbientEffectSession SharedFieldSession { get; }
         = new AmbientEffectSession(RenderClock.NowTicks);
@@ -67,7 +67,7 @@ public sealed class AmbientRenderer
 
     /// <summary>
     /// Re-applies the single effect this placement renders (its override, else the system
-    /// effect) after a per-placement override changed (issue #299).
+    /// effect) after a per-placement override changed.
     /// </summary>
     internal void RefreshEffect(IAmbientPlacement placement)
     {

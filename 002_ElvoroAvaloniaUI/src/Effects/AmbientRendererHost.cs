@@ -6,7 +6,7 @@ namespace Elvoro.AvaloniaUI.Effects;
 /// A headless-capable renderer host: visual slices, backdrops and other content-visual
 /// providers that may not carry the shell's <see cref="IAmbientRendererSource"/> expose
 /// their renderer through this, so their effect placements join one coherent field instead
-/// of each starting their own clock (issue #299).
+/// of each starting their own clock.
 /// </summary>
 public sealed class AmbientRendererHost : IAmbientRendererSource
 {

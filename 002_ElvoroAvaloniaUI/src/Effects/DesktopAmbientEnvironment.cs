@@ -6,7 +6,7 @@ using Elvoro.VisualCore.Effects;
 namespace Elvoro.AvaloniaUI.Effects;
 
 /// <summary>
-/// Platform-truth ambient environment (issue #299): the desktop settings surface —
+/// Platform-truth ambient environment: the desktop settings surface —
 /// where the user's effect and intensity live — composed with the current theme
 /// appearance. One instance serves every window.
 /// </summary>

@@ -5,7 +5,7 @@ using Avalonia.Controls.Primitives;
 namespace Elvoro.AvaloniaUI.FocusReading;
 
 /// <summary>
-/// The shared Focus chrome (ADR-0013): app theme, backdrop effect, facing
+/// The shared Focus chrome: app theme, backdrop effect, facing
 /// colour, dim and intensity, exposed as ONE control so the same chrome —
 /// authored once in <c>FocusChrome.axaml</c> — can be hosted by every
 /// consuming window. Consumers supply the navigation content (mode switcher

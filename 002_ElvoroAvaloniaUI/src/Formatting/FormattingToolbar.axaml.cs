@@ -17,10 +17,10 @@ namespace Elvoro.AvaloniaUI.Formatting;
 
 /// <summary>
 /// The application-owned formatting toolbar the <i>embedder</i> docks anywhere — toolbar and editor
-/// are independent (§6.21.2). It stays coherent for whichever editor it targets via <see cref="Target"/>.
+/// are independent. It stays coherent for whichever editor it targets via <see cref="Target"/>.
 /// It offers paragraph styles, screenplay blocks, lists, paragraph alignment, text colour and highlight.
 /// Entries degrade gracefully when no editor is targeted (commands do nothing).
-/// All commands route to <see cref="TextEditor"/>; format docs §6.21.
+/// All commands route to <see cref="TextEditor"/>.
 /// </summary>
 public partial class FormattingToolbar : UserControl
 {
@@ -115,7 +115,7 @@ public partial class FormattingToolbar : UserControl
     private void OnHighlightApplyClick(object? sender, RoutedEventArgs e)
         => ApplyColor(FormatKind.Highlight, _colorMemory.LastUsed(FormatKind.Highlight));
 
-    // Flyout-open hook: capture the selection's CURRENT formatting into the kind's memory (spec §12.3).
+    // Flyout-open hook: capture the selection's CURRENT formatting into the kind's memory.
     private void OnTextColorPaletteOpened(object? sender, EventArgs e) => RememberCurrentColor(FormatKind.TextColor);
     private void OnHighlightPaletteOpened(object? sender, EventArgs e) => RememberCurrentColor(FormatKind.Highlight);
 
@@ -154,7 +154,7 @@ public partial class FormattingToolbar : UserControl
         => await PickCustomColorAsync(FormatKind.Highlight, HighlightButton, "Custom highlight");
 
     // Resilience boundary for the modeless picker show: any refusal/failure logs and leaves the
-    // apply state inert — no memory override, the caller restores focus (spec §17 A5).
+    // apply state inert — no memory override, the caller restores focus.
     // Internal + delegate-injectable so the seam proofs exercise the NON-cancel paths.
     internal async Task<Color?> RunColorPickGuardedAsync(Func<Task<Color?>> showPicker)
     {
@@ -223,7 +223,7 @@ public partial class FormattingToolbar : UserControl
     private static void SetColorBar(Border bar, string? hex)
         => bar.Background = Color.TryParse(hex, out Color c) ? new SolidColorBrush(c, 1) : Brushes.Transparent;
 
-    // Session-scoped recent rows (spec §10).
+    // Session-scoped recent rows.
     private void RebuildRecentRows()
     {
         // This guards the case where the named parts are not loaded yet; only the text colour row

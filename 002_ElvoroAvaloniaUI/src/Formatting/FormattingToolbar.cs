@@ -24,11 +24,11 @@ public partial class FormattingToolbar : UserControl
     private readonly InlineColorMemory _colorMemory;
     private const double StyleMenuBaseFontSize = 12d;
 
-    // Theme-resource brushes for the pressed state, resolved once at activation (or on a theme change) rather than per call (MC-151).
+    // Theme-resource brushes for the pressed state, resolved once at activation (or on a theme change) rather than per call.
     private IBrush? _activeFill;
     private IBrush? _activeText;
 
-    /// <summary>Creates the toolbar wired to the shared inline-color recent memory (the production path; inline color, WYSIWYG-08).</summary>
+    /// <summary>Creates the toolbar wired to the shared inline-color recent memory (the production path; inline color).</summary>
     public FormattingToolbar() : this(InlineColorMemory.Instance)
     {
     }
@@ -197,7 +197,7 @@ public partial class FormattingToolbar : UserControl
         RefreshCapabilityVisibility();
     }
 
-    /// <summary>Hides each family the wired editor's capabilities say it lacks, so the palette is data-driven rather than hard-coded by host (Phase 4.4, commitment 25).</summary>
+    /// <summary>Hides each family the wired editor's capabilities say it lacks, so the palette is data-driven rather than hard-coded by host.</summary>
     private void RefreshCapabilityVisibility()
     {
         // PartRoot may still be null when Target is set before the template is built; AttachTarget
@@ -214,7 +214,7 @@ public partial class FormattingToolbar : UserControl
         SetPresent(PartRoot, "hide-lists", capabilities?.Lists == false);
     }
 
-    /// <summary>Toggles the <paramref name="className"/> class on <paramref name="element"/>, the XAML visibility hook for capability gating (Phase 4.4).</summary>
+    /// <summary>Toggles the <paramref name="className"/> class on <paramref name="element"/>, the XAML visibility hook for capability gating.</summary>
     private static void SetPresent(Avalonia.StyledElement element, string className, bool present)
     {
         if (present)

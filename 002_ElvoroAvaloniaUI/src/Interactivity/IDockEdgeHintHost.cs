@@ -3,7 +3,7 @@ namespace Elvoro.AvaloniaUI.Interactivity;
 /// <summary>
 /// What a LongPressGestureController needs of a host that renders a dock
 /// edge affordance. Announce-only on the controller's part; the host
-/// decides where, how, and whether to render (ADR 0021: UI state stays in
+/// decides where, how, and whether to render (UI state stays in
 /// UI; the controller decides a transition, the host owns its cosmetics).
 /// </summary>
 public interface IDockEdgeHintHost

@@ -6,16 +6,15 @@ namespace Elvoro.AvaloniaUI.BetaReading.ViewModels;
 
 /// <summary>
 /// One annotation, shaped for the Panel A card and the reader rail's
-/// Preview (Design 2026-29/32, hardened). Neutral strings out
-/// (AGENTS/avaloniaui.md); intent rides on property names. Carries the
+/// Preview. Neutral strings out; intent rides on property names. Carries the
 /// annotation's id so a "jump to passage" can raise the artifact view's
 /// selection request knowing which mark to select.
 ///
-/// Comment-but-no-excerpt rows keep <see cref="QuotedExcerpt"/>'s quotes
-/// (Text.Rendering § 3.7, ADR 0014); reaction-only rows mirror the canvas's
+/// Comment-but-no-excerpt rows keep <see cref="QuotedExcerpt"/>'s quotes;
+/// reaction-only rows mirror the canvas's
 /// dashed mark degraded for no text span (<see cref="ExcerptWashBrush"/>).
 ///
-/// The reader stamps — reaction (ADR 0072) and disposition (ADR 0073) — ride the
+/// The reader stamps — reaction and disposition — ride the
 /// same row, each name-plated with its own glyph+label+hue chip.
 /// </summary>
 public sealed record BetaAnnotationRowVm(
@@ -39,17 +38,17 @@ public sealed record BetaAnnotationRowVm(
     /// <summary>Whether the row carries a comment to show beneath the quote.</summary>
     public bool HasComment => Comment.Length > 0;
 
-    /// <summary>A reaction with no comment — a drive-by stamp (ADR 0072, Q1): the
+    /// <summary>A reaction with no comment — a drive-by stamp: the
     /// reader brings no words, so the panel reads just the chip.</summary>
     public bool IsReactionOnly => Reaction.IsStamped() && !HasComment;
 
-    /// <summary>Whether the row carries a reaction stamp (ADR 0072).</summary>
+    /// <summary>Whether the row carries a reaction stamp.</summary>
     public bool HasReaction => Reaction.IsStamped();
     /// <summary>The stamp's reader-facing label ("Confused"); empty for None — guard
-    /// on <see cref="HasReaction"/> (ADR 0072).</summary>
+    /// on <see cref="HasReaction"/>.</summary>
     public string ReactionLabel => BetaFeedbackReaderVocabularyDisplay.Label(Reaction);
     /// <summary>The stamp's glyph — the chip's redundant channel alongside its colour
-    /// and words (ADR 0072); empty for None.</summary>
+    /// and words; empty for None.</summary>
     public string ReactionGlyph => BetaFeedbackReaderVocabularyDisplay.Glyph(Reaction);
 
     /// <summary>
@@ -61,7 +60,7 @@ public sealed record BetaAnnotationRowVm(
     /// </summary>
     public bool HasOpenCommand => OpenCommand is not null;
 
-    /// <summary>Whether the row carries a disposition stamp (ADR 0073).</summary>
+    /// <summary>Whether the row carries a disposition stamp.</summary>
     public bool HasDisposition => Disposition != BetaFeedbackDisposition.None;
     /// <summary>The stamp's label ("Fixed"); empty for None — guard on
     /// <see cref="HasDisposition"/>.</summary>
@@ -70,8 +69,7 @@ public sealed record BetaAnnotationRowVm(
     public IBrush DispositionBrush => BetaFeedbackDispositionDisplay.Brush(Disposition);
 
     /// <summary>The tinted backdrop for the inset Excerpt box — the same hue the
-    /// reader marks on the Thread, so the box reads as the excerpt's setting
-    /// (private/BetaReaderPage.md §3.7, Option C). A reaction-only row has no
-    /// excerpt span but still gets a faint wash (Text.Rendering § 3.6 degrade).</summary>
+    /// reader marks on the Thread, so the box reads as the excerpt's setting.
+    /// A reaction-only row has no excerpt span but still gets a faint wash.</summary>
     public IBrush ExcerptWashBrush => ReaderMarkWash.BrushFor(false, IsReactionOnly, false);
 }

@@ -2,7 +2,7 @@ namespace Elvoro.AvaloniaUI.BetaReading.ViewModels;
 
 /// <summary>
 /// A reader mark (annotation or question) ViewModel converted for the peek markup
-/// overlay (ADR 0066 / ADR 0090) — the pane's neutral wire into the shared
+/// overlay — the pane's neutral wire into the shared
 /// <c>ReaderMarksOverlay</c>.
 /// </summary>
 public sealed record BetaPeekMark(

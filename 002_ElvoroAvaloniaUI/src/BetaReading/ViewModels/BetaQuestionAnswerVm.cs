@@ -3,8 +3,8 @@ using Avalonia.Media;
 namespace Elvoro.AvaloniaUI.BetaReading.ViewModels;
 
 /// <summary>
-/// Per-question answer tabs in the anchored popout (ADR 0066). Neutral strings out
-/// (AGENTS/avaloniaui.md); intent rides on property names.
+/// Per-question answer tabs in the anchored popout. Neutral strings out; intent rides
+/// on property names.
 /// </summary>
 public sealed record BetaQuestionAnswerVm(
     string ReaderName,

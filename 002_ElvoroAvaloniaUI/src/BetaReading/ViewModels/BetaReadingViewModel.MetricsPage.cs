@@ -70,7 +70,7 @@ public partial class BetaReadingViewModel : NavigableSectionViewModel
                 chartBuckets.Select(bucket => AverageScore(bucket.AllEntries, value => value.ReaderName == reader, selected.MetricKeyId)).ToList()))
             .ToList();
 
-        // BS-6: one aggregate curve per enabled grouping, overlaid. At least two selected groupings
+        // One aggregate curve per enabled grouping, overlaid. At least two selected groupings
         // required; otherwise the overlay is absent.
         List<BetaResultsGroupChoice> enabledGroups = ResultsGroupChoices.Where(choice => choice.IsEnabled && choice.IsChecked).ToList();
         // With zero or one grouping checked, the list is empty, and so the group legend below is

@@ -62,7 +62,7 @@ public partial class BetaReadingViewModel : NavigableSectionViewModel
     /// distribution) — so a hold at a coarser cut reaches the view's finer positions its points
     /// overlap, and a hold at a finer cut answers the coarser positions its parts compose.
     /// "Time reading" counts only the positions the reader also <i>reached</i> (scored at or
-    /// told during) — the two are independent inputs (STORY-6346) — and a reader who marked
+    /// told during) — the two are independent inputs — and a reader who marked
     /// the position without scoring it still makes the curve.
     /// </summary>
     private static IReadOnlyList<ReaderPositionRead> CollectReads(

@@ -114,7 +114,7 @@ public partial class LibraryViewModel : UndoableViewModelBase, Elvoro.AvaloniaUI
 
     #endregion
 
-    #region Beat-row disclosure persistence (FM-6)
+    #region Beat-row disclosure persistence
 
     /// <summary>
     /// Null means no disclosure state was ever recorded for this beat, which is distinct from
@@ -245,7 +245,7 @@ public partial class LibraryViewModel : UndoableViewModelBase, Elvoro.AvaloniaUI
     }
 
     /// <summary>
-    /// The single selection mutation path — mechanical guard (FM-2).
+    /// The single selection mutation path — mechanical guard.
     /// Maintains the navigator selection flag on every change, then opens
     /// an editor and records history for editable nodes.
     /// </summary>

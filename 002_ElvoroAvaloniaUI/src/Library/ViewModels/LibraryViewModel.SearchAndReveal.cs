@@ -171,7 +171,7 @@ public partial class LibraryViewModel : UndoableViewModelBase
 
     /// <summary>
     /// Recompute the search results list from the active filter options, diffing in place
-    /// so any reordering is a true move (NAV-010 — the row keeps its identity and its
+    /// so any reordering is a true move (the row keeps its identity and its
     /// liveness-held subscriptions).
     /// </summary>
     internal void UpdateSearchResults()
@@ -231,7 +231,7 @@ public partial class LibraryViewModel : UndoableViewModelBase
         }
 
         // Diff the results in place rather than reassigning wholesale, so the
-        // surface's selection survives a recompute (NAV-010).
+        // surface's selection survives a recompute.
         CollectionSync.SyncInPlace(SearchResults, matches);
     }
 
@@ -257,7 +257,7 @@ public partial class LibraryViewModel : UndoableViewModelBase
     }
 
     /// <summary>
-    /// Search depth: NAV-013. Name search only, or, when verbose, the registry search
+    /// Search depth: name search only, or, when verbose, the registry search
     /// plus every tag whose full text contains the query.
     /// </summary>
     private IEnumerable<BaseTag> SearchTagsScoped(string query)
@@ -292,7 +292,7 @@ public partial class LibraryViewModel : UndoableViewModelBase
     }
 
     /// <summary>
-    /// SRS-170 / SRS-162: the node that takes over focus after the given presented nodes are
+    /// The node that takes over focus after the given presented nodes are
     /// deleted or moved to the bin, resolved from the current structure around the first
     /// removed node.
     ///
@@ -379,7 +379,7 @@ public partial class LibraryViewModel : UndoableViewModelBase
     }
 
     /// <summary>
-    /// NAV-011: opens the editor for a node, capturing the current editor's view state first.
+    /// Opens the editor for a node, capturing the current editor's view state first.
     /// </summary>
     public void OpenEditorFor(LibraryNodeViewModel? node)
     {
@@ -389,7 +389,7 @@ public partial class LibraryViewModel : UndoableViewModelBase
         _editedNodeId = node?.Id;
         ActiveEditor = BuildEditorFor(node);
 
-        // The last-opened library becomes the active host for scene switching (SRS-240).
+        // The last-opened library becomes the active host for scene switching.
         SceneSwitch?.SetActiveHost(this);
     }
 
@@ -446,7 +446,7 @@ public partial class LibraryViewModel : UndoableViewModelBase
     }
 
     /// <summary>The active editor's last-known scroll offset, 0 if there is no
-    /// active editor — for the settings flush capture (LIB-010).</summary>
+    /// active editor — for the settings flush capture.</summary>
     internal double CurrentEditorScrollOffset()
     {
         // An edited node with no stored state also reports 0.
@@ -462,7 +462,7 @@ public partial class LibraryViewModel : UndoableViewModelBase
     public void NavigateToTag(Guid tagId) => NavigateToTag(tagId, showPreview: false);
 
     /// <summary>
-    /// NAV-006: like <see cref="NavigateToTag(Guid)"/> but switches the tag editor's left panel to the
+    /// Like <see cref="NavigateToTag(Guid)"/> but switches the tag editor's left panel to the
     /// article preview once it has opened and selected.
     /// </summary>
     public void NavigateToTagPreview(Guid tagId) => NavigateToTag(tagId, showPreview: true);
@@ -473,7 +473,7 @@ public partial class LibraryViewModel : UndoableViewModelBase
 
         if (tagNode is null)
         {
-            // SRS-170: a recycled tag (sitting in the bin) is reachable by deep-link rather than
+            // A recycled tag (sitting in the bin) is reachable by deep-link rather than
             // warned about.
             LibraryNodeViewModel? recycledTag = FindRecycledTagContainer(tagId);
             // A bin hit selects and reveals the recycled entry but opens no editor and ignores
@@ -486,7 +486,7 @@ public partial class LibraryViewModel : UndoableViewModelBase
                 return;
             }
 
-            // NAV-013 / SRS-243: the pointed-at tag is gone — name the failure rather than
+            // The pointed-at tag is gone — name the failure rather than
             // silently doing nothing.
             WarnNavigationTargetGone("tag");
             return;
@@ -508,8 +508,8 @@ public partial class LibraryViewModel : UndoableViewModelBase
     }
 
     /// <summary>
-    /// NAV-013 / SRS-243: a stale navigation names the failure via the composition's status
-    /// surface (SRS-200).
+    /// A stale navigation names the failure via the composition's status
+    /// surface.
     /// </summary>
     private void WarnNavigationTargetGone(string kindNoun)
     {
@@ -519,7 +519,7 @@ public partial class LibraryViewModel : UndoableViewModelBase
 
     /// <summary>
     /// Raised after a navigation reveal has selected the target and expanded its ancestors —
-    /// NAV-016's scroll-and-center, performed by the view (which owns the tree panel), not
+    /// the scroll-and-center, performed by the view (which owns the tree panel), not
     /// by the view model.
     /// </summary>
     public event Action<LibraryNodeViewModel>? SelectionRevealRequested;
@@ -537,7 +537,7 @@ public partial class LibraryViewModel : UndoableViewModelBase
 
         if (category?.Name == StoryPositionGroupName)
         {
-            // SRS-32 / SRS-192: the navigator shows the catalog that owns the revealed scene.
+            // The navigator shows the catalog that owns the revealed scene.
             SceneFolder? owningRoot = FindOwningSceneRoot(node.Id);
             if (owningRoot is not null)
             {

@@ -8,7 +8,7 @@ using Elvoro.VisualCore.Map;
 namespace Elvoro.AvaloniaUI.Map.ViewModels;
 
 /// <summary>
-/// One Elsewhere-tray row (ADR 0129). For an off-the-map member the whole
+/// One Elsewhere-tray row. For an off-the-map member the whole
 /// row is a place button (<see cref="PlaceCommand"/> — the id resolves
 /// against the map's own registry, which is why the board emits ids, never
 /// names); a foreign-type member carries no command and renders as an inert
@@ -73,8 +73,8 @@ public sealed class ElsewhereTrayEntryVm
             : null;
     }
 
-    /// <summary>The foreign member's id — the click-to-focus target (ADR 0129
-    /// claim 2; the map's tag-selection channel resolves which flyout opens).</summary>
+    /// <summary>The foreign member's id — the click-to-focus target (the map's
+    /// tag-selection channel resolves which flyout opens).</summary>
     public TagId SubjectId { get; }
 
     /// <summary>The member's marker name.</summary>
@@ -83,13 +83,13 @@ public sealed class ElsewhereTrayEntryVm
     /// <summary>The marker fallback brush, the member tag type's color in the map's loop.</summary>
     public Avalonia.Media.IBrush MarkerBrush { get; }
 
-    /// <summary>The tag's own icon (ADR 0123), when set — same own→type→initial ladder as the member markers.</summary>
+    /// <summary>The tag's own icon, when set — same own→type→initial ladder as the member markers.</summary>
     public Elvoro.AppDomain.GlobalSupport.Structures.ImageAsset? MarkerImage { get; }
 
     /// <summary>The marker fallback letter, the tag type name's first character upper-cased.</summary>
     public string Initial { get; }
 
-    /// <summary>The viewbox-relative Phosphor path of the glyph fallback, when the member's tag or its type has an authored glyph (ADR 0130).</summary>
+    /// <summary>The viewbox-relative Phosphor path of the glyph fallback, when the member's tag or its type has an authored glyph.</summary>
     public string? MarkerGlyph { get; }
 
     /// <summary>The glyph fallback's weight; the view tints its Fill on a CURRENT draw inside the solid circle.</summary>
@@ -98,8 +98,8 @@ public sealed class ElsewhereTrayEntryVm
     /// <summary>The row's reason caption, e.g. <c>"at First Spire Library (not on this map)"</c>.</summary>
     public string ReasonText { get; }
 
-    /// <summary>A place-free row's tooltip explaining why there is no button
-    /// (ADR 0129); the placeable rows' tooltip is their own invitation.</summary>
+    /// <summary>A place-free row's tooltip explaining why there is no button;
+    /// the placeable rows' tooltip is their own invitation.</summary>
     public string Tooltip { get; }
 
     /// <summary>The place-this-member button command;

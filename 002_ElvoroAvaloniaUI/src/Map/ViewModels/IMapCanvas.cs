@@ -14,7 +14,7 @@ internal interface IMapCanvas
     /// <summary>
     /// Arms locations-layer place mode: the next blank-field press drops a new
     /// location pin bearing <paramref name="locationTagId"/>, which the hosting
-    /// component stages undoably (ADR 0055) and which becomes selected.
+    /// component stages undoably and which becomes selected.
     /// </summary>
     void BeginPlace(TagId locationTagId);
 

@@ -3,7 +3,7 @@ namespace Elvoro.AvaloniaUI.Shared.Controls;
 /// <summary>
 /// Names which reading surface an <c>Open in editor</c> affordance opens within —
 /// a scene read surface opens on the writer's outline, a tag read surface on its
-/// editor pane (ADR 0059).
+/// editor pane.
 /// </summary>
 public enum ReadSurfaceKind
 {

@@ -12,7 +12,7 @@ namespace Elvoro.AvaloniaUI.Shared.Hierarchy;
 
 public partial class HierarchyTreeControl : UserControl
 {
-    [SuppressMessage("Style", "AXSG008:Use AvaloniaProperty", Justification = "Avalonia 12 Styled<> replacement is Register<,,>; tracked as Phase 4 cleanup")]
+    [SuppressMessage("Style", "AXSG008:Use AvaloniaProperty", Justification = "Avalonia 12 Styled<> replacement is Register<,,>")]
     public static readonly StyledProperty<IEnumerable?> ItemsSourceProperty =
         AvaloniaProperty.Register<HierarchyTreeControl, IEnumerable?>(nameof(ItemsSource));
 
@@ -20,11 +20,11 @@ public partial class HierarchyTreeControl : UserControl
     /// Defaults to TwoWay so a host can bind SelectedItem without specifying a mode and still
     /// receive the user's clicks.
     /// </summary>
-    [SuppressMessage("Style", "AXSG008:Use AvaloniaProperty", Justification = "Avalonia 12 Styled<> replacement is Register<,,>; tracked as Phase 4 cleanup")]
+    [SuppressMessage("Style", "AXSG008:Use AvaloniaProperty", Justification = "Avalonia 12 Styled<> replacement is Register<,,>")]
     public static readonly StyledProperty<object?> SelectedItemProperty =
         AvaloniaProperty.Register<HierarchyTreeControl, object?>(nameof(SelectedItem), defaultBindingMode: Avalonia.Data.BindingMode.TwoWay);
 
-    [SuppressMessage("Style", "AXSG008:Use AvaloniaProperty", Justification = "Avalonia 12 Styled<> replacement is Register<,,>; tracked as Phase 4 cleanup")]
+    [SuppressMessage("Style", "AXSG008:Use AvaloniaProperty", Justification = "Avalonia 12 Styled<> replacement is Register<,,>")]
     public static readonly StyledProperty<SelectionMode> SelectionModeProperty =
         AvaloniaProperty.Register<HierarchyTreeControl, SelectionMode>(nameof(SelectionMode));
 

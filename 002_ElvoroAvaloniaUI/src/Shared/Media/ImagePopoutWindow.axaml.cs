@@ -14,7 +14,7 @@ using Elvoro.AvaloniaUI.Library.Converters;
 namespace Elvoro.AvaloniaUI.Shared.Media;
 
 /// <summary>
-/// Full-screen image viewer (SC-1.1): an undecorated window sized to the screen's working
+/// Full-screen image viewer: an undecorated window sized to the screen's working
 /// area (independent of aspect), showing the image at maxWidthFraction × native size (never
 /// upscaled), over a near-opaque dark backdrop. Top-level, not an overlay inside a viewport —
 /// "fullscreen" means the screen. Created directly, not resolved from the container.
@@ -23,7 +23,7 @@ public sealed partial class ImagePopoutWindow : Window
 {
     internal static readonly ILogger<ImagePopoutWindow> Log = AppLogging.CreateLoggerSafe<ImagePopoutWindow>();
 
-    /// <summary>Horizontal or vertical cap fraction (SC-1.1). The backdrop is window-sized
+    /// <summary>Horizontal or vertical cap fraction. The backdrop is window-sized
     /// while the image is fraction-capped, so an image taller than the cap would otherwise
     /// overflow the canvas unclipped.</summary>
     private const double MaxScreenFraction = 0.85;

@@ -11,7 +11,7 @@ namespace Elvoro.AvaloniaUI.Shared.Media;
 
 /// <summary>
 /// Resolves a marker's authored image asset into a small in-memory bitmap for the canvas's
-/// compact marker badge (SC-5, RS-27). A thin platform adapter at the UI boundary —
+/// compact marker badge. A thin platform adapter at the UI boundary —
 /// <see cref="Elvoro.AppDomain.MarkerChartBadge"/> stays device-independent (it carries the
 /// asset, not its decode), and the renderer draws whatever bitmap arrives, platform-neutral.
 /// Decodes once per <c>(asset, file write time)</c> into the bounded shared LRU (write-time-keyed,

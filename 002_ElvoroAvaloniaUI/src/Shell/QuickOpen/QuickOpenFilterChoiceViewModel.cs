@@ -4,8 +4,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 namespace Elvoro.AvaloniaUI.Shell.QuickOpen;
 
 /// <summary>
-/// Mutable peer row for a single Quick Open kind filter
-/// (<c>quickopen_categories_spec.md §F</c>). Owns its own <see cref="IsSelected"/>
+/// Mutable peer row for a single Quick Open kind filter. Owns its own <see cref="IsSelected"/>
 /// flag with a back-reference to the picker, which uses it to keep the
 /// "All" row's multi-select behaviour in sync.
 /// </summary>

@@ -6,8 +6,7 @@ namespace Elvoro.AvaloniaUI.Shell.QuickOpen;
 
 /// <summary>
 /// One row in the Quick Open picker. <see cref="Kind"/> drives the trailing
-/// result-type label and the kind-specific icon (see
-/// <c>avaloniaui_quickopen_picker_spec.md §2</c>). A <c>null</c>
+/// result-type label and the kind-specific icon. A <c>null</c>
 /// <see cref="IconGlyphOverride"/> means "use the kind-specific default".
 /// <para>
 /// The optional <see cref="IconAsset"/> is the deliberate-icon channel, so
@@ -75,7 +74,7 @@ public sealed record QuickOpenResultViewModel(
         QuickOpenResultKind.Scene => "file-text",
         QuickOpenResultKind.Plan => "list-checks",
         QuickOpenResultKind.BackgroundNote => "notebook",
-        // Tags are Plan-connective (picker_content_icon_spec.md §3.2) — the
+        // Tags are Plan-connective — the
         // kind-specific default tag key reads as Plan-world even though the
         // entity carries no color channel of its own.
         QuickOpenResultKind.Tag => "tag",

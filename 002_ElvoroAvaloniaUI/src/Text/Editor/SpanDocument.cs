@@ -15,8 +15,7 @@ namespace Elvoro.AvaloniaUI.Text.Editor;
 /// anchor readout, the death-list accumulate/consume lifecycle, and the programmatic-mutation
 /// eligibility rule.
 ///
-/// See docs/source-of-truth/avalonia-ui/text-editor.md's "SpanDocument wiring" section. The
-/// load-bearing idiom is cache-the-readout-and-invalidate-on-change plus per-track accumulation
+/// The load-bearing idiom is cache-the-readout-and-invalidate-on-change plus per-track accumulation
 /// of the died lists. DO NOT "refresh" the readout from ReadForCommit — the frame edit bar's
 /// on-kind-switch capture deliberately reads whatever readout is currently cached, whether that was
 /// cached from user typing or from a model-refresh Set. Forcing a fresh read at that point would

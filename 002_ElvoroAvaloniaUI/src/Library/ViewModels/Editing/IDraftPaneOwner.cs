@@ -27,7 +27,7 @@ public interface IDraftPaneOwner
 
     /// <summary>
     /// The scene's planning facts — its beats' check state and the scene's status,
-    /// carrying the draft editor's undoable write vocabulary (ADR 0048). Each beat
+    /// carrying the draft editor's undoable write vocabulary. Each beat
     /// carries this same fact source, so the inline authoring controls mutate the
     /// one scene document the panes project.
     /// </summary>

@@ -6,7 +6,7 @@ using Avalonia.Threading;
 namespace Elvoro.AvaloniaUI.Library.Views.Editors;
 
 /// <summary>
-/// Per-instance tag editor surface. The §11 Tag Library channel settings table
+/// Per-instance tag editor surface. The Tag Library channel settings table
 /// (lib.tag.json-defined channels, configurator-driven or text-key fallback,
 /// profile-default/inherited/set) lands here: each channel's "current value"
 /// once resolved through channel -> descriptor -> profile -> compiled default,

@@ -396,7 +396,7 @@ public partial class BeatEditorViewModel : EditorViewModelBase, ICommittable, IR
 
     /// <summary>
     /// Tag's icon weight (its own ladder level, then its type's; Thin by default) — a
-    /// relation time shift's pills render the shifted tags' weights (commandments §6).
+    /// relation time shift's pills render the shifted tags' weights.
     /// </summary>
     private PhosphorWeight IconWeightFor(TagId tagId) =>
         FindTagFor(tagId) is { } tag ? TagIconLadder.Weight(tag) : PhosphorWeight.Thin;

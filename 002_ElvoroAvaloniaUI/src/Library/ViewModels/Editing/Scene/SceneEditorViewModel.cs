@@ -340,25 +340,24 @@ public partial class SceneEditorViewModel : EditorHistoryViewModelBase, ICommitt
     /// <summary>
     /// App-wide spell checking — the checker resolving flags is app-owned
     /// shared state, obtained through this seam exactly like the Settings and
-    /// Theme services (AI-SPELLCHECK-E3). The rich body editor reaches it by
+    /// Theme services. The rich body editor reaches it by
     /// way of the Draft VM that hosts it.
     /// </summary>
     public ISpellChecker SpellChecker { get; }
 
-    /// <summary>Product status notifications — forwarded into composed editors (T-067).</summary>
+    /// <summary>Product status notifications — forwarded into composed editors.</summary>
     public IStatusNotificationService? StatusNotifications { get; }
 
     /// <summary>
     /// The rich text editor for the scene's body. A surface-owning child view
-    /// model (per LIVE-READER-FEEDBACK-E1 §2.5): the pane reaches the surface
+    /// model: the pane reaches the surface
     /// this way, and rebroadcasts its resolved display text so consumers keep
     /// one subscription point.
     /// </summary>
     public DraftPaneViewModel Draft { get; }
 
     /// <summary>
-    /// The live-reader support area for this scene (LIVE-READER-FEEDBACK-E1
-    /// §2.2 Scenes): count rows over the Draft prose body, each row's category
+    /// The live-reader support area for this scene: count rows over the Draft prose body, each row's category
     /// chip open policy, and a category's findings filling the area whenever the
     /// selected issue's category has located output here.
     /// </summary>
@@ -371,7 +370,7 @@ public partial class SceneEditorViewModel : EditorHistoryViewModelBase, ICommitt
 
     /// <summary>
     /// The scene-node editor's Summary tab editor — its own stable text
-    /// surface (PASS-ORCHESTRATOR-HISTORY-E1 §3.6). The tab controls bind
+    /// surface. The tab controls bind
     /// these surfaces directly; editor text crosses sideways by way of the
     /// untyped <see cref="IEditorSurfaceRead"/> seam the editor-to-editor
     /// boundary contract names.
@@ -380,15 +379,14 @@ public partial class SceneEditorViewModel : EditorHistoryViewModelBase, ICommitt
 
     /// <summary>
     /// The scene-node editor's Notes tab editor — its own stable surface over
-    /// the structured notes document (PASS-ORCHESTRATOR-HISTORY-E1 §3.6): the
+    /// the structured notes document: the
     /// tab controls bind these VMs directly.
     /// </summary>
     public NotesEditorViewModel NotesEditor { get; }
 
     /// <summary>
     /// An externally hosted rich editor's body document, cached per scene for
-    /// the app session beside the Summary/Notes documents (PASS-SURFACE-
-    /// CONSOLIDATION-E1): the host window's pane editor attaches this one — an
+    /// the app session beside the Summary/Notes documents: the host window's pane editor attaches this one — an
     /// editor is fully described by its template and its document, so reopening
     /// reuses the document and its programmatic replacements fire the surface's
     /// one wiring.
@@ -430,7 +428,7 @@ public partial class SceneEditorViewModel : EditorHistoryViewModelBase, ICommitt
 
     /// <summary>
     /// "Plan" is the fixed label of the Write-Mode-OFF header checkbox — the
-    /// pane's grammar is now two exclusive MODES (WRITE-ENVIRONMENT-E1 §3.4),
+    /// pane's grammar is now two exclusive MODES,
     /// not a checkbox revealing a pane: ticking Plan is "I am planning now",
     /// which switches any write engagement off. The mode flag
     /// <see cref="ShowWriteMode"/> stays independent of body visibility — a
@@ -460,7 +458,7 @@ public partial class SceneEditorViewModel : EditorHistoryViewModelBase, ICommitt
     public string StatusText => SceneStatusDisplay.For(Status);
 
     /// <summary>
-    /// Footer on-screen checkbox display ("On-screen" / "Off-screen" — Scene_Tagging.md §3).
+    /// Footer on-screen checkbox display ("On-screen" / "Off-screen").
     /// </summary>
     public string OnScreenText => OnScreen ? "On-screen" : "Off-screen";
 
@@ -470,22 +468,20 @@ public partial class SceneEditorViewModel : EditorHistoryViewModelBase, ICommitt
         : string.Empty;
 
     /// <summary>The scene's POV character's colour, or the neutral grey when None
-    /// — the bullet sits before the Body toggle (Scene-Editor-Structure §5).</summary>
+    /// — the bullet sits before the Body toggle.</summary>
     public string PovColorHex => SelectedPov?.ColorHex ?? "#808080";
 
     /// <summary>The scene's POV character's uploaded portrait asset — authored
-    /// IS the bullet icon when present (MARKER-ICON-LADDER-E1 §4.3 / §5.1).
+    /// IS the bullet icon when present.
     /// Delegates to the shared change pair's resolved identity — one
-    /// presentation vocabulary, no parallel resolution (Semantic-Tag-Change-
-    /// Presentation §5).</summary>
+    /// presentation vocabulary, no parallel resolution.</summary>
     public ImageAsset? PovIconImage => SelectedPov?.IconImage;
 
     /// <summary>The scene's POV character's icon preset name — second rung.
     /// Delegates to the shared change pair (see <see cref="PovIconImage"/>).</summary>
     public string? PovIconGlyph => SelectedPov?.IconGlyph;
 
-    /// <summary>The weight for <see cref="PovIconGlyph"/> — default Duotone;
-    /// WEIGHT-V1-E1 §4.</summary>
+    /// <summary>The weight for <see cref="PovIconGlyph"/> — default Duotone.</summary>
     public PhosphorWeight PovIconWeight => SelectedPov?.IconWeight ?? PhosphorWeight.Duotone;
 
     /// <summary>Status choices offered by the footer's status combo.</summary>
@@ -493,7 +489,7 @@ public partial class SceneEditorViewModel : EditorHistoryViewModelBase, ICommitt
 
     /// <summary>
     /// POV choices offered by the footer's POV picker: the editor-local registry's
-    /// Character-type tags (Tagging_and_Semantic_Cues §7.4) plus a fallback entry
+    /// Character-type tags plus a fallback entry
     /// when the scene already points at a character this registry can't resolve.
     /// </summary>
     public ObservableCollection<PovChoice> PovChoices { get; } = new();
@@ -721,8 +717,7 @@ public partial class SceneEditorViewModel : EditorHistoryViewModelBase, ICommitt
     /// <summary>
     /// Mirror of <see cref="ProjectRootEditorViewModel.ApplyViewState"/> for the
     /// scene pane. WRITE mode restores only when no active Writer already owns the
-    /// document — two enabled first controls is the duplicate-surface condition
-    /// (WRITE-ENVIRONMENT-E1 §3.6).
+    /// document — two enabled first controls is the duplicate-surface condition.
     /// </summary>
     public void ApplyViewState(EditorViewState state)
     {
@@ -734,13 +729,13 @@ public partial class SceneEditorViewModel : EditorHistoryViewModelBase, ICommitt
             SelectedEventBeat = EventBeats.FirstOrDefault(beat => beat.Id == eventBeatId);
     }
 
-    // ----- IReorderTarget — the one phase surface (Editor-Execution-Order §9) -----
+    // ----- IReorderTarget — the one phase surface -----
 
     /// <summary>
-    /// A beat drag asks only whether the contiguous block may move to the gap
-    /// (ORCHESTRATOR-MUTATION-E2 §2.7/§5.1): no-op gaps fail closed at the
+    /// A beat drag asks only whether the contiguous block may move to the gap:
+    /// no-op gaps fail closed at the
     /// boundary, and colliding payloads are undroppable — the command is
-    /// built and capability-checked (OWN-IDS-E1; CR-6 at parent scope).
+    /// built and capability-checked.
     /// </summary>
     public bool CanReorder(IReadOnlyList<Guid> draggedIds, Guid targetId, ReorderPlacement placement)
     {
@@ -851,7 +846,7 @@ public partial class SceneEditorViewModel : EditorHistoryViewModelBase, ICommitt
 
     /// <summary>
     /// Header POV picker → the scene's POV character — through the one shared
-    /// typed command (Tagging_and_Semantic_Cues §7.6: dirty by the POV delta
+    /// typed command (dirty by the POV delta
     /// only), riding the active history. None clears the tag.
     /// </summary>
     [RelayCommand]
@@ -1237,7 +1232,7 @@ public partial class SceneEditorViewModel : EditorHistoryViewModelBase, ICommitt
     public override IRelayCommand ApplyTitleCommand => CommitTitleCommand;
 
     /// <summary>
-    /// The footer's on-screen checkbox (Scene_Tagging.md §3): moves the scene
+    /// The footer's on-screen checkbox: moves the scene
     /// between the story and off-screen roots through the placement command,
     /// and restores <see cref="OnScreen"/> from the scene when the move cannot
     /// happen or fails.
@@ -1321,18 +1316,18 @@ public partial class SceneEditorViewModel : EditorHistoryViewModelBase, ICommitt
     }
 
     /// <summary>
-    /// The header's delete gesture (xB6-E7 §1/§3/§4): removes the beat through
-    /// the one shared transient-history undo (§4) and raises the transient
-    /// Toast (§3) — only when the removal actually landed, so delete-last's
-    /// no-op raises nothing (§5); the manual delete command routes here too
-    /// (xB6-E4 §16.3: same descendant-free resolution, toast copy included).
+    /// The header's delete gesture: removes the beat through
+    /// the one shared transient-history undo and raises the transient
+    /// Toast — only when the removal actually landed, so delete-last's
+    /// no-op raises nothing; the manual delete command routes here too
+    /// (same descendant-free resolution, toast copy included).
     /// </summary>
     internal void RemoveBeatWithToast(BeatId beatId) =>
         RemoveBeatsWithToast([beatId]);
 
     /// <summary>
-    /// The multi-select delete gesture (GRID-MULTISELECT-E1 §3.3): all beats
-    /// through one command and one transient-history undo (§3.4) — one beat
+    /// The multi-select delete gesture: all beats
+    /// through one command and one transient-history undo — one beat
     /// keeps the named copy, two or more say how many.
     /// </summary>
     internal void RemoveBeatsWithToast(IReadOnlyList<BeatId> beatIds)
@@ -1369,7 +1364,7 @@ public partial class SceneEditorViewModel : EditorHistoryViewModelBase, ICommitt
         });
     }
 
-    // ----- IReorderTarget (PASS-UNIFIED-REORDER-E1 §4.4) -----
+    // ----- IReorderTarget -----
 
     private ShiftBeatCommand? BuildBeatShift(
         IReadOnlyList<Guid> draggedIds,
@@ -1401,11 +1396,11 @@ public partial class SceneEditorViewModel : EditorHistoryViewModelBase, ICommitt
         return new ShiftBeatCommand(() => _scene, beats[start].Id, beats[end].Id, destinationSlot);
     }
 
-    // ----- Consequences reorder seam (CONSEQUENCES-V1-E1 §2.1) -----
+    // ----- Consequences reorder seam -----
 
     /// <summary>
     /// Projects a contiguous consequences block-move through the SAME piecewise
-    /// contiguous block mapping (ORCHESTRATOR-MUTATION-E2 §2.7/§5.1) over the
+    /// contiguous block mapping over the
     /// scene's ordinary consequences, rejecting no-op gaps and collision-drag
     /// payloads before execution.
     /// </summary>
@@ -1547,7 +1542,7 @@ public partial class SceneEditorViewModel : EditorHistoryViewModelBase, ICommitt
     private void OpenPotentialComparison(PotentialSceneId potentialId)
     {
         // Comparison detail is expansion state, not target data: mutually
-        // exclusive across rows in one panel (SCENE-POTENTIALS-E1 §1).
+        // exclusive across rows in one panel.
         foreach (var row in PotentialList.Entries)
             if (row.LinkId != potentialId)
                 row.IsComparisonOpen = false;

@@ -17,8 +17,8 @@ namespace Elvoro.AvaloniaUI.Library.Views.SceneEditor.Docking
     /// <summary>
     /// View host for the docked scene editor panel: a <see cref="PeekShellControl"/> (clone
     /// toolbar + back/forward) whose body is the shared <see cref="SceneReadView"/>, plus the
-    /// drag-to-resize grip — wraps the same <see cref="SceneEditSession"/> peeks use
-    /// (#152, #139 editor arc), and owns the per-panel width seam.
+    /// drag-to-resize grip — wraps the same <see cref="SceneEditSession"/> peeks use,
+    /// and owns the per-panel width seam.
     /// </summary>
     public partial class DockedSceneEditorHost : BoundViewControl<SceneEditSession>
     {
@@ -50,7 +50,7 @@ namespace Elvoro.AvaloniaUI.Library.Views.SceneEditor.Docking
 
             PeekInputContainment.Attach(this);
 
-            // Peek shell (#152 stage 3): × = fold; ↗ = close-and-promote to the Library page;
+            // Peek shell: × = fold; ↗ = close-and-promote to the Library page;
             // tear-off floats the editor as its own window, inheriting this host's width.
             Shell.CloseRequested += (_, _) => Session?.Dismiss();
             Shell.OpenInLibraryRequested += (_, _) => Session?.RequestOpenInLibrary();
@@ -81,7 +81,7 @@ namespace Elvoro.AvaloniaUI.Library.Views.SceneEditor.Docking
             }
         }
 
-        // ── BoundViewControl (#70) ───────────────────────────────────────────
+        // ── BoundViewControl ─────────────────────────────────────────────────
 
         protected override void OnViewModelBound(SceneEditSession session)
         {
@@ -133,7 +133,7 @@ namespace Elvoro.AvaloniaUI.Library.Views.SceneEditor.Docking
                 : _defaultPanelWidth;
         }
 
-        // ── Tear-off: float the editor as its own window (#152 stage 3b) ──────
+        // ── Tear-off: float the editor as its own window ──────────────────────
 
         private void OnShellTearOffRequested(object? sender, PanelUndockRequestedEventArgs e)
         {

@@ -10,14 +10,14 @@ namespace Elvoro.AvaloniaUI.Library.Views.SceneEditor.Draft;
 /// Programming to this interface (plus the one writer factory) keeps the seam a
 /// property test can drive. Every host implements it: a scene opened without a
 /// manuscript navigates among its own scene and its processes, each also resolving
-/// to its own book (ADR 0045).
+/// to its own book.
 /// </summary>
 internal interface ISceneSwitchService
 {
     /// <summary>
     /// Every scene that currently exists, in library order — the one manuscript
     /// walk both the quick-switch choices and the spatial dismissal nearest-
-    /// neighbor selection read (ADR 0038), realized exactly once. Empty when the
+    /// neighbor selection read, realized exactly once. Empty when the
     /// surface has nothing to switch among.
     /// </summary>
     IReadOnlyList<FocusSceneChoice> ScenesInLibraryOrder();
@@ -33,7 +33,7 @@ internal interface ISceneSwitchService
 
     /// <summary>
     /// Selects the store instance the command factories execute against,
-    /// before stored identities resolve (ADR 0045). Library-rooted instances
+    /// before stored identities resolve. Library-rooted instances
     /// share one Library.
     /// </summary>
     void SetActiveHost(IFocusSceneSwitchHost host);

@@ -22,6 +22,6 @@ public readonly record struct MapSubjectSpec(
     SKImage? IdentityImage,    // ContributorIdentityCache portrait, or null → monogram
     MapSubjectImageKind ImageKind, // provenance — drives the cached-image hairline
     double Opacity,            // identity opacity (encodes reference-only)
-    double DiscScale,          // presentation diameter multiplier (P24 ambient size presets)
+    double DiscScale,          // presentation diameter multiplier (ambient size presets)
     bool Held,                 // dishonoured (strikethrough) + excluded from reads
     bool Tracked);             // in tracked mode it belongs to — drives accent ring

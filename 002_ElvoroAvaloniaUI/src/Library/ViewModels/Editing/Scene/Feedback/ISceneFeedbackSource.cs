@@ -4,8 +4,8 @@ namespace Elvoro.AvaloniaUI.Library.ViewModels.Editing.Scene.Feedback;
 
 /// <summary>
 /// What the scene writer needs of beta-reader feedback — the account digest
-/// and a snapshot's prose — without naming the beta-reading viewmodel
-/// (ADR 0054): the story workspace supplies it, snapshot prose read off the
+/// and a snapshot's prose — without naming the beta-reading viewmodel:
+/// the story workspace supplies it, snapshot prose read off the
 /// attached artifact. Absent where no host exists; callers treat a null
 /// source as "no feedback".
 /// </summary>
