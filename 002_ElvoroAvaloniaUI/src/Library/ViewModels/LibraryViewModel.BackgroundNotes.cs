@@ -189,8 +189,7 @@ public partial class LibraryViewModel : UndoableViewModelBase, Elvoro.AvaloniaUI
         var retirement = retirements.Count == 1 ? retirements[0] : new BatchCommand(retirements);
         // Retirement runs in the Workspace history. The conversion that follows runs in the
         // Library history.
-        var result = executeWorkspaceCommand(retirement);
-        return result.Success;
+        return executeWorkspaceCommand(retirement).Success;
     }
 
     /// <summary>

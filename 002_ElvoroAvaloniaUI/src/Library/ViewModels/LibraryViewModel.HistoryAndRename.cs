@@ -161,8 +161,7 @@ namespace Elvoro.AvaloniaUI.Library.ViewModels
         {
             var baseTag = Definitions.FindTag(new TagId(tagId));
             if (baseTag == null) return null;
-            var tagEditor = this.GetOrCreateTagEditor(baseTag, out _);
-            return tagEditor.Preview;
+            return this.GetOrCreateTagEditor(baseTag, out _).Preview;
         }
 
         EditorHistoryViewModelBase IEditorPanelReferenceCatalog.OpenReferenceEditor(EditorPanelKind kind, Guid entityId)

@@ -632,13 +632,11 @@ internal sealed class TreeReorderController : IDisposable
         if (IsHorizontal)
         {
             var hoveredRight = chosen.Item2 is not ReorderPlacement.Before ? chosen.Item1.Bounds.Width : 0;
-            var x = chosen.Item1.TranslatePoint(new Point(hoveredRight, 0), _control);
-            return x?.X ?? 0;
+            return chosen.Item1.TranslatePoint(new Point(hoveredRight, 0), _control)?.X ?? 0;
         }
 
         var hoveredBottom = chosen.Item2 is not ReorderPlacement.Before ? chosen.Item1.Bounds.Height : 0;
-        var y = chosen.Item1.TranslatePoint(new Point(0, hoveredBottom), _control);
-        return y?.Y ?? 0;
+        return chosen.Item1.TranslatePoint(new Point(0, hoveredBottom), _control)?.Y ?? 0;
     }
     (Control Row, RowDropZone Zone)? RowAndZone(Point point)
     {

@@ -154,8 +154,7 @@ public partial class WorkspaceCanvasControl :
 
     private Lane? FindFocusLane(Focus focus)
     {
-        var pane = PaneViewModel;
-        return pane?.Workspace.AllLanes.FirstOrDefault(lane => lane.Focuses.Contains(focus.Id.Value));
+        return PaneViewModel?.Workspace.AllLanes.FirstOrDefault(lane => lane.Focuses.Contains(focus.Id.Value));
     }
 
     private bool AddBackgroundFocusAt(BackgroundFocusPlacementTarget target)
