@@ -75,11 +75,11 @@ public partial class BetaReviewSurfaceView : UserControl
         // Pointer release and context requests are handled on the review body
         // in the tunnel phase, so the surface sees them before the manuscript
         // editor's own handling.
-        ((Interactive)PartReviewBody).AddHandler(
+        PartReviewBody.AddHandler(
             InputElement.PointerReleasedEvent,
             OnManuscriptPointerReleased,
             RoutingStrategies.Tunnel);
-        ((Interactive)PartReviewBody).AddHandler(
+        PartReviewBody.AddHandler(
             InputElement.ContextRequestedEvent,
             OnManuscriptContextRequested,
             RoutingStrategies.Tunnel);

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using Elvoro.AppDomain.Corkboard;
-using Elvoro.Core.Support.BaseClasses;
 using Elvoro.VisualCore.Geometry;
 using Elvoro.VisualCore.Geometry.QuadTree;
 
@@ -23,7 +22,7 @@ public sealed class CorkboardCanvasState
     /// </summary>
     private readonly Dictionary<Snippet, long> _drawOrder = new();
 
-    private QuadTree<Snippet> _snippetTree = QuadTree<Snippet>.Empty(snippet => ((GridIdentity)snippet).Bounds);
+    private QuadTree<Snippet> _snippetTree = QuadTree<Snippet>.Empty(snippet => snippet.Bounds);
     private QuadTree<ConnectionItem> _connectionTree = QuadTree<ConnectionItem>.Empty(item => item.Bounds);
 
     /// <summary>
@@ -38,7 +37,7 @@ public sealed class CorkboardCanvasState
         foreach (Snippet snippet in snippets)
             _drawOrder[snippet] = snippet.ZIndex;
 
-        _snippetTree = QuadTree<Snippet>.Build(snippets, snippet => ((GridIdentity)snippet).Bounds, 16, 8);
+        _snippetTree = QuadTree<Snippet>.Build(snippets, snippet => snippet.Bounds, 16, 8);
 
         IReadOnlyList<SnippetConnection> connections = corkboard.GetAllConnections();
         var items = new List<ConnectionItem>(connections.Count);
@@ -76,8 +75,8 @@ internal sealed class ConnectionItem
     {
         Connection = connection;
 
-        Rect endpoints = ((GridIdentity)connection.From).Bounds
-            .Union(((GridIdentity)connection.To).Bounds);
+        Rect endpoints = connection.From.Bounds
+            .Union(connection.To.Bounds);
 
         // The margin widens the box by 200 on every side. This lets a connection still be found
         // when its drawn path bulges outside the union of its endpoint boxes.

@@ -144,7 +144,7 @@ public partial class LibraryViewModel : UndoableViewModelBase, IBackgroundNoteRe
     public IEnumerable<LibraryNodeViewModel> ActiveNavigatorChildren =>
         IsShowingStoryPositionCategory
             ? ActiveCategory?.Children.OfType<SceneFolderNodeViewModel>()
-                  .FirstOrDefault(node => ((ExploreFolder<Elvoro.AppDomain.FileExplorer.FolderInterfaces.Instances.ISceneExplore, SceneFolderId>)node.Folder).Id == ActiveSceneCatalogRootId)?.Children
+                  .FirstOrDefault(node => node.Folder.Id == ActiveSceneCatalogRootId)?.Children
               ?? []
             : ActiveCategory?.Children ?? [];
 
@@ -159,24 +159,24 @@ public partial class LibraryViewModel : UndoableViewModelBase, IBackgroundNoteRe
     public LibraryNodeViewModel? NavigatorFallbackNode =>
         IsShowingStoryPositionCategory
             ? ActiveCategory?.Children.OfType<SceneFolderNodeViewModel>()
-                  .FirstOrDefault(node => ((ExploreFolder<Elvoro.AppDomain.FileExplorer.FolderInterfaces.Instances.ISceneExplore, SceneFolderId>)node.Folder).Id == ActiveSceneCatalogRootId)
+                  .FirstOrDefault(node => node.Folder.Id == ActiveSceneCatalogRootId)
             : ActiveCategory?.Group;
 
     public bool IsOnScreenSceneCatalog =>
-        ActiveSceneCatalogRootId == ((ExploreFolder<Elvoro.AppDomain.FileExplorer.FolderInterfaces.Instances.ISceneExplore, SceneFolderId>)Manager.StoryScenePosition).Id;
+        ActiveSceneCatalogRootId == Manager.StoryScenePosition.Id;
 
     public bool IsOffScreenSceneCatalog =>
-        ActiveSceneCatalogRootId == ((ExploreFolder<Elvoro.AppDomain.FileExplorer.FolderInterfaces.Instances.ISceneExplore, SceneFolderId>)Manager.OffScreenScenePosition).Id;
+        ActiveSceneCatalogRootId == Manager.OffScreenScenePosition.Id;
 
     public bool IsPotentialSceneCatalog =>
-        ActiveSceneCatalogRootId == ((ExploreFolder<Elvoro.AppDomain.FileExplorer.FolderInterfaces.Instances.ISceneExplore, SceneFolderId>)Manager.PotentialScenePosition).Id;
+        ActiveSceneCatalogRootId == Manager.PotentialScenePosition.Id;
 
     /// <summary>
     /// With no explicit choice the on-screen catalog is active, so the scene view always has a
     /// root.
     /// </summary>
     private SceneFolderId ActiveSceneCatalogRootId =>
-        _activeSceneCatalogRootId ?? ((ExploreFolder<Elvoro.AppDomain.FileExplorer.FolderInterfaces.Instances.ISceneExplore, SceneFolderId>)Manager.StoryScenePosition).Id;
+        _activeSceneCatalogRootId ?? Manager.StoryScenePosition.Id;
 
     private SceneFolder ActiveSceneCatalogRoot
     {
@@ -184,24 +184,24 @@ public partial class LibraryViewModel : UndoableViewModelBase, IBackgroundNoteRe
         {
             // Any id matching neither the off-screen nor the potential root falls through to the
             // on-screen root.
-            if (ActiveSceneCatalogRootId == ((ExploreFolder<Elvoro.AppDomain.FileExplorer.FolderInterfaces.Instances.ISceneExplore, SceneFolderId>)Manager.OffScreenScenePosition).Id)
+            if (ActiveSceneCatalogRootId == Manager.OffScreenScenePosition.Id)
             {
                 return Manager.OffScreenScenePosition;
             }
-            return ActiveSceneCatalogRootId == ((ExploreFolder<Elvoro.AppDomain.FileExplorer.FolderInterfaces.Instances.ISceneExplore, SceneFolderId>)Manager.PotentialScenePosition).Id
+            return ActiveSceneCatalogRootId == Manager.PotentialScenePosition.Id
                 ? Manager.PotentialScenePosition
                 : Manager.StoryScenePosition;
         }
     }
 
     [RelayCommand]
-    private void ShowOnScreenScenes() => SetActiveSceneCatalogRoot(((ExploreFolder<Elvoro.AppDomain.FileExplorer.FolderInterfaces.Instances.ISceneExplore, SceneFolderId>)Manager.StoryScenePosition).Id);
+    private void ShowOnScreenScenes() => SetActiveSceneCatalogRoot(Manager.StoryScenePosition.Id);
 
     [RelayCommand]
-    private void ShowOffScreenScenes() => SetActiveSceneCatalogRoot(((ExploreFolder<Elvoro.AppDomain.FileExplorer.FolderInterfaces.Instances.ISceneExplore, SceneFolderId>)Manager.OffScreenScenePosition).Id);
+    private void ShowOffScreenScenes() => SetActiveSceneCatalogRoot(Manager.OffScreenScenePosition.Id);
 
     [RelayCommand]
-    private void ShowPotentialScenes() => SetActiveSceneCatalogRoot(((ExploreFolder<Elvoro.AppDomain.FileExplorer.FolderInterfaces.Instances.ISceneExplore, SceneFolderId>)Manager.PotentialScenePosition).Id);
+    private void ShowPotentialScenes() => SetActiveSceneCatalogRoot(Manager.PotentialScenePosition.Id);
 
     private void SetActiveSceneCatalogRoot(SceneFolderId rootId)
     {

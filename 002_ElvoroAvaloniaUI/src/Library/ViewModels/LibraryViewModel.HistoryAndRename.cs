@@ -295,7 +295,7 @@ namespace Elvoro.AvaloniaUI.Library.ViewModels
             if (_navigatingHistory) return;
             // Entries are keyed by id and node type together, so nodes of different types sharing
             // an id stay distinct.
-            var entry = (node.Id, ((object)node).GetType());
+            var entry = (node.Id, node.GetType());
             if (_navHistoryIndex >= 0)
             {
                 var current = _navHistory[_navHistoryIndex];

@@ -533,7 +533,7 @@ public partial class LibraryViewModel : UndoableViewModelBase
         // The category is the first one whose group subtree contains a node with this id and type;
         // with none, the category stays unchanged.
         LibraryCategory? category = Categories.FirstOrDefault(
-            c => FindNode((LibraryNodeViewModel)c.Group, node.Id, node.GetType()) is not null);
+            c => FindNode(c.Group, node.Id, node.GetType()) is not null);
 
         if (category?.Name == StoryPositionGroupName)
         {

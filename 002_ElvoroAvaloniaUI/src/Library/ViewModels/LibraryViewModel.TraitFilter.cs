@@ -122,8 +122,8 @@ namespace Elvoro.AvaloniaUI.Library.ViewModels
             }
             // Rows whose ToCriterion returns null, such as a partly filled row, are dropped here,
             // so they neither narrow the results nor count as criteria.
-            var criteria = FilterCriteria.Select((Func<TraitFilterCriterionRowVm, TraitFilterCriterion?>)((TraitFilterCriterionRowVm row) =>
-                row.ToCriterion())).OfType<TraitFilterCriterion>().ToList();
+            var criteria = FilterCriteria.Select((TraitFilterCriterionRowVm row) =>
+                row.ToCriterion()).OfType<TraitFilterCriterion>().ToList();
             // With no complete criterion the result list is emptied instead of showing every tag.
             if (criteria.Count == 0)
             {
@@ -188,14 +188,14 @@ namespace Elvoro.AvaloniaUI.Library.ViewModels
         [RelayCommand(CanExecute = nameof(CanSaveCurrentTraitFilterAsPreset))]
         private void SaveCurrentTraitFilterAsPreset()
         {
-            var criteria = FilterCriteria.Select((Func<TraitFilterCriterionRowVm, TraitFilterCriterion?>)((TraitFilterCriterionRowVm row) =>
-                row.ToCriterion())).OfType<TraitFilterCriterion>().ToList();
+            var criteria = FilterCriteria.Select((TraitFilterCriterionRowVm row) =>
+                row.ToCriterion()).OfType<TraitFilterCriterion>().ToList();
             // A filter whose rows are all incomplete saves nothing and keeps the typed name.
             if (criteria.Count != 0)
             {
                 // The manager is passed as a getter so the command reads the current Manager
                 // whenever it runs.
-                Execute(new SaveTraitFilterPresetCommand((Func<LibraryManager>)(() => Manager), Guid.NewGuid(), TraitFilterPresetName, criteria, SortTagsByConnectedness));
+                Execute(new SaveTraitFilterPresetCommand(() => Manager, Guid.NewGuid(), TraitFilterPresetName, criteria, SortTagsByConnectedness));
                 // The name box is cleared only after a save is issued.
                 TraitFilterPresetName = string.Empty;
             }
@@ -244,7 +244,7 @@ namespace Elvoro.AvaloniaUI.Library.ViewModels
         private void DeleteTraitFilterPreset(TraitFilterPreset preset)
         {
             ArgumentNullException.ThrowIfNull(preset, "preset");
-            Execute(new RemoveTraitFilterPresetCommand((Func<LibraryManager>)(() => Manager), preset.Id));
+            Execute(new RemoveTraitFilterPresetCommand(() => Manager, preset.Id));
         }
 
         private IReadOnlyList<TraitFilterScopeChoice> BuildTraitFilterScopeChoices()

@@ -73,7 +73,7 @@ namespace Elvoro.AvaloniaUI.Shared.Picker
         // The parameter "16" matches the 16x16 box the image is drawn in.
         image.Bind(Image.SourceProperty, new ReflectionBinding("ImageAsset")
         {
-          Converter = (IValueConverter)ImageAssetToImageSourceConverter.Instance,
+          Converter = ImageAssetToImageSourceConverter.Instance,
           ConverterParameter = "16"
         });
 

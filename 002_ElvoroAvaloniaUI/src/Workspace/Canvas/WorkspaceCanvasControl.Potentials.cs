@@ -293,7 +293,7 @@ public partial class WorkspaceCanvasControl : InteractiveCanvasControl<Workspace
             return;
         // Navigation needs the main window's view model. Hosts with another data context do
         // nothing.
-        if (((TopLevel?)TopLevel.GetTopLevel(this))?.DataContext is not MainWindowViewModel shell)
+        if (TopLevel.GetTopLevel(this)?.DataContext is not MainWindowViewModel shell)
             return;
 
         // The library is initialized before navigating, because navigating may need its contents
@@ -314,7 +314,7 @@ public partial class WorkspaceCanvasControl : InteractiveCanvasControl<Workspace
         var potential = scene.Scene.Data.Potentials.Items.FirstOrDefault(p => p.Id == potentialId);
         if (potential is null)
             return;
-        if (((TopLevel?)TopLevel.GetTopLevel(this))?.DataContext is not MainWindowViewModel shell)
+        if (TopLevel.GetTopLevel(this)?.DataContext is not MainWindowViewModel shell)
             return;
 
         var editor = shell.Library.GetOrCreateSceneEditor(potential.Data, out _);

@@ -503,7 +503,7 @@ public sealed class BarChart : CartesianChartBase
         }
 
         // Only Bottom needs an explicit cast to float; the other edges convert implicitly.
-        SKRect world = new(bar.WorldRect.Left, bar.WorldRect.Top, bar.WorldRect.Right, (float)bar.WorldRect.Bottom);
+        SKRect world = new(bar.WorldRect.Left, bar.WorldRect.Top, bar.WorldRect.Right, bar.WorldRect.Bottom);
         if (bar.FillShader is { } fillShader)
         {
             _barPaint.Shader = fillShader;

@@ -1,5 +1,4 @@
 using System;
-using System.Windows.Input;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
@@ -54,13 +53,13 @@ public partial class TagIdentityHeader : UserControl
         // Only acts when the DataContext is a TagEditorViewModel; any other context leaves the
         // request unhandled. The art control raises the event and the view model owns the picking.
         if (DataContext is TagEditorViewModel vm)
-            ((ICommand)vm.PickProfileImageCommand).Execute(null);
+            vm.PickProfileImageCommand.Execute(null);
     }
 
     private void OnIconEditRequested(object? sender, EventArgs e)
     {
         if (DataContext is TagEditorViewModel vm)
-            ((ICommand)vm.PickIconImageCommand).Execute(null);
+            vm.PickIconImageCommand.Execute(null);
     }
 
     /// <summary>
@@ -74,7 +73,7 @@ public partial class TagIdentityHeader : UserControl
         // unusable value does nothing.
         if (sender is FlyoutBase { Target: Control host }
             && host.DataContext is TagEditorViewModel vm
-            && ((ICommand)vm.ApplyStoryStartValueCommand).CanExecute(null))
-            ((ICommand)vm.ApplyStoryStartValueCommand).Execute(null);
+            && vm.ApplyStoryStartValueCommand.CanExecute(null))
+            vm.ApplyStoryStartValueCommand.Execute(null);
     }
 }

@@ -143,7 +143,7 @@ public partial class SceneDraftView : UserControl
     /// store is the sandbox fallback for a view with no pane wired (the design surface).
     /// </summary>
     private TextDocument ResolveDraftDocument(IAnnotatedText target) =>
-        (((StyledElement)PartEditor).DataContext as DraftPaneViewModel ?? _pane) is { } pane
+        (PartEditor.DataContext as DraftPaneViewModel ?? _pane) is { } pane
             ? pane.GetDraftDocument(target)
             : _fallbackDocuments.GetDocument(target);
 
