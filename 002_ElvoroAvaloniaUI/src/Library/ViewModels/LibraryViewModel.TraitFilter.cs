@@ -41,7 +41,6 @@ using Elvoro.Commands.AppDomain.Shared;
 using Elvoro.VisualCore.Library.Graph;
 using System.Text.Json;
 using Elvoro.Core.Ids;
-using FilterTag = Elvoro.AppDomain.Library.Tags.BaseTag;
 using Elvoro.Core.Structures;
 
 namespace Elvoro.AvaloniaUI.Library.ViewModels
@@ -146,7 +145,7 @@ namespace Elvoro.AvaloniaUI.Library.ViewModels
                                           select tag).ThenBy((BaseTag tag) => tag.Name, StringComparer.CurrentCultureIgnoreCase))
                 : ((IEnumerable<BaseTag>)orderedTags.OrderBy((BaseTag tag) => tag.Name, StringComparer.CurrentCultureIgnoreCase));
             var matchingNodes = new List<LibraryNodeViewModel>();
-            foreach (FilterTag match in orderedTags)
+            foreach (BaseTag match in orderedTags)
             {
                 // A tag that matches but has no tag node in the tree is skipped, so the results
                 // list only ever holds nodes that can be shown.
