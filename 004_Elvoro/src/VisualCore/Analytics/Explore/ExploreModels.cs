@@ -1,7 +1,7 @@
 namespace Elvoro.VisualCore.Analytics.Explore;
 
 // The evidence-vocabulary kind shown on an Explore card (Signpost / Runway /
-// Rhythm / A-B test — ADR 0058). The grammar reads these names; `Cohorts` is
+// Rhythm / A-B test). The grammar reads these names; `Cohorts` is
 // hidden until more than one distinct cohort label exists.
 
 public enum ExploreCardKind
@@ -19,7 +19,7 @@ public enum ExploreCardKind
 }
 
 // What a card's grammar follow-up can launch: one shared FixOpener, or the
-// selection-driven Experiment wizard (ADR 0072 §3).
+// selection-driven Experiment wizard.
 public enum ExploreCardTarget
 {
     FixOpener,
@@ -28,7 +28,7 @@ public enum ExploreCardTarget
 }
 
 // A pattern-suggested next step (e.g. a Signpost's stages) rendered as a tap
-// affordance on the tab (ADR 0039). `Preserved` is reserved for choices
+// affordance on the tab. `Preserved` is reserved for choices
 // arriving in a later slice; only Available actions exist today.
 public sealed record ExploreCardAction(string Name, ExploreCardActionState State = ExploreCardActionState.Available);
 
