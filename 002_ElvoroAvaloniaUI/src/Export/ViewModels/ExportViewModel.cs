@@ -392,7 +392,7 @@ public partial class ExportViewModel : ObservableObject
         => ids.Select(id => Guid.TryParse(id, out var guid) ? (Guid?)guid : null).Where(id => id != null).Select(id => id!.Value).ToHashSet();
     /// <summary>
     /// Only the four document targets have document settings. StoryPresentation is handled
-    /// separately by the callers, and reaching here with it throws.
+    /// separately by its caller, and reaching here with it throws.
     /// </summary>
     private static ExportDocumentSettings DefaultsFor(ExportSettingsTarget target, ExportSettingsDefaults exportDefaults) => target switch
     {
@@ -427,7 +427,16 @@ public partial class ExportViewModel : ObservableObject
             _settings.Apply(settings);
             return;
         }
-        var document = DefaultsFor(target, settings.ExportDefaults);
+        // A target with no saved section gets a fresh one attached here, so the choices below are
+        // written back.
+        var document = target switch
+        {
+            ExportSettingsTarget.Markdown => settings.ExportDefaults.Markdown ??= new ExportDocumentSettings(),
+            ExportSettingsTarget.Docx => settings.ExportDefaults.Docx ??= new ExportDocumentSettings(),
+            ExportSettingsTarget.Fountain => settings.ExportDefaults.Fountain ??= new ExportDocumentSettings(),
+            ExportSettingsTarget.Scrivener => settings.ExportDefaults.Scrivener ??= new ExportDocumentSettings(),
+            _ => throw new ArgumentOutOfRangeException(nameof(target), target, "The target is not document-oriented.")
+        };
         // These fallbacks match the ones PrepareForExport uses when reading.
         document.DocumentProfile = SelectedProfile?.Profile ?? ExportDocumentProfile.Manuscript;
         document.Detail = SelectedDetail?.Detail ?? ExportDetail.Synopsis;

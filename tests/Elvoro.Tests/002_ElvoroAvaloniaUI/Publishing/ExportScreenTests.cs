@@ -62,6 +62,50 @@ public sealed class ExportScreenTests
         Assert.Equal("She came home at dusk.\n\nHe left before dawn.", written?.ReplaceLineEndings("\n").Trim());
     });
 
+    [Fact]
+    public Task AWordTickConfirmedWithNoSavedWordSettingsIsShownTickedNextTime() => AnalyticsHeadless.Run(async () =>
+    {
+        var shell = AppServices.BuildAppProvider().GetRequiredService<MainWindowViewModel>();
+        var folder = new ManuscriptImportFolder(Guid.NewGuid(), "Part One");
+        await shell.SwitchProjectForCompositionTestAsync(ManuscriptProjectFactory.Create(new MutationEvents(),
+        [
+            new("Arrival", "She came home at dusk.", []) { LibraryFolderPath = [folder] },
+        ]));
+        var window = new Window { Width = 1200, Height = 800, DataContext = shell };
+        shell.WindowResolver = () => window;
+        window.Show();
+        shell.Export.ExportDocxDelegate = _ => Task.CompletedTask;
+        var settings = shell.Settings.Current.Clone();
+        // A settings file that holds no Word section, as one written before any Word export.
+        var noWord = settings.Clone();
+        noWord.ExportDefaults.Docx = null!;
+        shell.Settings.Apply(noWord);
+        CheckBox Comments(Window dialog) => dialog.GetVisualDescendants().OfType<CheckBox>().Single(box => (string)box.Content! == "Include draft comments");
+        try
+        {
+            var running = shell.Export.ExportDocxCommand.ExecuteAsync(null);
+            await Settle();
+            var dialog = Assert.IsType<ExportOptionsWindow>(Assert.Single(window.OwnedWindows));
+            Assert.False(Comments(dialog).IsChecked);
+            Comments(dialog).IsChecked = true;
+            dialog.FindControl<Button>("ExportButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await running;
+
+            running = shell.Export.ExportDocxCommand.ExecuteAsync(null);
+            await Settle();
+            dialog = Assert.IsType<ExportOptionsWindow>(Assert.Single(window.OwnedWindows));
+            var shownTicked = Comments(dialog).IsChecked;
+            dialog.FindControl<Button>("CancelButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await running;
+            Assert.True(shownTicked);
+        }
+        finally
+        {
+            shell.Settings.Apply(settings);
+            window.Close();
+        }
+    });
+
     private static async Task Settle()
     {
         for (var i = 0; i < 6; i++)
