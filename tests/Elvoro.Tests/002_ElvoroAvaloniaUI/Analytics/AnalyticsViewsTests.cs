@@ -214,6 +214,36 @@ public sealed class AnalyticsViewsTests
     });
 
     [Fact]
+    public Task ARebuildWithTheSameForcesOnASettledLinksGraphSettlesAgainAndKeepsItsLabels() => AnalyticsHeadless.Run(async () =>
+    {
+        var analytics = RpgAnalyticsWithTwoCharactersOnABeat();
+        var window = Show(new AnalyticsView { DataContext = analytics });
+        analytics.OnActivated();
+        var graph = analytics.GraphPane;
+        for (var frame = 0; frame < 600 && (graph.GraphPresentation is not { } shown || !graph.IsPresentationSettled(shown)); frame++)
+            await Settle(window, rounds: 1);
+        var first = graph.GraphPresentation;
+        Assert.True(first is not null && graph.IsPresentationSettled(first));
+
+        // With all types shown, the second-type toggle rebuilds the same graph and asks for a fit.
+        graph.IsSecondGraphTypeShown = !graph.IsSecondGraphTypeShown;
+        var frames = 0;
+        for (; frames < 600 && (ReferenceEquals(graph.GraphPresentation, first) || !graph.IsPresentationSettled(graph.GraphPresentation!)); frames++)
+            await Settle(window, rounds: 1);
+        await Settle(window);
+
+        var second = graph.GraphPresentation!;
+        Assert.NotSame(first, second);
+        Assert.True(graph.IsPresentationSettled(second), $"not settled after {frames} frames");
+        Assert.False(graph.NeedsSettleFit(second));
+        var pane = Find<ForceGraphPane>(window)!;
+        var mirror = typeof(ForceGraphPane).GetField("_mirror", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(pane)!;
+        var label = (Elvoro.VisualCore.Geometry.RectD)mirror.GetType().GetMethod("LabelBoundsOf")!.Invoke(mirror, [0])!;
+        Assert.True(label.Width > 0, "no label box for the first node");
+        window.Close();
+    });
+
+    [Fact]
     public Task PathDecisionsLabelEachOption() => AnalyticsHeadless.Run(async () =>
     {
         var analytics = RpgAnalyticsWithTwoCharactersOnABeat();

@@ -66,7 +66,7 @@ public sealed class ForceGraph : NodeLinkChartBase
     /// <summary>Invoked when the elastic settle policy switches a large graph into/out of paused physics.</summary>
     public Action<long, bool>? PhysicsPausedChanged { get; set; }
 
-    /// <summary>Invoked once when a physics layout transitions from active to settled, independent of live-mirror throttling.</summary>
+    /// <summary>Invoked once when a physics layout transitions from active to settled, or once for a batch that finds it settled, independent of live-mirror throttling.</summary>
     public Action<long>? LayoutSettled { get; set; }
 
     /// <summary>True while elastic graph policy has paused physics.</summary>
@@ -221,11 +221,12 @@ public sealed class ForceGraph : NodeLinkChartBase
             Stepper = new FixedStepGraphStepper(stepNodes, stepEdges, _lastSimSettings!.Value, _lastStepperSettings!.Value, temperature, decision.AlreadySettled);
             if (!_animateLayout && !decision.AlreadySettled && Stepper is FixedStepGraphStepper fixedStepper)
                 SettleBeforeFirstFrame(fixedStepper);
-            // A fresh stepper carries no pin, and settle detection must fire again for the new
-            // layout.
+            // A fresh stepper carries no pin.
             _pinnedNodeIndex = -1;
-            _wasSettledForCache = false;
         }
+        // Label boxes were cleared above for every batch, so settle detection must fire again,
+        // even for an unchanged force input, to republish them and mark this revision settled.
+        _wasSettledForCache = false;
         // Edges are rebuilt on every batch, even when force input is unchanged, because stroke
         // colours, thickness and opacity can differ between batches.
         _edges.Clear();
