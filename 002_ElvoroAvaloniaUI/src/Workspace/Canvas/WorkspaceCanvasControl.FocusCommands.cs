@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Elvoro.VisualCore.Geometry;
 using Elvoro.Commands.AppDomain.Workspace.Focuses;
+using Elvoro.Commands.AppDomain.Workspace.Lanes;
 using Elvoro.Commands.AppDomain.Workspace.Timestamps;
 using Elvoro.Core.CommandCore;
 using Elvoro.Core.Ids;
@@ -470,7 +471,17 @@ public partial class WorkspaceCanvasControl :
             return;
         }
 
-        // Only the active workspace area is compacted.
-        CompactFocusLanes(PaneViewModel.ActiveWorkspaceArea);
+        // Every workspace area is compacted as one undo step; an area with nothing to compact is
+        // skipped, and the notice shows only when no area had anything to compact.
+        var entrances = PaneViewModel.Workspace
+        .GetAllFocusesIncludingBackground()
+        .ToDictionary(
+            focus => focus.Id.Value,
+            _ => Entrance.Signal());
+        if (!Execute(new BatchCommand([
+                new CompactFocusLanesCommand(PaneViewModel.Workspace, WorkspaceTimestampArea.Story),
+                new CompactFocusLanesCommand(PaneViewModel.Workspace, WorkspaceTimestampArea.Background)
+            ]), entrances))
+            PaneViewModel.ShowCommandFeedback("Nothing to compact.");
     }
 }

@@ -9,6 +9,7 @@ using Avalonia.VisualTree;
 using Elvoro.AppDomain.Corkboard;
 using Elvoro.AppDomain.Project;
 using Elvoro.AppDomain.Settings;
+using Elvoro.AppDomain.Workspace.Managers;
 using Elvoro.AppDomain.Workspace.Support.Enums;
 using Elvoro.AvaloniaUI.Composition;
 using Elvoro.AvaloniaUI.Corkboard.Canvas;
@@ -127,6 +128,28 @@ public sealed class WorkspaceCanvasJobsTests
         var restored = workspace.FindFocus(b)!;
         Assert.Equal(48, restored.Start + restored.Length);
         Assert.Equal([c], restored.Outgoing.Items.Select(connect => connect.ToId));
+        window.Close();
+    });
+
+    [Fact]
+    public Task TheRibbonsCompactOnTheStoryPageAlsoRepacksTheBackgroundAndOneCtrlZUndoesBoth() => AnalyticsHeadless.Run(async () =>
+    {
+        var (window, shell, control) = await OpenWorkspace();
+        var workspace = shell.Canvas.Workspace;
+        // A second background thread in a lane of its own, clear of the starter's first one.
+        Assert.True(control.Execute(new AddBackgroundFocusCommand(workspace, new Focus(48, 16, FocusType.Character))));
+        Assert.Equal(WorkspaceTimestampArea.Story, shell.Canvas.ActiveWorkspaceArea);
+        Assert.Equal((3, 2), (workspace.Lanes.Items.Count, workspace.BackgroundLanes.Items.Count));
+
+        var compact = window.GetVisualDescendants().OfType<Button>().First(button =>
+            button.IsEffectivelyVisible && button.GetVisualDescendants().OfType<TextBlock>().Any(label => label.Text == "Compact"));
+        compact.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await ShellHarness.Settle();
+        Assert.Equal((2, 1), (workspace.Lanes.Items.Count, workspace.BackgroundLanes.Items.Count));
+
+        window.KeyPress(Key.Z, RawInputModifiers.Control, PhysicalKey.Z, "z");
+        await ShellHarness.Settle();
+        Assert.Equal((3, 2), (workspace.Lanes.Items.Count, workspace.BackgroundLanes.Items.Count));
         window.Close();
     });
 
