@@ -60,7 +60,7 @@ namespace Elvoro.Commands.AppDomain.Metrics {
             : this(() => scene, metricKeyId, newValue, definitionExists) { }
 
         public override ChangeSet? DescribeChanges()
-            => ChangeSet.Create(EntityKinds.Scene, ChangeAspects.Metadata);
+            => ChangeSet.Create(EntityKinds.Scene, ChangeAspects.Metadata | ChangeAspects.Content);
 
         // The target SceneData is captured by reference; the shadow must
         // bind its own CloneDeep through this factory hook.

@@ -239,6 +239,35 @@ public sealed class SceneJobsTests
         window.Close();
     });
 
+    [Fact]
+    public Task AMetricScoredInTheSceneEditorLeavesTheUnusedMetricFindings() => AnalyticsHeadless.Run(async () =>
+    {
+        var scope = NewScope();
+        var library = scope.Library;
+        var analytics = scope.Analytics;
+        // A metric of the author's own, scored on no scene yet: the analysis details flag it as unused.
+        library.AddMetricToNodeCommand.Execute(library.Categories.Single(candidate => candidate.ShortName == "Metrics").Group);
+        var metric = (LibraryNodeViewModel)library.Selected!;
+        library.RenameNode(metric.Id, "Harbour Watch");
+        analytics.OnActivated();
+        // The details section, where the review findings show.
+        analytics.ActiveSectionIndex = 4;
+        Dispatcher.UIThread.RunJobs();
+        bool Flagged() => analytics.CoveragePane.ReviewFindings.Any(row => row.Finding.Message.Contains("\"Harbour Watch\" has no score", StringComparison.Ordinal));
+        Assert.True(Flagged());
+
+        // As the scene editor's metric picker pins the metric on the scene.
+        var scene = OpenScene(library);
+        scene.PickedMetricKey = scene.AvailableMetricKeys.Single(choice => choice.Id.Value == metric.Id);
+        for (var i = 0; i < 40 && Flagged(); i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(25);
+        }
+
+        Assert.False(Flagged());
+    });
+
     internal static LibraryViewModel NewLibrary()
     {
         var services = AppServices.BuildAppProvider();
@@ -249,6 +278,18 @@ public sealed class SceneJobsTests
         typeof(ProjectScope).GetMethod("Activate", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(scope, null);
         scope.Library.EnsureInitialized();
         return scope.Library;
+    }
+
+    private static ProjectScope NewScope()
+    {
+        var services = AppServices.BuildAppProvider();
+        var factory = (ProjectScopeFactory)services.GetService(typeof(ProjectScopeFactory))!;
+        var mutationEvents = new MutationEvents();
+        var project = ProjectManager.CreateWithStarterContent(mutationEvents, ProjectTemplate.Novel);
+        var scope = factory.CreateCandidate(project, mutationEvents, () => Task.CompletedTask);
+        typeof(ProjectScope).GetMethod("Activate", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(scope, null);
+        scope.Library.EnsureInitialized();
+        return scope;
     }
 
     private static (LibraryViewModel Library, Window Window) ShowLibrary()
