@@ -19,8 +19,8 @@ public interface ISceneFeedbackSource
     SceneFeedbackDigest DigestFor(Guid sceneId);
 
     /// <summary>The prose of the artifact's pinned snapshot for the scene, for
-    /// the terminal comparison row; empty when no snapshot or a draft pin.</summary>
-    string SnapshotProse(Guid artifactId, Guid sceneId);
+    /// the terminal comparison row; null when no snapshot or a draft pin.</summary>
+    string? SnapshotProse(Guid artifactId, Guid sceneId);
 
     /// <summary>One disposition write, routed to the beta-reading viewmodel that
     /// holds the pool and the boundary's result handling.</summary>
