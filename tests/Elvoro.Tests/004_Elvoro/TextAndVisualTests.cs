@@ -57,6 +57,10 @@ public class TextAndVisualTests
         Assert.Equal([FormatKind.Bold, FormatKind.Italic], scene.Runs.Select(run => run.Kind).Order());
     }
 
+    [Fact]
+    public void MarkdownTellsALoneHashParagraphFromASceneBreak() =>
+        Assert.Equal("\\#\n#", FormatMarkdownSerializer.ToMarkdown("#\n#", [new FormatRun(FormatKind.SceneBreak, 2, 1, 0)]));
+
     [Theory]
     [InlineData("#FF8000", 255, 128, 0, 255)]
     [InlineData("80FF0000", 255, 0, 0, 128)] // alpha first, as the toolkit writes it

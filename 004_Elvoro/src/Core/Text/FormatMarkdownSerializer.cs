@@ -221,8 +221,9 @@ public static class FormatMarkdownSerializer
         if (marker == '#')
         {
             var count = markerEnd - start;
-            // Only one to three '#' are checked, matching the three heading levels written here.
-            if (count is >= 1 and <= 3 && markerEnd < end && char.IsWhiteSpace(text[markerEnd]))
+            // Only one to three '#' are checked, matching the three heading levels written here. A
+            // lone '#' would read as the scene break marker.
+            if (count is >= 1 and <= 3 && markerEnd < end && char.IsWhiteSpace(text[markerEnd]) || count == 1 && markerEnd == end)
                 return start;
         }
 
