@@ -76,10 +76,11 @@ public sealed class CorkboardManager : ICloneable<CorkboardManager>
 
    public CorkboardManager CloneDeep()
    {
-      // Snippets are copied, but connections still point at the original snippet objects, not at
-      // these copies.
-      var clone = new CorkboardManager( TrackFactory.NewIdentityStack( Snippets.Items.Select( snippet => snippet.CloneShallow() ).ToList() ),
-                                        Connections.CloneShallow(),
+      // Snippets are copied, and each connection is recreated with its id between these copies,
+      // so the clone holds no original snippet.
+      var snippets = TrackFactory.NewIdentityStack( Snippets.Items.Select( snippet => snippet.CloneShallow() ).ToList() );
+      var clone = new CorkboardManager( snippets,
+                                        TrackFactory.NewIdentityStack( Connections.Items.Select( c => new SnippetConnection( c.Id, snippets.GetById( c.From.Id.Value ), snippets.GetById( c.To.Id.Value ) ) ).ToList() ),
                                         _mutationEvents );
       return CopyBoardStateTo( clone );
    }

@@ -202,4 +202,23 @@ public class CommandRoundTripTests
         AssertSucceeded(add.Undo());
         Assert.Equal(2, Assert.Single(project.LibraryRecycleBin.Items.Items.OfType<RecycledPlacementReceipt>()).SweptItemCount);
     }
+
+    [Fact]
+    public void ADeepCopiedCorkboardLinksItsOwnSnippetCopies()
+    {
+        var board = Novel().Corkboard;
+        var clue = new Snippet("Clue", new ItemColor());
+        var suspect = new Snippet("Suspect", new ItemColor());
+        board.Add(clue);
+        board.Add(suspect);
+        board.AddConnection(new SnippetConnection(clue, suspect));
+
+        var copy = board.CloneDeep();
+        clue.Text = "Red herring";
+
+        var link = Assert.Single(copy.Connections.Items);
+        Assert.Same(copy.Snippets.GetById(clue.Id.Value), link.From);
+        Assert.Equal("Clue", link.From.Text);
+        Assert.Same(copy.Snippets.GetById(suspect.Id.Value), link.To);
+    }
 }
