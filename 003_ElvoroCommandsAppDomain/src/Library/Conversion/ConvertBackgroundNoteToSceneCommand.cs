@@ -122,9 +122,11 @@ public sealed class ConvertBackgroundNoteToSceneCommand : GroupCommand
         // The note is recycled before the scene is added, so the group undoes in reverse: the
         // scene goes first, then the note returns.
         AddCommand(new RecycleBackgroundNoteCommand(_resolveLibrary, _resolveRecycle, [_noteId]));
-        // The target folder resolver is passed twice, filling both folder parameters.
+        // The root is the scene position that holds the target folder, so the add checks that
+        // whole tree even when the target is a subfolder.
         AddCommand(new SceneDataAddFolderCommand(
-            _resolveTargetFolder,
+            () => new[] { _resolveLibrary().StoryScenePosition, _resolveLibrary().OffScreenScenePosition, _resolveLibrary().PotentialScenePosition }
+                .First(root => root.IsKeyPresent(_resolveTargetFolder().Id.Value)),
             _resolveTargetFolder,
             [scene],
             _resolveRecycle,
