@@ -86,13 +86,13 @@ public static class ViewerArtifactBuilder
         var librarySnapshot = scope.Includes(ViewerSectionKind.Library)
             ? LibraryViewerSnapshotProjector.Project(projectManager.LibraryManager, projectManager.Map, scope)
             : LibraryViewerSnapshot.Empty;
-        // Scene details are limited to scene nodes in the library snapshot, so with Library
-        // excluded the empty snapshot yields an empty set.
-        var sceneScopeNodeIds = librarySnapshot.Nodes
-            .Where(node => node.Kind is ViewerLibraryNodeKind.Scene)
+        // A scene's attached notes are limited to the note nodes in the library snapshot, so with
+        // Library excluded the empty snapshot yields an empty set.
+        var publishedNoteIds = librarySnapshot.Nodes
+            .Where(node => node.Kind is ViewerLibraryNodeKind.BackgroundNote)
             .Select(node => node.NodeId)
             .ToHashSet();
-        var (details, readSnapshot) = SceneViewerSnapshotProjector.Project(projectManager, sceneScopeNodeIds, scope);
+        var (details, readSnapshot) = SceneViewerSnapshotProjector.Project(projectManager, publishedNoteIds, scope);
         var assetProjection = ViewerArtifactAssetProjector.Project(projectManager, librarySnapshot, scope);
 
         var package = new ViewerArtifactBookPackage(

@@ -1,3 +1,4 @@
+using Elvoro.AppDomain.Library.Background;
 using Elvoro.AppDomain.Project;
 using Elvoro.AppDomain.Settings;
 using Elvoro.Persistence.ReadableExport;
@@ -119,6 +120,26 @@ public sealed class ProjectFolderPersistenceTests : IDisposable
         Assert.Equal(
             package.SceneDetails.Select(scene => scene.Title),
             archive.ReadSceneDetails(book.BookId).Select(scene => scene.Title));
+    }
+
+    [Fact]
+    public async Task ANoteAttachedToASceneTravelsInTheViewerArtifact()
+    {
+        using var events = new MutationEvents();
+        var project = ProjectManager.CreateWithStarterContent(events, ProjectTemplate.Novel);
+        var note = new BackgroundNote();
+        project.LibraryManager.BackgroundNoteRoot.Items.Add(note);
+        var scene = project.WorkspaceManager.GetAllScenes().First().Scene.Data;
+        scene.AttachedNoteIds.Add(note.Id);
+
+        string path = Path.Combine(_root, "The Story.thrv");
+
+        await new ViewerArtifactPublisher().PublishAsync(ViewerArtifactBuilder.Capture(project, "The Story"), path);
+
+        await using var stream = File.OpenRead(path);
+        using var archive = ViewerArtifactArchive.Open(stream);
+        var read = Assert.Single(archive.ReadSceneReadSnapshot(Assert.Single(archive.Manifest.Books).BookId).Scenes, entry => entry.SceneId == scene.Id.Value);
+        Assert.Equal([note.Id.Value], read.AttachedNoteIds);
     }
 
     [Fact]
