@@ -32,11 +32,11 @@ public partial class TagPreviewContentView
 
         Resources.Add("RenderedReferenceGroupTemplate", CreateRenderedReferenceGroupTemplate());
 
-        Styles.Add(new Style(x => x.OfType<UserControl>().Class("w-narrow").Descendant().OfType<ItemsControl>().Name("RenderedReferenceWrap"))
+        Styles.Add(new Style(x => x.Is<UserControl>().Class("w-narrow").Descendant().OfType<ItemsControl>().Name("RenderedReferenceWrap"))
         {
             Setters = { new Setter(Visual.IsVisibleProperty, false) }
         });
-        Styles.Add(new Style(x => x.OfType<UserControl>().Class("w-narrow").Descendant().OfType<ItemsControl>().Name("RenderedReferenceStack"))
+        Styles.Add(new Style(x => x.Is<UserControl>().Class("w-narrow").Descendant().OfType<ItemsControl>().Name("RenderedReferenceStack"))
         {
             Setters = { new Setter(Visual.IsVisibleProperty, true) }
         });
@@ -162,14 +162,14 @@ public partial class TagPreviewContentView
         referencesSection.Children.Add(referenceWrap);
         nameScope.Register("RenderedReferenceWrap", referenceWrap);
         referenceWrap.Bind(ItemsControl.ItemsSourceProperty, new Binding("ReverseRelationshipGroups"));
-        referenceWrap.Bind(Visual.IsVisibleProperty, new Binding("HasReverseRelationshipGroups"));
+        referenceWrap.Bind(Visual.IsVisibleProperty, new Binding("HasReverseRelationshipGroups") { Priority = BindingPriority.Style });
         referenceWrap.ItemsPanel = new FuncTemplate<Panel>(BuildReferenceItemsPanel);
         referenceWrap.ItemTemplate = new FuncDataTemplate<StoryLinkRelationshipGroupVm>((_, _) => BuildStoryLinkRelationshipGroup());
 
         var referenceStack = new ItemsControl { Name = "RenderedReferenceStack" };
         referencesSection.Children.Add(referenceStack);
         nameScope.Register("RenderedReferenceStack", referenceStack);
-        referenceStack.IsVisible = false;
+        referenceStack.SetValue(Visual.IsVisibleProperty, false, BindingPriority.Style);
         referenceStack.Bind(ItemsControl.ItemsSourceProperty, new Binding("ReverseRelationshipGroups"));
         referenceStack.ItemTemplate = LookupResource("RenderedReferenceGroupTemplate") as IDataTemplate;
 
