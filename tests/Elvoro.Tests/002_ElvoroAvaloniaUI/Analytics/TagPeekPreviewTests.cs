@@ -8,6 +8,11 @@ using Elvoro.AppDomain.Project;
 using Elvoro.AppDomain.Settings;
 using Elvoro.AvaloniaUI.Analytics.ViewModels.TagPeek;
 using Elvoro.AvaloniaUI.TagReading;
+using Elvoro.AvaloniaUI.Library.ViewModels.Editing.Tag;
+using Elvoro.AvaloniaUI.Library.ViewModels.Nodes.Tags;
+using Elvoro.AvaloniaUI.Library.Views.Editors.Tag;
+using Elvoro.AppDomain.Text.Annotations;
+using Elvoro.Core.CommandCore.Contiguous.Identity;
 using Xunit;
 
 namespace Elvoro.Tests.Analytics;
@@ -44,6 +49,43 @@ public sealed class TagPeekPreviewTests
         await Settle();
         Assert.DoesNotContain("w-narrow", view.Classes);
         Assert.True(wrap.IsVisible);
+        Assert.False(stack.IsVisible);
+        window.Close();
+    });
+
+    [Fact]
+    public Task TagEditorReferencedInListStacksWhenNarrow() => AnalyticsHeadless.Run(async () =>
+    {
+        var library = Elvoro.Tests.Library.SceneJobsTests.NewLibrary();
+        library.AddTagToNodeCommand.Execute(Elvoro.Tests.Library.LibraryJobsTests.AllNodes(library).OfType<TagTypeNodeViewModel>().First());
+        var nodes = Elvoro.Tests.Library.LibraryJobsTests.AllNodes(library).OfType<TagNodeViewModel>().ToList();
+        // The starter tag names the new tag in its first trait's text.
+        var (source, target) = (nodes.First(node => node.Tag.TraitFolder.GetAllTraits().Any(trait => trait.DisplayText.Length > 3)), nodes.First(node => node.Tag.TraitFolder.GetAllTraits().All(trait => trait.DisplayText.Length <= 3)));
+        var trait = source.Tag.TraitFolder.GetAllTraits().First(trait => trait.DisplayText.Length > 3);
+        Assert.True(library.CommandManager.Execute(new IdentityAddCommand<TextAnnotation>(() => trait.Annotations,
+            [new TextAnnotation(target.Tag.Id, 0, 3, trait.NextBirthSequence())])).Success);
+        library.OpenEditorFor(target);
+        var editor = Assert.IsType<TagEditorViewModel>(library.ActiveEditor);
+        // As the editor host does when it shows the editor.
+        editor.AttachView();
+        var panels = new TagWorldbuildingPanels { DataContext = editor };
+        var window = new Window { Width = 500, Height = 700, Content = panels };
+        window.Show();
+        await Settle();
+        foreach (var expander in panels.GetVisualDescendants().OfType<Expander>())
+            expander.IsExpanded = true;
+        await Settle();
+        Assert.NotEmpty(editor.ReverseRelationshipGroups);
+        var columns = panels.GetVisualDescendants().OfType<ItemsControl>().Single(control => control.Name == "ReferenceColumns");
+        var stack = panels.GetVisualDescendants().OfType<ItemsControl>().Single(control => control.Name == "ReferenceStack");
+
+        Assert.Contains("w-narrow", panels.Classes);
+        Assert.False(columns.IsVisible);
+        Assert.True(stack.IsVisible);
+
+        window.Width = 1200;
+        await Settle();
+        Assert.True(columns.IsVisible);
         Assert.False(stack.IsVisible);
         window.Close();
     });
