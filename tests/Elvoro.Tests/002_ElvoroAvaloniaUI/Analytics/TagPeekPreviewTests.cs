@@ -90,6 +90,35 @@ public sealed class TagPeekPreviewTests
         window.Close();
     });
 
+    [Fact]
+    public Task TagEditorTraitTreeStacksAboveTheDetailWhenNarrow() => AnalyticsHeadless.Run(async () =>
+    {
+        var library = Elvoro.Tests.Library.SceneJobsTests.NewLibrary();
+        library.OpenEditorFor(Elvoro.Tests.Library.LibraryJobsTests.AllNodes(library).OfType<TagNodeViewModel>().First());
+        var section = new TagTraitsSection { DataContext = Assert.IsType<TagEditorViewModel>(library.ActiveEditor) };
+        var window = new Window { Width = 500, Height = 700, Content = section };
+        window.Show();
+        await Settle();
+        var tree = section.GetVisualDescendants().OfType<Border>().Single(control => control.Name == "PartTraitTree");
+        var splitter = section.GetVisualDescendants().OfType<GridSplitter>().Single(control => control.Name == "PartTraitSplitter");
+        var detail = section.GetVisualDescendants().OfType<Border>().Single(control => control.Name == "PartTraitDetail");
+
+        Assert.Contains("w-narrow", section.Classes);
+        Assert.Equal((0, 1, 3), (Grid.GetRow(tree), Grid.GetRowSpan(tree), Grid.GetColumnSpan(tree)));
+        Assert.Equal((1, 0, 1, 3, GridResizeDirection.Rows), (Grid.GetRow(splitter), Grid.GetColumn(splitter), Grid.GetRowSpan(splitter), Grid.GetColumnSpan(splitter), splitter.ResizeDirection));
+        Assert.Equal((2, 0, 1, 3), (Grid.GetRow(detail), Grid.GetColumn(detail), Grid.GetRowSpan(detail), Grid.GetColumnSpan(detail)));
+        Assert.True(detail.Bounds.Top >= tree.Bounds.Bottom);
+
+        window.Width = 1200;
+        await Settle();
+        Assert.DoesNotContain("w-narrow", section.Classes);
+        Assert.Equal((0, 3, 1), (Grid.GetColumn(tree), Grid.GetRowSpan(tree), Grid.GetColumnSpan(tree)));
+        Assert.Equal((0, 1, 3, GridResizeDirection.Columns), (Grid.GetRow(splitter), Grid.GetColumn(splitter), Grid.GetRowSpan(splitter), splitter.ResizeDirection));
+        Assert.Equal((0, 2, 3, 1), (Grid.GetRow(detail), Grid.GetColumn(detail), Grid.GetRowSpan(detail), Grid.GetColumnSpan(detail)));
+        Assert.True(detail.Bounds.Left >= tree.Bounds.Right);
+        window.Close();
+    });
+
     private static async Task Settle()
     {
         for (var i = 0; i < 6; i++)
