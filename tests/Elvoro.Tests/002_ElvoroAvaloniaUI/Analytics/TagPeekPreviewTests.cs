@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Elvoro.AppDomain.Library.Reading;
@@ -118,6 +119,33 @@ public sealed class TagPeekPreviewTests
         Assert.True(detail.Bounds.Left >= tree.Bounds.Right);
         window.Close();
     });
+
+    [Fact]
+    public Task GalleryHeroIsSizedByTheGallerysOwnWidth() => AnalyticsHeadless.Run(async () =>
+    {
+        var library = Elvoro.Tests.Library.SceneJobsTests.NewLibrary();
+        library.OpenEditorFor(Elvoro.Tests.Library.LibraryJobsTests.AllNodes(library).OfType<TagNodeViewModel>().First());
+        var gallery = Assert.IsType<TagEditorViewModel>(library.ActiveEditor).Gallery;
+        // A wide gallery, and a narrow one inside a wide host that has width classes of its own (as a trait's
+        // gallery sits in the traits section).
+        var wide = new Elvoro.AvaloniaUI.Library.Views.Editors.ImageGalleryBoard { DataContext = gallery };
+        var narrow = new Elvoro.AvaloniaUI.Library.Views.Editors.ImageGalleryBoard { DataContext = gallery, Width = 300, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left };
+        var host = new HostView { Content = new StackPanel { Children = { wide, narrow } } };
+        Elvoro.AvaloniaUI.Interactivity.ResponsiveWidthClasses.SetIsEnabled(host, true);
+        var window = new Window { Width = 1200, Height = 900, Content = host };
+        window.Show();
+        await Settle();
+        Border Hero(UserControl board) => board.GetLogicalDescendants().OfType<Border>().Single(control => control.Name == "PartViewer");
+
+        Assert.Contains("w-wide", host.Classes);
+        Assert.Contains("w-wide", wide.Classes);
+        Assert.Contains("w-narrow", narrow.Classes);
+        Assert.Equal((280d, 280d), (Hero(wide).Height, Hero(wide).MaxWidth));
+        Assert.Equal((220d, 220d), (Hero(narrow).Height, Hero(narrow).MaxWidth));
+        window.Close();
+    });
+
+    private sealed class HostView : UserControl;
 
     private static async Task Settle()
     {
