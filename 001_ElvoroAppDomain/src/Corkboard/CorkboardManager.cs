@@ -80,7 +80,7 @@ public sealed class CorkboardManager : ICloneable<CorkboardManager>
       // so the clone holds no original snippet.
       var snippets = TrackFactory.NewIdentityStack( Snippets.Items.Select( snippet => snippet.CloneShallow() ).ToList() );
       var clone = new CorkboardManager( snippets,
-                                        TrackFactory.NewIdentityStack( Connections.Items.Select( c => new SnippetConnection( c.Id, snippets.GetById( c.From.Id.Value ), snippets.GetById( c.To.Id.Value ) ) ).ToList() ),
+                                        TrackFactory.NewIdentityStack( Connections.Items.Select( connection => new SnippetConnection( connection.Id, snippets.GetById( connection.From.Id.Value ), snippets.GetById( connection.To.Id.Value ) ) ).ToList() ),
                                         _mutationEvents );
       return CopyBoardStateTo( clone );
    }

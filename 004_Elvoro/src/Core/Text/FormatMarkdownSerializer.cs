@@ -223,7 +223,7 @@ public static class FormatMarkdownSerializer
             var count = markerEnd - start;
             // Only one to three '#' are checked, matching the three heading levels written here. A
             // lone '#' would read as the scene break marker.
-            if (count is >= 1 and <= 3 && markerEnd < end && char.IsWhiteSpace(text[markerEnd]) || count == 1 && markerEnd == end)
+            if ((count is >= 1 and <= 3 && markerEnd < end && char.IsWhiteSpace(text[markerEnd])) || (count == 1 && markerEnd == end))
                 return start;
         }
 

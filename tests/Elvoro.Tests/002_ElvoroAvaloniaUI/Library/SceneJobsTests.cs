@@ -268,17 +268,7 @@ public sealed class SceneJobsTests
         Assert.False(Flagged());
     });
 
-    internal static LibraryViewModel NewLibrary()
-    {
-        var services = AppServices.BuildAppProvider();
-        var factory = (ProjectScopeFactory)services.GetService(typeof(ProjectScopeFactory))!;
-        var mutationEvents = new MutationEvents();
-        var project = ProjectManager.CreateWithStarterContent(mutationEvents, ProjectTemplate.Novel);
-        var scope = factory.CreateCandidate(project, mutationEvents, () => Task.CompletedTask);
-        typeof(ProjectScope).GetMethod("Activate", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(scope, null);
-        scope.Library.EnsureInitialized();
-        return scope.Library;
-    }
+    internal static LibraryViewModel NewLibrary() => NewScope().Library;
 
     private static ProjectScope NewScope()
     {
