@@ -184,9 +184,9 @@ internal static class SceneViewerSnapshotProjector
             return [];
         }
 
-        // Annotations that point at a note are kept only when the manuscript section is published,
-        // because attached notes are published with the manuscript; tag-only annotations stay
-        // either way.
+        // Annotations that point at a note are kept only when the background-notes section is
+        // published, because attached notes are published with that section; tag-only annotations
+        // stay either way.
         var includeNotes = scope.Includes(ViewerSectionKind.BackgroundNotes);
         return annotations
             .Where(annotation => includeNotes || !annotation.NoteId.HasValue)
