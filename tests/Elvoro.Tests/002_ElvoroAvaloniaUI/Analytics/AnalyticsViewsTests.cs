@@ -5,7 +5,9 @@ using Avalonia.Logging;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Elvoro.AppDomain.Library.StoryPosition;
+using Elvoro.AppDomain.Library.Reading;
 using Elvoro.AppDomain.Library.Tags.Defaults;
+using Elvoro.AppDomain.Library.Tags.Defaults.DefaultTags;
 using Elvoro.AppDomain.Project;
 using Elvoro.AppDomain.Settings;
 using Elvoro.AppDomain.Workspace.Items.Scenes.Data;
@@ -14,6 +16,7 @@ using Elvoro.AvaloniaUI.Analytics.Canvas;
 using Elvoro.AvaloniaUI.Analytics.Canvas.Composition.Support;
 using Elvoro.AvaloniaUI.Analytics.ViewModels;
 using Elvoro.AvaloniaUI.Analytics.ViewModels.Draft;
+using Elvoro.AvaloniaUI.Analytics.ViewModels.TagPeek;
 using Elvoro.AvaloniaUI.Analytics.ViewModels.Tension;
 using Elvoro.AvaloniaUI.Analytics.Views;
 using Elvoro.AvaloniaUI.Analytics.Views.Arcs;
@@ -30,6 +33,7 @@ using Elvoro.AvaloniaUI.Composition;
 using Elvoro.AvaloniaUI.Diagnostics;
 using Elvoro.AvaloniaUI.Shared.Media.Phosphor;
 using Elvoro.AvaloniaUI.Shell;
+using Elvoro.AvaloniaUI.TagReading;
 using Elvoro.Core.Ids;
 using Elvoro.Tests.Workspace;
 using Elvoro.VisualCore.Analytics;
@@ -376,6 +380,38 @@ public sealed class AnalyticsViewsTests
         await Settle(window);
 
         Assert.Equal("Iris Vale", panel.GetVisualDescendants().OfType<Elvoro.AvaloniaUI.Analytics.Views.Docking.PeekShellControl>().Single().Title);
+        window.Close();
+    });
+
+    [Fact]
+    public Task ReferencedInListStacksWhenThePeekIsNarrowAndWrapsWhenWide() => AnalyticsHeadless.Run(async () =>
+    {
+        var library = ProjectManager.CreateWithStarterContent(new MutationEvents(), ProjectTemplate.Novel).LibraryManager;
+        var characters = library.Registry.Types.Items.First(type => type.Id == DefaultTagTypes.Character.Id);
+        var hero = new CharacterTag(characters) { Name = "Hero" };
+        var rival = new CharacterTag(characters) { Name = "Rival" };
+        library.Registry.RegisterTag(hero);
+        library.Registry.RegisterTag(rival);
+        // The hero is named in the rival's "Enemy" field.
+        var facts = new TagReadFactsProjector(library).Project(hero) with
+        {
+            ReverseRelationshipGroups = [new TagReadRelationshipGroup(Guid.NewGuid(), "Enemy", [new TagReadLink(rival.Id, "Rival", "Character", "#336699")])],
+        };
+        var view = new TagPreviewContentView { DataContext = new TagPeekViewModel(hero, facts) };
+        var window = new Window { Width = 500, Height = 700, Content = view };
+        window.Show();
+        await Settle(window);
+        var wrap = view.GetVisualDescendants().OfType<ItemsControl>().Single(control => control.Name == "RenderedReferenceWrap");
+        var stack = view.GetVisualDescendants().OfType<ItemsControl>().Single(control => control.Name == "RenderedReferenceStack");
+        Assert.Contains("w-narrow", view.Classes);
+        Assert.False(wrap.IsVisible);
+        Assert.True(stack.IsVisible);
+
+        window.Width = 1200;
+        await Settle(window);
+        Assert.DoesNotContain("w-narrow", view.Classes);
+        Assert.True(wrap.IsVisible);
+        Assert.False(stack.IsVisible);
         window.Close();
     });
 
